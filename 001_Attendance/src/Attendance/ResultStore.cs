@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+
+namespace Attendance;
+
+/// <summary>
+/// Each call rereads the whole file and nothing is cached between calls, so Get reflects the last
+/// Set or Remove.
+/// </summary>
+public sealed class ResultStore
+{
+    private static readonly JsonSerializerOptions writeOptions = new() { WriteIndented = true };
+
+    private readonly string filePath;
+
+    public ResultStore(string root)
+    {
+        filePath = Path.Combine(root, Resources.Messages.mN());
+    }
+
+    public static string BuildKey(Guid camera, int channel)
+        => $"{camera.ToString(Resources.Messages.df())}{Resources.Messages.fK()}{channel}";
+
+    public Dictionary<string, AnalyticsConfig> Load()
+    {
+        try
+        {
+            // A missing, unreadable or malformed file, or one holding JSON null, yields an empty
+            // map instead of an exception.
+            return !File.Exists(filePath)
+                ? []
+                : JsonSerializer.Deserialize<Dictionary<string, AnalyticsConfig>>(File.ReadAllText(filePath)) ?? [];
+        }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
+
+    public AnalyticsConfig Get(Guid camera, int channel)
+        => Load().GetValueOrDefault(BuildKey(camera, channel)) ?? new();
+
+    public void Set(Guid camera, int channel, AnalyticsConfig config)
+    {
+        var entries = Load();
+        entries[BuildKey(camera, channel)] = config;
+        var tempPath = filePath + Resources.Messages.dd();
+        // Writing a side file and then moving it over the target means readers never see a
+        // half-written file.
+        File.WriteAllText(tempPath, JsonSerializer.Serialize(entries, writeOptions));
+        File.Move(tempPath, filePath, overwrite: true);
+    }
+
+    public void Remove(Guid camera, int channel)
+    {
+        var entries = Load();
+        // The file is not rewritten when the key was absent.
+        if (!entries.Remove(BuildKey(camera, channel)))
+        {
+            return;
+        }
+
+        var tempPath = filePath + Resources.Messages.dd();
+        File.WriteAllText(tempPath, JsonSerializer.Serialize(entries, writeOptions));
+        File.Move(tempPath, filePath, overwrite: true);
+    }
+}

@@ -1,0 +1,4 @@
+namespace CamDiscovery;
+
+/// <summary>What discovery learned about one device.</summary>
+public record DeviceProfileSet(DeviceInfo Device, ServiceEndpoints Capabilities, System.Collections.Generic.IReadOnlyList<MediaProfile> Profiles);

@@ -1,0 +1,38 @@
+using System;
+using System.Threading;
+
+namespace DeviceControl;
+
+internal static class NativeHelper
+{
+    /// <summary>
+    /// Spaces calls at least 40 ms apart across all threads. Each caller reserves the next slot
+    /// inside the lock, then sleeps outside it. For example, three calls at the same instant wait
+    /// 0, 40 and 80 ms.
+    /// </summary>
+    internal static void Throttle()
+    {
+        TimeSpan wait;
+        lock (throttleLock)
+        {
+            DateTime now = DateTime.UtcNow;
+            // If the last reserved slot is already past, the reservation restarts from now, so
+            // idle time does not build up credit.
+            DateTime slot = nextSlot > now ? nextSlot : now;
+            nextSlot = slot + MinimumInterval;
+            wait = slot - now;
+        }
+        if (wait > TimeSpan.Zero)
+        {
+            Thread.Sleep(wait);
+        }
+    }
+
+    internal static readonly object SyncRoot = new object();
+
+    private static readonly TimeSpan MinimumInterval = TimeSpan.FromMilliseconds(40);
+
+    private static readonly object throttleLock = new object();
+
+    private static DateTime nextSlot = DateTime.MinValue;
+}

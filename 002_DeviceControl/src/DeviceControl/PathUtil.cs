@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using Resources;
+
+namespace DeviceControl;
+
+internal static class PathUtil
+{
+    /// <summary>
+    /// Keeps the first 12 characters of the formatted GUID, so names stay short but are still
+    /// practically unique.
+    /// </summary>
+    public static string CreateUniqueName(string prefix, string suffix)
+    {
+        return prefix + Messages.ad() + Guid.NewGuid().ToString(Messages.Cu()).Substring(0, 12) + suffix;
+    }
+
+    public static bool FitsMaxPath(string path)
+    {
+        // The check is strict: a full path of 259 characters passes and one of 260 fails.
+        return Path.GetFullPath(path).Length < 260;
+    }
+
+    public static void EnsureFitsMaxPath(string path)
+    {
+        if (!FitsMaxPath(path))
+        {
+            throw new InvalidOperationException(Messages.CV());
+        }
+    }
+}

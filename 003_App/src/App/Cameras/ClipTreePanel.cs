@@ -1,0 +1,1205 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Annotation;
+using App.Charting;
+using App.Licensing;
+using App.Recovery;
+using CaltaRio.App;
+using Localization;
+using Playback;
+using Support;
+
+namespace App.Cameras;
+
+internal sealed partial class ClipTreePanel : DockPanel
+{
+	private readonly RetentionMonitor retentionMonitor;
+	private readonly IMainView mainView;
+	private readonly Func<UsageMonitor> usageMonitorFactory;
+	private readonly TreeView tree;
+	private readonly ContentControl detailHost;
+	private readonly TextBlock statusText;
+	private readonly Dictionary<string, TreeViewItem> treeItems;
+	private (string Camera, string Job, int Frame)? pendingFrame;
+	private CameraJobKey? pendingKey;
+	private bool isUpdating;
+	private TextBlock? firstInfoText;
+	private TextBlock? secondInfoText;
+	private AnnotationCanvas? canvas;
+	private (string Path, CameraTileStream Source, SnapshotCache Preview)? previewSource;
+	private Func<CancellationToken, Task<byte[]?>>? frameLoader;
+
+	private static readonly Lazy<Style> cautionInRowStyle = new(delegate
+	{
+		Style style = new Style(typeof(TextBlock), InRow);
+		style.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension(StringTable.Ll())));
+		return style;
+	});
+
+	private static readonly CultureInfo formatCulture = CultureInfo.GetCultureInfo(StringTable.jx());
+
+	/// <summary>
+	/// Reorders the container's items in place so the i-th item is the tree item built for the i-th
+	/// key, then trims anything past the end. Existing items are reused from treeItems rather than
+	/// rebuilt, so expansion and selection state survive a refresh.
+	/// </summary>
+	private void SyncItems(ItemsControl aa, IReadOnlyList<string> ab, Func<string, TreeViewItem> ac)
+	{
+		for (int ad = 0; ad < ab.Count; ad++)
+		{
+			if (!treeItems.TryGetValue(ab[ad], out TreeViewItem? ae))
+			{
+				ae = ac(ab[ad]);
+				treeItems[ab[ad]] = ae;
+			}
+			// An item already in its slot is left alone; only a mismatch triggers a detach and
+			// insert, which keeps churn low when the order has not changed.
+			if (ad >= aa.Items.Count || !ReferenceEquals(aa.Items[ad], ae))
+			{
+				// A WPF element can only have one logical parent, so the item must be detached
+				// from wherever it currently sits before being inserted here, or Insert throws.
+				if (ae.Parent is ItemsControl af)
+				{
+					af.Items.Remove(ae);
+				}
+				// Clamped because the container may still be shorter than ad when items are
+				// appended at the end.
+				aa.Items.Insert(Math.Min(ad, aa.Items.Count), ae);
+			}
+		}
+		// Anything past ab.Count is stale. Trailing items are removed from the end, and their keys
+		// are dropped from treeItems so a later lookup does not return a detached item.
+		while (aa.Items.Count > ab.Count)
+		{
+			ItemCollection ai = aa.Items;
+			object aj = ai[ai.Count - 1];
+			aa.Items.RemoveAt(aa.Items.Count - 1);
+			// Only items tagged with a CameraJobKey are unregistered. An item with any other tag
+			// is removed from the tree but keeps its treeItems entry.
+			if (aj is TreeViewItem ag && ag.Tag is CameraJobKey ah)
+			{
+				treeItems.Remove(GetItemKey(ah));
+			}
+		}
+	}
+
+	private static Style RowStyle => (Style)Application.Current.FindResource(StringTable.Ki());
+
+	private static Style InRow => (Style)Application.Current.FindResource(StringTable.Kk());
+
+	private static Style CautionInRow => cautionInRowStyle.Value;
+
+	private static void ApplyInRowStyle(TextBlock aa, bool ab)
+	{
+		if (ab)
+		{
+			aa.Style = InRow;
+		}
+		else
+		{
+			aa.ClearValue(FrameworkElement.StyleProperty);
+		}
+	}
+
+	private static TreeViewItem CreateTreeItem(CameraJobKey aa)
+	{
+		TreeViewItem treeViewItem = new TreeViewItem();
+		treeViewItem.Tag = aa;
+		// Job rows start expanded; camera rows, whose Job is null, start collapsed.
+		treeViewItem.IsExpanded = aa.Job != null;
+		treeViewItem.Style = RowStyle;
+		return treeViewItem;
+	}
+
+	/// <summary>
+	/// Builds the dictionary key for a tree item. A camera row uses the camera name alone, a job
+	/// row joins camera and job with a separator, and the add row uses the camera name plus a
+	/// distinct suffix. SelectItem and JobTreeBuilder rebuild these same shapes, so all of them
+	/// must stay in step.
+	/// </summary>
+	private static string GetItemKey(CameraJobKey aa)
+	{
+		// The Add check comes first, so an add row's key never contains a job name, even if Job
+		// were set.
+		if (!aa.Add)
+		{
+			string? job = aa.Job;
+			if (job == null)
+			{
+				return aa.Camera;
+			}
+			return aa.Camera + StringTable.KK() + job;
+		}
+		return aa.Camera + StringTable.Kj();
+	}
+
+	private TreeViewItem CreateJobItem(string aa, string ab)
+	{
+		RowHolder holder = new RowHolder();
+		TextBlock textBlock = new TextBlock
+		{
+			Text = ab,
+			FontSize = 12.0,
+			Style = InRow
+		};
+		TreeViewItem treeViewItem = new TreeViewItem();
+		treeViewItem.Tag = new CameraJobKey(aa, ab, true);
+		treeViewItem.Header = textBlock;
+		treeViewItem.IsExpanded = true;
+		treeViewItem.Focusable = false;
+		treeViewItem.Style = RowStyle;
+		holder.row = treeViewItem;
+		TextOnRed.FollowRow(holder.row, textBlock);
+		holder.row.Loaded += holder.ShowHiddenElement;
+		return holder.row;
+	}
+
+	private TreeViewItem CreateAddItem(string aa)
+	{
+		Button button = new Button
+		{
+			Content = StringTable.KL(),
+			Padding = new Thickness(10.0, 2.0, 10.0, 2.0),
+			HorizontalAlignment = HorizontalAlignment.Left
+		};
+		A(button, aa);
+		TreeViewItem treeViewItem = new TreeViewItem();
+		treeViewItem.Tag = new CameraJobKey(aa, null, false, true);
+		treeViewItem.Header = button;
+		treeViewItem.Focusable = false;
+		treeViewItem.Style = RowStyle;
+		return treeViewItem;
+	}
+
+	/// <summary>
+	/// Expands the camera row first so the job row becomes realised before it is selected and
+	/// scrolled into view. With a null job, the camera row itself is selected.
+	/// </summary>
+	private void SelectItem(string aa, string? job)
+	{
+		if (treeItems.TryGetValue(aa, out TreeViewItem? value))
+		{
+			value.IsExpanded = true;
+		}
+		if (treeItems.TryGetValue((job != null) ? (aa + StringTable.KK() + job) : aa, out TreeViewItem? value2))
+		{
+			value2.IsSelected = true;
+			value2.BringIntoView();
+		}
+	}
+
+	private void ShowEmptyDetail()
+	{
+		pendingKey = null;
+		canvas = null;
+		Button button = new Button
+		{
+			Content = StringTable.hq(),
+			HorizontalAlignment = HorizontalAlignment.Left
+		};
+		button.Click += OnPickClicked;
+		detailHost.Content = new StackPanel
+		{
+			Children = { button }
+		};
+	}
+
+	/// <summary>
+	/// Returns -1 for an empty list. Otherwise it returns the index of the first part with no
+	/// points, or 0 when every part already has points, because Math.Max lifts FindIndex's -1 to 0.
+	/// </summary>
+	private static int FirstIncompletePart(IReadOnlyList<AnnotationCanvas.AnnotationPart> aa)
+	{
+		if (aa.Count == 0)
+		{
+			return -1;
+		}
+		return Math.Max(0, aa.ToList().FindIndex((AnnotationCanvas.AnnotationPart x) => x.Points.Count == 0));
+	}
+
+	private void SetStatus(string aa, StatusTone ab)
+	{
+		StatusText.SetStatus(statusText, aa, ab, true);
+	}
+
+	/// <summary>
+	/// Reuses the cached preview while the path is unchanged. On a new path it first releases the
+	/// old source, which also clears frameLoader, and only then captures frameLoader into the new
+	/// PayloadSource. The release therefore has to happen before that capture, or the new source
+	/// would get a loader that is about to be cleared.
+	/// </summary>
+	private SnapshotCache GetPreview(string aa, CameraConfig ab, int ac)
+	{
+		PayloadSource source = new PayloadSource();
+		// The request id is stored before the early return, but it only matters when a new source
+		// is built.
+		source.requestId = ac;
+		if (previewSource is { } tuple && tuple.Path == aa)
+		{
+			return tuple.Preview;
+		}
+		ReleasePreview();
+		source.loader = frameLoader;
+		source.cache = new CameraTileStream(ab, source.requestId, source.LoadBytesAsync);
+		SnapshotCache preview = new SnapshotCache(source.GetRequestId, source.LoadPayloadAsync, () => false);
+		previewSource = (aa, source.cache, preview);
+		return preview;
+	}
+
+	/// <summary>
+	/// Disposing the stream runs on the thread pool so the UI thread does not wait on it. Disposal
+	/// failures are swallowed, apart from OutOfMemoryException, because the source has already been
+	/// detached from the panel.
+	/// </summary>
+	private void ReleasePreview()
+	{
+		if (!(previewSource is { } tuple))
+		{
+			return;
+		}
+		previewSource = null;
+		frameLoader = null;
+		Task.Run(async delegate
+		{
+			try
+			{
+				await tuple.Source.DisposeAsync();
+			}
+			catch (Exception ex) when (!(ex is OutOfMemoryException))
+			{
+			}
+		});
+		// A key that was waiting for the preview to be released is replayed now, but only while
+		// the panel is visible. When hidden, the key is simply dropped, and OnVisibilityChanged
+		// reloads the selection once pendingKey is null.
+		if (pendingKey != null)
+		{
+			CameraJobKey key = pendingKey;
+			pendingKey = null;
+			if (IsVisible)
+			{
+				B(key);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Splits on ':' into a Guid and an index. A malformed Guid yields Guid.Empty, and a missing or
+	/// non-numeric index yields 0, so this never throws on bad input.
+	/// </summary>
+	private static (Guid Id, int Index) ParseKey(string key)
+	{
+		string[] parts = key.Split(':');
+		return (Guid.TryParse(parts[0], out Guid result) ? result : Guid.Empty, (parts.Length > 1 && int.TryParse(parts[1], out var result2)) ? result2 : 0);
+	}
+
+	/// <summary>
+	/// Accepts either of two time formats and rejects durations of a day or more. A valid value is
+	/// rewritten in the second format, so equal intervals typed in different styles store the same
+	/// text. On failure it focuses and selects the box so the user can correct it.
+	/// </summary>
+	private static bool TryNormalizeInterval(TextBox aa, out string ab)
+	{
+		if (TimeSpan.TryParseExact(aa.Text.Trim(), [StringTable.kr(), StringTable.kS()], CultureInfo.InvariantCulture, out TimeSpan value) && value < TimeSpan.FromDays(1.0))
+		{
+			ab = value.ToString(StringTable.kS(), CultureInfo.InvariantCulture);
+			return true;
+		}
+		TextFieldFocus.FocusAndSelect(aa);
+		ab = StringTable.StringAt2();
+		return false;
+	}
+
+	private static TextBlock CreateCameraText(string aa)
+	{
+		TextBlock textBlock = new TextBlock
+		{
+			Text = aa,
+			TextTrimming = TextTrimming.CharacterEllipsis
+		};
+		textBlock.SetResourceReference(TextBlock.ForegroundProperty, StringTable.StringAt17());
+		return textBlock;
+	}
+
+	private static TextBlock CreateHint(string aa)
+	{
+		return new TextBlock
+		{
+			Text = aa,
+			VerticalAlignment = VerticalAlignment.Center,
+			Margin = new Thickness(8.0, 0.0, 8.0, 0.0)
+		};
+	}
+
+	private static T Docked<T>(T aa, Dock ab) where T : UIElement
+	{
+		DockPanel.SetDock(aa, ab);
+		return aa;
+	}
+
+	private static StackPanel Row(params UIElement[] items)
+	{
+		StackPanel stackPanel = new StackPanel
+		{
+			Orientation = Orientation.Horizontal
+		};
+		foreach (UIElement child in items)
+		{
+			stackPanel.Children.Add(child);
+		}
+		return PanelLayout.TightenChildren(stackPanel);
+	}
+
+	private static CheckBox CreateCheckBox(string aa, bool ab, Action<bool> ac)
+	{
+		CheckBox checkBox = new CheckBox();
+		checkBox.Content = aa;
+		checkBox.IsChecked = ab;
+		checkBox.Margin = new Thickness(0.0, 0.0, 18.0, 0.0);
+		checkBox.VerticalAlignment = VerticalAlignment.Center;
+		AttachToggle(checkBox, ac);
+		return checkBox;
+	}
+
+	private static void AttachToggle(CheckBox aa, Action<bool> ab)
+	{
+		aa.Checked += delegate
+		{
+			ab(obj: true);
+		};
+		aa.Unchecked += delegate
+		{
+			ab(obj: false);
+		};
+	}
+
+	private Button CreateButton(string aa, Action ab, bool ac = false)
+	{
+		Button button = new Button
+		{
+			Content = aa,
+			Margin = new Thickness(0.0, 0.0, 6.0, 8.0),
+			MinWidth = 80.0
+		};
+		if (ac)
+		{
+			button.SetResourceReference(FrameworkElement.StyleProperty, StringTable.StringAt309());
+		}
+		button.Click += delegate
+		{
+			ab();
+		};
+		return button;
+	}
+
+	private async void OnRefreshClicked(object aa, RoutedEventArgs ab)
+	{
+		await retentionMonitor.PickAsync();
+	}
+
+	private void OnTreeSelectionChanged(object aa, RoutedPropertyChangedEventArgs<object> ab)
+	{
+		b();
+	}
+
+	private void OnVisibilityChanged(object aa, DependencyPropertyChangedEventArgs ab)
+	{
+		if (!IsVisible)
+		{
+			ReleasePreview();
+			return;
+		}
+		if (pendingKey == null)
+		{
+			b();
+		}
+	}
+
+	private async void OnPickClicked(object aa, RoutedEventArgs ab)
+	{
+		await retentionMonitor.PickAsync();
+	}
+
+	internal static void ResetStatics()
+	{
+	}
+
+	/// <summary>
+	/// Only names ending in one of the two recognised suffixes are cut. Both suffixes are assumed
+	/// to be three characters long, since exactly three characters are removed. Any other name
+	/// returns a fixed string instead of the input.
+	/// </summary>
+	internal static string StripExtension(string aa)
+	{
+		if (!aa.EndsWith(StringTable.ks(), StringComparison.Ordinal) && !aa.EndsWith(StringTable.kT(), StringComparison.Ordinal))
+		{
+			return StringTable.kJ();
+		}
+		return aa.Substring(0, aa.Length - 3);
+	}
+
+	private sealed record CameraJobKey(string Camera, string? Job, bool Group = false, bool Add = false);
+
+	private sealed record ChoiceItem(string Value, string Label);
+
+	private sealed class LabeledRow : Grid
+	{
+		public LabeledRow()
+		{
+			Margin = new Thickness(0.0, 12.0, 0.0, 0.0);
+			ColumnDefinitions.Add(new ColumnDefinition
+			{
+				Width = GridLength.Auto
+			});
+			ColumnDefinitions.Add(new ColumnDefinition
+			{
+				Width = new GridLength(1.0, GridUnitType.Star)
+			});
+		}
+
+		public void AddRow(string aa, UIElement ab)
+		{
+			int count = RowDefinitions.Count;
+			RowDefinitions.Add(new RowDefinition
+			{
+				Height = GridLength.Auto
+			});
+			TextBlock label = new TextBlock
+			{
+				Text = aa,
+				VerticalAlignment = VerticalAlignment.Center,
+				Margin = new Thickness(0.0, 3.0, 16.0, 3.0)
+			};
+			label.SetResourceReference(TextBlock.ForegroundProperty, StringTable.StringAt17());
+			if (ab is FrameworkElement element)
+			{
+				element.Margin = new Thickness(0.0, 3.0, 0.0, 3.0);
+				element.VerticalAlignment = VerticalAlignment.Center;
+			}
+			Grid.SetRow(label, count);
+			Grid.SetRow(ab, count);
+			Grid.SetColumn(ab, 1);
+			Children.Add(label);
+			Children.Add(ab);
+		}
+	}
+
+	private sealed class PayloadDownloader
+	{
+		public CameraTile source;
+
+		internal async Task<byte[]> DownloadAsync(CancellationToken aa)
+		{
+			return await source.CaptureSnapshotAsync(aa);
+		}
+	}
+
+	private sealed class CaptureIdFilter
+	{
+		public Guid captureId;
+
+		internal bool MatchesCaptureId(CameraConfig aa)
+		{
+			return aa.Id == captureId;
+		}
+	}
+
+	private sealed class SelectionState
+	{
+		public (string, string, int) selection;
+	}
+
+	private sealed partial class LabelMatcher
+	{
+		internal bool MatchesKind((string, string) c)
+		{
+			return c.Item2 == gmn.Kind;
+		}
+	}
+
+	private sealed partial class JobTreeBuilder
+	{
+		public ClipTreePanel owner;
+
+		public Func<string, TreeViewItem> createItem;
+
+		internal string BuildJobKey(string aa)
+		{
+			return string.Concat(gmo.Item1, StringTable.KK(), aa);
+		}
+
+		internal TreeViewItem CreateJobItemFor(string aa)
+		{
+			if (!aa.EndsWith(StringTable.Kj(), StringComparison.Ordinal))
+			{
+				return owner.CreateJobItem(gmo.Item1, aa.Substring(gmo.Item1.Length + 1));
+			}
+			return owner.CreateAddItem(gmo.Item1);
+		}
+
+		internal TreeViewItem CreateJobItemOnly(string aa)
+		{
+			return CreateTreeItem(new CameraJobKey(gmo.Item1, aa.Substring(gmo.Item1.Length + 1)));
+		}
+	}
+
+	private sealed class ItemScope
+	{
+	}
+
+	private sealed class TextCapture
+	{
+		public string text;
+	}
+
+	private sealed class NameCapture
+	{
+		public string name;
+	}
+
+	private sealed class RowHolder
+	{
+		public TreeViewItem row;
+
+		internal void ShowHiddenElement(object aa, RoutedEventArgs ab)
+		{
+			// The template part only exists after the template is applied, hence the Loaded hook
+			// and the null-conditional access on Template.
+			if (row.Template?.FindName(StringTable.apD(), row) is UIElement element)
+			{
+				element.Visibility = Visibility.Hidden;
+			}
+		}
+	}
+
+	private sealed class PanelRowCapture
+	{
+		public ClipTreePanel owner;
+
+		public TreeViewItem row;
+	}
+
+	private sealed class PopupCapture
+	{
+		public Popup popup;
+
+		public ClipTreePanel owner;
+
+		public string key;
+
+		public StackPanel stack;
+	}
+
+	private sealed class ChoiceFilter
+	{
+		public string value;
+
+		public PopupCapture popupCapture;
+
+		public Func<(string, string), bool> predicate;
+
+		internal bool MatchesValue((string, string) c)
+		{
+			return c.Item1 == value;
+		}
+	}
+
+	private sealed class ChoiceClickHandler
+	{
+		public string label;
+
+		public ChoiceFilter filter;
+
+		internal void OnChoiceClicked(object aa, RoutedEventArgs ab)
+		{
+			if (filter.popupCapture.popup != null)
+			{
+				filter.popupCapture.popup.IsOpen = false;
+			}
+			filter.popupCapture.owner.a(filter.popupCapture.key, label);
+		}
+	}
+
+	private sealed class CameraIdFilter
+	{
+		public Guid cameraId;
+
+		public CameraJobKey key;
+
+		internal bool MatchesCameraId(CameraConfig aa)
+		{
+			return aa.Id == cameraId;
+		}
+	}
+
+	private sealed class JobNameCapture
+	{
+		public string jobName;
+	}
+
+	private sealed partial class AiOptionsPanel
+	{
+		public ClipTreePanel owner;
+
+		public string kind;
+
+		public CameraConfig clip;
+
+		public int threshold;
+
+		public bool isEnabled;
+
+		public WrapPanel wrapPanel;
+
+		public CheckBox enabledBox;
+
+		public ComboBox comboBox;
+
+		public TextBlock valueText;
+
+		public Slider slider;
+
+		public DispatcherTimer debounceTimer;
+
+		public CheckBox toggleBox;
+
+		public TextBox firstTextBox;
+
+		public TextBox secondTextBox;
+
+		public WrapPanel checkWrap;
+
+		public Action<bool> onChanged;
+
+		/// <summary>
+		/// The displayed value updates immediately, but restarting the timer on every tick means
+		/// the change is only applied once the slider has been still for the timer's interval.
+		/// </summary>
+		internal void OnSliderChanged(object aa, RoutedPropertyChangedEventArgs<double> ab)
+		{
+			valueText.Text = ((int)slider.Value).ToString(formatCulture);
+			debounceTimer.Stop();
+			debounceTimer.Start();
+		}
+
+		/// <summary>
+		/// If the toggle is off, turning it on raises Checked, whose handler does the apply, so
+		/// applying here as well would run it twice.
+		/// </summary>
+		internal void ToggleOrApply()
+		{
+			if (!toggleBox.IsChecked.GetValueOrDefault())
+			{
+				toggleBox.IsChecked = true;
+				return;
+			}
+			a();
+		}
+
+		internal void OnToggleAll(bool aa)
+		{
+			ResetStatics();
+			a();
+		}
+
+		internal void OnEnabledChanged(bool aa)
+		{
+			ToggleOrApply();
+		}
+	}
+
+	private sealed class CheckBoxCapture
+	{
+		public CheckBox checkBox;
+
+		public AiOptionsPanel panel;
+	}
+
+	private sealed class TextBoxFocusHandler
+	{
+		public TextBox textBox;
+
+		public string lastText;
+
+		public AiOptionsPanel panel;
+
+		/// <summary>
+		/// Focus loss and Enter both compare against lastText, so committing the same text twice,
+		/// for example Enter followed by a focus change, applies only once.
+		/// </summary>
+		internal void OnFocusLost(object aa, KeyboardFocusChangedEventArgs ab)
+		{
+			if (textBox.Text != lastText)
+			{
+				lastText = textBox.Text;
+				panel.ToggleOrApply();
+			}
+		}
+
+		internal void OnKeyCommit(object aa, KeyEventArgs ab)
+		{
+			if (ab.Key == Key.Return && textBox.Text != lastText)
+			{
+				lastText = textBox.Text;
+				panel.ToggleOrApply();
+			}
+		}
+	}
+
+	private sealed class RangeCapture
+	{
+		public ClipTreePanel owner;
+
+		public string text;
+
+		public bool hasValue;
+
+		public (string, string, double, double) range;
+	}
+
+	private sealed partial class TextBoxKeyHandler
+	{
+		public TextBox textBox;
+
+		public RangeCapture capture;
+
+		internal void OnFocusLostCommit(object aa, KeyboardFocusChangedEventArgs ab)
+		{
+			A();
+		}
+
+		internal void OnEnterCommit(object aa, KeyEventArgs ab)
+		{
+			if (ab.Key == Key.Return)
+			{
+				A();
+			}
+		}
+	}
+
+	private sealed partial class SecondTextCapture
+	{
+		public TextBox textBox;
+
+		public RangeCapture capture;
+
+		internal void OnSecondFocusLost(object aa, KeyboardFocusChangedEventArgs ab)
+		{
+			A();
+		}
+
+		internal void OnSecondEnterCommit(object aa, KeyEventArgs ab)
+		{
+			if (ab.Key == Key.Return)
+			{
+				A();
+			}
+		}
+	}
+
+	private sealed partial class ErrorDisplayHandler
+	{
+		public ClipTreePanel owner;
+
+		public string key;
+
+		public TextBlock textBlock;
+
+		internal void ShowCount(int aa)
+		{
+			owner.A(key, goq, aa);
+		}
+
+		internal void ShowError(Exception aa)
+		{
+			ErrorTextCapture capture = new ErrorTextCapture();
+			capture.handler = this;
+			capture.exception = aa;
+			owner.Dispatcher.BeginInvoke(new Func<string>(capture.BuildErrorText));
+		}
+	}
+
+	private sealed class ErrorTextCapture
+	{
+		public Exception exception;
+
+		public ErrorDisplayHandler handler;
+
+		internal string BuildErrorText()
+		{
+			return handler.textBlock.Text = exception == null ? StringTable.StringAt2() : MainWindow.DescribeException(exception);
+		}
+	}
+
+	private sealed class EmptyCapture
+	{
+	}
+
+	private sealed partial class ButtonRowBuilder
+	{
+		public WrapPanel wrapPanel;
+
+		public AnnotationCanvas parts;
+
+		public ClipTreePanel owner;
+
+		public string key;
+
+		/// <summary>
+		/// Rebuilds the part buttons from scratch on every change. The active part gets the accent
+		/// style. The add button is capped at four parts while reading. The labelled-part buttons
+		/// each depend on their own prefix counts: remove needs fewer than four parts with the
+		/// first prefix and at least one of those with points, and rename needs fewer than three
+		/// parts with the second prefix.
+		/// </summary>
+		internal void RebuildButtons()
+		{
+			RowContext context = new RowContext();
+			context.handler = this;
+			wrapPanel.Children.Clear();
+			IReadOnlyList<AnnotationCanvas.AnnotationPart> list = parts.Parts;
+			if (list.Count > 1 || gpa.IsReading || gpa.Kind == StringTable.Ky())
+			{
+				for (int index = 0; index < list.Count; index++)
+				{
+					ButtonClickHandler clickHandler = new ButtonClickHandler();
+					clickHandler.context = context;
+					clickHandler.index = index;
+					Button button = new Button
+					{
+						Content = list[index].Label,
+						Margin = new Thickness(0.0, 0.0, 6.0, 8.0),
+						Padding = new Thickness(10.0, 3.0, 10.0, 3.0)
+					};
+					if (index == parts.Active)
+					{
+						button.SetResourceReference(FrameworkElement.StyleProperty, StringTable.StringAt309());
+					}
+					button.Click += clickHandler.OnPartButtonClicked;
+					wrapPanel.Children.Add(button);
+				}
+				if (!parts.IsDrawing && gpa.IsReading && list.Count < 4)
+				{
+					wrapPanel.Children.Add(owner.CreateButton((list.Count == 0) ? StringTable.aDW() : StringTable.aph(), OnAddPart));
+				}
+				if (!parts.IsDrawing && gpa.Kind == StringTable.Ky())
+				{
+					if (list.Count((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal)) < 4 && list.Any((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal) && x.Points.Count > 0))
+					{
+						wrapPanel.Children.Add(owner.CreateButton(StringTable.apI(), OnRemovePart));
+					}
+					if (list.Count((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apc(), StringComparison.Ordinal)) < 3)
+					{
+						wrapPanel.Children.Add(owner.CreateButton(StringTable.api(), OnRenamePart));
+					}
+				}
+				// While reading with no parts yet, only a hint is shown, and the per-part action
+				// row below is skipped.
+				if (gpa.IsReading && list.Count == 0)
+				{
+					wrapPanel.Children.Add(CreateHint(StringTable.aDw()));
+					return;
+				}
+			}
+			// Without a current part there is nothing to act on, so no action buttons follow the
+			// spacer.
+			context.current = parts.Current;
+			if (context.current == null)
+			{
+				return;
+			}
+			Border spacer = new Border
+			{
+				Width = 10.0
+			};
+			wrapPanel.Children.Add(spacer);
+			if (parts.IsDrawing)
+			{
+				if (!context.current.Line)
+				{
+					wrapPanel.Children.Add(owner.CreateButton(StringTable.QE(), OnSelectNext, true));
+				}
+				wrapPanel.Children.Add(owner.CreateButton(StringTable.eU(), OnRefreshSelection));
+			}
+			else if (context.current.Points.Count == 0)
+			{
+				wrapPanel.Children.Add(owner.CreateButton(context.current.Line ? StringTable.apJ() : StringTable.aDW(), OnDeleteCurrent, true));
+			}
+			else
+			{
+				wrapPanel.Children.Add(owner.CreateButton(StringTable.aGK(), OnDeleteAll));
+				// Outside reading mode, the extra action is offered only for the special kind. It
+				// is never offered for code 0, and for code 10 it is offered unless exactly one
+				// part carries the first prefix.
+				if (gpa.IsReading || (gpa.Kind == StringTable.Ky() && context.current.Code != 0 && (context.current.Code != 10 || list.Count((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal)) != 1)))
+				{
+					wrapPanel.Children.Add(owner.CreateButton(StringTable.Ji() + ((context.current.Label.Length > 0) ? context.current.Label.ToLower(formatCulture) : StringTable.apj()), context.A));
+				}
+			}
+		}
+
+		internal void OnAddPart()
+		{
+			owner.A(key, gpa, false, false);
+		}
+
+		internal void OnRemovePart()
+		{
+			owner.A(key, gpa, false, true);
+		}
+
+		internal void OnRenamePart()
+		{
+			owner.A(key, gpa, true, false);
+		}
+
+		internal void OnSelectNext()
+		{
+			parts.TryCloseCurrent();
+		}
+
+		/// <summary>
+		/// With a pending frame, the frame is dropped, the view reloads, and the camera row is
+		/// reselected. Otherwise the pending key is reloaded.
+		/// </summary>
+		internal void OnRefreshSelection()
+		{
+			if (owner.pendingFrame.HasValue)
+			{
+				owner.pendingFrame = null;
+				owner.B();
+				owner.SelectItem(key, null);
+				return;
+			}
+			owner.B(owner.pendingKey);
+		}
+
+		internal void OnDeleteCurrent()
+		{
+			parts.ClearCurrent();
+			RebuildButtons();
+		}
+
+		internal void OnDeleteAll()
+		{
+			parts.ClearCurrent();
+			RebuildButtons();
+		}
+
+		internal void OnPartChosen(int aa)
+		{
+			RebuildButtons();
+		}
+	}
+
+	private sealed partial class RowContext
+	{
+		public AnnotationCanvas.AnnotationPart current;
+
+		public ButtonRowBuilder handler;
+	}
+
+	private sealed class ButtonClickHandler
+	{
+		public int index;
+
+		public RowContext context;
+
+		internal void OnPartButtonClicked(object aa, RoutedEventArgs ab)
+		{
+			context.handler.parts.SetActive(index);
+			context.handler.RebuildButtons();
+		}
+	}
+
+	private sealed class PartsCapture
+	{
+		public List<AnnotationCanvas.AnnotationPart> parts;
+	}
+
+	private sealed class ExcludeCodeFilter
+	{
+		public int code;
+
+		internal bool IsNotCode(AnnotationCanvas.AnnotationPart aa)
+		{
+			return aa.Code != code;
+		}
+	}
+
+	private sealed class ExcludeCodeFilterAlt
+	{
+		public int code;
+
+		internal bool IsNotCodeAlt(AnnotationCanvas.AnnotationPart aa)
+		{
+			return aa.Code != code;
+		}
+	}
+
+	private sealed class ExcludeCodeFilterThird
+	{
+		public int code;
+
+		internal bool IsNotCodeThird(AnnotationCanvas.AnnotationPart aa)
+		{
+			return aa.Code != code;
+		}
+	}
+
+	private sealed class ComboCapture
+	{
+		public ClipTreePanel owner;
+
+		public string key;
+
+		public Button button;
+
+		public bool isReading;
+
+		public ComboBox comboBox;
+	}
+
+	private sealed partial class SelectedCameraFilter
+	{
+		public List<CheckBox> checkBoxes;
+
+		public ClipTreePanel owner;
+
+		public string key;
+
+		public HashSet<int> selectedTags;
+
+		public int[] tagArray;
+
+		/// <summary>
+		/// A box counts only when it is checked and its tag is not already in tagArray.
+		/// </summary>
+		internal bool IsSelectedUnlisted(CheckBox aa)
+		{
+			if (aa.IsChecked.GetValueOrDefault())
+			{
+				return !tagArray.Contains((int)aa.Tag);
+			}
+			return false;
+		}
+	}
+
+	private sealed class ToggleAllHandler
+	{
+		public int tag;
+
+		public CheckBox allBox;
+
+		public SelectedCameraFilter filter;
+
+		public Func<CheckBox, bool> predicate;
+
+		internal void OnToggleAll(bool aa)
+		{
+			// The predicate is created on first use and then cached. It matches every box sharing
+			// this tag except the "all" box itself, so setting them does not re-enter this handler
+			// through the all box.
+			foreach (CheckBox item in filter.checkBoxes.Where(predicate ??= HasOtherTag))
+			{
+				item.IsChecked = allBox.IsChecked;
+			}
+			filter.A();
+		}
+
+		internal bool HasOtherTag(CheckBox aa)
+		{
+			return (int)aa.Tag == tag && aa != allBox;
+		}
+	}
+
+	private sealed class CountLabelUpdater
+	{
+		public Button button;
+
+		public SelectedCameraFilter filter;
+
+		internal void UpdateCountLabel()
+		{
+			// Several boxes can share a tag, so tags are made distinct before counting. The button
+			// shows a plain label when the count is zero.
+			int count = filter.checkBoxes.Where(filter.IsSelectedUnlisted).Select((CheckBox box) => (int)box.Tag).Distinct().Count();
+			button.Content = (count <= 0) ? StringTable.apk() : $"{StringTable.apL()}{count}{StringTable.aKw()}";
+		}
+	}
+
+	private sealed class EmptyHandler
+	{
+	}
+
+	private sealed class PayloadSource
+	{
+		public Func<CancellationToken, Task<byte[]?>>? loader;
+
+		public int requestId;
+
+		public CameraTileStream cache;
+
+		/// <summary>
+		/// Returns null while no loader is attached, for example after ReleasePreview has cleared
+		/// it, instead of failing.
+		/// </summary>
+		internal async Task<byte[]?> LoadBytesAsync(CancellationToken aa)
+		{
+			if (loader == null)
+			{
+				return null;
+			}
+			return await loader(aa);
+		}
+
+		internal int GetRequestId()
+		{
+			return requestId;
+		}
+
+		/// <summary>
+		/// A null frame is turned into an exception, so the snapshot cache never receives a null
+		/// payload.
+		/// </summary>
+		internal async Task<byte[]> LoadPayloadAsync(int aa, CancellationToken ab)
+		{
+			return (await cache.FetchFrameAsync(ab, false, true)) ?? throw new InvalidOperationException(StringTable.BBI());
+		}
+	}
+
+	private sealed class CaptureIdState
+	{
+		public Guid captureId;
+
+		public int index;
+	}
+
+	private sealed class CaptureIdStateAlt
+	{
+		public Guid captureId;
+
+		public int index;
+	}
+
+	private sealed class CaptureIdStateThird
+	{
+		public Guid captureId;
+
+		public int index;
+	}
+
+	private struct PartsList
+	{
+		public List<AnnotationCanvas.AnnotationPart> parts;
+	}
+}

@@ -1,0 +1,268 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net;
+using ClosedXML.Excel;
+using MigraDoc.DocumentObjectModel;
+using MigraDoc.DocumentObjectModel.Tables;
+using Localization;
+
+namespace App.Charting;
+
+internal static partial class ReportBuilder
+{
+    public const string ExportFilter = "Excel (*.xlsx)|*.xlsx|PDF (*.pdf)|*.pdf|Trang web (*.html)|*.html";
+    public const int LargeRowCount = 3000;
+    public const int SmallRowCount = 300;
+    public const int MaxCellCount = 50_000;
+    public const int MediumRowCount = 200;
+    public const int MaxTotalRows = 100_000;
+
+    /// <summary>
+    /// Values of 10 or more and whole numbers use one format, small fractional values use the
+    /// other, so for example 3.25 keeps its decimals while 12.7 does not.
+    /// </summary>
+    private static string FormatNumber(double value)
+    {
+        return value.ToString(value >= 10 || value == System.Math.Round(value) ? StringTable.Kl() : StringTable.Lj(), DisplayCulture);
+    }
+
+    private static string FormatCount(int value)
+    {
+        return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
+    /// A zero total returns a fixed string instead of dividing, so empty groups never show NaN or
+    /// infinity.
+    /// </summary>
+    private static string FormatPercent(int part, int total)
+    {
+        return total == 0 ? StringTable.StringAt2() : (100d * part / total).ToString(StringTable.StringAt159(), DisplayCulture) + StringTable.Mr();
+    }
+
+    /// <summary>
+    /// Takes the first run of digits, commas and dots from the text, so "about 1,5 GB" reads as
+    /// 1.5. A comma is treated as the decimal point after the replacement, and text without digits
+    /// gives 0.
+    /// </summary>
+    private static double ParseNumber(string text)
+    {
+        string digits = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.TakeWhile(System.Linq.Enumerable.SkipWhile(text, c => !char.IsDigit(c)), c => char.IsDigit(c) || c == ',' || c == '.')));
+
+        return double.TryParse(digits.Replace(StringTable.dI(), StringTable.StringAt2()).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double value)
+            ? value
+            : 0d;
+    }
+
+    private static void WriteHeaderCell(ClosedXML.Excel.IXLCell cell, string text)
+    {
+        cell.Value = (ClosedXML.Excel.XLCellValue)text;
+        cell.Style.Font.SetBold()
+          .Fill.SetBackgroundColor(HeaderFill)
+          .Border.SetBottomBorder(ClosedXML.Excel.XLBorderStyleValues.Thin);
+    }
+
+    private static string PdfText(string text)
+    {
+        return text.Replace(StringTable.Nq(), StringTable.NR());
+    }
+
+    /// <summary>
+    /// A4 landscape with 10 mm margins leaves 297 - 20 = 277 mm, which matches ContentWidth used
+    /// for tables and contents tab stops.
+    /// </summary>
+    private static Section AddLandscapeSection(Document document)
+    {
+        Section section = document.AddSection();
+        PageSetup setup = section.PageSetup;
+        setup.PageFormat = PageFormat.A4;
+        setup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Landscape;
+        setup.LeftMargin = setup.RightMargin = setup.BottomMargin = setup.TopMargin = Unit.FromMillimeter(10);
+        setup.FooterDistance = Unit.FromMillimeter(4);
+
+        // The footer is built from text, the current page field, text and the page-count field,
+        // and appears on every page of this section.
+        Paragraph footer = section.Footers.Primary.AddParagraph();
+        footer.Format.Alignment = ParagraphAlignment.Right;
+        footer.Format.Font.Size = 7;
+        footer.Format.Font.Color = MutedColor;
+        footer.AddText(StringTable.Ny());
+        footer.AddPageField();
+        footer.AddText(StringTable.StringAt268());
+        footer.AddNumPagesField();
+        return section;
+    }
+
+    /// <summary>
+    /// Column widths are shares of the given width: weights 1, 2, 1 over 277 mm give about 69, 139
+    /// and 69 mm. The header cells are indexed by position, so headers must not outnumber weights,
+    /// and an all-zero weight list divides by zero.
+    /// </summary>
+    private static MigraDoc.DocumentObjectModel.Tables.Table AddTable(Section section, IReadOnlyList<string> headers, IReadOnlyList<double> weights, Unit width)
+    {
+        MigraDoc.DocumentObjectModel.Tables.Table table = section.AddTable();
+        table.Borders.Color = BorderColor;
+        table.Borders.Width = 0.5;
+        table.LeftPadding = table.RightPadding = Unit.FromMillimeter(1.2);
+        table.TopPadding = table.BottomPadding = Unit.FromMillimeter(0.6);
+
+        double total = System.Linq.Enumerable.Sum(weights);
+        foreach (double weight in weights)
+        {
+            table.AddColumn(Unit.FromPoint(width.Point * weight / total));
+        }
+
+        MigraDoc.DocumentObjectModel.Tables.Row header = table.AddRow();
+        // HeadingFormat repeats this row at the top of each page the table spans.
+        header.HeadingFormat = true;
+        header.Shading.Color = HeaderShading;
+        for (int i = 0; i < headers.Count; i++)
+        {
+            header.Cells[i].AddParagraph(PdfText(headers[i])).Format.Font.Bold = true;
+        }
+        return table;
+    }
+
+    private static readonly string[] OverviewLabels =
+    [
+        StringTable.GT(), StringTable.FO(), StringTable.StringAt19(), StringTable.gu(),
+        StringTable.IP(), StringTable.mt(), StringTable.ln(), StringTable.IO(),
+        StringTable.lO(), StringTable.Nw(), StringTable.Ko(), StringTable.Nm(),
+        StringTable.nz()
+    ];
+
+    private static readonly System.Globalization.CultureInfo DisplayCulture
+        = System.Globalization.CultureInfo.GetCultureInfo(StringTable.jx());
+
+    private static readonly ClosedXML.Excel.XLColor TitleColor = ClosedXML.Excel.XLColor.FromHtml(StringTable.StringAt302());
+    private static readonly ClosedXML.Excel.XLColor HeaderFill = ClosedXML.Excel.XLColor.FromHtml(StringTable.OA());
+    private static readonly MigraDoc.DocumentObjectModel.Color AccentColor = MigraDoc.DocumentObjectModel.Color.FromRgb(200, 16, 46);
+    private static readonly MigraDoc.DocumentObjectModel.Color HeaderShading = MigraDoc.DocumentObjectModel.Color.FromRgb(244, 236, 228);
+    private static readonly MigraDoc.DocumentObjectModel.Color BorderColor = MigraDoc.DocumentObjectModel.Color.FromRgb(217, 212, 206);
+    private static readonly MigraDoc.DocumentObjectModel.Color MutedColor = MigraDoc.DocumentObjectModel.Color.FromRgb(107, 107, 112);
+    /// <summary>
+    /// Equals A4 landscape width minus the two 10 mm side margins set in AddLandscapeSection.
+    /// </summary>
+    private static readonly Unit ContentWidth = Unit.FromMillimeter(277);
+
+    /// <summary>
+    /// Excel sheet names forbid these characters and are limited to 31 characters. Duplicates get a
+    /// numbered suffix, and the base is cut first so base plus suffix stays within 31. A name made
+    /// only of forbidden characters becomes empty.
+    /// </summary>
+    private static string UniqueSheetName(string name, ref SheetWriterState state)
+    {
+        string baseName = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(name, c => c is not ('*' or '/' or ':' or '?' or '[' or '\\' or ']'))));
+        baseName = baseName.Length > 31 ? baseName.Substring(0, 31) : baseName;
+        string candidate = baseName;
+        int suffixNumber = 2;
+        // The loop ends because each pass tries a new number; the name is recorded in
+        // UsedSheetNames only when Add succeeds.
+        while (!state.UsedSheetNames.Add(candidate))
+        {
+            // Đủ 31 ký tự vẫn được nếu luôn cắt phần gốc trước khi nối hậu tố.
+            string suffix = StringTable.StringAt300() + suffixNumber + StringTable.StringAt301();
+            candidate = (baseName.Length + suffix.Length > 31 ? baseName.Substring(0, 31 - suffix.Length) : baseName) + suffix;
+            suffixNumber++;
+        }
+        return candidate;
+    }
+
+    /// <summary>
+    /// Writes one contents row (sheet link, title and row count) at NextRow and advances it, so
+    /// calls must follow sheet order.
+    /// </summary>
+    private static void AddIndexRow(string sheetName, string title, int rowCount, ref SheetWriterState state)
+    {
+        ClosedXML.Excel.IXLCell link = state.Worksheet.Cell(state.NextRow, 1);
+        link.Value = (ClosedXML.Excel.XLCellValue)sheetName;
+        link.SetHyperlink(new ClosedXML.Excel.XLHyperlink(StringTable.Oa() + sheetName + StringTable.OB()));
+        link.Style.Font.SetFontColor(ClosedXML.Excel.XLColor.FromHtml(StringTable.Ob())).Font.SetUnderline();
+        state.Worksheet.Cell(state.NextRow, 2).Value = (ClosedXML.Excel.XLCellValue)title;
+        state.Worksheet.Cell(state.NextRow, 3).Value = (ClosedXML.Excel.XLCellValue)rowCount;
+        state.NextRow++;
+    }
+
+    /// <summary>
+    /// The sheet name passes through UniqueSheetName first, so the caller's name may differ from
+    /// the final one; row 1 holds the back link and row 2 the title, so data must start below.
+    /// </summary>
+    private static ClosedXML.Excel.IXLWorksheet AddSheet(string name, string title, ref SheetWriterState state)
+    {
+        ClosedXML.Excel.IXLWorksheet sheet = state.Workbook.Worksheets.Add(UniqueSheetName(name, ref state));
+        ClosedXML.Excel.IXLCell      back  = sheet.Cell(1, 1);
+        back.Value = (ClosedXML.Excel.XLCellValue)StringTable.OC();
+        back.SetHyperlink(new ClosedXML.Excel.XLHyperlink(StringTable.Oc()));
+        back.Style.Font.SetFontColor(ClosedXML.Excel.XLColor.FromHtml(StringTable.Ob())).Font.SetUnderline();
+        sheet.Cell(2, 1).Value = (ClosedXML.Excel.XLCellValue)title;
+        sheet.Cell(2, 1).Style.Font.SetBold().Font.SetFontSize(13).Font.SetFontColor(TitleColor);
+        return sheet;
+    }
+
+    /// <summary>
+    /// The right tab stop sits 2 mm inside the content width, so the dotted leader and page number
+    /// end just before the margin. Each depth level indents 6 mm.
+    /// </summary>
+    private static void AddTocEntry(string title, string bookmark, int depth, ref DocumentSectionState state)
+    {
+        Paragraph entry = state.Section.AddParagraph();
+        entry.Format.TabStops.AddTabStop(ContentWidth - Unit.FromMillimeter(2), TabAlignment.Right, TabLeader.Dots);
+        entry.Format.LeftIndent = Unit.FromMillimeter(depth * 6);
+
+        Hyperlink link = entry.AddHyperlink(bookmark);
+        link.AddText(PdfText(title));
+        link.AddTab();
+        link.AddPageRefField(bookmark);
+    }
+
+    internal static Paragraph AddHeading(Section section, string title, string bookmark, OutlineLevel level)
+    {
+        Paragraph p = section.AddParagraph();
+        // The bookmark name must match the one passed to AddTocEntry, otherwise the contents link
+        // and page reference cannot resolve.
+        p.AddBookmark(bookmark, true);
+        p.AddText(PdfText(title));
+        p.Format.OutlineLevel = level;
+        p.Format.Font.Bold = true;
+        p.Format.Font.Size = level == OutlineLevel.Level1 ? 12 : 10.5;
+        p.Format.Font.Color = AccentColor;
+        p.Format.SpaceAfter = Unit.FromMillimeter(2);
+        // KeepWithNext stops a heading from being left alone at the bottom of a page.
+        p.Format.KeepWithNext = true;
+        return p;
+    }
+
+    internal static string EncodeHtml(string text)
+    {
+        return WebUtility.HtmlEncode(text);
+    }
+
+    private sealed record ReportTable(
+        string Id,
+        string Sheet,
+        string Title,
+        IReadOnlyList<string> Headers,
+        IReadOnlyList<IReadOnlyList<string>> Rows,
+        string Note = "",
+        int Bar = -1);
+
+    /// <summary>
+    /// This is a mutable struct passed by ref; passing it by value would lose NextRow and new sheet
+    /// names.
+    /// </summary>
+    private struct SheetWriterState
+    {
+        public HashSet<string> UsedSheetNames;
+
+        public ClosedXML.Excel.IXLWorksheet Worksheet;
+
+        public int NextRow;
+
+        public ClosedXML.Excel.XLWorkbook Workbook;
+    }
+
+    private struct DocumentSectionState
+    {
+        public Section Section;
+    }
+}

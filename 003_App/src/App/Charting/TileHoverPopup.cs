@@ -1,0 +1,121 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls.Primitives;
+using System.Windows.Interop;
+using System.Windows.Media;
+using D;
+using Playback;
+
+namespace App.Charting;
+
+internal sealed class TileHoverPopup
+{
+    /// <summary>
+    /// These are the extended window style index and the flags for transparent and layered windows.
+    /// Together they let mouse input fall through to the tile underneath.
+    /// </summary>
+    private const int ExtendedStyleIndex = -20;
+    private const int TransparentStyle = 0x20;
+    private const int LayeredStyle = 0x80000;
+    /// <summary>
+    /// The flags keep the window's size and position unchanged and do not activate it. The position
+    /// call therefore only changes the z-order band.
+    /// </summary>
+    private const uint NoSizeMoveActivate = 0x13;
+    private static readonly IntPtr NotTopmost = new(-2);
+
+    [DllImport("user32.dll")]
+    private static extern int GetWindowLong(IntPtr handle, int index);
+
+    [DllImport("user32.dll")]
+    private static extern int SetWindowLong(IntPtr handle, int index, int style);
+
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowPos(IntPtr handle, IntPtr after, int x, int y, int cx, int cy, uint flags);
+
+    private readonly CameraTile _tile;
+    private readonly Popup _popup;
+    private readonly RuleIndicator _visual = new();
+    private Window? _owner;
+
+    public TileHoverPopup(CameraTile tile)
+    {
+        _tile = tile;
+        _popup = new()
+        {
+            Placement = PlacementMode.Relative,
+            AllowsTransparency = true,
+            StaysOpen = true,
+            IsHitTestVisible = false,
+            Focusable = false,
+            Child = _visual
+        };
+        _popup.Opened += OnOpened;
+    }
+
+    public void Hide()
+    {
+        if (_popup.IsOpen)
+            _popup.IsOpen = false;
+    }
+
+    /// <summary>
+    /// A popup does not follow its owner window when the owner moves. Nudging the popup makes it
+    /// line up again while it is open.
+    /// </summary>
+    private void OnOwnerMoved(object? sender, EventArgs _)
+    {
+        if (_popup.IsOpen)
+            Nudge();
+    }
+
+    // Moving the offset back and forth makes the popup reposition itself
+    private void Nudge()
+    {
+        // The offset returns to its original value straight after the change. The net position is
+        // unchanged, but the popup recomputes its placement.
+        _popup.HorizontalOffset += 0.01;
+        _popup.HorizontalOffset -= 0.01;
+    }
+
+    // Lets mouse input pass through the popup window and drops it from the topmost band without activating it
+    private void MakeClickThrough()
+    {
+        // The native window exists only after the popup has opened. That is why this runs from the
+        // Opened event, and it returns early if there is no window handle yet.
+        if (PresentationSource.FromVisual(_visual) is not HwndSource source)
+            return;
+
+        // The current extended style is read first and the new flags are ORed in, so styles that
+        // are already set are kept.
+        SetWindowLong(source.Handle, ExtendedStyleIndex, GetWindowLong(source.Handle, ExtendedStyleIndex) | TransparentStyle | LayeredStyle);
+        SetWindowPos(source.Handle, NotTopmost, 0, 0, 0, 0, NoSizeMoveActivate);
+    }
+
+    private void OnOpened(object? _, EventArgs __) => MakeClickThrough();
+
+    private sealed class RuleIndicator : FrameworkElement
+    {
+        public IReadOnlyList<(bool, IReadOnlyList<NormalizedPoint>)> Rules { get; set; }
+
+        public IReadOnlyList<string> Captions { get; set; }
+
+        private static Brush Frozen(Color color)
+        {
+            var brush = new SolidColorBrush(color);
+
+            // The brushes are frozen so they can be shared as static values without being tracked
+            // for changes.
+            brush.Freeze();
+
+            return brush;
+        }
+
+        private static readonly Brush Walk = Frozen(Color.FromRgb(255, 214, 0));
+        private static readonly Brush Forbid = Frozen(Color.FromRgb(240, 64, 72));
+        private static readonly Brush Low = Frozen(Color.FromArgb(150, 255, 255, 255));
+        private static readonly Brush Back = Frozen(Color.FromArgb(170, 0, 0, 0));
+        private static readonly Brush Flow = Frozen(Color.FromRgb(40, 220, 110));
+        private static readonly Brush Step = Frozen(Color.FromArgb(46, 40, 220, 110));
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using App.Cameras;
+
+namespace App.Licensing;
+
+sealed partial class MotionSearchWindow
+{
+    /// <summary>
+    /// Cancels any search that is running.
+    /// </summary>
+    bool CanSearch() => ButtonCancel.TryCancel(StartButton);
+    void OnClosed(object _, EventArgs __) => ButtonCancel.TryCancel(StartButton);
+}

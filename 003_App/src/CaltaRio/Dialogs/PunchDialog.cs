@@ -1,0 +1,56 @@
+using System;
+using System.Windows.Controls;
+using App.Charting;
+using Localization;
+using Playback;
+
+namespace CaltaRio.Dialogs;
+
+internal sealed partial class PunchDialog : DialogWindow
+{
+	private readonly ComboBox codeBox;
+
+	private readonly DatePickerButton datePicker;
+
+	public (string, DateTime, string)? Punch { get; private set; }
+
+	private readonly TextBox timeBox;
+
+	private readonly TextBox noteBox;
+
+	private void Submit()
+	{
+		// A missing or non-code selection is reported against the code field.
+		if (codeBox.SelectedItem is not CodeItem item)
+		{
+			throw new FieldException(StringTable.lO(), StringTable.aRp());
+		}
+		// Only the date part of the picker is used; the time comes from the text box and a bad
+		// time throws before the note is checked.
+		DateTime when = DateOnly.FromDateTime(datePicker.Date).ToDateTime(ParseTime(timeBox, StringTable.Jm()));
+		// A note made only of spaces counts as empty.
+		if (noteBox.Text.Trim().Length == 0)
+		{
+			throw new FieldException(StringTable.ju(), StringTable.aRr());
+		}
+		// Punch is set only after every check passes, so it stays null on any failure.
+		Punch = (item.Code, when, noteBox.Text.Trim());
+	}
+
+	private Control? FieldFor(string name)
+	{
+		if (name == StringTable.lO())
+		{
+			return codeBox;
+		}
+		if (name == StringTable.Jm())
+		{
+			return timeBox;
+		}
+		if (name == StringTable.ju())
+		{
+			return noteBox;
+		}
+		return null;
+	}
+}

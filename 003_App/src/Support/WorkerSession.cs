@@ -1,0 +1,245 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Text.Json;
+
+namespace Support;
+
+/// <summary>
+/// One long-lived worker process per camera configuration, shared by every request for that
+/// camera. Sessions are keyed by a hash of the connection settings, counted while in use, and
+/// stopped or closed once they are no longer needed.
+/// </summary>
+internal sealed partial class WorkerSession {
+    private static readonly ConcurrentDictionary<string, WorkerSession> Sessions = new();
+    private static readonly TimeSpan ShortTimeout = TimeSpan.FromSeconds(3);
+
+    private readonly global::App.Recovery.CameraConfig cameraConfig;
+    private readonly string sessionKey;
+    private readonly SemaphoreSlim requestGate = new(1, 1);
+    private readonly SemaphoreSlim startGate = new(1, 1);
+    private readonly ConcurrentDictionary<string, (TaskCompletionSource<global::D.PlaybackStatus> Tcs,
+        IProgress<int>? OnProgress)> pending = new();
+
+    private Process? process;
+    private NamedPipeServerStream? pipe;
+    private global::D.PlaybackStatus? readyStatus;
+    private int useCount;
+    private int launchGeneration;
+    private bool retired;
+    private volatile bool closed;
+    private Exception? startError;
+    private int stopState;
+    private volatile bool detached;
+    private volatile bool needsProbe;
+
+    private static readonly ConcurrentDictionary<string, Task> PendingStops = new();
+
+    private readonly object sync = new();
+
+    public int WorkerId => closed ? 0 : process?.Id ?? 0;
+
+    private WorkerSession(global::App.Recovery.CameraConfig config, string key) {
+        cameraConfig = config;
+        sessionKey = key;
+    }
+
+    private static string ComputeKey(global::App.Recovery.CameraConfig camera)
+        => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(string.Join(Localization.StringTable.aFX(),
+                (object)camera.Transport, camera.SdkHost.ToLowerInvariant(), (object)camera.SdkPort,
+                (object)camera.Username, (object)camera.Password))));
+
+    private sealed class SessionClosedException : InvalidOperationException {
+        public SessionClosedException() : base(Localization.StringTable.aXR()) { }
+    }
+
+    /// <summary>
+    /// Ready session for <paramref name="config"/>'s camera, starting its worker on a miss.
+    /// A reused worker that is flagged for a check must answer a probe first, otherwise it is
+    /// detached and a fresh one is started. <paramref name="dispatched"/> runs when the request
+    /// goes to the worker.
+    /// </summary>
+    public static async Task<(WorkerSession Client, int CallId, global::D.PlaybackStatus Ready)> AcquireAsync(
+        global::App.Recovery.CameraConfig config, Action? dispatched, CancellationToken cancellationToken,
+        bool preferAlternate = false) {
+        string key = ComputeKey(config);
+        // A stop already under way for this key is awaited for up to six seconds so that a new
+        // worker does not start alongside one that is still shutting down; on timeout the acquire
+        // goes ahead anyway.
+        if (PendingStops.TryGetValue(key, out Task? pendingStop)) {
+            try { await pendingStop.WaitAsync(TimeSpan.FromSeconds(6), cancellationToken); }
+            catch (TimeoutException) { }
+        }
+
+        while (true) {
+            WorkerSession session;
+            bool admitted;
+            do {
+                session = Sessions.GetOrAdd(key, k => new WorkerSession(config, k));
+                // Checking retired and incrementing useCount under the same lock keeps a session
+                // from being admitted after it has been retired.
+                lock (session.sync)
+                    if (admitted = !session.retired)
+                        Interlocked.Increment(ref session.useCount);
+                // A retired session can no longer be admitted, so it is removed (only if still
+                // mapped to this instance) and the loop retries, letting GetOrAdd create a fresh
+                // session for the key.
+                if (!admitted) Sessions.TryRemove(new KeyValuePair<string, WorkerSession>(key, session));
+            } while (!admitted);
+
+            try {
+                bool invoked = false;
+                bool wasReady = session.readyStatus != null;
+                global::D.PlaybackStatus ready = await session.EnsureWorkerAsync(preferAlternate, () => {
+                    invoked = true;
+                    dispatched?.Invoke();
+                }, cancellationToken);
+                // Only a worker that was already ready before this call is probed; a worker
+                // started by this call is used without a probe.
+                bool stale = wasReady && session.needsProbe;
+                if (stale) stale = !await session.ProbeDeviceAsync(cancellationToken);
+                // A stale worker is detached and this caller's use released before the loop starts
+                // over, so the retry gets a new session instead of the same one.
+                if (stale) {
+                    session.Detach();
+                    session.Release();
+                    continue;
+                }
+                // Each acquire takes a new generation number, which is both sent with the start
+                // request and returned as the CallId.
+                int generation = Interlocked.Increment(ref session.launchGeneration);
+                // The dispatched callback fires once: here only if EnsureWorkerAsync did not
+                // already call it.
+                if (!invoked) dispatched?.Invoke();
+                await session.SendRequestAsync(
+                    preferAlternate ? Localization.StringTable.aYD() : Localization.StringTable.aYc(),
+                    cancellationToken, null, 1, true, null, null, null, 0L, 0, 0, 0d, 0f, 0f, 0f, null, generation);
+                return (session, generation, ready);
+            } catch (SessionClosedException) {
+                session.Release();
+            } catch {
+                session.Release();
+                throw;
+            }
+        }
+    }
+
+    public async Task ProbeAsync(int attempts) {
+        try {
+            using var timeout = new CancellationTokenSource(global::D.Clock.a);
+            await SendRequestAsync(Localization.StringTable.aYb(), timeout.Token, null, 1, true, null, null, null,
+                0L, 0, 0, 0d, 0f, 0f, 0f, null, 0, null, null, attempts);
+        } catch (Exception e) when (e is InvalidOperationException or OperationCanceledException or IOException) {
+        } finally {
+            Release();
+        }
+    }
+
+    private void Release() {
+        // The last user to leave schedules the idle shutdown on the thread pool, so Release never
+        // blocks its caller.
+        if (Interlocked.Decrement(ref useCount) > 0) return;
+        _ = Task.Run(ShutdownWhenIdleAsync);
+    }
+
+    private void ReadResponses() {
+        try {
+            while (true) {
+                Process? worker = process;
+                if (worker == null) break;
+                global::D.PlaybackStatus? message = global::D.ChannelParser.A<global::D.PlaybackStatus>(worker.StandardOutput);
+                if (message is null) break;
+                // Replies whose Id has no pending entry are dropped.
+                if (pending.TryGetValue(message.Id, out var entry)) {
+                    // A progress message only reports a percentage clamped to 0..100; any other
+                    // message completes the pending request.
+                    if (message.Ok && message.Code == Localization.StringTable.aFx())
+                        entry.OnProgress?.Report(Math.Clamp(message.ProgressPercent, 0, 100));
+                    else
+                        entry.Tcs.TrySetResult(message);
+                }
+            }
+        } catch (Exception e) when (e is IOException or InvalidDataException or JsonException
+                                        or ObjectDisposedException or InvalidOperationException) {
+        }
+        // Whenever the read loop ends, from end of stream, a parse failure or a missing process,
+        // the event is audited and the session closed.
+        CaltaRio.App.App.Audit.A(Localization.StringTable.aFY(), Localization.StringTable.aFy(), cameraConfig.Id,
+            null, Localization.StringTable.aFZ(), null);
+        Close();
+    }
+
+    private async Task<bool> ProbeDeviceAsync(CancellationToken cancellationToken) {
+        try {
+            global::D.PlaybackStatus reply = await SendRequestAsync(Localization.StringTable.aOk(), cancellationToken,
+                null, 1, true, null, null, null, 0L, 0, 0, 0d, 0f, 0f, 0f, null, 0, null, TimeSpan.FromSeconds(8));
+            // The probe counts as answered if the reply carries a device time or is flagged
+            // Answered; only then is the check flag cleared.
+            if (string.IsNullOrWhiteSpace(reply.DeviceTime) && !reply.Answered) return false;
+            needsProbe = false;
+            return true;
+        } catch (Exception e) when (e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) {
+            return false;
+        }
+    }
+
+    public static async Task ReleaseSessionAsync(global::App.Recovery.CameraConfig config, CancellationToken cancellationToken) {
+        if (!Sessions.TryGetValue(ComputeKey(config), out WorkerSession? session) || session.closed
+            || session.readyStatus == null) return;
+        if (!await session.ProbeDeviceAsync(cancellationToken)) session.Detach();
+    }
+
+    private void Detach() {
+        // Detach runs at most once and does nothing after Close.
+        if (detached || closed) return;
+        detached = true;
+        Sessions.TryRemove(new KeyValuePair<string, WorkerSession>(sessionKey, this));
+        CaltaRio.App.App.Audit.A(Localization.StringTable.aFY(), Localization.StringTable.aFz(), cameraConfig.Id,
+            null, Localization.StringTable.aFZ(), null);
+
+        // For these transports a stop request is sent and recorded in PendingStops so a later
+        // AcquireAsync for the same key waits on it.
+        if (global::D.TransportNames.b(cameraConfig.Transport)) {
+            PendingStops[sessionKey] = StopAsync();
+            return;
+        }
+        // Other transports close at once only when nobody is using the session; otherwise the last
+        // Release handles shutdown.
+        if (Volatile.Read(ref useCount) <= 0) Close();
+    }
+
+    private async Task StopAsync() {
+        try {
+            using var timeout = new CancellationTokenSource(global::D.Clock.a);
+            await SendRequestAsync(Localization.StringTable.aXS(), timeout.Token, null, 1, true, null, null, null,
+                0L, 0, 0, 0d, 0f, 0f, 0f, null, 0, null, null, 0);
+            if (process != null) await process.WaitForExitAsync(timeout.Token);
+        } catch (Exception e) when (e is InvalidOperationException or OperationCanceledException or IOException) {
+        } finally {
+            Close();
+            // The entry is removed only if it still maps to the value read here.
+            PendingStops.TryRemove(new KeyValuePair<string, Task>(sessionKey, PendingStops.GetValueOrDefault(sessionKey)!));
+        }
+    }
+
+    private void Close() {
+        if (closed) return;
+        closed = true;
+        Sessions.TryRemove(new KeyValuePair<string, WorkerSession>(sessionKey, this));
+        // Every waiting request fails at once instead of hanging on a worker that will no longer
+        // reply.
+        foreach (var (Tcs, _) in pending.Values)
+            _ = Tcs.TrySetException(new InvalidOperationException(Localization.StringTable.afA()));
+        try { pipe?.Dispose(); } catch (Exception) { }
+        if (process != null) {
+            try {
+                // Closing stdin comes before the kill check; the whole process tree is killed only
+                // if the worker has not exited by then.
+                process.StandardInput.Close();
+                if (!process.HasExited) process.Kill(entireProcessTree: true);
+            } catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception or IOException) { }
+        }
+    }
+}
