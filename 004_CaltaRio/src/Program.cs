@@ -30,7 +30,7 @@ internal static class Program {
                 var request = JsonSerializer.Deserialize<VendorProvisionRequest>(Console.In.ReadToEnd())
                     ?? throw new InvalidDataException("SDK_PROVISION_REQUEST_INVALID");
                 if (request.Operation == "activate") discovery.Activate(request.Device, request.Password);
-                else if (request.Operation == "network") discovery.ModifyNetwork(request.Device, request.Password, request.IpAddress, request.SubnetMask, request.Gateway, false);
+                else if (request.Operation == "network") discovery.ModifyNetwork(request.Device, request.Password, request.IpAddress, request.SubnetMask, request.Gateway, request.Dhcp);
                 else throw new InvalidOperationException("SDK_PROVISION_OPERATION_INVALID");
                 File.WriteAllText(output, JsonSerializer.Serialize(new { ok = true }));
                 Environment.Exit(0);

@@ -64,7 +64,7 @@ public sealed class LicenseApi : IDisposable
             : new Dictionary<string, string>(options.Fingerprint, StringComparer.Ordinal);
         // The machine fingerprint is computed on first use, not in the constructor. A supplied
         // fingerprint is copied now, which freezes it.
-        _fingerprint = new Lazy<IReadOnlyDictionary<string, string>>(() => fp ?? Fingerprint.Machine(Product));
+        _fingerprint = new Lazy<IReadOnlyDictionary<string, string>>(() => fp ?? BRABENO.Licensing.Fingerprint.Machine(Product));
         // Only a client created here is marked as owned, so Dispose never closes a host's
         // HttpClient.
         if (options.HttpClient != null) _http = options.HttpClient;

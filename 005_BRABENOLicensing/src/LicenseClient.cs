@@ -485,7 +485,7 @@ public sealed class LicenseClient : IDisposable
         } catch (Exception) {
             // Any failure while building the body returns bad_request with a 900-second next
             // interval, and nothing is sent.
-            return new ApiResult("bad_request", Next: 900, Claim: false, Check: false);
+            return new ApiResult("bad_request", next: 900, claim: false, check: false);
         }
 
         JsonElement data;
@@ -494,7 +494,7 @@ public sealed class LicenseClient : IDisposable
         } catch (ApiFailure f) {
             // Only a failed call records today as a day without a connection.
             RememberOffDay();
-            return new ApiResult(f.Code, Next: 900, Claim: false, Check: false);
+            return new ApiResult(f.Code, next: 900, claim: false, check: false);
         }
 
         if (sent.Count > 0)
@@ -531,7 +531,7 @@ public sealed class LicenseClient : IDisposable
             }
         }
 
-        return new ApiResult("ok", Next: BRABENO.Licensing.LicenseApi.PingNext(data), Claim: claim, Check: check);
+        return new ApiResult("ok", next: BRABENO.Licensing.LicenseApi.PingNext(data), claim: claim, check: check);
     }
 
     /// <summary>Ghi nhận hôm nay là một ngày không liên lạc được với server.</summary>

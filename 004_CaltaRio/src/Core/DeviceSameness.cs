@@ -86,4 +86,20 @@ public static partial class DeviceSameness
     /// </summary>
     private static bool Agree(string? x, string? y)
         => x is null || y is null || x.Contains(y, StringComparison.Ordinal) || y.Contains(x, StringComparison.Ordinal);
+
+    /// <summary>
+    /// The brand family whose terms appear in the maker, else in the model, with case and
+    /// punctuation ignored; null when neither names one.
+    /// </summary>
+    private static string? Family(string maker, string model)
+    {
+        foreach (var text in new[] { maker, model })
+        {
+            var plain = new string(text.Where(char.IsAsciiLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+            if (plain.Length == 0) continue;
+            foreach (var (group, terms) in Families)
+                if (terms.Any(term => plain.Contains(term, StringComparison.Ordinal))) return group;
+        }
+        return null;
+    }
 }

@@ -13,24 +13,24 @@ public sealed record DiscoveredDevice
     public string BrandId { get; init; } = "auto";
     public string Model { get; init; } = "";
     public string Version { get; init; } = "";
-    public string Name { get; init; } = "Thiết bị";
-    public string Kind { get; init; } = "Chưa xác định";
-    public int HttpPort { get; init; } = 80;
-    public int SdkPort { get; init; }
-    public string MacAddress { get; init; } = "";
-    public string Serial { get; init; } = "";
+    public string Name { get; set; } = "Thiết bị";
+    public string Kind { get; set; } = "Chưa xác định";
+    public int HttpPort { get; set; } = 80;
+    public int SdkPort { get; set; }
+    public string MacAddress { get; set; } = "";
+    public string Serial { get; set; } = "";
     public string EndpointId { get; init; } = "";
     public bool Onvif { get; init; }
-    public string Address { get; init; } = "";
+    public string Address { get; set; } = "";
     public DiscoverySource Source { get; init; }
     public string AdapterId { get; init; } = "onvif";
     public string Confidence { get; init; } = "Quảng bá WS-Discovery";
 
     public DeviceActivationState ActivationState { get; init; }
 
-    public string SubnetMask { get; init; } = "";
-    public string Gateway { get; init; } = "";
-    public string LocalAddress { get; init; } = "";
+    public string SubnetMask { get; set; } = "";
+    public string Gateway { get; set; } = "";
+    public string LocalAddress { get; set; } = "";
     /// <summary>
     /// Starts as empty rather than null; readers should treat both null and empty as no pending
     /// change.

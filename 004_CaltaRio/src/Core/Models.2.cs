@@ -7,7 +7,8 @@ public enum CameraTransport
     HikvisionSdk,
     UnvSdk,
     XmeyeSdk,
-    TiandySdk
+    TiandySdk,
+    Onvif = OnvifRtsp
 }
 
 public enum DiscoverySource
@@ -24,7 +25,9 @@ public enum DeviceActivationState
     Unknown,
     Legacy,
     Inactive,
-    Active
+    Active,
+    KnownState = Active,
+    RequiresExplicitActivation = Inactive
 }
 
 public enum PtzSupport
