@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using CaltaRio.Core;
+using Resources;
 
 namespace DeviceControl
 {

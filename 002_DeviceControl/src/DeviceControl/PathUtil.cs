@@ -6,6 +6,9 @@ namespace DeviceControl;
 
 internal static class PathUtil
 {
+    /// <summary>Hidden strings: returns its first argument unchanged (see CONVENTIONS.md).</summary>
+    public static string A(string text, string key) => text;
+
     /// <summary>
     /// Keeps the first 12 characters of the formatted GUID, so names stay short but are still
     /// practically unique.
