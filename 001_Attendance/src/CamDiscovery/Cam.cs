@@ -1,3 +1,5 @@
+using CaltaRio.Core;
+
 namespace CamDiscovery;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using CaltaRio.Core;
+
 namespace CamDiscovery;
 
 /// <summary>What discovery learned about one device.</summary>

@@ -194,6 +194,59 @@ public static partial class MpegTsConverter
         WritePes(output, pes, continuity, VideoPid, true);
     }
 
+    /// <summary>Writes one PES packet as 188-byte TS packets on a PID.</summary>
+    internal static void WritePesPacket(Stream output, byte[] pes, Dictionary<int, int> continuity, int pid, bool withPcr)
+    {
+        WritePes(output, pes, continuity, pid, withPcr);
+    }
+
+    /// <summary>
+    /// Splits a PES packet into TS packets; the first one starts the payload unit and, with
+    /// <paramref name="withPcr"/>, carries a PCR taken from the PES's PTS. The last packet is
+    /// filled up with adaptation-field stuffing.
+    /// </summary>
+    private static void WritePes(Stream output, ReadOnlySpan<byte> pes, Dictionary<int, int> continuity, int pid, bool withPcr)
+    {
+        long? pcr = withPcr && pes.Length >= 14 && (pes[7] & 0x80) != 0 ? ParsePts(pes[9..]) : null;
+        Span<byte> packet = stackalloc byte[PacketSize];
+        var offset = 0;
+        var first = true;
+        while (first || offset < pes.Length)
+        {
+            packet.Fill(0xff);
+            var count = continuity.GetValueOrDefault(pid);
+            continuity[pid] = (count + 1) & 0x0f;
+            var adaptation = first && pcr is not null ? 8 : 0;
+            var take = Math.Min(PacketSize - 4 - adaptation, pes.Length - offset);
+            adaptation = PacketSize - 4 - take;
+            packet[0] = 0x47;
+            packet[1] = (byte)((first ? 0x40 : 0) | pid >> 8);
+            packet[2] = (byte)(pid & 0xff);
+            // 0x30: adaptation field and payload; 0x10: payload only.
+            packet[3] = (byte)((adaptation > 0 ? 0x30 : 0x10) | count);
+            if (adaptation > 0)
+            {
+                packet[4] = (byte)(adaptation - 1);
+                if (adaptation > 1)
+                    packet[5] = (byte)(first && pcr is not null ? 0x10 : 0x00);
+                if (first && pcr is { } value)
+                {
+                    // 33-bit base, 6 reserved bits, 9-bit extension of 0.
+                    packet[6] = (byte)(value >> 25);
+                    packet[7] = (byte)(value >> 17);
+                    packet[8] = (byte)(value >> 9);
+                    packet[9] = (byte)(value >> 1);
+                    packet[10] = (byte)((value & 1) << 7 | 0x7e);
+                    packet[11] = 0;
+                }
+            }
+            pes.Slice(offset, take).CopyTo(packet[(4 + adaptation)..]);
+            output.Write(packet);
+            offset += take;
+            first = false;
+        }
+    }
+
     private static long ParsePts(ReadOnlySpan<byte> bytes)
     {
         // Builds the 33-bit PTS from 3, 8, 7, 8 and 7 bits, skipping the marker bits.

@@ -59,11 +59,11 @@ public static class UserXml
     /// Searches the whole document, not only the Users section; entries with an empty or missing
     /// Username are dropped.
     /// </summary>
-    public static IReadOnlyList<o> ParseUsers(string integrate)
+    public static IReadOnlyList<Devices.DeviceUser> ParseUsers(string integrate)
         => XDocument.Parse(integrate)
             .Descendants()
             .Where(static element => element.Name.LocalName == "User")
-            .Select(static element => new o(
+            .Select(static element => new Devices.DeviceUser(
                 Value(element, "Username"),
                 Value(element, "DisplayName"),
                 Value(element, "Level")))
@@ -74,7 +74,7 @@ public static class UserXml
     /// Candidates are the strings "1" to "32", and the lowest unused one wins; with "1" and "3"
     /// taken, "2" is returned. The comparison is ordinal, so "01" does not block "1".
     /// </summary>
-    public static string FindFreeUserId(IReadOnlyList<o> users)
+    public static string FindFreeUserId(IReadOnlyList<Devices.DeviceUser> users)
         => Enumerable.Range(1, 32)
             .Select(index => index.ToString())
             .FirstOrDefault(candidate => users.All(user => user.Id != candidate))

@@ -6,6 +6,7 @@ using App.Patterns;
 using Core;
 using Attendance;
 using CamDiscovery;
+using CaltaRio.Core;
 
 namespace Devices;
 

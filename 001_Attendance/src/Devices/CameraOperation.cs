@@ -6,7 +6,7 @@ namespace Devices;
 public sealed record CameraOperation(
     string Id,
     string Operation,
-    CamDiscovery.CameraConfig? Camera = null,
+    CaltaRio.Core.CameraConfig? Camera = null,
     int Channel = 1,
     bool Substream = true,
     string? RecordingName = null,

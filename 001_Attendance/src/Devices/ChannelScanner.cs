@@ -340,9 +340,9 @@ public static partial class ChannelScanner
 		return result;
 	}
 
-	public static global::CamDiscovery.MediaProfile BuildDevice(int channel)
+	public static global::CaltaRio.Core.MediaProfile BuildDevice(int channel)
 	{
-		return new global::CamDiscovery.MediaProfile(FormatChannelId(channel), global::Resources.Messages.yo() + channel, global::Resources.Messages.YN(), 0, 0, false, global::Resources.Messages.aW(), channel);
+		return new global::CaltaRio.Core.MediaProfile(FormatChannelId(channel), global::Resources.Messages.yo() + channel, global::Resources.Messages.YN(), 0, 0, false, global::Resources.Messages.aW(), channel);
 	}
 
 	public static int? FindChannel(string? url)
@@ -403,7 +403,7 @@ public static partial class ChannelScanner
 
 	private static async Task<List<int>> SearchChannelsAsync(string url, string user, string password, IReadOnlyList<int> channels, CancellationToken cancellation, bool stopOnGap = false)
 	{
-		Uri device = global::DeviceDiscovery.EndpointUris.ParseEndpoint(url, true);
+		Uri device = ParseEndpoint(url);
 		(user, password) = ResolveCredentials(device, user, password);
 		List<int> found = new();
 		int highest = 0;
@@ -441,7 +441,7 @@ public static partial class ChannelScanner
 		{
 			return new ScanResult(Outcome.NoChannels, Array.Empty<int>());
 		}
-		Uri device = global::DeviceDiscovery.EndpointUris.ParseEndpoint(url!, true);
+		Uri device = ParseEndpoint(url!);
 		(user, password) = ResolveCredentials(device, user, password);
 		await using RtspSession session = new(device, user, password, timeout ?? TimeSpan.FromSeconds(4.0));
 		Answer first = await session.DescribeAsync(StreamCatalog.StripCredentials(url!), cancellation);
@@ -483,6 +483,16 @@ public static partial class ChannelScanner
 			channels = await SearchChannelsAsync(url!, user, password, Enumerable.Range(1, 64).ToArray(), cancellation, true);
 		}
 		return new ScanResult(channels.Count == 0 ? Outcome.NoChannels : Outcome.Found, channels);
+	}
+
+	/// <summary>
+	/// The device URI of an RTSP address. The address is checked without the credentials it may
+	/// carry, since ResolveCredentials reads them from the URI.
+	/// </summary>
+	private static Uri ParseEndpoint(string url)
+	{
+		global::CaltaRio.Core.EndpointPolicy.ValidateInput(StreamCatalog.StripCredentials(url), true);
+		return new Uri(url.Trim());
 	}
 
 	private static (string, string) ResolveCredentials(Uri device, string user, string password)

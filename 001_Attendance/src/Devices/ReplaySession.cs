@@ -104,6 +104,39 @@ public sealed partial class ReplaySession : IAsyncDisposable
         pump = Task.Run(PumpAsync);
     }
 
+    /// <summary>
+    /// Serves one local client: connects to the camera's RTSP port (554 when the URI gives none),
+    /// or through the HTTP tunnel on webPort when that connection is refused, then pumps both ways
+    /// until either side ends.
+    /// </summary>
+    private async Task PumpAsync()
+    {
+        try
+        {
+            client = await listener.AcceptTcpClientAsync(cancellation.Token);
+            client.NoDelay = true;
+            replayStream = client.GetStream();
+            var port = device.Port > 0 ? device.Port : 554;
+            try
+            {
+                await ConnectOriginAsync(false, port);
+            }
+            catch (SocketException) when (webPort > 0)
+            {
+                await ConnectOriginAsync(true, port);
+            }
+            await Task.WhenAny(PumpClientAsync(), PumpOriginAsync()).Unwrap();
+        }
+        catch (Exception ex) when (ex is IOException or SocketException or InvalidDataException or OperationCanceledException or ObjectDisposedException)
+        {
+            if (!cancellation.IsCancellationRequested) Failure ??= "REPLAY_FAILED: " + ex.Message;
+        }
+        finally
+        {
+            Closed = true;
+        }
+    }
+
     private async Task ConnectOriginAsync(bool tunnelled, int port)
     {
         // The old TcpClient is discarded before reconnecting. A tunnelled origin leaves

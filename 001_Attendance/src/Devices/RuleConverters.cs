@@ -164,6 +164,30 @@ public static class RuleConverters
         return (Math.Max(1, Num(Child(g, "OSDContentWidth"), 1000)), Math.Max(1, Num(Child(g, "OSDContentHeight"), 1000)));
     }
 
+    /// <summary>
+    /// Reads the rules of an XML region list: the inverse of WriteXmlRules. Null when the list is
+    /// missing. An item without an enable element counts as on when it has points. The slot count
+    /// is the list size the capabilities give, the item count, or 4, whichever is largest.
+    /// </summary>
+    public static ConstraintSet? A(ResourceSpec spec, XElement doc, XElement? capabilities)
+    {
+        if (Child(doc, spec.HikList) is not { } list) return null;
+        var (wide, tall) = Geometry(doc);
+        var items = ChildrenByName(list, spec.HikItem).ToArray();
+        var rules = items.Select(item =>
+        {
+            var points = ChildrenByName(Child(item, spec.HikCoordinates), spec.HikCoordinate)
+                .Select(c => new Point2D(Clamp(Num(Child(c, "positionX"), 0) / wide), Clamp(1 - Num(Child(c, "positionY"), 0) / tall)))
+                .ToArray();
+            var on = Child(item, Messages.nx()) is { } ok ? ok.Value == Messages.ck() : points.Length > 0;
+            return new DetectionZone(on, points, Child(item, Messages.amC())?.Value ?? "", Num(Child(item, Messages.qr()), 0));
+        }).ToArray();
+        var capacity = int.TryParse(capabilities?.DescendantsAndSelf().FirstOrDefault(e => e.Name.LocalName == spec.HikList)?.Attribute("size")?.Value,
+            NumberStyles.Integer, CultureInfo.InvariantCulture, out var size) ? size : 0;
+        return new ConstraintSet(spec.Line, Math.Max(MinimumSlots, Math.Max(items.Length, capacity)), spec.Line ? 2 : 3, spec.Line ? 2 : 20,
+            spec.Line ? LineDirections : AreaDirections, items.Any(item => Child(item, Messages.qr()) is not null), rules);
+    }
+
     public static void WriteXmlRules(ResourceSpec spec, XElement doc, ConstraintSet zone)
     {
         // The region list is required, and its absence throws InvalidDataException.

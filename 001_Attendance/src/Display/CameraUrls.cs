@@ -29,10 +29,7 @@ public static class CameraUrls
             if (rtspUri != null) rtspUrl = rtspUri.AbsoluteUri;
         }
         // The changes go on a clone, so the caller's config is never modified.
-        var resolved = config.Clone();
-        resolved.DeviceUrl = deviceUrl;
-        resolved.RtspUrl = rtspUrl;
-        return resolved;
+        return config with { DeviceUrl = deviceUrl, RtspUrl = rtspUrl };
     }
 
     /// <summary>Địa chỉ RTSP trực tiếp theo hãng; null nếu hãng chưa biết mẫu đường dẫn.</summary>
@@ -41,6 +38,9 @@ public static class CameraUrls
         if (ResolveRtspPath(brandId, channel, substream) is not { } path) return null;
         return new UriBuilder(Messages.RtspScheme(), host, port, path.Path) { Query = path.Query }.Uri;
     }
+
+    /// <summary>Whether the brand has an RTSP path pattern of its own.</summary>
+    public static bool HasRtspTemplate(string brandId) => ResolveRtspPath(brandId, 1, false) != null;
 
     /// <summary>Địa chỉ RTSP phát lại (tối đa 24 giờ) cho camera dùng SDK.</summary>
     public static Uri BuildPlaybackUri(CameraConfig config, int channel, DateTimeOffset from, DateTimeOffset to)

@@ -24,7 +24,7 @@ public static partial class ExceptionMessages
         // The checks run in order and the first match wins. Moving a line changes which message is
         // shown when several markers appear in the same text.
         if (message.Contains("CommandFailedException", StringComparison.Ordinal) || message.Contains("CommandFailed ", StringComparison.Ordinal))
-            return message[(message.IndexOf(" · ", StringComparison.Ordinal) + 3)..];
+            return message.IndexOf(" · ", StringComparison.Ordinal) is var cut and >= 0 ? message[(cut + 3)..] : message;
         if (AuthRefusalGuard.IsLockoutError(inner)) return Messages.AccountLockedMessage();
         if (AuthRefusalGuard.IsAuthRefusal(inner)) return Messages.LoginRefusedMessage();
         var deviceMessage = DeviceErrors.ParseErrorMessage(message);

@@ -4,6 +4,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using App.Patterns;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 using Messages = Resources.Messages;
 
 namespace Display;
@@ -69,7 +71,7 @@ public static class ReleaseCatalog
         return signatureError != null ? (null, signatureError) : (raw, null);
     }
 
-    /// <summary>Mỗi khoá tin cậy phải có chữ ký ECDSA SHA-256 hợp lệ trên payload.</summary>
+    /// <summary>Mỗi khoá tin cậy phải có chữ ký hợp lệ trên payload, theo loại khoá: Ed25519, RSA (PKCS#1 v1.5, SHA-256) hoặc ECDSA SHA-256.</summary>
     private static string? VerifySignatures(byte[] payload, IReadOnlyList<ReleaseSignature>? signatures, IReadOnlyDictionary<string, string> trusted)
     {
         foreach (var (keyId, publicKey) in trusted)
@@ -77,13 +79,21 @@ public static class ReleaseCatalog
             // If one key has several signatures, only the first is checked.
             var signature = signatures?.FirstOrDefault(s => s.Key == keyId);
             if (signature == null) return Messages.SignatureMissing();
-            using var ecdsa = ECDsa.Create();
-            ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
+            // The key's own algorithm decides how it verifies (the built-in keys are Ed25519 and RSA).
+            var key = PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKey));
+            var verifier = SignerUtilities.GetSigner(key switch
+            {
+                Ed25519PublicKeyParameters => "Ed25519",
+                RsaKeyParameters => "SHA256withRSA",
+                _ => "SHA256withECDSA",
+            });
+            verifier.Init(false, key);
+            verifier.BlockUpdate(payload, 0, payload.Length);
             byte[] signatureBytes;
             // Bad base64 in a signature is reported as an invalid signature rather than thrown.
             try { signatureBytes = Convert.FromBase64String(signature.Value); }
             catch (FormatException) { return Messages.SignatureInvalid(); }
-            if (!ecdsa.VerifyData(payload, signatureBytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) return Messages.SignatureInvalid();
+            if (!verifier.VerifySignature(signatureBytes)) return Messages.SignatureInvalid();
         }
         return null;
     }

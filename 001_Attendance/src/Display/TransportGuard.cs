@@ -1,5 +1,6 @@
 using System;
 using CamDiscovery;
+using CaltaRio.Core;
 using Resources;
 
 namespace Display;

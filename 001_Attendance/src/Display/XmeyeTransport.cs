@@ -10,6 +10,7 @@ using System.Text.Json.Nodes;
 using App.Devices;
 using DeviceDiscovery;
 using Devices;
+using CameraEntry = App.Devices.ChannelInfo;
 
 namespace Display;
 
@@ -1019,6 +1020,7 @@ public static class XmeyeTransport
         return Resources.Messages.arp() + BitConverter.ToUInt32(ip.GetAddressBytes(), 0).ToString(Resources.Messages.arQ());
     }
 
+    public static readonly string[] SupportedProtocols = [Resources.Messages.aJm(), Resources.Messages.bN()];
     public static readonly string[] StartupModes = [Resources.Messages.aJm(), Resources.Messages.bN()];
     private static readonly string[] StreamNames =
     [

@@ -752,6 +752,7 @@ internal static class Messages
     internal static string aPp() => nameof(aPp);
     internal static string apP() => nameof(apP);
     internal static string app() => nameof(app);
+    internal static string AppBackupExtension() => nameof(AppBackupExtension);
     internal static string aPQ() => nameof(aPQ);
     internal static string aPq() => nameof(aPq);
     internal static string apQ() => nameof(apQ);
@@ -1318,12 +1319,14 @@ internal static class Messages
     internal static string ck() => nameof(ck);
     internal static string cL() => nameof(cL);
     internal static string cl() => nameof(cl);
+    internal static string ClientIdFileName() => nameof(ClientIdFileName);
     internal static string CloseParen() => nameof(CloseParen);
     internal static string cm() => nameof(cm);
     internal static string cN() => nameof(cN);
     internal static string cn() => nameof(cn);
     internal static string CodeGroupName() => nameof(CodeGroupName);
     internal static string Comma() => nameof(Comma);
+    internal static string ConfigFileName() => nameof(ConfigFileName);
     internal static string ControlPort() => nameof(ControlPort);
     internal static string ControlSubserver() => nameof(ControlSubserver);
     internal static string CredentialsTooLong() => nameof(CredentialsTooLong);
@@ -1363,6 +1366,7 @@ internal static class Messages
     internal static string DependencyPrefix2() => nameof(DependencyPrefix2);
     internal static string DependencySuffix1() => nameof(DependencySuffix1);
     internal static string DependencySuffix2() => nameof(DependencySuffix2);
+    internal static string DeviceErrorElement() => nameof(DeviceErrorElement);
     internal static string DeviceRootPath() => nameof(DeviceRootPath);
     internal static string DeviceUrlRequired() => nameof(DeviceUrlRequired);
     internal static string df() => nameof(df);
@@ -2012,6 +2016,7 @@ internal static class Messages
     internal static string lh() => nameof(lh);
     internal static string lI() => nameof(lI);
     internal static string li() => nameof(li);
+    internal static string LicenseTelemetryFileName() => nameof(LicenseTelemetryFileName);
     internal static string ListSeparator() => nameof(ListSeparator);
     internal static string lJ() => nameof(lJ);
     internal static string lj() => nameof(lj);
@@ -2293,6 +2298,8 @@ internal static class Messages
     internal static string Po() => nameof(Po);
     internal static string pO() => nameof(pO);
     internal static string po() => nameof(po);
+    internal static string PortalConfigFileName() => nameof(PortalConfigFileName);
+    internal static string PortalLockoutFileName() => nameof(PortalLockoutFileName);
     internal static string PP() => nameof(PP);
     internal static string Pp() => nameof(Pp);
     internal static string pP() => nameof(pP);
@@ -2739,6 +2746,7 @@ internal static class Messages
     internal static string Sy() => nameof(Sy);
     internal static string sY() => nameof(sY);
     internal static string sy() => nameof(sy);
+    internal static string SyslogConfigFileName() => nameof(SyslogConfigFileName);
     internal static string SZ() => nameof(SZ);
     internal static string Sz() => nameof(Sz);
     internal static string sZ() => nameof(sZ);
@@ -2921,6 +2929,10 @@ internal static class Messages
     internal static string uS() => nameof(uS);
     internal static string us() => nameof(us);
     internal static string User() => nameof(User);
+    internal static string UsersAuditFileName() => nameof(UsersAuditFileName);
+    internal static string UsersFileName() => nameof(UsersFileName);
+    internal static string UsersSecretFileName() => nameof(UsersSecretFileName);
+    internal static string UsersSessionsFileName() => nameof(UsersSessionsFileName);
     internal static string UT() => nameof(UT);
     internal static string Ut() => nameof(Ut);
     internal static string uT() => nameof(uT);

@@ -8,7 +8,36 @@ public enum CameraTransport
     UnvSdk,
     XmeyeSdk,
     TiandySdk,
-    Onvif = OnvifRtsp
+    GeoVision,
+    Gb28181,
+    Onvif = OnvifRtsp,
+    // Other names the parts use for the values above.
+    None = OnvifRtsp,
+    Generic = OnvifRtsp,
+    Rtsp = OnvifRtsp,
+    Direct = OnvifRtsp,
+    HikSdk = HikvisionSdk,
+    DirectSdk = HikvisionSdk,
+    HikvisionIsapi = HikvisionSdk,
+    Mesh = HikvisionSdk,
+    XCloud = XmeyeSdk,
+    Lan = XmeyeSdk,
+    SerialWindmea = TiandySdk,
+    RawTcp = TiandySdk,
+    Sdk = DahuaSdk,
+    NativeSdk = DahuaSdk,
+    Hybrid = UnvSdk,
+    Http = UnvSdk,
+    Plugin = UnvSdk
+}
+
+/// <summary>How a status text is shown: neutral, unsupported, failed or succeeded.</summary>
+public enum StatusKind
+{
+    Neutral,
+    Unsupported,
+    Failure,
+    Success
 }
 
 public enum DiscoverySource

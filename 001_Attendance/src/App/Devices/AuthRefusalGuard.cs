@@ -88,7 +88,7 @@ public static class AuthRefusalGuard
     /// xác thực thành công thì không cần cổng. Ném lỗi nếu camera đang bị từ chối đăng nhập
     /// hoặc còn trong thời gian khóa.
     /// </summary>
-    public static async Task<IDisposable> AcquireGateAsync(CameraConfig camera, CancellationToken cancellationToken)
+    public static async Task<IDisposable> AcquireGateAsync(CaltaRio.Core.CameraConfig camera, CancellationToken cancellationToken)
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
         // MarkDenied sets Blocked only while the camera is not refused. Such a camera skips the
@@ -137,7 +137,7 @@ public static class AuthRefusalGuard
     /// <see cref="LockoutDuration"/> (không đổi nếu camera đã bị từ chối vô thời hạn);
     /// mọi trường hợp khác chặn camera đến khi đăng nhập thành công và lưu lại trạng thái.
     /// </summary>
-    public static void RecordFailure(CameraConfig camera, Exception? cause = null)
+    public static void RecordFailure(CaltaRio.Core.CameraConfig camera, Exception? cause = null)
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
         // Any refusal drops the MarkDenied shortcut, so later calls go through the gate again.
@@ -168,7 +168,7 @@ public static class AuthRefusalGuard
     }
 
     /// <summary>Xóa trạng thái từ chối của một camera (vd sau khi người dùng nhập lại mật khẩu đúng).</summary>
-    public static void RecordSuccess(CameraConfig camera)
+    public static void RecordSuccess(CaltaRio.Core.CameraConfig camera)
     {
         if (!StateByKey.TryGetValue(StateKey(camera), out var state) || !state.Refused)
         {
@@ -187,14 +187,14 @@ public static class AuthRefusalGuard
     }
 
     /// <summary>Camera đang bị từ chối đăng nhập hoặc còn trong thời gian khóa.</summary>
-    public static bool IsBlocked(CameraConfig camera)
+    public static bool IsBlocked(CaltaRio.Core.CameraConfig camera)
     {
         // Also true for an expired timed lockout, until AcquireGateAsync next clears it.
         return StateByKey.TryGetValue(StateKey(camera), out var state) && state.Refused;
     }
 
     /// <summary>Đánh dấu camera đã được thiết bị chấp nhận, nếu nó không bị từ chối.</summary>
-    public static void MarkDenied(CameraConfig camera)
+    public static void MarkDenied(CaltaRio.Core.CameraConfig camera)
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
         if (!state.Refused)
@@ -311,7 +311,7 @@ public static class AuthRefusalGuard
     /// <summary>
     /// Host only, so all ports of one host with the same credentials share refusal state.
     /// </summary>
-    private static string StateKey(CameraConfig camera)
+    private static string StateKey(CaltaRio.Core.CameraConfig camera)
     {
         return MakeKey(camera, ResolveEndpoint(camera).Host);
     }
@@ -320,13 +320,13 @@ public static class AuthRefusalGuard
     /// Includes the port, so calls to different ports of one host are not serialized against each
     /// other.
     /// </summary>
-    private static string GateKey(CameraConfig camera)
+    private static string GateKey(CaltaRio.Core.CameraConfig camera)
     {
         var (host, port) = ResolveEndpoint(camera);
         return MakeKey(camera, $"{host}:{port}");
     }
 
-    private static (string Host, int Port) ResolveEndpoint(CameraConfig camera)
+    private static (string Host, int Port) ResolveEndpoint(CaltaRio.Core.CameraConfig camera)
     {
         // Precedence is DeviceUrl when SdkHost is blank, then the RTSP address when both are
         // blank, else SdkHost and SdkPort. Lowercasing makes host case irrelevant to the key.
@@ -348,7 +348,7 @@ public static class AuthRefusalGuard
     }
 
     /// <summary>Khóa trạng thái: HMAC của host, tài khoản và mật khẩu.</summary>
-    private static string MakeKey(CameraConfig camera, string host)
+    private static string MakeKey(CaltaRio.Core.CameraConfig camera, string host)
     {
         var passwordBytes = protectionKey;
         // The password is part of the input, so editing the credentials yields a new key with no

@@ -11,9 +11,9 @@ namespace App.Devices;
 /// </summary>
 public sealed class AuthRetryHandler : DelegatingHandler
 {
-    private readonly CameraConfig _camera;
+    private readonly CaltaRio.Core.CameraConfig _camera;
 
-    public AuthRetryHandler(CameraConfig camera, HttpMessageHandler inner)
+    public AuthRetryHandler(CaltaRio.Core.CameraConfig camera, HttpMessageHandler inner)
         : base(inner)
     {
         _camera = camera;

@@ -114,9 +114,7 @@ public sealed partial class CameraConfig
         {
             for (var i = 0; i < Fields.Count; i++)
             {
-                var field = Fields[i].Clone();
-                field.Writable = false;
-                Fields[i] = field;
+                Fields[i] = Fields[i] with { Writable = false };
             }
         }
     }

@@ -145,6 +145,19 @@ public sealed partial class CameraSnapshotCache
         Flush();
     }
 
+    /// <summary>Writes the in-memory snapshots and lets the next change start a new flush.</summary>
+    private void Flush()
+    {
+        CameraSnapshot[] snapshots;
+        lock (_gate)
+        {
+            _flushPending = false;
+            snapshots = Snapshots().Values.ToArray();
+        }
+
+        Write(snapshots);
+    }
+
     /// <summary>
     /// This must stay the exact negation of IsValidChannel.
     /// </summary>

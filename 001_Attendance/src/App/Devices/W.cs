@@ -129,7 +129,7 @@ public static class ConnectionChoices
     /// <summary>
     /// Which choice, host, port, channel and link an existing camera is shown with.
     /// </summary>
-    public static (ConnectionChoice Choice, string Host, int Port, int Channel, string Link) ResolveConnection(CameraConfig config)
+    public static (ConnectionChoice Choice, string Host, int Port, int Channel, string Link) ResolveConnection(CaltaRio.Core.CameraConfig config)
     {
         if (config.Transport != CameraTransport.OnvifRtsp)
         {

@@ -1,0 +1,9 @@
+namespace App.Devices;
+
+public enum ConnectionKind
+{
+    Sdk,
+    Onvif,
+    RtspBrand,
+    RtspLink
+}

@@ -1,0 +1,4 @@
+namespace Devices;
+
+/// <summary>A user account listed by a device.</summary>
+public sealed record DeviceUser(string Id, string Name, string Role);
