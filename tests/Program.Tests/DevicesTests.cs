@@ -315,6 +315,29 @@ public class DevicesTests
         Assert.Equal(44 + (80 + 160) * 2, wav.Length);
     }
 
+    [Fact]
+    public void ProgramStream_ConvertsToTransportStreamAndWav()
+    {
+        static byte[] Pes(byte id, long pts, byte[] payload)
+        {
+            byte[] header = [0, 0, 1, id, (byte)((8 + payload.Length) >> 8), (byte)(8 + payload.Length), 0x80, 0x80, 5,
+                (byte)(0x21 | (pts >> 29) & 0x0e), (byte)(pts >> 22), (byte)(pts >> 14 | 1), (byte)(pts >> 7), (byte)(pts << 1 | 1)];
+            return [.. header, .. payload];
+        }
+        byte[] pack = [0, 0, 1, 0xBA, 0x44, 0, 4, 0, 4, 1, 0, 0, 3, 0xF8];
+        byte[] ps = [.. pack, .. Pes(0xE0, 90000, new byte[300]), .. Pes(0xC0, 90000 + 45000, new byte[80]), .. pack, .. Pes(0xE0, 93600, new byte[50]), 0, 0, 1, 0xB9];
+
+        using var ts = new MemoryStream();
+        using var wav = new MemoryStream();
+
+        Assert.Equal(2, MpegTsConverter.WriteTransportPackets(ps, ts, 27));
+        Assert.Equal(2 + 2 + 1, ts.Length / 188);
+        Assert.True(MpegTsConverter.ExtractAudioToWav(ps, wav, 144));
+        // Audio half a second after the first frame: 4000 samples of silence, then 80 decoded.
+        Assert.Equal(44 + (4000 + 80) * 2, wav.Length);
+        Assert.False(MpegTsConverter.ExtractAudioToWav(ps, new MemoryStream(), 8));
+    }
+
     // ---- URLs, errors and discovery replies ----
 
     [Fact]
