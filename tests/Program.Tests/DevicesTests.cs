@@ -62,6 +62,33 @@ public class DevicesTests
         Assert.Empty(ScheduleCodec.GetRuns(grid, 0));
     }
 
+    [Fact]
+    public void SlotPlan_MovesLeavingSlotsFirstThenAdds()
+    {
+        var nvr = Guid.NewGuid();
+        RecorderSlot Slot(int n) => new(nvr, n);
+        var desired = new HashSet<RecorderSlot> { Slot(1), Slot(2), Slot(3) };
+        var running = new Dictionary<RecorderSlot, RecorderSlot> { [Slot(5)] = Slot(2), [Slot(2)] = Slot(1), [Slot(3)] = Slot(3) };
+
+        // Slot 5 leaves the plan, so it moves first; slot 1 is wanted but nothing runs there yet.
+        Assert.Equal([new SlotTransition(Slot(5), Slot(2)), new SlotTransition(Slot(2), Slot(1)), new SlotTransition(Slot(1), null)],
+            SlotPlanner.PlanSlotMoves(desired, running));
+        desired.Add(Slot(4));
+        Assert.Equal(new SlotTransition(Slot(4), null), SlotPlanner.PlanSlotMoves(desired, running)[^1]);
+        running[Slot(6)] = Slot(2);
+        Assert.Throws<ArgumentException>(() => SlotPlanner.PlanSlotMoves(desired, running));
+        Assert.Throws<ArgumentException>(() => SlotPlanner.PlanSlotMoves(new HashSet<RecorderSlot>(), new Dictionary<RecorderSlot, RecorderSlot> { [Slot(1)] = Slot(2) }));
+    }
+
+    [Fact]
+    public void SnapshotStamp_EncodesBothTimesAndClampsTheCount()
+    {
+        var stamp = SnapshotCodec.EncodeStamp(new DateTime(2026, 3, 4, 5, 6, 7), new DateTime(2026, 3, 4, 6, 0, 0), 9, 99);
+        Assert.Equal((new DateTime(2026, 3, 4, 5, 6, 7), new DateTime(2026, 3, 4, 6, 0, 0)), (SnapshotCodec.ParseTimestamp(stamp, 12), SnapshotCodec.ParseTimestamp(stamp, 24)));
+        Assert.Equal((20, 9), (BitConverter.ToInt32(stamp, 36), BitConverter.ToInt32(stamp, 40)));
+        Assert.Null(SnapshotCodec.ParseTimestamp(stamp, 0));
+    }
+
     // ---- Rules, regions, masks ----
 
     [Fact]
