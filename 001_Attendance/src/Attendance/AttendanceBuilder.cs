@@ -1,5 +1,6 @@
 using CamDiscovery;
 using Devices;
+using NaturalStringComparer = CaltaRio.Core.NaturalOrder;
 
 namespace Attendance;
 

@@ -33,15 +33,15 @@ public sealed class EventJournal
     public EventStore Store => EventStore.Open2(root);
 
     /// <summary>Archive dates.</summary>
-    public IReadOnlyList<DateOnly> GetDays() => Store.b();
+    public IReadOnlyList<DateOnly> GetDays() => Store.ActiveDays();
 
     /// <summary>All events archived on <paramref name="day"/>, in reverse store order.</summary>
     public IReadOnlyList<Detection2> GetEvents(DateOnly day) =>
-        Enumerable.Reverse(Store.A(EventQuery.ForDay(day), int.MaxValue)).ToList();
+        Enumerable.Reverse(Store.ListEvents(EventQuery.ForDay(day), int.MaxValue)).ToList();
 
     /// <summary>Most recent events across all days, up to <paramref name="limit"/>.</summary>
     public IReadOnlyList<Detection2> GetRecent(int limit = 500) =>
-        Store.A(EventQuery.Ever, default((long, long)?), limit).Select(static t => t.Item2).ToList();
+        Store.Page(EventQuery.Ever, default((long, long)?), limit).Select(static t => t.Item2).ToList();
 
     /// <summary>Appends one event. At most hourly, prunes events older than the retention
     /// window from the store in the background.</summary>

@@ -21,14 +21,14 @@ public sealed record SummaryReport(
     System.Collections.Generic.IReadOnlyList<CountBucket> Ages,
     DaySummary Forecast)
 {
-    public TimeWindow Window { get; init; } = TimeWindow.WholeDay;
+    public TimeWindow Window { get; set; } = TimeWindow.WholeDay;
 
-    public System.Collections.Generic.IReadOnlyList<CountBucket> ByDay { get; init; } = System.Array.Empty<CountBucket>();
-    public System.Collections.Generic.IReadOnlyList<CountEntry> Counting { get; init; } = System.Array.Empty<CountEntry>();
+    public System.Collections.Generic.IReadOnlyList<CountBucket> ByDay { get; set; } = System.Array.Empty<CountBucket>();
+    public System.Collections.Generic.IReadOnlyList<CountEntry> Counting { get; set; } = System.Array.Empty<CountEntry>();
 
-    public System.Collections.Generic.IReadOnlyList<CameraKindCount> ByCameraKind { get; init; } = System.Array.Empty<CameraKindCount>();
+    public System.Collections.Generic.IReadOnlyList<CameraKindCount> ByCameraKind { get; set; } = System.Array.Empty<CameraKindCount>();
 
-    public System.Collections.Generic.IReadOnlyList<CountBucket> ByPlateColor { get; init; } = System.Array.Empty<CountBucket>();
+    public System.Collections.Generic.IReadOnlyList<CountBucket> ByPlateColor { get; set; } = System.Array.Empty<CountBucket>();
 
     public System.Collections.Generic.IReadOnlyList<EventStore.Detection> Sums { get; init; } = System.Array.Empty<EventStore.Detection>();
 

@@ -20,7 +20,7 @@ public sealed class Track(int id, Detection detection, DateTime seen) {
 	public int ClassId => ClassHits.MaxBy(b => b.Value).Key; public double Vx { get; private set; } public double Vy { get; private set; } // unormowane na szer./wys. klatki na sekundę
 	public Devices.Point2D Anchor { get; private set; } = detection.Box.Foot;
 	public DateTime StillSince { get; private set; } = seen;
-	public double StandH { get; private set; } = detection.Box.H; public double StandW { get; private set; } = detection.Box.W;
+	public double StandH { get; private set; } = detection.Box.Height; public double StandW { get; private set; } = detection.Box.Width;
 	public DateTime? LowSince { get; private set; }
 
 	/// <summary>
@@ -61,8 +61,8 @@ public sealed class Track(int id, Detection detection, DateTime seen) {
 		// standing size and the crouch state; for W .2 the limit is .05. Otherwise, height ≤ 85%
 		// of standing with width grown by at most 20% counts as low, and LowSince keeps the first
 		// such time.
-		if (Math.Abs(foot.X - Anchor.X) > Math.Max(.015, next.Box.W / 4) || Math.Abs(foot.Y - Anchor.Y) > Math.Max(.015, next.Box.H / 4)) { Anchor = foot; StillSince = now; StandH = next.Box.H; StandW = next.Box.W; LowSince = null; }
-		else if (next.Box.H <= StandH * .85 && next.Box.W <= StandW * 1.2) LowSince ??= now;
+		if (Math.Abs(foot.X - Anchor.X) > Math.Max(.015, next.Box.Width / 4) || Math.Abs(foot.Y - Anchor.Y) > Math.Max(.015, next.Box.Height / 4)) { Anchor = foot; StillSince = now; StandH = next.Box.Height; StandW = next.Box.Width; LowSince = null; }
+		else if (next.Box.Height <= StandH * .85 && next.Box.Width <= StandW * 1.2) LowSince ??= now;
 		else LowSince = null;
 	}
 }

@@ -68,7 +68,7 @@ public static class GeometryText
             points.Add(new Point2D(x, y));
         }
 
-        return points.Count < 2 ? null : new Polyline(parts[0], parts[1], points);
+        return points.Count < 2 ? null : new Polyline(parts[0].Trim(), parts[1].Trim(), points);
     }
 
     public sealed record Polyline(string Kind, string Direction, IReadOnlyList<Point2D> Points)

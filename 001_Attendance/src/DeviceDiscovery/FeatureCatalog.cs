@@ -21,6 +21,14 @@ public static class FeatureCatalog {
         new("R", "RTG DAEMON", ["R"]),
 		];
     /// <summary>
+    /// Permissions of the account roles (Roles2) that are no licensed part, so they stay out of All.
+    /// </summary>
+    public static FeatureEntry Create { get; } = new("Create", "Create");
+    public static FeatureEntry WebView2TrustTls { get; } = new("WebView2.TrustTls", "WebView2 TLS trust");
+    public static FeatureEntry WebView2NoGlobalHotkeys { get; } = new("WebView2.NoGlobalHotkeys", "WebView2 without global hotkeys");
+    public static FeatureEntry WebView2ModalPassthrough { get; } = new("WebView2.ModalPassthrough", "WebView2 modal passthrough");
+    public static FeatureEntry WebView2CommandPassthrough { get; } = new("WebView2.CommandPassthrough", "WebView2 command passthrough");
+    /// <summary>
     /// A free entry always passes; otherwise one flag accepted by the standing is enough, not all
     /// of them.
     /// </summary>

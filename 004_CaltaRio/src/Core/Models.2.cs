@@ -30,9 +30,43 @@ public enum DeviceActivationState
     RequiresExplicitActivation = Inactive
 }
 
+/// <summary>
+/// None = Unknown (the session gives no answer); Supported = Ptz = Yes; NotSupported = Unsupported = NotPtz = No.
+/// VerificationUnavailable: the device was asked but the answer could not be checked.
+/// </summary>
 public enum PtzSupport
 {
     Unknown,
     Yes,
-    No
+    No,
+    Partial,
+    VerificationUnavailable,
+    None = Unknown,
+    Supported = Yes,
+    Ptz = Yes,
+    NotSupported = No,
+    Unsupported = No,
+    NotPtz = No
+}
+
+/// <summary>
+/// Background and letter colours of a licence plate.
+/// </summary>
+public enum PlateColor
+{
+    Unknown,
+    White,
+    Yellow,
+    Blue,
+    Red
+}
+
+/// <summary>
+/// The vehicle a plate belongs to; Unknown lets every plate layout through.
+/// </summary>
+public enum PlateVehicle
+{
+    Unknown,
+    Bike,
+    Car
 }

@@ -25,12 +25,12 @@ public sealed record ConnectionChoice(
 {
     /// <summary>
     /// Every kind but Sdk maps to OnvifRtsp, so ResolveConnection treats any other transport as a
-    /// vendor protocol. For Sdk, a BrandId missing from BrandResolver.All makes First throw, and an
+    /// vendor protocol. For Sdk, a BrandId missing from BrandCatalog.All makes First throw, and an
     /// unparsed family falls back to HikvisionSdk.
     /// </summary>
     public CameraTransport Transport => Kind switch
     {
-        ConnectionKind.Sdk => TransportInfo.ParseTransport(BrandResolver.All.First(
+        ConnectionKind.Sdk => TransportInfo.ParseTransport(BrandCatalog.All.First(
                 entry => entry.Id == BrandId).SuggestedFamily) ?? CameraTransport.HikvisionSdk,
         _ => CameraTransport.OnvifRtsp,
     };
@@ -91,7 +91,7 @@ public sealed record ConnectionSettings(
 public static class ConnectionChoices
 {
     /// <summary>
-    /// Each id must exist in BrandResolver.All, or Build throws while the class initializes. The
+    /// Each id must exist in BrandCatalog.All, or Build throws while the class initializes. The
     /// first id here becomes the Sdk fallback in FindChoice.
     /// </summary>
     private static readonly string[] Fused =
@@ -113,11 +113,11 @@ public static class ConnectionChoices
 
         // The vendor protocols, each named after its brand.
         all.AddRange(Fused.Select(id => new ConnectionChoice(ConnectionKind.Sdk, id,
-            BrandResolver.All.First(entry => entry.Id == id).Name)));
+            BrandCatalog.All.First(entry => entry.Id == id).Name)));
         all.Add(new ConnectionChoice(ConnectionKind.Onvif, Resources.Messages.ES(), Resources.Messages.bN()));
 
         // The brands that have an RTSP path of their own.
-        all.AddRange(BrandResolver.All
+        all.AddRange(BrandCatalog.All
             .Where(entry => CameraUrls.HasRtspTemplate(entry.Id))
             .Select(entry => new ConnectionChoice(ConnectionKind.RtspBrand, entry.Id,
                 Resources.Messages.ate() + entry.Name)));
