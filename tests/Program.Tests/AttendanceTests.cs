@@ -21,8 +21,8 @@ public sealed class AttendanceTests
     [Fact]
     public void DailyRecordsAndMonthlySummary_CountLateEarlyOvertimeAbsentLeaveAndHolidays()
     {
-        // Mon 2 March 2026 .. Fri 6 March: full day late with overtime, half day, absent, paid leave, holiday.
-        var roster = new Employee([Day], "D", new Dictionary<string, string>(), [], [new NamedDay(new DateOnly(2026, 3, 6), "H")],
+        // Mon 2 March 2026 .. Fri 6 March: full day late with overtime, half day, absent, paid leave, holiday (two names).
+        var roster = new Employee([Day], "D", new Dictionary<string, string>(), [], [new NamedDay(new DateOnly(2026, 3, 6), "H"), new NamedDay(new DateOnly(2026, 3, 6), "H2")],
             [new AuditRecord("e01", new DateTime(2026, 3, 3, 8, 0, 0), "r", "admin", DateTime.Now), new AuditRecord("E01", new DateTime(2026, 3, 3, 12, 0, 0), "r", "admin", DateTime.Now)]);
         roster = roster.WithLeaveRange("E01", new DateOnly(2026, 3, 5), new DateOnly(2026, 3, 5), "leave", true, false, " n ");
         var cam = Guid.NewGuid();

@@ -33,8 +33,8 @@ public static class AttendanceBuilder
         // Punches are sorted by time because BuildDay reads the first and last entries as arrival
         // and departure.
         foreach (var punches in punchesByCode.Values) punches.Sort((x, y) => x.At.CompareTo(y.At));
-        // Two holidays on the same day make ToDictionary throw.
-        var holidays = roster.Holidays.ToDictionary(h => h.Day, h => h.Name);
+        // Of two holidays on one day, the first one's name is used.
+        var holidays = roster.Holidays.DistinctBy(h => h.Day).ToDictionary(h => h.Day, h => h.Name);
         var leaves = roster.Leaves.GroupBy(l => (Employee.NormalizeCode(l.Code), l.Day)).ToDictionary(g => g.Key, g => g.ToList());
         var result = new List<DailyAttendance>();
         // Everyone with a profile or a punch gets one record for each day from firstDay to lastDay

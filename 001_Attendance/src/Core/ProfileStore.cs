@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using CamDiscovery;
+using CameraConfig = CaltaRio.Core.CameraConfig;
 
 namespace Core;
 
