@@ -14,7 +14,8 @@ public enum CameraTransport
 public enum DiscoverySource
 {
     Onvif,
-    VendorSdk
+    VendorSdk,
+    Sadp = VendorSdk
 }
 
 /// <summary>
@@ -27,6 +28,7 @@ public enum DeviceActivationState
     Inactive,
     Active,
     KnownState = Active,
+    Activated = Active,
     RequiresExplicitActivation = Inactive
 }
 
