@@ -8,7 +8,10 @@ public enum CameraTransport
     UnvSdk,
     XmeyeSdk,
     TiandySdk,
-    Onvif = OnvifRtsp
+    Onvif = OnvifRtsp,
+    // TEMPORARY (issue 7, drop at merge: the CameraTransport owner adds these).
+    DirectSdk = HikvisionSdk,
+    XCloud = XmeyeSdk
 }
 
 public enum DiscoverySource
@@ -36,5 +39,9 @@ public enum PtzSupport
 {
     Unknown,
     Yes,
-    No
+    No,
+    // TEMPORARY (issue 7, drop at merge: the PtzSupport owner adds these).
+    Ptz = Yes,
+    NotPtz = No,
+    None = Unknown
 }
