@@ -11,7 +11,7 @@ namespace DeviceControl;
 /// </summary>
 public interface IPlaybackSource : IDisposable
 {
-    void Login(global::c.ConnectionSettings settings);
+    void Login(ConnectionSettings settings);
 
     /// <summary>
     /// Returns an IPlaybackSource, so the data callback can be attached in the same expression that
@@ -25,7 +25,7 @@ public interface IPlaybackSource : IDisposable
 
     int TypeCode { get; }
 
-    global::c.DeviceInfo Device { get; }
+    DeviceInfo Device { get; }
 
     string Container { get; }
 
@@ -67,7 +67,7 @@ public interface IPlaybackSource : IDisposable
 
     PtzSupport GetPtzSupport(int channel);
 
-    IReadOnlyList<global::c.ChannelInfo> GetPresets(int channel);
+    IReadOnlyList<CamDiscovery.NamedToken> GetPresets(int channel);
 
     void SavePreset(int channel, int preset);
 
@@ -127,13 +127,13 @@ public interface IPlaybackSource : IDisposable
 
     void ExportRecording(int channel, DateTimeOffset from, DateTimeOffset to, string path, Action<int> reportProgress = null);
 
-    (IReadOnlyList<global::D.ChannelInfo2>, string) GetCapabilities(bool refresh = true);
+    (IReadOnlyList<ChannelInfo2>, string) GetCapabilities(bool refresh = true);
 
     void SetDeviceTime(DateTimeOffset time);
 
     string GetChannelValue(string key, int channel = 1, bool refresh = false);
 
-    IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<global::D.LabelRequest> requests);
+    IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests);
 
     void SetDeviceConfig(string key, int channel, string value);
 
@@ -257,7 +257,7 @@ public interface IPlaybackSource : IDisposable
         throw new InvalidOperationException(Messages.Cr());
     }
 
-    void ConfigureChannel(global::a.AddressConfig config)
+    void ConfigureChannel(AddressConfig config)
     {
         throw new InvalidOperationException(Messages.Cr());
     }

@@ -30,6 +30,8 @@ internal static class NativeHelper
 
     internal static readonly object SyncRoot = new object();
 
+    internal static object bii => SyncRoot;
+
     private static readonly TimeSpan MinimumInterval = TimeSpan.FromMilliseconds(40);
 
     private static readonly object throttleLock = new object();

@@ -18,6 +18,10 @@ internal static class PathUtil
         return prefix + Messages.ad() + Guid.NewGuid().ToString(Messages.Cu()).Substring(0, 12) + suffix;
     }
 
+    public static string BuildFileName(string prefix, string suffix) => CreateUniqueName(prefix, suffix);
+
+    public static string CreateFileName(string prefix, string suffix) => CreateUniqueName(prefix, suffix);
+
     public static bool FitsMaxPath(string path)
     {
         // The check is strict: a full path of 259 characters passes and one of 260 fails.
@@ -31,4 +35,10 @@ internal static class PathUtil
             throw new InvalidOperationException(Messages.CV());
         }
     }
+
+    public static void a(string path) => EnsureFitsMaxPath(path);
+
+    public static void PrepareFile(string path) => EnsureFitsMaxPath(path);
+
+    public static void PrepareOutputFile(string path) => EnsureFitsMaxPath(path);
 }

@@ -51,9 +51,9 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     /// both.
     /// </summary>
     private CameraSession(CameraSession owner, Action<nint, int> receive) { this.owner = owner; library = owner.library; receiver = receive; userId = owner.userId; channelList = owner.channelList; Channels = owner.Channels; Device = owner.Device; frameCallback = new(OnLiveFrame); }
-    public IPlaybackSource CreateLinked(Action<nint, int> receive) => new CameraSession(this, receive);
+    public IPlaybackSource WithDataCallback(Action<nint, int> receive) => new CameraSession(this, receive);
     public int Channels { get; private set; } public int StartChannel => 1; public int TypeCode { get; private set; }
-    public DeviceInfo Device { get; private set; } = new("Hikvision", "nvr", "-", "-", "DS-9632-00");
+    public DeviceInfo Device { get; private set; } = new("Hikvision", "DS-9632-00", "-", "-", "nvr");
     public string Container => "MPEG-TS";
     public long NativeCallbacks => Interlocked.Read(ref callbackCount); public long LiveDecodedFrames => frameWaiter.Frames; public int LastDataType => -1;
     public bool PlaybackActive => playbackHandle != 0;
@@ -81,7 +81,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
         // Each identity field is a 64-byte slot in the 768-byte answer; when the call fails the
         // buffer stays zeroed, the fields read as empty and the manufacturer falls back to
         // "Hikvision".
-        Device = new(Field(5).Length > 0 ? Field(5) : "Hikvision", Field(0), Field(2), Field(1), "DS-9632-00");
+        Device = new(Field(5).Length > 0 ? Field(5) : "Hikvision", Field(0), Field(2), Field(1), "nvr");
         string Field(int index) => ReadText(info, index * 64, 64);
     }
     private IReadOnlyList<(int Number, bool Recording, int Type, string Name)> QueryChannels()
@@ -185,7 +185,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     }
     // The buffer holds a 4-byte count followed by up to 256 entries of 36 bytes:
     // a 4-byte preset number and a 32-byte name.
-    public IReadOnlyList<global::c.ChannelInfo> GetPresets(int channel)
+    public IReadOnlyList<CamDiscovery.NamedToken> GetPresets(int channel)
     {
         EnsureConnected(); EnsureChannel(channel);
         nint buffer = Marshal.AllocHGlobal(PresetBufferSize);
@@ -202,7 +202,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
                 var nameBytes = new byte[32]; Marshal.Copy(entry + 4, nameBytes, 0, 32);
                 int id = Marshal.ReadInt32(entry);
                 string name = ReadText(nameBytes, 0, 32);
-                return new global::c.ChannelInfo(id.ToString(), name?.Length > 0 ? name : $"ch{id}");
+                return new CamDiscovery.NamedToken(id.ToString(), name?.Length > 0 ? name : $"ch{id}");
             }).ToArray();
         }
         finally { Marshal.FreeHGlobal(buffer); }
@@ -413,7 +413,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
         if (playbackHandle == 0) return;
         Function<ReleaseHandleFn>("NET_DVR_StopPlayBack")(playbackHandle); playbackHandle = 0;
     }
-    public (long Current, double Position, bool Paused, double Speed, long Frames, long CacheFrames) GetPlaybackStatus()
+    public (long, double, bool, double, long, long) GetPlaybackStatus()
     {
         if (playbackHandle == 0) return (0, 0, false, 1, 0, 0);
         nint buffer = Marshal.AllocHGlobal(8);
@@ -493,7 +493,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
         // before 100 is reported.
         if (!produced.Equals(path, StringComparison.OrdinalIgnoreCase)) File.Move(produced, path, true); if (reportProgress != null) reportProgress(100);
     }
-    public (IReadOnlyList<ChannelInfo2> Settings, string? TimeSync) GetCapabilities(bool includeTour = true)
+    public (IReadOnlyList<ChannelInfo2>, string?) GetCapabilities(bool includeTour = true)
     {
         EnsureConnected(); var values = new List<ChannelInfo2> {
             new("Date and time", "Set the recorder clock from this workstation's offset-aware clock.", "Analytics", false),

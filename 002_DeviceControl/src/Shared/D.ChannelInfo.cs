@@ -1,0 +1,4 @@
+namespace D;
+
+/// <summary>A recorder channel as GetChannels lists it; StateKnown is false when the device gave no state.</summary>
+public sealed record ChannelInfo(int Number, string Name, bool Configured, bool Online, bool StateKnown);

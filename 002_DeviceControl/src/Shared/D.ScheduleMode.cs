@@ -1,0 +1,13 @@
+namespace D;
+
+/// <summary>
+/// A remote device to put on a recorder slot (ApplyConfig): where it is, how to sign in and which of
+/// its channels to take.
+/// </summary>
+public sealed record ScheduleMode(int Slot, string Name, string Protocol, string Address, int Port, string User, string Password,
+    string MainPath, string SubPath, int Custom, string ProtocolName, int StreamType, int RemoteChannel)
+{
+    public string Protocol { get; set; } = Protocol;
+
+    public bool IsEnabled { get; init; } = true;
+}
