@@ -11,6 +11,7 @@ internal sealed class RenderWindow : IDisposable
     private const uint WsExNoParentNotify = 0x0004;
     private const uint WsExWindowEdge = 0x0100;
     private const uint WsChild = 0x40000000;
+    private const uint WsPopup = 0x80000000;
     private const uint WsClipChildren = 0x02000000;
     private const uint WsClipSiblings = 0x04000000;
     private const uint WsVisible = 0x10000000;
@@ -58,9 +59,21 @@ internal sealed class RenderWindow : IDisposable
     private static readonly ConcurrentDictionary<nint, RenderWindow> Windows = new();
     private int _repaintQueued;
 
-    public RenderWindow(nint parent, int width, int height)
+    public RenderWindow(nint parent, int width, int height) : this(parent, width, height, false)
     {
-        if (parent == nint.Zero || !IsWindow(parent))
+    }
+
+    /// <summary>
+    /// A hidden top-level window of the given size with its own message loop, for an SDK to render
+    /// into off screen (frame capture without a preview host).
+    /// </summary>
+    public RenderWindow(int width, int height) : this(nint.Zero, width, height, true)
+    {
+    }
+
+    private RenderWindow(nint parent, int width, int height, bool hidden)
+    {
+        if (!hidden && (parent == nint.Zero || !IsWindow(parent)))
         {
             throw new InvalidOperationException(Resources.Messages.PreviewHostMissing());
         }
@@ -150,7 +163,7 @@ internal sealed class RenderWindow : IDisposable
                 WsExNoParentNotify,
                 ClassName,
                 "CAMMESH Preview",
-                WsChild | WsVisible | WsClipChildren | WsClipSiblings,
+                _parent == nint.Zero ? WsPopup : WsChild | WsVisible | WsClipChildren | WsClipSiblings,
                 0,
                 0,
                 _width,
@@ -172,8 +185,11 @@ internal sealed class RenderWindow : IDisposable
             // returns.
             _hwnd = hwnd;
             Windows[hwnd] = this;
-            ShowWindow(hwnd, 5); // SW_SHOW
-            UpdateWindow(hwnd);
+            if (_parent != nint.Zero)
+            {
+                ShowWindow(hwnd, 5); // SW_SHOW
+                UpdateWindow(hwnd);
+            }
             _hwndSource.TrySetResult(hwnd);
 
             // GetMessage returns 0 on WM_QUIT and -1 on failure. Either ends the loop and the

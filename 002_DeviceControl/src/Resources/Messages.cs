@@ -134,6 +134,7 @@ internal static class Messages
     internal static string CH() => nameof(CH);
     internal static string Ch() => nameof(Ch);
     internal static string ChannelKeyPrefix() => nameof(ChannelKeyPrefix);
+    internal static string ChannelListRequest() => nameof(ChannelListRequest);
     internal static string CI() => nameof(CI);
     internal static string Ci() => nameof(Ci);
     internal static string cI() => nameof(cI);
@@ -180,6 +181,7 @@ internal static class Messages
     internal static string dc() => nameof(dc);
     internal static string dD() => nameof(dD);
     internal static string DefaultValue() => nameof(DefaultValue);
+    internal static string DeviceBusy() => nameof(DeviceBusy);
     internal static string df() => nameof(df);
     internal static string dg() => nameof(dg);
     internal static string DH() => nameof(DH);
@@ -485,7 +487,10 @@ internal static class Messages
     internal static string LegacyStopTalkExport() => nameof(LegacyStopTalkExport);
     internal static string LegacyStreamStartExport() => nameof(LegacyStreamStartExport);
     internal static string LegacyStreamStopExport() => nameof(LegacyStreamStopExport);
+    internal static string LogData() => nameof(LogData);
     internal static string LogoutExport() => nameof(LogoutExport);
+    internal static string LogTime() => nameof(LogTime);
+    internal static string LogType() => nameof(LogType);
     internal static string lz() => nameof(lz);
     internal static string M() => nameof(M);
     internal static string MA() => nameof(MA);
@@ -660,6 +665,7 @@ internal static class Messages
     internal static string NoExportSession() => nameof(NoExportSession);
     internal static string NoPlayer() => nameof(NoPlayer);
     internal static string NoPtzDirection() => nameof(NoPtzDirection);
+    internal static string NoRecordFound() => nameof(NoRecordFound);
     internal static string NormalExport() => nameof(NormalExport);
     internal static string NormalFailed() => nameof(NormalFailed);
     internal static string NotConnected() => nameof(NotConnected);
@@ -893,6 +899,11 @@ internal static class Messages
     internal static string RebootName() => nameof(RebootName);
     internal static string RebootNameV2() => nameof(RebootNameV2);
     internal static string RecordingUnavailable() => nameof(RecordingUnavailable);
+    internal static string RemoteAddress() => nameof(RemoteAddress);
+    internal static string RemoteChannel() => nameof(RemoteChannel);
+    internal static string RemoteEnable() => nameof(RemoteEnable);
+    internal static string RemotePort() => nameof(RemotePort);
+    internal static string RemoteUser() => nameof(RemoteUser);
     internal static string ResponseDataKey() => nameof(ResponseDataKey);
     internal static string ResponseStatusKey() => nameof(ResponseStatusKey);
     internal static string ResumeFailed() => nameof(ResumeFailed);
@@ -919,6 +930,8 @@ internal static class Messages
     internal static string StopPlaybackExport() => nameof(StopPlaybackExport);
     internal static string StopSaveExport() => nameof(StopSaveExport);
     internal static string StopSaveFailed() => nameof(StopSaveFailed);
+    internal static string StorageEndTime() => nameof(StorageEndTime);
+    internal static string StorageStartTime() => nameof(StorageStartTime);
     internal static string StreamGateExport() => nameof(StreamGateExport);
     internal static string TalkFreeExport() => nameof(TalkFreeExport);
     internal static string TalkInitExport() => nameof(TalkInitExport);
@@ -934,6 +947,8 @@ internal static class Messages
     internal static string TransferName() => nameof(TransferName);
     internal static string U() => nameof(U);
     internal static string UnsupportedExportFormat() => nameof(UnsupportedExportFormat);
+    internal static string UserGroup() => nameof(UserGroup);
+    internal static string UserName() => nameof(UserName);
     internal static string V() => nameof(V);
     internal static string w() => nameof(w);
     internal static string X() => nameof(X);

@@ -6,3 +6,4 @@ global using DeviceInfo = CamDiscovery.DeviceInfo;
 global using ChannelInfo2 = Devices.ItemDescriptor;
 global using LabelRequest = Devices.ChannelResource;
 global using AddressConfig = global::Core.AddressChange;
+global using MessageWindow = DeviceControl.RenderWindow;

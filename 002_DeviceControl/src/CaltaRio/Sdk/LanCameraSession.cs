@@ -278,7 +278,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         sessionId = RegisterSession();
     }
 
-    public IPlaybackSource AcceptSibling(Action<nint, int> receive) => new LanCameraSession(this);
+    public IPlaybackSource WithDataCallback(Action<nint, int> receive) => new LanCameraSession(this);
 
     public int Channels { get; private set; } = 1;
 
@@ -286,7 +286,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     public int TypeCode => 0;
 
-    public global::c.DeviceInfo Device { get; private set; } = new global::c.DeviceInfo(Resources.Messages.PL(), Resources.Messages.U(), Resources.Messages.U(), Resources.Messages.U(), Resources.Messages.U());
+    public DeviceInfo Device { get; private set; } = new DeviceInfo(Resources.Messages.PL(), Resources.Messages.U(), Resources.Messages.U(), Resources.Messages.U(), Resources.Messages.U());
 
     public string Container => Resources.Messages.nz();
 
@@ -301,7 +301,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     public bool PlaybackActive => playbackHandle > 0;
 
-    public void Login(global::c.ConnectionSettings settings)
+    public void Login(ConnectionSettings settings)
     {
         global::d.RecordingPolicy.a(settings);
         settings.A();
@@ -313,7 +313,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         if (login.Result == BusyResult)
         {
             Thread.Sleep(5000);
-            login = Call(RetryLogin, TimeSpan.FromSeconds(15), Resources.Messages.iC());
+            login = Call(RequestLogin, TimeSpan.FromSeconds(15), Resources.Messages.iC());
         }
         if (login.Result < 0) throw Failure(Resources.Messages.iC(), login.Result);
         // A missing or non-integer field reads as 0.
@@ -325,7 +325,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         Channels = Math.Clamp(Math.Max(declared, size), 1, 256);
         // The product type depends on whether either reported count is above its threshold.
         string productType = ReadInt(info, Resources.Messages.PP()) > 0 || ReadInt(info, Resources.Messages.Pp()) > 1 ? Resources.Messages.Oa() : Resources.Messages.eh();
-        Device = new global::c.DeviceInfo(Resources.Messages.PL(), ReadString(info, Resources.Messages.PQ()), ReadString(info, Resources.Messages.Pq()), ReadString(info, Resources.Messages.PR()), productType);
+        Device = new DeviceInfo(Resources.Messages.PL(), ReadString(info, Resources.Messages.PQ()), ReadString(info, Resources.Messages.Pq()), ReadString(info, Resources.Messages.PR()), productType);
         protocolVersion = ReadInt(info, Resources.Messages.Pr());
         channelNames = ReadChannelNames();
     }
@@ -507,7 +507,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     public CaltaRio.Core.PtzSupport GetPtzSupport(int channel) => CaltaRio.Core.PtzSupport.None;
 
-    public IReadOnlyList<global::c.ChannelInfo> GetPresets(int channel)
+    public IReadOnlyList<CamDiscovery.NamedToken> GetPresets(int channel)
     {
         throw Unsupported();
     }
@@ -649,14 +649,14 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         }
     }
 
-    public (IReadOnlyList<global::D.ChannelInfo2>, string?) GetCapabilities(bool refresh = true)
+    public (IReadOnlyList<ChannelInfo2>, string?) GetCapabilities(bool refresh = true)
     {
         EnsureLoggedIn();
-        ReadOnlyArrayList<global::D.ChannelInfo2> modes = new ReadOnlyArrayList<global::D.ChannelInfo2>(new global::D.ChannelInfo2[]
+        ReadOnlyArrayList<ChannelInfo2> modes = new ReadOnlyArrayList<ChannelInfo2>(new ChannelInfo2[]
         {
-            new global::D.ChannelInfo2(Resources.Messages.JM(), Resources.Messages.ON(), Resources.Messages.JN(), false),
-            new global::D.ChannelInfo2(Resources.Messages.Jn(), Resources.Messages.On(), Resources.Messages.JN(), false),
-            new global::D.ChannelInfo2(Resources.Messages.OO(), Resources.Messages.Oo(), Resources.Messages.Js(), true)
+            new ChannelInfo2(Resources.Messages.JM(), Resources.Messages.ON(), Resources.Messages.JN(), false),
+            new ChannelInfo2(Resources.Messages.Jn(), Resources.Messages.On(), Resources.Messages.JN(), false),
+            new ChannelInfo2(Resources.Messages.OO(), Resources.Messages.Oo(), Resources.Messages.Js(), true)
         });
         string? model = ParseObject(GetSysConfigText(Resources.Messages.PZ(), CapabilityCommand))?[Resources.Messages.PZ()]?.ToString();
         return (modes, string.IsNullOrWhiteSpace(model) ? null : model);
@@ -1056,7 +1056,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         return global::d.p.A(key, (IReadOnlyDictionary<string, JsonNode>)ReadConfigs(names, channel)).ToJsonString();
     }
 
-    public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<global::D.LabelRequest> requests)
+    public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests)
     {
         return new Dictionary<string, string>();
     }
@@ -1556,5 +1556,14 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         lock (initGate) liveInstances--;
     }
 
-    private bool RequestLogin(int request) => DevLogin(callbackSlot, endpoint, request) is var result && false ? false : throw null!;
+    private int RequestLogin(int request) => DevLogin(callbackSlot, endpoint, request);
+
+    /// <summary>Sends a channel-list request with <paramref name="data"/> and returns the parsed answer.</summary>
+    private JsonNode? SendChannelCommand(string data)
+    {
+        SdkResult result = Call(request => SendCmd(callbackSlot, endpoint, -1, Resources.Messages.ChannelListRequest(), data, Encoding.UTF8.GetByteCount(data), ChannelListCommand, 8000, request), TimeSpan.FromSeconds(12), Resources.Messages.ChannelListRequest());
+        if (result.Result == UnsupportedResult) throw Unsupported();
+        if (result.Result < 0) throw Failure(Resources.Messages.ChannelListRequest(), result.Result);
+        return global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U());
+    }
 }
