@@ -226,30 +226,32 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         {
             // Only the first live instance loads the native library and initialises the SDK. The
             // counter is decremented in Dispose.
-            if (liveInstances++ > 0) return;
-            // The runtime path must be pure ASCII before it is handed to native code.
-            runtime = ToAsciiPath(Path.GetFullPath(runtime));
-            // 4096 (0x1000) limits native DLL search to the default directories plus those added
-            // with AddDllDirectory.
-            SetDefaultDllDirectories(4096U);
-            if (AddDllDirectory(runtime) == IntPtr.Zero) throw new InvalidOperationException(Resources.Messages.Pl());
-            NativeLibrary.Load(Path.Combine(runtime, Resources.Messages.PM()));
-            SilenceNativeStdout();
-            string directory = Path.Combine(Path.GetFullPath(dataRoot), Resources.Messages.IL(), Resources.Messages.Pm());
-            Directory.CreateDirectory(directory);
-            // This changes the current directory for the whole process, not just this session.
-            Directory.SetCurrentDirectory(directory);
-            if (SdkInit(JsonSerializer.Serialize(new StoragePaths<string, string>(Resources.Messages.Iv(), Resources.Messages.Iv()))) < 0)
-                throw new InvalidOperationException(Resources.Messages.PN());
-            if (Environment.GetEnvironmentVariable(Resources.Messages.Pn()) == Resources.Messages.DH())
-                SetLogTypeAndLevel(2, 1);
-            else
-                SetLogTypeAndLevel(-1, 6);
-            // The shared registration passes a zero context, so messages on callbackSlot reach no
-            // session and only complete pending requests. Login, config and search calls use this
-            // slot.
-            callbackSlot = RegisterCallback(callback, IntPtr.Zero);
-            if (callbackSlot <= 0) throw new InvalidOperationException(Resources.Messages.PN());
+            if (liveInstances++ == 0)
+            {
+                // The runtime path must be pure ASCII before it is handed to native code.
+                runtime = ToAsciiPath(Path.GetFullPath(runtime));
+                // 4096 (0x1000) limits native DLL search to the default directories plus those added
+                // with AddDllDirectory.
+                SetDefaultDllDirectories(4096U);
+                if (AddDllDirectory(runtime) == IntPtr.Zero) throw new InvalidOperationException(Resources.Messages.Pl());
+                NativeLibrary.Load(Path.Combine(runtime, Resources.Messages.PM()));
+                SilenceNativeStdout();
+                string directory = Path.Combine(Path.GetFullPath(dataRoot), Resources.Messages.IL(), Resources.Messages.Pm());
+                Directory.CreateDirectory(directory);
+                // This changes the current directory for the whole process, not just this session.
+                Directory.SetCurrentDirectory(directory);
+                if (SdkInit(JsonSerializer.Serialize(new StoragePaths<string, string>(Resources.Messages.Iv(), Resources.Messages.Iv()))) < 0)
+                    throw new InvalidOperationException(Resources.Messages.PN());
+                if (Environment.GetEnvironmentVariable(Resources.Messages.Pn()) == Resources.Messages.DH())
+                    SetLogTypeAndLevel(2, 1);
+                else
+                    SetLogTypeAndLevel(-1, 6);
+                // The shared registration passes a zero context, so messages on callbackSlot reach no
+                // session and only complete pending requests. Login, config and search calls use this
+                // slot.
+                callbackSlot = RegisterCallback(callback, IntPtr.Zero);
+                if (callbackSlot <= 0) throw new InvalidOperationException(Resources.Messages.PN());
+            }
         }
         sessionId = RegisterSession();
     }
