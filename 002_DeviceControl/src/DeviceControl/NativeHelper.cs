@@ -28,6 +28,18 @@ internal static class NativeHelper
         }
     }
 
+    /// <summary>Called before a native playback start: takes the next 40 ms slot.</summary>
+    internal static void Prepare() => Throttle();
+
+    /// <summary>Forgets the reserved slot, so the next call after a stopped session does not wait.</summary>
+    internal static void Reset()
+    {
+        lock (throttleLock)
+        {
+            nextSlot = DateTime.MinValue;
+        }
+    }
+
     internal static readonly object SyncRoot = new object();
 
     internal static object bii => SyncRoot;

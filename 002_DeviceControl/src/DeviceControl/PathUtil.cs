@@ -28,6 +28,9 @@ internal static class PathUtil
         return Path.GetFullPath(path).Length < 260;
     }
 
+    /// <summary>True when every character is ASCII, so the path survives any ANSI code page a native call uses.</summary>
+    public static bool IsAnsiPath(string path) => path.All(character => character < 128);
+
     public static void EnsureFitsMaxPath(string path)
     {
         if (!FitsMaxPath(path))
