@@ -8,13 +8,17 @@ public enum CameraTransport
     UnvSdk,
     XmeyeSdk,
     TiandySdk,
-    Onvif = OnvifRtsp
+    Onvif = OnvifRtsp,
+    // TEMPORARY (issue 7, drop at merge: the CameraTransport owner adds these).
+    DirectSdk = HikvisionSdk,
+    XCloud = XmeyeSdk
 }
 
 public enum DiscoverySource
 {
     Onvif,
-    VendorSdk
+    VendorSdk,
+    Sadp = VendorSdk
 }
 
 /// <summary>
@@ -27,6 +31,7 @@ public enum DeviceActivationState
     Inactive,
     Active,
     KnownState = Active,
+    Activated = Active,
     RequiresExplicitActivation = Inactive
 }
 
