@@ -43,7 +43,8 @@ public enum StatusKind
 public enum DiscoverySource
 {
     Onvif,
-    VendorSdk
+    VendorSdk,
+    Sadp = VendorSdk
 }
 
 /// <summary>
@@ -56,12 +57,47 @@ public enum DeviceActivationState
     Inactive,
     Active,
     KnownState = Active,
+    Activated = Active,
     RequiresExplicitActivation = Inactive
 }
 
+/// <summary>
+/// None = Unknown (the session gives no answer); Supported = Ptz = Yes; NotSupported = Unsupported = NotPtz = No.
+/// VerificationUnavailable: the device was asked but the answer could not be checked.
+/// </summary>
 public enum PtzSupport
 {
     Unknown,
     Yes,
-    No
+    No,
+    Partial,
+    VerificationUnavailable,
+    None = Unknown,
+    Supported = Yes,
+    Ptz = Yes,
+    NotSupported = No,
+    Unsupported = No,
+    NotPtz = No
+}
+
+/// <summary>
+/// Background and letter colours of a licence plate.
+/// </summary>
+public enum PlateColor
+{
+    Unknown,
+    White,
+    Yellow,
+    Blue,
+    Red
+}
+
+/// <summary>
+/// The vehicle a plate belongs to; Unknown lets every plate layout through.
+/// </summary>
+public enum PlateVehicle
+{
+    Unknown,
+    Bike,
+    Car
 }
