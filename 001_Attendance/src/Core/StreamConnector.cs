@@ -7,9 +7,9 @@ namespace Core;
 /// control is created for each camera.</summary>
 public sealed class StreamConnector
 {
-    private readonly Func<global::CamDiscovery.CameraConfig, ICameraControl> _factory;
+    private readonly Func<global::CaltaRio.Core.CameraConfig, ICameraControl> _factory;
 
-    public StreamConnector(Func<global::CamDiscovery.CameraConfig, ICameraControl>? factory = null)
+    public StreamConnector(Func<global::CaltaRio.Core.CameraConfig, ICameraControl>? factory = null)
     {
         // The default builds a new client on every call and passes no device info.
         _factory = factory ?? (camera => new global::App.Patterns.ControlClient(null).CreateControl(camera, (global::CamDiscovery.DeviceInfo?)null));
