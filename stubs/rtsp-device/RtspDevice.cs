@@ -2,8 +2,9 @@
 // 001's Devices.ChannelScanner, CamDiscovery.BackchannelClient and Devices.ReplaySession. It parses each
 // request, answers OPTIONS, DESCRIBE (the SDP it is given, optionally behind Digest authentication), SETUP
 // (interleaved TCP only), PLAY (then streams the RTP packets it is given as '$' frames), PAUSE,
-// GET_PARAMETER and TEARDOWN, and keeps the RTP frames a client sends upstream (audio backchannel).
-// Bound to 127.0.0.1 on a free port.
+// GET_PARAMETER and TEARDOWN, and keeps the RTP frames a client sends upstream (audio backchannel). The same
+// port also takes RTSP tunnelled over HTTP: a GET (replies and media go down it) and a POST carrying the
+// requests base64 encoded, paired by their x-sessioncookie. Bound to 127.0.0.1 on a free port.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -21,6 +22,7 @@ public sealed class RtspDevice : IDisposable
     private readonly IReadOnlyList<byte[]> _stream;
     private readonly string? _user;
     private readonly string? _password;
+    private readonly ConcurrentDictionary<string, Stream> _tunnels = new();
     private int _sessions;
 
     /// <param name="sdp">The session description DESCRIBE returns.</param>
@@ -59,7 +61,12 @@ public sealed class RtspDevice : IDisposable
     private async Task Serve(TcpClient client)
     {
         using var _ = client;
-        var stream = client.GetStream();
+        await Serve(client.GetStream(), client.GetStream());
+    }
+
+    /// <summary>One RTSP conversation: requests and upstream frames come in on input, replies and media go out on output.</summary>
+    private async Task Serve(Stream input, Stream stream)
+    {
         var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
         string? session = null;
         var channel = 0;
@@ -68,17 +75,17 @@ public sealed class RtspDevice : IDisposable
             while (true)
             {
                 var first = new byte[1];
-                if (await stream.ReadAsync(first, _stop.Token) == 0) return;
+                if (await input.ReadAsync(first, _stop.Token) == 0) return;
                 if (first[0] == '$')
                 {
-                    var head = await ReadExactly(stream, 3);
-                    Received.Enqueue((head[0], await ReadExactly(stream, head[1] << 8 | head[2])));
+                    var head = await ReadExactly(input, 3);
+                    Received.Enqueue((head[0], await ReadExactly(input, head[1] << 8 | head[2])));
                     continue;
                 }
                 var text = new StringBuilder().Append((char)first[0]);
                 while (!text.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
                 {
-                    if (text.Length > 16384 || await stream.ReadAsync(first, _stop.Token) == 0) return;
+                    if (text.Length > 16384 || await input.ReadAsync(first, _stop.Token) == 0) return;
                     text.Append((char)first[0]);
                 }
                 var lines = text.ToString().Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
@@ -86,8 +93,13 @@ public sealed class RtspDevice : IDisposable
                 var headers = lines.Skip(1).Select(l => l.Split(':', 2)).Where(p => p.Length == 2)
                     .GroupBy(p => p[0].Trim(), StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.First()[1].Trim(), StringComparer.OrdinalIgnoreCase);
+                if (start.Length == 3 && start[2].StartsWith("HTTP/1.", StringComparison.Ordinal))
+                {
+                    await Tunnel(start[0], headers.GetValueOrDefault("x-sessioncookie", ""), input, stream);
+                    return;
+                }
                 if (headers.TryGetValue("Content-Length", out var length) && int.TryParse(length, out var size) && size > 0)
-                    await ReadExactly(stream, size);
+                    await ReadExactly(input, size);
                 var cseq = headers.GetValueOrDefault("CSeq", "0");
                 if (start.Length != 3 || !start[2].StartsWith("RTSP/1.", StringComparison.Ordinal))
                 {
@@ -155,6 +167,64 @@ public sealed class RtspDevice : IDisposable
         }
     }
 
+    /// <summary>
+    /// RTSP over HTTP: the GET of a cookie becomes the way down and stays open; the POST of the same
+    /// cookie carries the requests, base64 encoded.
+    /// </summary>
+    private async Task Tunnel(string method, string cookie, Stream input, Stream output)
+    {
+        if (method == "GET" && cookie.Length > 0)
+        {
+            await output.WriteAsync("HTTP/1.0 200 OK\r\nContent-Type: application/x-rtsp-tunnelled\r\nCache-Control: no-cache\r\n\r\n"u8.ToArray(), _stop.Token);
+            _tunnels[cookie] = output;
+            var rest = new byte[256];
+            while (await input.ReadAsync(rest, _stop.Token) > 0) { }
+            _tunnels.TryRemove(cookie, out _);
+        }
+        else if (method == "POST" && _tunnels.TryGetValue(cookie, out var down))
+        {
+            await Serve(new Base64Input(input), down);
+        }
+        else
+        {
+            await output.WriteAsync("HTTP/1.0 400 Bad Request\r\n\r\n"u8.ToArray(), _stop.Token);
+        }
+    }
+
+    /// <summary>Reads base64 text and gives its bytes, one 4-character group at a time (each write of the client is padded on its own).</summary>
+    private sealed class Base64Input(Stream inner) : Stream
+    {
+        private readonly byte[] _group = new byte[4];
+        private int _groupLength;
+        private byte[] _plain = [];
+        private int _plainAt;
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            while (_plainAt >= _plain.Length)
+            {
+                if (await inner.ReadAsync(_group.AsMemory(_groupLength, 1), cancellationToken) == 0) return 0;
+                if (++_groupLength < 4) continue;
+                (_plain, _plainAt, _groupLength) = (Convert.FromBase64String(Encoding.ASCII.GetString(_group)), 0, 0);
+            }
+            var count = Math.Min(buffer.Length, _plain.Length - _plainAt);
+            _plain.AsMemory(_plainAt, count).CopyTo(buffer);
+            _plainAt += count;
+            return count;
+        }
+
+        public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override void Flush() { }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    }
+
     /// <summary>Digest (RFC 2617, without qop) or Basic authorization for the configured user.</summary>
     private bool Authorized(string? header, string method, string url, string nonce)
     {
@@ -173,13 +243,13 @@ public sealed class RtspDevice : IDisposable
 
     private static string Md5(string text) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 
-    private async Task Reply(NetworkStream stream, string status, string cseq, string headers = "", byte[]? body = null)
+    private async Task Reply(Stream stream, string status, string cseq, string headers = "", byte[]? body = null)
     {
         var head = $"RTSP/1.0 {status}\r\nCSeq: {cseq}\r\n{headers}" + (body is { Length: > 0 } ? $"Content-Length: {body.Length}\r\n" : "") + "\r\n";
         await stream.WriteAsync((byte[])[.. Encoding.ASCII.GetBytes(head), .. body ?? []], _stop.Token);
     }
 
-    private async Task<byte[]> ReadExactly(NetworkStream stream, int count)
+    private async Task<byte[]> ReadExactly(Stream stream, int count)
     {
         var buffer = new byte[count];
         await stream.ReadExactlyAsync(buffer, _stop.Token);

@@ -264,13 +264,20 @@ public class DevicesTests
 
     // ---- RTSP ----
 
-    [Fact]
-    public async Task ReplaySession_ProxiesAPlayerToTheCamera()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ReplaySession_ProxiesAPlayerToTheCamera(bool tunnelled)
     {
         byte[][] rtp = [[0x80, 96, 0, 1, 0, 0, 0, 0, 0, 0, 0, 1, 9, 9], [0x80, 96, 0, 2, 0, 0, 0x0b, 0xb8, 0, 0, 0, 1, 8, 8, 8]];
         using var camera = new RtspDevice("v=0\r\nm=video 0 RTP/AVP 96\r\na=control:track1\r\n", rtp);
-        var device = new Uri($"rtsp://127.0.0.1:{camera.Port}/replay");
-        await using var replay = new ReplaySession(device, "", "", new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero));
+        // Tunnelled: the RTSP port refuses, so the session goes over HTTP to the web port.
+        var closed = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var closedPort = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var device = new Uri($"rtsp://127.0.0.1:{(tunnelled ? closedPort : camera.Port)}/replay");
+        await using var replay = new ReplaySession(device, "", "", new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), webPort: tunnelled ? camera.Port : 0);
         replay.Start();
 
         using var player = new TcpClient();
@@ -285,6 +292,7 @@ public class DevicesTests
         await stream.ReadExactlyAsync(received).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal(expected, received);
+        Assert.Equal(tunnelled, replay.Tunnelled);
         Assert.Equal(2, replay.Packets);
         Assert.Equal(expected.Length, replay.Bytes);
         // The camera saw the requests on its own URL, the PLAY with the requested range.
