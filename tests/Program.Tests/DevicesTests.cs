@@ -89,6 +89,30 @@ public class DevicesTests
         Assert.Null(SnapshotCodec.ParseTimestamp(stamp, 0));
     }
 
+    [Fact]
+    public void P2pTable_RunningFlagsSetAndRead()
+    {
+        var table = new byte[P2pChannels.MinPayloadLength];
+        Encoding.UTF8.GetBytes("p2p").CopyTo(table, 2 * P2pChannels.ChannelNameLength);
+        Encoding.UTF8.GetBytes("cloud").CopyTo(table, 5 * P2pChannels.ChannelNameLength);
+
+        var updated = P2pChannels.SetChannelRunning(table, 5, true);
+
+        Assert.Equal([new P2pChannels.ChannelInfo(2, "p2p", false), new P2pChannels.ChannelInfo(5, "cloud", true)], P2pChannels.ParseChannels(updated));
+        Assert.False(P2pChannels.FindChannelByName(table, "CLOUD")!.Value.Running);
+        Assert.Empty(P2pChannels.ParseChannels(new byte[100]));
+    }
+
+    [Fact]
+    public void OnvifUsers_ParsedAndFreeIdFound()
+    {
+        var users = UserXml.ParseUsers("<Users><User><Username>1</Username><Level>Administrator</Level></User><User><Username>3</Username></User><User><Username></Username></User></Users>");
+
+        Assert.Equal(["1", "3"], users.Select(u => u.Id));
+        Assert.Equal("2", UserXml.FindFreeUserId(users));
+        Assert.Throws<InvalidOperationException>(() => UserXml.FindFreeUserId(Enumerable.Range(1, 32).Select(i => new DeviceUser(i.ToString(), "", "")).ToArray()));
+    }
+
     // ---- Rules, regions, masks ----
 
     [Fact]
