@@ -11,7 +11,9 @@ public enum CameraTransport
     Onvif = OnvifRtsp,
     // TEMPORARY (issue 7, drop at merge: the CameraTransport owner adds these).
     DirectSdk = HikvisionSdk,
-    XCloud = XmeyeSdk
+    XCloud = XmeyeSdk,
+    // The NVSSDK.dll / PlaySdkM4.dll session (CameraSession2) is reached under this name (issue 8).
+    GeoVision = TiandySdk
 }
 
 public enum DiscoverySource

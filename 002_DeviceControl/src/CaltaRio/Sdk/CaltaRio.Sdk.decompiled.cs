@@ -34,7 +34,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// 1.
 		for (int i = 0; i < Channels; i++)
 		{
-			SlotSummary summary = ChannelMapper.A(i, g(240, i, 200));
+			SlotSummary summary = ChannelMapper.A(i, Read(240, i, 200));
 			if (summary != null)
 			{
 				list.Add(summary);
@@ -116,7 +116,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = SetDevConfig(nativeHandle, 183, int.MaxValue, obj, obj.Length);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Mc(), num);
+			throw SdkError(Resources.Messages.Mc(), num);
 		}
 		if (!WaitUntil(() => DeviceBlockCodec.a(ReadSlotBlock(settings.Item1) ?? throw new InvalidOperationException(Resources.Messages.Mb())) == value))
 		{
@@ -128,12 +128,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	{
 		EnsureConnected();
 		byte[] array = new byte[1072];
-		a(array, 0, array.Length);
+		StoreInt(array, 0, array.Length);
 		int returned = 0;
 		int num = GetDevConfig(nativeHandle, 184, int.MaxValue, array, array.Length, ref returned);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Md(), num);
+			throw SdkError(Resources.Messages.Md(), num);
 		}
 		return array;
 	}
@@ -142,9 +142,9 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	{
 		EnsureConnected();
 		byte[] obj = new byte[44];
-		a(obj, 0, obj.Length);
+		StoreInt(obj, 0, obj.Length);
 		// The slot number goes at byte offset 4 of the 44-byte request buffer.
-		a(obj, 4, slot);
+		StoreInt(obj, 4, slot);
 		int returned = 0;
 		if (GetDevConfig(nativeHandle, 183, int.MaxValue, obj, obj.Length, ref returned) >= 0)
 		{
@@ -198,7 +198,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int num = SetPlatformApp(nativeHandle, 0, obj, obj.Length);
 			if (num < 0)
 			{
-				throw B(Resources.Messages.Mf(), num);
+				throw SdkError(Resources.Messages.Mf(), num);
 			}
 			if (!WaitUntil(() => ReadStatusBlock() is { } block && RunStateCodec.A(block, Resources.Messages.ME()) is { } current && current.Running == request.Enabled))
 			{
@@ -227,7 +227,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = GetDeviceID(nativeHandle, array, array2, array4, array3, array5);
 		// The third buffer is zeroed right after the call, so its contents do not stay in memory.
 		Array.Fill(array3, (byte)0);
-		string text = ((num >= 0) ? A(array, 0, 64) : Resources.Messages.U());
+		string text = ((num >= 0) ? CString(array, 0, 64) : Resources.Messages.U());
 		// Falls back to the stored device serial when the device returns an empty id.
 		return (text.Length > 0) ? text : Device.Serial;
 	}
@@ -258,7 +258,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int num = NetLogQuery(nativeHandle, ChannelMapper.A(start.LocalDateTime, end.LocalDateTime, i, 20));
 			if (num < 0)
 			{
-				throw B(Resources.Messages.Mg(), num);
+				throw SdkError(Resources.Messages.Mg(), num);
 			}
 			int num2 = WaitForStableCount();
 			for (int j = 0; j < num2 && list.Count < limit; j++)
@@ -267,7 +267,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				int num3 = NetLogGetLogfile(nativeHandle, j, array);
 				if (num3 < 0)
 				{
-					throw B(Resources.Messages.fN(), num3);
+					throw SdkError(Resources.Messages.fN(), num3);
 				}
 				EventRecord record = ChannelMapper.B(array);
 				if (record != null)
@@ -326,7 +326,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = Reboot(nativeHandle);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Jv(), num);
+			throw SdkError(Resources.Messages.Jv(), num);
 		}
 	}
 
@@ -336,7 +336,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = DefaultParaEx(nativeHandle, enabled ? (-65537) : (-1));
 		if (num < 0)
 		{
-			throw B(Resources.Messages.MH(), num);
+			throw SdkError(Resources.Messages.MH(), num);
 		}
 	}
 
@@ -362,7 +362,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = DiskFormat(nativeHandle, result, 0);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Mi(), num);
+			throw SdkError(Resources.Messages.Mi(), num);
 		}
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		while (stopwatch.Elapsed < TimeSpan.FromMinutes(10.0))
@@ -385,7 +385,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = NetFileGetDiskInfoEx(nativeHandle, array, 5104);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Mj(), num);
+			throw SdkError(Resources.Messages.Mj(), num);
 		}
 		return array;
 	}
@@ -421,7 +421,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	{
 		EnsureConnected();
 		ValidateChannel(config.Slot);
-		SlotWriter.A(CameraTransport.SerialWindmea, config);
+		SlotWriter.A(CameraTransport.GeoVision, config);
 		// Read-modify-write of the whole 872-byte slot buffer, so fields this call does not touch
 		// keep their device values.
 		byte[] array = ReadSlotData(ToZeroBased(config.Slot));
@@ -597,7 +597,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = GetDigitalChannelConfig(nativeHandle, index, 0, array, array.Length);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Mn(), num);
+			throw SdkError(Resources.Messages.Mn(), num);
 		}
 		return array;
 	}
@@ -611,7 +611,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = SetDigitalChannelConfig(nativeHandle, index, 1, buffer, buffer.Length);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.MO(), num);
+			throw SdkError(Resources.Messages.MO(), num);
 		}
 	}
 
@@ -680,7 +680,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = GetUserNum(nativeHandle, ref count);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Mp(), num);
+			throw SdkError(Resources.Messages.Mp(), num);
 		}
 		List<UserEntry> list = new List<UserEntry>();
 		for (int i = 0; i < count; i++)
@@ -693,9 +693,9 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			Array.Fill(array2, (byte)0);
 			if (num2 < 0)
 			{
-				throw B(Resources.Messages.MQ(), num2);
+				throw SdkError(Resources.Messages.MQ(), num2);
 			}
-			string text = A(array, 0, 64);
+			string text = CString(array, 0, 64);
 			// Entries with an empty name are skipped, not reported.
 			if (text.Length > 0)
 			{
@@ -712,7 +712,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = AddUser(nativeHandle, user.Name.Trim(), user.Password, ChannelMapper.A(user.Role));
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Mq(), num);
+			throw SdkError(Resources.Messages.Mq(), num);
 		}
 	}
 
@@ -728,7 +728,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = DelUser(nativeHandle, text);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.MS(), num);
+			throw SdkError(Resources.Messages.MS(), num);
 		}
 	}
 
@@ -739,14 +739,14 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = ModifyPwd(nativeHandle, user.Name.Trim(), user.Password);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Ms(), num);
+			throw SdkError(Resources.Messages.Ms(), num);
 		}
 	}
 
 	public string ListRoles()
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(ChannelMapper.A, (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(ChannelMapper.Roles, (JsonSerializerOptions)null);
 	}
 
 	public void UpdateUser(SensorState user)
@@ -777,7 +777,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int num = ModifyUserAuthority(nativeHandle, text, array4, array4.Length);
 			if (num < 0)
 			{
-				throw B(Resources.Messages.Mt(), num);
+				throw SdkError(Resources.Messages.Mt(), num);
 			}
 		}
 		// Verification compares only channels that have rights, with enabled permissions sorted by
@@ -811,7 +811,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		int num = GetUserAuthority(nativeHandle, name, array, array.Length);
 		if (num < 0)
 		{
-			throw B(Resources.Messages.Mu(), num);
+			throw SdkError(Resources.Messages.Mu(), num);
 		}
 		return array;
 	}
@@ -855,11 +855,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int num = GetCustomChannelName(nativeHandle, ToZeroBased(channel), 0, array);
 			if (num < 0)
 			{
-				throw B(Resources.Messages.Mv(), num);
+				throw SdkError(Resources.Messages.Mv(), num);
 			}
 			return new JsonObject
 			{
-				[Resources.Messages.Do()] = A(array, 0, array.Length)
+				[Resources.Messages.Do()] = CString(array, 0, array.Length)
 			}.ToJsonString((JsonSerializerOptions)null);
 		}
 		if (section == Resources.Messages.EI())

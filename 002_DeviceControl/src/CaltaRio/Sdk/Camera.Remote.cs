@@ -44,15 +44,15 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			ushort[] secondPort = new ushort[1];
 
 			int code = GetDeviceID(nativeHandle, idBytes, serialBytes, firstPort, extraBytes, secondPort);
-			if (code < 0) throw CreateSdkError(Messages.mi(), code);
+			if (code < 0) throw SdkError(Messages.mi(), code);
 
 			return new()
-				{ [Messages.mJ()] = ReadString(serialBytes, 0, 32) };
+				{ [Messages.mJ()] = CString(serialBytes, 0, 32) };
 		}
 
 		if (name == Messages.Mz())
 		{
-			(int first, byte kind, int last) = PortFinder.ParseIdentity(QueryDeviceConfig(7, int.MaxValue, 40));
+			(int first, byte kind, int last) = PortFinder.ParseIdentity(Read(7, int.MaxValue, 40));
 
 			return new()
 			{
@@ -64,13 +64,13 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
 		if (name == Messages.ma())
 		{
-			byte[] info = QueryDeviceConfig(100, int.MaxValue, 116);
+			byte[] info = Read(100, int.MaxValue, 116);
 
 			return new()
 			{
-				[Messages.mL()] = ByteHelpers.Combine(ReadString(info, 48, 64), ReadString(info, 4, 32)),
+				[Messages.mL()] = ByteHelpers.Combine(CString(info, 48, 64), CString(info, 4, 32)),
 				[Messages.ml()] = BitConverter.ToInt32(info, 36),
-				[Messages.mM()] = ByteHelpers.FormatVersion(BitConverter.ToInt32(info, 44), BitConverter.ToInt32(info, 40))
+				[Messages.mM()] = ByteHelpers.A(BitConverter.ToInt32(info, 44), BitConverter.ToInt32(info, 40))
 			};
 		}
 
@@ -81,21 +81,21 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			// device knows how much it may fill.
 			BitConverter.GetBytes(lan.Length).CopyTo(lan, 0);
 			int code = GetLanParam(nativeHandle, 0, lan);
-			if (code < 0) throw CreateSdkError(Messages.mm(), code);
+			if (code < 0) throw SdkError(Messages.mm(), code);
 
 			byte[] extra = new byte[12];
 			// Same length prefix, here 12. The flag read afterwards sits at offset 8.
 			BitConverter.GetBytes(extra.Length).CopyTo(extra, 0);
 			code = GetLanParam(nativeHandle, 4, extra);
-			if (code < 0) throw CreateSdkError(Messages.mN(), code);
+			if (code < 0) throw SdkError(Messages.mN(), code);
 
 			return new()
 			{
-				[Messages.mn()] = ReadString(lan, 12, 16),
-				[Messages.En()] = ReadString(lan, ExceptionTimeoutSeconds, 16),
-				[Messages.mO()] = ReadString(lan, 44, 16),
-				[Messages.mo()] = ReadString(lan, PollSeconds, 16),
-				[Messages.mP()] = ReadString(lan, 76, 16),
+				[Messages.mn()] = CString(lan, 12, 16),
+				[Messages.En()] = CString(lan, ExceptionTimeoutSeconds, 16),
+				[Messages.mO()] = CString(lan, 44, 16),
+				[Messages.mo()] = CString(lan, PollSeconds, 16),
+				[Messages.mP()] = CString(lan, 76, 16),
 				[Messages.mp()] = BitConverter.ToInt32(extra, 8) != 0
 			};
 		}
@@ -103,12 +103,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		if (name == Messages.My())
 		{
 			return new()
-				{ [Messages.ml()] = BitConverter.ToInt32(QueryDeviceConfig(150, int.MaxValue, 8), 0) };
+				{ [Messages.ml()] = BitConverter.ToInt32(Read(150, int.MaxValue, 8), 0) };
 		}
 
 		if (name == Messages.mc())
 		{
-			(int first, int second, int third, int _) = PortFinder.ParseQuad(QueryDeviceConfig(12, int.MaxValue, 32));
+			(int first, int second, int third, int _) = PortFinder.ParseQuad(Read(12, int.MaxValue, 32));
 
 			return new()
 			{
@@ -127,15 +127,15 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] kind = new int[1];
 			int[] enabled = new int[1];
 
-			int code = GetPlatformInfo(nativeHandle, first, second, third, fourth, kind, enabled);
-			if (code < 0) throw CreateSdkError(Messages.mR(), code);
+			int code = GetDDNSPara(nativeHandle, first, second, third, fourth, kind, enabled);
+			if (code < 0) throw SdkError(Messages.mR(), code);
 
 			return new()
 			{
-				[Messages.mr()] = ReadString(first, 0, 128),
-				[Messages.gF()] = ReadString(second, 0, 128),
-				[Messages.mJ()] = ReadString(third, 0, 128),
-				[Messages.mS()] = ReadString(fourth, 0, 128),
+				[Messages.mr()] = CString(first, 0, 128),
+				[Messages.gF()] = CString(second, 0, 128),
+				[Messages.mJ()] = CString(third, 0, 128),
+				[Messages.mS()] = CString(fourth, 0, 128),
 				[Messages.ml()] = kind[0],
 				[Messages.ms()] = enabled[0] != 0
 			};
@@ -145,7 +145,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			byte[] mail = new byte[168];
 			int code = GetEmailAlarmEx(nativeHandle, mail, mail.Length);
-			if (code < 0) throw CreateSdkError(Messages.mT(), code);
+			if (code < 0) throw SdkError(Messages.mT(), code);
 
 			(string server, int port, string user, string secret, string sender, string receiver) = PortFinder.ParseEmailSettings(mail);
 
@@ -167,7 +167,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] hour = new int[1];
 
 			int code = GetDeviceTimerReboot(nativeHandle, enabled, day, hour);
-			if (code < 0) throw CreateSdkError(Messages.mu(), code);
+			if (code < 0) throw SdkError(Messages.mu(), code);
 
 			return new()
 			{
@@ -181,7 +181,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			byte[] param = PortFinder.BuildParamBuffer(1, 0);
 			int code = NetFileGetChannelParam(nativeHandle, channel, 0, param);
-			if (code < 0) throw CreateSdkError(Messages.mW(), code);
+			if (code < 0) throw SdkError(Messages.mW(), code);
 
 			// The value is read from offset 8 of the parameter buffer built by BuildParamBuffer.
 			return new()
@@ -196,7 +196,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] fourth = new int[1];
 
 			int code = NetFileGetRecordRule(nativeHandle, first, second, third, fourth);
-			if (code < 0) throw CreateSdkError(Messages.mX(), code);
+			if (code < 0) throw SdkError(Messages.mX(), code);
 
 			return new()
 			{
@@ -211,7 +211,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			int[] state = new int[1];
 			int code = NetFileGetRecordState(nativeHandle, channel, state);
-			if (code < 0) throw CreateSdkError(Messages.mz(), code);
+			if (code < 0) throw SdkError(Messages.mz(), code);
 
 			return new()
 				{ [Messages.NA()] = state[0] };
@@ -230,7 +230,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				try
 				{
 					int code = NetFileGetTaskSchedule(nativeHandle, channel, day, buffers);
-					if (code < 0) throw CreateSdkError(Messages.Na(), code);
+					if (code < 0) throw SdkError(Messages.Na(), code);
 
 					foreach (nint pointer in buffers)
 						entries.Add(PortFinder.DecodeString(ReadNativeBytes(pointer), 0));
@@ -259,7 +259,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] shown = new int[1];
 
 			int code = GetOsdType(nativeHandle, channel, kind, x, y, shown);
-			if (code < 0) throw CreateSdkError(Messages.Nb(), code);
+			if (code < 0) throw SdkError(Messages.Nb(), code);
 
 			return new()
 			{
@@ -273,11 +273,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			byte[] area = new byte[16];
 			int code = GetVideoCovArea(nativeHandle, channel, area, 0);
-			if (code < 0) throw CreateSdkError(Messages.ND(), code);
+			if (code < 0) throw SdkError(Messages.ND(), code);
 
 			int[] enabled = new int[1];
 			code = GetPrivacyProtect(nativeHandle, channel, enabled);
-			if (code < 0) throw CreateSdkError(Messages.Nd(), code);
+			if (code < 0) throw SdkError(Messages.Nd(), code);
 
 			// The 16-byte area is read as four ints, and the record uses all four.
 			int[] values = PortFinder.ReadInts(area);
@@ -295,7 +295,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			byte[] video = new byte[18];
 			int code = GetVideoPara(nativeHandle, channel, video);
-			if (code < 0) throw CreateSdkError(Messages.NG(), code);
+			if (code < 0) throw SdkError(Messages.NG(), code);
 
 			(int first, int second, int third, int fourth) = PortFinder.ParseVideoParams(video);
 
@@ -315,7 +315,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] third = new int[1];
 
 			int code = GetColorParam(nativeHandle, channel, first, second, third);
-			if (code < 0) throw CreateSdkError(Messages.Ni(), code);
+			if (code < 0) throw SdkError(Messages.Ni(), code);
 
 			return new()
 			{
@@ -331,10 +331,10 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] mirror = new int[1];
 
 			int code = GetSensorFlip(nativeHandle, channel, flip);
-			if (code < 0) throw CreateSdkError(Messages.NK(), code);
+			if (code < 0) throw SdkError(Messages.NK(), code);
 
 			code = GetSensorMirror(nativeHandle, channel, mirror);
-			if (code < 0) throw CreateSdkError(Messages.Nk(), code);
+			if (code < 0) throw SdkError(Messages.Nk(), code);
 
 			return new()
 			{
@@ -347,7 +347,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			int[] state = new int[1];
 			int code = GetReducenoiseState(nativeHandle, channel, state);
-			if (code < 0) throw CreateSdkError(Messages.NM(), code);
+			if (code < 0) throw SdkError(Messages.NM(), code);
 
 			return new()
 				{ [Messages.ms()] = state[0] != 0 };
@@ -357,7 +357,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			int[] enabled = new int[1];
 			int code = GetMotionDetection(nativeHandle, channel, enabled);
-			if (code < 0) throw CreateSdkError(Messages.Nm(), code);
+			if (code < 0) throw SdkError(Messages.Nm(), code);
 
 			JsonArray rows = [];
 			// The area is polled cell by cell: 18 rows of 22 columns, which is 396 native calls.
@@ -370,7 +370,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				{
 					int[] cell = new int[1];
 					code = GetMotionDetetionArea(nativeHandle, channel, column, row, cell);
-					if (code < 0) throw CreateSdkError(Messages.NN(), code);
+					if (code < 0) throw SdkError(Messages.NN(), code);
 
 					if (cell[0] != 0) mask |= 1 << column;
 				}
@@ -389,7 +389,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			int[] linked = new int[1];
 			int code = GetMotionDecLinkRec(nativeHandle, channel, linked);
-			if (code < 0) throw CreateSdkError(Messages.NO(), code);
+			if (code < 0) throw SdkError(Messages.NO(), code);
 
 			return new()
 				{ [Messages.No()] = linked[0] != 0 };
@@ -401,10 +401,10 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] linked = new int[1];
 
 			int code = GetAlarmVideoLost(nativeHandle, channel, enabled);
-			if (code < 0) throw CreateSdkError(Messages.NP(), code);
+			if (code < 0) throw SdkError(Messages.NP(), code);
 
 			code = GetVideoLostLinkRec(nativeHandle, channel, linked);
-			if (code < 0) throw CreateSdkError(Messages.Np(), code);
+			if (code < 0) throw SdkError(Messages.Np(), code);
 
 			return new()
 			{
@@ -427,20 +427,20 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int returned = 0;
 
 			int code = GetDevConfig(nativeHandle, 106, channel, config, config.Length, ref returned);
-			if (code < 0) throw CreateSdkError(Messages.NQ(), code);
+			if (code < 0) throw SdkError(Messages.NQ(), code);
 
 			int[] sizes = new int[64];
 			// The count goes in as the capacity (64) and is used by the native call alongside the
 			// sizes buffer. SplitPairs then separates the buffer into ids and values.
 			int[] count = [sizes.Length];
 			code = GetVideoSzList(nativeHandle, channel, stream, sizes, count);
-			if (code < 0) throw CreateSdkError(Messages.Nq(), code);
+			if (code < 0) throw SdkError(Messages.Nq(), code);
 
 			(int[] sizeIds, int[] sizeValues) = ByteHelpers.SplitPairs(sizes);
 
 			int[] size = new int[1];
 			code = GetVideoSizeEx(nativeHandle, channel, size, stream);
-			if (code < 0) throw CreateSdkError(Messages.NR(), code);
+			if (code < 0) throw SdkError(Messages.NR(), code);
 
 			// If the reported size is not in the device's list, current is -1 instead of an id the
 			// caller could not match.
@@ -448,19 +448,19 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
 			int[] frameRate = new int[1];
 			code = GetFrameRate(nativeHandle, channel, frameRate, stream);
-			if (code < 0) throw CreateSdkError(Messages.Nr(), code);
+			if (code < 0) throw SdkError(Messages.Nr(), code);
 
 			int[] maxRate = new int[1];
 			code = GetMaxKByteRate(nativeHandle, channel, maxRate, stream);
-			if (code < 0) throw CreateSdkError(Messages.NS(), code);
+			if (code < 0) throw SdkError(Messages.NS(), code);
 
 			int[] encodeMode = new int[1];
 			code = GetEncodeMode(nativeHandle, channel, stream, encodeMode);
-			if (code < 0) throw CreateSdkError(Messages.Ns(), code);
+			if (code < 0) throw SdkError(Messages.Ns(), code);
 
 			int[] streamType = new int[1];
 			code = GetStreamType(nativeHandle, channel, streamType, stream);
-			if (code < 0) throw CreateSdkError(Messages.NT(), code);
+			if (code < 0) throw SdkError(Messages.NT(), code);
 
 			return new()
 			{
@@ -479,7 +479,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			int[] enabled = new int[1];
 			int code = GetAlmVideoCov(nativeHandle, channel, enabled);
-			if (code < 0) throw CreateSdkError(Messages.Nx(), code);
+			if (code < 0) throw SdkError(Messages.Nx(), code);
 
 			return new()
 				{ [Messages.ms()] = enabled[0] != 0 };
@@ -489,7 +489,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			int[] linked = new int[1];
 			int code = GetVideoCoverLinkRecord(nativeHandle, channel, linked);
-			if (code < 0) throw CreateSdkError(Messages.NY(), code);
+			if (code < 0) throw SdkError(Messages.NY(), code);
 
 			// The native value is a bit mask, and only the bit at this channel's zero-based index
 			// decides the result.
@@ -529,7 +529,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			byte[] value = new byte[4];
 			int code = GetDigitalChannelConfig(nativeHandle, channel, 2, value, value.Length);
-			if (code < 0) throw CreateSdkError(Messages.Nz(), code);
+			if (code < 0) throw SdkError(Messages.Nz(), code);
 
 			return new()
 				{ [Messages.Nw()] = BitConverter.ToInt32(value, 0) };
@@ -539,7 +539,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			byte[] store = new byte[304];
 			int code = NetFileGetMapStoreDevice(nativeHandle, store);
-			if (code < 0) throw CreateSdkError(Messages.nA(), code);
+			if (code < 0) throw SdkError(Messages.nA(), code);
 
 			(string first, string second, string third, string fourth, int state) = PortFinder.ParseStoreDevice(store);
 
@@ -558,7 +558,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			int[] handling = new int[1];
 			// The handling index is parsed from the raw input, not taken from the line or channel.
 			int code = GetExceptionHandleParam(nativeHandle, ByteHelpers.ParseIndex(input), handling);
-			if (code < 0) throw CreateSdkError(Messages.nc(), code);
+			if (code < 0) throw SdkError(Messages.nc(), code);
 
 			return new()
 				{ [Messages.nD()] = handling[0] };

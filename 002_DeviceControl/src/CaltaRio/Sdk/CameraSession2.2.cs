@@ -25,17 +25,17 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         }
         if (key == Messages.Mz())
         {
-            byte[] block = ReadDeviceConfig(7, int.MaxValue, 40);
-            var (firstValue, flag, thirdValue) = PortFinder.a(block);
+            byte[] block = Read(7, int.MaxValue, 40);
+            var (firstValue, flag, thirdValue) = PortFinder.ParseIdentity(block);
             int first = HasChanged(current, desired, Messages.mj()) ? ByteHelpers.D(desired[Messages.mj()]) : firstValue;
             int third = HasChanged(current, desired, Messages.mk()) ? ByteHelpers.D(desired[Messages.mk()]) : thirdValue;
             PortFinder.A(block, first, flag, third);
-            WriteDeviceConfig(7, int.MaxValue, block);
+            Write(7, int.MaxValue, block);
             return;
         }
         if (key == Messages.ma())
         {
-            byte[] config = ReadDeviceConfig(100, int.MaxValue, 116);
+            byte[] config = Read(100, int.MaxValue, 116);
             string name = ByteHelpers.B(desired[Messages.mL()]).Trim();
             if (HasChanged(current, desired, Messages.mL()))
             {
@@ -63,8 +63,8 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             // The block is written whole and then read back, because the device can accept the
             // write and still store different values. The check compares only the fields that
             // changed.
-            WriteDeviceConfig(100, int.MaxValue, config);
-            byte[] check = ReadDeviceConfig(100, int.MaxValue, 116);
+            Write(100, int.MaxValue, config);
+            byte[] check = Read(100, int.MaxValue, 116);
             // The interval is rebuilt from the two stored fields at offsets 44 and 40 so it can be
             // compared with the requested value.
             int readBack = ByteHelpers.A(BitConverter.ToInt32(check, 44), BitConverter.ToInt32(check, 40));
@@ -115,13 +115,13 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         }
         if (key == Messages.mc())
         {
-            byte[] settings = ReadDeviceConfig(12, int.MaxValue, 32);
-            var values = PortFinder.A(settings);
+            byte[] settings = Read(12, int.MaxValue, 32);
+            var values = PortFinder.ParseQuad(settings);
             PortFinder.A(settings,
                 HasChanged(current, desired, Messages.mQ()) ? ByteHelpers.D(desired[Messages.mQ()]) : values.Item1,
                 HasChanged(current, desired, Messages.KP()) ? ByteHelpers.D(desired[Messages.KP()]) : values.Item2,
                 HasChanged(current, desired, Messages.mq()) ? ByteHelpers.D(desired[Messages.mq()]) : values.Item3);
-            WriteDeviceConfig(12, int.MaxValue, settings);
+            Write(12, int.MaxValue, settings);
             return;
         }
         if (key == Messages.EF())
@@ -164,7 +164,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         }
         if (key == Messages.hL())
         {
-            int result = NetFileSetChannelParam(nativeHandle, sdkChannel, 0, PortFinder.A(1, ByteHelpers.D(desired[Messages.mw()])));
+            int result = NetFileSetChannelParam(nativeHandle, sdkChannel, 0, PortFinder.BuildParamBuffer(1, ByteHelpers.D(desired[Messages.mw()])));
             if (result < 0) throw SdkError(Messages.nH(), result);
             return;
         }
@@ -236,7 +236,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             byte[] video = new byte[18];
             int result = GetVideoPara(nativeHandle, sdkChannel, video);
             if (result < 0) throw SdkError(Messages.NG(), result);
-            var (first, second, third, fourth) = PortFinder.B(video);
+            var (first, second, third, fourth) = PortFinder.ParseVideoParams(video);
             PortFinder.A(video,
                 HasChanged(current, desired, Messages.Ng()) ? ByteHelpers.D(desired[Messages.Ng()]) : first,
                 HasChanged(current, desired, Messages.NH()) ? ByteHelpers.D(desired[Messages.NH()]) : second,
@@ -338,7 +338,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 BitConverter.GetBytes(12).CopyTo(payload, 0);
                 BitConverter.GetBytes(stream).CopyTo(payload, 4);
                 BitConverter.GetBytes(ByteHelpers.D(desired[Messages.Nt()])).CopyTo(payload, 8);
-                WriteDeviceConfig(106, sdkChannel, payload);
+                Write(106, sdkChannel, payload);
             }
             if (HasChanged(current, desired, Messages.NU()))
             {
@@ -433,7 +433,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         }
         if (key == Messages.mI())
         {
-            int result = SetExceptionHandleParam(nativeHandle, ByteHelpers.a(scope), ByteHelpers.D(desired[Messages.nD()]));
+            int result = SetExceptionHandleParam(nativeHandle, ByteHelpers.ParseIndex(scope), ByteHelpers.D(desired[Messages.nD()]));
             if (result < 0) throw SdkError(Messages.nv(), result);
             return;
         }
@@ -539,7 +539,8 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
     public CameraSession2(string runtime, string dataRoot, Action<nint, int> receive)
     {
-        deviceAddress = GetBaseDataPath(dataRoot);
+        receiver = receive;
+        deviceAddress = EnsureWorkingDirectory(dataRoot);
         lock (PlaybackLock)
         {
             // Only the first session loads and starts the SDK. Later sessions only increase the
@@ -564,11 +565,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
     /// <summary>
     /// A worker reuses the owner's login handle, channel count and device info instead of logging
-    /// in again. It still increases the shared session counter.
+    /// in again, and hands its own frames to receive. It still increases the shared session counter.
     /// </summary>
-    private CameraSession2(CameraSession2 owner)
+    private CameraSession2(CameraSession2 owner, Action<nint, int>? receive = null)
     {
         parent = owner;
+        receiver = receive;
         deviceAddress = owner.deviceAddress;
         nativeHandle = owner.nativeHandle;
         workingDirectory = owner.workingDirectory;
@@ -578,7 +580,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             sessionCounter++;
     }
 
-    public IPlaybackSource CreateWorker(Action<nint, int> receive) => new CameraSession2(this);
+    public IPlaybackSource CreateWorker(Action<nint, int> receive) => new CameraSession2(this, receive);
 
     public int Channels { get { return channelCount; } private set { channelCount = value; } }
     public int StartChannel => 1;

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using CaltaRio.Core;
 using DeviceControl;
+using d;
 
 namespace CaltaRio.Sdk;
 
@@ -65,6 +66,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         lastErrorText = source.Username;
         versionText = source.Password;
         deviceType = source.SdkPort;
+        httpPort = source.HttpPort;
 
         int cameraCount = 0;
         // Channels keeps its previous value when the count query fails or reports zero.
@@ -79,11 +81,8 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
     private DeviceInfo BuildDeviceInfo()
     {
-        int comType = 0;
-        // comType 1 is reported as LAN. Anything else, including a failed query, counts as
-        // Internet.
-        string transport = GetDevType(nativeHandle, ref comType) >= 0 && comType == 1
-            ? "LAN" : "Internet";
+        // A device with more than one channel is a recorder, a single-channel one a camera.
+        string kind = Channels > 1 ? Resources.Messages.Oa() : Resources.Messages.eh();
 
         // Each block below is optional. A refused query yields an empty string instead of failing
         // the login.
@@ -94,12 +93,9 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         byte[]? version = TryReadBytes(186, 0, 68);
         string firmware = version == null ? string.Empty : CString(version, 4, 64);
 
-        byte[]? basic = TryReadBytes(291, 0, 128);
-        string hardware = basic == null ? string.Empty : CString(basic, 4, 124);
-
-        return new DeviceInfo(
+        return new DeviceInfo("GeoVision",
             string.IsNullOrEmpty(model) ? "GeoVision Device" : model,
-            serial, firmware, hardware, transport);
+            firmware, serial, kind);
     }
 
     private void EnsureConnected()
@@ -126,7 +122,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
     /// not overflow in Math.Abs.
     /// </summary>
     private static InvalidOperationException SdkError(string operation, int code) =>
-        new($"GeoVision SDK could not {operation} (SDK result {Math.Abs((long)code)}");
+        new($"GeoVision SDK could not {operation} (SDK result {Math.Abs((long)code)})");
 
     private static InvalidOperationException CreateNotSupportedError() =>
         new(Resources.Messages.OD());
@@ -377,7 +373,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         status = null;
     }
 
-    public IReadOnlyList<ChannelInfo> GetChannels()
+    public IReadOnlyList<global::D.ChannelInfo> GetChannels()
     {
         EnsureConnected();
         // Channel numbers are 1-based, from 1 to Channels.
@@ -565,7 +561,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
     public void SetSound(bool enabled)
     {
-        playState?.SetDropFrames(enabled);
+        playState?.SetSound(enabled);
         if (pendingUserId is not uint handle)
         {
             return;
@@ -809,7 +805,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         return PtzSupport.None;
     }
 
-    public IReadOnlyList<ChannelInfo> GetPresets(int channel)
+    public IReadOnlyList<CamDiscovery.NamedToken> GetPresets(int channel)
     {
         throw CreateNotSupportedError();
     }

@@ -239,7 +239,7 @@ namespace CaltaRio.Sdk
                 int handle = CameraSession2.TcCreatePlayerFromFile(window, segment.File, 0, 0, IntPtr.Zero, 0, IntPtr.Zero);
                 if (handle < 0)
                 {
-                    throw CameraSession2.CreateSdkError(Resources.Messages.Ow(), handle);
+                    throw CameraSession2.SdkError(Resources.Messages.Ow(), handle);
                 }
                 if (!segment.hasProbed)
                 {
@@ -325,10 +325,9 @@ namespace CaltaRio.Sdk
             }
 
             /// <summary>
-            /// This method sets the pause state, not sound. Resuming reapplies the current speed
-            /// step rather than normal play.
+            /// Resuming reapplies the current speed step rather than normal play.
             /// </summary>
-            public void SetMuted(bool value)
+            public void SetPaused(bool value)
             {
                 lock (syncRoot)
                 {
@@ -364,10 +363,9 @@ namespace CaltaRio.Sdk
             }
 
             /// <summary>
-            /// This method switches sound on or off. The setting is also reapplied to every piece
-            /// opened later.
+            /// The sound setting is also reapplied to every piece opened later.
             /// </summary>
-            public void SetDropFrames(bool value)
+            public void SetSound(bool value)
             {
                 lock (syncRoot)
                 {
@@ -447,7 +445,7 @@ namespace CaltaRio.Sdk
             {
                 lock (syncRoot)
                 {
-                    return (playerHandle >= 0) ? CameraSession2.ReadFrame(playerHandle) : null;
+                    return (playerHandle >= 0) ? CameraSession2.CapturePlayerFrame(playerHandle) : null;
                 }
             }
 
