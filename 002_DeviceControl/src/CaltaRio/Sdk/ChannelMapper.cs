@@ -146,18 +146,21 @@ internal static class ChannelMapper
         return mask;
     }
 
-    /// <summary>The channels on which the user has any right, with the permissions granted.</summary>
+    /// <summary>The channels the record lists, with the permissions granted on each.</summary>
     public static IEnumerable<UserChannel> B(byte[] record, int channels)
-        => Masks(record).Where(entry => entry.Item2 != 0).Select(entry => new UserChannel(entry.Item1, entry.Item1 <= channels,
+        => Masks(record).Select(entry => new UserChannel(entry.Item1, entry.Item1 <= channels,
             Permissions.Where((_, bit) => (entry.Item2 >> bit & 1) == 1).Select(name => new PermissionFlag(name, true)).ToArray()));
 
     /// <summary>
-    /// The masks to write: every channel of the record keeps its mask unless the wanted rights name
-    /// it; a channel named with no permission granted is written as 0.
+    /// The masks to write for every channel: a channel keeps the mask of the record unless the wanted
+    /// rights name it; a channel named with no permission granted is written as 0.
     /// </summary>
     public static IEnumerable<(int, uint[])> A(byte[] record, IReadOnlyList<ChannelRights> rights, int channels)
     {
-        var masks = Masks(record).Where(entry => entry.Item1 >= 1 && entry.Item1 <= channels).ToDictionary(entry => entry.Item1, entry => entry.Item2);
+        var masks = Enumerable.Range(1, channels).ToDictionary(channel => channel, _ => 0u);
+        foreach (var (channel, mask) in Masks(record))
+            if (masks.ContainsKey(channel))
+                masks[channel] = mask;
         foreach (ChannelRights right in rights)
         {
             if (right.Channel < 1 || right.Channel > channels)
