@@ -8,7 +8,6 @@ public enum CameraTransport
     UnvSdk,
     XmeyeSdk,
     TiandySdk,
-    GeoVision,
     Gb28181,
     Onvif = OnvifRtsp,
     // Other names the parts use for the values above.
@@ -23,6 +22,8 @@ public enum CameraTransport
     XCloud = XmeyeSdk,
     Lan = XmeyeSdk,
     SerialWindmea = TiandySdk,
+    // The NVSSDK.dll / PlaySdkM4.dll session (CameraSession2) is reached under this name.
+    GeoVision = TiandySdk,
     RawTcp = TiandySdk,
     Sdk = DahuaSdk,
     NativeSdk = DahuaSdk,
