@@ -41,6 +41,9 @@ public sealed class AuditLogStore : IOperationLog
         _queue.Add(record);
     }
 
+    void IAuditLog.A(string action, string outcome, Guid? cameraId, string? errorCode, string? correlationId, long? elapsedMs)
+        => Record(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+
     public void WaitForDrain(TimeSpan? timeout = null)
     {
         // Waits five seconds by default and returns without an error when time runs out.

@@ -1,7 +1,10 @@
 namespace AuditLog;
 
-public sealed class ErrorReporter : Core.ViewModelBase
+public sealed class ErrorReporter : Core.ViewModelBase, IAuditLog
 {
+    void IAuditLog.A(string action, string outcome, System.Nullable<System.Guid> cameraId, string errorCode, string correlationId, System.Nullable<long> elapsedMs)
+        => Report(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+
     /// <summary>
     /// Report has an empty body, so every argument is ignored.
     /// </summary>

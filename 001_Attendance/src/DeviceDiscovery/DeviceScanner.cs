@@ -43,7 +43,7 @@ public static class DeviceScanner
         // One request ID is shared by every repeat of this scan; the trailing NUL ends the
         // payload.
         var query = $"{{\"Command\":\"DISCORER\",\"Rqst\":\"READ\",\"UUID\":\"{Guid.NewGuid().ToString().ToUpperInvariant()}\"}}\0";
-        var queries = Enumerable.Repeat(query, PeriodicRunner.GetIterationCount(timeout)).ToArray();
+        var queries = Enumerable.Repeat(query, CaltaRio.Core.DiscoveryAsking.Rounds(timeout)).ToArray();
         await RunDiscoveryAsync(sourceAddresses, queries, timeout, cancellationToken, root =>
         {
             if (root.Name.LocalName != "Report" || GetChildValue(root, "Command") != "DISCORER")
@@ -86,6 +86,7 @@ public static class DeviceScanner
         // Must be set before Bind so other listeners can share the discovery port.
         socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         socket.Bind(new IPEndPoint(IPAddress.Any, AmpBroadcastEp.Port));
+        socket.EnableBroadcast = true;
         socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
         foreach (var sourceAddress in sourceAddresses)
         {
@@ -139,7 +140,7 @@ public static class DeviceScanner
             {
                 // The first probe goes out at once; later ones are spaced by the interval.
                 if (i > 0)
-                    await Task.Delay(PeriodicRunner.Interval, timeoutCts.Token);
+                    await Task.Delay(CaltaRio.Core.DiscoveryAsking.Every, timeoutCts.Token);
                 foreach (var sourceAddress in sourceAddresses)
                 {
                     try

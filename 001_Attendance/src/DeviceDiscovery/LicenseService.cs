@@ -186,9 +186,9 @@ public sealed class LicenseService : IDisposable
             if (!File.Exists(_client.StatePath))
                 return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(_client.StatePath));
-            // Only a positive integer counts. A lastCheck of zero or below means never checked and
+            // Only a positive integer counts. A last_check of zero or below means never checked and
             // gives null.
-            return doc.RootElement.TryGetProperty("lastCheck", out var lcEl) && lcEl.TryGetInt64(out var lc) && lc > 0
+            return doc.RootElement.TryGetProperty("last_check", out var lcEl) && lcEl.TryGetInt64(out var lc) && lc > 0
                 ? DateTimeOffset.FromUnixTimeSeconds(lc)
                 : null;
         }

@@ -75,6 +75,21 @@ public sealed partial class RotatingLogWriter : IDisposable {
         }
     }
 
+    /// <summary>Writes one line for an event and its fields. A repeat of the same line within DefaultDelay
+    /// of the first is only counted, for the summary line written when another line comes.</summary>
+    public void Set(string eventId, string fields) {
+        lock (_lock) {
+            DateTimeOffset now = _clock();
+            if (_pendingSummary is { } pending && pending.EventId == eventId && pending.Fields == fields && now - pending.First < DefaultDelay) {
+                _pendingSummary = (eventId, fields, pending.First, now, pending.Count + 1);
+                return;
+            }
+            FlushSuppressedSummary();
+            WriteEntry(now, eventId, fields);
+            _pendingSummary = (eventId, fields, now, now, 0);
+        }
+    }
+
     /// <summary>Writes one summary line for the suppressed repeats collected so far.</summary>
     private void FlushSuppressedSummary() {
         if (_pendingSummary is { } pending && pending.Count > 0) {
