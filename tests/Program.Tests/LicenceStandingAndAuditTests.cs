@@ -1,6 +1,10 @@
 using System.Diagnostics;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using AuditLog;
 using BRABENO.Licensing;
 using CaltaRio.Core;
 using DeviceDiscovery;
@@ -11,9 +15,9 @@ using Xunit;
 namespace Program.Tests;
 
 /// <summary>
-/// 001's licence standing (LicenseService over BRABENO.Licensing, pointed at the refusing licence server), its rows
-/// and feature settings; LAN discovery against stand-in devices in a network namespace of its own; text search and
-/// G.711.
+/// 001's audit log (sealed, hash-chained segments under a DPAPI-kept key); its licence standing (LicenseService over
+/// BRABENO.Licensing, pointed at the refusing licence server), its rows and feature settings; LAN discovery against
+/// stand-in devices in a network namespace of its own; text search and G.711.
 /// </summary>
 public sealed class LicenceStandingAndAuditTests : IDisposable
 {
@@ -24,6 +28,42 @@ public sealed class LicenceStandingAndAuditTests : IDisposable
     {
         _server.Dispose();
         Directory.Delete(_folder, true);
+    }
+
+    /// <summary>
+    /// Records go out sealed (AES-GCM under the key kept by DPAPI) and hash-chained: in each segment line n carries
+    /// sequence n and the SHA-256 of line n-1. Reading back goes through file patterns held in hidden strings.
+    /// </summary>
+    [Fact]
+    public void AuditLog_RecordsSealedChainedLines()
+    {
+        var store = new AuditLogStore(_folder);
+        store.Record("camera.add", "ok", Guid.NewGuid(), null, "c-1", 12);
+        ((IAuditLog)store).A("onvif GetProfiles", "failed", Guid.NewGuid(), "http 401", "c/2", 340);
+        var background = new AuditLogStore(_folder, background: true);
+        for (var i = 0; i < 3; i++) background.Record("login", "ok");
+        background.WaitForDrain();
+        Assert.Null(background.LastBackgroundError);
+
+        var segments = Directory.GetFiles(_folder, "*", SearchOption.AllDirectories).Where(f => Path.GetDirectoryName(f) != _folder).ToArray();
+        Assert.Equal(5, segments.Sum(f => File.ReadLines(f).Count()));
+        foreach (var segment in segments)
+        {
+            var lines = File.ReadAllLines(segment);
+            Assert.DoesNotContain("camera", File.ReadAllText(segment));
+            for (var n = 0; n < lines.Length; n++)
+            {
+                using var line = JsonDocument.Parse(lines[n]);
+                Assert.Equal(n + 1, line.RootElement.GetProperty("Sequence").GetInt64());
+                if (n > 0) Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(lines[n - 1]))), line.RootElement.GetProperty("Previous").GetString());
+            }
+        }
+
+        // A store appending to a segment replays it first, so one changed line there stops the record.
+        foreach (var segment in segments)
+            File.WriteAllLines(segment, File.ReadAllLines(segment).Select(l => Regex.Replace(l, "\"Tag\":\"(.)", m => "\"Tag\":\"" + (m.Groups[1].Value == "A" ? "B" : "A"))));
+        var until = DateTime.UtcNow.AddSeconds(2);
+        Assert.Throws<InvalidDataException>(() => { while (DateTime.UtcNow < until) { new AuditLogStore(_folder).Record("x", "y"); Thread.Sleep(10); } });
     }
 
     /// <summary>The options the program gives LicenseService, with ApiBase set to the refusing stand-in.</summary>
