@@ -18,9 +18,6 @@ using D;
 
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
-    [DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories")]
-    private static extern bool SetDefaultDllDirectories(uint flags);
-
     public string GetAdaptersJson(int waitSeconds = 8)
     {
         var counter = new ConcurrentCounter();
@@ -58,7 +55,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
             if (keepAlive)
             {
-                GetMainExport<aS>(Resources.Messages.Fe())(subId);
+                GetMainExport<NativeHandleCall>(Resources.Messages.Fe())(subId);
             }
 
             // Keeps the callback delegate reachable until native code can no longer call it, so it
@@ -131,7 +128,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // memory.
             Marshal.Copy(new byte[4096], 0, buffer, 4096);
             var searchHandle = 0;
-            var subId = GetMainExport<aR>(Resources.Messages.FM())(deviceId, (ushort)failureCount,
+            var subId = GetMainExport<NativeLogin>(Resources.Messages.FM())(deviceId, (ushort)failureCount,
                 hardwareId, adapterGuid, 0, IntPtr.Zero, buffer, ref searchHandle);
             return subId > 0 ? subId : 0;
         }
@@ -143,19 +140,19 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     private long StartScanSession(long session, int kind, int waitSeconds, RangeProvider callback)
     {
-        var options = new rw
+        var options = new OpenRequest
         {
-            Size = (uint)Marshal.SizeOf<rw>(),
+            Size = (uint)Marshal.SizeOf<OpenRequest>(),
             Depth = kind,
             Range = callback,
             Handle = IntPtr.Zero
         };
-        var failure = new rz { Flags = (uint)Marshal.SizeOf<rz>() };
+        var failure = new RequestOptions { Flags = (uint)Marshal.SizeOf<RequestOptions>() };
 
-        var scanId = GetMainExport<sa>(Resources.Messages.Fm())(session, ref options, ref failure, 5000);
+        var scanId = GetMainExport<NativeOpenRequest>(Resources.Messages.Fm())(session, ref options, ref failure, 5000);
         if (scanId == 0)
         {
-            var error = (uint)GetMainExport<tj>(Resources.Messages.FN())();
+            var error = (uint)GetMainExport<NativeInit>(Resources.Messages.FN())();
             // These two error codes get their own message; any other code is added to a generic
             // message.
             if (error == 2147483727u || error == 2147484033u)
@@ -163,21 +160,21 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             throw new InvalidOperationException($"{Resources.Messages.Fn()}{error}");
         }
 
-        var sendParam = new rx
+        var sendParam = new ControlRequest
         {
-            Size = (uint)Marshal.SizeOf<rx>(),
+            Size = (uint)Marshal.SizeOf<ControlRequest>(),
             Code = kind,
             Result = waitSeconds
         };
-        var response = new rz { Flags = (uint)Marshal.SizeOf<rz>() };
+        var response = new RequestOptions { Flags = (uint)Marshal.SizeOf<RequestOptions>() };
 
         // A failed send is ignored when the last error equals this code; otherwise the started
         // scan is stopped before the error is thrown, so no native scan is left open.
-        if (GetMainExport<sc>(Resources.Messages.FO())(session, ref sendParam, ref response, 5000) == 0 &&
-            GetMainExport<tj>(Resources.Messages.FN())() != -2147483627)
+        if (GetMainExport<NativeControlRequest>(Resources.Messages.FO())(session, ref sendParam, ref response, 5000) == 0 &&
+            GetMainExport<NativeInit>(Resources.Messages.FN())() != -2147483627)
         {
             var error = BuildSdkError(Resources.Messages.Fo());
-            GetMainExport<sb>(Resources.Messages.FP())(scanId);
+            GetMainExport<NativeCloseRequest>(Resources.Messages.FP())(scanId);
             throw error;
         }
 
@@ -186,11 +183,11 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     private void CloseScanSession(long session, int kind, long scanId)
     {
-        var request = new ry { Size = (uint)Marshal.SizeOf<ry>(), Total = kind };
-        var response = new rz { Flags = (uint)Marshal.SizeOf<rz>() };
+        var request = new CountRequest { Size = (uint)Marshal.SizeOf<CountRequest>(), Total = kind };
+        var response = new RequestOptions { Flags = (uint)Marshal.SizeOf<RequestOptions>() };
         // The stop request's result is ignored; the scan handle is always released afterwards.
-        GetMainExport<sd>(Resources.Messages.Fp())(session, ref request, ref response, 5000);
-        GetMainExport<sb>(Resources.Messages.FP())(scanId);
+        GetMainExport<NativeCountRequest>(Resources.Messages.Fp())(session, ref request, ref response, 5000);
+        GetMainExport<NativeCloseRequest>(Resources.Messages.FP())(scanId);
     }
 
     private static SlotListItem? ReadAdapterInfo(nint block)
@@ -409,7 +406,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         var returned = 0;
         try
         {
-            if (GetMainExport<tq>(Resources.Messages.Ep())(deviceHandle2, name, -1, buffer, buffer.Length,
+            if (GetMainExport<NativeGetConfigEx>(Resources.Messages.Ep())(deviceHandle2, name, -1, buffer, buffer.Length,
                     ref returned, 5000, IntPtr.Zero) == 0)
                 throw BuildSdkError(Resources.Messages.El());
 
@@ -515,7 +512,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             _ = Encoding.UTF8.GetBytes(chars: json.AsSpan(), bytes: pin);
             var pErr = 0;
             var pOut = 0;
-            if (GetMainExport<ag>(Resources.Messages.DY())(deviceHandle2, name, -1, pin, pin.Length,
+            if (GetMainExport<NativeQueryConfig>(Resources.Messages.DY())(deviceHandle2, name, -1, pin, pin.Length,
                     ref pErr, ref pOut, 5000) == 0)
                 throw BuildSdkError(Resources.Messages.Fw());
         }
@@ -562,7 +559,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         var responseBytes = new byte[262144];
         try
         {
-            if (GetMainExport<O>(Resources.Messages.fA())(deviceHandle2, inputBytes, (uint)inputBytes.Length,
+            if (GetMainExport<NativeExchangeBuffers>(Resources.Messages.fA())(deviceHandle2, inputBytes, (uint)inputBytes.Length,
                     responseBytes, (uint)responseBytes.Length, IntPtr.Zero, timeout) == 0)
                 throw BuildSdkError(Resources.Messages.fa());
         }

@@ -17,24 +17,21 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	/// <summary>The directory whose native libraries this handle has loaded.</summary>
 	internal string Runtime => decoderDirectory;
 
-	[DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories")]
-	private static extern bool SetDefaultDllDirectories(uint flags);
-
 	private IEnumerable<(DateTime Start, DateTime End, int Type)> FindRecordTimes(int channel, DateTime start, DateTime end)
 	{
-		tc findFile;
+		NativeChannelCall findFile;
 		try
 		{
-			findFile = GetMainExport<tc>(Resources.Messages.hc());
+			findFile = GetMainExport<NativeChannelCall>(Resources.Messages.hc());
 		}
 		catch (EntryPointNotFoundException)
 		{
 			return Array.Empty<(DateTime, DateTime, int)>();
 		}
-		td findNext;
+		NativeChannelRead findNext;
 		try
 		{
-			findNext = GetMainExport<td>(Resources.Messages.hD());
+			findNext = GetMainExport<NativeChannelRead>(Resources.Messages.hD());
 		}
 		catch (EntryPointNotFoundException)
 		{
@@ -109,7 +106,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			{
 				// The find handle is closed on every path out of the loop, including the early
 				// breaks.
-				GetMainExport<aW>(Resources.Messages.hd()).Invoke(findHandle);
+				GetMainExport<NativeStopSearch>(Resources.Messages.hd()).Invoke(findHandle);
 			}
 		}
 		finally
@@ -121,7 +118,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
 	private uint GetLoginHandle()
 	{
-		return (uint)GetMainExport<tj>((!useNewApi) ? Resources.Messages.hE() : Resources.Messages.FN()).Invoke();
+		return (uint)GetMainExport<NativeInit>((!useNewApi) ? Resources.Messages.hE() : Resources.Messages.FN()).Invoke();
 	}
 
 	/// <summary>Returns the overall recorded span as Unix seconds.</summary>
@@ -441,7 +438,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 				}
 				finally
 				{
-					GetMainExport<aS>(Resources.Messages.hO()).Invoke(num);
+					GetMainExport<NativeHandleCall>(Resources.Messages.hO()).Invoke(num);
 					// The callback delegate must stay reachable until the native handle is closed,
 					// or the collector could free it while native code still calls it.
 					GC.KeepAlive(callback);

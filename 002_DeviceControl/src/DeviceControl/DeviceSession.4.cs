@@ -15,9 +15,6 @@ namespace DeviceControl;
 
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
-    [DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories")]
-    private static extern bool SetDefaultDllDirectories(uint flags);
-
     public DeviceSession(string runtime, string dataRoot, bool dahua, Action<nint, int> receive) : this(dahua, receive)
     {
         runtime = Path.GetFullPath(runtime); decoderDirectory = runtime;
@@ -87,14 +84,14 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 SetConfigString(4, "SmartSsLogF" + (File.Exists(Path.Combine(runtime, "SmartSsLogL.ini")) ? "SmartSsLogL.ini" : "FILE.ini"), 1024);
             }
             // Both vendor init calls treat a nonzero return as success.
-            bool initialized = (dahua ? GetMainExport<tl>("CLIENT_Init").Invoke(0, 0) : GetMainExport<tj>("SmartSsOpenVdvr").Invoke()) != 0;
+            bool initialized = (dahua ? GetMainExport<NativeInitialize>("CLIENT_Init").Invoke(0, 0) : GetMainExport<NativeInit>("SmartSsOpenVdvr").Invoke()) != 0;
             if (!initialized) throw BuildSdkError("The Dynacolor SDK initialization function returned failure.");
             // isInitialized is set only after init succeeds, so Dispose and the discovery calls
             // can tell whether the SDK needs cleanup or can be used.
             isInitialized = true;
             // Sets a 5000 ms connect timeout with a trial count of 1 for either SDK.
-            if (dahua) GetMainExport<tm>("CLIENT_SetConnectTime").Invoke(5000, 1);
-            else GetMainExport<tn>("SmartSsSetConnectTime").Invoke(5000, 1);
+            if (dahua) GetMainExport<NativeSetTimeouts>("CLIENT_SetConnectTime").Invoke(5000, 1);
+            else GetMainExport<NativeSetTimeouts>("SmartSsSetConnectTime").Invoke(5000, 1);
         }
         catch { Dispose(); throw; }
     }
@@ -108,7 +105,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// Reads the last-error code right after a failure. It is cast to uint, so negative codes print
     /// as large unsigned values.
     /// </summary>
-    private InvalidOperationException BuildSdkError(string operation) => new("Native vendor action failed: " + (useNewApi ? "CLIENT" : "SmartSs") + " " + operation + " " + ((uint)GetMainExport<tj>(useNewApi ? "CLIENT_GetLastError" : "SmartSsGetLastError").Invoke()));
+    private InvalidOperationException BuildSdkError(string operation) => new("Native vendor action failed: " + (useNewApi ? "CLIENT" : "SmartSs") + " " + operation + " " + ((uint)GetMainExport<NativeInit>(useNewApi ? "CLIENT_GetLastError" : "SmartSsGetLastError").Invoke()));
     /// <summary>
     /// The path plus its NUL terminator must fit in size bytes. For example, a 1024-byte slot holds
     /// at most 1023 UTF-8 bytes of text. The buffer is zeroed first, so the tail after the text
@@ -131,7 +128,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             if (useNewApi)
             {
                 int err = 0;
-                deviceHandle2 = GetMainExport<aR>("CLIENT_LoginEx2").Invoke(settings.SdkHost, (ushort)settings.SdkPort, settings.Username, settings.Password, 0, 0, device.Pointer, ref err);
+                deviceHandle2 = GetMainExport<NativeLogin>("CLIENT_LoginEx2").Invoke(settings.SdkHost, (ushort)settings.SdkPort, settings.Username, settings.Password, 0, 0, device.Pointer, ref err);
                 // The failed handle is reset to -1 because every other member treats a negative
                 // value as "not logged in".
                 if (deviceHandle2 == 0) { deviceHandle2 = -1; throw BuildSdkError("CLIENT_LoginEx2"); }
@@ -146,7 +143,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 // the native call.
                 if (Marshal.SizeOf<ConnectionConfig>() != 416)
                     throw new InvalidOperationException("Dynacolor login structure layout differs from the reviewed V5.3.0 vdlinx.h contract.");
-                try { deviceHandle2 = GetMainExport<ar>("SmartSsLogin").Invoke(ref login, device.Pointer); }
+                try { deviceHandle2 = GetMainExport<NativeConnect>("SmartSsLogin").Invoke(ref login, device.Pointer); }
                 finally { CryptographicOperations.ZeroMemory(login.Password); }
                 if (deviceHandle2 < 0) throw BuildSdkError("CLIENT_LoginEx2");
                 byte serverType = Marshal.ReadByte(device.Pointer, 52);
@@ -223,7 +220,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             Array.Clear(bytes, 536584, 16);
             pass.CopyTo(bytes, 536584);
             Marshal.Copy(bytes, 0, buffer, 536840);
-            if (GetMainExport<ai>("SmartSsSetConfig").Invoke((int)deviceHandle2, 6247, 0, buffer, 536840) == 0)
+            if (GetMainExport<NativeSetCommand>("SmartSsSetConfig").Invoke((int)deviceHandle2, 6247, 0, buffer, 536840) == 0)
                 throw BuildSdkError("SmartSsSetConfig USER_CONFIG");
         }
         finally { CryptographicOperations.ZeroMemory(bytes); Marshal.Copy(new byte[536840], 0, buffer, 536840); Marshal.FreeHGlobal(buffer); }
@@ -236,8 +233,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (!useNewApi || !isInitialized) throw new InvalidOperationException("Device discovery is unsupported for Dynacolor users on this device.");
         enumerator.devices = new ConcurrentDictionary<string, DiscoveredDevice>(StringComparer.OrdinalIgnoreCase);
         enumerator.handles = new List<long>();
-        enumerator.adapterHandles = new List<aU>();
-        enumerator.probeCallback = new at(enumerator.OnDeviceFound);
+        enumerator.adapterHandles = new List<NativeDeviceFound>();
+        enumerator.probeCallback = new NativeDeviceFound(enumerator.OnDeviceFound);
         enumerator.adapters = ChannelRegistry.A().Select(candidate => (candidate.Brand, candidate.RuntimeDirectory)).ToArray();
         // Probing starts before the try block. The finally block still stops every search handle
         // that was registered.
@@ -258,7 +255,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     adapterCallback.adapterTuple = adapter;
                     // The delegate is stored in adapterHandles so the GC cannot collect it while
                     // native code still holds the callback pointer.
-                    aU handler = new(adapterCallback.Invoke2);
+                    NativeDeviceFound handler = new(adapterCallback.Invoke2);
                     adapterCallback.owner.adapterHandles.Add(handler);
                     // Addresses are scanned in chunks of at most 256 to fit the fixed search
                     // buffer in RunScan. Cancellation is checked between chunks.
@@ -277,7 +274,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         }
         finally
         {
-            foreach (var id in enumerator.handles) _ = GetMainExport<aS>("CLIENT_StopSearchDevices").Invoke(id);
+            foreach (var id in enumerator.handles) _ = GetMainExport<NativeHandleCall>("CLIENT_StopSearchDevices").Invoke(id);
             // Keeps the callbacks reachable until every search has been stopped.
             GC.KeepAlive(enumerator.probeCallback);
             GC.KeepAlive(enumerator.adapterHandles);
@@ -294,13 +291,13 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         // 256 * 64 = 16392.
         if (addresses.Count is < 1 or > 256 || addresses.Any(ip => !IPAddress.TryParse(ip, out _))) throw new InvalidOperationException("The supplied network address list is invalid.");
         parser.deviceBag = new ConcurrentBag<DiscoveredDevice>();
-        aU callback = new(parser.ParseInto);
+        NativeDeviceFound callback = new(parser.ParseInto);
         // Keeps the callback alive until the synchronous scan call returns.
         cancellation.ThrowIfCancellationRequested(); RunScan(addresses, parser.localAddress, callback, timeout); GC.KeepAlive(callback);
         return DeviceListBuilder.A(parser.deviceBag);
     }
 
-    private void RunScan(IReadOnlyList<string> addresses, string localAddress, aU c, int timeout)
+    private void RunScan(IReadOnlyList<string> addresses, string localAddress, NativeDeviceFound c, int timeout)
     {
         var buffer = Marshal.AllocHGlobal(16400);
         try
@@ -311,7 +308,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             for (int index = 0; index < addresses.Count; index++) WriteStringAt(buffer, 8 + index * 64, 64, addresses[index]);
             // The buffer is freed right after this call returns, so the native side must copy the
             // address list during the call. The return value is ignored.
-            _ = GetMainExport<au>("CLIENT_StartSearchDevicesEx").Invoke(buffer, c, nint.Zero, localAddress, timeout);
+            _ = GetMainExport<NativeScan>("CLIENT_StartSearchDevicesEx").Invoke(buffer, c, nint.Zero, localAddress, timeout);
         }
         finally { Marshal.FreeHGlobal(buffer); }
     }
@@ -335,7 +332,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             WriteStringAt(buffer, 172, 128, validatedPassword);
             // Byte 397 carries the reset mask from the discovery record.
             Marshal.WriteByte(buffer, 397, (byte)ad.PasswordResetMask);
-            if (GetMainExport<aV>("CLIENT_ModifyDevice").Invoke(buffer, length, 5000, ad.LocalAddress) == 0)
+            if (GetMainExport<NativeWriteText>("CLIENT_ModifyDevice").Invoke(buffer, length, 5000, ad.LocalAddress) == 0)
                 throw BuildSdkError("CLIENT_ModifyDevice");
         }
         finally { Marshal.FreeHGlobal(buffer); Marshal.FreeHGlobal(length); }
@@ -370,9 +367,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             WriteStringAt(entry, 812, 64, name);
 
             int returned = 0;
-            if (GetMainExport<av>("CLIENT_InitDevAccount").Invoke(entry, 6000, ref returned, d.LocalAddress, nint.Zero) == 0)
+            if (GetMainExport<NativeReadAdapter>("CLIENT_InitDevAccount").Invoke(entry, 6000, ref returned, d.LocalAddress, nint.Zero) == 0)
             {
-                uint cause = (uint)GetMainExport<tj>("CLIENT_GetLastError").Invoke();
+                uint cause = (uint)GetMainExport<NativeInit>("CLIENT_GetLastError").Invoke();
                 // Reports the last SDK error when it is nonzero, otherwise the call's reply value.
                 throw new InvalidOperationException("The native device account call failed; SDK return value " + unchecked((uint)(cause != 0 ? (int)cause : returned)) + ", reply value " + returned);
             }
@@ -410,12 +407,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             {
                 // A 2 MiB reply buffer is allocated for the title query.
                 var obj = new byte[2097152]; int got=0;
-                if(GetMainExport<tq>("CLIENT_QueryNewSystemInfo").Invoke(deviceHandle2,"ChannelTitle",i-1,obj,obj.Length,ref got,3000,0)==0) return string.Empty;
+                if(GetMainExport<NativeGetConfigEx>("CLIENT_QueryNewSystemInfo").Invoke(deviceHandle2,"ChannelTitle",i-1,obj,obj.Length,ref got,3000,0)==0) return string.Empty;
                 var ptr=Marshal.AllocHGlobal(264);
                 try
                 {
                     Marshal.Copy(new byte[264],0,ptr,264); Marshal.WriteInt32(ptr,264);
-                    if(GetSecondaryExport<aH>("CLIENT_ParseData").Invoke("ChannelTitle",obj,ptr,264,0)==0) return string.Empty;
+                    if(GetSecondaryExport<NativeEncode>("CLIENT_ParseData").Invoke("ChannelTitle",obj,ptr,264,0)==0) return string.Empty;
                     // The title text starts 8 bytes into the parsed 264-byte structure and is 256
                     // bytes long.
                     var bytes=new byte[256]; Marshal.Copy(ptr+8,bytes,0,bytes.Length); return DecodeBytes(bytes);
@@ -443,12 +440,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
             var obj = new byte[2097152];
             int got = 0;
-            if (GetMainExport<tq>("CLIENT_QueryNewSystemInfo").Invoke(deviceHandle2, "ChannelTitle", pos - 1, obj, obj.Length, ref got, 3000, 0) == 0) throw BuildSdkError("CLIENT_QueryNewSystemInfo");
+            if (GetMainExport<NativeGetConfigEx>("CLIENT_QueryNewSystemInfo").Invoke(deviceHandle2, "ChannelTitle", pos - 1, obj, obj.Length, ref got, 3000, 0) == 0) throw BuildSdkError("CLIENT_QueryNewSystemInfo");
             var ptr = Marshal.AllocHGlobal(264);
             try
             {
                 Marshal.Copy(new byte[264], 0, ptr, 264); Marshal.WriteInt32(ptr, 264);
-                if (GetSecondaryExport<aH>("CLIENT_ParseData").Invoke("ChannelTitle", obj, ptr, 264, 0) == 0) throw new InvalidOperationException("The Dahua SDK could not parse its device channel structure.");
+                if (GetSecondaryExport<NativeEncode>("CLIENT_ParseData").Invoke("ChannelTitle", obj, ptr, 264, 0) == 0) throw new InvalidOperationException("The Dahua SDK could not parse its device channel structure.");
                 Marshal.Copy(new byte[256], 0, ptr + 8, 256);
                 var replacement = Encoding.UTF8.GetBytes(name);
                 if (replacement.Length >= 256) throw new InvalidOperationException("The supplied device channel name is invalid.");
@@ -456,9 +453,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 // The query reply is cleared before the structure is re-encoded into the same
                 // buffer.
                 Array.Clear(obj);
-                if (GetSecondaryExport<ah>("CLIENT_PacketData").Invoke("ChannelTitle", ptr, 264, obj, obj.Length) == 0) throw new InvalidOperationException("The Dahua SDK could not encode its device channel structure.");
+                if (GetSecondaryExport<NativeDecode>("CLIENT_PacketData").Invoke("ChannelTitle", ptr, 264, obj, obj.Length) == 0) throw new InvalidOperationException("The Dahua SDK could not encode its device channel structure.");
                 int restart = 0;
-                if (GetMainExport<ag>("CLIENT_SetNewDevConfig").Invoke(deviceHandle2, "ChannelTitle", pos - 1, obj, obj.Length, ref got, ref restart, 3000) == 0) throw BuildSdkError("CLIENT_SetNewDevConfig");
+                if (GetMainExport<NativeQueryConfig>("CLIENT_SetNewDevConfig").Invoke(deviceHandle2, "ChannelTitle", pos - 1, obj, obj.Length, ref got, ref restart, 3000) == 0) throw BuildSdkError("CLIENT_SetNewDevConfig");
             }
             finally { Marshal.FreeHGlobal(ptr); }
             // Refreshes the cached channel-name list with the new name. A false result is raised
@@ -476,7 +473,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             Marshal.Copy(new byte[32],0,h+4,32); var replacement=Encoding.Default.GetBytes(name);
             if(replacement.Length>=32) throw new InvalidOperationException("The supplied device channel name is invalid.");
             Marshal.Copy(replacement,0,h+4,replacement.Length);
-            if(GetMainExport<ai>("SmartSsSetConfig").Invoke((int)deviceHandle2,6180,window,h,77140)==0) throw BuildSdkError("CLIENT_SetNewDevConfig");
+            if(GetMainExport<NativeSetCommand>("SmartSsSetConfig").Invoke((int)deviceHandle2,6180,window,h,77140)==0) throw BuildSdkError("CLIENT_SetNewDevConfig");
         }
         finally { Marshal.FreeHGlobal(h); }
     }

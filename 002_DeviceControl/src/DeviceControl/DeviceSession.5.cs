@@ -12,18 +12,13 @@ using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using CaltaRio.Core;
+using ChannelInfo = CamDiscovery.NamedToken;
 using Messages = Resources.Messages;
 
 namespace DeviceControl;
 
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
-    [DllImport("kernel32.dll")]
-    private static extern bool SetDefaultDllDirectories(uint directoryFlags);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr AddDllDirectory(string newDirectory);
-
     public void StartContinuousMove(int channel, float pan, float tilt, float zoom)
     {
         if (deviceHandle2 < 0 || channel < 1 || channel > Channels)
@@ -48,7 +43,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         // Any movement already running is stopped before the new one starts, because the stop call
         // needs the old direction and channel.
         StopMove();
-        if ((useNewApi ? GetMainExport<PtzControlV2>(Messages.PtzControlV2Name()).Invoke(deviceHandle2, channel - 1, direction, speed, speed, 0, 0) : GetMainExport<PtzControlLegacy>(Messages.PtzControlLegacyName()).Invoke((int)deviceHandle2, ToNativeChannel(channel), (uint)direction, 0, (uint)speed)) == 0)
+        if ((useNewApi ? GetMainExport<PtzControlV2>(Messages.PtzControlV2Name()).Invoke(deviceHandle2, channel - 1, direction, speed, speed, 0, 0) : GetMainExport<NativePtzMove>(Messages.PtzControlLegacyName()).Invoke((int)deviceHandle2, ToNativeChannel(channel), (uint)direction, 0, (uint)speed)) == 0)
             throw BuildSdkError(Messages.PtzControlFailed());
         // These fields hold the direction and channel of the running move so StopMove can repeat
         // them; -1 means nothing is moving.
@@ -67,7 +62,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         // calls.
         maxChannelIndex = -1;
         minChannelIndex = -1;
-        if ((useNewApi ? GetMainExport<PtzControlV2>(Messages.PtzControlV2Name()).Invoke(deviceHandle2, channel - 1, direction, 0, 0, 0, 1) : GetMainExport<PtzControlLegacy>(Messages.PtzControlLegacyName()).Invoke((int)deviceHandle2, ToNativeChannel(channel), (uint)direction, 1, 1)) == 0)
+        if ((useNewApi ? GetMainExport<PtzControlV2>(Messages.PtzControlV2Name()).Invoke(deviceHandle2, channel - 1, direction, 0, 0, 0, 1) : GetMainExport<NativePtzMove>(Messages.PtzControlLegacyName()).Invoke((int)deviceHandle2, ToNativeChannel(channel), (uint)direction, 1, 1)) == 0)
             throw BuildSdkError(Messages.PtzStopFailed());
     }
 
@@ -145,7 +140,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         byte[] buffer = new byte[65536];
         int returned = 0;
-        if (GetMainExport<JsonCapabilityQuery>(Messages.JsonQueryName()).Invoke(deviceHandle2, path, channel - 1, buffer, buffer.Length, ref returned, 3000) == 0)
+        if (GetMainExport<NativeGetConfig>(Messages.JsonQueryName()).Invoke(deviceHandle2, path, channel - 1, buffer, buffer.Length, ref returned, 3000) == 0)
             return null;
 
         // The buffer is decoded in full and the trailing NULs are trimmed; a reply of 64 KiB or
@@ -422,7 +417,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             int attempt = 1;
             while (true)
             {
-                if (GetMainExport<DeviceTimeSetter>(Messages.SetTimeName()).Invoke(deviceHandle2, ref fields) != 0)
+                if (GetMainExport<NativeSetTime>(Messages.SetTimeName()).Invoke(deviceHandle2, ref fields) != 0)
                     return;
                 InvalidOperationException error = BuildSdkError(Messages.SetTimeFailed());
                 // Only this one error code is worth retrying; every other failure is thrown
@@ -454,7 +449,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         try
         {
             Marshal.StructureToPtr(fields, buffer, false);
-            if (GetMainExport<DeviceConfigSetter>(Messages.SetConfigName()).Invoke((int)deviceHandle2, 119u, 0, buffer, size) == 0)
+            if (GetMainExport<NativeSetCommand>(Messages.SetConfigName()).Invoke((int)deviceHandle2, 119u, 0, buffer, size) == 0)
                 throw BuildSdkError(Messages.SetTimeFailed());
         }
         finally
@@ -467,7 +462,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         if (deviceHandle2 < 0)
             throw new InvalidOperationException(Messages.NotLoggedIn());
-        if (useNewApi ? GetMainExport<RebootV2>(Messages.RebootNameV2()).Invoke(deviceHandle2) == 0 : GetMainExport<RebootLegacy>(Messages.RebootName()).Invoke((int)deviceHandle2) == 0)
+        if (useNewApi ? GetMainExport<NativeReboot>(Messages.RebootNameV2()).Invoke(deviceHandle2) == 0 : GetMainExport<NativeIntCall>(Messages.RebootName()).Invoke((int)deviceHandle2) == 0)
             throw BuildSdkError(Messages.RebootFailed());
     }
 
@@ -548,7 +543,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         call.finished = false;
         // The callback delegate is held in a field and pinned by the GC.KeepAlive below; a
         // delegate kept only in a local could be collected while native code still calls it.
-        call.options = new ExportDataCallback(call.OnRequest);
+        call.options = new NativeIdleCallback(call.OnRequest);
         call.bufferA = TimeFields.FromDateTime(from.LocalDateTime);
         call.bufferB = TimeFields.FromDateTime(to.LocalDateTime);
         call.name = Path.GetFileName(path);
@@ -580,7 +575,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // The export handle is always released, even when the watchdog or a callback throws,
             // and the delegate is kept alive until then so native code never calls into a
             // collected callback.
-            GetMainExport<HandleCommand>(Messages.StopExportName()).Invoke(handle);
+            GetMainExport<NativeHandleCall>(Messages.StopExportName()).Invoke(handle);
             GC.KeepAlive(call.options);
         }
     }
@@ -592,7 +587,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         header.Start = TimeFields.FromDateTime(from.LocalDateTime);
         header.End = TimeFields.FromDateTime(to.LocalDateTime);
         header.Data = new byte[63];
-        int handle = GetMainExport<DownloadByTime>(Messages.DownloadByTimeName()).Invoke((int)deviceHandle2, Path.GetFileName(path), ref header);
+        int handle = GetMainExport<NativeOpenRecord>(Messages.DownloadByTimeName()).Invoke((int)deviceHandle2, Path.GetFileName(path), ref header);
         if (handle < 0)
             throw BuildSdkError(Messages.ExportStartFailed());
         try
@@ -604,7 +599,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             int lastPosition = -1;
             while (true)
             {
-                int position = GetMainExport<DownloadProgress>(Messages.DownloadProgressName()).Invoke(handle);
+                int position = GetMainExport<NativeIntCall>(Messages.DownloadProgressName()).Invoke(handle);
                 // 100 means done and 200 or any negative value means the download broke;
                 // everything else is passed on as progress, capped at 99.
                 if (position == 100)
@@ -624,7 +619,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         }
         finally
         {
-            GetMainExport<StopDownload>(Messages.StopDownloadName()).Invoke(handle);
+            GetMainExport<NativeIntCall>(Messages.StopDownloadName()).Invoke(handle);
         }
     }
 
@@ -749,7 +744,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         EnsureActive();
         if (useNewApi)
         {
-            if (GetMainExport<HandleCommand>(Messages.FastForwardName()).Invoke(nativeSessionId) == 0)
+            if (GetMainExport<NativeHandleCall>(Messages.FastForwardName()).Invoke(nativeSessionId) == 0)
                 throw BuildSdkError(Messages.FastForwardFailed());
             filter?.Start();
         }

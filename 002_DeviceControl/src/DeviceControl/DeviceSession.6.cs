@@ -9,12 +9,6 @@ namespace DeviceControl;
 
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
-    [DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories")]
-    private static extern bool SetDefaultDllDirectories(uint directoryFlags);
-
-    [DllImport("kernel32.dll", EntryPoint = "AddDllDirectory", CharSet = CharSet.Unicode)]
-    private static extern nint AddDllDirectory(string newDirectory);
-
     public void DecreaseSpeed() //一倍减速
     {
         EnsureActive();
@@ -487,7 +481,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         PathUtil.PrepareFile(Path.GetFullPath(path));
         if (useNewApi)
         {
-            if (GetMainExport<NativeStringCall>(Messages.SaveDataExport())(exportHandle, relative) == 0) throw BuildSdkError(Messages.SaveDataFailed());
+            if (GetMainExport<NativeSendText>(Messages.SaveDataExport())(exportHandle, relative) == 0) throw BuildSdkError(Messages.SaveDataFailed());
             isStreaming = true;
             return;
         }
@@ -507,7 +501,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (lastErrorCode < 0) throw BuildSdkError(Messages.DownloadFailed());
         try
         {
-            if (GetMainExport<NativeSetPath>(Messages.SetSavePathExport())(lastErrorCode, 2, relative) == 0) throw BuildSdkError(Messages.SaveDataFailed());
+            if (GetMainExport<NativeSetString>(Messages.SetSavePathExport())(lastErrorCode, 2, relative) == 0) throw BuildSdkError(Messages.SaveDataFailed());
             isStreaming = true;
         }
         catch
@@ -587,7 +581,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             }
 
             if (useNewApi) GetMainExport<NativeCleanup>(Messages.CleanupExport())();
-            else GetMainExport<NativeLegacyCleanup>(Messages.LegacyCleanupExport())();
+            else GetMainExport<NativeCleanup>(Messages.LegacyCleanupExport())();
             isInitialized = false;
         }
         GC.KeepAlive(channelNameLoader);

@@ -48,7 +48,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // The delegate is kept in a local and handed to StreamResult so it stays reachable
             // while native code holds the function pointer; if it were collected, the next native
             // notify would call into freed memory.
-            var callback = new NotifyCallback(subscription.OnNotify);
+            var callback = new NativeNotifyCallback(subscription.OnNotify);
 
             // The native call takes a 0-based channel, hence channel - 1. The last argument is 2
             // for the primary stream and 3 otherwise; a returned token of 0 means the open failed.
@@ -65,7 +65,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             {
                 var error = BuildSdkError(Resources.Messages.cs());
 
-                GetMainExport<NativeDetach>(Resources.Messages.jo()).Invoke(subscription.Token);
+                GetMainExport<NativeHandleCall>(Resources.Messages.jo()).Invoke(subscription.Token);
                 subscription.Handle.Dispose();
                 throw error;
             }
@@ -84,7 +84,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         // Legacy path: status changes reported by native code reach the monitor, which tracks
         // whether the device refused the stream.
         var monitor = new DeviceRefusalMonitor { Owner = this, Player = VideoPlayer.Open(decoderDirectory, hardware) };
-        var statusCallback = new StatusCallback(monitor.OnStatusChanged);
+        var statusCallback = new NativeCompletionCallback(monitor.OnStatusChanged);
         // Kind is 0 for the primary stream and 1 for the secondary one. The fixed byte array sizes
         // must match the native struct layout, so changing them would corrupt the marshalled data.
         var info = new NativeDeviceInfo
@@ -356,9 +356,6 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private static readonly string ClientIdPrefix = string.Concat(Resources.Messages.Hl(), 2147483672u.ToString());
     private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(6L);
     private static readonly TimeSpan RetryTimeout = TimeSpan.FromSeconds(12L);
-
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories")]
-    private static extern bool SetDefaultDllDirectories(uint flags);
 
     private static string ReadNativeString(int offset, int length, ref NativeStringScope scope)
     {

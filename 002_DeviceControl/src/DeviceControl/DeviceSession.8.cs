@@ -22,13 +22,13 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 || text.Contains(Messages.bi(), StringComparison.OrdinalIgnoreCase)
                 || text.Contains(Messages.bJ(), StringComparison.OrdinalIgnoreCase);
 
-        internal global::c.ChannelInfo BuildEntry(int channel)
+        internal CamDiscovery.NamedToken BuildEntry(int channel)
             => new(channel.ToString(), $"{Messages.JB()}{channel}");
 
-        internal global::c.ChannelInfo BuildDefaultEntry(int channel)
+        internal CamDiscovery.NamedToken BuildDefaultEntry(int channel)
             => new(channel.ToString(), $"{Messages.JB()}{channel}");
 
-        internal bool HasInvalidName(global::c.ChannelInfo entry) => entry.Name.Contains('?');
+        internal bool HasInvalidName(CamDiscovery.NamedToken entry) => entry.Name.Contains('?');
 
         internal bool IsLocalNamed(XElement element) => element.Name.LocalName == Messages.Qt();
 
@@ -50,7 +50,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         /// An empty name falls back to the prefix plus the channel number, the same form BuildEntry
         /// uses.
         /// </summary>
-        internal global::c.ChannelInfo ToEntry((string, string, string) entry)
+        internal CamDiscovery.NamedToken ToEntry((string, string, string) entry)
             => new(entry.Item1, entry.Item2.Length > 0 ? entry.Item2 : Messages.JB() + entry.Item1);
 
         internal bool IsNonAscii(char character) => character > 127;

@@ -9,6 +9,7 @@ using System.Xml;
 using System.Xml.Linq;
 
 using Messages = Resources.Messages;
+using b;
 
 namespace DeviceControl;
 
@@ -260,7 +261,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal void Unsubscribe()
         {
-            Owner.GetMainExport<aS>(Messages.jo())(Token);
+            Owner.GetMainExport<NativeHandleCall>(Messages.jo())(Token);
         }
     }
 
@@ -281,7 +282,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal void Reset()
         {
-            Owner.GetMainExport<aW>(Messages.jP())(Index);
+            Owner.GetMainExport<NativeStopSearch>(Messages.jP())(Index);
         }
 
         internal bool IsRefused()
@@ -454,7 +455,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             uint fourth = 0u;
             // A zero return means the native query failed. Only the first three values are
             // emitted; fourth is read but not used.
-            if (Owner.GetMainExport<rp>(Messages.ES())(
+            if (Owner.GetMainExport<NativeGetStreamStats>(Messages.ES())(
                     (int)Owner.deviceHandle2,
                     Owner.ToNativeChannel(Index),
                     ref first,
@@ -680,13 +681,13 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private delegate long NativeQueryLong(long session, int command, nint buffer, int size);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int NativeGetInfo(int device, ref NativeDeviceInfo info, aY callback, nint user);
+    private delegate int NativeGetInfo(int device, ref NativeDeviceInfo info, NativeCompletionCallback callback, nint user);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate long NativeCopyFrame(long session, int channel, ref TimeFields start, ref TimeFields end, nint buffer, az mode, nint user);
+    private delegate long NativeCopyFrame(long session, int channel, ref TimeFields start, ref TimeFields end, nint buffer, NativeIdleCallback mode, nint user);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int NativeSetMode(int device, ay mode, nint user);
+    private delegate int NativeSetMode(int device, NativeSessionCallback mode, nint user);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate int NativeGetStatus(int device, uint command, uint channel, ref uint status);
@@ -705,9 +706,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         internal TimeFields Input;
         internal TimeFields Output;
         internal nint InputPointer;
-        internal az Mode;
+        internal NativeIdleCallback Mode;
         internal nint OutputPointer;
-        internal aZ Flags;
+        internal NativeSetChannelData Flags;
         internal nint Context;
         internal int Reserved;
         internal int Status;
@@ -788,7 +789,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private delegate int NativeTransfer(long session, int command, int channel, nint buffer, int size, ref int returned, int timeout);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int NativeAttach(long session, ax callback, nint user, int flags);
+    private delegate int NativeAttach(long session, NativeNotifyCallback callback, nint user, int flags);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate long DeviceCounterRead(long session, int channel, ref CounterState state, ref CounterBuffer buffer);

@@ -13,6 +13,8 @@ using System.Xml;
 using System.Xml.Linq;
 using CaltaRio.Core;
 using Resources;
+using c;
+using ChannelInfo = D.ChannelInfo;
 
 namespace DeviceControl
 {
@@ -96,11 +98,11 @@ namespace DeviceControl
         private readonly nint deviceHandle;
         private long exportHandle;
         private long nativeSessionId;
-        private readonly ChannelNameCallback channelNameLoader;
-        private readonly KeepAliveCallback keepAlive2;
-        private readonly ConfigReadCallback configReader;
-        private readonly DataSinkCallback dataSink;
-        private readonly DataSourceCallback dataSource;
+        private readonly NativeNotifyCallback channelNameLoader;
+        private readonly NativeCompletionCallback keepAlive2;
+        private readonly NativeSessionCallback configReader;
+        private readonly NativeSetChannelData dataSink;
+        private readonly NativeIdleCallback dataSource;
         private readonly Action<nint, int> onCompleted;
         private readonly string decoderDirectory;
         private readonly string workDirectory;
@@ -625,7 +627,7 @@ namespace DeviceControl
             byte[] payload = Encoding.UTF8.GetBytes(json + Messages.Dx());
             int error = 0;
             int restart = 0;
-            if (GetMainExport<NativeSetConfig>(Messages.DY()).Invoke(deviceHandle2, Messages.DX(), channel - 1, payload, payload.Length, ref error, ref restart, 5000) == 0)
+            if (GetMainExport<NativeQueryConfig>(Messages.DY()).Invoke(deviceHandle2, Messages.DX(), channel - 1, payload, payload.Length, ref error, ref restart, 5000) == 0)
             {
                 throw BuildSdkError(Messages.Dy() + error.ToString());
             }

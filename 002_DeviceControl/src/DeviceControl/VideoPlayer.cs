@@ -170,6 +170,23 @@ namespace DeviceControl
         /// </summary>
         private int instance = -1;
 
+        /// <summary>
+        /// Feeds one block of the device stream (kind 1 opens the stream, later blocks update it).
+        /// Blocks are dropped while more than BufferCapacity bytes wait for the pump.
+        /// </summary>
+        internal void A(uint kind, nint data, uint length)
+        {
+            if (disposed || data == IntPtr.Zero || length == 0) return;
+            if (Interlocked.Add(ref queuedBytes, length) > BufferCapacity)
+            {
+                Interlocked.Add(ref queuedBytes, -length);
+                return;
+            }
+            var frame = new byte[length];
+            Marshal.Copy(data, frame, 0, (int)length);
+            if (!frames.Writer.TryWrite((kind, frame))) Interlocked.Add(ref queuedBytes, -length);
+        }
+
         public void FlushDecoder()
         {
             lock (sync)

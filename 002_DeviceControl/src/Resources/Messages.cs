@@ -343,6 +343,13 @@ internal static class Messages
     internal static string GetTimeName() => nameof(GetTimeName);
     internal static string gF() => nameof(gF);
     internal static string GlobalRouteKey() => nameof(GlobalRouteKey);
+    internal static string GrabberDisplayRegionExport() => nameof(GrabberDisplayRegionExport);
+    internal static string GrabberFastExport() => nameof(GrabberFastExport);
+    internal static string GrabberInputDataExport() => nameof(GrabberInputDataExport);
+    internal static string GrabberOpenStreamExport() => nameof(GrabberOpenStreamExport);
+    internal static string GrabberPauseExport() => nameof(GrabberPauseExport);
+    internal static string GrabberResetBufferExport() => nameof(GrabberResetBufferExport);
+    internal static string GrabberSlowExport() => nameof(GrabberSlowExport);
     internal static string hc() => nameof(hc);
     internal static string hD() => nameof(hD);
     internal static string hd() => nameof(hd);
@@ -944,6 +951,7 @@ internal static class Messages
     internal static string TimeCapabilityDetail() => nameof(TimeCapabilityDetail);
     internal static string TimeCapabilityKey() => nameof(TimeCapabilityKey);
     internal static string TimeCapabilityTitle() => nameof(TimeCapabilityTitle);
+    internal static string TraceLevelExport() => nameof(TraceLevelExport);
     internal static string TransferName() => nameof(TransferName);
     internal static string U() => nameof(U);
     internal static string UnsupportedExportFormat() => nameof(UnsupportedExportFormat);
