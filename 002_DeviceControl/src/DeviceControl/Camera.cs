@@ -229,7 +229,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable {
 	private delegate int NativeGetConfigEx(long session, string name, int channel, [Out] byte[] buffer, int length, ref int returned, int timeout, nint user);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Ansi)]
-	private delegate int NativeQueryConfig(long session, string name, int channel, byte[] buffer, int length, ref int returned, ref int status, int timeout);
+	private delegate int NativeSetConfig(long session, string name, int channel, byte[] buffer, int length, ref int error, ref int restart, int timeout);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Ansi)]
 	private delegate int NativeDecode(string text, nint output, int length, byte[] buffer, int bufferLength);

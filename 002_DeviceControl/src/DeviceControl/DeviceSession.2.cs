@@ -12,7 +12,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
-using a;
+
 using b;
 using D;
 
@@ -24,7 +24,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         counter.Owner = this;
         if (deviceHandle2 < 0) throw new InvalidOperationException(Resources.Messages.Dh());
 
-        counter.Entries = new ConcurrentDictionary<string, AdapterInfo>(StringComparer.OrdinalIgnoreCase);
+        counter.Entries = new ConcurrentDictionary<string, SlotListItem>(StringComparer.OrdinalIgnoreCase);
         var callback = new RangeProvider(counter.A);
         var subId = OpenAdapterHandle();
         // A positive sub-handle means a separate search handle was opened; it is used for the scan
@@ -60,7 +60,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
             // Keeps the callback delegate reachable until native code can no longer call it, so it
             // is not collected while the scan is running.
-            GC.KeepAlive(value: callback);
+            GC.KeepAlive(callback);
         }
 
         return JsonSerializer.Serialize(value: counter.Entries.Values
@@ -353,7 +353,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private void WaitForChanges(ChannelListBuilder.ConfigSnapshot before, ChannelListBuilder.ConfigSnapshot after,
         IReadOnlyList<int> slots, IReadOnlyList<(int Slot, Func<DeviceState, bool> Check)> checks)
     {
-        bC state = default;
+        SyncScope state = default;
         state.Owner = this;
         state.Ids = slots;
         state.Pairs = checks;
@@ -470,7 +470,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 WriteConfigNode(Resources.Messages.Dm(), check.Items);
                 // If the bulk write cannot be confirmed, or throws an InvalidOperationException or
                 // JsonException, each name is set one by one below.
-                if (BuildChannelList(dictionary))
+                if (WaitForChannelNames(dictionary))
                 {
                     return null;
                 }
@@ -512,7 +512,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             _ = Encoding.UTF8.GetBytes(chars: json.AsSpan(), bytes: pin);
             var pErr = 0;
             var pOut = 0;
-            if (GetMainExport<NativeQueryConfig>(Resources.Messages.DY())(deviceHandle2, name, -1, pin, pin.Length,
+            if (GetMainExport<NativeSetConfig>(Resources.Messages.DY())(deviceHandle2, name, -1, pin, pin.Length,
                     ref pErr, ref pOut, 5000) == 0)
                 throw BuildSdkError(Resources.Messages.Fw());
         }
@@ -597,7 +597,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         var logs = !useNewApi
             ? CollectRecords(from, to, limit)
             : QuerySamples(from.LocalDateTime, to.LocalDateTime, limit) ??
-              ReadNativeRecords(from.LocalDateTime, to.LocalDateTime, limit);
+              ReadRecordsNative(from.LocalDateTime, to.LocalDateTime, limit);
         return JsonSerializer.Serialize(
             value: logs.OrderByDescending(keySelector: DelegateCache.Instance.GetTime).ToArray());
     }

@@ -173,7 +173,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	private DateTime? FindFirstRecordTime()
 	{
 		bool flag;
-		DateTime? result = TimeRangeSearch.A(GetRangesUtc, TimeRangeSearch.A, TimeRangeSearch.B, 100, 6, out flag);
+		DateTime? result = TimeRangeSearch.A(GetRangesUtc, TimeRangeSearch.MinDate, TimeRangeSearch.B, 100, 6, out flag);
 		// When the first search does not complete, the earliest time is taken from a per-channel
 		// search instead.
 		if (!flag)
@@ -208,7 +208,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			// The start is raised to the search's lower bound, and the 1-based channel is turned
 			// into a 0-based one.
-			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.A) ? TimeRangeSearch.A : dateTime, TimeRangeSearch.B, 1);
+			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.MinDate) ? TimeRangeSearch.MinDate : dateTime, TimeRangeSearch.B, 1);
 			tuple = (ranges != null && ranges.Count >= 1) ? ranges[0] : null;
 		}
 		if (!tuple.HasValue)
@@ -412,7 +412,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			runner.Buffer = FrameGrabber.OpenStill(decoderDirectory, false);
 			try
 			{
-				aZ callback = new aZ(runner.OnCallback);
+				NativeSetChannelData callback = new NativeSetChannelData(runner.OnCallback);
 				CounterState state = default(CounterState);
 				state.Input = TimeFields.FromDateTime(time.LocalDateTime);
 				// Playback is requested for a one-minute window that starts at the capture time.
@@ -588,7 +588,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			throw new InvalidOperationException(Resources.Messages.hR() + updater.Device2.Slot + Resources.Messages.hr());
 		}
-		updater.Devices = QueryChannelMap(null);
+		updater.Devices = QueryChannelMap(NoProtocols);
 		int num = updater.Device2.Slot;
 		if (updater.Devices.ContainsKey(num))
 		{
@@ -596,7 +596,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			this.SendCommandText(Resources.Messages.@do(), ChannelCodec.A(num), ChannelCodec.A(updater.Device2, s, fSupported), 15000, false);
 			// The stored address is read back after the write, and a mismatch is raised as an
 			// error naming both addresses.
-			if (QueryChannelMap(null).TryGetValue(num, out var entry) && !entry.Address.Equals(updater.Device2.Address.Trim(), StringComparison.OrdinalIgnoreCase))
+			if (QueryChannelMap(NoProtocols).TryGetValue(num, out var entry) && !entry.Address.Equals(updater.Device2.Address.Trim(), StringComparison.OrdinalIgnoreCase))
 			{
 				throw new InvalidOperationException(Resources.Messages.hS() + entry.Address + Resources.Messages.hs() + num + Resources.Messages.hT() + updater.Device2.Address.Trim() + Resources.Messages.bR());
 			}
@@ -606,7 +606,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			this.SendCommandText(Resources.Messages.fW(), Resources.Messages.dp(), ChannelCodec.A(updater.Device2, s, false), 15000, false);
 			// The new slot is the lowest key matching the new address, falling back to the
 			// requested slot when none matches.
-			num = QueryChannelMap(null).Where(updater.IsNewAddress).Select(DelegateCache.Instance.FormatKeyLabel).DefaultIfEmpty(num)
+			num = QueryChannelMap(NoProtocols).Where(updater.IsNewAddress).Select(DelegateCache.Instance.FormatKeyLabel).DefaultIfEmpty(num)
 				.Min();
 		}
 		return TryGetAddressConflict(num, updater.Device2.Name);

@@ -7,6 +7,7 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using CaltaRio.Core;
 using c;
 using d;
 using C;
@@ -235,7 +236,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         enumerator.handles = new List<long>();
         enumerator.adapterHandles = new List<NativeDeviceFound>();
         enumerator.probeCallback = new NativeDeviceFound(enumerator.OnDeviceFound);
-        enumerator.adapters = ChannelRegistry.A().Select(candidate => (candidate.Brand, candidate.RuntimeDirectory)).ToArray();
+        enumerator.adapters = LocalNetworks.Ipv4().Select(candidate => (candidate.Address, candidate.Mask)).ToArray();
         // Probing starts before the try block. The finally block still stops every search handle
         // that was registered.
         enumerator.ProbeAdapters(); try
@@ -263,7 +264,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 }
                 if (br)
                 {
-                    SearchScheduler.A(timeout, enumerator.ReleaseHandles, cancellation);
+                    DiscoveryAsking.Listen(timeout, enumerator.ReleaseHandles, cancellation);
                 }
                 else
                 {
@@ -279,7 +280,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             GC.KeepAlive(enumerator.probeCallback);
             GC.KeepAlive(enumerator.adapterHandles);
         }
-        return DeviceListBuilder.A(enumerator.devices.Values);
+        return DiscoveryResultMerger.Merge(enumerator.devices.Values);
     }
 
     public IReadOnlyList<DiscoveredDevice> ScanAddresses(IReadOnlyList<string> addresses, string localAddress, CancellationToken cancellation, int timeout = 6000)
@@ -294,7 +295,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         NativeDeviceFound callback = new(parser.ParseInto);
         // Keeps the callback alive until the synchronous scan call returns.
         cancellation.ThrowIfCancellationRequested(); RunScan(addresses, parser.localAddress, callback, timeout); GC.KeepAlive(callback);
-        return DeviceListBuilder.A(parser.deviceBag);
+        return DiscoveryResultMerger.Merge(parser.deviceBag);
     }
 
     private void RunScan(IReadOnlyList<string> addresses, string localAddress, NativeDeviceFound c, int timeout)
@@ -455,12 +456,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 Array.Clear(obj);
                 if (GetSecondaryExport<NativeDecode>("CLIENT_PacketData").Invoke("ChannelTitle", ptr, 264, obj, obj.Length) == 0) throw new InvalidOperationException("The Dahua SDK could not encode its device channel structure.");
                 int restart = 0;
-                if (GetMainExport<NativeQueryConfig>("CLIENT_SetNewDevConfig").Invoke(deviceHandle2, "ChannelTitle", pos - 1, obj, obj.Length, ref got, ref restart, 3000) == 0) throw BuildSdkError("CLIENT_SetNewDevConfig");
+                if (GetMainExport<NativeSetConfig>("CLIENT_SetNewDevConfig").Invoke(deviceHandle2, "ChannelTitle", pos - 1, obj, obj.Length, ref got, ref restart, 3000) == 0) throw BuildSdkError("CLIENT_SetNewDevConfig");
             }
             finally { Marshal.FreeHGlobal(ptr); }
             // Refreshes the cached channel-name list with the new name. A false result is raised
             // as an error.
-            if (!BuildChannelList(new Dictionary<int, string> { [pos] = name })) throw new InvalidOperationException("The Dynacolor SDK did not return an updated channel-name inventory.");
+            if (!WaitForChannelNames(new Dictionary<int, string> { [pos] = name })) throw new InvalidOperationException("The Dynacolor SDK did not return an updated channel-name inventory.");
             return;
         }
         var h = Marshal.AllocHGlobal(77140);

@@ -13,6 +13,7 @@ using System.Xml;
 using System.Xml.Linq;
 using CaltaRio.Core;
 using ChannelInfo = CamDiscovery.NamedToken;
+using JsonNodeParser = d.JsonNodeParser;
 using Messages = Resources.Messages;
 
 namespace DeviceControl;

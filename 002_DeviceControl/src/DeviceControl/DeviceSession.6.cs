@@ -71,7 +71,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             var nudged = false;
             while (DateTime.UtcNow < until)
             {
-                var now = GetPlaybackStatus().time;
+                var now = GetPlaybackStatus().Item1;
                 if (now == target) return;
                 // If playback lands 1 to 4 seconds past the target, it seeks once more, 4 seconds
                 // earlier and no earlier than lastAliveAt. For example, target 100 and reported
@@ -100,7 +100,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             SeekSoftware(ca);
             return;
         }
-        var now = GetPlaybackStatus().time;
+        var now = GetPlaybackStatus().Item1;
         // The session is reopened only when the target is 1 to 30 seconds ahead of a known
         // position. Otherwise control 28 is tried, then 26, and it throws only if both fail.
         if (now > 0 && ca.ToUnixTimeSeconds() - now is > 0 and <= 30)
@@ -344,7 +344,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     }
 
 
-    public (long time, double rate, bool paused, double speed, long pts, long threadId) GetPlaybackStatus()
+    public (long, double, bool, double, long, long) GetPlaybackStatus()
     {
         // When nothing plays, a neutral status of speed 1 and not paused is returned.
         if (!PlaybackActive) return (0, 0, false, 1, 0, 0);
@@ -845,7 +845,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 if (!cb && !activeChannels.Contains(ca) && GetRouteValue(BuildChannelKey(ca)) == Messages.DirectRouteValue()) activeChannels.Add(ca);
 
                 var cg = cb || activeChannels.Contains(ca);
-                var ch = OpenStream(ca, cg);
+                var ch = RequestStream(ca, cg);
                 if (cg) ch.Own = true;
                 // A broken direct decoder has its name blocked. The fallback name also sets the
                 // global route, then the stream is dropped and the loop opens the next allowed
@@ -913,7 +913,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         // After one failure, early frames are not tried again for this pending stream.
         if (ca.NoEarly) return null;
-        var stream = OpenStream(cb, true);
+        var stream = RequestStream(cb, true);
         if (!stream.Stream.IsCompleted) return null;
         try
         {

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
+using TimeRangeSearch = D.TimeRangeSearch;
 
 namespace DeviceControl;
 
@@ -636,7 +637,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         try { return this.SendCommandText(Resources.Messages.Di(), path, null, 8000, false); } catch (Exception error) when (error is (InvalidOperationException or XmlException)) { return null; }
     }
 
-    private CardInfo MapCard((int Cam, string Path, string Text) card) => BuildCard(card);
+    private JsonNode MapCard((int Cam, string Path, string Text) card) => BuildCard((card.Cam.ToString(System.Globalization.CultureInfo.InvariantCulture), card.Path, card.Text, Resources.Messages.U()));
 
     private System.Collections.Generic.IReadOnlyList<(DateTime Start, DateTime End)> GetRanges(DateTime from, DateTime to, int limit)
     {

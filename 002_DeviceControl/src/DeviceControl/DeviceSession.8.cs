@@ -197,16 +197,16 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             => Caches.Values.Sum(DelegateCache.DictionarySelector01 ??= DelegateCache.Instance.GetDictionaryCount);
     }
 
-    private sealed class CacheKeyClosure
+    private sealed partial class CacheKeyClosure
     {
         public int Key;
         public CacheCounter Parent;
     }
 
-    private sealed class ConcurrentCounter
+    private sealed partial class ConcurrentCounter
     {
         public DeviceSession Owner;
-        public ConcurrentDictionary<string, global::a.AdapterInfo> Entries;
+        public ConcurrentDictionary<string, global::D.SlotListItem> Entries;
 
         internal int GetEntryCount() => Entries.Count;
     }

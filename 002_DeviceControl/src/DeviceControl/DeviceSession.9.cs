@@ -298,7 +298,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal JsonNode BuildRecord(long handle)
         {
-            var state = new Co { Value = handle };
+            var state = new RpcObject { Value = handle };
             var record = new JsonObject();
             var arguments = new JsonObject();
             arguments[Messages.DN()] = Channel3;
@@ -634,7 +634,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 int mode = Math.Clamp((int)Marshal.ReadByte(buffer, 1), 0, 9);
                 // Entries are 188 bytes each and start after a 4-byte header, so mode 3 selects
                 // the entry at offset 4 + 3*188 = 568.
-                var entry = new Cv { Buffer = buffer + 4 + mode * 188 };
+                var entry = new Utf8FieldScope { Buffer = buffer + 4 + mode * 188 };
                 Xml = new XElement(
                     Messages.es(),
                     new XElement(
@@ -889,7 +889,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 128)]
         public int[] Slots;
         public int Offset;
-        public rf Option;
+        public NativeMessageCallback Option;
         public int Version;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512)]
         public byte[] Buffer;

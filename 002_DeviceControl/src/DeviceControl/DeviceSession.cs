@@ -15,6 +15,8 @@ using CaltaRio.Core;
 using Resources;
 using c;
 using ChannelInfo = D.ChannelInfo;
+using RecordEntry = D.RecordEntry;
+using JsonNodeParser = d.JsonNodeParser;
 
 namespace DeviceControl
 {
@@ -417,7 +419,7 @@ namespace DeviceControl
 
         internal Dictionary<int, DeviceState> GetCameraInfos(IReadOnlyCollection<int> channels = null)
         {
-            NativePointer buffer = default;
+            NativeStringScope buffer = default;
             var infos = new Dictionary<int, DeviceState>();
             // One 396-byte buffer is reused for every channel and cleared before each query, so no
             // data from the previous channel leaks into the next.
@@ -627,7 +629,7 @@ namespace DeviceControl
             byte[] payload = Encoding.UTF8.GetBytes(json + Messages.Dx());
             int error = 0;
             int restart = 0;
-            if (GetMainExport<NativeQueryConfig>(Messages.DY()).Invoke(deviceHandle2, Messages.DX(), channel - 1, payload, payload.Length, ref error, ref restart, 5000) == 0)
+            if (GetMainExport<NativeSetConfig>(Messages.DY()).Invoke(deviceHandle2, Messages.DX(), channel - 1, payload, payload.Length, ref error, ref restart, 5000) == 0)
             {
                 throw BuildSdkError(Messages.Dy() + error.ToString());
             }

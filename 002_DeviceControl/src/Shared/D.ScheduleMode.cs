@@ -10,4 +10,7 @@ public sealed record ScheduleMode(int Slot, string Name, string Protocol, string
     public string Protocol { get; set; } = Protocol;
 
     public bool IsEnabled { get; init; } = true;
+
+    /// <summary>A copy to change before writing.</summary>
+    public ScheduleMode A() => this with { };
 }
