@@ -148,10 +148,10 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable {
 	private delegate int DeviceIoctl(int handle, uint code, int channel, nint buffer, int length, ref uint returned);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
-	private delegate int NativeSetImageParams(long session, int channel, int first, int second, int third, int fourth, int fifth);
+	private delegate int PtzControlV2(long session, int channel, int command, int first, int second, int third, int stop);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
-	private delegate int NativeStreamControl(int handle, int command, uint first, uint second);
+	private delegate int PtzPresetControl(int handle, int channel, uint command, uint preset);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
 	private delegate int NativeSendReceive(int handle, uint command, nint input, uint inputLength, nint output, uint outputLength);
@@ -170,7 +170,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable {
 	private delegate long NativeStartPlayback(long session, int channel, int stream, ref TimeFields start, ref TimeFields end, string path, NativeRequestCallback callback, nint user, nint window, nint reserved, int flags, nint context);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
-	private delegate int NativeStopPlayback(int handle);
+	private delegate int NativeIntCall(int handle);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
 	private delegate int NativeSeekRange(int handle, int command, uint value, ref TimeFields start, ref TimeFields end);
@@ -183,7 +183,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable {
 	private delegate long NativeLogin(string address, ushort port, string user, string password, int mode, nint info, nint reserved, ref int error);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
-	private delegate int NativeLogout(long session);
+	private delegate int NativeHandleCall(long handle);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi, CharSet = CharSet.Ansi)]
 	private delegate long NativeStartDiscovery(NativeDeviceFound callback, nint user, string filter);
@@ -241,10 +241,10 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable {
 	private delegate int NativePtzMove(int handle, int channel, uint command, uint speed, uint stop);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
-	private delegate int NativePtzStop(int handle, uint command, uint stop);
+	private delegate int PtzPresetControlByHandle(int handle, uint command, uint preset);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
-	private delegate int NativeSetClock(long session, ref TimeFields time, int flags);
+	private delegate int DeviceTimeGetter(long session, ref TimeFields time, int timeout);
 
 	[UnmanagedFunctionPointer(CallingConvention.Winapi)]
 	private delegate int NativeReboot(long session);

@@ -110,7 +110,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     return PtzSupport.Supported;
                 // Error 23 is treated as not supported; any other failure means support could not
                 // be checked either way.
-                return GetMainExport<LastErrorGetter>(Messages.LastErrorName()).Invoke() == 23 ? PtzSupport.NotSupported : PtzSupport.VerificationUnavailable;
+                return GetMainExport<NativeInit>(Messages.LastErrorName()).Invoke() == 23 ? PtzSupport.NotSupported : PtzSupport.VerificationUnavailable;
             }
             finally
             {
@@ -423,7 +423,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 InvalidOperationException error = BuildSdkError(Messages.SetTimeFailed());
                 // Only this one error code is worth retrying; every other failure is thrown
                 // straight away.
-                if (GetMainExport<LastErrorGetter>(Messages.LastErrorNameV2()).Invoke() != -2147483646)
+                if (GetMainExport<NativeInit>(Messages.LastErrorNameV2()).Invoke() != -2147483646)
                     throw error;
                 TimeFields current = default;
                 if (GetMainExport<DeviceTimeGetter>(Messages.GetTimeName()).Invoke(deviceHandle2, ref current, 3000) != 0 && current.TryToDateTime(out DateTime deviceTime))

@@ -352,11 +352,31 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         => new(Messages.PlaybackStartFailed() + channel.ToString(CultureInfo.InvariantCulture) + " " + from.ToString(Messages.fD(), CultureInfo.InvariantCulture)
             + " " + to.ToString(Messages.fD(), CultureInfo.InvariantCulture) + " " + (uint)GetMainExport<NativeInit>(useNewApi ? "CLIENT_GetLastError" : "SmartSsGetLastError").Invoke());
 
-    /// <summary>Plays the channel's recording of today (from midnight to now) without a window.</summary>
+    /// <summary>Turns on the device of a slot (as the LAN session does for its remote channels).</summary>
     public void StartPlayback(int channel)
     {
-        DateTimeOffset now = DateTimeOffset.Now;
-        StartRecording(channel, new DateTimeOffset(now.Date, now.Offset), now, IntPtr.Zero);
+        EnsureInitialized();
+        if (channel < 1 || channel > Channels) throw new InvalidOperationException(Messages.di());
+        ClearDetectionCache();
+        if (useNewApi)
+        {
+            InvokeWithSession(session =>
+            {
+                JsonArray channels = QueryChannelArray(session);
+                JsonObject current = JsonFallback.A(channels).FirstOrDefault(item => item[Messages.ke()] is JsonValue value && value.TryGetValue(out int slot) && slot == channel - 1)
+                    ?? throw new InvalidOperationException(Messages.QY());
+                var enabled = (JsonObject)current.DeepClone();
+                enabled[Messages.RemoteEnable()] = true;
+                PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(enabled));
+                return 0;
+            });
+            return;
+        }
+        RecordEntry entry = QueryChannelMap(NoProtocols).GetValueOrDefault(channel) ?? throw new InvalidOperationException(Messages.QY());
+        string page = ResolveChannelName(channel, 15000);
+        XDocument document = XDocument.Parse(page);
+        document.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.RemoteEnable())?.SetValue(1);
+        SendCommandText(Messages.@do(), ChannelCodec.A(entry.Slot), document.ToString(SaveOptions.DisableFormatting), 15000, false);
     }
 
     public void SetStreaming(bool enabled)
@@ -409,11 +429,11 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         return result.ToJsonString(global::b.DiskCatalog.A);
     }
 
-    /// <summary>The channels with their names as the device lists them (refresh drops the cached names first).</summary>
+    /// <summary>The devices on the recorder's slots (refresh drops the cached channel states first).</summary>
     public string GetLineupJson(bool refresh)
     {
         if (refresh) ClearDetectionCache();
-        return useNewApi && CheckSupport() ? GetConfigJson() : JsonSerializer.Serialize(GetChannelNames(null));
+        return GetDeviceInfoJson2();
     }
 
     /// <summary>True once after the device asked for a restart to apply a configuration.</summary>
@@ -437,7 +457,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         using JsonDocument document = JsonDocument.Parse(json);
         JsonElement root = document.RootElement;
         int channel = root.TryGetProperty(Messages.DN(), out JsonElement number) ? number.GetInt32() : 1;
-        bool secondary = root.TryGetProperty(Messages.Dj(), out JsonElement sub) && sub.ValueKind == JsonValueKind.True;
+        bool secondary = root.TryGetProperty(Messages.ConfigSecondaryKey(), out JsonElement sub) && sub.ValueKind == JsonValueKind.True;
         if (channel < 1 || channel > Channels) throw new InvalidOperationException(Messages.di());
         ApplyChannelConfig(channel, secondary, root.TryGetProperty(Messages.aR(), out JsonElement config) ? config : root);
         lock (cacheLock) channelTimestamps.Remove(channel);
@@ -509,24 +529,41 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     // ---- configuration files and firmware -------------------------------------------------------
 
-    /// <summary>Saves the device's configuration to a file.</summary>
+    /// <summary>Sends a firmware file to the device; the device restarts when it is done.</summary>
     public void WriteUnsupported(string path)
     {
-        EnsureInitialized();
-        PathUtil.PrepareFile(path);
-        if (!useNewApi)
+        if (useNewApi)
         {
-            File.WriteAllText(path, SendCommandText(Messages.Di(), Messages.ConfigExportPath(), null, 30000, false));
+            Upload(0, path, null);
             return;
         }
-        File.WriteAllText(path, CallMethod(Messages.ConfigManagerGetAll(), null, 30000)?.ToJsonString(global::b.DiskCatalog.A) ?? string.Empty);
+        EnsureInitialized();
+        if (!File.Exists(path)) throw new FileNotFoundException(null, path);
+        if (!PathUtil.IsAnsiPath(path)) throw new InvalidOperationException(Messages.cG());
+        int handle = GetMainExport<NativeUpgradeStart>(Messages.LegacyUpgradeExport())((uint)deviceHandle2, 0u, path, IntPtr.Zero, 0u);
+        if (handle < 0) throw BuildSdkError(Messages.UploadFailed());
+        // State 2 is a running upgrade, 1 a finished one; anything else is a failure.
+        DateTime end = DateTime.UtcNow + TimeSpan.FromMinutes(30);
+        for (int state; (state = GetMainExport<NativeUpgradePoll>(Messages.LegacyUpgradeStateExport())(handle)) != 1; Thread.Sleep(500))
+        {
+            if (state != 2 || DateTime.UtcNow > end) throw new InvalidOperationException(Messages.UploadFailed() + state.ToString(CultureInfo.InvariantCulture));
+        }
     }
 
     /// <summary>Loads a configuration file into the device (upload type 1).</summary>
     public void StartUnsupported(string path, Action<int> reportProgress) => Upload(1, path, reportProgress);
 
-    /// <summary>Sends a firmware file to the device (upload type 0); the device restarts when it is done.</summary>
-    public void RunFirmwareUpdate(string path, Action<int> reportProgress) => Upload(0, path, reportProgress);
+    /// <summary>Formats the disk with the given id (as the storage report names it, like the LAN session's disk format).</summary>
+    public void RunFirmwareUpdate(string path, Action<int> reportProgress)
+    {
+        EnsureInitialized();
+        global::b.DiskInfo2 disk = new DiskFinder { Source = this, Id4 = path.Trim() }.FindDisk() ?? throw new InvalidOperationException(Messages.MI());
+        reportProgress?.Invoke(0);
+        if (useNewApi) CallMethod(Messages.StorageFormatMethod(), new JsonObject { [Messages.Dn()] = disk.Id }, 120000);
+        else if (!int.TryParse(disk.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out int index) || GetMainExport<NativeFormatDisk>(Messages.FormatDiskExport())(index) == 0)
+            throw BuildSdkError(Messages.Mi());
+        reportProgress?.Invoke(100);
+    }
 
     private void Upload(int type, string path, Action<int> reportProgress)
     {

@@ -77,7 +77,6 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         keepAlive2 = OnLegacyLiveData;
         dataSink = OnPlaybackData;
         dataSource = OnPlaybackPosition;
-        configReader = OnSessionEvent;
     }
 
     /// <summary>A second session on the same login and libraries (talk, a second stream); it never logs out.</summary>
@@ -136,8 +135,6 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     private void OnPlaybackPosition(long session, uint total, uint done, nint user) => Interlocked.Increment(ref callCount);
 
-    private void OnSessionEvent(long session, nint data, nint user) => Interlocked.Increment(ref callCount);
-
     private void EnsureInitialized()
     {
         if (deviceHandle2 < 0) throw new InvalidOperationException(Messages.Dh());
@@ -157,16 +154,6 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         Marshal.Copy(block.Pointer + offset, bytes, 0, length);
         int end = Array.IndexOf(bytes, (byte)0);
         return Encoding.UTF8.GetString(bytes, 0, end >= 0 ? end : length).Trim();
-    }
-
-    private T InvokeWithSession<T>(Func<T> call)
-    {
-        EnsureInitialized();
-        lock (syncRoot)
-        {
-            lastActivityUtc = DateTime.UtcNow;
-            return call();
-        }
     }
 
     private void ClearCaches()

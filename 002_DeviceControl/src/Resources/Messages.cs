@@ -163,6 +163,7 @@ internal static class Messages
     internal static string ConfigExportPath() => nameof(ConfigExportPath);
     internal static string ConfigManagerGetAll() => nameof(ConfigManagerGetAll);
     internal static string ConfigManagerSet() => nameof(ConfigManagerSet);
+    internal static string ConfigSecondaryKey() => nameof(ConfigSecondaryKey);
     internal static string CP() => nameof(CP);
     internal static string Cp() => nameof(Cp);
     internal static string cp() => nameof(cp);
@@ -326,6 +327,7 @@ internal static class Messages
     internal static string fN() => nameof(fN);
     internal static string FO() => nameof(FO);
     internal static string Fo() => nameof(Fo);
+    internal static string FormatDiskExport() => nameof(FormatDiskExport);
     internal static string FP() => nameof(FP);
     internal static string Fp() => nameof(Fp);
     internal static string fP() => nameof(fP);
@@ -511,6 +513,8 @@ internal static class Messages
     internal static string LegacyStopTalkExport() => nameof(LegacyStopTalkExport);
     internal static string LegacyStreamStartExport() => nameof(LegacyStreamStartExport);
     internal static string LegacyStreamStopExport() => nameof(LegacyStreamStopExport);
+    internal static string LegacyUpgradeExport() => nameof(LegacyUpgradeExport);
+    internal static string LegacyUpgradeStateExport() => nameof(LegacyUpgradeStateExport);
     internal static string LogData() => nameof(LogData);
     internal static string LogNext() => nameof(LogNext);
     internal static string LogObject() => nameof(LogObject);
@@ -981,6 +985,7 @@ internal static class Messages
     internal static string StopSaveExport() => nameof(StopSaveExport);
     internal static string StopSaveFailed() => nameof(StopSaveFailed);
     internal static string StorageEndTime() => nameof(StorageEndTime);
+    internal static string StorageFormatMethod() => nameof(StorageFormatMethod);
     internal static string StorageStartTime() => nameof(StorageStartTime);
     internal static string StreamGateExport() => nameof(StreamGateExport);
     internal static string TalkFreeExport() => nameof(TalkFreeExport);
