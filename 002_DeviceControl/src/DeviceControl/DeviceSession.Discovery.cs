@@ -87,7 +87,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     /// <summary>
     /// Reads the SDK's record: address 4, port 68, mask 72, gateway 136, MAC 200, type 240,
-    /// serial 364, firmware 412, model 540, vendor 572, name 700, web port 796, init state 876
+    /// serial 364, firmware 412, model 540 (else the type), vendor 572, name 700, web port 796, init state 876
     /// (1 not initialised, 2 initialised, 0 a device without that step), password reset ways 877.
     /// </summary>
     private static DiscoveredDevice ReadDiscovered(nint record, string localAddress)
@@ -99,29 +99,32 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (!IPAddress.TryParse(address, out IPAddress ip)) return null;
         string model = Text(bytes, 540, 32);
         string name = Text(bytes, 700, 64);
-        return new DiscoveredDevice
+        int web = BitConverter.ToUInt16(bytes, 796) is > 0 and var port ? port : 80;
+        // Brand, adapter, kind and the default SDK port come from the catalogue, as for every
+        // vendor-SDK discovery.
+        return BrandCatalog.NormalizeDiscovery(new DiscoveredDevice
         {
             IpAddress = address,
-            Address = address,
+            Address = $"http://{address}:{web}",
             SdkPort = BitConverter.ToInt32(bytes, 68),
             SubnetMask = Text(bytes, 72, 64),
             Gateway = Text(bytes, 136, 64),
             MacAddress = Text(bytes, 200, 40),
-            Kind = Text(bytes, 240, 32),
             Serial = Text(bytes, 364, 48),
             Version = Text(bytes, 412, 128),
-            Model = model,
+            Model = model.Length > 0 ? model : Text(bytes, 240, 32),
             Manufacturer = Text(bytes, 572, 128) is { Length: > 0 } vendor ? vendor : "Dahua",
             BrandId = "dahua",
             Name = name.Length > 0 ? name : model,
-            HttpPort = BitConverter.ToUInt16(bytes, 796) is > 0 and var web ? web : 80,
+            HttpPort = web,
             ActivationState = (bytes[876] & 3) switch { 1 => DeviceActivationState.Inactive, 2 => DeviceActivationState.Active, _ => DeviceActivationState.Legacy },
             PasswordResetMask = bytes[877],
             Source = DiscoverySource.VendorSdk,
-            AdapterId = "dahua-sdk",
+            AdapterId = "dahua",
+            Confidence = "SDK Dahua",
             LocalAddress = localAddress ?? LocalNetworks.SourceFor(ip) ?? string.Empty,
             NativePayload = Convert.ToBase64String(bytes),
-        };
+        });
     }
 
     private static string Text(byte[] bytes, int offset, int length)

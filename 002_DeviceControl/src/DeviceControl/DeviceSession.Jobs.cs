@@ -333,18 +333,15 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     // ---- playback, sound ------------------------------------------------------------------------
 
+    /// <summary>
+    /// Sound of what is shown: the decoder's sound on the new SDK, the playback's audio on the
+    /// legacy one, else the live player's. Remembered, so a restarted stream gets it back.
+    /// </summary>
     public void SetSound(bool enabled)
     {
-        EnsureActive();
-        if (useNewApi)
-        {
-            bool ok = enabled ? GetMainExport<NativeHandleCall>(Messages.SoundOnExport())(nativeSessionId) != 0 : GetMainExport<NativeInit>(Messages.SoundOffExport())() != 0;
-            if (!ok) throw BuildSdkError(Messages.SoundFailed());
-        }
-        else
-        {
-            ControlOrThrow(enabled ? 9u : 10u, Messages.SoundFailed());
-        }
+        if (useNewApi) (filter ?? throw new InvalidOperationException(Messages.NoDecoder())).SetEngineState(enabled);
+        else if (PlaybackActive) ControlOrThrow(enabled ? 9u : 10u, Messages.SoundFailed());
+        else (hardwareDecoder ?? throw new InvalidOperationException(Messages.NoDecoder())).SetPaused(enabled);
         autoReconnect = enabled;
     }
 

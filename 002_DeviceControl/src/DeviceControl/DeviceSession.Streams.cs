@@ -32,7 +32,6 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         private readonly Delegate callback;
         private readonly Action<bool> keyFrames;
         private readonly Func<bool> refused;
-        private byte[] lastPicture;
         private int disposed;
 
         public StreamResult(IDisposable player, Func<byte[]> reader, Action teardown, Delegate callback, Action<bool> keyFrames, string decoder, Func<bool> refused)
@@ -51,14 +50,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         /// <summary>True when the decoder refused the hardware path it was opened for.</summary>
         public bool Broken => refused?.Invoke() == true;
 
-        /// <summary>The current picture when it differs from the one handed out last, else null.</summary>
-        public byte[] TakeNewPicture()
-        {
-            byte[] picture = reader();
-            if (picture == null || (lastPicture != null && picture.AsSpan().SequenceEqual(lastPicture))) return null;
-            lastPicture = picture;
-            return picture;
-        }
+        /// <summary>The latest decoded picture as JPEG, or null while the decoder has none yet.</summary>
+        public byte[] TakeNewPicture() => reader();
 
         public void SetKeyFrameMode(bool keyFramesOnly) => keyFrames(keyFramesOnly);
 

@@ -81,7 +81,8 @@ internal sealed class FrameGrabber : IDisposable
     /// <summary>One speed step down (playback speed halves).</summary>
     public void Stop() => Call(Messages.GrabberSlowExport());
 
-    public void SetEngineState(bool paused) => SetHoldOpen(paused);
+    /// <summary>Plays the stream's sound (true) or mutes it.</summary>
+    public void SetEngineState(bool sound) => Call(sound ? Messages.GrabberSoundOnExport() : Messages.GrabberSoundOffExport());
 
     public void SetHoldOpen(bool paused)
     {

@@ -367,6 +367,8 @@ internal static class Messages
     internal static string GrabberPauseExport() => nameof(GrabberPauseExport);
     internal static string GrabberResetBufferExport() => nameof(GrabberResetBufferExport);
     internal static string GrabberSlowExport() => nameof(GrabberSlowExport);
+    internal static string GrabberSoundOffExport() => nameof(GrabberSoundOffExport);
+    internal static string GrabberSoundOnExport() => nameof(GrabberSoundOnExport);
     internal static string GroupListKey() => nameof(GroupListKey);
     internal static string GroupListMethod() => nameof(GroupListMethod);
     internal static string hc() => nameof(hc);
@@ -974,8 +976,6 @@ internal static class Messages
     internal static string SnapPictureExport() => nameof(SnapPictureExport);
     internal static string SnapshotPrefix() => nameof(SnapshotPrefix);
     internal static string SoundFailed() => nameof(SoundFailed);
-    internal static string SoundOffExport() => nameof(SoundOffExport);
-    internal static string SoundOnExport() => nameof(SoundOnExport);
     internal static string StartPlaybackFailed() => nameof(StartPlaybackFailed);
     internal static string StartTalkExport() => nameof(StartTalkExport);
     internal static string StartTalkFailed() => nameof(StartTalkFailed);
