@@ -268,7 +268,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             nint path = Marshal.StringToHGlobalAnsi(name);
             try
             {
-                return owner.GetMainExport<NativeCopyFrame>(Messages.ExportByTimeName())(owner.deviceHandle2, channelIndex - 1, ref bufferA, ref bufferB, path, options, (nint)flags);
+                return owner.GetMainExport<NativeCopyFrame>(Messages.ExportByTimeName())(owner.deviceHandle2, channelIndex - 1, ref bufferA, ref bufferB, path, options, IntPtr.Zero);
             }
             finally
             {

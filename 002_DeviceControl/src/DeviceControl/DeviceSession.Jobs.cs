@@ -56,20 +56,39 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     private static string DescribeChannel(string key, int index) => ResolveTemplate(new ChannelSpec(key, key), index);
 
-    /// <summary>A device setting of a channel: the web page of the key, else the name record the session builds itself.</summary>
+    /// <summary>
+    /// A device setting of a channel, cached for NameCacheLifetime unless refresh is asked: on the
+    /// new SDK the config reply for the key and channel (its params as the device sends them), on
+    /// the legacy one the web page of the key, else the name record the session builds itself.
+    /// The channel page key also feeds the page cache BuildChannelPageJson reads.
+    /// </summary>
     public string GetChannelValue(string key, int channel = 1, bool refresh = false)
     {
         EnsureInitialized();
         if (channel < 1 || channel > Math.Max(1, Channels)) throw new InvalidOperationException(Messages.di());
         lock (cacheLock)
         {
-            if (!refresh && channelNameCache.TryGetValue((key, channel), out string cached)) return cached;
+            if (!refresh && valueCache.TryGetValue((key, channel), out var hit) && DateTime.UtcNow - hit.At < NameCacheLifetime) return hit.Value;
         }
-        var reader = new ResponseReader { Owner = this, Index = channel, Descriptor = new ChannelSpec(key, key) };
-        if (ResolveRoute(key, new ReadOnlyArrayList<string>(new[] { Messages.Eq(), Messages.ER() }), reader.TryRead, Messages.ER()) == null)
-            throw reader.Error ?? new InvalidOperationException(Messages.Cr());
-        lock (cacheLock) channelNameCache[(key, channel)] = reader.Xml;
-        return reader.Xml;
+        string value;
+        if (useNewApi)
+        {
+            JsonNode reply = CallMethod(Messages.Dl(), new JsonObject { [Messages.DM()] = key, [Messages.DN()] = channel - 1 }, 8000) ?? throw new InvalidOperationException(Messages.Cr());
+            value = new JsonObject { [Messages.aR()] = reply.DeepClone() }.ToJsonString(global::b.DiskCatalog.A);
+        }
+        else
+        {
+            var reader = new ResponseReader { Owner = this, Index = channel, Descriptor = new ChannelSpec(key, key) };
+            if (ResolveRoute(key, new ReadOnlyArrayList<string>(new[] { Messages.Eq(), Messages.ER() }), reader.TryRead, Messages.ER()) == null)
+                throw reader.Error ?? new InvalidOperationException(Messages.Cr());
+            value = reader.Xml;
+        }
+        lock (cacheLock)
+        {
+            valueCache[(key, channel)] = (DateTime.UtcNow, value);
+            if (key == Messages.Dp()) channelTimestamps[channel] = (DateTime.UtcNow, value);
+        }
+        return value;
     }
 
     public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests)
@@ -475,7 +494,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
             SendCommandText(Messages.@do(), ResolveTemplate(new ChannelSpec(key, key), channel), value, 15000, false);
         }
-        lock (cacheLock) channelNameCache.Remove((key, channel));
+        lock (cacheLock) valueCache.Remove((key, channel));
     }
 
     public void ApplyEnabledChannels(string json)

@@ -45,6 +45,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private TimeSpan readTimeout = DefaultTimeout;
     private readonly Dictionary<int, (DateTime At, string Value)> channelTimestamps = new();
     private readonly Dictionary<(string, int), string> channelNameCache = new();
+    private readonly Dictionary<(string, int), (DateTime At, string Value)> valueCache = new();
     private readonly Dictionary<int, (int, int)> cardStatusById = new();
     private int lastDataType = -1;
 
@@ -162,6 +163,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
             channelTimestamps.Clear();
             channelNameCache.Clear();
+            valueCache.Clear();
             cardStatusById.Clear();
         }
         detectionCache = null;
