@@ -17,24 +17,21 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	/// <summary>The directory whose native libraries this handle has loaded.</summary>
 	internal string Runtime => decoderDirectory;
 
-	[DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories")]
-	private static extern bool SetDefaultDllDirectories(uint flags);
-
 	private IEnumerable<(DateTime Start, DateTime End, int Type)> FindRecordTimes(int channel, DateTime start, DateTime end)
 	{
-		tc findFile;
+		NativeChannelCall findFile;
 		try
 		{
-			findFile = GetMainExport<tc>(Resources.Messages.hc());
+			findFile = GetMainExport<NativeChannelCall>(Resources.Messages.hc());
 		}
 		catch (EntryPointNotFoundException)
 		{
 			return Array.Empty<(DateTime, DateTime, int)>();
 		}
-		td findNext;
+		NativeChannelRead findNext;
 		try
 		{
-			findNext = GetMainExport<td>(Resources.Messages.hD());
+			findNext = GetMainExport<NativeChannelRead>(Resources.Messages.hD());
 		}
 		catch (EntryPointNotFoundException)
 		{
@@ -109,7 +106,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			{
 				// The find handle is closed on every path out of the loop, including the early
 				// breaks.
-				GetMainExport<aW>(Resources.Messages.hd()).Invoke(findHandle);
+				GetMainExport<NativeStopSearch>(Resources.Messages.hd()).Invoke(findHandle);
 			}
 		}
 		finally
@@ -121,7 +118,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
 	private uint GetLoginHandle()
 	{
-		return (uint)GetMainExport<tj>((!useNewApi) ? Resources.Messages.hE() : Resources.Messages.FN()).Invoke();
+		return (uint)GetMainExport<NativeInit>((!useNewApi) ? Resources.Messages.hE() : Resources.Messages.FN()).Invoke();
 	}
 
 	/// <summary>Returns the overall recorded span as Unix seconds.</summary>
@@ -176,7 +173,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	private DateTime? FindFirstRecordTime()
 	{
 		bool flag;
-		DateTime? result = TimeRangeSearch.A(GetRangesUtc, TimeRangeSearch.A, TimeRangeSearch.B, 100, 6, out flag);
+		DateTime? result = TimeRangeSearch.A(GetRangesUtc, TimeRangeSearch.MinDate, TimeRangeSearch.B, 100, 6, out flag);
 		// When the first search does not complete, the earliest time is taken from a per-channel
 		// search instead.
 		if (!flag)
@@ -211,7 +208,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			// The start is raised to the search's lower bound, and the 1-based channel is turned
 			// into a 0-based one.
-			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.A) ? TimeRangeSearch.A : dateTime, TimeRangeSearch.B, 1);
+			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.MinDate) ? TimeRangeSearch.MinDate : dateTime, TimeRangeSearch.B, 1);
 			tuple = (ranges != null && ranges.Count >= 1) ? ranges[0] : null;
 		}
 		if (!tuple.HasValue)
@@ -415,7 +412,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			runner.Buffer = FrameGrabber.OpenStill(decoderDirectory, false);
 			try
 			{
-				aZ callback = new aZ(runner.OnCallback);
+				NativeSetChannelData callback = new NativeSetChannelData(runner.OnCallback);
 				CounterState state = default(CounterState);
 				state.Input = TimeFields.FromDateTime(time.LocalDateTime);
 				// Playback is requested for a one-minute window that starts at the capture time.
@@ -441,7 +438,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 				}
 				finally
 				{
-					GetMainExport<aS>(Resources.Messages.hO()).Invoke(num);
+					GetMainExport<NativeHandleCall>(Resources.Messages.hO()).Invoke(num);
 					// The callback delegate must stay reachable until the native handle is closed,
 					// or the collector could free it while native code still calls it.
 					GC.KeepAlive(callback);
@@ -591,7 +588,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			throw new InvalidOperationException(Resources.Messages.hR() + updater.Device2.Slot + Resources.Messages.hr());
 		}
-		updater.Devices = QueryChannelMap(null);
+		updater.Devices = QueryChannelMap(NoProtocols);
 		int num = updater.Device2.Slot;
 		if (updater.Devices.ContainsKey(num))
 		{
@@ -599,7 +596,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			this.SendCommandText(Resources.Messages.@do(), ChannelCodec.A(num), ChannelCodec.A(updater.Device2, s, fSupported), 15000, false);
 			// The stored address is read back after the write, and a mismatch is raised as an
 			// error naming both addresses.
-			if (QueryChannelMap(null).TryGetValue(num, out var entry) && !entry.Address.Equals(updater.Device2.Address.Trim(), StringComparison.OrdinalIgnoreCase))
+			if (QueryChannelMap(NoProtocols).TryGetValue(num, out var entry) && !entry.Address.Equals(updater.Device2.Address.Trim(), StringComparison.OrdinalIgnoreCase))
 			{
 				throw new InvalidOperationException(Resources.Messages.hS() + entry.Address + Resources.Messages.hs() + num + Resources.Messages.hT() + updater.Device2.Address.Trim() + Resources.Messages.bR());
 			}
@@ -609,7 +606,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			this.SendCommandText(Resources.Messages.fW(), Resources.Messages.dp(), ChannelCodec.A(updater.Device2, s, false), 15000, false);
 			// The new slot is the lowest key matching the new address, falling back to the
 			// requested slot when none matches.
-			num = QueryChannelMap(null).Where(updater.IsNewAddress).Select(DelegateCache.Instance.FormatKeyLabel).DefaultIfEmpty(num)
+			num = QueryChannelMap(NoProtocols).Where(updater.IsNewAddress).Select(DelegateCache.Instance.FormatKeyLabel).DefaultIfEmpty(num)
 				.Min();
 		}
 		return TryGetAddressConflict(num, updater.Device2.Name);

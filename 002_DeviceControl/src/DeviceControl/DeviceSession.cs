@@ -13,6 +13,10 @@ using System.Xml;
 using System.Xml.Linq;
 using CaltaRio.Core;
 using Resources;
+using c;
+using ChannelInfo = D.ChannelInfo;
+using RecordEntry = D.RecordEntry;
+using JsonNodeParser = d.JsonNodeParser;
 
 namespace DeviceControl
 {
@@ -96,11 +100,11 @@ namespace DeviceControl
         private readonly nint deviceHandle;
         private long exportHandle;
         private long nativeSessionId;
-        private readonly ChannelNameCallback channelNameLoader;
-        private readonly KeepAliveCallback keepAlive2;
-        private readonly ConfigReadCallback configReader;
-        private readonly DataSinkCallback dataSink;
-        private readonly DataSourceCallback dataSource;
+        private readonly NativeNotifyCallback channelNameLoader;
+        private readonly NativeCompletionCallback keepAlive2;
+        private readonly NativeSessionCallback configReader;
+        private readonly NativeSetChannelData dataSink;
+        private readonly NativeIdleCallback dataSource;
         private readonly Action<nint, int> onCompleted;
         private readonly string decoderDirectory;
         private readonly string workDirectory;
@@ -415,7 +419,7 @@ namespace DeviceControl
 
         internal Dictionary<int, DeviceState> GetCameraInfos(IReadOnlyCollection<int> channels = null)
         {
-            NativePointer buffer = default;
+            NativeStringScope buffer = default;
             var infos = new Dictionary<int, DeviceState>();
             // One 396-byte buffer is reused for every channel and cleared before each query, so no
             // data from the previous channel leaks into the next.

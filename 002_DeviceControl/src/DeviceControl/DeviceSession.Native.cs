@@ -1,0 +1,15 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace DeviceControl;
+
+/// <summary>Export shapes the session calls for which Camera.cs / DeviceSession.9.cs declare none.</summary>
+public sealed partial class DeviceSession : IPlaybackSource, IDisposable
+{
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int NativeQueryConfig(long session, int type, nint input, nint output, int timeout);
+
+    /// <summary>Sets one init parameter of the legacy SDK from a fixed native buffer.</summary>
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int tp(uint kind, nint buffer);
+}
