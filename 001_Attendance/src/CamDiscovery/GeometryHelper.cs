@@ -51,6 +51,31 @@ public static class GeometryHelper
         }
     }
 
+    /// <summary>A device position on the -1..1 plane (y pointing up) as a normalized point.</summary>
+    public static NormalizedPoint FromCoordinates(double x, double y) => new(Clamp((x + 1d) / 2d), Clamp((1d - y) / 2d));
+
+    public static (double X, double Y) ToCoordinates(NormalizedPoint point) => (point.X * 2d - 1d, 1d - point.Y * 2d);
+
+    /// <summary>A named corner as a point; any other name is the picture's centre.</summary>
+    public static NormalizedPoint FromPreset(string name) =>
+        Corners().FirstOrDefault(c => c.Name == name) is { Name: not null } corner ? corner.Point : new NormalizedPoint(0.5, 0.5);
+
+    /// <summary>The listed corner nearest to the point; the first option when none of them is a corner.</summary>
+    public static string ToPreset(NormalizedPoint point, string[] options)
+    {
+        var listed = Corners().Where(c => options.Contains(c.Name)).ToArray();
+        if (listed.Length == 0) return options.FirstOrDefault() ?? Resources.Messages.aW();
+        return listed.MinBy(c => Math.Pow(c.Point.X - point.X, 2) + Math.Pow(c.Point.Y - point.Y, 2)).Name;
+    }
+
+    private static (string Name, NormalizedPoint Point)[] Corners() =>
+    [
+        (Resources.Messages.CornerUpperLeft(), new NormalizedPoint(0, 0)),
+        (Resources.Messages.CornerUpperRight(), new NormalizedPoint(1, 0)),
+        (Resources.Messages.CornerLowerLeft(), new NormalizedPoint(0, 1)),
+        (Resources.Messages.CornerLowerRight(), new NormalizedPoint(1, 1)),
+    ];
+
     private static double Number(JsonArray point, int index) =>
         point.Count > index && double.TryParse(point[index]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0;
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using App.Devices;
 using CamDiscovery;
+using MediaProfile = CaltaRio.Core.MediaProfile;
 using Core;
 
 namespace Onvif;
@@ -38,7 +39,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
             .ToArray();
     }
 
-    public async Task<IReadOnlyList<MediaProfile>> GetProfileListAsync(CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<MediaProfile>> GetMediaProfilesAsync(CancellationToken cancellationToken)
     {
         ChannelAssigner assigner = new ChannelAssigner();
         XElement request = new XElement(defaultNamespace + Resources.Messages.axB());

@@ -25,7 +25,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
                 new XElement(ItemNamespace + Messages.axS(), Messages.axs()),
                 new XElement(ItemNamespace + Messages.ajJ(), new XElement(ItemNamespace + Messages.arX(), Messages.YN()))),
             new XElement(ResourceNamespace + Messages.axT(), recording.Token)), cancellationToken, null, null);
-        return new ReplayRequest(EndpointUris.ResolveEndpoint(baseUri, FindDescendantText(document, Messages.aXW()), true), recording.Token, recording.Earliest, recording.Latest, null, recording.SourceId);
+        return new ReplayRequest(CaltaRio.Core.EndpointPolicy.ValidateDeviceEndpoint(baseUri, FindDescendantText(document, Messages.aXW()), true), recording.Token, recording.Earliest, recording.Latest, null, recording.SourceId);
     }
 
     public async Task<Uri> GetStreamUriAsync(string profileToken, CancellationToken cancellationToken)
@@ -45,7 +45,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
         }
         request.Add(new XElement(defaultNamespace + Messages.aXv(), profileToken));
         XDocument document = await SendRequestAsync(endpointUri, request, cancellationToken, null, null);
-        return EndpointUris.ResolveEndpoint(baseUri, FindDescendantText(document, Messages.aXW()), true);
+        return CaltaRio.Core.EndpointPolicy.ValidateDeviceEndpoint(baseUri, FindDescendantText(document, Messages.aXW()), true);
     }
 
     public async Task<IReadOnlyList<AuditEntry>> GetSystemLogAsync(CancellationToken cancellationToken)

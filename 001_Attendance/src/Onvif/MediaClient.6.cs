@@ -17,8 +17,8 @@ using DeviceDiscovery;
 using ErrorKinds;
 namespace Onvif;
 public sealed partial class MediaClient:Core.ICameraControl,IDisposable
-{public async Task<IReadOnlyList<DateRangeQuery>>
-FetchCollectionsAsync(Uri serviceUri,
+{private async Task<IReadOnlyList<DateRangeQuery>>
+SearchCollectionsAsync(Uri serviceUri,
 CancellationToken cancellationToken)
 {
 // Refusals of the login pass through unchanged; any other InvalidOperationException from starting
@@ -57,7 +57,7 @@ return results.Values.ToArray();
 }
 
 private async Task<Uri>
-DiscoverServiceUriAsync(CancellationToken cancellationToken)
+ResolveBaseUriAsync(CancellationToken cancellationToken)
 {try
 {var services=await SendRequestAsync(baseUri,new XElement(ListNamespace+Resources.Messages.aXU(),new XElement(ListNamespace+Resources.Messages.aXu(),false)),cancellationToken,null,null);
 var service=services.Descendants(ListNamespace+Resources.Messages.auy()).FirstOrDefault(Predicates.Instance.HasDefaultNamespace);
@@ -90,9 +90,9 @@ catch(InvalidOperationException listError) when(!AuthRefusalGuard.IsAuthRefusal(
     return profileCache=profiles;
 }
 private async Task<XDocument>
-SendRequestAsync(Uri targetUri,XElement requestElement,CancellationToken cancellationToken,string? actionName,IEnumerable<XElement>? extraElements)
+SendRequestAsync(Uri targetUri,XElement requestElement,CancellationToken cancellationToken,string? actionName=null,IEnumerable<XElement>? extraElements=null)
 {
-EndpointUris.ResolveEndpoint(baseUri,targetUri.AbsoluteUri,false);
+CaltaRio.Core.EndpointPolicy.ValidateDeviceEndpoint(baseUri,targetUri.AbsoluteUri,false);
 actionName??=requestElement.Name.NamespaceName+Resources.Messages.bo()+requestElement.Name.LocalName;
 var header=new XElement(CoreNamespace+Resources.Messages.ayX(),new XElement(ExtensionNamespace+Resources.Messages.ayx(),actionName),new XElement(ExtensionNamespace+Resources.Messages.ayY(),Resources.Messages.atj()+Guid.NewGuid()),new XElement(ExtensionNamespace+Resources.Messages.ayy(),new XElement(ExtensionNamespace+Resources.Messages.ru(),ExtensionNamespace.NamespaceName+Resources.Messages.ayZ())),new XElement(ExtensionNamespace+Resources.Messages.ayz(),targetUri.AbsoluteUri));
 // Each extra element is copied so setting the attribute does not change the caller's element.

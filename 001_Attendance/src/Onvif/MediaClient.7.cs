@@ -11,7 +11,7 @@ namespace Onvif;
 
 public sealed partial class MediaClient : ICameraControl, IDisposable
 {
-    private async Task PutPropertyAsync(string subject, string href, string etag, CancellationToken cancellationToken)
+    private async Task UpdatePropertyAsync(string subject, string href, string etag, CancellationToken cancellationToken)
     {
         await SendRequestAsync(
             baseUri,
@@ -51,7 +51,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
             ?? throw new InvalidOperationException(DefaultValue);
     }
 
-    private async Task<ConfigurationDocument> GetVideoConfigAsync(int index, CancellationToken cancellationToken)
+    private async Task<ConfigurationDocument> FetchItemAsync(int index, CancellationToken cancellationToken)
     {
         var profile = await GetProfileByIndexAsync(index, cancellationToken);
         var capabilityChecks = new List<bool?>();

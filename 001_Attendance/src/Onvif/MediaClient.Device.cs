@@ -9,7 +9,7 @@ public sealed partial class MediaClient
     /// Resolves the analytics context for a stream and throws InvalidOperationException when any
     /// required part is missing.
     /// </summary>
-    async Task<AnalyticsResult> LoadContextAsync(int streamIndex, CancellationToken cancellationToken)
+    async Task<AnalyticsResult> LoadStatusAsync(int streamIndex, CancellationToken cancellationToken)
     {
         var capabilityResult = await LoadProfileCacheAsync(cancellationToken);
 

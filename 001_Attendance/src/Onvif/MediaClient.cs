@@ -10,6 +10,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using App.Devices;
+using CameraConfig = CaltaRio.Core.CameraConfig;
 using AuditLog;
 using CamDiscovery;
 using Core;
@@ -72,7 +73,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
         TransportGuard.RequireNoTransport(config);
         auditLog = audit ?? new ErrorReporter();
         this.config = config;
-        baseUri = EndpointUris.ParseEndpoint(config.DeviceUrl, false);
+        baseUri = CaltaRio.Core.EndpointPolicy.ValidateInput(config.DeviceUrl, false);
         CameraConfig retryConfig = config;
         HttpMessageHandler innerHandler = handler;
         // A handler from the caller is used as given, and no credentials are attached to it here.
@@ -144,7 +145,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
         {
             return null;
         }
-        return EndpointUris.ResolveEndpoint(baseUri, path, false);
+        return CaltaRio.Core.EndpointPolicy.ValidateDeviceEndpoint(baseUri, path, false);
     }
 
     /// <summary>

@@ -68,7 +68,7 @@ public sealed partial class MediaClient
         await SendRequestAsync(document.Service, body, cancellationToken, null, null);
     }
 
-    public async Task WriteEntryAsync(string mode, int index, XElement request, CancellationToken cancellationToken = default(CancellationToken))
+    public async Task SaveItemAsync(string mode, int index, XElement request, CancellationToken cancellationToken = default(CancellationToken))
     {
         var holder = new RegionHolder { Element4 = request };
         var (sourceToken, settings, _) = await LoadPairAsync(index, cancellationToken);
