@@ -68,7 +68,7 @@ namespace Onvif
         /// Writes the motion grid and the sensitivity taken from <paramref name="Request"/> back to the camera,
         /// sending each only when it differs from the current value.
         /// </summary>
-        public async System.Threading.Tasks.Task UpdateEntryAsync(int Id, System.Xml.Linq.XElement Request, System.Threading.CancellationToken CancelToken)
+        public async System.Threading.Tasks.Task UpdateMotionAsync(int Id, System.Xml.Linq.XElement Request, System.Threading.CancellationToken CancelToken)
         {
             AnalyticsResult detector = await this.LoadStatusAsync(Id, CancelToken);
             // A missing grid child falls back to a fixed resource string, which is then parsed

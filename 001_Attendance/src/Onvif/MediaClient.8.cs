@@ -218,7 +218,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
         }
         else if (operationName == Resources.Messages.Px())
         {
-            await ApplyChangeAsync(profileIndex, holder.Element7, ct);
+            await CommitChangeAsync(profileIndex, holder.Element7, ct);
         }
         else if (operationName == Resources.Messages.Ri() || operationName == Resources.Messages.Rk() || operationName == Resources.Messages.Rq())
         {
@@ -226,11 +226,11 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
         }
         else if (operationName == Resources.Messages.pa())
         {
-            await CommitChangeAsync(profileIndex, holder.Element7, ct);
+            await UpdateMotionAsync(profileIndex, holder.Element7, ct);
         }
         else if (operationName == Resources.Messages.RS())
         {
-            await DeleteEntryAsync(profileIndex, holder.Element7, ct);
+            await ApplyChangeAsync(profileIndex, holder.Element7, ct);
         }
         else
         {

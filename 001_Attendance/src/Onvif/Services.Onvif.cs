@@ -11,7 +11,7 @@ namespace Onvif;
 
 public sealed partial class MediaClient
 {
-    public async Task DeleteEntryAsync(int index, XElement request, CancellationToken cancellationToken = default(CancellationToken))
+    public async Task UpdateEntryAsync(int index, XElement request, CancellationToken cancellationToken = default(CancellationToken))
     {
         var document = await FetchItemAsync(index, cancellationToken);
         var configuration = new XElement(document.Configuration) { Name = document.Ns + Messages.aXG() };
