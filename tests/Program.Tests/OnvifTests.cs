@@ -71,6 +71,7 @@ public class OnvifTests
             await Assert.ThrowsAsync<InvalidOperationException>(() => client.ListPresetsAsync("p", CancellationToken.None));
             await Assert.ThrowsAsync<InvalidOperationException>(() => client.ContinuousMoveAsync("p", 0.5f, 0f, 0f, CancellationToken.None));
             await Assert.ThrowsAsync<InvalidOperationException>(() => client.RecallPresetAsync("p", "1", CancellationToken.None));
+            await Assert.ThrowsAsync<InvalidOperationException>(async () => { await foreach (var _ in client.WatchEventsAsync()) { } });
         }
         finally
         {
