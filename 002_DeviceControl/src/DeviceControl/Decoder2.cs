@@ -353,7 +353,7 @@ public sealed class Decoder2 : IDisposable
         return new InvalidOperationException((dahua ? Messages.cc() : Messages.cC()) + step + Messages.an() + error.ToString());
     }
 
-    private struct NativeTime
+    internal struct NativeTime
     {
         public uint Year;
         public uint Month;
@@ -365,13 +365,13 @@ public sealed class Decoder2 : IDisposable
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int PortCall(int port);
+    internal delegate int PortCall(int port);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int SetEngineCall(int port, int decodeType, int engine);
+    internal delegate int SetEngineCall(int port, int decodeType, int engine);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int PlayCall(int port, nint window);
+    internal delegate int PlayCall(int port, nint window);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate int QueryInfoCall(int port, int type, [Out] int[] buffer, int bufferSize, ref int returned);
@@ -380,29 +380,29 @@ public sealed class Decoder2 : IDisposable
     private delegate int CaptureJpegCall(int port, nint buffer, uint bufferSize, ref uint size);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate uint LastErrorCall(int port);
+    internal delegate uint LastErrorCall(int port);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate uint FrameRateCall(int port);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetPortCall(ref int port);
+    internal delegate int GetPortCall(ref int port);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int SetOptionCall(int port, uint value);
+    internal delegate int SetOptionCall(int port, uint value);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate int OpenFileCall(int port, [MarshalAs(UnmanagedType.LPStr)] string path);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetTimeCall(int port, ref NativeTime time);
+    internal delegate int GetTimeCall(int port, ref NativeTime time);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetSizeCall(int port, ref int width, ref int height);
+    internal delegate int GetSizeCall(int port, ref int width, ref int height);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int CaptureJpegQualityCall(int port, nint buffer, uint bufferSize, ref uint size, int quality);
+    internal delegate int CaptureJpegQualityCall(int port, nint buffer, uint bufferSize, ref uint size, int quality);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate uint FrameNumberCall(int port);
+    internal delegate uint FrameNumberCall(int port);
 }

@@ -3,13 +3,15 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Resources;
+using static DeviceControl.Decoder2;
 
 namespace DeviceControl;
 
 /// <summary>
 /// A stream-mode port of the Dahua play library (the one Decoder2 opens files with): the session
 /// feeds it the device's elementary stream, it decodes into a window (live or playback) or off
-/// screen (stills), and hands out JPEG snapshots and the stream clock.
+/// screen (stills), and hands out JPEG snapshots and the stream clock. The calls it shares with
+/// Decoder2 use Decoder2's declarations.
 /// </summary>
 internal sealed class FrameGrabber : IDisposable
 {
@@ -165,7 +167,7 @@ internal sealed class FrameGrabber : IDisposable
             try
             {
                 uint size = 0u;
-                if (Export<CaptureJpegCall>(Messages.ac())(port, buffer, capacity, ref size, 90) == 0 || size < 4u || size > capacity) return null;
+                if (Export<CaptureJpegQualityCall>(Messages.ac())(port, buffer, capacity, ref size, 90) == 0 || size < 4u || size > capacity) return null;
                 byte[] jpeg = new byte[(int)size];
                 Marshal.Copy(buffer, jpeg, 0, (int)size);
                 return jpeg[0] == 0xFF && jpeg[1] == 0xD8 ? jpeg : null;
@@ -220,41 +222,10 @@ internal sealed class FrameGrabber : IDisposable
     private InvalidOperationException Failure(string message)
         => new(message + (port >= 0 && NativeLibrary.TryGetExport(library, Messages.w(), out nint export) ? Marshal.GetDelegateForFunctionPointer<LastErrorCall>(export)(port) : 0u));
 
-    private struct NativeTime
-    {
-        public uint Year;
-        public uint Month;
-        public uint Day;
-        public uint Hour;
-        public uint Minute;
-        public uint Second;
-        public uint Millisecond;
-    }
-
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int PortCall(int port);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetPortCall(ref int port);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int SetEngineCall(int port, int decodeType, int engine);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate int OpenStreamCall(int port, nint header, uint headerSize, uint bufferSize);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate int InputCall(int port, nint data, uint length);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int PlayCall(int port, nint window);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int SetOptionCall(int port, uint value);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetSizeCall(int port, ref int width, ref int height);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
     private delegate int RegionCall(int port, uint region, ref CropRegion rect, nint window, int enable);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetTimeCall(int port, ref NativeTime time);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int CaptureJpegCall(int port, nint buffer, uint bufferSize, ref uint size, int quality);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate uint FrameNumberCall(int port);
-    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate uint LastErrorCall(int port);
 }

@@ -165,7 +165,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             : buffer;
     }
 
-    private static string CString(byte[] buffer, int offset, int length)
+    internal static string CString(byte[] buffer, int offset, int length)
     {
         // The field ends at the first NUL inside it. With no NUL, the whole field is used, so text
         // never runs into the next field.
@@ -178,7 +178,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         return Encoding.UTF8.GetString(buffer, offset, end - offset).Trim();
     }
 
-    private static void StoreInt(byte[] buffer, int offset, int value) =>
+    internal static void StoreInt(byte[] buffer, int offset, int value) =>
         BitConverter.GetBytes(value).CopyTo(buffer, offset);
 
     private static void StoreUShort(byte[] buffer, int offset, int value) =>

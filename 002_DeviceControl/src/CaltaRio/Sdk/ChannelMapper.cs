@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using b;
@@ -27,26 +26,20 @@ internal static class ChannelMapper
 
     private static int Int(byte[] block, int offset) => BitConverter.ToInt32(block, offset);
 
-    private static string Text(byte[] block, int offset, int length)
-    {
-        int end = Array.IndexOf(block, (byte)0, offset, length);
-        return Encoding.UTF8.GetString(block, offset, (end < 0 ? offset + length : end) - offset).Trim();
-    }
-
     /// <summary>Null when no device is set on the slot (empty address).</summary>
     public static SlotSummary? A(int channel, byte[] block)
     {
-        string address = Text(block, 8, 32);
+        string address = CameraSession2.CString(block, 8, 32);
         if (address.Length == 0)
             return null;
         return new SlotSummary
         {
             Channel = channel,
             Address = address,
-            Model = Text(block, 40, 32),
-            Serial = Text(block, 72, 64),
-            Manufacturer = Text(block, 136, 32),
-            Protocol = Text(block, 168, 32),
+            Model = CameraSession2.CString(block, 40, 32),
+            Serial = CameraSession2.CString(block, 72, 64),
+            Manufacturer = CameraSession2.CString(block, 136, 32),
+            Protocol = CameraSession2.CString(block, 168, 32),
         };
     }
 
@@ -85,7 +78,7 @@ internal static class ChannelMapper
         {
             var time = new DateTime(BitConverter.ToUInt16(entry, 0), BitConverter.ToUInt16(entry, 2), BitConverter.ToUInt16(entry, 4),
                 BitConverter.ToUInt16(entry, 6), BitConverter.ToUInt16(entry, 8), BitConverter.ToUInt16(entry, 10), DateTimeKind.Local);
-            return new EventRecord(time, Int(entry, 12).ToString(System.Globalization.CultureInfo.InvariantCulture), Text(entry, 16, 148));
+            return new EventRecord(time, Int(entry, 12).ToString(System.Globalization.CultureInfo.InvariantCulture), CameraSession2.CString(entry, 16, 148));
         }
         catch (ArgumentOutOfRangeException)
         {

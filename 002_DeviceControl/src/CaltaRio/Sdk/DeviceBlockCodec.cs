@@ -1,4 +1,3 @@
-using System.Text;
 
 namespace CaltaRio.Sdk;
 
@@ -11,22 +10,16 @@ internal static class DeviceBlockCodec
     /// <summary>What GetStatus reports: the current slot, its mode and the modes offered.</summary>
     internal sealed record ModeStatus(int Slot, string Mode, IReadOnlyList<string> Modes);
 
-    private static string Text(byte[] block, int offset, int length)
-    {
-        int end = Array.IndexOf(block, (byte)0, offset, length);
-        return Encoding.UTF8.GetString(block, offset, (end < 0 ? offset + length : end) - offset).Trim();
-    }
-
     public static (int, int, string[]) A(byte[] table)
     {
         int count = Math.Clamp(BitConverter.ToInt32(table, 8), 0, (table.Length - 12) / 32);
-        string[] options = Enumerable.Range(0, count).Select(index => Text(table, 12 + index * 32, 32)).ToArray();
+        string[] options = Enumerable.Range(0, count).Select(index => CameraSession2.CString(table, 12 + index * 32, 32)).ToArray();
         return (BitConverter.ToInt32(table, 4), count, options);
     }
 
     public static ModeStatus A(byte[] table, byte[] slot) => new(A(table).Item1, a(slot), A(table).Item3);
 
-    public static string a(byte[] slot) => Text(slot, 8, 32);
+    public static string a(byte[] slot) => CameraSession2.CString(slot, 8, 32);
 
     public static int B(byte[] slot) => BitConverter.ToInt32(slot, 40);
 

@@ -1,4 +1,3 @@
-using System.Text;
 
 namespace CaltaRio.Sdk;
 
@@ -9,14 +8,6 @@ namespace CaltaRio.Sdk;
 internal static class PortFinder
 {
     private static int Int(byte[] block, int offset) => BitConverter.ToInt32(block, offset);
-
-    private static void Put(byte[] block, int offset, int value) => BitConverter.GetBytes(value).CopyTo(block, offset);
-
-    private static string Text(byte[] block, int offset, int length)
-    {
-        int end = Array.IndexOf(block, (byte)0, offset, length);
-        return Encoding.UTF8.GetString(block, offset, (end < 0 ? offset + length : end) - offset).Trim();
-    }
 
     private static void PutText(byte[] block, int offset, int length, string text)
     {
@@ -29,7 +20,7 @@ internal static class PortFinder
     public static byte[] A(string id)
     {
         byte[] block = new byte[36];
-        Put(block, 0, block.Length);
+        CameraSession2.StoreInt(block, 0, block.Length);
         PutText(block, 4, 32, id.Trim());
         return block;
     }
@@ -39,9 +30,9 @@ internal static class PortFinder
 
     public static void A(byte[] block, int first, byte kind, int last)
     {
-        Put(block, 4, first);
+        CameraSession2.StoreInt(block, 4, first);
         block[8] = kind;
-        Put(block, 12, last);
+        CameraSession2.StoreInt(block, 12, last);
     }
 
     /// <summary>Four ints after the size field (command 12).</summary>
@@ -49,20 +40,20 @@ internal static class PortFinder
 
     public static void A(byte[] block, int first, int second, int third)
     {
-        Put(block, 4, first);
-        Put(block, 8, second);
-        Put(block, 12, third);
+        CameraSession2.StoreInt(block, 4, first);
+        CameraSession2.StoreInt(block, 8, second);
+        CameraSession2.StoreInt(block, 12, third);
     }
 
     /// <summary>Mail block (168 bytes): server 32, port, user 32, password 32, sender 34, receiver 34.</summary>
     public static (string, int, string, string, string, string) ParseEmailSettings(byte[] mail)
-        => (Text(mail, 0, 32), Int(mail, 32), Text(mail, 36, 32), Text(mail, 68, 32), Text(mail, 100, 34), Text(mail, 134, 34));
+        => (CameraSession2.CString(mail, 0, 32), Int(mail, 32), CameraSession2.CString(mail, 36, 32), CameraSession2.CString(mail, 68, 32), CameraSession2.CString(mail, 100, 34), CameraSession2.CString(mail, 134, 34));
 
     /// <summary>A null value leaves that field as read.</summary>
     public static void A(byte[] mail, string? server, int? port, string? user, string? secret, string? sender, string? receiver)
     {
         if (server != null) PutText(mail, 0, 32, server);
-        if (port is int value) Put(mail, 32, value);
+        if (port is int value) CameraSession2.StoreInt(mail, 32, value);
         if (user != null) PutText(mail, 36, 32, user);
         if (secret != null) PutText(mail, 68, 32, secret);
         if (sender != null) PutText(mail, 100, 34, sender);
@@ -73,9 +64,9 @@ internal static class PortFinder
     public static byte[] BuildParamBuffer(int kind, int value)
     {
         byte[] block = new byte[12];
-        Put(block, 0, block.Length);
-        Put(block, 4, kind);
-        Put(block, 8, value);
+        CameraSession2.StoreInt(block, 0, block.Length);
+        CameraSession2.StoreInt(block, 4, kind);
+        CameraSession2.StoreInt(block, 8, value);
         return block;
     }
 
@@ -83,10 +74,10 @@ internal static class PortFinder
     public static byte[] A(int left, int top, int right, int bottom)
     {
         byte[] area = new byte[16];
-        Put(area, 0, left);
-        Put(area, 4, top);
-        Put(area, 8, right);
-        Put(area, 12, bottom);
+        CameraSession2.StoreInt(area, 0, left);
+        CameraSession2.StoreInt(area, 4, top);
+        CameraSession2.StoreInt(area, 8, right);
+        CameraSession2.StoreInt(area, 12, bottom);
         return area;
     }
 
@@ -103,10 +94,10 @@ internal static class PortFinder
 
     public static void A(byte[] video, int first, int second, int third, int fourth)
     {
-        Put(video, 0, first);
-        Put(video, 4, second);
-        Put(video, 8, third);
-        Put(video, 12, fourth);
+        CameraSession2.StoreInt(video, 0, first);
+        CameraSession2.StoreInt(video, 4, second);
+        CameraSession2.StoreInt(video, 8, third);
+        CameraSession2.StoreInt(video, 12, fourth);
     }
 
     /// <summary>Sets or clears the channel's bit in a link-record mask; other channels keep theirs.</summary>
@@ -118,7 +109,7 @@ internal static class PortFinder
     public static byte[] A(string address, string share, string user, string password)
     {
         byte[] store = new byte[304];
-        Put(store, 0, 1);
+        CameraSession2.StoreInt(store, 0, 1);
         PutText(store, 4, 64, address);
         PutText(store, 68, 64, share);
         PutText(store, 132, 64, user);
@@ -127,10 +118,10 @@ internal static class PortFinder
     }
 
     public static (string, string, string, string, int) ParseStoreDevice(byte[] store)
-        => (Text(store, 4, 64), Text(store, 68, 64), Text(store, 132, 64), Text(store, 196, 64), Int(store, 0));
+        => (CameraSession2.CString(store, 4, 64), CameraSession2.CString(store, 68, 64), CameraSession2.CString(store, 132, 64), CameraSession2.CString(store, 196, 64), Int(store, 0));
 
     /// <summary>Schedule entries are short texts in 10-byte native buffers.</summary>
     public static void A(byte[] data, int offset, string text) => PutText(data, offset, data.Length - offset, text);
 
-    public static string DecodeString(byte[] data, int offset) => Text(data, offset, data.Length - offset);
+    public static string DecodeString(byte[] data, int offset) => CameraSession2.CString(data, offset, data.Length - offset);
 }

@@ -1,4 +1,3 @@
-using System.Text;
 using D;
 
 namespace CaltaRio.Sdk;
@@ -13,19 +12,11 @@ internal static class RecordStore
     private const int Address = 24, User = 88, Password = 120, Name = 152, Protocol = 216, ProtocolName = 248, MainPath = 280, SubPath = 576;
     private const int ShortField = 32, AddressField = 64, PathField = 296;
 
-    private static string Text(byte[] block, int offset, int length)
-    {
-        int end = Array.IndexOf(block, (byte)0, offset, length);
-        return Encoding.UTF8.GetString(block, offset, (end < 0 ? offset + length : end) - offset).Trim();
-    }
-
     private static void PutText(byte[] block, int offset, int length, string text)
     {
         Array.Clear(block, offset, length);
         ByteHelpers.TruncateUtf8(text.Trim(), length - 1).CopyTo(block, offset);
     }
-
-    private static void Put(byte[] block, int offset, int value) => BitConverter.GetBytes(value).CopyTo(block, offset);
 
     /// <summary>True when a remote device is set on the slot.</summary>
     public static bool A(byte[] block) => BitConverter.ToInt32(block, InUse) != 0;
@@ -35,11 +26,11 @@ internal static class RecordStore
 
     public static void A(byte[] block, ScheduleMode mode)
     {
-        Put(block, InUse, mode.IsEnabled ? 1 : 0);
-        Put(block, Port, mode.Port);
-        Put(block, RemoteChannel, mode.RemoteChannel);
-        Put(block, StreamType, mode.StreamType);
-        Put(block, Custom, mode.Custom);
+        CameraSession2.StoreInt(block, InUse, mode.IsEnabled ? 1 : 0);
+        CameraSession2.StoreInt(block, Port, mode.Port);
+        CameraSession2.StoreInt(block, RemoteChannel, mode.RemoteChannel);
+        CameraSession2.StoreInt(block, StreamType, mode.StreamType);
+        CameraSession2.StoreInt(block, Custom, mode.Custom);
         PutText(block, Address, AddressField, mode.Address);
         PutText(block, User, ShortField, mode.User);
         PutText(block, Password, ShortField, mode.Password);
@@ -56,7 +47,7 @@ internal static class RecordStore
     public static byte[] A(byte[] block, int index, string password)
     {
         byte[] copy = (byte[])block.Clone();
-        Put(copy, 0, index);
+        CameraSession2.StoreInt(copy, 0, index);
         A(copy, password);
         return copy;
     }
@@ -64,7 +55,7 @@ internal static class RecordStore
     /// <summary>The slot's device; the name stored in the block wins over the channel name.</summary>
     public static RecordEntry A(int slot, byte[] block, string channelName, bool? enabled)
     {
-        string name = Text(block, Name, AddressField);
-        return new RecordEntry(slot, name.Length > 0 ? name : channelName, Text(block, Address, AddressField), Text(block, Password, ShortField), enabled ?? A(block));
+        string name = CameraSession2.CString(block, Name, AddressField);
+        return new RecordEntry(slot, name.Length > 0 ? name : channelName, CameraSession2.CString(block, Address, AddressField), CameraSession2.CString(block, Password, ShortField), enabled ?? A(block));
     }
 }

@@ -1,4 +1,3 @@
-using System.Text;
 
 namespace CaltaRio.Sdk;
 
@@ -10,17 +9,11 @@ internal static class RunStateCodec
 {
     internal sealed record RunState(bool Running, int Index);
 
-    private static string Text(byte[] block, int offset, int length)
-    {
-        int end = Array.IndexOf(block, (byte)0, offset, length);
-        return Encoding.UTF8.GetString(block, offset, (end < 0 ? offset + length : end) - offset).Trim();
-    }
-
     public static IEnumerable<(string, RunState)> All(byte[] block)
     {
         int count = Math.Clamp(BitConverter.ToInt32(block, 0), 0, (block.Length - 4) / 48);
         for (int index = 0; index < count; index++)
-            yield return (Text(block, 4 + index * 48, 40), new RunState(BitConverter.ToInt32(block, 44 + index * 48) != 0, index));
+            yield return (CameraSession2.CString(block, 4 + index * 48, 40), new RunState(BitConverter.ToInt32(block, 44 + index * 48) != 0, index));
     }
 
     /// <summary>Null when the block lists no application of that name.</summary>
