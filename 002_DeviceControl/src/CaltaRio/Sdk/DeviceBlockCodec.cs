@@ -1,4 +1,3 @@
-
 namespace CaltaRio.Sdk;
 
 /// <summary>
