@@ -8,5 +8,5 @@ public static class ConnectionSettingsChecks
     public static void A(this CameraConfig settings) => settings.Validate();
 
     /// <summary>CameraSession2 checks its settings with this before it logs in.</summary>
-    public static void RequireGeoVisionSdkTransport(this CameraConfig settings) => settings.Validate();
+    public static void RequireGeoVisionSdkTransport(this CameraConfig settings) => Display.TransportGuard.RequireTransport(settings);
 }

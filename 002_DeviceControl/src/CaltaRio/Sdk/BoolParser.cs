@@ -1,21 +1,13 @@
 using System.Xml.Linq;
+using Display;
 
 namespace CaltaRio.Sdk;
 
-/// <summary>On/off values of the device's XML pages.</summary>
+/// <summary>On/off values of the device's XML pages: Display.XmlJsonMapper's.</summary>
 internal static class BoolParser
 {
-    /// <summary>The first element of that name anywhere in the page; null when absent or not a boolean.</summary>
-    public static bool? A(XElement page, string name)
-    {
-        string? text = page.DescendantsAndSelf().FirstOrDefault(element => element.Name.LocalName == name)?.Value.Trim();
-        return text switch
-        {
-            "1" => true,
-            "0" => false,
-            _ => bool.TryParse(text, out bool value) ? value : null,
-        };
-    }
+    /// <summary>Null when the page has no element of that key.</summary>
+    public static bool? A(XElement page, string name) => XmlJsonMapper.ReadBoolElement(page, name);
 
-    public static StatusCodec.PlatformState A(string serial, bool enabled) => new(serial, enabled);
+    public static App.Devices.DeviceConfig A(string serial, bool enabled) => XmlJsonMapper.CreateProfile(serial, enabled);
 }

@@ -189,7 +189,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			return;
 		}
 		byte[] bytes = ReadStatusBlock() ?? throw CreateNotSupportedError();
-		RunStateCodec.RunState state = RunStateCodec.A(bytes, Resources.Messages.ME()) ?? throw CreateNotSupportedError();
+		global::Display.P2pChannels.ChannelInfo state = RunStateCodec.A(bytes, Resources.Messages.ME()) ?? throw CreateNotSupportedError();
 		// The app state is written only when it differs, and then polled until the device reports
 		// the new state.
 		if (state.Running != request.Enabled)

@@ -1,10 +1,7 @@
 namespace CaltaRio.Sdk;
 
-/// <summary>GetDeviceInfoJson from the platform application block: the serial and whether the application runs.</summary>
+/// <summary>GetDeviceInfoJson from the platform application table: Display.DeviceStatusFactory's entry.</summary>
 internal static class StatusCodec
 {
-    internal sealed record PlatformState(string Serial, bool? Enabled);
-
-    public static PlatformState A(string serial, byte[]? block)
-        => new(serial, block == null ? null : RunStateCodec.A(block, Resources.Messages.ME())?.Running);
+    public static App.Devices.DeviceConfig A(string serial, byte[]? block) => Display.DeviceStatusFactory.CreateDeviceStatus(serial, block);
 }
