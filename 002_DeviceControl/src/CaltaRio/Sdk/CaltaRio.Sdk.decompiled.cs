@@ -29,12 +29,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string GetChannelsJson2()
 	{
 		EnsureConnected();
-		List<SlotSummary> list = new List<SlotSummary>();
+		List<global::Display.DiskRecord> list = new List<global::Display.DiskRecord>();
 		// Channel indexes here run from 0, while GetLineupJson and GetDeviceInfoJson2 count from
 		// 1.
 		for (int i = 0; i < Channels; i++)
 		{
-			SlotSummary summary = ChannelMapper.A(i, Read(240, i, 200));
+			global::Display.DiskRecord summary = ChannelMapper.A(i, Read(240, i, 200));
 			if (summary != null)
 			{
 				list.Add(summary);
@@ -250,7 +250,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string GetSamplesJson(DateTimeOffset start, DateTimeOffset end, int limit = 200)
 	{
 		EnsureConnected();
-		List<EventRecord> list = new List<EventRecord>();
+		List<global::Devices.AuditEntry> list = new List<global::Devices.AuditEntry>();
 		// Pages through the log at most 10 times, 20 records per query, with i passed as the page
 		// index. The loop stops early once limit records have been collected.
 		for (int i = 0; i < 10 && list.Count < limit; i++)
@@ -269,7 +269,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				{
 					throw SdkError(Resources.Messages.fN(), num3);
 				}
-				EventRecord record = ChannelMapper.B(array);
+				global::Devices.AuditEntry record = ChannelMapper.B(array);
 				if (record != null)
 				{
 					list.Add(record);
