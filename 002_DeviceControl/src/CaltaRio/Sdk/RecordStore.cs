@@ -1,5 +1,4 @@
 using D;
-using Devices;
 using Display;
 
 namespace CaltaRio.Sdk;
@@ -18,8 +17,7 @@ internal static class RecordStore
 
     public static void a(byte[] block) => CameraConfigCodec.ResetCredentials(block);
 
-    public static void A(byte[] block, ScheduleMode mode) => CameraConfigCodec.WriteCamera(block, new CameraEndpoint(mode.Slot, mode.Name, mode.Protocol,
-        mode.Address, mode.Port, mode.User, mode.Password, mode.MainPath, mode.SubPath, mode.Custom, mode.ProtocolName, mode.StreamType, mode.RemoteChannel));
+    public static void A(byte[] block, ScheduleMode mode) => CameraConfigCodec.WriteCamera(block, mode.Endpoint());
 
     public static void A(byte[] block, string password) => CameraConfigCodec.WriteSerial(block, password);
 
