@@ -1,14 +1,14 @@
 using System.Text.Json.Nodes;
+using Display;
 
 namespace d;
 
+/// <summary>Device JSON parsing as the sessions name it: Display.JsonNodeReader (001).</summary>
 public static class JsonNodeParser
 {
-    /// <summary>Parses device JSON; empty text is no node. Malformed text throws JsonException.</summary>
-    public static JsonNode? A(string json) => string.IsNullOrWhiteSpace(json) ? null : JsonNode.Parse(json);
+    public static JsonNode? A(string json) => JsonNodeReader.ParseJsonNode(json);
 
-    public static JsonNode? Parse(string json) => A(json);
+    public static JsonNode? Parse(string json) => JsonNodeReader.ParseJsonNode(json);
 
-    /// <summary>A detached node of a parsed JSON element, so it can be edited and attached elsewhere.</summary>
-    public static JsonNode? FromElement(System.Text.Json.JsonElement element) => element.ValueKind == System.Text.Json.JsonValueKind.Undefined ? null : JsonNode.Parse(element.GetRawText());
+    public static JsonNode? FromElement(System.Text.Json.JsonElement element) => JsonNodeReader.ToJsonNode(element);
 }
