@@ -639,8 +639,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
 	private (ScheduleMode Config, string? Protocol) ResolveProtocol(ScheduleMode config)
 	{
-		(ChannelCodec.ProtocolSegment first, ChannelCodec.ProtocolSegment second) = ChannelCodec.B(config);
-		IReadOnlyList<ChannelCodec.ProtocolInfo> readOnlyList = GetUserList();
+		(Devices.ChannelConfigs.StreamEndpoint first, Devices.ChannelConfigs.StreamEndpoint second) = ChannelCodec.B(config);
+		IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> readOnlyList = GetUserList();
 		if (readOnlyList.Count == 0)
 		{
 			throw new InvalidOperationException(Resources.Messages.hU());
@@ -671,10 +671,10 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	{
 		EnsureInitialized();
 		// The new API path always returns an empty list.
-		return JsonSerializer.Serialize(useNewApi ? ((IReadOnlyList<ChannelCodec.ProtocolInfo>)Array.Empty<ChannelCodec.ProtocolInfo>()) : GetUserList());
+		return JsonSerializer.Serialize(useNewApi ? ((IReadOnlyList<Devices.ChannelConfigs.CustomProtocol>)Array.Empty<Devices.ChannelConfigs.CustomProtocol>()) : GetUserList());
 	}
 
-	private IReadOnlyList<ChannelCodec.ProtocolInfo> GetUserList()
+	private IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> GetUserList()
 	{
 		try
 		{
@@ -682,7 +682,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		}
 		catch (InvalidOperationException ex) when (ExceptionFilter.A(ex))
 		{
-			return Array.Empty<ChannelCodec.ProtocolInfo>();
+			return Array.Empty<Devices.ChannelConfigs.CustomProtocol>();
 		}
 	}
 

@@ -27,7 +27,7 @@ namespace DeviceControl;
 /// </summary>
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
-    private static readonly IReadOnlyList<ChannelCodec.ProtocolInfo> NoProtocols = [];
+    private static readonly IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> NoProtocols = [];
 
     // ---- routes -------------------------------------------------------------------------------
 
@@ -215,7 +215,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     }
 
     /// <summary>The devices of the legacy device page by slot (custom protocols as the page stores them).</summary>
-    private Dictionary<int, RecordEntry> QueryChannelMap(IReadOnlyList<ChannelCodec.ProtocolInfo> protocols)
+    private Dictionary<int, RecordEntry> QueryChannelMap(IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> protocols)
         => ChannelCodec.A(SendCommandText(Messages.Di(), Messages.dp(), null, 15000, false), null, null)
             .GroupBy(entry => entry.Slot).ToDictionary(group => group.Key, group => group.First());
 
@@ -379,7 +379,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             InvokeWithSession(session =>
             {
                 JsonArray channels = QueryChannelArray(session);
-                JsonObject current = JsonFallback.A(channels).FirstOrDefault(item => item[Messages.ke()] is JsonValue value && value.TryGetValue(out int slot) && slot == channel - 1)
+                JsonObject current = channels.OfType<JsonObject>().FirstOrDefault(item => item[Messages.ke()] is JsonValue value && value.TryGetValue(out int slot) && slot == channel - 1)
                     ?? throw new InvalidOperationException(Messages.QY());
                 var enabled = (JsonObject)current.DeepClone();
                 enabled[Messages.RemoteEnable()] = true;
@@ -518,8 +518,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (!int.TryParse(setting.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out int slot) || slot < 1) throw new InvalidOperationException(Messages.cG());
         if (useNewApi && !CheckSupport()) ReleaseSlot(slot);
         else if (useNewApi) InvokeWithSession(new SlotIndexUpdater { Owner = this, Slot = slot }.UpdateSlotIndex);
-        else SendCommandText(Messages.@do(), ChannelCodec.A(slot), ChannelCodec.A(new ScheduleMode(slot, setting.Name, string.Empty, string.Empty, 1, string.Empty, string.Empty,
-            string.Empty, string.Empty, 0, string.Empty, 0, 0) { IsEnabled = false }, null, false), 15000, false);
+        else
+        {
+            XDocument page = XDocument.Parse(ResolveChannelName(slot, 15000));
+            page.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.RemoteEnable())?.SetValue(0);
+            SendCommandText(Messages.@do(), ChannelCodec.A(slot), page.ToString(SaveOptions.DisableFormatting), 15000, false);
+        }
     }
 
     /// <summary>Sets how many remote (IP) channels the recorder uses.</summary>

@@ -154,12 +154,7 @@ internal static class Messages
     internal static string Cn() => nameof(Cn);
     internal static string CO() => nameof(CO);
     internal static string Co() => nameof(Co);
-    internal static string CodecCustomPrefix() => nameof(CodecCustomPrefix);
     internal static string CodecDeviceTag() => nameof(CodecDeviceTag);
-    internal static string CodecDhcpTag() => nameof(CodecDhcpTag);
-    internal static string CodecMainPathTag() => nameof(CodecMainPathTag);
-    internal static string CodecProtocolTag() => nameof(CodecProtocolTag);
-    internal static string CodecSubPathTag() => nameof(CodecSubPathTag);
     internal static string ConfigExportPath() => nameof(ConfigExportPath);
     internal static string ConfigManagerGetAll() => nameof(ConfigManagerGetAll);
     internal static string ConfigManagerSet() => nameof(ConfigManagerSet);

@@ -1,145 +1,60 @@
-using System.Globalization;
-using System.Net;
-using System.Xml.Linq;
-using Resources;
+using Devices;
 
 namespace D;
 
 /// <summary>
-/// The remote-device pages of a recorder's web interface (legacy SDK): the device list, one
-/// device per slot, and the custom stream protocols (a name with the main and sub stream paths).
+/// The remote-device pages of a recorder's web interface (legacy SDK) as the device sessions name
+/// them: each member is the one of Devices.ChannelConfigs (001) with the same parameters.
 /// </summary>
 public static class ChannelCodec
 {
-    public sealed record ProtocolSegment(string Path, int Port);
-
-    public sealed record ProtocolInfo(int Id, string Name, ProtocolSegment Main, ProtocolSegment Sub);
-
     /// <summary>The custom protocols of the protocol page.</summary>
-    public static IReadOnlyList<ProtocolInfo> D(string xml)
-        => XDocument.Parse(xml).Descendants().Where(element => element.Name.LocalName == Messages.CodecProtocolTag())
-            .Select(element => new ProtocolInfo(Int(element, Messages.Dn()), Text(element, Messages.Do()),
-                new ProtocolSegment(Text(element, Messages.CodecMainPathTag()), Int(element, Messages.RemotePort())),
-                new ProtocolSegment(Text(element, Messages.CodecSubPathTag()), Int(element, Messages.RemotePort()))))
-            .Where(protocol => protocol.Id > 0)
-            .ToArray();
+    public static IReadOnlyList<ChannelConfigs.CustomProtocol> D(string xml) => ChannelConfigs.ParseCustomProtocols(xml);
 
-    /// <summary>The devices of the device page, named from the channel page when given, custom protocols by their names when the protocol page is given.</summary>
-    public static IReadOnlyList<RecordEntry> A(string devicesXml, string? channelsXml, string? protocolsXml)
-    {
-        Dictionary<int, string> names = channelsXml == null ? new() : XDocument.Parse(channelsXml).Descendants()
-            .Where(element => element.Name.LocalName == Messages.ChannelNameTag() && Int(element, Messages.Dn()) > 0)
-            .GroupBy(element => Int(element, Messages.Dn())).ToDictionary(group => group.Key, group => Text(group.First(), Messages.Dm()));
-        IReadOnlyList<ProtocolInfo> protocols = protocolsXml == null ? [] : D(protocolsXml);
-        return XDocument.Parse(devicesXml).Descendants().Where(element => element.Name.LocalName == Messages.CodecDeviceTag())
-            .Select(element => (Slot: Int(element, Messages.Dn()), Element: element))
-            .Where(item => item.Slot > 0)
-            .Select(item => new RecordEntry(item.Slot, names.GetValueOrDefault(item.Slot) ?? Text(item.Element, Messages.Do()), Text(item.Element, Messages.RemoteAddress()),
-                Text(item.Element, Messages.pM()), Text(item.Element, Messages.RemoteEnable()) is var on && (on == "1" || on.Equals(bool.TrueString, StringComparison.OrdinalIgnoreCase)))
-            {
-                Protocol = protocols.Count > 0 ? a(Text(item.Element, Messages.RemoteProtocol()), protocols) : Text(item.Element, Messages.RemoteProtocol()),
-                Port = Int(item.Element, Messages.RemotePort()),
-                User = Text(item.Element, Messages.RemoteUser()),
-                RemoteChannel = Int(item.Element, Messages.RemoteChannel()),
-            })
-            .ToArray();
-    }
+    /// <summary>The devices of the device page, with their status and custom protocols when those pages are given.</summary>
+    public static IReadOnlyList<RecordEntry> A(string devicesXml, string? statusXml, string? protocolsXml)
+        => ChannelConfigs.ParseChannels(devicesXml, statusXml, protocolsXml).Select(Entry).ToArray();
 
-    /// <summary>Rejects a device the device page cannot take: a slot from 1, an IPv4 address or host name, a port 1 to 65535 and a password.</summary>
-    public static void A(ScheduleMode mode)
-    {
-        if (mode.Slot < 1 || Uri.CheckHostName(mode.Address.Trim()) is UriHostNameType.Unknown or UriHostNameType.IPv6 || mode.Port is < 1 or > 65535 || mode.Password.Length == 0)
-            throw new InvalidOperationException(Messages.cG());
-    }
+    public static void A(ScheduleMode mode) => ChannelConfigs.ApplySdkConfig(mode.Endpoint);
 
-    /// <summary>The number of a custom protocol name (prefix plus number); 0 for any other protocol.</summary>
-    public static int c(string protocol)
-        => protocol.StartsWith(Messages.CodecCustomPrefix(), StringComparison.Ordinal)
-           && int.TryParse(protocol.AsSpan(Messages.CodecCustomPrefix().Length), NumberStyles.None, CultureInfo.InvariantCulture, out int number) ? number : 0;
+    public static int c(string protocol) => ChannelConfigs.ParseChannelId(protocol);
 
-    /// <summary>The protocol as the device page shows it: a custom protocol by its name.</summary>
-    public static string a(string protocol, IReadOnlyList<ProtocolInfo> protocols)
-        => c(protocol) is > 0 and var number && protocols.FirstOrDefault(info => info.Id == number) is { } found ? found.Name : protocol;
+    public static string a(string protocol, IReadOnlyList<ChannelConfigs.CustomProtocol> protocols) => ChannelConfigs.ResolveCustomName(protocol, protocols);
 
-    /// <summary>True when a slot page has the address-mode field (it must then be written too).</summary>
-    public static bool b(string slotXml) => XDocument.Parse(slotXml).Descendants().Any(element => element.Name.LocalName == Messages.CodecDhcpTag());
+    public static bool b(string slotXml) => ChannelConfigs.HasChannels(slotXml);
 
-    /// <summary>The page of one slot.</summary>
-    public static string A(int slot) => Messages.dp() + "/" + slot.ToString(CultureInfo.InvariantCulture);
+    public static string A(int slot) => ChannelConfigs.FormatSlotKey(slot);
 
-    /// <summary>The slot page body that puts a device on the slot.</summary>
-    public static string A(ScheduleMode mode, string? protocol, bool addressMode)
-    {
-        var device = new XElement(Messages.CodecDeviceTag(),
-            new XElement(Messages.Dn(), mode.Slot),
-            new XElement(Messages.Do(), mode.Name.Trim()),
-            new XElement(Messages.RemoteAddress(), mode.Address.Trim()),
-            new XElement(Messages.RemotePort(), mode.Port),
-            new XElement(Messages.RemoteUser(), mode.User),
-            new XElement(Messages.pM(), mode.Password),
-            new XElement(Messages.RemoteProtocol(), protocol ?? mode.Protocol),
-            new XElement(Messages.RemoteChannel(), mode.RemoteChannel),
-            new XElement(Messages.RemoteEnable(), mode.IsEnabled ? 1 : 0));
-        if (addressMode) device.Add(new XElement(Messages.CodecDhcpTag(), 0));
-        return device.ToString(SaveOptions.DisableFormatting);
-    }
+    public static string A(ScheduleMode mode, string? protocol, bool addressMode) => ChannelConfigs.BuildChannelXml(mode.Endpoint, protocol, addressMode);
 
-    /// <summary>A slot page with a new password for its device.</summary>
-    public static string A(string slotXml, string password)
-    {
-        XDocument document = XDocument.Parse(slotXml);
-        XElement field = document.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.pM())
-            ?? throw new InvalidOperationException(Messages.QY());
-        field.Value = password;
-        return document.ToString(SaveOptions.DisableFormatting);
-    }
+    public static string A(string slotXml, string password) => ChannelConfigs.SetPassword(slotXml, password);
 
-    /// <summary>The main and sub stream of a device as protocol segments.</summary>
-    public static (ProtocolSegment First, ProtocolSegment Second) B(ScheduleMode mode)
-        => (new ProtocolSegment(mode.MainPath.Trim(), mode.Port), new ProtocolSegment(mode.SubPath.Trim(), mode.Port));
+    public static (ChannelConfigs.StreamEndpoint First, ChannelConfigs.StreamEndpoint Second) B(ScheduleMode mode) => ChannelConfigs.GetStreamPair(mode.Endpoint);
 
-    /// <summary>
-    /// The custom protocol a device should use: the one asked for (<paramref name="custom"/>), else
-    /// one with the same streams, else one no other slot uses; the flag tells whether its streams
-    /// must be written. Null when every protocol is taken.
-    /// </summary>
-    public static (int, bool)? A(IReadOnlyList<ProtocolInfo> protocols, IEnumerable<RecordEntry> devices, int slot, ProtocolSegment first, ProtocolSegment second, int custom)
-    {
-        if (custom > 0 && protocols.Any(info => info.Id == custom)) return (custom, true);
-        if (protocols.FirstOrDefault(info => info.Main == first && info.Sub == second) is { } same) return (same.Id, false);
-        HashSet<int> used = devices.Where(device => device.Slot != slot).Select(device => c(device.Protocol)).ToHashSet();
-        return protocols.FirstOrDefault(info => !used.Contains(info.Id)) is { } free ? (free.Id, true) : null;
-    }
+    public static (int, bool)? A(IReadOnlyList<ChannelConfigs.CustomProtocol> protocols, IEnumerable<RecordEntry> devices, int slot,
+        ChannelConfigs.StreamEndpoint first, ChannelConfigs.StreamEndpoint second, int custom)
+        => ChannelConfigs.FindBestProtocolMatch(protocols, devices.Select(Channel), slot, first, second, custom);
 
-    /// <summary>The protocol value of custom protocol number <paramref name="number"/>.</summary>
-    public static string B(int number) => Messages.CodecCustomPrefix() + number.ToString(CultureInfo.InvariantCulture);
+    public static string B(int number) => ChannelConfigs.FormatChannelId(number);
 
-    /// <summary>A protocol name as compared with the device's: trimmed.</summary>
-    public static string d(string name) => name?.Trim() ?? string.Empty;
+    public static string d(string name) => ChannelConfigs.SanitizeName(name);
 
-    /// <summary>The page of custom protocol <paramref name="number"/>.</summary>
-    public static string a(int number) => Messages.hQ() + "/" + number.ToString(CultureInfo.InvariantCulture);
+    public static string a(int number) => ChannelConfigs.FormatChannelLabel(number);
 
-    /// <summary>The name a device's custom protocol gets: the one given, else the device's address.</summary>
-    public static string b(ScheduleMode mode) => d(mode.ProtocolName) is { Length: > 0 } name ? name : mode.Address.Trim();
+    public static string b(ScheduleMode mode) => ChannelConfigs.BuildProtocolName(mode.Endpoint);
 
-    /// <summary>A protocol name no other protocol has: the name, else the name with the protocol number.</summary>
-    public static string A(string name, int number, IReadOnlyList<ProtocolInfo> protocols)
-        => protocols.Any(info => info.Id != number && info.Name == name) ? name + " " + number.ToString(CultureInfo.InvariantCulture) : name;
+    public static string A(string name, int number, IReadOnlyList<ChannelConfigs.CustomProtocol> protocols) => ChannelConfigs.MakeUniqueName(name, number, protocols);
 
-    /// <summary>A protocol page with a new name and streams.</summary>
-    public static string A(string xml, string name, ProtocolSegment first, ProtocolSegment second)
-    {
-        XDocument document = XDocument.Parse(xml);
-        XElement protocol = document.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.CodecProtocolTag()) ?? document.Root!;
-        protocol.SetElementValue(Messages.Do(), name);
-        protocol.SetElementValue(Messages.CodecMainPathTag(), first.Path);
-        protocol.SetElementValue(Messages.CodecSubPathTag(), second.Path);
-        protocol.SetElementValue(Messages.RemotePort(), first.Port);
-        return document.ToString(SaveOptions.DisableFormatting);
-    }
+    public static string A(string xml, string name, ChannelConfigs.StreamEndpoint first, ChannelConfigs.StreamEndpoint second)
+        => ChannelConfigs.ApplyStreamUrls(xml, name, first, second);
 
-    private static string Text(XElement element, string name) => element.Elements().FirstOrDefault(child => child.Name.LocalName == name)?.Value.Trim() ?? string.Empty;
+    /// <summary>A channel of the device page as the sessions' slot entry (the page holds no password).</summary>
+    private static RecordEntry Entry(CameraChannel channel)
+        => new(channel.Slot, channel.Name, channel.Address, string.Empty, channel.Online != false)
+        {
+            Protocol = channel.Protocol, Port = channel.Port, User = channel.User, RemoteChannel = channel.RemoteChannel,
+        };
 
-    private static int Int(XElement element, string name) => int.TryParse(Text(element, name), NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) ? value : 0;
+    private static CameraChannel Channel(RecordEntry entry)
+        => new(entry.Slot, entry.Name, entry.Protocol, entry.Address, entry.Port, entry.User, null, string.Empty, entry.RemoteChannel, string.Empty, string.Empty, 0);
 }

@@ -13,4 +13,7 @@ public sealed record ScheduleMode(int Slot, string Name, string Protocol, string
 
     /// <summary>A copy to change before writing.</summary>
     public ScheduleMode A() => this with { };
+
+    /// <summary>The same device as 001's recorder-channel record (Devices.CameraEndpoint), field by field.</summary>
+    public Devices.CameraEndpoint Endpoint => new(Slot, Name, Protocol, Address, Port, User, Password, MainPath, SubPath, Custom, ProtocolName, StreamType, RemoteChannel);
 }
