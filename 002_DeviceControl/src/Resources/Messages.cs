@@ -979,9 +979,7 @@ internal static class Messages
     internal static string StopPlaybackExport() => nameof(StopPlaybackExport);
     internal static string StopSaveExport() => nameof(StopSaveExport);
     internal static string StopSaveFailed() => nameof(StopSaveFailed);
-    internal static string StorageEndTime() => nameof(StorageEndTime);
     internal static string StorageFormatMethod() => nameof(StorageFormatMethod);
-    internal static string StorageStartTime() => nameof(StorageStartTime);
     internal static string StreamGateExport() => nameof(StreamGateExport);
     internal static string TalkFreeExport() => nameof(TalkFreeExport);
     internal static string TalkInitExport() => nameof(TalkInitExport);
