@@ -503,7 +503,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     private void WriteConfigNode(string name, JsonNode value)
     {
-        var json = value.ToJsonString(options: DiskCatalog.A);
+        var json = value.ToJsonString(options: global::App.Devices.CameraConfig.JsonOptions);
         // The send buffer is at least 1 MiB and always one byte longer than the encoded JSON, so
         // the trailing zero byte stays in place as a terminator.
         var pin = new byte[Math.Max(val1: 1048576, val2: Encoding.UTF8.GetByteCount(json) + 1)];
@@ -536,7 +536,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             jsonObject[Resources.Messages.FX()] = session;
         if (subClass != null)
             jsonObject[Resources.Messages.FG()] = subClass;
-        return jsonObject.ToJsonString(options: DiskCatalog.A);
+        return jsonObject.ToJsonString(options: global::App.Devices.CameraConfig.JsonOptions);
     }
 
     public string GetStatusSummary()

@@ -530,7 +530,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         public string Id3;
 
-        internal bool MatchesId(global::b.DiskInfo2 disk) => disk.Id == Id3;
+        internal bool MatchesId(global::App.Devices.DiskInfo disk) => disk.Id == Id3;
     }
 
     private sealed class DiskFinder
@@ -538,10 +538,10 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         public DeviceSession Source;
         public string Id4;
 
-        internal global::b.DiskInfo2? FindDisk()
-            => new global::b.DiskCatalog(Messages.EI(), Source.GetChannelValue(Messages.EI(), 1, false), null).Disks.FirstOrDefault(MatchesDiskId);
+        internal global::App.Devices.DiskInfo? FindDisk()
+            => new global::App.Devices.CameraConfig(Messages.EI(), Source.GetChannelValue(Messages.EI(), 1, false), null).Disks.FirstOrDefault(MatchesDiskId);
 
-        internal bool MatchesDiskId(global::b.DiskInfo2 disk) => disk.Id == Id4;
+        internal bool MatchesDiskId(global::App.Devices.DiskInfo disk) => disk.Id == Id4;
     }
 
     private sealed class ElementNameChecker

@@ -343,7 +343,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     private static class SerializerDefaults
     {
-        internal static readonly System.Text.Json.JsonSerializerOptions Options = global::b.DiskCatalog.A;
+        internal static readonly System.Text.Json.JsonSerializerOptions Options = global::App.Devices.CameraConfig.JsonOptions;
     }
 
     private sealed partial class ChannelIndex

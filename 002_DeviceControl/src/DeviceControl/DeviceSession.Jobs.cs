@@ -74,7 +74,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (useNewApi)
         {
             JsonNode reply = CallMethod(Messages.Dl(), new JsonObject { [Messages.DM()] = key, [Messages.DN()] = channel - 1 }, 8000) ?? throw new InvalidOperationException(Messages.Cr());
-            value = new JsonObject { [Messages.aR()] = reply.DeepClone() }.ToJsonString(global::b.DiskCatalog.A);
+            value = new JsonObject { [Messages.aR()] = reply.DeepClone() }.ToJsonString(global::App.Devices.CameraConfig.JsonOptions);
         }
         else
         {
@@ -442,7 +442,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             try { result[channel.ToString(CultureInfo.InvariantCulture)] = JsonNode.Parse(BuildChannelPageJson(channel, false)); }
             catch (Exception ex) when (ex is InvalidOperationException or JsonException) { }
         }
-        return result.ToJsonString(global::b.DiskCatalog.A);
+        return result.ToJsonString(global::App.Devices.CameraConfig.JsonOptions);
     }
 
     /// <summary>The devices on the recorder's slots (refresh drops the cached channel states first).</summary>
@@ -577,7 +577,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     public void RunFirmwareUpdate(string path, Action<int> reportProgress)
     {
         EnsureInitialized();
-        global::b.DiskInfo2 disk = new DiskFinder { Source = this, Id4 = path.Trim() }.FindDisk() ?? throw new InvalidOperationException(Messages.MI());
+        global::App.Devices.DiskInfo disk = new DiskFinder { Source = this, Id4 = path.Trim() }.FindDisk() ?? throw new InvalidOperationException(Messages.MI());
         reportProgress?.Invoke(0);
         if (useNewApi) CallMethod(Messages.StorageFormatMethod(), new JsonObject { [Messages.Dn()] = disk.Id }, 120000);
         else if (!int.TryParse(disk.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out int index) || GetMainExport<NativeFormatDisk>(Messages.FormatDiskExport())(index) == 0)
