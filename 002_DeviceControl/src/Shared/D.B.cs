@@ -1,8 +1,10 @@
+using Devices;
+
 namespace D;
 
 public static class B
 {
-    /// <summary>Found devices once each (by address and port), in address order.</summary>
+    /// <summary>Found devices once each: Devices.DeviceMerger.MergeDuplicates (001).</summary>
     public static IReadOnlyList<SlotListItem> A(IEnumerable<SlotListItem> items)
-        => items.DistinctBy(item => (item.Address, item.Port)).OrderBy(item => item.Address, StringComparer.Ordinal).ThenBy(item => item.Port).ToArray();
+        => DeviceMerger.MergeDuplicates(items.Select(item => item.Info)).Select(SlotListItem.From).ToArray();
 }

@@ -31,8 +31,7 @@ public static class p
     /// <summary>Devices of a search answer; those of the second search (<paramref name="other"/>) carry vendor and model in one description.</summary>
     public static IReadOnlyList<global::D.SlotListItem> A(JsonNode? answer, bool other)
         => XmeyeTransport.FoundDevices(answer, other)
-            .Select(device => new global::D.SlotListItem(device.Address, device.Port, device.Mac, device.Protocol, device.Model, device.Serial, device.Manufacturer, device.Name, device.Firmware))
-            .ToArray();
+            .Select(global::D.SlotListItem.From).ToArray();
 
     /// <summary>Each configured channel with what the search found at its address.</summary>
     public static IReadOnlyList<global::b.SlotSummary> A(IReadOnlyList<global::D.RecordEntry> entries, IReadOnlyList<global::D.SlotListItem> found)
