@@ -1,11 +1,12 @@
 using CaltaRio.Core;
+using Display;
 
 namespace d;
 
-/// <summary>Run first in every Login: a session gets settings or stops before any native call.</summary>
+/// <summary>Run first in every Login: a vendor-SDK session takes only settings with an SDK transport (Display.TransportGuard, 001).</summary>
 public static class RecordingPolicy
 {
-    public static void a(CameraConfig settings) => ArgumentNullException.ThrowIfNull(settings);
+    public static void a(CameraConfig settings) => TransportGuard.RequireTransport(settings);
 
-    public static void Apply(CameraConfig settings) => a(settings);
+    public static void Apply(CameraConfig settings) => TransportGuard.RequireTransport(settings);
 }
