@@ -333,7 +333,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             .ToDictionary(DelegateCache.Instance.GetTo, lookup.GetNameFor));
     }
 
-    private ChannelListBuilder.ConfigSnapshot LoadConfigSnapshot(bool strict = false)
+    private ConfigDocument LoadConfigSnapshot(bool strict = false)
     {
         var config = ReadConfigNode(Resources.Messages.Fs(), strict) as JsonObject
                      ?? throw new InvalidOperationException(Resources.Messages.FT());
@@ -347,10 +347,10 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
         }
 
-        return new ChannelListBuilder.ConfigSnapshot(config, devices);
+        return new ConfigDocument(config, devices);
     }
 
-    private void WaitForChanges(ChannelListBuilder.ConfigSnapshot before, ChannelListBuilder.ConfigSnapshot after,
+    private void WaitForChanges(ConfigDocument before, ConfigDocument after,
         IReadOnlyList<int> slots, IReadOnlyList<(int Slot, Func<DeviceState, bool> Check)> checks)
     {
         SyncScope state = default;

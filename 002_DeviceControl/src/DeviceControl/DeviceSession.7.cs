@@ -486,7 +486,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         return System.Text.Encoding.UTF8.GetString(bytes, 0, end >= 0 ? end : 32).Trim();
     }
 
-    private void SyncDevices(ChannelListBuilder.ConfigSnapshot previous, ChannelListBuilder.ConfigSnapshot target, ref SyncScope scope)
+    private void SyncDevices(ConfigDocument previous, ConfigDocument target, ref SyncScope scope)
     {
         this.WriteConfigNode(Resources.Messages.Fs(), target.Devices);
 

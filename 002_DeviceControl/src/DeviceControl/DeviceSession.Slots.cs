@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
+using App.Devices;
 using D;
 using Messages = Resources.Messages;
 
@@ -17,97 +18,24 @@ namespace DeviceControl;
 /// </summary>
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
+    /// <summary>
+    /// The remote-device configs as the session names them: each member is the one of
+    /// App.Devices.DeviceConfigMapper (001) on its ConfigDocument (devices object, channels list).
+    /// </summary>
     private static partial class ChannelListBuilder
     {
-        internal sealed record ConfigSnapshot(JsonObject Devices, JsonArray Channels);
+        /// <summary>The device of every slot, named from <paramref name="names"/>; the running-camera names have no place in BuildDeviceEntries (its last set marks slots by number).</summary>
+        internal static IReadOnlyList<RecordEntry> A(ConfigDocument snapshot, Dictionary<int, string> names, Dictionary<int, bool> online, HashSet<string> running)
+            => DeviceConfigMapper.BuildDeviceEntries(snapshot, names, online).Select(RecordEntry.From).ToArray();
 
-        /// <summary>The device of every slot, named from <paramref name="names"/>, enabled when the channel is online or its device runs.</summary>
-        internal static IReadOnlyList<RecordEntry> A(ConfigSnapshot snapshot, Dictionary<int, string> names, Dictionary<int, bool> online, HashSet<string> running)
-        {
-            var entries = new List<RecordEntry>();
-            for (int index = 0; index < (snapshot.Channels?.Count ?? 0); index++)
-            {
-                if (snapshot.Channels![index] is not JsonObject channel || Device(snapshot, channel) is not JsonObject device) continue;
-                int slot = index + 1;
-                bool enabled = channel[Messages.RemoteEnable()] is JsonValue flag && flag.TryGetValue(out bool on) && on;
-                if (online != null && online.TryGetValue(slot, out bool seen)) enabled &= seen || (running?.Contains(d.p.D(device[Messages.Do()])) ?? false);
-                entries.Add(new RecordEntry(slot, names?.GetValueOrDefault(slot) ?? d.p.D(device[Messages.Do()]), d.p.D(device[Messages.RemoteAddress()]), d.p.D(device[Messages.pM()]), enabled)
-                {
-                    Protocol = d.p.D(device[Messages.RemoteProtocol()]),
-                    Port = (int)d.p.F(device[Messages.RemotePort()]),
-                    User = d.p.D(device[Messages.RemoteUser()]),
-                    RemoteChannel = (int)d.p.F(channel[Messages.RemoteChannel()]),
-                });
-            }
-            return entries;
-        }
+        internal static ConfigDocument A(ConfigDocument snapshot, ScheduleMode mode) => DeviceConfigMapper.ApplyDeviceConfig(snapshot, mode.Endpoint);
 
-        /// <summary>The configs with the device put on its slot.</summary>
-        internal static ConfigSnapshot A(ConfigSnapshot snapshot, ScheduleMode mode)
-        {
-            ConfigSnapshot copy = Copy(snapshot, mode.Slot);
-            string id = DeviceId(mode.Slot);
-            copy.Devices[id] = new JsonObject
-            {
-                [Messages.Do()] = mode.Name.Trim(),
-                [Messages.RemoteAddress()] = mode.Address.Trim(),
-                [Messages.RemotePort()] = mode.Port,
-                [Messages.RemoteUser()] = mode.User,
-                [Messages.pM()] = mode.Password,
-                [Messages.RemoteProtocol()] = mode.Protocol,
-                [Messages.RemoteEnable()] = mode.IsEnabled,
-            };
-            copy.Channels[mode.Slot - 1] = new JsonObject { [Messages.RemoteDeviceKey()] = id, [Messages.RemoteChannel()] = mode.RemoteChannel, [Messages.RemoteEnable()] = mode.IsEnabled };
-            return copy;
-        }
+        internal static ConfigDocument a(ConfigDocument snapshot, int slot) => DeviceConfigMapper.RemoveChannel(snapshot, slot);
 
-        /// <summary>The configs with the slot's device taken off.</summary>
-        internal static ConfigSnapshot a(ConfigSnapshot snapshot, int slot)
-        {
-            ConfigSnapshot copy = Copy(snapshot, slot);
-            if (copy.Channels[slot - 1] is JsonObject channel)
-            {
-                channel[Messages.RemoteDeviceKey()] = string.Empty;
-                channel[Messages.RemoteEnable()] = false;
-            }
-            return copy;
-        }
+        internal static ConfigDocument A(ConfigDocument snapshot, IReadOnlyList<RecordRange> swaps)
+            => DeviceConfigMapper.ApplyChannelMappings(snapshot, swaps.Select(swap => new SlotMapping(swap.From, swap.To)).ToArray());
 
-        /// <summary>The configs with each From slot's device moved to its To slot, signing in with the swap's password.</summary>
-        internal static ConfigSnapshot A(ConfigSnapshot snapshot, IReadOnlyList<RecordRange> swaps)
-        {
-            ConfigSnapshot copy = Copy(snapshot, swaps.Select(swap => Math.Max(swap.From, swap.To)).DefaultIfEmpty(0).Max());
-            HashSet<int> targets = swaps.Select(swap => swap.To).ToHashSet();
-            foreach (RecordRange swap in swaps)
-            {
-                if (snapshot.Channels.ElementAtOrDefault(swap.From - 1) is not JsonObject source) continue;
-                copy.Channels[swap.To - 1] = source.DeepClone();
-                if (Device(copy, source) is JsonObject device && swap.Password.Length > 0) device[Messages.pM()] = swap.Password;
-                if (!targets.Contains(swap.From) && copy.Channels[swap.From - 1] is JsonObject left)
-                {
-                    left[Messages.RemoteDeviceKey()] = string.Empty;
-                    left[Messages.RemoteEnable()] = false;
-                }
-            }
-            return copy;
-        }
-
-        /// <summary>True when the device reports the wanted configs for the given slots.</summary>
-        internal static bool IsApplied(ConfigSnapshot target, ConfigSnapshot current, IReadOnlyList<int> slots)
-            => slots.All(slot => JsonNode.DeepEquals(target.Channels.ElementAtOrDefault(slot - 1), current.Channels?.ElementAtOrDefault(slot - 1))
-                && JsonNode.DeepEquals(Device(target, target.Channels.ElementAtOrDefault(slot - 1) as JsonObject), Device(current, current.Channels?.ElementAtOrDefault(slot - 1) as JsonObject)));
-
-        private static string DeviceId(int slot) => Messages.RemoteDevicePrefix() + slot.ToString(CultureInfo.InvariantCulture);
-
-        private static JsonNode Device(ConfigSnapshot snapshot, JsonObject channel)
-            => channel?[Messages.RemoteDeviceKey()]?.ToString() is { Length: > 0 } id ? snapshot.Devices?[id] : null;
-
-        private static ConfigSnapshot Copy(ConfigSnapshot snapshot, int slots)
-        {
-            var channels = (JsonArray)(snapshot.Channels?.DeepClone() ?? new JsonArray());
-            while (channels.Count < slots) channels.Add(new JsonObject());
-            return new ConfigSnapshot((JsonObject)snapshot.Devices.DeepClone(), channels);
-        }
+        internal static bool IsApplied(ConfigDocument target, ConfigDocument current, IReadOnlyList<int> slots) => DeviceConfigMapper.SlotsMatch(current, target, slots);
     }
 
     /// <summary>Recording modes to set: per channel (0-based index as text) the mode number, and whether recording is on.</summary>

@@ -943,9 +943,7 @@ internal static class Messages
     internal static string RemoteChannel() => nameof(RemoteChannel);
     internal static string RemoteChannelsGet() => nameof(RemoteChannelsGet);
     internal static string RemoteChannelsSet() => nameof(RemoteChannelsSet);
-    internal static string RemoteDeviceKey() => nameof(RemoteDeviceKey);
     internal static string RemoteDeviceObject() => nameof(RemoteDeviceObject);
-    internal static string RemoteDevicePrefix() => nameof(RemoteDevicePrefix);
     internal static string RemoteEnable() => nameof(RemoteEnable);
     internal static string RemotePort() => nameof(RemotePort);
     internal static string RemoteProtocol() => nameof(RemoteProtocol);

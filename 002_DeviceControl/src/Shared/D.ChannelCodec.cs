@@ -13,7 +13,7 @@ public static class ChannelCodec
 
     /// <summary>The devices of the device page, with their status and custom protocols when those pages are given.</summary>
     public static IReadOnlyList<RecordEntry> A(string devicesXml, string? statusXml, string? protocolsXml)
-        => ChannelConfigs.ParseChannels(devicesXml, statusXml, protocolsXml).Select(Entry).ToArray();
+        => ChannelConfigs.ParseChannels(devicesXml, statusXml, protocolsXml).Select(RecordEntry.From).ToArray();
 
     public static void A(ScheduleMode mode) => ChannelConfigs.ApplySdkConfig(mode.Endpoint);
 
@@ -47,13 +47,6 @@ public static class ChannelCodec
 
     public static string A(string xml, string name, ChannelConfigs.StreamEndpoint first, ChannelConfigs.StreamEndpoint second)
         => ChannelConfigs.ApplyStreamUrls(xml, name, first, second);
-
-    /// <summary>A channel of the device page as the sessions' slot entry (the page holds no password).</summary>
-    private static RecordEntry Entry(CameraChannel channel)
-        => new(channel.Slot, channel.Name, channel.Address, string.Empty, channel.Online != false)
-        {
-            Protocol = channel.Protocol, Port = channel.Port, User = channel.User, RemoteChannel = channel.RemoteChannel,
-        };
 
     private static CameraChannel Channel(RecordEntry entry)
         => new(entry.Slot, entry.Name, entry.Protocol, entry.Address, entry.Port, entry.User, null, string.Empty, entry.RemoteChannel, string.Empty, string.Empty, 0);

@@ -13,4 +13,11 @@ public sealed record RecordEntry(int Slot, string Name, string Address, string P
     public string User { get; init; } = string.Empty;
 
     public int RemoteChannel { get; init; }
+
+    /// <summary>A slot entry of 001's recorder-channel record (Devices.CameraChannel), which holds no password; a channel seen offline is not enabled.</summary>
+    public static RecordEntry From(Devices.CameraChannel channel)
+        => new(channel.Slot, channel.Name, channel.Address, string.Empty, channel.Online != false)
+        {
+            Protocol = channel.Protocol, Port = channel.Port, User = channel.User, RemoteChannel = channel.RemoteChannel,
+        };
 }

@@ -7,3 +7,4 @@ global using ChannelInfo2 = Devices.ItemDescriptor;
 global using LabelRequest = Devices.ChannelResource;
 global using AddressConfig = global::Core.AddressChange;
 global using MessageWindow = DeviceControl.RenderWindow;
+global using ConfigDocument = App.Devices.DeviceConfigMapper.ConfigDocument;
