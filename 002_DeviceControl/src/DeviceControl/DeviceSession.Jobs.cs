@@ -225,22 +225,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>The name the recorder shows for a slot now.</summary>
     private string ReadChannelLabel(int slot) => GetChannelNames(new SingleItemList<int>(slot)).GetValueOrDefault(slot)?.Trim();
 
-    /// <summary>The remote devices of the JSON interface as a JSON list.</summary>
+    /// <summary>The remote devices of the JSON interface as a JSON list (Devices.CameraJsonConfig.MergeChannels), named as the recorder names its channels.</summary>
     private string FetchEntriesJson(long session)
     {
-        JsonArray channels = QueryChannelArray(session);
         Dictionary<int, string> names = GetChannelNames(null);
-        return JsonSerializer.Serialize(JsonFallback.A(channels)
-            .Where(item => item[Messages.ke()] is JsonValue)
-            .Select(item => new RecordEntry((int)item[Messages.ke()]! + 1, names.GetValueOrDefault((int)item[Messages.ke()]! + 1) ?? d.p.D(item[Messages.Do()]),
-                d.p.D(item[Messages.RemoteAddress()]), d.p.D(item[Messages.pM()]), item[Messages.RemoteEnable()] is JsonValue on && on.TryGetValue(out bool enabled) && enabled)
-            {
-                Protocol = d.p.D(item[Messages.RemoteProtocol()]),
-                Port = (int)d.p.F(item[Messages.RemotePort()]),
-                User = d.p.D(item[Messages.RemoteUser()]),
-                RemoteChannel = (int)d.p.F(item[Messages.RemoteChannel()]),
-            })
-            .ToArray());
+        return JsonSerializer.Serialize(Devices.CameraJsonConfig.MergeChannels(QueryChannelArray(session), null).Select(RecordEntry.From)
+            .Select(entry => entry with { Name = names.GetValueOrDefault(entry.Slot) ?? entry.Name }).ToArray());
     }
 
     /// <summary>The devices the recorder finds on its network, as JSON (the search of GetAdaptersJson, waiting up to the given seconds).</summary>

@@ -940,14 +940,12 @@ internal static class Messages
     internal static string RecordSearchTag() => nameof(RecordSearchTag);
     internal static string RecordStartKey() => nameof(RecordStartKey);
     internal static string RemoteAddress() => nameof(RemoteAddress);
-    internal static string RemoteChannel() => nameof(RemoteChannel);
     internal static string RemoteChannelsGet() => nameof(RemoteChannelsGet);
     internal static string RemoteChannelsSet() => nameof(RemoteChannelsSet);
     internal static string RemoteDeviceObject() => nameof(RemoteDeviceObject);
     internal static string RemoteEnable() => nameof(RemoteEnable);
     internal static string RemotePort() => nameof(RemotePort);
     internal static string RemoteProtocol() => nameof(RemoteProtocol);
-    internal static string RemoteUser() => nameof(RemoteUser);
     internal static string ResponseDataKey() => nameof(ResponseDataKey);
     internal static string ResponseStatusKey() => nameof(ResponseStatusKey);
     internal static string ResumeFailed() => nameof(ResumeFailed);
