@@ -332,13 +332,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             => error.Message.StartsWith(Messages.qK(), StringComparison.Ordinal) || error.Message.StartsWith(Messages.Qv(), StringComparison.Ordinal);
     }
 
-    /// <summary>The maker of a device found on a recorder slot, from its model (BrandCatalog).</summary>
+    /// <summary>The maker of a device found on a recorder slot, from its model: App.Devices.ProtocolCatalog (001).</summary>
     private static class ManufacturerLookup
     {
-        internal static string A(string model) => model.Length == 0 ? string.Empty : BrandCatalog.Identify(string.Empty, model, false).Brand;
+        internal static string A(string model) => global::App.Devices.ProtocolCatalog.A(model);
 
-        /// <summary>A device on the recorder's own protocol is of the recorder's maker unless its model says otherwise.</summary>
-        internal static string a(string model) => BrandCatalog.Identify(BrandCatalog.All.First(brand => brand.Id == "dahua").Name, model, false).Brand;
+        internal static string a(string model) => global::App.Devices.ProtocolCatalog.a(model);
     }
 
     private static class SerializerDefaults
