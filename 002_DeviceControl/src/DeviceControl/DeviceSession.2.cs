@@ -333,7 +333,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             .ToDictionary(DelegateCache.Instance.GetTo, lookup.GetNameFor));
     }
 
-    private ChannelListBuilder.ConfigSnapshot LoadConfigSnapshot(bool strict = false)
+    private ConfigDocument LoadConfigSnapshot(bool strict = false)
     {
         var config = ReadConfigNode(Resources.Messages.Fs(), strict) as JsonObject
                      ?? throw new InvalidOperationException(Resources.Messages.FT());
@@ -347,10 +347,10 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
         }
 
-        return new ChannelListBuilder.ConfigSnapshot(config, devices);
+        return new ConfigDocument(config, devices);
     }
 
-    private void WaitForChanges(ChannelListBuilder.ConfigSnapshot before, ChannelListBuilder.ConfigSnapshot after,
+    private void WaitForChanges(ConfigDocument before, ConfigDocument after,
         IReadOnlyList<int> slots, IReadOnlyList<(int Slot, Func<DeviceState, bool> Check)> checks)
     {
         SyncScope state = default;
@@ -503,7 +503,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     private void WriteConfigNode(string name, JsonNode value)
     {
-        var json = value.ToJsonString(options: DiskCatalog.A);
+        var json = value.ToJsonString(options: global::App.Devices.CameraConfig.JsonOptions);
         // The send buffer is at least 1 MiB and always one byte longer than the encoded JSON, so
         // the trailing zero byte stays in place as a terminator.
         var pin = new byte[Math.Max(val1: 1048576, val2: Encoding.UTF8.GetByteCount(json) + 1)];
@@ -536,7 +536,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             jsonObject[Resources.Messages.FX()] = session;
         if (subClass != null)
             jsonObject[Resources.Messages.FG()] = subClass;
-        return jsonObject.ToJsonString(options: DiskCatalog.A);
+        return jsonObject.ToJsonString(options: global::App.Devices.CameraConfig.JsonOptions);
     }
 
     public string GetStatusSummary()

@@ -27,7 +27,7 @@ namespace DeviceControl;
 /// </summary>
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
-    private static readonly IReadOnlyList<ChannelCodec.ProtocolInfo> NoProtocols = [];
+    private static readonly IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> NoProtocols = [];
 
     // ---- routes -------------------------------------------------------------------------------
 
@@ -74,7 +74,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (useNewApi)
         {
             JsonNode reply = CallMethod(Messages.Dl(), new JsonObject { [Messages.DM()] = key, [Messages.DN()] = channel - 1 }, 8000) ?? throw new InvalidOperationException(Messages.Cr());
-            value = new JsonObject { [Messages.aR()] = reply.DeepClone() }.ToJsonString(global::b.DiskCatalog.A);
+            value = new JsonObject { [Messages.aR()] = reply.DeepClone() }.ToJsonString(global::App.Devices.CameraConfig.JsonOptions);
         }
         else
         {
@@ -215,7 +215,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     }
 
     /// <summary>The devices of the legacy device page by slot (custom protocols as the page stores them).</summary>
-    private Dictionary<int, RecordEntry> QueryChannelMap(IReadOnlyList<ChannelCodec.ProtocolInfo> protocols)
+    private Dictionary<int, RecordEntry> QueryChannelMap(IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> protocols)
         => ChannelCodec.A(SendCommandText(Messages.Di(), Messages.dp(), null, 15000, false), null, null)
             .GroupBy(entry => entry.Slot).ToDictionary(group => group.Key, group => group.First());
 
@@ -225,22 +225,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>The name the recorder shows for a slot now.</summary>
     private string ReadChannelLabel(int slot) => GetChannelNames(new SingleItemList<int>(slot)).GetValueOrDefault(slot)?.Trim();
 
-    /// <summary>The remote devices of the JSON interface as a JSON list.</summary>
+    /// <summary>The remote devices of the JSON interface as a JSON list (Devices.CameraJsonConfig.MergeChannels), named as the recorder names its channels.</summary>
     private string FetchEntriesJson(long session)
     {
-        JsonArray channels = QueryChannelArray(session);
         Dictionary<int, string> names = GetChannelNames(null);
-        return JsonSerializer.Serialize(JsonFallback.A(channels)
-            .Where(item => item[Messages.ke()] is JsonValue)
-            .Select(item => new RecordEntry((int)item[Messages.ke()]! + 1, names.GetValueOrDefault((int)item[Messages.ke()]! + 1) ?? d.p.D(item[Messages.Do()]),
-                d.p.D(item[Messages.RemoteAddress()]), d.p.D(item[Messages.pM()]), item[Messages.RemoteEnable()] is JsonValue on && on.TryGetValue(out bool enabled) && enabled)
-            {
-                Protocol = d.p.D(item[Messages.RemoteProtocol()]),
-                Port = (int)d.p.F(item[Messages.RemotePort()]),
-                User = d.p.D(item[Messages.RemoteUser()]),
-                RemoteChannel = (int)d.p.F(item[Messages.RemoteChannel()]),
-            })
-            .ToArray());
+        return JsonSerializer.Serialize(Devices.CameraJsonConfig.MergeChannels(QueryChannelArray(session), null).Select(RecordEntry.From)
+            .Select(entry => entry with { Name = names.GetValueOrDefault(entry.Slot) ?? entry.Name }).ToArray());
     }
 
     /// <summary>The devices the recorder finds on its network, as JSON (the search of GetAdaptersJson, waiting up to the given seconds).</summary>
@@ -379,7 +369,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             InvokeWithSession(session =>
             {
                 JsonArray channels = QueryChannelArray(session);
-                JsonObject current = JsonFallback.A(channels).FirstOrDefault(item => item[Messages.ke()] is JsonValue value && value.TryGetValue(out int slot) && slot == channel - 1)
+                JsonObject current = channels.OfType<JsonObject>().FirstOrDefault(item => item[Messages.ke()] is JsonValue value && value.TryGetValue(out int slot) && slot == channel - 1)
                     ?? throw new InvalidOperationException(Messages.QY());
                 var enabled = (JsonObject)current.DeepClone();
                 enabled[Messages.RemoteEnable()] = true;
@@ -442,7 +432,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             try { result[channel.ToString(CultureInfo.InvariantCulture)] = JsonNode.Parse(BuildChannelPageJson(channel, false)); }
             catch (Exception ex) when (ex is InvalidOperationException or JsonException) { }
         }
-        return result.ToJsonString(global::b.DiskCatalog.A);
+        return result.ToJsonString(global::App.Devices.CameraConfig.JsonOptions);
     }
 
     /// <summary>The devices on the recorder's slots (refresh drops the cached channel states first).</summary>
@@ -518,8 +508,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (!int.TryParse(setting.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out int slot) || slot < 1) throw new InvalidOperationException(Messages.cG());
         if (useNewApi && !CheckSupport()) ReleaseSlot(slot);
         else if (useNewApi) InvokeWithSession(new SlotIndexUpdater { Owner = this, Slot = slot }.UpdateSlotIndex);
-        else SendCommandText(Messages.@do(), ChannelCodec.A(slot), ChannelCodec.A(new ScheduleMode(slot, setting.Name, string.Empty, string.Empty, 1, string.Empty, string.Empty,
-            string.Empty, string.Empty, 0, string.Empty, 0, 0) { IsEnabled = false }, null, false), 15000, false);
+        else
+        {
+            XDocument page = XDocument.Parse(ResolveChannelName(slot, 15000));
+            page.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.RemoteEnable())?.SetValue(0);
+            SendCommandText(Messages.@do(), ChannelCodec.A(slot), page.ToString(SaveOptions.DisableFormatting), 15000, false);
+        }
     }
 
     /// <summary>Sets how many remote (IP) channels the recorder uses.</summary>
@@ -573,7 +567,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     public void RunFirmwareUpdate(string path, Action<int> reportProgress)
     {
         EnsureInitialized();
-        global::b.DiskInfo2 disk = new DiskFinder { Source = this, Id4 = path.Trim() }.FindDisk() ?? throw new InvalidOperationException(Messages.MI());
+        global::App.Devices.DiskInfo disk = new DiskFinder { Source = this, Id4 = path.Trim() }.FindDisk() ?? throw new InvalidOperationException(Messages.MI());
         reportProgress?.Invoke(0);
         if (useNewApi) CallMethod(Messages.StorageFormatMethod(), new JsonObject { [Messages.Dn()] = disk.Id }, 120000);
         else if (!int.TryParse(disk.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out int index) || GetMainExport<NativeFormatDisk>(Messages.FormatDiskExport())(index) == 0)

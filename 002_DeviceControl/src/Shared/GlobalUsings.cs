@@ -8,3 +8,4 @@ global using LabelRequest = Devices.ChannelResource;
 global using AddressConfig = global::Core.AddressChange;
 global using MessageWindow = DeviceControl.RenderWindow;
 global using ModeRequest = Display.ModeMap;
+global using ConfigDocument = App.Devices.DeviceConfigMapper.ConfigDocument;

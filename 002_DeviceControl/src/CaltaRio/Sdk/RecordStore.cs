@@ -17,7 +17,7 @@ internal static class RecordStore
 
     public static void a(byte[] block) => CameraConfigCodec.ResetCredentials(block);
 
-    public static void A(byte[] block, ScheduleMode mode) => CameraConfigCodec.WriteCamera(block, mode.Endpoint());
+    public static void A(byte[] block, ScheduleMode mode) => CameraConfigCodec.WriteCamera(block, mode.Endpoint);
 
     public static void A(byte[] block, string password) => CameraConfigCodec.WriteSerial(block, password);
 
