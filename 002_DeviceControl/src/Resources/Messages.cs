@@ -188,6 +188,7 @@ internal static class Messages
     internal static string DefaultValue() => nameof(DefaultValue);
     internal static string DetectionChannelTag() => nameof(DetectionChannelTag);
     internal static string DetectionStateTag() => nameof(DetectionStateTag);
+    internal static string DeviceBusy() => nameof(DeviceBusy);
     internal static string DeviceContainerName() => nameof(DeviceContainerName);
     internal static string df() => nameof(df);
     internal static string dg() => nameof(dg);
@@ -694,6 +695,7 @@ internal static class Messages
     internal static string NoExportSession() => nameof(NoExportSession);
     internal static string NoPlayer() => nameof(NoPlayer);
     internal static string NoPtzDirection() => nameof(NoPtzDirection);
+    internal static string NoRecordFound() => nameof(NoRecordFound);
     internal static string NormalExport() => nameof(NormalExport);
     internal static string NormalFailed() => nameof(NormalFailed);
     internal static string NotConnected() => nameof(NotConnected);
