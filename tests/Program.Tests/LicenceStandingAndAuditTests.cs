@@ -210,6 +210,9 @@ public sealed class LicenceStandingAndAuditTests : IDisposable
         Assert.Equal([(0, 2), (3, 4)], SearchText.FindMatchRanges("Đà Nẵng", "da nang"));
         Assert.Equal([(4, 5)], SearchText.FindMatchRanges("cam camera", "came amer"));
         Assert.Equal([(3, 6)], SearchText.FindMatchRanges("so 234-56 x", "23456"));
+        // A query that holds a digit finds the serial number or address that holds it.
+        Assert.True(SearchText.Matches("A1001", "SN-A1001") && SearchText.Matches("10.20.0.21", "10.20.0.21"));
+        Assert.Equal([(3, 5)], SearchText.FindMatchRanges("SN-A1001", "A1001"));
     }
 
     [Fact]

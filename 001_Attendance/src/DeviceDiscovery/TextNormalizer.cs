@@ -226,7 +226,7 @@ internal static partial class TextNormalizer
             // UsesAccent is also true when lower-casing or sanitizing alone changed the text.
             // TryCompact needs at least one digit and at least one non-digit: "A-12" gives true,
             // "2024" gives false.
-            return new SearchKey(text, fold, compact, seps, text != fold,
+            return new SearchKey(Canonicalize(text), fold, compact, seps, text != fold,
                 fold.Any(char.IsAsciiDigit) && !fold.All(char.IsAsciiDigit));
         }
     }

@@ -21,8 +21,8 @@ public sealed class SearchQuery
         if (string.IsNullOrWhiteSpace(query)) return Empty;
         // Whitespace is collapsed before the split on single spaces. Tokens with an empty fold
         // form are dropped because an empty needle is contained in every text.
-        var toks = TextNormalizer.Canonicalize(TextNormalizer.NormalizeNumbers(
-                TextNormalizer.CollapseWhitespace(TextNormalizer.Sanitize(query))))
+        var toks = TextNormalizer.NormalizeNumbers(
+                TextNormalizer.CollapseWhitespace(TextNormalizer.Sanitize(query)))
             .Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(TextNormalizer.SearchKey.Create)
             .Where(t => t.Fold.Length > 0)
