@@ -11,6 +11,8 @@ public sealed record LicenseStanding {
 
     public bool Open { get; init; }
     public bool Sold => Ok && !Trial;
+    /// <summary>The licence was revoked (the code LicenseService gives a licence read from the revoked path).</summary>
+    public bool Revoked => Code == Resources.Messages.aEI();
     /// <summary>
     /// Open grants every flag, even when the check failed.
     /// </summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows; using System.Windows.Controls;
-using CaltaRio.App; using Localization; using Support; using App.Charting; using App.Cameras;
+using CaltaRio.App; using Localization; using Support; using App.Charting; using App.Cameras; using App.Licensing;
 
 namespace App.Cameras
 {

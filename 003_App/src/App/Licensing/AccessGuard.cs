@@ -22,13 +22,13 @@ public static class AccessGuard
     public static event Action? Changed;
 
     /// <summary>Read the policy file from the data root.</summary>
-    public static void LoadPolicy() => Policy = DataRootFilter.a(CaltaRio.App.App.DataRoot);
+    public static void LoadPolicy() => Policy = DataRootFilter.Load(CaltaRio.App.App.DataRoot);
 
     /// <summary>Raise <see cref="Changed"/>.</summary>
     public static void RaiseChanged() => Changed?.Invoke();
 
     /// <summary>Effective access: policy read-AND-gated by the feature gate (defense in depth).</summary>
-    public static bool IsAllowed(string feature) => Policy.A(feature, LicenseGate.a()) && PermissionGate.IsAllowed(feature);
+    public static bool IsAllowed(string feature) => Policy.IsEnabledFor(feature, LicenseGate.a()) && PermissionGate.IsAllowed(feature);
 
     /// <summary>Audit and refuse a blocked action.</summary>
     public static void Demand(string feature)
@@ -48,7 +48,7 @@ public static class AccessGuard
         // A feature key missing from the registry is never treated as catalog-restricted, and its
         // raw key is shown as the name.
         DeviceInfo? entry = DeviceRegistry.All.FirstOrDefault(f => f.Key == feature);
-        bool catalogRestricted = entry != null && !DeviceRegistry.A(LicenseGate.a(), entry);
+        bool catalogRestricted = entry != null && !DeviceRegistry.IsPermittedBy(LicenseGate.a(), entry);
         // Reason priority: the permission gate's refusal wins over a catalog restriction, which
         // wins over the generic policy text.
         return (!PermissionGate.IsAllowed(feature) ? StringTable.sb()
@@ -61,7 +61,7 @@ public static class AccessGuard
     {
         // Visibility comes from the policy alone; a feature that is visible but refused by the
         // gates stays shown yet disabled, so the user can learn why.
-        element.Visibility = Policy.a(feature, LicenseGate.a())
+        element.Visibility = Policy.IsVisibleFor(feature, LicenseGate.a())
             ? Visibility.Visible
             : Visibility.Collapsed;
 
@@ -126,14 +126,86 @@ public static class AccessGuard
 
         // Persist before swapping in memory, so a failed save leaves the current policy and
         // subscribers unchanged.
-        policy.B(CaltaRio.App.App.DataRoot);
+        policy.Save(CaltaRio.App.App.DataRoot);
         // Compares against the still-current Policy, so this must run before the assignment below;
         // only changed modes are logged.
-        foreach (DeviceInfo f in DeviceRegistry.All.Where(f => Policy.A(f.Key) != policy.A(f.Key)))
+        foreach (DeviceInfo f in DeviceRegistry.All.Where(f => Policy.GetMode(f.Key) != policy.GetMode(f.Key)))
             CaltaRio.App.App.Audit.A(StringTable.Sz() + f.Key,
-                policy.A(f.Key).ToString().ToLowerInvariant());
+                policy.GetMode(f.Key).ToString().ToLowerInvariant());
         Policy = policy;
         CaltaRio.App.App.Audit.A(StringTable.sc(), StringTable.kp());
         Changed?.Invoke();
+    }
+}
+
+/// <summary>
+/// Who is signed in and what the account's role lets it do, on 001's accounts, roles and vault
+/// (Core.VaultStorage, Core.Roles2).
+/// </summary>
+public static class PermissionGate
+{
+    private static global::Core.VaultConfig? _accounts;
+
+    /// <summary>The accounts file of the data root, read on first use.</summary>
+    public static global::Core.VaultConfig Accounts => _accounts ??= new global::Core.VaultStorage(CaltaRio.App.App.DataRoot).Load();
+
+    /// <summary>The signed-in account, null while nobody is signed in.</summary>
+    public static global::Core.Account? Current { get; private set; }
+
+    /// <summary>
+    /// Without a required sign-in every feature is allowed; with one, only the features in the
+    /// signed-in account's permission set.
+    /// </summary>
+    public static bool IsAllowed(string feature) =>
+        !Accounts.Required || Current is { } account && global::Core.Roles2.GetPermissionSet(account).Contains(feature);
+}
+
+/// <summary>
+/// The per-camera licence cap: of the main window's cameras, in their list order, those past
+/// LicenseGate.CameraLimit are restricted. The cap counts cameras, so every channel of an admitted
+/// camera is admitted.
+/// </summary>
+internal static class AccessCheck
+{
+    /// <summary>The cap as it stands: the limit, the cameras counted against it and those past it.</summary>
+    internal sealed record CameraCap(int Limit, int Counted, IReadOnlySet<Guid> Restricted)
+    {
+        public bool A(Guid camera, int channel) => !Restricted.Contains(camera);
+    }
+
+    public static CameraCap CurrentRestriction()
+    {
+        Guid[] cameras = CameraIds();
+        int limit = LicenseGate.CameraLimit;
+        return new CameraCap(limit, cameras.Length, cameras.Skip(limit).ToHashSet());
+    }
+
+    public static CameraCap GetUsage() => CurrentRestriction();
+    public static CameraCap GetLimits() => CurrentRestriction();
+    public static CameraCap A() => CurrentRestriction();
+    public static IReadOnlySet<Guid> GetRestrictions() => CurrentRestriction().Restricted;
+    public static bool IsGuidRestricted(Guid camera) => CurrentRestriction().Restricted.Contains(camera);
+
+    /// <summary>The text the add-camera summary shows for a camera past the licence limit.</summary>
+    public static string DescribeRestriction(CameraCap cap) => $"{StringTable.StringAt5631()}{cap.Limit}{StringTable.StringAt5632()}";
+    public static string DescribeLimits(CameraCap cap) => DescribeRestriction(cap);
+    public static string A(CameraCap cap) => DescribeRestriction(cap);
+
+    public static void ThrowIfRestricted(CaltaRio.Core.CameraConfig camera, int channel)
+    {
+        if (IsGuidRestricted(camera.Id))
+            throw new InvalidOperationException(camera.Name + StringTable.StringAt297() + DescribeRestriction(CurrentRestriction()));
+    }
+
+    public static void A(CaltaRio.Core.CameraConfig camera, int channel) => ThrowIfRestricted(camera, channel);
+
+    /// <summary>The ids of the cameras the main window lists, read on its dispatcher.</summary>
+    private static Guid[] CameraIds()
+    {
+        Application? app = Application.Current;
+        if (app is null) return [];
+        return app.Dispatcher.Invoke(() => app.MainWindow is global::App.Charting.IMainView view
+            ? view.GetDevices().Select(camera => camera.Id).Distinct().ToArray()
+            : []);
     }
 }

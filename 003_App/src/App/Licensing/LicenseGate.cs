@@ -29,7 +29,7 @@ public static partial class LicenseGate
     private static LicenseKeeper Keeper { get { lock (Gate) return _keeper ??= new LicenseKeeper(Options()); } }
 
     private static LicenseClientOptions Options() =>
-        new() { Product = StringTable.StringAt2975(), Roots = LicenseConfig.Roots, StoreDir = StoreDir, BuildTime = BuildTime, App = Version };
+        new() { Product = StringTable.StringAt2975(), Roots = DeviceDiscovery.LicenseConstants.Roots, StoreDir = StoreDir, BuildTime = BuildTime, App = Version };
 
     private static bool Debug => false;
 
@@ -57,10 +57,32 @@ public static partial class LicenseGate
     private static void Flush() { lock (Gate) _stash = null; }
 
     /// <summary>
+    /// The current standing, evaluated offline by the keeper. The stash is reused while the licence,
+    /// revoked and state files keep their write times and for at most a minute, since expiry and lease
+    /// follow the clock.
+    /// </summary>
+    public static LicenseInfo Granted()
+    {
+        lock (Gate)
+        {
+            LicenseDates Dates = Days();
+            DateTime Now = DateTime.UtcNow;
+            if (_stash is not { } Stash || Stash.Dates != Dates || Now - Stash.Checked > TimeSpan.FromMinutes(1))
+                _stash = Stash = (Dates, Now, Keeper.Evaluate());
+            return _granted = Stash.License;
+        }
+    }
+
+    /// <summary>The standing last granted, without reading the files again; the first call evaluates it.</summary>
+    public static LicenseInfo a() => _granted ?? Granted();
+    public static LicenseInfo GetCurrent() => Granted();
+    public static LicenseInfo GetLicense() => Granted();
+
+    /// <summary>
     /// A non-null TestCameraLimit takes precedence over the granted limit.
     /// </summary>
     public static int CameraLimit => TestCameraLimit ?? Granted().CameraLimit;
-    public static bool CanBrand => Granted().A(StringTable.StringAt247());
+    public static bool CanBrand => Granted().HasFlag(StringTable.StringAt247());
 
     public static string HeaderCompanyName
     {
@@ -74,29 +96,32 @@ public static partial class LicenseGate
         }
     }
 
+    /// <summary>The business contact details kept in the data root (001 Core.ContactInfo).</summary>
+    private static global::Core.ContactInfo HeaderNameSource() => global::Core.ContactInfo.Load(CaltaRio.App.App.DataRoot);
+
     public static bool OldLicenseLeft => File.Exists(Path.Combine(CaltaRio.App.App.DataRoot, StringTable.StringAt2981()));
 
-    public static string GetFingerprint() => Keeper.a();
+    public static string GetFingerprint() => Keeper.RequestCode();
 
     public static string Version { get; } = BuildVersion();
 
     public static ActivationResult CheckLicense(string Key)
     {
         LicenseInfo Before = Granted();
-        return Settle(StringTable.StringAt2985(), Keeper.A(Key), Before, false);
+        return Settle(StringTable.StringAt2985(), Keeper.Activate(Key), Before, false);
     }
 
     public static async Task<ActivationResult> FetchLicenseAsync(string Key, CancellationToken cancellationToken = default)
     {
         LicenseInfo Before = Granted();
-        ActivationResult Result = await Keeper.A(Key, cancellationToken);
+        ActivationResult Result = await Keeper.ActivateAsync(Key, cancellationToken);
         return Settle(StringTable.StringAt5008(), Result, Before, false);
     }
 
     public static async Task<ActivationResult> ReloadLicenseAsync(CancellationToken cancellationToken = default)
     {
         LicenseInfo Before = Granted();
-        ActivationResult Result = await Keeper.A(cancellationToken);
+        ActivationResult Result = await Keeper.StartTrialAsync(cancellationToken);
         if (Result.Code == StringTable.StringAt5011()) MarkTrial();
         return Settle(StringTable.StringAt5012(), Result, Before, false);
     }
@@ -104,14 +129,14 @@ public static partial class LicenseGate
     public static async Task<ActivationResult> FetchCurrentLicenseAsync(CancellationToken cancellationToken = default)
     {
         LicenseInfo Before = Granted();
-        ActivationResult Result = await Keeper.a(cancellationToken);
+        ActivationResult Result = await Keeper.ClaimAsync(cancellationToken);
         return Settle(StringTable.StringAt5010(), Result, Before, true);
     }
 
     public static async Task<ActivationResult> RefreshLicenseAsync(bool Confirm = false, CancellationToken cancellationToken = default)
     {
         LicenseInfo Before = Granted();
-        ActivationResult Result = await Keeper.A(Confirm, cancellationToken);
+        ActivationResult Result = await Keeper.CheckOnlineAsync(Confirm, cancellationToken);
         return Settle(StringTable.StringAt5009(), Result, Before, false);
     }
 
@@ -139,6 +164,8 @@ public static partial class LicenseGate
         // The license id is recorded only for a license that is both Ok and Known.
         if (Log) CaltaRio.App.App.Audit.A(Track, Result.Code, null, Result.Ok ? null : StringTable.StringAt2989() + Result.Code.ToUpperInvariant(), After.Ok && After.Known ? After.Lid : null, null);
         if (Changed) TightenTerms();
+        // A change that leaves the licence revoked is told to the UI with the standing before and after.
+        if (Changed && After.Revoked) Application.Current?.Dispatcher.BeginInvoke(new Action(() => Revoked?.Invoke(Before, After)));
         return Result;
     }
 
@@ -178,16 +205,16 @@ public static partial class LicenseGate
                 while (!Token.IsCancellationRequested)
                 {
                     LicenseInfo Before = Granted();
-                    ApiResult Result = await Keeper.a(false, Token);
+                    ApiResult Result = await Keeper.PingAsync(false, Token);
                     CaltaRio.App.App.Audit.A(StringTable.ResourceText5939(),
                         Result.Code + (Result.Claim ? StringTable.ResourceText5940() : StringTable.StringAt2()) + (Result.Check ? StringTable.ResourceText5941() : StringTable.StringAt2()),
                         null, Result.Ok ? null : StringTable.StringAt2989() + Result.Code.ToUpperInvariant(), null, null);
                     // A claim is reported under the same track as FetchCurrentLicenseAsync, but
                     // not quietly.
-                    if (Result.Claim) Settle(StringTable.StringAt5010(), new ActivationResult(StringTable.StringAt492(), Keeper.A()), Before, false);
+                    if (Result.Claim) Settle(StringTable.StringAt5010(), new ActivationResult(StringTable.StringAt492(), Keeper.Evaluate()), Before, false);
                     if (Result.Check)
                     {
-                        LicenseInfo Current = Keeper.A();
+                        LicenseInfo Current = Keeper.Evaluate();
                         Settle(StringTable.StringAt5009(), new ActivationResult(Current.Code, Current), Before, false);
                     }
                     // The server may set the next delay in seconds. Without one the loop waits 900
@@ -210,7 +237,7 @@ public static partial class LicenseGate
                     bool Under = false;
                     // Non-short-circuit & so the check always runs and fills Under before it is
                     // read.
-                    if (Keeper.A(ref Under).Known & Under)
+                    if (Keeper.EvaluateNeedsOnline(out Under).Known & Under)
                     {
                         await RefreshLicenseAsync(false, Token);
                         // If the refresh leaves a trial, the current license is fetched as well.
@@ -232,7 +259,7 @@ public static partial class LicenseGate
         Loop.Cancel();
         // Waits at most 2 seconds for the final keeper call, so shutdown is never held longer.
         // Failures inside it are swallowed.
-        try { Task.Run(() => Keeper.a(true, CancellationToken.None)).Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
+        try { Task.Run(() => Keeper.PingAsync(true, CancellationToken.None)).Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
     }
 
     private static string? Stamp;

@@ -477,7 +477,7 @@ namespace App.Licensing
                 // Every block here is rebuilt from the current plan, so this can be called again
                 // after any licensing change.
                 LicensePlan plan = LicenseGate.GetCurrent();
-                (string text, bool? ok) = LicenseFormatter.Summarize(plan, DateTimeOffset.Now);
+                (string text, bool? ok) = LicenseFormatter.DescribeLicenseStatus(plan, DateTimeOffset.Now);
 
                 StatusText.SetStatus(
                     LicenseStatusText,
@@ -493,8 +493,8 @@ namespace App.Licensing
                 // The notice is shown only when an older license remains and the current plan is
                 // neither known nor open.
                 OldLicenseNotice.Visibility = LicenseGate.OldLicenseLeft && !plan.Known && !plan.Open ? Visibility.Visible : Visibility.Collapsed;
-                FillInfoRows(SummaryGrid, LicenseFormatter.BuildInfoRows(plan, AccessCheck.GetUsage().Counted, DateTimeOffset.Now));
-                FillFeatureTiles(FeatureGrid, SummaryRun, LicenseFormatter.BuildFeatureTiles(plan, AccessGuard.Policy));
+                FillInfoRows(SummaryGrid, LicenseFormatter.BuildLicenseRows(plan, AccessCheck.GetUsage().Counted, DateTimeOffset.Now));
+                FillFeatureTiles(FeatureGrid, SummaryRun, LicenseFormatter.BuildFeatureRows(plan, AccessGuard.Policy));
 
                 ActivationCard.Visibility = plan.Open ? Visibility.Collapsed : Visibility.Visible;
 
@@ -529,7 +529,7 @@ namespace App.Licensing
             {
                 // The custom success message is used only on success. A failure always shows the
                 // description of the result code.
-                StatusText.SetStatus(ActionStatusText, result.Ok ? (ok ?? LicenseFormatter.DescribeCode(result.Code)) : LicenseFormatter.DescribeCode(result.Code), result.Ok ? StatusTone.Success : StatusTone.Failure, true);
+                StatusText.SetStatus(ActionStatusText, result.Ok ? (ok ?? LicenseFormatter.GetFeatureTitle(result.Code)) : LicenseFormatter.GetFeatureTitle(result.Code), result.Ok ? StatusTone.Success : StatusTone.Failure, true);
                 if (result.Ok)
                 {
                     KeyInput.Clear();
@@ -590,7 +590,7 @@ namespace App.Licensing
                 bool switched = after.Ok && after.Lid != before.Lid;
                 string text = switched
                     ? (after.Trial ? StringTable.ResourceText5933() : StringTable.ResourceText5932())
-                    : result.Ok ? StringTable.ResourceText5931() : LicenseFormatter.DescribeCode(result.Code);
+                    : result.Ok ? StringTable.ResourceText5931() : LicenseFormatter.GetFeatureTitle(result.Code);
                 StatusTone tone = switched || result.Ok
                     ? StatusTone.Success
                     : result.Code == StringTable.ResourceText2986() ? StatusTone.Neutral : StatusTone.Failure;

@@ -16,7 +16,7 @@ internal static class ModePanelBuilder
     {
         StackPanel panel = new StackPanel { Name = StringTable.sd() };
         Dictionary<string, RadioButton[]> rows = new();
-        Dictionary<string, FeatureTile> catalogEntries = LicenseFormatter.A(LicenseGate.a(), AccessGuard.Policy)
+        Dictionary<string, FeatureTile> catalogEntries = LicenseFormatter.BuildFeatureRows(LicenseGate.a(), AccessGuard.Policy)
             .ToDictionary(f => f.Key);
 
         // Only features the license formatter lists get a row; others keep no entry in the built
@@ -24,7 +24,7 @@ internal static class ModePanelBuilder
         foreach (DeviceInfo feature in DeviceRegistry.All.Where(f => catalogEntries.ContainsKey(f.Key)))
         {
             DockPanel rowPanel = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
-            int current = (int)AccessGuard.Policy.A(feature.Key);
+            int current = (int)AccessGuard.Policy.GetMode(feature.Key);
             // Button index equals the FeatureMode value, so the order of these three labels must
             // match the enum order.
             RadioButton[] buttons = new[] { StringTable.Kn(), StringTable.kR(), StringTable.sE() }
