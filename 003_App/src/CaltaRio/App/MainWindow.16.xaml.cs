@@ -53,7 +53,7 @@ public partial class MainWindow
             string reason = License.RevokedReason.Length > 0
                 ? StringTable.StringAt300() + License.RevokedReason + StringTable.StringAt301()
                 : StringTable.StringAt2();
-            string message = $"{StringTable.BCs()}{LicenseFormatter.A(Plan.Plan)}{StringTable.BCT()}{reason}{StringTable.dI()}";
+            string message = $"{StringTable.BCs()}{LicenseFormatter.GetPlanDisplayName(Plan.Plan)}{StringTable.BCT()}{reason}{StringTable.dI()}";
             // The failure toast stays up for fifteen seconds.
             StatusToast.Show(Owner, message, StatusTone.Failure, null, TimeSpan.FromSeconds(15), false);
         }

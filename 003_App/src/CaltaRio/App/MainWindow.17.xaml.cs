@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using App.Cameras;
+using App.Licensing;
 using App.Recovery;
 using Localization;
 using Playback;
