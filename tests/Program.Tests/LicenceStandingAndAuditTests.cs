@@ -127,6 +127,17 @@ public sealed class LicenceStandingAndAuditTests : IDisposable
     }
 
     [Fact]
+    public void FeatureRows_UsableWhenGranted_DimmedWhenNotLicensed()
+    {
+        // What the licence panel counts: usable tiles, and dimmed ones (shown but not licensed); turned-off and hidden are neither.
+        var settings = new FeatureSettings { Modes = new() { ["s"] = FeatureMode.Disabled, ["n"] = FeatureMode.Hidden } };
+        var rows = LicenseFormatter.BuildFeatureRows(LicenseStanding.Free, settings);
+        Assert.Equal(FeatureCatalog.All.Count - 6, rows.Count(r => r.Usable));
+        Assert.Equal(["R", "a", "d", "u"], rows.Where(r => r.Dimmed).Select(r => r.Key).Order(StringComparer.Ordinal));
+        Assert.DoesNotContain(rows, r => (r.Key == "s" || r.Key == "n") && (r.Usable || r.Dimmed));
+    }
+
+    [Fact]
     public void FeatureSettings_SaveLoad_AndGating()
     {
         var saved = new FeatureSettings { Modes = new() { ["s"] = FeatureMode.Disabled, ["n"] = FeatureMode.Hidden } };
