@@ -1,10 +1,10 @@
 using System.Collections.Concurrent;
 using System.IO;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Fonts;
 namespace App.Cameras;
 internal static class ReportBuilder
 {
@@ -154,6 +154,8 @@ internal static class ReportBuilder
             // dedicated face.
             return new FontResolverInfo(isBold ? Localization.StringTable.StringAt3847() : Localization.StringTable.StringAt3846(), false, isItalic);
         }
+
+        public string DefaultFontName => FontFamilyName;
 
         public byte[] GetFont(string faceName)
         {

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using ClosedXML.Excel;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using Localization;
 
 namespace App.Charting;
@@ -76,7 +76,7 @@ internal static partial class ReportBuilder
         Section section = document.AddSection();
         PageSetup setup = section.PageSetup;
         setup.PageFormat = PageFormat.A4;
-        setup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Landscape;
+        setup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Landscape;
         setup.LeftMargin = setup.RightMargin = setup.BottomMargin = setup.TopMargin = Unit.FromMillimeter(10);
         setup.FooterDistance = Unit.FromMillimeter(4);
 
@@ -98,9 +98,9 @@ internal static partial class ReportBuilder
     /// and 69 mm. The header cells are indexed by position, so headers must not outnumber weights,
     /// and an all-zero weight list divides by zero.
     /// </summary>
-    private static MigraDoc.DocumentObjectModel.Tables.Table AddTable(Section section, IReadOnlyList<string> headers, IReadOnlyList<double> weights, Unit width)
+    private static MigraDocCore.DocumentObjectModel.Tables.Table AddTable(Section section, IReadOnlyList<string> headers, IReadOnlyList<double> weights, Unit width)
     {
-        MigraDoc.DocumentObjectModel.Tables.Table table = section.AddTable();
+        MigraDocCore.DocumentObjectModel.Tables.Table table = section.AddTable();
         table.Borders.Color = BorderColor;
         table.Borders.Width = 0.5;
         table.LeftPadding = table.RightPadding = Unit.FromMillimeter(1.2);
@@ -112,7 +112,7 @@ internal static partial class ReportBuilder
             table.AddColumn(Unit.FromPoint(width.Point * weight / total));
         }
 
-        MigraDoc.DocumentObjectModel.Tables.Row header = table.AddRow();
+        MigraDocCore.DocumentObjectModel.Tables.Row header = table.AddRow();
         // HeadingFormat repeats this row at the top of each page the table spans.
         header.HeadingFormat = true;
         header.Shading.Color = HeaderShading;
@@ -136,10 +136,10 @@ internal static partial class ReportBuilder
 
     private static readonly ClosedXML.Excel.XLColor TitleColor = ClosedXML.Excel.XLColor.FromHtml(StringTable.StringAt302());
     private static readonly ClosedXML.Excel.XLColor HeaderFill = ClosedXML.Excel.XLColor.FromHtml(StringTable.OA());
-    private static readonly MigraDoc.DocumentObjectModel.Color AccentColor = MigraDoc.DocumentObjectModel.Color.FromRgb(200, 16, 46);
-    private static readonly MigraDoc.DocumentObjectModel.Color HeaderShading = MigraDoc.DocumentObjectModel.Color.FromRgb(244, 236, 228);
-    private static readonly MigraDoc.DocumentObjectModel.Color BorderColor = MigraDoc.DocumentObjectModel.Color.FromRgb(217, 212, 206);
-    private static readonly MigraDoc.DocumentObjectModel.Color MutedColor = MigraDoc.DocumentObjectModel.Color.FromRgb(107, 107, 112);
+    private static readonly MigraDocCore.DocumentObjectModel.Color AccentColor = MigraDocCore.DocumentObjectModel.Color.FromRgb(200, 16, 46);
+    private static readonly MigraDocCore.DocumentObjectModel.Color HeaderShading = MigraDocCore.DocumentObjectModel.Color.FromRgb(244, 236, 228);
+    private static readonly MigraDocCore.DocumentObjectModel.Color BorderColor = MigraDocCore.DocumentObjectModel.Color.FromRgb(217, 212, 206);
+    private static readonly MigraDocCore.DocumentObjectModel.Color MutedColor = MigraDocCore.DocumentObjectModel.Color.FromRgb(107, 107, 112);
     /// <summary>
     /// Equals A4 landscape width minus the two 10 mm side margins set in AddLandscapeSection.
     /// </summary>
