@@ -237,6 +237,163 @@ internal static partial class ReportBuilder
         return WebUtility.HtmlEncode(text);
     }
 
+    /// <summary>
+    /// Writes the report in the format the file's extension names (ExportFilter): a workbook with a
+    /// contents sheet and one sheet per table, a PDF with contents and one heading per table, or a
+    /// web page. The PDF keywords and a hidden sheet carry the tables as JSON for ReportExport to
+    /// read back.
+    /// </summary>
+    internal static void Export(string path, object result, bool open, System.Threading.CancellationToken token)
+    {
+        var report = (global::Attendance.SummaryReport)result;
+        List<ReportTable> tables = new List<ReportTable>();
+        foreach (global::Attendance.Chart chart in new[] { report.Timeline, report.HoursOfDay })
+        {
+            var headers = new List<string> { chart.Axis };
+            headers.AddRange(System.Linq.Enumerable.Select(chart.Series, s => s.Name));
+            var rows = new List<IReadOnlyList<string>>();
+            for (int i = 0; i < chart.Labels.Count; i++)
+            {
+                var cells = new List<string> { chart.Labels[i] };
+                cells.AddRange(System.Linq.Enumerable.Select(chart.Series, s => FormatCount(s.Values[i])));
+                rows.Add(cells);
+            }
+            tables.Add(new ReportTable("t" + (tables.Count + 1), chart.Title, chart.Title, headers, rows, Bar: chart.Series.Count == 1 ? 1 : -1));
+        }
+        string data = System.Text.Json.JsonSerializer.Serialize(tables);
+        token.ThrowIfCancellationRequested();
+
+        switch (System.IO.Path.GetExtension(path).ToLowerInvariant())
+        {
+            case ".xlsx":
+                ExportWorkbook(path, report, tables, data, token);
+                break;
+            case ".pdf":
+                ExportPdf(path, report, tables, data, token);
+                break;
+            default:
+                ExportHtml(path, report, tables, token);
+                break;
+        }
+    }
+
+    private static void ExportWorkbook(string path, global::Attendance.SummaryReport report, List<ReportTable> tables, string data, System.Threading.CancellationToken token)
+    {
+        using var workbook = new ClosedXML.Excel.XLWorkbook();
+        var state = new SheetWriterState { UsedSheetNames = new HashSet<string>(), Workbook = workbook, NextRow = 4 };
+        state.Worksheet = workbook.Worksheets.Add(UniqueSheetName(report.Filter, ref state));
+        state.Worksheet.Cell(1, 1).Value = (ClosedXML.Excel.XLCellValue)report.Filter;
+        state.Worksheet.Cell(1, 1).Style.Font.SetBold().Font.SetFontSize(13).Font.SetFontColor(TitleColor);
+        state.Worksheet.Cell(2, 1).Value = (ClosedXML.Excel.XLCellValue)report.Range;
+        foreach (ReportTable table in tables)
+        {
+            token.ThrowIfCancellationRequested();
+            ClosedXML.Excel.IXLWorksheet sheet = AddSheet(table.Sheet, table.Title, ref state);
+            for (int c = 0; c < table.Headers.Count; c++)
+            {
+                WriteHeaderCell(sheet.Cell(4, c + 1), table.Headers[c]);
+            }
+            for (int r = 0; r < table.Rows.Count; r++)
+            {
+                for (int c = 0; c < table.Rows[r].Count; c++)
+                {
+                    sheet.Cell(5 + r, c + 1).Value = c == table.Bar
+                        ? (ClosedXML.Excel.XLCellValue)ParseNumber(table.Rows[r][c])
+                        : (ClosedXML.Excel.XLCellValue)table.Rows[r][c];
+                }
+            }
+            if (table.Bar >= 0 && table.Rows.Count > 0)
+            {
+                sheet.Range(5, table.Bar + 1, 4 + table.Rows.Count, table.Bar + 1).AddConditionalFormat().DataBar(TitleColor);
+            }
+            sheet.Columns(1, table.Headers.Count).AdjustToContents();
+            AddIndexRow(sheet.Name, table.Title, table.Rows.Count, ref state);
+        }
+        state.Worksheet.Columns(1, 3).AdjustToContents();
+        global::App.Cameras.ReportExport.WriteTextToSheet(workbook, data);
+        workbook.SaveAs(path);
+    }
+
+    private static void ExportPdf(string path, global::Attendance.SummaryReport report, List<ReportTable> tables, string data, System.Threading.CancellationToken token)
+    {
+        var document = new Document();
+        document.Info.Title = PdfText(report.Filter);
+        var state = new DocumentSectionState { Section = AddLandscapeSection(document) };
+        Paragraph title = state.Section.AddParagraph(PdfText(report.Filter));
+        title.Format.Font.Size = 14;
+        title.Format.Font.Bold = true;
+        title.Format.Font.Color = AccentColor;
+        state.Section.AddParagraph(PdfText(report.Range)).Format.SpaceAfter = Unit.FromMillimeter(4);
+        foreach (ReportTable table in tables)
+        {
+            AddTocEntry(table.Title, table.Id, 0, ref state);
+        }
+        foreach (ReportTable table in tables)
+        {
+            token.ThrowIfCancellationRequested();
+            state.Section.AddPageBreak();
+            AddHeading(state.Section, table.Title, table.Id, OutlineLevel.Level1);
+            var weights = new double[table.Headers.Count];
+            System.Array.Fill(weights, 1d);
+            MigraDocCore.DocumentObjectModel.Tables.Table pdfTable = AddTable(state.Section, table.Headers, weights, ContentWidth);
+            foreach (IReadOnlyList<string> cells in table.Rows)
+            {
+                MigraDocCore.DocumentObjectModel.Tables.Row row = pdfTable.AddRow();
+                for (int c = 0; c < cells.Count; c++)
+                {
+                    row.Cells[c].AddParagraph(PdfText(cells[c]));
+                }
+            }
+            if (table.Note.Length > 0)
+            {
+                state.Section.AddParagraph(PdfText(table.Note));
+            }
+        }
+        token.ThrowIfCancellationRequested();
+        var renderer = new MigraDocCore.Rendering.PdfDocumentRenderer(true) { Document = document };
+        renderer.RenderDocument();
+        renderer.PdfDocument.Info.Keywords = global::App.Cameras.ReportExport.WrapInMarkers(data);
+        renderer.PdfDocument.Save(path);
+    }
+
+    private static void ExportHtml(string path, global::Attendance.SummaryReport report, List<ReportTable> tables, System.Threading.CancellationToken token)
+    {
+        var html = new System.Text.StringBuilder();
+        html.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>").Append(EncodeHtml(report.Filter)).Append("</title></head><body>");
+        html.Append("<h1>").Append(EncodeHtml(report.Filter)).Append("</h1><p>").Append(EncodeHtml(report.Range)).Append("</p><ul>");
+        foreach (ReportTable table in tables)
+        {
+            html.Append("<li><a href=\"#").Append(table.Id).Append("\">").Append(EncodeHtml(table.Title)).Append("</a></li>");
+        }
+        html.Append("</ul>");
+        foreach (ReportTable table in tables)
+        {
+            token.ThrowIfCancellationRequested();
+            html.Append("<h2 id=\"").Append(table.Id).Append("\">").Append(EncodeHtml(table.Title)).Append("</h2><table><thead><tr>");
+            foreach (string header in table.Headers)
+            {
+                html.Append("<th>").Append(EncodeHtml(header)).Append("</th>");
+            }
+            html.Append("</tr></thead><tbody>");
+            foreach (IReadOnlyList<string> cells in table.Rows)
+            {
+                html.Append("<tr>");
+                foreach (string cell in cells)
+                {
+                    html.Append("<td>").Append(EncodeHtml(cell)).Append("</td>");
+                }
+                html.Append("</tr>");
+            }
+            html.Append("</tbody></table>");
+            if (table.Note.Length > 0)
+            {
+                html.Append("<p>").Append(EncodeHtml(table.Note)).Append("</p>");
+            }
+        }
+        html.Append("</body></html>");
+        System.IO.File.WriteAllText(path, html.ToString(), System.Text.Encoding.UTF8);
+    }
+
     private sealed record ReportTable(
         string Id,
         string Sheet,

@@ -39,7 +39,7 @@ internal static class ReportExporter
             Source          = source,
             OutputPath      = filePath,
             OpenAfterExport = openAfterExport,
-            Result          = null
+            Result          = source
         };
         // Captured before the job starts so DeletePartialFile can tell a half-written file from
         // one that existed before.
