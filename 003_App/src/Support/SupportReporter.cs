@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -175,7 +177,7 @@ internal static partial class SupportReporter
                 DeleteQuietly(path);
             }
 
-            FileStore.Write(Path.Combine(Queue, request.ClientId + StringTable.QueueFileExtension()), new JsonObject
+            global::CamDiscovery.PayloadFiles.WritePayloadFile(Path.Combine(Queue, request.ClientId + StringTable.QueueFileExtension()), new JsonObject
             {
                 [StringTable.QueueRequestKey()] = request.ToJson(),
                 [StringTable.QueueAttemptsKey()] = attempts
@@ -248,7 +250,7 @@ internal static partial class SupportReporter
                 {
                     // A failed write of the budget is ignored; the in-memory state still limits
                     // this session.
-                    FileStore.Write(AutoState, autoState.Serialize());
+                    global::CamDiscovery.PayloadFiles.WritePayloadFile(AutoState, autoState.Serialize());
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
@@ -299,7 +301,7 @@ internal static partial class SupportReporter
     {
         try
         {
-            return FileStore.Read(path);
+            return global::CamDiscovery.PayloadFiles.ReadPayloadFile(path);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -341,6 +343,65 @@ internal static partial class SupportReporter
         });
     }
 
+    /// <summary>Sends the queued reports, oldest first. A report leaves the queue once the hook has
+    /// answered it, or after <see cref="MaxAttempts"/> tries without an answer; a rate-limited answer
+    /// ends the round and keeps the rest for the next one.</summary>
+    private static async Task FlushQueueAsync()
+    {
+        if (!Directory.Exists(Queue))
+        {
+            return;
+        }
+
+        string[] files = (from file in Directory.EnumerateFiles(Queue, StringTable.QueueFilePattern())
+            orderby File.GetLastWriteTimeUtc(file)
+            select file).ToArray();
+        foreach (string path in files)
+        {
+            SupportRequest request;
+            int attempts;
+            try
+            {
+                JsonObject entry = JsonNode.Parse(ReadQuietly(path) ?? "null")!.AsObject();
+                request = SupportRequest.FromJson(entry[StringTable.QueueRequestKey()]!);
+                attempts = entry[StringTable.QueueAttemptsKey()]!.GetValue<int>();
+            }
+            catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException or FormatException or NullReferenceException)
+            {
+                // An unreadable entry can never be sent.
+                DeleteQuietly(path);
+                continue;
+            }
+
+            SupportReply reply;
+            await SendGate.WaitAsync();
+            try
+            {
+                reply = await SupportSender.SendAsync(Http, Endpoint, request, CancellationToken.None);
+            }
+            finally
+            {
+                SendGate.Release();
+            }
+
+            CaltaRio.App.App.Audit.Write(StringTable.AuditSupportSend(), reply.Result.ToString().ToLowerInvariant(),
+                default(Guid?), null, reply.Ticket ?? request.Kind);
+            if (reply.Result == CaltaRio.Core.SupportSendResult.RateLimited)
+            {
+                return;
+            }
+
+            if (reply.Reached || attempts + 1 >= MaxAttempts)
+            {
+                DeleteQuietly(path);
+            }
+            else
+            {
+                Enqueue(request, attempts + 1);
+            }
+        }
+    }
+
     private static void DeleteQuietly(string path)
     {
         try
@@ -367,6 +428,26 @@ internal static partial class SupportReporter
 
         return new ReportContext(page,
             $"{(int)SystemParameters.PrimaryScreenWidth}{StringTable.ScreenSizeSeparator()}{(int)SystemParameters.PrimaryScreenHeight}");
+    }
+
+    /// <summary>The context every report carries: the page, the screen and the build; with
+    /// <paramref name="withSystem"/> also the operating system, runtime and processor count.</summary>
+    private static Dictionary<string, string> CreateFields(ReportContext context, bool withSystem)
+    {
+        var fields = new Dictionary<string, string>
+        {
+            ["page"] = context.Page,
+            ["screen"] = context.Screen,
+            ["version"] = Installer.Current.Version,
+        };
+        if (withSystem)
+        {
+            fields["os"] = RuntimeInformation.OSDescription;
+            fields["runtime"] = RuntimeInformation.FrameworkDescription;
+            fields["processors"] = Environment.ProcessorCount.ToString(CultureInfo.InvariantCulture);
+        }
+
+        return fields;
     }
 
     private static string? TryGetFingerprint()
