@@ -12,4 +12,11 @@ public sealed record ConstraintSet(
     int MaxPoints,
     IReadOnlyList<string> Directions,
     bool HasSensitivity,
-    IReadOnlyList<DetectionZone> Rules);
+    IReadOnlyList<DetectionZone> Rules)
+{
+    /// <summary>The rules; settable on a copy (A) whose rules are replaced.</summary>
+    public IReadOnlyList<DetectionZone> Rules { get; set; } = Rules;
+
+    /// <summary>A copy to change before writing.</summary>
+    public ConstraintSet A() => this with { };
+}

@@ -49,6 +49,46 @@ public static class EnumParser
 
     public static JsonConverterFactory Converter => ConverterInstance;
 
+    /// <summary>
+    /// Further names TryParseEnum accepts for TEnum: names[i] stands for the i-th value in
+    /// Enum.GetValues order, matched without case. A later call replaces the names of the type.
+    /// </summary>
+    public static void RegisterNames<TEnum>(IReadOnlyList<string> names) where TEnum : struct, Enum
+    {
+        TEnum[] values = Enum.GetValues<TEnum>();
+        var map = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        for (int i = 0; i < names.Count && i < values.Length; i++) {
+            map.TryAdd(names[i], values[i]);
+        }
+        NameCache[typeof(TEnum)] = map;
+    }
+
+    /// <summary>
+    /// Reads text as T. When a value fails to read, its top-level property (named by the error's
+    /// path, found as FindPropertyName finds it) is dropped, its name added to dropped, and the
+    /// rest is read again, so one bad value costs only itself. Text that is no JSON object, or an
+    /// error at no top-level property, throws the JsonException.
+    /// </summary>
+    public static T? Parse<T>(string text, JsonSerializerOptions options, ICollection<string>? dropped)
+    {
+        JsonObject? obj = null;
+        while (true) {
+            try {
+                return obj is null ? JsonSerializer.Deserialize<T>(text, options) : obj.Deserialize<T>(options);
+            }
+            catch (JsonException ex) {
+                obj ??= JsonNode.Parse(text) as JsonObject;
+                string? segment = GetPathSegment(ex.Path);
+                string? name = obj is null || segment is null ? null : FindPropertyName(obj, segment);
+                if (name is null) {
+                    throw;
+                }
+                obj.Remove(name);
+                dropped?.Add(name);
+            }
+        }
+    }
+
     private static string? GetPathSegment(string? path)
     {
         if (path == null || !path.StartsWith(Resources.Messages.aNJ(), StringComparison.Ordinal) || path.Length < 2) {

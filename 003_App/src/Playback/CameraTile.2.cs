@@ -650,7 +650,7 @@ public sealed partial class CameraTile : Border
     /// <summary>Sets one tile frame to a 16:9 size within the available space.</summary>
     private static void SizeTileToAspect(Grid grid, double availableWidth, double availableHeight)
     {
-        (double width, double height) = global::d.M.A(availableWidth, availableHeight, 16d / 9d);
+        (double width, double height) = global::Display.AspectFit.FitSize(availableWidth, availableHeight, 16d / 9d);
         // Leaves the previous size in place when the fit yields no positive area.
         if (width <= 0 || height <= 0)
         {

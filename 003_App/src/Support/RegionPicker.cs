@@ -8,6 +8,8 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using Localization;
+using NormalizedRegion = CamDiscovery.ColumnEntry;
+using RegionCodec = CamDiscovery.RegionCodec;
 
 namespace Support;
 
@@ -75,13 +77,13 @@ internal sealed class RegionPicker : StackPanel
 
     public event Action? Changed;
 
-    public string Value => RegionCodec.Format(_regions);
+    public string Value => RegionCodec.FormatRegions(_regions);
 
     internal ImagePresenter Picture => _picture;
 
     public RegionPicker(string value, int slots, SnapshotCache still)
     {
-        _regions = RegionCodec.Parse(value);
+        _regions = RegionCodec.ParseRegions(value);
         _slots = slots;
         _picture = new ImagePresenter(_canvas, still);
         Children.Add(Picture);

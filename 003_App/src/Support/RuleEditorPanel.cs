@@ -23,7 +23,7 @@ namespace Support;
 internal sealed partial class RuleEditorPanel : StackPanel {
   private const double Wd = 640;
   private const double Hg = 360;
-  private readonly global::D.t Templates;
+  private readonly global::Devices.ConstraintSet Templates;
   private readonly List<RuleState> rules;
   private readonly RuleCanvas canvas;
   private readonly StackPanel zonePicker;
@@ -44,18 +44,18 @@ internal sealed partial class RuleEditorPanel : StackPanel {
   }
 
   /// <summary>The still picture with the zone canvas over it.</summary>
-  internal global::App.Licensing.N Picture { get; }
+  internal global::App.Licensing.PreviewImageView Picture { get; }
 
   public RuleEditorPanel(string value, global::App.Charting.SnapshotCache still, string kind = "") {
     this.kind = kind;
     // An empty value gives a default template with no directions, no rules and no sensitivity, so
     // the editor still shows one empty zone.
-    Templates = value.Length > 0 ? global::D.DeviceRules.b(value) : new global::D.t(false, 1, 3, 10, Array.Empty<string>(), false, Array.Empty<global::D.T>());
+    Templates = value.Length > 0 ? global::Devices.RuleConverters.DeserializeRules(value) : new global::Devices.ConstraintSet(false, 1, 3, 10, Array.Empty<string>(), false, Array.Empty<global::Devices.DetectionZone>());
     // There is always at least one zone, even when the template reports zero slots; slots beyond
     // the template's rules start empty.
     rules = Enumerable.Range(0, Math.Max(1, Templates.Slots)).Select(StateAt).ToList();
     canvas = new RuleCanvas(this);
-    Picture = new global::App.Licensing.N(canvas, still);
+    Picture = new global::App.Licensing.PreviewImageView(canvas, still);
     zonePicker = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) };
     activeBox = new CheckBox { Content = StringTable.aGH(), Margin = new Thickness(0, 0, 16, 0) };
     directionBox = new ComboBox { MinWidth = 170, DisplayMemberPath = StringTable.StringAt218(), SelectedValuePath = StringTable.KQ() };
@@ -85,7 +85,7 @@ internal sealed partial class RuleEditorPanel : StackPanel {
             new DirectionOption(StringTable.kJ(), StringTable.aGi()), new DirectionOption(StringTable.kK(), StringTable.aGJ()), new DirectionOption(StringTable.kL(), StringTable.kl()), new DirectionOption(StringTable.kM(), StringTable.km()),
             new DirectionOption(StringTable.kN(), StringTable.kn())
           }
-        : Templates.Directions.Select(direction => new DirectionOption(direction, global::D.DeviceRules.B(direction))).ToArray();
+        : Templates.Directions.Select(direction => new DirectionOption(direction, global::Devices.RuleConverters.TranslateLabel(direction))).ToArray();
       var directionRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 16, 0), Children = { new TextBlock { Text = Ways ? StringTable.mt() : StringTable.aGj(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) }, directionBox } };
       if (Ways) directionRow.Children.Add(flipButton);
       bottom.Children.Add(directionRow);
@@ -103,7 +103,7 @@ internal sealed partial class RuleEditorPanel : StackPanel {
     ShowZone(0);
   }
 
-  private RuleState CreateState(global::D.T rule) {
+  private RuleState CreateState(global::Devices.DetectionZone rule) {
     var state = new RuleState {
       IsActive = rule.On,
       direction = rule.Direction.Length > 0 ? rule.Direction : Templates.Directions.FirstOrDefault() ?? StringTable.StringAt2(),
@@ -125,7 +125,7 @@ internal sealed partial class RuleEditorPanel : StackPanel {
       // unchanged.
       var template = Templates.A();
       template.Rules = rules.Select(ToRule).ToArray();
-      return global::D.DeviceRules.A(template);
+      return global::Devices.RuleConverters.SerializeRules(template);
     }
   }
 
@@ -171,6 +171,19 @@ internal sealed partial class RuleEditorPanel : StackPanel {
   /// <summary>The lane with the suffix for the given side; the neutral
   /// direction stays as it is.</summary>
   private static string WithSide(string lane, bool mirrored) => lane == StringTable.kJ() ? StringTable.kJ() : lane + (mirrored ? StringTable.kT() : StringTable.ks());
+  /// <summary>The labels of a line's two crossing ways and whether the zone takes each: first the
+  /// way its forward arrow points (001's IN, AlertEngine.IsCrossing), then the way back (Mn). A
+  /// counting line takes both, worded by its direction (LabelFormatter.LocalizePair); another line
+  /// takes the one way its direction names (RuleConverters.LineDirections: both, IN, Mn), or both.</summary>
+  private (string, string, bool, bool) B(string direction) {
+    if (Ways) {
+      var (inbound, outbound) = global::Attendance.LabelFormatter.LocalizePair(direction);
+      return (inbound, outbound, true, true);
+    }
+    var forward = global::Devices.RuleConverters.LineDirections[1];
+    var backward = global::Devices.RuleConverters.LineDirections[2];
+    return (global::Devices.RuleConverters.TranslateLabel(forward), global::Devices.RuleConverters.TranslateLabel(backward), direction != backward, direction != forward);
+  }
 
   private RuleState StateAt(int index) => index < Templates.Rules.Count ? CreateState(Templates.Rules[index]) : new RuleState { direction = Templates.Directions.FirstOrDefault() ?? StringTable.StringAt2() };
 
@@ -208,7 +221,7 @@ internal sealed partial class RuleEditorPanel : StackPanel {
   /// Points are clamped to 0..1 in case they lie at or past the edge; sensitivity is written as 0
   /// when the template has none.
   /// </summary>
-  private global::D.T ToRule(RuleState rule) => new(rule.IsActive, rule.IsComplete ? rule.points.Select(point => new global::D.NormalizedPoint(Math.Clamp(point.X / Wd, 0, 1), Math.Clamp(point.Y / Hg, 0, 1))).ToArray() : Array.Empty<global::D.NormalizedPoint>(), rule.direction, Templates.HasSensitivity ? rule.sensitivity : 0);
+  private global::Devices.DetectionZone ToRule(RuleState rule) => new(rule.IsActive, rule.IsComplete ? rule.points.Select(point => new global::Devices.Point2D(Math.Clamp(point.X / Wd, 0, 1), Math.Clamp(point.Y / Hg, 0, 1))).ToArray() : Array.Empty<global::Devices.Point2D>(), rule.direction, Templates.HasSensitivity ? rule.sensitivity : 0);
 
   /// <summary>One entry of the direction list: the stored value and the
   /// label shown for it.</summary>

@@ -53,7 +53,7 @@ internal static class StatusText
     /// <summary>
     /// The tone of a status text, from its classified kind.
     /// </summary>
-    internal static CaltaRio.App.StatusTone ToneOf(string? text) => global::D.u.A(text) switch
+    internal static CaltaRio.App.StatusTone ToneOf(string? text) => global::Devices.StatusClassifier.Classify(text) switch
     {
         CaltaRio.Core.StatusKind.Success => CaltaRio.App.StatusTone.Success,
         CaltaRio.Core.StatusKind.Failure => CaltaRio.App.StatusTone.Failure,
@@ -86,7 +86,7 @@ internal static class StatusText
         }
 
         // Text the classifier excludes is never prefixed, whatever the tone.
-        if (keep || global::D.u.a(text))
+        if (keep || global::Devices.StatusClassifier.IsUnsupported(text))
         {
             return text;
         }
@@ -138,7 +138,7 @@ internal static class StatusText
         // Excluded text is always shown as unsupported, overriding even the caller's tone. A
         // stored outcome applies only while its message still equals the current text, so text set
         // directly afterwards falls back to the derived tone.
-        CaltaRio.App.StatusTone shown = global::D.u.a(block.Text) ? CaltaRio.App.StatusTone.Unsupported
+        CaltaRio.App.StatusTone shown = global::Devices.StatusClassifier.IsUnsupported(block.Text) ? CaltaRio.App.StatusTone.Unsupported
             : tone ?? (outcome?.Message == block.Text ? outcome.Tone : ToneOf(block.Text));
 
         block.SetResourceReference(
@@ -166,7 +166,7 @@ internal static class StatusText
         // Blank and excluded text never counts as a reported failure; the tone rule matches the
         // refresh above minus the caller's tone.
         return !string.IsNullOrWhiteSpace(block.Text)
-            && !global::D.u.a(block.Text)
+            && !global::Devices.StatusClassifier.IsUnsupported(block.Text)
             && ((outcome is not null && outcome.Message == block.Text ? outcome.Tone : ToneOf(block.Text))
                     == CaltaRio.App.StatusTone.Failure)
             && MayMark(block, outcome);

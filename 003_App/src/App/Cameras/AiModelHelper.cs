@@ -34,6 +34,6 @@ static class AiModelHelper
     {
         // Enum names are registered first so the parser knows them on every call.
         UserSettings.RegisterEnumNames();
-        return global::D.EnumParser.TryParse<AiModel>(value, out model);
+        return global::Devices.EnumParser.TryParseEnum<AiModel>(value, out model);
     }
 }

@@ -399,7 +399,7 @@ public sealed partial class MainWindow2 : Window
     private sealed class AsyncHolder
     {
         public MainWindow2 Owner;
-        public List<AccessWindow> Devices;
+        public List<RecordRange> Devices;
         public string ResolvedAddress;
 
         internal string ResolveEndpointAddress(CameraDevice device)
@@ -410,7 +410,7 @@ public sealed partial class MainWindow2 : Window
         internal async Task ResolveAddressesAsync(CancellationToken token)
         {
             ProbeResult client = await Owner.ConnectAsync(token);
-            ResolvedAddress = await client.A((IReadOnlyList<AccessWindow>)Devices, token);
+            ResolvedAddress = await client.A((IReadOnlyList<RecordRange>)Devices, token);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace App.Cameras
 
         private sealed class DeviceLookupContext
         {
-            public global::D.AccessWindow Request;
+            public global::D.RecordRange Request;
             /// <summary>
             /// Matching is by slot number alone, comparing against the request's From value.
             /// </summary>
@@ -38,7 +38,7 @@ namespace App.Cameras
 
         private sealed class PasswordChangeContext
         {
-            public global::D.AccessWindow Request;
+            public global::D.RecordRange Request;
             internal bool MatchesRequestSlot(global::D.CameraDevice device) => device.Slot == Request.From;
         }
 

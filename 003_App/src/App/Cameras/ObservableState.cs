@@ -40,5 +40,8 @@ namespace App.Cameras
                 }
             }
         }
+
+        /// <summary>The value last cached; null while none is.</summary>
+        private static string? A() => cachedValue;
     }
 }

@@ -24,7 +24,7 @@ static class UserSettings
     internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
-        Converters = { global::D.EnumParser.Converter }
+        Converters = { global::Devices.EnumParser.Converter }
     };
     static bool enumNamesRegistered;
     static SettingsValues current = new SettingsValues(StartupConnect: CaltaRio.App.StartupConnect.AllAtOnce, ShowSmartOverlay: true, Machine: CaltaRio.App.MachineProfile.Strong, Decode: CaltaRio.App.VideoDecode.CpuOnly, RestoreLive: false, StartWithWindows: false, StartFullScreen: false, AutoReconnect: true, ReconnectDelaySeconds: 0, AutoStream: true, AlwaysMuted: true, MotionEffects: false, MotionStyle: CaltaRio.App.MotionStyle.Fade, Look: CaltaRio.App.InterfaceLook.Compact, AiLooksPerSecond: 2, AiKeepDays: 0, AiPictureDays: 0, VideoDecoding: StringTable.StringAt359(), AiSound: true, AiModel: CaltaRio.App.AiModel.DfineS, AiModels: null, AiFolder: StringTable.StringAt2(), StartupGroup: null, TourSeconds: 20, AutoErrorReports: true, TrackLogDays: 7, SearchHighlight: true, LookMovedToC2: false);
@@ -40,12 +40,12 @@ static class UserSettings
         // The flag makes repeat calls do nothing, so the names are registered once before any
         // parse or serialize through JsonOptions.
         if (enumNamesRegistered) { return; }
-        global::D.EnumParser.RegisterNames<CaltaRio.App.StartupConnect>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392() });
-        global::D.EnumParser.RegisterNames<CaltaRio.App.MachineProfile>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392() });
-        global::D.EnumParser.RegisterNames<CaltaRio.App.VideoDecode>(new[] { StringTable.StringAt390(), StringTable.StringAt391() });
-        global::D.EnumParser.RegisterNames<CaltaRio.App.MotionStyle>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392() });
-        global::D.EnumParser.RegisterNames<CaltaRio.App.InterfaceLook>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392(), StringTable.StringAt393(), StringTable.StringAt394(), StringTable.StringAt91() });
-        global::D.EnumParser.RegisterNames<CaltaRio.App.AiModel>(new[] { StringTable.StringAt390(), StringTable.StringAt391() });
+        global::Devices.EnumParser.RegisterNames<CaltaRio.App.StartupConnect>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392() });
+        global::Devices.EnumParser.RegisterNames<CaltaRio.App.MachineProfile>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392() });
+        global::Devices.EnumParser.RegisterNames<CaltaRio.App.VideoDecode>(new[] { StringTable.StringAt390(), StringTable.StringAt391() });
+        global::Devices.EnumParser.RegisterNames<CaltaRio.App.MotionStyle>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392() });
+        global::Devices.EnumParser.RegisterNames<CaltaRio.App.InterfaceLook>(new[] { StringTable.StringAt390(), StringTable.StringAt391(), StringTable.StringAt392(), StringTable.StringAt393(), StringTable.StringAt394(), StringTable.StringAt91() });
+        global::Devices.EnumParser.RegisterNames<CaltaRio.App.AiModel>(new[] { StringTable.StringAt390(), StringTable.StringAt391() });
         enumNamesRegistered = true;
     }
 
@@ -116,7 +116,7 @@ static class UserSettings
     /// changed wherever it appears in the file, in keys and in values alike.
     /// </summary>
     internal static SettingsValues? ParseSettings(string text) =>
-        global::D.EnumParser.Parse<SettingsValues>(text.Replace(StringTable.StringAt396(), StringTable.StringAt397(), StringComparison.Ordinal), JsonOptions, null);
+        global::Devices.EnumParser.Parse<SettingsValues>(text.Replace(StringTable.StringAt396(), StringTable.StringAt397(), StringComparison.Ordinal), JsonOptions, null);
 
     // Takes the first settings with the machine-tuned values (profile, startup connect,
     // decoding and AI models) of the second.

@@ -16,7 +16,7 @@ internal sealed partial class ImageLoader : PlaybackWindow
     private static readonly TimeSpan LongWait = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(250);
 
-    private readonly IReadOnlyList<(bool, IReadOnlyList<D.NormalizedPoint>)> _markGroups;
+    private readonly IReadOnlyList<(bool, IReadOnlyList<NormalizedPoint>)> _markGroups;
     private readonly string _title;
     private readonly string _subtitle;
     private readonly ObjectDetector _detector;

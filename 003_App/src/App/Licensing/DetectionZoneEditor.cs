@@ -9,6 +9,7 @@ using App.Charting;
 using App.Recovery;
 using CaltaRio.App;
 using Localization;
+using MeshRegionCodec = CamDiscovery.MotionMaskCodec;
 
 namespace App.Licensing;
 
@@ -21,7 +22,7 @@ internal sealed class DetectionZoneEditor : StackPanel
     private readonly bool[,] _cells;
     private readonly MaskGrid _canvas;
     private Action? _changed;
-    private readonly MeshPictureEditor _picture;
+    private readonly PreviewImageView _picture;
     private readonly string _title;
 
     /// <summary>
@@ -57,8 +58,8 @@ internal sealed class DetectionZoneEditor : StackPanel
     /// <summary>
     /// Value is recomputed from the cells on each read, so it always reflects the latest painting.
     /// </summary>
-    public string Value => MeshRegionCodec.Format(_cells);
-    internal MeshPictureEditor Picture => _picture;
+    public string Value => MeshRegionCodec.FormatGrid(_cells);
+    internal PreviewImageView Picture => _picture;
     internal string Title => _title;
 
     public DetectionZoneEditor(string value, SnapshotCache still, string title = "Vùng phát hiện")
@@ -66,9 +67,9 @@ internal sealed class DetectionZoneEditor : StackPanel
         _title = title;
         // The cell array comes from the codec and is indexed as 18 rows by 22 columns throughout;
         // the rest of the class assumes Parse returns that shape.
-        _cells = MeshRegionCodec.Parse(value);
+        _cells = MeshRegionCodec.ParseGrid(value);
         _canvas = new MaskGrid(this);
-        _picture = new MeshPictureEditor(_canvas, still);
+        _picture = new PreviewImageView(_canvas, still);
         Children.Add(new TextBlock { Text = title, Margin = new Thickness(0, 0, 0, 3) });
         Children.Add(Picture);
         var all = new Button { Content = StringTable.SelectAll(), Margin = new Thickness(0, 0, 8, 0) };
