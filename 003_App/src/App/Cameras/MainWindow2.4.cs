@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
 using App.Licensing;
-using D;
+using global::D;
 using Localization;
 using Playback;
 using Support;
