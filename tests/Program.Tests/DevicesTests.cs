@@ -29,7 +29,7 @@ public class DevicesTests
         var channel = CameraConfigCodec.ReadCamera(2, block, "dev", true);
 
         Assert.NotNull(channel);
-        Assert.Equal(("192.0.2.10", 3000, "admin", 3), (channel!.Value.Address, channel.Value.Port, channel.Value.User, channel.Value.RemoteChannel));
+        Assert.Equal(("192.0.2.10", 3000, "admin", 3), (channel!.Address, channel.Port, channel.User, channel.RemoteChannel));
         Assert.True(CameraConfigCodec.IsSameCamera(channel, endpoint));
         Assert.False(CameraConfigCodec.IsSameCamera(null, endpoint));
         // A disabled block reads as no camera.

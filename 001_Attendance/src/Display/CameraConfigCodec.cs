@@ -179,11 +179,11 @@ public static class CameraConfigCodec
     public static bool HasSerial(byte[] config, string value) =>
         ReadText(config, PasswordOffset, PasswordLength) == value;
 
-    public static bool IsSameCamera(CameraChannel? camera, CameraEndpoint endpoint) =>
-        camera is not null && Matches(camera.Value, endpoint.Address, endpoint.Port, endpoint.Protocol);
+    public static bool IsSameCamera(CameraChannel camera, CameraEndpoint endpoint) =>
+        camera is not null && Matches(camera, endpoint.Address, endpoint.Port, endpoint.Protocol);
 
-    public static bool IsSameCameraRecord(CameraChannel? camera, CameraChannel other) =>
-        camera is not null && Matches(camera.Value, other.Address, other.Port, other.Protocol);
+    public static bool IsSameCameraRecord(CameraChannel camera, CameraChannel other) =>
+        camera is not null && Matches(camera, other.Address, other.Port, other.Protocol);
 
     /// <summary>
     /// The address is compared case-insensitively against the other side trimmed; port and protocol

@@ -13,6 +13,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 using Support;
 using LibVLCSharp.Shared;

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using LibVLCSharp.Shared;
 using Localization;
 

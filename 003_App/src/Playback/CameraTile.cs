@@ -15,7 +15,7 @@ namespace Playback
     using CaltaRio.App;
     using Localization;
     using Support;
-    using CameraConfig = global::App.Recovery.CameraConfig;
+    using CameraConfig = global::CaltaRio.Core.CameraConfig;
     using MediaBrushes = System.Windows.Media.Brushes;
     using MediaColor = System.Windows.Media.Color;
     using MediaSize = System.Windows.Size;

@@ -36,11 +36,11 @@ namespace Support
         public CameraSetupWindow(
             CameraTransport recorder, CameraDevice original, IReadOnlyList<int> slots,
             IReadOnlyList<CameraConfig> known,
-            IReadOnlyList<DeviceText.CameraProfile> customs = null,
+            IReadOnlyList<DeviceText.CustomProtocol> customs = null,
             IReadOnlyList<CameraDevice> channels = null,
             Func<string, string, string> knownPassword = null)
         {
-            customs ??= Array.Empty<DeviceText.CameraProfile>();
+            customs ??= Array.Empty<DeviceText.CustomProtocol>();
             channels ??= Array.Empty<CameraDevice>();
 
             Style = (Style)FindResource(typeof(Window));
@@ -70,9 +70,9 @@ namespace Support
             grid.Children.Add(heading);
 
             // The recorder's own protocols first, then the known stream templates.
-            var choices = ProtocolMapper.GetProtocols(recorder)
+            var choices = ProtocolMapper.GetSupportedProtocols(recorder)
                 .Where(p => p != StringTable.TemplateProtocol())
-                .Select(p => new ProtocolChoice(p, null, ProtocolMapper.GetLabel(p)))
+                .Select(p => new ProtocolChoice(p, null, ProtocolMapper.NormalizeProtocol(p)))
                 .Concat(StreamParser.All.Select(t => new ProtocolChoice(StringTable.TemplateProtocol(), t, t.Name)))
                 .ToArray();
 
@@ -90,8 +90,8 @@ namespace Support
 
             // A saved template camera is mapped back to the template whose paths match its stored
             // streams.
-            StreamTemplate selectedTemplate = original is not null && ProtocolMapper.IsTemplateProtocol(original.Protocol)
-                ? StreamParser.DetectTemplate(original.MainStream, original.SubStream)
+            StreamTemplate selectedTemplate = original is not null && ProtocolMapper.IsKnownProtocol(original.Protocol)
+                ? StreamParser.FindMatching(original.MainStream, original.SubStream)
                 : null;
             // Without a template, the item whose protocol equals the saved one is chosen, falling
             // back to the first item for a new camera or an unknown protocol.
@@ -126,7 +126,7 @@ namespace Support
 
             var portBox = new TextBox { Text = (original?.Port > 0
                 ? original.Port
-                : ProtocolMapper.DefaultPort(recorder, SelectedChoice().Protocol)).ToString(CultureInfo.InvariantCulture) };
+                : ProtocolMapper.GetDefaultPort(recorder, SelectedChoice().Protocol)).ToString(CultureInfo.InvariantCulture) };
             var rtspPortBox = new TextBox { Text = (original?.RtspPort > 0 ? original.RtspPort : 554).ToString(CultureInfo.InvariantCulture) };
             var mainStreamBox = CreateTextBox(original?.MainStream);
             var subStreamBox = CreateTextBox(original?.SubStream);
@@ -177,18 +177,18 @@ namespace Support
             int slot = original is null
                 ? (slots.Count > 0 ? slots[0] : 0)
                 : original.Slot;
-            var slotChannels = DeviceText.GetSlotAssignments(channels, slot);
+            var slotChannels = DeviceText.GroupSlotsByPort(channels, slot);
 
-            string DescribeSlotChannel(DeviceText.CameraProfile profile) =>
-                DeviceText.DefaultProfileName(profile.Id)
-                + (profile.Name.Length > 0 && profile.Name != DeviceText.DefaultProfileName(profile.Id)
+            string DescribeSlotChannel(DeviceText.CustomProtocol profile) =>
+                DeviceText.FormatChannelLabel(profile.Id)
+                + (profile.Name.Length > 0 && profile.Name != DeviceText.FormatChannelLabel(profile.Id)
                     ? StringTable.StringAt300() + profile.Name + StringTable.StringAt301()
                     : StringTable.StringAt2())
                 + (slotChannels.TryGetValue(profile.Id, out var used)
                     ? StringTable.StringAt11() + string.Join(StringTable.SlotSeparator(), used.Select(c => $"{StringTable.StringAt58()}{c}"))
                     : profile.Main.Path.Length == 0 ? StringTable.NoStreamMarker() : StringTable.StringAt2());
 
-            ComboBoxItem CreateSlotItem(DeviceText.CameraProfile profile) =>
+            ComboBoxItem CreateSlotItem(DeviceText.CustomProtocol profile) =>
                 new() { Content = DescribeSlotChannel(profile), Tag = profile.Id };
 
             var slotBox = new ComboBox
@@ -269,7 +269,7 @@ namespace Support
             // isDirty stays false and matching may still adjust it.
             if (original is not null)
             {
-                presetProtocolId = DeviceText.ParseProfileId(original.Protocol);
+                presetProtocolId = DeviceText.ParseChannelId(original.Protocol);
                 if (presetProtocolId > 0)
                 {
                     presetSlotItem = slotBox.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (int)i.Tag == presetProtocolId);
@@ -302,8 +302,8 @@ namespace Support
                     return;
                 RunSilently(() =>
                 {
-                    mainStreamBox.Text = StreamParser.BuildUrl(addressBox.Text.Trim(), ParsePort(), template.MainPath);
-                    subStreamBox.Text = StreamParser.BuildUrl(addressBox.Text.Trim(), ParsePort(), template.SubPath);
+                    mainStreamBox.Text = StreamParser.FormatUrl(addressBox.Text.Trim(), ParsePort(), template.MainPath);
+                    subStreamBox.Text = StreamParser.FormatUrl(addressBox.Text.Trim(), ParsePort(), template.SubPath);
                 });
             }
 
@@ -311,8 +311,8 @@ namespace Support
             {
                 foreach (var box in new[] { mainStreamBox, subStreamBox })
                 {
-                    if (StreamParser.Parse(box.Text) is { } url)
-                        RunSilently(() => box.Text = StreamParser.BuildUrl(addressBox.Text.Trim(), ParsePort(), url.Item3));
+                    if (StreamParser.ParseAddress(box.Text) is { } url)
+                        RunSilently(() => box.Text = StreamParser.FormatUrl(addressBox.Text.Trim(), ParsePort(), url.Item3));
                 }
             }
 
@@ -331,7 +331,7 @@ namespace Support
                     RunSilently(SelectCustomProtocol);
                 // Only the main stream drives address and port; editing the sub stream never
                 // overwrites them.
-                if (box == mainStreamBox && StreamParser.Parse(mainStreamBox.Text) is { } url)
+                if (box == mainStreamBox && StreamParser.ParseAddress(mainStreamBox.Text) is { } url)
                 {
                     RunSilently(() =>
                     {
@@ -348,15 +348,15 @@ namespace Support
             {
                 if (channelPanels.Length == 0 || SelectedChoice().Template is null)
                     return;
-                if (StreamParser.Parse(mainStreamBox.Text) is not { } main)
+                if (StreamParser.ParseAddress(mainStreamBox.Text) is not { } main)
                     return;
-                var sub = StreamParser.Parse(subStreamBox.Text);
-                var match = DeviceText.MatchProfile(
+                var sub = StreamParser.ParseAddress(subStreamBox.Text);
+                var match = DeviceText.FindBestProtocolMatch(
                     customs,
                     channels,
                     slot,
-                    new DeviceText.StreamSpec(true, main.Item2, main.Item3),
-                    sub is { } subUrl ? new DeviceText.StreamSpec(true, subUrl.Item2, subUrl.Item3) : null,
+                    new DeviceText.StreamEndpoint(true, main.Item2, main.Item3),
+                    sub is { } subUrl ? new DeviceText.StreamEndpoint(true, subUrl.Item2, subUrl.Item3) : null,
                     GetSelectedChannel());
                 RunSilently(() =>
                 {
@@ -373,9 +373,9 @@ namespace Support
                         : StringTable.StringAt2();
                     // A stored name that parses as a profile id is treated as a default name, so a
                     // descriptive name is suggested from the streams instead.
-                    customNameBox.Text = name.Length > 0 && DeviceText.ParseProfileId(name) == 0
+                    customNameBox.Text = name.Length > 0 && DeviceText.ParseChannelId(name) == 0
                         ? name
-                        : DeviceText.SuggestProfileName(new ConnectionSettings(
+                        : DeviceText.BuildProtocolName(new ConnectionSettings(
                             slot,
                             StringTable.StringAt2(),
                             StringTable.TemplateProtocol(),
@@ -406,8 +406,8 @@ namespace Support
                 var choice = SelectedChoice();
                 // A template keeps its port only when the main URL parses, since that port came
                 // from the URL; otherwise the recorder default for the protocol replaces it.
-                if (choice.Template is null || !StreamParser.Parse(mainStreamBox.Text).HasValue)
-                    RunSilently(() => portBox.Text = ProtocolMapper.DefaultPort(recorder, choice.Protocol).ToString(CultureInfo.InvariantCulture));
+                if (choice.Template is null || !StreamParser.ParseAddress(mainStreamBox.Text).HasValue)
+                    RunSilently(() => portBox.Text = ProtocolMapper.GetDefaultPort(recorder, choice.Protocol).ToString(CultureInfo.InvariantCulture));
                 RefreshStreamUrls();
                 SyncStreamSelection();
             };
@@ -507,7 +507,7 @@ namespace Support
                     // URL, not the address and port boxes.
                     if (choice.Template is not null)
                     {
-                        if (StreamParser.Parse(mainStreamBox.Text) is not { } url)
+                        if (StreamParser.ParseAddress(mainStreamBox.Text) is not { } url)
                             throw new ArgumentException(StringTable.MainStreamInvalidError());
                         mainUrl = mainStreamBox.Text.Trim();
                         subUrl = subStreamBox.Text.Trim();
@@ -542,7 +542,7 @@ namespace Support
                         remoteChannel);
                     // Result is assigned only after Validate succeeds, so a failure leaves it
                     // null.
-                    ProtocolMapper.Validate(recorder, settings);
+                    ProtocolMapper.ValidateEndpoint(recorder, settings);
                     Result = settings;
                     DialogHost.CloseWithResult(this, true);
                 }

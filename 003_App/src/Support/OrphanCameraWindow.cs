@@ -12,6 +12,7 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using CaltaRio.Core;
 using Localization;
 
 namespace Support;

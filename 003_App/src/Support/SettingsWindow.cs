@@ -3,6 +3,7 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 using System;

@@ -1,5 +1,6 @@
 using App.Cameras;
 using App.Recovery;
+using CaltaRio.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;

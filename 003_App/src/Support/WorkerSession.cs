@@ -15,7 +15,7 @@ internal sealed partial class WorkerSession {
     private static readonly ConcurrentDictionary<string, WorkerSession> Sessions = new();
     private static readonly TimeSpan ShortTimeout = TimeSpan.FromSeconds(3);
 
-    private readonly global::App.Recovery.CameraConfig cameraConfig;
+    private readonly global::CaltaRio.Core.CameraConfig cameraConfig;
     private readonly string sessionKey;
     private readonly SemaphoreSlim requestGate = new(1, 1);
     private readonly SemaphoreSlim startGate = new(1, 1);
@@ -40,12 +40,12 @@ internal sealed partial class WorkerSession {
 
     public int WorkerId => closed ? 0 : process?.Id ?? 0;
 
-    private WorkerSession(global::App.Recovery.CameraConfig config, string key) {
+    private WorkerSession(global::CaltaRio.Core.CameraConfig config, string key) {
         cameraConfig = config;
         sessionKey = key;
     }
 
-    private static string ComputeKey(global::App.Recovery.CameraConfig camera)
+    private static string ComputeKey(global::CaltaRio.Core.CameraConfig camera)
         => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(string.Join(Localization.StringTable.aFX(),
                 (object)camera.Transport, camera.SdkHost.ToLowerInvariant(), (object)camera.SdkPort,
@@ -62,7 +62,7 @@ internal sealed partial class WorkerSession {
     /// goes to the worker.
     /// </summary>
     public static async Task<(WorkerSession Client, int CallId, global::D.PlaybackStatus Ready)> AcquireAsync(
-        global::App.Recovery.CameraConfig config, Action? dispatched, CancellationToken cancellationToken,
+        global::CaltaRio.Core.CameraConfig config, Action? dispatched, CancellationToken cancellationToken,
         bool preferAlternate = false) {
         string key = ComputeKey(config);
         // A stop already under way for this key is awaited for up to six seconds so that a new
@@ -185,7 +185,7 @@ internal sealed partial class WorkerSession {
         }
     }
 
-    public static async Task ReleaseSessionAsync(global::App.Recovery.CameraConfig config, CancellationToken cancellationToken) {
+    public static async Task ReleaseSessionAsync(global::CaltaRio.Core.CameraConfig config, CancellationToken cancellationToken) {
         if (!Sessions.TryGetValue(ComputeKey(config), out WorkerSession? session) || session.closed
             || session.readyStatus == null) return;
         if (!await session.ProbeDeviceAsync(cancellationToken)) session.Detach();

@@ -19,6 +19,10 @@ public sealed record CameraConfig {
     public int SdkChannel { get; init; } = 1;
     public bool SdkSubstream { get; init; }
     public override string ToString() => Name;
+    /// <summary>The SDK host, else the host of the device or RTSP address; empty when none has one.</summary>
+    public string Host => !string.IsNullOrWhiteSpace(SdkHost) ? SdkHost : Uri.TryCreate(DeviceUrl, UriKind.Absolute, out var device) && device.Host.Length > 0 ? device.Host : Uri.TryCreate(RtspUrl, UriKind.Absolute, out var rtsp) ? rtsp.Host : "";
+    // Device channels are numbered 1–256, the range Validate allows for SdkChannel.
+    public bool HasChannelOnDevice(int channel) => channel is >= 1 and <= 256;
     public void Validate() {
         // Validation messages are shown to users in Vietnamese.
         if (string.IsNullOrWhiteSpace(Name) || Name.Length > 100) throw new ArgumentException("Tên camera phải có 1–100 ký tự.");

@@ -368,6 +368,6 @@ namespace App.Devices
         private static string Scalar(JsonNode? node) => node?.ToString().Trim() ?? Messages.aW();
 
         internal static CameraChannel? CloneAsOffline(CameraChannel? channel)
-            => channel is null ? null : channel.Value with { Name = Messages.aW(), Online = null, Detect = Messages.aW() };
+            => channel is null ? null : channel with { Name = Messages.aW(), Online = null, Detect = Messages.aW() };
     }
 }

@@ -14,6 +14,7 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;

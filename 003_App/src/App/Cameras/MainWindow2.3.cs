@@ -45,7 +45,7 @@ public sealed partial class MainWindow2 : Window
 			// A device-reported Online value wins; only when it is null does the matching module's
 			// Online decide, and no matching module counts as offline.
 			online = reported ?? (FindModuleByNumber(device.Slot)?.Online ?? false);
-			string detectText = DeviceText.C(device.Detect);
+			string detectText = DeviceText.NormalizeProtocol(device.Detect);
 			reported = device.Online;
 			// Status follows the same precedence as online: reported true shows the online text,
 			// reported false shows the detect text or a fallback when that text is empty, and null
@@ -70,7 +70,7 @@ public sealed partial class MainWindow2 : Window
 			string remoteChannel = ((device.RemoteChannel > 0) ? device.RemoteChannel.ToString(CultureInfo.InvariantCulture) : StringTable.StringAt2());
 			// The raw device is attached to the row only when ShowAll is set; otherwise the row
 			// carries null.
-			return new CameraRow2(slot, label, name, device.Address, ProtocolMapper.a(device.Protocol), port, remoteChannel, status, online, a(device.Slot), ShowAll ? device : null);
+			return new CameraRow2(slot, label, name, device.Address, ProtocolMapper.NormalizeProtocol(device.Protocol), port, remoteChannel, status, online, a(device.Slot), ShowAll ? device : null);
 		}
 
 		internal bool IsListed(CameraRow2 row)

@@ -29,14 +29,14 @@ public sealed partial class MainWindow2 : Window
         public string[] AllowedSdkHosts;
         public string Username;
 
-        internal bool IsSdkHostAllowed(global::App.Recovery.CameraConfig config)
+        internal bool IsSdkHostAllowed(global::CaltaRio.Core.CameraConfig config)
         {
             // Host matching ignores case; a null host matches only if the list itself contains
             // null.
             return ((ReadOnlySpan<string>)AllowedSdkHosts).Contains(config.SdkHost, StringComparer.OrdinalIgnoreCase);
         }
 
-        internal bool IsValidCredential(global::App.Recovery.CameraConfig config)
+        internal bool IsValidCredential(global::CaltaRio.Core.CameraConfig config)
         {
             // A credential counts as valid only when the username matches and the password is
             // non-empty; a null Password would throw here.
@@ -215,21 +215,21 @@ public sealed partial class MainWindow2 : Window
     {
         public OpenFileDialog OpenDialog;
         public Dictionary<string, int> ExistingAddresses;
-        public Func<global::App.Recovery.CameraDevice, bool> NewCameraFilter;
+        public Func<global::Devices.CameraChannel, bool> NewCameraFilter;
 
         internal IReadOnlyList<IReadOnlyList<string>> ReadImportRows()
         {
             return ExcelFile.ImportFromExcel(OpenDialog.FileName);
         }
 
-        internal bool IsNewAddress(global::App.Recovery.CameraDevice device)
+        internal bool IsNewAddress(global::Devices.CameraChannel device)
         {
             // Imported cameras are split by address: ones whose address is not yet known are new,
             // the rest update existing entries. Address lookup uses the dictionary's own comparer.
             return !ExistingAddresses.ContainsKey(device.Address);
         }
 
-        internal bool IsExistingAddress(global::App.Recovery.CameraDevice device)
+        internal bool IsExistingAddress(global::Devices.CameraChannel device)
         {
             return ExistingAddresses.ContainsKey(device.Address);
         }
@@ -248,7 +248,7 @@ public sealed partial class MainWindow2 : Window
 
     private sealed class CameraContext
     {
-        public global::App.Recovery.CameraDevice Camera4;
+        public global::Devices.CameraChannel Camera4;
     }
 
     private sealed class ChannelMatchFilter
@@ -315,7 +315,7 @@ public sealed partial class MainWindow2 : Window
             if (slot == 0)
                 throw new ArgumentException(Owner.currentKey);
             ConnectionSettings settings = DeviceCatalog.BuildDeviceEntry(Owner.camera, target, slot, address, password);
-            ProtocolMapper.A(Owner.camera.Transport, settings);
+            ProtocolMapper.ValidateEndpoint(Owner.camera.Transport, settings);
             // The slot is claimed before the network call so an overlapping ConnectAsync skips it;
             // the catch block releases it again if linking fails.
             ConnectedSlots.Add(slot);

@@ -33,39 +33,39 @@ namespace App.Cameras
             /// <summary>
             /// Matching is by slot number alone, comparing against the request's From value.
             /// </summary>
-            internal bool MatchesSlot(global::D.CameraDevice device) => device.Slot == Request.From;
+            internal bool MatchesSlot(global::Devices.CameraChannel device) => device.Slot == Request.From;
         }
 
         private sealed class PasswordChangeContext
         {
             public global::D.AccessWindow Request;
-            internal bool MatchesRequestSlot(global::D.CameraDevice device) => device.Slot == Request.From;
+            internal bool MatchesRequestSlot(global::Devices.CameraChannel device) => device.Slot == Request.From;
         }
 
         private sealed class DeviceLookupItemContext
         {
-            public global::D.CameraDevice Target;
+            public global::Devices.CameraChannel Target;
             /// <summary>
             /// Matches on the target's address and protocol with 0 in the third argument; the shown
             /// filters never pass another value there.
             /// </summary>
-            internal bool MatchesProtocol(global::D.CameraDevice device) => MatchesCamera(device, Target.Address, 0, Target.Protocol);
+            internal bool MatchesProtocol(global::Devices.CameraChannel device) => MatchesCamera(device, Target.Address, 0, Target.Protocol);
         }
 
         private sealed class NegatedProtocolFilter
         {
-            public global::D.CameraDevice Target;
+            public global::Devices.CameraChannel Target;
             /// <summary>
             /// Keeps devices that do not match the target's address under a fixed protocol value
             /// rather than the target's own protocol.
             /// </summary>
-            internal bool NotMatchesProtocol(global::D.CameraDevice device) => !MatchesCamera(device, Target.Address, 0, StringTable.fq());
+            internal bool NotMatchesProtocol(global::Devices.CameraChannel device) => !MatchesCamera(device, Target.Address, 0, StringTable.fq());
         }
 
         private sealed class AssignContext
         {
             public MainWindow2 Owner;
-            public global::D.CameraDevice Target;
+            public global::Devices.CameraChannel Target;
 
             internal async Task RunAsync(CancellationToken token)
             {
@@ -75,7 +75,7 @@ namespace App.Cameras
                 await result.a(Target.Slot, token);
             }
 
-            internal bool IsOutsideProtocol(global::D.CameraDevice device) => !MatchesCamera(device, Target.Address, 0, StringTable.fq());
+            internal bool IsOutsideProtocol(global::Devices.CameraChannel device) => !MatchesCamera(device, Target.Address, 0, StringTable.fq());
         }
 
         private sealed class UserNameMatcher

@@ -54,7 +54,7 @@ public sealed partial class MainWindow2 : Window
             StatusText.SetStatus(statusLabel, currentKey, StatusTone.Failure, true);
             return;
         }
-        IReadOnlyList<DeviceText.CameraProfile> profiles = Array.Empty<DeviceText.CameraProfile>();
+        IReadOnlyList<DeviceText.CustomProtocol> profiles = Array.Empty<DeviceText.CustomProtocol>();
         // Profiles are read only for ONVIF cameras. A failed probe is recorded in the audit log
         // and the dialog opens with an empty profile list, so setup can go on without profiles.
         if (camera.Transport == CameraTransport.Onvif)

@@ -12,6 +12,7 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using CaltaRio.Core;
 using Devices;
 using Diagnostics;
 using Localization;
@@ -114,15 +115,15 @@ namespace App.Cameras
                 int channel = reservedChannel.GetValueOrDefault();
                 try
                 {
-                    string protocol = ProtocolMapper.Resolve(this.camera.Transport, row.Protocol);
-                    (string host, int onvifPort, string onvifPath)? onvif = protocol == StringTable.fq() ? StreamParser.ParseOnvif(row.MainStream) : null;
+                    string protocol = ProtocolMapper.ResolveProtocol(this.camera.Transport, row.Protocol);
+                    (string host, int onvifPort, string onvifPath)? onvif = protocol == StringTable.fq() ? StreamParser.ParseAddress(row.MainStream) : null;
                     // An ONVIF camera whose main stream does not parse as an ONVIF URL falls back
                     // to another protocol, so host and port then come from the row instead.
                     if (protocol == StringTable.fq() && onvif is null) { protocol = StringTable.StringAt3(); }
                     string name = row.Name.Trim().Length > 0 ? row.Name.Trim() : StringTable.aEU() + channel.ToString(StringTable.Mz());
                     // ONVIF-URL camera: the port comes from the main URL.
                     // Otherwise the port column wins, else the protocol default.
-                    int port = onvif is { } varO93 ? varO93.onvifPort : (protocol == row.Protocol && row.Port > 0 ? row.Port : ProtocolMapper.DefaultPort(this.camera.Transport, protocol));
+                    int port = onvif is { } varO93 ? varO93.onvifPort : (protocol == row.Protocol && row.Port > 0 ? row.Port : ProtocolMapper.GetDefaultPort(this.camera.Transport, protocol));
                     string user = row.User.Length > 0 ? row.User : StringTable.rP(), password = row.Password;
                     if (password.Length == 0)
                     {
@@ -130,7 +131,7 @@ namespace App.Cameras
                         // prompting
                         CameraConfig? known = this.KnownCameras().FirstOrDefault(cameraContext.MatchesKnownCamera);
                         string title = name + StringTable.StringAt11() + row.Address;
-                        string detail = $"{StringTable.fp()}{channel}{StringTable.StringAt11()}{ProtocolMapper.DisplayName(protocol)}" + (row.Maker.Length > 0 ? (StringTable.StringAt11() + row.Maker + StringTable.StringAt132() + row.Model).TrimEnd() : StringTable.StringAt2()) + StringTable.any();
+                        string detail = $"{StringTable.fp()}{channel}{StringTable.StringAt11()}{ProtocolMapper.NormalizeProtocol(protocol)}" + (row.Maker.Length > 0 ? (StringTable.StringAt11() + row.Maker + StringTable.StringAt132() + row.Model).TrimEnd() : StringTable.StringAt2()) + StringTable.any();
                         string? knownUser = known?.Username;
                         string? knownPassword = known?.Password;
                         // Prefill order: the known camera's user and password when not empty, else
@@ -145,7 +146,7 @@ namespace App.Cameras
                     // Names longer than 32 characters are cut to their first 32; for an ONVIF URL
                     // the host comes from the URL instead of the address column.
                     ConnectionSettings probe = new(channel, name.Length > 32 ? name.Substring(0, 32) : name, protocol, onvif?.host ?? row.Address, port, user, password, onvif.HasValue ? row.MainStream : StringTable.StringAt2(), onvif.HasValue ? row.SubStream : StringTable.StringAt2(), 0, StringTable.StringAt2(), 0, 0);
-                    ProtocolMapper.Apply(this.camera.Transport, probe);
+                    ProtocolMapper.ValidateEndpoint(this.camera.Transport, probe);
                     CancellationTokenSource probeCts = CancellationTokenSource.CreateLinkedTokenSource(this.cancellation.Token);
                     try
                     {

@@ -10,6 +10,7 @@ using App.Charting;
 using App.Copying;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using D;
 using Localization;
 using Support;

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using App.Charting;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 
 namespace App.Cameras;

@@ -11,6 +11,7 @@ using System.Windows.Data;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using CaltaRio.Core;
 using Localization;
 using Support;
 

@@ -9,7 +9,7 @@ namespace App.Charting
     {
         System.Windows.Window Window { get; }
 
-        IReadOnlyList<global::App.Recovery.CameraConfig> GetDevices();
+        IReadOnlyList<global::CaltaRio.Core.CameraConfig> GetDevices();
 
         System.Collections.Generic.IEnumerable<global::Playback.CameraTile> GetTiles();
 
@@ -17,14 +17,14 @@ namespace App.Charting
         /// Null when the tile belongs to no known device; otherwise the device and its channel
         /// number.
         /// </summary>
-        System.ValueTuple<global::App.Recovery.CameraConfig, int>? FindDeviceForTile(global::Playback.CameraTile tile);
+        System.ValueTuple<global::CaltaRio.Core.CameraConfig, int>? FindDeviceForTile(global::Playback.CameraTile tile);
 
-        string BuildStreamUrl(global::App.Recovery.CameraConfig config, int channel);
+        string BuildStreamUrl(global::CaltaRio.Core.CameraConfig config, int channel);
 
         /// <summary>
         /// Each entry pairs a profile number with its label, as returned by the device.
         /// </summary>
-        System.Threading.Tasks.Task<IReadOnlyList<(int, string)>> ProbeProfilesAsync(global::App.Recovery.CameraConfig config);
+        System.Threading.Tasks.Task<IReadOnlyList<(int, string)>> ProbeProfilesAsync(global::CaltaRio.Core.CameraConfig config);
 
         /// <summary>Shows a message in the status bar, marked with its tone.</summary>
         void SetStatus(string message, StatusTone tone);

@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;

@@ -9,6 +9,7 @@ using App.Cameras;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;

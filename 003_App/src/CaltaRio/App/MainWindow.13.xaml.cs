@@ -504,8 +504,7 @@ public partial class MainWindow : Window, IMainView {
         /// in lookups keyed by Id.
         /// </summary>
         internal CameraConfig CloneCameraWithNewId(CameraConfig da) {
-            CameraConfig copy = da.Clone();
-            copy.Id = Guid.NewGuid();
+            CameraConfig copy = da with { Id = Guid.NewGuid() };
             return copy;
         }
 

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using D;
 using Localization;
 using Playback;

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Threading;
 using App.Cameras;
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 
@@ -124,8 +125,7 @@ public partial class MainWindow
             await Window.ReloadTilesAsync();
             // An empty display name is passed as null.
             await Replacement.OpenMediaAsync(Target, Options.Token, Replacement.DisplayName.Length > 0 ? Replacement.DisplayName : null);
-            CameraConfig updated = Target.a();
-            updated.ProfileToken = Options.Token;
+            CameraConfig updated = Target with { ProfileToken = Options.Token };
             // The saved list gets the updated copy for the matching Id while other cameras pass
             // through unchanged.
             Window.kji.A(Window.cameras.Select(camera => camera.Id == Target.Id ? updated : camera));

@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using App.Charting;
 using App.Recovery;
+using CaltaRio.Core;
 using D;
 using Localization;
 using Playback;

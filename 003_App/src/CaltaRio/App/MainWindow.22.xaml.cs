@@ -11,6 +11,7 @@ using App.Cameras;
 using App.Charting;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using D;
 using Localization;
 using Playback;

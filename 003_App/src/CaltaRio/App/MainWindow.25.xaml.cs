@@ -11,6 +11,7 @@ using App.Cameras;
 using App.Charting;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 using Microsoft.Data.Sqlite;
 using Playback;

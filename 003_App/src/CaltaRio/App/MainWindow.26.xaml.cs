@@ -10,6 +10,7 @@ using App.Cameras;
 using App.Charting;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using D;
 using Localization;
 using Playback;

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using App.Cameras;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;

@@ -12,6 +12,7 @@ using App.Cameras;
 using App.Charting;
 using App.Licensing;
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;
@@ -105,12 +106,14 @@ public partial class MainWindow
         {
             // Works on a clone so the original configuration stays unchanged until the caller
             // stores the copy.
-            var copy = device.Clone();
-            // The SDK host is replaced only on an exact case-insensitive match; the URLs have
-            // their host rewritten separately.
-            copy.SdkHost = device.SdkHost.Equals(HostToReplace, StringComparison.OrdinalIgnoreCase) ? ReplacementHost : device.SdkHost;
-            copy.DeviceUrl = ReplaceUriHost(device.DeviceUrl, HostToReplace, ReplacementHost);
-            copy.RtspUrl = ReplaceUriHost(device.RtspUrl, HostToReplace, ReplacementHost);
+            var copy = device with
+            {
+                // The SDK host is replaced only on an exact case-insensitive match; the URLs have
+                // their host rewritten separately.
+                SdkHost = device.SdkHost.Equals(HostToReplace, StringComparison.OrdinalIgnoreCase) ? ReplacementHost : device.SdkHost,
+                DeviceUrl = ReplaceUriHost(device.DeviceUrl, HostToReplace, ReplacementHost),
+                RtspUrl = ReplaceUriHost(device.RtspUrl, HostToReplace, ReplacementHost),
+            };
             return copy;
         }
     }
@@ -126,7 +129,7 @@ public partial class MainWindow
         {
             // A device must match one of the expected hosts and the expected username; only then
             // does the optional filter decide, and a missing filter accepts it.
-            if (ExpectedUsernames.Any(host => DeviceMatchesHost(device, host)) && AccountNames.Matches(device.Username, ExpectedUsername))
+            if (ExpectedUsernames.Any(host => DeviceMatchesHost(device, host)) && AccountNames.A(device.Username, ExpectedUsername))
             {
                 return FilterPredicate?.Invoke(device) ?? true;
             }
@@ -136,8 +139,7 @@ public partial class MainWindow
 
         internal CameraConfig ApplyPassword(CameraConfig device)
         {
-            var copy = device.Clone();
-            copy.Password = Password;
+            var copy = device with { Password = Password };
             return copy;
         }
     }

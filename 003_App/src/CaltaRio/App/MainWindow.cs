@@ -19,6 +19,7 @@ using System.Windows.Shell;
 using System.Windows.Threading;
 using App.Cameras;
 using App.Licensing;
+using CaltaRio.Core;
 using Support;
 using App.Charting;
 using Localization;
