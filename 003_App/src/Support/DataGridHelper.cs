@@ -1054,7 +1054,7 @@ internal static class DataGridHelper
 		public int Compare(object x, object y)
 		{
 			// Descending order negates the ascending comparison of the resolved values.
-			int result = global::App.Recovery.OrdinalOrder.A.Compare(ResolvePath(x), ResolvePath(y));
+			int result = global::CaltaRio.Core.NaturalOrder.Instance.Compare(ResolvePath(x), ResolvePath(y));
 			if (direction != ListSortDirection.Ascending)
 			{
 				return -result;

@@ -16,7 +16,7 @@ internal static class JsonFileStore
         {
             // A missing file yields null here and so falls back to default, the same as an
             // unreadable or malformed one.
-            string? json = global::App.Recovery.TextFiles.ReadText(path);
+            string? json = global::CamDiscovery.PayloadFiles.ReadPayloadFile(path);
             return json == null ? default : JsonSerializer.Deserialize<T>(json);
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
@@ -30,7 +30,7 @@ internal static class JsonFileStore
     {
         // Failed saves are logged by exception type only and never rethrown, so the caller always
         // continues.
-        try { global::App.Recovery.TextFiles.WriteText(path, JsonSerializer.Serialize(value)); }
+        try { global::CamDiscovery.PayloadFiles.WritePayloadFile(path, JsonSerializer.Serialize(value)); }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.Cryptography.CryptographicException) { CaltaRio.App.App.Audit.Write(Localization.StringTable.StringAt249(), Localization.StringTable.StringAt103(), null, ex.GetType().Name); }
     }
 }

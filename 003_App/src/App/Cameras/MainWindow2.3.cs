@@ -197,6 +197,6 @@ public sealed partial class MainWindow2 : Window
 	{
 		public MainWindow2 Window;
 
-		public App.Recovery.o CameraService;
+		public global::Devices.DeviceUser CameraService;
 	}
 }

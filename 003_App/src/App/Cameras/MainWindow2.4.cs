@@ -188,7 +188,7 @@ public sealed partial class MainWindow2 : Window
     private sealed class ExportDialogContext
     {
         public SaveFileDialog SaveDialog;
-        public global::App.Recovery.CameraProject Recorder;
+        public global::CamDiscovery.RecorderExport Recorder;
         public PasswordDialog Password;
 
         internal void SaveExport()
@@ -200,14 +200,14 @@ public sealed partial class MainWindow2 : Window
                 $"{StringTable.amO()}{Recorder.RecorderName}{StringTable.StringAt300()}{Recorder.RecorderAddress}{StringTable.amo()}{Recorder.Cameras.Count}{StringTable.amP()}",
                 $"{StringTable.amp()}{Recorder.ExportedAt.ToString(StringTable.QR())}{StringTable.amQ()}",
             ];
-            ExcelFile.ExportToExcel(fileName, sheetName, header, global::App.Recovery.CameraListParser.A, global::App.Recovery.CameraListParser.A(Recorder));
+            ExcelFile.ExportToExcel(fileName, sheetName, header, global::CamDiscovery.CameraCsvImporter.ColumnNames, global::CamDiscovery.CameraCsvImporter.Flatten(Recorder));
         }
 
         internal byte[] EncryptRecorderData()
         {
             // Produces the password-protected form of the whole project using the password entered
             // in the dialog.
-            return global::App.Recovery.CameraSelection.A(Recorder, Password.Value);
+            return global::CamDiscovery.RecorderExportFile.Serialize(Recorder, Password.Value);
         }
     }
 
@@ -240,9 +240,9 @@ public sealed partial class MainWindow2 : Window
         public PasswordDialog Password;
         public byte[] EncryptedData;
 
-        internal global::App.Recovery.CameraProject DecryptRecorder()
+        internal global::CamDiscovery.RecorderExport DecryptRecorder()
         {
-            return global::App.Recovery.CameraSelection.A(EncryptedData, Password.Value);
+            return global::CamDiscovery.RecorderExportFile.Deserialize(EncryptedData, Password.Value);
         }
     }
 

@@ -64,8 +64,8 @@ namespace App.Charting
         public void SetCameras(IEnumerable<string> cams)
         {
             var current = cameraBox.SelectedItem as string ?? StringTable.li();
-            // The "all" entry is always first, followed by distinct names in OrdinalOrder.A order.
-            var items = new[] { StringTable.li() }.Concat(cams.Distinct().OrderBy(c => c, OrdinalOrder.A)).ToArray();
+            // The "all" entry is always first, followed by distinct names in NaturalOrder order.
+            var items = new[] { StringTable.li() }.Concat(cams.Distinct().OrderBy(c => c, global::CaltaRio.Core.NaturalOrder.Instance)).ToArray();
             // An unchanged list returns early, so the combo box is not reset and no
             // selection-change reload fires.
             if (items.SequenceEqual(cameraBox.ItemsSource as IEnumerable<string> ?? Array.Empty<string>())) return;

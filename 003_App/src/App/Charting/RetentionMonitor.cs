@@ -180,7 +180,7 @@ internal sealed class ChooseCameraWindow : Window {
         // Restricted cameras are left out of the list, sorted by name, before the dialog is shown.
         CameraConfig[] source = host.GetDevices()
             .Where(f => !AccessCheck.IsGuidRestricted(f.Id))
-            .OrderBy(f => f.Name, OrdinalOrder.A)
+            .OrderBy(f => f.Name, NaturalOrder.Instance)
             .ToArray();
         this.cameraBox.ItemsSource = source.Select((CameraConfig f) => new PickerItem(f, f.Name)).ToArray();
         System.Windows.Controls.Button confirmButton = new System.Windows.Controls.Button {

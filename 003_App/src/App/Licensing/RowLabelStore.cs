@@ -40,7 +40,7 @@ internal static class RowLabelStore
             else { labels[rowIndex] = label.Trim(); }
             // The cache is changed before writing, so a failed write is audited and the in-memory
             // label still holds until restart.
-            try { global::App.Recovery.W.A(FilePath, System.Text.Json.JsonSerializer.Serialize(all)); }
+            try { global::CamDiscovery.PayloadFiles.WritePayloadFile(FilePath, System.Text.Json.JsonSerializer.Serialize(all)); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
             {
                 CaltaRio.App.App.Audit.A(Localization.StringTable.aCp(), Localization.StringTable.StringAt103(), id, ex.GetType().Name);
@@ -54,7 +54,7 @@ internal static class RowLabelStore
         if (cache is not null) { return cache; }
         try
         {
-            string? json = global::App.Recovery.W.a(FilePath);
+            string? json = global::CamDiscovery.PayloadFiles.ReadPayloadFile(FilePath);
             // A missing file gives null. A read or parse failure leaves cache null, and an empty
             // store is then cached. In both cases, the first later SetLabel overwrites the file.
             cache = json is null ? null : System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, Dictionary<int, string>>>(json);

@@ -112,9 +112,9 @@ public partial class MainWindow : Window, IMainView
             await Task.WhenAll(candidates.Select(filter.ScanCameraAsync));
             // Scanned targets follow the allowed ones, ordered by device then slot index.
             targets.AddRange(filter.Results
-                .OrderBy(DelegateCache2.Instance.GetSlotDevice, OrdinalOrder.Instance)
+                .OrderBy(DelegateCache2.Instance.GetSlotDevice, NaturalOrder.Instance)
                 .ThenBy(DelegateCache2.Instance.GetSlotIndex));
-            return new SessionResult(targets, filter.Names.OrderBy(DelegateCache2.Instance.PassThroughText, OrdinalOrder.Instance).ToArray());
+            return new SessionResult(targets, filter.Names.OrderBy(DelegateCache2.Instance.PassThroughText, NaturalOrder.Instance).ToArray());
         }
     }
 
