@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using App.Recovery;
 using CaltaRio.Core;
 using D;
+using Device = D.SlotListItem;
 using Localization;
 
 namespace Support;
@@ -74,7 +75,7 @@ internal static partial class DeviceCatalog
             {
                 // Devices are duplicates only when address, protocol, MAC, serial, maker and model
                 // all match, ignoring case.
-                string item = System.String.Join('|', device.Address, device.Protocol, device.Mac, device.Serial, device.Maker, device.Model);
+                string item = System.String.Join('|', device.Address, device.Protocol, device.Mac, device.Serial, device.Manufacturer, device.Model);
                 if (hashSet.Add(item))
                 {
                     list.Add(device);

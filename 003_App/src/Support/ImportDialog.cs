@@ -17,7 +17,7 @@ using App.Licensing;
 using CaltaRio.App;
 using Localization;
 using Playback;
-using Device = D.Device;
+using Device = D.SlotListItem;
 
 namespace Support;
 
@@ -461,7 +461,7 @@ public sealed class ImportDialog : Window
         public string Port => Camera.Port <= 0 ? StringTable.StringAt2() : Camera.Port.ToString();
         public string Protocol => Camera.Protocol;
         public string Device => string.Join(
-            StringTable.StringAt132(), new[] { Camera.Maker, Camera.Model }.Where(s => s.Length > 0))
+            StringTable.StringAt132(), new[] { Camera.Manufacturer, Camera.Model }.Where(s => s.Length > 0))
             is var joined && joined.Length > 0 ? joined : Camera.Name;
         public string Identity => string.Join(
             StringTable.StringAt198(), new[] { Camera.Serial, Camera.Mac }.Where(s => s.Length > 0));

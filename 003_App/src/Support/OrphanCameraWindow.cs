@@ -14,6 +14,7 @@ using App.Recovery;
 using CaltaRio.App;
 using CaltaRio.Core;
 using Localization;
+using Device = D.SlotListItem;
 
 namespace Support;
 
@@ -68,6 +69,20 @@ public sealed partial class OrphanCameraWindow : Window
         // Rows are keyed by Address, so an existing row is updated in place through CopyFrom
         // rather than replaced.
         DataGridHelper.A(_rows, discovered.Select(camera => new CameraItem(camera)), item => item.Address, !preserveSelection);
+    }
+
+    /// <summary>The sites whose Id is in <paramref name="selected"/> start checked; with none selected, all do.</summary>
+    public OrphanCameraWindow(IReadOnlyList<CameraConfig> sites, IReadOnlySet<Guid> selected, Func<IReadOnlyList<CameraConfig>> inventory)
+        : this(sites, inventory)
+    {
+        if (selected.Count == 0)
+        {
+            return;
+        }
+        foreach (var (site, box) in _checks)
+        {
+            box.IsChecked = selected.Contains(site.Id);
+        }
     }
 
     public OrphanCameraWindow(IReadOnlyList<CameraConfig> sites, Func<IReadOnlyList<CameraConfig>> inventory)
@@ -297,7 +312,7 @@ public sealed partial class OrphanCameraWindow : Window
                         return;
                     }
                     IReadOnlyList<CameraRecord> partial = ScanResult.A(
-                        pending.SelectMany(pair => pair.Value.Devices.Select(device => new ScanResult.DeviceRow(device.Address, device.Maker, device.Model, device.Mac, StringTable.FO(), sites.First(site => site.Id == pair.Key).Name, device.Serial, device.Firmware, device.Protocol))).ToArray(),
+                        pending.SelectMany(pair => pair.Value.Devices.Select(device => new ScanResult.DeviceRow(device.Address, device.Manufacturer, device.Model, device.Mac, StringTable.FO(), sites.First(site => site.Id == pair.Key).Name, device.Serial, device.Firmware, device.Protocol))).ToArray(),
                         pending.SelectMany(pair => pair.Value.Found).ToArray(),
                         _checks.Select(check => check.Site.Host).Concat(pending.SelectMany(pair => pair.Value.Registered)).Concat(LanAddressStore.LoadAddresses()),
                         _inventory());
@@ -344,7 +359,7 @@ public sealed partial class OrphanCameraWindow : Window
                     // A null Registered list is treated as empty, which means every device from
                     // that site counts as unregistered. The comparison ignores case.
                     int unregistered = devices.Count(device => !(registered ?? Array.Empty<string>()).Contains(device.Address, StringComparer.OrdinalIgnoreCase));
-                    rows.AddRange(devices.Select(device => new ScanResult.DeviceRow(device.Address, device.Maker, device.Model, device.Mac, StringTable.FO(), site.Name, device.Serial, device.Firmware, device.Protocol)));
+                    rows.AddRange(devices.Select(device => new ScanResult.DeviceRow(device.Address, device.Manufacturer, device.Model, device.Mac, StringTable.FO(), site.Name, device.Serial, device.Firmware, device.Protocol)));
                     string head = $"{site.Name}{StringTable.StringAt297()}{found.Distinct(StringComparer.OrdinalIgnoreCase).Count()}{StringTable.ayJ()}";
                     string tail = warning != null
                         ? StringTable.StringAt11() + warning
@@ -376,7 +391,7 @@ public sealed partial class OrphanCameraWindow : Window
 
                 foreach (var (ok, line) in checklist)
                 {
-                    bool warning = !ok && StatusClassifier.a(line);
+                    bool warning = !ok && global::Devices.StatusClassifier.IsUnsupported(line);
                     var block = new TextBlock
                     {
                         Text = (ok ? StringTable.ig() : warning ? StringTable.avn() : StringTable.StringAt285()) + line,
@@ -428,6 +443,25 @@ public sealed partial class OrphanCameraWindow : Window
     {
         // The probe outcome is stored per site Id. A duplicate Id overwrites the earlier entry.
         return _sweptOk[check.Site.Id] = await ResolveSiteAsync(check.Site);
+    }
+
+    /// <summary>
+    /// A site counts as reachable when its device accepts a TCP connection on its SDK port (the
+    /// HTTP port when it has none) within five seconds.
+    /// </summary>
+    private static async Task<bool> ResolveSiteAsync(CameraConfig site)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        using var client = new System.Net.Sockets.TcpClient();
+        try
+        {
+            await client.ConnectAsync(site.Host, site.SdkPort > 0 ? site.SdkPort : site.HttpPort, timeout.Token);
+            return true;
+        }
+        catch (Exception ex) when (ex is System.Net.Sockets.SocketException or OperationCanceledException or ArgumentException)
+        {
+            return false;
+        }
     }
 
     private void OnClosed(object sender, EventArgs e)

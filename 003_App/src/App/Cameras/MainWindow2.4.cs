@@ -9,6 +9,7 @@ using System.Windows;
 using Microsoft.Win32;
 using App.Licensing;
 using D;
+using Device = global::D.SlotListItem;
 using Localization;
 using Playback;
 using Support;

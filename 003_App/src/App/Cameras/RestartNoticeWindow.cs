@@ -4,6 +4,8 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -34,6 +36,115 @@ namespace App.Cameras
 		private bool closedAfterRestart;
 
 		private readonly Func<bool> recorderRestarted;
+
+		private readonly Func<CancellationToken, Task<IReadOnlyList<(int Channel, string Name, bool Enabled)>>> loadChannels;
+
+		private readonly Func<IReadOnlyList<(int Channel, bool Analog)>, CancellationToken, Task> restartRecorder;
+
+		/// <summary>
+		/// loadChannels reads each channel and whether it runs in analog mode; restartRecorder writes
+		/// the chosen modes and restarts the recorder; recorderRestarted then tells whether it went
+		/// down for the restart.
+		/// </summary>
+		public RestartNoticeWindow(string recorderName,
+			Func<CancellationToken, Task<IReadOnlyList<(int Channel, string Name, bool Enabled)>>> loadChannels,
+			Func<IReadOnlyList<(int Channel, bool Analog)>, CancellationToken, Task> restartRecorder,
+			Func<bool> recorderRestarted)
+		{
+			this.recorderName = recorderName;
+			this.loadChannels = loadChannels;
+			this.restartRecorder = restartRecorder;
+			this.recorderRestarted = recorderRestarted;
+			this.rows = new ObservableCollection<RestartNoticeWindow.ChannelRowBase>();
+			base.Title = StringTable.RestartTitle() + recorderName;
+			base.Width = 560.0;
+			base.Height = 520.0;
+			base.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+			RestartNoticeWindow.GridHolder holder = new RestartNoticeWindow.GridHolder
+			{
+				GridView = new DataGrid
+				{
+					ItemsSource = this.rows,
+					AutoGenerateColumns = false,
+					CanUserAddRows = false,
+					HeadersVisibility = DataGridHeadersVisibility.Column
+				}
+			};
+			RestartNoticeWindow.AddTextColumn(StringTable.ChannelNamePrefix(), nameof(ChannelRowBase.Channel), DataGridLength.Auto, ref holder);
+			RestartNoticeWindow.AddTextColumn(StringTable.NameLabel(), nameof(ChannelRowBase.Name), new DataGridLength(1.0, DataGridLengthUnitType.Star), ref holder);
+			// The check box paths are the names NotifyStateChanged raises.
+			RestartNoticeWindow.AddCheckBoxColumn(StringTable.StringAt332(), StringTable.StringAt332(), ref holder);
+			RestartNoticeWindow.AddCheckBoxColumn(StringTable.StringAt334(), StringTable.StringAt334(), ref holder);
+			this.statusText = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0.0, 8.0, 0.0, 8.0) };
+			this.restartButton = new Button { Content = StringTable.RestartAction(), MinWidth = 100.0, IsEnabled = false };
+			this.restartButton.Click += this.OnRestartClick;
+			Button reloadButton = new Button { Content = StringTable.RetryButtonText(), MinWidth = 80.0, Margin = new Thickness(8.0, 0.0, 0.0, 0.0) };
+			reloadButton.Click += this.OnReloadClick;
+			Button closeButton = new Button { Content = StringTable.CloseButtonText(), MinWidth = 80.0, Margin = new Thickness(8.0, 0.0, 0.0, 0.0), IsCancel = true };
+			closeButton.Click += this.OnCloseClick;
+			StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+			buttons.Children.Add(this.restartButton);
+			buttons.Children.Add(reloadButton);
+			buttons.Children.Add(closeButton);
+			DockPanel layout = new DockPanel { Margin = new Thickness(12.0) };
+			DockPanel.SetDock(buttons, Dock.Bottom);
+			DockPanel.SetDock(this.statusText, Dock.Bottom);
+			layout.Children.Add(buttons);
+			layout.Children.Add(this.statusText);
+			layout.Children.Add(holder.GridView);
+			base.Content = layout;
+			base.Loaded += this.OnReloadClick;
+		}
+
+		/// <summary>
+		/// The summary row comes first and switches every channel at once; restarting is offered
+		/// only once channels are listed.
+		/// </summary>
+		private async Task LoadChannelsAsync()
+		{
+			this.restartButton.IsEnabled = false;
+			try
+			{
+				IReadOnlyList<(int Channel, string Name, bool Enabled)> channels = await this.loadChannels(CancellationToken.None);
+				RestartNoticeWindow.ChannelRow[] channelRows = channels.OrderBy(channel => channel.Channel).Select(channel => new RestartNoticeWindow.ChannelRow(channel)).ToArray();
+				this.rows.Clear();
+				if (channelRows.Length > 0)
+				{
+					this.rows.Add(new RestartNoticeWindow.AllChannelsRow(channelRows));
+				}
+				foreach (RestartNoticeWindow.ChannelRow row in channelRows)
+				{
+					this.rows.Add(row);
+				}
+				this.statusText.Text = StringTable.StringAt2();
+				this.restartButton.IsEnabled = channelRows.Length > 0 && !this.closedAfterRestart;
+			}
+			catch (Exception ex) when (ex is not OutOfMemoryException)
+			{
+				this.statusText.Text = CaltaRio.App.MainWindow.DescribeException(ex);
+			}
+		}
+
+		/// <summary>
+		/// Every channel is sent with the mode it is set to; once the recorder has gone down for the
+		/// restart, the window says so and offers nothing more to send.
+		/// </summary>
+		private async Task RestartRecorderAsync()
+		{
+			this.restartButton.IsEnabled = false;
+			try
+			{
+				await this.restartRecorder(this.Slots.Select(row => (row.Number, row.Analog == true)).ToArray(), CancellationToken.None);
+				this.closedAfterRestart = this.recorderRestarted();
+				this.statusText.Text = this.closedAfterRestart ? RestartNoticeWindow.RestartingMessage : StringTable.StringAt2();
+				this.restartButton.IsEnabled = !this.closedAfterRestart;
+			}
+			catch (Exception ex) when (ex is not OutOfMemoryException)
+			{
+				this.statusText.Text = CaltaRio.App.MainWindow.DescribeException(ex);
+				this.restartButton.IsEnabled = true;
+			}
+		}
 
 		private IEnumerable<RestartNoticeWindow.ChannelRow> Slots
 		{
@@ -174,6 +285,15 @@ namespace App.Cameras
 		internal sealed partial class ChannelRow : RestartNoticeWindow.ChannelRowBase
 		{
 			private bool analogOn;
+
+			private readonly (int Channel, string Name, bool Enabled) channelInfo;
+
+			/// <summary>The row starts in the mode the recorder reported.</summary>
+			public ChannelRow((int Channel, string Name, bool Enabled) channelInfo)
+			{
+				this.channelInfo = channelInfo;
+				this.analogOn = channelInfo.Enabled;
+			}
 
 			public int Number
 			{
