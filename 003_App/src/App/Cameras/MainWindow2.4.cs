@@ -9,6 +9,7 @@ using System.Windows;
 using Microsoft.Win32;
 using App.Licensing;
 using global::D;
+using Device = global::D.SlotListItem;
 using Localization;
 using Playback;
 using Support;
@@ -29,14 +30,14 @@ public sealed partial class MainWindow2 : Window
         public string[] AllowedSdkHosts;
         public string Username;
 
-        internal bool IsSdkHostAllowed(global::App.Recovery.CameraConfig config)
+        internal bool IsSdkHostAllowed(global::CaltaRio.Core.CameraConfig config)
         {
             // Host matching ignores case; a null host matches only if the list itself contains
             // null.
             return ((ReadOnlySpan<string>)AllowedSdkHosts).Contains(config.SdkHost, StringComparer.OrdinalIgnoreCase);
         }
 
-        internal bool IsValidCredential(global::App.Recovery.CameraConfig config)
+        internal bool IsValidCredential(global::CaltaRio.Core.CameraConfig config)
         {
             // A credential counts as valid only when the username matches and the password is
             // non-empty; a null Password would throw here.
@@ -188,7 +189,7 @@ public sealed partial class MainWindow2 : Window
     private sealed class ExportDialogContext
     {
         public SaveFileDialog SaveDialog;
-        public global::App.Recovery.CameraProject Recorder;
+        public global::CamDiscovery.RecorderExport Recorder;
         public PasswordDialog Password;
 
         internal void SaveExport()
@@ -200,14 +201,14 @@ public sealed partial class MainWindow2 : Window
                 $"{StringTable.amO()}{Recorder.RecorderName}{StringTable.StringAt300()}{Recorder.RecorderAddress}{StringTable.amo()}{Recorder.Cameras.Count}{StringTable.amP()}",
                 $"{StringTable.amp()}{Recorder.ExportedAt.ToString(StringTable.QR())}{StringTable.amQ()}",
             ];
-            ExcelFile.ExportToExcel(fileName, sheetName, header, global::App.Recovery.CameraListParser.A, global::App.Recovery.CameraListParser.A(Recorder));
+            ExcelFile.ExportToExcel(fileName, sheetName, header, global::CamDiscovery.CameraCsvImporter.ColumnNames, global::CamDiscovery.CameraCsvImporter.Flatten(Recorder));
         }
 
         internal byte[] EncryptRecorderData()
         {
             // Produces the password-protected form of the whole project using the password entered
             // in the dialog.
-            return global::App.Recovery.CameraSelection.A(Recorder, Password.Value);
+            return global::CamDiscovery.RecorderExportFile.Serialize(Recorder, Password.Value);
         }
     }
 
@@ -215,21 +216,21 @@ public sealed partial class MainWindow2 : Window
     {
         public OpenFileDialog OpenDialog;
         public Dictionary<string, int> ExistingAddresses;
-        public Func<global::App.Recovery.CameraDevice, bool> NewCameraFilter;
+        public Func<global::Devices.CameraChannel, bool> NewCameraFilter;
 
         internal IReadOnlyList<IReadOnlyList<string>> ReadImportRows()
         {
             return ExcelFile.ImportFromExcel(OpenDialog.FileName);
         }
 
-        internal bool IsNewAddress(global::App.Recovery.CameraDevice device)
+        internal bool IsNewAddress(global::Devices.CameraChannel device)
         {
             // Imported cameras are split by address: ones whose address is not yet known are new,
             // the rest update existing entries. Address lookup uses the dictionary's own comparer.
             return !ExistingAddresses.ContainsKey(device.Address);
         }
 
-        internal bool IsExistingAddress(global::App.Recovery.CameraDevice device)
+        internal bool IsExistingAddress(global::Devices.CameraChannel device)
         {
             return ExistingAddresses.ContainsKey(device.Address);
         }
@@ -240,15 +241,15 @@ public sealed partial class MainWindow2 : Window
         public PasswordDialog Password;
         public byte[] EncryptedData;
 
-        internal global::App.Recovery.CameraProject DecryptRecorder()
+        internal global::CamDiscovery.RecorderExport DecryptRecorder()
         {
-            return global::App.Recovery.CameraSelection.A(EncryptedData, Password.Value);
+            return global::CamDiscovery.RecorderExportFile.Deserialize(EncryptedData, Password.Value);
         }
     }
 
     private sealed class CameraContext
     {
-        public global::App.Recovery.CameraDevice Camera4;
+        public global::Devices.CameraChannel Camera4;
     }
 
     private sealed class ChannelMatchFilter
@@ -315,7 +316,7 @@ public sealed partial class MainWindow2 : Window
             if (slot == 0)
                 throw new ArgumentException(Owner.currentKey);
             ConnectionSettings settings = DeviceCatalog.BuildDeviceEntry(Owner.camera, target, slot, address, password);
-            ProtocolMapper.A(Owner.camera.Transport, settings);
+            ProtocolMapper.ValidateEndpoint(Owner.camera.Transport, settings);
             // The slot is claimed before the network call so an overlapping ConnectAsync skips it;
             // the catch block releases it again if linking fails.
             ConnectedSlots.Add(slot);
