@@ -1,3 +1,4 @@
+using System.IO;
 using Localization;
 
 namespace Support;

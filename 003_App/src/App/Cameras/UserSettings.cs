@@ -250,5 +250,30 @@ static class UserSettings
         bool AutoErrorReports = true,
         int TrackLogDays = 7,
         bool SearchHighlight = true,
-        bool LookMovedToC2 = false);
+        bool LookMovedToC2 = false)
+    {
+        // The values a caller edits on a clone before saving it whole.
+        public StartupConnect StartupConnect { get; set; } = StartupConnect;
+        public bool ShowSmartOverlay { get; set; } = ShowSmartOverlay;
+        public MachineProfile Machine { get; set; } = Machine;
+        public bool RestoreLive { get; set; } = RestoreLive;
+        public bool StartWithWindows { get; set; } = StartWithWindows;
+        public bool StartFullScreen { get; set; } = StartFullScreen;
+        public bool AutoReconnect { get; set; } = AutoReconnect;
+        public int ReconnectDelaySeconds { get; set; } = ReconnectDelaySeconds;
+        public bool AutoStream { get; set; } = AutoStream;
+        public bool AlwaysMuted { get; set; } = AlwaysMuted;
+        public bool MotionEffects { get; set; } = MotionEffects;
+        public MotionStyle MotionStyle { get; set; } = MotionStyle;
+        public InterfaceLook Look { get; set; } = Look;
+        public string VideoDecoding { get; set; } = VideoDecoding;
+        public Guid? StartupGroup { get; set; } = StartupGroup;
+        public int TourSeconds { get; set; } = TourSeconds;
+        public bool AutoErrorReports { get; set; } = AutoErrorReports;
+        public int TrackLogDays { get; set; } = TrackLogDays;
+        public bool SearchHighlight { get; set; } = SearchHighlight;
+
+        /// <summary>A copy to edit; the current settings stay as they are until it is saved.</summary>
+        public SettingsValues Clone() => this with { };
+    }
 }

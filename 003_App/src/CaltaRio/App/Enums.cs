@@ -41,13 +41,20 @@ namespace CaltaRio.App
         Monochrome,
         Fluent,
         Compact,
+        Glass,
+        Metal,
+        Neumorphism,
     }
 
+    /// <summary>
+    /// Automatic is the settings dialog's name for Strong, the profile unknown levels fall back to.
+    /// </summary>
     public enum MachineProfile
     {
         Strong,
         Balanced,
         Light,
+        Automatic = Strong,
     }
 
     public enum MotionStyle
@@ -59,7 +66,7 @@ namespace CaltaRio.App
 
     /// <summary>
     /// Adds None and Unchecked to the health values, so a list row can show that no check has run
-    /// yet.
+    /// yet. Enabled, Disabled and NotAdded are a channel row's names for Online, Offline and None.
     /// </summary>
     public enum RowState
     {
@@ -70,25 +77,38 @@ namespace CaltaRio.App
         AuthFailed,
         Restarting,
         Unchecked,
+        Enabled = Online,
+        Disabled = Offline,
+        NotAdded = None,
     }
 
     /// <summary>
     /// Controls how saved devices are connected at startup: every device together, four at a time,
-    /// or none at all.
+    /// or none at all. Connected is the settings dialog's name for AllAtOnce.
     /// </summary>
     public enum StartupConnect
     {
         AllAtOnce,
         FourAtATime,
         None,
+        Connected = AllAtOnce,
     }
 
+    /// <summary>
+    /// Four tones, each with its colour; the other names stand for them: Ok = Success,
+    /// Error = Failure, Info = Information = Neutral, Warning = Unsupported.
+    /// </summary>
     internal enum StatusTone
     {
         Neutral,
         Success,
         Failure,
         Unsupported,
+        Ok = Success,
+        Error = Failure,
+        Info = Neutral,
+        Information = Neutral,
+        Warning = Unsupported,
     }
 
     /// <summary>
