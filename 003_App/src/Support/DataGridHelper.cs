@@ -2,12 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -695,6 +697,148 @@ internal static class DataGridHelper
 			filterTimer.Stop();
 			filterTimer.Start();
 		};
+	}
+
+	/// <summary>
+	/// Gives the grid a row menu acting on the selected row: the first item runs action. The
+	/// second runs other; with otherApplies, only the item that applies to the row is shown (other
+	/// where it returns true), without it both are. A double click on a row runs open.
+	/// </summary>
+	public static void AttachRowActions<T>(DataGrid grid, string label, Func<T, Task> action, string otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		AttachRowMenu(grid, label, action, otherLabel == null ? null : _ => otherLabel, otherApplies, other, open);
+	}
+
+	private static void AttachRowMenu<T>(DataGrid grid, string label, Func<T, Task> action, Func<T, string> otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		ContextMenu menu = grid.ContextMenu ?? (grid.ContextMenu = new ContextMenu());
+		MenuItem first = AddMenuItem(label, action);
+		MenuItem second = AddMenuItem(null, other);
+		grid.ContextMenuOpening += delegate(object _, ContextMenuEventArgs e)
+		{
+			// No selected row, no menu.
+			if (!(grid.SelectedItem is T row))
+			{
+				e.Handled = true;
+				return;
+			}
+			bool otherShown = other != null && (otherApplies == null || otherApplies(row));
+			if (first != null)
+			{
+				first.Visibility = otherApplies != null && otherShown ? Visibility.Collapsed : Visibility.Visible;
+			}
+			if (second != null)
+			{
+				second.Header = otherLabel?.Invoke(row);
+				second.Visibility = otherShown ? Visibility.Visible : Visibility.Collapsed;
+			}
+		};
+		if (open != null)
+		{
+			grid.MouseDoubleClick += async delegate(object _, MouseButtonEventArgs e)
+			{
+				if (e.OriginalSource is Visual source && FindParent<DataGridRow>(source)?.Item is T row)
+				{
+					e.Handled = true;
+					await open(row);
+				}
+			};
+		}
+
+		MenuItem AddMenuItem(string header, Func<T, Task> run)
+		{
+			if (run == null)
+			{
+				return null;
+			}
+			MenuItem item = new MenuItem { Header = header };
+			item.Click += async delegate
+			{
+				if (grid.SelectedItem is T row)
+				{
+					await run(row);
+				}
+			};
+			menu.Items.Add(item);
+			return item;
+		}
+	}
+
+	public static void AddRowMenu<T>(DataGrid grid, string label, Func<T, Task> action, string otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		AttachRowActions(grid, label, action, otherLabel, otherApplies, other, open);
+	}
+
+	public static void A<T>(DataGrid grid, string label, Func<T, Task> action, string otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		AttachRowActions(grid, label, action, otherLabel, otherApplies, other, open);
+	}
+
+	public static void A<T>(DataGrid grid, string label, Func<T, Task> action, Func<T, string> otherLabel, Func<T, bool> otherApplies, Func<T, Task> other) where T : class
+	{
+		AttachRowMenu(grid, label, action, otherLabel, otherApplies, other, null);
+	}
+
+	/// <summary>
+	/// Brings target in line with items, matched by key, in the items' order, so the bound view
+	/// and its filter stay attached. A row whose key is still listed stays where replace is false
+	/// and it takes the new values through IHandler&lt;T&gt;.CopyFrom, so its selection survives;
+	/// otherwise the new item takes its place. Rows no longer listed are removed.
+	/// </summary>
+	public static void SyncCollection<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
+	{
+		List<T> wanted = items.ToList();
+		HashSet<object> keys = new HashSet<object>(wanted.Select(key));
+		for (int i = target.Count - 1; i >= 0; i--)
+		{
+			if (!keys.Contains(key(target[i])))
+			{
+				target.RemoveAt(i);
+			}
+		}
+		Dictionary<object, T> existing = new Dictionary<object, T>();
+		foreach (T item in target)
+		{
+			existing.TryAdd(key(item), item);
+		}
+		for (int i = 0; i < wanted.Count; i++)
+		{
+			T item = wanted[i];
+			if (!existing.Remove(key(item), out T old))
+			{
+				target.Insert(i, item);
+				continue;
+			}
+			if (!replace && !ReferenceEquals(old, item) && old is IHandler<T> handler)
+			{
+				handler.CopyFrom(item);
+				item = old;
+			}
+			int at = target.IndexOf(old);
+			if (at != i)
+			{
+				target.Move(at, i);
+			}
+			if (!ReferenceEquals(target[i], item))
+			{
+				target[i] = item;
+			}
+		}
+		// Rows left over under a key listed once but held twice.
+		while (target.Count > wanted.Count)
+		{
+			target.RemoveAt(target.Count - 1);
+		}
+	}
+
+	public static void UpdateCollection<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
+	{
+		SyncCollection(target, items, key, replace);
+	}
+
+	public static void A<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
+	{
+		SyncCollection(target, items, key, replace);
 	}
 
 	private static bool HasEllipsisTrimming(DataGridColumn column)
