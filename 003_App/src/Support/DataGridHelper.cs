@@ -1241,3 +1241,144 @@ internal static class DataGridHelper
 		}
 	}
 }
+
+/// <summary>
+/// A search box over the rows of one items control: a row stays visible while every token of
+/// the box's text is found in its terms (accents, case and punctuation aside). Paged, the
+/// visible rows are cut into pages the bar steps through; with highlight, the matches in the
+/// rows' text are marked.
+/// </summary>
+internal sealed class PagedFilterView<T> where T : class
+{
+	private const int PageSize = 200;
+
+	private readonly ObservableCollection<T> items;
+	private readonly Func<T, object> key;
+	private readonly Func<T, string[]> terms;
+	private readonly bool paged;
+	private readonly bool highlight;
+	// Terms are indexed once per row, so a keystroke never re-normalizes them.
+	private readonly Dictionary<T, DeviceDiscovery.SearchTerms> index = new(ReferenceEqualityComparer.Instance);
+	private readonly Button previous = new() { Content = "<", MinWidth = 28, Margin = new Thickness(6, 0, 0, 0) };
+	private readonly Button next = new() { Content = ">", MinWidth = 28, Margin = new Thickness(4, 0, 0, 0) };
+	private readonly TextBlock pageText = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
+	private readonly List<ItemsControl> controls = new();
+	private HashSet<T> shown = new();
+	private IReadOnlyList<T> matching = Array.Empty<T>();
+	private int page;
+	private bool pending;
+
+	public PagedFilterView(ObservableCollection<T> items, Func<T, object> key, Func<T, string[]> terms, bool paged, bool highlight)
+	{
+		this.items = items;
+		this.key = key;
+		this.terms = terms;
+		this.paged = paged;
+		this.highlight = highlight;
+		DockPanel bar = new();
+		if (paged)
+		{
+			DockPanel.SetDock(next, Dock.Right);
+			DockPanel.SetDock(previous, Dock.Right);
+			DockPanel.SetDock(pageText, Dock.Right);
+			bar.Children.Add(next);
+			bar.Children.Add(previous);
+			bar.Children.Add(pageText);
+			previous.Click += (_, _) => ShowPage(page - 1);
+			next.Click += (_, _) => ShowPage(page + 1);
+		}
+		bar.Children.Add(Filter);
+		Bar = bar;
+		Filter.TextChanged += (_, _) => Apply(0);
+		// A sync changes the collection row by row; the rows are filtered again once it is done.
+		items.CollectionChanged += (_, _) =>
+		{
+			if (!pending)
+			{
+				pending = true;
+				bar.Dispatcher.BeginInvoke(new Action(() =>
+				{
+					pending = false;
+					Apply(page);
+				}));
+			}
+		};
+		Apply(0);
+	}
+
+	/// <summary>The search box with the pager beside it.</summary>
+	public FrameworkElement Bar { get; }
+
+	public TextBox Filter { get; } = new() { VerticalContentAlignment = VerticalAlignment.Center };
+
+	/// <summary>Whether the box holds a query, so an empty result is a search result.</summary>
+	public bool Filtered => !DeviceDiscovery.SearchQuery.Parse(Filter.Text).IsEmpty;
+
+	/// <summary>Every row the query admits, on all pages, in the collection's order.</summary>
+	public IReadOnlyList<T> Matching => matching;
+
+	/// <summary>Raised after the visible rows changed.</summary>
+	public event Action Changed;
+
+	/// <summary>Filters the control's rows, also under an items source it is given later.</summary>
+	public void Attach(ItemsControl control)
+	{
+		controls.Add(control);
+		control.Items.Filter = item => item is T row && shown.Contains(row);
+		if (highlight)
+		{
+			SearchHighlighter.SetSearchQuery(control, Filter.Text);
+		}
+	}
+
+	/// <summary>Replaces the rows by the given ones, keeping the rows whose key is still there.</summary>
+	public void SetSource(IEnumerable<T> rows)
+	{
+		DataGridHelper.SyncCollection(items, rows, key, false);
+	}
+
+	private void ShowPage(int wanted) => Apply(wanted);
+
+	private void Apply(int wanted)
+	{
+		DeviceDiscovery.SearchQuery query = DeviceDiscovery.SearchQuery.Parse(Filter.Text);
+		List<T> found = new();
+		foreach (T item in items)
+		{
+			if (!index.TryGetValue(item, out DeviceDiscovery.SearchTerms indexed))
+			{
+				indexed = DeviceDiscovery.SearchTerms.Build(terms(item));
+				index[item] = indexed;
+			}
+			if (query.MatchesTerms(indexed))
+			{
+				found.Add(item);
+			}
+		}
+		// Rows that left the collection drop their index entry.
+		if (index.Count > items.Count)
+		{
+			HashSet<T> present = new(items, ReferenceEqualityComparer.Instance);
+			foreach (T gone in index.Keys.Where(row => !present.Contains(row)).ToArray())
+			{
+				index.Remove(gone);
+			}
+		}
+		matching = found;
+		int pages = paged ? Math.Max(1, (found.Count + PageSize - 1) / PageSize) : 1;
+		page = Math.Clamp(wanted, 0, pages - 1);
+		shown = new HashSet<T>(paged ? found.Skip(page * PageSize).Take(PageSize) : found);
+		previous.IsEnabled = page > 0;
+		next.IsEnabled = page < pages - 1;
+		pageText.Text = found.Count == 0 ? "0" : $"{page * PageSize + 1}\u2013{page * PageSize + shown.Count} / {found.Count}";
+		foreach (ItemsControl control in controls)
+		{
+			control.Items.Refresh();
+			if (highlight)
+			{
+				SearchHighlighter.SetSearchQuery(control, Filter.Text);
+			}
+		}
+		Changed?.Invoke();
+	}
+}

@@ -241,7 +241,7 @@ internal static class SearchHighlighter
             {
                 return;
             }
-            IReadOnlyList<(int, int)> matches = TokenMatcher.A(text, queryProvider());
+            IReadOnlyList<(int, int)> matches = DeviceDiscovery.SearchText.FindMatchRanges(text, queryProvider());
             if (matches.Count == 0)
             {
                 return;
