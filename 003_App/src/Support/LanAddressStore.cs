@@ -35,3 +35,14 @@ internal static class LanAddressStore
         .Distinct()
         .ToArray();
 }
+
+/// <summary>
+/// Values kept by name between runs, each as a JSON file of that name in the data root.
+/// </summary>
+internal static class BindingHelper
+{
+    /// <summary>The stored value, or default when none is stored or it cannot be read.</summary>
+    public static T? Load<T>(string name) => App.Cameras.JsonFileStore.Load<T>(System.IO.Path.Combine(CaltaRio.App.App.DataRoot, name));
+
+    public static void Save<T>(string name, T value) => App.Cameras.JsonFileStore.Save(System.IO.Path.Combine(CaltaRio.App.App.DataRoot, name), value);
+}

@@ -37,13 +37,13 @@ internal sealed class PercentBar : FrameworkElement
     // A capsule with the caption overlaid.
     internal static FrameworkElementFactory CreateTemplate(FrameworkElementFactory textBlock) {
         var bar = new FrameworkElementFactory(typeof(PercentBar));
-        bar.SetBinding(ValueProperty, new Binding(nameof(CaltaRioAction.Progress)) {Mode = BindingMode.OneWay});
-        bar.SetBinding(AutomationProperties.NameProperty, new Binding(nameof(CaltaRioAction.Name)) {Mode = BindingMode.OneWay});
+        bar.SetBinding(ValueProperty, new Binding(nameof(DownloadItem.Progress)) {Mode = BindingMode.OneWay});
+        bar.SetBinding(AutomationProperties.NameProperty, new Binding(nameof(DownloadItem.Name)) {Mode = BindingMode.OneWay});
         bar.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        bar.SetBinding(VisibilityProperty, new Binding(nameof(CaltaRioAction.HasProgress)) {
+        bar.SetBinding(VisibilityProperty, new Binding(nameof(DownloadItem.HasProgress)) {
             Converter = new VisibilityConverter(true),
         });
-        textBlock.SetBinding(VisibilityProperty, new Binding(nameof(CaltaRioAction.HasProgress)) {
+        textBlock.SetBinding(VisibilityProperty, new Binding(nameof(DownloadItem.HasProgress)) {
             Converter = new VisibilityConverter(false),
         });
         var grid = new FrameworkElementFactory(typeof(System.Windows.Controls.Grid));

@@ -10,7 +10,7 @@ internal static class JsonFileStore
     private static string InstallerFile => Path.Combine(CaltaRio.App.App.DataRoot, Localization.StringTable.StringAt245());
     private static string CustomersFile => Path.Combine(CaltaRio.App.App.DataRoot, Localization.StringTable.StringAt246());
 
-    private static T? Load<T>(string path)
+    internal static T? Load<T>(string path)
     {
         try
         {
@@ -26,7 +26,7 @@ internal static class JsonFileStore
         }
     }
 
-    private static void Save<T>(string path, T value)
+    internal static void Save<T>(string path, T value)
     {
         // Failed saves are logged by exception type only and never rethrown, so the caller always
         // continues.
