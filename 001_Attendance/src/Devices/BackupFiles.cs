@@ -19,7 +19,14 @@ public sealed record BackupSnapshot(
     string? AiRules = null,
     IReadOnlyList<FaceProfile>? AiFaces = null,
     string? AiAttendance = null
-);
+)
+{
+    // Filled in on a clone before the snapshot is serialized.
+    public IReadOnlyList<CameraCredential>? Credentials { get; set; } = Credentials;
+    public string? AiRules { get; set; } = AiRules;
+    public IReadOnlyList<FaceProfile>? AiFaces { get; set; } = AiFaces;
+    public string? AiAttendance { get; set; } = AiAttendance;
+}
 
 public static class BackupFiles
 {

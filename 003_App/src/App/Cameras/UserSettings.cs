@@ -272,8 +272,8 @@ static class UserSettings
         public bool AutoErrorReports { get; set; } = AutoErrorReports;
         public int TrackLogDays { get; set; } = TrackLogDays;
         public bool SearchHighlight { get; set; } = SearchHighlight;
-
-        /// <summary>A copy to edit; the current settings stay as they are until it is saved.</summary>
-        public SettingsValues Clone() => this with { };
     }
+
+    /// <summary>A copy to edit; the current settings stay as they are until it is saved.</summary>
+    internal static SettingsValues Clone(this SettingsValues settings) => settings with { };
 }

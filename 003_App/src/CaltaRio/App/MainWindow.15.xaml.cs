@@ -646,6 +646,10 @@ namespace CaltaRio.App
 
             public string OutputPath;
 
+            public IReadOnlyList<global::Devices.CameraCredential> Credentials;
+
+            public IReadOnlyList<global::Attendance.FaceProfile> Faces;
+
             public ExportBuilder()
             {
             }
@@ -654,7 +658,7 @@ namespace CaltaRio.App
             {
                 // The created archive is cloned before the credentials, rules and faces are
                 // attached.
-                SessionArchive archive = ArchiveCodec.Create(App.DataRoot, Cameras, GroupName, DateTime.Now).Clone();
+                global::Devices.BackupSnapshot archive = global::Devices.BackupFiles.CreateSnapshot(App.DataRoot, Cameras, GroupName, DateTime.Now) with { };
                 archive.Credentials = Credentials;
                 string rulesPath = RulesPath;
                 // An empty rules path or a missing file leaves the rules out of the archive as
@@ -663,7 +667,7 @@ namespace CaltaRio.App
                 archive.AiFaces = Faces;
                 string rulesPath2 = RulesPath;
                 archive.AiAttendance = ((rulesPath2.Length > 0 && File.Exists(Path.Combine(StoragePaths.Data, StringTable.AttendanceFileName()))) ? File.ReadAllText(Path.Combine(StoragePaths.Data, StringTable.AttendanceFileName())) : null);
-                return ArchiveCodec.Pack(archive, OutputPath);
+                return global::Devices.BackupFiles.Serialize(archive, OutputPath);
             }
         }
 
@@ -677,11 +681,11 @@ namespace CaltaRio.App
             {
             }
 
-            internal SessionArchive ImportBackup()
+            internal global::Devices.BackupSnapshot ImportBackup()
             {
                 // Reads the chosen file and decrypts it with the entered password; any failure
                 // here goes to the caller.
-                return ArchiveCodec.Unpack(File.ReadAllBytes(Dialog.FileName), Password.Value);
+                return global::Devices.BackupFiles.Deserialize(File.ReadAllBytes(Dialog.FileName), Password.Value);
             }
         }
 

@@ -190,7 +190,7 @@ public partial class MainWindow
         // The overlay flag is captured before the dialog so tiles are only refreshed when the
         // setting actually changed.
         bool overlayBefore = UserSettings.Current.ShowSmartOverlay;
-        await DialogHost.ShowOwnedDialogAsync(new SettingsWindow(ResolveTitleAsync, ResolveHeaderAsync, GetCameraList, ResolveNameAsync) { Owner = this }, this);
+        await DialogHost.ShowOwnedDialogAsync(new SettingsWindow(ResolveTitleAsync, ImportSessionAsync, GetCameraList, ResolveNameAsync) { Owner = this }, this);
         ApplySettingsChanges();
         if (UserSettings.Current.ShowSmartOverlay != overlayBefore)
         {

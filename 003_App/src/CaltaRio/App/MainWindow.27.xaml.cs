@@ -82,6 +82,29 @@ namespace CaltaRio.App
             ShowInfoStatus(StringTable.LocatedPrefix() + camera.Name + StringTable.LocatedSuffix());
         }
 
+        /// <summary>The saved cameras, copied, for the settings dialog.</summary>
+        private System.Collections.Generic.IReadOnlyList<CaltaRio.Core.CameraConfig> GetCameraList() => cameras.ToArray();
+
+        /// <summary>Reads and decrypts the chosen backup file with the entered password.</summary>
+        private global::Devices.BackupSnapshot ImportBackup(OpenFileDialog dialog, PasswordDialog password)
+            => new BackupImporter { Dialog = dialog, Password = password }.ImportBackup();
+
+        /// <summary>
+        /// Copies the data root, and the AI data beside it, into a new time-stamped folder; returns
+        /// that folder, or the failure text.
+        /// </summary>
+        private async Task<string?> ResolveNameAsync(Window owner)
+        {
+            try
+            {
+                return await Task.Run(() => global::Devices.BackupFiles.BackupToFolder(App.DataRoot, StoragePaths.Data, DateTime.Now));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return StringTable.StringAt1286() + DescribeException(ex);
+            }
+        }
+
         /// <summary>
         /// Returns an error text for the caller to show, or null when the user cancels or the
         /// import succeeds and the app closes to restart.
@@ -98,7 +121,7 @@ namespace CaltaRio.App
             var passwordDialog = new PasswordDialog(StringTable.ResourceText5829(), false, 8, StringTable.PasswordPrompt(), null) { Owner = owner };
             if (await DialogHost.ShowOwnedDialogAsync(passwordDialog, owner) != true) return null;
 
-            SessionArchive archive;
+            global::Devices.BackupSnapshot archive;
             try
             {
                 // The backup is read and decrypted off the UI thread.

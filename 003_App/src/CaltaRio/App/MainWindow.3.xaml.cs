@@ -125,7 +125,7 @@ namespace CaltaRio.App
         }
 
         /// <summary>Describes a backup taken on a different machine class, or returns null.</summary>
-        internal static string CheckMachineMismatch(SessionArchive archive, UserSettings.SettingsValues current)
+        internal static string CheckMachineMismatch(global::Devices.BackupSnapshot archive, UserSettings.SettingsValues current)
         {
             UserSettings.SettingsValues archived = null;
             if (archive.Files.TryGetValue(StringTable.StringAt395(), out string encoded))
