@@ -402,6 +402,18 @@ internal sealed partial class SettingsWindow : Window
         }
     }
 
+    /// <summary>
+    /// A combo of the given options, each item tagged with its value, so SelectByTag and
+    /// GetSelectedTag find it by value.
+    /// </summary>
+    private static System.Windows.Controls.ComboBox CreateOptionCombo(params (string Text, int Value)[] options)
+    {
+        var combo = new System.Windows.Controls.ComboBox { MinWidth = 180, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+        foreach (var (text, value) in options)
+            combo.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = text, Tag = value });
+        return combo;
+    }
+
     private static System.Windows.Controls.TextBlock CreateNote(string text) =>
         new() { Text = text, Margin = new Thickness(0, 2, 0, 2) };
 

@@ -51,7 +51,7 @@ internal sealed class TrendChart : FrameworkElement
             ex += 22 + labelText.Width + 14;
         }
 
-        DateTime start = DateTime.Now - J.hxa;
+        DateTime start = DateTime.Now - ResourceMonitor.HistoryWindow;
 
         // the y axis is whatever the biggest sample is, rounded up to a nice number
         double max = data.SelectMany(s => s.Item4).Select(p => p.V).DefaultIfEmpty().Max();
@@ -104,7 +104,7 @@ internal sealed class TrendChart : FrameworkElement
                     // X runs from start to now across the plot width, so older samples fall left
                     // of the plot and are hidden by the clip. Y is clamped to the 0..1 fraction of
                     // yMax, which keeps values above 100 in percent mode on the top edge.
-                    Point p = new(plot.Left + plot.Width * (t - start).TotalSeconds / J.hxa.TotalSeconds,
+                    Point p = new(plot.Left + plot.Width * (t - start).TotalSeconds / ResourceMonitor.HistoryWindow.TotalSeconds,
                                   plot.Bottom - plot.Height * Math.Clamp(v / yMax, 0, 1));
                     // The first point starts an unfilled, open figure, and every later point is
                     // joined to it with a stroked line.
