@@ -2,12 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -697,6 +699,148 @@ internal static class DataGridHelper
 		};
 	}
 
+	/// <summary>
+	/// Gives the grid a row menu acting on the selected row: the first item runs action. The
+	/// second runs other; with otherApplies, only the item that applies to the row is shown (other
+	/// where it returns true), without it both are. A double click on a row runs open.
+	/// </summary>
+	public static void AttachRowActions<T>(DataGrid grid, string label, Func<T, Task> action, string otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		AttachRowMenu(grid, label, action, otherLabel == null ? null : _ => otherLabel, otherApplies, other, open);
+	}
+
+	private static void AttachRowMenu<T>(DataGrid grid, string label, Func<T, Task> action, Func<T, string> otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		ContextMenu menu = grid.ContextMenu ?? (grid.ContextMenu = new ContextMenu());
+		MenuItem first = AddMenuItem(label, action);
+		MenuItem second = AddMenuItem(null, other);
+		grid.ContextMenuOpening += delegate(object _, ContextMenuEventArgs e)
+		{
+			// No selected row, no menu.
+			if (!(grid.SelectedItem is T row))
+			{
+				e.Handled = true;
+				return;
+			}
+			bool otherShown = other != null && (otherApplies == null || otherApplies(row));
+			if (first != null)
+			{
+				first.Visibility = otherApplies != null && otherShown ? Visibility.Collapsed : Visibility.Visible;
+			}
+			if (second != null)
+			{
+				second.Header = otherLabel?.Invoke(row);
+				second.Visibility = otherShown ? Visibility.Visible : Visibility.Collapsed;
+			}
+		};
+		if (open != null)
+		{
+			grid.MouseDoubleClick += async delegate(object _, MouseButtonEventArgs e)
+			{
+				if (e.OriginalSource is Visual source && FindParent<DataGridRow>(source)?.Item is T row)
+				{
+					e.Handled = true;
+					await open(row);
+				}
+			};
+		}
+
+		MenuItem AddMenuItem(string header, Func<T, Task> run)
+		{
+			if (run == null)
+			{
+				return null;
+			}
+			MenuItem item = new MenuItem { Header = header };
+			item.Click += async delegate
+			{
+				if (grid.SelectedItem is T row)
+				{
+					await run(row);
+				}
+			};
+			menu.Items.Add(item);
+			return item;
+		}
+	}
+
+	public static void AddRowMenu<T>(DataGrid grid, string label, Func<T, Task> action, string otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		AttachRowActions(grid, label, action, otherLabel, otherApplies, other, open);
+	}
+
+	public static void A<T>(DataGrid grid, string label, Func<T, Task> action, string otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
+	{
+		AttachRowActions(grid, label, action, otherLabel, otherApplies, other, open);
+	}
+
+	public static void A<T>(DataGrid grid, string label, Func<T, Task> action, Func<T, string> otherLabel, Func<T, bool> otherApplies, Func<T, Task> other) where T : class
+	{
+		AttachRowMenu(grid, label, action, otherLabel, otherApplies, other, null);
+	}
+
+	/// <summary>
+	/// Brings target in line with items, matched by key, in the items' order, so the bound view
+	/// and its filter stay attached. A row whose key is still listed stays where replace is false
+	/// and it takes the new values through IHandler&lt;T&gt;.CopyFrom, so its selection survives;
+	/// otherwise the new item takes its place. Rows no longer listed are removed.
+	/// </summary>
+	public static void SyncCollection<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
+	{
+		List<T> wanted = items.ToList();
+		HashSet<object> keys = new HashSet<object>(wanted.Select(key));
+		for (int i = target.Count - 1; i >= 0; i--)
+		{
+			if (!keys.Contains(key(target[i])))
+			{
+				target.RemoveAt(i);
+			}
+		}
+		Dictionary<object, T> existing = new Dictionary<object, T>();
+		foreach (T item in target)
+		{
+			existing.TryAdd(key(item), item);
+		}
+		for (int i = 0; i < wanted.Count; i++)
+		{
+			T item = wanted[i];
+			if (!existing.Remove(key(item), out T old))
+			{
+				target.Insert(i, item);
+				continue;
+			}
+			if (!replace && !ReferenceEquals(old, item) && old is IHandler<T> handler)
+			{
+				handler.CopyFrom(item);
+				item = old;
+			}
+			int at = target.IndexOf(old);
+			if (at != i)
+			{
+				target.Move(at, i);
+			}
+			if (!ReferenceEquals(target[i], item))
+			{
+				target[i] = item;
+			}
+		}
+		// Rows left over under a key listed once but held twice.
+		while (target.Count > wanted.Count)
+		{
+			target.RemoveAt(target.Count - 1);
+		}
+	}
+
+	public static void UpdateCollection<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
+	{
+		SyncCollection(target, items, key, replace);
+	}
+
+	public static void A<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
+	{
+		SyncCollection(target, items, key, replace);
+	}
+
 	private static bool HasEllipsisTrimming(DataGridColumn column)
 	{
 		if (column is DataGridTextColumn dataGridTextColumn && dataGridTextColumn.ElementStyle is { } style)
@@ -1095,5 +1239,146 @@ internal static class DataGridHelper
 		{
 			return Binding.DoNothing;
 		}
+	}
+}
+
+/// <summary>
+/// A search box over the rows of one items control: a row stays visible while every token of
+/// the box's text is found in its terms (accents, case and punctuation aside). Paged, the
+/// visible rows are cut into pages the bar steps through; with highlight, the matches in the
+/// rows' text are marked.
+/// </summary>
+internal sealed class PagedFilterView<T> where T : class
+{
+	private const int PageSize = 200;
+
+	private readonly ObservableCollection<T> items;
+	private readonly Func<T, object> key;
+	private readonly Func<T, string[]> terms;
+	private readonly bool paged;
+	private readonly bool highlight;
+	// Terms are indexed once per row, so a keystroke never re-normalizes them.
+	private readonly Dictionary<T, DeviceDiscovery.SearchTerms> index = new(ReferenceEqualityComparer.Instance);
+	private readonly Button previous = new() { Content = "<", MinWidth = 28, Margin = new Thickness(6, 0, 0, 0) };
+	private readonly Button next = new() { Content = ">", MinWidth = 28, Margin = new Thickness(4, 0, 0, 0) };
+	private readonly TextBlock pageText = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
+	private readonly List<ItemsControl> controls = new();
+	private HashSet<T> shown = new();
+	private IReadOnlyList<T> matching = Array.Empty<T>();
+	private int page;
+	private bool pending;
+
+	public PagedFilterView(ObservableCollection<T> items, Func<T, object> key, Func<T, string[]> terms, bool paged, bool highlight)
+	{
+		this.items = items;
+		this.key = key;
+		this.terms = terms;
+		this.paged = paged;
+		this.highlight = highlight;
+		DockPanel bar = new();
+		if (paged)
+		{
+			DockPanel.SetDock(next, Dock.Right);
+			DockPanel.SetDock(previous, Dock.Right);
+			DockPanel.SetDock(pageText, Dock.Right);
+			bar.Children.Add(next);
+			bar.Children.Add(previous);
+			bar.Children.Add(pageText);
+			previous.Click += (_, _) => ShowPage(page - 1);
+			next.Click += (_, _) => ShowPage(page + 1);
+		}
+		bar.Children.Add(Filter);
+		Bar = bar;
+		Filter.TextChanged += (_, _) => Apply(0);
+		// A sync changes the collection row by row; the rows are filtered again once it is done.
+		items.CollectionChanged += (_, _) =>
+		{
+			if (!pending)
+			{
+				pending = true;
+				bar.Dispatcher.BeginInvoke(new Action(() =>
+				{
+					pending = false;
+					Apply(page);
+				}));
+			}
+		};
+		Apply(0);
+	}
+
+	/// <summary>The search box with the pager beside it.</summary>
+	public FrameworkElement Bar { get; }
+
+	public TextBox Filter { get; } = new() { VerticalContentAlignment = VerticalAlignment.Center };
+
+	/// <summary>Whether the box holds a query, so an empty result is a search result.</summary>
+	public bool Filtered => !DeviceDiscovery.SearchQuery.Parse(Filter.Text).IsEmpty;
+
+	/// <summary>Every row the query admits, on all pages, in the collection's order.</summary>
+	public IReadOnlyList<T> Matching => matching;
+
+	/// <summary>Raised after the visible rows changed.</summary>
+	public event Action Changed;
+
+	/// <summary>Filters the control's rows, also under an items source it is given later.</summary>
+	public void Attach(ItemsControl control)
+	{
+		controls.Add(control);
+		control.Items.Filter = item => item is T row && shown.Contains(row);
+		if (highlight)
+		{
+			SearchHighlighter.SetSearchQuery(control, Filter.Text);
+		}
+	}
+
+	/// <summary>Replaces the rows by the given ones, keeping the rows whose key is still there.</summary>
+	public void SetSource(IEnumerable<T> rows)
+	{
+		DataGridHelper.SyncCollection(items, rows, key, false);
+	}
+
+	private void ShowPage(int wanted) => Apply(wanted);
+
+	private void Apply(int wanted)
+	{
+		DeviceDiscovery.SearchQuery query = DeviceDiscovery.SearchQuery.Parse(Filter.Text);
+		List<T> found = new();
+		foreach (T item in items)
+		{
+			if (!index.TryGetValue(item, out DeviceDiscovery.SearchTerms indexed))
+			{
+				indexed = DeviceDiscovery.SearchTerms.Build(terms(item));
+				index[item] = indexed;
+			}
+			if (query.MatchesTerms(indexed))
+			{
+				found.Add(item);
+			}
+		}
+		// Rows that left the collection drop their index entry.
+		if (index.Count > items.Count)
+		{
+			HashSet<T> present = new(items, ReferenceEqualityComparer.Instance);
+			foreach (T gone in index.Keys.Where(row => !present.Contains(row)).ToArray())
+			{
+				index.Remove(gone);
+			}
+		}
+		matching = found;
+		int pages = paged ? Math.Max(1, (found.Count + PageSize - 1) / PageSize) : 1;
+		page = Math.Clamp(wanted, 0, pages - 1);
+		shown = new HashSet<T>(paged ? found.Skip(page * PageSize).Take(PageSize) : found);
+		previous.IsEnabled = page > 0;
+		next.IsEnabled = page < pages - 1;
+		pageText.Text = found.Count == 0 ? "0" : $"{page * PageSize + 1}\u2013{page * PageSize + shown.Count} / {found.Count}";
+		foreach (ItemsControl control in controls)
+		{
+			control.Items.Refresh();
+			if (highlight)
+			{
+				SearchHighlighter.SetSearchQuery(control, Filter.Text);
+			}
+		}
+		Changed?.Invoke();
 	}
 }
