@@ -86,7 +86,7 @@ internal sealed class OnnxModel : IInferenceInfo, IDisposable
     /// </summary>
     private InferenceSession TryCreateGpuSession(int[] sample, float scale)
     {
-        Playback.z adapter = TextFormatter.A(HardwareProbe.A());
+        DeviceDiscovery.GpuInfo adapter = TextFormatter.A(HardwareProbe.A());
         if (adapter == null)
             return null;
 

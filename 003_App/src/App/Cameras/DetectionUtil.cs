@@ -16,6 +16,7 @@ internal static partial class DetectionUtil
 
     internal sealed partial class ExpiringCache
     {
+        private readonly Dictionary<int, CachedFrame> frames = new Dictionary<int, CachedFrame>();
         private readonly Dictionary<int, DateTime> timestamps = new Dictionary<int, DateTime>();
         private static readonly TimeSpan MaxAge = TimeSpan.FromSeconds(2);
         private const int CountLow = 4;

@@ -85,7 +85,7 @@ static class UserSettings
             {
                 // Hardware is probed only when no settings file exists. After the first successful
                 // save, profile tuning never runs again on its own.
-                global::App.Recovery.MachineSpecs info = HardwareProbe.Probe();
+                global::CamDiscovery.HardwareSnapshot info = HardwareProbe.Probe();
                 CaltaRio.App.MachineProfile machine = LevelToProfile(global::App.Recovery.TextFormatter.ClassifyMachine(info));
                 SettingsValues fresh = new SettingsValues(CaltaRio.App.StartupConnect.AllAtOnce, true, CaltaRio.App.MachineProfile.Strong, CaltaRio.App.VideoDecode.CpuOnly, false, false, false, true, 0, true, true, false, CaltaRio.App.MotionStyle.Fade, CaltaRio.App.InterfaceLook.Compact, 2, 0, 0, StringTable.StringAt359(), true, CaltaRio.App.AiModel.DfineS, (CaltaRio.App.AiModel[]?)null, StringTable.StringAt2(), default(Guid?), 20, true, 7, true, false)
                 {

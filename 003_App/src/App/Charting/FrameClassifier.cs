@@ -81,7 +81,7 @@ internal sealed class FrameClassifier
 
             // Preparation time and model time are timed separately; the stopwatch restarts between
             // the two.
-            _model.Stats.Commit(prepMs, sw.Elapsed.TotalMilliseconds, 0, 0);
+            _model.Stats.Record(prepMs, sw.Elapsed.TotalMilliseconds, 0, 0);
 
             return outputArray;
             }, cancellationToken);

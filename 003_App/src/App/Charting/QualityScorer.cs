@@ -87,7 +87,7 @@ return await Task.Run(() =>
             using var results = _model.Run(tensor);
             // Only the first output element is returned, as a double.
             double score = ((DenseTensor<float>)results.First().AsTensor<float>()).Buffer.Span[0];
-            _model.Stats.Commit(prepMs, sw.Elapsed.TotalMilliseconds, 0, 0);
+            _model.Stats.Record(prepMs, sw.Elapsed.TotalMilliseconds, 0, 0);
             return score;
             }, cancellationToken);
         }

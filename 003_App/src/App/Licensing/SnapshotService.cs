@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using LibVLCSharp.Shared;
 using Localization;
 using Playback;
+using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace App.Licensing;
 
