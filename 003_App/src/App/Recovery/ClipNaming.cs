@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+using CamDiscovery;
+
+namespace App.Recovery;
+
+/// <summary>The clip and picture file names, under the names 003 calls them; 001's FileNaming does the work.</summary>
+internal static class ClipNaming
+{
+    /// <summary>Camera, optional subtitle and start stamp, with the end stamp when given, plus the extension.</summary>
+    public static string A(string camera, string? subtitle, DateTime start, string extension, DateTime? end = null) =>
+        FileNaming.BuildRecordingFileName(camera, subtitle ?? string.Empty, start, extension, end);
+
+    /// <summary>A channel's name with its number in front.</summary>
+    public static string A(int channel, string name) => FileNaming.BuildSlotName(channel, name);
+
+    /// <summary>A free path for the file in the folder.</summary>
+    public static string A(string folder, string fileName) => FileNaming.GetUniquePath(folder, fileName);
+
+    public static string Combine(string folder, string fileName) => FileNaming.GetUniquePath(folder, fileName);
+
+    /// <summary>A free path that no earlier call has reserved in <paramref name="reserved"/> either.</summary>
+    public static string MakeUniquePath(string folder, string fileName, ISet<string> reserved) =>
+        FileNaming.ReserveUniquePath(folder, fileName, reserved);
+
+    /// <summary>The stamp, session, key-frame count and trigger of a recording file name; null when it is none.</summary>
+    public static (DateTime Timestamp, Guid Session, int KeyFrames, string? Trigger)? a(string fileName) =>
+        FileNaming.ParseRecordingName(fileName);
+}
