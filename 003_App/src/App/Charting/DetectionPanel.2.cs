@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using App.Cameras;
+using Attendance;
 using D;
 using Localization;
 
@@ -13,6 +14,8 @@ namespace App.Charting
         internal sealed partial record DetectionRow
         {
             public long Id { get; init; }
+
+            public Detection2 Entry { get; init; }
 
             public string Time => Entry.At.ToString(StringTable.StringAt1399());
 
@@ -62,6 +65,12 @@ namespace App.Charting
             }
 
             public string Model => AiModelHelper.ParseModel(Entry.Model ?? StringTable.StringAt2());
+
+            public string Kind => Entry.Kind ?? StringTable.StringAt2();
+
+            public string Direction => Entry.Direction ?? StringTable.StringAt2();
+
+            public string Stay => Entry.Stay ?? StringTable.StringAt2();
 
             public string Plate => Entry.Plate ?? StringTable.StringAt2();
 

@@ -12,7 +12,9 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using App.Cameras;
 using App.Licensing;
+using Attendance;
 using CaltaRio.App;
+using Core;
 using D;
 using Localization;
 using Microsoft.Data.Sqlite;
@@ -327,7 +329,7 @@ namespace App.Charting
             {
                 try
                 {
-                    int count = await Task.Run(() => store.Count(query));
+                    int count = await Task.Run(() => store.CountMatchingCapped(query));
                     // Reset runs after the count so the grid shows the same filters the count
                     // used.
                     Reset();
@@ -355,7 +357,7 @@ namespace App.Charting
             string range = from != to
                 ? StringTable.StringAt5540() + from.ToString(StringTable.StringAt1312()) + StringTable.StringAt1222() + to.ToString(StringTable.StringAt1312())
                 : StringTable.StringAt5541() + from.ToString(StringTable.StringAt1312());
-            int count = await Task.Run(() => Store.CountRange(from, to));
+            int count = await Task.Run(() => Store.CountMatchingCapped(new EventQuery(from, to, TimeWindow.Any)));
             // Nothing in range: report and return without asking for confirmation.
             if (count == 0)
             {
@@ -436,6 +438,115 @@ namespace App.Charting
             // bold marks clear.
             await ReloadAsync(true);
             await RefreshMainWindowAsync();
+        }
+
+        /// <summary>The detection store in the data folder.</summary>
+        private static EventStore Store => EventStore.Open2(StoragePaths.Data);
+
+        /// <summary>The date range, camera and words of the filter row; the first check box keeps unseen rows only.</summary>
+        private EventQuery BuildQuery() =>
+            new(dateRange.From, dateRange.To, TimeWindow.Any, dateRange.Camera, null, false, dateRange.Search.Text.Trim(), primaryFilter.IsChecked == true);
+
+        /// <summary>
+        /// Loads the current page (one row more than a page tells whether a next page exists);
+        /// with <paramref name="recount"/> the totals in the summary line are counted again.
+        /// </summary>
+        private async Task ReloadAsync(bool recount)
+        {
+            int generation = ++reloadGeneration;
+            EventQuery query = BuildQuery();
+            (long, long)? cursor = pageCursors[pageIndex];
+            EventStore store = Store;
+            try
+            {
+                var (page, total, unseen) = await Task.Run(() => (
+                    store.Page(query, cursor, PageLimit + 1),
+                    recount ? store.CountMatchingCapped(query) : -1,
+                    recount ? store.CountMatchingCapped(query with { UnseenOnly = true }) : -1));
+                // A newer reload has started meanwhile: its result wins.
+                if (generation != reloadGeneration)
+                {
+                    return;
+                }
+                rows.Clear();
+                foreach (var (id, entry) in page.Take(PageLimit))
+                {
+                    rows.Add(new DetectionRow { Id = id, Entry = entry });
+                }
+                nextCursor = page.Count > PageLimit ? (EventStore.DateToKey(page[PageLimit - 1].Event.At), page[PageLimit - 1].Id) : null;
+                nextButton.IsEnabled = page.Count > PageLimit;
+                previousButton.IsEnabled = pageIndex > 0;
+                pageText.Text = (pageIndex + 1).ToString(StringTable.StringAt1063(), NumberFormatHolder.Provider);
+                if (recount)
+                {
+                    loadedCount = total;
+                    unseenCount = unseen;
+                    summaryText.Text = loadedCount.ToString(StringTable.StringAt1063(), NumberFormatHolder.Provider) + StringTable.StringAt11() + unseenCount.ToString(StringTable.StringAt1063(), NumberFormatHolder.Provider);
+                }
+                footerText.Text = dateRange.BuildFilterText();
+            }
+            catch (Exception ex) when (ex is SqliteException or IOException or InvalidOperationException)
+            {
+                StatusText.SetStatus(statusText, MainWindow.DescribeException(ex), StatusTone.Failure, true);
+            }
+        }
+
+        /// <summary>Offers the cameras that have detections in the chosen days.</summary>
+        private void RefreshOptions()
+        {
+            try
+            {
+                dateRange.SetCameras(Store.Sums(new EventQuery(dateRange.From, dateRange.To, TimeWindow.Any)).Select(sum => sum.Camera));
+            }
+            catch (Exception ex) when (ex is SqliteException or IOException or InvalidOperationException)
+            {
+                StatusText.SetStatus(statusText, MainWindow.DescribeException(ex), StatusTone.Failure, true);
+            }
+        }
+
+        /// <summary>Shows every field of the row in a message dialog.</summary>
+        private void ShowDetail(DetectionRow row)
+        {
+            string[] parts = [row.When, row.Camera, row.Channel, row.Subject, row.SubjectTip, row.Model, row.Detail, row.Entry.Text, row.Entry.RuleName, row.HasPicture ? row.Entry.Picture : StringTable.StringAt2()];
+            MessageDialog.Show(Window.GetWindow(this), string.Join(Environment.NewLine, parts.Where(part => part.Length > 0)), row.Camera);
+        }
+
+        /// <summary>
+        /// Deletes the selected rows that came from analysed recordings (the store removes only
+        /// those), with their pictures when the second check box is ticked. A second click on the
+        /// button stops it between rows.
+        /// </summary>
+        private async Task RunDeleteAsync(Window owner, Button button)
+        {
+            DetectionRow[] selected = grid.SelectedItems.OfType<DetectionRow>().Where(row => row.Id > 0 && row.Entry.FromRecording).ToArray();
+            if (selected.Length == 0 || !MessageDialog.Confirm(owner, StringTable.StringAt953() + selected.Length.ToString(StringTable.StringAt1063(), NumberFormatHolder.Provider), StringTable.StringAt5545()))
+            {
+                return;
+            }
+            bool pictures = secondaryFilter.IsChecked == true;
+            EventStore store = Store;
+            int removed = 0;
+            try
+            {
+                await ButtonCancel.RunAsync(button, StringTable.Fe(), async token =>
+                {
+                    foreach (DetectionRow row in selected)
+                    {
+                        token.ThrowIfCancellationRequested();
+                        removed += await Task.Run(() => store.RemoveEvents(row.Entry.Camera, row.Entry.Channel, row.Entry.At, row.Entry.At.AddTicks(1), row.Id, row.Id), token);
+                        if (pictures && row.HasPicture)
+                        {
+                            File.Delete(row.Entry.Picture);
+                        }
+                    }
+                });
+            }
+            catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                StatusText.SetStatus(statusText, MainWindow.DescribeException(ex), StatusTone.Failure, true);
+            }
+            Reset();
+            StatusText.SetStatus(statusText, StringTable.StringAt956() + removed.ToString(StringTable.StringAt1063(), NumberFormatHolder.Provider) + StringTable.StringAt5546(), StatusTone.Success, true);
         }
 
         private static Task RefreshMainWindowAsync()
