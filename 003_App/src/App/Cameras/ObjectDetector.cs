@@ -5,6 +5,7 @@ using System.Windows.Media.Imaging;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Annotation;
+using Attendance;
 using Localization;
 
 namespace App.Cameras;
@@ -70,6 +71,50 @@ internal sealed partial class ObjectDetector : IDisposable
     public Task<DetectionResult> DetectAsync(byte[] imageBytes, double threshold, System.Threading.CancellationToken token) { return DetectAsync(ImageOps.DecodeImage(imageBytes), threshold, token); }
 
     /// <summary>
+    /// 한 컷(비트맵) 판정: 전처리, 추론, 디코딩. 한 번에 하나의 추론만 돈다; WaitMs는 그 차례를 기다린 시간.
+    /// </summary>
+    public async Task<DetectionResult> DetectAsync(BitmapSource bitmap, double threshold, System.Threading.CancellationToken token)
+    {
+        Stopwatch waited = Stopwatch.StartNew();
+        await gate.WaitAsync(token);
+        try
+        {
+            double waitMs = waited.Elapsed.TotalMilliseconds;
+            return await Task.Run(() =>
+            {
+                var (tensor, scale, prepMs) = Preprocess(bitmap);
+                Stopwatch stopwatch = Stopwatch.StartNew();
+                using var outputs = onnxModel.Run(tensor);
+                double inferMs = stopwatch.Elapsed.TotalMilliseconds;
+                stopwatch.Restart();
+                IReadOnlyList<Detection> detections = Decode(outputs, scale, bitmap.PixelWidth, bitmap.PixelHeight, threshold);
+                double decodeMs = stopwatch.Elapsed.TotalMilliseconds;
+                onnxModel.Stats.Record(prepMs, inferMs, decodeMs, waitMs);
+                LastMilliseconds = prepMs + inferMs + decodeMs;
+                return new DetectionResult { Detections = detections, Ms = LastMilliseconds, InferMs = inferMs, WaitMs = waitMs };
+            }, token);
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// DfineS는 클래스 로짓과 중심 박스(늘인 입력의 0~1) 두 출력을, 그 외는 격자 행(5+클래스)
+    /// 하나를 낸다; 디코딩과 NMS는 001의 DetectionDecoder / Detector가 한다.
+    /// </summary>
+    private IReadOnlyList<Detection> Decode(IDisposableReadOnlyCollection<DisposableNamedOnnxValue> outputs, double scale, int width, int height, double threshold)
+    {
+        if (Model != CaltaRio.App.AiModel.DfineS)
+            return Detector.Decode(((DenseTensor<float>)outputs.First().AsTensor<float>()).Buffer.Span, InputSize, CocoClassCount, scale, width, height, threshold);
+        DenseTensor<float>[] tensors = outputs.Select(output => (DenseTensor<float>)output.AsTensor<float>()).ToArray();
+        DenseTensor<float> boxes = tensors.First(tensor => tensor.Dimensions[^1] == 4);
+        DenseTensor<float> scores = tensors.First(tensor => !ReferenceEquals(tensor, boxes));
+        return DetectionDecoder.DecodeDetections(scores.Buffer.Span, boxes.Buffer.Span, (int)(boxes.Length / 4), scores.Dimensions[^1], threshold);
+    }
+
+    /// <summary>
     /// 전처리 — 640×640 CHW float 텐서로 만든다.
     /// DfineS는 늘여 맞춘 RGB 0~1, 그 외는 종횡비를 보존(레터박스, 114 채움)한 BGR 0~255.
     /// </summary>
@@ -110,4 +155,89 @@ internal sealed partial class ObjectDetector : IDisposable
     public void Dispose() { onnxModel.Dispose(); gate.Dispose(); }
     // 모델별 탐지기 캐시.
     private static readonly System.Collections.Generic.Dictionary<CaltaRio.App.AiModel, ObjectDetector> detectors = new System.Collections.Generic.Dictionary<CaltaRio.App.AiModel, ObjectDetector>(); private static readonly object detectorsLock = new object();
+}
+
+/// <summary>
+/// 얼굴 분석: 얼굴 탐지 모델(YuNet형, 640 입력)로 가장 뚜렷한 정면 얼굴을 찾고, 001의 FaceAligner로
+/// 112×112로 맞춘 뒤 임베딩 모델로 특징 벡터를 만든다. 디코딩은 001의 FaceDetector.
+/// </summary>
+internal sealed class ObjectDetector2
+{
+    /// <summary>탐지·임베딩 결과: 얼굴(원본 픽셀 좌표)과 특징 벡터.</summary>
+    public sealed record DetectionResult(FaceBox Face, float[] Embedding);
+
+    public static string DetectorPath => System.IO.Path.Combine(AppContext.BaseDirectory, App.Charting.AccelBinaries.Root, "face-detector.onnx");
+    public static string EmbedderPath => System.IO.Path.Combine(AppContext.BaseDirectory, App.Charting.AccelBinaries.Root, "face-embedder.onnx");
+
+    /// <summary>두 모델 파일이 모두 있을 때.</summary>
+    public static bool Installed => System.IO.File.Exists(DetectorPath) && System.IO.File.Exists(EmbedderPath);
+
+    private static ObjectDetector2 shared;
+    private static readonly object sharedLock = new object();
+
+    /// <summary>모델 파일이 없으면 null이며 다음 접근 때 다시 확인한다.</summary>
+    public static ObjectDetector2 Shared { get { lock (sharedLock) { return shared ??= Installed ? new ObjectDetector2() : null; } } }
+
+    private readonly OnnxModel detector;
+    private readonly OnnxModel embedder;
+    private readonly System.Threading.SemaphoreSlim gate = new System.Threading.SemaphoreSlim(1, 1);
+
+    private ObjectDetector2()
+    {
+        detector = new OnnxModel(DetectorPath, System.IO.Path.GetFileNameWithoutExtension(DetectorPath), new int[]{1, 3, FaceDetector.InputSize, FaceDetector.InputSize}, 255f, null, 0);
+        embedder = new OnnxModel(EmbedderPath, System.IO.Path.GetFileNameWithoutExtension(EmbedderPath), new int[]{1, 3, FaceAligner.AlignedSize, FaceAligner.AlignedSize}, 255f, null, 0);
+    }
+
+    /// <summary>
+    /// 점수가 가장 높은 정면 얼굴(폭이 맞춘 크기의 절반 이상)의 특징 벡터; 그런 얼굴이 없으면 null.
+    /// </summary>
+    public async Task<DetectionResult> AnalyzeAsync(BitmapSource image, System.Threading.CancellationToken token)
+    {
+        await gate.WaitAsync(token);
+        try
+        {
+            return await Task.Run(() =>
+            {
+                Stopwatch stopwatch = Stopwatch.StartNew();
+                int width = image.PixelWidth, height = image.PixelHeight;
+                byte[] bgr = ImageOps.CropToBgrBytes(image, new System.Windows.Int32Rect(0, 0, width, height), width, height);
+                // 종횡비를 지키는 좌상단 레터박스; FaceDetector는 좌표를 scale로 나눠 원본으로 되돌린다.
+                double scale = Math.Min((double)FaceDetector.InputSize / width, (double)FaceDetector.InputSize / height);
+                int scaledWidth = Math.Max(1, (int)(width * scale)), scaledHeight = Math.Max(1, (int)(height * scale));
+                byte[] scaled = ImageOps.CropToBgrBytes(image, new System.Windows.Int32Rect(0, 0, width, height), scaledWidth, scaledHeight);
+                const int plane = FaceDetector.InputSize * FaceDetector.InputSize;
+                DenseTensor<float> input = new DenseTensor<float>(new int[]{1, 3, FaceDetector.InputSize, FaceDetector.InputSize});
+                Span<float> data = input.Buffer.Span;
+                for (int row = 0; row < scaledHeight; row++)
+                    for (int col = 0; col < scaledWidth; col++)
+                        for (int c = 0; c < 3; c++)
+                            data[c * plane + row * FaceDetector.InputSize + col] = scaled[(row * scaledWidth + col) * 3 + c];
+                double prepMs = stopwatch.Elapsed.TotalMilliseconds;
+                stopwatch.Restart();
+                IReadOnlyList<FaceBox> faces;
+                using (var outputs = detector.Run(input))
+                {
+                    Dictionary<string, float[]> byName = outputs.ToDictionary(output => output.Name, output => output.AsTensor<float>().ToArray());
+                    faces = FaceDetector.Detect(name => byName[name], scale);
+                }
+                detector.Stats.Record(prepMs, stopwatch.Elapsed.TotalMilliseconds, 0, 0);
+                FaceBox face = faces.Where(candidate => FaceValidator.IsFrontal(candidate, FaceAligner.AlignedSize / 2)).OrderByDescending(candidate => candidate.Score).FirstOrDefault();
+                if (face == null)
+                    return null;
+                stopwatch.Restart();
+                byte[] aligned = FaceAligner.WarpImage(bgr, width, height, FaceAligner.EstimateAffine(face.Points));
+                DenseTensor<float> crop = new DenseTensor<float>(FaceAligner.ToPlanarRgbFloat(aligned), new int[]{1, 3, FaceAligner.AlignedSize, FaceAligner.AlignedSize});
+                prepMs = stopwatch.Elapsed.TotalMilliseconds;
+                stopwatch.Restart();
+                using var embedded = embedder.Run(crop);
+                float[] embedding = embedded.First().AsTensor<float>().ToArray();
+                embedder.Stats.Record(prepMs, stopwatch.Elapsed.TotalMilliseconds, 0, 0);
+                return new DetectionResult(face, embedding);
+            }, token);
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
 }
