@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using App.Cameras;
 using App.Recovery;
+using CaltaRio.Core;
 using CaltaRio.Dialogs;
 using Localization;
 using Support;

@@ -10,8 +10,10 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using App.Cameras;
 using App.Recovery;
+using Attendance;
 using CaltaRio.App;
 using CaltaRio.Core;
+using Core;
 using Localization;
 using Playback;
 using Support;
@@ -124,6 +126,33 @@ internal sealed partial class ClipAnalyzer
 	private IReadOnlyList<(Way, double, double)> trials;
 
 	public int Events => events;
+
+	public ClipAnalyzer(CameraConfig camera, int channel, string cameraName, Func<Window> ownerProvider)
+	{
+		this.camera = camera;
+		this.channel = channel;
+		this.cameraName = cameraName;
+		this.ownerProvider = ownerProvider;
+	}
+
+	/// <summary>The detection store the events go to; analysis ends by waiting until its queue is written.</summary>
+	private static EventStore hdc => EventStore.Open2(StoragePaths.Data);
+
+	/// <summary>
+	/// Ends one open record: it is stored as a recording event and counted, unless the state is a
+	/// trial (Dry) or the record began before the piece's own start (pre-roll).
+	/// </summary>
+	private void A(ModelState state, int key, ModelState.FrameRecord record)
+	{
+		state.frameRecords.Remove(key);
+		if (state.Dry || record.start < state.dryAt)
+		{
+			return;
+		}
+		hdc.Enqueue(new Detection2(record.start, camera.Id, cameraName, channel, record.tag ?? StringTable.StringAt2(), record.summary ?? StringTable.StringAt2(), record.path ?? StringTable.StringAt2(),
+			Score: record.score, TrackId: key, Model: state.displayName, Attributes: record.note ?? StringTable.StringAt2(), InView: (record.end - record.start).TotalSeconds, Source: Detection2.RecordingSourceName) { Seen = false });
+		Interlocked.Increment(ref events);
+	}
 
 	public Way Used
 	{
@@ -242,7 +271,7 @@ internal sealed partial class ClipAnalyzer
 				}
 			}
 		}
-		hdc.A(default(TimeSpan?));
+		hdc.WaitForFlush(default(TimeSpan?));
 		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQo(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Events}");
 		onProgress(string.Concat(StringTable.aQP(), Events.ToString(StringTable.Kl(), global::D.NumberFormatHolder.A), StringTable.PZ(), DescribeWay(Used)), 1.0, null);
 		return true;

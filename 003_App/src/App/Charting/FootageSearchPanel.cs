@@ -59,7 +59,7 @@ namespace App.Charting {
             // previous day while fromDate stays on today, which would make the range end before it
             // starts, so the start text is replaced instead. Each playback mode is wrapped in an
             // item whose Tag keeps the mode for later lookup.
-            Margin = new Thickness(0, 14, 0, 0); DateTime now = DateTime.Now; fromDate.Date = now.Date; toDate.Date = now.Date; fromTime.Text = now.AddHours(-1).ToString(StringTable.om(), CultureInfo.InvariantCulture); toTime.Text = now.ToString(StringTable.lK(), CultureInfo.InvariantCulture); if (now.Hour == 0) fromTime.Text = StringTable.lg(); wayBox.ItemsSource = new[] { ClipAnalyzer.PlaybackMode.KeyFrames, ClipAnalyzer.PlaybackMode.Auto, ClipAnalyzer.PlaybackMode.Parallel, ClipAnalyzer.PlaybackMode.Download, ClipAnalyzer.PlaybackMode.FastPlay }.Select(way => new ComboBoxItem { Content = ClipAnalyzer.DescribeWay(way), Tag = way }).ToArray(); wayBox.SelectedIndex = 0;
+            Margin = new Thickness(0, 14, 0, 0); DateTime now = DateTime.Now; fromDate.Date = now.Date; toDate.Date = now.Date; fromTime.Text = now.AddHours(-1).ToString(StringTable.om(), CultureInfo.InvariantCulture); toTime.Text = now.ToString(StringTable.lK(), CultureInfo.InvariantCulture); if (now.Hour == 0) fromTime.Text = StringTable.lg(); wayBox.ItemsSource = new[] { ClipAnalyzer.Way.KeyFrames, ClipAnalyzer.Way.Auto, ClipAnalyzer.Way.Parallel, ClipAnalyzer.Way.Download, ClipAnalyzer.Way.FastPlay }.Select(way => new ComboBoxItem { Content = ClipAnalyzer.DescribeWay(way), Tag = way }).ToArray(); wayBox.SelectedIndex = 0;
             // Gives every header control the same vertical margin of 3 on top and bottom while
             // keeping the left and right margins set earlier.
             WrapPanel header = new(); header.Children.Add(CreateLabel(StringTable.FO())); header.Children.Add(cameraBox); header.Children.Add(CreateLabel(StringTable.oN(), 14)); header.Children.Add(fromDate); header.Children.Add(new Border { Width = 6 }); header.Children.Add(fromTime); header.Children.Add(CreateLabel(StringTable.JT(), 8)); header.Children.Add(toDate); header.Children.Add(new Border { Width = 6 }); header.Children.Add(toTime); PanelLayout.TightenChildren(header); foreach (FrameworkElement element in header.Children.OfType<FrameworkElement>()) element.Margin = new Thickness(element.Margin.Left, 3, element.Margin.Right, 3);
@@ -95,7 +95,7 @@ namespace App.Charting {
         /// <summary>
         /// Modes without a dedicated label fall back to the enum name.
         /// </summary>
-        private static string GetWayLabel(ClipAnalyzer.PlaybackMode way) => way switch { ClipAnalyzer.PlaybackMode.KeyFrames => StringTable.ot(), ClipAnalyzer.PlaybackMode.Download => StringTable.oU(), ClipAnalyzer.PlaybackMode.Parallel => StringTable.ou(), ClipAnalyzer.PlaybackMode.FastPlay => StringTable.oV(), _ => way.ToString() };
+        private static string GetWayLabel(ClipAnalyzer.Way way) => way switch { ClipAnalyzer.Way.KeyFrames => StringTable.ot(), ClipAnalyzer.Way.Download => StringTable.oU(), ClipAnalyzer.Way.Parallel => StringTable.ou(), ClipAnalyzer.Way.FastPlay => StringTable.oV(), _ => way.ToString() };
         /// <summary>
         /// Failures to open an entry appear in the status line instead of propagating out of the
         /// click handler, except OutOfMemoryException, which is let through.
@@ -106,7 +106,7 @@ namespace App.Charting {
         /// nothing matches, the selection is cleared. Times are written in a format ReadTime
         /// accepts. First throws if the mode is missing from the playback-mode list.
         /// </summary>
-        internal void ApplySelection(Guid cameraId, int channel, DateTimeOffset from, DateTimeOffset to, ClipAnalyzer.PlaybackMode way) { RefreshCameraList(); cameraBox.SelectedItem = cameraBox.Items.OfType<CameraChannel>().FirstOrDefault(item => item.Camera.Id == cameraId && item.Channel == channel); fromDate.Date = from.Date; toDate.Date = to.Date; fromTime.Text = from.ToString(StringTable.lK(), CultureInfo.InvariantCulture); toTime.Text = to.ToString(StringTable.lK(), CultureInfo.InvariantCulture); wayBox.SelectedItem = wayBox.Items.OfType<ComboBoxItem>().First(item => (ClipAnalyzer.PlaybackMode)item.Tag == way); }
+        internal void ApplySelection(Guid cameraId, int channel, DateTimeOffset from, DateTimeOffset to, ClipAnalyzer.Way way) { RefreshCameraList(); cameraBox.SelectedItem = cameraBox.Items.OfType<CameraChannel>().FirstOrDefault(item => item.Camera.Id == cameraId && item.Channel == channel); fromDate.Date = from.Date; toDate.Date = to.Date; fromTime.Text = from.ToString(StringTable.lK(), CultureInfo.InvariantCulture); toTime.Text = to.ToString(StringTable.lK(), CultureInfo.InvariantCulture); wayBox.SelectedItem = wayBox.Items.OfType<ComboBoxItem>().First(item => (ClipAnalyzer.Way)item.Tag == way); }
         /// <summary>
         /// Raises the same click event a user would, so the search runs through the same handler
         /// and its guards.
