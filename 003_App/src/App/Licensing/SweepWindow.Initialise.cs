@@ -11,6 +11,7 @@ using D;
 using d;
 using Localization;
 using Support;
+using MotionMoment = CamDiscovery.ActivityWindow;
 
 namespace App.Licensing;
 

@@ -9,6 +9,7 @@ using App.Charting;
 using App.Recovery;
 using D;
 using Localization;
+using MotionMoment = CamDiscovery.ActivityWindow;
 
 namespace App.Licensing;
 

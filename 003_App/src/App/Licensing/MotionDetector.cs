@@ -1,0 +1,68 @@
+namespace App.Licensing;
+
+/// <summary>
+/// Compares each 160×90 grey tile with the one before and answers the share of pixels inside
+/// the region that changed clearly; the first tile answers 0.
+/// </summary>
+internal sealed partial class MotionDetector
+{
+    public const int Width = 160, Height = 90;
+
+    /// <summary>A pixel counts as changed when its grey value moves by more than this.</summary>
+    private const int PixelStep = 25;
+
+    private readonly bool[] mask;
+    private readonly int maskCount;
+    private byte[]? previous;
+
+    /// <summary>A null region means the whole tile.</summary>
+    private MotionDetector(IEnumerable<(double X, double Y)>? region)
+    {
+        mask = Rasterize(region?.ToArray());
+        maskCount = Math.Max(1, mask.Count(inside => inside));
+    }
+
+    /// <summary>The share of changed pixels at or above which a frame counts as motion.</summary>
+    public static double ThresholdFor(MotionLevel level) => level switch
+    {
+        MotionLevel.Low => 0.04,
+        MotionLevel.High => 0.005,
+        _ => 0.015,
+    };
+
+    public double Measure(byte[] tile)
+    {
+        byte[]? before = previous;
+        previous = tile;
+        if (before == null || before.Length != tile.Length)
+            return 0;
+        int changed = 0;
+        for (int i = 0; i < tile.Length && i < mask.Length; i++)
+            if (mask[i] && Math.Abs(tile[i] - before[i]) > PixelStep)
+                changed++;
+        return (double)changed / maskCount;
+    }
+
+    /// <summary>Pixels whose centre lies inside the polygon (points in 0..1 of the tile), by the even-odd rule.</summary>
+    private static bool[] Rasterize((double X, double Y)[]? polygon)
+    {
+        var inside = new bool[Width * Height];
+        for (int y = 0; y < Height; y++)
+            for (int x = 0; x < Width; x++)
+            {
+                if (polygon == null || polygon.Length < 3)
+                {
+                    inside[y * Width + x] = true;
+                    continue;
+                }
+                double px = (x + 0.5) / Width, py = (y + 0.5) / Height;
+                bool odd = false;
+                for (int i = 0, j = polygon.Length - 1; i < polygon.Length; j = i++)
+                    if ((polygon[i].Y > py) != (polygon[j].Y > py)
+                        && px < (polygon[j].X - polygon[i].X) * (py - polygon[i].Y) / (polygon[j].Y - polygon[i].Y) + polygon[i].X)
+                        odd = !odd;
+                inside[y * Width + x] = odd;
+            }
+        return inside;
+    }
+}
