@@ -25,6 +25,7 @@ using Localization;
 using Microsoft.Win32;
 using Playback;
 using Support;
+using RecordingItem = App.Charting.RecordingBrowserPanel.RecordingItem;
 using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace App.Licensing;
