@@ -1,10 +1,12 @@
+using Devices;
+
 namespace App.Licensing;
 
 /// <summary>
 /// Compares each 160×90 grey tile with the one before and answers the share of pixels inside
 /// the region that changed clearly; the first tile answers 0.
 /// </summary>
-internal sealed partial class MotionDetector
+internal sealed class MotionDetector
 {
     public const int Width = 160, Height = 90;
 
@@ -15,10 +17,10 @@ internal sealed partial class MotionDetector
     private readonly int maskCount;
     private byte[]? previous;
 
-    /// <summary>A null region means the whole tile.</summary>
-    private MotionDetector(IEnumerable<(double X, double Y)>? region)
+    /// <summary>A null region (or one of fewer than three points) means the whole tile.</summary>
+    public MotionDetector(IReadOnlyList<Point2D>? region)
     {
-        mask = Rasterize(region?.ToArray());
+        mask = Rasterize(region);
         maskCount = Math.Max(1, mask.Count(inside => inside));
     }
 
@@ -44,20 +46,20 @@ internal sealed partial class MotionDetector
     }
 
     /// <summary>Pixels whose centre lies inside the polygon (points in 0..1 of the tile), by the even-odd rule.</summary>
-    private static bool[] Rasterize((double X, double Y)[]? polygon)
+    private static bool[] Rasterize(IReadOnlyList<Point2D>? polygon)
     {
         var inside = new bool[Width * Height];
         for (int y = 0; y < Height; y++)
             for (int x = 0; x < Width; x++)
             {
-                if (polygon == null || polygon.Length < 3)
+                if (polygon == null || polygon.Count < 3)
                 {
                     inside[y * Width + x] = true;
                     continue;
                 }
                 double px = (x + 0.5) / Width, py = (y + 0.5) / Height;
                 bool odd = false;
-                for (int i = 0, j = polygon.Length - 1; i < polygon.Length; j = i++)
+                for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
                     if ((polygon[i].Y > py) != (polygon[j].Y > py)
                         && px < (polygon[j].X - polygon[i].X) * (py - polygon[i].Y) / (polygon[j].Y - polygon[i].Y) + polygon[i].X)
                         odd = !odd;
