@@ -8,6 +8,7 @@ namespace CaltaRio.App
     {
         YoloxS,
         DfineS,
+        DfineM,
     }
 
     /// <summary>
