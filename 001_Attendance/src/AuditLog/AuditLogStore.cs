@@ -41,8 +41,30 @@ public sealed class AuditLogStore : IOperationLog
         _queue.Add(record);
     }
 
-    void IAuditLog.A(string action, string outcome, Guid? cameraId, string? errorCode, string? correlationId, long? elapsedMs)
+    public void A(string action, string outcome, Guid? cameraId = null, string? errorCode = null, string? correlationId = null, long? elapsedMs = null)
         => Record(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+
+    // The other names the program records an entry under.
+    public void Log(string action, string outcome, Guid? cameraId = null, string? errorCode = null, string? correlationId = null, long? elapsedMs = null)
+        => Record(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+
+    public void Write(string action, string outcome, Guid? cameraId = null, string? errorCode = null, string? correlationId = null, long? elapsedMs = null)
+        => Record(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+
+    public void LogEvent(string action, string outcome, Guid? cameraId = null, string? errorCode = null, string? correlationId = null, long? elapsedMs = null)
+        => Record(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+
+    public void RecordFailure(string action, string outcome, Guid? cameraId = null, string? errorCode = null, string? correlationId = null, long? elapsedMs = null)
+        => Record(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+
+    public IReadOnlyList<AuditEntry> Recent(int count = 500) => ReadRecent(count);
+
+    /// <summary>Lets queued records reach disk (up to the timeout) and ends the background writer.</summary>
+    public void Close(TimeSpan? timeout = null)
+    {
+        WaitForDrain(timeout);
+        _queue?.CompleteAdding();
+    }
 
     public void WaitForDrain(TimeSpan? timeout = null)
     {

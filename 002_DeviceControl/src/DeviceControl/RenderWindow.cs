@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace DeviceControl;
 
-internal sealed class RenderWindow : IDisposable
+public sealed class RenderWindow : IDisposable
 {
     public Action? Repaint { get; set; }
 

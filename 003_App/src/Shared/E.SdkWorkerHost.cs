@@ -1,0 +1,346 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using CaltaRio.Core;
+using CaltaRio.Sdk;
+using D;
+using DeviceControl;
+using Devices;
+using Localization;
+
+namespace E;
+
+/// <summary>
+/// The SDK worker process: one per camera configuration (Support.WorkerSession starts it). It reads
+/// the requests (Devices.CameraOperation, one JSON line each) from the pipe the program named, runs
+/// each on the vendor session it created for the camera's transport, and writes every reply and
+/// progress report as a D.PlaybackStatus line to standard output.
+/// </summary>
+internal sealed class SdkWorkerHost
+{
+    private readonly string runtimeKey;
+    /// <summary>The data root the program passed (App.RunSdkWorker publishes it before the worker starts).</summary>
+    private static readonly string dataRoot = Environment.GetEnvironmentVariable(StringTable.StringAt339()) ?? string.Empty;
+    private readonly TextWriter output;
+    private readonly object outputLock = new();
+    private readonly object sessionLock = new();
+    private readonly ConcurrentDictionary<string, Decoder2> decoders = new(StringComparer.OrdinalIgnoreCase);
+    private CameraConfig? camera;
+    private string? runtime;
+    private IPlaybackSource? session;
+    private RenderWindow? window;
+    private (int Channel, bool SubStream) live = (1, true);
+    private (int Channel, DateTimeOffset From, DateTimeOffset To) playback;
+    private long bytes;
+    private long packets;
+
+    private SdkWorkerHost(string runtimeKey, TextWriter output)
+    {
+        this.runtimeKey = runtimeKey;
+        this.output = output;
+    }
+
+    /// <summary>Serves the requests of the pipe until it closes or a stop request comes; 0 when it ended normally.</summary>
+    public static int Run(string runtimeKey, string pipeName)
+    {
+        using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.In);
+        pipe.Connect((int)Clock.Timeout.TotalMilliseconds);
+        var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
+        var host = new SdkWorkerHost(runtimeKey, output);
+        using var reader = new StreamReader(pipe, Encoding.UTF8);
+        var running = new List<Task>();
+        try
+        {
+            string? line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                CameraOperation request = JsonSerializer.Deserialize<CameraOperation>(line)
+                    ?? throw new InvalidDataException(nameof(CameraOperation));
+                // A stop ends the worker: what is running finishes first, then the session closes.
+                if (request.Operation == StringTable.aXS())
+                {
+                    Task.WaitAll(running.ToArray());
+                    host.Handle(request);
+                    break;
+                }
+                running.RemoveAll(task => task.IsCompleted);
+                running.Add(Task.Run(() => host.Handle(request)));
+            }
+        }
+        finally
+        {
+            Task.WaitAll(running.ToArray());
+            host.Shutdown();
+        }
+        return 0;
+    }
+
+    private void Handle(CameraOperation request)
+    {
+        try
+        {
+            Reply(Run(request));
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            Reply(new PlaybackStatus(request.Id, false, e.Message));
+        }
+    }
+
+    private PlaybackStatus Run(CameraOperation r)
+    {
+        string op = r.Operation;
+        if (op == StringTable.aXS()) { Shutdown(); return new PlaybackStatus(r.Id, true); }
+        if (op == StringTable.aYc() || op == StringTable.aYD()) return Status(r.Id, Login(r.Camera, op == StringTable.aYD()));
+        IPlaybackSource s = Session();
+        if (op == StringTable.aYb() || op == StringTable.aOk())
+        {
+            // A probe asks the device itself, up to the given number of tries.
+            bool answered = false;
+            for (int attempt = 0; attempt < Math.Max(1, r.View) && !answered; attempt++) answered = s.TryPing();
+            return Status(r.Id, s) with { Answered = answered };
+        }
+        if (op == StringTable.ResolveUrl()) return Status(r.Id, s);
+        if (op == StringTable.StartRecordingCommand()) { s.StartRecording(FilePath(r.RecordingName)); return Status(r.Id, s); }
+        if (op == StringTable.StopRecordCommand()) { s.StopRecording(); return Status(r.Id, s); }
+        switch (op)
+        {
+            case "live":
+                s.StartPreview(r.Channel, r.Substream, Window(r));
+                live = (r.Channel, r.Substream);
+                break;
+            case "playback":
+                s.StartRecording(r.Channel, r.Start!.Value, r.End!.Value, Window(r));
+                playback = (r.Channel, r.Start.Value, r.End.Value);
+                break;
+            case "resize":
+                window?.Resize(r.Width, r.Height);
+                break;
+            case "stop":
+                if (s.PlaybackActive) s.Stop();
+                s.Close();
+                window?.Dispose();
+                window = null;
+                break;
+            case "seek":
+                if (r.Start is { } time) s.SeekToTime(time);
+                else s.SeekToFraction(r.Position);
+                break;
+            case "pause":
+                s.SetPaused(r.Preset != 0);
+                break;
+            case "faster":
+                s.FastForward();
+                break;
+            case "slower":
+                s.DecreaseSpeed();
+                break;
+            case "normal":
+                s.RestoreSpeed();
+                break;
+            case "sound":
+                s.SetSound(r.Preset != 0);
+                break;
+            case "zoom":
+                return Status(r.Id, s) with { Answered = s.SetLevels(r.Position, r.Pan, r.Tilt) };
+            case "talk":
+                bool talking;
+                if (r.Preset != 0)
+                {
+                    s.SetAudioChannel(r.Channel);
+                    talking = s.SetTalkMode(true);
+                }
+                else
+                {
+                    talking = s.SetTalkMode(false);
+                    s.ReleaseTalk();
+                }
+                return Status(r.Id, s) with { Answered = talking };
+            case "frame":
+                File.WriteAllBytes(FilePath(r.RecordingName), s.ReadFrame(live.Channel, live.SubStream));
+                return Status(r.Id, s) with { OutputName = r.RecordingName };
+            case "still":
+                s.ExportClip(FilePath(r.RecordingName));
+                return Status(r.Id, s) with { OutputName = r.RecordingName };
+            case "clip":
+                s.SaveClip(FilePath(r.RecordingName));
+                return Status(r.Id, s) with { OutputName = r.RecordingName };
+            case "picture":
+                File.WriteAllBytes(FilePath(r.RecordingName), s.ExportVideo(r.Channel, r.Start!.Value, r.Substream));
+                return Status(r.Id, s) with { OutputName = r.RecordingName };
+            case "details":
+                return Status(r.Id, s) with { ChannelInfo = Channels(s), PtzSupport = s.GetPtzSupport(r.Channel) };
+            case "channels":
+                return Status(r.Id, s) with { ChannelInfo = Channels(s) };
+            case "rename":
+                s.SetChannelName(r.Channel, r.Text!);
+                break;
+            case "time":
+                s.SetDeviceTime(r.Start!.Value);
+                break;
+            case "password":
+                s.SetPassword(new PasswordRequest(r.Channel, r.Text!));
+                break;
+            case "add":
+                return Status(r.Id, s) with { Configuration = s.ApplyConfig(JsonSerializer.Deserialize<ScheduleMode>(r.Text!)!) };
+            case "identify":
+                ScheduleMode device = JsonSerializer.Deserialize<ScheduleMode>(r.Text!)!;
+                return Status(r.Id, s) with { Configuration = s.RegisterDevice(device.Address, device.User, device.Password) };
+            case "days":
+                return Status(r.Id, s) with { RecordingDays = s.GetAvailableDays(r.Channel, r.Start!.Value, r.End!.Value) };
+            case "segments":
+                return Status(r.Id, s) with { RecordingSegments = s.GetRecordingSegments(r.Channel, r.Start!.Value, r.End!.Value) };
+            case "download":
+                return Download(r, s, r.Channel, r.Start!.Value, r.End!.Value);
+            case "download-playback":
+                return Download(r, s, playback.Channel, playback.From, playback.To);
+            case "frames":
+                return Frames(r, s);
+            case "close-file":
+                if (decoders.TryRemove(r.RecordingName!, out Decoder2? decoder)) decoder.Dispose();
+                break;
+            default:
+                throw new NotSupportedException(op);
+        }
+        return Status(r.Id, s);
+    }
+
+    /// <summary>
+    /// Creates the vendor session for the camera's transport on the first login; a forced login logs
+    /// the session in again.
+    /// </summary>
+    private IPlaybackSource Login(CameraConfig? config, bool force)
+    {
+        lock (sessionLock)
+        {
+            if (config != null) camera = config;
+            if (session != null && !force) return session;
+            CameraConfig target = camera ?? throw new InvalidOperationException(nameof(CameraConfig));
+            if (session == null)
+            {
+                runtime ??= ResolveRuntime();
+                IPlaybackSource created = target.Transport switch
+                {
+                    CameraTransport.DahuaSdk => new DeviceSession(runtime, dataRoot, true, Receive),
+                    CameraTransport.UnvSdk => new DeviceSession(runtime, dataRoot, false, Receive),
+                    CameraTransport.HikvisionSdk => new CaltaRio.Sdk.CameraSession(runtime, Receive),
+                    CameraTransport.XmeyeSdk => new LanCameraSession(runtime, dataRoot, Receive),
+                    CameraTransport.TiandySdk => new CameraSession2(runtime, dataRoot, Receive),
+                    _ => throw new NotSupportedException(target.Transport.ToString()),
+                };
+                created.SetTimeout(Clock.Timeout);
+                session = created;
+            }
+            else
+            {
+                session.Close();
+            }
+            session.Login(target);
+            return session;
+        }
+    }
+
+    private IPlaybackSource Session()
+    {
+        lock (sessionLock) return session ?? Login(null, false);
+    }
+
+    /// <summary>The vendor runtime folder of this worker's key, from the map the program writes at start.</summary>
+    private string ResolveRuntime()
+    {
+        string map = Path.Combine(dataRoot, StringTable.StringAt379());
+        Dictionary<string, string> roots = File.Exists(map)
+            ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(map)) ?? new()
+            : new();
+        return roots.TryGetValue(runtimeKey, out string? folder) ? folder : throw new DirectoryNotFoundException(runtimeKey);
+    }
+
+    private void Receive(nint data, int length)
+    {
+        Interlocked.Add(ref bytes, length);
+        Interlocked.Increment(ref packets);
+    }
+
+    /// <summary>A child window of the program's surface (WindowHandle) for the SDK to draw into.</summary>
+    private nint Window(CameraOperation r)
+    {
+        if (r.WindowHandle == 0) return 0;
+        window?.Dispose();
+        window = new RenderWindow((nint)r.WindowHandle, r.Width, r.Height);
+        return window.Handle;
+    }
+
+    private static string FilePath(string? name) => ChannelParser.CombinePath(dataRoot, name!);
+
+    private static IReadOnlyList<NodeStatus> Channels(IPlaybackSource s)
+        => s.GetChannels().Select(c => new NodeStatus(c.Number, c.Name, c.Online, c.Configured, c.StateKnown)).ToArray();
+
+    private PlaybackStatus Download(CameraOperation r, IPlaybackSource s, int channel, DateTimeOffset from, DateTimeOffset to)
+    {
+        s.ExportRecording(channel, from, to, FilePath(r.RecordingName),
+            percent => Reply(new PlaybackStatus(r.Id, true, StringTable.aFx(), ProgressPercent: percent)));
+        // The session may give the file the extension of its container.
+        string written = ChannelParser.ResolvePath(dataRoot, r.RecordingName!);
+        return Status(r.Id, s) with { OutputName = Path.GetFileName(written) };
+    }
+
+    /// <summary>
+    /// The next stills of a recorded file: each is written as name.index.jpg, their times (Unix
+    /// milliseconds) go in RecordingSegments; PlaybackActive stays true until the file has ended and
+    /// Answered tells whether the decoder moved on.
+    /// </summary>
+    private PlaybackStatus Frames(CameraOperation r, IPlaybackSource s)
+    {
+        string name = r.RecordingName!;
+        Decoder2 decoder = decoders.GetOrAdd(name, file =>
+            new Decoder2(runtime!, camera!.Transport == CameraTransport.DahuaSdk, FilePath(file), r.Substream, false));
+        int before = decoder.Frames;
+        List<(DateTime, byte[])> frames = decoder.GrabFrames(TimeSpan.FromSeconds(r.Position), Math.Max(1, r.Preset), Clock.Timeout);
+        var times = new List<long>(frames.Count);
+        for (int i = 0; i < frames.Count; i++)
+        {
+            File.WriteAllBytes(FilePath($"{name}.{i}.jpg"), frames[i].Item2);
+            times.Add(new DateTimeOffset(frames[i].Item1).ToUnixTimeMilliseconds());
+        }
+        return Status(r.Id, s) with
+        {
+            OutputName = name, RecordingSegments = times, PlaybackActive = !decoder.Ended,
+            DecodedFrames = decoder.Frames, Answered = decoder.Frames > before,
+        };
+    }
+
+    private PlaybackStatus Status(string id, IPlaybackSource s)
+    {
+        bool active = s.PlaybackActive;
+        var (time, position, paused, speed, frames, decoderMs) = active ? s.GetPlaybackStatus() : (0L, 0d, false, 1d, 0L, 0L);
+        return new PlaybackStatus(id, true, string.Empty, s.Channels, s.StartChannel, s.Container, Interlocked.Read(ref bytes),
+            Interlocked.Read(ref packets), s.TypeCode, s.NativeCallbacks, s.LastDataType, s.Device, active, time, position, paused,
+            speed, frames, decoderMs, LiveDecodedFrames: s.LiveDecodedFrames);
+    }
+
+    private void Reply(PlaybackStatus status)
+    {
+        string line = JsonSerializer.Serialize(status);
+        lock (outputLock) output.WriteLine(line);
+    }
+
+    private void Shutdown()
+    {
+        lock (sessionLock)
+        {
+            foreach (Decoder2 decoder in decoders.Values) decoder.Dispose();
+            decoders.Clear();
+            session?.Dispose();
+            session = null;
+            window?.Dispose();
+            window = null;
+        }
+    }
+}
