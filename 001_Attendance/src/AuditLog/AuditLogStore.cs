@@ -41,8 +41,8 @@ public sealed class AuditLogStore : IOperationLog
         _queue.Add(record);
     }
 
-    public void A(string action, string outcome, Guid? cameraId = null, string? errorCode = null, string? correlationId = null, long? elapsedMs = null)
-        => Record(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
+    public void A(string action, string outcome, Guid? entityId = null, string? error = null, string? details = null, long? elapsedMs = null)
+        => Record(action, outcome, entityId, error, details, elapsedMs);
 
     // The other names the program records an entry under.
     public void Log(string action, string outcome, Guid? cameraId = null, string? errorCode = null, string? correlationId = null, long? elapsedMs = null)

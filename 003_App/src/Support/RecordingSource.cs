@@ -13,6 +13,7 @@ using CaltaRio.Core;
 using D;
 using Localization;
 using Playback;
+using TimeRange = CamDiscovery.TimeRange;
 
 namespace Support;
 

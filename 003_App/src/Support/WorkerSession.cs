@@ -15,7 +15,7 @@ internal sealed partial class WorkerSession {
     private static readonly ConcurrentDictionary<string, WorkerSession> Sessions = new();
     private static readonly TimeSpan ShortTimeout = TimeSpan.FromSeconds(3);
 
-    private readonly global::App.Recovery.CameraConfig cameraConfig;
+    private readonly global::CaltaRio.Core.CameraConfig cameraConfig;
     private readonly string sessionKey;
     private readonly SemaphoreSlim requestGate = new(1, 1);
     private readonly SemaphoreSlim startGate = new(1, 1);
@@ -40,12 +40,12 @@ internal sealed partial class WorkerSession {
 
     public int WorkerId => closed ? 0 : process?.Id ?? 0;
 
-    private WorkerSession(global::App.Recovery.CameraConfig config, string key) {
+    private WorkerSession(global::CaltaRio.Core.CameraConfig config, string key) {
         cameraConfig = config;
         sessionKey = key;
     }
 
-    private static string ComputeKey(global::App.Recovery.CameraConfig camera)
+    private static string ComputeKey(global::CaltaRio.Core.CameraConfig camera)
         => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(string.Join(Localization.StringTable.aFX(),
                 (object)camera.Transport, camera.SdkHost.ToLowerInvariant(), (object)camera.SdkPort,
@@ -62,7 +62,7 @@ internal sealed partial class WorkerSession {
     /// goes to the worker.
     /// </summary>
     public static async Task<(WorkerSession Client, int CallId, global::D.PlaybackStatus Ready)> AcquireAsync(
-        global::App.Recovery.CameraConfig config, Action? dispatched, CancellationToken cancellationToken,
+        global::CaltaRio.Core.CameraConfig config, Action? dispatched, CancellationToken cancellationToken,
         bool preferAlternate = false) {
         string key = ComputeKey(config);
         // A stop already under way for this key is awaited for up to six seconds so that a new
@@ -144,6 +144,111 @@ internal sealed partial class WorkerSession {
         _ = Task.Run(ShutdownWhenIdleAsync);
     }
 
+    /// <summary>
+    /// The logged-in worker of this session: on the first call the worker process is started (this
+    /// program with the worker switch, the pipe name, the vendor runtime key and the data root) and
+    /// the camera is logged in; later calls return the status of that login. A failed start is kept,
+    /// so callers waiting on the same session get the same error.
+    /// </summary>
+    private async Task<global::D.PlaybackStatus> EnsureWorkerAsync(bool preferAlternate, Action dispatched,
+        CancellationToken cancellationToken) {
+        await startGate.WaitAsync(cancellationToken);
+        try {
+            if (startError != null) throw startError;
+            if (closed) throw new SessionClosedException();
+            if (readyStatus != null) return readyStatus;
+            if (process == null) await StartWorkerAsync(cancellationToken);
+            dispatched();
+            // The first login of a new worker; a forced login (preferAlternate) is the acquire's own
+            // request that follows.
+            readyStatus = await SendRequestAsync(Localization.StringTable.aYc(), cancellationToken, cameraConfig);
+            return readyStatus;
+        } catch (Exception e) when (e is not (OperationCanceledException or SessionClosedException)) {
+            startError = e;
+            lock (sync) retired = true;
+            Close();
+            throw;
+        } finally {
+            startGate.Release();
+        }
+    }
+
+    private async Task StartWorkerAsync(CancellationToken cancellationToken) {
+        string pipeName = "CaltaRio.SdkWorker." + Guid.NewGuid().ToString("N");
+        pipe = new NamedPipeServerStream(pipeName, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var start = new ProcessStartInfo(Environment.ProcessPath!) {
+            UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true,
+            StandardOutputEncoding = System.Text.Encoding.UTF8,
+        };
+        // The order RunSdkWorker reads: the two values after the switch, then the data-root option.
+        foreach (string argument in new[] {
+                     Localization.StringTable.SdkWorkerSwitch(), pipeName,
+                     Devices.TransportInfo.GetTransportKey(cameraConfig.Transport),
+                     Localization.StringTable.StringAt338(), CaltaRio.App.App.DataRoot,
+                 })
+            start.ArgumentList.Add(argument);
+        process = Process.Start(start) ?? throw new InvalidOperationException(start.FileName);
+        new Thread(ReadResponses) { IsBackground = true }.Start();
+        await pipe.WaitForConnectionAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Sends one request (a Devices.CameraOperation line on the pipe) and waits for the worker's
+    /// reply with the same Id; progress lines go to <paramref name="progress"/>. A reply that is not
+    /// Ok throws with the worker's error text.
+    /// </summary>
+    internal async Task<global::D.PlaybackStatus> SendRequestAsync(string operation, CancellationToken cancellationToken,
+        global::CaltaRio.Core.CameraConfig? camera = null, int channel = 1, bool substream = true, string? recordingName = null,
+        DateTimeOffset? start = null, DateTimeOffset? end = null, long windowHandle = 0L, int width = 0, int height = 0,
+        double position = 0d, float pan = 0f, float tilt = 0f, float zoom = 0f, string? text = null, int preset = 0,
+        IProgress<int>? progress = null, TimeSpan? timeout = null, int view = 0) {
+        if (closed || pipe == null) throw new SessionClosedException();
+        string id = Guid.NewGuid().ToString("N");
+        var reply = new TaskCompletionSource<global::D.PlaybackStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        pending[id] = (reply, progress);
+        try {
+            byte[] line = JsonSerializer.SerializeToUtf8Bytes(new Devices.CameraOperation(id, operation, camera, channel,
+                substream, recordingName, start, end, windowHandle, width, height, position, pan, tilt, zoom, text, preset, view));
+            await requestGate.WaitAsync(cancellationToken);
+            try {
+                // Written whole, so a cancelled caller never leaves half a line on the pipe.
+                await pipe.WriteAsync(line, CancellationToken.None);
+                pipe.WriteByte((byte)'\n');
+                await pipe.FlushAsync(CancellationToken.None);
+            } finally {
+                requestGate.Release();
+            }
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            if (timeout is { } limit) wait.CancelAfter(limit);
+            global::D.PlaybackStatus answer = await reply.Task.WaitAsync(wait.Token);
+            if (!answer.Ok) throw new InvalidOperationException(answer.Code);
+            return answer;
+        } finally {
+            pending.TryRemove(id, out _);
+        }
+    }
+
+    /// <summary>
+    /// Runs when the last user has left: the worker is kept for reuse a while (a detached one is not)
+    /// and then, if still unused, retired and stopped.
+    /// </summary>
+    private async Task ShutdownWhenIdleAsync() {
+        if (!detached) await Task.Delay(Devices.Timeouts.IdleTimeout);
+        lock (sync) {
+            if (Volatile.Read(ref useCount) > 0 || retired) return;
+            retired = true;
+        }
+        Sessions.TryRemove(new KeyValuePair<string, WorkerSession>(sessionKey, this));
+        if (closed || Interlocked.Exchange(ref stopState, 1) != 0) return;
+        if (readyStatus == null) {
+            Close();
+            return;
+        }
+        Task stop = StopAsync();
+        PendingStops[sessionKey] = stop;
+        await stop;
+    }
+
     private void ReadResponses() {
         try {
             while (true) {
@@ -185,7 +290,7 @@ internal sealed partial class WorkerSession {
         }
     }
 
-    public static async Task ReleaseSessionAsync(global::App.Recovery.CameraConfig config, CancellationToken cancellationToken) {
+    public static async Task ReleaseSessionAsync(global::CaltaRio.Core.CameraConfig config, CancellationToken cancellationToken) {
         if (!Sessions.TryGetValue(ComputeKey(config), out WorkerSession? session) || session.closed
             || session.readyStatus == null) return;
         if (!await session.ProbeDeviceAsync(cancellationToken)) session.Detach();

@@ -1,4 +1,5 @@
 using App.Recovery;
+using CaltaRio.Core;
 using Localization;
 using Support;
 using System;

@@ -25,6 +25,10 @@ using E;
 
 namespace CaltaRio.App;
 
+// 001's audit store and its encrypted track log, under the names App uses.
+using AuditLog = global::AuditLog.AuditLogStore;
+using TrackWriter = global::Display.RotatingLogWriter;
+
 public partial class App : Application
 {
     Mutex _instance;
@@ -76,7 +80,7 @@ public partial class App : Application
         while (ex is System.Reflection.TargetInvocationException or AggregateException && ex.InnerException != null)
             ex = ex.InnerException;
         // Only the first dot-separated segment of the source is written.
-        Track?.Write(StringTable.StringAt335(), $"{ex.GetType().Name}{StringTable.StringAt336()}{ErrorFormatter.RootMessage(ex)}{StringTable.StringAt337()}{source.Split('.')[0]}");
+        Track?.Set(StringTable.StringAt335(), $"{ex.GetType().Name}{StringTable.StringAt336()}{ErrorFormatter.RootMessage(ex)}{StringTable.StringAt337()}{source.Split('.')[0]}");
     }
 
     static void KeepLogsShort()
@@ -89,7 +93,7 @@ public partial class App : Application
                 {
                     // Failures are swallowed below so one bad prune never ends the loop; the next
                     // attempt comes a day later.
-                    var dates = TrackWriter.Prune(Path.Combine(DataRoot, StringTable.StringAt353()), UserSettings.Current.TrackLogDays, DateTime.Today);
+                    var dates = TrackWriter.DeleteExpiredFiles(Path.Combine(DataRoot, StringTable.StringAt353()), UserSettings.Current.TrackLogDays, DateTime.Today);
                     // Audits only when something was pruned, with the count in invariant culture.
                     if (dates > 0) Audit?.Log(StringTable.TrackLogsAuditKind(), StringTable.TrackLogsAuditAction(), null, null, dates.ToString(CultureInfo.InvariantCulture), null);
                 }
@@ -120,7 +124,7 @@ public partial class App : Application
         {
             // Runs on the thread pool and blocks for the result; any exception becomes exit code
             // 1.
-            return Task.Run(() => SdkWorkerHost.Run(args[workerIndex + 3], args[workerIndex + 2])).GetAwaiter().GetResult();
+            return Task.Run(() => SdkWorkerHost.Run(args[workerIndex + 2], args[workerIndex + 1])).GetAwaiter().GetResult();
         }
         catch { return 1; }
     }

@@ -1,0 +1,275 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using CaltaRio.Core;
+using Localization;
+using PlaybackStatus = D.PlaybackStatus;
+using TimeRange = CamDiscovery.TimeRange;
+
+namespace Support;
+
+/// <summary>
+/// The program's client of one camera's SDK worker: each member sends its request through the
+/// session WorkerSession.AcquireAsync hands out and returns what the worker answered. Files the
+/// worker writes (snapshots, clips, stills) are exchanged by name under the data root.
+/// </summary>
+internal sealed class ProbeResult : IDisposable
+{
+    private readonly CameraConfig camera;
+    private WorkerSession? client;
+    private PlaybackStatus? status;
+
+    public ProbeResult(CameraConfig camera)
+    {
+        this.camera = camera;
+    }
+
+    public int WorkerId => client?.WorkerId ?? 0;
+
+    /// <summary>The container the session records in, as its worker reported it.</summary>
+    public string? Container => status?.Container;
+
+    public async Task<PlaybackStatus> ConnectAsync(CancellationToken token) => await ConnectAsync(false, token);
+
+    public Task b(CancellationToken token) => ConnectAsync(false, token);
+
+    public Task a(bool force, CancellationToken token) => ConnectAsync(force, token);
+
+    public Task c(bool force, CancellationToken token) => ConnectAsync(force, token);
+
+    /// <summary>Takes this client's use of the camera's worker; a forced connect logs the camera in again.</summary>
+    private async Task<PlaybackStatus> ConnectAsync(bool force, CancellationToken token)
+    {
+        if (client != null && !force) return status!;
+        WorkerSession? previous = client;
+        client = null;
+        if (previous != null) await previous.ProbeAsync(1);
+        var (session, _, ready) = await WorkerSession.AcquireAsync(camera, null, token, force);
+        client = session;
+        status = ready;
+        return ready;
+    }
+
+    /// <summary>Gives this client's use of the worker back; the worker stops once nobody uses it.</summary>
+    public async Task DisconnectAsync()
+    {
+        WorkerSession? current = client;
+        client = null;
+        if (current != null) await current.ProbeAsync(1);
+    }
+
+    public Task Disconnect() => DisconnectAsync();
+
+    public Task LogoutAsync() => DisconnectAsync();
+
+    public Task a() => DisconnectAsync();
+
+    /// <summary>Stops what this client shows (live or playback) and disconnects.</summary>
+    public async Task StopAsync()
+    {
+        try
+        {
+            if (client != null) await A("stop", CancellationToken.None);
+        }
+        finally
+        {
+            await DisconnectAsync();
+        }
+    }
+
+    public void Dispose() => _ = DisconnectAsync();
+
+    /// <summary>Any worker request, with the arguments of Devices.CameraOperation.</summary>
+    public async Task<PlaybackStatus> A(string operation, CancellationToken token, CameraConfig? target = null, int channel = 1,
+        bool substream = true, string? recordingName = null, DateTimeOffset? start = null, DateTimeOffset? end = null,
+        long windowHandle = 0L, int width = 0, int height = 0, double position = 0d, float pan = 0f, float tilt = 0f,
+        float zoom = 0f, string? text = null, int preset = 0, IProgress<int>? progress = null, TimeSpan? timeout = null)
+    {
+        if (client == null) await ConnectAsync(false, token);
+        status = await client!.SendRequestAsync(operation, token, target, channel, substream, recordingName, start, end,
+            windowHandle, width, height, position, pan, tilt, zoom, text, preset, progress, timeout);
+        return status;
+    }
+
+    public Task<PlaybackStatus> RequestAsync(string operation, CancellationToken token, CameraConfig? target = null, int channel = 1,
+        bool substream = true, string? recordingName = null, DateTimeOffset? start = null, DateTimeOffset? end = null,
+        long windowHandle = 0L, int width = 0, int height = 0, double position = 0d, float pan = 0f, float tilt = 0f,
+        float zoom = 0f, string? text = null, int preset = 0, IProgress<int>? progress = null, TimeSpan? timeout = null)
+        => A(operation, token, target, channel, substream, recordingName, start, end, windowHandle, width, height, position,
+            pan, tilt, zoom, text, preset, progress, timeout);
+
+    public Task<PlaybackStatus> ExecuteAsync(string operation, CancellationToken token, CameraConfig? target = null, int channel = 1,
+        bool substream = true, string? recordingName = null, DateTimeOffset? start = null, DateTimeOffset? end = null,
+        long windowHandle = 0L, int width = 0, int height = 0, double position = 0d, float pan = 0f, float tilt = 0f,
+        float zoom = 0f, string? text = null, int preset = 0, IProgress<int>? progress = null, TimeSpan? timeout = null)
+        => A(operation, token, target, channel, substream, recordingName, start, end, windowHandle, width, height, position,
+            pan, tilt, zoom, text, preset, progress, timeout);
+
+    public Task<PlaybackStatus> QueryAsync(string operation, CancellationToken token) => A(operation, token);
+
+    // Playback.
+    public Task<PlaybackStatus> SeekAsync(double fraction, CancellationToken token) => A("seek", token, position: fraction);
+
+    public Task<PlaybackStatus> SeekAsync(DateTimeOffset time, CancellationToken token) => A("seek", token, start: time);
+
+    public Task SetPausedAsync(bool paused, CancellationToken token) => A("pause", token, preset: paused ? 1 : 0);
+
+    public Task SpeedUpAsync(CancellationToken token) => A("faster", token);
+
+    public Task SlowDownAsync(CancellationToken token) => A("slower", token);
+
+    public Task PlayNormalSpeedAsync(CancellationToken token) => A("normal", token);
+
+    public Task ResizeLiveAsync(int width, int height, CancellationToken token) => A("resize", token, width: width, height: height);
+
+    public Task ResizePlaybackAsync(int width, int height, CancellationToken token) => A("resize", token, width: width, height: height);
+
+    /// <summary>Turns the device's sound on or off.</summary>
+    public Task C(bool enabled, CancellationToken token) => A("sound", token, preset: enabled ? 1 : 0);
+
+    /// <summary>Zooms the device picture (scale, then the pan offsets); false when the device did not apply it.</summary>
+    public async Task<bool> A(double scale, double panX, double panY, CancellationToken token)
+        => (await A("zoom", token, position: scale, pan: (float)panX, tilt: (float)panY)).Answered;
+
+    /// <summary>Starts or ends talking to the device on the live channel; true while the device talks.</summary>
+    public async Task<bool> StartTalkAsync(bool enable, CancellationToken token)
+        => (await A("talk", token, channel: camera.SdkChannel, preset: enable ? 1 : 0)).Answered;
+
+    // Pictures and clips, written by the worker under the data root.
+    /// <summary>A still of the live picture.</summary>
+    public Task<byte[]> e(CancellationToken token) => ReadFileAsync("frame", token);
+
+    /// <summary>A still of the live picture, written as <paramref name="fileName"/> under the data root.</summary>
+    public Task c(string fileName, CancellationToken token) => A("still", token, recordingName: fileName);
+
+    /// <summary>A still of the playback, written as <paramref name="fileName"/> under the data root.</summary>
+    public Task SaveSnapshotAsync(string fileName, CancellationToken token) => A("clip", token, recordingName: fileName);
+
+    /// <summary>A still of the recording of a channel at a time.</summary>
+    public Task<byte[]> GetSnapshotAsync(int channel, DateTimeOffset time, bool substream, CancellationToken token)
+        => ReadFileAsync("picture", token, channel, substream, time);
+
+    /// <summary>The clip of the running playback, written under the key (the worker adds the container's extension).</summary>
+    public Task DownloadAsync(string key, CancellationToken token) => A("download-playback", token, recordingName: key);
+
+    private async Task<byte[]> ReadFileAsync(string operation, CancellationToken token, int channel = 1, bool substream = true,
+        DateTimeOffset? time = null)
+    {
+        string name = Guid.NewGuid().ToString("N") + ".jpg";
+        await A(operation, token, channel: channel, substream: substream, recordingName: name, start: time);
+        string path = D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, name);
+        try
+        {
+            return await File.ReadAllBytesAsync(path, token);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    // The device's channels and settings.
+    public async Task<IReadOnlyList<global::D.ChannelInfo>> GetChannelsAsync(CancellationToken token)
+        => ToChannels((await A("channels", token)).ChannelInfo);
+
+    /// <summary>The device and one profile per channel and stream (main, sub) as the program's channel tokens name them.</summary>
+    public async Task<CameraSession> GetDetailsAsync(CancellationToken token)
+    {
+        PlaybackStatus details = await A("details", token, channel: Math.Max(1, camera.SdkChannel));
+        var device = details.Device ?? new CamDiscovery.DeviceInfo(string.Empty, string.Empty, null, string.Empty);
+        var profiles = new List<MediaProfile>();
+        foreach (var channel in ToChannels(details.ChannelInfo))
+        {
+            bool ptz = channel.Number == Math.Max(1, camera.SdkChannel) && details.PtzSupport == PtzSupport.Yes;
+            foreach (string stream in new[] { StringTable.MainStreamLabel(), StringTable.SubStreamLabel() })
+                profiles.Add(new MediaProfile(
+                    $"{StringTable.ChannelTokenPrefix()}{channel.Number}{StringTable.ChannelQualitySeparator()}{stream}",
+                    channel.Name, details.Container, 0, 0, ptz, string.Empty, channel.Number));
+        }
+        return new CameraSession(
+            new DeviceInformation(device.Manufacturer, device.Model, device.Firmware ?? string.Empty, device.Serial, device.Kind),
+            new CameraCapabilities(null, null, null, null, null), profiles);
+    }
+
+    public Task RenameChannelAsync(int channel, string name, CancellationToken token) => A("rename", token, channel: channel, text: name);
+
+    public Task A(int channel, string name, CancellationToken token) => RenameChannelAsync(channel, name, token);
+
+    /// <summary>Sets the device clock.</summary>
+    public Task a(DateTimeOffset time, CancellationToken token) => A("time", token, start: time);
+
+    /// <summary>A new password for the device on a recorder slot.</summary>
+    public Task ChangePasswordAsync(global::D.PasswordRequest change, CancellationToken token)
+        => A("password", token, channel: change.Slot, text: change.Password);
+
+    /// <summary>Puts a device on a recorder slot; the recorder's answer.</summary>
+    public async Task<string?> A(global::D.ScheduleMode device, CancellationToken token)
+        => (await A("add", token, text: JsonSerializer.Serialize(device))).Configuration;
+
+    /// <summary>What the recorder finds at a device's address with its sign-in.</summary>
+    public async Task<string?> IdentifyAsync(global::D.ScheduleMode device, CancellationToken token)
+        => (await A("identify", token, text: JsonSerializer.Serialize(device))).Configuration;
+
+    // Recordings.
+    /// <summary>The days with recordings on a channel.</summary>
+    public async Task<IReadOnlyList<DateTime>> GetRecordingDays(int channel, DateTime from, DateTime to, CancellationToken token)
+        => ((await A("days", token, channel: channel, start: from, end: to)).RecordingDays ?? Array.Empty<long>())
+            .Select(day => DateTimeOffset.FromUnixTimeSeconds(day).LocalDateTime.Date).ToArray();
+
+    /// <summary>The recorded spans of a channel (start, end, event triples of Unix seconds from the worker).</summary>
+    public async Task<IReadOnlyList<TimeRange>> FindRecordingsAsync(int channel, DateTimeOffset from, DateTimeOffset to, CancellationToken token)
+    {
+        IReadOnlyList<long> triples = (await A("segments", token, channel: channel, start: from, end: to)).RecordingSegments ?? Array.Empty<long>();
+        return Enumerable.Range(0, triples.Count / 3)
+            .Select(i => new TimeRange(DateTimeOffset.FromUnixTimeSeconds(triples[3 * i]), DateTimeOffset.FromUnixTimeSeconds(triples[3 * i + 1]), triples[3 * i + 2] != 0))
+            .ToArray();
+    }
+
+    public Task<IReadOnlyList<TimeRange>> a(int channel, DateTimeOffset from, DateTimeOffset to, CancellationToken token)
+        => FindRecordingsAsync(channel, from, to, token);
+
+    /// <summary>Downloads a recorded window under <paramref name="name"/>; the name of the file written and its container.</summary>
+    public async Task<(string? File, string Container)> A(int channel, DateTimeOffset from, DateTimeOffset to, string name,
+        CancellationToken token, IProgress<int>? progress)
+    {
+        PlaybackStatus done = await A("download", token, channel: channel, start: from, end: to, recordingName: name, progress: progress);
+        return (done.OutputName, done.Container);
+    }
+
+    /// <summary>Removes what a failed download left under <paramref name="name"/>.</summary>
+    public static void A(string name)
+    {
+        string root = CaltaRio.App.App.DataRoot;
+        foreach (string file in Directory.EnumerateFiles(root, Path.GetFileName(name) + "*")) File.Delete(file);
+    }
+
+    /// <summary>
+    /// The next stills of a downloaded file, at most <paramref name="max"/>, one per interval (all
+    /// frames in real time); whether the file has ended, and whether the decoder moved on.
+    /// </summary>
+    public async Task<(IReadOnlyList<(DateTimeOffset, byte[])> Frames, bool Done, bool Progressed)> A(string file, TimeSpan interval,
+        bool realtime, int max, CancellationToken token)
+    {
+        PlaybackStatus step = await A("frames", token, substream: !realtime, recordingName: file, position: interval.TotalSeconds, preset: max);
+        IReadOnlyList<long> times = step.RecordingSegments ?? Array.Empty<long>();
+        var frames = new List<(DateTimeOffset, byte[])>(times.Count);
+        for (int i = 0; i < times.Count; i++)
+        {
+            string path = D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, $"{file}.{i}.jpg");
+            frames.Add((DateTimeOffset.FromUnixTimeMilliseconds(times[i]), await File.ReadAllBytesAsync(path, token)));
+            File.Delete(path);
+        }
+        return (frames, !step.PlaybackActive, step.Answered);
+    }
+
+    /// <summary>Lets the worker close a downloaded file it reads stills from.</summary>
+    public Task E(string file, CancellationToken token) => A("close-file", token, recordingName: file);
+
+    private static IReadOnlyList<global::D.ChannelInfo> ToChannels(IReadOnlyList<Devices.NodeStatus>? channels)
+        => (channels ?? Array.Empty<Devices.NodeStatus>())
+            .Select(c => new global::D.ChannelInfo(c.Number, c.Name, c.Configured, c.Online, c.StateKnown)).ToArray();
+}
