@@ -231,6 +231,7 @@ internal sealed class SettingsPanel : Border
         loading = true;
         Notify();
         CancellationToken token = cancellation.Token;
+        bool dropped = false;
         try
         {
             ResourceDocument document = await load(force, token);
@@ -252,7 +253,7 @@ internal sealed class SettingsPanel : Border
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
             // ClearDocument dropped this read; it has already cleared the rows.
-            return;
+            dropped = true;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -261,6 +262,11 @@ internal sealed class SettingsPanel : Border
         finally
         {
             loading = false;
+        }
+        if (dropped)
+        {
+            Notify();
+            return;
         }
         BuildRows();
         if (config != null) MinHeight = 0;
