@@ -9,6 +9,9 @@ namespace Playback;
 // Global VLC hardware-acceleration preference.
 internal static partial class EnvironmentSetup
 {
+	// Hardware decoding is wanted when the decode setting leaves the choice to the player.
+	public static bool Wanted => global::App.Cameras.UserSettings.Current.Decode == global::CaltaRio.App.VideoDecode.Auto;
+
 	// Publish the Wanted selection as an environment variable.
 	public static void ApplyRuntimeEnvironment()
 	{

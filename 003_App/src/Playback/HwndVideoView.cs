@@ -8,6 +8,7 @@ using System.Windows.Media;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WPF;
 using Support;
+using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace Playback;
 

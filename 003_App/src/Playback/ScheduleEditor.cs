@@ -26,13 +26,13 @@ internal sealed class ScheduleEditor : StackPanel
     /// Serialized form is produced from the live cells array on every read, so it reflects edits
     /// without a separate save step.
     /// </summary>
-    public string Value => DisplaySettingsPanel.ScheduleCodec.Format(cells);
+    public string Value => Display.ScheduleCodec.EncodeText(cells);
 
     public ScheduleEditor(string value, bool hikvision)
     {
         summaryText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
         selectedColor = 1;
-        cells = DisplaySettingsPanel.ScheduleCodec.Parse(value);
+        cells = Display.ScheduleCodec.DecodeText(value);
         // Most frequent non-zero value in the parsed schedule; FirstOrDefault yields 0 for an
         // empty week, which matches no preset, so selectedColor stays 1.
         int dominantColor = cells.Cast<int>().Where(t => t != 0).GroupBy(t => t).OrderByDescending(t => t.Count()).Select(t => t.Key).FirstOrDefault();
@@ -86,8 +86,8 @@ internal sealed class ScheduleEditor : StackPanel
     {
         // grid is null while the constructor is still running, so day 0 is used until the grid
         // exists.
-        var ranges = DisplaySettingsPanel.ScheduleCodec.GetRanges(cells, grid?.SelectedDay ?? 0);
-        summaryText.Text = DisplaySettingsPanel.ScheduleCodec.DayNames[grid?.SelectedDay ?? 0] + StringTable.StringAt297() + (ranges.Count == 0 ? StringTable.aKD() : string.Join(StringTable.md(), ranges.Select(r => ScheduleEditor.FormatQuarter(r.Item2) + StringTable.px() + ScheduleEditor.FormatQuarter(r.Item3))));
+        var ranges = Display.ScheduleCodec.GetRuns(cells, grid?.SelectedDay ?? 0);
+        summaryText.Text = Display.ScheduleCodec.DayNames[grid?.SelectedDay ?? 0] + StringTable.StringAt297() + (ranges.Count == 0 ? StringTable.aKD() : string.Join(StringTable.md(), ranges.Select(r => ScheduleEditor.FormatQuarter(r.Item2) + StringTable.px() + ScheduleEditor.FormatQuarter(r.Item3))));
     }
 
     private static string FormatQuarter(int quarter)
@@ -309,9 +309,9 @@ internal sealed class ScheduleEditor : StackPanel
             {
                 var top = HeaderHeight + day * RowHeight;
                 if (day == SelectedDay) drawingContext.DrawRectangle(selectedBrush, null, new Rect(0, top, LabelWidth - 4, RowHeight));
-                drawingContext.DrawText(MakeText(DisplaySettingsPanel.ScheduleCodec.DayNames[day], labelBrush, 13), new Point(6, top + 5));
+                drawingContext.DrawText(MakeText(Display.ScheduleCodec.DayNames[day], labelBrush, 13), new Point(6, top + 5));
                 drawingContext.DrawRectangle(trackBrush, null, new Rect(LabelWidth, top + 2, 96 * CellWidth, RowHeight - 4));
-                foreach (var (bit, rangeStart, rangeEnd) in DisplaySettingsPanel.ScheduleCodec.GetRanges(owner.cells, day))
+                foreach (var (bit, rangeStart, rangeEnd) in Display.ScheduleCodec.GetRuns(owner.cells, day))
                     drawingContext.DrawRectangle(ScheduleEditor.GetBrush(bit), null, new Rect(LabelWidth + rangeStart * CellWidth, top + 2, (rangeEnd - rangeStart) * CellWidth, RowHeight - 4));
                 for (var hour = 0; hour <= 24; hour++)
                     drawingContext.DrawLine(hour % 6 == 0 ? majorPen : thinPen, new Point(LabelWidth + hour * 4 * CellWidth, top + 2), new Point(LabelWidth + hour * 4 * CellWidth, top + RowHeight - 2));

@@ -55,6 +55,7 @@ namespace CaltaRio.App
         Fade,
         SlideUp,
         Zoom,
+        None,
     }
 
     /// <summary>
