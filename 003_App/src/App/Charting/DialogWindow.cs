@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using App.Licensing;
+using DeviceDiscovery;
 using Localization;
 using Playback;
 
@@ -69,7 +70,7 @@ internal abstract class DialogWindow : Window
 				onSubmit();
 				DialogHost.CloseWithResult(this, true);
 			}
-			catch (FieldException ex)
+			catch (RosterException ex)
 			{
 				System.Windows.Controls.Control? controll = fieldFactory(ex.Field);
 				if (controll != null)
@@ -95,7 +96,7 @@ internal abstract class DialogWindow : Window
 		bool flag = TimeOnly.TryParseExact(box.Text.Trim(), new string[2] { StringTable.lj(), StringTable.lK() }, CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
 		if (!flag)
 		{
-			throw new FieldException(field, StringTable.Pl());
+			throw new RosterException(field, StringTable.Pl());
 		}
 		return result;
 	}
@@ -108,7 +109,7 @@ internal abstract class DialogWindow : Window
 		bool flag = int.TryParse(box.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out result);
 		if (!flag)
 		{
-			throw new FieldException(field, StringTable.PM());
+			throw new RosterException(field, StringTable.PM());
 		}
 		return result;
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Controls;
 using App.Charting;
+using DeviceDiscovery;
 using Localization;
 using Playback;
 
@@ -23,7 +24,7 @@ internal sealed partial class PunchDialog : DialogWindow
 		// A missing or non-code selection is reported against the code field.
 		if (codeBox.SelectedItem is not CodeItem item)
 		{
-			throw new FieldException(StringTable.lO(), StringTable.aRp());
+			throw new RosterException(StringTable.lO(), StringTable.aRp());
 		}
 		// Only the date part of the picker is used; the time comes from the text box and a bad
 		// time throws before the note is checked.
@@ -31,7 +32,7 @@ internal sealed partial class PunchDialog : DialogWindow
 		// A note made only of spaces counts as empty.
 		if (noteBox.Text.Trim().Length == 0)
 		{
-			throw new FieldException(StringTable.ju(), StringTable.aRr());
+			throw new RosterException(StringTable.ju(), StringTable.aRr());
 		}
 		// Punch is set only after every check passes, so it stays null on any failure.
 		Punch = (item.Code, when, noteBox.Text.Trim());

@@ -30,7 +30,7 @@ internal sealed partial class ScheduleDialog : DialogWindow
 	}
 
 	/// <summary>
-	/// Maps a field name from a FieldException back to its text box so the dialog can focus it.
+	/// Maps a field name from a RosterException back to its text box so the dialog can focus it.
 	/// </summary>
 	private Control? FieldFor(string name)
 	{
