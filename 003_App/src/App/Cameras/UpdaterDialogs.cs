@@ -75,6 +75,23 @@ namespace App.Recovery
 
         readonly TextBox accountBox = new();
         readonly PasswordBox passwordBox = new();
+
+        public RecoveryCodeDialog2(string title, string? account) : base(title)
+        {
+            accountBox.Text = account;
+            global::App.Licensing.FormRows.AddRow(ContentPanel, StringTable.UserNameLabel(), accountBox, StringTable.PasswordLabel(), passwordBox);
+            // The sign-in check runs first; only a passing check opens the new-account dialog.
+            var next = new Button { Content = StringTable.OkLabel(), IsDefault = true, MinWidth = 110, Style = (Style)FindResource(StringTable.StringAt309()) };
+            next.Click += async (sender, e) =>
+            {
+                next.IsEnabled = false;
+                try { if (await VerifyAsync()) OnContinue(sender, e); } finally { next.IsEnabled = true; }
+            };
+            ButtonPanel.Children.Add(next);
+            ButtonPanel.Children.Add(CreateButton(StringTable.CancelButton(), Close, true));
+            ArrangeBody();
+            Loaded += FocusFirstField;
+        }
         private void FocusFirstField(object sender, RoutedEventArgs e) // The password box gets focus when the account name is already filled in
         {
             if (accountBox.Text.Length > 0) { passwordBox.Focus(); }

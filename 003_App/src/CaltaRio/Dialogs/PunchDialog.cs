@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Windows.Controls;
 using App.Charting;
+using App.Licensing;
 using DeviceDiscovery;
 using Localization;
 using Playback;
@@ -18,6 +22,23 @@ internal sealed partial class PunchDialog : DialogWindow
 	private readonly TextBox timeBox;
 
 	private readonly TextBox noteBox;
+
+	/// <summary>
+	/// A manual punch for one of <paramref name="people"/> (code and name), preselecting
+	/// <paramref name="code"/>, on <paramref name="day"/> at the current time.
+	/// </summary>
+	public PunchDialog(string title, IEnumerable<(string Code, string Name)> people, string? code, DateTime day) : base(title)
+	{
+		List<CodeItem> items = people.Select(person => new CodeItem(person.Code, person.Name)).ToList();
+		codeBox = new ComboBox { ItemsSource = items, SelectedItem = items.FirstOrDefault(item => item.Code == code) };
+		datePicker = new DatePickerButton(day);
+		timeBox = new TextBox { Text = DateTime.Now.ToString(StringTable.lK(), CultureInfo.InvariantCulture) };
+		noteBox = new TextBox();
+		FormRows.AddRow(contentPanel, StringTable.lO(), codeBox);
+		FormRows.AddRow(contentPanel, StringTable.StringAt977(), datePicker, StringTable.Jm(), timeBox);
+		FormRows.AddRow(contentPanel, StringTable.ju(), noteBox);
+		AddButtons(Submit, FieldFor);
+	}
 
 	private void Submit()
 	{
