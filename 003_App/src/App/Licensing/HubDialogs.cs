@@ -30,7 +30,7 @@ internal sealed class PositionPicker : StackPanel
     readonly Canvas _canvas;
     readonly TextBlock _warning;
     readonly Border _timeLabel, _nameLabel;
-    Overlay.NormalizedPoint _timeValue, _nameValue;
+    global::Devices.Point2D _timeValue, _nameValue;
     Border? _dragTarget;
     Point _dragStart;
     readonly bool _locked;
@@ -135,7 +135,7 @@ internal sealed class PositionPicker : StackPanel
             // ActualWidth is 0.
             double w = Math.Max(1, label.ActualWidth) / ReferenceWidth;
             double h = Math.Max(1, label.ActualHeight) / ReferenceHeight;
-            var next = new Overlay.NormalizedPoint(
+            var next = new global::Devices.Point2D(
                 Math.Clamp(current.X + dx, 0, 1 - w), Math.Clamp(current.Y + dy, 0, 1 - h));
             if (ReferenceEquals(label, _timeLabel)) _timeValue = next;
             else _nameValue = next;
@@ -155,7 +155,7 @@ internal sealed class PositionPicker : StackPanel
         // plate, left ranges over 0..520.
         double left = Math.Clamp(p.X - _dragStart.X, 0, ReferenceWidth - w);
         double top = Math.Clamp(p.Y - _dragStart.Y, 0, ReferenceHeight - h);
-        var value = new Overlay.NormalizedPoint(left / ReferenceWidth, top / ReferenceHeight);
+        var value = new global::Devices.Point2D(left / ReferenceWidth, top / ReferenceHeight);
         if (ReferenceEquals(_dragTarget, _timeLabel)) _timeValue = value;
         else _nameValue = value;
         Nudge();
