@@ -435,6 +435,24 @@ namespace Annotation
             e.DrawText(formattedText, new Point(rect.X + 4.0, rect.Y + 2.0));
         }
 
+        /// <summary>
+        /// The two crossing directions of a line part (001's RuleConverters.LineDirections: both,
+        /// negative to positive side, positive to negative side) as labels, and which of them the
+        /// part's direction counts; null when the part has no line direction.
+        /// </summary>
+        private static (string, string, bool, bool)? GetDirectionNames(AnnotationCanvas.AnnotationPart part)
+        {
+            string[] directions = global::Devices.RuleConverters.LineDirections;
+            int index = Array.IndexOf(directions, part.Direction);
+            if (index < 0)
+            {
+                return null;
+            }
+            // The first arrow crosses from the negative to the positive side of the line (the
+            // side the perpendicular (-y, x) points to), the second back.
+            return (global::Devices.RuleConverters.TranslateLabel(directions[1]), global::Devices.RuleConverters.TranslateLabel(directions[2]), index != 2, index != 1);
+        }
+
         private static void DrawDirectionArrows(DrawingContext e, AnnotationCanvas.AnnotationPart part, (string OneName, string ZeroName, bool OneActive, bool ZeroActive) names)
         {
             Point point = part.Points[0];
