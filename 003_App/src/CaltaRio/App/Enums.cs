@@ -63,6 +63,7 @@ namespace CaltaRio.App
         Fade,
         SlideUp,
         Zoom,
+        None,
     }
 
     /// <summary>
