@@ -38,7 +38,7 @@ internal static class VlcInstanceProvider
 		if (task == null)
 		{
 			// Callers that await the task observe any startup fault from it.
-			throw new InvalidOperationException("LibVlc is not initialized. Start the app through RootWindow.Window_Loaded so Z.Initialize and LibVlc.PreloadAsync run first.");
+			throw new InvalidOperationException("LibVlc is not initialized. Start the app through App.OnStartup so MainWindow.LoadVlcAsync runs first.");
 		}
 		return task;
 	}

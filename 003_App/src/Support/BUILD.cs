@@ -42,8 +42,9 @@ namespace Support
         public static async Task MonitorAsync(
             Window window, FrameworkElement element, Action<string> report)
         {
-            // Nothing is subscribed once software rendering is on, since the switch is one-way.
-            if (Software)
+            // Nothing is subscribed once software rendering is on, since the switch is one-way,
+            // nor when the command line or the environment turns the probe off.
+            if (Software || IsEnvironmentExcluded(Environment.GetCommandLineArgs()))
                 return;
             // Display changes can break hardware output at any time; the check is posted to the
             // dispatcher because this event can arrive on another thread.

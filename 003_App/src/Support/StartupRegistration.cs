@@ -83,7 +83,7 @@ internal static class StartupRegistration
     /// <summary>
     /// The per-user default data root under LocalAppData.
     /// </summary>
-    private static readonly string DefaultDataRoot = Path.Combine(
+    internal static readonly string DefaultDataRoot = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         ValueName,
         StringTable.dk());

@@ -33,6 +33,60 @@ static partial class AccountsPanel
         return host;
     }
 
+    /// <summary>
+    /// Without accounts: the button that turns them on. With them: each account (its button opens
+    /// it; every account but the signed-in one can be removed), the auto-login choice, adding an
+    /// account and turning the accounts off.
+    /// </summary>
+    private static UIElement BuildAccountsContent(Window owner, Func<IReadOnlyList<CameraConfig>> accountsSource, Action refresh)
+    {
+        StackPanel panel = new();
+        AccountActions actions = new()
+        {
+            LoadAccounts = accountsSource,
+            Owner = owner,
+            Refresh = refresh,
+            StatusText = new TextBlock { TextWrapping = TextWrapping.Wrap }
+        };
+        global::Core.VaultConfig vault = PermissionGate.Accounts;
+        if (!vault.Required)
+        {
+            panel.Children.Add(CreateActionButton(StringTable.StringAt3337(), actions.InitializeAsync));
+        }
+        else
+        {
+            foreach (global::Core.Account entry in vault.Accounts)
+            {
+                AccountRecord account = new(entry.Name, entry.Role,
+                    string.Join(StringTable.NameListSeparator(), global::Core.Roles2.GetPermissionSet(entry)), entry);
+                panel.Children.Add(CreateHeaderText(account.Role + StringTable.StringAt11() + account.Permissions));
+                WrapPanel row = new();
+                row.Children.Add(CreateActionButton(account.Name + DescribeAccount(account), () => actions.EditAccountAsync(account)));
+                if (IsOtherThanCurrent(account))
+                    row.Children.Add(CreateActionButton(StringTable.DeleteAction(), () => actions.RemoveAccountAsync(account)));
+                panel.Children.Add(row);
+            }
+
+            ComboBox selector = new() { MinWidth = 180, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 3) };
+            selector.Items.Add(new ComboBoxItem { Content = StringTable.aLO(), Tag = StringTable.StringAt2() });
+            foreach (global::Core.Account entry in vault.Accounts)
+                selector.Items.Add(new ComboBoxItem { Content = entry.Name, Tag = entry.Name });
+            selector.SelectedItem = selector.Items.OfType<ComboBoxItem>().FirstOrDefault(IsAutoLoginItem);
+            // Hooked after the selection above, so showing the panel changes nothing.
+            selector.SelectionChanged += actions.OnAccountSelectionChanged;
+            actions.AccountSelector = selector;
+            panel.Children.Add(selector);
+
+            WrapPanel buttons = new();
+            buttons.Children.Add(CreateActionButton(StringTable.UserNameLabel(), actions.AddAccountAsync));
+            buttons.Children.Add(CreateActionButton(StringTable.aAg(), actions.ResetAccountsAsync));
+            panel.Children.Add(buttons);
+        }
+
+        panel.Children.Add(actions.StatusText);
+        return panel;
+    }
+
     internal static System.Windows.Controls.TextBlock CreateHeaderText(string text)
     {
         System.Windows.Controls.TextBlock block = new()
@@ -89,7 +143,7 @@ static partial class AccountsPanel
         string Name,
         string Role,
         string Permissions,
-        CameraConfig Account);
+        global::Core.Account Account);
 
     private sealed class AccountActions
     {

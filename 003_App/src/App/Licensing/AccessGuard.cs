@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -158,6 +159,177 @@ public static class PermissionGate
     /// </summary>
     public static bool IsAllowed(string feature) =>
         !Accounts.Required || Current is { } account && global::Core.Roles2.GetPermissionSet(account).Contains(feature);
+
+    // The accounts hold one key (ProfileStore.SealKey, which seals the camera store), sealed under
+    // each account's password and under the recovery code; signing in opens it.
+
+    /// <summary>After a reset of the accounts: why the camera store's previous generation still
+    /// carries the seal of the forgotten key; null when both generations were written open.</summary>
+    public static string? NotRewritten { get; private set; }
+
+    /// <summary>Signs in with the account's password; null on success, else the message to show.</summary>
+    public static string? CheckSignIn(string name, string password)
+    {
+        global::Core.Account? account = Accounts.FindAccount(name);
+        byte[]? key = account is null ? null : global::Core.CryptoHelper.Decrypt(account.Key, password);
+        if (key is null) return StringTable.PasswordMismatch();
+        Current = account;
+        global::Core.ProfileStore.SealKey = key;
+        return null;
+    }
+
+    /// <summary>True when nobody has to sign in by hand: the accounts are off, or the auto-login
+    /// account is signed in with the key the accounts file keeps for it.</summary>
+    public static bool SignInAutomatically()
+    {
+        if (!Accounts.Required) return true;
+        if (Accounts.AutoLogin is not { } name || Accounts.AutoKey is not { } key || Accounts.FindAccount(name) is not { } account) return false;
+        Current = account;
+        global::Core.ProfileStore.SealKey = Convert.FromBase64String(key);
+        return true;
+    }
+
+    /// <summary>The signed-in account's new password; null on success, else the message to show.</summary>
+    public static string? ChangePassword(string current, string password)
+    {
+        string permission = global::Core.Roles2.Own[1].Key; // Admin.ChangePassword
+        if (!IsAllowed(permission)) return AccessGuard.DescribeDenial(permission);
+        if (Current is null || Accounts.FindAccount(Current.Name) is not { } account) return StringTable.UserInvalidMessage();
+        byte[]? key = global::Core.CryptoHelper.Decrypt(account.Key, current);
+        if (key is null) return StringTable.PasswordMismatch();
+        Current = account with { Key = global::Core.CryptoHelper.Encrypt(key, password) };
+        Save(Accounts with { Accounts = Accounts.Accounts.Select(a => a == account ? Current : a).ToArray() });
+        return null;
+    }
+
+    /// <summary>A new password through the recovery code, which is then replaced: (null, new code)
+    /// on success, else (the message to show, null).</summary>
+    public static (string? Error, string? Code) ResetPassword(string recoveryCode, string name, string password)
+    {
+        byte[]? key = Accounts.Recovery is { } recovery
+            ? global::Core.CryptoHelper.Decrypt(recovery, global::Core.CryptoHelper.FormatRecoveryCode(recoveryCode))
+            : null;
+        if (key is null) return (StringTable.RecoveryCodeLabel(), null);
+        if (Accounts.FindAccount(name) is not { } account) return (StringTable.UserInvalidMessage(), null);
+        string code = global::Core.CryptoHelper.GenerateRecoveryCode();
+        global::Core.Account changed = account with { Key = global::Core.CryptoHelper.Encrypt(key, password) };
+        Save(Accounts with
+        {
+            Accounts = Accounts.Accounts.Select(a => a == account ? changed : a).ToArray(),
+            Recovery = global::Core.CryptoHelper.Encrypt(key, code)
+        });
+        return (null, code);
+    }
+
+    /// <summary>Turns the accounts on: the first administrator, a fresh key that seals the camera
+    /// store from now on, and the recovery code that opens it, which is returned.</summary>
+    public static string Initialize(string name, string password, IReadOnlyList<CaltaRio.Core.CameraConfig> cameras)
+    {
+        DemandAccounts();
+        if (Accounts.Required) throw new InvalidOperationException(StringTable.UserInvalidMessage());
+        byte[] key = global::Core.CryptoHelper.GenerateKey();
+        string code = global::Core.CryptoHelper.GenerateRecoveryCode();
+        global::Core.Account account = new(name.Trim(), global::Core.Roles2.Administrator, [], global::Core.CryptoHelper.Encrypt(key, password));
+        // The cameras are sealed before the accounts file exists, so a failed write leaves the
+        // program without accounts, as it was.
+        RewriteCameras(cameras, key);
+        Save(new global::Core.VaultConfig(true, [account], global::Core.CryptoHelper.Encrypt(key, code)));
+        Current = account;
+        return code;
+    }
+
+    /// <summary>Adds an account or changes one (<paramref name="original"/> names it); an empty
+    /// password keeps the one it has.</summary>
+    public static void SaveAccount(string? original, string name, string role, IReadOnlyList<string> permissions, string password)
+    {
+        DemandAccounts();
+        byte[] key = global::Core.ProfileStore.SealKey ?? throw new InvalidOperationException(StringTable.PasswordRequiredMessage());
+        global::Core.Account? existing = original is null ? null : Accounts.FindAccount(original);
+        global::Core.Account? clash = Accounts.FindAccount(name);
+        if (name.Trim().Length == 0 || clash is not null && clash != existing || original is not null && existing is null)
+            throw new ArgumentException(StringTable.UserInvalidMessage());
+        global::Core.Account account = new(name.Trim(), role, permissions,
+            password.Length > 0 || existing is null ? global::Core.CryptoHelper.Encrypt(key, password) : existing.Key);
+        Save(Accounts with
+        {
+            Accounts = existing is null ? [.. Accounts.Accounts, account] : Accounts.Accounts.Select(a => a == existing ? account : a).ToArray(),
+            AutoLogin = existing is not null && Accounts.AutoLogin == existing.Name ? account.Name : Accounts.AutoLogin
+        });
+        if (existing is not null && existing == Current) Current = account;
+    }
+
+    /// <summary>Removes an account.</summary>
+    public static void B(string name)
+    {
+        DemandAccounts();
+        global::Core.Account account = Accounts.FindAccount(name) ?? throw new ArgumentException(StringTable.UserInvalidMessage());
+        bool auto = string.Equals(Accounts.AutoLogin, account.Name, StringComparison.OrdinalIgnoreCase);
+        Save(Accounts with
+        {
+            Accounts = Accounts.Accounts.Where(a => a != account).ToArray(),
+            AutoLogin = auto ? null : Accounts.AutoLogin,
+            AutoKey = auto ? null : Accounts.AutoKey
+        });
+    }
+
+    /// <summary>The account signed in at start without a password; null turns that off.</summary>
+    public static void b(string? name)
+    {
+        DemandAccounts();
+        if (name is null)
+        {
+            Save(Accounts with { AutoLogin = null, AutoKey = null });
+            return;
+        }
+        global::Core.Account account = Accounts.FindAccount(name) ?? throw new ArgumentException(StringTable.UserInvalidMessage());
+        byte[] key = global::Core.ProfileStore.SealKey ?? throw new InvalidOperationException(StringTable.PasswordRequiredMessage());
+        // The key rests in the accounts file, which only this Windows user can open.
+        Save(Accounts with { AutoLogin = account.Name, AutoKey = Convert.ToBase64String(key) });
+    }
+
+    /// <summary>Turns the accounts off: the cameras are written without the seal, then the accounts
+    /// and the recovery code are dropped.</summary>
+    public static void A(IReadOnlyList<CaltaRio.Core.CameraConfig> cameras)
+    {
+        DemandAccounts();
+        RewriteCameras(cameras, null);
+        Save(global::Core.VaultConfig.Empty);
+        Current = null;
+    }
+
+    /// <summary>Writes the camera store under <paramref name="key"/> (null = open). The store keeps
+    /// its previous generation as its backup, so a second write gives that one the same seal; when
+    /// only that second write fails, <see cref="NotRewritten"/> says why.</summary>
+    private static void RewriteCameras(IReadOnlyList<CaltaRio.Core.CameraConfig> cameras, byte[]? key)
+    {
+        byte[]? previous = global::Core.ProfileStore.SealKey;
+        global::Core.ProfileStore store = new(CaltaRio.App.App.DataRoot);
+        global::Core.ProfileStore.SealKey = key;
+        try { store.Save(cameras); }
+        catch
+        {
+            global::Core.ProfileStore.SealKey = previous;
+            throw;
+        }
+        NotRewritten = null;
+        try { store.Save(cameras); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            NotRewritten = CaltaRio.App.MainWindow.DescribeException(ex);
+        }
+    }
+
+    private static void DemandAccounts()
+    {
+        string permission = global::Core.Roles2.Own[0].Key; // Admin.Accounts
+        if (!IsAllowed(permission)) throw new InvalidOperationException(AccessGuard.DescribeDenial(permission));
+    }
+
+    private static void Save(global::Core.VaultConfig accounts)
+    {
+        new global::Core.VaultStorage(CaltaRio.App.App.DataRoot).Save(accounts);
+        _accounts = accounts;
+    }
 }
 
 /// <summary>

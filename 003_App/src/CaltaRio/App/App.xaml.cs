@@ -22,6 +22,7 @@ using Localization;
 using Support;
 using d;
 using E;
+using Playback;
 
 namespace CaltaRio.App;
 
@@ -107,16 +108,8 @@ public partial class App : Application
     {
         // Needs two arguments after the worker index; returns exit code 2 when they are missing.
         if (workerIndex + 2 >= args.Length) return 2;
-        // Stops one short of the end so the option's value at i + 1 always exists; a later
-        // occurrence overrides an earlier one.
-        for (var i = 0; i < args.Length - 1; i++)
-        {
-            if (args[i] == StringTable.StringAt338())
-            {
-                DataRoot = Path.GetFullPath(args[i + 1]);
-                CustomDataRoot = true;
-            }
-        }
+        WorkerMode = true;
+        ReadDataRootOption(args);
         // Published as an environment variable before the worker starts, so anything reading it
         // sees the final root.
         Environment.SetEnvironmentVariable(StringTable.StringAt339(), DataRoot);
@@ -127,6 +120,65 @@ public partial class App : Application
             return Task.Run(() => SdkWorkerHost.Run(args[workerIndex + 2], args[workerIndex + 1])).GetAwaiter().GetResult();
         }
         catch { return 1; }
+    }
+
+    /// <summary>The data-root option of the command line (worker and program alike).</summary>
+    static void ReadDataRootOption(string[] args)
+    {
+        // Stops one short of the end so the option's value at i + 1 always exists; a later
+        // occurrence overrides an earlier one.
+        for (var i = 0; i < args.Length - 1; i++)
+        {
+            if (args[i] == StringTable.StringAt338())
+            {
+                DataRoot = Path.GetFullPath(args[i + 1]);
+                CustomDataRoot = true;
+            }
+        }
+    }
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // One program per user session: a second start finds the mutex taken and ends before it
+        // touches the logs, tools or files of the running one.
+        _instance = new Mutex(true, @"Local\CaltaRio.App", out var first);
+        if (!first)
+        {
+            _instance.Dispose();
+            _instance = null;
+            Environment.Exit(0);
+        }
+        ReadDataRootOption(e.Args);
+        DataRoot ??= StartupRegistration.DefaultDataRoot;
+        Directory.CreateDirectory(DataRoot);
+        Track = new TrackWriter(Path.Combine(DataRoot, StringTable.StringAt353()));
+        Audit = new AuditLog(DataRoot, background: true) { Track = Track };
+        RegisterCrashHandlers();
+        UserSettings.Load();
+        KeepLogsShort();
+        RegisterPackagedSdkRuntimes();
+        // The decoding choice reaches LibVLC (and the workers) through the environment, so it is
+        // published before the preload starts.
+        EnvironmentSetup.ApplyRuntimeEnvironment();
+        VlcInstanceProvider.SetInstanceTask(global::CaltaRio.App.MainWindow.LoadVlcAsync());
+        ThemeManager.LoadTheme();
+        AccessGuard.LoadPolicy();
+        // While the accounts are on, someone signs in before the main window opens the camera store
+        // they seal; closing the sign-in ends the program.
+        if (!PermissionGate.SignInAutomatically())
+        {
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            if (global::App.Charting.DialogHost.ShowOwnedDialogAsync(new global::App.Recovery.SignInDialog(), null).GetAwaiter().GetResult() != true)
+            {
+                Shutdown();
+                return;
+            }
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
+        }
+        // The main window hooks the licence checks when its start-up completes.
+        MainWindow = new MainWindow();
+        MainWindow.Show();
     }
 
     void RegisterCrashHandlers()
