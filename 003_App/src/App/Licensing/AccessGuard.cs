@@ -197,8 +197,9 @@ public static class PermissionGate
         if (Current is null || Accounts.FindAccount(Current.Name) is not { } account) return StringTable.UserInvalidMessage();
         byte[]? key = global::Core.CryptoHelper.Decrypt(account.Key, current);
         if (key is null) return StringTable.PasswordMismatch();
-        Current = account with { Key = global::Core.CryptoHelper.Encrypt(key, password) };
-        Save(Accounts with { Accounts = Accounts.Accounts.Select(a => a == account ? Current : a).ToArray() });
+        global::Core.Account changed = account with { Key = global::Core.CryptoHelper.Encrypt(key, password) };
+        Save(Accounts with { Accounts = Accounts.Accounts.Select(a => a == account ? changed : a).ToArray() });
+        Current = changed;
         return null;
     }
 
@@ -226,7 +227,6 @@ public static class PermissionGate
     public static string Initialize(string name, string password, IReadOnlyList<CaltaRio.Core.CameraConfig> cameras)
     {
         DemandAccounts();
-        if (Accounts.Required) throw new InvalidOperationException(StringTable.UserInvalidMessage());
         byte[] key = global::Core.CryptoHelper.GenerateKey();
         string code = global::Core.CryptoHelper.GenerateRecoveryCode();
         global::Core.Account account = new(name.Trim(), global::Core.Roles2.Administrator, [], global::Core.CryptoHelper.Encrypt(key, password));
@@ -253,7 +253,7 @@ public static class PermissionGate
         Save(Accounts with
         {
             Accounts = existing is null ? [.. Accounts.Accounts, account] : Accounts.Accounts.Select(a => a == existing ? account : a).ToArray(),
-            AutoLogin = existing is not null && Accounts.AutoLogin == existing.Name ? account.Name : Accounts.AutoLogin
+            AutoLogin = existing is not null && string.Equals(Accounts.AutoLogin, existing.Name, StringComparison.OrdinalIgnoreCase) ? account.Name : Accounts.AutoLogin
         });
         if (existing is not null && existing == Current) Current = account;
     }
