@@ -323,6 +323,8 @@ internal sealed partial class SettingsWindow : Window
             // Settings are saved after startup registration, so if SetStartup throws one of the
             // caught exceptions, nothing is saved and the dialog stays open with the error.
             UserSettings.Save(settings);
+            // Workers and players started from now on take the decoding choice just saved.
+            EnvironmentSetup.ApplyRuntimeEnvironment();
             // The access policy is applied after the save succeeds. An exception from here that is
             // not in the filter list escapes, even though the settings are already stored.
             if (modeSelection is not null)

@@ -158,8 +158,7 @@ public partial class App : Application
         UserSettings.Load();
         KeepLogsShort();
         RegisterPackagedSdkRuntimes();
-        // The decoding choice reaches LibVLC (and the workers) through the environment, so it is
-        // published before the preload starts.
+        // Publishes the decoding preference for this process and the ones it starts.
         EnvironmentSetup.ApplyRuntimeEnvironment();
         VlcInstanceProvider.SetInstanceTask(global::CaltaRio.App.MainWindow.LoadVlcAsync());
         ThemeManager.LoadTheme();
