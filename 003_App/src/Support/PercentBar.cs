@@ -4,6 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
+using CaltaRio.App;
 
 namespace Support;
 

@@ -37,6 +37,44 @@ namespace App.Charting
 
         public TextBox Search { get; } = new() { Width = 140 };
 
+        /// <summary>Both days today, the whole day, every camera and emotion; the search box only with <paramref name="withSearch"/>.</summary>
+        public DateRangeFilter(bool withSearch)
+        {
+            fromPicker  = new DatePickerButton(DateTime.Today);
+            toPicker    = new DatePickerButton(DateTime.Today);
+            fromTimeBox = new TextBox { Width = 72, Text = TimeOnly.MinValue.ToString(StringTable.lK(), CultureInfo.InvariantCulture) };
+            toTimeBox   = new TextBox { Width = 72, Text = new TimeOnly(23, 59).ToString(StringTable.lK(), CultureInfo.InvariantCulture) };
+            cameraBox   = new ComboBox { MinWidth = 160 };
+            emotionBox  = new ComboBox { MinWidth = 120 };
+            SetCameras(Array.Empty<string>());
+            emotionBox.ItemsSource  = new[] { StringTable.li() }.Concat(EmotionIcons.Keys).ToArray();
+            emotionBox.SelectedItem = StringTable.li();
+
+            Children.Add(CreateLabel(StringTable.oN(), 0));
+            Children.Add(fromPicker);
+            Children.Add(fromTimeBox);
+            Children.Add(CreateLabel(StringTable.JT(), 8));
+            Children.Add(toPicker);
+            Children.Add(toTimeBox);
+            Children.Add(CreateLabel(StringTable.lL(), 14));
+            Children.Add(cameraBox);
+            Children.Add(CreateLabel(StringTable.ll(), 14));
+            Children.Add(emotionBox);
+            if (withSearch)
+            {
+                Children.Add(CreateLabel(StringTable.lM(), 14));
+                Children.Add(Search);
+            }
+
+            fromPicker.DateChanged      += OnFromDateChanged;
+            toPicker.DateChanged        += OnToDateChanged;
+            cameraBox.SelectionChanged  += OnCameraChanged;
+            emotionBox.SelectionChanged += OnEmotionChanged;
+            Search.TextChanged          += OnSearchChanged;
+            HookTimeBox(fromTimeBox);
+            HookTimeBox(toTimeBox);
+        }
+
         internal static TextBlock CreateLabel(string text, double left) => new()
         {
             Text              = text,

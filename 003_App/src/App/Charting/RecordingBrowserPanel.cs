@@ -8,11 +8,16 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
+using LibVLCSharp.Shared;
 using Localization;
+using Playback;
 using Support;
+using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace App.Charting;
 
@@ -25,6 +30,8 @@ internal sealed partial class RecordingBrowserPanel : DockPanel
     private readonly Border _preview = new();
     private readonly TextBlock _summary = new() { TextTrimming = TextTrimming.CharacterEllipsis, Margin = new(0, 8, 0, 0) };
     private readonly TextBlock _counter = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 8, 0, 0) };
+    private MediaPlayer? _player;
+    private RecordingItem? _playing;
 
     public RecordingBrowserPanel()
     {
@@ -173,6 +180,59 @@ internal sealed partial class RecordingBrowserPanel : DockPanel
         }
     }
 
+    /// <summary>
+    /// Shows the item in the preview: a picture at once, a video as its name until it is played.
+    /// Playing the video that already plays stops it.
+    /// </summary>
+    private async void ShowRecording(RecordingItem item, bool play)
+    {
+        _summary.Text = item.Line;
+        _counter.Text = item.Path;
+        bool stop = play && Equals(_playing, item);
+        if (_player != null && (play || !Equals(_playing, item)))
+        {
+            MediaPlayer player = _player;
+            _player = null;
+            _playing = null;
+            _preview.Child = null;
+            await Task.Run(player.Stop);
+            player.Dispose();
+        }
+        if (stop)
+            return;
+        try
+        {
+            if (!item.IsVideo)
+            {
+                var bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.UriSource = new Uri(item.Path);
+                bitmap.EndInit();
+                _preview.Child = new Image { Source = bitmap, Stretch = Stretch.Uniform };
+                return;
+            }
+            if (!play)
+            {
+                if (_player == null)
+                    _preview.Child = new TextBlock { Text = item.Name, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+                return;
+            }
+            LibVLC vlc = await VlcInstanceProvider.GetInstanceTask();
+            var player = new MediaPlayer(vlc);
+            _player = player;
+            _playing = item;
+            _preview.Child = new HwndVideoView { MediaPlayer = player };
+            using var media = new Media(vlc, item.Path, FromType.FromPath);
+            if (!player.Play(media))
+                throw new IOException(item.Path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException or UriFormatException)
+        {
+            StatusText.SetStatus(_counter, MainWindow.DescribeException(ex), StatusTone.Failure, true);
+        }
+    }
+
     private static List<RecordingItem> Scan()
     {
         var found = new List<RecordingItem>();
@@ -222,7 +282,7 @@ internal sealed partial class RecordingBrowserPanel : DockPanel
         {
             get
             {
-                if (ClipNaming.Parse(Name) is (var when, _, _, var lens))
+                if (ClipNaming.a(Name) is (var when, _, _, var lens))
                     return (when, lens, StringTable.StringAt3());
 
                 var legacy = Regex.Match(Name, StringTable.LegacyNamePattern());
@@ -247,6 +307,9 @@ internal sealed partial class RecordingBrowserPanel : DockPanel
         /// "cam_front_x_stamp" gives "cam" and "front" joined together.
         /// </summary>
         public string Source => Named ? string.Join(StringTable.StringAt11(), Parts[..^2]) : Earlier?.Mode ?? StringTable.StringAt3();
+
+        /// <summary>What the recording shows: the part before the stamp, else the older scheme's lens, else the name.</summary>
+        public string What => Named ? Parts[^2] : Earlier?.Lens ?? Name;
 
         public string Line => When.ToString(StringTable.TimeFormat()) + StringTable.LineSeparator() + What;
 

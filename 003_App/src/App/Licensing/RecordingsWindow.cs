@@ -717,7 +717,7 @@ public sealed partial class RecordingsWindow : Window
 
                 // Extensions are compared in lower case, so an upper case extension still selects
                 // the still image path.
-                if (ClipNaming.a.Contains(Path.GetExtension(path).ToLowerInvariant()))
+                if (ClipNaming.ImageExtensions.Contains(Path.GetExtension(path).ToLowerInvariant()))
                 {
                     video.Visibility = Visibility.Collapsed;
                     var bitmap = new BitmapImage();

@@ -22,6 +22,12 @@ internal static class ClipNaming
     public static string MakeUniquePath(string folder, string fileName, ISet<string> reserved) =>
         FileNaming.ReserveUniquePath(folder, fileName, reserved);
 
+    /// <summary>The extensions (lower case, with the dot) of the video files the recordings list shows.</summary>
+    public static readonly IReadOnlyList<string> VideoExtensions = [".mp4", ".mkv", ".avi", ".mov", ".ts", ".dav"];
+
+    /// <summary>The extensions (lower case, with the dot) of the pictures the recordings list shows.</summary>
+    public static readonly IReadOnlyList<string> ImageExtensions = [".jpg", ".jpeg", ".png", ".bmp"];
+
     /// <summary>The stamp, session, key-frame count and trigger of a recording file name; null when it is none.</summary>
     public static (DateTime Timestamp, Guid Session, int KeyFrames, string? Trigger)? a(string fileName) =>
         FileNaming.ParseRecordingName(fileName);

@@ -28,8 +28,15 @@ internal sealed class DownloadItem : INotifyPropertyChanged
   public int Progress
   {
     get => progress;
-    set => Set(ref progress, value);
+    set
+    {
+      Set(ref progress, value);
+      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasProgress)));
+    }
   }
+
+  /// <summary>True while the job runs and has reported progress: the list shows the bar, else the status line.</summary>
+  public bool HasProgress => Running && Progress > 0;
 
   public string Status
   {
@@ -40,7 +47,11 @@ internal sealed class DownloadItem : INotifyPropertyChanged
   public bool Running
   {
     get => running;
-    set => Set(ref running, value);
+    set
+    {
+      Set(ref running, value);
+      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(HasProgress)));
+    }
   }
 
   private void Set<T>(ref T field, T value, [CallerMemberName] string name = "")
