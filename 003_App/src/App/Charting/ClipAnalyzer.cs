@@ -85,6 +85,18 @@ internal sealed partial class ClipAnalyzer
 
 		public DateTime dryAt;
 
+		public ModelState(AiModel model)
+		{
+			this.model = model;
+			displayName = model.ToString();
+			lastSeenByName = new Dictionary<string, DateTime>();
+			startTimesByIndex = new Dictionary<int, DateTime>();
+			endTimesByIndex = new Dictionary<int, DateTime>();
+			filter = new DetectionUtil.ExpiringCache();
+			detector = new UsageTracker();
+			frameRecords = new Dictionary<int, FrameRecord>();
+		}
+
 		public string LabelFor(int frame)
 		{
 			// Frames with no record give StringAt2 rather than throwing.
@@ -133,6 +145,76 @@ internal sealed partial class ClipAnalyzer
 		this.channel = channel;
 		this.cameraName = cameraName;
 		this.ownerProvider = ownerProvider;
+	}
+
+	/// <summary>The settings the analysis reads its frame rate from.</summary>
+	private static UserSettings.SettingsValues hdb => UserSettings.Current;
+
+	private const double Threshold = 0.5;
+
+	/// <summary>
+	/// Analyses the recordings of the range with the chosen AI models (those whose files are
+	/// missing are skipped; with none left the missing file is reported); one analysis runs at a
+	/// time. False when the range holds no recording.
+	/// </summary>
+	public async Task<bool> RunAsync(DateTimeOffset from, DateTimeOffset to, Way way, Action<string, double, DateTimeOffset?> onProgress, CancellationToken cancellation)
+	{
+		(AiModel, ObjectDetector)[] models = AiModelHelper.Default.Select(model => (model, ObjectDetector.GetOrLoad(model))).Where(pair => pair.Item2 != null).ToArray();
+		if (models.Length == 0)
+		{
+			throw new FileNotFoundException(null, ObjectDetector.GetModelPath(AiModelHelper.Default[0]));
+		}
+		await RunGate.WaitAsync(cancellation);
+		try
+		{
+			return await AnalyzeAsync(from, to, way, models, onProgress, cancellation);
+		}
+		finally
+		{
+			RunGate.Release();
+		}
+	}
+
+	/// <summary>
+	/// One frame: each model looks at it and its tracker follows the objects; a new object opens a
+	/// record with the frame saved as its picture (not in a trial), a seen one extends its record,
+	/// and the record of an object no longer tracked is closed and stored.
+	/// </summary>
+	private async Task A(byte[] jpeg, DateTimeOffset time, (AiModel, ObjectDetector)[] models, ModelState[] states, CancellationToken cancellation)
+	{
+		BitmapSource image = ImageOps.DecodeImage(jpeg);
+		DateTime at = time.LocalDateTime;
+		for (int i = 0; i < models.Length; i++)
+		{
+			ModelState state = states[i];
+			DetectionResult result = await models[i].Item2.DetectAsync(image, Threshold, cancellation);
+			foreach (Track track in state.detector.Update(result.Detections, at))
+			{
+				string kind = track.Detection.Kind;
+				state.lastSeenByName[kind] = at;
+				if (state.frameRecords.TryGetValue(track.Id, out ModelState.FrameRecord record))
+				{
+					record.end = at;
+					record.score = Math.Max(record.score, track.Detection.Score);
+					continue;
+				}
+				state.frameRecords[track.Id] = new ModelState.FrameRecord
+				{
+					Frame = track.Id,
+					start = at,
+					end = at,
+					score = track.Detection.Score,
+					tag = kind,
+					summary = kind,
+					path = state.Dry || at < state.dryAt ? null : SaveFrame(jpeg, kind, at),
+				};
+			}
+			HashSet<int> tracked = state.detector.Tracks.Select(track => track.Id).ToHashSet();
+			foreach (var (key, record) in state.frameRecords.Where(pair => !tracked.Contains(pair.Key)).ToArray())
+			{
+				A(state, key, record);
+			}
+		}
 	}
 
 	/// <summary>The detection store the events go to; analysis ends by waiting until its queue is written.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -10,8 +11,10 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using App.Licensing;
 using App.Recovery;
+using Attendance;
 using CaltaRio.App;
 using CaltaRio.Core;
+using Core;
 using Localization;
 using Support;
 
@@ -112,7 +115,54 @@ namespace App.Charting {
         /// Raises the same click event a user would, so the search runs through the same handler
         /// and its guards.
         /// </summary>
+        internal void Stop() => cancellation?.Cancel();
         internal void TriggerSearch() => searchButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        private static readonly DependencyProperty ContentProperty = ContentControl.ContentProperty;
+        private static readonly DependencyProperty ForegroundProperty = Control.ForegroundProperty;
+
+        /// <summary>Offers every camera on its channel, keeping the chosen one when it is still there.</summary>
+        private void RefreshCameraList() {
+            var current = cameraBox.SelectedItem as CameraChannel;
+            var items = cameras().Select(camera => new CameraChannel(camera, camera.SdkChannel, channelName(camera, camera.SdkChannel))).ToArray();
+            cameraBox.ItemsSource = items;
+            cameraBox.SelectedItem = items.FirstOrDefault(item => current != null && item.Camera.Id == current.Camera.Id && item.Channel == current.Channel) ?? items.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Analyses the chosen channel's recordings over the range in the chosen way, showing the
+        /// progress, then lists the events the analysis stored for that channel and range.
+        /// </summary>
+        private async Task SearchAsync(Window owner) {
+            if (Running || cameraBox.SelectedItem is not CameraChannel source)
+                return;
+            DateTimeOffset from, to;
+            try { from = ReadTime(fromDate, fromTime); to = ReadTime(toDate, toTime); }
+            catch (ArgumentException ex) { global::Support.StatusText.SetStatus(statusBlock, ex.Message, StatusTone.Failure, true); return; }
+            var way = (ClipAnalyzer.Way)((ComboBoxItem)wayBox.SelectedItem).Tag;
+            cancellation = new CancellationTokenSource();
+            searchButton.IsEnabled = false; stopButton.IsEnabled = true; results.Clear(); progressBar.Value = 0;
+            try {
+                var analyzer = new ClipAnalyzer(source.Camera, source.Channel, source.Name, () => owner);
+                await analyzer.RunAsync(from, to, way, (text, fraction, _) => Dispatcher.BeginInvoke(() => { statusBlock.Text = text; progressBar.Value = fraction; }), cancellation.Token);
+                var store = EventStore.Open2(StoragePaths.Data);
+                var found = await Task.Run(() => store.ListCameraEvents(source.Camera.Id, source.Channel, from.LocalDateTime, to.LocalDateTime, DetectionPanel.PageLimit));
+                foreach (var entry in found.Where(entry => entry.Source == Detection2.RecordingSourceName))
+                    results.Add(new DetectionPanel.DetectionRow { Entry = entry });
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { global::Support.StatusText.SetStatus(statusBlock, MainWindow.DescribeException(ex), StatusTone.Failure, true); }
+            finally { cancellation.Dispose(); cancellation = null; searchButton.IsEnabled = true; stopButton.IsEnabled = false; }
+        }
+
+        /// <summary>Opens the picture saved with the row's detection.</summary>
+        private void OnGenerateClick(object sender, RoutedEventArgs e) {
+            e.Handled = true;
+            if ((sender as FrameworkElement)?.DataContext is not DetectionPanel.DetectionRow { HasPicture: true } row)
+                return;
+            try { Process.Start(new ProcessStartInfo(row.Entry.Picture) { UseShellExecute = true }); }
+            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { global::Support.StatusText.SetStatus(statusBlock, MainWindow.DescribeException(ex), StatusTone.Failure, true); }
+        }
+
         internal string StatusText => statusBlock.Text;
         internal int Found => results.Count;
         internal static TextBlock CreateLabel(string text, double left = 0) => new() { Text = text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(left, 0, 8, 0) };

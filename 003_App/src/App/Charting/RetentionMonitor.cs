@@ -130,6 +130,51 @@ internal sealed partial class RetentionMonitor {
         }
     }
 
+    /// <summary>
+    /// Opens the recording around a stored detection: the camera's playback from ten seconds
+    /// before to twenty after, the moment marked.
+    /// </summary>
+    public Task ProcessEntryAsync(Attendance.Detection2 entry) {
+        CameraConfig camera = host.GetDevices().FirstOrDefault(c => c.Id == entry.Camera)
+            ?? throw new InvalidOperationException(entry.CameraName);
+        AccessCheck.ThrowIfRestricted(camera, entry.Channel);
+        DateTimeOffset at = new DateTimeOffset(entry.At);
+        var window = new PlaybackWindow(camera, entry.Channel, at.AddSeconds(-10), at.AddSeconds(20), entry.CameraName, entry.Text, entry.CameraName, at) {
+            Owner = host.Window
+        };
+        window.Show();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Lets the user choose a camera and channel, then opens the footage search on it.</summary>
+    public async Task PickAsync() {
+        var window = new ChooseCameraWindow(host, new HashSet<string>());
+        if (await DialogHost.ShowOwnedDialogAsync(window, host.Window) == true && window.Chosen is { } chosen) {
+            await A(chosen.Camera, chosen.Channel, null, false);
+        }
+    }
+
+    /// <summary>Stops the live watch and any footage search that runs.</summary>
+    public void Stop() {
+        Watch?.Stop();
+        Watch = null;
+        page?.Scan.Stop();
+    }
+
+    /// <summary>
+    /// Shows the footage search for the camera and channel over the last hour (a playing tile's
+    /// range is not known here), and starts it when <paramref name="start"/> is set.
+    /// </summary>
+    private Task A(CameraConfig camera, int channel, CameraTile? tile, bool start) {
+        DateTimeOffset now = DateTimeOffset.Now;
+        Page.SelectTab(DiagnosticsPanel.iqo[0]);
+        Page.Scan.ApplySelection(camera.Id, channel, now.AddHours(-1), now, ClipAnalyzer.Way.Auto);
+        if (start) {
+            Page.Scan.TriggerSearch();
+        }
+        return Task.CompletedTask;
+    }
+
     private void ReportStatus(string message) {
         host.SetStatus(message, StatusTone.Neutral);
     }

@@ -319,6 +319,37 @@ public sealed partial class RecordingsWindow : Window
         filterView.SetSource(rows);
     }
 
+    /// <summary>
+    /// After the main window reconnected its cameras: the list is read again and every preview
+    /// tile loads its item anew, so a recording that a tile was still writing plays as it is now.
+    /// </summary>
+    internal async Task ConnectAsync()
+    {
+        RefreshListAsync();
+        foreach (var tile in tiles)
+        {
+            await tile.ReloadAsync();
+        }
+    }
+
+    /// <summary>
+    /// The recording's file name; in a tile recording's name the camera id and channel are
+    /// replaced by the camera's label when the window was given a way to name channels.
+    /// </summary>
+    private string GetRecordingName(RecordingItem item)
+    {
+        var name = item.Name;
+        var match = Regex.Match(name, "([0-9a-fA-F]{32})[^0-9a-fA-F]+([0-9]+)");
+        if (channelName == null || !match.Success
+            || !Guid.TryParseExact(match.Groups[1].Value, "N", out var id)
+            || !int.TryParse(match.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var channel))
+        {
+            return name;
+        }
+        var label = channelName(id, channel);
+        return string.IsNullOrEmpty(label) ? name : name.Remove(match.Index, match.Length).Insert(match.Index, label);
+    }
+
     private async Task AddTileAsync(string path, string shown = null)
     {
         if (isClosing)
@@ -593,6 +624,7 @@ public sealed partial class RecordingsWindow : Window
         private long loadGeneration;
         private bool stopped;
         private DateTime lastExpand;
+        private (string Path, string Shown)? loaded;
 
         public event Action Selected;
 
@@ -706,6 +738,7 @@ public sealed partial class RecordingsWindow : Window
                 {
                     return;
                 }
+                loaded = (path, shown);
 
                 // Stop can block, so it runs on a worker thread; the previous clip is stopped even
                 // when the new item is a still image, so the old video does not keep playing
@@ -753,6 +786,12 @@ public sealed partial class RecordingsWindow : Window
             {
                 layoutGate.Release();
             }
+        }
+
+        /// <summary>Loads the item shown last again; a tile that never loaded one stays as it is.</summary>
+        public Task ReloadAsync()
+        {
+            return loaded is { } item ? LoadAsync(item.Path, item.Shown) : Task.CompletedTask;
         }
 
         /// <summary>

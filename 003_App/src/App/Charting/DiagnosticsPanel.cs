@@ -1,0 +1,36 @@
+using System.Linq;
+using System.Windows.Controls;
+using Localization;
+
+namespace App.Charting;
+
+/// <summary>
+/// The AI page: one tab searches recorded footage (<see cref="Scan"/>), the other browses the
+/// stored detections; <see cref="iqo"/> holds the tabs' headers in that order.
+/// </summary>
+internal sealed class DiagnosticsPanel : DockPanel
+{
+    public static readonly string[] iqo = { StringTable.oM(), StringTable.StringAt1652() };
+
+    private readonly TabControl tabs = new TabControl();
+    private readonly DetectionPanel detections;
+
+    public DiagnosticsPanel(RetentionMonitor module, IMainView host)
+    {
+        Scan = new FootageSearchPanel(module, host.Window, host.GetDevices, (camera, channel) => camera.Name);
+        detections = new DetectionPanel(module, host.Window);
+        tabs.Items.Add(new TabItem { Header = iqo[0], Content = Scan });
+        tabs.Items.Add(new TabItem { Header = iqo[1], Content = detections });
+        Children.Add(tabs);
+    }
+
+    public FootageSearchPanel Scan { get; }
+
+    public void SelectTab(string header)
+    {
+        tabs.SelectedItem = tabs.Items.OfType<TabItem>().FirstOrDefault(tab => Equals(tab.Header, header)) ?? tabs.SelectedItem;
+    }
+
+    /// <summary>Loads the stored detections again.</summary>
+    public void Refresh() => detections.Reset();
+}

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Cameras;
+using App.Licensing;
+using Attendance;
+using CaltaRio.App;
+using CaltaRio.Core;
+using Core;
+using Playback;
+
+namespace App.Charting;
+
+/// <summary>
+/// Watches the live tiles: a few times a second (the looks-per-second setting) each tile of a
+/// known camera gives a frame (its own picture, else one taken from the camera's stream), the
+/// default model looks at it, and each object that appears is stored as an unseen event in the
+/// detection store. Stop ends it.
+/// </summary>
+internal sealed class UsageMonitor
+{
+    private const double Threshold = 0.5;
+
+    private readonly Func<IReadOnlyList<CameraConfig>> getDevices;
+    private readonly Func<IEnumerable<CameraTile>> getTiles;
+    private readonly Func<CameraTile, (CameraConfig, int)?> findDevice;
+    private readonly Func<CameraConfig, int, string> buildStreamUrl;
+    private readonly Action<string> report;
+    private readonly Dictionary<(Guid, int), UsageTracker> trackers = new Dictionary<(Guid, int), UsageTracker>();
+    private readonly CancellationTokenSource stop = new CancellationTokenSource();
+
+    public UsageMonitor(Func<IReadOnlyList<CameraConfig>> getDevices, Func<IEnumerable<CameraTile>> getTiles,
+        Func<CameraTile, (CameraConfig, int)?> findDevice, Func<CameraConfig, int, string> buildStreamUrl, Action<string> report)
+    {
+        this.getDevices = getDevices;
+        this.getTiles = getTiles;
+        this.findDevice = findDevice;
+        this.buildStreamUrl = buildStreamUrl;
+        this.report = report;
+        _ = RunAsync(stop.Token);
+    }
+
+    /// <summary>How many frames a second the analysis looks at, from the settings (1 to 30).</summary>
+    public static int A(UserSettings.SettingsValues settings) => Math.Clamp(settings.AiLooksPerSecond, 1, 30);
+
+    public void Stop() => stop.Cancel();
+
+    private async Task RunAsync(CancellationToken token)
+    {
+        try
+        {
+            while (!token.IsCancellationRequested)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(1.0 / A(UserSettings.Current)), token);
+                ObjectDetector detector = ObjectDetector.Shared;
+                if (detector == null)
+                {
+                    report(MainWindow.DescribeException(new System.IO.FileNotFoundException(null, ObjectDetector.GetModelPath(AiModelHelper.Default[0]))));
+                    return;
+                }
+                HashSet<Guid> known = getDevices().Select(camera => camera.Id).ToHashSet();
+                foreach (CameraTile tile in getTiles().ToArray())
+                {
+                    if (findDevice(tile) is not (CameraConfig camera, int channel) || !known.Contains(camera.Id))
+                    {
+                        continue;
+                    }
+                    try
+                    {
+                        await LookAsync(detector, tile, camera, channel, token);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
+                    {
+                        report(MainWindow.DescribeException(ex));
+                    }
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+
+    private async Task LookAsync(ObjectDetector detector, CameraTile tile, CameraConfig camera, int channel, CancellationToken token)
+    {
+        byte[]? frame = await tile.CaptureSnapshotAsync(token)
+            ?? await SnapshotService.CaptureFromStreamAsync(new Uri(buildStreamUrl(camera, channel)), token);
+        DetectionResult result = await detector.DetectAsync(frame, Threshold, token);
+        DateTime now = DateTime.Now;
+        if (!trackers.TryGetValue((camera.Id, channel), out UsageTracker? tracker))
+        {
+            trackers[(camera.Id, channel)] = tracker = new UsageTracker();
+        }
+        EventStore store = EventStore.Open2(StoragePaths.Data);
+        foreach (Track track in tracker.Update(result.Detections, now).Where(track => track.Hits == 1))
+        {
+            store.Enqueue(new Detection2(now, camera.Id, camera.Name, channel, track.Detection.Kind, track.Detection.Kind, string.Empty,
+                ClassId: track.ClassId, Score: track.Detection.Score, TrackId: track.Id, Model: detector.Model.ToString()) { Seen = false });
+        }
+    }
+}
