@@ -4,11 +4,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using App.Cameras;
+using App.Licensing;
 using App.Recovery;
 using CaltaRio.Core;
 using CaltaRio.Dialogs;
 using Localization;
 using Support;
+using DeviceSession = DeviceControl.DeviceSession;
 
 namespace App.Charting;
 
@@ -131,6 +133,37 @@ internal sealed partial class CameraTileStream : IAsyncDisposable
 		this.camera = camera;
 		this.channel = channel;
 		this.tileFrame = tileFrame;
+	}
+
+	/// <summary>
+	/// How a direct camera gives its frames: one at a time from its stream (the frame-only mode)
+	/// when it has no device address; decided once.
+	/// </summary>
+	private string ResolveMode()
+	{
+		return mode ??= camera.DeviceUrl.Length == 0 ? StringTable.PJ() : StringTable.StringAt3();
+	}
+
+	/// <summary>
+	/// One frame of the channel as JPEG: the tile's own picture first when <paramref name="fromTile"/>
+	/// and it has one; else from the SDK worker, or for a direct camera from its RTSP stream (main
+	/// or sub stream). Null when the tile had none and nothing else gave one.
+	/// </summary>
+	public async Task<byte[]?> FetchFrameAsync(CancellationToken token, bool main, bool fromTile)
+	{
+		if (fromTile && await tileFrame(token) is { } shown)
+		{
+			return shown;
+		}
+		CameraConfig source = camera with { SdkChannel = Math.Max(1, channel), SdkSubstream = !main };
+		if (camera.Transport != CaltaRio.Core.CameraTransport.Direct)
+		{
+			worker ??= new ProbeResult(source);
+			return await worker.e(token);
+		}
+		ResolveMode();
+		string url = global::Display.CameraUrls.WithResolvedUrls(source).RtspUrl;
+		return url.Length == 0 ? null : await SnapshotService.CaptureFromStreamAsync(new Uri(url), token);
 	}
 
 	public async Task CloseAsync(CancellationToken token)
