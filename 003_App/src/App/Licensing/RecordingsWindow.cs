@@ -126,6 +126,10 @@ public sealed partial class RecordingsWindow : Window
         RefreshListAsync();
 
         Closing += OnClosing;
+        // Recordings moved out of the folder (RetentionMonitor) leave the list.
+        Action<IReadOnlyDictionary<string, string>> moved = _ => Dispatcher.BeginInvoke(new Action(() => RefreshListAsync()));
+        global::App.Charting.Events.Moved += moved;
+        Closed += (_, _) => global::App.Charting.Events.Moved -= moved;
         WindowRegistry.Register(this, null, null);
     }
 
