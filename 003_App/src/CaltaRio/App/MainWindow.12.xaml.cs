@@ -90,7 +90,7 @@ namespace CaltaRio.App
 
         private async void RefreshAsync3(object sender, RoutedEventArgs e)
         {
-            await RunStartupAsync();
+            await InitializeDevicesAsync();
         }
 
         private async void OnRefreshTilesClick(object sender, RoutedEventArgs e)
@@ -137,7 +137,7 @@ namespace CaltaRio.App
 
         private async void InitializeAsync2(object sender, RoutedEventArgs e)
         {
-            await ReloadAsync2();
+            await ReloadDevicesAsync();
         }
 
         /// <summary>

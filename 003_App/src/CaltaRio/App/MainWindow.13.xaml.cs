@@ -279,15 +279,15 @@ public partial class MainWindow : Window, IMainView {
             return object.Equals(da.Tag, StringTable.StringAt1136());
         }
 
-        internal bool HasPlayableVideo(CameraTile da) {
+        internal bool IsPlaybackFeed(CameraTile da) {
             return da.IsDevicePlayback && da.HasVideo;
         }
 
-        internal bool IsChannelItem2(DeviceTreeItem da) {
+        internal bool IsChannelItem(DeviceTreeItem da) {
             return da.IsChannel;
         }
 
-        internal bool IsChannelEntry(DeviceTreeItem da) {
+        internal bool IsChannelEntry2(DeviceTreeItem da) {
             return da.IsChannel;
         }
 
@@ -319,7 +319,7 @@ public partial class MainWindow : Window, IMainView {
             return StringTable.StringAt5629() + da.Name + StringTable.StringAt1221();
         }
 
-        internal bool IsRecordingStream(CameraTile da) {
+        internal bool IsRecordingTile(CameraTile da) {
             return da.IsRecording;
         }
 
@@ -327,7 +327,7 @@ public partial class MainWindow : Window, IMainView {
             return StringTable.StringAt30() + da;
         }
 
-        internal bool IsChannelOnly(DeviceTreeItem da) {
+        internal bool IsChannelTile(DeviceTreeItem da) {
             return da.IsChannel;
         }
 
@@ -351,7 +351,7 @@ public partial class MainWindow : Window, IMainView {
             return StringTable.StringAt5629() + da.Name + StringTable.StringAt1221();
         }
 
-        internal Task LoadStreamTask(CameraTile da) {
+        internal Task RunVideoLoad(CameraTile da) {
             return da.ConnectAsync2();
         }
 
@@ -402,7 +402,7 @@ public partial class MainWindow : Window, IMainView {
             return ((ChannelInfo)da.Tag).Number;
         }
 
-        internal bool IsTabOfAltKind(TabItem da) {
+        internal bool IsTabMatch(TabItem da) {
             return object.Equals(da.Tag, StringTable.StringAt4682());
         }
 
@@ -609,7 +609,7 @@ public partial class MainWindow : Window, IMainView {
             return item.Item1;
         }
 
-        internal Task RunStreamTask(CameraTile da) {
+        internal Task RunVideoAsync(CameraTile da) {
             return da.RefreshStreamAsync();
         }
 
@@ -759,7 +759,7 @@ public partial class MainWindow : Window, IMainView {
             return da.IsVisible;
         }
 
-        internal bool IsStreamWriting(CameraTile da) {
+        internal bool IsRecordingActive(CameraTile da) {
             return da.IsRecording;
         }
 
@@ -779,11 +779,11 @@ public partial class MainWindow : Window, IMainView {
             return da.IsManagementSelected;
         }
 
-        internal Guid GetCameraIdForLink(DeviceTreeItem da) {
+        internal Guid GetItemCameraKey(DeviceTreeItem da) {
             return da.Camera.Id;
         }
 
-        internal Guid GetCameraIdForBinding(DeviceTreeItem da) {
+        internal Guid GetItemCameraId(DeviceTreeItem da) {
             return da.Camera.Id;
         }
 
@@ -865,6 +865,78 @@ public partial class MainWindow : Window, IMainView {
                 return da.Children.Any(ChannelItemLiveFilter ??= Instance.IsLiveSelectedItem);
             }
             return true;
+        }
+
+        internal bool IsLiveSelectedItem(DeviceTreeItem da) {
+            return HasLiveDescendant(da);
+        }
+
+        internal Guid GetDeviceId(CameraConfig da) {
+            return da.Id;
+        }
+
+        internal Guid GetCameraIdOf(CameraChannel da) {
+            return da.CameraId;
+        }
+
+        internal bool HasRange((DateTime, DateTime)? da) {
+            return da.HasValue;
+        }
+
+        internal (DateTime, DateTime) GetRange((DateTime, DateTime)? da) {
+            return da.Value;
+        }
+
+        internal DateTime CreateBookmark((DateTime, DateTime) da) {
+            return da.Item1;
+        }
+
+        internal DateTimeOffset GetBookmarkTime(TimelineMarker da) {
+            return da.At;
+        }
+
+        /// <summary>
+        /// One entry per camera: the camera of the group's first item and the distinct channel
+        /// numbers of all its items.
+        /// </summary>
+        internal (CameraConfig, int[]) BuildChannelTuple(IGrouping<Guid, DeviceTreeItem> da) {
+            return (da.First().Camera, da.Select(MainWindow.GetChannelNumber).Distinct().ToArray());
+        }
+
+        internal IEnumerable<(Guid, int)> GetPairSecond((CameraConfig, int[]) da) {
+            return da.Item2.Select(channel => (da.Item1.Id, channel));
+        }
+
+        internal int FormatOutcomeMessage((CameraConfig, int[]) da) {
+            return da.Item2.Length;
+        }
+
+        internal IEnumerable<TimeRange> AsEnumerable(IReadOnlyList<TimeRange> da) {
+            return da;
+        }
+
+        internal bool IsLongEnough(TimeRange da) {
+            return da.End - da.Start >= TimeSpan.FromSeconds(1);
+        }
+
+        /// <summary>
+        /// A configured live tile that plays, or runs its picture through an SDK worker; device
+        /// playback tiles are left out.
+        /// </summary>
+        internal bool IsActivePlaying(CameraTile da) {
+            return da.Config != null && !da.IsDevicePlayback && (da.IsPlaying || da.SdkWorkerId != 0);
+        }
+
+        internal string GetRecordingPath(CameraTile da) {
+            return da.RecordingFile;
+        }
+
+        internal string GetRecordingFile(CameraTile da) {
+            return da.RecordingFile;
+        }
+
+        internal bool IsKeyMatch(DeviceInfo da) {
+            return da.Key == StringTable.AddCameraPermission();
         }
     }
 }

@@ -61,7 +61,7 @@ public partial class MainWindow : Window, IMainView
         // Tiles already held by the drawer are reassigned without asking to stop their streams.
         if (drawerState.entries.Contains(tile))
         {
-            await AssignTileAsync(item, tile);
+            await StartDevicePlaybackAsync(item, tile);
             return;
         }
         if (!ConfirmStopStreams(new SingleItemList<CameraTile>(tile), StringTable.ResourceText5787() + item.Name + StringTable.ResourceText5788()))

@@ -70,7 +70,7 @@ public partial class MainWindow
                 }
 
                 var channels = HasMultipleChannels(device)
-                    ? device.Children.Where(IsConfiguredRealItem2).ToArray()
+                    ? device.Children.Where(DelegateCache2.Instance.IsConfiguredChannel).ToArray()
                     : Array.Empty<DeviceTreeItem>();
                 // A device with no configured channels is played as a single source.
                 targets = channels.Length != 0 ? channels : new[] { device };
@@ -149,7 +149,7 @@ public partial class MainWindow
             bitrateByCamera[tile] = ++playbackPositionTicks;
         }
 
-        await Task.WhenAll(drawerState.entries.Skip(targets.Length).Select(tile => RunVideoStart(tile)));
+        await Task.WhenAll(drawerState.entries.Skip(targets.Length).Select(DelegateCache2.Instance.StartStreamTaskAlt));
         if (version != playbackEndTicks)
         {
             return;
@@ -197,7 +197,7 @@ public partial class MainWindow
         var context = new ConfirmContext { Window = this };
 
         // A live descendant anywhere takes precedence over refreshing only the selected item.
-        if (managedNodes.Any(HasLiveDescendant))
+        if (managedNodes.Any(DelegateCache2.Instance.HasLiveDescendant))
         {
             await RunWithStatusAsync(true, StringTable.ResourceText5781());
             return;
@@ -258,7 +258,7 @@ public partial class MainWindow
         // fill the wall from that tile.
         if (!HasMultipleChannels(item))
         {
-            await AssignTileAsync(item, tile);
+            await StartDevicePlaybackAsync(item, tile);
             return;
         }
 
@@ -270,12 +270,12 @@ public partial class MainWindow
 
         try
         {
-            if (!item.Children.Any(IsNotPlaceholderCell))
+            if (!item.Children.Any(IsNotPlaceholderRow))
             {
                 await ConnectDeviceAsync(item, true);
             }
 
-            var channels = item.Children.Where(IsConfiguredRow).ToArray();
+            var channels = item.Children.Where(DelegateCache2.Instance.IsConfiguredChannel).ToArray();
             if (channels.Length == 0)
             {
                 ShowInfoStatus(StringTable.ResourceText5784());

@@ -203,7 +203,7 @@ namespace CaltaRio.App
             await ShowPageAsync(offset / PageSize, true, true);
         }
 
-        private async Task StepPageAsync(int pageIndex)
+        private async Task ChangeItemPageAsync(int pageIndex)
         {
             DeviceTreeItem[] items = selectedItems;
             if (items == null)

@@ -149,7 +149,7 @@ public partial class MainWindow : Window
                     // FirstOrDefault meets first, and a trailing period is trimmed before the
                     // closing text is added.
                     var reason = recorder.Failures
-                        .GroupBy(DelegateCache2.Instance.Identity)
+                        .GroupBy(DelegateCache2.Instance.PassThroughText)
                         .OrderByDescending(DelegateCache2.Instance.BuildCameraChannels)
                         .FirstOrDefault()?.Key;
 

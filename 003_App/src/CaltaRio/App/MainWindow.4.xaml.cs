@@ -12,6 +12,7 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.Core;
+using D;
 using Devices;
 using Localization;
 using Playback;
@@ -115,7 +116,7 @@ public partial class MainWindow : Window, IMainView
 
     private void ApplyStreamKey()
     {
-        var tiles = AllTiles.Where(IsStreamVisible).ToList();
+        var tiles = AllTiles.Where(DelegateCache2.Instance.IsStreamVisible).ToList();
         if (tiles.Count == 0 || playbackGrid == null)
         {
             return;
@@ -153,7 +154,7 @@ public partial class MainWindow : Window, IMainView
             return;
         }
         isSnapping = true;
-        Dispatcher.BeginInvoke(DispatcherPriority.Background, (Func<Task>)RestartCapturesAsync);
+        Dispatcher.BeginInvoke(DispatcherPriority.Background, (Func<Task>)FlashStatusAsync);
     }
 
     private void ToggleIndicatorFill()
@@ -368,7 +369,7 @@ public partial class MainWindow : Window, IMainView
         // before.
         var previousState = SelectedDeviceItem?.Camera.Id;
         var selectedIds = managedNodes
-            .Where(IsManagementChecked)
+            .Where(DelegateCache2.Instance.IsManagementChecked)
             .Select(item => item.Camera.Id)
             .ToHashSet();
         var existing = managedNodes.ToDictionary(item => item.Camera.Id);
@@ -411,10 +412,10 @@ public partial class MainWindow : Window, IMainView
     private void BuildChannelItems(DeviceTreeItem root, CameraDetails details)
     {
         var channels = new List<DeviceTreeItem>();
-        var prefixed = details.Profiles.Where(HasChannelPrefixToken).ToArray();
+        var prefixed = details.Profiles.Where(DelegateCache2.Instance.HasAjcPrefixToken).ToArray();
         var groups = details.Profiles
-            .Where(HasChannelWithoutPrefix)
-            .GroupBy(GetProfileChannel)
+            .Where(DelegateCache2.Instance.HasChannelWithoutPrefix)
+            .GroupBy(DelegateCache2.Instance.GetProfileChannel)
             .OrderBy(group => group.Key)
             .ToArray();
         // With no prefixed tokens, more than one unprefixed channel group builds one child per
@@ -422,7 +423,7 @@ public partial class MainWindow : Window, IMainView
         if (prefixed.Length == 0 && groups.Length > 1)
         {
             var reported = recordingsByCamera.GetValueOrDefault(root.Camera.Id) ?? Array.Empty<ChannelInfo>();
-            BuildDeviceChildren(root, groups.Select(group => BuildGroupItem(root, reported, group)).ToList());
+            BuildDeviceChildren(root, groups.Select(new ChannelGroupBuilder { ParentItem = root, Channels = reported }.BuildGroupItem).ToList());
             return;
         }
         if (prefixed.Length == 0)
@@ -430,7 +431,7 @@ public partial class MainWindow : Window, IMainView
             root.Children.Clear();
             return;
         }
-        var suffixed = prefixed.Where(HasSuffixToken).ToArray();
+        var suffixed = prefixed.Where(DelegateCache2.Instance.HasSuffixToken).ToArray();
         // One or no suffixed profile means a single-channel device, shown without children.
         if (suffixed.Length <= 1)
         {
@@ -443,7 +444,7 @@ public partial class MainWindow : Window, IMainView
             // The second argument is half the prefixed count, at least 1; e.g. 8 prefixed profiles
             // pass 4.
             var numberAndFlag = ChannelParser.Parse(profile.Token, Math.Max(1, prefixed.Length / 2));
-            var channel = roster.FirstOrDefault(item => MatchesFlaggedNumber(item, numberAndFlag));
+            var channel = roster.FirstOrDefault(new NumberFlagMatcher { NumberAndFlag = numberAndFlag }.MatchesFlaggedNumber);
             var name = FormatTileName(numberAndFlag.Item1, channel?.Name);
             // A channel missing from the roster is taken as online and configured and shown as
             // pending.
@@ -581,7 +582,7 @@ public partial class MainWindow : Window, IMainView
             return roster.Count > 1;
         }
         return cameraStateById.TryGetValue(camera.Camera.Id, out var details) &&
-            details.Profiles.Count(HasPrefixAndSuffixToken) > 1;
+            details.Profiles.Count(DelegateCache2.Instance.HasPrefixAndSuffixToken) > 1;
     }
 
     private Task ConnectDeviceAsync(DeviceTreeItem item, bool force = false)
@@ -605,6 +606,6 @@ public partial class MainWindow : Window, IMainView
 
     private void OnRefreshClicked(object sender, RoutedEventArgs e)
     {
-        HandleCommandAsync(null);
+        _ = RefreshTilesAsync(null);
     }
 }

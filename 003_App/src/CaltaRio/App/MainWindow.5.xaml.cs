@@ -13,6 +13,7 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.Core;
+using D;
 using Localization;
 using Playback;
 
@@ -315,7 +316,7 @@ public partial class MainWindow : Window, IMainView
     private void ShowPlaybackWindow(CameraTile tile)
     {
         CameraConfig? config = tile.Config;
-        if (config == null || !HasConnectionInfo(config) || !EnsureFeatureEnabled(StringTable.PlaybackFeatureKey()))
+        if (config == null || !HasConnectionInfo(config) || !EnsureFeature(StringTable.PlaybackFeatureKey()))
         {
             return;
         }
@@ -414,7 +415,7 @@ public partial class MainWindow : Window, IMainView
 
     private IEnumerable<CameraTile> GetVisibleTiles()
     {
-        return (isDrawerOpen ? drawerState.entries : layoutAnimator.entries).Where(DelegateCache2.Instance.IsTileVisible);
+        return (isDrawerOpen ? drawerState.entries : layoutAnimator.entries).Where(DelegateCache2.Instance.IsStreamVisible);
     }
 
     private bool TryGetTimeRange(out DateTimeOffset from, out DateTimeOffset to)
@@ -459,7 +460,7 @@ public partial class MainWindow : Window, IMainView
             ShowInfoStatus(StringTable.SelectSingleCameraHint());
             return;
         }
-        if (!EnsureFeatureEnabled(StringTable.PlaybackFeatureKey()) || !TryGetTimeRange(out closure.Start8, out closure.End6))
+        if (!EnsureFeature(StringTable.PlaybackFeatureKey()) || !TryGetTimeRange(out closure.Start8, out closure.End6))
         {
             return;
         }
@@ -495,6 +496,6 @@ public partial class MainWindow : Window, IMainView
         {
             LoadRecordingSegmentsAsync();
         }
-        RefreshAsync2();
+        ReloadAsync();
     }
 }

@@ -51,7 +51,7 @@ public partial class MainWindow
 			if (!EnsurePermission()) return;
 			// Devices are reloaded before the dialog so it lists current scene items.
 			await ReloadDevicesAsync();
-			SavePresetDialog dialog = new SavePresetDialog(EnumerateSceneItems(group), group, null)
+			SavePresetDialog dialog = new SavePresetDialog(EnumerateChannelEntries(group), group, null)
 			{
 				Owner = this
 			};
@@ -69,7 +69,7 @@ public partial class MainWindow
 
 		private async void SetAsDefaultRecorder_Click(object sender, RoutedEventArgs e)
 		{
-			if (!A(StringTable.aud())) return;
+			if (!EnsureFeature(StringTable.aud())) return;
 			using var scope = ButtonActivity.Begin(sender as Button, true);
 			DeviceTreeItem tag;
 			CameraConfig device;
@@ -135,7 +135,7 @@ public partial class MainWindow
 
 		private async void ExportCameras_Click(object sender, RoutedEventArgs e)
 		{
-			if (!A(StringTable.aud())) return;
+			if (!EnsureFeature(StringTable.aud())) return;
 			using var scope = ButtonActivity.Begin(sender as Button, true);
 			// With no ticked nodes the whole camera list is exported; otherwise only the ticked
 			// cameras are.
@@ -188,7 +188,7 @@ public partial class MainWindow
 				return;
 			}
 			// Ticked nodes are passed as a set of ids so the window can preselect them.
-			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.CameraId).ToHashSet();
+			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.Camera.Id).ToHashSet();
 			await DialogHost.ShowOwnedDialogAsync(new SelectionWindow(eligibleConfigurations, selectedNodeIds)
 			{
 				Owner = this
@@ -208,7 +208,7 @@ public partial class MainWindow
 				ShowInfoStatus(StringTable.ResourceText5725());
 				return;
 			}
-			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.CameraId).ToHashSet();
+			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.Camera.Id).ToHashSet();
 			await DialogHost.ShowOwnedDialogAsync(new OrphanCameraWindow(eligibleConfigurations, selectedNodeIds, GetCameraSnapshot)
 			{
 				Owner = this
