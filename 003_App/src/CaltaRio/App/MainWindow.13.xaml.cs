@@ -811,6 +811,10 @@ public partial class MainWindow : Window, IMainView {
             return da.Key;
         }
 
+        internal int BuildCameraChannels(IGrouping<string, string> da) {
+            return da.Count();
+        }
+
         internal long GetPixelArea(CameraProfile da) {
             // Widened to long before multiplying, so large width × height values cannot overflow
             // int; for example 65536 × 65536 = 4294967296.

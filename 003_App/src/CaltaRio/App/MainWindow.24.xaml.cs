@@ -88,7 +88,7 @@ public partial class MainWindow
         var permitted = targets.Where(context.MatchesCameraEntry).ToArray();
         if (permitted.Length == 0)
         {
-            throw new global::f.OperationException(StringTable.LimitExceededText(), AccessCheck.DescribeLimits(context.Limits), null);
+            throw new global::App.Devices.PlateException(StringTable.LimitExceededText(), AccessCheck.DescribeLimits(context.Limits), null);
         }
 
         if (permitted.Length < targets.Length)

@@ -32,7 +32,7 @@ namespace CaltaRio.App
                     ShowInfoStatus(StringTable.ResourceText5810());
                     return;
                 }
-                await RunOperationAsync(() => ReconnectSelectedCameraAsync(camera), StringTable.ResourceText5811(), camera.Id);
+                await RunOperationAsync(new ReconnectOperation { Window = this, Camera24 = camera }.Reconnect, StringTable.ResourceText5811(), camera.Id);
             }
         }
 
@@ -122,7 +122,7 @@ namespace CaltaRio.App
                     ShowInfoStatus(StringTable.ResourceText5816());
                     return;
                 }
-                await RunOperationAsync(() => ReloadManagedCameraAsync(camera), StringTable.ResourceText5811(), camera.Id);
+                await RunOperationAsync(() => ConnectDeviceAsync(new DeviceTreeItem(camera), true), StringTable.ResourceText5811(), camera.Id);
             }
         }
 

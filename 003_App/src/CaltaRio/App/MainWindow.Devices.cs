@@ -36,7 +36,7 @@ public partial class MainWindow
 			if (!(await DialogHost.ShowOwnedDialogAsync(dialog, this) ?? false)) return;
 			replacement = dialog.Result;
 			if (replacement == null) return;
-			await RunOperationAsync(() => ReplaceCameraAsync(node, replacement), StringTable.ResourceText5712(), cameraId);
+			await RunOperationAsync(() => { OnCameraChanged(replacement); return Task.CompletedTask; }, StringTable.ResourceText5712(), cameraId);
 		}
 
 		private async void EditCameraGroup_Click(object sender, RoutedEventArgs e)
@@ -161,7 +161,7 @@ public partial class MainWindow
 			if (saveDialog.FileName.EndsWith(StringTable.aM(), StringComparison.OrdinalIgnoreCase))
 			{
 				if (MessageDialog.Show(this, StringTable.ResourceText5721(), StringTable.ResourceText5722(), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No, null, null, null) != MessageBoxResult.Yes) return;
-				await RunOperationAsync(() => ExportReportAsync(saveDialog.FileName, exported), StringTable.ResourceText5723(), null);
+				await RunOperationAsync(new ExportContext { Window = this, SaveDialog = saveDialog, Cameras = exported }.ExportReportAsync, StringTable.ResourceText5723(), null);
 				return;
 			}
 			PasswordDialog passwordDialog = new PasswordDialog(StringTable.ResourceText5724(), true, 8, StringTable.anR(), null)
@@ -169,7 +169,7 @@ public partial class MainWindow
 				Owner = this
 			};
 			if (!(await DialogHost.ShowOwnedDialogAsync(passwordDialog, this) ?? false)) return;
-			await RunOperationAsync(() => ExportFileAsync(saveDialog.FileName, exported, passwordDialog), StringTable.ResourceText5723(), null);
+			await RunOperationAsync(new ExportContext { Window = this, SaveDialog = saveDialog, Cameras = exported, Password = passwordDialog }.ExportFileAsync, StringTable.ResourceText5723(), null);
 		}
 
 		private async void ConfigureManagedDeviceToGroup(object sender, RoutedEventArgs e)

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using App.Cameras;
 using App.Charting;
 using App.Licensing;
 using CaltaRio.Core;
