@@ -107,7 +107,7 @@ public partial class MainWindow : Window, IMainView
         var errors = new List<string>();
         // All devices are queried at once. Results come back in device order, one tuple per
         // device.
-        var results = await Task.WhenAll(context.Items.Select(context.QueryDeviceAsync));
+        var results = await Task.WhenAll(context.Items.Select(context.QueryItemAsync));
         foreach (var (device, segments, error) in results)
         {
             // A device with no segments adds an error line, even when it reported no error text.
