@@ -61,7 +61,7 @@ public partial class MainWindow : Window, IMainView
         // Tiles already held by the drawer are reassigned without asking to stop their streams.
         if (drawerState.entries.Contains(tile))
         {
-            await AssignTileAsync(item, tile);
+            await StartDevicePlaybackAsync(item, tile);
             return;
         }
         if (!ConfirmStopStreams(new SingleItemList<CameraTile>(tile), StringTable.ResourceText5787() + item.Name + StringTable.ResourceText5788()))
@@ -107,7 +107,7 @@ public partial class MainWindow : Window, IMainView
         var errors = new List<string>();
         // All devices are queried at once. Results come back in device order, one tuple per
         // device.
-        var results = await Task.WhenAll(context.Items.Select(context.QueryDeviceAsync));
+        var results = await Task.WhenAll(context.Items.Select(context.QueryItemAsync));
         foreach (var (device, segments, error) in results)
         {
             // A device with no segments adds an error line, even when it reported no error text.

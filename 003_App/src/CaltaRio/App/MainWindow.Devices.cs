@@ -36,7 +36,7 @@ public partial class MainWindow
 			if (!(await DialogHost.ShowOwnedDialogAsync(dialog, this) ?? false)) return;
 			replacement = dialog.Result;
 			if (replacement == null) return;
-			await RunOperationAsync(() => ReplaceCameraAsync(node, replacement), StringTable.ResourceText5712(), cameraId);
+			await RunOperationAsync(() => { OnCameraChanged(replacement); return Task.CompletedTask; }, StringTable.ResourceText5712(), cameraId);
 		}
 
 		private async void EditCameraGroup_Click(object sender, RoutedEventArgs e)
@@ -51,7 +51,7 @@ public partial class MainWindow
 			if (!EnsurePermission()) return;
 			// Devices are reloaded before the dialog so it lists current scene items.
 			await ReloadDevicesAsync();
-			SavePresetDialog dialog = new SavePresetDialog(EnumerateSceneItems(group), group, null)
+			SavePresetDialog dialog = new SavePresetDialog(EnumerateChannelEntries(group), group, null)
 			{
 				Owner = this
 			};
@@ -69,7 +69,7 @@ public partial class MainWindow
 
 		private async void SetAsDefaultRecorder_Click(object sender, RoutedEventArgs e)
 		{
-			if (!A(StringTable.aud())) return;
+			if (!EnsureFeature(StringTable.aud())) return;
 			using var scope = ButtonActivity.Begin(sender as Button, true);
 			DeviceTreeItem tag;
 			CameraConfig device;
@@ -135,7 +135,7 @@ public partial class MainWindow
 
 		private async void ExportCameras_Click(object sender, RoutedEventArgs e)
 		{
-			if (!A(StringTable.aud())) return;
+			if (!EnsureFeature(StringTable.aud())) return;
 			using var scope = ButtonActivity.Begin(sender as Button, true);
 			// With no ticked nodes the whole camera list is exported; otherwise only the ticked
 			// cameras are.
@@ -161,7 +161,7 @@ public partial class MainWindow
 			if (saveDialog.FileName.EndsWith(StringTable.aM(), StringComparison.OrdinalIgnoreCase))
 			{
 				if (MessageDialog.Show(this, StringTable.ResourceText5721(), StringTable.ResourceText5722(), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No, null, null, null) != MessageBoxResult.Yes) return;
-				await RunOperationAsync(() => ExportReportAsync(saveDialog.FileName, exported), StringTable.ResourceText5723(), null);
+				await RunOperationAsync(new ExportContext { Window = this, SaveDialog = saveDialog, Cameras = exported }.ExportReportAsync, StringTable.ResourceText5723(), null);
 				return;
 			}
 			PasswordDialog passwordDialog = new PasswordDialog(StringTable.ResourceText5724(), true, 8, StringTable.anR(), null)
@@ -169,7 +169,7 @@ public partial class MainWindow
 				Owner = this
 			};
 			if (!(await DialogHost.ShowOwnedDialogAsync(passwordDialog, this) ?? false)) return;
-			await RunOperationAsync(() => ExportFileAsync(saveDialog.FileName, exported, passwordDialog), StringTable.ResourceText5723(), null);
+			await RunOperationAsync(new ExportContext { Window = this, SaveDialog = saveDialog, Cameras = exported, Password = passwordDialog }.ExportFileAsync, StringTable.ResourceText5723(), null);
 		}
 
 		private async void ConfigureManagedDeviceToGroup(object sender, RoutedEventArgs e)
@@ -188,7 +188,7 @@ public partial class MainWindow
 				return;
 			}
 			// Ticked nodes are passed as a set of ids so the window can preselect them.
-			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.CameraId).ToHashSet();
+			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.Camera.Id).ToHashSet();
 			await DialogHost.ShowOwnedDialogAsync(new SelectionWindow(eligibleConfigurations, selectedNodeIds)
 			{
 				Owner = this
@@ -208,7 +208,7 @@ public partial class MainWindow
 				ShowInfoStatus(StringTable.ResourceText5725());
 				return;
 			}
-			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.CameraId).ToHashSet();
+			HashSet<Guid> selectedNodeIds = TickedManagedNodes.Select(node => node.Camera.Id).ToHashSet();
 			await DialogHost.ShowOwnedDialogAsync(new OrphanCameraWindow(eligibleConfigurations, selectedNodeIds, GetCameraSnapshot)
 			{
 				Owner = this
