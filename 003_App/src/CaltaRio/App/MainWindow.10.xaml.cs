@@ -60,6 +60,9 @@ namespace CaltaRio.App
             /// Defaults to four columns per row; with eight entries that gives two full rows.
             /// </summary>
             internal int columns = 4;
+            /// <summary>The same tiles as entries, under the names the wall's callers use.</summary>
+            internal List<CameraTile> A => entries;
+            internal List<CameraTile> Tiles => entries;
         }
 
         /// <summary>
@@ -71,7 +74,11 @@ namespace CaltaRio.App
             DateTimeOffset Start,
             DateTimeOffset End,
             string Destination,
-            DownloadItem Task);
+            DownloadItem Task)
+        {
+            /// <summary>The file the download writes.</summary>
+            public string Path => Destination;
+        }
 
         /// <summary>
         /// A marker on the playback timeline.
@@ -86,11 +93,32 @@ namespace CaltaRio.App
         /// A saved playback position: source device, time window,
         /// current position and whether playback was paused.
         /// </summary>
-        private sealed partial record PlaybackItem(
-            DeviceTreeItem Source,
-            DateTimeOffset Start,
-            DateTimeOffset End,
-            DateTimeOffset At,
-            bool Paused);
+        private sealed partial class PlaybackItem
+        {
+            private readonly DeviceTreeItem source;
+            private readonly DateTimeOffset start;
+            private readonly DateTimeOffset end;
+            private readonly DateTimeOffset at3;
+            private readonly bool isPaused;
+
+            public PlaybackItem(DeviceTreeItem Source, DateTimeOffset Start, DateTimeOffset End, DateTimeOffset At, bool Paused)
+            {
+                source = Source;
+                start = Start;
+                end = End;
+                at3 = At;
+                isPaused = Paused;
+            }
+
+            public DeviceTreeItem Source => source;
+            public DateTimeOffset Start => start;
+            public DateTimeOffset End => end;
+            public DateTimeOffset At => at3;
+            public bool Paused => isPaused;
+
+            private Type EqualityContract => typeof(PlaybackItem);
+
+            public override int GetHashCode() => HashCode.Combine(EqualityContract, source, start, end, at3, isPaused);
+        }
     }
 }

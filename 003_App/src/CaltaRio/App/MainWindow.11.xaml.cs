@@ -80,7 +80,7 @@ public partial class MainWindow
         LicenseGate.OnKeyChanged();
         // Skipped during a drag or when no tile is capturing, so the drive is queried only when
         // recording could fill it.
-        if (isDragInProgress || !AllTiles.Any(IsStreamCapturing))
+        if (isDragInProgress || !AllTiles.Any(DelegateCache2.Instance.IsStreamCapturing))
             return;
 
         try
@@ -90,7 +90,7 @@ public partial class MainWindow
             if (new DriveInfo(Path.GetPathRoot(App.DataRoot)).AvailableFreeSpace >= 512L * 1024 * 1024)
                 return;
 
-            foreach (var tile in AllTiles.Where(IsStreamLogging))
+            foreach (var tile in AllTiles.Where(DelegateCache2.Instance.IsStreamLogging))
                 await tile.ConnectAsync2();
 
             ShowStatus(StringTable.LowDiskSpaceStatus(), StatusTone.Failure);
@@ -110,13 +110,13 @@ public partial class MainWindow
         ApplyAutoStreamSetting();
         UpdatePtzControls();
 
-        if (configStore.RecoveredFromBackup)
+        if (cameraStore.RecoveredFromBackup)
         {
             ShowStatus(StringTable.ConfigRecoveredStatus(), StatusTone.Failure);
         }
-        else if (configStore.SkippedRecords > 0)
+        else if (cameraStore.SkippedRecords > 0)
         {
-            ShowStatus(StringTable.SkippedRecordsPrefix() + configStore.SkippedRecords + StringTable.SkippedRecordsSuffix(), StatusTone.Failure);
+            ShowStatus(StringTable.SkippedRecordsPrefix() + cameraStore.SkippedRecords + StringTable.SkippedRecordsSuffix(), StatusTone.Failure);
         }
 
         if (isDragInProgress)
@@ -150,7 +150,7 @@ public partial class MainWindow
         await deviceLock.WaitAsync();
         deviceLock.Release();
         await ReloadTilesAsync();
-        await Task.WhenAll(AllTiles.Select(StartStreamTask));
+        await Task.WhenAll(AllTiles.Select(DelegateCache2.Instance.StartStreamTaskAlt));
         if (videoSurface != null)
             await videoSurface.ConnectAsync();
     }

@@ -15,6 +15,7 @@ using App.Recovery;
 using Localization;
 using Playback;
 using D;
+using Support;
 
 namespace CaltaRio.App
 {

@@ -307,7 +307,7 @@ namespace CaltaRio.App
                     return null;
                 }
                 CameraConfig cameraConfig = Owner.cameras.FirstOrDefault(filter.MatchesCameraId);
-                if (cameraConfig == null || !ChannelAccess.Allows(cameraConfig.Id, Owner.ResolveChannel(cameraConfig, filter.Request.Token)))
+                if (cameraConfig == null || !AccessCheck.CurrentRestriction().A(cameraConfig.Id, Owner.ResolveChannel(cameraConfig, filter.Request.Token)))
                 {
                     return null;
                 }
@@ -341,7 +341,7 @@ namespace CaltaRio.App
 
             public MainWindow Owner;
 
-            public HashSet<string> KnownHosts;
+            public HashSet<string> NormalizedExclusions;
 
             public SemaphoreSlim Gate;
 
@@ -383,7 +383,7 @@ namespace CaltaRio.App
                     CameraTransport transport = nameMatcher.Camera21.Transport;
                     eligible = transport == CameraTransport.Sdk || transport == CameraTransport.Hybrid;
                 }
-                return eligible && Owner.IsCameraActive(nameMatcher.Camera21) && !AccessCheck.IsGuidRestricted(nameMatcher.Camera21.Id) && Owner.GetDeviceHealth(nameMatcher.Camera21.Id).State != DeviceHealthState.AuthFailed && !Exclusions.Any(nameMatcher.MatchesName) && KnownHosts.Contains(NameNormalizer.Normalize(nameMatcher.Camera21.SdkHost));
+                return eligible && Owner.IsCameraActive(nameMatcher.Camera21) && !AccessCheck.IsGuidRestricted(nameMatcher.Camera21.Id) && Owner.GetDeviceHealth(nameMatcher.Camera21.Id).State != DeviceHealthState.AuthFailed && !Exclusions.Any(nameMatcher.MatchesName) && NormalizedExclusions.Contains(NameNormalizer.Normalize(nameMatcher.Camera21.SdkHost));
             }
 
             /// <summary>

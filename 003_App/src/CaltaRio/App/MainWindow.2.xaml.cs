@@ -188,7 +188,7 @@ public partial class MainWindow : Window, IMainView {
         var solvedStyle = new Style(typeof(TextBlock), (Style)FindResource(typeof(TextBlock)));
         solvedStyle.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
         ((DataGridBoundColumn)columnsGrid.Columns[^1]).ElementStyle = solvedStyle;
-        DataGridHelper.A<ProblemDetail>(columnsGrid, StringTable.atE(), OpenProblemAsync, null, null, null, null);
+        DataGridHelper.A<ProblemDetail>(columnsGrid, StringTable.atE(), FocusProblemDeviceAsync, null, null, null, null);
         var solvedButtons = DataGridHelper.CreateEmptyStateGrid(columnsGrid, StringTable.ate());
 
         VideoHost.Content = new StackPanel { Children = { healthBar, byScope, solvedButtons } };

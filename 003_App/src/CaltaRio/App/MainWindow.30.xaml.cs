@@ -13,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Support;
 using ClosedXML.Excel;
 using BitmapImage = System.Windows.Media.Imaging.BitmapImage;
 using Brushes = System.Windows.Media.Brushes;
@@ -26,18 +27,13 @@ namespace CaltaRio.App;
 /// <summary>The main app window (hub shell).</summary>
 public partial class MainWindow : Window, IMainView
 {
-    internal enum DeviceAddOutcome
-    {
-        Added,
-        Duplicate,
-        Invalid,
-    }
-
     internal enum HeaderDensity
     {
+        Normal,
         Full,
         SymbolButtons,
-        Compact
+        Compact,
+        Minimal
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
@@ -152,7 +148,7 @@ public partial class MainWindow : Window, IMainView
 
             // Snapshots managedNodes with ToArray so the list can change while connections run;
             // the parallel limit comes from UserSettings.StartupParallel.
-            await TaskExtensions2.RunAllAsync<DeviceTreeItem>(managedNodes.ToArray(), ConnectDeviceAsync2, UserSettings.StartupParallel);
+            await TaskExtensions2.RunAllAsync<DeviceTreeItem>(managedNodes.ToArray(), new DeviceProbe { Owner = this }.ProbeDeviceAsync, UserSettings.StartupParallel);
             // Set only after RunAllAsync completes; if it throws, the flag stays false and a later
             // call tries again.
             isTimelineVisible = true;

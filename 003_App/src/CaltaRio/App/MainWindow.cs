@@ -35,7 +35,7 @@ public partial class MainWindow : Window, IMainView
     /// The marker line is inset 6 px from each side and never shorter than zero, even on a very
     /// narrow owner. A 4 px dot caps its left end. A missing brush resource falls back to crimson.
     /// </summary>
-    private sealed class DropIndicatorAdorner(FrameworkElement owner) : Adorner(owner) { private FrameworkElement owner = owner; private double lineY; protected override void OnRender(DrawingContext drawingContext) { IsHitTestVisible = false; Brush found = owner.TryFindResource(StringTable.oc()) as Brush; if (found == null) found = Brushes.Crimson; Brush brush = found; drawingContext.DrawLine(new Pen(brush, 3), new Point(6, lineY), new Point(Math.Max(6, owner.ActualWidth - 6), lineY)); drawingContext.DrawEllipse(brush, null, new Point(6, lineY), 4, 4); } }
+    private sealed class DropIndicatorAdorner(FrameworkElement owner, double lineY) : Adorner(owner) { private FrameworkElement owner = owner; private double lineY = lineY; protected override void OnRender(DrawingContext drawingContext) { IsHitTestVisible = false; Brush found = owner.TryFindResource(StringTable.oc()) as Brush; if (found == null) found = Brushes.Crimson; Brush brush = found; drawingContext.DrawLine(new Pen(brush, 3), new Point(6, lineY), new Point(Math.Max(6, owner.ActualWidth - 6), lineY)); drawingContext.DrawEllipse(brush, null, new Point(6, lineY), 4, 4); } }
     [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
     [DllImport("user32.dll")] static extern int SetWindowRgn(nint hwnd, nint region, bool redraw);
     [DllImport("user32.dll")] static extern bool GetWindowRect(nint hwnd, out NativeRect rect);

@@ -234,38 +234,8 @@ public partial class MainWindow : Window, IMainView
     private readonly Popup contextMenuPopup;
     private WindowPlacement? cachedPlacement;
 
-    [DllImport("dwmapi.dll")]
-    private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
-
-    [DllImport("user32.dll")]
-    private static extern int SetWindowRgn(nint hWnd, nint hRgn, bool redraw);
-
-    [DllImport("user32.dll")]
-    private static extern bool GetWindowRect(nint hWnd, out NativeRect rect);
-
-    [DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(nint hObject);
-
-    [DllImport("gdi32.dll")]
-    private static extern nint CreateRoundRectRgn(int left, int top, int right, int bottom, int widthEllipse, int heightEllipse);
-
-    [DllImport("user32.dll")]
-    private static extern nint MonitorFromWindow(nint hWnd, uint flags);
-
-    [DllImport("user32.dll", CharSet = CharSet.Auto)]
-    private static extern bool GetMonitorInfo(nint hMonitor, ref MonitorInfo info);
-
-    [DllImport("user32.dll")]
-    private static extern bool GetWindowPlacement(nint hWnd, ref WindowPlacement placement);
-
     [DllImport("user32.dll")]
     private static extern bool SetWindowPlacement(nint hWnd, ref WindowPlacement placement);
-
-    [DllImport("kernel32.dll")]
-    private static extern bool GetProcessIoCounters(nint hProcess, out ProcessIoCounters counters);
-
-    [DllImport("kernel32.dll")]
-    private static extern bool GetSystemTimes(out long idleTime, out long kernelTime, out long userTime);
 
     /// <summary>Loại bỏ thước kẻ cũ (nếu có) khỏi dải đang gắn.</summary>
     private void ClearDropIndicator()
@@ -483,7 +453,7 @@ public partial class MainWindow : Window, IMainView
 
         // The order is saved before either collection is touched. If saving throws, the list on
         // screen still matches what was last saved, and OnTreeDrop reports the error.
-        _svc.ReorderCameras(reordered);
+        cameraStore.Save(reordered);
         // ObservableCollection.Move(from, to) gives the same result as the remove-then-insert
         // above, and it raises a single move notification.
         cameras.Move(from, to);
