@@ -395,6 +395,34 @@ namespace CaltaRio.App
                 addressFilter.Device = device;
                 return Exclusions.Any(addressFilter.MatchesAddress) && AccountNames.A(addressFilter.Device.User, Username) && !ProtocolMapper.IsKnownProtocol(addressFilter.Device.Protocol) && ((addressFilter.Device.Protocol != StringTable.StringAt3()) | AllowLegacy);
             }
+
+            /// <summary>
+            /// Reads the recorder's slots and keeps the devices the filter allows as targets; a
+            /// recorder that cannot be read is listed by name instead. The gate limits how many
+            /// recorders are read at once.
+            /// </summary>
+            internal async Task ScanCameraAsync(CameraConfig camera)
+            {
+                await Gate.WaitAsync();
+                try
+                {
+                    using CancellationTokenSource cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(60L));
+                    using ProbeResult client = new ProbeResult(camera);
+                    await client.ConnectAsync(cancellation.Token);
+                    IReadOnlyList<CameraDevice> slots = await client.GetLineupAsync(false, cancellation.Token);
+                    TargetFactory factory = new TargetFactory();
+                    factory.Camera22 = camera;
+                    Results.AddRange(slots.Where(Predicate ??= IsAllowedDevice).Select(factory.Converter ??= factory.ToTarget));
+                }
+                catch (Exception ex) when (!(ex is OutOfMemoryException))
+                {
+                    Names.Add(camera.Name);
+                }
+                finally
+                {
+                    Gate.Release();
+                }
+            }
         }
 
         private sealed class CameraNameFilter

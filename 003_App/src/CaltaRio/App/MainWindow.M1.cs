@@ -19,6 +19,7 @@ using App.Licensing;
 using App.Recovery;
 using CaltaRio.Core;
 using D;
+using d;
 using Display;
 using Localization;
 using Microsoft.Win32;
@@ -522,10 +523,11 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         }
     }
 
-    /// <summary>Connects the managed devices once and starts watching the connections.</summary>
+    /// <summary>Connects the managed devices once, when the settings ask for a connect at start, and starts watching the connections.</summary>
     private async Task RunStartupAsync2()
     {
-        await InitializeDevicesAsync();
+        if (UserSettings.Current.StartupConnect != StartupConnect.None)
+            await InitializeDevicesAsync();
         StartConnectionWatch();
     }
 
@@ -788,6 +790,22 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     }
 
     // ===== device list and tree =====
+
+    /// <summary>A node matches a search when the text is blank or its name or address contains it.</summary>
+    private static bool MatchesTreeFilter(DeviceTreeItem node, string text) =>
+        string.IsNullOrWhiteSpace(text)
+        || node.Name.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase)
+        || node.AddressLine.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The tile shows that camera with that profile.</summary>
+    private static bool MatchesTile(CameraTile tile, Guid cameraId, string token) =>
+        tile.Config?.Id == cameraId && NormalizeProfileToken(tile.ProfileToken ?? string.Empty) == NormalizeProfileToken(token ?? string.Empty);
+
+    /// <summary>A text column of the health grid.</summary>
+    private void AddTextColumn(string header, string path, DataGridLength width)
+    {
+        columnsGrid.Columns.Add(new DataGridTextColumn { Header = header, Binding = new Binding(path), Width = width });
+    }
 
     /// <summary>The managed devices the list shows under its current filter.</summary>
     private IReadOnlyList<DeviceTreeItem> VisibleManagedNodes =>
