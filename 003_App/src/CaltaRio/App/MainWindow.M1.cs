@@ -1502,29 +1502,35 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
         private CameraConfig? Camera => Parent.Window.cameras.FirstOrDefault(camera => camera.Id == CameraId5);
 
-        private void SetHealth(DeviceHealthState state, string? error, DeviceInformation? info)
+        private void SetHealth(DeviceHealthState state, string? error, DeviceInformation? info, IReadOnlyList<ChannelInfo>? channels)
         {
             if (Camera is not { } camera) return;
             MainWindow window = Parent.Window;
             DeviceHealth before = window.GetDeviceHealth(camera.Id);
             window.UpdateDeviceHealth(camera, window.GetAlarmCount(camera.Id),
-                new DeviceHealth(state, DateTime.Now, error, info ?? before.Info, before.Channels,
+                new DeviceHealth(state, DateTime.Now, error, info ?? before.Info, channels ?? before.Channels,
                     state == DeviceHealthState.Online ? 0 : before.Failures + 1));
         }
 
-        internal void OnStatusUpdated(DeviceInformation info) => SetHealth(DeviceHealthState.Online, null, info);
-
-        internal void OnStatusFailed(string error) => SetHealth(DeviceHealthState.Offline, error, null);
-
-        internal void MarkRestarting() => SetHealth(DeviceHealthState.Restarting, null, null);
-
-        /// <summary>The camera's account password changed on the page: saved, and its tiles connect again.</summary>
-        internal async void ReconnectAsync(string password)
+        /// <summary>The page read the camera: its details and channels are kept and the camera is online.</summary>
+        internal void OnStatusUpdated(CameraDetails details, IReadOnlyList<ChannelInfo> channels)
         {
-            if (Camera is not { } camera) return;
+            Parent.Window.cameraStateById[CameraId5] = details;
+            Parent.Window.recordingsByCamera[CameraId5] = channels;
+            SetHealth(DeviceHealthState.Online, null, details.Device, channels);
+        }
+
+        internal void OnStatusFailed(Exception error) => SetHealth(DeviceHealthState.Offline, DescribeException(error), null, null);
+
+        internal void MarkRestarting() => SetHealth(DeviceHealthState.Restarting, null, null, null);
+
+        /// <summary>The camera's account password changed on the page: the camera connects again with it.</summary>
+        internal async Task ReconnectAsync()
+        {
             MainWindow window = Parent.Window;
-            window.OnCameraChanged(camera with { Password = password });
-            await Task.WhenAll(window.AllTiles.Where(tile => tile.Config?.Id == camera.Id).Select(tile => tile.ConnectAsync2()));
+            window.probeCache.Invalidate(CameraId5);
+            if (window.managedNodes.FirstOrDefault(node => node.Camera.Id == CameraId5) is { } item)
+                await window.ConnectDeviceAsync(item, true);
         }
     }
 
