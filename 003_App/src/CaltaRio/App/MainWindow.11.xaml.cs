@@ -110,13 +110,13 @@ public partial class MainWindow
         ApplyAutoStreamSetting();
         UpdatePtzControls();
 
-        if (configStore.RecoveredFromBackup)
+        if (cameraStore.RecoveredFromBackup)
         {
             ShowStatus(StringTable.ConfigRecoveredStatus(), StatusTone.Failure);
         }
-        else if (configStore.SkippedRecords > 0)
+        else if (cameraStore.SkippedRecords > 0)
         {
-            ShowStatus(StringTable.SkippedRecordsPrefix() + configStore.SkippedRecords + StringTable.SkippedRecordsSuffix(), StatusTone.Failure);
+            ShowStatus(StringTable.SkippedRecordsPrefix() + cameraStore.SkippedRecords + StringTable.SkippedRecordsSuffix(), StatusTone.Failure);
         }
 
         if (isDragInProgress)
@@ -150,7 +150,7 @@ public partial class MainWindow
         await deviceLock.WaitAsync();
         deviceLock.Release();
         await ReloadTilesAsync();
-        await Task.WhenAll(AllTiles.Select(StartStreamTask));
+        await Task.WhenAll(AllTiles.Select(DelegateCache2.Instance.StartStreamTaskAlt));
         if (videoSurface != null)
             await videoSurface.ConnectAsync();
     }

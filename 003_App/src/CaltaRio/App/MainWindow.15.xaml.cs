@@ -307,7 +307,7 @@ namespace CaltaRio.App
                     return null;
                 }
                 CameraConfig cameraConfig = Owner.cameras.FirstOrDefault(filter.MatchesCameraId);
-                if (cameraConfig == null || !ChannelAccess.Allows(cameraConfig.Id, Owner.ResolveChannel(cameraConfig, filter.Request.Token)))
+                if (cameraConfig == null || !AccessCheck.CurrentRestriction().A(cameraConfig.Id, Owner.ResolveChannel(cameraConfig, filter.Request.Token)))
                 {
                     return null;
                 }
@@ -341,7 +341,7 @@ namespace CaltaRio.App
 
             public MainWindow Owner;
 
-            public HashSet<string> KnownHosts;
+            public HashSet<string> NormalizedExclusions;
 
             public SemaphoreSlim Gate;
 
@@ -383,7 +383,7 @@ namespace CaltaRio.App
                     CameraTransport transport = nameMatcher.Camera21.Transport;
                     eligible = transport == CameraTransport.Sdk || transport == CameraTransport.Hybrid;
                 }
-                return eligible && Owner.IsCameraActive(nameMatcher.Camera21) && !AccessCheck.IsGuidRestricted(nameMatcher.Camera21.Id) && Owner.GetDeviceHealth(nameMatcher.Camera21.Id).State != DeviceHealthState.AuthFailed && !Exclusions.Any(nameMatcher.MatchesName) && KnownHosts.Contains(NameNormalizer.Normalize(nameMatcher.Camera21.SdkHost));
+                return eligible && Owner.IsCameraActive(nameMatcher.Camera21) && !AccessCheck.IsGuidRestricted(nameMatcher.Camera21.Id) && Owner.GetDeviceHealth(nameMatcher.Camera21.Id).State != DeviceHealthState.AuthFailed && !Exclusions.Any(nameMatcher.MatchesName) && NormalizedExclusions.Contains(NameNormalizer.Normalize(nameMatcher.Camera21.SdkHost));
             }
 
             /// <summary>
@@ -394,6 +394,34 @@ namespace CaltaRio.App
                 DeviceAddressFilter addressFilter = new DeviceAddressFilter();
                 addressFilter.Device = device;
                 return Exclusions.Any(addressFilter.MatchesAddress) && AccountNames.A(addressFilter.Device.User, Username) && !ProtocolMapper.IsKnownProtocol(addressFilter.Device.Protocol) && ((addressFilter.Device.Protocol != StringTable.StringAt3()) | AllowLegacy);
+            }
+
+            /// <summary>
+            /// Reads the recorder's slots and keeps the devices the filter allows as targets; a
+            /// recorder that cannot be read is listed by name instead. The gate limits how many
+            /// recorders are read at once.
+            /// </summary>
+            internal async Task ScanCameraAsync(CameraConfig camera)
+            {
+                await Gate.WaitAsync();
+                try
+                {
+                    using CancellationTokenSource cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(60L));
+                    using ProbeResult client = new ProbeResult(camera);
+                    await client.ConnectAsync(cancellation.Token);
+                    IReadOnlyList<CameraDevice> slots = await client.GetLineupAsync(false, cancellation.Token);
+                    TargetFactory factory = new TargetFactory();
+                    factory.Camera22 = camera;
+                    Results.AddRange(slots.Where(Predicate ??= IsAllowedDevice).Select(factory.Converter ??= factory.ToTarget));
+                }
+                catch (Exception ex) when (!(ex is OutOfMemoryException))
+                {
+                    Names.Add(camera.Name);
+                }
+                finally
+                {
+                    Gate.Release();
+                }
             }
         }
 
