@@ -8,6 +8,7 @@ using D;
 using LibVLCSharp.Shared;
 using Localization;
 using Support;
+using TimeRange = CamDiscovery.TimeRange;
 
 namespace Playback
 {

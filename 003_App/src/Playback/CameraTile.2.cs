@@ -24,12 +24,6 @@ namespace Playback;
 /// <summary>One camera tile: video plus a hover chrome that a shared timer keeps in step with the pointer.</summary>
 public sealed partial class CameraTile : Border
 {
-    [DllImport("user32.dll")] private static extern uint GetDoubleClickTime();
-    [DllImport("user32.dll")] private static extern int GetSystemMetrics(int nIndex);
-    [DllImport("user32.dll")] private static extern bool GetCursorPos(out PositionPair lpPoint);
-    [DllImport("user32.dll")] private static extern bool SetWindowPos(nint hWnd, nint hWndInsertAfter, int X, int Y, int cx, int cy, uint flags);
-    [DllImport("user32.dll")] private static extern int GetWindowLong(nint hWnd, int index);
-
     /// <summary>Pauses or resumes the hover chrome around a resize of the video surfaces.</summary>
     internal void SetOverlaysEnabled(bool enabled) { hasStarted = enabled; foreach (ViewportSurface surface in EnumerateSources()) if (enabled) surface.BeginWindowResize(); else surface.EndWindowResize(); if (enabled) CloseOverlays(); else StartHideTimer(); }
 
@@ -281,6 +275,7 @@ public sealed partial class CameraTile : Border
             return;
         }
         window.Deactivated += OnWindowDeactivated;
+        window.Activated += OnShowRequested;
         window.StateChanged += OnWindowStateChanged;
         window.LocationChanged += OnWindowLocationChanged;
     }
@@ -299,6 +294,7 @@ public sealed partial class CameraTile : Border
             return;
         }
         hostWindow.Deactivated -= OnWindowDeactivated;
+        hostWindow.Activated -= OnShowRequested;
         hostWindow.StateChanged -= OnWindowStateChanged;
         hostWindow.LocationChanged -= OnWindowLocationChanged;
         hostWindow = null;
@@ -589,7 +585,7 @@ public sealed partial class CameraTile : Border
     {
         UserPickedQuality = true;
         AutoHighDefinition = false;
-        return SetTalkActiveAsync(enabled);
+        return RestartAsync(enabled);
     }
     /// <summary>Resolves the active profile to the SDK's one-based channel number.</summary>
     private static int ResolveSdkChannel(CameraConfig camera, string? profile)

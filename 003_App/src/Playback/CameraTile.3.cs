@@ -319,12 +319,12 @@ public sealed partial class CameraTile : Border
 
     private Task ZoomOutAsync()
     {
-        return ApplyVolumeAsync(-10.0);
+        return SeekRelativeAsync(-10.0);
     }
 
     private Task ZoomInAsync()
     {
-        return ApplyVolumeAsync(10.0);
+        return SeekRelativeAsync(10.0);
     }
 
     private Task StopAndRaiseAsync()
@@ -572,6 +572,7 @@ public sealed partial class CameraTile : Border
         public required ViewportSurface NativeSurface { get; init; }
         public required Grid Frame { get; init; }
         public ProbeResult? Sdk { get; set; }
+        public global::Core.ICameraControl? Control { get; set; }
         public Uri? Stream { get; set; }
         public int TunnelPort { get; set; }
         public bool NativeLive { get; set; }

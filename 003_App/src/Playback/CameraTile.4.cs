@@ -32,7 +32,7 @@ public sealed partial class CameraTile : Border
         }
     }
 
-    internal readonly record struct PlaybackQuality(global::CaltaRio.Core.CameraConfig Config, int Channel,
+    internal record struct PlaybackQuality(global::CaltaRio.Core.CameraConfig Config, int Channel,
         DateTimeOffset Start, DateTimeOffset End, DateTimeOffset At);
 
     private sealed class LayoutGrid : Grid

@@ -112,7 +112,7 @@ public sealed partial class CameraTile : Border
 		/// Offset is converted to a fraction of Duration and added to the current progress, e.g. 10
 		/// s on a 200 s recording adds 0.05.
 		/// </summary>
-		internal Task SeekByOffset() => Owner.SeekRelativeAsync(Owner.playbackProgress + Offset / Duration);
+		internal Task SeekByOffset() => Owner.SeekToFractionAsync(Owner.playbackProgress + Offset / Duration);
 	}
 
 	private sealed class SourceMatchCheck2
@@ -204,7 +204,7 @@ public sealed partial class CameraTile : Border
 			try
 			{
 				await foreach (var frame in Frames.Reader.ReadAllAsync(Token))
-					await AudioSink.A(frame, Token);
+					await Owner.talkClient!.SendAudioAsync(frame, Token);
 			}
 			catch (Exception ex) when (ex is OperationCanceledException or IOException or SocketException or InvalidOperationException)
 			{
@@ -316,7 +316,7 @@ public sealed partial class CameraTile : Border
 		}
 	}
 
-	private async Task<byte[]?> CaptureSnapshotAsync(CancellationToken token)
+	internal async Task<byte[]?> CaptureSnapshotAsync(CancellationToken token)
 	{
 		if (devicePlaybackActive || !HasVideo)
 			return null;
@@ -372,7 +372,7 @@ public sealed partial class CameraTile : Border
 		}
 	}
 
-	private async Task ResolveStreamUrlAsync(ProbeResult source)
+	private async Task ProbeConnectionAsync(ProbeResult source)
 	{
 		// Each call takes a new generation number; a result is applied only if no later call
 		// started meanwhile and the source is still the active one, so a slow older request cannot

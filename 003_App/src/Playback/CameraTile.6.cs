@@ -48,7 +48,7 @@ public sealed partial class CameraTile : Border
         CaltaRio.App.App.Audit.Record(StringTable.StringAt5384(), StringTable.StringAt5388(), this.Config?.Id, null, null, null);
     }
 
-    private async Task<byte[]?> CaptureSnapshotAsync(CancellationToken token)
+    internal async Task<byte[]?> CapturePreviewAsync(CancellationToken token)
     {
         // No snapshot unless device playback is active and at least one frame has been shown; null
         // means no picture.
@@ -213,7 +213,7 @@ public sealed partial class CameraTile : Border
 
         session.NativeLive = false;
         session.NativeLiveHealthy = false;
-        session.NativeSurface.SetRendering(false, true);
+        session.NativeSurface.ShowChild(false, true);
         session.NativeSurface.Visibility = Visibility.Collapsed;
     }
 
@@ -240,7 +240,7 @@ public sealed partial class CameraTile : Border
             return;
         }
 
-        (int, int) surfaceSize = this.nativeSurface.GetSurfaceSize();
+        (int, int) surfaceSize = this.nativeSurface.GetContentSize();
         // Skips the resize when the same session was already sized to these dimensions, so
         // repeated layout passes do not resend identical sizes.
         if (session == this.pendingSession && surfaceSize == this.cellPosition)

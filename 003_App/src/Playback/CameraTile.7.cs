@@ -18,7 +18,7 @@ namespace Playback
         {
             try
             {
-                await this.EnsureNativeSurfaceAsync();
+                await this.StartRecordingAsync();
                 CaltaRio.App.App.Audit.Log(
                     StringTable.EventTypePlayerUi(),
                     StringTable.StringAt355(),
@@ -36,7 +36,7 @@ namespace Playback
             }
         }
 
-        private async Task SeekToFractionAsync(double seek)
+        internal async Task SeekToFractionAsync(double seek)
         {
             this.EnsureConnected();
             global::App.Licensing.PlaybackSession session = this.deviceSource;
@@ -62,7 +62,7 @@ namespace Playback
                 Config?.Id);
         }
 
-        private async Task SeekToTimeAsync(DateTimeOffset time)
+        internal async Task SeekToTimeAsync(DateTimeOffset time)
         {
             this.EnsureConnected();
             global::App.Licensing.PlaybackSession session = this.deviceSource;
@@ -119,7 +119,7 @@ namespace Playback
                 Config?.Id);
         }
 
-        private async Task SeekRelativeAsync(double seconds)
+        internal async Task SeekRelativeAsync(double seconds)
         {
             SeekHandler handler = new SeekHandler();
             handler.Owner = this;
@@ -158,7 +158,7 @@ namespace Playback
                 this.audioPipeline = null;
             }
             this.isTalkActive = enable;
-            await this.ShutdownAsync();
+            await this.ApplySdkMuteAsync();
             this.RefreshTalkUi();
         }
 
@@ -190,10 +190,10 @@ namespace Playback
                 StringTable.EventTypeAudio(),
                 (this.isInitialized ? StringTable.AudioMuted() : StringTable.AudioUnmuted()),
                 Config?.Id);
-            await this.RefreshAsync();
+            await this.ApplySdkMuteAsync();
         }
 
-        private async Task SetPausedAsync(bool C)
+        internal async Task SetSoundEnabledAsync(bool C)
         {
             global::App.Licensing.PlaybackSession session = this.deviceSource;
             // An active device session takes precedence over the SDK source.

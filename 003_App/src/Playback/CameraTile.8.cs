@@ -31,7 +31,7 @@ public sealed partial class CameraTile : Border
             await activeSdk.DownloadAsync(storageKey, stopSource.Token);
             // The path is resolved on the thread pool, off the UI thread, after the download has
             // finished.
-            string fileName = await ExecuteOnThreadPoolAsync(global::D.ChannelParser.ResolvePath(CaltaRio.App.App.DataRoot, storageKey));
+            string fileName = await Task.Run(() => global::D.ChannelParser.ResolvePath(CaltaRio.App.App.DataRoot, storageKey));
             new DataFolder(CaltaRio.App.App.DataRoot).Import(fileName, BuildWindowTitle(Path.GetExtension(fileName), null));
             CaltaRio.App.App.Audit.Log(StringTable.SnapshotAuditCategory(), StringTable.ClipSavedAudit(), Config.Id);
             noticeHandlers?.Invoke(StringTable.ClipSavedNotice());
@@ -43,7 +43,7 @@ public sealed partial class CameraTile : Border
 
             string storageKey2 = BuildLogFileName() + StringTable.ClipKeySuffix();
             await activeSdk.PrefetchHlsAsync(storageKey2, stopSource.Token);
-            string fileName2 = await ExecuteOnThreadPoolAsync(global::D.ChannelParser.ResolvePath(CaltaRio.App.App.DataRoot, storageKey2));
+            string fileName2 = await Task.Run(() => global::D.ChannelParser.ResolvePath(CaltaRio.App.App.DataRoot, storageKey2));
             new DataFolder(CaltaRio.App.App.DataRoot).Import(fileName2, BuildWindowTitle(Path.GetExtension(fileName2), null));
             CaltaRio.App.App.Audit.Log(StringTable.SnapshotAuditCategory(), StringTable.RetryClipSavedAudit(), Config.Id);
             noticeHandlers?.Invoke(StringTable.ClipSavedNotice());
@@ -70,7 +70,7 @@ public sealed partial class CameraTile : Border
         if (streamAddress == null || Config == null)
             return;
 
-        Uri uri = StreamUriBuilder.Create(streamAddress, Config.Username, Config.Password);
+        Uri uri = EndpointPolicy.AuthenticatedStream(streamAddress, Config.Username, Config.Password);
         MediaPlayer mediaPlayer = GetOrCreateMainPlayer();
         videoView.Visibility = Visibility.Visible;
         emptyHintLabel.Visibility = Visibility.Collapsed;
@@ -228,7 +228,7 @@ public sealed partial class CameraTile : Border
         }
         else
         {
-            Uri uri = StreamUriBuilder.Create(streamAddress!, Config.Username, Config.Password);
+            Uri uri = EndpointPolicy.AuthenticatedStream(streamAddress!, Config.Username, Config.Password);
             // The preview player records, leaving the main player's live view running.
             MediaPlayer mediaPlayer = GetOrCreatePreviewPlayer();
             using Media media = new Media(GetOrCreateLibVlc(), uri, Array.Empty<string>());
@@ -253,11 +253,11 @@ public sealed partial class CameraTile : Border
         CaltaRio.App.App.Audit.Log(StringTable.RecordingAuditCategory(), StringTable.RecordingStartedAudit(), Config?.Id);
     }
 
-    private async Task DisconnectAsync()
+    internal async Task DisconnectAsync()
     {
         // Cancellation is signalled before taking the lock so work holding it can finish early and
         // release it.
-        activeSessionHandle?.Cancel();
+        activeSessionHandle.Hide();
         ShowOfflinePlaceholder();
         CancelPendingWork();
         loadCts?.Cancel();

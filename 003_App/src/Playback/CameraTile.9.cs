@@ -17,7 +17,7 @@ public sealed partial class CameraTile : Border
     /// Brings the tile back to its offline, empty state. Each step that may fail is audited and
     /// does not stop the steps after it.
     /// </summary>
-    private async Task TearDownAsync(bool isDisposing)
+    private async Task RestartAsync2(bool isDisposing)
     {
         ShowOfflinePlaceholder();
         StopStream(null, false);
@@ -30,7 +30,7 @@ public sealed partial class CameraTile : Border
         {
             try
             {
-                await RestartStreamAsync();
+                await ReleaseTalkAsync();
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
@@ -60,7 +60,7 @@ public sealed partial class CameraTile : Border
 
         try
         {
-            await FlushPendingAsync();
+            await StopRecordingAsync();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -134,7 +134,7 @@ public sealed partial class CameraTile : Border
         decodedFrames = 0L;
         devicePlaying = false;
         isReconnecting = false;
-        nativeSurface.SetAttached(false, true);
+        nativeSurface.ShowChild(false, true);
         ((UIElement)nativeSurface).Visibility = Visibility.Collapsed;
         ((UIElement)bottomPanel).Visibility = Visibility.Collapsed;
         ((UIElement)videoView).Visibility = Visibility.Collapsed;
@@ -210,7 +210,7 @@ public sealed partial class CameraTile : Border
         }
     }
 
-    private async Task ReconnectExclusiveAsync()
+    private async Task ReleaseTalkAsync()
     {
         // Serializes reconnects with the other callers of toggleLock; the finally releases it even
         // if the reconnect throws.
@@ -255,11 +255,11 @@ public sealed partial class CameraTile : Border
 
             if (file == null)
             {
-                await EnsureNativeSurfaceAsync();
+                await StartRecordingAsync();
             }
             else
             {
-                await FlushPendingAsync();
+                await StopRecordingAsync();
                 CaltaRio.App.App.Audit.Write(StringTable.RecordingAudit(), StringTable.RecordingToggledOff(), Config?.Id, null, null, null);
             }
 

@@ -153,6 +153,7 @@ namespace Playback
             WireOverlayEvents((HwndVideoView)videoView, () => true);
             HookMouseWheel(this);
             HookMouseInput(this);
+            activeSessionHandle = new global::App.Charting.TileHoverPopup(this);
             frameGrid = new LayoutGrid { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             videoHost.SizeChanged += OnHostSizeChanged;
 
@@ -194,7 +195,7 @@ namespace Playback
             expandButton2.ToolTip = StringTable.AudioButtonTooltip();
             talkButton = AddControlButton(compactControls, StringTable.TalkButtonText(), MonitorTalkStateAsync, StringTable.ToggleButtonAccent(), false);
             InitializeTalkControls();
-            fullscreenButton = AddControlButton(compactControls, StringTable.FullscreenButtonText(), ShutdownAsync2, StringTable.FullscreenButtonAccent(), false);
+            fullscreenButton = AddControlButton(compactControls, StringTable.FullscreenButtonText(), ToggleRecordingAsync, StringTable.FullscreenButtonAccent(), false);
             AddControlButton(compactControls, StringTable.PlaybackButtonText(), RunPlaybackAsync, StringTable.PlaybackButtonAccent(), false);
             AddControlButton(compactControls, StringTable.StopButtonText(), StopAsync, null, true).ToolTip = StringTable.StopButtonTooltip();
 
@@ -249,7 +250,7 @@ namespace Playback
                 Foreground = MediaBrushes.White,
                 BorderBrush = new SolidColorBrush(MediaColor.FromRgb(244, 99, 120)),
             };
-            closeButton.Click += OnUnloadedAsync;
+            closeButton.Click += OnCloseClick;
 
             contextPopup = new Popup
             {

@@ -148,6 +148,9 @@ internal sealed class SdkWorkerHost
             case "sound":
                 s.SetSound(r.Preset != 0);
                 break;
+            case "overlay":
+                s.SetOverlay(r.Preset != 0);
+                break;
             case "zoom":
                 return Status(r.Id, s) with { Answered = s.SetLevels(r.Position, r.Pan, r.Tilt) };
             case "talk":

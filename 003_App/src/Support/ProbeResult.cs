@@ -111,6 +111,17 @@ internal sealed class ProbeResult : IDisposable
 
     public Task<PlaybackStatus> QueryAsync(string operation, CancellationToken token) => A(operation, token);
 
+    /// <summary>Shows the live picture of a channel in a window of the program (the worker draws into a child of it).</summary>
+    public Task<PlaybackStatus> StartLiveAsync(int channel, bool substream, long window, int width, int height, CancellationToken token)
+        => A("live", token, channel: channel, substream: substream, windowHandle: window, width: width, height: height);
+
+    /// <summary>Plays a recorded range of a channel in a window of the program.</summary>
+    public Task<PlaybackStatus> StartPlaybackAsync(int channel, DateTimeOffset from, DateTimeOffset to, long window, int width, int height, CancellationToken token)
+        => A("playback", token, channel: channel, start: from, end: to, windowHandle: window, width: width, height: height);
+
+    /// <summary>Shows or hides the device's smart overlay (rules, boxes) in the picture.</summary>
+    public Task SetOverlayAsync(bool visible, CancellationToken token) => A("overlay", token, preset: visible ? 1 : 0);
+
     // Playback.
     public Task<PlaybackStatus> SeekAsync(double fraction, CancellationToken token) => A("seek", token, position: fraction);
 
@@ -145,6 +156,8 @@ internal sealed class ProbeResult : IDisposable
 
     /// <summary>A still of the live picture, written as <paramref name="fileName"/> under the data root.</summary>
     public Task c(string fileName, CancellationToken token) => A("still", token, recordingName: fileName);
+
+    public Task PrefetchHlsAsync(string fileName, CancellationToken token) => c(fileName, token);
 
     /// <summary>A still of the playback, written as <paramref name="fileName"/> under the data root.</summary>
     public Task SaveSnapshotAsync(string fileName, CancellationToken token) => A("clip", token, recordingName: fileName);

@@ -127,6 +127,9 @@ namespace CaltaRio.App
         Failed,
         Stopped,
         Ended,
+        Buffering,
+        Disconnected,
+        Idle,
     }
 
     public enum VideoDecode
