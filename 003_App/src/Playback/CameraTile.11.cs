@@ -143,6 +143,8 @@ public sealed partial class CameraTile : Border
     internal long LastConfirmedSeekTimeUnix { get; private set; }
     /// <summary>The name of what the tile records; empty while it records nothing.</summary>
     internal string Device => IsRecording ? DisplayName : string.Empty;
+    /// <summary>The click-through popup with the AI rule marks over the tile.</summary>
+    internal TileHoverPopup AiMarks => activeSessionHandle;
 
     internal bool HasVideo => isRetryPending ? nativeLiveHealthy
         : devicePlaybackActive && deviceSource == null ? devicePlaying

@@ -59,6 +59,14 @@ internal sealed class TileHoverPopup
             _popup.IsOpen = false;
     }
 
+    /// <summary>Drops the marks and captions shown and hides the popup.</summary>
+    public void A()
+    {
+        _visual.Rules = Array.Empty<(bool, IReadOnlyList<NormalizedPoint>)>();
+        _visual.Captions = Array.Empty<string>();
+        Hide();
+    }
+
     /// <summary>
     /// A popup does not follow its owner window when the owner moves. Nudging the popup makes it
     /// line up again while it is open.
