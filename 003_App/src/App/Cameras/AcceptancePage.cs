@@ -1,7 +1,11 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.App;
@@ -15,6 +19,14 @@ using RadioButton = System.Windows.Controls.RadioButton;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace App.Cameras;
+
+/// <summary>The formats an acceptance report is exported in.</summary>
+internal enum AcceptanceFormat
+{
+    Csv,
+    Html,
+    Xlsx,
+}
 
 internal sealed partial class AcceptancePage
 {
@@ -59,6 +71,108 @@ internal sealed partial class AcceptancePage
     private const int MaxVisibleItems = 6;
     private string? lastExportPath;
     private bool compareWindowSuppressed;
+
+    /// <summary>Each camera's worker client, kept between runs until the page is closed.</summary>
+    private readonly Dictionary<Guid, ProbeResult> sessions = new();
+    /// <summary>A still per camera and channel, taken from the stream the mode names.</summary>
+    private readonly Dictionary<(Guid, int), byte[]> pictures = new();
+    /// <summary>What the current results are compared with: the previous drafts or a report read back.</summary>
+    private AcceptanceReport? baseline;
+    private ProgressWindow? progressWindow;
+
+    /// <summary>
+    /// The form's facts, the two signers first; each key names its field on the page, in the
+    /// report and in the report's data.
+    /// </summary>
+    private static readonly string[] FactKeys = ["inspector", "operator", "project", "job", "part", "revision", "lot", "serial", "location", "notes", "comment"];
+
+    /// <summary>The report's columns: each channel property by the name it is bound and announced by.</summary>
+    private static readonly (string Key, Func<DeviceChannel, string> Value)[] ColumnValues =
+    [
+        (StringTable.StringAt213(), c => c.Name), (StringTable.StringAt224(), c => c.Address), (StringTable.StringAt226(), c => c.Maker),
+        (StringTable.StringAt227(), c => c.Model), (StringTable.StringAt222(), c => c.State), (StringTable.StringAt220(), c => c.Location),
+    ];
+
+    /// <summary>
+    /// The page over <paramref name="cameraSource"/>: the camera list to tick on the left; the
+    /// form, the formats, the picture stream, the actions and the channel table on the right.
+    /// </summary>
+    public AcceptancePage(Window owner, Func<IReadOnlyList<CameraConfig>> cameraSource)
+    {
+        ownerWindow = owner;
+        this.cameraSource = cameraSource;
+        cameraItems = new ObservableCollection<CameraItem>();
+        channelRows = new ObservableCollection<DeviceChannel>();
+        rowsByCamera = new Dictionary<Guid, DeviceChannel[]>();
+        checkBoxesByKey = new Dictionary<string, CheckBox>();
+        var template = new FrameworkElementFactory(typeof(CheckBox));
+        template.SetBinding(CheckBox.IsCheckedProperty, new Binding(StringTable.StringAt211()) { Mode = BindingMode.TwoWay });
+        template.SetBinding(ContentControl.ContentProperty, new Binding(StringTable.StringAt213()));
+        template.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(CameraItem.Detail)));
+        cameraList = new ListBox { ItemsSource = cameraItems, ItemTemplate = new DataTemplate { VisualTree = template }, MinWidth = 220, MaxHeight = MaxVisibleItems * 28 };
+        cameraList.SelectionChanged += OnCameraSelectionChanged;
+        statusLabel = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        statusTextBlock = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        summaryText = new TextBlock { Margin = new Thickness(0, 8, 0, 0) };
+        runButton = new Button { Content = StringTable.PlayLabel(), MinWidth = 90 };
+        cancelButton = new Button { Content = StringTable.CancelText(), MinWidth = 90, IsEnabled = false };
+        var abortButton = new Button { Content = StringTable.StopButtonText(), MinWidth = 90 };
+        exportButton = new Button { Content = StringTable.SaveText(), MinWidth = 90 };
+        browseButton = new Button { Content = StringTable.OpenFolderLabel(), MinWidth = 90 };
+        compareButton = new Button { Content = StringTable.SearchButtonText(), MinWidth = 90 };
+        var closeButton = new Button { Content = StringTable.CloseButtonText(), MinWidth = 90 };
+        runButton.Click += OnRunClickedAsync;
+        cancelButton.Click += OnCancelClicked;
+        abortButton.Click += OnAbortClicked;
+        exportButton.Click += OnExportClickedAsync;
+        browseButton.Click += OnBrowseClickedAsync;
+        compareButton.Click += OnCompareClickedAsync;
+        closeButton.Click += OnCloseClickedAsync;
+        fastFormatCheck = new CheckBox { Content = GetFormatTexts(AcceptanceFormat.Csv).Item2 };
+        standardFormatCheck = new CheckBox { Content = GetFormatTexts(AcceptanceFormat.Html).Item2, IsChecked = true };
+        archiveFormatCheck = new CheckBox { Content = GetFormatTexts(AcceptanceFormat.Xlsx).Item2, IsChecked = true };
+        primaryModeRadio = new RadioButton { Content = StringTable.MainStreamLabel(), IsChecked = true };
+        secondaryModeRadio = new RadioButton { Content = StringTable.SubStreamLabel() };
+        primaryModeRadio.Unchecked += OnModeUnchecked;
+        secondaryModeRadio.Unchecked += OnModeUnchecked;
+        var pictureCheck = new CheckBox { Content = StringTable.PictureHeader(), IsChecked = true };
+        pictureCheck.Checked += EnableModeRadios;
+        pictureCheck.Unchecked += DisableModeRadios;
+        checkBoxesByKey[StringTable.PictureHeader()] = pictureCheck;
+        foreach (var (key, _) in ColumnValues)
+            checkBoxesByKey[key] = new CheckBox { Content = key, IsChecked = true };
+        var boxes = new TextBox[FactKeys.Length];
+        for (var i = 0; i < boxes.Length; i++) boxes[i] = CreateLimitedTextBox();
+        (inspectorBox, operatorBox, projectBox, jobNumberBox, partNumberBox, revisionBox, lotBox, serialBox, locationBox, notesBox, commentBox) =
+            (boxes[0], boxes[1], boxes[2], boxes[3], boxes[4], boxes[5], boxes[6], boxes[7], boxes[8], boxes[9], boxes[10]);
+        notesBox.AcceptsReturn = commentBox.AcceptsReturn = true;
+
+        var navigation = new StackPanel { Margin = new Thickness(12) };
+        AddSectionHeader(navigation, StringTable.SelectDevicesOperation(), true);
+        navigation.Children.Add(cameraList);
+        navigation.Children.Add(CreateWrapPanel(runButton, cancelButton, abortButton, closeButton));
+        navigation.Children.Add(statusLabel);
+        navigationPanel = navigation;
+
+        var form = new StackPanel();
+        AddSectionHeader(form, StringTable.AcceptanceSectionTag(), true);
+        for (var i = 0; i < FactKeys.Length; i++) AddLabeledTextBox(form, FactKeys[i], boxes[i]);
+        AddSectionHeader(form, StringTable.SaveText());
+        form.Children.Add(CreateWrapPanel(fastFormatCheck, standardFormatCheck, archiveFormatCheck));
+        form.Children.Add(CreateWrapPanel(checkBoxesByKey.Values.ToArray()));
+        form.Children.Add(CreateWrapPanel(primaryModeRadio, secondaryModeRadio));
+        form.Children.Add(CreateWrapPanel(exportButton, browseButton, compareButton));
+        form.Children.Add(statusTextBlock);
+        form.Children.Add(summaryText);
+        var grid = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, ItemsSource = channelRows, Margin = new Thickness(0, 8, 0, 0) };
+        grid.Columns.Add(new DataGridTextColumn { Header = StringTable.StringAt58(), Binding = new Binding(nameof(DeviceChannel.Label)), IsReadOnly = true, Width = StarLength(0.6) });
+        foreach (var (key, _) in ColumnValues)
+            grid.Columns.Add(new DataGridTextColumn { Header = key, Binding = new Binding(key) { Mode = key == StringTable.StringAt220() ? BindingMode.TwoWay : BindingMode.OneWay },
+                IsReadOnly = key != StringTable.StringAt220(), Width = StarLength(1) });
+        DataGridHelper.ApplyDataGridStyles(grid, null, false, true);
+        form.Children.Add(grid);
+        bodyPanel = new ScrollViewer { Content = form, Padding = new Thickness(12), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+    }
 
     public UIElement Navigation => navigationPanel;
     public UIElement Body => bodyPanel;
@@ -221,6 +335,357 @@ internal sealed partial class AcceptancePage
     private void OnAbortClicked(object sender, RoutedEventArgs e) => AbortRun();
 
     private void OnModeUnchecked(object sender, RoutedEventArgs e) => ApplyModeChange();
+
+    private async void OnBrowseClickedAsync(object sender, RoutedEventArgs e)
+    {
+        await CompareWithReportAsync();
+    }
+
+    private async void OnCompareClickedAsync(object sender, RoutedEventArgs e)
+    {
+        await ShowComparisonAsync();
+    }
+
+    /// <summary>
+    /// Checks the ticked cameras (<paramref name="all"/>, with a progress window; the selected one
+    /// when none is ticked) or only the selected camera: each through its worker client, its
+    /// channels with the device's maker and model, their state and, when pictures are on, a still
+    /// of each online channel. Each camera's result is kept as a draft and compared with its
+    /// previous one.
+    /// </summary>
+    private async Task RunAcceptanceAsync(bool all)
+    {
+        if (isRunning) return;
+        var cameras = all ? cameraItems.Where(t => t.Ticked).Select(t => t.Camera).ToList() : new List<CameraConfig>();
+        if (cameras.Count == 0 && cameraList.SelectedItem is CameraItem selected) cameras.Add(selected.Camera);
+        if (cameras.Count == 0)
+        {
+            if (all) global::Support.StatusText.SetStatus(statusTextBlock, StringTable.NoCameraSelectedMessage(), StatusTone.Neutral, false);
+            return;
+        }
+        isRunning = true;
+        runButton.IsEnabled = false;
+        cancelButton.IsEnabled = true;
+        using var run = new CancellationTokenSource();
+        runCancellation = run;
+        var failed = 0;
+        var previous = new List<AcceptanceRow>();
+        async Task CheckAllAsync()
+        {
+            foreach (var camera in cameras)
+            {
+                if (run.IsCancellationRequested) break;
+                using var step = CancellationTokenSource.CreateLinkedTokenSource(run.Token);
+                step.CancelAfter(TimeSpan.FromMinutes(1));
+                activeCancellation = step;
+                cancelRequested = false;
+                progressWindow?.UpdateProgress(camera.Id, StringTable.ProcessingStatus());
+                string? error = null;
+                try
+                {
+                    var rows = await CheckCameraAsync(camera, step.Token);
+                    rowsByCamera[camera.Id] = rows;
+                    previous.AddRange(LoadDraft(camera.Id)?.Rows ?? []);
+                    SaveDraft(camera, rows);
+                }
+                catch (OperationCanceledException) when (step.IsCancellationRequested)
+                {
+                    error = StringTable.CancelledMessage();
+                    failed++;
+                }
+                catch (Exception ex) when (ex is not OutOfMemoryException)
+                {
+                    error = MainWindow.DescribeException(ex);
+                    failed++;
+                }
+                finally
+                {
+                    activeCancellation = null;
+                }
+                progressWindow?.ReportResult(camera.Id, error);
+                if (error != null) global::Support.StatusText.SetStatus(statusLabel, camera.Name + StringTable.StringAt11() + error, StatusTone.Failure, false);
+                RebuildChannelRows();
+            }
+        }
+        try
+        {
+            if (all)
+            {
+                progressWindow = new ProgressWindow(StringTable.AcceptanceSectionTag(), cameras.Select(c => (c.Id, c.Name)).ToList(), AbortRun);
+                var work = CheckAllAsync();
+                await DialogHost.ShowOwnedDialogAsync(progressWindow, ownerWindow);
+                await work;
+            }
+            else
+            {
+                await CheckAllAsync();
+            }
+        }
+        finally
+        {
+            isRunning = false;
+            runCancellation = null;
+            progressWindow = null;
+            runButton.IsEnabled = true;
+            cancelButton.IsEnabled = false;
+        }
+        var results = rowsByCamera.Values.Sum(rows => rows.Length);
+        global::Support.StatusText.SetStatus(statusTextBlock, $"{results}{StringTable.ChannelsLoadedSuffix()}", failed == 0 ? StatusTone.Success : StatusTone.Failure, false);
+        if (previous.Count > 0)
+        {
+            baseline = new AcceptanceReport(DateTime.Now, new Dictionary<string, string>(), ColumnValues.Select(c => c.Key).ToArray(), previous);
+            if (all && !SuppressCompareWindow && Compare(baseline).Count > 0) await ShowComparisonAsync();
+        }
+    }
+
+    /// <summary>One camera's channels as the worker reports them, with their stored locations.</summary>
+    private async Task<DeviceChannel[]> CheckCameraAsync(CameraConfig camera, CancellationToken token)
+    {
+        if (!sessions.TryGetValue(camera.Id, out var probe)) sessions[camera.Id] = probe = new ProbeResult(camera);
+        await probe.ConnectAsync(token);
+        var details = await probe.GetDetailsAsync(token);
+        var channels = await probe.GetChannelsAsync(token);
+        var labels = RowLabelStore.GetLabels(camera.Id);
+        var rows = new List<DeviceChannel>();
+        foreach (var channel in channels)
+        {
+            var row = new DeviceChannel
+            {
+                Device = camera.Id,
+                Channel = channel.Number,
+                Name = channel.Name,
+                Address = camera.Host,
+                Maker = details.Device.Manufacturer,
+                Model = details.Device.Model,
+                State = !channel.StateKnown ? StringTable.UnknownStateText() : !channel.Configured ? StringTable.ChannelNotConfigured()
+                    : !channel.Online ? StringTable.ChannelOffline() : StringTable.StringAt286(),
+            };
+            if (labels.TryGetValue(channel.Number, out var location)) row.CopyFrom(location);
+            rows.Add(row);
+            if (checkBoxesByKey[StringTable.PictureHeader()].IsChecked != true || !channel.Online) continue;
+            try
+            {
+                pictures[(camera.Id, channel.Number)] = await probe.GetSnapshotAsync(channel.Number, DateTimeOffset.Now, secondaryModeRadio.IsChecked == true, token);
+            }
+            catch (Exception ex) when (ex is IOException or InvalidOperationException or NotSupportedException)
+            {
+                // The channel is reported without its picture; the reason is kept in the audit log.
+                global::CaltaRio.App.App.Audit.Record(StringTable.StringAt298(), StringTable.StringAt299(), camera.Id, ex.GetType().Name);
+            }
+        }
+        return rows.ToArray();
+    }
+
+    /// <summary>Shows the selected camera's results, keeping rows (and their edits) that are still listed.</summary>
+    private void RebuildChannelRows()
+    {
+        selectedCameraId = (cameraList.SelectedItem as CameraItem)?.Camera.Id;
+        var shown = selectedCameraId is Guid id && rowsByCamera.TryGetValue(id, out var rows) ? rows : Array.Empty<DeviceChannel>();
+        DataGridHelper.SyncCollection(channelRows, shown, r => (r.Device, r.Channel), false);
+        var all = rowsByCamera.Values.SelectMany(r => r).ToList();
+        summaryText.Text = $"{all.Count(r => r.State == StringTable.StringAt286())}{StringTable.StringAt283()}{all.Count}{StringTable.StringAt11()}{pictures.Count}{StringTable.StringAt283()}{all.Count}";
+    }
+
+    /// <summary>Drops every result and picture; the comparison baseline stays.</summary>
+    private void ResetResults()
+    {
+        rowsByCamera.Clear();
+        pictures.Clear();
+        channelRows.Clear();
+        summaryText.Text = StringTable.StringAt2();
+        statusTextBlock.Text = StringTable.StringAt2();
+    }
+
+    /// <summary>Stops the whole run: the camera being checked and those after it.</summary>
+    private void AbortRun()
+    {
+        var run = runCancellation;
+        if (run == null) return;
+        cancelRequested = true;
+        progressWindow?.DisableStop();
+        try
+        {
+            run.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
+    }
+
+    /// <summary>Pictures taken from the other stream no longer fit: they are dropped and the next run takes them again.</summary>
+    private void ApplyModeChange()
+    {
+        pictures.Clear();
+        RebuildChannelRows();
+    }
+
+    /// <summary>Stops a run and gives every camera's worker client back.</summary>
+    private async Task ReleaseSessionAsync()
+    {
+        AbortRun();
+        var clients = sessions.Values.ToArray();
+        sessions.Clear();
+        foreach (var client in clients) await client.DisconnectAsync();
+        global::Support.StatusText.SetStatus(statusLabel, StringTable.StringAt2(), StatusTone.Neutral, false);
+    }
+
+    /// <summary>The results of every checked camera as a report, with the form's facts and the chosen columns.</summary>
+    private AcceptanceReport BuildReport()
+    {
+        var columns = ColumnValues.Where(c => checkBoxesByKey[c.Key].IsChecked == true).ToArray();
+        var names = cameraItems.ToDictionary(t => t.Camera.Id, t => t.Name);
+        var boxes = new[] { inspectorBox, operatorBox, projectBox, jobNumberBox, partNumberBox, revisionBox, lotBox, serialBox, locationBox, notesBox, commentBox };
+        var rows = rowsByCamera.SelectMany(p => p.Value).OrderBy(r => names.GetValueOrDefault(r.Device), StringComparer.CurrentCulture).ThenBy(r => r.Channel)
+            .Select(r => new AcceptanceRow(r.Device, names.GetValueOrDefault(r.Device) ?? r.Address, r.Channel, r.State == StringTable.StringAt286(),
+                columns.ToDictionary(c => c.Key, c => c.Value(r))))
+            .ToArray();
+        return new AcceptanceReport(DateTime.Now, FactKeys.Select((key, i) => (key, boxes[i].Text.Trim())).ToDictionary(p => p.key, p => p.Item2),
+            columns.Select(c => c.Key).ToArray(), rows);
+    }
+
+    private byte[]? PictureOf(AcceptanceRow row) =>
+        checkBoxesByKey[StringTable.PictureHeader()].IsChecked == true ? pictures.GetValueOrDefault((row.Device, row.Channel)) : null;
+
+    /// <summary>
+    /// Writes the results in every chosen format, under one name picked once (each format with its
+    /// own extension): CSV rows, a web page or a workbook, each carrying the report's data.
+    /// </summary>
+    private async Task ExportReportAsync()
+    {
+        var formats = GetSelectedFormats();
+        var report = BuildReport();
+        if (formats.Count == 0 || report.Rows.Count == 0)
+        {
+            global::Support.StatusText.SetStatus(statusTextBlock, StringTable.NothingToSave(), StatusTone.Neutral, false);
+            return;
+        }
+        var cameras = report.Rows.Select(r => r.Camera).Distinct().ToArray();
+        var title = cameras.Length == 1 ? cameras[0] : string.Join(StringTable.StringAt11(), cameras);
+        var (filter, extension) = GetFormatTexts(formats[0]);
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Filter = filter,
+            FileName = (cameras.Length == 1 ? SanitizeFileName(cameras[0]) : string.Empty) + report.At.ToString(StringTable.StringAt105()) + extension,
+            InitialDirectory = lastExportPath != null ? Path.GetDirectoryName(lastExportPath) : ExportPaths.OldExportFolder,
+        };
+        if (dialog.ShowDialog(ownerWindow) != true) return;
+        exportButton.IsEnabled = false;
+        try
+        {
+            var data = ReportExport.Serialize(report);
+            foreach (var format in formats)
+            {
+                var path = Path.ChangeExtension(dialog.FileName, GetFormatTexts(format).Item2);
+                await Task.Run(() =>
+                {
+                    if (format == AcceptanceFormat.Csv) ReportExport.WriteCsv(path, report);
+                    else if (format == AcceptanceFormat.Xlsx) ExcelHelpers.WriteReport(path, report, title, data, PictureOf);
+                    else File.WriteAllText(path, HtmlReportHelpers.Build(report, title, data, PictureOf), new UTF8Encoding(false));
+                });
+                lastExportPath = path;
+            }
+            global::Support.StatusText.SetStatus(statusTextBlock, StringTable.StringAt3843() + Path.GetFileName(lastExportPath) + StringTable.StringAt380(), StatusTone.Success, false);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            global::CaltaRio.App.App.Audit.Record(StringTable.StringAt39(), StringTable.StringAt41(), null, ex.GetType().Name);
+            global::Support.StatusText.SetStatus(statusTextBlock, StringTable.StringAt42(), StatusTone.Failure, false);
+        }
+        finally
+        {
+            exportButton.IsEnabled = true;
+        }
+    }
+
+    /// <summary>Reads an earlier report back (any exported format) and compares the results with it.</summary>
+    private async Task CompareWithReportAsync()
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Filter = string.Join("|", Enum.GetValues<AcceptanceFormat>().Select(f => GetFormatTexts(f).Item1)),
+            InitialDirectory = lastExportPath != null ? Path.GetDirectoryName(lastExportPath) : ExportPaths.OldExportFolder,
+        };
+        if (dialog.ShowDialog(ownerWindow) != true) return;
+        try
+        {
+            var report = await Task.Run(() => ReportExport.ReadReport(dialog.FileName));
+            if (report == null)
+            {
+                global::Support.StatusText.SetStatus(statusTextBlock, StringTable.EmptyMessage(), StatusTone.Failure, false);
+                return;
+            }
+            baseline = report;
+            await ShowComparisonAsync();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
+        {
+            global::Support.StatusText.SetStatus(statusTextBlock, MainWindow.DescribeException(ex), StatusTone.Failure, false);
+        }
+    }
+
+    /// <summary>The channels that changed since the baseline, shown in the change window.</summary>
+    private async Task ShowComparisonAsync()
+    {
+        if (baseline == null)
+        {
+            global::Support.StatusText.SetStatus(statusTextBlock, StringTable.NothingToSave(), StatusTone.Neutral, false);
+            return;
+        }
+        await DialogHost.ShowOwnedDialogAsync(new AcceptanceWindow(StringTable.AcceptanceSectionTag(), Compare(baseline)), ownerWindow);
+    }
+
+    /// <summary>
+    /// Per channel of either side, each column whose value differs: a changed state is a result,
+    /// any other change an action; the assessment is the channel's state now.
+    /// </summary>
+    private List<(string, string, string, string, string, AcceptanceChangeKind)> Compare(AcceptanceReport before)
+    {
+        var now = BuildReport();
+        var old = before.Rows.ToDictionary(r => (r.Device, r.Channel));
+        var current = now.Rows.ToDictionary(r => (r.Device, r.Channel));
+        var changes = new List<(string, string, string, string, string, AcceptanceChangeKind)>();
+        foreach (var key in old.Keys.Union(current.Keys))
+        {
+            var was = old.GetValueOrDefault(key);
+            var row = current.GetValueOrDefault(key);
+            var channel = $"{(row ?? was)!.Camera}{StringTable.StringAt11()}{StringTable.StringAt58()}{key.Channel}";
+            foreach (var column in before.Columns.Union(now.Columns))
+            {
+                var a = was?.Values.GetValueOrDefault(column) ?? StringTable.StringAt2();
+                var b = row?.Values.GetValueOrDefault(column) ?? StringTable.StringAt2();
+                if (a == b) continue;
+                changes.Add((channel, column, a, b, row?.Values.GetValueOrDefault(StringTable.StringAt222()) ?? StringTable.StringAt2(),
+                    column == StringTable.StringAt222() ? AcceptanceChangeKind.Result : AcceptanceChangeKind.Action));
+            }
+        }
+        return changes;
+    }
+
+    /// <summary>The newest draft of a camera's results, or null when there is none.</summary>
+    private static AcceptanceReport? LoadDraft(Guid camera)
+    {
+        var folder = Path.GetDirectoryName(ExportPaths.DraftPath(camera, DateTime.Now))!;
+        var newest = Directory.Exists(folder) ? new DirectoryInfo(folder).GetFiles().OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault() : null;
+        try
+        {
+            return newest == null ? null : System.Text.Json.JsonSerializer.Deserialize<AcceptanceReport>(File.ReadAllText(newest.FullName));
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Keeps a camera's results of this run as a draft, to compare the next run with.</summary>
+    private void SaveDraft(CameraConfig camera, DeviceChannel[] rows)
+    {
+        var at = DateTime.Now;
+        var path = ExportPaths.DraftPath(camera.Id, at);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var report = new AcceptanceReport(at, new Dictionary<string, string>(), ColumnValues.Select(c => c.Key).ToArray(),
+            rows.Select(r => new AcceptanceRow(r.Device, camera.Name, r.Channel, r.State == StringTable.StringAt286(), ColumnValues.ToDictionary(c => c.Key, c => c.Value(r)))).ToArray());
+        File.WriteAllText(path, ReportExport.Serialize(report));
+    }
 
     internal sealed class DeviceChannel : INotifyPropertyChanged, IHandler<DeviceChannel>
     {

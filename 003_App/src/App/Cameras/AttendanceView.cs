@@ -14,6 +14,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -21,6 +22,17 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using Attendance;
+using CaltaRio.Dialogs;
+using Core;
+using DailyRecord = Attendance.DailyAttendance;
+using Holiday = Attendance.NamedDay;
+using LeaveRecord = Attendance.LedgerEntry;
+using MonthlySummary = Attendance.AttendanceSummary;
+using Person = Attendance.FaceProfile;
+using PunchRecord = Attendance.AuditRecord;
+using ScheduleDialog = CaltaRio.Dialogs.ScheduleDialog;
+using Shift = Attendance.WorkShift;
 
 namespace App.Cameras;
 
@@ -103,6 +115,104 @@ internal sealed partial class AttendanceView : DockPanel
     /// <summary>Display name of a camera channel.</summary>
     private readonly Func<CameraConfig, int, string> channelName;
     private bool loaded;
+    /// <summary>Shifts, assignments, leave, holidays and manual punches, kept in the data folder.</summary>
+    private readonly RosterStore rosterStore = new(StoragePaths.Data);
+    /// <summary>The enrolled people with their faces, kept in the data folder.</summary>
+    private readonly FaceProfileStore profileStore = new(StoragePaths.Data);
+    private readonly ShiftAssignments shiftAssignments;
+    private Employee roster = Employee.Default;
+    private IReadOnlyList<Person> profiles = [];
+    /// <summary>The daily range as last built, before the group and search filters.</summary>
+    private IReadOnlyList<DailyRecord> dailyRecords = [];
+    /// <summary>The chosen month as last built, before the group filter.</summary>
+    private IReadOnlyList<MonthlySummary> monthlySummaries = [];
+
+    /// <summary>
+    /// The attendance screen over the configured cameras (<paramref name="getCameras"/>, each
+    /// channel shown by <paramref name="channelName"/>); its dialogs belong to <paramref name="owner"/>.
+    /// The roster and people are read when the view is first shown.
+    /// </summary>
+    public AttendanceView(Window owner, RetentionMonitor retention, Func<IReadOnlyList<CameraConfig>> getCameras, Func<CameraConfig, int, string> channelName)
+    {
+        this.owner = owner;
+        this.retention = retention;
+        this.getCameras = getCameras;
+        this.channelName = channelName;
+        shiftAssignments = new ShiftAssignments(this);
+        people = new ObservableCollection<PersonRow>();
+        shifts = new ObservableCollection<ShiftRow>();
+        daily = new ObservableCollection<DailyRecordRow>();
+        monthly = new ObservableCollection<MonthlySummaryRow>();
+        leaves = new ObservableCollection<LeaveRow>();
+        holidays = new ObservableCollection<HolidayRow>();
+        punches = new ObservableCollection<PunchRow>();
+        rosterGrid = CreateGrid();
+        shiftsGrid = CreateGrid();
+        dailyGrid = CreateGrid();
+        monthlyGrid = CreateGrid();
+        leavesGrid = CreateGrid();
+        holidaysGrid = CreateGrid();
+        punchesGrid = CreateGrid();
+        rosterStatus = Status();
+        shiftsStatus = Status();
+        dailyStatus = Status();
+        monthlyStatus = Status();
+        leavesStatus = Status();
+        punchesStatus = Status();
+        cameraBox = new ComboBox { MinWidth = 160 };
+        rosterShift = new ComboBox { MinWidth = 140 };
+        dailyGroup = new ComboBox { MinWidth = 120 };
+        monthlyGroup = new ComboBox { MinWidth = 120 };
+        monthPicker = new ComboBox { MinWidth = 120 };
+        dailyFrom = new DatePickerButton(DateTime.Today.AddDays(1 - DateTime.Today.Day));
+        dailyTo = new DatePickerButton(DateTime.Today);
+        holidayDate = new DatePickerButton(DateTime.Today);
+        dailySearch = new TextBox { Width = 160, VerticalContentAlignment = VerticalAlignment.Center };
+        holidayName = new TextBox { Width = 180, VerticalContentAlignment = VerticalAlignment.Center };
+        static Button Action(string text) => new() { Content = text, MinWidth = 36, Padding = new Thickness(10, 2, 10, 2) };
+        addPersonButton = Action("+");
+        loadPhotosButton = Action(StringTable.OpenFolderLabel());
+        captureButton = Action(StringTable.PictureHeader());
+        assignShiftButton = Action(StringTable.OkLabel());
+        editPersonButton = Action(StringTable.StringAt323());
+        deletePersonButton = Action(StringTable.StringAt324());
+        addShiftButton = Action("+");
+        editShiftButton = Action(StringTable.StringAt323());
+        deleteShiftButton = Action(StringTable.StringAt324());
+        defaultShiftButton = Action(StringTable.StringAt4236());
+        reloadDailyButton = Action(StringTable.RetryButtonText());
+        punchButton = Action(StringTable.StringAt1027());
+        exportDailyButton = Action(StringTable.SaveText());
+        syncMonthButton = Action(StringTable.RetryButtonText());
+        exportMonthButton = Action(StringTable.SaveText());
+        addLeaveButton = Action("+");
+        deleteLeaveButton = Action(StringTable.StringAt324());
+        addHolidayButton = Action("+");
+        deleteHolidayButton = Action(StringTable.StringAt324());
+        punchTodayButton = Action("+");
+        reloadPunchesButton = Action(StringTable.RetryButtonText());
+        assignShiftButton.Click += OnAssignShiftClick;
+        defaultShiftButton.Click += OnSetDefaultShiftClick;
+        tabs = new TabControl();
+        foreach ((string header, UIElement content) in new[]
+        {
+            (StringTable.StringAt941(), BuildRosterTab()), (StringTable.StringAt944(), BuildShiftsTab()), (StringTable.StringAt932(), BuildDailyTab()),
+            (StringTable.StringAt933(), BuildMonthlyTab()), (StringTable.StringAt862(), BuildLeaveTab()), (StringTable.StringAt1029(), BuildPunchesTab()),
+        })
+        {
+            tabs.Items.Add(new TabItem { Header = header, Content = content });
+        }
+        tabs.SelectionChanged += OnTabChanged;
+        Children.Add(tabs);
+        Loaded += OnLoaded;
+    }
+
+    /// <summary>The shift each person works, as the roster assigns it.</summary>
+    private sealed class ShiftAssignments(AttendanceView view)
+    {
+        /// <summary>The person's own shift, else the default one.</summary>
+        public Shift ShiftOf(string code) => view.roster.FindShift(code);
+    }
 
     private static DataGrid CreateGrid()
     {
@@ -630,6 +740,425 @@ internal sealed partial class AttendanceView : DockPanel
         // The punch is for today, for the person selected on the roster tab, or for no one when
         // nothing is selected there.
         await ShowDayDetail((rosterGrid.SelectedItem as PersonRow)?.Code, DateOnly.FromDateTime(DateTime.Today), punchesStatus);
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        // The stores are read once, when the view is first shown.
+        if (loaded)
+        {
+            return;
+        }
+        loaded = true;
+        Reload();
+    }
+
+    /// <summary>Reads the roster and the people again and refills every list.</summary>
+    private void Reload()
+    {
+        try
+        {
+            roster = rosterStore.Load();
+            profiles = profileStore.Load();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or System.Security.Cryptography.CryptographicException)
+        {
+            Show(rosterStatus, MainWindow.DescribeException(ex), StatusTone.Failure);
+        }
+        cameraBox.ItemsSource = getCameras().Select(camera => new CameraChannel(camera, camera.SdkChannel, channelName(camera, camera.SdkChannel))).ToArray();
+        RefreshRoster();
+    }
+
+    /// <summary>Fills the roster, shift, leave, holiday and punch lists and the group filters from the current state.</summary>
+    private void RefreshRoster()
+    {
+        Refill(people, profiles.Select(person => new PersonRow(person) { Shift = roster.FindShift(person.Code).Name }));
+        Refill(shifts, roster.Shifts.Select(shift => new ShiftRow(shift) { Default = shift.Id == roster.DefaultShift }));
+        Refill(leaves, roster.Leaves.OrderBy(leave => leave.Day).Select(leave => new LeaveRow(leave) { Name = NameOf(leave.Code) }));
+        Refill(holidays, roster.Holidays.OrderBy(holiday => holiday.Day).Select(holiday => new HolidayRow(holiday)));
+        Refill(punches, roster.Punches.OrderByDescending(punch => punch.At).Select(punch => new PunchRow(punch) { Name = NameOf(punch.Code) }));
+        rosterShift.ItemsSource = roster.Shifts;
+        string[] groups = new[] { StringTable.StringAt952() }.Concat(profiles.Select(person => person.Group).Where(group => group.Length > 0).Distinct().Order()).ToArray();
+        foreach (ComboBox box in new[] { dailyGroup, monthlyGroup })
+        {
+            string chosen = box.SelectedItem as string;
+            box.ItemsSource = groups;
+            box.SelectedIndex = Math.Max(0, Array.IndexOf(groups, chosen));
+        }
+    }
+
+    private static void Refill<T>(ObservableCollection<T> target, IEnumerable<T> items)
+    {
+        target.Clear();
+        foreach (T item in items)
+        {
+            target.Add(item);
+        }
+    }
+
+    private string NameOf(string code)
+    {
+        return profiles.FirstOrDefault(person => Employee.NormalizeCode(person.Code) == Employee.NormalizeCode(code))?.Name ?? StringTable.StringAt2();
+    }
+
+    /// <summary>Saves the roster's next state; a refusal or a failed write is shown and leaves the state as it was.</summary>
+    private bool SaveRoster(Func<Employee> next, TextBlock status)
+    {
+        try
+        {
+            Employee state = next();
+            rosterStore.Save(state);
+            roster = state;
+            RefreshRoster();
+            return true;
+        }
+        catch (DeviceDiscovery.RosterException ex)
+        {
+            Show(status, ex.Message, StatusTone.Failure);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Show(status, StringTable.StringAt42(), StatusTone.Failure);
+        }
+        return false;
+    }
+
+    private bool SaveProfiles(IReadOnlyList<Person> next)
+    {
+        try
+        {
+            profileStore.Save(next);
+            profiles = next;
+            RefreshRoster();
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        {
+            Show(rosterStatus, StringTable.StringAt42(), StatusTone.Failure);
+            return false;
+        }
+    }
+
+    private Person SelectedPerson()
+    {
+        return (rosterGrid.SelectedItem as PersonRow)?.Person;
+    }
+
+    private async Task AddPerson()
+    {
+        await EditPerson(null);
+    }
+
+    private async Task EditPerson(PersonRow row)
+    {
+        PersonDialog dialog = new(StringTable.StringAt941(), profiles, row?.Person);
+        if (await DialogHost.ShowOwnedDialogAsync(dialog, owner) == true && dialog.Profiles != null)
+        {
+            SaveProfiles(dialog.Profiles);
+        }
+    }
+
+    /// <summary>Removes the person and the shift assigned to them.</summary>
+    private Task DeletePerson(PersonRow row)
+    {
+        if (MessageDialog.Confirm(owner, row.Code + StringTable.StringAt11() + row.Name, StringTable.DeleteConfirmTitle())
+            && SaveProfiles(profiles.Where(person => person.Id != row.Person.Id).ToList()))
+        {
+            SaveRoster(() => roster.WithShiftAssigned(row.Code, null), rosterStatus);
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Adds the face found to the person, keeping the person's gallery within its cap; the updated person.</summary>
+    private Person AddFace(Person person, ObjectDetector2.DetectionResult result, string source)
+    {
+        Person updated = ProfileOps.AddFace(person, result.Embedding);
+        if (SaveProfiles(ProfileOps.UpsertProfile(profiles, updated)))
+        {
+            Show(rosterStatus, person.Name + StringTable.StringAt11() + source, StatusTone.Success);
+        }
+        return updated;
+    }
+
+    /// <summary>Adds the face found in each chosen photo to the selected person.</summary>
+    private async Task LoadPhotos()
+    {
+        Person person = SelectedPerson();
+        if (person == null)
+        {
+            Show(rosterStatus, StringTable.StringAt4283(), StatusTone.Neutral);
+            return;
+        }
+        ObjectDetector2 detector = ObjectDetector2.Shared;
+        if (detector == null)
+        {
+            QueuePromptDetectorInstall();
+            return;
+        }
+        OpenFileDialog dialog = new() { Multiselect = true, Filter = "*.jpg;*.jpeg;*.png;*.bmp|*.jpg;*.jpeg;*.png;*.bmp" };
+        if (dialog.ShowDialog(owner) != true)
+        {
+            return;
+        }
+        using IDisposable activity = ButtonActivity.Begin(loadPhotosButton, true);
+        foreach (string file in dialog.FileNames)
+        {
+            try
+            {
+                BitmapSource image = await Task.Run(() => ImageOps.DecodeImage(File.ReadAllBytes(file)));
+                ObjectDetector2.DetectionResult result = await detector.AnalyzeAsync(image, CancellationToken.None);
+                if (result == null)
+                {
+                    Show(rosterStatus, Path.GetFileName(file) + StringTable.StringAt11() + StringTable.StringAt4305(), StatusTone.Failure);
+                    continue;
+                }
+                person = AddFace(person, result, Path.GetFileName(file));
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                Show(rosterStatus, Path.GetFileName(file) + StringTable.StringAt11() + MainWindow.DescribeException(ex), StatusTone.Failure);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The face models are not installed: the two model files are picked and copied where the
+    /// detector loads them.
+    /// </summary>
+    private void PromptDetectorInstall()
+    {
+        string[] names = { Path.GetFileName(ObjectDetector2.DetectorPath), Path.GetFileName(ObjectDetector2.EmbedderPath) };
+        OpenFileDialog dialog = new() { Multiselect = true, Title = string.Join(StringTable.StringAt11(), names), Filter = string.Join(";", names) + "|" + string.Join(";", names) };
+        if (dialog.ShowDialog(owner) != true)
+        {
+            return;
+        }
+        try
+        {
+            foreach (string file in dialog.FileNames)
+            {
+                string target = Path.GetFileName(file) == names[0] ? ObjectDetector2.DetectorPath : Path.GetFileName(file) == names[1] ? ObjectDetector2.EmbedderPath : null;
+                if (target != null)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target, true);
+                }
+            }
+            Show(rosterStatus, string.Join(StringTable.StringAt11(), names), ObjectDetector2.Installed ? StatusTone.Success : StatusTone.Failure);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Show(rosterStatus, MainWindow.DescribeException(ex), StatusTone.Failure);
+        }
+    }
+
+    /// <summary>Gives the selected person the shift chosen beside the roster.</summary>
+    private void OnAssignShiftClick(object sender, RoutedEventArgs e)
+    {
+        if (rosterGrid.SelectedItem is not PersonRow row || rosterShift.SelectedItem is not Shift shift)
+        {
+            Show(rosterStatus, StringTable.StringAt4283(), StatusTone.Neutral);
+            return;
+        }
+        SaveRoster(() => roster.WithShiftAssigned(row.Code, shift.Id), rosterStatus);
+    }
+
+    /// <summary>Edits the shift, or adds one when <paramref name="row"/> is null.</summary>
+    private async Task EditShift(ShiftRow row)
+    {
+        ScheduleDialog dialog = new(StringTable.StringAt944(), row?.Shift);
+        if (await DialogHost.ShowOwnedDialogAsync(dialog, owner) == true && dialog.Shift is { } shift)
+        {
+            SaveRoster(() => roster.WithShift(shift), shiftsStatus);
+        }
+    }
+
+    private Task DeleteShift(ShiftRow row)
+    {
+        if (MessageDialog.Confirm(owner, row.Shift.Name, StringTable.DeleteConfirmTitle()))
+        {
+            SaveRoster(() => roster.RemoveShift(row.Shift.Id), shiftsStatus);
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Makes the selected shift the one everyone without their own works.</summary>
+    private void OnSetDefaultShiftClick(object sender, RoutedEventArgs e)
+    {
+        if (shiftsGrid.SelectedItem is not ShiftRow row)
+        {
+            Show(shiftsStatus, StringTable.StringAt1038(), StatusTone.Neutral);
+            return;
+        }
+        SaveRoster(() => roster with { DefaultShift = row.Shift.Id }, shiftsStatus);
+    }
+
+    /// <summary>Puts a leave on the calendar for a person, one entry per day the roster counts.</summary>
+    private async void AddLeave()
+    {
+        LeaveDialog dialog = new(StringTable.StringAt862(), profiles.Select(person => (person.Code, person.Name)), SelectedPerson()?.Code,
+            Employee.choices.Select(choice => (choice.Token, choice.LeavesTheShift)), DateTime.Today);
+        if (await DialogHost.ShowOwnedDialogAsync(dialog, owner) == true && dialog.Leave is var (code, from, to, kind, paid, half, note))
+        {
+            SaveRoster(() => roster.WithLeaveRange(code, from, to, kind, paid, half, note), leavesStatus);
+        }
+    }
+
+    private void DeleteLeave()
+    {
+        if (leavesGrid.SelectedItem is not LeaveRow row)
+        {
+            Show(leavesStatus, StringTable.StringAt4283(), StatusTone.Neutral);
+            return;
+        }
+        SaveRoster(() => roster with { Leaves = roster.Leaves.Where(leave => leave != row.Leave).ToList() }, leavesStatus);
+    }
+
+    private void AddHoliday(TextBlock status)
+    {
+        string name = holidayName.Text.Trim();
+        if (name.Length == 0)
+        {
+            Show(status, StringTable.NameInvalidMessage(), StatusTone.Neutral);
+            return;
+        }
+        Holiday holiday = new(DateOnly.FromDateTime(holidayDate.Date), name);
+        if (SaveRoster(() => roster with { Holidays = roster.Holidays.Append(holiday).OrderBy(h => h.Day).ToList() }, status))
+        {
+            holidayName.Clear();
+        }
+    }
+
+    private void DeleteHoliday(TextBlock status)
+    {
+        if (holidaysGrid.SelectedItem is not HolidayRow row)
+        {
+            Show(status, StringTable.StringAt4283(), StatusTone.Neutral);
+            return;
+        }
+        SaveRoster(() => roster with { Holidays = roster.Holidays.Where(holiday => holiday != row.Holiday).ToList() }, status);
+    }
+
+    /// <summary>
+    /// The person's day as the builder sees it (its status in the title) with a manual punch to
+    /// add; the punch is kept with who made it and when, and the daily records are built again.
+    /// </summary>
+    private async Task ShowDayDetail(string code, DateOnly day, TextBlock status)
+    {
+        DailyRecord record = dailyRecords.FirstOrDefault(r => r.Code == code && r.Day == day);
+        string title = day.ToString(StringTable.StringAt1192()) + (record == null ? StringTable.StringAt2() : StringTable.StringAt11() + record.Name + StringTable.StringAt11() + record.Status);
+        PunchDialog dialog = new(title, profiles.Select(person => (person.Code, person.Name)), code, day.ToDateTime(TimeOnly.MinValue));
+        if (await DialogHost.ShowOwnedDialogAsync(dialog, owner) != true || dialog.Punch is not var (punchCode, at, reason))
+        {
+            return;
+        }
+        if (SaveRoster(() => roster with { Punches = roster.Punches.Append(new PunchRecord(Employee.NormalizeCode(punchCode), at, reason, Who, DateTime.Now)).ToList() }, status))
+        {
+            await ReloadDaily();
+        }
+    }
+
+    private void OnReloadPunchesClick(object sender, RoutedEventArgs e)
+    {
+        Reload();
+        Show(punchesStatus, roster.Punches.Count.ToString(CultureInfo.InvariantCulture), StatusTone.Neutral);
+    }
+
+    /// <summary>
+    /// One record per person and day of the range, built from the face detections in the event
+    /// store (with the following day, for shifts past midnight), the people and the roster.
+    /// </summary>
+    private IReadOnlyList<DailyRecord> BuildDaily(DateOnly from, DateOnly to)
+    {
+        IReadOnlyList<Detection2> detections = EventStore.Open2(StoragePaths.Data).ListEvents(new EventQuery(from, to.AddDays(1), TimeWindow.Any), EventStore.MaxEventRows);
+        return AttendanceBuilder.BuildDailyRecords(detections, profiles, roster, from, to, DateTime.Now);
+    }
+
+    private async Task ReloadDaily()
+    {
+        DateOnly from = DateOnly.FromDateTime(dailyFrom.Date);
+        DateOnly to = DateOnly.FromDateTime(dailyTo.Date);
+        try
+        {
+            using IDisposable activity = ButtonActivity.Begin(reloadDailyButton, true);
+            dailyRecords = await Task.Run(() => BuildDaily(from, to));
+            ApplyDailyFilter();
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            Show(dailyStatus, MainWindow.DescribeException(ex), StatusTone.Failure);
+        }
+    }
+
+    private void ApplyDailyFilter()
+    {
+        string group = dailyGroup.SelectedIndex > 0 ? dailyGroup.SelectedItem as string : null;
+        string text = dailySearch.Text.Trim();
+        Refill(daily, dailyRecords.Where(r => (group == null || r.Group == group)
+                && (text.Length == 0 || r.Code.Contains(text, StringComparison.CurrentCultureIgnoreCase) || r.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase)))
+            .Select(r => new DailyRecordRow(r)));
+        Show(dailyStatus, $"{daily.Count}{StringTable.StringAt283()}{dailyRecords.Count}", StatusTone.Neutral);
+    }
+
+    /// <summary>The chosen month's totals per person, from the daily records of the whole month.</summary>
+    private async Task SyncMonth()
+    {
+        DateOnly first = new(ChosenMonth.Year, ChosenMonth.Month, 1);
+        DateOnly last = first.AddMonths(1).AddDays(-1);
+        try
+        {
+            using IDisposable activity = ButtonActivity.Begin(syncMonthButton, true);
+            monthlySummaries = await Task.Run(() => AttendanceBuilder.BuildMonthlySummaries(BuildDaily(first, last), first.Year, first.Month));
+            ApplyMonthlyFilter();
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            Show(monthlyStatus, MainWindow.DescribeException(ex), StatusTone.Failure);
+        }
+    }
+
+    private void ApplyMonthlyFilter()
+    {
+        string group = monthlyGroup.SelectedIndex > 0 ? monthlyGroup.SelectedItem as string : null;
+        Refill(monthly, monthlySummaries.Where(r => group == null || r.Group == group).Select(r => new MonthlySummaryRow(r)));
+        Show(monthlyStatus, $"{monthly.Count}{StringTable.StringAt283()}{monthlySummaries.Count}", StatusTone.Neutral);
+    }
+
+    /// <summary>
+    /// Writes the range's daily records or the month's totals as a web page: the title, one row
+    /// per record under the grid's headers, and the rows as data ReportExport reads back.
+    /// </summary>
+    private async Task WriteExportAsync(string path, bool forMonth, DateOnly from, DateOnly to, string title, CancellationToken token)
+    {
+        string[] headers = (forMonth ? monthlyGrid : dailyGrid).Columns.Select(column => column.Header as string ?? StringTable.StringAt2()).ToArray();
+        List<string[]> rows = await Task.Run(() => forMonth
+            ? AttendanceBuilder.BuildMonthlySummaries(BuildDaily(from, to), from.Year, from.Month).Select(r => new MonthlySummaryRow(r))
+                .Select(r => new[] { r.Code, r.Name, r.Group, r.Credits, r.Present.ToString(CultureInfo.InvariantCulture), r.Late, r.Early, r.Overtime,
+                    r.Absent.ToString(CultureInfo.InvariantCulture), r.Leave, r.Holidays.ToString(CultureInfo.InvariantCulture), r.Missing.ToString(CultureInfo.InvariantCulture) }
+                    .Concat(Enumerable.Range(0, 31).Select(day => day < r.Symbols.Count ? r.Symbols[day] ?? StringTable.StringAt2() : StringTable.StringAt2())).ToArray()).ToList()
+            : BuildDaily(from, to).Select(r => new[] { r.Day.ToString(StringTable.StringAt1312(), CultureInfo.InvariantCulture), r.Code, r.Name, r.Group, r.Shift ?? StringTable.StringAt2(),
+                    r.In?.ToString(StringTable.TimeFormat(), CultureInfo.InvariantCulture) ?? StringTable.StringAt2(), r.Out?.ToString(StringTable.TimeFormat(), CultureInfo.InvariantCulture) ?? StringTable.StringAt2() }
+                .Concat(new DailyRecordRow(r) is var row ? new[] { row.Late, row.Early, row.Worked, row.Overtime, row.Credit, row.Symbol ?? StringTable.StringAt2(), row.Status,
+                    row.Punches.ToString(CultureInfo.InvariantCulture), row.Cameras } : []).ToArray()).ToList(), token);
+        StringBuilder html = new("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>");
+        html.Append(global::App.Charting.ReportBuilder.EncodeHtml(title)).Append("</title></head><body><h1>").Append(global::App.Charting.ReportBuilder.EncodeHtml(title)).Append("</h1><table><thead><tr>");
+        foreach (string header in headers)
+        {
+            html.Append("<th>").Append(global::App.Charting.ReportBuilder.EncodeHtml(header)).Append("</th>");
+        }
+        html.Append("</tr></thead><tbody>");
+        foreach (string[] cells in rows)
+        {
+            token.ThrowIfCancellationRequested();
+            html.Append("<tr>");
+            foreach (string cell in cells)
+            {
+                html.Append("<td>").Append(global::App.Charting.ReportBuilder.EncodeHtml(cell)).Append("</td>");
+            }
+            html.Append("</tr>");
+        }
+        html.Append("</tbody></table>").Append(ReportExport.EmbedInHtml(System.Text.Json.JsonSerializer.Serialize(rows))).Append("</body></html>");
+        await File.WriteAllTextAsync(path, html.ToString(), new UTF8Encoding(false), token);
     }
 
     /// <summary>A person of the roster with the shift assigned to them.</summary>

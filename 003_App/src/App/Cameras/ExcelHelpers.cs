@@ -162,4 +162,35 @@ static class ExcelHelpers
         var noteRange = sheet.Range(row + 2, column, row + 2, column + 3).Merge(); noteRange.Value = StringTable.StringAt272();
         noteRange.Style.Font.Italic = true; noteRange.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
     }
+    /// <summary>
+    /// The report as a workbook: the title and facts on top, the channel table (number, picture,
+    /// the report's columns; passed and failed rows filled apart), the two signature blocks, and
+    /// the data in the hidden sheet ReportExport reads back. A report over several cameras is
+    /// named for all devices.
+    /// </summary>
+    internal static void WriteReport(string path, AcceptanceReport report, string title, string data, Func<AcceptanceRow, byte[]> picture)
+    {
+        using var workbook = new XLWorkbook();
+        var sheet = workbook.AddWorksheet(UniqueSheetName(report.Rows.Select(r => r.Camera).Distinct().Count() > 1 ? AllDevices : title, new HashSet<string>()));
+        var titleRange = sheet.Range(1, 3, 1, 12).Merge(); titleRange.Value = title;
+        titleRange.Style.Font.Bold = true; titleRange.Style.Font.FontSize = 16; titleRange.Style.Font.FontColor = ReportColor1;
+        var row = 2;
+        foreach (var (key, value) in report.Facts) row = AddInfoRow(sheet, row, key, value);
+        var headerRow = row + 2;
+        WriteHeader(sheet, headerRow, new[] { "#", StringTable.PictureHeader() }.Concat(report.Columns).ToArray());
+        row = headerRow;
+        foreach (var line in report.Rows)
+        {
+            row++;
+            WriteRow(sheet, row, new object[] { row - headerRow, string.Empty }.Concat(report.Columns.Select(c => (object)(line.Values.GetValueOrDefault(c) ?? string.Empty))).ToArray());
+            sheet.Range(row, 3, row, 2 + report.Columns.Count).Style.Fill.BackgroundColor = line.Passed ? ReportColor4 : ReportColor5;
+            // The row grows to the picture's height (pixels at 96 dpi to points) with a margin.
+            if (picture(line) is { } image && InsertPicture(sheet, row, image) is { } height) sheet.Row(row).Height = height * 0.75 + 6;
+        }
+        FormatTable(sheet, headerRow, row, 2 + report.Columns.Count, new[] { 5d, 29d }.Concat(report.Columns.Select(_ => 20d)).ToArray());
+        var signers = report.Facts.Take(2).ToArray();
+        for (var i = 0; i < signers.Length; i++) WriteLabelBlock(sheet, row + 2, 1 + i * 6, signers[i].Key, signers[i].Value);
+        ReportExport.WriteTextToSheet(workbook, data);
+        workbook.SaveAs(path);
+    }
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text;
 using Localization;
 
 namespace App.Cameras;
@@ -55,4 +56,40 @@ internal static class HtmlReportHelpers
     /// attribute.
     /// </summary>
     private static string EncodeAttr(string text) => Encode(text).Replace(StringTable.StringAt198(), StringTable.StringAt199());
+
+    /// <summary>
+    /// The report as one printable page: the title, the facts, the channel table (number, picture,
+    /// the report's columns; a passed channel's cells marked pass, the others fail), the date, the
+    /// two signature blocks and the data script ReportExport reads back.
+    /// </summary>
+    internal static string Build(AcceptanceReport report, string title, string data, Func<AcceptanceRow, byte[]> picture)
+    {
+        var html = new StringBuilder();
+        html.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>").Append(Encode(title)).Append("</title><style>")
+            .Append(Style).Append("</style></head><body><div class=\"page\"><header><h1>").Append(Encode(title)).Append("</h1></header><dl class=\"facts\">");
+        foreach (var (key, value) in report.Facts)
+            html.Append("<dt>").Append(Encode(key)).Append("</dt><dd>").Append(Encode(value)).Append("</dd>");
+        html.Append("</dl><table class=\"channels\"><colgroup><col class=\"no\"><col class=\"pic\"></colgroup><thead><tr><th>#</th><th class=\"pic\">")
+            .Append(Encode(StringTable.PictureHeader())).Append("</th>");
+        foreach (var column in report.Columns)
+            html.Append("<th>").Append(Encode(column)).Append("</th>");
+        html.Append("</tr></thead><tbody>");
+        for (var i = 0; i < report.Rows.Count; i++)
+        {
+            var row = report.Rows[i];
+            html.Append("<tr><td>").Append(i + 1).Append("</td><td class=\"pic\">");
+            if (picture(row) is { } image)
+                html.Append("<img src=\"data:image/").Append(IsPng(image) ? "png" : "jpeg").Append(";base64,").Append(Convert.ToBase64String(image))
+                    .Append("\" alt=\"").Append(EncodeAttr(row.Camera)).Append("\">");
+            html.Append("</td>");
+            foreach (var column in report.Columns)
+                html.Append(row.Passed ? "<td class=\"pass\">" : "<td class=\"fail\">").Append(Encode(row.Values.GetValueOrDefault(column) ?? string.Empty)).Append("</td>");
+            html.Append("</tr>");
+        }
+        html.Append("</tbody></table><p class=\"date\">").Append(Encode(report.At.ToString(StringTable.DateTimeFormat()))).Append("</p><div class=\"signatures\">");
+        foreach (var signer in report.Facts.Take(2))
+            html.Append("<div><h2>").Append(Encode(signer.Key)).Append("</h2><p>").Append(Encode(signer.Value)).Append("</p></div>");
+        html.Append("</div></div>").Append(ReportExport.EmbedInHtml(data)).Append("</body></html>");
+        return html.ToString();
+    }
 }

@@ -1,6 +1,8 @@
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ClosedXML.Excel;
@@ -113,4 +115,112 @@ internal static class ReportExport
     }
 
     private static readonly Regex Marker = new(Regex.Escape(StringTable.StringAt73()) + StringTable.StringAt99(), RegexOptions.CultureInvariant);
+
+    public static string Serialize(AcceptanceReport report) => JsonSerializer.Serialize(report);
+
+    /// <summary>The data script of an HTML report: the text between the markers inside the script element.</summary>
+    public static string EmbedInHtml(string text) => Open + WrapInMarkers(text) + "</script>";
+
+    /// <summary>
+    /// The data an export carries, found again by the file's extension: the hidden sheet of a
+    /// workbook, the keywords of a PDF or the data script of a web page; null when it holds none.
+    /// </summary>
+    public static string ReadReportText(string path)
+    {
+        switch (Path.GetExtension(path).ToLowerInvariant())
+        {
+            case ".xlsx":
+                return ReadWorkbookText(path);
+            case ".pdf":
+                return Unwrap(ReadPdfKeywords(path));
+            default:
+                var html = File.ReadAllText(path);
+                var start = html.IndexOf(Open, StringComparison.Ordinal);
+                return start < 0 ? null : Unwrap(html[(start + Open.Length)..]);
+        }
+    }
+
+    /// <summary>The acceptance report in an exported file (a CSV file by its rows); null when it holds none.</summary>
+    public static AcceptanceReport ReadReport(string path)
+    {
+        if (Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase))
+            return ReadCsv(path);
+        var text = ReadReportText(path);
+        try
+        {
+            return text is null ? null : JsonSerializer.Deserialize<AcceptanceReport>(text);
+        }
+        catch (JsonException) { return null; }
+    }
+
+    private static string Unwrap(string text)
+    {
+        var match = text is null ? null : Marker.Match(text);
+        return match is { Success: true } ? match.Groups[1].Value : null;
+    }
+
+    /// <summary>
+    /// One header row (device, camera, channel, passed and the report's columns) and one row per
+    /// channel; every cell quoted.
+    /// </summary>
+    public static void WriteCsv(string path, AcceptanceReport report)
+    {
+        var text = new StringBuilder();
+        void Line(IEnumerable<string> cells) => text.Append(string.Join(",", cells.Select(c => "\"" + c.Replace("\"", "\"\"") + "\""))).Append("\r\n");
+        Line(new[] { "device", "camera", "channel", "passed" }.Concat(report.Columns));
+        foreach (var row in report.Rows)
+            Line(new[] { row.Device.ToString(), row.Camera, row.Channel.ToString(System.Globalization.CultureInfo.InvariantCulture), row.Passed ? "1" : "0" }
+                .Concat(report.Columns.Select(c => row.Values.GetValueOrDefault(c) ?? string.Empty)));
+        File.WriteAllText(path, text.ToString(), new UTF8Encoding(true));
+    }
+
+    private static AcceptanceReport ReadCsv(string path)
+    {
+        var lines = ParseCsv(File.ReadAllText(path));
+        if (lines.Count == 0 || lines[0].Count < 4)
+            return null;
+        var columns = lines[0].Skip(4).ToArray();
+        var rows = lines.Skip(1).Where(cells => cells.Count == lines[0].Count).Select(cells => new AcceptanceRow(
+            Guid.Parse(cells[0]), cells[1], int.Parse(cells[2], System.Globalization.CultureInfo.InvariantCulture), cells[3] == "1",
+            columns.Select((c, i) => (c, cells[4 + i])).ToDictionary(p => p.c, p => p.Item2))).ToArray();
+        return new AcceptanceReport(File.GetLastWriteTime(path), new Dictionary<string, string>(), columns, rows);
+    }
+
+    /// <summary>Cells of each line; a quoted cell may hold commas, line breaks and doubled quotes.</summary>
+    private static List<List<string>> ParseCsv(string text)
+    {
+        var lines = new List<List<string>>();
+        var cells = new List<string>();
+        var cell = new StringBuilder();
+        var quoted = false;
+        for (var i = 0; i < text.Length; i++)
+        {
+            var c = text[i];
+            if (quoted)
+            {
+                if (c != '"') cell.Append(c);
+                else if (i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; }
+                else quoted = false;
+            }
+            else if (c == '"') quoted = true;
+            else if (c == ',') { cells.Add(cell.ToString()); cell.Clear(); }
+            else if (c == '\n')
+            {
+                cells.Add(cell.ToString()); cell.Clear();
+                lines.Add(cells); cells = new List<string>();
+            }
+            else if (c != '\r') cell.Append(c);
+        }
+        if (cell.Length > 0 || cells.Count > 0) { cells.Add(cell.ToString()); lines.Add(cells); }
+        return lines;
+    }
 }
+
+/// <summary>
+/// An acceptance report: when it was made, the form's facts (the two signers first), its columns and
+/// one row per channel.
+/// </summary>
+internal sealed record AcceptanceReport(DateTime At, IReadOnlyDictionary<string, string> Facts, IReadOnlyList<string> Columns, IReadOnlyList<AcceptanceRow> Rows);
+
+/// <summary>One channel of the report: its camera, whether it passed, and its values by column.</summary>
+internal sealed record AcceptanceRow(Guid Device, string Camera, int Channel, bool Passed, IReadOnlyDictionary<string, string> Values);
