@@ -72,8 +72,8 @@ internal sealed partial class AcceptancePage
     private string? lastExportPath;
     private bool compareWindowSuppressed;
 
-    /// <summary>Each camera's worker client, kept between runs until the page is closed.</summary>
-    private readonly Dictionary<Guid, ProbeResult> sessions = new();
+    /// <summary>Each camera's worker client, by its settings (changed settings get a new one), kept until the page is closed.</summary>
+    private readonly Dictionary<CameraConfig, ProbeResult> sessions = new();
     /// <summary>A still per camera and channel, taken from the stream the mode names.</summary>
     private readonly Dictionary<(Guid, int), byte[]> pictures = new();
     /// <summary>What the current results are compared with: the previous drafts or a report read back.</summary>
@@ -406,6 +406,7 @@ internal sealed partial class AcceptancePage
                 if (error != null) global::Support.StatusText.SetStatus(statusLabel, camera.Name + StringTable.StringAt11() + error, StatusTone.Failure, false);
                 RebuildChannelRows();
             }
+            progressWindow?.DisableStop();
         }
         try
         {
@@ -441,7 +442,7 @@ internal sealed partial class AcceptancePage
     /// <summary>One camera's channels as the worker reports them, with their stored locations.</summary>
     private async Task<DeviceChannel[]> CheckCameraAsync(CameraConfig camera, CancellationToken token)
     {
-        if (!sessions.TryGetValue(camera.Id, out var probe)) sessions[camera.Id] = probe = new ProbeResult(camera);
+        if (!sessions.TryGetValue(camera, out var probe)) sessions[camera] = probe = new ProbeResult(camera);
         await probe.ConnectAsync(token);
         var details = await probe.GetDetailsAsync(token);
         var channels = await probe.GetChannelsAsync(token);

@@ -191,8 +191,6 @@ internal sealed partial class AttendanceView : DockPanel
         deleteHolidayButton = Action(StringTable.StringAt324());
         punchTodayButton = Action("+");
         reloadPunchesButton = Action(StringTable.RetryButtonText());
-        assignShiftButton.Click += OnAssignShiftClick;
-        defaultShiftButton.Click += OnSetDefaultShiftClick;
         tabs = new TabControl();
         foreach ((string header, UIElement content) in new[]
         {
