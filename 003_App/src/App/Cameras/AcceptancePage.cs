@@ -390,7 +390,8 @@ internal sealed partial class AcceptancePage
                 }
                 catch (OperationCanceledException) when (step.IsCancellationRequested)
                 {
-                    error = StringTable.CancelledMessage();
+                    // Cancelled by the user (this camera or the whole run), else the camera's time ran out.
+                    error = cancelRequested ? StringTable.CancelledMessage() : MainWindow.DescribeException(new TimeoutException());
                     failed++;
                 }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
