@@ -64,7 +64,7 @@ public partial class MainWindow
             string limitNote = excluded != 0
                 ? $"{StringTable.ResourceText5778()}{excluded}{StringTable.ResourceText5779()}{licence.Limit}{StringTable.aNF()}"
                 : StringTable.StringAt2();
-            (int started, int total) = await Window.StartDownloadJobs(allowed.Select(CreateSelection).ToArray(), Filter);
+            (int started, int total) = await Window.ShowScanResults(Filter, allowed.Select(CreateSelection).ToArray());
             // When only some jobs start, the tone is Information without a warning and Success
             // with one.
             Window.IsLiveSource(
@@ -129,7 +129,7 @@ public partial class MainWindow
             CameraConfig updated = Target with { ProfileToken = Options.Token };
             // The saved list gets the updated copy for the matching Id while other cameras pass
             // through unchanged.
-            Window.kji.A(Window.cameras.Select(camera => camera.Id == Target.Id ? updated : camera));
+            Window.cameraStore.Save(Window.cameras.Select(camera => camera.Id == Target.Id ? updated : camera));
             int index = Window.cameras.ToList().FindIndex(MatchesTarget);
             // The in-memory list is updated only if the camera is still present.
             if (index >= 0)

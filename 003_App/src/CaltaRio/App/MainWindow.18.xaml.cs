@@ -15,6 +15,7 @@ using D;
 using Localization;
 using Playback;
 using Support;
+using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 
@@ -150,7 +151,7 @@ public partial class MainWindow : Window, IMainView
 
         internal Task GetAvailabilityAsync()
         {
-            return this.Window.Controller.GetAvailabilityAsync(this.Target);
+            return this.Window.Controller.ProcessEntryAsync(this.Target);
         }
 
         internal void UpdateMenuState(object sender, RoutedEventArgs e)

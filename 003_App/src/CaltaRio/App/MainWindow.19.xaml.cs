@@ -8,6 +8,7 @@ using d;
 using Playback;
 using App.Recovery;
 using App.Charting;
+using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 
@@ -160,6 +161,17 @@ public partial class MainWindow : Window, IMainView
         public IReadOnlyList<(Guid, int)> Ranges;
         public DateTimeOffset Start4;
         public DateTimeOffset End2;
+
+        /// <summary>The detections stored for these channels in the range, as timeline markers with their
+        /// pictures.</summary>
+        internal IReadOnlyList<TimelineMarker> ReadStoredMarkers()
+        {
+            var store = global::Core.EventStore.Open2(StoragePaths.Data);
+            return Ranges
+                .SelectMany(range => store.ListCameraEvents(range.Item1, range.Item2, Start4.LocalDateTime, End2.LocalDateTime, 500))
+                .Select(detection => new TimelineMarker(new DateTimeOffset(detection.At), detection.Text, detection.Picture))
+                .ToArray();
+        }
     }
 
     private sealed class RangeSnapshotHolder

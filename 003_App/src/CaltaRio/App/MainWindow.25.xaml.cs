@@ -16,6 +16,7 @@ using Localization;
 using Microsoft.Data.Sqlite;
 using Playback;
 using Support;
+using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 
@@ -28,7 +29,7 @@ public partial class MainWindow : Window
         using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
         {
             var requestKey = GetDeviceKey(tile);
-            state.Profiles = await presetClient.GetPresetsAsync(tile.ProfileToken, cts.Token);
+            state.Profiles = await presetClient.ListPresetsAsync(tile.ProfileToken, cts.Token);
             // The selected tile or its device changed while presets were fetched, so the list is
             // returned without touching the combo box.
             if (PtzTile != tile || GetDeviceKey(tile) != requestKey)
@@ -72,9 +73,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        List<TimelineMarker> markers = ComputeSelectedRangeAsync(snapshot.Ranges, snapshot.Start4, snapshot.End2)
-            .Select(DelegateCache2.Instance.CreateBookmark)
-            .ToList();
+        List<TimelineMarker> markers = ReadMarkers(snapshot.Ranges, snapshot.Start4, snapshot.End2).ToList();
         if (FeatureFlags.IsEnabled)
         {
             try

@@ -63,7 +63,7 @@ namespace CaltaRio.App
             selectedPresetIndex = presetItems == null ? 0 : Math.Clamp(session.Page, 0, (items.Count - 1) / pageSize);
             await LoadPageAsync(items.Skip(selectedPresetIndex * pageSize).Take(pageSize).ToArray(), false);
             App.Audit.Write(StringTable.LocalAppStart(), StringTable.RestoreAction(), null, null,
-                $"{session.Layout}{StringTable.LayoutTileSeparator()}{items.Count(HasPendingCamera)}", null);
+                $"{session.Layout}{StringTable.LayoutTileSeparator()}{items.Count(DelegateCache2.Instance.HasPendingCamera)}", null);
         }
 
         private async void ShowCameraInTree(object context)
@@ -75,7 +75,7 @@ namespace CaltaRio.App
 
             // Switch to the tab holding the tree before selecting; Single throws unless exactly
             // one tab matches.
-            MainTabs.SelectedItem = MainTabs.Items.OfType<TabItem>().Single(IsTabWithRootTag);
+            MainTabs.SelectedItem = MainTabs.Items.OfType<TabItem>().Single(DelegateCache2.Instance.IsTabWithRootTag);
             // Let the tab's content load before the item is selected and scrolled into view.
             await Dispatcher.Yield();
             SelectAndScrollToItem(item);
@@ -138,8 +138,8 @@ namespace CaltaRio.App
                     MessageBoxResult.No, null, null, null) != MessageBoxResult.Yes)
                 return null;
 
-            if (AllTiles.Any(IsStreamRecording)
-                && !ConfirmStopStreams(AllTiles.Where(IsStreamActivelyRecording).ToArray(), StringTable.ResourceText5829()))
+            if (AllTiles.Any(DelegateCache2.Instance.IsStreamRecording)
+                && !ConfirmStopStreams(AllTiles.Where(DelegateCache2.Instance.IsStreamActivelyRecording).ToArray(), StringTable.ResourceText5829()))
                 return null;
 
             var settings = UserSettings.Current;
@@ -153,7 +153,7 @@ namespace CaltaRio.App
             string dataRoot;
             try
             {
-                dataRoot = await Task.Run(() => BuildDataRootPath());
+                dataRoot = await Task.Run(() => DelegateCache2.Instance.BuildDataRootPath());
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

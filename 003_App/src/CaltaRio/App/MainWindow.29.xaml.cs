@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         }
 
         IReadOnlyList<(string, bool, string)> results = await ExecuteOperationAsync(
-            items, StringTable.ResourceText5896(), ProbeCameraAsync, StringTable.ResourceText5897());
+            items, StringTable.ResourceText5896(), DelegateCache2.Instance.ProbeCameraAsync, StringTable.ResourceText5897());
         ShowScanResults(StringTable.ResourceText5898(), results);
     }
 
@@ -142,8 +142,8 @@ public partial class MainWindow : Window
             }
 
             string message = $"{StringTable.Ji()}{configs.Length}{StringTable.ResourceText5906()}" +
-                             $"{string.Join(StringTable.StringAt198(), configs.Select(BuildCameraLabelWithPrefix))}" +
-                             $"{StringTable.aNA()}{BuildDeviceList(configs.Select(GetCameraGuid).ToArray())}{StringTable.ResourceText5814()}";
+                             $"{string.Join(StringTable.StringAt198(), configs.Select(DelegateCache2.Instance.BuildCameraLabelWithPrefix))}" +
+                             $"{StringTable.aNA()}{BuildDeviceList(configs.Select(DelegateCache2.Instance.GetCameraGuid).ToArray())}{StringTable.ResourceText5814()}";
             if (!MessageDialog.Confirm(this, message, StringTable.atC()))
             {
                 return;

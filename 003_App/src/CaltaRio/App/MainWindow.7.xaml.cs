@@ -3,7 +3,6 @@ using App.Charting;
 using App.Licensing;
 using App.Recovery;
 using CaltaRio.Core;
-using CaltaRio.Protocol.Abstractions;
 using CaltaRio.Sdk;
 using Localization;
 using Playback;
@@ -22,7 +21,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using CaltaRio.Core.Media;
 
 namespace CaltaRio.App;
 

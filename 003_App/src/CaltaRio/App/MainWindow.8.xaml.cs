@@ -17,6 +17,7 @@ using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;
+using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 

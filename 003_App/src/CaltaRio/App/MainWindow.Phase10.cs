@@ -16,6 +16,7 @@ using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;
+using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 
@@ -23,6 +24,28 @@ public partial class MainWindow
 {
     private sealed partial class ProfileLoadContext
     {
+        public MainWindow Window = null!;
+        public CameraTile Camera16 = null!;
+        public global::Core.ICameraControl? Control;
+        public CameraEntry? Channel;
+        public string Token5 = null!;
+
+        /// <summary>Deletes the chosen preset from the camera, then lists the presets again.</summary>
+        internal async Task ReloadAsync()
+        {
+            AccessGuard.Demand(StringTable.PtzPermission());
+            using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            {
+                await Control!.DeletePresetAsync(Camera16.ProfileToken, Channel!.Token, timeout.Token);
+            }
+            await Window.ReloadProfilesAsync(Camera16, Control);
+        }
+
+        /// <summary>Lists the presets of the tile again, after the PTZ tile changed.</summary>
+        internal async Task SyncChannelsAsync()
+        {
+            await Window.LoadPtzPresetsAsync(Camera16);
+        }
     }
 
     private sealed partial class ProfileCommandContext
@@ -30,6 +53,7 @@ public partial class MainWindow
         public MainWindow Window = null!;
         public CameraTile Profile = null!;
         public CameraEntry Camera12 = null!;
+        public global::Core.ICameraControl Media = null!;
 
         internal async Task LoadCamerasAsync()
         {
@@ -45,7 +69,7 @@ public partial class MainWindow
             // unresponsive camera.
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
-                await Media.SetProfileAsync(Profile.ProfileToken, Camera12.Token, timeout.Token);
+                await Media.SavePresetAsync(Profile.ProfileToken, Camera12.Token, timeout.Token);
             }
 
             Window.SetStatus(string.Concat(StringTable.ProfileAppliedPrefix(), Camera12.Name, StringTable.StatusSuffix()), StatusTone.Success);
