@@ -208,7 +208,7 @@ public partial class MainWindow
             CameraConfig camera = Tile.Tile.Camera;
             // Index is placed in the new profile's text, and the item is added as managed and
             // always shown.
-            await window.MoveDeviceAsync(new DeviceTreeItem(camera, new CameraProfile($"{StringTable.ajc()}{Index}{StringTable.ajJ()}", StringTable.FW(), StringTable.PK(), 0, 0, true, StringTable.StringAt2(), 0), Tile.Tile.Name, null, managed: true, lightweight: false, alwaysShow: true, default(bool?)), window._selected ?? window._tiles[0]);
+            await window.MoveDeviceAsync(new DeviceTreeItem(camera, new CameraProfile($"{StringTable.ajc()}{Index}{StringTable.ajJ()}", StringTable.FW(), StringTable.PK(), 0, 0, true, StringTable.StringAt2(), 0), Tile.Tile.Name, null, true, false, true, default(bool?)), window._selected ?? window._tiles[0]);
         }
     }
 }

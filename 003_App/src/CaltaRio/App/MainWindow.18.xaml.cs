@@ -280,7 +280,7 @@ public partial class MainWindow : Window, IMainView
         /// </summary>
         internal async Task<byte[]> FetchPlaybackAsync(CancellationToken token)
         {
-            CameraTile tile = this.Owner.drawerState.Tiles.FirstOrDefault(MatchesPlayback);
+            CameraTile tile = this.Owner.drawerState.entries.FirstOrDefault(MatchesPlayback);
             if (tile != null)
             {
                 return await tile.CapturePreviewAsync(token);

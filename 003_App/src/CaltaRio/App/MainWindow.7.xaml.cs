@@ -186,7 +186,7 @@ public partial class MainWindow : Window, IMainView
         }
 
         IReadOnlyList<(CameraConfig, DeviceAddOutcome, string)> results = this.ConfirmStopStreams(configs, StringTable.ImportSourceName());
-        var (summary, tone) = this.BuildAddResultSummary(results);
+        var (summary, tone) = BuildAddResultSummary(results);
         // The summary's first letter is lowered so it reads as part of the sentence after the
         // prefix. This requires a non-empty summary.
         this.IsLiveSource(StringTable.AddResultPrefix() + char.ToLower(summary[0]) + summary.Substring(1), tone);
@@ -501,8 +501,8 @@ public partial class MainWindow : Window, IMainView
         // clip never reuses a path in the same folder. Each new name is added by MakeUniquePath as
         // jobs are built.
         HashSet<string> usedNames = new(
-            this.tileHandlers.Select(job => job.Path)
-                .Concat(this.pendingOperations.Values.Select(s => s.Item1.Path)),
+            this.tileHandlers.Select(job => job.Destination)
+                .Concat(this.pendingOperations.Values.Select(s => s.Item1.Destination)),
             StringComparer.OrdinalIgnoreCase);
         foreach (var job in jobs)
         {

@@ -164,7 +164,7 @@ public partial class MainWindow
         return collector.Errors.IsEmpty ? null : string.Join(StringTable.StringAt198(), collector.Errors);
     }
 
-    private void ApplyHealthToTreeItem(DeviceTreeItem item, DeviceHealth health)
+    private static void ApplyHealthToTreeItem(DeviceTreeItem item, DeviceHealth health)
     {
         item.SetHealthState(health.State);
         item.UpdateHealth(health.CheckedAt.HasValue, DeviceTreeItem.ResolveHost(item.Camera), health.Error ?? string.Empty);
@@ -448,7 +448,7 @@ public partial class MainWindow
     }
 
     /// <summary>Builds the channel rows of a device from the channels it reported, when no profiles are known.</summary>
-    private static void BuildDeviceChildren(DeviceTreeItem root, IReadOnlyList<ChannelInfo> channels)
+    private void BuildDeviceChildren(DeviceTreeItem root, IReadOnlyList<ChannelInfo> channels)
     {
         BuildDeviceChildren(root, channels.Select(channel => new DeviceTreeItem(root.Camera,
             new CameraProfile($"{StringTable.StringAt3697()}{channel.Number}{StringTable.StringAt3710()}", channel.Name, StringTable.StringAt2(), 0, 0, false, StringTable.StringAt2(), channel.Number),
@@ -1106,5 +1106,66 @@ public partial class MainWindow
             OpenMarkDetail(item);
             return Task.CompletedTask;
         }
+    }
+
+    // ===== diagnostics and the timeline's own handlers =====
+
+    /// <summary>This program's processes (the window and its SDK workers, the same executable) with their
+    /// memory, handles, written bytes and CPU time so far.</summary>
+    private static IReadOnlyList<ProcessInfo> FindMatchingProcesses()
+    {
+        using var self = System.Diagnostics.Process.GetCurrentProcess();
+        var found = new List<ProcessInfo>();
+        foreach (var process in System.Diagnostics.Process.GetProcessesByName(self.ProcessName))
+        {
+            using (process)
+            {
+                try
+                {
+                    ulong written = GetProcessIoCounters(process.Handle, out ProcessIoCounters counters) ? counters.Word4 : 0UL;
+                    found.Add(new ProcessInfo(process.ProcessName, process.Id, process.PrivateMemorySize64 / 1048576d,
+                        process.WorkingSet64 / 1048576d, process.HandleCount, process.Threads.Count, written,
+                        process.TotalProcessorTime.TotalMilliseconds));
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException)
+                {
+                    // The process ended or is not ours to read.
+                }
+            }
+        }
+        return found;
+    }
+
+    /// <summary>A tile and the bitrate sample it is compared against.</summary>
+    private struct ItemContext
+    {
+        public CameraTile Entry;
+        public long Timestamp;
+    }
+
+    /// <summary>The slider's thumb is being dragged: the scrub preview follows it until the drag ends.</summary>
+    private void BeginSliderDrag()
+    {
+        isExporting = true;
+        UpdateSliderHover(7d + SeekSlider.Value * Math.Max(1d, SeekSlider.ActualWidth - 14d));
+    }
+
+    /// <summary>Refreshes what depends on the pointer and the selection once pending input has run.</summary>
+    private Task RefreshAsync()
+    {
+        RefreshCommandStates();
+        UpdateSelectAllState();
+        UpdateSelectAllTickState();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>A device from the tree is copied onto a tile; a tile dragged onto another is moved.</summary>
+    private static DragDropEffects GetDropEffect(IDataObject data)
+    {
+        if (data.GetDataPresent(typeof(DeviceTreeItem)))
+        {
+            return DragDropEffects.Copy;
+        }
+        return data.GetDataPresent(typeof(CameraTile)) ? DragDropEffects.Move : DragDropEffects.None;
     }
 }

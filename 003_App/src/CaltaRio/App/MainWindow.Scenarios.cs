@@ -68,13 +68,13 @@ public partial class MainWindow
 
             // Multi-channel devices expose non-folder children only after connecting, so connect
             // first when none are present.
-            if (HasMultipleChannels(target) && !target.Children.Any(c => !c.IsFolder))
+            if (HasMultipleChannels(target) && !target.Children.Any(c => c.IsChannel))
             {
                 await ConnectDeviceAsync(target, true);
             }
             // A device without channels is played as its own single source.
-            IEnumerable<DeviceTreeItem> candidates = target.Children.Any(c => !c.IsFolder)
-                ? target.Children.Where(c => !c.IsFolder)
+            IEnumerable<DeviceTreeItem> candidates = target.Children.Any(c => c.IsChannel)
+                ? target.Children.Where(c => c.IsChannel)
                 : new SingleItemList<DeviceTreeItem>(target);
             var sources = candidates.Take(4).ToArray();
             sw.Restart();

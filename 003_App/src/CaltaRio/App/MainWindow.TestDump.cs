@@ -40,7 +40,7 @@ public partial class MainWindow
         {
             var before = baselineProcesses.FirstOrDefault(b => b.Id == p.Id);
             // Processes that appeared during the window have no baseline and count as zero.
-            return before is null ? 0d : p.CurrentCpu - before.CurrentCpu;
+            return before is null ? 0d : p.CpuMs - before.CpuMs;
         }) / (10_000d * Environment.ProcessorCount) * 100d, 1);
         var nativeShare = string.Join(StringTable.Mg(),
             frames.Select((f, i) => (f - baselineFrames[i]).ToString(CultureInfo.InvariantCulture)));
