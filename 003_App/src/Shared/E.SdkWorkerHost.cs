@@ -193,6 +193,49 @@ internal sealed class SdkWorkerHost
             case "identify":
                 ScheduleMode device = JsonSerializer.Deserialize<ScheduleMode>(r.Text!)!;
                 return Status(r.Id, s) with { Configuration = s.RegisterDevice(device.Address, device.User, device.Password) };
+            case "lineup":
+                return Status(r.Id, s) with { Configuration = s.GetLineupJson(r.Preset != 0) };
+            case "search":
+                return Status(r.Id, s) with { Configuration = s.GetChannelListJson() };
+            case "profiles":
+                return Status(r.Id, s) with { Configuration = s.GetUsersJson() };
+            case "restart-slot":
+                s.StartPlayback(r.Channel);
+                break;
+            case "move":
+                return Status(r.Id, s) with { Configuration = s.GetLabels(JsonSerializer.Deserialize<RecordRange[]>(r.Text!)!) };
+            case "snapshot":
+                File.WriteAllBytes(FilePath(r.RecordingName), s.ReadFrame(r.Channel, r.Substream));
+                return Status(r.Id, s) with { OutputName = r.RecordingName };
+            case "config-get":
+                return Status(r.Id, s) with { Configuration = s.GetChannelValue(r.Text!, r.Channel, r.Preset != 0) };
+            case "config-set":
+                App.Devices.ResourceDocument document = JsonSerializer.Deserialize<App.Devices.ResourceDocument>(r.Text!)!;
+                s.SetDeviceConfig(document.Resource, r.Channel, document.Document);
+                break;
+            case "users":
+                return Status(r.Id, s) with { Configuration = s.ListUsers() };
+            case "user-save":
+                C.SensorState user = JsonSerializer.Deserialize<C.SensorState>(r.Text!)!;
+                if (user.Id.Length == 0) s.AddUser(user);
+                else s.UpdateUser(user);
+                break;
+            case "user-remove":
+                s.RemoveUser(JsonSerializer.Deserialize<C.SensorState>(r.Text!)!);
+                break;
+            case "range":
+                return Status(r.Id, s) with { RecordingRange = s.GetRecordedUnixRanges() };
+            case "mode":
+                return Status(r.Id, s) with { Configuration = s.GetStatus() };
+            case "mode-set":
+                s.ApplySettings(r.Text!);
+                break;
+            case "capabilities":
+                var (capabilities, key) = s.GetCapabilities(r.Preset != 0);
+                return Status(r.Id, s) with { Capabilities = capabilities, Configuration = key };
+            case "override":
+                s.ApplyOverride(r.Preset != 0);
+                break;
             case "days":
                 return Status(r.Id, s) with { RecordingDays = s.GetAvailableDays(r.Channel, r.Start!.Value, r.End!.Value) };
             case "segments":

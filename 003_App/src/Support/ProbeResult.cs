@@ -207,12 +207,84 @@ internal sealed class ProbeResult : IDisposable
         => A("password", token, channel: change.Slot, text: change.Password);
 
     /// <summary>Puts a device on a recorder slot; the recorder's answer.</summary>
-    public async Task<string?> A(global::D.ScheduleMode device, CancellationToken token)
-        => (await A("add", token, text: JsonSerializer.Serialize(device))).Configuration;
+    public async Task<string?> A(ConnectionSettings device, CancellationToken token)
+        => (await A("add", token, text: JsonSerializer.Serialize(ToSlot(device)))).Configuration;
 
     /// <summary>What the recorder finds at a device's address with its sign-in.</summary>
-    public async Task<string?> IdentifyAsync(global::D.ScheduleMode device, CancellationToken token)
-        => (await A("identify", token, text: JsonSerializer.Serialize(device))).Configuration;
+    public async Task<string?> IdentifyAsync(ConnectionSettings device, CancellationToken token)
+        => (await A("identify", token, text: JsonSerializer.Serialize(ToSlot(device)))).Configuration;
+
+    private static global::D.ScheduleMode ToSlot(ConnectionSettings e)
+        => new(e.Slot, e.Name, e.Protocol, e.Address, e.Port, e.User, e.Password, e.MainStream, e.SubStream, e.ProtocolId, e.ProtocolName, e.RtspPort, e.RemoteChannel);
+
+    /// <summary>The devices on the recorder's slots; refresh drops what the recorder keeps of their states first.</summary>
+    public async Task<IReadOnlyList<CameraDevice>> GetLineupAsync(bool refresh, CancellationToken token)
+        => (JsonSerializer.Deserialize<global::D.RecordEntry[]>((await A("lineup", token, preset: refresh ? 1 : 0)).Configuration ?? "[]") ?? [])
+            .Select(e => new CameraDevice(e.Slot, e.Name, e.Protocol, e.Address, e.Port, e.User, null, string.Empty, e.RemoteChannel, string.Empty, string.Empty, 0))
+            .ToArray();
+
+    /// <summary>The next page of the devices the recorder finds on its network.</summary>
+    public async Task<IEnumerable<global::D.SlotListItem>> FetchNextPageAsync(CancellationToken token)
+        => JsonSerializer.Deserialize<global::D.SlotListItem[]>((await A("search", token)).Configuration ?? "[]") ?? [];
+
+    /// <summary>The recorder's own (custom) protocols.</summary>
+    public async Task<IReadOnlyList<DeviceText.CustomProtocol>> GetProfilesAsync(CancellationToken token)
+        => JsonSerializer.Deserialize<DeviceText.CustomProtocol[]>((await A("profiles", token)).Configuration ?? "[]") ?? [];
+
+    /// <summary>Turns the device of a recorder slot on again (restarts its channel).</summary>
+    public Task RestartAsync(int slot, CancellationToken token) => A("restart-slot", token, channel: slot);
+
+    public Task a(int slot, CancellationToken token) => RestartAsync(slot, token);
+
+    /// <summary>Moves devices between slots (each From to its To); the recorder's error text, or null.</summary>
+    public async Task<string?> A(IReadOnlyList<global::D.RecordRange> moves, CancellationToken token)
+        => (await A("move", token, text: JsonSerializer.Serialize(moves))).Configuration;
+
+    /// <summary>A still of a channel's live picture.</summary>
+    public Task<byte[]> GetFrameAsync(int channel, bool substream, CancellationToken token) => ReadFileAsync("snapshot", token, channel, substream);
+
+    /// <summary>A settings resource of a channel as the device gives it; refresh asks for a fresh read.</summary>
+    public async Task<App.Devices.ResourceDocument> ReadResourceAsync(string resource, int channel, bool refresh, CancellationToken token)
+        => new(resource, (await A("config-get", token, channel: channel, text: resource, preset: refresh ? 1 : 0)).Configuration ?? string.Empty);
+
+    /// <summary>Writes a settings resource of a channel.</summary>
+    public Task WriteResourceAsync(App.Devices.ResourceDocument document, int channel, CancellationToken token)
+        => A("config-set", token, channel: channel, text: JsonSerializer.Serialize(document));
+
+    // The device's accounts.
+    public async Task<IReadOnlyList<global::Devices.DeviceUser>> GetUsersAsync(CancellationToken token)
+        => (JsonSerializer.Deserialize<C.UserEntry[]>((await A("users", token)).Configuration ?? "[]") ?? [])
+            .Select(u => new global::Devices.DeviceUser(u.Id, u.Name, u.Group)).ToArray();
+
+    /// <summary>Adds the account (no id) or changes its name, password and role.</summary>
+    public Task SaveUserAsync(C.SensorState user, CancellationToken token) => A("user-save", token, text: JsonSerializer.Serialize(user));
+
+    public Task RemoveItemAsync(global::Devices.DeviceUser user, CancellationToken token) => D(user.Id, token);
+
+    /// <summary>Removes the account with the id.</summary>
+    public Task D(string id, CancellationToken token)
+        => A("user-remove", token, text: JsonSerializer.Serialize(new C.SensorState(id, string.Empty, string.Empty, string.Empty)));
+
+    /// <summary>The first and last recorded time on the device; null when it holds no recordings.</summary>
+    public async Task<(DateTime From, DateTime To)?> K(CancellationToken token)
+        => (await A("range", token)).RecordingRange is { Count: > 0 } range
+            ? (DateTimeOffset.FromUnixTimeSeconds(range.Min()).LocalDateTime, DateTimeOffset.FromUnixTimeSeconds(range.Max()).LocalDateTime)
+            : null;
+
+    /// <summary>The device's recording mode settings.</summary>
+    public async Task<global::d.ReportResult> k(CancellationToken token) => new((await A("mode", token)).Configuration ?? string.Empty);
+
+    public Task A(global::d.ReportRequest request, CancellationToken token) => A("mode-set", token, text: request.Json);
+
+    /// <summary>The device's capabilities; force asks for a fresh read.</summary>
+    public async Task<App.Recovery.KeyedItem> B(bool force, CancellationToken token)
+    {
+        PlaybackStatus answer = await A("capabilities", token, preset: force ? 1 : 0);
+        return new(answer.Capabilities ?? Array.Empty<global::Devices.ItemDescriptor>(), answer.Configuration);
+    }
+
+    /// <summary>Switches the device's override on or off.</summary>
+    public Task SetOverrideAsync(bool enabled, CancellationToken token) => A("override", token, preset: enabled ? 1 : 0);
 
     // Recordings.
     /// <summary>The days with recordings on a channel.</summary>
