@@ -212,7 +212,8 @@ internal sealed class SdkWorkerHost
             case "config-set":
                 App.Devices.ResourceDocument document = JsonSerializer.Deserialize<App.Devices.ResourceDocument>(r.Text!)!;
                 s.SetDeviceConfig(document.Resource, r.Channel, document.Document);
-                break;
+                // Answered tells whether the device asked for a restart to apply it.
+                return Status(r.Id, s) with { Answered = s.TakePendingFlag() };
             case "users":
                 return Status(r.Id, s) with { Configuration = s.ListUsers() };
             case "user-save":

@@ -106,6 +106,26 @@ internal static partial class DeviceCatalog
         return disabledSet.FilterNewDevices(list);
     }
 
+    /// <summary>The addresses of the devices already on the recorder's slots.</summary>
+    public static async Task<IReadOnlyList<string>> LoadPageNamesAsync(CameraConfig config, ProbeResult client, CancellationToken token)
+        => (await client.GetLineupAsync(false, token)).Select(device => device.Address).Where(address => address.Length > 0).ToArray();
+
+    /// <summary>
+    /// What a recorder knows of its network: the addresses its search found, those devices, a warning when its
+    /// transport can't search, and the addresses already on its slots. The progress hears every page that adds devices.
+    /// </summary>
+    public static async Task<(IReadOnlyList<string> Found, IReadOnlyList<Device> Devices, string? Warning, IReadOnlyList<string> Registered)> CollectDeviceDataAsync(
+        CameraConfig config, CancellationToken token, IProgress<(IReadOnlyList<string>, IReadOnlyList<Device>, IReadOnlyList<string>)>? progress)
+    {
+        using var client = new ProbeResult(config);
+        IReadOnlyList<string> registered = await LoadPageNamesAsync(config, client, token);
+        if (!IsStreamingTransport(config))
+            return (Array.Empty<string>(), Array.Empty<Device>(), StringTable.UnsupportedTransportMessage(), registered);
+        var pages = new ActionProgress<IReadOnlyList<Device>>(devices => progress?.Report((devices.Select(device => device.Address).ToArray(), devices, registered)));
+        IReadOnlyList<Device> found = await ScanDevicesAsync(config, _ => Task.FromResult(client), token, pages);
+        return (found.Select(device => device.Address).ToArray(), found, null, registered);
+    }
+
     public static ConnectionSettings BuildDeviceEntry(CameraConfig config, Device candidate, int port, string account, string password)
     {
         string protocol = ProtocolMapper.ResolveProtocol(config.Transport, candidate.Protocol);

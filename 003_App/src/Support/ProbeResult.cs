@@ -22,6 +22,7 @@ internal sealed class ProbeResult : IDisposable
     private readonly CameraConfig camera;
     private WorkerSession? client;
     private PlaybackStatus? status;
+    private bool pending;
 
     public ProbeResult(CameraConfig camera)
     {
@@ -248,8 +249,11 @@ internal sealed class ProbeResult : IDisposable
         => new(resource, (await A("config-get", token, channel: channel, text: resource, preset: refresh ? 1 : 0)).Configuration ?? string.Empty);
 
     /// <summary>Writes a settings resource of a channel.</summary>
-    public Task WriteResourceAsync(App.Devices.ResourceDocument document, int channel, CancellationToken token)
-        => A("config-set", token, channel: channel, text: JsonSerializer.Serialize(document));
+    public async Task WriteResourceAsync(App.Devices.ResourceDocument document, int channel, CancellationToken token)
+        => pending |= (await A("config-set", token, channel: channel, text: JsonSerializer.Serialize(document))).Answered;
+
+    /// <summary>Whether the device asked for a restart to apply what this client wrote.</summary>
+    public bool A() => pending;
 
     // The device's accounts.
     public async Task<IReadOnlyList<global::Devices.DeviceUser>> GetUsersAsync(CancellationToken token)

@@ -6,6 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Data;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
@@ -21,6 +23,7 @@ using App.Charting;
 using D;
 using Localization;
 using Support;
+using StatusTone = CaltaRio.App.StatusTone;
 
 namespace App.Cameras;
 
@@ -484,4 +487,233 @@ public sealed partial class MainWindow2 : Window
     }
 
     private sealed partial record LogEntry(string Time, string Kind, string User, string Detail);
+
+    private abstract record ColumnSpec;
+
+    /// <summary>A numbered button of a choice.</summary>
+    private sealed record K(int Index, string Label);
+
+    /// <summary>The slots a check found holding the expected device (Confirmed), those of them online (Connected), and why the check itself failed.</summary>
+    private sealed record CheckResult(IReadOnlyList<int> Confirmed, IReadOnlyList<int> Connected, Exception? Failure, bool All);
+
+    /// <summary>An editor page: its panel and the editors on it.</summary>
+    private sealed record CameraTab(System.Windows.Controls.StackPanel Panel, IReadOnlyList<SettingsPanel> Editors);
+
+    /// <summary>What the page learned of the device's access last time, kept per camera.</summary>
+    private static class DeviceAuth
+    {
+        internal sealed record CameraProfile(bool Lineup, bool Accounts);
+    }
+
+    /// <summary>The state of a restart run over the ticked devices.</summary>
+    private struct DeviceRunState
+    {
+        public MainWindow2 Owner;
+        public CameraDevice[] Devices;
+        public (bool, string)? Outcome;
+    }
+
+    private sealed class ResourceFilter
+    {
+        public string ResourceName;
+
+        internal bool MatchesResource(SettingsPanel editor) => editor.Resource == ResourceName;
+    }
+
+    /// <summary>A tab panel whose tabs share the width of their group.</summary>
+    private sealed class EvenTabPanel : System.Windows.Controls.Primitives.TabPanel
+    {
+        public static readonly DependencyProperty GroupProperty = DependencyProperty.RegisterAttached("Group", typeof(string), typeof(EvenTabPanel), new PropertyMetadata(null));
+
+        public static void SetGroup(UIElement element, string group) => element.SetValue(GroupProperty, group);
+
+        public static string GetGroup(UIElement element) => (string)element.GetValue(GroupProperty);
+    }
+
+    /// <summary>The handlers of the camera list page.</summary>
+    private sealed class CameraActions
+    {
+        public MainWindow2 Owner;
+
+        public Style CellStyle;
+
+        internal void AddTextColumn(string header, string path, System.Windows.Controls.DataGridLength width, Style? style)
+        {
+            Owner.channelGrid.Columns.Add(new System.Windows.Controls.DataGridTextColumn
+            {
+                Header = header,
+                Binding = new Binding(path) { Mode = BindingMode.OneWay },
+                IsReadOnly = true,
+                Width = width,
+                ElementStyle = style ?? CellStyle
+            });
+        }
+
+        /// <summary>Puts a camera on a free slot of the recorder.</summary>
+        internal async void OnConnectClick(object sender, RoutedEventArgs e) => await Owner.TestCameraAsync(null);
+
+        /// <summary>Searches the recorder's network and puts the devices chosen on free slots.</summary>
+        internal async void OnDisconnectClick(object sender, RoutedEventArgs e)
+        {
+            CameraConnector connector = new() { Owner = Owner, ConnectedSlots = new HashSet<int>() };
+            Support.ImportDialog dialog = new(Owner.camera.Name, connector.FetchCamerasAsync, Owner.GetRegisteredAddresses, connector.ConnectAsync, null, connector.ResolveAddress)
+            {
+                Owner = Owner.DialogOwner
+            };
+            await DialogHost.ShowOwnedDialogAsync(dialog, Owner.DialogOwner);
+            if (dialog.AddedCount > 0) await Owner.ScanDevicesAsync();
+        }
+
+        /// <summary>Restarts the ticked devices.</summary>
+        internal async void OnRefreshClick(object sender, RoutedEventArgs e)
+        {
+            await Owner.RestartSelectedAsync();
+            Owner.Restarted?.Invoke();
+        }
+
+        /// <summary>Logs in to the device again and reads it.</summary>
+        internal async void OnReconnectClick(object sender, RoutedEventArgs e)
+        {
+            if (await Owner.RunGuardedAsync(StringTable.hr(), new ConnectContext { Window = Owner, Force = true }.RunAsync, TimeSpan.FromSeconds(60)))
+                await Owner.InitializeAsync2();
+        }
+
+        /// <summary>Imports cameras from a spreadsheet or a recorder's export.</summary>
+        internal async void OnTestClick(object sender, RoutedEventArgs e) => await Owner.ImportCamerasAsync();
+
+        /// <summary>Reads the device and its slots again.</summary>
+        internal async void OnStartClick(object sender, RoutedEventArgs e)
+        {
+            Owner.ResetCancellation();
+            Owner.extraPanel.Children.Clear();
+            await Owner.ApplyChangesAsync2();
+        }
+
+        /// <summary>Stops what runs on the page.</summary>
+        internal void OnStopClick(object sender, RoutedEventArgs e) => Owner.cancellation.Cancel();
+
+        /// <summary>Exports the recorder's cameras to a spreadsheet, or to a password-protected file.</summary>
+        internal async void OnSaveClick(object sender, RoutedEventArgs e) => await Owner.ExportCamerasAsync();
+
+        internal Task ConnectCamera(CameraRow2 row) => Owner.TestCameraAsync(null);
+
+        internal Task DisconnectCamera(CameraRow2 row) => Owner.TestCameraAsync(row.Camera);
+
+        internal Task RefreshCamera(CameraRow2 row) => Owner.RefreshAsync();
+
+        internal Task ReconnectCamera(CameraRow2 row) => row.Camera == null ? Task.CompletedTask : Owner.RestartDeviceAsync(row.Camera);
+
+        internal void OnLoadedRefresh(object sender, RoutedEventArgs e) => Owner.FitGridHeight();
+
+        internal void OnPropertyChanged(object sender, DependencyPropertyChangedEventArgs e) => Owner.FitGridHeight();
+    }
+
+    /// <summary>The check of one setting over the ticked channels.</summary>
+    private sealed class BatchCheckHandlers
+    {
+        public MainWindow2 Owner;
+
+        public SettingsPanel Source;
+
+        public System.Collections.ObjectModel.ObservableCollection<TickableItem> Cameras;
+
+        public System.Windows.Controls.CheckBox SelectAllBox;
+
+        public System.Windows.Controls.Button CheckButton;
+
+        public System.Windows.Controls.TextBlock StatusText3;
+
+        internal void OnSelectAllChecked(object sender, RoutedEventArgs e)
+        {
+            foreach (TickableItem item in Cameras) item.Ticked = SelectAllBox.IsChecked == true;
+        }
+
+        /// <summary>Reads the setting on each ticked channel and shows whether the device gave it.</summary>
+        internal async void OnCheckClick(object sender, RoutedEventArgs e)
+        {
+            TickableItem[] ticked = Cameras.Where(item => item.Ticked).ToArray();
+            CheckButton.IsEnabled = false;
+            int passed = 0;
+            try
+            {
+                foreach (TickableItem item in ticked)
+                {
+                    try
+                    {
+                        using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(Owner.cancellation.Token);
+                        linked.CancelAfter(TimeSpan.FromSeconds(20));
+                        ProbeResult client = await Owner.ConnectAsync(linked.Token);
+                        global::App.Devices.ResourceDocument document = await client.ReadResourceAsync(Source.Resource, item.Number, true, linked.Token);
+                        new global::App.Devices.CameraConfig(document.Resource, document.Document, null);
+                        item.SetResultAndTone(StringTable.StringAt275(), Source.Title);
+                        passed++;
+                    }
+                    catch (Exception ex) when (ex is not OutOfMemoryException)
+                    {
+                        item.SetResultAndTone(StringTable.StringAt278(), DescribeError(ex));
+                    }
+                }
+            }
+            finally
+            {
+                CheckButton.IsEnabled = true;
+            }
+            StatusText.SetStatus(StatusText3, $"{passed}{StringTable.StringAt283()}{ticked.Length}", passed == ticked.Length ? StatusTone.Success : StatusTone.Failure);
+        }
+    }
+
+    /// <summary>The cached delegates of the page's lists.</summary>
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new();
+
+        public static Func<SettingsPanel, bool>? IsSavingEditor;
+
+        public static Func<SettingsPanel, bool>? IsReadingEditor;
+
+        public static Func<SettingsPanel, bool>? IsBusyEditor;
+
+        internal bool HasCamera(CameraRow2 row) => row.Camera != null;
+
+        internal bool HasCameraAlt(CameraRow2 row) => row.Camera != null;
+
+        internal string GetCameraLabel(CameraRow2 row) => string.Concat(StringTable.RestartAction(), StringTable.StringAt11(), row.Channel);
+
+        internal bool IsChannelConfigured(ChannelInfo channel) => channel.Configured;
+
+        internal object GetCameraSlot(CameraRow2 row) => row.Slot;
+
+        internal bool IsCameraTicked(CameraRow2 row) => row.Ticked;
+
+        internal bool CanTickCamera(CameraRow2 row) => row.CanTick;
+
+        internal bool IsCameraTickedWithDevice(CameraRow2 row) => row.Ticked && row.Camera != null;
+
+        internal CameraDevice GetCameraDevice(CameraRow2 row) => row.Camera!;
+
+        internal string GetDeviceKey(CameraDevice device) => DescribeDevice(device);
+
+        internal int GetDeviceSlotAlt(CameraDevice device) => device.Slot;
+
+        /// <summary>After a restart the slot must hold the same device again.</summary>
+        internal Func<CameraDevice, bool> GetDeviceMatcher(CameraDevice device) => other => MatchesCamera(other, device.Address, device.Port, device.Protocol);
+
+        internal string GetDeviceAddressKey(CameraDevice device) => device.Address;
+
+        internal string GetChannelGroupKey(IGrouping<string, CameraDevice> group) => group.Key;
+
+        internal int GetChannelGroupName(IGrouping<string, CameraDevice> group) => group.First().Slot;
+
+        internal int GetSectionKey(KeyValuePair<int, (string Address, string? Key)> entry) => entry.Key;
+
+        internal Func<CameraDevice, bool> GetSectionMatcher(KeyValuePair<int, (string Address, string? Key)> entry) => device => MatchesCamera(device, entry.Value.Address, 0, StringTable.fq());
+
+        internal int GetSectionIndex(KeyValuePair<int, (string Address, string? Key)> entry) => entry.Key;
+
+        internal bool IsEditorSaving(SettingsPanel editor) => editor.Busy && !editor.Reading;
+
+        internal bool IsEditorNotSpecial(SettingsPanel editor) => editor.Supported != false;
+
+        internal bool IsEditorBusy(SettingsPanel editor) => editor.Busy;
+    }
 }

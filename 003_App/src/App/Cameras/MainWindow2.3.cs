@@ -193,6 +193,34 @@ public sealed partial class MainWindow2 : Window
 		}
 	}
 
+	private sealed partial class CameraItemBuilder
+	{
+		/// <summary>A row of a recorder channel when the recorder lists no devices on its slots.</summary>
+		internal CameraRow2 A(ChannelInfo channel)
+		{
+			string status = !channel.StateKnown ? StringTable.StringAt2() : channel.Online ? StringTable.amL() : StringTable.aml();
+			return new CameraRow2(channel.Number, StringTable.StringAt58() + channel.Number, channel.Name, StringTable.StringAt2(), StringTable.StringAt2(), StringTable.StringAt2(), StringTable.StringAt2(), status, channel.Online, a(channel.Number), null);
+		}
+
+		/// <summary>What the page keeps to show of a slot (the address it put a camera on it with).</summary>
+		internal string a(int slot)
+		{
+			return Window.indexLabels.GetValueOrDefault(slot) ?? StringTable.StringAt2();
+		}
+	}
+
+	private sealed partial class ProgressState
+	{
+		/// <summary>The camera whose progress is shown.</summary>
+		public global::CaltaRio.Core.CameraConfig eut;
+	}
+
+	private sealed partial class ProcessRunner
+	{
+		/// <summary>The device to put on a recorder slot.</summary>
+		public ConnectionSettings evc;
+	}
+
 	private sealed partial class ConfirmContext
 	{
 		public MainWindow2 Window;

@@ -10,6 +10,8 @@ using Microsoft.Win32;
 using App.Licensing;
 using global::D;
 using Device = global::D.SlotListItem;
+using App.Charting;
+using CaltaRio.App;
 using Localization;
 using Playback;
 using Support;
@@ -216,21 +218,21 @@ public sealed partial class MainWindow2 : Window
     {
         public OpenFileDialog OpenDialog;
         public Dictionary<string, int> ExistingAddresses;
-        public Func<global::Devices.CameraChannel, bool> NewCameraFilter;
+        public Func<global::CamDiscovery.CameraEntry, bool> NewCameraFilter;
 
         internal IReadOnlyList<IReadOnlyList<string>> ReadImportRows()
         {
             return ExcelFile.ImportFromExcel(OpenDialog.FileName);
         }
 
-        internal bool IsNewAddress(global::Devices.CameraChannel device)
+        internal bool IsNewAddress(global::CamDiscovery.CameraEntry device)
         {
             // Imported cameras are split by address: ones whose address is not yet known are new,
             // the rest update existing entries. Address lookup uses the dictionary's own comparer.
             return !ExistingAddresses.ContainsKey(device.Address);
         }
 
-        internal bool IsExistingAddress(global::Devices.CameraChannel device)
+        internal bool IsExistingAddress(global::CamDiscovery.CameraEntry device)
         {
             return ExistingAddresses.ContainsKey(device.Address);
         }
@@ -249,7 +251,11 @@ public sealed partial class MainWindow2 : Window
 
     private sealed class CameraContext
     {
-        public global::Devices.CameraChannel Camera4;
+        public global::CamDiscovery.CameraEntry Camera4;
+
+        /// <summary>A camera of the program at the same address whose sign-in is known.</summary>
+        internal bool MatchesKnownCamera(global::CaltaRio.Core.CameraConfig config)
+            => config.Password.Length > 0 && AccountNames.A(config.Host, Camera4.Address);
     }
 
     private sealed class ChannelMatchFilter

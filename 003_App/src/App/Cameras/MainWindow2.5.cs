@@ -12,6 +12,7 @@ using CaltaRio.App;
 using Localization;
 using Playback;
 using Support;
+using Camera = Devices.DeviceUser;
 
 namespace App.Cameras
 {

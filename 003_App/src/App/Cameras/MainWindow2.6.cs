@@ -5,6 +5,7 @@ using d;
 using Localization;
 using Playback;
 using Support;
+using Camera = Devices.DeviceUser;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -165,7 +165,7 @@ public sealed partial class MainWindow2 : Window
             select new TickableItem(arg));
         // Rows numbered 1 start ticked, while the select-all box starts checked.
         foreach (TickableItem item in from row in handlers.Cameras
-            where row.No == 1
+            where row.Number == 1
             select row)
         {
             item.Ticked = true;

@@ -14,7 +14,12 @@ using App.Recovery;
 using CaltaRio.App;
 using CaltaRio.Core;
 using Devices;
+using d;
 using Diagnostics;
+using CameraRegistry = CamDiscovery.RecorderExport;
+using RegistryCamera = CamDiscovery.CameraEntry;
+using RegistryReader = CamDiscovery.CameraCsvImporter;
+using ChannelPlanner = CamDiscovery.RecorderExportFile;
 using Localization;
 using Support;
 
@@ -51,7 +56,7 @@ namespace App.Cameras
                     // The spreadsheet is read off the UI thread; parse and I/O failures below end
                     // the import with a failure status.
                     IReadOnlyList<IReadOnlyList<string>> rows = await Task.Run(importContext.ReadImportRows);
-                    registry = new CameraRegistry(this.camera.Name, StringTable.StringAt2(), DateTime.Now, RegistryReader.Parse(rows));
+                    registry = new CameraRegistry(this.camera.Name, StringTable.StringAt2(), DateTime.Now, RegistryReader.Import(rows));
                 }
                 catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
                 {
@@ -95,7 +100,7 @@ namespace App.Cameras
             if (newCameras.Length == 0) { StatusText.SetStatus(this.headerText, registry.Cameras.Count == 0 ? StringTable.anx() : StringTable.anX(), StatusTone.Neutral, true); return; }
             IReadOnlyList<int> freeChannels = (await this.ScanChannelsAsync(this.cancellation.Token)).Item1;
             // Each new camera is paired with a free channel, or with null when none is left.
-            IReadOnlyList<(RegistryCamera, int?)> plans = ChannelPlanner.Assign(newCameras, freeChannels);
+            IReadOnlyList<(RegistryCamera, int?)> plans = ChannelPlanner.AssignSlots(newCameras, freeChannels);
             int confirmed = 0;
             bool cancelled = false;
             int rowIndex = 0;

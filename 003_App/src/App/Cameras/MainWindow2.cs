@@ -1,15 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using App.Charting;
+using App.Copying;
 using D;
 using Localization;
 using Support;
+using Camera = Devices.DeviceUser;
+using StatusTone = CaltaRio.App.StatusTone;
 
 namespace App.Cameras;
 
@@ -514,4 +522,790 @@ public sealed partial class MainWindow2 : Window
         // released.
         closeRequested2?.Invoke();
     }
+
+    // The page of one camera or recorder: what MainWindow builds, shows and releases, and the state
+    // its parts share. Everything the device does goes through the camera's worker client
+    // (ProbeResult) that ConnectAsync hands out.
+    private readonly global::CaltaRio.Core.CameraConfig camera;
+    private global::CaltaRio.Core.CameraConfig draftCamera;
+    private CancellationTokenSource cancellation = new();
+    private ProbeResult? connection;
+    private Task<ProbeResult>? connectTask;
+    private global::Onvif.MediaClient? onvifClient;
+    /// <summary>The devices on the recorder's slots; null until the recorder listed them (or when it can't).</summary>
+    private IReadOnlyList<CameraDevice>? cameras;
+    private readonly List<ChannelInfo> cameraStatuses;
+    private readonly ObservableCollection<CameraRow2> rows = new();
+    private readonly ObservableCollection<Camera> deviceList = new();
+    private readonly List<SettingsPanel> sections = new();
+    private readonly List<ComboBox> comboBoxes = new();
+    private readonly Dictionary<string, bool> resourceSupport = new();
+    private readonly Dictionary<int, string> indexLabels = new();
+    private readonly string currentKey = StringTable.NoSlotMessage();
+    private readonly TabControl mainTabs = new();
+    private TabControl? wizardTabs;
+    private readonly DataGrid channelGrid = new() { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, IsReadOnly = false };
+    private readonly TextBlock emptyLabel = new() { Text = StringTable.EmptyMessage(), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0) };
+    private readonly StackPanel extraPanel = new();
+    private readonly StackPanel sectionsPanel = new() { Visibility = Visibility.Collapsed };
+    private readonly DockPanel headerLayout = new() { Margin = new Thickness(0, 0, 0, 8) };
+    private readonly TextBlock headerText = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+    private readonly TextBlock statusLabel = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(12, 4, 12, 8) };
+    private readonly TextBlock moduleStatusEight = new() { TextWrapping = TextWrapping.Wrap };
+    private readonly TextBlock bottomPage = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+    private readonly TextBlock progressLabel = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4) };
+    private readonly ProgressBar progressBar = new() { Height = 6, Minimum = 0, Maximum = 100 };
+    private readonly TextBlock progressText = new() { TextWrapping = TextWrapping.Wrap };
+    private FrameworkElement? gridHost;
+    private ScrollViewer? scrollHost;
+    private Button? addButton;
+    private Button? editButton;
+    private Button? clearButton;
+    private Button? backButton;
+    private Button? nextButton;
+    private Button? finishButton;
+    private RadioButton? enableRadio;
+    private RadioButton? disableRadio;
+    private Border? leftBorder;
+    private Border? detailsBorder;
+    private SettingsPanel? activeEditor;
+    private UIElement? activeElement;
+    private App.Recovery.KeyedItem? capabilities;
+    private DeviceAuth.CameraProfile? currentAccess;
+    private IReadOnlyList<FrameworkElement> rememberedInputs = Array.Empty<FrameworkElement>();
+    private Exception? lastError2;
+    private DateTime lastChecked;
+    private Action? closeRequested2;
+    private Task? pendingTask;
+    private int cameraIndex;
+    private int selectedIndex;
+    private int? pendingSelection;
+    private int loadAttempts;
+    /// <summary>True while a guarded operation runs on the device (MainWindow keeps the page then).</summary>
+    private bool isCancelled;
+    /// <summary>True once the device answered the first load; until then the stored layout stands in.</summary>
+    private bool hasChanges;
+    private bool isLoaded;
+    private bool isSaved;
+
+    public MainWindow2(global::CaltaRio.Core.CameraConfig camera, IReadOnlyList<ChannelInfo>? recordings)
+    {
+        this.camera = camera;
+        draftCamera = camera;
+        cameraStatuses = recordings?.ToList() ?? new List<ChannelInfo>();
+        cameraIndex = selectedIndex = Math.Max(1, camera.SdkChannel);
+        Title = camera.Name;
+        SetResourceReference(StyleProperty, typeof(Window));
+        mainTabs.Items.Add(new TabItem { Header = StringTable.FO(), Content = new ScrollViewer { Content = BuildCameraListPage() } });
+        UIElement wizard = BuildWizardPage();
+        wizardTabs = (wizard as Panel)?.Children.OfType<TabControl>().FirstOrDefault();
+        mainTabs.Items.Add(new TabItem { Header = StringTable.IB(), Content = new ScrollViewer { Content = wizard } });
+        DockPanel.SetDock(OverviewSlot, Dock.Top);
+        DockPanel.SetDock(statusLabel, Dock.Bottom);
+        StatusText.AttachTextBinding(statusLabel);
+        Content = new DockPanel { Children = { OverviewSlot, statusLabel, mainTabs } };
+    }
+
+    /// <summary>The program's other cameras (for known sign-ins).</summary>
+    public Func<IReadOnlyList<global::CaltaRio.Core.CameraConfig>> KnownCameras { get; init; } = Array.Empty<global::CaltaRio.Core.CameraConfig>;
+
+    /// <summary>Tells the program a device account got a new password (address, user, password), so the cameras that sign in with it follow.</summary>
+    public Action<string, string, string>? UpdateKnownPasswords { get; init; }
+
+    /// <summary>Where the program puts its status panel of this device.</summary>
+    public ContentControl OverviewSlot { get; } = new();
+
+    /// <summary>The header of the page shown (camera list or maintenance).</summary>
+    public string? CurrentPage => (mainTabs.SelectedItem as TabItem)?.Header as string;
+
+    /// <summary>The header of the part of the maintenance page shown.</summary>
+    public string? CurrentSection => (wizardTabs?.SelectedItem as TabItem)?.Header as string;
+
+    /// <summary>The camera's settings as the page changed them.</summary>
+    public event Action<global::CaltaRio.Core.CameraConfig>? CameraChanged;
+
+    public event Action? CloseRequested;
+
+    /// <summary>The device's facts and its channels as the page read them.</summary>
+    public event Action<global::CaltaRio.Core.CameraSession, IReadOnlyList<ChannelInfo>>? FactsRead;
+
+    public event Action<Exception>? Unreachable;
+
+    /// <summary>The password of the account the program signs in with changed on the device.</summary>
+    public event Func<Task>? AccountPasswordChanged;
+
+    /// <summary>Devices on the recorder were restarted.</summary>
+    public event Action? Restarted;
+
+    /// <summary>Shows the page and part of it named (as CurrentPage and CurrentSection gave them).</summary>
+    public void NavigateTo(string? page, string? section)
+    {
+        TabItem? pageTab = mainTabs.Items.OfType<TabItem>().FirstOrDefault(tab => page != null && Equals(tab.Header, page));
+        if (pageTab != null) mainTabs.SelectedItem = pageTab;
+        TabItem? sectionTab = wizardTabs?.Items.OfType<TabItem>().FirstOrDefault(tab => section != null && Equals(tab.Header, section));
+        if (sectionTab != null) wizardTabs!.SelectedItem = sectionTab;
+    }
+
+    public Task ReloadAsync2() => RefreshAsync();
+
+    /// <summary>Takes the page's content out of this window, for the program to host it.</summary>
+    public UIElement DetachOverview()
+    {
+        UIElement content = (UIElement)Content;
+        Content = null;
+        return content;
+    }
+
+    /// <summary>Ends what runs, lets the device go and closes the window.</summary>
+    public void CloseWindow()
+    {
+        cancellation.Cancel();
+        closeRequested2 = Close;
+        ReleaseConnections();
+    }
+
+    /// <summary>Lets the device go (the worker stops once nobody uses it) and drops the settings read.</summary>
+    public void ReleaseResources()
+    {
+        closeRequested2 = null;
+        ReleaseConnections();
+    }
+
+    private bool UsesOnvif => camera.Transport == global::CaltaRio.Core.CameraTransport.Onvif;
+
+    private bool HasConfigurationBackend => sections.Count > 1;
+
+    private Window DialogOwner => Window.GetWindow(OverviewSlot) ?? Application.Current.MainWindow ?? this;
+
+    private string BuildResourceKey(string name) => BindingHelper.A(camera.Id, camera.Transport, name);
+
+    /// <summary>The camera's worker client, connected; one connect is shared by everything that asks meanwhile.</summary>
+    private Task<ProbeResult> ConnectAsync(CancellationToken token)
+    {
+        if (connectTask is not { IsFaulted: false, IsCanceled: false })
+        {
+            connection ??= new ProbeResult(camera);
+            connectTask = OpenAsync(connection, cancellation.Token);
+        }
+        return connectTask.WaitAsync(token);
+    }
+
+    private async Task<ProbeResult> OpenAsync(ProbeResult client, CancellationToken token)
+    {
+        try
+        {
+            await client.ConnectAsync(token);
+            return client;
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException && !token.IsCancellationRequested)
+        {
+            Unreachable?.Invoke(ex);
+            throw;
+        }
+    }
+
+    private void ResetCancellation()
+    {
+        if (!cancellation.IsCancellationRequested) return;
+        cancellation.Dispose();
+        cancellation = new CancellationTokenSource();
+        connectTask = null;
+    }
+
+    /// <summary>
+    /// Runs one operation on the device with the page's cancellation (and the limit when given),
+    /// shows it in the status and the progress of the maintenance page; false when it failed.
+    /// </summary>
+    private async Task<bool> RunGuardedAsync(string title, Func<CancellationToken, Task> operation, TimeSpan? limit = null, string? note = null)
+    {
+        isCancelled = true;
+        UpdateWizardButtons(false);
+        progressLabel.Text = title;
+        progressBar.IsIndeterminate = true;
+        StatusText.SetStatus(statusLabel, note == null ? title : string.Concat(title, StringTable.StringAt11(), note), StatusTone.Neutral, false);
+        using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
+        if (limit is { } time) linked.CancelAfter(time);
+        try
+        {
+            await operation(linked.Token);
+            lastError2 = null;
+            StatusText.SetStatus(progressText, title, StatusTone.Success);
+            StatusText.SetStatus(statusLabel, title, StatusTone.Success);
+            return true;
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            lastError2 = ex;
+            string text = string.Concat(title, StringTable.StringAt297(), DescribeError(ex));
+            StatusText.SetStatus(progressText, text, StatusTone.Failure);
+            StatusText.SetStatus(statusLabel, text, StatusTone.Failure);
+            return false;
+        }
+        finally
+        {
+            isCancelled = false;
+            progressBar.IsIndeterminate = false;
+            UpdateWizardButtons(connection != null);
+        }
+    }
+
+    /// <summary>The device's channels, as the page shows them.</summary>
+    private async Task<IReadOnlyList<ChannelInfo>> LoadCameraStatusesAsync(CancellationToken token)
+        => await (await ConnectAsync(token)).GetChannelsAsync(token);
+
+    private void UpdateModels(IReadOnlyList<ChannelInfo> channels)
+    {
+        if (!ReferenceEquals(channels, cameraStatuses))
+        {
+            cameraStatuses.Clear();
+            cameraStatuses.AddRange(channels);
+        }
+        RefreshCameraRows();
+    }
+
+    /// <summary>The free slots of the recorder (neither configured nor holding a device) and its channels.</summary>
+    private async Task<(IReadOnlyList<int> Free, IReadOnlyList<ChannelInfo> Channels)> ScanChannelsAsync(CancellationToken token)
+    {
+        IReadOnlyList<ChannelInfo> channels = await LoadCameraStatusesAsync(token);
+        UpdateModels(channels);
+        HashSet<int> used = (cameras ?? Array.Empty<CameraDevice>()).Where(device => device.Address.Length > 0).Select(device => device.Slot).ToHashSet();
+        return (channels.Where(channel => !channel.Configured && !used.Contains(channel.Number)).Select(channel => channel.Number).ToArray(), channels);
+    }
+
+    /// <summary>
+    /// Reads the recorder's slots again and tells which of the given slots hold the device each
+    /// check expects (Confirmed) and which of those are online (Connected); the channels are read
+    /// again when slots to look at are given.
+    /// </summary>
+    private async Task<CheckResult> ValidateAsync(Dictionary<int, Func<CameraDevice, bool>> checks, IReadOnlyList<int>? watched)
+    {
+        try
+        {
+            using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
+            linked.CancelAfter(TimeSpan.FromSeconds(30));
+            ProbeResult client = await ConnectAsync(linked.Token);
+            IReadOnlyList<CameraDevice> lineup = await client.GetLineupAsync(true, linked.Token);
+            cameras = lineup;
+            UpdateModels(watched == null ? cameraStatuses : await client.GetChannelsAsync(linked.Token));
+            int[] confirmed = checks.Where(check => lineup.Any(device => device.Slot == check.Key && check.Value(device))).Select(check => check.Key).ToArray();
+            int[] connected = confirmed.Where(slot => cameraStatuses.Any(channel => channel.Number == slot && channel.Online)).ToArray();
+            return new CheckResult(confirmed, connected, null, confirmed.Length == checks.Count);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            return new CheckResult(Array.Empty<int>(), Array.Empty<int>(), ex, false);
+        }
+    }
+
+    private void ShowCameraStatus(CheckResult result, int slot, string message, bool report)
+    {
+        if (result.Failure != null)
+        {
+            StatusText.SetStatus(statusLabel, string.Concat(message, StringTable.StringAt297(), DescribeError(result.Failure)), StatusTone.Failure, report);
+            return;
+        }
+        StatusTone tone = !result.Confirmed.Contains(slot) ? StatusTone.Failure : result.Connected.Contains(slot) ? StatusTone.Success : StatusTone.Unsupported;
+        StatusText.SetStatus(statusLabel, message, tone, report);
+    }
+
+    private static bool MatchesCamera(CameraDevice device, string address, int port, string protocol)
+    {
+        // Port 0 leaves port and protocol out, so only the address decides.
+        return device.Address.Length > 0 && AccountNames.A(device.Address, address)
+            && (port <= 0 || device.Port == port && ProtocolMapper.NormalizeProtocol(device.Protocol) == ProtocolMapper.NormalizeProtocol(protocol));
+    }
+
+    private static string DescribeDevice(CameraDevice device)
+        => device.Name.Length <= 0
+            ? $"{StringTable.StringAt58()}{device.Slot}"
+            : $"{StringTable.StringAt58()}{device.Slot}{StringTable.StringAt11()}{device.Name}";
+
+    /// <summary>Adds a line to the page's log of the last run.</summary>
+    private void AppendLog(bool ok, string text)
+    {
+        TextBlock line = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) };
+        StatusText.SetStatus(line, text, ok ? StatusTone.Success : StatusTone.Failure, false);
+        extraPanel.Children.Add(line);
+    }
+
+    /// <summary>Adds a line; a line written once the page was cancelled is the run's outcome.</summary>
+    private void AppendLog(bool ok, string text, ref DeviceRunState state)
+    {
+        AppendLog(ok, text);
+        if (cancellation.IsCancellationRequested) state.Outcome = (ok, text);
+    }
+
+    /// <summary>The recorder's slots as its lineup gives them, with the channels; nothing when its transport lists no devices.</summary>
+    private async Task ScanDevicesAsync()
+    {
+        if (!DeviceCatalog.IsSupportedTransport(camera)) return;
+        try
+        {
+            ProbeResult client = await ConnectAsync(cancellation.Token);
+            cameras = await client.GetLineupAsync(true, cancellation.Token);
+            hasChanges = true;
+            RefreshCameraRows();
+            BindingHelper.A(BuildResourceKey(StringTable.IA()), cameras.Count > 0);
+            currentAccess = new DeviceAuth.CameraProfile(true, deviceList.Count > 0);
+            BindingHelper.A(BuildResourceKey(StringTable.GJ()), currentAccess);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            StatusText.SetStatus(headerText, DescribeError(ex), StatusTone.Failure);
+        }
+    }
+
+    private async Task LoadDevicesAsync()
+    {
+        await RunGuardedAsync(StringTable.Ib(), async token => UpdateModels(await LoadCameraStatusesAsync(token)), TimeSpan.FromSeconds(30));
+        await ScanDevicesAsync();
+    }
+
+    /// <summary>The first load: the device's facts, channels, accounts and settings, then the recorder's slots.</summary>
+    private async Task ApplyChangesAsync2()
+    {
+        await InitializeAsync2();
+        await ScanDevicesAsync();
+    }
+
+    /// <summary>
+    /// Reads the device's facts and channels (and tells the program), its accounts and the settings
+    /// it offers, and builds an editor for each of those.
+    /// </summary>
+    private async Task InitializeAsync2()
+    {
+        lastChecked = DateTime.Now;
+        try
+        {
+            using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation.Token);
+            linked.CancelAfter(TimeSpan.FromSeconds(30));
+            ProbeResult client = await ConnectAsync(linked.Token);
+            global::CaltaRio.Core.CameraSession details = await client.GetDetailsAsync(linked.Token);
+            IReadOnlyList<ChannelInfo> channels = await client.GetChannelsAsync(linked.Token);
+            UpdateModels(channels);
+            moduleStatusEight.Text = string.Join(StringTable.StringAt11(), new[] { details.Device.Manufacturer, details.Device.Model, details.Device.Firmware, details.Device.Serial }.Where(part => !string.IsNullOrWhiteSpace(part)));
+            FactsRead?.Invoke(details, channels);
+            hasChanges = true;
+            await LoadAccountsAsync(client, linked.Token);
+            capabilities = await client.B(false, linked.Token);
+            RebuildSections();
+            UpdateWizardButtons(true);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            lastError2 = ex;
+            StatusText.SetStatus(statusLabel, DescribeError(ex), StatusTone.Failure);
+            UpdateWizardButtons(false);
+        }
+        RefreshCameraRows();
+    }
+
+    private async Task LoadAccountsAsync(ProbeResult client, CancellationToken token)
+    {
+        try
+        {
+            IReadOnlyList<Camera> users = await client.GetUsersAsync(token);
+            deviceList.Clear();
+            foreach (Camera user in users) deviceList.Add(user);
+            StatusText.SetStatus(bottomPage, StringTable.StringAt2(), StatusTone.Neutral, false);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException && ex is not OperationCanceledException)
+        {
+            StatusText.SetStatus(bottomPage, DescribeError(ex), StatusTone.Unsupported, false);
+        }
+        if (leftBorder != null) leftBorder.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Replaces the settings sections by those of the device's capabilities.</summary>
+    private void RebuildSections()
+    {
+        foreach (EditorSection old in sectionsPanel.Children.OfType<EditorSection>().ToArray())
+        {
+            sectionsPanel.Children.Remove(old);
+            foreach (SettingsPanel editor in old.Editors) sections.Remove(editor);
+        }
+        foreach (Border border in BuildPages()) sectionsPanel.Children.Add(border);
+        sectionsPanel.Visibility = HasConfigurationBackend ? Visibility.Visible : Visibility.Collapsed;
+        BindingHelper.A(BuildResourceKey(StringTable.hZ()), HasConfigurationBackend);
+        RefreshVisibility();
+    }
+
+    /// <summary>One section per category of the device's writable settings, one editor per setting, and the channel to edit them on.</summary>
+    private IEnumerable<Border> BuildPages()
+    {
+        if (capabilities == null) yield break;
+        if (cameraStatuses.Count > 1)
+        {
+            EditorPanelAdapter adapter = new() { Owner = this };
+            ComboBox selector = new() { ItemsSource = cameraStatuses, DisplayMemberPath = nameof(ChannelInfo.Name), SelectedValuePath = nameof(ChannelInfo.Number), SelectedValue = cameraIndex, Margin = new Thickness(0, 0, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 200 };
+            selector.SelectionChanged += new SelectionHandler { Selector = selector, Context = adapter }.OnSelectionChanged;
+            comboBoxes.Add(selector);
+            EditorSection channels = new(StringTable.StringAt58());
+            channels.AddTopElement(selector);
+            yield return channels;
+        }
+        foreach (IGrouping<string, global::Devices.ItemDescriptor> group in capabilities.Items.Where(item => item.CanWrite).GroupBy(item => item.Category))
+        {
+            EditorSection section = new(group.Key);
+            foreach (global::Devices.ItemDescriptor item in group)
+            {
+                string resource = item.Id;
+                SettingsPanel editor = new(item.Name, resource,
+                    async (refresh, token) => await (await ConnectAsync(token)).ReadResourceAsync(resource, cameraIndex, refresh, token),
+                    async (document, token) => await (await ConnectAsync(token)).WriteResourceAsync(document, cameraIndex, token), null)
+                {
+                    LayoutKey = BindingHelper.A(camera.Id, camera.Transport, resource)
+                };
+                TrackEditor(editor);
+                section.AddEditor(editor);
+            }
+            yield return section;
+        }
+    }
+
+    private void TrackEditor(SettingsPanel editor)
+    {
+        sections.Add(editor);
+        editor.IsVisibleChanged += (_, _) => FitGridHeight();
+    }
+
+    private bool IsEditorSupported(SettingsPanel editor) => editor.Supported != false;
+
+    /// <summary>The position of the resource's editor among the page's editors; -1 when it has none.</summary>
+    private int a(string resource) => sections.FindIndex(editor => editor.Resource == resource);
+
+    /// <summary>Hides the editors (and sections) of what the device lacks.</summary>
+    private void RefreshVisibility()
+    {
+        foreach (SettingsPanel editor in sections)
+        {
+            if (editor.Supported is { } supported) resourceSupport[editor.Resource] = supported;
+            editor.Visibility = resourceSupport.GetValueOrDefault(editor.Resource, true) ? Visibility.Visible : Visibility.Collapsed;
+        }
+        foreach (EditorSection section in sectionsPanel.Children.OfType<EditorSection>())
+            section.Visibility = section.Editors.Count == 0 || section.Editors.Any(IsEditorSupported) ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private TabItem? FindTabForPanel(StackPanel panel)
+        => mainTabs.Items.OfType<TabItem>().FirstOrDefault(new PanelContentMatcher { Panel = panel }.MatchesPanel);
+
+    private void SelectCameraTab(TabItem? tab)
+    {
+        if (tab != null && mainTabs.Items.Contains(tab)) mainTabs.SelectedItem = tab;
+    }
+
+    /// <summary>Keeps the editors from reading until the returned object is disposed.</summary>
+    private IDisposable SuspendEditors()
+    {
+        SettingsPanel[] editors = sections.ToArray();
+        foreach (SettingsPanel editor in editors) editor.BeginReading();
+        return new EditorDisposer(editors);
+    }
+
+    /// <summary>Edits the settings on another channel: every editor reads its resource there.</summary>
+    private async Task SelectIndexAsync(int index)
+    {
+        cameraIndex = index;
+        pendingSelection = null;
+        foreach (ComboBox selector in comboBoxes) selector.SelectedValue = index;
+        foreach (SettingsPanel editor in sections.Where(editor => editor != activeEditor)) await editor.ReloadAsync();
+    }
+
+    private async Task ProcessItemAsync(int index)
+    {
+        selectedIndex = index;
+        await SelectIndexAsync(index);
+    }
+
+    private async Task SelectFirstAsync()
+        => await SelectIndexAsync(cameraStatuses.Count > 0 ? cameraStatuses.Min(channel => channel.Number) : Math.Max(1, camera.SdkChannel));
+
+    /// <summary>Writes what the editors hold to the device, one after the other.</summary>
+    private async Task ApplyEditorValuesAsync(IReadOnlyList<SettingsPanel> editors, string title)
+    {
+        bool saved = true;
+        foreach (SettingsPanel editor in editors.Where(editor => editor.Dirty)) saved &= await editor.ValidateAsync();
+        isSaved |= saved;
+        StatusText.SetStatus(statusLabel, title, saved ? StatusTone.Success : StatusTone.Failure);
+    }
+
+    /// <summary>Reads the editors again (all, or only the page's rows when reload is false).</summary>
+    private async Task ApplyChangesAsync(bool reload = true)
+    {
+        RefreshCameraRows();
+        if (!reload) return;
+        foreach (SettingsPanel editor in sections.Where(editor => !editor.Busy)) await editor.ReloadAsync();
+    }
+
+    private void RememberInputs(IReadOnlyList<FrameworkElement> inputs)
+    {
+        rememberedInputs = inputs;
+        foreach (FrameworkElement input in inputs) activeEditor?.HookChangeEvents(input);
+        activeElement = inputs.FirstOrDefault();
+    }
+
+    /// <summary>An ONVIF camera: opens its session again (the device answers with its profiles).</summary>
+    private async Task SaveSettingsAsync()
+    {
+        onvifClient ??= new global::Onvif.MediaClient(camera);
+        try
+        {
+            await onvifClient.OpenSessionAsync(cancellation.Token);
+            draftCamera = camera;
+            StatusText.SetStatus(statusLabel, camera.Name, StatusTone.Success);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            StatusText.SetStatus(statusLabel, DescribeError(ex), StatusTone.Failure);
+        }
+    }
+
+    private async Task RefreshEditorAsync(SettingsPanel editor, Button button)
+    {
+        using (global::CaltaRio.App.ButtonActivity.Begin(button, true))
+        {
+            await editor.ReloadAsync();
+        }
+    }
+
+    /// <summary>A still of a channel's live picture.</summary>
+    private async Task<byte[]> ReadBytesAsync(int channel, CancellationToken token, bool substream)
+        => await (await ConnectAsync(token)).GetFrameAsync(channel, substream, token);
+
+    /// <summary>A still of the edited channel; null when the device gave none.</summary>
+    private async Task<ImageSource?> LoadImageAsync(CancellationToken token)
+    {
+        try
+        {
+            byte[] data = await ReadBytesAsync(cameraIndex, token, true);
+            BitmapImage image = new();
+            image.BeginInit();
+            image.CacheOption = BitmapCacheOption.OnLoad;
+            image.StreamSource = new MemoryStream(data);
+            image.EndInit();
+            image.Freeze();
+            return image;
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            StatusText.SetStatus(statusLabel, DescribeError(ex), StatusTone.Failure, false);
+            return null;
+        }
+    }
+
+    // The editor of the maintenance page reads and writes its resource on the edited channel.
+    private async Task<global::App.Devices.ResourceDocument> ResolveUrlAsync(bool refresh, CancellationToken token)
+        => await (await ConnectAsync(token)).ReadResourceAsync(StringTable.Ic(), cameraIndex, refresh, token);
+
+    private async Task SaveCredentialsAsync(global::App.Devices.ResourceDocument document, CancellationToken token)
+        => await (await ConnectAsync(token)).WriteResourceAsync(document, cameraIndex, token);
+
+    /// <summary>Sets the device clock to this computer's.</summary>
+    private async void S()
+    {
+        await RunGuardedAsync(StringTable.IE(), new DateValidationContext { Recorder = this, LastSyncTime = DateTime.Now }.SyncTimeAsync, TimeSpan.FromSeconds(30));
+    }
+
+    /// <summary>After a failed run: reads the device again.</summary>
+    private async Task s()
+    {
+        lastError2 = null;
+        await ReloadViewAsync();
+    }
+
+    /// <summary>Switches the device's override on or off as the finish page chose.</summary>
+    private async Task B(bool enable)
+    {
+        if (await RunGuardedAsync(StringTable.Ig(), async token => await (await ConnectAsync(token)).SetOverrideAsync(enable, token), TimeSpan.FromSeconds(30)))
+            await RefreshAsync();
+    }
+
+    // The device's accounts.
+    private bool HasUsername(string name) => AccountNames.A(name, camera.Username);
+
+    private async Task<ProbeResult> FetchAccountsAsync(CancellationToken token)
+    {
+        ProbeResult client = new(camera);
+        try
+        {
+            await client.ConnectAsync(token);
+            return client;
+        }
+        catch
+        {
+            client.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>Writes an account as the edit window holds it; a new password of the program's own account is passed on.</summary>
+    private async Task ApplyDeviceAsync(Camera? item, UserEditWindow account, CancellationToken token)
+    {
+        using (ProbeResult client = await FetchAccountsAsync(token))
+        {
+            await client.SaveUserAsync(new global::C.SensorState(item?.Id ?? string.Empty, account.UserName, account.NewPassword, account.Role), token);
+            await LoadAccountsAsync(client, token);
+        }
+        if (account.NewPassword.Length > 0 && HasUsername(account.UserName))
+        {
+            UpdateKnownPasswords?.Invoke(camera.Host, account.UserName, account.NewPassword);
+            global::CaltaRio.App.ConnectionGate.Remember(camera.Host, account.UserName, account.NewPassword);
+            if (AccountPasswordChanged != null) await AccountPasswordChanged();
+        }
+    }
+
+    private async Task EditAccountAsync(Camera item)
+    {
+        UserEditWindow window = new(item, Array.Empty<UserEditWindow.PermissionItem>(), HasUsername(item.Name)) { Owner = DialogOwner };
+        if (await DialogHost.ShowOwnedDialogAsync(window, DialogOwner) != true) return;
+        await RunGuardedAsync(StringTable.BBg(), new AuditedOperation { Owner = this, Item = item, Account2 = window }.RunAuditedAsync);
+    }
+
+    private UIElement BuildAccountPanel()
+    {
+        DataGrid grid = new() { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, IsReadOnly = true, ItemsSource = deviceList, MaxHeight = 320 };
+        DataGridHelper.ApplyDataGridStyles(grid, null, false, true);
+        grid.Columns.Add(new DataGridTextColumn { Header = StringTable.UserNameLabel(), Binding = new Binding(nameof(Camera.Name)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        grid.Columns.Add(new DataGridTextColumn { Header = StringTable.RoleUser(), Binding = new Binding(nameof(Camera.Role)), Width = 140 });
+        DataGridHelper.AttachRowActions<Camera>(grid, StringTable.BBg(), EditAccountAsync, StringTable.DeleteAction(), null, RemoveDeviceAsync, EditAccountAsync);
+        return new StackPanel { Children = { grid } };
+    }
+
+    // Building blocks of the pages.
+    private static Button CreateActionButton(string text, bool primary, FrameworkElement owner)
+    {
+        Button button = new() { Content = text, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 3, 8, 3) };
+        // The main action of a group takes the primary button style.
+        if (primary) button.Style = (Style)owner.FindResource(StringTable.PrimaryButtonStyleKey());
+        return button;
+    }
+
+    /// <summary>A page: its header (title and the button that closes the page) over what the caller adds.</summary>
+    private StackPanel CreateSectionPanel(string title, DockPanel header)
+    {
+        Button close = new() { Content = StringTable.CloseButtonText(), MinWidth = 80 };
+        close.Click += (_, _) => CloseRequested?.Invoke();
+        DockPanel.SetDock(close, Dock.Right);
+        header.Children.Add(close);
+        header.Children.Add(new TextBlock { Text = title, FontSize = 20, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+        return new StackPanel { Margin = new Thickness(12), Children = { header } };
+    }
+
+    private static Border CreateInfoCard(TextBlock body, string title)
+    {
+        Border card = new()
+        {
+            Margin = new Thickness(0, 0, 0, 8),
+            Child = new StackPanel { Children = { new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4) }, body } }
+        };
+        SettingsPanel.ApplyFrameStyle(card);
+        return card;
+    }
+
+    private static Border CreateSectionCard(string title, UIElement content, UIElement? footer)
+    {
+        StackPanel panel = new() { Children = { new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) }, content } };
+        if (footer != null) panel.Children.Add(footer);
+        Border card = new() { Child = panel, Margin = new Thickness(0, 0, 0, 8) };
+        SettingsPanel.ApplyFrameStyle(card);
+        return card;
+    }
+
+    private static void DisableInteraction(Button button) => button.IsEnabled = false;
+
+    private static void SetButtonState(Button? button, bool enabled, string? reason)
+    {
+        if (button == null) return;
+        button.IsEnabled = enabled;
+        ToolTipService.SetShowOnDisabled(button, true);
+        button.ToolTip = reason;
+    }
+
+    /// <summary>Shows what the page learned of the device last time (its slot list and accounts) before it answers.</summary>
+    private void ApplyAccessState()
+    {
+        if (currentAccess == null) return;
+        if (addButton != null && !hasChanges) addButton.Visibility = currentAccess.Lineup ? Visibility.Visible : Visibility.Collapsed;
+        if (leftBorder != null && !hasChanges) leftBorder.Visibility = currentAccess.Accounts ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void R() => UpdateClearButton();
+
+    private void OnProgressSizeChanged(object sender, SizeChangedEventArgs e) => FitGridHeight();
+
+    /// <summary>The channels as rows of a check (the given channel left out), each with why it can't be checked.</summary>
+    private IEnumerable<CameraRow> BuildRowItems(IReadOnlyList<SettingsPanel> editors, int skip)
+    {
+        bool supported = editors.All(IsEditorSupported);
+        return cameraStatuses.Where(channel => channel.Number != skip).OrderBy(channel => channel.Number).Select(channel => new CameraRow(
+            channel.Number,
+            $"{StringTable.StringAt58()}{channel.Number}",
+            !supported ? StringTable.StringAt2() + editors.FirstOrDefault(editor => !IsEditorSupported(editor))?.UnsupportedSentence : channel.StateKnown && !channel.Configured ? StringTable.UnconfiguredSuffix() : null,
+            channel.Name,
+            channel.Online || !channel.StateKnown ? StringTable.StringAt2() : StringTable.OfflineSuffix()));
+    }
+
+    private DataGrid CreateCameraGrid(ObservableCollection<TickableItem> items)
+    {
+        DataGrid grid = new() { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, ItemsSource = items };
+        DataGridHelper.ApplyDataGridStyles(grid, null, false, true);
+        FrameworkElementFactory tick = new(typeof(CheckBox));
+        tick.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(TickableItem.Ticked)) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        tick.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(TickableItem.CanTick)));
+        DataGridHelper.ResetFactoryLayout(tick);
+        grid.Columns.Add(new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = tick }, Width = 34 });
+        grid.Columns.Add(new DataGridTextColumn { Header = StringTable.StringAt19(), Binding = new Binding(nameof(TickableItem.Channel)), IsReadOnly = true, Width = 60 });
+        grid.Columns.Add(new DataGridTextColumn { Header = StringTable.Gg(), Binding = new Binding(nameof(TickableItem.Name)), IsReadOnly = true, Width = 160 });
+        grid.Columns.Add(new DataGridTextColumn { Header = StringTable.StringAt172(), Binding = new Binding(nameof(TickableItem.Kind)), IsReadOnly = true, Width = 100 });
+        // The result takes the colour its tone names (a resource key).
+        Style result = new(typeof(TextBlock));
+        result.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
+        foreach (string tone in new[] { StringTable.StringAt275(), StringTable.StringAt278(), StringTable.UnavailableTone() })
+        {
+            DataTrigger trigger = new() { Binding = new Binding(nameof(TickableItem.Tone)), Value = tone };
+            trigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension(tone)));
+            result.Triggers.Add(trigger);
+        }
+        grid.Columns.Add(new DataGridTextColumn { Header = StringTable.hw(), Binding = new Binding(nameof(TickableItem.Result)), IsReadOnly = true, ElementStyle = result, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        return grid;
+    }
+
+    private IReadOnlySet<string> GetRegisteredAddresses()
+        => (cameras ?? Array.Empty<CameraDevice>()).Select(device => device.Address).Where(address => address.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Saves the recorder's cameras as a spreadsheet, or (any other name) as a file sealed with a password.</summary>
+    private async Task ExportCamerasAsync()
+    {
+        if (cameras == null) await ScanDevicesAsync();
+        ExportDialogContext context = new()
+        {
+            SaveDialog = new Microsoft.Win32.SaveFileDialog { Title = StringTable.ed(), Filter = StringTable.anW(), FileName = camera.Name },
+            Recorder = global::CamDiscovery.RecorderExportFile.Build(camera.Name, camera.Host, DateTime.Now, cameras, Array.Empty<global::App.Devices.DiscoveredCamera>(), KnownCameras()),
+        };
+        if (context.SaveDialog.ShowDialog(DialogOwner) != true) return;
+        try
+        {
+            if (context.SaveDialog.FileName.EndsWith(StringTable.StringAt76(), StringComparison.OrdinalIgnoreCase))
+            {
+                await Task.Run(context.SaveExport);
+            }
+            else
+            {
+                context.Password = new global::App.Licensing.PasswordDialog(StringTable.ed(), true, 1, StringTable.anR(), null) { Owner = DialogOwner };
+                if (await DialogHost.ShowOwnedDialogAsync(context.Password, DialogOwner) != true) return;
+                await File.WriteAllBytesAsync(context.SaveDialog.FileName, await Task.Run(context.EncryptRecorderData));
+            }
+            StatusText.SetStatus(headerText, context.SaveDialog.FileName, StatusTone.Success);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
+        {
+            StatusText.SetStatus(headerText, DescribeError(ex), StatusTone.Failure);
+        }
+    }
+
+    /// <summary>The password for an address and user: a camera of the program signing in there, else one this run saw work.</summary>
+    private string ResolvePassword(string address, string user)
+        => KnownCameras().FirstOrDefault(known => known.Password.Length > 0 && AccountNames.A(known.Host, address) && AccountNames.A(known.Username, user))?.Password
+           ?? global::CaltaRio.App.ConnectionGate.RecallPassword(address, user)
+           ?? StringTable.StringAt2();
 }
