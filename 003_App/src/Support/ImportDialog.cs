@@ -18,6 +18,7 @@ using CaltaRio.App;
 using Localization;
 using Playback;
 using Device = D.SlotListItem;
+using TokenMatcher = DeviceDiscovery.SearchText;
 
 namespace Support;
 
@@ -404,7 +405,7 @@ public sealed class ImportDialog : Window
     /// Result is among the matched fields, so a row's visibility can change once a registration
     /// outcome is written into it.
     /// </summary>
-    private bool Matches(CameraRow row) => TokenMatcher.A(filter.Text, [
+    private bool Matches(CameraRow row) => TokenMatcher.Matches(filter.Text, [
         row.Address, row.Port, row.Protocol, row.Device, row.Camera.Name,
         row.Camera.Serial, row.Camera.Mac, row.Firmware, row.Result,
     ]);
