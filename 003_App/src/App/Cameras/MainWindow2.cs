@@ -1148,6 +1148,7 @@ public sealed partial class MainWindow2 : Window
         }
         if (account.NewPassword.Length > 0 && HasUsername(account.UserName))
         {
+            CameraChanged?.Invoke(camera with { Password = account.NewPassword });
             UpdateKnownPasswords?.Invoke(camera.Host, account.UserName, account.NewPassword);
             global::CaltaRio.App.ConnectionGate.Remember(camera.Host, account.UserName, account.NewPassword);
             if (AccountPasswordChanged != null) await AccountPasswordChanged();
