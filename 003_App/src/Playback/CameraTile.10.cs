@@ -8,7 +8,6 @@ using D;
 using LibVLCSharp.Shared;
 using Localization;
 using Support;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace Playback
 {

@@ -130,6 +130,7 @@ public sealed partial class CameraTile : Border
     internal MediaPlayer? Player => player;
     internal bool IsPlaying => State == TileState.Playing;
     internal bool IsRecording => recordingFile != null;
+    internal string? RecordingFile => recordingFile;
     internal bool Talking => talkMode != TalkMode.None && isTalkActive;
     internal bool IsDevicePlayback => devicePlaybackActive;
     internal bool IsPlayback => devicePlaybackActive;

@@ -226,7 +226,7 @@ namespace Playback
                 Config?.Id);
         }
 
-        private async Task CloseAsync()
+        internal async Task CloseAsync()
         {
             if (this.isShuttingDown)
             {

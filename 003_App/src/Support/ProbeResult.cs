@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using CaltaRio.Core;
 using Localization;
 using PlaybackStatus = D.PlaybackStatus;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace Support;
 
@@ -175,7 +174,7 @@ internal sealed class ProbeResult : IDisposable
     {
         string name = Guid.NewGuid().ToString("N") + ".jpg";
         await A(operation, token, channel: channel, substream: substream, recordingName: name, start: time);
-        string path = D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, name);
+        string path = global::D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, name);
         try
         {
             return await File.ReadAllBytesAsync(path, token);
@@ -348,7 +347,7 @@ internal sealed class ProbeResult : IDisposable
         var frames = new List<(DateTimeOffset, byte[])>(times.Count);
         for (int i = 0; i < times.Count; i++)
         {
-            string path = D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, $"{file}.{i}.jpg");
+            string path = global::D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, $"{file}.{i}.jpg");
             frames.Add((DateTimeOffset.FromUnixTimeMilliseconds(times[i]), await File.ReadAllBytesAsync(path, token)));
             File.Delete(path);
         }

@@ -13,7 +13,6 @@ using CaltaRio.Core;
 using D;
 using Localization;
 using Playback;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace Support;
 

@@ -343,6 +343,7 @@ internal static class AccessCheck
     internal sealed record CameraCap(int Limit, int Counted, IReadOnlySet<Guid> Restricted)
     {
         public bool A(Guid camera, int channel) => !Restricted.Contains(camera);
+        public bool FindChannel(Guid camera, int channel) => A(camera, channel);
     }
 
     public static CameraCap CurrentRestriction()

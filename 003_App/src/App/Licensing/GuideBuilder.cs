@@ -62,7 +62,7 @@ internal static class GuideBuilder
     internal static Action? TabChanged;
 
     /// <summary>Activates a guide tab by its display text.</summary>
-    private static void SelectTab(string tabText)
+    internal static void SelectTab(string tabText)
     {
         // The lookup compares against the tab header by value. A chapter tile whose target text
         // matches no tab, or a call made before the tabs exist, returns quietly without raising

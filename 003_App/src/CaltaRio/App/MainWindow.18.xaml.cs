@@ -15,7 +15,6 @@ using D;
 using Localization;
 using Playback;
 using Support;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 

@@ -8,7 +8,6 @@ using d;
 using Playback;
 using App.Recovery;
 using App.Charting;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 
@@ -298,7 +297,7 @@ public partial class MainWindow : Window, IMainView
     {
         public DeviceTreeItem[]? SelectedItems;
         public MainWindow Window;
-        public ChannelGroupState ChannelGroups;
+        public ChannelGroupState Limits;
         public DateTimeOffset Start7;
         public DateTimeOffset End5;
         public ItemRange Options;
@@ -314,7 +313,7 @@ public partial class MainWindow : Window, IMainView
 
         internal bool MatchesCameraEntry(DeviceTreeItem item)
         {
-            return ChannelGroups.FindChannel(item.Camera.Id, GetChannelNumber(item));
+            return Limits.FindChannel(item.Camera.Id, GetChannelNumber(item));
         }
 
         internal Task<bool> LoadItemAsync(DeviceTreeItem item, int index)

@@ -16,7 +16,6 @@ using Localization;
 using Microsoft.Data.Sqlite;
 using Playback;
 using Support;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 

@@ -148,7 +148,7 @@ public partial class MainWindow : Window, IMainView
 
             // Snapshots managedNodes with ToArray so the list can change while connections run;
             // the parallel limit comes from UserSettings.StartupParallel.
-            await TaskExtensions2.RunAllAsync<DeviceTreeItem>(managedNodes.ToArray(), new DeviceProbe { Owner = this }.ProbeDeviceAsync, UserSettings.StartupParallel ?? int.MaxValue);
+            await TaskExtensions2.RunAllAsync<DeviceTreeItem>(managedNodes.ToArray(), new DeviceProbe { Owner = this }.ProbeDeviceAsync, UserSettings.StartupParallel);
             // Set only after RunAllAsync completes; if it throws, the flag stays false and a later
             // call tries again.
             isTimelineVisible = true;

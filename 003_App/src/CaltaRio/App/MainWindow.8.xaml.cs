@@ -17,7 +17,6 @@ using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 

@@ -1272,7 +1272,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     private async void OnCloseClickAsync(object sender, RoutedEventArgs e)
     {
         if (PtzTile is { } tile)
-            await tile.ShutdownAsync();
+            await tile.DisconnectAsync();
     }
 
     private void OnExportClickedAsync(object sender, RoutedEventArgs e)

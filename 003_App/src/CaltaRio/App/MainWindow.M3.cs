@@ -23,7 +23,6 @@ using D;
 using Localization;
 using Playback;
 using Support;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 
@@ -339,7 +338,7 @@ public partial class MainWindow
     /// were opened, and how many were asked for.</summary>
     private async Task<(int, int)> LoadPageAsync(IReadOnlyList<PageItem> items, bool replace)
     {
-        var loader = new DeviceBatchLoader { Owner = this, Entries = _tiles.ToArray() };
+        var loader = new DeviceBatchLoader { Owner = this, Entries = _tiles.ToArray(), ChannelGroups = AccessCheck.GetLimits() };
         int count = Math.Min(items.Count, loader.Entries.Length);
         if (replace)
         {
@@ -365,7 +364,7 @@ public partial class MainWindow
 
     private Task<(int, int)> LoadPageAsync(IReadOnlyList<DeviceTreeItem> items, bool replace)
     {
-        var loader = new DeviceBatchLoader { Owner = this };
+        var loader = new DeviceBatchLoader { Owner = this, ChannelGroups = AccessCheck.GetLimits() };
         return LoadPageAsync(items.Select(loader.BuildModel).ToArray(), replace);
     }
 
@@ -447,16 +446,6 @@ public partial class MainWindow
         await LoadPtzPresetsAsync(tile);
     }
 
-    /// <summary>Builds the channel rows of a device from the channels it reported, when no profiles are known.</summary>
-    private void BuildDeviceChildren(DeviceTreeItem root, IReadOnlyList<ChannelInfo> channels)
-    {
-        BuildDeviceChildren(root, channels.Select(channel => new DeviceTreeItem(root.Camera,
-            new CameraProfile($"{StringTable.StringAt3697()}{channel.Number}{StringTable.StringAt3710()}", channel.Name, StringTable.StringAt2(), 0, 0, false, StringTable.StringAt2(), channel.Number),
-            FormatTileName(channel.Number, channel.Name),
-            !channel.StateKnown || channel.Configured && channel.Online ? StringTable.StringAt2() : !channel.Configured ? StringTable.ChannelNotConfigured() : StringTable.ChannelOffline(),
-            channel.Online, false, channel.Configured, null)).ToList());
-    }
-
     private async Task LoadStateAsync()
     {
         await TryRestoreLiveSession();
@@ -477,7 +466,7 @@ public partial class MainWindow
     private async Task LoadDevicesAsync()
     {
         // Stops every tile and waits for it, so no stream or worker outlives the window.
-        await Task.WhenAll(AllTiles.Select(tile => tile.ShutdownAsync()));
+        await Task.WhenAll(AllTiles.Select(tile => tile.CloseAsync()));
     }
 
     // ===== playback =====
@@ -961,15 +950,8 @@ public partial class MainWindow
     }
 
     /// <summary>The (camera, channel) pairs a batch covers.</summary>
-    private sealed class ChannelGroupState
-    {
-        public readonly HashSet<(Guid, int)> Channels = new();
-
-        internal bool FindChannel(Guid cameraId, int channel) => Channels.Contains((cameraId, channel));
-    }
-
     /// <summary>One channel of a camera for the group editor: its number, stream, name and whether it is online.</summary>
-    private sealed record ChannelEntry(CameraConfig Camera, int Channel, bool Substream, string Name, bool Online);
+    internal sealed record ChannelEntry(CameraConfig Camera, int Channel, bool Substream, string Name, bool Online);
 
     /// <summary>The start gate of one batch of playback tiles: each tile arrives once it has opened, and all
     /// go on together when the last one arrives (or after ten seconds, so a failed tile holds none back).</summary>
@@ -1159,13 +1141,20 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
-    /// <summary>A device from the tree is copied onto a tile; a tile dragged onto another is moved.</summary>
-    private static DragDropEffects GetDropEffect(IDataObject data)
+    /// <summary>Saves a still of the PTZ tile's stream into the day's folder and shows where it went.</summary>
+    private async Task FetchProfileImageAsync(CameraTile tile, global::Core.ICameraControl control)
     {
-        if (data.GetDataPresent(typeof(DeviceTreeItem)))
-        {
-            return DragDropEffects.Copy;
-        }
-        return data.GetDataPresent(typeof(CameraTile)) ? DragDropEffects.Move : DragDropEffects.None;
+        byte[] jpeg = await tile.CaptureSnapshotAsync(CancellationToken.None)
+            ?? throw new InvalidOperationException(StringTable.ResourceText5729());
+        string path = ClipNaming.A(StoragePaths.DayFolder(DateTime.Now), ClipNaming.A(tile.DisplayName, tile.ProfileToken, DateTime.Now, ".jpg"));
+        await File.WriteAllBytesAsync(path, jpeg);
+        ShowInfoStatus(path);
+    }
+
+    /// <summary>After detections were changed elsewhere (the detection panel), redraws the timeline and its event marks.</summary>
+    internal Task StartupAsync()
+    {
+        RedrawTimeline();
+        return Task.CompletedTask;
     }
 }

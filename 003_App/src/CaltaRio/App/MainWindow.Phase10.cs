@@ -16,7 +16,6 @@ using CaltaRio.Core;
 using Localization;
 using Playback;
 using Support;
-using TimeRange = CamDiscovery.TimeRange;
 
 namespace CaltaRio.App;
 
@@ -316,7 +315,7 @@ public partial class MainWindow
             {
                 App.Audit.Record(
                     StringTable.ResourceText5996(),
-                    ex is global::f.ExpectedError ? StringTable.ExpectedFailureText() : StringTable.StringAt299(),
+                    ex is global::App.Devices.PlateException ? StringTable.ExpectedFailureText() : StringTable.StringAt299(),
                     device.Item1.Id,
                     global::d.ErrorFormatter.Describe(ex),
                     null,

@@ -115,7 +115,7 @@ internal sealed class ProvisioningWindow : Window
             var found = new List<DiscoveredDevice>();
             if (mode is DiscoveryScanMode.Onvif or DiscoveryScanMode.Deep)
             {
-                found.AddRange(await InquireLanAsync());
+                found.AddRange((await DeviceScanner.A(CancellationToken.None, null, null)).Item1);
             }
             if (mode is DiscoveryScanMode.Vendor or DiscoveryScanMode.Deep)
             {
@@ -138,27 +138,6 @@ internal sealed class ProvisioningWindow : Window
         {
             scanButton.IsEnabled = true;
         }
-    }
-
-    /// <summary>The SADP inquiry over UDP on every IPv4 card of this machine.</summary>
-    private static async Task<IReadOnlyList<DiscoveredDevice>> InquireLanAsync()
-    {
-        IPAddress[] cards = LocalNetworks.Ipv4().Select(network => IPAddress.Parse(network.Address)).ToArray();
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        var answers = await HikSadpUdp.InquireAsync(cards, TimeSpan.FromSeconds(4), timeout.Token);
-        return answers.Select(answer => new DiscoveredDevice
-        {
-            IpAddress = answer.Address,
-            MacAddress = answer.Mac,
-            Model = answer.Model,
-            Serial = answer.Serial,
-            Version = answer.Firmware,
-            SubnetMask = answer.Mask,
-            Gateway = answer.Gateway,
-            SdkPort = answer.CommandPort,
-            HttpPort = answer.HttpPort,
-            ActivationState = answer.Activated ? DeviceActivationState.Active : DeviceActivationState.Inactive,
-        }).ToArray();
     }
 
     /// <summary>Runs the SADP worker with <paramref name="operation"/> on the bundled vendor runtime; the worker
