@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,8 +14,10 @@ using Annotation;
 using App.Charting;
 using App.Licensing;
 using App.Recovery;
+using Attendance;
 using CaltaRio.App;
 using CaltaRio.Core;
+using Core;
 using Localization;
 using Playback;
 using Support;
@@ -47,6 +50,633 @@ internal sealed partial class ClipTreePanel : DockPanel
 	});
 
 	private static readonly CultureInfo formatCulture = CultureInfo.GetCultureInfo(StringTable.jx());
+
+	private ButtonRowBuilder? buttons;
+
+	/// <summary>
+	/// The analytics rules of the camera channels: a tree of the channels with their rules by
+	/// category and an add row each, and beside it the selected rule over the channel's picture.
+	/// </summary>
+	public ClipTreePanel(RetentionMonitor retentionMonitor, IMainView mainView, Func<UsageMonitor> usageMonitorFactory)
+	{
+		this.retentionMonitor = retentionMonitor;
+		this.mainView = mainView;
+		this.usageMonitorFactory = usageMonitorFactory;
+		treeItems = new Dictionary<string, TreeViewItem>();
+		tree = new TreeView
+		{
+			Width = 300.0,
+			Margin = new Thickness(0.0, 0.0, 12.0, 0.0)
+		};
+		detailHost = new ContentControl();
+		statusText = new TextBlock
+		{
+			TextWrapping = TextWrapping.Wrap,
+			Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
+		};
+		Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
+		Children.Add(Docked(statusText, Dock.Bottom));
+		Children.Add(Docked(tree, Dock.Left));
+		Children.Add(new ScrollViewer
+		{
+			Content = detailHost,
+			VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+		});
+		tree.SelectedItemChanged += OnTreeSelectionChanged;
+		IsVisibleChanged += OnVisibilityChanged;
+		B();
+		ShowEmptyDetail();
+	}
+
+	private static ResultStore Store => new ResultStore(StoragePaths.Data);
+
+	private static AnalyticsConfig LoadConfig(string key)
+	{
+		(Guid id, int index) = ParseKey(key);
+		return RuleEditor.Normalize(Store.Get(id, index));
+	}
+
+	private void Save(string key, AnalyticsConfig config)
+	{
+		(Guid id, int index) = ParseKey(key);
+		try
+		{
+			Store.Set(id, index, config);
+		}
+		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+		{
+			SetStatus(MainWindow.DescribeException(ex), StatusTone.Failure);
+		}
+	}
+
+	/// <summary>
+	/// Rebuilds the tree: each camera channel (every camera, the channels on the wall and those
+	/// with stored rules), under it the categories of its listed rules (and of the rule being
+	/// added) and the add row.
+	/// </summary>
+	private void B()
+	{
+		isUpdating = true;
+		try
+		{
+			Dictionary<string, AnalyticsConfig> stored = Store.Load();
+			IReadOnlyList<CameraConfig> devices = mainView.GetDevices();
+			List<(CameraConfig Camera, int Channel)> channels = devices.Select(camera => (camera, camera.SdkChannel)).ToList();
+			foreach (CameraTile tile in mainView.GetTiles())
+			{
+				if (mainView.FindDeviceForTile(tile) is { } found)
+				{
+					channels.Add(found);
+				}
+			}
+			foreach (string key in stored.Keys)
+			{
+				(Guid id, int index) = ParseKey(key);
+				if (devices.FirstOrDefault(new CaptureIdFilter { captureId = id }.MatchesCaptureId) is { } camera)
+				{
+					channels.Add((camera, index));
+				}
+			}
+			List<(string Key, CameraConfig Camera, int Channel)> rows = channels.DistinctBy(channel => (channel.Camera.Id, channel.Channel))
+				.OrderBy(channel => channel.Camera.Name, NaturalOrder.Instance)
+				.ThenBy(channel => channel.Channel)
+				.Select(channel => (ResultStore.BuildKey(channel.Camera.Id, channel.Channel), channel.Camera, channel.Channel))
+				.ToList();
+			SyncItems(tree, rows.Select(row => row.Key).ToList(), key => CreateTreeItem(new CameraJobKey(key, null)));
+			foreach ((string key, CameraConfig camera, int channel) in rows)
+			{
+				TreeViewItem cameraItem = treeItems[key];
+				cameraItem.Header = CreateCameraText(global::Attendance.ReportBuilder.EnsureNumbered(camera.Name, channel));
+				JobTreeBuilder builder = new JobTreeBuilder
+				{
+					owner = this,
+					gmo = (key, RuleEditor.Normalize(stored.GetValueOrDefault(key) ?? new AnalyticsConfig()))
+				};
+				List<RuleSlot> slots = RuleEditor.ListActiveSlots(builder.gmo.Config).ToList();
+				if (pendingFrame is { } pending && pending.Camera == key && !slots.Any(slot => slot.Kind == pending.Job && slot.Slot == pending.Frame))
+				{
+					slots.Add(new RuleSlot(pending.Job, pending.Frame, false, false));
+				}
+				string[] groups = RuleEditor.CategoryKinds.Where(group => slots.Any(slot => RuleEditor.FindCategory(slot.Kind) == group)).ToArray();
+				builder.createItem = builder.CreateJobItemFor;
+				SyncItems(cameraItem, groups.Select(builder.BuildJobKey).Append(key + StringTable.Kj()).ToList(), builder.createItem);
+				foreach (string group in groups)
+				{
+					RuleSlot[] inGroup = slots.Where(slot => RuleEditor.FindCategory(slot.Kind) == group).ToArray();
+					SyncItems(treeItems[builder.BuildJobKey(group)], inGroup.Select(slot => builder.BuildJobKey(slot.Key)).ToList(), builder.CreateJobItemOnly);
+					foreach (RuleSlot slot in inGroup)
+					{
+						// A rule that is off or not drawn yet is shown in the caution colour.
+						TreeViewItem item = treeItems[builder.BuildJobKey(slot.Key)];
+						TextBlock text = new TextBlock
+						{
+							Text = RuleEditor.DescribeSlot(builder.gmo.Config, slot),
+							Style = slot.On ? InRow : CautionInRow
+						};
+						TextOnRed.FollowRow(item, text);
+						item.Header = text;
+					}
+				}
+			}
+		}
+		finally
+		{
+			isUpdating = false;
+		}
+	}
+
+	/// <summary>
+	/// Shows the selected camera channel or rule; the tree is brought up to date first.
+	/// </summary>
+	private void b()
+	{
+		if (isUpdating)
+		{
+			return;
+		}
+		B();
+		if (tree.SelectedItem is TreeViewItem { Tag: CameraJobKey { Group: false, Add: false } key })
+		{
+			B(key);
+			return;
+		}
+		ShowEmptyDetail();
+	}
+
+	/// <summary>
+	/// Shows the channel's picture: for a camera row with every drawn rule over it, for a rule row
+	/// with the rule's parts to draw, its buttons and options.
+	/// </summary>
+	private void B(CameraJobKey? key)
+	{
+		(Guid id, int channel) = key == null ? (Guid.Empty, 0) : ParseKey(key.Camera);
+		CameraConfig? camera = mainView.GetDevices().FirstOrDefault(new CaptureIdFilter { captureId = id }.MatchesCaptureId);
+		if (key == null || camera == null)
+		{
+			ShowEmptyDetail();
+			return;
+		}
+		// Another channel's picture is released first (without replaying a key), so the new
+		// picture source takes the frame loader of this channel's tile.
+		if (previewSource is { } shown && shown.Path != key.Camera)
+		{
+			pendingKey = null;
+			ReleasePreview();
+		}
+		if (previewSource == null)
+		{
+			frameLoader = FindTileFrame(camera.Id, channel);
+		}
+		SnapshotCache preview = GetPreview(key.Camera, camera, channel);
+		pendingKey = key;
+		AnalyticsConfig config = LoadConfig(key.Camera);
+		RuleSlot? slot = RuleEditor.ListActiveSlots(config).FirstOrDefault(listed => listed.Key == key.Job);
+		if (slot == null && key.Job != null && pendingFrame is { } pending && pending.Camera == key.Camera && AnalyticsConfig.MakeKey(pending.Job, pending.Frame) == key.Job)
+		{
+			slot = new RuleSlot(pending.Job, pending.Frame, false, false);
+		}
+		canvas = new AnnotationCanvas();
+		PreviewImageView picture = new PreviewImageView(canvas, preview);
+		picture.Problem += OnPreviewProblem;
+		firstInfoText = new TextBlock
+		{
+			Text = global::Attendance.ReportBuilder.EnsureNumbered(camera.Name, channel),
+			FontSize = 16.0,
+			FontWeight = FontWeights.SemiBold,
+			Margin = new Thickness(0.0, 0.0, 0.0, 8.0)
+		};
+		StackPanel body = new StackPanel();
+		body.Children.Add(firstInfoText);
+		body.Children.Add(picture);
+		if (slot == null)
+		{
+			canvas.Load(Array.Empty<AnnotationCanvas.AnnotationPart>(), -1, OtherShapes(config, null), false);
+		}
+		else
+		{
+			AddRuleEditor(body, key.Camera, config, slot);
+		}
+		detailHost.Content = body;
+	}
+
+	private void AddRuleEditor(StackPanel body, string key, AnalyticsConfig config, RuleSlot slot)
+	{
+		AnnotationCanvas parts = canvas!;
+		(string, string, double, double)? range = RuleEditor.GetKindDefaults(slot.Kind);
+		RangeCapture capture = new RangeCapture
+		{
+			owner = this,
+			key = key,
+			slot = slot,
+			hasValue = range.HasValue,
+			range = range.GetValueOrDefault()
+		};
+		if (!slot.IsReading)
+		{
+			TextBox nameBox = new TextBox
+			{
+				Text = RuleEditor.DescribeSlot(config, slot),
+				Width = 320.0,
+				HorizontalAlignment = HorizontalAlignment.Left,
+				Margin = new Thickness(0.0, 0.0, 0.0, 8.0)
+			};
+			SecondTextCapture nameCommit = new SecondTextCapture
+			{
+				textBox = nameBox,
+				capture = capture
+			};
+			nameBox.LostKeyboardFocus += nameCommit.OnSecondFocusLost;
+			nameBox.KeyDown += nameCommit.OnSecondEnterCommit;
+			body.Children.Insert(1, nameBox);
+		}
+		// The first part without points is the active one, so a new rule starts drawing at once.
+		List<AnnotationCanvas.AnnotationPart> list = BuildParts(config, slot);
+		parts.Load(list, FirstIncompletePart(list), OtherShapes(config, slot), true);
+		ButtonRowBuilder row = new ButtonRowBuilder
+		{
+			wrapPanel = new WrapPanel
+			{
+				Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
+			},
+			parts = parts,
+			owner = this,
+			key = key,
+			gpa = slot
+		};
+		buttons = row;
+		parts.Finished += index => SavePart(key, slot, parts.Parts[index]);
+		parts.Finished += row.OnPartChosen;
+		parts.Drawing += row.RebuildButtons;
+		row.RebuildButtons();
+		body.Children.Add(row.wrapPanel);
+		// The rule's switch and the detection score it needs (in percent).
+		int threshold = (int)Math.Round(config.SureScore * 100.0);
+		AiOptionsPanel options = new AiOptionsPanel
+		{
+			owner = this,
+			key = key,
+			slot = slot,
+			threshold = threshold,
+			isEnabled = slot.On,
+			wrapPanel = new WrapPanel(),
+			valueText = new TextBlock
+			{
+				MinWidth = 28.0,
+				VerticalAlignment = VerticalAlignment.Center,
+				Text = threshold.ToString(formatCulture)
+			},
+			slider = new Slider
+			{
+				Minimum = 1.0,
+				Maximum = 100.0,
+				Width = 160.0,
+				IsSnapToTickEnabled = true,
+				TickFrequency = 1.0,
+				VerticalAlignment = VerticalAlignment.Center,
+				Value = Math.Clamp(threshold, 1, 100)
+			},
+			debounceTimer = new DispatcherTimer
+			{
+				Interval = TimeSpan.FromMilliseconds(500.0)
+			}
+		};
+		options.debounceTimer.Tick += options.OnDebounceElapsed;
+		options.slider.ValueChanged += options.OnSliderChanged;
+		options.toggleBox = CreateCheckBox(StringTable.aGH(), options.isEnabled, options.OnToggleAll);
+		options.wrapPanel.Children.Add(options.toggleBox);
+		options.wrapPanel.Children.Add(Row(CreateHint(StringTable.gf()), options.slider, options.valueText));
+		body.Children.Add(options.wrapPanel);
+		LabeledRow rows = new LabeledRow();
+		if (capture.hasValue)
+		{
+			TextBox valueBox = new TextBox
+			{
+				Width = 90.0,
+				Text = config.GetValue(slot.Kind, slot.Slot).ToString(formatCulture)
+			};
+			capture.text = valueBox.Text;
+			TextBoxKeyHandler valueCommit = new TextBoxKeyHandler
+			{
+				textBox = valueBox,
+				capture = capture
+			};
+			valueBox.LostKeyboardFocus += valueCommit.OnFocusLostCommit;
+			valueBox.KeyDown += valueCommit.OnEnterCommit;
+			rows.AddRow(capture.range.Item1, Row(valueBox, CreateHint(capture.range.Item2)));
+		}
+		global::Devices.ConstraintSet set = RuleEditor.LoadRuleSet(config, slot.Kind);
+		if (!slot.IsReading && set.Line && set.Directions.Count > 0)
+		{
+			ComboBox directionBox = new ComboBox
+			{
+				MinWidth = 170.0,
+				DisplayMemberPath = nameof(ChoiceItem.Label),
+				SelectedValuePath = nameof(ChoiceItem.Value),
+				ItemsSource = set.Directions.Select(direction => new ChoiceItem(direction, global::Devices.RuleConverters.TranslateLabel(direction))).ToArray(),
+				SelectedValue = RuleEditor.GetRuleDirection(config, slot.Kind, slot.Slot)
+			};
+			directionBox.SelectionChanged += delegate
+			{
+				if (directionBox.SelectedValue is string direction)
+				{
+					Save(key, RuleEditor.SetRuleDirection(LoadConfig(key), slot.Kind, slot.Slot, direction));
+					if (parts.Parts.FirstOrDefault() is { } part)
+					{
+						part.Direction = direction;
+						parts.InvalidateVisual();
+					}
+				}
+			};
+			rows.AddRow(StringTable.aGj(), directionBox);
+		}
+		body.Children.Add(rows);
+		IReadOnlyList<int> allowed = RuleEditor.GetAllowedClasses(slot.Kind);
+		if (!slot.IsReading && allowed.Count > 0)
+		{
+			SelectedCameraFilter filter = new SelectedCameraFilter
+			{
+				checkBoxes = new List<CheckBox>(),
+				owner = this,
+				key = key,
+				slot = slot,
+				selectedTags = config.GetRuleClasses(slot.Kind, slot.Slot).ToHashSet(),
+				tagArray = allowed.ToArray()
+			};
+			WrapPanel classes = new WrapPanel
+			{
+				Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
+			};
+			foreach (int classId in filter.tagArray)
+			{
+				CheckBox box = CreateCheckBox(DetectionClasses.GetLabel(classId), filter.selectedTags.Contains(classId), _ => filter.A());
+				box.Tag = classId;
+				filter.checkBoxes.Add(box);
+				classes.Children.Add(box);
+			}
+			body.Children.Add(classes);
+		}
+		// What the detector sees of the rule's classes in the current picture.
+		secondInfoText = new TextBlock
+		{
+			VerticalAlignment = VerticalAlignment.Center
+		};
+		ErrorDisplayHandler counter = new ErrorDisplayHandler
+		{
+			owner = this,
+			key = key,
+			textBlock = secondInfoText,
+			goq = slot
+		};
+		body.Children.Add(Row(CreateButton(StringTable.oM(), () => _ = CountAsync(counter)), secondInfoText));
+		body.Children.Add(Row(CreateButton(StringTable.Ji() + RuleEditor.DescribeSlot(config, slot).ToLower(formatCulture), () => DeleteSlot(key, slot))));
+	}
+
+	private static List<AnnotationCanvas.AnnotationPart> BuildParts(AnalyticsConfig config, RuleSlot slot)
+	{
+		List<AnnotationCanvas.AnnotationPart> parts = new List<AnnotationCanvas.AnnotationPart>();
+		if (slot.IsReading)
+		{
+			// A recognition kind: its drawn zones, numbered.
+			global::Devices.ConstraintSet zones = RuleEditor.LoadRuleSet(config, AnalyticsConfig.ZoneKindFor(slot.Kind));
+			for (int index = 0; index < zones.Rules.Count; index++)
+			{
+				if (RuleEditor.HasEnoughPoints(zones.Rules[index]))
+				{
+					parts.Add(CreatePart((index + 1).ToString(formatCulture), zones, index, zones.Rules[index]));
+				}
+			}
+		}
+		else if (slot.Kind == StringTable.Ky())
+		{
+			// The two-set kind: its own lines (codes from 0) and the lines of the set sub-slot 10
+			// resolves to (codes from 10); the first of each is always offered.
+			global::Devices.ConstraintSet lines = RuleEditor.LoadRuleSet(config, slot.Kind);
+			global::Devices.ConstraintSet second = RuleEditor.LoadRuleSet(config, RuleEditor.ResolveSlot(slot.Kind, slot.Slot, 10).Kind);
+			for (int index = 0; index < lines.Rules.Count; index++)
+			{
+				if (index == 0 || RuleEditor.HasEnoughPoints(lines.Rules[index]))
+				{
+					parts.Add(CreatePart(StringTable.apc() + (index + 1).ToString(formatCulture), lines, index, lines.Rules[index]));
+				}
+			}
+			for (int index = 0; index < second.Rules.Count; index++)
+			{
+				if (index == 0 || RuleEditor.HasEnoughPoints(second.Rules[index]))
+				{
+					parts.Add(CreatePart(StringTable.apC() + (index + 1).ToString(formatCulture), second, 10 + index, second.Rules[index]));
+				}
+			}
+		}
+		else
+		{
+			global::Devices.ConstraintSet rules = RuleEditor.LoadRuleSet(config, slot.Kind);
+			parts.Add(CreatePart(string.Empty, rules, 0, rules.Rules.ElementAtOrDefault(slot.Slot)));
+		}
+		return parts;
+	}
+
+	private static AnnotationCanvas.AnnotationPart CreatePart(string label, global::Devices.ConstraintSet set, int code, global::Devices.DetectionZone? rule)
+	{
+		AnnotationCanvas.AnnotationPart part = new AnnotationCanvas.AnnotationPart(label, set.Line, set.MinPoints, set.MaxPoints, code);
+		if (rule != null)
+		{
+			part.SetShape(rule.Points);
+			part.Direction = rule.Direction;
+		}
+		return part;
+	}
+
+	/// <summary>
+	/// The drawn areas and lines of the channel's other rules, drawn faint behind the shown one.
+	/// </summary>
+	private static IReadOnlyList<(bool, IReadOnlyList<NormalizedPoint>)> OtherShapes(AnalyticsConfig config, RuleSlot? shown)
+	{
+		List<(bool, IReadOnlyList<NormalizedPoint>)> shapes = new List<(bool, IReadOnlyList<NormalizedPoint>)>();
+		foreach (RuleSlot slot in RuleEditor.ListActiveSlots(config).Where(slot => slot.Key != shown?.Key))
+		{
+			if (slot.IsReading)
+			{
+				shapes.AddRange(RuleEditor.GetRulePointGroups(config, slot.Kind).Select(points => (false, points)));
+			}
+			else
+			{
+				shapes.Add((AnalyticsConfig.IsLineKind(slot.Kind), RuleEditor.GetRulePoints(config, slot.Kind, slot.Slot, 0)));
+			}
+		}
+		return shapes.Where(shape => shape.Item2.Count > 0).ToList();
+	}
+
+	/// <summary>
+	/// The picture of the channel's tile on the wall, when one shows it.
+	/// </summary>
+	private Func<CancellationToken, Task<byte[]?>>? FindTileFrame(Guid camera, int channel)
+	{
+		foreach (CameraTile tile in mainView.GetTiles())
+		{
+			if (mainView.FindDeviceForTile(tile) is { } found && found.Item1.Id == camera && found.Item2 == channel)
+			{
+				return new PayloadDownloader { source = tile }.DownloadAsync;
+			}
+		}
+		return null;
+	}
+
+	private void OnPreviewProblem(Exception? error)
+	{
+		SetStatus(error == null ? StringTable.StringAt2() : MainWindow.DescribeException(error), error == null ? StatusTone.Neutral : StatusTone.Failure);
+	}
+
+	/// <summary>
+	/// Adds a rule of the kind to the camera channel: a recognition kind is switched on; any other
+	/// kind takes its first free slot and stays listed as pending until its area is drawn. A kind
+	/// without a free slot selects its rule already listed.
+	/// </summary>
+	private void a(string key, string kind)
+	{
+		AnalyticsConfig config = LoadConfig(key);
+		int free = RuleEditor.FindFreeSlot(config, kind);
+		string? job;
+		if (free < 0)
+		{
+			job = RuleEditor.ListActiveSlots(config).FirstOrDefault(slot => slot.Kind == kind)?.Key;
+		}
+		else if (RuleEditor.IsPersonKind(kind))
+		{
+			Save(key, RuleEditor.ResetKind(config, kind));
+			job = AnalyticsConfig.MakeKey(kind, -1);
+		}
+		else
+		{
+			pendingFrame = (key, kind, free);
+			job = AnalyticsConfig.MakeKey(kind, free);
+		}
+		B();
+		SelectItem(key, job);
+	}
+
+	/// <summary>
+	/// Gives the add row's button its popup: the rule kinds under their categories.
+	/// </summary>
+	private void A(Button button, string key)
+	{
+		PopupCapture capture = new PopupCapture
+		{
+			owner = this,
+			key = key,
+			stack = new StackPanel()
+		};
+		foreach (string group in RuleEditor.CategoryKinds)
+		{
+			ChoiceFilter filter = new ChoiceFilter
+			{
+				value = group,
+				popupCapture = capture
+			};
+			filter.predicate = filter.MatchesValue;
+			capture.stack.Children.Add(new TextBlock
+			{
+				Text = group,
+				FontWeight = FontWeights.SemiBold,
+				Margin = new Thickness(0.0, 6.0, 0.0, 4.0)
+			});
+			foreach ((string, string) pair in RuleEditor.CategoryPairs.Where(filter.predicate))
+			{
+				ChoiceClickHandler handler = new ChoiceClickHandler
+				{
+					label = pair.Item2,
+					filter = filter
+				};
+				Button choice = new Button
+				{
+					Content = RuleEditor.ToDisplayName(pair.Item2),
+					HorizontalContentAlignment = HorizontalAlignment.Left,
+					Margin = new Thickness(0.0, 0.0, 0.0, 4.0)
+				};
+				choice.Click += handler.OnChoiceClicked;
+				capture.stack.Children.Add(choice);
+			}
+		}
+		capture.popup = PopupFactory.ShowPopup(button, capture.stack);
+	}
+
+	/// <summary>
+	/// Adds an empty part to the canvas and makes it the active one, stored once drawn: a further
+	/// zone of a recognition kind, or for the two-set kind a further line of its own set
+	/// (<paramref name="first"/>) or of the set sub-slot 10 resolves to (<paramref name="second"/>).
+	/// </summary>
+	private void A(string key, RuleSlot slot, bool first, bool second)
+	{
+		if (canvas == null || buttons == null)
+		{
+			return;
+		}
+		AnalyticsConfig config = LoadConfig(key);
+		int start = second ? 10 : 0;
+		global::Devices.ConstraintSet set = RuleEditor.LoadRuleSet(config, RuleEditor.ResolveSlot(slot.Kind, slot.Slot, start).Kind);
+		List<AnnotationCanvas.AnnotationPart> parts = canvas.Parts.ToList();
+		int code = start;
+		while (parts.Any(part => part.Code == code))
+		{
+			code++;
+		}
+		string number = (code - start + 1).ToString(formatCulture);
+		parts.Add(CreatePart(first ? StringTable.apc() + number : second ? StringTable.apC() + number : number, set, code, null));
+		canvas.Load(parts, parts.Count - 1, OtherShapes(config, slot), true);
+		buttons.RebuildButtons();
+	}
+
+	/// <summary>
+	/// Shows how many objects of a rule's classes the detector saw, unless another rule is shown by
+	/// now.
+	/// </summary>
+	private void A(string key, RuleSlot slot, int count)
+	{
+		if (secondInfoText != null && pendingKey != null && pendingKey.Camera == key && pendingKey.Job == slot.Key)
+		{
+			secondInfoText.Text = count.ToString(formatCulture);
+		}
+	}
+
+	/// <summary>
+	/// Runs the detector on the current picture with the channel's score and counts the objects of
+	/// the rule's classes.
+	/// </summary>
+	private async Task CountAsync(ErrorDisplayHandler handler)
+	{
+		try
+		{
+			byte[] frame = previewSource?.Preview.Latest ?? throw new InvalidOperationException(StringTable.BBI());
+			ObjectDetector detector = ObjectDetector.Shared ?? throw new FileNotFoundException(null, ObjectDetector.GetModelPath(AiModelHelper.Default[0]));
+			AnalyticsConfig config = LoadConfig(handler.key);
+			DetectionResult result = await detector.DetectAsync(frame, config.SureScore, CancellationToken.None);
+			handler.ShowCount(result.Detections.Count(detection => config.ContainsRuleClass(handler.goq.Kind, handler.goq.Slot, detection.ClassId)));
+		}
+		catch (Exception ex) when (!(ex is OutOfMemoryException))
+		{
+			handler.ShowError(ex);
+		}
+	}
+
+	/// <summary>
+	/// Stores a finished part's points; a rule that was pending is listed from then on.
+	/// </summary>
+	private void SavePart(string key, RuleSlot slot, AnnotationCanvas.AnnotationPart part)
+	{
+		Save(key, RuleEditor.SetRulePoints(LoadConfig(key), slot.Kind, slot.Slot, part.Code, part.Shape));
+		if (pendingFrame is { } pending && pending.Camera == key && pending.Job == slot.Kind && pending.Frame == slot.Slot)
+		{
+			pendingFrame = null;
+		}
+		B();
+	}
+
+	private void DeleteSlot(string key, RuleSlot slot)
+	{
+		Save(key, RuleEditor.ClearSlot(LoadConfig(key), slot));
+		pendingFrame = null;
+		B();
+		SelectItem(key, null);
+	}
 
 	/// <summary>
 	/// Reorders the container's items in place so the i-th item is the tree item built for the i-th
@@ -521,6 +1151,8 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 	private sealed partial class LabelMatcher
 	{
+		public RuleSlot gmn;
+
 		internal bool MatchesKind((string, string) c)
 		{
 			return c.Item2 == gmn.Kind;
@@ -532,6 +1164,8 @@ internal sealed partial class ClipTreePanel : DockPanel
 		public ClipTreePanel owner;
 
 		public Func<string, TreeViewItem> createItem;
+
+		public (string Camera, AnalyticsConfig Config) gmo;
 
 		internal string BuildJobKey(string aa)
 		{
@@ -681,6 +1315,28 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 		public Action<bool> onChanged;
 
+		public string key;
+
+		public RuleSlot slot;
+
+		internal void OnDebounceElapsed(object? aa, EventArgs ab)
+		{
+			ToggleOrApply();
+		}
+
+		/// <summary>
+		/// Stores the rule's switch and the channel's detection score. Switching on a rule that is
+		/// not drawn yet leaves it off.
+		/// </summary>
+		internal void a()
+		{
+			debounceTimer.Stop();
+			AnalyticsConfig config = LoadConfig(key);
+			RuleSlot current = RuleEditor.ListActiveSlots(config).FirstOrDefault(listed => listed.Key == slot.Key) ?? slot;
+			owner.Save(key, RuleEditor.SetSlotDrawn(config, current, toggleBox.IsChecked.GetValueOrDefault()) with { SureScore = slider.Value / 100.0 });
+			owner.B();
+		}
+
 		/// <summary>
 		/// The displayed value updates immediately, but restarting the timer on every tick means
 		/// the change is only applied once the slider has been still for the timer's interval.
@@ -765,6 +1421,10 @@ internal sealed partial class ClipTreePanel : DockPanel
 		public bool hasValue;
 
 		public (string, string, double, double) range;
+
+		public string key;
+
+		public RuleSlot slot;
 	}
 
 	private sealed partial class TextBoxKeyHandler
@@ -776,6 +1436,26 @@ internal sealed partial class ClipTreePanel : DockPanel
 		internal void OnFocusLostCommit(object aa, KeyboardFocusChangedEventArgs ab)
 		{
 			A();
+		}
+
+		/// <summary>
+		/// Stores a changed threshold, kept within the kind's range; text that is no number is
+		/// selected for correction.
+		/// </summary>
+		internal void A()
+		{
+			if (!capture.hasValue || textBox.Text == capture.text)
+			{
+				return;
+			}
+			if (!double.TryParse(textBox.Text.Trim(), NumberStyles.Float, formatCulture, out double value))
+			{
+				TextFieldFocus.FocusAndSelect(textBox);
+				return;
+			}
+			value = Math.Clamp(value, capture.range.Item3, capture.range.Item4);
+			capture.text = textBox.Text = value.ToString(formatCulture);
+			capture.owner.Save(capture.key, RuleEditor.SetRuleValue(LoadConfig(capture.key), capture.slot.Kind, capture.slot.Slot, value));
 		}
 
 		internal void OnEnterCommit(object aa, KeyEventArgs ab)
@@ -798,6 +1478,20 @@ internal sealed partial class ClipTreePanel : DockPanel
 			A();
 		}
 
+		/// <summary>
+		/// Stores a changed name of the rule and shows it in the tree.
+		/// </summary>
+		internal void A()
+		{
+			AnalyticsConfig config = LoadConfig(capture.key);
+			if (textBox.Text.Trim() == RuleEditor.DescribeSlot(config, capture.slot))
+			{
+				return;
+			}
+			capture.owner.Save(capture.key, RuleEditor.SetLineName(config, capture.slot.Kind, capture.slot.Slot, textBox.Text));
+			capture.owner.B();
+		}
+
 		internal void OnSecondEnterCommit(object aa, KeyEventArgs ab)
 		{
 			if (ab.Key == Key.Return)
@@ -814,6 +1508,8 @@ internal sealed partial class ClipTreePanel : DockPanel
 		public string key;
 
 		public TextBlock textBlock;
+
+		public RuleSlot goq;
 
 		internal void ShowCount(int aa)
 		{
@@ -854,6 +1550,8 @@ internal sealed partial class ClipTreePanel : DockPanel
 		public ClipTreePanel owner;
 
 		public string key;
+
+		public RuleSlot gpa;
 
 		/// <summary>
 		/// Rebuilds the part buttons from scratch on every change. The active part gets the accent
@@ -1007,6 +1705,17 @@ internal sealed partial class ClipTreePanel : DockPanel
 		public AnnotationCanvas.AnnotationPart current;
 
 		public ButtonRowBuilder handler;
+
+		/// <summary>
+		/// Removes the current part's points from the rule and shows the rule again.
+		/// </summary>
+		internal void A()
+		{
+			ClipTreePanel owner = handler.owner;
+			owner.Save(handler.key, RuleEditor.ClearRule(LoadConfig(handler.key), handler.gpa.Kind, handler.gpa.Slot, current.Code));
+			owner.B();
+			owner.B(owner.pendingKey);
+		}
 	}
 
 	private sealed class ButtonClickHandler
@@ -1081,6 +1790,17 @@ internal sealed partial class ClipTreePanel : DockPanel
 		public HashSet<int> selectedTags;
 
 		public int[] tagArray;
+
+		public RuleSlot slot;
+
+		/// <summary>
+		/// Stores the checked classes as the rule's classes.
+		/// </summary>
+		internal void A()
+		{
+			int[] chosen = checkBoxes.Where(box => box.IsChecked.GetValueOrDefault()).Select(box => (int)box.Tag).Distinct().ToArray();
+			owner.Save(key, RuleEditor.SetRuleClasses(LoadConfig(key), slot.Kind, slot.Slot, chosen));
+		}
 
 		/// <summary>
 		/// A box counts only when it is checked and its tag is not already in tagArray.
