@@ -162,6 +162,7 @@ public partial class App : Application
         EnvironmentSetup.ApplyRuntimeEnvironment();
         VlcInstanceProvider.SetInstanceTask(global::CaltaRio.App.MainWindow.LoadVlcAsync());
         ThemeManager.LoadTheme();
+        RegisterClassHandlers();
         AccessGuard.LoadPolicy();
         // While the accounts are on, someone signs in before the main window opens the camera store
         // they seal; closing the sign-in ends the program.
@@ -178,6 +179,7 @@ public partial class App : Application
         // The main window hooks the licence checks when its start-up completes.
         MainWindow = new MainWindow();
         MainWindow.Show();
+        _ = UpdatePanel.CheckAsync();
     }
 
     void RegisterCrashHandlers()
