@@ -1,6 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using App.Cameras;
 using Localization;
 
@@ -9,7 +13,8 @@ namespace App.Charting;
 /// <summary>
 /// The AI page: one tab searches recorded footage (<see cref="Scan"/>), the next browses the
 /// stored detections; <see cref="iqo"/> holds those tabs' headers in that order. The attendance
-/// view, built on the same module, owner and cameras as the footage search, is the last tab.
+/// view, built on the same module, owner and cameras as the footage search, and the machine's load
+/// follow.
 /// </summary>
 internal sealed class DiagnosticsPanel : DockPanel
 {
@@ -28,6 +33,7 @@ internal sealed class DiagnosticsPanel : DockPanel
         tabs.Items.Add(new TabItem { Header = iqo[0], Content = Scan });
         tabs.Items.Add(new TabItem { Header = iqo[1], Content = detections });
         tabs.Items.Add(new TabItem { Header = StringTable.StringAt932(), Content = new AttendanceView(host.Window, module, host.GetDevices, (camera, channel) => camera.Name) });
+        tabs.Items.Add(new TabItem { Header = StringTable.StringAt3322(), Content = BuildLoadTab() });
         Children.Add(tabs);
     }
 
@@ -41,4 +47,37 @@ internal sealed class DiagnosticsPanel : DockPanel
 
     /// <summary>Loads the stored detections again.</summary>
     public void Refresh() => detections.Reset();
+
+    /// <summary>
+    /// The machine's CPU and GPU load beside this program's (dashed) over the monitor's history,
+    /// sampled every two seconds while the tab shows; without GPU counters the GPU chart stays empty.
+    /// </summary>
+    private static UIElement BuildLoadTab()
+    {
+        var monitor = new ResourceMonitor();
+        var cpu = new TrendChart { Percent = true, Height = 160 };
+        var gpu = new TrendChart { Percent = true, Height = 160, Margin = new Thickness(0, 12, 0, 0) };
+        string machine = Environment.MachineName;
+        string program = Process.GetCurrentProcess().ProcessName;
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        timer.Tick += async (_, _) =>
+        {
+            await Task.Run(monitor.Refresh);
+            ResourceMonitor.Sample[] history = monitor.History.ToArray();
+            cpu.SetSeries([
+                (machine, StringTable.oc(), false, history.Select(s => (s.At, s.MachineCpu)).ToArray()),
+                (program, StringTable.oc(), true, history.Select(s => (s.At, s.CamMeshCpu)).ToArray())]);
+            gpu.SetSeries(monitor.GpuMeasured
+                ? [(machine, StringTable.oc(), false, history.Select(s => (s.At, s.MachineGpu)).ToArray()),
+                   (program, StringTable.oc(), true, history.Select(s => (s.At, s.CamMeshGpu)).ToArray())]
+                : []);
+        };
+        var panel = new StackPanel { Margin = new Thickness(12), Children = { cpu, gpu } };
+        panel.IsVisibleChanged += (_, e) =>
+        {
+            if ((bool)e.NewValue) timer.Start();
+            else timer.Stop();
+        };
+        return panel;
+    }
 }
