@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using App.Licensing;
@@ -5,37 +6,75 @@ using App.Licensing;
 namespace CaltaRio.App;
 
 /// <summary>
-/// The main window's guide section: the built-in guide of GuideBuilder (its home page above its chapter
-/// tabs) as the body, and the chapter list as the navigation; Show opens a chapter by its tab text.
-/// The main window shows the body and the navigation in the section's two surfaces.
+/// The main window's config section: the built-in guide of GuideBuilder (its home page above its chapter
+/// tabs) and the pages the main window hosts there (<see cref="MainWindow.HostedPages"/>: the licence
+/// section and the AI page) as the body, and the chapters and pages as the navigation; Show opens a
+/// page by its name or a chapter by its tab text. The main window shows the body and the navigation in
+/// the section's two surfaces.
 /// </summary>
 internal sealed class ConfigWindow : Window
 {
+    private readonly MainWindow owner;
+
+    private readonly ContentControl body = new();
+
+    private UIElement? guide;
+
     public ConfigWindow(MainWindow owner)
     {
+        this.owner = owner;
         Title = owner.Title;
     }
 
-    /// <summary>The guide's home page with its chapter tiles, then the chapter tabs.</summary>
+    /// <summary>The body, showing the guide's home page with its chapter tiles, then the chapter tabs.</summary>
     public UIElement CreateBody()
     {
-        var body = new StackPanel { Margin = new Thickness(12) };
-        body.Children.Add(GuideBuilder.BuildHomePage());
-        body.Children.Add(GuideBuilder.BuildGuideTabs());
-        return new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        body.Content = Guide;
+        return body;
     }
 
-    /// <summary>The chapters by name; picking one opens its tab.</summary>
+    /// <summary>The hosted pages and the chapters by name; picking one opens it.</summary>
     public UIElement CreateNavigation()
     {
-        var list = new ListBox { ItemsSource = GuideBuilder.GuideTabs, Margin = new Thickness(6) };
+        var list = new ListBox
+        {
+            ItemsSource = owner.HostedPages.Select(page => page.Name).Concat(GuideBuilder.GuideTabs).ToArray(),
+            Margin = new Thickness(6)
+        };
         list.SelectionChanged += (_, _) =>
         {
-            if (list.SelectedItem is string chapter) Show(chapter);
+            if (list.SelectedItem is string name) Show(name);
         };
         return list;
     }
 
-    /// <summary>Opens the guide chapter whose tab shows <paramref name="chapter"/>.</summary>
-    public void Show(string chapter) => GuideBuilder.SelectTab(chapter);
+    /// <summary>Opens the hosted page named <paramref name="name"/>, else the guide chapter whose tab shows it.</summary>
+    public void Show(string name)
+    {
+        foreach ((string page, System.Func<UIElement> open) in owner.HostedPages)
+        {
+            if (page == name)
+            {
+                body.Content = open();
+                return;
+            }
+        }
+        body.Content = Guide;
+        GuideBuilder.SelectTab(name);
+    }
+
+    private UIElement Guide
+    {
+        get
+        {
+            if (guide == null)
+            {
+                var page = new StackPanel { Margin = new Thickness(12) };
+                page.Children.Add(GuideBuilder.BuildHomePage());
+                page.Children.Add(GuideBuilder.BuildGuideTabs());
+                guide = new ScrollViewer { Content = page, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            }
+            return guide;
+        }
+    }
 }

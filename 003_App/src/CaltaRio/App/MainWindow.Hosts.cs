@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using App.Cameras;
@@ -9,30 +10,55 @@ using Localization;
 namespace CaltaRio.App;
 
 /// <summary>
-/// The sections and services the main window hosts beyond the wall's: the licence section, the AI
-/// page (footage search, stored detections, attendance) with its live watch and picture cleanup,
-/// the notice of a newer release, and the stripes of the camera tree.
+/// The pages and services the main window hosts beyond the wall's: the licence section and the AI
+/// page (footage search, stored detections, attendance, the machine's load) in the config section,
+/// the AI page's live watch and picture cleanup, the notice of a newer release, and the stripes of
+/// the camera tree.
 /// </summary>
 public partial class MainWindow
 {
+    /// <summary>The licence section, built when first shown (it polls the standing while it shows).</summary>
+    private FrameworkElement? licensePage;
+
     /// <summary>The header button that starts the update once a newer release is found.</summary>
     private Button? updateButton;
 
-    /// <summary>Places the hosted sections in the window and hooks the services they start.</summary>
+    /// <summary>
+    /// The pages the config section lists beside the guide, by name: the licence section, whose
+    /// changes of the standing refresh the header and the licensed start-up work, and the recording
+    /// monitor's AI page, whose opening prunes the AI pictures past their retention.
+    /// </summary>
+    internal IReadOnlyList<(string Name, Func<UIElement> Open)> HostedPages
+    {
+        get
+        {
+            var pages = new List<(string, Func<UIElement>)>
+            {
+                (StringTable.StringAt3785(), () => licensePage ??= LicensePanel.BuildLicensePanel(() => this, RefreshLicenseHeader))
+            };
+            if (FeatureFlags.IsEnabled)
+            {
+                pages.Add((StringTable.MenuAvailability(), () =>
+                {
+                    PictureCleanup.StartCleanup();
+                    return Controller.Page;
+                }));
+            }
+            return pages;
+        }
+    }
+
+    /// <summary>Hooks the hosted pages and the services they start.</summary>
     private void AttachHosts()
     {
-        // The licence section is the tab UpdatePtzControls looks up and gates (IsTabWithKeyTag); a
-        // change of the standing refreshes the header and the licensed start-up work.
-        AddHostedSection(StringTable.StringAt3785(), () => LicensePanel.BuildLicensePanel(() => this, RefreshLicenseHeader), null);
-
-        // The AI page is the recording monitor's page, shown when the user opens its tab or when the
-        // monitor asks for one of its tabs (a tile's availability entry, a stored detection). Opening
-        // it prunes the AI pictures past their retention.
-        if (FeatureFlags.IsEnabled)
+        // The monitor asks for a tab of its page (a tile's availability entry, a stored detection):
+        // the config section comes forward with the AI page, as RefreshDisplay brings a page of it.
+        DiagnosticsPanel.Showing += () =>
         {
-            TabItem aiTab = AddHostedSection(StringTable.MenuAvailability(), () => Controller.Page, PictureCleanup.StartCleanup);
-            DiagnosticsPanel.Showing += () => MainTabs.SelectedItem = aiTab;
-        }
+            SelectTab(StringTable.ConfigSectionTag());
+            ShowConfigSection();
+            layoutState?.Show(StringTable.MenuAvailability());
+        };
 
         // The live watch starts with the window's other background work, not in a verification run;
         // closing the window stops it (deviceGateway.Stop).
@@ -44,31 +70,6 @@ public partial class MainWindow
 
         UpdatePanel.Found += ShowUpdateButton;
         TreeStripes.Attach(cameraTreeView);
-    }
-
-    /// <summary>
-    /// A section beside the wall's: a tab carrying <paramref name="tag"/> in the section strip and a
-    /// surface over the content area, shown while that tab is selected. The content is built when the
-    /// section first shows; <paramref name="shown"/> runs each time it shows.
-    /// </summary>
-    private TabItem AddHostedSection(string tag, Func<UIElement> build, Action? shown)
-    {
-        var tab = new TabItem { Tag = tag, Header = tag };
-        AttachTabItemHandlers(tab);
-        MainTabs.Items.Add(tab);
-        var surface = new Border { Visibility = Visibility.Collapsed };
-        Grid.SetColumnSpan(surface, 2);
-        contentGrid.Children.Add(surface);
-        MainTabs.SelectionChanged += (_, _) =>
-        {
-            bool selected = MainTabs.SelectedItem == tab;
-            surface.Visibility = selected ? Visibility.Visible : Visibility.Collapsed;
-            if (!selected)
-                return;
-            surface.Child ??= build();
-            shown?.Invoke();
-        };
-        return tab;
     }
 
     /// <summary>A newer release was found: the header offers it, and a click downloads and installs it.</summary>
