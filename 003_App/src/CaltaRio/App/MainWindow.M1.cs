@@ -134,6 +134,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         };
 
         InitializeComponent();
+        AttachHosts();
         LoadStores();
         Loaded += OnLoadedAsync;
         Closing += OnClosingAsync;
