@@ -101,6 +101,7 @@ public partial class MainWindow : Window, IMainView {
     }
     private ContextMenu BuildItemContextMenu(DeviceTreeItem item) {
         var menu = new ContextMenu();
+        var handlers = new DeviceMenuHandlers { Menu = menu, Device = item, Window = this };
         void AddMenuItem(string header, RoutedEventHandler handler, bool enabled, string? icon) {
             var menuItem = new MenuItem { Header = header, IsEnabled = enabled };
             if (!string.IsNullOrEmpty(icon)) menuItem.Icon = new TextBlock { Text = icon };
@@ -113,11 +114,12 @@ public partial class MainWindow : Window, IMainView {
         // The position is looked up in cameras by Id. It decides whether Move up and Move down are
         // enabled: up needs index > 0, and down needs a known index before the last. An item not
         // found (-1) disables both.
-        var index = cameras.ToList().FindIndex(c => c.Id == item.Model.Id);
-        AddMenuItem(StringTable.atB(), (_, _) => MoveItem(item, -1), index > 0, StringTable.StringAt2());
-        AddMenuItem(StringTable.atb(), (_, _) => MoveItem(item, 1), index >= 0 && index < cameras.Count - 1, StringTable.StringAt2());
+        var index = cameras.ToList().FindIndex(handlers.MatchesDeviceCamera);
+        AddMenuItem(StringTable.atB(), handlers.OnMoveUpClick, index > 0, StringTable.StringAt2());
+        AddMenuItem(StringTable.atb(), handlers.OnMoveDownClick, index >= 0 && index < cameras.Count - 1, StringTable.StringAt2());
         menu.Items.Add(new Separator());
         AddMenuItem(StringTable.atC(), OnStartClicked, true, StringTable.atc());
+        AddMenuItem(StringTable.aud(), SetAsDefaultRecorder_Click, !item.IsChannel, StringTable.StringAt2());
         return menu;
     }
     private void OnChannelRightClick(object sender, RoutedEventArgs e) {
@@ -189,6 +191,8 @@ public partial class MainWindow : Window, IMainView {
         solvedStyle.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
         ((DataGridBoundColumn)columnsGrid.Columns[^1]).ElementStyle = solvedStyle;
         DataGridHelper.A<ProblemDetail>(columnsGrid, StringTable.atE(), FocusProblemDeviceAsync, null, null, null, null);
+        // Each problem row carries its fixes: restart the device, check it again.
+        columnsGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateRowTemplate(4, 2) });
         var solvedButtons = DataGridHelper.CreateEmptyStateGrid(columnsGrid, StringTable.ate());
 
         VideoHost.Content = new StackPanel { Children = { healthBar, byScope, solvedButtons } };
@@ -212,7 +216,7 @@ public partial class MainWindow : Window, IMainView {
         // The card is wrapped in a button so the whole card is clickable.
         var hit = ButtonTemplates.CreateButton(card, caption, StringTable.hp(), new Thickness(2, 0, 12, 10));
         hit.VerticalAlignment = VerticalAlignment.Top;
-        hit.Click += (_, _) => ApplyHealthFilter(problem);
+        hit.Click += new HealthCardBuilder { Window = this, ProblemFilter = problem }.OnProblemFilterClick;
         panel.Children.Add(hit);
         return (valueText, card);
     }

@@ -108,8 +108,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         statusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         searchBox = new TextBox { MinWidth = 120 };
         filterBox = new TextBox { MinWidth = 120 };
-        overlayBorder = new Border { Visibility = Visibility.Collapsed };
+        overlayBorder = new Border { Visibility = Visibility.Collapsed, AllowDrop = true, Background = System.Windows.Media.Brushes.Transparent };
+        overlayBorder.DragOver += OnDropZoneDragOver;
+        overlayBorder.Drop += OnTileDrop;
         contextMenuPopup = new Popup { StaysOpen = false };
+        contextMenuPopup.Closed += OnFlyoutClosed;
+        Deactivated += OnFlyoutDeactivated;
 
         refreshTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(250) };
         filterTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(300) };
@@ -132,6 +136,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             filterTimer.Stop();
             filterTimer.Start();
         };
+        searchBox.PreviewKeyDown += OnSearchBoxKeyDown;
 
         InitializeComponent();
         LoadStores();
@@ -162,7 +167,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     /// <summary>
     /// Wires the buttons of a templated row once, when the row is loaded: 1 a device list row, 2 a
-    /// tree row, 3 a group row. The row's Tag marks it wired.
+    /// tree row, 3 a group row, 4 a row of the health problems. The row's Tag marks it wired.
     /// </summary>
     void IStyleConnector.Connect(int connectionId, object target)
     {
@@ -179,6 +184,13 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
                 break;
             case 3:
                 AttachDeviceGridRowButtons(buttons[0], buttons[1], buttons[2], buttons[3]);
+                buttons[4].Click += OnStopGroupClicked;
+                break;
+            case 4:
+                buttons[0].Content = StringTable.Rh();
+                buttons[0].Click += OnRestartDeviceClick;
+                buttons[1].Content = StringTable.ResourceText5896();
+                buttons[1].Click += OnEnableCameraClicked;
                 break;
         }
     }
@@ -225,7 +237,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         headerPanel.Children.Add(brandMark);
         headerPanel.Children.Add(titleText);
         tabHeaderPanel.Orientation = Orientation.Horizontal;
-        foreach (var button in new[] { settingsButton, fullscreenButton, helpButton, snapshotButton, recordButton, minimizeButton, maximizeButton, closeButton })
+        // The program's own account and the contact with support sit with the settings.
+        var changePasswordButton = new Button { Content = StringTable.ChangePasswordTitle() };
+        changePasswordButton.Click += OnChangePasswordClick;
+        var contactButton = new Button { Content = StringTable.AuditSupportSend() };
+        contactButton.Click += OnContactClick;
+        foreach (var button in new[] { changePasswordButton, contactButton, settingsButton, fullscreenButton, helpButton, snapshotButton, recordButton, minimizeButton, maximizeButton, closeButton })
             tabHeaderPanel.Children.Add(button);
         treeColumn.Width = new GridLength(220);
         treePanelGrid.ColumnDefinitions.Add(treeColumn);
@@ -253,7 +270,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         DeviceGrid.IsReadOnly = true;
         DeviceGrid.ItemsSource = alertItems;
         DeviceGrid.Columns.Add(new DataGridTextColumn { Binding = new Binding(nameof(CameraGroup.Name)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
-        DeviceGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateRowTemplate(3, 4) });
+        DeviceGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateRowTemplate(3, 5) });
+        // The selected group as the one the wall opens with at start, ticked when it is.
+        var startupMenu = new LayoutMenuState { Owner = this, StartupMenuItem = new MenuItem { Header = StringTable.StartupGroupPermission(), IsCheckable = true } };
+        startupMenu.StartupMenuItem.Click += startupMenu.ToggleStartupGroup;
+        DeviceGrid.ContextMenu = new ContextMenu { Items = { startupMenu.StartupMenuItem } };
+        DeviceGrid.ContextMenu.Opened += startupMenu.UpdateStartupChecked;
         treeExpander.Content = new StackPanel { Children = { new StackPanel { Orientation = Orientation.Horizontal, Children = { toolbarAction, toolbarEdit } }, DeviceGrid } };
         var ptzRow1 = new StackPanel { Orientation = Orientation.Horizontal };
         var ptzRow2 = new StackPanel { Orientation = Orientation.Horizontal };
@@ -282,13 +304,37 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         eventsPanel.Children.Add(zoomRow);
         eventsBorder.Child = eventsPanel;
         eventsExpander.Content = eventsBorder;
+        // The PTZ tile's stream quality (the tag tells the sub stream from the main one), its
+        // still, the removal of its chosen preset and the overlay.
+        var subStreamButton = new Button { Tag = StringTable.ajR(), Content = StringTable.ajR() };
+        var mainStreamButton = new Button();
+        subStreamButton.Click += OnStreamQualityClickAsync;
+        mainStreamButton.Click += OnStreamQualityClickAsync;
+        var profileImageButton = new Button { Content = StringTable.ResourceText5729() };
+        profileImageButton.Click += OnProfileImageClickAsync;
+        var removePresetButton = new Button();
+        removePresetButton.Click += RemoveCamera_Click;
+        var overlayButton = new Button();
+        overlayButton.Click += OnToggleOverlayClicked;
+        // The wall's own commands: restart its streams, show the section's default again, go on
+        // to the second section, and find devices on the network.
+        var refreshTilesButton = new Button();
+        refreshTilesButton.Click += OnRefreshTilesClick;
+        var sectionRefreshButton = new Button { Content = StringTable.ResourceText5772() };
+        sectionRefreshButton.Click += OnSectionRefreshClick;
+        var secondTabButton = new Button();
+        secondTabButton.Click += OnShowSecondTabClick;
+        var scanButton = new Button { Content = StringTable.ResourceText5892() };
+        scanButton.Click += OnBulkExportMotionZipClicked;
         var ptzArea = new StackPanel
         {
             Children =
             {
                 eventsExpander, cameraComboBox,
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { clearFilterButton, rewindButton, playButton, forwardButton, pauseButton } },
-                new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomInButton, zoomOutButton, panLeftButton, panRightButton } }
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomInButton, zoomOutButton, panLeftButton, panRightButton } },
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { subStreamButton, mainStreamButton, profileImageButton, removePresetButton, overlayButton } },
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { refreshTilesButton, sectionRefreshButton, secondTabButton, scanButton } }
             }
         };
         var tileSide = new Grid();
@@ -303,6 +349,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         // Management, side column: the device list.
         DeviceList.ItemTemplate = CreateRowTemplate(1, 4);
         DeviceList.ItemsSource = managedNodes;
+        // A click on a row's tick box changes the ticks: the commands follow once it is handled.
+        DeviceList.PreviewMouseLeftButtonUp += QueueRefresh;
         managementContent.Content = DeviceList;
         var management = new DockPanel();
         DockPanel.SetDock(selectAllManagedCheckBox, Dock.Top);
@@ -317,12 +365,29 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         var countRefresh = new Button();
         var countCopy = new Button();
         AttachCountPanelButtons(countLoad, countRefresh, countCopy);
+        // The windows on the managed devices (recorder list, cameras no recorder holds) and the
+        // refreshes of the list: the selected device, every device's status, a connect of all,
+        // and the saved devices read again.
+        var recorderListButton = new Button { Content = StringTable.RecorderListPermission() };
+        recorderListButton.Click += OnRecorderListClick;
+        var orphanCamerasButton = new Button();
+        orphanCamerasButton.Click += ShowOrphanCameras_Click;
+        var refreshSelectionButton = new Button { Content = StringTable.ResourceText5782() };
+        refreshSelectionButton.Click += OnRefreshSelectionClick;
+        var refreshStatusButton2 = new Button { Content = StringTable.RefreshStatusOperation() };
+        refreshStatusButton2.Click += OnRefreshButtonClick;
+        var connectAllButton = new Button();
+        connectAllButton.Click += RefreshAsync3;
+        var reloadDevicesButton = new Button();
+        reloadDevicesButton.Click += InitializeAsync2;
         countBadgePanel.Orientation = Orientation.Horizontal;
         countBadgePanel.Children.Add(countText);
         countBadgePanel.Children.Add(clearSelectionButton);
         countPanel.Orientation = Orientation.Horizontal;
         foreach (UIElement element in new UIElement[] { countBadgePanel, applyButton, cancelButton, resetButton, countLoad, countRefresh, countCopy })
             countPanel.Children.Add(element);
+        foreach (UIElement element in new UIElement[] { recorderListButton, orphanCamerasButton, refreshSelectionButton, refreshStatusButton2, connectAllButton, reloadDevicesButton })
+            tagPanel.Children.Add(element);
         footerPanel.Orientation = Orientation.Horizontal;
         footerPanel.Children.Add(footerActionButton);
         footerPanel.Children.Add(countPanel);
@@ -400,6 +465,27 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         cursorBorder.Visibility = Visibility.Collapsed;
         ScrubPreview.Visibility = Visibility.Collapsed;
         var timelineArea = new Grid { Children = { timelineCanvas, markerCanvas, overlayCanvas, SeekSlider } };
+        // The seek slider: hover preview, the thumb's drag, and a press on the track pans or
+        // seeks through the timeline area (the wheel and + and - zoom).
+        SeekSlider.MouseMove += OnSeekSliderMouseMove;
+        SeekSlider.PreviewMouseLeftButtonDown += OnSeekSliderMouseDown;
+        SeekSlider.PreviewMouseLeftButtonUp += OnTimelineMouseUp;
+        SeekSlider.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler(OnSeekDragStarted));
+        SeekSlider.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler(OnSeekDragCompleted));
+        ScrubPreview.MouseLeave += OnScrubPreviewMouseLeave;
+        var panel = new PanelContext { Owner = this, DragArea = timelineArea };
+        timelineArea.Background = System.Windows.Media.Brushes.Transparent;
+        timelineArea.PreviewMouseWheel += panel.OnTimelineWheel;
+        SeekSlider.MouseDoubleClick += panel.OnTimelineDoubleClick;
+        SeekSlider.PreviewKeyDown += panel.OnTimelineKeyDown;
+        timelineArea.PreviewMouseLeftButtonDown += panel.OnDragCaptureStart;
+        timelineArea.PreviewMouseMove += panel.OnDragMove;
+        timelineArea.PreviewMouseLeftButtonUp += panel.OnDragEndedAsync;
+        timelineArea.LostMouseCapture += panel.OnDragCanceled;
+        timelineArea.MouseLeave += panel.OnPointerExit;
+        timelineArea.Unloaded += panel.OnUnloadedAsync;
+        exportGrid.IsVisibleChanged += panel.OnVisibilityChanged;
+        Closed += panel.OnClosingAsync;
         overlayCanvas.Children.Add(cursorBorder);
         overlayCanvas.Children.Add(ScrubPreview);
         timelinePanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomPanel, legendPanel } });
@@ -778,10 +864,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     }
 
     /// <summary>On one page of the wall.</summary>
-    private async void OnPageActionClicked(object sender, RoutedEventArgs e)
-    {
-        await StepPageAsync(1);
-    }
+    private void OnPageActionClicked(object sender, RoutedEventArgs e) => btnRunScenarios_Click(sender, e);
 
     private async void OnHomeClickAsync(object sender, RoutedEventArgs e)
     {
@@ -839,12 +922,16 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     private void StartDragDrop(DependencyObject source, DataObject data, DragDropEffects effects)
     {
+        // The video of the tiles takes no drops: while a drag runs, the drop zone lies over the wall.
+        if (playbackGrid.IsVisible)
+            overlayBorder.Visibility = Visibility.Visible;
         try
         {
             DragDrop.DoDragDrop(source, data, effects);
         }
         finally
         {
+            overlayBorder.Visibility = Visibility.Collapsed;
             ClearDropIndicator();
         }
     }
@@ -938,11 +1025,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     }
 
     /// <summary>A tree row's expand button spreads the device's channels over the tiles.</summary>
-    private async void OnToolbarClickAsync2(object sender, RoutedEventArgs e)
-    {
-        if (RowItem(sender) is not { IsPlaceholder: false } item) return;
-        await ExpandDeviceAsync(item, 0);
-    }
+    private void OnToolbarClickAsync2(object sender, RoutedEventArgs e) => OnCameraButtonClick(sender, e);
 
     /// <summary>The ticked devices onto the wall.</summary>
     private async void OnLoadClickAsync(object sender, RoutedEventArgs e)
@@ -1282,7 +1365,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     private async void OnPlayClickedAsync(object sender, RoutedEventArgs e)
     {
-        await ApplySourcesAsync(null!, true, false);
+        await new PlaybackRefresher { Window = this, Date = lastRefreshTime }.RefreshAsync();
     }
 
     private async void OnRefreshClickedAsync(object sender, RoutedEventArgs e)

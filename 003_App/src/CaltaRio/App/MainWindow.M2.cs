@@ -50,7 +50,16 @@ public partial class MainWindow
 
     // ===== status line =====
 
-    internal void SetStatus(string message, StatusTone? tone) => StatusText.SetStatus(statusText, message, tone, true);
+    /// <summary>
+    /// The status line at the foot of the window; where a section hides it (the tile sections), the
+    /// same status shows over the window.
+    /// </summary>
+    internal void SetStatus(string message, StatusTone? tone)
+    {
+        StatusText.SetStatus(footerText, message, tone, true);
+        if (!footerText.IsVisible)
+            StatusToast.Show(this, footerText.Text, tone ?? StatusText.ToneOf(message));
+    }
 
     private void IsLiveSource(string message, StatusTone? tone) => SetStatus(message, tone);
 
@@ -509,12 +518,20 @@ public partial class MainWindow
 
 public partial class MainWindow
 {
-    /// <summary>The tile actions both wall menus end with: reconnect and stop.</summary>
+    /// <summary>
+    /// The tile actions the wall's menu ends with: reconnect and stop, the groups the tile can tour
+    /// with the tour's interval, and the end of a running tour (rebuilt on every open).
+    /// </summary>
     private void BuildTileContextMenu(ContextMenu menu, CameraTile tile)
     {
         var context = new DeviceMenuContext { Window = this, Target = tile };
         menu.Items.Add(CreateMenuItem(StringTable.MenuReconnect(), context.ReconnectAsync));
         menu.Items.Add(CreateMenuItem(StringTable.MenuStopTile(), context.StopAsync));
+        var builder = new GroupMenuBuilder { Owner = this, Device = tile, GroupsMenu = new MenuItem { Header = StringTable.GroupsPermission() }, DetailsMenu = new MenuItem() };
+        builder.DetailsMenu.Click += builder.OnDetailsClick;
+        menu.Items.Add(builder.GroupsMenu);
+        menu.Items.Add(builder.DetailsMenu);
+        menu.Opened += builder.BuildMenu;
     }
 
     /// <summary>Restarts the streams of the given tiles, or of the wall's visible tiles; a second click cancels.</summary>
