@@ -157,6 +157,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         WrapStackPanelInScrollViewer();
         WireButtonKeyEvents();
         SubscribeMouseHandlers();
+        // The wall waits for the video engine: MarkVideoReady takes the spinner away.
+        ShowConnectingSpinner();
     }
 
     /// <summary>Marks the window's content connected; the window has no markup with numbered elements.</summary>
@@ -452,6 +454,10 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         legendPanel.Children.Add(legendText);
         legendPanel.Children.Add(legendSection);
         legendPanel.Children.Add(exportButton);
+        // The marks set on the recordings, in their own window with the Excel export.
+        var marksButton = new Button { Content = StringTable.BbD() };
+        marksButton.Click += OnMarksClick;
+        legendPanel.Children.Add(marksButton);
         zoomPanel.Orientation = Orientation.Horizontal;
         foreach (UIElement element in new UIElement[] { zoomComboBox, timeComboBox, dateRangeButton, dateRangeText, showGridCheckBox, showMotionCheckBox })
             zoomPanel.Children.Add(element);
@@ -525,6 +531,13 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         rootBorder.Child = rootGrid;
         Content = rootBorder;
         OnSectionVisibility(StringTable.DefaultSectionTag());
+    }
+
+    private void OnMarksClick(object sender, RoutedEventArgs e)
+    {
+        var window = new CameraMarksWindow(this) { Owner = this };
+        DialogHost.CenterOverOwner(window, this);
+        window.Show();
     }
 
     private static void Place(Grid grid, UIElement element, int row, int column)
@@ -663,6 +676,10 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         else if (e.Key == Key.F11 || e.Key == Key.Escape && isChromeHidden)
         {
             OnFullscreenClicked(sender, e);
+            e.Handled = true;
+        }
+        else if (HandlePageKey(e.Key))
+        {
             e.Handled = true;
         }
     }
@@ -1217,14 +1234,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             cancellation.Dispose();
         }
     }
-
-    /// <summary>The cameras to an Excel report (export of the device list).</summary>
-    private Task ExportReportAsync(string fileName, CameraConfig[] exported) =>
-        new ExportContext { Window = this, Cameras = exported, SaveDialog = new SaveFileDialog { FileName = fileName } }.ExportReportAsync();
-
-    /// <summary>The cameras to an encrypted file with the password given.</summary>
-    private Task ExportFileAsync(string fileName, CameraConfig[] exported, PasswordDialog password) =>
-        new ExportContext { Window = this, Cameras = exported, SaveDialog = new SaveFileDialog { FileName = fileName }, Password = password }.ExportFileAsync();
 
     /// <summary>The cameras of an exported file, added as new cameras.</summary>
     private Task AddDevicesAsync(OpenFileDialog openDialog, PasswordDialog password) =>

@@ -112,7 +112,11 @@ public partial class MainWindow
             ? config.RtspUrl
             : $"{StringTable.ChannelTokenPrefix()}{channel}{StringTable.ChannelQualitySeparator()}{StringTable.SubStreamLabel()}";
 
-    async Task<IReadOnlyList<(int, string)>> IMainView.ProbeProfilesAsync(CameraConfig config)
+    /// <summary>Read once per camera and kept in the profile cache until the camera changes.</summary>
+    Task<IReadOnlyList<(int, string)>> IMainView.ProbeProfilesAsync(CameraConfig config) =>
+        probeCache.GetOrAdd(config.Id, () => ReadProfilesAsync(config));
+
+    private static async Task<IReadOnlyList<(int, string)>> ReadProfilesAsync(CameraConfig config)
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
         using var client = new ProbeResult(config);
