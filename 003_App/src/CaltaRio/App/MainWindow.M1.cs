@@ -922,7 +922,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     private void ApplyCameraFilter()
     {
         HashSet<Guid>? shown = expandedDeviceIds;
-        DeviceList.Items.Filter = shown == null ? null : item => item is DeviceTreeItem node && shown.Contains(node.Camera.Id);
+        DeviceList.Items.Filter = shown == null ? null : new CameraFilterState { ShowAll = true, AllowedCameraIds = shown }.MatchesAllowedCamera;
         UpdateSelectAllState();
     }
 

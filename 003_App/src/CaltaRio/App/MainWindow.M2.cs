@@ -583,6 +583,12 @@ public partial class MainWindow
     private async Task ReloadDevicesAsync()
     {
         IReadOnlyList<CameraConfig> saved = await Task.Run(cameraStore.Load);
+        // A start limited to some hosts or names (App.OnlyHosts, App.OnlyNames) shows only those cameras.
+        if (App.OnlyHosts != null || App.OnlyNames != null)
+        {
+            var filter = new CameraFilter { Owner = this, Names = App.OnlyHosts ?? [], Addresses = App.OnlyNames ?? [] };
+            saved = saved.Where(camera => filter.IsAllowedDevice(camera) || filter.IsAllowedName(camera)).ToArray();
+        }
         DataGridHelper.UpdateCollection(cameras, saved, camera => camera.Id, false);
         RefreshDeviceTree();
     }

@@ -334,32 +334,20 @@ public partial class MainWindow
 
     // ===== paging of the wall and the drawer =====
 
-    /// <summary>Shows the given items on the current grid from its first tile; returns how many of them
-    /// were opened, and how many were asked for.</summary>
+    /// <summary>Shows the given items on the current grid from its first tile; returns how many were
+    /// asked for, and how many of them were opened. Without replace, a tile already showing its item
+    /// is left as it is.</summary>
     private async Task<(int, int)> LoadPageAsync(IReadOnlyList<PageItem> items, bool replace)
     {
-        var loader = new DeviceBatchLoader { Owner = this, Entries = _tiles.ToArray(), ChannelGroups = AccessCheck.GetLimits() };
-        int count = Math.Min(items.Count, loader.Entries.Length);
+        var scanner = new ChannelScanner { Owner = this, Items = items, Devices = _tiles.ToArray(), SkipExisting = !replace };
         if (replace)
         {
             await ReloadTilesAsync();
         }
-        var opened = 0;
-        await Task.WhenAll(Enumerable.Range(0, count).Select(async index =>
-        {
-            PageItem item = items[index];
-            try
-            {
-                await loader.Entries[index].OpenMediaAsync(item.Camera, item.Token, item.Name);
-                Interlocked.Increment(ref opened);
-            }
-            catch (Exception ex) when (ex is not OutOfMemoryException)
-            {
-                ApplyPlaybackStatus(loader.Entries[index], DescribeException(ex), true);
-            }
-        }));
+        (PageItem, int)[] placed = items.Select((item, index) => (item, index)).Where(scanner.HasCameraInSlot).ToArray();
+        await Task.WhenAll(placed.Select(scanner.ProcessItemAsync));
         SaveLiveSession();
-        return (opened, items.Count);
+        return (items.Count, placed.Length - scanner.FailureCount);
     }
 
     private Task<(int, int)> LoadPageAsync(IReadOnlyList<DeviceTreeItem> items, bool replace)
