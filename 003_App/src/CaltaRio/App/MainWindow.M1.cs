@@ -1282,15 +1282,20 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         int size = LayoutSizes[zoomComboBox.SelectedIndex];
         try
         {
+            // The page in view keeps its first item in view under the new size.
             if (isDrawerOpen)
             {
+                int columns = drawerState.columns;
                 drawerState.columns = size;
                 EnsureTileCount(drawerState, size);
                 RebuildVideoGrid();
+                await ChangeItemPageAsync(columns);
             }
             else
             {
+                int pageSize = PageSize;
                 await SetLayoutCountAsync(size);
+                await ChangePageAsync(pageSize);
             }
         }
         catch (Exception exception)
