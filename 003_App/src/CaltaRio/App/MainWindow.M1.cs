@@ -108,8 +108,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         statusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         searchBox = new TextBox { MinWidth = 120 };
         filterBox = new TextBox { MinWidth = 120 };
-        overlayBorder = new Border { Visibility = Visibility.Collapsed };
+        overlayBorder = new Border { Visibility = Visibility.Collapsed, AllowDrop = true, Background = System.Windows.Media.Brushes.Transparent };
+        overlayBorder.DragOver += OnDropZoneDragOver;
+        overlayBorder.Drop += OnTileDrop;
         contextMenuPopup = new Popup { StaysOpen = false };
+        contextMenuPopup.Closed += OnFlyoutClosed;
+        Deactivated += OnFlyoutDeactivated;
 
         refreshTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(250) };
         filterTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(300) };
@@ -132,6 +136,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             filterTimer.Stop();
             filterTimer.Start();
         };
+        searchBox.PreviewKeyDown += OnSearchBoxKeyDown;
 
         InitializeComponent();
         AttachHosts();
@@ -153,6 +158,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         WrapStackPanelInScrollViewer();
         WireButtonKeyEvents();
         SubscribeMouseHandlers();
+        // The wall waits for the video engine: MarkVideoReady takes the spinner away.
+        ShowConnectingSpinner();
     }
 
     /// <summary>Marks the window's content connected; the window has no markup with numbered elements.</summary>
@@ -163,7 +170,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     /// <summary>
     /// Wires the buttons of a templated row once, when the row is loaded: 1 a device list row, 2 a
-    /// tree row, 3 a group row. The row's Tag marks it wired.
+    /// tree row, 3 a group row, 4 a row of the health problems. The row's Tag marks it wired.
     /// </summary>
     void IStyleConnector.Connect(int connectionId, object target)
     {
@@ -180,6 +187,13 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
                 break;
             case 3:
                 AttachDeviceGridRowButtons(buttons[0], buttons[1], buttons[2], buttons[3]);
+                buttons[4].Click += OnStopGroupClicked;
+                break;
+            case 4:
+                buttons[0].Content = StringTable.Rh();
+                buttons[0].Click += OnRestartDeviceClick;
+                buttons[1].Content = StringTable.ResourceText5896();
+                buttons[1].Click += OnEnableCameraClicked;
                 break;
         }
     }
@@ -226,7 +240,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         headerPanel.Children.Add(brandMark);
         headerPanel.Children.Add(titleText);
         tabHeaderPanel.Orientation = Orientation.Horizontal;
-        foreach (var button in new[] { settingsButton, fullscreenButton, helpButton, snapshotButton, recordButton, minimizeButton, maximizeButton, closeButton })
+        // The program's own account and the contact with support sit with the settings.
+        var changePasswordButton = new Button { Content = StringTable.ChangePasswordTitle() };
+        changePasswordButton.Click += OnChangePasswordClick;
+        var contactButton = new Button { Content = StringTable.AuditSupportSend() };
+        contactButton.Click += OnContactClick;
+        foreach (var button in new[] { changePasswordButton, contactButton, settingsButton, fullscreenButton, helpButton, snapshotButton, recordButton, minimizeButton, maximizeButton, closeButton })
             tabHeaderPanel.Children.Add(button);
         treeColumn.Width = new GridLength(220);
         treePanelGrid.ColumnDefinitions.Add(treeColumn);
@@ -254,7 +273,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         DeviceGrid.IsReadOnly = true;
         DeviceGrid.ItemsSource = alertItems;
         DeviceGrid.Columns.Add(new DataGridTextColumn { Binding = new Binding(nameof(CameraGroup.Name)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
-        DeviceGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateRowTemplate(3, 4) });
+        DeviceGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateRowTemplate(3, 5) });
+        // The selected group as the one the wall opens with at start, ticked when it is.
+        var startupMenu = new LayoutMenuState { Owner = this, StartupMenuItem = new MenuItem { Header = StringTable.StartupGroupPermission(), IsCheckable = true } };
+        startupMenu.StartupMenuItem.Click += startupMenu.ToggleStartupGroup;
+        DeviceGrid.ContextMenu = new ContextMenu { Items = { startupMenu.StartupMenuItem } };
+        DeviceGrid.ContextMenu.Opened += startupMenu.UpdateStartupChecked;
         treeExpander.Content = new StackPanel { Children = { new StackPanel { Orientation = Orientation.Horizontal, Children = { toolbarAction, toolbarEdit } }, DeviceGrid } };
         var ptzRow1 = new StackPanel { Orientation = Orientation.Horizontal };
         var ptzRow2 = new StackPanel { Orientation = Orientation.Horizontal };
@@ -283,13 +307,37 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         eventsPanel.Children.Add(zoomRow);
         eventsBorder.Child = eventsPanel;
         eventsExpander.Content = eventsBorder;
+        // The PTZ tile's stream quality (the tag tells the sub stream from the main one), its
+        // still, the removal of its chosen preset and the overlay.
+        var subStreamButton = new Button { Tag = StringTable.ajR(), Content = StringTable.ajR() };
+        var mainStreamButton = new Button();
+        subStreamButton.Click += OnStreamQualityClickAsync;
+        mainStreamButton.Click += OnStreamQualityClickAsync;
+        var profileImageButton = new Button { Content = StringTable.ResourceText5729() };
+        profileImageButton.Click += OnProfileImageClickAsync;
+        var removePresetButton = new Button();
+        removePresetButton.Click += RemoveCamera_Click;
+        var overlayButton = new Button();
+        overlayButton.Click += OnToggleOverlayClicked;
+        // The wall's own commands: restart its streams, show the section's default again, go on
+        // to the second section, and find devices on the network.
+        var refreshTilesButton = new Button();
+        refreshTilesButton.Click += OnRefreshTilesClick;
+        var sectionRefreshButton = new Button { Content = StringTable.ResourceText5772() };
+        sectionRefreshButton.Click += OnSectionRefreshClick;
+        var secondTabButton = new Button();
+        secondTabButton.Click += OnShowSecondTabClick;
+        var scanButton = new Button { Content = StringTable.ResourceText5892() };
+        scanButton.Click += OnBulkExportMotionZipClicked;
         var ptzArea = new StackPanel
         {
             Children =
             {
                 eventsExpander, cameraComboBox,
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { clearFilterButton, rewindButton, playButton, forwardButton, pauseButton } },
-                new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomInButton, zoomOutButton, panLeftButton, panRightButton } }
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomInButton, zoomOutButton, panLeftButton, panRightButton } },
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { subStreamButton, mainStreamButton, profileImageButton, removePresetButton, overlayButton } },
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { refreshTilesButton, sectionRefreshButton, secondTabButton, scanButton } }
             }
         };
         var tileSide = new Grid();
@@ -304,6 +352,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         // Management, side column: the device list.
         DeviceList.ItemTemplate = CreateRowTemplate(1, 4);
         DeviceList.ItemsSource = managedNodes;
+        // A click on a row's tick box changes the ticks: the commands follow once it is handled.
+        DeviceList.PreviewMouseLeftButtonUp += QueueRefresh;
         managementContent.Content = DeviceList;
         var management = new DockPanel();
         DockPanel.SetDock(selectAllManagedCheckBox, Dock.Top);
@@ -318,12 +368,29 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         var countRefresh = new Button();
         var countCopy = new Button();
         AttachCountPanelButtons(countLoad, countRefresh, countCopy);
+        // The windows on the managed devices (recorder list, cameras no recorder holds) and the
+        // refreshes of the list: the selected device, every device's status, a connect of all,
+        // and the saved devices read again.
+        var recorderListButton = new Button { Content = StringTable.RecorderListPermission() };
+        recorderListButton.Click += OnRecorderListClick;
+        var orphanCamerasButton = new Button();
+        orphanCamerasButton.Click += ShowOrphanCameras_Click;
+        var refreshSelectionButton = new Button { Content = StringTable.ResourceText5782() };
+        refreshSelectionButton.Click += OnRefreshSelectionClick;
+        var refreshStatusButton2 = new Button { Content = StringTable.RefreshStatusOperation() };
+        refreshStatusButton2.Click += OnRefreshButtonClick;
+        var connectAllButton = new Button();
+        connectAllButton.Click += RefreshAsync3;
+        var reloadDevicesButton = new Button();
+        reloadDevicesButton.Click += InitializeAsync2;
         countBadgePanel.Orientation = Orientation.Horizontal;
         countBadgePanel.Children.Add(countText);
         countBadgePanel.Children.Add(clearSelectionButton);
         countPanel.Orientation = Orientation.Horizontal;
         foreach (UIElement element in new UIElement[] { countBadgePanel, applyButton, cancelButton, resetButton, countLoad, countRefresh, countCopy })
             countPanel.Children.Add(element);
+        foreach (UIElement element in new UIElement[] { recorderListButton, orphanCamerasButton, refreshSelectionButton, refreshStatusButton2, connectAllButton, reloadDevicesButton })
+            tagPanel.Children.Add(element);
         footerPanel.Orientation = Orientation.Horizontal;
         footerPanel.Children.Add(footerActionButton);
         footerPanel.Children.Add(countPanel);
@@ -388,6 +455,10 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         legendPanel.Children.Add(legendText);
         legendPanel.Children.Add(legendSection);
         legendPanel.Children.Add(exportButton);
+        // The marks set on the recordings, in their own window with the Excel export.
+        var marksButton = new Button { Content = StringTable.BbD() };
+        marksButton.Click += OnMarksClick;
+        legendPanel.Children.Add(marksButton);
         zoomPanel.Orientation = Orientation.Horizontal;
         foreach (UIElement element in new UIElement[] { zoomComboBox, timeComboBox, dateRangeButton, dateRangeText, showGridCheckBox, showMotionCheckBox })
             zoomPanel.Children.Add(element);
@@ -401,6 +472,27 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         cursorBorder.Visibility = Visibility.Collapsed;
         ScrubPreview.Visibility = Visibility.Collapsed;
         var timelineArea = new Grid { Children = { timelineCanvas, markerCanvas, overlayCanvas, SeekSlider } };
+        // The seek slider: hover preview, the thumb's drag, and a press on the track pans or
+        // seeks through the timeline area (the wheel and + and - zoom).
+        SeekSlider.MouseMove += OnSeekSliderMouseMove;
+        SeekSlider.PreviewMouseLeftButtonDown += OnSeekSliderMouseDown;
+        SeekSlider.PreviewMouseLeftButtonUp += OnTimelineMouseUp;
+        SeekSlider.AddHandler(Thumb.DragStartedEvent, new DragStartedEventHandler(OnSeekDragStarted));
+        SeekSlider.AddHandler(Thumb.DragCompletedEvent, new DragCompletedEventHandler(OnSeekDragCompleted));
+        ScrubPreview.MouseLeave += OnScrubPreviewMouseLeave;
+        var panel = new PanelContext { Owner = this, DragArea = timelineArea };
+        timelineArea.Background = System.Windows.Media.Brushes.Transparent;
+        timelineArea.PreviewMouseWheel += panel.OnTimelineWheel;
+        SeekSlider.MouseDoubleClick += panel.OnTimelineDoubleClick;
+        SeekSlider.PreviewKeyDown += panel.OnTimelineKeyDown;
+        timelineArea.PreviewMouseLeftButtonDown += panel.OnDragCaptureStart;
+        timelineArea.PreviewMouseMove += panel.OnDragMove;
+        timelineArea.PreviewMouseLeftButtonUp += panel.OnDragEndedAsync;
+        timelineArea.LostMouseCapture += panel.OnDragCanceled;
+        timelineArea.MouseLeave += panel.OnPointerExit;
+        timelineArea.Unloaded += panel.OnUnloadedAsync;
+        exportGrid.IsVisibleChanged += panel.OnVisibilityChanged;
+        Closed += panel.OnClosingAsync;
         overlayCanvas.Children.Add(cursorBorder);
         overlayCanvas.Children.Add(ScrubPreview);
         timelinePanel.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomPanel, legendPanel } });
@@ -440,6 +532,13 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         rootBorder.Child = rootGrid;
         Content = rootBorder;
         OnSectionVisibility(StringTable.DefaultSectionTag());
+    }
+
+    private void OnMarksClick(object sender, RoutedEventArgs e)
+    {
+        var window = new CameraMarksWindow(this) { Owner = this };
+        DialogHost.CenterOverOwner(window, this);
+        window.Show();
     }
 
     private static void Place(Grid grid, UIElement element, int row, int column)
@@ -578,6 +677,10 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         else if (e.Key == Key.F11 || e.Key == Key.Escape && isChromeHidden)
         {
             OnFullscreenClicked(sender, e);
+            e.Handled = true;
+        }
+        else if (HandlePageKey(e.Key))
+        {
             e.Handled = true;
         }
     }
@@ -779,10 +882,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     }
 
     /// <summary>On one page of the wall.</summary>
-    private async void OnPageActionClicked(object sender, RoutedEventArgs e)
-    {
-        await StepPageAsync(1);
-    }
+    private void OnPageActionClicked(object sender, RoutedEventArgs e) => btnRunScenarios_Click(sender, e);
 
     private async void OnHomeClickAsync(object sender, RoutedEventArgs e)
     {
@@ -823,7 +923,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     private void ApplyCameraFilter()
     {
         HashSet<Guid>? shown = expandedDeviceIds;
-        DeviceList.Items.Filter = shown == null ? null : item => item is DeviceTreeItem node && shown.Contains(node.Camera.Id);
+        DeviceList.Items.Filter = shown == null ? null : new CameraFilterState { ShowAll = true, AllowedCameraIds = shown }.MatchesAllowedCamera;
         UpdateSelectAllState();
     }
 
@@ -840,12 +940,16 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     private void StartDragDrop(DependencyObject source, DataObject data, DragDropEffects effects)
     {
+        // The video of the tiles takes no drops: while a drag runs, the drop zone lies over the wall.
+        if (playbackGrid.IsVisible)
+            overlayBorder.Visibility = Visibility.Visible;
         try
         {
             DragDrop.DoDragDrop(source, data, effects);
         }
         finally
         {
+            overlayBorder.Visibility = Visibility.Collapsed;
             ClearDropIndicator();
         }
     }
@@ -939,11 +1043,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     }
 
     /// <summary>A tree row's expand button spreads the device's channels over the tiles.</summary>
-    private async void OnToolbarClickAsync2(object sender, RoutedEventArgs e)
-    {
-        if (RowItem(sender) is not { IsPlaceholder: false } item) return;
-        await ExpandDeviceAsync(item, 0);
-    }
+    private void OnToolbarClickAsync2(object sender, RoutedEventArgs e) => OnCameraButtonClick(sender, e);
 
     /// <summary>The ticked devices onto the wall.</summary>
     private async void OnLoadClickAsync(object sender, RoutedEventArgs e)
@@ -1136,14 +1236,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         }
     }
 
-    /// <summary>The cameras to an Excel report (export of the device list).</summary>
-    private Task ExportReportAsync(string fileName, CameraConfig[] exported) =>
-        new ExportContext { Window = this, Cameras = exported, SaveDialog = new SaveFileDialog { FileName = fileName } }.ExportReportAsync();
-
-    /// <summary>The cameras to an encrypted file with the password given.</summary>
-    private Task ExportFileAsync(string fileName, CameraConfig[] exported, PasswordDialog password) =>
-        new ExportContext { Window = this, Cameras = exported, SaveDialog = new SaveFileDialog { FileName = fileName }, Password = password }.ExportFileAsync();
-
     /// <summary>The cameras of an exported file, added as new cameras.</summary>
     private Task AddDevicesAsync(OpenFileDialog openDialog, PasswordDialog password) =>
         new DeviceAddContext { Window = this, OpenDialog = openDialog, Repository = password }.AddDevicesAsync();
@@ -1191,15 +1283,20 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         int size = LayoutSizes[zoomComboBox.SelectedIndex];
         try
         {
+            // The page in view keeps its first item in view under the new size.
             if (isDrawerOpen)
             {
+                int columns = drawerState.columns;
                 drawerState.columns = size;
                 EnsureTileCount(drawerState, size);
                 RebuildVideoGrid();
+                await ChangeItemPageAsync(columns);
             }
             else
             {
+                int pageSize = PageSize;
                 await SetLayoutCountAsync(size);
+                await ChangePageAsync(pageSize);
             }
         }
         catch (Exception exception)
@@ -1283,7 +1380,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     private async void OnPlayClickedAsync(object sender, RoutedEventArgs e)
     {
-        await ApplySourcesAsync(null!, true, false);
+        await new PlaybackRefresher { Window = this, Date = lastRefreshTime }.RefreshAsync();
     }
 
     private async void OnRefreshClickedAsync(object sender, RoutedEventArgs e)

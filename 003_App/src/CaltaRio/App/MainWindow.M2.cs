@@ -50,7 +50,16 @@ public partial class MainWindow
 
     // ===== status line =====
 
-    internal void SetStatus(string message, StatusTone? tone) => StatusText.SetStatus(statusText, message, tone, true);
+    /// <summary>
+    /// The status line at the foot of the window; where a section hides it (the tile sections), the
+    /// same status shows over the window.
+    /// </summary>
+    internal void SetStatus(string message, StatusTone? tone)
+    {
+        StatusText.SetStatus(footerText, message, tone, true);
+        if (!footerText.IsVisible)
+            StatusToast.Show(this, footerText.Text, tone ?? StatusText.ToneOf(message));
+    }
 
     private void IsLiveSource(string message, StatusTone? tone) => SetStatus(message, tone);
 
@@ -103,7 +112,11 @@ public partial class MainWindow
             ? config.RtspUrl
             : $"{StringTable.ChannelTokenPrefix()}{channel}{StringTable.ChannelQualitySeparator()}{StringTable.SubStreamLabel()}";
 
-    async Task<IReadOnlyList<(int, string)>> IMainView.ProbeProfilesAsync(CameraConfig config)
+    /// <summary>Read once per camera and kept in the profile cache until the camera changes.</summary>
+    Task<IReadOnlyList<(int, string)>> IMainView.ProbeProfilesAsync(CameraConfig config) =>
+        probeCache.GetOrAdd(config.Id, () => ReadProfilesAsync(config));
+
+    private static async Task<IReadOnlyList<(int, string)>> ReadProfilesAsync(CameraConfig config)
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(25));
         using var client = new ProbeResult(config);
@@ -509,12 +522,20 @@ public partial class MainWindow
 
 public partial class MainWindow
 {
-    /// <summary>The tile actions both wall menus end with: reconnect and stop.</summary>
+    /// <summary>
+    /// The tile actions the wall's menu ends with: reconnect and stop, the groups the tile can tour
+    /// with the tour's interval, and the end of a running tour (rebuilt on every open).
+    /// </summary>
     private void BuildTileContextMenu(ContextMenu menu, CameraTile tile)
     {
         var context = new DeviceMenuContext { Window = this, Target = tile };
         menu.Items.Add(CreateMenuItem(StringTable.MenuReconnect(), context.ReconnectAsync));
         menu.Items.Add(CreateMenuItem(StringTable.MenuStopTile(), context.StopAsync));
+        var builder = new GroupMenuBuilder { Owner = this, Device = tile, GroupsMenu = new MenuItem { Header = StringTable.GroupsPermission() }, DetailsMenu = new MenuItem() };
+        builder.DetailsMenu.Click += builder.OnDetailsClick;
+        menu.Items.Add(builder.GroupsMenu);
+        menu.Items.Add(builder.DetailsMenu);
+        menu.Opened += builder.BuildMenu;
     }
 
     /// <summary>Restarts the streams of the given tiles, or of the wall's visible tiles; a second click cancels.</summary>
@@ -562,6 +583,12 @@ public partial class MainWindow
     private async Task ReloadDevicesAsync()
     {
         IReadOnlyList<CameraConfig> saved = await Task.Run(cameraStore.Load);
+        // A start limited to some hosts or names (App.OnlyHosts, App.OnlyNames) shows only those cameras.
+        if (App.OnlyHosts != null || App.OnlyNames != null)
+        {
+            var filter = new CameraFilter { Owner = this, Names = App.OnlyHosts ?? [], Addresses = App.OnlyNames ?? [] };
+            saved = saved.Where(camera => filter.IsAllowedDevice(camera) || filter.IsAllowedName(camera)).ToArray();
+        }
         DataGridHelper.UpdateCollection(cameras, saved, camera => camera.Id, false);
         RefreshDeviceTree();
     }
