@@ -387,7 +387,10 @@ public sealed partial class CameraTile : Border
         // An ONVIF camera changes quality by profile: its largest picture for high definition, its
         // smallest otherwise. The SDK transports take the main or sub stream (StartSdkLiveAsync).
         if (camera.Transport == CameraTransport.Onvif && Session is { Profiles.Count: > 1 } session)
-            token = (highDefinition ? session.Profiles.MaxBy(profile => profile.Width * profile.Height) : session.Profiles.MinBy(profile => profile.Width * profile.Height))!.Token;
+        {
+            Func<MediaProfile, long> pixels = FrameCountSelectors.FrameCountSelector ??= profile => (long)profile.Width * profile.Height;
+            token = (highDefinition ? session.Profiles.MaxBy(pixels) : session.Profiles.MinBy(pixels))!.Token;
+        }
         return OpenMediaAsync(camera, token, DisplayName);
     }
 

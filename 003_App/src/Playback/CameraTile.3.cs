@@ -59,7 +59,7 @@ public sealed partial class CameraTile : Border
         var capture = new AudioCapture();
         // Captured samples are written without waiting. If the channel refuses a write, that batch
         // is dropped.
-        capture.Captured += samples => frames.Writer.TryWrite(samples);
+        capture.Captured += new FrameWriter { Frames = frames }.WriteFrame;
         audioPipeline = capture;
     }
 

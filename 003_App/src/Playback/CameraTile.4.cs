@@ -270,7 +270,7 @@ public sealed partial class CameraTile : Border
             if (!tile.devicePlaybackActive && tile.streamAddress is not null)
             {
                 Uri sourceUri = tile.streamAddress;
-                tile.RunWithRetryAsync(StringTable.aZL(), () => ReferenceEquals(sourceUri, tile.streamAddress));
+                tile.RunWithRetryAsync(StringTable.aZL(), new UriMatchCheck { Uri = sourceUri, Owner = tile }.IsCurrentUri);
                 return;
             }
             tile.infoText.Text = StringTable.aZl();
@@ -297,7 +297,7 @@ public sealed partial class CameraTile : Border
             if (!tile.devicePlaybackActive && tile.streamAddress is not null)
             {
                 Uri sourceUri = tile.streamAddress;
-                tile.RunWithRetryAsync(StringTable.aZN(), () => ReferenceEquals(sourceUri, tile.streamAddress));
+                tile.RunWithRetryAsync(StringTable.aZN(), new UriMatchCheck { Uri = sourceUri, Owner = tile }.IsCurrentUri);
                 return;
             }
             tile.infoText.Text = StringTable.aJZ();

@@ -43,7 +43,8 @@ public sealed partial class CameraTile : Border
 
             string storageKey2 = BuildLogFileName() + StringTable.ClipKeySuffix();
             await activeSdk.PrefetchHlsAsync(storageKey2, stopSource.Token);
-            string fileName2 = await Task.Run(() => global::D.ChannelParser.ResolvePath(CaltaRio.App.App.DataRoot, storageKey2));
+            // The still comes as the worker wrote it; it is stored as a JPEG.
+            string fileName2 = await Task.Run(new SnapshotConverter { SourcePath = global::D.ChannelParser.ResolvePath(CaltaRio.App.App.DataRoot, storageKey2) }.ConvertToJpeg);
             new DataFolder(CaltaRio.App.App.DataRoot).Import(fileName2, BuildWindowTitle(Path.GetExtension(fileName2), null));
             CaltaRio.App.App.Audit.Log(StringTable.SnapshotAuditCategory(), StringTable.RetryClipSavedAudit(), Config.Id);
             noticeHandlers?.Invoke(StringTable.ClipSavedNotice());

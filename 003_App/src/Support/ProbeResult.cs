@@ -177,7 +177,8 @@ internal sealed class ProbeResult : IDisposable
         string path = global::D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, name);
         try
         {
-            return await File.ReadAllBytesAsync(path, token);
+            // The SDK sessions hand their frames over as bitmaps; callers take JPEG.
+            return BitmapConverter.ConvertBmpToJpeg(await File.ReadAllBytesAsync(path, token));
         }
         finally
         {

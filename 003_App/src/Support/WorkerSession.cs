@@ -187,6 +187,7 @@ internal sealed partial class WorkerSession {
                      Localization.StringTable.StringAt338(), CaltaRio.App.App.DataRoot,
                  })
             start.ArgumentList.Add(argument);
+        global::App.Cameras.UserSettings.ApplySmartOverlayEnv(start);
         process = Process.Start(start) ?? throw new InvalidOperationException(start.FileName);
         new Thread(ReadResponses) { IsBackground = true }.Start();
         await pipe.WaitForConnectionAsync(cancellationToken);

@@ -132,14 +132,17 @@ internal sealed partial class RetentionMonitor {
 
     /// <summary>
     /// Opens the recording around a stored detection: the camera's playback from ten seconds
-    /// before to twenty after, the moment marked.
+    /// before to twenty after, the moment marked, with the detection's saved picture and the rule
+    /// shape it crossed.
     /// </summary>
     public Task ProcessEntryAsync(Attendance.Detection2 entry) {
         CameraConfig camera = host.GetDevices().FirstOrDefault(c => c.Id == entry.Camera)
             ?? throw new InvalidOperationException(entry.CameraName);
         AccessCheck.ThrowIfRestricted(camera, entry.Channel);
         DateTimeOffset at = new DateTimeOffset(entry.At);
-        var window = new PlaybackWindow(camera, entry.Channel, at.AddSeconds(-10), at.AddSeconds(20), entry.CameraName, entry.Text, entry.CameraName, at) {
+        global::Core.GeometryText.Polyline? shape = global::Core.GeometryText.ParseShape(entry.Shape);
+        (bool, IReadOnlyList<NormalizedPoint>)[] marks = shape == null ? [] : [(shape.IsLine, shape.Points)];
+        var window = new global::App.ImageLoading.ImageLoader(camera, entry.Channel, at.AddSeconds(-10), at.AddSeconds(20), entry.CameraName, entry.Text, entry.CameraName, at, entry.Picture, marks) {
             Owner = host.Window
         };
         window.Show();
