@@ -92,6 +92,9 @@ namespace App.Charting
         public DateOnly From => DateOnly.FromDateTime((DateTime)fromPicker.Date!);
         public DateOnly To   => DateOnly.FromDateTime((DateTime)toPicker.Date!);
 
+        /// <summary>The hours of the two time boxes; a box that does not read as a time leaves its end of the whole day.</summary>
+        public global::Core.TimeWindow Hours => new(ParseTime(fromTimeBox) ?? global::Core.TimeWindow.WholeDay.From, ParseTime(toTimeBox) ?? global::Core.TimeWindow.WholeDay.To);
+
         /// <summary>Mọi ngày trong khung ngày</summary>
         public IEnumerable<DateOnly> Days => Enumerable.Range(0, To.DayNumber - From.DayNumber + 1)
                                                        .Select(From.AddDays);

@@ -443,9 +443,9 @@ namespace App.Charting
         /// <summary>The detection store in the data folder.</summary>
         private static EventStore Store => EventStore.Open2(StoragePaths.Data);
 
-        /// <summary>The date range, camera and words of the filter row; the first check box keeps unseen rows only.</summary>
+        /// <summary>The date range, hours, camera and words of the filter row; the first check box keeps unseen rows only.</summary>
         private EventQuery BuildQuery() =>
-            new(dateRange.From, dateRange.To, TimeWindow.Any, dateRange.Camera, null, false, dateRange.Search.Text.Trim(), primaryFilter.IsChecked == true);
+            new(dateRange.From, dateRange.To, dateRange.Hours, dateRange.Camera, null, false, dateRange.Search.Text.Trim(), primaryFilter.IsChecked == true);
 
         /// <summary>
         /// Loads the current page (one row more than a page tells whether a next page exists);
