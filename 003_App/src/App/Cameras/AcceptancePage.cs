@@ -404,7 +404,7 @@ internal sealed partial class AcceptancePage
                     activeCancellation = null;
                 }
                 progressWindow?.ReportResult(camera.Id, error);
-                if (error != null) global::Support.StatusText.SetStatus(statusLabel, camera.Name + StringTable.StringAt11() + error, StatusTone.Failure, false);
+                if (error != null) global::Support.StatusText.SetFailure(statusLabel, camera.Name + StringTable.StringAt11() + error);
                 RebuildChannelRows();
             }
             progressWindow?.DisableStop();
@@ -591,7 +591,7 @@ internal sealed partial class AcceptancePage
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             global::CaltaRio.App.App.Audit.Record(StringTable.StringAt39(), StringTable.StringAt41(), null, ex.GetType().Name);
-            global::Support.StatusText.SetStatus(statusTextBlock, StringTable.StringAt42(), StatusTone.Failure, false);
+            global::Support.StatusText.SetFailure(statusTextBlock, StringTable.StringAt42());
         }
         finally
         {
@@ -613,7 +613,7 @@ internal sealed partial class AcceptancePage
             var report = await Task.Run(() => ReportExport.ReadReport(dialog.FileName));
             if (report == null)
             {
-                global::Support.StatusText.SetStatus(statusTextBlock, StringTable.EmptyMessage(), StatusTone.Failure, false);
+                global::Support.StatusText.SetFailure(statusTextBlock, StringTable.EmptyMessage());
                 return;
             }
             baseline = report;
@@ -621,7 +621,7 @@ internal sealed partial class AcceptancePage
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
         {
-            global::Support.StatusText.SetStatus(statusTextBlock, MainWindow.DescribeException(ex), StatusTone.Failure, false);
+            global::Support.StatusText.SetFailure(statusTextBlock, MainWindow.DescribeException(ex));
         }
     }
 
