@@ -595,6 +595,9 @@ public sealed partial class MainWindow2 : Window
         /// <summary>Exports the recorder's cameras to a spreadsheet, or to a password-protected file.</summary>
         internal async void OnSaveClick(object sender, RoutedEventArgs e) => await Owner.ExportCamerasAsync();
 
+        /// <summary>Gives the recorder's devices new addresses.</summary>
+        internal async void OnAddressClick(object sender, RoutedEventArgs e) => await Owner.ReaddressDevicesAsync();
+
         internal Task ConnectCamera(CameraRow2 row) => Owner.TestCameraAsync(null);
 
         internal Task DisconnectCamera(CameraRow2 row) => Owner.TestCameraAsync(row.Camera);

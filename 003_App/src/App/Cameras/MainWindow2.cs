@@ -59,6 +59,9 @@ public sealed partial class MainWindow2 : Window
         Button saveButton = CreateActionButton(StringTable.ed(), false, this);
         saveButton.Margin = new Thickness(8, 0, 0, 0);
         saveButton.Click += actions.OnSaveClick;
+        Button addressButton = CreateActionButton(StringTable.AddressLabel(), false, this);
+        addressButton.Margin = new Thickness(8, 0, 0, 0);
+        addressButton.Click += actions.OnAddressClick;
         StackPanel toolbar = new()
         {
             Margin = new Thickness(0, 0, 0, 8),
@@ -71,7 +74,8 @@ public sealed partial class MainWindow2 : Window
                         addButton,
                         editButton,
                         clearButton,
-                        saveButton
+                        saveButton,
+                        addressButton
                     }
                 },
                 new WrapPanel
@@ -1303,6 +1307,36 @@ public sealed partial class MainWindow2 : Window
             StatusText.SetStatus(headerText, DescribeError(ex), StatusTone.Failure);
         }
     }
+
+    /// <summary>Gives the devices on the recorder's slots, and those found beside it, new addresses.</summary>
+    private async Task ReaddressDevicesAsync()
+    {
+        DeviceScanWindow window = new(camera.Name, global::CaltaRio.App.DeviceTreeItem.ResolveHost(camera), ScanAddressesAsync, ResolveAdminPassword, CheckSlotAsync) { Owner = DialogOwner };
+        await DialogHost.ShowOwnedDialogAsync(window, DialogOwner);
+        await ScanDevicesAsync();
+    }
+
+    /// <summary>The recorder's slots for the address window: what the page holds first, then the recorder's fresh lineup.</summary>
+    private async Task<DeviceScanWindow.ScanResult> ScanAddressesAsync(IProgress<DeviceScanWindow.ScanResult> progress, CancellationToken token)
+    {
+        string host = global::CaltaRio.App.DeviceTreeItem.ResolveHost(camera);
+        progress.Report(new DeviceScanWindow.ScanResult { Channels = cameras ?? Array.Empty<CameraDevice>(), Found = host });
+        ProbeResult client = await ConnectAsync(token);
+        cameras = await client.GetLineupAsync(true, token);
+        RefreshCameraRows();
+        return new DeviceScanWindow.ScanResult { Channels = cameras, Found = host };
+    }
+
+    /// <summary>Whether the recorder reaches the device on the slot (online) again.</summary>
+    private async Task<bool> CheckSlotAsync(int slot, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        CheckResult result = await ValidateAsync(new Dictionary<int, Func<CameraDevice, bool>> { [slot] = new SlotIdFilter { SlotNumber = slot }.MatchesSlot }, new SingleItemList<int>(slot));
+        return result.Connected.Contains(slot);
+    }
+
+    /// <summary>The known password of the device's administrator account at the address.</summary>
+    private string ResolveAdminPassword(string address) => ResolvePassword(address, StringTable.rP());
 
     /// <summary>The password for an address and user: a camera of the program signing in there, else one this run saw work.</summary>
     private string ResolvePassword(string address, string user)

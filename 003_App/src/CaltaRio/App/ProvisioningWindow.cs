@@ -182,7 +182,7 @@ internal sealed class ProvisioningWindow : Window
     }
 
     /// <summary>One provisioning request through the worker; throws with the worker's error code when it fails.</summary>
-    private static async Task ProvisionAsync(VendorProvisionRequest request)
+    internal static async Task ProvisionAsync(VendorProvisionRequest request)
     {
         using JsonDocument answer = JsonDocument.Parse(await RunWorkerAsync("provision", JsonSerializer.Serialize(request)));
         if (!answer.RootElement.TryGetProperty("ok", out var ok) || !ok.GetBoolean())
