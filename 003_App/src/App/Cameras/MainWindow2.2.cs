@@ -709,7 +709,7 @@ public sealed partial class MainWindow2 : Window
 
         internal int GetSectionKey(KeyValuePair<int, (string Address, string? Key)> entry) => entry.Key;
 
-        internal Func<CameraDevice, bool> GetSectionMatcher(KeyValuePair<int, (string Address, string? Key)> entry) => device => MatchesCamera(device, entry.Value.Address, 0, StringTable.fq());
+        internal Func<CameraDevice, bool> GetSectionMatcher(KeyValuePair<int, (string Address, string? Key)> entry) => new ChannelMatchFilter { Channel2 = new KeyValuePair<int, (string, string)>(entry.Key, (entry.Value.Address, entry.Value.Key!)) }.MatchesChannel;
 
         internal int GetSectionIndex(KeyValuePair<int, (string Address, string? Key)> entry) => entry.Key;
 

@@ -152,6 +152,7 @@ public sealed partial class MainWindow2 : Window
             DelegateCache.Instance.HasCamera, actions.DisconnectCamera, null);
         DataGridHelper.A<CameraRow2>(channelGrid, StringTable.hY(), actions.RefreshCamera,
             DelegateCache.Instance.GetCameraLabel, DelegateCache.Instance.HasCameraAlt, actions.ReconnectCamera);
+        DataGridHelper.AttachRowActions<CameraRow2>(channelGrid, StringTable.RenameChannelTitle(), RenameChannelAsync, null, null, null, null);
         emptyLabel.SetResourceReference(TextBlock.ForegroundProperty, StringTable.StringAt17());
         StackPanel gridPanel = new()
         {
@@ -1340,7 +1341,21 @@ public sealed partial class MainWindow2 : Window
 
     /// <summary>The password for an address and user: a camera of the program signing in there, else one this run saw work.</summary>
     private string ResolvePassword(string address, string user)
-        => KnownCameras().FirstOrDefault(known => known.Password.Length > 0 && AccountNames.A(known.Host, address) && AccountNames.A(known.Username, user))?.Password
+    {
+        CredentialFilter filter = new() { AllowedSdkHosts = new[] { address }, Username = user };
+        return KnownCameras().Where(filter.IsSdkHostAllowed).FirstOrDefault(filter.IsValidCredential)?.Password
            ?? global::CaltaRio.App.ConnectionGate.RecallPassword(address, user)
            ?? StringTable.StringAt2();
+    }
+
+    /// <summary>Gives a recorder channel a new name.</summary>
+    private async Task RenameChannelAsync(CameraRow2 row)
+    {
+        CameraReplaceHandler handler = new() { Owner = this, Number2 = row.Slot };
+        handler.Target = cameraStatuses.FirstOrDefault(handler.MatchesNumber);
+        if (handler.Target == null) return;
+        handler.NewName = new InputDialog(StringTable.RenameChannelTitle(), handler.Target.Name) { Owner = DialogOwner };
+        if (await DialogHost.ShowOwnedDialogAsync(handler.NewName, DialogOwner) != true) return;
+        if (await RunGuardedAsync(StringTable.RenameChannelTitle(), handler.RenameCameraAsync, TimeSpan.FromSeconds(30))) RefreshCameraRows();
+    }
 }
