@@ -562,6 +562,12 @@ public sealed partial class MainWindow2 : Window
             };
             await DialogHost.ShowOwnedDialogAsync(dialog, Owner.DialogOwner);
             if (dialog.AddedCount > 0) await Owner.ScanDevicesAsync();
+            if (connector.ConnectedSlots.Count == 0) return;
+            // The slots linked in this run must hold the device at the address they were given.
+            Dictionary<int, string> linked = connector.ConnectedSlots.ToDictionary(slot => slot, slot => Owner.indexLabels[slot]);
+            CheckResult result = await Owner.ValidateAsync(linked.ToDictionary(pair => pair.Key, pair => (Func<CameraDevice, bool>)new AddressValueFilter { Pair = pair }.MatchesAddressValue), linked.Keys.ToArray());
+            foreach (int slot in linked.Keys.Where(new ConfirmedIndexFilter { Confirmation = result }.IsNotConfirmed))
+                Owner.AppendLog(false, $"{linked[slot]}{StringTable.aOb()}{slot}{StringTable.aOC()}");
         }
 
         /// <summary>Restarts the ticked devices.</summary>

@@ -544,6 +544,8 @@ public sealed partial class MainWindow2 : Window
     private readonly ObservableCollection<Camera> deviceList = new();
     private readonly List<SettingsPanel> sections = new();
     private readonly List<ComboBox> comboBoxes = new();
+    private readonly List<K> portItems = new();
+    private readonly List<Button> portButtons = new();
     private readonly Dictionary<string, bool> resourceSupport = new();
     private readonly Dictionary<int, string> indexLabels = new();
     private readonly string currentKey = StringTable.NoSlotMessage();
@@ -942,11 +944,29 @@ public sealed partial class MainWindow2 : Window
         if (cameraStatuses.Count > 1)
         {
             EditorPanelAdapter adapter = new() { Owner = this };
-            ComboBox selector = new() { ItemsSource = cameraStatuses, DisplayMemberPath = nameof(ChannelInfo.Name), SelectedValuePath = nameof(ChannelInfo.Number), SelectedValue = cameraIndex, Margin = new Thickness(0, 0, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 200 };
+            // Each channel shows as its number, name and state.
+            FrameworkElementFactory label = new(typeof(TextBlock));
+            label.SetBinding(TextBlock.TextProperty, new Binding { Converter = ChannelStatusConverter.Instance, Mode = BindingMode.OneWay });
+            ComboBox selector = new() { ItemsSource = cameraStatuses, ItemTemplate = new DataTemplate { VisualTree = label }, SelectedValuePath = nameof(ChannelInfo.Number), SelectedValue = cameraIndex, Margin = new Thickness(0, 0, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 200 };
             selector.SelectionChanged += new SelectionHandler { Selector = selector, Context = adapter }.OnSelectionChanged;
             comboBoxes.Add(selector);
             EditorSection channels = new(StringTable.StringAt58());
             channels.AddTopElement(selector);
+            // A button per channel picks it as well.
+            WrapPanel buttons = new() { Margin = new Thickness(0, 0, 0, 8) };
+            portItems.Clear();
+            portButtons.Clear();
+            foreach (ChannelInfo channel in cameraStatuses)
+            {
+                K port = new(channel.Number, (string)ChannelStatusConverter.Instance.Convert(channel, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
+                Button button = new() { Content = port.Label, Tag = port.Index, Margin = new Thickness(0, 0, 6, 6) };
+                button.Click += new PortButtonBuilder { Index = port.Index, Owner = this }.OnClick;
+                portItems.Add(port);
+                portButtons.Add(button);
+                buttons.Children.Add(button);
+            }
+            UpdatePortButtons();
+            channels.AddTopElement(buttons);
             yield return channels;
         }
         foreach (IGrouping<string, global::Devices.ItemDescriptor> group in capabilities.Items.Where(item => item.CanWrite).GroupBy(item => item.Category))
@@ -1013,7 +1033,15 @@ public sealed partial class MainWindow2 : Window
         cameraIndex = index;
         pendingSelection = null;
         foreach (ComboBox selector in comboBoxes) selector.SelectedValue = index;
+        UpdatePortButtons();
         foreach (SettingsPanel editor in sections.Where(editor => editor != activeEditor)) await editor.ReloadAsync();
+    }
+
+    /// <summary>The button of the channel edited is the one that can't be clicked.</summary>
+    private void UpdatePortButtons()
+    {
+        foreach (Button button in portButtons)
+            button.IsEnabled = portItems.FirstOrDefault(new ButtonTagMatcher { Button = button }.MatchesIndex)?.Index != cameraIndex;
     }
 
     private async Task ProcessItemAsync(int index)
