@@ -562,6 +562,12 @@ public sealed partial class MainWindow2 : Window
             };
             await DialogHost.ShowOwnedDialogAsync(dialog, Owner.DialogOwner);
             if (dialog.AddedCount > 0) await Owner.ScanDevicesAsync();
+            if (connector.ConnectedSlots.Count == 0) return;
+            // The slots linked in this run must hold the device at the address they were given.
+            Dictionary<int, string> linked = connector.ConnectedSlots.ToDictionary(slot => slot, slot => Owner.indexLabels[slot]);
+            CheckResult result = await Owner.ValidateAsync(linked.ToDictionary(pair => pair.Key, pair => (Func<CameraDevice, bool>)new AddressValueFilter { Pair = pair }.MatchesAddressValue), linked.Keys.ToArray());
+            foreach (int slot in linked.Keys.Where(new ConfirmedIndexFilter { Confirmation = result }.IsNotConfirmed))
+                Owner.AppendLog(false, $"{linked[slot]}{StringTable.aOb()}{slot}{StringTable.aOC()}");
         }
 
         /// <summary>Restarts the ticked devices.</summary>
@@ -594,6 +600,9 @@ public sealed partial class MainWindow2 : Window
 
         /// <summary>Exports the recorder's cameras to a spreadsheet, or to a password-protected file.</summary>
         internal async void OnSaveClick(object sender, RoutedEventArgs e) => await Owner.ExportCamerasAsync();
+
+        /// <summary>Gives the recorder's devices new addresses.</summary>
+        internal async void OnAddressClick(object sender, RoutedEventArgs e) => await Owner.ReaddressDevicesAsync();
 
         internal Task ConnectCamera(CameraRow2 row) => Owner.TestCameraAsync(null);
 
@@ -706,7 +715,7 @@ public sealed partial class MainWindow2 : Window
 
         internal int GetSectionKey(KeyValuePair<int, (string Address, string? Key)> entry) => entry.Key;
 
-        internal Func<CameraDevice, bool> GetSectionMatcher(KeyValuePair<int, (string Address, string? Key)> entry) => device => MatchesCamera(device, entry.Value.Address, 0, StringTable.fq());
+        internal Func<CameraDevice, bool> GetSectionMatcher(KeyValuePair<int, (string Address, string? Key)> entry) => new ChannelMatchFilter { Channel2 = new KeyValuePair<int, (string, string)>(entry.Key, (entry.Value.Address, entry.Value.Key!)) }.MatchesChannel;
 
         internal int GetSectionIndex(KeyValuePair<int, (string Address, string? Key)> entry) => entry.Key;
 

@@ -59,6 +59,9 @@ public sealed partial class MainWindow2 : Window
         Button saveButton = CreateActionButton(StringTable.ed(), false, this);
         saveButton.Margin = new Thickness(8, 0, 0, 0);
         saveButton.Click += actions.OnSaveClick;
+        Button addressButton = CreateActionButton(StringTable.AddressLabel(), false, this);
+        addressButton.Margin = new Thickness(8, 0, 0, 0);
+        addressButton.Click += actions.OnAddressClick;
         StackPanel toolbar = new()
         {
             Margin = new Thickness(0, 0, 0, 8),
@@ -71,7 +74,8 @@ public sealed partial class MainWindow2 : Window
                         addButton,
                         editButton,
                         clearButton,
-                        saveButton
+                        saveButton,
+                        addressButton
                     }
                 },
                 new WrapPanel
@@ -148,6 +152,7 @@ public sealed partial class MainWindow2 : Window
             DelegateCache.Instance.HasCamera, actions.DisconnectCamera, null);
         DataGridHelper.A<CameraRow2>(channelGrid, StringTable.hY(), actions.RefreshCamera,
             DelegateCache.Instance.GetCameraLabel, DelegateCache.Instance.HasCameraAlt, actions.ReconnectCamera);
+        DataGridHelper.AttachRowActions<CameraRow2>(channelGrid, StringTable.RenameChannelTitle(), RenameChannelAsync, null, null, null, null);
         emptyLabel.SetResourceReference(TextBlock.ForegroundProperty, StringTable.StringAt17());
         StackPanel gridPanel = new()
         {
@@ -539,6 +544,8 @@ public sealed partial class MainWindow2 : Window
     private readonly ObservableCollection<Camera> deviceList = new();
     private readonly List<SettingsPanel> sections = new();
     private readonly List<ComboBox> comboBoxes = new();
+    private readonly List<K> portItems = new();
+    private readonly List<Button> portButtons = new();
     private readonly Dictionary<string, bool> resourceSupport = new();
     private readonly Dictionary<int, string> indexLabels = new();
     private readonly string currentKey = StringTable.NoSlotMessage();
@@ -937,11 +944,29 @@ public sealed partial class MainWindow2 : Window
         if (cameraStatuses.Count > 1)
         {
             EditorPanelAdapter adapter = new() { Owner = this };
-            ComboBox selector = new() { ItemsSource = cameraStatuses, DisplayMemberPath = nameof(ChannelInfo.Name), SelectedValuePath = nameof(ChannelInfo.Number), SelectedValue = cameraIndex, Margin = new Thickness(0, 0, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 200 };
+            // Each channel shows as its number, name and state.
+            FrameworkElementFactory label = new(typeof(TextBlock));
+            label.SetBinding(TextBlock.TextProperty, new Binding { Converter = ChannelStatusConverter.Instance, Mode = BindingMode.OneWay });
+            ComboBox selector = new() { ItemsSource = cameraStatuses, ItemTemplate = new DataTemplate { VisualTree = label }, SelectedValuePath = nameof(ChannelInfo.Number), SelectedValue = cameraIndex, Margin = new Thickness(0, 0, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 200 };
             selector.SelectionChanged += new SelectionHandler { Selector = selector, Context = adapter }.OnSelectionChanged;
             comboBoxes.Add(selector);
             EditorSection channels = new(StringTable.StringAt58());
             channels.AddTopElement(selector);
+            // A button per channel picks it as well.
+            WrapPanel buttons = new() { Margin = new Thickness(0, 0, 0, 8) };
+            portItems.Clear();
+            portButtons.Clear();
+            foreach (ChannelInfo channel in cameraStatuses)
+            {
+                K port = new(channel.Number, (string)ChannelStatusConverter.Instance.Convert(channel, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
+                Button button = new() { Content = port.Label, Tag = port.Index, Margin = new Thickness(0, 0, 6, 6) };
+                button.Click += new PortButtonBuilder { Index = port.Index, Owner = this }.OnClick;
+                portItems.Add(port);
+                portButtons.Add(button);
+                buttons.Children.Add(button);
+            }
+            UpdatePortButtons();
+            channels.AddTopElement(buttons);
             yield return channels;
         }
         foreach (IGrouping<string, global::Devices.ItemDescriptor> group in capabilities.Items.Where(item => item.CanWrite).GroupBy(item => item.Category))
@@ -1008,7 +1033,15 @@ public sealed partial class MainWindow2 : Window
         cameraIndex = index;
         pendingSelection = null;
         foreach (ComboBox selector in comboBoxes) selector.SelectedValue = index;
+        UpdatePortButtons();
         foreach (SettingsPanel editor in sections.Where(editor => editor != activeEditor)) await editor.ReloadAsync();
+    }
+
+    /// <summary>The button of the channel edited is the one that can't be clicked.</summary>
+    private void UpdatePortButtons()
+    {
+        foreach (Button button in portButtons)
+            button.IsEnabled = portItems.FirstOrDefault(new ButtonTagMatcher { Button = button }.MatchesIndex)?.Index != cameraIndex;
     }
 
     private async Task ProcessItemAsync(int index)
@@ -1304,9 +1337,53 @@ public sealed partial class MainWindow2 : Window
         }
     }
 
+    /// <summary>Gives the devices on the recorder's slots, and those found beside it, new addresses.</summary>
+    private async Task ReaddressDevicesAsync()
+    {
+        DeviceScanWindow window = new(camera.Name, global::CaltaRio.App.DeviceTreeItem.ResolveHost(camera), ScanAddressesAsync, ResolveAdminPassword, CheckSlotAsync) { Owner = DialogOwner };
+        await DialogHost.ShowOwnedDialogAsync(window, DialogOwner);
+        await ScanDevicesAsync();
+    }
+
+    /// <summary>The recorder's slots for the address window: what the page holds first, then the recorder's fresh lineup.</summary>
+    private async Task<DeviceScanWindow.ScanResult> ScanAddressesAsync(IProgress<DeviceScanWindow.ScanResult> progress, CancellationToken token)
+    {
+        string host = global::CaltaRio.App.DeviceTreeItem.ResolveHost(camera);
+        progress.Report(new DeviceScanWindow.ScanResult { Channels = cameras ?? Array.Empty<CameraDevice>(), Found = host });
+        ProbeResult client = await ConnectAsync(token);
+        cameras = await client.GetLineupAsync(true, token);
+        RefreshCameraRows();
+        return new DeviceScanWindow.ScanResult { Channels = cameras, Found = host };
+    }
+
+    /// <summary>Whether the recorder reaches the device on the slot (online) again.</summary>
+    private async Task<bool> CheckSlotAsync(int slot, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        CheckResult result = await ValidateAsync(new Dictionary<int, Func<CameraDevice, bool>> { [slot] = new SlotIdFilter { SlotNumber = slot }.MatchesSlot }, new SingleItemList<int>(slot));
+        return result.Connected.Contains(slot);
+    }
+
+    /// <summary>The known password of the device's administrator account at the address.</summary>
+    private string ResolveAdminPassword(string address) => ResolvePassword(address, StringTable.rP());
+
     /// <summary>The password for an address and user: a camera of the program signing in there, else one this run saw work.</summary>
     private string ResolvePassword(string address, string user)
-        => KnownCameras().FirstOrDefault(known => known.Password.Length > 0 && AccountNames.A(known.Host, address) && AccountNames.A(known.Username, user))?.Password
+    {
+        CredentialFilter filter = new() { AllowedSdkHosts = new[] { address }, Username = user };
+        return KnownCameras().Where(filter.IsSdkHostAllowed).FirstOrDefault(filter.IsValidCredential)?.Password
            ?? global::CaltaRio.App.ConnectionGate.RecallPassword(address, user)
            ?? StringTable.StringAt2();
+    }
+
+    /// <summary>Gives a recorder channel a new name.</summary>
+    private async Task RenameChannelAsync(CameraRow2 row)
+    {
+        CameraReplaceHandler handler = new() { Owner = this, Number2 = row.Slot };
+        handler.Target = cameraStatuses.FirstOrDefault(handler.MatchesNumber);
+        if (handler.Target == null) return;
+        handler.NewName = new InputDialog(StringTable.RenameChannelTitle(), handler.Target.Name) { Owner = DialogOwner };
+        if (await DialogHost.ShowOwnedDialogAsync(handler.NewName, DialogOwner) != true) return;
+        if (await RunGuardedAsync(StringTable.RenameChannelTitle(), handler.RenameCameraAsync, TimeSpan.FromSeconds(30))) RefreshCameraRows();
+    }
 }
