@@ -205,6 +205,14 @@ internal sealed class SdkWorkerHost
             case "restart-slot":
                 s.StartPlayback(r.Channel);
                 break;
+            case "enabled-channels":
+                return Status(r.Id, s) with { Configuration = s.GetChannelsJson() };
+            case "enable-channels":
+                s.ApplyEnabledChannels(r.Text!);
+                break;
+            case "reboot":
+                s.Reboot();
+                break;
             case "move":
                 return Status(r.Id, s) with { Configuration = s.GetLabels(JsonSerializer.Deserialize<RecordRange[]>(r.Text!)!) };
             case "snapshot":

@@ -250,6 +250,17 @@ internal sealed class ProbeResult : IDisposable
 
     public Task a(int slot, CancellationToken token) => RestartAsync(slot, token);
 
+    /// <summary>The recorder's channels, each Configured when the channel is enabled.</summary>
+    public async Task<IReadOnlyList<global::D.ChannelInfo>> GetEnabledChannelsAsync(CancellationToken token)
+        => JsonSerializer.Deserialize<global::D.ChannelInfo[]>((await A("enabled-channels", token)).Configuration ?? "[]") ?? [];
+
+    /// <summary>Enables the channels given (number and name) and leaves the others; the recorder applies it when it restarts.</summary>
+    public Task ApplyEnabledChannelsAsync(IReadOnlyDictionary<int, string> channels, CancellationToken token)
+        => A("enable-channels", token, text: JsonSerializer.Serialize(channels));
+
+    /// <summary>Restarts the device itself.</summary>
+    public Task RebootAsync(CancellationToken token) => A("reboot", token);
+
     /// <summary>Moves devices between slots (each From to its To); the recorder's error text, or null.</summary>
     public async Task<string?> A(IReadOnlyList<global::D.RecordRange> moves, CancellationToken token)
         => (await A("move", token, text: JsonSerializer.Serialize(moves))).Configuration;

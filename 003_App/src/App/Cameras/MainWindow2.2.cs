@@ -574,7 +574,6 @@ public sealed partial class MainWindow2 : Window
         internal async void OnRefreshClick(object sender, RoutedEventArgs e)
         {
             await Owner.RestartSelectedAsync();
-            Owner.Restarted?.Invoke();
         }
 
         /// <summary>Logs in to the device again and reads it.</summary>

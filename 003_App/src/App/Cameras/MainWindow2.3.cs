@@ -134,6 +134,11 @@ public sealed partial class MainWindow2 : Window
 			await Owner.s();
 		}
 
+		internal async void OnRestartClick(object sender, RoutedEventArgs e)
+		{
+			await Owner.RestartRecorderAsync();
+		}
+
 		internal async void Core(object sender, RoutedEventArgs e)
 		{
 			MainWindow2 owner = Owner;

@@ -199,6 +199,39 @@ namespace App.Cameras
             headerText.BringIntoView();
         }
 
+        /// <summary>True from the recorder's restart until the page reads the device again.</summary>
+        private bool recorderRestarting;
+
+        /// <summary>Restarts the recorder itself; its window lists the channels to enable or leave first.</summary>
+        private async Task RestartRecorderAsync()
+        {
+            RestartNoticeWindow window = new(camera.Name, LoadEnabledChannelsAsync, ApplyChannelsAndRebootAsync, IsRecorderRestarting) { Owner = DialogOwner };
+            await global::App.Charting.DialogHost.ShowOwnedDialogAsync(window, DialogOwner);
+        }
+
+        private async Task<IReadOnlyList<(int Channel, string Name, bool Enabled)>> LoadEnabledChannelsAsync(CancellationToken token)
+            => (await (await ConnectAsync(token)).GetEnabledChannelsAsync(token))
+                .Select(channel => (channel.Number, channel.Name, channel.Configured)).ToArray();
+
+        /// <summary>
+        /// Enables the chosen channels and restarts the recorder; the page then lets the device go
+        /// (the next use logs in again) and tells the program it is restarting.
+        /// </summary>
+        private async Task ApplyChannelsAndRebootAsync(IReadOnlyList<(int Channel, string Name, bool Enabled)> channels, CancellationToken token)
+        {
+            AccessGuard.Demand(StringTable.RestartPermission());
+            ProbeResult probe = await ConnectAsync(token);
+            global::CaltaRio.App.App.Audit.Record(StringTable.RestartAction(), StringTable.AuditStarted(), camera.Id);
+            await probe.ApplyEnabledChannelsAsync(channels.Where(channel => channel.Enabled).ToDictionary(channel => channel.Channel, channel => channel.Name), token);
+            await probe.RebootAsync(token);
+            global::CaltaRio.App.App.Audit.Record(StringTable.RestartAction(), StringTable.AuditSucceeded(), camera.Id);
+            recorderRestarting = true;
+            ReleaseResources();
+            Restarted?.Invoke();
+        }
+
+        private bool IsRecorderRestarting() => recorderRestarting;
+
         private async Task RemoveDeviceAsync(Camera item)
         {
             DeleteContext context = new();

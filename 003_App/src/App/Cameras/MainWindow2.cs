@@ -385,6 +385,8 @@ public sealed partial class MainWindow2 : Window
         StackPanel progressPanel = new();
         Button syncButton = CreateActionButton(StringTable.IE(), false, this);
         syncButton.Click += tabs.OnSyncClick;
+        Button restartButton = CreateActionButton(StringTable.RestartAction(), false, this);
+        restartButton.Click += tabs.OnRestartClick;
         nextButton = CreateActionButton(StringTable.Ie(), true, this);
         // Starts disabled and is disabled again at the end of the build; UpdateWizardButtons
         // enables it only when lastError2 is set.
@@ -395,6 +397,7 @@ public sealed partial class MainWindow2 : Window
             Children =
             {
                 syncButton,
+                restartButton,
                 nextButton
             }
         });
@@ -641,7 +644,7 @@ public sealed partial class MainWindow2 : Window
     /// <summary>The password of the account the program signs in with changed on the device.</summary>
     public event Func<Task>? AccountPasswordChanged;
 
-    /// <summary>Devices on the recorder were restarted.</summary>
+    /// <summary>The device itself went down for a restart (the recorder restart).</summary>
     public event Action? Restarted;
 
     /// <summary>Shows the page and part of it named (as CurrentPage and CurrentSection gave them).</summary>
@@ -896,6 +899,7 @@ public sealed partial class MainWindow2 : Window
             await LoadAccountsAsync(client, linked.Token);
             capabilities = await client.B(false, linked.Token);
             RebuildSections();
+            recorderRestarting = false;
             UpdateWizardButtons(true);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

@@ -39,16 +39,16 @@ namespace App.Cameras
 
 		private readonly Func<CancellationToken, Task<IReadOnlyList<(int Channel, string Name, bool Enabled)>>> loadChannels;
 
-		private readonly Func<IReadOnlyList<(int Channel, bool Analog)>, CancellationToken, Task> restartRecorder;
+		private readonly Func<IReadOnlyList<(int Channel, string Name, bool Enabled)>, CancellationToken, Task> restartRecorder;
 
 		/// <summary>
-		/// loadChannels reads each channel and whether it runs in analog mode; restartRecorder writes
-		/// the chosen modes and restarts the recorder; recorderRestarted then tells whether it went
-		/// down for the restart.
+		/// loadChannels reads each channel and whether it is enabled (runs in analog mode);
+		/// restartRecorder writes which channels to enable or leave and restarts the recorder;
+		/// recorderRestarted then tells whether it went down for the restart.
 		/// </summary>
 		public RestartNoticeWindow(string recorderName,
 			Func<CancellationToken, Task<IReadOnlyList<(int Channel, string Name, bool Enabled)>>> loadChannels,
-			Func<IReadOnlyList<(int Channel, bool Analog)>, CancellationToken, Task> restartRecorder,
+			Func<IReadOnlyList<(int Channel, string Name, bool Enabled)>, CancellationToken, Task> restartRecorder,
 			Func<bool> recorderRestarted)
 		{
 			this.recorderName = recorderName;
@@ -134,7 +134,7 @@ namespace App.Cameras
 			this.restartButton.IsEnabled = false;
 			try
 			{
-				await this.restartRecorder(this.Slots.Select(row => (row.Number, row.Analog == true)).ToArray(), CancellationToken.None);
+				await this.restartRecorder(this.Slots.Select(row => (row.Number, row.Name, row.Analog == true)).ToArray(), CancellationToken.None);
 				this.closedAfterRestart = this.recorderRestarted();
 				this.statusText.Text = this.closedAfterRestart ? RestartNoticeWindow.RestartingMessage : StringTable.StringAt2();
 				this.restartButton.IsEnabled = !this.closedAfterRestart;
