@@ -139,6 +139,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         searchBox.PreviewKeyDown += OnSearchBoxKeyDown;
 
         InitializeComponent();
+        // A change of the signed-in user's rights is applied to the window (taken off again at closing).
+        AccessGuard.Changed += RefreshLayoutAsync;
         AttachHosts();
         LoadStores();
         Loaded += OnLoadedAsync;
@@ -1117,7 +1119,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             ShowInfoStatus(StringTable.NoCameraSelectedMessage());
             return;
         }
-        await EditDeviceAsync(camera, null!);
+        await RenameManagedNode(camera.Id);
     }
 
     private async void OnRestartClickAsync(object sender, RoutedEventArgs e)
@@ -1396,12 +1398,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         UpdateButtonStyles();
     }
 
-    private async void OnSeekSliderValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    private void OnSeekSliderValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         // The slider's own updates (isStreamStalled) and a running drag (isExporting) seek
         // nothing here; the drag seeks once it completes.
         if (isStreamStalled || isExporting || !IsLoaded) return;
-        await ScrollTimelineAsync();
+        CommitScrubSeek();
     }
 
     /// <summary>Seeks the playback to the time under the seek slider.</summary>

@@ -336,11 +336,10 @@ public partial class MainWindow
 
     // ===== connection watch =====
 
-    /// <summary>Each tick connects the devices that are not connected.</summary>
+    /// <summary>Each tick polls the devices that are offline (PollOfflineDevicesAsync backs the interval off).</summary>
     private async void OnShutdownAsync(object? sender, EventArgs e)
     {
-        foreach (DeviceTreeItem node in managedNodes.Where(node => !node.IsConnected && !node.IsPlaceholder).ToArray())
-            await ConnectPendingDeviceAsync(node);
+        await PollOfflineDevicesAsync();
     }
 
     private void ResetIdleTimer()

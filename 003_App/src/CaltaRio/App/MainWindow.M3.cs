@@ -92,13 +92,12 @@ public partial class MainWindow
 
     private async void RefreshLayoutAsync()
     {
-        // Permissions changed: the tree and the PTZ panel are rebuilt and the tiles reloaded, so a
-        // camera or feature that is no longer allowed leaves the screen.
+        // Permissions changed: the tree is rebuilt and the rights are applied again
+        // (ApplyAccessChangesAsync), so a camera or feature that is no longer allowed leaves the screen.
         RefreshDeviceTree();
-        UpdatePtzControls();
         try
         {
-            await ReloadTilesAsync();
+            await ApplyAccessChangesAsync();
         }
         catch (Exception ex)
         {
@@ -569,7 +568,7 @@ public partial class MainWindow
         {
             lastRefreshTime = from;
             lastSnapshotTime = to;
-            await LoadRecordingsAsync(from, null, false, null, null, null);
+            await new PlaybackRefresher { Window = this, Date = from }.RefreshNow();
         }
     }
 
