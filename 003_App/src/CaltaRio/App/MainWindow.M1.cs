@@ -1452,11 +1452,24 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         await Task.WhenAll(added.Select(item => ConnectDeviceAsync(item, false)));
     }
 
-    /// <summary>A new password on the recorder slots of the rows, one recorder at a time per connection.</summary>
-    private Task ApplyToItemsAsync(IReadOnlyList<ChannelAssignWindow.ChannelRow> rows, string password, Action<ChannelAssignWindow.ChannelRow, string> report)
+    /// <summary>A new password for the rows: saved cameras take it in their configuration, recorder slots get it
+    /// on the recorder, one recorder at a time per connection.</summary>
+    private async Task ApplyToItemsAsync(IReadOnlyList<ChannelAssignWindow.ChannelRow> rows, string password, Action<ChannelAssignWindow.ChannelRow, string> report)
     {
         var processor = new GroupPasswordProcessor { Password = password, Gate = new SemaphoreSlim(4), OnError = report };
-        return Task.WhenAll(rows.Where(DelegateCache2.Instance.HasProbeRecorder)
+        foreach (ChannelAssignWindow.ChannelRow row in rows.Where(DelegateCache2.Instance.HasProbeEntry))
+        {
+            try
+            {
+                await ApplyCameraChangeAsync(row.Target.Entry!.Id, processor.Transform ??= processor.ApplyPassword, StringTable.PasswordChanged());
+                report(row, StringTable.SyncedStatus());
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                report(row, StringTable.StringAt285() + DescribeException(ex));
+            }
+        }
+        await Task.WhenAll(rows.Where(DelegateCache2.Instance.HasProbeRecorder)
             .GroupBy(DelegateCache2.Instance.GetProbeRecorderId)
             .Select(processor.ProcessGroupAsync));
     }
@@ -1591,6 +1604,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             {
                 Window.OnCameraChanged(camera with { Password = password });
             }
+            // The channels behind that address (recorder slots holding the device) take it as well.
+            _ = Window.RunGuarded(() => Window.CopyPasswordToChannelsAsync(new[] { address }, user, password, Camera29.Id), StringTable.PasswordChanged());
         }
     }
 

@@ -243,10 +243,29 @@ public partial class MainWindow
         }
     }
 
-    private Task ApplyDeviceCredentialsAsync(IReadOnlyList<string> hosts, string username, string password)
+    private async Task ApplyDeviceCredentialsAsync(IReadOnlyList<string> hosts, string username, string password)
     {
         var context = new DeviceAccountContext { ExpectedUsernames = hosts, ExpectedUsername = username, Password = password };
-        return RewriteCamerasAsync(context.MatchesAccount, context.ApplyPassword, StringTable.PasswordChanged());
+        await RewriteCamerasAsync(context.MatchesAccount, context.ApplyPassword, StringTable.PasswordChanged());
+        await CopyPasswordToChannelsAsync(hosts, username, password, null);
+    }
+
+    /// <summary>The channels behind the addresses with that user (saved cameras, and recorder slots that hold
+    /// such a device) take the new password in the channel window; recorders that could not be read are
+    /// named in the status. The camera being edited is left out.</summary>
+    private async Task CopyPasswordToChannelsAsync(IReadOnlyList<string> hosts, string username, string password, Guid? editedId)
+    {
+        SessionResult session = await CreateSessionAsync(hosts, username, true, editedId);
+        if (session.Unread.Count > 0)
+        {
+            SetStatus(StringTable.StringAt285() + string.Join(StringTable.StringAt198(), session.Unread), StatusTone.Warning);
+        }
+        if (session.Targets.Count == 0)
+        {
+            return;
+        }
+        var window = new ChannelAssignWindow(StringTable.PasswordChanged(), session.Targets, new PasswordCopyJob { Owner = this, Password = password }.ProcessAsync) { Owner = this };
+        await DialogHost.ShowOwnedDialogAsync(window, this);
     }
 
     private Task ProcessSelectedDeviceAsync(string oldHost, string newHost) => ConfirmHostChangeAsync(oldHost, newHost);
