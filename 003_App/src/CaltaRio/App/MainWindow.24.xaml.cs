@@ -149,7 +149,7 @@ public partial class MainWindow
             bitrateByCamera[tile] = ++playbackPositionTicks;
         }
 
-        await Task.WhenAll(drawerState.entries.Skip(targets.Length).Select(DelegateCache2.Instance.StartStreamTaskAlt));
+        await Task.WhenAll(drawerState.entries.Skip(targets.Length).Select(tile => RunVideoStart(tile)));
         if (version != playbackEndTicks)
         {
             return;

@@ -72,13 +72,18 @@ public partial class MainWindow
         TreeStripes.Attach(cameraTreeView);
     }
 
-    /// <summary>A newer release was found: the header offers it, and a click downloads and installs it.</summary>
+    /// <summary>A newer release was found: the header offers it, and a click brings the guide's update chapter
+    /// forward (RefreshDisplay) and downloads and installs it.</summary>
     private void ShowUpdateButton(string version)
     {
         if (updateButton == null)
         {
             updateButton = new Button();
-            updateButton.Click += async (_, _) => await UpdatePanel.InstallAsync(this);
+            updateButton.Click += async (_, _) =>
+            {
+                RefreshDisplay();
+                await UpdatePanel.InstallAsync(this);
+            };
             tabHeaderPanel.Children.Insert(0, updateButton);
         }
         updateButton.Content = StringTable.StringAt4773() + version;

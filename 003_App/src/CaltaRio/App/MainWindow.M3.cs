@@ -512,6 +512,18 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>Empties a tile past the loaded sources once a seek running on it is done, unless a later load
+    /// gave the tile a newer counter value meanwhile.</summary>
+    private async Task RunVideoStart(CameraTile tile)
+    {
+        var context = new ItemContext { Entry = tile, Timestamp = bitrateByCamera.GetValueOrDefault(tile) };
+        await WaitForTileLockAsync(tile);
+        if (HasMatchingTimestamp(ref context))
+        {
+            await tile.ConnectAsync2();
+        }
+    }
+
     private async Task<bool> SeekPlaybackAsync(CameraTile tile, long version)
     {
         if (!tileStateByCamera.TryGetValue(tile, out PlaybackItem item) || version != playbackStartTicks)
