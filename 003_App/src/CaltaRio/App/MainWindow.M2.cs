@@ -261,29 +261,28 @@ public partial class MainWindow
         {
             if (!item.Children.Any(IsNotPlaceholderRow))
                 await ConnectDeviceAsync(item, true);
-            var licence = AccessCheck.A();
-            PageItem[] items = item.Children
+            // The channels the licence allows (DeviceBatchLoader.IsSameCamera), each opened on its own tile.
+            var loader = new DeviceBatchLoader { Owner = this, Device = item, ChannelGroups = AccessCheck.GetLimits() };
+            DeviceTreeItem[] channels = item.Children
                 .Where(DelegateCache2.Instance.IsConfiguredChannel)
-                .Where(channel => licence.A(channel.Camera.Id, GetChannelNumber(channel)))
-                .Select(channel => new PageItem(channel.Camera,
-                    channel.Camera.Transport == CameraTransport.Onvif ? channel.Profile?.Token : GetDeviceSubtitle(channel),
-                    GetDisplayName(channel)))
+                .Where(loader.IsSameCamera)
                 .ToArray();
-            if (items.Length == 0)
+            if (channels.Length == 0)
             {
                 ShowInfoStatus(StringTable.ResourceText5784());
                 return;
             }
             // More channels than tiles are paged; otherwise they fill the tiles from the start
             // index, or from the first tile when they would run past the last one.
-            if (items.Length > LayoutCount)
+            if (channels.Length > LayoutCount)
             {
-                await ShowScanResults(GetDisplayName(item), items);
+                await ShowScanResults(GetDisplayName(item), channels.Select(loader.BuildModel).ToArray());
                 return;
             }
-            int start = startIndex < 0 || startIndex + items.Length > LayoutCount ? 0 : startIndex;
+            int start = startIndex < 0 || startIndex + channels.Length > LayoutCount ? 0 : startIndex;
             await ReloadTilesAsync();
-            await Task.WhenAll(items.Select((page, index) => _tiles[start + index].OpenMediaAsync(page.Camera, page.Token, page.Name)));
+            loader.Entries = _tiles.Skip(start).ToArray();
+            await Task.WhenAll(channels.Select(loader.ProcessDeviceAsync));
             OnTileStateChanged(_tiles[start]);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

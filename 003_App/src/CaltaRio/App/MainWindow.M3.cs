@@ -363,6 +363,8 @@ public partial class MainWindow
             await ReloadTilesAsync();
         }
         (PageItem, int)[] placed = items.Select((item, index) => (item, index)).Where(scanner.HasCameraInSlot).ToArray();
+        // Tiles the page leaves without an item (an empty slot, or past the page's end) are emptied.
+        await Task.WhenAll(scanner.Devices.Where(scanner.IsSlotEmpty).Select(DelegateCache2.Instance.StartStreamTaskAlt));
         await Task.WhenAll(placed.Select(scanner.ProcessItemAsync));
         SaveLiveSession();
         return (items.Count, placed.Length - scanner.FailureCount);
