@@ -594,8 +594,9 @@ public partial class MainWindow
 
     private async Task RunSessionAsync()
     {
-        // A day picked in the calendar: the time fields keep their text and the range is read again.
-        datePickerPopup.IsOpen = false;
+        // A day picked in the calendar: the day pulses and the calendar closes, the time fields keep
+        // their text and the range is read again.
+        await PulseSelectedCalendarDayAsync();
         await LoadRecordingSegmentsAsync();
         if (TryGetTimeRange(out DateTimeOffset from, out DateTimeOffset to) && drawerState.entries.Any(tile => tile.IsPlayback))
         {
