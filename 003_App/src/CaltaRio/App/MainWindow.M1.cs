@@ -919,7 +919,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     /// <summary>The cameras ticked in the device list.</summary>
     private IReadOnlyList<CameraConfig> GetTickedCameras() =>
-        managedNodes.Where(node => !node.IsPlaceholder && !node.IsChannel && node.IsManagementSelected).Select(node => node.Camera).ToArray();
+        managedNodes.Where(node => !node.IsPlaceholder && !node.IsChannel && node.IsManagementSelected).Select(DelegateCache2.Instance.GetCameraOfItem).ToArray();
 
     /// <summary>Shows only the devices of the health problem picked, or all of them.</summary>
     private void ApplyCameraFilter()

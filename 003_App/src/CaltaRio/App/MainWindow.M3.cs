@@ -134,7 +134,7 @@ public partial class MainWindow
     {
         // A device with channel children stands for the channels that can play; a device without
         // them is itself the stream.
-        if (item.Children.Any(child => child.IsChannel))
+        if (item.Children.Any(DelegateCache2.Instance.IsChannelNode))
         {
             return item.Children.Where(child => child.IsChannel && child.CanPlay && child.IsLiveSelected);
         }
