@@ -139,6 +139,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         searchBox.PreviewKeyDown += OnSearchBoxKeyDown;
 
         InitializeComponent();
+        // A change of the signed-in user's rights is applied to the window (taken off again at closing).
+        AccessGuard.Changed += RefreshLayoutAsync;
         AttachHosts();
         LoadStores();
         Loaded += OnLoadedAsync;
@@ -917,7 +919,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     /// <summary>The cameras ticked in the device list.</summary>
     private IReadOnlyList<CameraConfig> GetTickedCameras() =>
-        managedNodes.Where(node => !node.IsPlaceholder && !node.IsChannel && node.IsManagementSelected).Select(node => node.Camera).ToArray();
+        managedNodes.Where(node => !node.IsPlaceholder && !node.IsChannel && node.IsManagementSelected).Select(DelegateCache2.Instance.GetCameraOfItem).ToArray();
 
     /// <summary>Shows only the devices of the health problem picked, or all of them.</summary>
     private void ApplyCameraFilter()
@@ -1117,7 +1119,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             ShowInfoStatus(StringTable.NoCameraSelectedMessage());
             return;
         }
-        await EditDeviceAsync(camera, null!);
+        await RenameManagedNode(camera.Id);
     }
 
     private async void OnRestartClickAsync(object sender, RoutedEventArgs e)
@@ -1396,12 +1398,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         UpdateButtonStyles();
     }
 
-    private async void OnSeekSliderValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    private void OnSeekSliderValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         // The slider's own updates (isStreamStalled) and a running drag (isExporting) seek
         // nothing here; the drag seeks once it completes.
         if (isStreamStalled || isExporting || !IsLoaded) return;
-        await ScrollTimelineAsync();
+        CommitScrubSeek();
     }
 
     /// <summary>Seeks the playback to the time under the seek slider.</summary>
@@ -1450,11 +1452,24 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         await Task.WhenAll(added.Select(item => ConnectDeviceAsync(item, false)));
     }
 
-    /// <summary>A new password on the recorder slots of the rows, one recorder at a time per connection.</summary>
-    private Task ApplyToItemsAsync(IReadOnlyList<ChannelAssignWindow.ChannelRow> rows, string password, Action<ChannelAssignWindow.ChannelRow, string> report)
+    /// <summary>A new password for the rows: saved cameras take it in their configuration, recorder slots get it
+    /// on the recorder, one recorder at a time per connection.</summary>
+    private async Task ApplyToItemsAsync(IReadOnlyList<ChannelAssignWindow.ChannelRow> rows, string password, Action<ChannelAssignWindow.ChannelRow, string> report)
     {
         var processor = new GroupPasswordProcessor { Password = password, Gate = new SemaphoreSlim(4), OnError = report };
-        return Task.WhenAll(rows.Where(DelegateCache2.Instance.HasProbeRecorder)
+        foreach (ChannelAssignWindow.ChannelRow row in rows.Where(DelegateCache2.Instance.HasProbeEntry))
+        {
+            try
+            {
+                await ApplyCameraChangeAsync(row.Target.Entry!.Id, processor.Transform ??= processor.ApplyPassword, StringTable.PasswordChanged());
+                report(row, StringTable.SyncedStatus());
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                report(row, StringTable.StringAt285() + DescribeException(ex));
+            }
+        }
+        await Task.WhenAll(rows.Where(DelegateCache2.Instance.HasProbeRecorder)
             .GroupBy(DelegateCache2.Instance.GetProbeRecorderId)
             .Select(processor.ProcessGroupAsync));
     }
@@ -1589,6 +1604,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             {
                 Window.OnCameraChanged(camera with { Password = password });
             }
+            // The channels behind that address (recorder slots holding the device) take it as well.
+            _ = Window.RunGuarded(() => Window.CopyPasswordToChannelsAsync(new[] { address }, user, password, Camera29.Id), StringTable.PasswordChanged());
         }
     }
 

@@ -92,13 +92,12 @@ public partial class MainWindow
 
     private async void RefreshLayoutAsync()
     {
-        // Permissions changed: the tree and the PTZ panel are rebuilt and the tiles reloaded, so a
-        // camera or feature that is no longer allowed leaves the screen.
+        // Permissions changed: the tree is rebuilt and the rights are applied again
+        // (ApplyAccessChangesAsync), so a camera or feature that is no longer allowed leaves the screen.
         RefreshDeviceTree();
-        UpdatePtzControls();
         try
         {
-            await ReloadTilesAsync();
+            await ApplyAccessChangesAsync();
         }
         catch (Exception ex)
         {
@@ -135,7 +134,7 @@ public partial class MainWindow
     {
         // A device with channel children stands for the channels that can play; a device without
         // them is itself the stream.
-        if (item.Children.Any(child => child.IsChannel))
+        if (item.Children.Any(DelegateCache2.Instance.IsChannelNode))
         {
             return item.Children.Where(child => child.IsChannel && child.CanPlay && child.IsLiveSelected);
         }
@@ -244,10 +243,29 @@ public partial class MainWindow
         }
     }
 
-    private Task ApplyDeviceCredentialsAsync(IReadOnlyList<string> hosts, string username, string password)
+    private async Task ApplyDeviceCredentialsAsync(IReadOnlyList<string> hosts, string username, string password)
     {
         var context = new DeviceAccountContext { ExpectedUsernames = hosts, ExpectedUsername = username, Password = password };
-        return RewriteCamerasAsync(context.MatchesAccount, context.ApplyPassword, StringTable.PasswordChanged());
+        await RewriteCamerasAsync(context.MatchesAccount, context.ApplyPassword, StringTable.PasswordChanged());
+        await CopyPasswordToChannelsAsync(hosts, username, password, null);
+    }
+
+    /// <summary>The channels behind the addresses with that user (saved cameras, and recorder slots that hold
+    /// such a device) take the new password in the channel window; recorders that could not be read are
+    /// named in the status. The camera being edited is left out.</summary>
+    private async Task CopyPasswordToChannelsAsync(IReadOnlyList<string> hosts, string username, string password, Guid? editedId)
+    {
+        SessionResult session = await CreateSessionAsync(hosts, username, true, editedId);
+        if (session.Unread.Count > 0)
+        {
+            SetStatus(StringTable.StringAt285() + string.Join(StringTable.StringAt198(), session.Unread), StatusTone.Warning);
+        }
+        if (session.Targets.Count == 0)
+        {
+            return;
+        }
+        var window = new ChannelAssignWindow(StringTable.PasswordChanged(), session.Targets, new PasswordCopyJob { Owner = this, Password = password }.ProcessAsync) { Owner = this };
+        await DialogHost.ShowOwnedDialogAsync(window, this);
     }
 
     private Task ProcessSelectedDeviceAsync(string oldHost, string newHost) => ConfirmHostChangeAsync(oldHost, newHost);
@@ -345,6 +363,8 @@ public partial class MainWindow
             await ReloadTilesAsync();
         }
         (PageItem, int)[] placed = items.Select((item, index) => (item, index)).Where(scanner.HasCameraInSlot).ToArray();
+        // Tiles the page leaves without an item (an empty slot, or past the page's end) are emptied.
+        await Task.WhenAll(scanner.Devices.Where(scanner.IsSlotEmpty).Select(DelegateCache2.Instance.StartStreamTaskAlt));
         await Task.WhenAll(placed.Select(scanner.ProcessItemAsync));
         SaveLiveSession();
         return (items.Count, placed.Length - scanner.FailureCount);
@@ -494,6 +514,18 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>Empties a tile past the loaded sources once a seek running on it is done, unless a later load
+    /// gave the tile a newer counter value meanwhile.</summary>
+    private async Task RunVideoStart(CameraTile tile)
+    {
+        var context = new ItemContext { Entry = tile, Timestamp = bitrateByCamera.GetValueOrDefault(tile) };
+        await WaitForTileLockAsync(tile);
+        if (HasMatchingTimestamp(ref context))
+        {
+            await tile.ConnectAsync2();
+        }
+    }
+
     private async Task<bool> SeekPlaybackAsync(CameraTile tile, long version)
     {
         if (!tileStateByCamera.TryGetValue(tile, out PlaybackItem item) || version != playbackStartTicks)
@@ -562,14 +594,15 @@ public partial class MainWindow
 
     private async Task RunSessionAsync()
     {
-        // A day picked in the calendar: the time fields keep their text and the range is read again.
-        datePickerPopup.IsOpen = false;
+        // A day picked in the calendar: the day pulses and the calendar closes, the time fields keep
+        // their text and the range is read again.
+        await PulseSelectedCalendarDayAsync();
         await LoadRecordingSegmentsAsync();
         if (TryGetTimeRange(out DateTimeOffset from, out DateTimeOffset to) && drawerState.entries.Any(tile => tile.IsPlayback))
         {
             lastRefreshTime = from;
             lastSnapshotTime = to;
-            await LoadRecordingsAsync(from, null, false, null, null, null);
+            await new PlaybackRefresher { Window = this, Date = from }.RefreshNow();
         }
     }
 
