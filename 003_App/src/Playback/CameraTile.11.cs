@@ -206,23 +206,36 @@ public sealed partial class CameraTile : Border
             isLoading = false;
             sessionAttempt = 0;
             ApplyState(TileState.Connecting);
-            // At most UserSettings.OpenCap tiles open their stream at once.
-            await openLimiter.WaitAsync(load.Token);
+            // Opens on one device share its limiter, which widens after quick opens and narrows
+            // after slow or failed ones; at most UserSettings.OpenCap tiles open their stream at once.
+            KeyedLimiter.Permit permit = await KeyedLimiter.For(camera.Host).AcquireAsync(load.Token);
+            TimeSpan? opened = null;
             try
             {
-                if (camera.Transport == CameraTransport.Onvif)
+                await openLimiter.WaitAsync(load.Token);
+                try
                 {
-                    streamAddress = await ResolveLiveUriAsync(camera, load.Token);
-                    await PlayStreamAsync();
+                    long started = System.Diagnostics.Stopwatch.GetTimestamp();
+                    if (camera.Transport == CameraTransport.Onvif)
+                    {
+                        streamAddress = await ResolveLiveUriAsync(camera, load.Token);
+                        await PlayStreamAsync();
+                    }
+                    else
+                    {
+                        await StartSdkLiveAsync(camera, revision, load.Token);
+                    }
+                    opened = System.Diagnostics.Stopwatch.GetElapsedTime(started);
                 }
-                else
+                finally
                 {
-                    await StartSdkLiveAsync(camera, revision, load.Token);
+                    openLimiter.Release();
                 }
             }
             finally
             {
-                openLimiter.Release();
+                // An open that was called off tells nothing about the device.
+                permit.Release(opened, !load.IsCancellationRequested);
             }
             new DispatchClosure { tile = this, index = revision }.DispatchUpdate();
         }
@@ -233,6 +246,9 @@ public sealed partial class CameraTile : Border
             {
                 ApplyState(TileState.Failed, MainWindow.DescribeException(ex));
                 LogError(ex);
+                // A camera's worker that no longer answers is let go, so the next open starts a new one.
+                if (camera.Transport != CameraTransport.Onvif)
+                    _ = WorkerSession.ReleaseSessionAsync(camera, CancellationToken.None);
             }
         }
         finally
