@@ -237,11 +237,21 @@ namespace App.Charting
             primaryFilter.Click += (_, _) => Reset();
             Button searchButton = new() { Content = StringTable.StringAt1652(), MinWidth = 100, Margin = new Thickness(0, 0, 8, 0) };
             searchButton.Click += async (_, _) => await SearchAsync(searchButton);
+            Button exportButton = new() { Content = StringTable.SaveText(), MinWidth = 90, Margin = new Thickness(0, 0, 8, 0) };
+            exportButton.Click += async (_, _) =>
+            {
+                // A second click while an export runs cancels it.
+                if (ButtonCancel.TryCancel(exportButton))
+                {
+                    return;
+                }
+                await ExportAsync(owner, exportButton);
+            };
 
             StackPanel toolbar = new()
             {
                 Orientation = Orientation.Horizontal,
-                Children = { primaryFilter, searchButton, secondaryFilter, deleteButton }
+                Children = { primaryFilter, searchButton, exportButton, secondaryFilter, deleteButton }
             };
             toolbar.Children.Add(new Border { Width = 8 });
             toolbar.Children.Add(rangeButton);
@@ -344,6 +354,41 @@ namespace App.Charting
                     StatusText.SetStatus(statusText, MainWindow.DescribeException(ex), StatusTone.Failure, true);
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes the summary of the detections the filter row selects (the store's Summarize) as a
+        /// workbook, PDF or web page, by the extension chosen, and opens it.
+        /// </summary>
+        private async Task ExportAsync(Window owner, Button button)
+        {
+            Microsoft.Win32.SaveFileDialog dialog = new()
+            {
+                Filter = ReportBuilder.ExportFilter,
+                InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
+            };
+            if (dialog.ShowDialog(owner) != true)
+            {
+                return;
+            }
+            EventQuery query = BuildQuery();
+            string title = dateRange.BuildFilterText();
+            EventStore store = Store;
+            SummaryReport report;
+            using (ButtonActivity.Begin(button, true))
+            {
+                try
+                {
+                    report = await Task.Run(() => store.Summarize(query, title, DateTime.Now, Array.Empty<CountEntry>(), 0));
+                }
+                catch (Exception ex) when (ex is SqliteException or IOException or InvalidOperationException)
+                {
+                    StatusText.SetStatus(statusText, MainWindow.DescribeException(ex), StatusTone.Failure, true);
+                    return;
+                }
+            }
+            await ReportExporter.ExportAsync(report, dialog.FileName, true, button, statusText,
+                _ => StringTable.StringAt3843() + Path.GetFileName(dialog.FileName) + StringTable.StringAt380());
         }
 
         /// <summary>
