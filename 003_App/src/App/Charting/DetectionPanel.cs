@@ -365,6 +365,7 @@ namespace App.Charting
             Microsoft.Win32.SaveFileDialog dialog = new()
             {
                 Filter = ReportBuilder.ExportFilter,
+                FileName = dateRange.FileRange,
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };
             if (dialog.ShowDialog(owner) != true)
@@ -372,7 +373,10 @@ namespace App.Charting
                 return;
             }
             EventQuery query = BuildQuery();
-            string title = dateRange.BuildFilterText();
+            // The report is titled by the filter, or by its days when no filter is set (the title
+            // also names the workbook's first sheet, which cannot be empty).
+            string filter = dateRange.BuildFilterText();
+            string title = filter.Length > 0 ? filter : dateRange.FileRange;
             EventStore store = Store;
             SummaryReport report;
             using (ButtonActivity.Begin(button, true))
