@@ -13,8 +13,9 @@ namespace App.Charting;
 /// <summary>
 /// The AI page: one tab searches recorded footage (<see cref="Scan"/>), one browses the stored
 /// detections, one edits the analytics rules of the camera channels (<see cref="ClipTreePanel"/>);
-/// <see cref="iqo"/> holds the tabs' headers in that order. The attendance view, built on the same
-/// module, owner and cameras as the footage search, and the machine's load follow.
+/// <see cref="iqo"/> holds the tabs' headers in that order. The recordings kept in the AI folder
+/// (<see cref="RecordingBrowserPanel"/>), the attendance view, built on the same module, owner and
+/// cameras as the footage search, and the machine's load follow.
 /// </summary>
 internal sealed class DiagnosticsPanel : DockPanel
 {
@@ -33,6 +34,13 @@ internal sealed class DiagnosticsPanel : DockPanel
         tabs.Items.Add(new TabItem { Header = iqo[0], Content = Scan });
         tabs.Items.Add(new TabItem { Header = iqo[1], Content = detections });
         tabs.Items.Add(new TabItem { Header = iqo[2], Content = new ClipTreePanel(module, host, () => module.Watch) });
+        // The recordings and snapshots kept in the AI folder, listed again each time the tab shows.
+        var recordings = new RecordingBrowserPanel();
+        recordings.IsVisibleChanged += (_, e) =>
+        {
+            if ((bool)e.NewValue) recordings.RefreshAsync();
+        };
+        tabs.Items.Add(new TabItem { Header = StringTable.aCQ(), Content = recordings });
         tabs.Items.Add(new TabItem { Header = StringTable.StringAt932(), Content = new AttendanceView(host.Window, module, host.GetDevices, (camera, channel) => camera.Name) });
         tabs.Items.Add(new TabItem { Header = StringTable.StringAt3322(), Content = BuildLoadTab() });
         Children.Add(tabs);
