@@ -80,6 +80,7 @@ static partial class AccountsPanel
             WrapPanel buttons = new();
             buttons.Children.Add(CreateActionButton(StringTable.UserNameLabel(), actions.AddAccountAsync));
             buttons.Children.Add(CreateActionButton(StringTable.aAg(), actions.ResetAccountsAsync));
+            buttons.Children.Add(CreateActionButton(StringTable.ResetPasswordTitle(), actions.RenewRecoveryCodeAsync));
             panel.Children.Add(buttons);
         }
 
@@ -176,6 +177,25 @@ static partial class AccountsPanel
                     }, Owner);
 
                 Refresh();
+            }
+        }
+
+        /// <summary>
+        /// The account signs in again, then resets its password with the recovery code; the new
+        /// code that replaces it is shown once. Nothing is shown when either dialog is left.
+        /// </summary>
+        internal async System.Threading.Tasks.Task RenewRecoveryCodeAsync()
+        {
+            RecoveryCodeDialog2 dialog = new(StringTable.ResetPasswordTitle(), PermissionGate.Current?.Name) { Owner = Owner };
+            await DialogHost.ShowOwnedDialogAsync(dialog, Owner);
+
+            if (dialog.RecoveryCode is { } code)
+            {
+                await DialogHost.ShowOwnedDialogAsync(
+                    new AccountDialogs(code)
+                    {
+                        Owner = Owner
+                    }, Owner);
             }
         }
 
