@@ -44,6 +44,8 @@ internal sealed partial class SettingsWindow : Window
     private readonly System.Windows.Controls.RadioButton motionZoomRadio;
     private readonly System.Windows.Controls.TextBlock statusLine;
     private Func<DataRootFilter> modeSelection;
+    // The AI folder chosen in this window, kept when the settings are saved.
+    private string? aiFolder;
 
     public SettingsWindow(
         Func<Window, System.Threading.Tasks.Task<string?>>? backup = null,
@@ -172,6 +174,30 @@ internal sealed partial class SettingsWindow : Window
                 }
             }));
         AddSection(root, StringTable.StringAt3327(), smartOverlayCheck, alwaysMutedCheck, autoReconnectCheck, reconnectDelayCombo);
+        var aiFolderBox = new System.Windows.Controls.TextBox { Text = StoragePaths.Root, IsReadOnly = true, MinWidth = 360 };
+        var aiFolderRow = new System.Windows.Controls.StackPanel { Orientation = Orientation.Horizontal };
+        aiFolderRow.Children.Add(aiFolderBox);
+        aiFolderRow.Children.Add(CreateActionButton(StringTable.pk(), () =>
+        {
+            var dialog = new Microsoft.Win32.OpenFolderDialog { Title = StringTable.aCq(), InitialDirectory = StoragePaths.Root };
+            if (dialog.ShowDialog(this) == true)
+            {
+                try
+                {
+                    // The AI data goes along to the new folder, which must take writes; the folder
+                    // itself is kept when the settings are saved.
+                    StoragePaths.CopyDataTo(dialog.FolderName);
+                    aiFolder = dialog.FolderName;
+                    aiFolderBox.Text = dialog.FolderName;
+                }
+                catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException)
+                {
+                    StatusText.SetStatus(statusLine, StringTable.StringAt1713() + MainWindow.DescribeException(exception), StatusTone.Failure, true);
+                }
+            }
+            return System.Threading.Tasks.Task.CompletedTask;
+        }));
+        AddSection(root, StringTable.aCq(), aiFolderRow);
         AddSection(root, StringTable.StringAt3328(), autoErrorReportsCheck, CreateLabeled(StringTable.StringAt3329(), trackLogDaysCombo));
         var look = new System.Windows.Controls.WrapPanel { Margin = new Thickness(0, 2, 0, 2) };
         foreach (var item in lookOptions)
@@ -315,6 +341,8 @@ internal sealed partial class SettingsWindow : Window
             // Fade is the catch-all here, mirroring the default branch of the load switch.
             settings.MotionStyle = motionSlideUpRadio.IsChecked == true ? MotionStyle.SlideUp
                 : motionZoomRadio.IsChecked == true ? MotionStyle.Zoom : MotionStyle.Fade;
+            if (aiFolder is not null)
+                settings = settings with { AiFolder = aiFolder };
             // Startup registration is only touched when the wanted state differs from the actual
             // one, so saving with no change does no registry or startup write. The comparison is
             // against the live state, not the stored setting.
