@@ -53,6 +53,39 @@ internal sealed class TileHoverPopup
         _popup.Opened += OnOpened;
     }
 
+    /// <summary>
+    /// Shows the marks (a line where the flag is set, else an area, in points relative to the
+    /// picture) with the captions over the whole tile, in the click-through popup; it follows the
+    /// owner window while open and closes with it.
+    /// </summary>
+    public void Show(IReadOnlyList<(bool, IReadOnlyList<NormalizedPoint>)> rules, IReadOnlyList<string> captions)
+    {
+        _visual.Rules = rules;
+        _visual.Captions = captions;
+        _visual.Width = _tile.ActualWidth;
+        _visual.Height = _tile.ActualHeight;
+        _visual.InvalidateVisual();
+        Window? owner = Window.GetWindow(_tile);
+        if (!ReferenceEquals(owner, _owner))
+        {
+            if (_owner != null)
+            {
+                _owner.LocationChanged -= OnOwnerMoved;
+                _owner.Closed -= OnOwnerClosed;
+            }
+            _owner = owner;
+            if (_owner != null)
+            {
+                _owner.LocationChanged += OnOwnerMoved;
+                _owner.Closed += OnOwnerClosed;
+            }
+        }
+        _popup.PlacementTarget = _tile;
+        _popup.IsOpen = true;
+    }
+
+    private void OnOwnerClosed(object? sender, EventArgs e) => A();
+
     public void Hide()
     {
         if (_popup.IsOpen)
@@ -125,5 +158,37 @@ internal sealed class TileHoverPopup
         private static readonly Brush Back = Frozen(Color.FromArgb(170, 0, 0, 0));
         private static readonly Brush Flow = Frozen(Color.FromRgb(40, 220, 110));
         private static readonly Brush Step = Frozen(Color.FromArgb(46, 40, 220, 110));
+
+        /// <summary>
+        /// Areas are filled lightly and outlined, lines are drawn as lines; the captions stand one
+        /// under the other in the top left corner on a dark band.
+        /// </summary>
+        protected override void OnRender(DrawingContext drawing)
+        {
+            foreach ((bool isLine, IReadOnlyList<NormalizedPoint> points) in Rules ?? [])
+            {
+                if (points.Count < 2)
+                    continue;
+                var geometry = new StreamGeometry();
+                using (StreamGeometryContext context = geometry.Open())
+                {
+                    context.BeginFigure(new Point(points[0].X * ActualWidth, points[0].Y * ActualHeight), !isLine, !isLine);
+                    for (int i = 1; i < points.Count; i++)
+                        context.LineTo(new Point(points[i].X * ActualWidth, points[i].Y * ActualHeight), true, true);
+                }
+                geometry.Freeze();
+                drawing.DrawGeometry(isLine ? null : Step, new Pen(isLine ? Walk : Flow, isLine ? 3 : 2), geometry);
+            }
+            double top = 4;
+            foreach (string caption in Captions ?? [])
+            {
+                var text = new FormattedText(caption, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+                    new Typeface(SystemFonts.MessageFontFamily, FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal),
+                    12, Low, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+                drawing.DrawRectangle(Back, null, new Rect(4, top, text.Width + 8, text.Height + 4));
+                drawing.DrawText(text, new Point(8, top + 2));
+                top += text.Height + 6;
+            }
+        }
     }
 }

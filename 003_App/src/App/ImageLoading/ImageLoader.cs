@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -101,6 +102,12 @@ internal sealed partial class ImageLoader : PlaybackWindow
 
     protected override void OnStarted()
     {
+        // The rule shape the detection crossed is drawn over the player, captioned with the
+        // detection, until the marks are reset.
+        if (_markGroups.Count > 0)
+        {
+            Player.AiMarks.Show(_markGroups, new[] { _title, _subtitle }.Where(text => text.Length > 0).ToArray());
+        }
         // The background load starts only when a preview image exists, so starting without a
         // preview does nothing.
         if (_previewImage is not null)
