@@ -356,6 +356,9 @@ public sealed partial class OrphanCameraWindow : Window
                         continue;
                     }
                     foundAddresses.AddRange(found);
+                    // The addresses a site answered with are kept, so a later sweep in which it doesn't
+                    // answer still knows its devices.
+                    LanAddressStore.SaveAddresses(site.Id, registered ?? Array.Empty<string>());
                     // A null Registered list is treated as empty, which means every device from
                     // that site counts as unregistered. The comparison ignores case.
                     int unregistered = devices.Count(device => !(registered ?? Array.Empty<string>()).Contains(device.Address, StringComparer.OrdinalIgnoreCase));

@@ -18,7 +18,7 @@ namespace App.Cameras;
 /// </summary>
 static class UserSettings
 {
-    const string SettingsFileName = "preferences.json";
+    internal const string SettingsFileName = "preferences.json";
     public const string SmartOverlayEnv = "CAMMESH_SMART_OVERLAY";
     // WriteIndented keeps preferences.json editable by hand.
     internal static readonly JsonSerializerOptions JsonOptions = new()

@@ -907,9 +907,12 @@ public partial class MainWindow
         {
             File.WriteAllText(Path.Combine(StoragePaths.Data, StringTable.AttendanceFileName()), archive.AiAttendance);
         }
-        if (keep != null)
+        // The restored preferences become the current ones; the kept hardware settings go over them.
+        string restoredPath = Path.Combine(root ?? App.DataRoot, UserSettings.SettingsFileName);
+        if (File.Exists(restoredPath) && UserSettings.ParseSettings(File.ReadAllText(restoredPath)) is { } restored)
         {
-            UserSettings.Save(keep);
+            if (keep != null) UserSettings.Save(UserSettings.CopyHardwareSettings(restored, keep));
+            else UserSettings.SetCurrent(restored);
         }
     }
 
