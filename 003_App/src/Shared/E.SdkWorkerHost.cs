@@ -213,6 +213,10 @@ internal sealed class SdkWorkerHost
             case "reboot":
                 s.Reboot();
                 break;
+            case "format":
+                // The sessions format the disk with the id (or name) the storage document gives it.
+                s.RunFirmwareUpdate(r.Text!, percent => Reply(new PlaybackStatus(r.Id, true, StringTable.aFx(), ProgressPercent: percent)));
+                break;
             case "move":
                 return Status(r.Id, s) with { Configuration = s.GetLabels(JsonSerializer.Deserialize<RecordRange[]>(r.Text!)!) };
             case "snapshot":

@@ -265,6 +265,9 @@ internal sealed class ProbeResult : IDisposable
     public async Task<string?> A(IReadOnlyList<global::D.RecordRange> moves, CancellationToken token)
         => (await A("move", token, text: JsonSerializer.Serialize(moves))).Configuration;
 
+    /// <summary>Formats the device's disk with the id its storage document gives; the device reports its progress.</summary>
+    public Task FormatDiskAsync(string disk, IProgress<int> progress, CancellationToken token) => A("format", token, text: disk, progress: progress);
+
     /// <summary>A still of a channel's live picture.</summary>
     public Task<byte[]> GetFrameAsync(int channel, bool substream, CancellationToken token) => ReadFileAsync("snapshot", token, channel, substream);
 

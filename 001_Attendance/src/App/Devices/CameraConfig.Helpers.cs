@@ -95,6 +95,25 @@ public sealed partial class CameraConfig
         return nodes.OfType<JsonNode>();
     }
 
+    /// <summary>The editor a field's value needs beyond a text box or a choice: the kind of value its key holds.</summary>
+    public enum FieldEditor { Plain, Regions, Schedule, MotionGrid, Rules, Positions }
+
+    /// <summary>
+    /// Which editor the field's value takes, by the key ReadValue and ApplySettings read and write it under: the mask
+    /// regions (RegionCodec), the weekly schedule (ScheduleCodec), the motion grid (MotionMaskCodec), the rule set
+    /// (RuleConverters) or the two positions (GeometryHelper segment).
+    /// </summary>
+    public FieldEditor EditorOf(ConfigField field)
+    {
+        string key = field.Key;
+        if (key == Resources.Messages.PN()) return FieldEditor.Regions;
+        if (key == Resources.Messages.PQ()) return FieldEditor.Schedule;
+        if (key == Resources.Messages.PR() || key.StartsWith(Resources.Messages.pB(), StringComparison.Ordinal)) return FieldEditor.MotionGrid;
+        if (key == Resources.Messages.Pm() || key == Resources.Messages.Pn()) return FieldEditor.Rules;
+        if (key == Resources.Messages.PP()) return FieldEditor.Positions;
+        return FieldEditor.Plain;
+    }
+
     /// <summary>The first attribute of that name anywhere in the XML document, as a number; 0 when missing.</summary>
     private double ParseDoubleAttribute(string name) => double.TryParse(
         xmlRoot?.DescendantsAndSelf().Attributes().FirstOrDefault(attribute => attribute.Name.LocalName == name)?.Value,

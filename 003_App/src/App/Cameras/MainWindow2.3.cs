@@ -216,8 +216,8 @@ public sealed partial class MainWindow2 : Window
 
 	private sealed partial class ProgressState
 	{
-		/// <summary>The camera whose progress is shown.</summary>
-		public global::CaltaRio.Core.CameraConfig eut;
+		/// <summary>The disk whose format is shown.</summary>
+		public global::App.Devices.DiskInfo eut;
 	}
 
 	private sealed partial class ProcessRunner

@@ -370,7 +370,8 @@ public sealed partial class MainWindow2 : Window
         backPanel.Children.Add(backButton);
         activeEditor = new SettingsPanel(StringTable.IC(), StringTable.Ic(), ResolveUrlAsync, SaveCredentialsAsync, null)
         {
-            LayoutKey = BindingHelper.A(camera.Id, camera.Transport, StringTable.Ic())
+            LayoutKey = BindingHelper.A(camera.Id, camera.Transport, StringTable.Ic()),
+            Still = still
         };
         TrackEditor(activeEditor);
         tabs.AddTab(StringTable.ID(), new UIElement[]
@@ -546,6 +547,10 @@ public sealed partial class MainWindow2 : Window
     private readonly ObservableCollection<CameraRow2> rows = new();
     private readonly ObservableCollection<Camera> deviceList = new();
     private readonly List<SettingsPanel> sections = new();
+    /// <summary>The page's side of its editors (channel, stills, recordings, confirmations).</summary>
+    private readonly EditorPanelAdapter editorAdapter;
+    /// <summary>The stills of the channel edited, paused while an editor saves.</summary>
+    private readonly SnapshotCache still;
     private readonly List<ComboBox> comboBoxes = new();
     private readonly List<K> portItems = new();
     private readonly List<Button> portButtons = new();
@@ -602,6 +607,8 @@ public sealed partial class MainWindow2 : Window
     {
         this.camera = camera;
         draftCamera = camera;
+        editorAdapter = new EditorPanelAdapter { Owner = this };
+        still = new SnapshotCache(editorAdapter.CurrentIndex, editorAdapter.FetchBytesAsync, editorAdapter.HasEditors);
         cameraStatuses = recordings?.ToList() ?? new List<ChannelInfo>();
         cameraIndex = selectedIndex = Math.Max(1, camera.SdkChannel);
         Title = camera.Name;
@@ -947,12 +954,11 @@ public sealed partial class MainWindow2 : Window
         if (capabilities == null) yield break;
         if (cameraStatuses.Count > 1)
         {
-            EditorPanelAdapter adapter = new() { Owner = this };
             // Each channel shows as its number, name and state.
             FrameworkElementFactory label = new(typeof(TextBlock));
             label.SetBinding(TextBlock.TextProperty, new Binding { Converter = ChannelStatusConverter.Instance, Mode = BindingMode.OneWay });
             ComboBox selector = new() { ItemsSource = cameraStatuses, ItemTemplate = new DataTemplate { VisualTree = label }, SelectedValuePath = nameof(ChannelInfo.Number), SelectedValue = cameraIndex, Margin = new Thickness(0, 0, 0, 8), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 200 };
-            selector.SelectionChanged += new SelectionHandler { Selector = selector, Context = adapter }.OnSelectionChanged;
+            selector.SelectionChanged += new SelectionHandler { Selector = selector, Context = editorAdapter }.OnSelectionChanged;
             comboBoxes.Add(selector);
             EditorSection channels = new(StringTable.StringAt58());
             channels.AddTopElement(selector);
@@ -983,13 +989,38 @@ public sealed partial class MainWindow2 : Window
                     async (refresh, token) => await (await ConnectAsync(token)).ReadResourceAsync(resource, cameraIndex, refresh, token),
                     async (document, token) => await (await ConnectAsync(token)).WriteResourceAsync(document, cameraIndex, token), null)
                 {
-                    LayoutKey = BindingHelper.A(camera.Id, camera.Transport, resource)
+                    LayoutKey = BindingHelper.A(camera.Id, camera.Transport, resource),
+                    Still = still
                 };
                 TrackEditor(editor);
                 section.AddEditor(editor);
+                // Once read, an editor tells whether the device has its resource, and a storage document shows as its disks.
+                section.Changed += new ResourceToggleHandler { ResourceKey = resource, Item = editor, Context = editorAdapter }.ApplySupport;
+                section.Changed += () => ShowDisks(section, editor);
             }
             yield return section;
         }
+    }
+
+    /// <summary>
+    /// An editor whose document lists disks (the device's storage) shows them in a disk panel of its section, with the
+    /// recorded span and the format of a disk; its read-only disk rows leave the section.
+    /// </summary>
+    private void ShowDisks(EditorSection section, SettingsPanel editor)
+    {
+        if (editor.Host is DiskUsagePanel || editor.Config is not { Disks.Count: > 0 }) return;
+        (editor.Parent as Panel)?.Children.Remove(editor);
+        section.AddPlainElement(new DiskUsagePanel(editor, editorAdapter.LoadDateRangeAsync, FormatDiskAsync, StringTable.amM(), null));
+        foreach (SettingsPanel.FieldRow row in editor.Rows) (row.Row.Parent as Panel)?.Children.Remove(row.Row);
+    }
+
+    /// <summary>Formats a disk of the device once confirmed, its progress shown on the disk panel.</summary>
+    private async Task FormatDiskAsync(DiskUsagePanel panel, global::App.Devices.DiskInfo disk)
+    {
+        ProgressState progress = new() { Status = panel, eut = disk };
+        if (!new ConfirmDialogHandler { Message = camera.Name, Context = editorAdapter }.Confirm(string.Concat(StringTable.amM(), disk.Name, StringTable.Rf()), null, null)) return;
+        ProbeResult client = await ConnectAsync(cancellation.Token);
+        await client.FormatDiskAsync(disk.Id, new Progress<int>(progress.ShowStatus), cancellation.Token);
     }
 
     private void TrackEditor(SettingsPanel editor)

@@ -7,7 +7,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using App.Devices;
+using App.Licensing;
 using Localization;
+using Playback;
 using Support;
 
 namespace App.Charting;
@@ -16,7 +18,9 @@ namespace App.Charting;
 /// The editor of one settings resource of a device. It reads the resource's document through its load callback, shows each
 /// field of 001's <see cref="CameraConfig"/> as a row (label and control), checks the edits with the document's own rules and
 /// hands the document rendered with them to its save callback. A host (section, copy panel, disk panel) takes its rows and
-/// status line; on its own the panel shows them in its frame with a reload and a save button.
+/// status line; on its own the panel shows them in its frame with a reload and a save button. A field whose value needs
+/// more than a text (regions, schedule, motion grid, rules, positions: <see cref="CameraConfig.EditorOf"/>) is a button
+/// that opens its editor over the channel's still picture.
 /// </summary>
 internal sealed class SettingsPanel : Border
 {
@@ -70,6 +74,9 @@ internal sealed class SettingsPanel : Border
     }
 
     public string Title { get; }
+
+    /// <summary>The still pictures of the channel edited, which the picture editors draw on.</summary>
+    public required SnapshotCache Still { get; init; }
 
     public string Resource { get; }
 
@@ -281,7 +288,7 @@ internal sealed class SettingsPanel : Border
         hooked.Clear();
         foreach (ConfigField field in config?.Fields ?? new List<ConfigField>())
         {
-            FieldRow row = BuildRow(field);
+            FieldRow row = BuildRow(field, BuildEditorButton(field));
             rows.Add(row);
             rowsPanel.Children.Add(row.Row);
             HookChangeEvents(row.Row);
@@ -289,9 +296,9 @@ internal sealed class SettingsPanel : Border
         LayoutRows(rowsPanel);
     }
 
-    static FieldRow BuildRow(ConfigField field)
+    static FieldRow BuildRow(ConfigField field, Button? editorButton)
     {
-        FrameworkElement control = field.Choices is { Length: > 0 } choices
+        FrameworkElement control = editorButton != null ? editorButton : field.Choices is { Length: > 0 } choices
             ? new ComboBox { ItemsSource = WithValue(choices, field.Value), SelectedItem = field.Value, IsEnabled = field.Writable }
             : new TextBox { Text = field.Value, IsReadOnly = !field.Writable };
         control.Margin = new Thickness(0, 3, 0, 3);
@@ -307,7 +314,57 @@ internal sealed class SettingsPanel : Border
     /// <summary>The choices, with the current value in front when the device reports one outside them.</summary>
     static string[] WithValue(string[] choices, string value) => choices.Contains(value) ? choices : choices.Prepend(value).ToArray();
 
-    static string ValueOf(FrameworkElement control) => control is ComboBox combo ? combo.SelectedItem as string ?? string.Empty : ((TextBox)control).Text;
+    static string ValueOf(FrameworkElement control) => control switch
+    {
+        ComboBox combo => combo.SelectedItem as string ?? string.Empty,
+        Button button => (string)button.Tag,
+        _ => ((TextBox)control).Text
+    };
+
+    /// <summary>The button of a field with an editor of its own, holding the value (in its tag); null for a plain field.</summary>
+    Button? BuildEditorButton(ConfigField field)
+    {
+        if (config!.EditorOf(field) == CameraConfig.FieldEditor.Plain) return null;
+        var button = new Button { Content = field.Label, Tag = field.Value, HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 96 };
+        button.Click += async (_, _) => await EditAsync(field, button);
+        return button;
+    }
+
+    /// <summary>Opens the field's editor on the value the button holds; what it confirms becomes the field's pending value.</summary>
+    async Task EditAsync(ConfigField field, Button button)
+    {
+        if (config == null) return;
+        string value = (string)button.Tag;
+        FrameworkElement editor;
+        Func<string> edited;
+        switch (config.EditorOf(field))
+        {
+            case CameraConfig.FieldEditor.Regions:
+                var regions = new RegionPicker(value, config.MaskSlots, Still);
+                (editor, edited) = (regions, () => regions.Value);
+                break;
+            case CameraConfig.FieldEditor.Schedule:
+                // A schedule of an XML document holds two kinds of recording only (ScheduleCodec.ReadXml).
+                var schedule = new ScheduleEditor(value, config.IsXml);
+                (editor, edited) = (schedule, () => schedule.Value);
+                break;
+            case CameraConfig.FieldEditor.MotionGrid:
+                var grid = new DetectionZoneEditor(value, Still, field.Label);
+                (editor, edited) = (grid, () => grid.Value);
+                break;
+            case CameraConfig.FieldEditor.Rules:
+                var rules = new RuleEditorPanel(value, Still);
+                (editor, edited) = (rules, () => rules.Value);
+                break;
+            default:
+                var positions = new PositionPicker(value, Still, !field.Writable);
+                (editor, edited) = (positions, () => positions.Value);
+                break;
+        }
+        Window? owner = Window.GetWindow(this);
+        var dialog = new EditorDialog(field.Label, editor, () => button.Tag = edited());
+        if (await DialogHost.ShowOwnedDialogAsync(dialog, owner) == true) OnFieldChanged();
+    }
 
     bool IsChanged(FieldRow row)
     {
@@ -348,6 +405,16 @@ internal sealed class SettingsPanel : Border
         finally
         {
             applying = false;
+        }
+    }
+
+    /// <summary>The plainest window around a field's editor: its title, the editor, and save and cancel.</summary>
+    sealed class EditorDialog : DialogWindow
+    {
+        public EditorDialog(string title, FrameworkElement editor, Action submit) : base(title)
+        {
+            contentPanel.Children.Add(editor);
+            AddButtons(submit, _ => null);
         }
     }
 

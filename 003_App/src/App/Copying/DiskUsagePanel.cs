@@ -34,7 +34,7 @@ internal sealed partial class DiskUsagePanel : Border, IScanResultSink
     private readonly Func<DiskUsagePanel, DiskInfo, Task>? formatDisk;
 
     /// <param name="connection">The editor of the device's storage resource; its document holds the disks.</param>
-    /// <param name="clock">Reads the latest recording time and the device's time; null where the device keeps no clock.</param>
+    /// <param name="clock">Reads the two ends of the device's recordings (the page's EditorPanelAdapter.LoadDateRangeAsync); the panel shows the span between them; null where the device keeps none.</param>
     /// <param name="formatDisk">Formats a disk (the host confirms and reports progress through <see cref="ShowStatus"/>); null where formatting is not offered.</param>
     /// <param name="formatText">The format button's caption.</param>
     /// <param name="hostSentence">Announced on the format row when the device does not report its disks.</param>
