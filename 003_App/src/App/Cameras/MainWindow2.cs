@@ -904,7 +904,7 @@ public sealed partial class MainWindow2 : Window
             FactsRead?.Invoke(details, channels);
             hasChanges = true;
             await LoadAccountsAsync(client, linked.Token);
-            capabilities = await client.B(false, linked.Token);
+            capabilities = await editorAdapter.ResolveAsync(false, linked.Token);
             RebuildSections();
             recorderRestarting = false;
             UpdateWizardButtons(true);
