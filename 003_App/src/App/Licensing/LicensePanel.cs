@@ -72,6 +72,10 @@ namespace App.Licensing
             state.SummaryGrid.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
             state.SummaryGrid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1.0D, GridUnitType.Star) });
             statusPanel.Children.Add(state.SummaryGrid);
+            // The business contact details and logo (LicenseGate.HeaderNameSource), editable while the
+            // licence may brand; RefreshStatus shows the button only then.
+            state.BrandButton = new Button() { Content = new BrandMark() { Part = BrandMark.Parts.Symbol, Height = 16.0 }, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0.0, 8.0, 0.0, 0.0) };
+            statusPanel.Children.Add(state.BrandButton);
             state.ContentRow.Children.Add(CreateCard(statusPanel));
 
             StackPanel featurePanel = new StackPanel();
@@ -169,6 +173,7 @@ namespace App.Licensing
             state.SubmitKeyButton.Click += state.OnSubmitClicked;
             state.LoadFileButton.Click += state.OnLoadFileClicked;
             state.PurchaseButton.Click += state.OnPurchaseClicked;
+            state.BrandButton.Click += state.OnBrandClicked;
 
             state.PollCancellation = null;
             state.RootGrid.IsVisibleChanged += state.OnIsVisibleChanged;
@@ -358,6 +363,7 @@ namespace App.Licensing
             public Grid SummaryGrid;
             public Run SummaryRun;
             public Button PurchaseButton;
+            public Button BrandButton;
             public TextBlock ActionStatusText;
             public TextBox KeyInput;
             public Action LicenseChanged;
@@ -501,6 +507,9 @@ namespace App.Licensing
                 // Purchase is offered only while no sold license and no trial is active and no
                 // trial has been taken.
                 PurchaseButton.Visibility = plan.Sold || plan.Trial || LicenseGate.TrialTaken ? Visibility.Collapsed : Visibility.Visible;
+
+                // The business details are offered only while the licence may brand.
+                BrandButton.Visibility = LicenseGate.CanBrand ? Visibility.Visible : Visibility.Collapsed;
 
                 // An open plan needs no activation, so the fingerprint is not read and no QR is
                 // laid out.
@@ -696,6 +705,26 @@ namespace App.Licensing
                 // The reload result is reported through ShowResult with a purchase-specific
                 // success message.
                 ShowResult(await LicenseGate.ReloadLicenseAsync(default), StringTable.ResourceText5936());
+            }
+
+            internal async void OnBrandClicked(object sender, RoutedEventArgs e)
+            {
+                await RunButtonAsync(BrandButton, EditBrandAsync);
+            }
+
+            /// <summary>
+            /// Edits the business contact details kept in the data root (FilePickerWindow on 001
+            /// Core.ContactInfo); a save is told like a licence change, so the header shows the
+            /// company name again (LicenseGate.HeaderCompanyName).
+            /// </summary>
+            internal async Task EditBrandAsync()
+            {
+                Window owner = OwnerWindowProvider();
+                FilePickerWindow editor = new FilePickerWindow(CaltaRio.App.App.DataRoot) { Owner = owner };
+                if (await DialogHost.ShowOwnedDialogAsync(editor, owner) == true)
+                {
+                    LicenseChanged();
+                }
             }
 
             /// <summary>
