@@ -184,6 +184,11 @@ public partial class MainWindow
             await Window.PinDeviceAsync(Tile);
         }
 
+        internal async Task ExportClipAsync()
+        {
+            await Window.ExportChannelClipAsync(Tile);
+        }
+
         internal Task HandleTileClick()
         {
             Window.OnCommandClicked(Window, new RoutedEventArgs());

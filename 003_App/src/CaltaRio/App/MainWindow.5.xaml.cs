@@ -188,6 +188,7 @@ public partial class MainWindow : Window, IMainView
             menu.Items.Add(CreateMenuItem(StringTable.MenuDuplicate(), addContext.DuplicateAsync));
             menu.Items.Add(CreateMenuItem(StringTable.MenuRunDuplicate(), addContext.RunDuplicateAsync));
             menu.Items.Add(CreateMenuItem(addContext.Tile.Tile.IsChannel ? StringTable.MenuChannelAction() : StringTable.MenuStopDevice(), addContext.Tile.StopTileAsync));
+            menu.Items.Add(CreateMenuItem(StringTable.RS(), closure.ExportClipAsync));
         }
         // Starting all channels is offered only on a parent device that actually has child
         // channels.

@@ -513,4 +513,29 @@ public partial class MainWindow : Window, IMainView
             this.EnqueueDownload(device, from, to, file);
         }
     }
+
+    /// <summary>
+    /// A clip of one channel of the device (ChannelPickerDialog: the channel, a range of at most a
+    /// day): the channel's row joins the download queue, saved in the recordings folder, and the
+    /// downloads viewer shows it. A channel the tree has no row for gets a detached one, as
+    /// FindChannelDevice builds for a tile.
+    /// </summary>
+    private async Task ExportChannelClipAsync(DeviceTreeItem item)
+    {
+        var dialog = new ChannelPickerDialog(this.GetChannelCount(item.Camera), GetChannelNumber(item)) { Owner = this };
+        if (await DialogHost.ShowOwnedDialogAsync(dialog, this) != true || dialog.Result is not { } picked)
+        {
+            return;
+        }
+
+        DeviceTreeItem device = this.FindTreeItem(item.Camera.Id) ?? item;
+        DeviceTreeItem source = device.Children.FirstOrDefault(child => child.IsChannel && GetChannelNumber(child) == picked.Channel)
+            ?? (GetChannelNumber(item) == picked.Channel
+                ? item
+                : new DeviceTreeItem(item.Camera, DeviceSource.CameraForProfile(picked.Channel), FormatTileName(picked.Channel, null)));
+        string folder = new DataFolder(App.DataRoot).Folder;
+        Directory.CreateDirectory(folder);
+        this.StartDownloadJobs(new[] { (source, picked.Start, picked.End) }, folder);
+        this.OnViewerClicked(this, new RoutedEventArgs());
+    }
 }

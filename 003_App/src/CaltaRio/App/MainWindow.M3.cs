@@ -147,8 +147,9 @@ public partial class MainWindow
 
     private DeviceTreeItem GetItemForResult((CameraConfig, DeviceAddOutcome, string) result) => FindTreeItem(result.Item1.Id);
 
+    /// <summary>The channels the device reported, else up to its own channel; at least one (ChannelPickerDialog needs one).</summary>
     private int GetChannelCount(CameraConfig camera) =>
-        recordingsByCamera.GetValueOrDefault(camera.Id)?.Count ?? Math.Max(1, camera.SdkChannel);
+        Math.Max(1, recordingsByCamera.GetValueOrDefault(camera.Id)?.Count ?? camera.SdkChannel);
 
     private string FindCameraName(CameraConfig camera, int channel) =>
         recordingsByCamera.GetValueOrDefault(camera.Id)?.FirstOrDefault(info => info.Number == channel)?.Name ?? camera.Name;
