@@ -174,6 +174,8 @@ static class ExcelHelpers
         var sheet = workbook.AddWorksheet(UniqueSheetName(report.Rows.Select(r => r.Camera).Distinct().Count() > 1 ? AllDevices : title, new HashSet<string>()));
         var titleRange = sheet.Range(1, 3, 1, 12).Merge(); titleRange.Value = title;
         titleRange.Style.Font.Bold = true; titleRange.Style.Font.FontSize = 16; titleRange.Style.Font.FontColor = ReportColor1;
+        // The business logo takes the two columns left of the title.
+        if (global::App.Licensing.LicenseGate.BrandLogo() is { } logo) InsertLogo(sheet, logo);
         var row = 2;
         foreach (var (key, value) in report.Facts) row = AddInfoRow(sheet, row, key, value);
         var headerRow = row + 2;

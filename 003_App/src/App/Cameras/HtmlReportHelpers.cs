@@ -66,7 +66,11 @@ internal static class HtmlReportHelpers
     {
         var html = new StringBuilder();
         html.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>").Append(Encode(title)).Append("</title><style>")
-            .Append(Style).Append("</style></head><body><div class=\"page\"><header><h1>").Append(Encode(title)).Append("</h1></header><dl class=\"facts\">");
+            .Append(Style).Append("</style></head><body><div class=\"page\"><header>");
+        // The business logo stands before the title.
+        if (App.Licensing.LicenseGate.BrandLogo() is { } logo)
+            html.Append("<img class=\"logo\" src=\"data:image/").Append(IsPng(logo) ? "png" : "jpeg").Append(";base64,").Append(Convert.ToBase64String(logo)).Append("\" alt=\"\">");
+        html.Append("<h1>").Append(Encode(title)).Append("</h1></header><dl class=\"facts\">");
         foreach (var (key, value) in report.Facts)
             html.Append("<dt>").Append(Encode(key)).Append("</dt><dd>").Append(Encode(value)).Append("</dd>");
         html.Append("</dl><table class=\"channels\"><colgroup><col class=\"no\"><col class=\"pic\"></colgroup><thead><tr><th>#</th><th class=\"pic\">")

@@ -99,6 +99,17 @@ public static partial class LicenseGate
     /// <summary>The business contact details kept in the data root (001 Core.ContactInfo).</summary>
     private static global::Core.ContactInfo HeaderNameSource() => global::Core.ContactInfo.Load(CaltaRio.App.App.DataRoot);
 
+    /// <summary>
+    /// The business logo the reports carry while the licence may brand: the file the contact details
+    /// name beside business.json (FilePickerWindow copies it there); null without one.
+    /// </summary>
+    public static byte[]? BrandLogo()
+    {
+        if (!CanBrand) return null;
+        string Logo = HeaderNameSource().LogoFile;
+        return Logo.Length == 0 ? null : File.ReadAllBytes(Path.Combine(CaltaRio.App.App.DataRoot, Logo));
+    }
+
     public static bool OldLicenseLeft => File.Exists(Path.Combine(CaltaRio.App.App.DataRoot, StringTable.StringAt2981()));
 
     public static string GetFingerprint() => Keeper.RequestCode();
