@@ -106,8 +106,9 @@ public static partial class LicenseGate
     public static byte[]? BrandLogo()
     {
         if (!CanBrand) return null;
-        string Logo = HeaderNameSource().LogoFile;
-        return Logo.Length == 0 ? null : File.ReadAllBytes(Path.Combine(CaltaRio.App.App.DataRoot, Logo));
+        string logo = Path.Combine(CaltaRio.App.App.DataRoot, HeaderNameSource().LogoFile);
+        // A logo named but gone from the folder leaves the reports without one, as a missing business file does.
+        return HeaderNameSource().LogoFile.Length == 0 || !File.Exists(logo) ? null : File.ReadAllBytes(logo);
     }
 
     public static bool OldLicenseLeft => File.Exists(Path.Combine(CaltaRio.App.App.DataRoot, StringTable.StringAt2981()));
