@@ -111,4 +111,12 @@ public sealed class CaltaRioCoreTests
         Assert.Throws<ArgumentException>(() => (group with { Places = [0, 4] }).Validate());
         Assert.Throws<ArgumentException>(() => (group with { Places = [1, 1] }).Validate());
     }
+
+    [Fact]
+    public void NaturalOrder_SortsNumbersByValue()
+    {
+        string[] names = ["cam10", "cam2", "cam007", null!, "cam"];
+        Assert.Equal([null!, "cam", "cam2", "cam007", "cam10"], names.OrderBy(n => n, NaturalOrder.Instance).ToArray());
+        Assert.True(NaturalOrder.Instance.Compare("NVR 9", "NVR 10") < 0);
+    }
 }

@@ -440,4 +440,22 @@ public class DevicesTests
         Assert.EndsWith("/a%20b%2Fc.zip", ReleaseCatalog.BuildDownloadUrl(info, "https://127.0.0.1/r"));
         Assert.Null(ReleaseCatalog.ParseManifest("{not json").Info);
     }
+
+    // ---- Machine profile (the settings window and the first start grade the machine) ----
+
+    [Fact]
+    public void HardwareReport_GradesTheMachineAndPrefersADiscreteCard()
+    {
+        const long GiB = 1L << 30;
+        var integrated = new DeviceDiscovery.GpuInfo("iGPU", 2 * GiB, HardwareReport.IntelVendorId, false, 0);
+        var discrete = new DeviceDiscovery.GpuInfo("dGPU", 4 * GiB, HardwareReport.NvidiaVendorId, true, 1);
+        // Reported memory a little under 8 GiB still clears the floor; fewer than 4 threads does not.
+        Assert.Equal(CaltaRio.Core.MachineLevel.Balanced, HardwareReport.GetMachineLevel(new HardwareSnapshot([integrated], 7 * GiB + GiB * 6 / 10, 8)));
+        Assert.Equal(CaltaRio.Core.MachineLevel.Light, HardwareReport.GetMachineLevel(new HardwareSnapshot([discrete], 32 * GiB, 2)));
+        Assert.Equal(CaltaRio.Core.MachineLevel.Strong, HardwareReport.GetMachineLevel(new HardwareSnapshot([integrated, discrete], 16 * GiB, 8)));
+        Assert.Equal(CaltaRio.Core.MachineLevel.Balanced, HardwareReport.GetMachineLevel(new HardwareSnapshot([integrated], 16 * GiB, 8)));
+        Assert.Same(discrete, HardwareReport.SelectPrimaryCard(new HardwareSnapshot([integrated, discrete, discrete with { Adapter = -1, DedicatedBytes = 8 * GiB }], 16 * GiB, 8)));
+        Assert.False(HardwareReport.IsUsableAdapter(HardwareReport.MicrosoftVendorId, 4 * GiB));
+        Assert.False(HardwareReport.IsUsableAdapter(HardwareReport.AmdVendorId, GiB - 1));
+    }
 }

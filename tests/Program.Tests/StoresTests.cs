@@ -70,4 +70,15 @@ public sealed class StoresTests : IDisposable
         Assert.Throws<ArgumentException>(() => (contact with { LogoFile = "img/logo.png" }).Validate());
         Assert.Throws<ArgumentException>(() => (contact with { CompanyName = " " }).Save(dir));
     }
+
+    [Fact]
+    public void ContactValidation_ChecksPhonesAndASingleAddress()
+    {
+        var contact = new ContactInfo { CompanyName = "Công ty A", Hotline = "(028) 3822-1234", Email = "ho@example.com" };
+        ContactValidation.ValidateContacts(contact);
+        Assert.Throws<ArgumentException>(() => ContactValidation.ValidateContacts(contact with { Zalo = "+84 912 345 678" }));
+        Assert.Throws<ArgumentException>(() => ContactValidation.ValidateContacts(contact with { Hotline = "12345" }));
+        Assert.Throws<ArgumentException>(() => ContactValidation.ValidateContacts(contact with { Email = "a@example.com,b@example.com" }));
+        Assert.Throws<ArgumentException>(() => ContactValidation.ValidateContacts(contact with { CompanyName = "" }));
+    }
 }
