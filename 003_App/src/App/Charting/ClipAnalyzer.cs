@@ -60,6 +60,8 @@ internal sealed partial class ClipAnalyzer
 			public string note;
 
 			public string tag;
+
+			public readonly TrackLooks looks = new TrackLooks();
 		}
 
 		public readonly AiModel model;
@@ -137,6 +139,9 @@ internal sealed partial class ClipAnalyzer
 
 	private IReadOnlyList<(Way, double, double)> trials;
 
+	/// <summary>The channel's analytics settings (plates, person attributes), read when a run starts.</summary>
+	private AnalyticsConfig analytics = new AnalyticsConfig();
+
 	public int Events => events;
 
 	public ClipAnalyzer(CameraConfig camera, int channel, string cameraName, Func<Window> ownerProvider)
@@ -167,6 +172,7 @@ internal sealed partial class ClipAnalyzer
 		await RunGate.WaitAsync(cancellation);
 		try
 		{
+			analytics = new ResultStore(StoragePaths.Data).Get(camera.Id, channel);
 			return await AnalyzeAsync(from, to, way, models, onProgress, cancellation);
 		}
 		finally
@@ -177,8 +183,9 @@ internal sealed partial class ClipAnalyzer
 
 	/// <summary>
 	/// One frame: each model looks at it and its tracker follows the objects; a new object opens a
-	/// record with the frame saved as its picture (not in a trial), a seen one extends its record,
-	/// and the record of an object no longer tracked is closed and stored.
+	/// record, a seen one extends its record, and the record of an object no longer tracked is
+	/// closed and stored. Outside a trial and the pre-roll, each object's looks gather its plate
+	/// and colours, and the frame becomes its picture when the quality scorer rates it best.
 	/// </summary>
 	private async Task A(byte[] jpeg, DateTimeOffset time, (AiModel, ObjectDetector)[] models, ModelState[] states, CancellationToken cancellation)
 	{
@@ -196,18 +203,33 @@ internal sealed partial class ClipAnalyzer
 				{
 					record.end = at;
 					record.score = Math.Max(record.score, track.Detection.Score);
+				}
+				else
+				{
+					state.frameRecords[track.Id] = record = new ModelState.FrameRecord
+					{
+						Frame = track.Id,
+						start = at,
+						end = at,
+						score = track.Detection.Score,
+						tag = kind,
+						summary = kind,
+					};
+				}
+				if (state.Dry || record.start < state.dryAt)
+				{
 					continue;
 				}
-				state.frameRecords[track.Id] = new ModelState.FrameRecord
+				if (await record.looks.IsBetterPictureAsync(image, track.Detection, cancellation))
 				{
-					Frame = track.Id,
-					start = at,
-					end = at,
-					score = track.Detection.Score,
-					tag = kind,
-					summary = kind,
-					path = state.Dry || at < state.dryAt ? null : SaveFrame(jpeg, kind, at),
-				};
+					string earlier = record.path;
+					record.path = SaveFrame(jpeg, kind, at);
+					if (earlier != null && earlier != record.path)
+					{
+						System.IO.File.Delete(earlier);
+					}
+				}
+				await record.looks.AddAsync(image, track.Detection, analytics, cancellation);
 			}
 			HashSet<int> tracked = state.detector.Tracks.Select(track => track.Id).ToHashSet();
 			foreach (var (key, record) in state.frameRecords.Where(pair => !tracked.Contains(pair.Key)).ToArray())
@@ -232,7 +254,7 @@ internal sealed partial class ClipAnalyzer
 			return;
 		}
 		hdc.Enqueue(new Detection2(record.start, camera.Id, cameraName, channel, record.tag ?? StringTable.StringAt2(), record.summary ?? StringTable.StringAt2(), record.path ?? StringTable.StringAt2(),
-			Score: record.score, TrackId: key, Model: state.displayName, Attributes: record.note ?? StringTable.StringAt2(), InView: (record.end - record.start).TotalSeconds, Source: Detection2.RecordingSourceName) { Seen = false });
+			Score: record.score, TrackId: key, Model: state.displayName, Plate: record.looks.PlateText, Attributes: record.looks.Attributes, InView: (record.end - record.start).TotalSeconds, Source: Detection2.RecordingSourceName) { Seen = false });
 		Interlocked.Increment(ref events);
 	}
 

@@ -1,12 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using Microsoft.ML.OnnxRuntime.Tensors;
 using Annotation;
 using App.Cameras;
+using Attendance;
+using CaltaRio.Core;
 using Localization;
 
 namespace App.Charting;
@@ -20,7 +26,11 @@ internal sealed partial class PlateReader
     public sealed partial record PlateResult(
         (string Letter, string Digits)? Plate,
         double Confidence,
-        string Raw);
+        string Raw)
+    {
+        /// <summary>The plate's colours (001's PlateClassifier), judged against the vehicle around it.</summary>
+        public PlateScheme Scheme { get; init; }
+    }
 
     private OnnxModel? _plateFinder;
 
@@ -106,6 +116,135 @@ internal sealed partial class PlateReader
         // and one extra entry is appended at the end.
         _readerVocab = (_reader.Session.ModelMetadata.CustomMetadataMap.GetValueOrDefault("chars") ?? StringTable.StringAt2())
             .Split('\n').Where(s => s.Length > 0).Append(StringTable.StringAt132()).ToArray();
+    }
+
+    /// <summary>Lowest finder score that counts as a plate.</summary>
+    private const double FinderThreshold = 0.5;
+
+    /// <summary>
+    /// Reads the plate of a vehicle (its box in frame pixels, its detection class): the finder
+    /// looks for the plate in the box, the reader reads the crop (with the second reader too when
+    /// installed; the likelier reading wins) and 001's PlateDecoder matches the reading to the
+    /// plate layouts of the vehicle's kind. Null when the finder sees no plate.
+    /// </summary>
+    public async Task<PlateResult?> ReadAsync(BitmapSource frame, Int32Rect vehicle, int classId, CancellationToken cancellationToken)
+    {
+        await _gate.WaitAsync(cancellationToken);
+        try
+        {
+            return await Task.Run(() =>
+            {
+                var sw = Stopwatch.StartNew();
+                // The plate finder model, when there is one, takes the place of the built-in
+                // finder; its input size comes from its file name.
+                _plateFinder ??= PlateFinderInstalled
+                    ? new OnnxModel(PlateFinderPath, PlateFinderName, [1, 3, _finderLetterboxPad, _finderLetterboxPad], 2f, null, 0)
+                    : null;
+                OnnxModel finder = _plateFinder ?? _finder;
+                int size = _plateFinder != null ? _finderLetterboxPad : FinderSize;
+
+                // Letterbox: the vehicle's box scaled into the square input and centred, the rest
+                // black; ImageNet mean/std normalization, BGR source bytes to RGB planes.
+                double scale = size / (double)Math.Max(vehicle.Width, vehicle.Height);
+                int dw = Math.Clamp((int)Math.Round(vehicle.Width * scale), 1, size);
+                int dh = Math.Clamp((int)Math.Round(vehicle.Height * scale), 1, size);
+                int padX = (size - dw) / 2, padY = (size - dh) / 2;
+                var pixels = ImageOps.CropToBgrBytes(frame, vehicle, dw, dh);
+                var input = new DenseTensor<float>([1, 3, size, size]);
+                float[] mean = [0.485f, 0.456f, 0.406f], std = [0.229f, 0.224f, 0.225f];
+                var dst = input.Buffer.Span;
+                for (int c = 0; c < 3; c++)
+                    dst.Slice(c * size * size, size * size).Fill(-mean[c] / std[c]);
+                for (int r = 0; r < dh; r++)
+                    for (int col = 0; col < dw; col++)
+                        for (int c = 0; c < 3; c++)
+                            dst[c * size * size + (padY + r) * size + padX + col] = ((pixels[(r * dw + col) * 3 + (2 - c)] / 255f) - mean[c]) / std[c];
+                double prepMs = sw.Elapsed.TotalMilliseconds;
+                sw.Restart();
+
+                Detection? best;
+                using (var outputs = finder.Run(input))
+                {
+                    var output = (DenseTensor<float>)outputs.First().AsTensor<float>();
+                    double inferMs = sw.Elapsed.TotalMilliseconds;
+                    sw.Restart();
+                    // Grid rows as the object detector's (001's Detector); the boxes come back as
+                    // parts of the square input.
+                    best = Detector.Decode(output.Buffer.Span, size, output.Dimensions[^1] - 5, 1, size, size, FinderThreshold).MaxBy(d => d.Score);
+                    finder.Stats.Record(prepMs, inferMs, sw.Elapsed.TotalMilliseconds, 0);
+                }
+                if (best == null)
+                    return null;
+                Int32Rect plate = ToFrameRect(frame, vehicle, scale, padX, padY,
+                    ((float)(best.Box.X * size), (float)(best.Box.Y * size), (float)(best.Box.Right * size), (float)(best.Box.Bottom * size), (float)best.Score));
+
+                PlateVehicle kind = PlateDecoder.ClassifyVehicle(classId);
+                var reading = Read(_reader, () => ReaderInput(frame, plate), string.Concat(_readerVocab), kind);
+                if (VnReaderInstalled)
+                {
+                    _vnReader ??= new OnnxModel(VnReaderPath, Path.GetFileNameWithoutExtension(VnReaderPath), [1, 1, FeatureHeight, FeatureWidth], 2f, null, 0);
+                    var second = Read(_vnReader, () => new DenseTensor<float>(ExtractFeatures(frame, plate), [1, 1, FeatureHeight, FeatureWidth]), Charset, kind);
+                    if (second.Probability > reading.Probability)
+                        reading = second;
+                }
+
+                // A log probability of −∞ means no layout matched: no plate, no text.
+                bool matched = !double.IsNegativeInfinity(reading.Probability);
+                var scheme = PlateClassifier.Classify(ImageOps.CropToBgrBytes(frame, plate, plate.Width, plate.Height),
+                    ImageOps.CropToBgrBytes(frame, vehicle, vehicle.Width, vehicle.Height));
+                return new PlateResult(matched ? Split(reading.Text) : null, matched ? Math.Exp(reading.Probability) : 0, matched ? reading.Text : string.Empty) { Scheme = scheme };
+            }, cancellationToken);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Runs one reader on its input and decodes the steps × classes output (the last class the
+    /// blank) with 001's PlateDecoder.
+    /// </summary>
+    private static (string Text, double Probability) Read(OnnxModel model, Func<DenseTensor<float>> prepare, string alphabet, PlateVehicle vehicle)
+    {
+        var sw = Stopwatch.StartNew();
+        var input = prepare();
+        double prepMs = sw.Elapsed.TotalMilliseconds;
+        sw.Restart();
+        using var outputs = model.Run(input);
+        var output = (DenseTensor<float>)outputs.First().AsTensor<float>();
+        double inferMs = sw.Elapsed.TotalMilliseconds;
+        sw.Restart();
+        var (text, probability, _) = PlateDecoder.DecodeBestPlate(output.Buffer.Span, output.Dimensions[^2], output.Dimensions[^1], alphabet, null, vehicle);
+        model.Stats.Record(prepMs, inferMs, sw.Elapsed.TotalMilliseconds, 0);
+        return (text, probability);
+    }
+
+    /// <summary>The reader's input: the plate scaled to 48 rows and at most 320 columns, RGB 0..1, zeros to the right.</summary>
+    private static DenseTensor<float> ReaderInput(BitmapSource frame, Int32Rect plate)
+    {
+        int width = Math.Clamp((int)Math.Round(plate.Width * (double)ReaderH / Math.Max(plate.Height, 1)), 1, ReaderW);
+        var pixels = ImageOps.CropToBgrBytes(frame, plate, width, ReaderH);
+        var input = new DenseTensor<float>([1, 3, ReaderH, ReaderW]);
+        var dst = input.Buffer.Span;
+        for (int r = 0; r < ReaderH; r++)
+            for (int col = 0; col < width; col++)
+                for (int c = 0; c < 3; c++)
+                    dst[c * ReaderH * ReaderW + r * ReaderW + col] = pixels[(r * width + col) * 3 + (2 - c)] / 255f;
+        return input;
+    }
+
+    /// <summary>
+    /// Splits a reading into its series and its number: at the row mark of a two-row plate (the
+    /// alphabet's last character), else after the last letter.
+    /// </summary>
+    private static (string Letter, string Digits) Split(string text)
+    {
+        int mark = text.IndexOf(Charset[^1]);
+        if (mark >= 0)
+            return (text[..mark], text[(mark + 1)..]);
+        int cut = Array.FindLastIndex(text.ToCharArray(), char.IsLetter) + 1;
+        return (text[..cut], text[cut..]);
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Media.Imaging;
 using App.Cameras;
 using App.Licensing;
 using Attendance;
@@ -17,7 +18,8 @@ namespace App.Charting;
 /// Watches the live tiles: a few times a second (the looks-per-second setting) each tile of a
 /// known camera gives a frame (its own picture, else one taken from the camera's stream), the
 /// default model looks at it, and each object that appears is stored as an unseen event in the
-/// detection store. Stop ends it.
+/// detection store, with its plate and colours as the channel's analytics settings ask
+/// (<see cref="TrackLooks"/>). Stop ends it.
 /// </summary>
 internal sealed class UsageMonitor
 {
@@ -87,17 +89,22 @@ internal sealed class UsageMonitor
     {
         byte[]? frame = await tile.CaptureSnapshotAsync(token)
             ?? await SnapshotService.CaptureFromStreamAsync(new Uri(buildStreamUrl(camera, channel)), token);
-        DetectionResult result = await detector.DetectAsync(frame, Threshold, token);
+        BitmapSource image = ImageOps.DecodeImage(frame);
+        DetectionResult result = await detector.DetectAsync(image, Threshold, token);
         DateTime now = DateTime.Now;
         if (!trackers.TryGetValue((camera.Id, channel), out UsageTracker? tracker))
         {
             trackers[(camera.Id, channel)] = tracker = new UsageTracker();
         }
         EventStore store = EventStore.Open2(StoragePaths.Data);
+        AnalyticsConfig config = new ResultStore(StoragePaths.Data).Get(camera.Id, channel);
         foreach (Track track in tracker.Update(result.Detections, now).Where(track => track.Hits == 1))
         {
+            TrackLooks looks = new TrackLooks();
+            await looks.AddAsync(image, track.Detection, config, token);
             store.Enqueue(new Detection2(now, camera.Id, camera.Name, channel, track.Detection.Kind, track.Detection.Kind, string.Empty,
-                ClassId: track.ClassId, Score: track.Detection.Score, TrackId: track.Id, Model: detector.Model.ToString()) { Seen = false });
+                ClassId: track.ClassId, Score: track.Detection.Score, TrackId: track.Id, Model: detector.Model.ToString(),
+                Plate: looks.PlateText, Attributes: looks.Attributes) { Seen = false });
         }
     }
 }
