@@ -27,7 +27,7 @@ public partial class MainWindow : Window, IMainView {
         }
         Add(StringTable.aTw(), HandleScanCommandAsync, null);
         menu.Items.Add(new Separator());
-        Add(StringTable.aip(), OnScanClickAsync2, StringTable.aTX());
+        Add(StringTable.aip(), OnReconnectClickAsync, StringTable.aTX());
         Add(StringTable.Sw(), OnEditClickAsync, StringTable.aTX());
         Add(StringTable.Rh(), OnRestartClickAsync, StringTable.ame());
         Add(StringTable.adq(), HandleShowDetailsAsync, StringTable.ame());
@@ -118,7 +118,7 @@ public partial class MainWindow : Window, IMainView {
         AddMenuItem(StringTable.atB(), handlers.OnMoveUpClick, index > 0, StringTable.StringAt2());
         AddMenuItem(StringTable.atb(), handlers.OnMoveDownClick, index >= 0 && index < cameras.Count - 1, StringTable.StringAt2());
         menu.Items.Add(new Separator());
-        AddMenuItem(StringTable.atC(), OnStartClicked, true, StringTable.atc());
+        AddMenuItem(StringTable.atC(), OnCloseCamerasClicked, true, StringTable.atc());
         AddMenuItem(StringTable.aud(), SetAsDefaultRecorder_Click, !item.IsChannel, StringTable.StringAt2());
         return menu;
     }

@@ -175,7 +175,7 @@ public partial class MainWindow : Window, IMainView
         closeButton = new Button();
         closeButton.Click += OnCloseButtonClick;
         settingsButton = new Button();
-        settingsButton.Click += HandleSecondaryClick;
+        settingsButton.Click += OpenSettingsWindow;
         fullscreenButton = new Button();
         fullscreenButton.Click += OnThemeToggleClicked;
         snapshotButton = new Button();
@@ -226,13 +226,13 @@ public partial class MainWindow : Window, IMainView
         countBadgePanel = new StackPanel();
         countText = new TextBlock();
         clearSelectionButton = new Button();
-        clearSelectionButton.Click += HandleExportCommandAsync;
+        clearSelectionButton.Click += ExportCameras_Click;
         applyButton = new Button();
-        applyButton.Click += HandleRefreshCommandAsync;
+        applyButton.Click += OnRefreshProblemsClicked;
         cancelButton = new Button();
-        cancelButton.Click += HandleApplyCommandAsync;
+        cancelButton.Click += OnApplyFixClicked;
         resetButton = new Button();
-        resetButton.Click += HandleCloseCommandAsync;
+        resetButton.Click += OnCloseCamerasClicked;
 
         detailSurfaceBorder = new SurfaceBorder();
         detailTitleText = new TextBlock();
@@ -245,7 +245,7 @@ public partial class MainWindow : Window, IMainView
         statusTitleText = new TextBlock();
         statusValueText = new TextBlock();
         refreshStatusButton = new Button();
-        refreshStatusButton.Click += OnPrimaryActionAsync;
+        refreshStatusButton.Click += OnReloadCameraClickAsync;
         lastUpdatedText = new TextBlock();
         eventGrid = new Grid();
         eventTitleText = new TextBlock();
@@ -356,7 +356,7 @@ public partial class MainWindow : Window, IMainView
         exportButton.Click += OnPageActionClicked;
         exportGrid = new Grid();
         exportStartButton = new Button();
-        exportStartButton.Click += OnExportClickedAsync;
+        exportStartButton.Click += OnScheduleClicked;
         exportStopButton = new Button();
         exportStopButton.Click += OnPlayClickedAsync;
         exportCancelButton = new Button();
@@ -430,7 +430,7 @@ public partial class MainWindow : Window, IMainView
     private void AttachDeviceGridToolbar(Button actionButton, Button toolbarButton)
     {
         actionButton.Click += OnActionClickedAsync;
-        toolbarButton.Click += OnToolbarClicked;
+        toolbarButton.Click += EditCameraGroup_Click;
     }
 
     /// <summary>
@@ -458,7 +458,7 @@ public partial class MainWindow : Window, IMainView
 
     private void AttachCameraRefreshButton(Button button)
     {
-        button.Click += OnRefreshClickAsync;
+        button.Click += OnReloadCameraClickAsync;
     }
 
     /// <summary>
@@ -479,7 +479,7 @@ public partial class MainWindow : Window, IMainView
     {
         addButton.Click += OnAddClickAsync;
         commandButton.Click += OnCommandClicked2;
-        startButton.Click += OnStartClicked;
+        startButton.Click += OnCloseCamerasClicked;
         channelButton.Click += OnChannelRightClick;
     }
 
@@ -500,9 +500,9 @@ public partial class MainWindow : Window, IMainView
     /// </summary>
     private void AttachDeviceGridRowButtons(Button importButton, Button deleteGroupButton, Button exportRowButton, Button addCameraButton)
     {
-        importButton.Click += OnImportClicked;
+        importButton.Click += OnImportDevicesClickAsync;
         deleteGroupButton.Click += OnDeleteGroupClicked;
-        exportRowButton.Click += OnExportClicked;
-        addCameraButton.Click += OnAddCameraClicked;
+        exportRowButton.Click += ExportCameras_Click;
+        addCameraButton.Click += ConfigureManagedDeviceToGroup;
     }
 }

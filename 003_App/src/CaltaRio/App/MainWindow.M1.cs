@@ -755,11 +755,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         WindowState = WindowState.Minimized;
     }
 
-    private void HandleSecondaryClick(object sender, RoutedEventArgs e)
-    {
-        OpenSettingsWindow(sender, e);
-    }
-
     /// <summary>Full screen hides the chrome and covers the screen; a second press puts the window back as it was.</summary>
     private void OnFullscreenClicked(object sender, RoutedEventArgs e)
     {
@@ -1031,12 +1026,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         await RenameItemAsync(item);
     }
 
-    /// <summary>The closing of cameras has one form: the ticked cameras, after confirmation.</summary>
-    private void OnStartClicked(object sender, RoutedEventArgs e)
-    {
-        OnCloseCamerasClicked(sender, e);
-    }
-
     /// <summary>A tree row's remove button removes its camera, after confirmation.</summary>
     private async void OnRemoveClickAsync(object sender, RoutedEventArgs e)
     {
@@ -1069,47 +1058,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         await Dispatcher.InvokeAsync(() => Clipboard.SetText(text));
     }
 
-    private void HandleExportCommandAsync(object sender, RoutedEventArgs e)
-    {
-        ExportCameras_Click(sender, e);
-    }
-
-    private void HandleRefreshCommandAsync(object sender, RoutedEventArgs e)
-    {
-        OnRefreshProblemsClicked(sender, e);
-    }
-
-    private void HandleApplyCommandAsync(object sender, RoutedEventArgs e)
-    {
-        OnApplyFixClicked(sender, e);
-    }
-
-    private void HandleCloseCommandAsync(object sender, RoutedEventArgs e)
-    {
-        OnCloseCamerasClicked(sender, e);
-    }
-
     private void HandleDeleteCommandAsync(object sender, RoutedEventArgs e)
     {
         if (ManagedCamera is { } camera)
             _ = RemoveCameraAsync(camera, true);
         else
             ShowInfoStatus(StringTable.NoCameraSelectedMessage());
-    }
-
-    private void OnPrimaryActionAsync(object sender, RoutedEventArgs e)
-    {
-        OnReloadCameraClickAsync(sender, e);
-    }
-
-    private void OnRefreshClickAsync(object sender, RoutedEventArgs e)
-    {
-        OnReloadCameraClickAsync(sender, e);
-    }
-
-    private void OnScanClickAsync2(object sender, RoutedEventArgs e)
-    {
-        OnReconnectClickAsync(sender, e);
     }
 
     private async void OnEditClickAsync(object sender, RoutedEventArgs e)
@@ -1180,26 +1134,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         }
         SelectTab(StringTable.DefaultSectionTag());
         await ActivateLayoutAsync(group);
-    }
-
-    private void OnToolbarClicked(object sender, RoutedEventArgs e)
-    {
-        EditCameraGroup_Click(sender, e);
-    }
-
-    private void OnImportClicked(object sender, RoutedEventArgs e)
-    {
-        OnImportDevicesClickAsync(sender, e);
-    }
-
-    private void OnExportClicked(object sender, RoutedEventArgs e)
-    {
-        ExportCameras_Click(sender, e);
-    }
-
-    private void OnAddCameraClicked(object sender, RoutedEventArgs e)
-    {
-        ConfigureManagedDeviceToGroup(sender, e);
     }
 
     /// <summary>A tour of the group on one tile: each member in turn, for the tour interval.</summary>
@@ -1373,11 +1307,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     {
         if (PtzTile is { } tile)
             await tile.DisconnectAsync();
-    }
-
-    private void OnExportClickedAsync(object sender, RoutedEventArgs e)
-    {
-        OnScheduleClicked(sender, e);
     }
 
     private async void OnPlayClickedAsync(object sender, RoutedEventArgs e)
