@@ -31,7 +31,7 @@ public partial class MainWindow : Window, IMainView
                 return;
             }
             ResetCancellation();
-            await RunGuarded(() => FetchProfileImageAsync(tile!, control), StringTable.ResourceText5729());
+            await RunGuarded(tile!.CaptureTileState, StringTable.ResourceText5729());
         }
     }
 

@@ -1166,16 +1166,6 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
-    /// <summary>Saves a still of the PTZ tile's stream into the day's folder and shows where it went.</summary>
-    private async Task FetchProfileImageAsync(CameraTile tile, global::Core.ICameraControl control)
-    {
-        byte[] jpeg = await tile.CaptureSnapshotAsync(CancellationToken.None)
-            ?? throw new InvalidOperationException(StringTable.ResourceText5729());
-        string path = ClipNaming.A(StoragePaths.DayFolder(DateTime.Now), ClipNaming.A(tile.DisplayName, tile.ProfileToken, DateTime.Now, ".jpg"));
-        await File.WriteAllBytesAsync(path, jpeg);
-        ShowInfoStatus(path);
-    }
-
     /// <summary>After detections were changed elsewhere (the detection panel), redraws the timeline and its event marks.</summary>
     internal Task StartupAsync()
     {
