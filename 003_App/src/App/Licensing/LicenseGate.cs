@@ -106,9 +106,10 @@ public static partial class LicenseGate
     public static byte[]? BrandLogo()
     {
         if (!CanBrand) return null;
-        string logo = Path.Combine(CaltaRio.App.App.DataRoot, HeaderNameSource().LogoFile);
+        string name = HeaderNameSource().LogoFile;
+        string logo = Path.Combine(CaltaRio.App.App.DataRoot, name);
         // A logo named but gone from the folder leaves the reports without one, as a missing business file does.
-        return HeaderNameSource().LogoFile.Length == 0 || !File.Exists(logo) ? null : File.ReadAllBytes(logo);
+        return name.Length == 0 || !File.Exists(logo) ? null : File.ReadAllBytes(logo);
     }
 
     public static bool OldLicenseLeft => File.Exists(Path.Combine(CaltaRio.App.App.DataRoot, StringTable.StringAt2981()));
