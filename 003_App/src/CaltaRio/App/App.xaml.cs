@@ -162,6 +162,7 @@ public partial class App : Application
         EnvironmentSetup.ApplyRuntimeEnvironment();
         VlcInstanceProvider.SetInstanceTask(global::CaltaRio.App.MainWindow.LoadVlcAsync());
         ThemeManager.LoadTheme();
+        DefineNamedResources();
         RegisterClassHandlers();
         AccessGuard.LoadPolicy();
         // While the accounts are on, someone signs in before the main window opens the camera store
@@ -219,6 +220,26 @@ public partial class App : Application
         }
         catch (IOException) { }
         if (e.Handled) SayUnexpected(e.Exception);
+    }
+
+    /// <summary>
+    /// The named styles and values the windows read with FindResource, in their plainest form: a
+    /// style for the element type its readers set it on, based on that type's implicit style where
+    /// App.xaml has one.
+    /// </summary>
+    void DefineNamedResources()
+    {
+        var button = (Style)FindResource(typeof(Button));
+        foreach (var key in new[] { StringTable.AccentButtonStyle(), StringTable.ActiveToolButtonStyle(), StringTable.PrimaryButtonStyleKey(), StringTable.StringAt309(), StringTable.StringAt507(), StringTable.aje(), StringTable.et() })
+            Resources[key] = new Style(typeof(Button), button);
+        Resources[StringTable.FP()] = new Style(typeof(TabControl));
+        Resources[StringTable.Ki()] = new Style(typeof(TreeViewItem));
+        Resources[StringTable.Kk()] = new Style(typeof(TextBlock), (Style)FindResource(typeof(TextBlock)));
+        Resources[StringTable.StringAt215()] = new Style(typeof(ListBoxItem));
+        // A list item's padding: ListBoxItem's own, so the items look as they would without it.
+        Resources[StringTable.ItemPaddingKey()] = Resources[StringTable.Lq()] = new Thickness(4, 1, 4, 1);
+        // The field width; 190 is what FormRows takes when it is missing.
+        Resources[StringTable.StringAt228()] = 190d;
     }
 
     void ScrollViewerLoaded(object sender, RoutedEventArgs e)
