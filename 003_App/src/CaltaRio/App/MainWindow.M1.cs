@@ -1015,7 +1015,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     {
         if (RowItem(sender) is not { IsPlaceholder: false } item) return;
         SelectTab(StringTable.DefaultSectionTag());
-        await ApplySourcesAsync([item], false, true);
+        await ConnectDeviceAsync(item);
     }
 
     /// <summary>Renames the row's device or channel.</summary>
@@ -1046,7 +1046,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             return;
         }
         SelectTab(StringTable.DefaultSectionTag());
-        await ApplySourcesAsync(ticked, true, true);
+        await LoadPageAsync(ticked, true);
     }
 
     /// <summary>The ticked cameras (name and address, one a line) onto the clipboard.</summary>

@@ -513,7 +513,15 @@ public partial class MainWindow
             var control = Camera9.Control;
             if (control == null)
                 return;
-            await control.ContinuousMoveAsync(Camera9.ProfileToken, PtzPosition.Item1, PtzPosition.Item2, PtzPosition.Item3, Token3);
+            try
+            {
+                await control.ContinuousMoveAsync(Camera9.ProfileToken, PtzPosition.Item1, PtzPosition.Item2, PtzPosition.Item3, Token3);
+                await Task.Delay(Timeout.Infinite, Token3);
+            }
+            catch (OperationCanceledException) when (Token3.IsCancellationRequested)
+            {
+            }
+            await control.StopAsync(Camera9.ProfileToken, CancellationToken.None);
         }
     }
 }

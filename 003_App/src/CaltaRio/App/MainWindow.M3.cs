@@ -147,9 +147,9 @@ public partial class MainWindow
 
     private DeviceTreeItem GetItemForResult((CameraConfig, DeviceAddOutcome, string) result) => FindTreeItem(result.Item1.Id);
 
-    /// <summary>The channels the device reported, else up to its own channel; at least one (ChannelPickerDialog needs one).</summary>
+    /// <summary>The channels the device reported; at least one (ChannelPickerDialog needs one).</summary>
     private int GetChannelCount(CameraConfig camera) =>
-        Math.Max(1, recordingsByCamera.GetValueOrDefault(camera.Id)?.Count ?? camera.SdkChannel);
+        Math.Max(1, recordingsByCamera.GetValueOrDefault(camera.Id)?.Count ?? 1);
 
     private string FindCameraName(CameraConfig camera, int channel) =>
         recordingsByCamera.GetValueOrDefault(camera.Id)?.FirstOrDefault(info => info.Number == channel)?.Name ?? camera.Name;
@@ -493,7 +493,7 @@ public partial class MainWindow
         {
             if (replace)
             {
-                await tile.StopLiveAsync();
+                await tile.ConnectAsync2();
             }
             await tile.StartPlaybackAsync(item.Camera, channel, start, end, null, GetDisplayName(item));
             tileStateByCamera[tile] = new PlaybackItem(item, start, end, start, false);
@@ -536,7 +536,7 @@ public partial class MainWindow
         await tile.SeekToTimeAsync(item.At);
         if (item.Paused)
         {
-            await tile.PauseAsync();
+            await tile.SetSoundEnabledAsync(true);
         }
         return version == playbackStartTicks;
     }
@@ -545,7 +545,7 @@ public partial class MainWindow
     {
         tileStateByCamera.Remove(tile);
         streamStateByCamera.Remove(tile);
-        await tile.StopLiveAsync();
+        await tile.DisconnectAsync();
     }
 
     private async Task SendPlaybackCommandAsync(CameraTile tile, string command, double value)
@@ -834,6 +834,7 @@ public partial class MainWindow
     /// <summary>The settings window saved its values: the window takes up the ones it shows.</summary>
     private void ApplySettingsChanges()
     {
+        ThemeManager.ApplyTheme(ThemeManager.IsDark);
         UpdateThemeButton();
         ScheduleHeaderMeasure();
         ApplyAutoStreamSetting();

@@ -110,9 +110,9 @@ internal sealed class ProvisioningWindow : Window
     private async Task ScanAsync()
     {
         scanButton.IsEnabled = false;
+        var found = new List<DiscoveredDevice>();
         try
         {
-            var found = new List<DiscoveredDevice>();
             if (mode is DiscoveryScanMode.Onvif or DiscoveryScanMode.Deep)
             {
                 found.AddRange((await DeviceScanner.A(CancellationToken.None, null, null)).Item1);
@@ -121,22 +121,30 @@ internal sealed class ProvisioningWindow : Window
             {
                 found.AddRange(await RunWorkerDiscoveryAsync());
             }
-            var known = ExistingCameras.Select(camera => camera.Host).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            devices.Clear();
-            foreach (DiscoveredDevice device in DiscoveryResultMerger.Merge(found.Select(BrandCatalog.NormalizeDiscovery)))
-            {
-                device.IsSelected = !known.Contains(device.IpAddress);
-                devices.Add(device);
-            }
+            ListFound(found);
             StatusText.SetStatus(status, devices.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), StatusTone.Neutral, false);
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or JsonException or System.ComponentModel.Win32Exception or System.Net.Sockets.SocketException)
         {
+            // What the LAN inquiry found before the failure is listed with it.
+            ListFound(found);
             StatusText.SetStatus(status, MainWindow.DescribeException(ex), StatusTone.Failure, true);
         }
         finally
         {
             scanButton.IsEnabled = true;
+        }
+    }
+
+    /// <summary>Lists the found devices, merged; those at a configured camera's address are not ticked.</summary>
+    private void ListFound(List<DiscoveredDevice> found)
+    {
+        var known = ExistingCameras.Select(camera => camera.Host).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        devices.Clear();
+        foreach (DiscoveredDevice device in DiscoveryResultMerger.Merge(found.Select(BrandCatalog.NormalizeDiscovery)))
+        {
+            device.IsSelected = !known.Contains(device.IpAddress);
+            devices.Add(device);
         }
     }
 
