@@ -35,9 +35,8 @@ internal sealed class SdkWorkerHost
     private CameraConfig? camera;
     private string? runtime;
     private IPlaybackSource? session;
-    private RenderWindow? window;
-    private (int Channel, bool SubStream) live = (1, true);
-    private (int Channel, DateTimeOffset From, DateTimeOffset To) playback;
+    /// <summary>Each tile's stream, by the view its requests carry; the shared login stays in <see cref="session"/>.</summary>
+    private readonly Dictionary<int, View> views = new();
     private long bytes;
     private long packets;
 
@@ -107,52 +106,58 @@ internal sealed class SdkWorkerHost
             for (int attempt = 0; attempt < Math.Max(1, r.View) && !answered; attempt++) answered = s.TryPing();
             return Status(r.Id, s) with { Answered = answered };
         }
-        if (op == StringTable.ResolveUrl()) return Status(r.Id, s);
-        if (op == StringTable.StartRecordingCommand()) { s.StartRecording(FilePath(r.RecordingName)); return Status(r.Id, s); }
-        if (op == StringTable.StopRecordCommand()) { s.StopRecording(); return Status(r.Id, s); }
+        // What acts on a tile's stream goes to the session of that tile's view; the rest to the shared login.
+        View? v = Find(r.View);
+        IPlaybackSource t = v?.Session ?? s;
+        if (op == StringTable.ResolveUrl()) return Status(r.Id, t);
+        // The tile names the file in the recordings folder.
+        if (op == StringTable.StartRecordingCommand()) { t.StartRecording(FilePath(Path.Combine(StringTable.RecordingsFolderName(), r.RecordingName!))); return Status(r.Id, t); }
+        if (op == StringTable.StopRecordCommand()) { t.StopRecording(); return Status(r.Id, t); }
         switch (op)
         {
             case "live":
-                s.StartPreview(r.Channel, r.Substream, Window(r));
-                live = (r.Channel, r.Substream);
+                v = Open(r.View, s);
+                t = v.Session;
+                t.StartPreview(r.Channel, r.Substream, Window(v, r));
+                v.Live = (r.Channel, r.Substream);
                 break;
             case "playback":
-                s.StartRecording(r.Channel, r.Start!.Value, r.End!.Value, Window(r));
-                playback = (r.Channel, r.Start.Value, r.End.Value);
+                v = Open(r.View, s);
+                t = v.Session;
+                t.StartRecording(r.Channel, r.Start!.Value, r.End!.Value, Window(v, r));
+                v.Playback = (r.Channel, r.Start.Value, r.End.Value);
                 break;
             case "resize":
-                window?.Resize(r.Width, r.Height);
+                v?.Window?.Resize(r.Width, r.Height);
                 break;
             case "stop":
-                if (s.PlaybackActive) s.Stop();
-                s.Close();
-                window?.Dispose();
-                window = null;
-                break;
+                lock (sessionLock) views.Remove(r.View, out v);
+                Close(v);
+                return Status(r.Id, s);
             case "seek":
-                if (r.Start is { } time) s.SeekToTime(time);
-                else s.SeekToFraction(r.Position);
+                if (r.Start is { } time) t.SeekToTime(time);
+                else t.SeekToFraction(r.Position);
                 break;
             case "pause":
-                s.SetPaused(r.Preset != 0);
+                t.SetPaused(r.Preset != 0);
                 break;
             case "faster":
-                s.FastForward();
+                t.FastForward();
                 break;
             case "slower":
-                s.DecreaseSpeed();
+                t.DecreaseSpeed();
                 break;
             case "normal":
-                s.RestoreSpeed();
+                t.RestoreSpeed();
                 break;
             case "sound":
-                s.SetSound(r.Preset != 0);
+                t.SetSound(r.Preset != 0);
                 break;
             case "overlay":
-                s.SetOverlay(r.Preset != 0);
+                t.SetOverlay(r.Preset != 0);
                 break;
             case "zoom":
-                return Status(r.Id, s) with { Answered = s.SetLevels(r.Position, r.Pan, r.Tilt) };
+                return Status(r.Id, t) with { Answered = t.SetLevels(r.Position, r.Pan, r.Tilt) };
             case "talk":
                 bool talking;
                 if (r.Preset != 0)
@@ -167,14 +172,15 @@ internal sealed class SdkWorkerHost
                 }
                 return Status(r.Id, s) with { Answered = talking };
             case "frame":
+                (int Channel, bool SubStream) live = v?.Live ?? (1, true);
                 File.WriteAllBytes(FilePath(r.RecordingName), s.ReadFrame(live.Channel, live.SubStream));
-                return Status(r.Id, s) with { OutputName = r.RecordingName };
+                return Status(r.Id, t) with { OutputName = r.RecordingName };
             case "still":
-                s.ExportClip(FilePath(r.RecordingName));
-                return Status(r.Id, s) with { OutputName = r.RecordingName };
+                t.ExportClip(FilePath(r.RecordingName));
+                return Status(r.Id, t) with { OutputName = r.RecordingName };
             case "clip":
-                s.SaveClip(FilePath(r.RecordingName));
-                return Status(r.Id, s) with { OutputName = r.RecordingName };
+                t.SaveClip(FilePath(r.RecordingName));
+                return Status(r.Id, t) with { OutputName = r.RecordingName };
             case "picture":
                 File.WriteAllBytes(FilePath(r.RecordingName), s.ExportVideo(r.Channel, r.Start!.Value, r.Substream));
                 return Status(r.Id, s) with { OutputName = r.RecordingName };
@@ -259,6 +265,7 @@ internal sealed class SdkWorkerHost
             case "download":
                 return Download(r, s, r.Channel, r.Start!.Value, r.End!.Value);
             case "download-playback":
+                (int Channel, DateTimeOffset From, DateTimeOffset To) playback = v?.Playback ?? default;
                 return Download(r, s, playback.Channel, playback.From, playback.To);
             case "frames":
                 return Frames(r, s);
@@ -268,7 +275,7 @@ internal sealed class SdkWorkerHost
             default:
                 throw new NotSupportedException(op);
         }
-        return Status(r.Id, s);
+        return Status(r.Id, t);
     }
 
     /// <summary>
@@ -299,6 +306,9 @@ internal sealed class SdkWorkerHost
             }
             else
             {
+                // The streams of the old login end with it.
+                foreach (View view in views.Values) Close(view);
+                views.Clear();
                 session.Close();
             }
             session.Login(target);
@@ -327,13 +337,36 @@ internal sealed class SdkWorkerHost
         Interlocked.Increment(ref packets);
     }
 
-    /// <summary>A child window of the program's surface (WindowHandle) for the SDK to draw into.</summary>
-    private nint Window(CameraOperation r)
+    /// <summary>A child window of the program's surface (WindowHandle) for the SDK to draw the view's stream into.</summary>
+    private static nint Window(View view, CameraOperation r)
     {
         if (r.WindowHandle == 0) return 0;
-        window?.Dispose();
-        window = new RenderWindow((nint)r.WindowHandle, r.Width, r.Height);
-        return window.Handle;
+        view.Window?.Dispose();
+        view.Window = new RenderWindow((nint)r.WindowHandle, r.Width, r.Height);
+        return view.Window.Handle;
+    }
+
+    private View? Find(int key)
+    {
+        lock (sessionLock) return views.GetValueOrDefault(key);
+    }
+
+    /// <summary>The view's stream, opened on first use as a session linked to the shared login (IPlaybackSource.WithDataCallback).</summary>
+    private View Open(int key, IPlaybackSource s)
+    {
+        lock (sessionLock)
+        {
+            if (!views.TryGetValue(key, out View? view)) views[key] = view = new View(s.WithDataCallback(Receive));
+            return view;
+        }
+    }
+
+    /// <summary>Ends a view's stream: its linked session (which never logs out) and then its window.</summary>
+    private static void Close(View? view)
+    {
+        if (view == null) return;
+        view.Session.Dispose();
+        view.Window?.Dispose();
     }
 
     private static string FilePath(string? name) => ChannelParser.CombinePath(dataRoot, name!);
@@ -396,10 +429,20 @@ internal sealed class SdkWorkerHost
         {
             foreach (Decoder2 decoder in decoders.Values) decoder.Dispose();
             decoders.Clear();
+            // The linked sessions end before the login they share.
+            foreach (View view in views.Values) Close(view);
+            views.Clear();
             session?.Dispose();
             session = null;
-            window?.Dispose();
-            window = null;
         }
+    }
+
+    /// <summary>One tile's stream: its linked session, the window it draws into, and what it shows.</summary>
+    private sealed class View(IPlaybackSource session)
+    {
+        public IPlaybackSource Session { get; } = session;
+        public RenderWindow? Window;
+        public (int Channel, bool SubStream) Live = (1, true);
+        public (int Channel, DateTimeOffset From, DateTimeOffset To) Playback;
     }
 }

@@ -18,7 +18,10 @@ namespace Support;
 /// </summary>
 internal sealed class ProbeResult : IDisposable
 {
+    private static int lastView;
     private readonly CameraConfig camera;
+    /// <summary>The view every request of this client carries: the worker keeps the stream this client opens apart under it.</summary>
+    private readonly int view = Interlocked.Increment(ref lastView);
     private WorkerSession? client;
     private PlaybackStatus? status;
     private bool pending;
@@ -91,7 +94,7 @@ internal sealed class ProbeResult : IDisposable
     {
         if (client == null) await ConnectAsync(false, token);
         status = await client!.SendRequestAsync(operation, token, target, channel, substream, recordingName, start, end,
-            windowHandle, width, height, position, pan, tilt, zoom, text, preset, progress, timeout);
+            windowHandle, width, height, position, pan, tilt, zoom, text, preset, progress, timeout, view);
         return status;
     }
 
@@ -351,13 +354,13 @@ internal sealed class ProbeResult : IDisposable
     }
 
     /// <summary>
-    /// The next stills of a downloaded file, at most <paramref name="max"/>, one per interval (all
-    /// frames in real time); whether the file has ended, and whether the decoder moved on.
+    /// The next stills of a downloaded file, at most <paramref name="max"/>, one per interval (every
+    /// key frame in real time); whether the file has ended, and whether the decoder moved on.
     /// </summary>
     public async Task<(IReadOnlyList<(DateTimeOffset, byte[])> Frames, bool Done, bool Progressed)> A(string file, TimeSpan interval,
         bool realtime, int max, CancellationToken token)
     {
-        PlaybackStatus step = await A("frames", token, substream: !realtime, recordingName: file, position: interval.TotalSeconds, preset: max);
+        PlaybackStatus step = await A("frames", token, substream: realtime, recordingName: file, position: interval.TotalSeconds, preset: max);
         IReadOnlyList<long> times = step.RecordingSegments ?? Array.Empty<long>();
         var frames = new List<(DateTimeOffset, byte[])>(times.Count);
         for (int i = 0; i < times.Count; i++)

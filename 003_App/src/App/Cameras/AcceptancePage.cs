@@ -467,7 +467,7 @@ internal sealed partial class AcceptancePage
             if (checkBoxesByKey[StringTable.PictureHeader()].IsChecked != true || !channel.Online) continue;
             try
             {
-                pictures[(camera.Id, channel.Number)] = await probe.GetSnapshotAsync(channel.Number, DateTimeOffset.Now, secondaryModeRadio.IsChecked == true, token);
+                pictures[(camera.Id, channel.Number)] = await probe.GetFrameAsync(channel.Number, secondaryModeRadio.IsChecked == true, token);
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException or NotSupportedException)
             {
