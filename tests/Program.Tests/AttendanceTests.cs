@@ -9,7 +9,6 @@ namespace Program.Tests;
 public sealed class AttendanceTests
 {
     static readonly WorkShift Day = new("D", "Day", new TimeOnly(8, 0), new TimeOnly(17, 0), 60, 5, 5, 30, 31);
-    static string FaceKind => RuleEditor.CategoryPairs[^1].Kind;
 
     static string TempDir()
     {
@@ -26,8 +25,9 @@ public sealed class AttendanceTests
             [new AuditRecord("e01", new DateTime(2026, 3, 3, 8, 0, 0), "r", "admin", DateTime.Now), new AuditRecord("E01", new DateTime(2026, 3, 3, 12, 0, 0), "r", "admin", DateTime.Now)]);
         roster = roster.WithLeaveRange("E01", new DateOnly(2026, 3, 5), new DateOnly(2026, 3, 5), "leave", true, false, " n ");
         var cam = Guid.NewGuid();
-        Detection2 Face(int h, int m) => new(new DateTime(2026, 3, 2, h, m, 0), cam, "Gate", 1, FaceKind, "", "", Attributes: "E01|An");
         var profiles = new[] { new FaceProfile("1", "An", "E01", "Ops", DateTime.Now, DateTime.Now, []) };
+        // Face punches as the live watch stores them (the person's key, code first).
+        Detection2 Face(int h, int m) => RecordFormatter.ToDetection(profiles[0], new DateTime(2026, 3, 2, h, m, 0), cam, "Gate", 1);
 
         var days = AttendanceBuilder.BuildDailyRecords([Face(8, 7), Face(8, 7), Face(17, 40)], profiles, roster,
             new DateOnly(2026, 3, 2), new DateOnly(2026, 3, 6), new DateTime(2026, 3, 7));

@@ -119,6 +119,13 @@ public static class RecordFormatter
     public static string FormatKey(FaceProfile person)
         => person.Code + "|" + person.Name;
 
+    /// <summary>
+    /// The face-kind detection of a recognised person: its key (code first) as the attributes,
+    /// which AttendanceBuilder reads as the punch's code and name.
+    /// </summary>
+    public static Detection2 ToDetection(FaceProfile person, DateTime at, Guid camera, string cameraName, int channel)
+        => new(at, camera, cameraName, channel, Resources.Messages.Ge(), FormatLabel(person), "", Attributes: FormatKey(person));
+
     /// <summary>The first attribute of a detection.</summary>
     public static string FirstAttribute(Detection2 detection)
         => (detection.Attributes ?? "").Split("|", StringSplitOptions.None)[0];

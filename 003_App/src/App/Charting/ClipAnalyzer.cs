@@ -51,6 +51,8 @@ internal sealed partial class ClipAnalyzer
 
 			public double score;
 
+			public int classId;
+
 			public string path;
 
 			public string folder;
@@ -83,6 +85,9 @@ internal sealed partial class ClipAnalyzer
 
 		public readonly UsageTracker detector;
 
+		/// <summary>What the channel's rules keep between frames (001's AlertEngine).</summary>
+		public readonly StateTracker rules;
+
 		public readonly Dictionary<int, FrameRecord> frameRecords;
 
 		public DateTime dryAt;
@@ -96,6 +101,7 @@ internal sealed partial class ClipAnalyzer
 			endTimesByIndex = new Dictionary<int, DateTime>();
 			filter = new DetectionUtil.ExpiringCache();
 			detector = new UsageTracker();
+			rules = new StateTracker();
 			frameRecords = new Dictionary<int, FrameRecord>();
 		}
 
@@ -139,7 +145,7 @@ internal sealed partial class ClipAnalyzer
 
 	private IReadOnlyList<(Way, double, double)> trials;
 
-	/// <summary>The channel's analytics settings (plates, person attributes), read when a run starts.</summary>
+	/// <summary>The channel's analytics settings (score, rules, plates, person attributes), read when a run starts.</summary>
 	private AnalyticsConfig analytics = new AnalyticsConfig();
 
 	public int Events => events;
@@ -154,8 +160,6 @@ internal sealed partial class ClipAnalyzer
 
 	/// <summary>The settings the analysis reads its frame rate from.</summary>
 	private static UserSettings.SettingsValues hdb => UserSettings.Current;
-
-	private const double Threshold = 0.5;
 
 	/// <summary>
 	/// Analyses the recordings of the range with the chosen AI models (those whose files are
@@ -185,7 +189,8 @@ internal sealed partial class ClipAnalyzer
 	/// One frame: each model looks at it and its tracker follows the objects; a new object opens a
 	/// record, a seen one extends its record, and the record of an object no longer tracked is
 	/// closed and stored. Outside a trial and the pre-roll, each object's looks gather its plate
-	/// and colours, and the frame becomes its picture when the quality scorer rates it best.
+	/// and colours, the frame becomes its picture when the quality scorer rates it best, and what
+	/// the channel's rules raise is stored with its rule and counted.
 	/// </summary>
 	private async Task A(byte[] jpeg, DateTimeOffset time, (AiModel, ObjectDetector)[] models, ModelState[] states, CancellationToken cancellation)
 	{
@@ -194,7 +199,7 @@ internal sealed partial class ClipAnalyzer
 		for (int i = 0; i < models.Length; i++)
 		{
 			ModelState state = states[i];
-			DetectionResult result = await models[i].Item2.DetectAsync(image, Threshold, cancellation);
+			DetectionResult result = await models[i].Item2.DetectAsync(image, analytics.SureScore, cancellation);
 			foreach (Track track in state.detector.Update(result.Detections, at))
 			{
 				string kind = track.Detection.Kind;
@@ -212,6 +217,7 @@ internal sealed partial class ClipAnalyzer
 						start = at,
 						end = at,
 						score = track.Detection.Score,
+						classId = track.ClassId,
 						tag = kind,
 						summary = kind,
 					};
@@ -230,6 +236,14 @@ internal sealed partial class ClipAnalyzer
 					}
 				}
 				await record.looks.AddAsync(image, track.Detection, analytics, cancellation);
+			}
+			foreach (AlertEvent alert in AlertEngine.Evaluate(analytics, state.detector.Tracks, at, state.rules))
+			{
+				if (!state.Dry && at >= state.dryAt)
+				{
+					hdc.Enqueue(alert.ToDetection(analytics, camera.Id, cameraName, channel, state.displayName, Detection2.RecordingSourceName) with { Seen = false });
+					Interlocked.Increment(ref events);
+				}
 			}
 			HashSet<int> tracked = state.detector.Tracks.Select(track => track.Id).ToHashSet();
 			foreach (var (key, record) in state.frameRecords.Where(pair => !tracked.Contains(pair.Key)).ToArray())
@@ -254,7 +268,7 @@ internal sealed partial class ClipAnalyzer
 			return;
 		}
 		hdc.Enqueue(new Detection2(record.start, camera.Id, cameraName, channel, record.tag ?? StringTable.StringAt2(), record.summary ?? StringTable.StringAt2(), record.path ?? StringTable.StringAt2(),
-			Score: record.score, TrackId: key, Model: state.displayName, Plate: record.looks.PlateText, Attributes: record.looks.Attributes, InView: (record.end - record.start).TotalSeconds, Source: Detection2.RecordingSourceName) { Seen = false });
+			ClassId: record.classId, Score: record.score, TrackId: key, Model: state.displayName, Plate: record.looks.PlateText, Attributes: record.looks.Attributes, InView: (record.end - record.start).TotalSeconds, Source: Detection2.RecordingSourceName) { Seen = false });
 		Interlocked.Increment(ref events);
 	}
 

@@ -45,26 +45,14 @@ internal sealed class MotionDetector
         return (double)changed / maskCount;
     }
 
-    /// <summary>Pixels whose centre lies inside the polygon (points in 0..1 of the tile), by the even-odd rule.</summary>
+    /// <summary>Pixels whose centre lies inside the polygon (points in 0..1 of the tile), by 001's AlertEngine.IsInsidePolygon.</summary>
     private static bool[] Rasterize(IReadOnlyList<Point2D>? polygon)
     {
         var inside = new bool[Width * Height];
         for (int y = 0; y < Height; y++)
             for (int x = 0; x < Width; x++)
-            {
-                if (polygon == null || polygon.Count < 3)
-                {
-                    inside[y * Width + x] = true;
-                    continue;
-                }
-                double px = (x + 0.5) / Width, py = (y + 0.5) / Height;
-                bool odd = false;
-                for (int i = 0, j = polygon.Count - 1; i < polygon.Count; j = i++)
-                    if ((polygon[i].Y > py) != (polygon[j].Y > py)
-                        && px < (polygon[j].X - polygon[i].X) * (py - polygon[i].Y) / (polygon[j].Y - polygon[i].Y) + polygon[i].X)
-                        odd = !odd;
-                inside[y * Width + x] = odd;
-            }
+                inside[y * Width + x] = polygon == null || polygon.Count < 3
+                    || global::Attendance.AlertEngine.IsInsidePolygon(new Point2D((x + 0.5) / Width, (y + 0.5) / Height), polygon);
         return inside;
     }
 }
