@@ -522,9 +522,18 @@ public partial class MainWindow : Window, IMainView
     /// </summary>
     private async Task ExportChannelClipAsync(DeviceTreeItem item)
     {
+        if (!EnsureAllowed(StringTable.StringAt1586()))
+        {
+            return;
+        }
         var dialog = new ChannelPickerDialog(this.GetChannelCount(item.Camera), GetChannelNumber(item)) { Owner = this };
         if (await DialogHost.ShowOwnedDialogAsync(dialog, this) != true || dialog.Result is not { } picked)
         {
+            return;
+        }
+        if (!AccessCheck.A().A(item.Camera.Id, picked.Channel))
+        {
+            ShowNeutralStatus(AccessCheck.A(AccessCheck.A()));
             return;
         }
 

@@ -34,7 +34,9 @@ public partial class MainWindow
         {
             var pages = new List<(string, Func<UIElement>)>
             {
-                (StringTable.StringAt3785(), () => licensePage ??= LicensePanel.BuildLicensePanel(() => this, RefreshLicenseHeader))
+                (StringTable.StringAt3785(), () => EnsureAllowed(StringTable.StringAt3785())
+                    ? licensePage ??= LicensePanel.BuildLicensePanel(() => this, RefreshLicenseHeader)
+                    : null!)
             };
             if (FeatureFlags.IsEnabled)
             {
