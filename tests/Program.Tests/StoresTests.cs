@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests;
 
-/// <summary>001 stores on disk: the account vault and face gallery (through DPAPI), the camera health journal, the business contact.</summary>
+/// <summary>001 stores on disk: the account vault and face gallery (through DPAPI), the camera health journal, the business contact, the AI rules.</summary>
 public sealed class StoresTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("stores").FullName;
@@ -56,6 +56,21 @@ public sealed class StoresTests : IDisposable
 
         Assert.Throws<ArgumentException>(() => cache.Save([Note(90, channel: 0)]));
         Assert.Equal(3, cache.Load().Count);
+    }
+
+    [Fact]
+    public void ResultStore_RulesFile_CopiedByTheFolderBackup_AndReadBackWhenWrittenElsewhere()
+    {
+        var (ai, restored) = (Directory.CreateDirectory(Path.Combine(dir, "ai")).FullName, Directory.CreateDirectory(Path.Combine(dir, "restored")).FullName);
+        var rules = new ResultStore(ai);
+        // Written as Set writes it (Set's key takes a hidden Guid format, a placeholder here).
+        File.WriteAllText(rules.FilePath, System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, AnalyticsConfig> { ["k"] = new() { SureScore = 0.8 } }));
+
+        var folder = Devices.BackupFiles.BackupToFolder(dir, ai, new DateTime(2026, 1, 2, 3, 4, 5));
+        string copied = Assert.Single(Directory.GetFiles(folder, Path.GetFileName(rules.FilePath), SearchOption.AllDirectories));
+
+        File.WriteAllText(new ResultStore(restored).FilePath, File.ReadAllText(copied));
+        Assert.Equal(0.8, new ResultStore(restored).Load()["k"].SureScore);
     }
 
     [Fact]

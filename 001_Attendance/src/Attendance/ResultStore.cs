@@ -15,6 +15,8 @@ public sealed class ResultStore
 
     private readonly string filePath;
 
+    public string FilePath => filePath;
+
     public ResultStore(string root)
     {
         filePath = Path.Combine(root, Resources.Messages.mN());

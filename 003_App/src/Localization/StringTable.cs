@@ -819,8 +819,14 @@ internal static class StringTable
     internal static string fh() => nameof(fh);
     internal static string FieldDetail() => nameof(FieldDetail);
     internal static string FieldMessage() => nameof(FieldMessage);
+    internal static string FieldOs() => nameof(FieldOs);
+    internal static string FieldPage() => nameof(FieldPage);
+    internal static string FieldProcessors() => nameof(FieldProcessors);
+    internal static string FieldRuntime() => nameof(FieldRuntime);
+    internal static string FieldScreen() => nameof(FieldScreen);
     internal static string FieldSeparator() => nameof(FieldSeparator);
     internal static string FieldStack() => nameof(FieldStack);
+    internal static string FieldVersion() => nameof(FieldVersion);
     internal static string FillLayerName() => nameof(FillLayerName);
     internal static string FinishDrawingText() => nameof(FinishDrawingText);
     internal static string FO() => nameof(FO);

@@ -436,15 +436,15 @@ internal static partial class SupportReporter
     {
         var fields = new Dictionary<string, string>
         {
-            ["page"] = context.Page,
-            ["screen"] = context.Screen,
-            ["version"] = Installer.Current.Version,
+            [StringTable.FieldPage()] = context.Page,
+            [StringTable.FieldScreen()] = context.Screen,
+            [StringTable.FieldVersion()] = Installer.Current.Version,
         };
         if (withSystem)
         {
-            fields["os"] = RuntimeInformation.OSDescription;
-            fields["runtime"] = RuntimeInformation.FrameworkDescription;
-            fields["processors"] = Environment.ProcessorCount.ToString(CultureInfo.InvariantCulture);
+            fields[StringTable.FieldOs()] = RuntimeInformation.OSDescription;
+            fields[StringTable.FieldRuntime()] = RuntimeInformation.FrameworkDescription;
+            fields[StringTable.FieldProcessors()] = Environment.ProcessorCount.ToString(CultureInfo.InvariantCulture);
         }
 
         return fields;

@@ -693,9 +693,9 @@ public partial class MainWindow : Window, IMainView {
 
         internal string BuildDataRootPath() {
             // The data subfolder is passed only when the feature flag is on; otherwise null is
-            // passed and DataPathBuilder receives no subfolder. The current local time is also
+            // passed and BackupToFolder receives no subfolder. The current local time is also
             // passed to the builder.
-            return DataPathBuilder.Build(App.DataRoot, FeatureFlags.IsEnabled ? StoragePaths.Data : null, DateTime.Now);
+            return global::Devices.BackupFiles.BackupToFolder(App.DataRoot, FeatureFlags.IsEnabled ? StoragePaths.Data : null, DateTime.Now);
         }
 
         internal bool IsNonBlankText(string da) {

@@ -880,8 +880,8 @@ public partial class MainWindow
         }
     }
 
-    /// <summary>The AI rules file the backup carries, beside the AI data.</summary>
-    private static string AiRulesPath => Path.Combine(StoragePaths.Data, "ai-rules.json");
+    /// <summary>The AI rules file the backup carries: ResultStore's own file in the AI data.</summary>
+    private static string AiRulesPath => new global::Attendance.ResultStore(StoragePaths.Data).FilePath;
 
     /// <summary>Writes a backup back: its settings files into the data root, the camera list with the saved
     /// passwords, and the AI rules, faces and attendance; the hardware settings given in
