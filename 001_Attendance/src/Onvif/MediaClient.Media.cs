@@ -32,7 +32,7 @@ public sealed partial class MediaClient
         return await pending.WaitAsync(cancellationToken);
     }
 
-    async Task<IReadOnlyList<NodeStatus>> GetVideoSourcesAsync(CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<NodeStatus>> GetVideoSourcesAsync(CancellationToken cancellationToken)
     {
         // Without media capability, one placeholder source is returned.
         if (Session?.Capabilities.Media == null)

@@ -274,7 +274,7 @@ public sealed partial class CameraTile : Border
             : throw new InvalidOperationException(StringTable.NoStreamMessage());
     }
 
-    private static CameraSession ToSession(global::CamDiscovery.DeviceProfileSet set) => new(
+    internal static CameraSession ToSession(global::CamDiscovery.DeviceProfileSet set) => new(
         new DeviceInformation(set.Device.Manufacturer, set.Device.Model, set.Device.Firmware ?? string.Empty, set.Device.Serial, set.Device.Kind),
         new CameraCapabilities(set.Capabilities.Media, set.Capabilities.Media2, set.Capabilities.Ptz, set.Capabilities.Events, set.Capabilities.Imaging),
         set.Profiles.Select(profile => new MediaProfile(profile.Token, profile.Name, profile.Encoding ?? string.Empty, profile.Width, profile.Height, profile.HasPtz, profile.Source, profile.Channel)).ToArray());
@@ -309,7 +309,7 @@ public sealed partial class CameraTile : Border
     {
         int revision = Interlocked.Increment(ref connectionRevision);
         pendingPlayback = new PlaybackQuality(camera, channel, start, end, start);
-        if (camera.Transport is CameraTransport.DahuaSdk or CameraTransport.HikSdk)
+        if (camera.Transport is CameraTransport.DahuaSdk or CameraTransport.HikSdk or CameraTransport.Onvif)
             await StartPlaybackCoreAsync(camera, channel, start, end, postLoad, revision, displayName);
         else
             await StartSdkPlaybackAsync(camera, channel, start, end, postLoad, revision, displayName);

@@ -14,12 +14,14 @@ namespace Support;
 /// <summary>
 /// The program's client of one camera's SDK worker: each member sends its request through the
 /// session WorkerSession.AcquireAsync hands out and returns what the worker answered. Files the
-/// worker writes (snapshots, clips, stills) are exchanged by name under the data root.
+/// worker writes (snapshots, clips, stills) are exchanged by name under the data root. An ONVIF
+/// camera's requests are answered by its OnvifSession instead.
 /// </summary>
 internal sealed class ProbeResult : IDisposable
 {
     private readonly CameraConfig camera;
     private WorkerSession? client;
+    private OnvifSession? onvif;
     private PlaybackStatus? status;
     private bool pending;
 
@@ -29,6 +31,9 @@ internal sealed class ProbeResult : IDisposable
     }
 
     public int WorkerId => client?.WorkerId ?? 0;
+
+    /// <summary>The ONVIF side of an ONVIF camera; null for the SDK transports.</summary>
+    private OnvifSession? Onvif => camera.Transport == CameraTransport.Onvif ? onvif ??= new OnvifSession(camera) : null;
 
     /// <summary>The container the session records in, as its worker reported it.</summary>
     public string? Container => status?.Container;
@@ -44,6 +49,7 @@ internal sealed class ProbeResult : IDisposable
     /// <summary>Takes this client's use of the camera's worker; a forced connect logs the camera in again.</summary>
     private async Task<PlaybackStatus> ConnectAsync(bool force, CancellationToken token)
     {
+        if (Onvif is { } onvifDevice) return status = await onvifDevice.ConnectAsync(force, token);
         if (client != null && !force) return status!;
         WorkerSession? previous = client;
         client = null;
@@ -57,6 +63,8 @@ internal sealed class ProbeResult : IDisposable
     /// <summary>Gives this client's use of the worker back; the worker stops once nobody uses it.</summary>
     public async Task DisconnectAsync()
     {
+        onvif?.Dispose();
+        onvif = null;
         WorkerSession? current = client;
         client = null;
         if (current != null) await current.ProbeAsync(1);
@@ -89,6 +97,7 @@ internal sealed class ProbeResult : IDisposable
         long windowHandle = 0L, int width = 0, int height = 0, double position = 0d, float pan = 0f, float tilt = 0f,
         float zoom = 0f, string? text = null, int preset = 0, IProgress<int>? progress = null, TimeSpan? timeout = null)
     {
+        if (Onvif is { } onvifDevice) return status = await onvifDevice.AnswerAsync(operation, channel, start, end, text, token);
         if (client == null) await ConnectAsync(false, token);
         status = await client!.SendRequestAsync(operation, token, target, channel, substream, recordingName, start, end,
             windowHandle, width, height, position, pan, tilt, zoom, text, preset, progress, timeout);
@@ -190,9 +199,10 @@ internal sealed class ProbeResult : IDisposable
     public async Task<IReadOnlyList<global::D.ChannelInfo>> GetChannelsAsync(CancellationToken token)
         => ToChannels((await A("channels", token)).ChannelInfo);
 
-    /// <summary>The device and one profile per channel and stream (main, sub) as the program's channel tokens name them.</summary>
+    /// <summary>The device and one profile per channel and stream (main, sub) as the program's channel tokens name them (an ONVIF camera: its own profiles).</summary>
     public async Task<CameraSession> GetDetailsAsync(CancellationToken token)
     {
+        if (Onvif is { } onvifDevice) return await onvifDevice.GetDetailsAsync(token);
         PlaybackStatus details = await A("details", token, channel: Math.Max(1, camera.SdkChannel));
         var device = details.Device ?? new CamDiscovery.DeviceInfo(string.Empty, string.Empty, null, string.Empty);
         var profiles = new List<MediaProfile>();

@@ -9,7 +9,8 @@ namespace App.Licensing;
 
 /// <summary>
 /// Plays a recorded range of one recorder channel through LibVLC: the recorder's RTSP playback
-/// address (Display.CameraUrls) from a start time to the end of the range, at a speed.
+/// address (Display.CameraUrls) from a start time to the end of the range, at a speed; an ONVIF
+/// camera's replay address through 001's loopback replay proxy (Devices.ReplaySession).
 /// </summary>
 internal sealed class PlaybackSession : IAsyncDisposable
 {
@@ -22,6 +23,8 @@ internal sealed class PlaybackSession : IAsyncDisposable
     private readonly DateTimeOffset end;
     private MediaPlayer? player;
     private DateTimeOffset from;
+    private Uri? replayUri;
+    private global::Devices.ReplaySession? replay;
 
     public PlaybackSession(CameraConfig config, int channel, LibVLC libVlc, DateTimeOffset end)
     {
@@ -54,9 +57,14 @@ internal sealed class PlaybackSession : IAsyncDisposable
         throw new NotSupportedException();
     }
 
-    /// <summary>Checks that the recorder serves playback for this camera and answers on its RTSP port.</summary>
+    /// <summary>Checks that the recorder serves playback for this camera and answers on its RTSP port; an ONVIF camera gives its replay address.</summary>
     public async Task StartAsync(CancellationToken token)
     {
+        if (config.Transport == CameraTransport.Onvif)
+        {
+            replayUri = await Support.OnvifSession.GetReplayUriAsync(config, channel, token);
+            return;
+        }
         Uri address = Display.CameraUrls.BuildPlaybackUri(config, channel, end.AddMinutes(-1), end);
         using var client = new TcpClient();
         await client.ConnectAsync(address.Host, address.Port, token);
@@ -65,12 +73,20 @@ internal sealed class PlaybackSession : IAsyncDisposable
     /// <summary>Plays the range from <paramref name="start"/> on <paramref name="target"/> at <paramref name="speed"/>.</summary>
     public async Task OpenAndPlayAsync(MediaPlayer target, DateTimeOffset start, double speed, CancellationToken token)
     {
-        Uri address = EndpointPolicy.AuthenticatedStream(Display.CameraUrls.BuildPlaybackUri(config, channel, start, end), config.Username, config.Password);
+        global::Devices.ReplaySession? previous = replay;
+        if (replayUri != null)
+        {
+            replay = new global::Devices.ReplaySession(replayUri, config.Username, config.Password, start, end, speed);
+            replay.Start();
+        }
+        Uri address = replay?.LocalUri ?? EndpointPolicy.AuthenticatedStream(Display.CameraUrls.BuildPlaybackUri(config, channel, start, end), config.Username, config.Password);
         using var media = new Media(libVlc, address);
         player = target;
         from = start;
         if (!target.Play(media))
             throw new InvalidOperationException();
+        if (previous != null)
+            await previous.DisposeAsync();
         // The rate can only be set once the player runs; LibVLC reports that through IsPlaying.
         for (int waited = 0; !target.IsPlaying && waited < 5000; waited += 50)
             await Task.Delay(50, token);
@@ -91,5 +107,7 @@ internal sealed class PlaybackSession : IAsyncDisposable
         player = null;
         if (current != null)
             await Task.Run(current.Stop);
+        if (replay != null)
+            await replay.DisposeAsync();
     }
 }

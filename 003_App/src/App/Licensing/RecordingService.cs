@@ -24,8 +24,7 @@ internal static class RecordingService
     public static async Task RecordAsync(LibVLC vlc, CameraConfig camera, int channel, DateTimeOffset start, DateTimeOffset end,
         string path, CancellationToken token, IProgress<int>? progress)
     {
-        CameraConfig resolved = global::Display.CameraUrls.WithResolvedUrls(camera with { SdkChannel = channel });
-        await using var replay = new ReplaySession(new Uri(resolved.RtspUrl), camera.Username, camera.Password, start, end);
+        await using var replay = new ReplaySession(await Support.OnvifSession.GetReplayUriAsync(camera, channel, token), camera.Username, camera.Password, start, end);
         replay.Start();
         using var media = new Media(vlc, replay.LocalUri, ":sout=#file{dst='" + path + "'}", ":sout-keep");
         using var player = new MediaPlayer(media);

@@ -1189,7 +1189,10 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     /// <summary>The channel a profile token names on the camera, else the camera's own channel.</summary>
     private int ResolveChannel(CameraConfig camera, string token) => ResolveThreadCount(token, camera.SdkChannel);
 
-    private string GetStreamUrl(PageItem item) => ((IMainView)this).BuildStreamUrl(item.Camera, ResolveChannel(item.Camera, item.Token));
+    /// <summary>What a saved tile opens: an ONVIF camera's profile token, else the channel's stream token.</summary>
+    private string GetStreamUrl(PageItem item) => item.Camera.Transport == CameraTransport.Onvif
+        ? item.Token
+        : ((IMainView)this).BuildStreamUrl(item.Camera, ResolveChannel(item.Camera, item.Token));
 
     /// <summary>A camera's channel as the tiles and lists name it.</summary>
     private string DescribeCamera(CameraConfig camera, int channel)
