@@ -41,6 +41,9 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
 
     public const string NotImplementedOverOnvifMessage = "CamMesh chưa làm cài đặt này qua kết nối ONVIF.";
 
+    /// <summary>The settings kind of a video source's imaging settings, as ApplySettingsAsync takes it.</summary>
+    public static string ImagingSettingName => Resources.Messages.QA();
+
     public const string UnknownSettingMessage = "Kết nối ONVIF không có cài đặt này.";
 
     public const string ReadOnlyItemMessage = "Thiết bị không cho chỉnh mục này qua ONVIF.";

@@ -1177,8 +1177,6 @@ internal static class StringTable
     internal static string oN() => nameof(oN);
     internal static string on() => nameof(on);
     internal static string OnlinePropertyName() => nameof(OnlinePropertyName);
-    internal static string OnvifDocumentRoot() => nameof(OnvifDocumentRoot);
-    internal static string OnvifImagingResource() => nameof(OnvifImagingResource);
     internal static string OnvifImagingTitle() => nameof(OnvifImagingTitle);
     internal static string OnvifScanTag() => nameof(OnvifScanTag);
     internal static string oO() => nameof(oO);

@@ -66,12 +66,12 @@ internal sealed class OnvifSession : IDisposable
             case "capabilities":
                 return answer with
                 {
-                    Capabilities = new[] { new global::Devices.ItemDescriptor(StringTable.OnvifImagingResource(), StringTable.OnvifImagingTitle(), StringTable.OnvifImagingTitle(), true) },
+                    Capabilities = new[] { new global::Devices.ItemDescriptor(global::Onvif.MediaClient.ImagingSettingName, StringTable.OnvifImagingTitle(), StringTable.OnvifImagingTitle(), true) },
                 };
-            case "config-get" when text == StringTable.OnvifImagingResource():
+            case "config-get" when text == global::Onvif.MediaClient.ImagingSettingName:
                 // The imaging settings of the channel's video source, as the ONVIF document App.Devices.CameraConfig edits.
                 var (_, settings, _) = await client.GetImagingStateAsync(channel, token);
-                return answer with { Configuration = new XElement(StringTable.OnvifDocumentRoot(), settings.Elements()).ToString() };
+                return answer with { Configuration = new XElement(global::App.Devices.CameraConfig.OnvifRootName, settings.Elements()).ToString() };
             case "config-set":
                 App.Devices.ResourceDocument document = JsonSerializer.Deserialize<App.Devices.ResourceDocument>(text!)!;
                 await client.ApplySettingsAsync(document.Document, document.Resource, token, channel);
