@@ -51,17 +51,6 @@ namespace CaltaRio.App
             Sample = sample;
         }
 
-        public DeviceHealthDetail(Guid id, string name, int channel, string? snapshotUrl, bool muted, string? sourceUrl)
-        {
-            Id = id;
-            Name = name;
-            Channel = channel;
-            SnapshotUrl = snapshotUrl;
-            Muted = muted;
-            SourceUrl = sourceUrl;
-            Sample = [];
-        }
-
         public Guid Id { get; }
         public string Name { get; }
         public bool Offline { get; }
@@ -69,10 +58,6 @@ namespace CaltaRio.App
         public string? Error { get; }
         public DateTime? LastChecked { get; }
         public IReadOnlyList<global::D.ChannelInfo> Sample { get; }
-        public int Channel { get; }
-        public string? SnapshotUrl { get; }
-        public bool Muted { get; }
-        public string? SourceUrl { get; }
     }
 
     /// <summary>A device with a problem, as one row of the health grid.</summary>
@@ -98,14 +83,14 @@ namespace CaltaRio.App
         };
 
         /// <summary>
-        /// One row per device with a problem, in the order of the devices; muted devices are left
-        /// out. A device never checked has no upload, one whose last answer is older than
+        /// One row per device with a problem, in the order of the devices. A device never checked
+        /// has no upload, one whose last answer is older than
         /// <see cref="StaleAfter"/> is stale.
         /// </summary>
         public static IReadOnlyList<ProblemDetail> A(IEnumerable<DeviceHealthDetail> rows, IReadOnlyDictionary<Guid, DeviceStatus> statuses)
         {
             var problems = new List<ProblemDetail>();
-            foreach (var row in rows.Where(row => !row.Muted))
+            foreach (var row in rows)
             {
                 statuses.TryGetValue(row.Id, out var status);
                 HealthProblem? problem = row.Offline ? HealthProblem.Offline

@@ -62,11 +62,6 @@ namespace CaltaRio.App
 
         public CameraConfig Camera => _camera;
 
-        /// <summary>What the row stands for, as the health summary reads it: a device row with channel rows is a group.</summary>
-        public NodeModel Model => new(_camera.Id, Name, !IsChannel && _children.Count > 0, _profile?.Channel ?? _camera.SdkChannel, _camera.DeviceUrl, _camera.RtspUrl);
-
-        public sealed record NodeModel(Guid Id, string Name, bool IsGroup, int Channel, string SnapshotUrl, string SourceUrl);
-
         /// <summary>The profile a channel row represents, null for a device row.</summary>
         public CameraProfile? Profile => _profile;
 

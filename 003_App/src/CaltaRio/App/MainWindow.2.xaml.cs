@@ -234,17 +234,15 @@ public partial class MainWindow : Window, IMainView {
         // until it is cleared elsewhere. With no health monitor, an empty dictionary is used, so
         // every device counts as unregistered.
         deviceStatusById ??= healthMonitor?.A() ?? new Dictionary<Guid, DeviceStatus>();
-        var rows = managedNodes.Select(node => node.Model).Where(m => !m.IsGroup)
-            .Select(m => new DeviceHealthDetail(m.Id, m.Name, m.Channel, m.SnapshotUrl, mutedDeviceIds.Contains(m.Id), m.SourceUrl)).ToArray();
+        var rows = managedNodes.Select(node => node.Camera)
+            .Select(new DeviceHealthMapper { Window = this }.CreateHealthRow).ToArray();
         var built = HealthSummaryCalculator.A(rows, deviceStatusById);
         // Rows are merged into recordingItems by DeviceId rather than replacing the collection.
         // This keeps the grid's default view, and the filter set on it, attached.
         DataGridHelper.A<ProblemDetail>(recordingItems, built, detail => detail.DeviceId, false);
 
-        // The total counts every managed node, including groups, while the rows above exclude
-        // groups. So with any group present, registered can stay below total.
         int total = managedNodes.Count;
-        int registered = managedNodes.Count(node => deviceStatusById.ContainsKey(node.Model.Id));
+        int registered = managedNodes.Count(node => deviceStatusById.ContainsKey(node.Camera.Id));
         if (highlightedIndicator is { } overall) {
             var (overallText, overallCard) = overall;
             overallText.Text = $"{registered}{StringTable.StringAt283()}{total}";

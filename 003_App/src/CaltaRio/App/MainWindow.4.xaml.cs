@@ -356,8 +356,8 @@ public partial class MainWindow : Window, IMainView
     internal IReadOnlyList<CameraConfig> DevicesForSupport => [.. cameras];
 
     /// <summary>
-    /// Rebuilds the device tree roots from the saved devices, reusing every
-    /// existing <see cref="DeviceTreeItem"/>.
+    /// Rebuilds the device tree roots from the saved devices, reusing an
+    /// existing <see cref="DeviceTreeItem"/> whose camera is unchanged.
     /// </summary>
     private void RefreshDeviceTree()
     {
@@ -374,15 +374,7 @@ public partial class MainWindow : Window, IMainView
             .ToHashSet();
         var existing = managedNodes.ToDictionary(item => item.Camera.Id);
         var roots = cameras
-            .Select(camera =>
-            {
-                // Existing items are reused by Id, so the expanded state and children survive a
-                // rebuild.
-                var item = existing.GetValueOrDefault(camera.Id)
-                    ?? new DeviceTreeItem(camera);
-                item.IsPlaybackSelected = selectedIds.Contains(camera.Id);
-                return item;
-            })
+            .Select(new DeviceLookupState { DeviceItems = existing, SelectedIds = selectedIds, Window = this }.BuildItem)
             .ToList();
         // Items that are no longer saved lose their handler before they leave the collection.
         foreach (var removed in managedNodes.Except(roots))
@@ -391,7 +383,6 @@ public partial class MainWindow : Window, IMainView
         }
         DataGridHelper.UpdateCollection(managedNodes, roots, item => item.Camera.Id, false);
         UpdateSelectAllState();
-        RefreshCameraState();
         RequestRefresh();
         if (previousState.HasValue)
         {
@@ -471,7 +462,7 @@ public partial class MainWindow : Window, IMainView
         for (var desired = 0; desired < channels.Count; desired++)
         {
             var channel = channels[desired];
-            var existing = root.Children.FirstOrDefault(item => item.Camera.Id == channel.Camera.Id);
+            var existing = root.Children.FirstOrDefault(new ChildSyncState { Reference = channel }.MatchesProfile);
             // A child is reused only when its configured flag matches; otherwise it is replaced,
             // keeping its playback and live selection and notice.
             if (existing is not null && existing.IsConfigured == channel.IsConfigured)

@@ -43,9 +43,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     /// <summary>The grid sizes of the layout selector, in its order.</summary>
     private static readonly int[] LayoutSizes = [1, 4, 9, 16, 36, 64];
 
-    /// <summary>Devices left out of the health problems.</summary>
-    private readonly HashSet<Guid> mutedDeviceIds;
-
     /// <summary>Profile lists already read from a camera, by camera.</summary>
     private readonly ProbeCache probeCache;
 
@@ -65,7 +62,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         progressBorders = new ObservableCollection<Border>();
         recordingItems = new ObservableCollection<ProblemDetail>();
         healthProblemIndicators = new Dictionary<HealthProblem, (TextBlock, Border)>();
-        mutedDeviceIds = new HashSet<Guid>();
         probeCache = new ProbeCache();
         cancellationByCamera = new Dictionary<CameraTile, CancellationTokenSource>();
         readyCompletion = new TaskCompletionSource();

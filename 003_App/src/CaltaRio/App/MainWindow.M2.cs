@@ -614,18 +614,6 @@ public partial class MainWindow
     /// <summary>Lays the live grid out again for its tile count, within the largest grid allowed.</summary>
     private Task ReloadLayoutAsync() => SetLayoutCountAsync(layoutAnimator.columns);
 
-    /// <summary>Device rows built without children get them from the details and channels already read.</summary>
-    private void RefreshCameraState()
-    {
-        foreach (DeviceTreeItem node in managedNodes.Where(node => node.Children.Count == 0))
-        {
-            if (cameraStateById.TryGetValue(node.Camera.Id, out CameraDetails? details))
-                BuildChannelItems(node, details);
-            else if (recordingsByCamera.TryGetValue(node.Camera.Id, out IReadOnlyList<ChannelInfo>? channels))
-                BuildDeviceChildren(node, channels);
-        }
-    }
-
     /// <summary>The wall shows its page again, or the saved live session.</summary>
     private async Task InitializeAsync()
     {

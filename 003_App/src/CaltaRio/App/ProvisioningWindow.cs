@@ -124,7 +124,7 @@ internal sealed class ProvisioningWindow : Window
             ListFound(found);
             StatusText.SetStatus(status, devices.Count.ToString(System.Globalization.CultureInfo.InvariantCulture), StatusTone.Neutral, false);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or JsonException or System.ComponentModel.Win32Exception or System.Net.Sockets.SocketException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or JsonException or System.ComponentModel.Win32Exception or System.Net.Sockets.SocketException or OperationCanceledException)
         {
             // What the LAN inquiry found before the failure is listed with it.
             ListFound(found);
