@@ -220,6 +220,21 @@ public sealed partial class CameraTile : Border
                     {
                         streamAddress = await ResolveLiveUriAsync(camera, load.Token);
                         await PlayStreamAsync();
+                        // The open lasts until the first picture shows; at the picture deadline the
+                        // picture loader ends this wait and marks the tile Failed itself.
+                        StartPictureCapture(revision);
+                        CancellationTokenSource picture = pictureCts = CancellationTokenSource.CreateLinkedTokenSource(load.Token);
+                        try
+                        {
+                            await TryStartStreamAsync(picture.Token);
+                        }
+                        catch (OperationCanceledException) when (!load.IsCancellationRequested)
+                        {
+                        }
+                        finally
+                        {
+                            ReleaseCts(picture);
+                        }
                     }
                     else
                     {
@@ -237,7 +252,8 @@ public sealed partial class CameraTile : Border
                 // An open that was called off tells nothing about the device.
                 permit.Release(opened, !load.IsCancellationRequested);
             }
-            new DispatchClosure { tile = this, index = revision }.DispatchUpdate();
+            if (camera.Transport != CameraTransport.Onvif)
+                new DispatchClosure { tile = this, index = revision }.DispatchUpdate();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -295,6 +311,9 @@ public sealed partial class CameraTile : Border
         if (revision != Volatile.Read(ref connectionRevision) || !ReferenceEquals(sdk, activeSdk))
             return;
         nativeLiveHealthy = true;
+        // A worker that closes fails the tile while this open is still the tile's.
+        _ = sdk.Closed.ContinueWith(closed => { if (revision == Volatile.Read(ref connectionRevision)) _ = new FailureHandler { Tile = this, Token = stopSource.Token }.HandleFailure(closed.Result); },
+            CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.FromCurrentSynchronizationContext());
         decodedFrames = status.LiveDecodedFrames;
         nativeSurface.ShowChild(true, false);
         OnPlayerPlaying();

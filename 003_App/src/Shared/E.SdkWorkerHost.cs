@@ -54,7 +54,8 @@ internal sealed class SdkWorkerHost
         var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
         var host = new SdkWorkerHost(runtimeKey, output);
         using var reader = new StreamReader(pipe, Encoding.UTF8);
-        var running = new List<Task>();
+        // The last request of each view: one view's requests run in the order they came (a stop never overtakes its live), views side by side.
+        var running = new Dictionary<int, Task>();
         try
         {
             string? line;
@@ -65,17 +66,18 @@ internal sealed class SdkWorkerHost
                 // A stop ends the worker: what is running finishes first, then the session closes.
                 if (request.Operation == StringTable.aXS())
                 {
-                    Task.WaitAll(running.ToArray());
+                    Task.WaitAll(running.Values.ToArray());
                     host.Handle(request);
                     break;
                 }
-                running.RemoveAll(task => task.IsCompleted);
-                running.Add(Task.Run(() => host.Handle(request)));
+                foreach (int done in running.Where(last => last.Value.IsCompleted).Select(last => last.Key).ToArray()) running.Remove(done);
+                running[request.View] = running.GetValueOrDefault(request.View, Task.CompletedTask)
+                    .ContinueWith(_ => host.Handle(request), TaskScheduler.Default);
             }
         }
         finally
         {
-            Task.WaitAll(running.ToArray());
+            Task.WaitAll(running.Values.ToArray());
             host.Shutdown();
         }
         return 0;
@@ -172,7 +174,7 @@ internal sealed class SdkWorkerHost
                 }
                 return Status(r.Id, s) with { Answered = talking };
             case "frame":
-                (int Channel, bool SubStream) live = v?.Live ?? (1, true);
+                (int Channel, bool SubStream) live = v?.Live ?? (r.Channel, r.Substream);
                 File.WriteAllBytes(FilePath(r.RecordingName), s.ReadFrame(live.Channel, live.SubStream));
                 return Status(r.Id, t) with { OutputName = r.RecordingName };
             case "still":
@@ -442,7 +444,7 @@ internal sealed class SdkWorkerHost
     {
         public IPlaybackSource Session { get; } = session;
         public RenderWindow? Window;
-        public (int Channel, bool SubStream) Live = (1, true);
+        public (int Channel, bool SubStream)? Live;
         public (int Channel, DateTimeOffset From, DateTimeOffset To) Playback;
     }
 }

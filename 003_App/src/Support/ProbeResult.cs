@@ -38,6 +38,9 @@ internal sealed class ProbeResult : IDisposable
     /// <summary>The ONVIF side of an ONVIF camera; null for the SDK transports.</summary>
     private OnvifSession? Onvif => camera.Transport == CameraTransport.Onvif ? onvif ??= new OnvifSession(camera) : null;
 
+    /// <summary>Completes with the error once the worker this client uses has closed; never while it has none.</summary>
+    public Task<Exception> Closed => client?.Closed.Task ?? new TaskCompletionSource<Exception>().Task;
+
     /// <summary>The container the session records in, as its worker reported it.</summary>
     public string? Container => status?.Container;
 
@@ -163,8 +166,8 @@ internal sealed class ProbeResult : IDisposable
         => (await A("talk", token, channel: camera.SdkChannel, preset: enable ? 1 : 0)).Answered;
 
     // Pictures and clips, written by the worker under the data root.
-    /// <summary>A still of the live picture.</summary>
-    public Task<byte[]> e(CancellationToken token) => ReadFileAsync("frame", token);
+    /// <summary>A still of the live picture; without a live stream, of the camera's channel and stream.</summary>
+    public Task<byte[]> e(CancellationToken token) => ReadFileAsync("frame", token, Math.Max(1, camera.SdkChannel), camera.SdkSubstream);
 
     /// <summary>A still of the live picture, written as <paramref name="fileName"/> under the data root.</summary>
     public Task c(string fileName, CancellationToken token) => A("still", token, recordingName: fileName);

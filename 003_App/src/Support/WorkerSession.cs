@@ -36,6 +36,9 @@ internal sealed partial class WorkerSession {
 
     private static readonly ConcurrentDictionary<string, Task> PendingStops = new();
 
+    /// <summary>Completes with the error once the worker's replies end (it exited or its output broke).</summary>
+    internal readonly TaskCompletionSource<Exception> Closed = new();
+
     private readonly object sync = new();
 
     public int WorkerId => closed ? 0 : process?.Id ?? 0;
@@ -275,6 +278,7 @@ internal sealed partial class WorkerSession {
         CaltaRio.App.App.Audit.A(Localization.StringTable.aFY(), Localization.StringTable.aFy(), cameraConfig.Id,
             null, Localization.StringTable.aFZ(), null);
         Close();
+        Closed.TrySetResult(new InvalidOperationException(Localization.StringTable.afA()));
     }
 
     private async Task<bool> ProbeDeviceAsync(CancellationToken cancellationToken) {

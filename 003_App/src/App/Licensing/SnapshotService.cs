@@ -71,15 +71,18 @@ internal static class SnapshotService
 
             using var playbackCancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
             playbackCancellation.CancelAfter(FirstFrameTimeout);
-            // Only the first-frame limit becomes a TimeoutException; cancellation by the caller
-            // still surfaces as cancellation.
+            // Only the first-frame limit becomes a TimeoutException, or an unreachable-port error
+            // around it when the stream's port does not answer; cancellation by the caller still
+            // surfaces as cancellation.
             try
             {
                 await bucket.FrameReady.Task.WaitAsync(playbackCancellation.Token);
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
             {
-                throw new TimeoutException(StringTable.awG());
+                var timeout = new TimeoutException(StringTable.awG());
+                await CheckConnectionAsync(source, timeout, token);
+                throw timeout;
             }
 
             return bucket.EncodeJpeg();
