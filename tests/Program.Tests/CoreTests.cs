@@ -112,6 +112,21 @@ public sealed class CoreTests
     }
 
     [Fact]
+    public void RuleEditor_RecognitionAreas_AndSavedClassesOutsideTheList()
+    {
+        // A recognition kind's areas (drawn at slot -1) limit only that kind; without any, anywhere counts.
+        var config = new AnalyticsConfig { FaceAttendance = true };
+        Assert.True(RuleEditor.IsInsideAreas(config, RuleEditor.FaceKind, new(0.1, 0.1)));
+        config = RuleEditor.SetRulePoints(config, RuleEditor.FaceKind, -1, 0, Square);
+        Assert.True(RuleEditor.IsInsideAreas(config, RuleEditor.FaceKind, new(0.6, 0.6)));
+        Assert.False(RuleEditor.IsInsideAreas(config, RuleEditor.FaceKind, new(0.1, 0.1)));
+        Assert.True(RuleEditor.IsInsideAreas(config, RuleEditor.PlateKind, new(0.1, 0.1)));
+        // A class saved outside the kind's allowed list survives Normalize.
+        var kept = RuleEditor.SetRuleClasses(RuleEditor.SetRulePoints(config, Kind(5), 0, 0, Square), Kind(5), 0, [0, 2]);
+        Assert.Equal([0, 2], RuleEditor.Normalize(kept).GetRuleClasses(Kind(5), 0));
+    }
+
+    [Fact]
     public void DayHistory_ChartsAndDurations()
     {
         var day = new DateOnly(2026, 3, 30); // a Monday

@@ -345,6 +345,15 @@ public static class RuleEditor {
     public static IReadOnlyList<IReadOnlyList<Point2D>> GetRulePointGroups(AnalyticsConfig config, string kind)
         => LoadRuleSet(config, AnalyticsConfig.ZoneKindFor(kind)).Rules.Where(HasEnoughPoints).Select(rule => (IReadOnlyList<Point2D>)rule.Points).ToArray();
 
+    /// <summary>The recognition kinds: plates (ReadPlates), person attributes (PersonAttributes), faces (FaceAttendance).</summary>
+    public static string PlateKind => Messages.GF();
+    public static string AttributeKind => Messages.Gf();
+    public static string FaceKind => Messages.Ge();
+
+    /// <summary>True when the kind has no drawn area, or the point lies inside one of its areas.</summary>
+    public static bool IsInsideAreas(AnalyticsConfig config, string kind, Point2D point)
+        => GetRulePointGroups(config, kind) is var areas && (areas.Count == 0 || areas.Any(area => AlertEngine.IsInsidePolygon(point, area)));
+
     /// <summary>
     /// A rule with fewer than 2 points counts as not drawn.
     /// </summary>

@@ -3307,6 +3307,17 @@ internal static class StringTable
     internal static string SubStreamInvalidError() => nameof(SubStreamInvalidError);
     internal static string SubStreamInvalidMessage() => nameof(SubStreamInvalidMessage);
     internal static string SubStreamLabel() => nameof(SubStreamLabel);
+    internal static string SummaryAges() => nameof(SummaryAges);
+    internal static string SummaryByCamera() => nameof(SummaryByCamera);
+    internal static string SummaryByDirection() => nameof(SummaryByDirection);
+    internal static string SummaryByKind() => nameof(SummaryByKind);
+    internal static string SummaryByObject() => nameof(SummaryByObject);
+    internal static string SummaryCount() => nameof(SummaryCount);
+    internal static string SummaryExpected() => nameof(SummaryExpected);
+    internal static string SummaryForecast() => nameof(SummaryForecast);
+    internal static string SummaryForecastKinds() => nameof(SummaryForecastKinds);
+    internal static string SummaryGenders() => nameof(SummaryGenders);
+    internal static string SummaryShare() => nameof(SummaryShare);
     internal static string SupportEndpoint() => nameof(SupportEndpoint);
     internal static string SurfaceBrushKey() => nameof(SurfaceBrushKey);
     internal static string SurfaceClassName() => nameof(SurfaceClassName);

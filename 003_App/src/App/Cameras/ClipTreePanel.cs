@@ -406,13 +406,42 @@ internal sealed partial class ClipTreePanel : DockPanel
 			{
 				Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
 			};
+			// The allowed classes in the row; every class of the catalogue and every saved one behind
+			// the button, which counts those checked outside the allowed list. Boxes of one class
+			// follow each other, and every change stores the checked classes.
+			CountLabelUpdater count = new CountLabelUpdater
+			{
+				button = new Button(),
+				filter = filter
+			};
+			StackPanel others = new StackPanel();
+			void AddClassBox(Panel panel, int classId)
+			{
+				ToggleAllHandler toggle = new ToggleAllHandler
+				{
+					tag = classId,
+					filter = filter
+				};
+				toggle.allBox = CreateCheckBox(DetectionClasses.GetLabel(classId), filter.selectedTags.Contains(classId), on =>
+				{
+					toggle.OnToggleAll(on);
+					count.UpdateCountLabel();
+				});
+				toggle.allBox.Tag = classId;
+				filter.checkBoxes.Add(toggle.allBox);
+				panel.Children.Add(toggle.allBox);
+			}
 			foreach (int classId in filter.tagArray)
 			{
-				CheckBox box = CreateCheckBox(DetectionClasses.GetLabel(classId), filter.selectedTags.Contains(classId), _ => filter.A());
-				box.Tag = classId;
-				filter.checkBoxes.Add(box);
-				classes.Children.Add(box);
+				AddClassBox(classes, classId);
 			}
+			foreach (int classId in DetectionClasses.Classes.Select(info => info.Class).Union(filter.selectedTags))
+			{
+				AddClassBox(others, classId);
+			}
+			count.UpdateCountLabel();
+			PopupFactory.ShowPopup(count.button, others);
+			classes.Children.Add(count.button);
 			body.Children.Add(classes);
 		}
 		// What the detector sees of the rule's classes in the current picture.

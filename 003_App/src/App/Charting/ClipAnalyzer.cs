@@ -176,7 +176,7 @@ internal sealed partial class ClipAnalyzer
 		await RunGate.WaitAsync(cancellation);
 		try
 		{
-			analytics = new ResultStore(StoragePaths.Data).Get(camera.Id, channel);
+			analytics = RuleEditor.Normalize(new ResultStore(StoragePaths.Data).Get(camera.Id, channel));
 			return await AnalyzeAsync(from, to, way, models, onProgress, cancellation);
 		}
 		finally

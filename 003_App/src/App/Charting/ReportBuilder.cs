@@ -260,6 +260,26 @@ internal static partial class ReportBuilder
             }
             tables.Add(new ReportTable("t" + (tables.Count + 1), chart.Title, chart.Title, headers, rows, Bar: chart.Series.Count == 1 ? 1 : -1));
         }
+        // The breakdowns, each count with its share of the table's total, and the forecast for the
+        // day after the range (expected events by hour, daily rate by kind); empty ones are left out.
+        foreach ((string title, IReadOnlyList<global::Attendance.CountBucket> buckets) in new[]
+        {
+            (StringTable.SummaryByKind(), report.ByKind), (StringTable.SummaryByCamera(), report.ByCamera),
+            (StringTable.SummaryByObject(), report.ByObject), (StringTable.SummaryByDirection(), report.ByDirection),
+            (StringTable.SummaryGenders(), report.Genders), (StringTable.SummaryAges(), report.Ages),
+        })
+        {
+            int total = System.Linq.Enumerable.Sum(buckets, bucket => bucket.Count);
+            AddBreakdown(title, [title, StringTable.SummaryCount(), StringTable.SummaryShare()],
+                System.Linq.Enumerable.Select(buckets, bucket => new[] { bucket.Name, FormatCount(bucket.Count), FormatPercent(bucket.Count, total) }));
+        }
+        if (report.Forecast.Days > 0)
+        {
+            AddBreakdown(StringTable.SummaryForecast(), [report.HoursOfDay.Axis, StringTable.SummaryExpected()],
+                System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, report.Forecast.Hours.Length), hour => new[] { report.HoursOfDay.Labels[hour], FormatNumber(report.Forecast.Hours[hour]) }));
+            AddBreakdown(StringTable.SummaryForecastKinds(), [StringTable.SummaryByKind(), StringTable.SummaryExpected()],
+                System.Linq.Enumerable.Select(report.Forecast.Kinds, kind => new[] { kind.Kind, FormatNumber(kind.Rate) }));
+        }
         string data = System.Text.Json.JsonSerializer.Serialize(tables);
         token.ThrowIfCancellationRequested();
 
@@ -274,6 +294,15 @@ internal static partial class ReportBuilder
             default:
                 ExportHtml(path, report, tables, token);
                 break;
+        }
+
+        void AddBreakdown(string title, IReadOnlyList<string> headers, IEnumerable<IReadOnlyList<string>> rows)
+        {
+            List<IReadOnlyList<string>> list = new List<IReadOnlyList<string>>(rows);
+            if (list.Count > 0)
+            {
+                tables.Add(new ReportTable("t" + (tables.Count + 1), title, title, headers, list, Bar: 1));
+            }
         }
     }
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using App.Cameras;
 using Attendance;
+using Core;
 
 namespace App.Charting;
 
@@ -52,20 +53,22 @@ internal sealed class TrackLooks
 
     /// <summary>
     /// Looks at the object in one frame: a vehicle's plate while the channel reads plates, the
-    /// colours of a vehicle (with plates) or of a person or bag (with person attributes).
+    /// colours of a vehicle (with plates) or of a person or bag (with person attributes), each
+    /// only inside its recognition kind's drawn areas when it has any.
     /// </summary>
     public async Task AddAsync(BitmapSource frame, Detection detection, AnalyticsConfig config, CancellationToken cancellationToken)
     {
         Int32Rect box = ToPixels(frame, detection.Box);
         bool vehicle = Array.IndexOf(DetectionClasses.VehicleClassIds, detection.ClassId) >= 0;
-        if (vehicle && config.ReadPlates && PlateReader.Shared is { } reader
+        bool enabled = (vehicle ? config.ReadPlates : config.PersonAttributes)
+            && RuleEditor.IsInsideAreas(config, vehicle ? RuleEditor.PlateKind : RuleEditor.AttributeKind, detection.Box.Foot);
+        if (vehicle && enabled && PlateReader.Shared is { } reader
             && await reader.ReadAsync(frame, box, detection.ClassId, cancellationToken) is { } read)
         {
             schemes.Add(read.Scheme);
             if (read.Plate != null && (Plate == null || read.Confidence > Plate.Confidence))
                 Plate = read;
         }
-        bool enabled = vehicle ? config.ReadPlates : config.PersonAttributes;
         if (!enabled || !ColorClassifier.IsTrackedClass(detection.ClassId))
             return;
         (bool head, bool shorts, bool bareLegs) = detection.ClassId == ColorClassifier.Person && FrameClassifier.Shared is { } classifier

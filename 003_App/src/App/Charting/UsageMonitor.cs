@@ -93,7 +93,7 @@ internal sealed class UsageMonitor
         byte[]? frame = await tile.CaptureSnapshotAsync(token)
             ?? await SnapshotService.CaptureFromStreamAsync(new Uri(buildStreamUrl(camera, channel)), token);
         BitmapSource image = ImageOps.DecodeImage(frame);
-        AnalyticsConfig config = new ResultStore(StoragePaths.Data).Get(camera.Id, channel);
+        AnalyticsConfig config = RuleEditor.Normalize(new ResultStore(StoragePaths.Data).Get(camera.Id, channel));
         DetectionResult result = await detector.DetectAsync(image, config.SureScore, token);
         DateTime now = DateTime.Now;
         if (!trackers.TryGetValue((camera.Id, channel), out var watch))
@@ -116,7 +116,7 @@ internal sealed class UsageMonitor
         }
         if (config.FaceAttendance)
         {
-            await MatchFaceAsync(image, seen, watch.Faces, camera, channel, now, store, token);
+            await MatchFaceAsync(image, seen, watch.Faces, config, camera, channel, now, store, token);
         }
     }
 
@@ -124,8 +124,9 @@ internal sealed class UsageMonitor
     /// Face attendance: the clearest frontal face of the frame is matched against the enrolled
     /// people; once the same person is matched on the object tracked around the face often enough
     /// (IdentityConfirmer), one face-kind detection keyed as 001 keys it is stored for that track.
+    /// A face outside the face kind's drawn areas, when it has any, is not counted.
     /// </summary>
-    private static async Task MatchFaceAsync(BitmapSource image, IReadOnlyList<Track> seen, IdentityConfirmer faces, CameraConfig camera, int channel, DateTime now, EventStore store, CancellationToken token)
+    private static async Task MatchFaceAsync(BitmapSource image, IReadOnlyList<Track> seen, IdentityConfirmer faces, AnalyticsConfig config, CameraConfig camera, int channel, DateTime now, EventStore store, CancellationToken token)
     {
         ObjectDetector2 analyzer = ObjectDetector2.Shared ?? throw new System.IO.FileNotFoundException(null, ObjectDetector2.DetectorPath);
         ObjectDetector2.DetectionResult face = await analyzer.AnalyzeAsync(image, token);
@@ -135,7 +136,7 @@ internal sealed class UsageMonitor
         }
         BoundingBox box = face.Face.Scale(image.PixelWidth, image.PixelHeight);
         Track? track = seen.FirstOrDefault(candidate => ColorClassifier.IsCenterInside(candidate.Detection.Box, box));
-        if (track != null && faces.Confirm(track.Id, RecordFormatter.FormatKey(match.Person)) && track.Reported.Add(FacePunch))
+        if (track != null && RuleEditor.IsInsideAreas(config, RuleEditor.FaceKind, box.Foot) && faces.Confirm(track.Id, RecordFormatter.FormatKey(match.Person)) && track.Reported.Add(FacePunch))
         {
             faces.Forget(track.Id);
             store.Enqueue(RecordFormatter.ToDetection(match.Person, now, camera.Id, camera.Name, channel) with { Seen = false });

@@ -897,6 +897,14 @@ public partial class MainWindow
                 ? camera with { Username = credential.Username, Password = credential.Password }
                 : camera));
         }
+        // The restored preferences become the current ones (the kept hardware settings go over them)
+        // before the AI data is written, so it goes to the AI folder they name.
+        string restoredPath = Path.Combine(root ?? App.DataRoot, UserSettings.SettingsFileName);
+        if (File.Exists(restoredPath) && UserSettings.ParseSettings(File.ReadAllText(restoredPath)) is { } restored)
+        {
+            if (keep != null) UserSettings.Save(UserSettings.CopyHardwareSettings(restored, keep));
+            else UserSettings.SetCurrent(restored);
+        }
         if (archive.AiRules != null)
         {
             File.WriteAllText(AiRulesPath, archive.AiRules);
@@ -908,13 +916,6 @@ public partial class MainWindow
         if (archive.AiAttendance != null)
         {
             File.WriteAllText(Path.Combine(StoragePaths.Data, StringTable.AttendanceFileName()), archive.AiAttendance);
-        }
-        // The restored preferences become the current ones; the kept hardware settings go over them.
-        string restoredPath = Path.Combine(root ?? App.DataRoot, UserSettings.SettingsFileName);
-        if (File.Exists(restoredPath) && UserSettings.ParseSettings(File.ReadAllText(restoredPath)) is { } restored)
-        {
-            if (keep != null) UserSettings.Save(UserSettings.CopyHardwareSettings(restored, keep));
-            else UserSettings.SetCurrent(restored);
         }
     }
 
