@@ -232,6 +232,8 @@ public partial class App : Application
         var button = (Style)FindResource(typeof(Button));
         foreach (var key in new[] { StringTable.AccentButtonStyle(), StringTable.ActiveToolButtonStyle(), StringTable.PrimaryButtonStyleKey(), StringTable.StringAt309(), StringTable.StringAt507(), StringTable.aje(), StringTable.et() })
             Resources[key] = new Style(typeof(Button), button);
+        // The active tool button (the stream choice in use) takes the theme's highlight brush.
+        ((Style)Resources[StringTable.ActiveToolButtonStyle()]).Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension(StringTable.oc())));
         Resources[StringTable.FP()] = new Style(typeof(TabControl));
         Resources[StringTable.Ki()] = new Style(typeof(TreeViewItem));
         Resources[StringTable.Kk()] = new Style(typeof(TextBlock), (Style)FindResource(typeof(TextBlock)));

@@ -302,7 +302,7 @@ public partial class MainWindow : Window, IMainView
         playButton = new Button();
         playButton.Click += OnConnectClickAsync;
         forwardButton = new Button();
-        forwardButton.Click += OnScanClickAsync;
+        forwardButton.Click += RemoveCamera_Click;
         playbackExpander = new Expander();
         pauseButton = new Button();
         pauseButton.Click += OnDisconnectClickAsync;
@@ -344,9 +344,9 @@ public partial class MainWindow : Window, IMainView
         zoomInButton = new Button();
         zoomInButton.Click += OnRefreshClickAsync2;
         zoomOutButton = new Button();
-        zoomOutButton.Click += OnDetailsClickAsync;
+        zoomOutButton.Click += OnStreamQualityClickAsync;
         panLeftButton = new Button();
-        panLeftButton.Click += OnDetailsClickAsync;
+        panLeftButton.Click += OnStreamQualityClickAsync;
         panRightButton = new Button();
         panRightButton.Click += OnCloseClickAsync;
         legendPanel = new StackPanel();

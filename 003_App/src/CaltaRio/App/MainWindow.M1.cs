@@ -309,16 +309,11 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         eventsPanel.Children.Add(zoomRow);
         eventsBorder.Child = eventsPanel;
         eventsExpander.Content = eventsBorder;
-        // The PTZ tile's stream quality (the tag tells the sub stream from the main one), its
-        // still, the removal of its chosen preset and the overlay.
-        var subStreamButton = new Button { Tag = StringTable.ajR(), Content = StringTable.ajR() };
-        var mainStreamButton = new Button();
-        subStreamButton.Click += OnStreamQualityClickAsync;
-        mainStreamButton.Click += OnStreamQualityClickAsync;
+        // The stream choice: zoomOutButton's tag asks for the sub stream, panLeftButton (no tag)
+        // for the main one. Then the PTZ tile's still and the overlay.
+        zoomOutButton.Tag = StringTable.ajR();
         var profileImageButton = new Button { Content = StringTable.ResourceText5729() };
         profileImageButton.Click += OnProfileImageClickAsync;
-        var removePresetButton = new Button();
-        removePresetButton.Click += RemoveCamera_Click;
         var overlayButton = new Button();
         overlayButton.Click += OnToggleOverlayClicked;
         // The wall's own commands: restart its streams, show the section's default again, go on
@@ -336,9 +331,9 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             Children =
             {
                 eventsExpander, cameraComboBox,
-                new StackPanel { Orientation = Orientation.Horizontal, Children = { clearFilterButton, rewindButton, playButton, forwardButton, pauseButton } },
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { clearFilterButton, timeComboBox, rewindButton, playButton, forwardButton, pauseButton } },
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomInButton, zoomOutButton, panLeftButton, panRightButton } },
-                new StackPanel { Orientation = Orientation.Horizontal, Children = { subStreamButton, mainStreamButton, profileImageButton, removePresetButton, overlayButton } },
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { profileImageButton, overlayButton } },
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { refreshTilesButton, sectionRefreshButton, secondTabButton, scanButton } }
             }
         };
@@ -445,6 +440,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
                 Children = { dateCalendar, startTimeTextBox, endTimeTextBox, new StackPanel { Orientation = Orientation.Horizontal, Children = { confirmDateButton, cancelDateButton } } }
             }
         };
+        // The list shows the lines of the PTZ tile's event watch (pauseButton).
+        clipListBox.ItemsSource = logLines;
         clipPanel.Children.Add(clipListBox);
         clipPanel.Children.Add(exportClipButton);
         clipBorder.Child = clipPanel;
@@ -462,7 +459,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         marksButton.Click += OnMarksClick;
         legendPanel.Children.Add(marksButton);
         zoomPanel.Orientation = Orientation.Horizontal;
-        foreach (UIElement element in new UIElement[] { zoomComboBox, timeComboBox, dateRangeButton, dateRangeText, showGridCheckBox, showMotionCheckBox })
+        foreach (UIElement element in new UIElement[] { zoomComboBox, dateRangeButton, dateRangeText, showGridCheckBox, showMotionCheckBox })
             zoomPanel.Children.Add(element);
         exportGrid.ColumnDefinitions.Add(new ColumnDefinition());
         var exportButtons = new StackPanel { Orientation = Orientation.Horizontal, Children = { exportStartButton, exportStopButton, exportCancelButton, exportBrowseButton, exportOpenButton, includeAudioCheckBox } };
@@ -1266,44 +1263,111 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         SaveLiveSession();
     }
 
+    /// <summary>clearFilterButton: the PTZ tile's presets are listed again.</summary>
     private async void OnStartClickAsync(object sender, RoutedEventArgs e)
     {
-        await ApplyPlaybackCommandAsync(StringTable.ajv(), 0d, PtzTile);
+        using var activity = ButtonActivity.Begin(sender as Button, true);
+        var context = new ProfileLoadContext { Window = this };
+        context.Camera16 = PtzTile;
+        if (context.Camera16?.Control == null) return;
+        await RunGuarded(context.SyncChannelsAsync, StringTable.ResourceText5859());
     }
 
+    /// <summary>
+    /// rewindButton: the PTZ tile's camera goes to the chosen preset; a click while the recall is
+    /// pending cancels it. A refused recall marks the camera's presets unsupported.
+    /// </summary>
     private async void OnStopClickAsync(object sender, RoutedEventArgs e)
     {
-        await ApplyPlaybackCommandAsync(StringTable.ajW(), 0d, PtzTile);
+        if (snapshotCancellation != null)
+        {
+            ResetCancellation();
+            return;
+        }
+        var tile = PtzTile;
+        var control = tile?.Control;
+        (Guid, string)? key = GetTileKey(tile);
+        if (control == null || !key.HasValue || timeComboBox.SelectedItem is not CameraEntry preset || !EnsureAllowed(StringTable.PtzPermission()))
+            return;
+        var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        snapshotCancellation = cancellation;
+        focusedCameraId = tile;
+        rewindButton.Content = StringTable.CancelLabel();
+        try
+        {
+            await control.RecallPresetAsync(tile!.ProfileToken, preset.Token, cancellation.Token);
+        }
+        catch (InvalidOperationException ex) when (ex is not ObjectDisposedException)
+        {
+            ptzPresetUnsupported.Add(key.Value);
+            SetStatus(tile!.DisplayName + StringTable.StringAt11() + PresetUnsupportedMessage, StatusTone.Unsupported);
+            UpdatePtzControls();
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            // A recall cancelled by a second click or by a change of PTZ tile ends quietly.
+            if (ReferenceEquals(snapshotCancellation, cancellation))
+                ShowError(ex);
+        }
+        finally
+        {
+            if (ReferenceEquals(snapshotCancellation, cancellation))
+                ResetCancellation();
+            cancellation.Dispose();
+        }
     }
 
+    /// <summary>playButton: the PTZ tile's position is saved to the chosen preset slot, then the presets are listed again.</summary>
     private async void OnConnectClickAsync(object sender, RoutedEventArgs e)
     {
-        if (PtzTile is { } tile)
-            await tile.ConnectAsync2();
+        using var activity = ButtonActivity.Begin(sender as Button, true);
+        var tile = PtzTile;
+        var control = tile?.Control;
+        if (control == null || timeComboBox.SelectedItem is not CameraEntry slot) return;
+        var context = new ProfileCommandContext { Window = this, Profile = tile!, Camera12 = slot, Media = control };
+        await RunGuarded(async () =>
+        {
+            await context.SyncCameraAsync();
+            await context.LoadCamerasAsync();
+        }, StringTable.ProfileChangePermission());
     }
 
+    /// <summary>pauseButton: starts watching the PTZ tile's camera events into the event list, or stops the running watch.</summary>
     private async void OnDisconnectClickAsync(object sender, RoutedEventArgs e)
     {
-        if (PtzTile is { } tile)
-            await tile.DisconnectAsync();
+        if (loadCancellation != null)
+        {
+            await CancelLoadingAsync();
+            return;
+        }
+        if (PtzTile?.Control is not { } control) return;
+        logLines.Clear();
+        playbackExpander.Visibility = Visibility.Visible;
+        playbackExpander.IsExpanded = true;
+        loadCancellation = new CancellationTokenSource();
+        pauseButton.Content = StringTable.StopLabel();
+        loadTask = WatchCameraEventsAsync(control, loadCancellation.Token);
     }
 
-    private async void OnScanClickAsync(object sender, RoutedEventArgs e)
+    /// <summary>One line per event the camera sends, until the token ends; a failed watch shows in the status.</summary>
+    private async Task WatchCameraEventsAsync(global::Core.ICameraControl control, CancellationToken token)
     {
-        await RunGuarded(ScanNetworkAsync, StringTable.ResourceText5892());
+        try
+        {
+            await foreach (var message in control.WatchEventsAsync(token))
+                logLines.Add($"{message.ReceivedAt:HH:mm:ss} {message.Topic} {message.Detail}");
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            // A watch stopped by CancelLoadingAsync ends quietly.
+            if (!token.IsCancellationRequested)
+                ShowError(ex);
+        }
     }
 
     private async void OnRefreshClickAsync2(object sender, RoutedEventArgs e)
     {
         await ReloadAndReconnectAsync();
-    }
-
-    /// <summary>The camera page of the selected tile's camera.</summary>
-    private void OnDetailsClickAsync(object sender, RoutedEventArgs e)
-    {
-        if (PtzTile?.Config is not { } camera || IsCameraBlocked(camera)) return;
-        SelectTab(StringTable.ManagementSectionTag());
-        OpenCameraPage(camera);
     }
 
     private async void OnCloseClickAsync(object sender, RoutedEventArgs e)
