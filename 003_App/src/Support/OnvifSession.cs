@@ -64,9 +64,12 @@ internal sealed class OnvifSession : IDisposable
                         .OfType<DateTimeOffset>().Select(time => time.ToUnixTimeSeconds()).ToArray(),
                 };
             case "capabilities":
+                // The imaging setting is listed only where the device names an imaging service.
                 return answer with
                 {
-                    Capabilities = new[] { new global::Devices.ItemDescriptor(global::Onvif.MediaClient.ImagingSettingName, StringTable.OnvifImagingTitle(), StringTable.OnvifImagingTitle(), true) },
+                    Capabilities = client.Session!.Capabilities.Imaging == null
+                        ? Array.Empty<global::Devices.ItemDescriptor>()
+                        : new[] { new global::Devices.ItemDescriptor(global::Onvif.MediaClient.ImagingSettingName, StringTable.OnvifImagingTitle(), StringTable.OnvifImagingTitle(), true) },
                 };
             case "config-get" when text == global::Onvif.MediaClient.ImagingSettingName:
                 // The imaging settings of the channel's video source, as the ONVIF document App.Devices.CameraConfig edits.

@@ -79,12 +79,12 @@ public sealed partial class CameraConfig
 
     public bool IsXml => xmlRoot != null;
 
-    /// <summary>
-    /// Ordinal prefix test on the root's local name. JSON documents are never ONVIF.
-    /// </summary>
     /// <summary>The root name of an ONVIF settings document.</summary>
     public static string OnvifRootName => Resources.Messages.Pf();
 
+    /// <summary>
+    /// Ordinal prefix test on the root's local name. JSON documents are never ONVIF.
+    /// </summary>
     public bool IsOnvif => xmlRoot?.Name.LocalName.StartsWith(Resources.Messages.Pf(), StringComparison.Ordinal) ?? false;
 
     public CameraConfig(string resource, string document, string? capabilities = null)

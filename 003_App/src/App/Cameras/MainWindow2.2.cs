@@ -616,12 +616,14 @@ public sealed partial class MainWindow2 : Window
         internal void OnPropertyChanged(object sender, DependencyPropertyChangedEventArgs e) => Owner.FitGridHeight();
     }
 
-    /// <summary>The check of one setting over the ticked channels.</summary>
+    /// <summary>The copy of editors' settings to the ticked channels.</summary>
     private sealed class BatchCheckHandlers
     {
         public MainWindow2 Owner;
 
-        public SettingsPanel Source;
+        public IReadOnlyList<SettingsPanel> Source;
+
+        public string Title;
 
         public System.Collections.ObjectModel.ObservableCollection<TickableItem> Cameras;
 
@@ -636,12 +638,14 @@ public sealed partial class MainWindow2 : Window
             foreach (TickableItem item in Cameras) item.Ticked = SelectAllBox.IsChecked == true;
         }
 
-        /// <summary>Reads the setting on each ticked channel and shows whether the device gave it.</summary>
+        /// <summary>Writes the editors' documents, with the edits they hold, on each ticked channel and shows how each went.</summary>
         internal async void OnCheckClick(object sender, RoutedEventArgs e)
         {
             TickableItem[] ticked = Cameras.Where(item => item.Ticked).ToArray();
             CheckButton.IsEnabled = false;
             int passed = 0;
+            // The editors copied from are busy (read by the copy) until it ends.
+            foreach (SettingsPanel editor in Source) editor.BeginReading();
             try
             {
                 foreach (TickableItem item in ticked)
@@ -651,9 +655,9 @@ public sealed partial class MainWindow2 : Window
                         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(Owner.cancellation.Token);
                         linked.CancelAfter(TimeSpan.FromSeconds(20));
                         ProbeResult client = await Owner.ConnectAsync(linked.Token);
-                        global::App.Devices.ResourceDocument document = await client.ReadResourceAsync(Source.Resource, item.Number, true, linked.Token);
-                        new global::App.Devices.CameraConfig(document.Resource, document.Document, null);
-                        item.SetResultAndTone(StringTable.StringAt275(), Source.Title);
+                        foreach (SettingsPanel editor in Source)
+                            if (editor.Edited is { } document) await client.WriteResourceAsync(document, item.Number, linked.Token);
+                        item.SetResultAndTone(StringTable.StringAt275(), Title);
                         passed++;
                     }
                     catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -664,8 +668,10 @@ public sealed partial class MainWindow2 : Window
             }
             finally
             {
+                new EditorDisposer(Source).Dispose();
                 CheckButton.IsEnabled = true;
             }
+            Owner.isSaved |= passed > 0;
             StatusText.SetStatus(StatusText3, $"{passed}{StringTable.StringAt283()}{ticked.Length}", passed == ticked.Length ? StatusTone.Success : StatusTone.Failure);
         }
     }

@@ -167,7 +167,7 @@ namespace App.Cameras
                 if (group != null) EvenTabPanel.SetGroup(tab, group);
                 Tabs.Items.Add(tab);
             }
-            internal void ShowItem(SettingsPanel panel) => Owner.ApplyEditorValuesAsync(new SingleItemList<SettingsPanel>(panel), panel.Title);
+            internal void ShowItem(SettingsPanel panel) => Owner.ProcessEditorAsync(new SingleItemList<SettingsPanel>(panel), panel.Title);
             /// <summary>
             /// With no connection this reports no changes instead of throwing.
             /// </summary>
@@ -179,8 +179,8 @@ namespace App.Cameras
             /// the same predicate.
             /// </summary>
             internal bool HasEditors() => Owner.sections.Any(DelegateCache.IsSavingEditor ??= DelegateCache.Instance.IsEditorSaving);
-            internal void ShowEditors(EditorSection section) => Owner.ApplyEditorValuesAsync(section.Editors.Where(DelegateCache.IsReadingEditor ??= DelegateCache.Instance.IsEditorNotSpecial).ToList(), section.Title);
-            internal void ShowList(IReadOnlyList<SettingsPanel> panels) => Owner.ApplyEditorValuesAsync(panels, StringTable.Gu());
+            internal void ShowEditors(EditorSection section) => Owner.ProcessEditorAsync(section.Editors.Where(DelegateCache.IsReadingEditor ??= DelegateCache.Instance.IsEditorNotSpecial).ToList(), section.Title);
+            internal void ShowList(IReadOnlyList<SettingsPanel> panels) => Owner.ProcessEditorAsync(panels, StringTable.Gu());
 
             internal async Task<(DateTime From, DateTime To)?> LoadDateRangeAsync(CancellationToken token)
             {

@@ -140,11 +140,12 @@ public sealed partial class MainWindow2 : Window
     /// <summary>
     /// Runs as async void, so faults after the load's try block are not caught here.
     /// </summary>
-    private async void ProcessEditorAsync(SettingsPanel panel)
+    private async void ProcessEditorAsync(IReadOnlyList<SettingsPanel> editors, string title)
     {
         BatchCheckHandlers handlers = new BatchCheckHandlers();
         handlers.Owner = this;
-        handlers.Source = panel;
+        handlers.Source = editors;
+        handlers.Title = title;
         try
         {
             // The linked source stops the status load after 20 seconds or when the window's token
@@ -161,7 +162,7 @@ public sealed partial class MainWindow2 : Window
             StatusText.SetStatus(statusLabel, MainWindow.DescribeException(ex), StatusTone.Failure, true);
             return;
         }
-        handlers.Cameras = new ObservableCollection<TickableItem>(from arg in BuildRowItems(new SingleItemList<SettingsPanel>(handlers.Source), 0)
+        handlers.Cameras = new ObservableCollection<TickableItem>(from arg in BuildRowItems(handlers.Source, 0)
             select new TickableItem(arg));
         // Rows numbered 1 start ticked, while the select-all box starts checked.
         foreach (TickableItem item in from row in handlers.Cameras

@@ -374,6 +374,12 @@ public sealed partial class MainWindow2 : Window
             Still = still
         };
         TrackEditor(activeEditor);
+        // The editor's reload button, enabled once it read its document (supported) and while it is idle.
+        BusyButtonBuilder reload = new() { Button = CreateActionButton(StringTable.Gl(), false, this), Item = activeEditor, Window = this };
+        reload.Button.Click += reload.OnClick;
+        activeEditor.Changed += reload.UpdateEnabled;
+        reload.UpdateEnabled();
+        backPanel.Children.Add(reload.Button);
         tabs.AddTab(StringTable.ID(), new UIElement[]
         {
             CreateSectionCard(StringTable.ID(), backPanel, null),
@@ -512,6 +518,10 @@ public sealed partial class MainWindow2 : Window
         {
             onvifClient?.Dispose();
             onvifClient = null;
+            // The page's client answers an ONVIF camera through its OnvifSession, so it goes too.
+            connection?.Dispose();
+            connection = null;
+            connectTask = null;
         }
         else
         {
@@ -981,25 +991,69 @@ public sealed partial class MainWindow2 : Window
         }
         foreach (IGrouping<string, global::Devices.ItemDescriptor> group in capabilities.Items.Where(item => item.CanWrite).GroupBy(item => item.Category))
         {
-            EditorSection section = new(group.Key);
+            // The section's settings copy to the channels ticked in the channel dialog.
+            EditorSection section = new(group.Key) { Copy = editorAdapter.OnSelected ??= editorAdapter.ShowEditors };
+            section.CanCopy = cameraStatuses.Count > 1;
             foreach (global::Devices.ItemDescriptor item in group)
             {
                 string resource = item.Id;
+                // The picture setting (imaging) shows the channel's still before and after each change.
+                PreviewPanelController? preview = null;
                 SettingsPanel editor = new(item.Name, resource,
                     async (refresh, token) => await (await ConnectAsync(token)).ReadResourceAsync(resource, cameraIndex, refresh, token),
-                    async (document, token) => await (await ConnectAsync(token)).WriteResourceAsync(document, cameraIndex, token), null)
+                    async (document, token) =>
+                    {
+                        if (preview != null) await preview.LoadPictureAsync(token);
+                        await (await ConnectAsync(token)).WriteResourceAsync(document, cameraIndex, token);
+                        preview?.ReloadPreviews();
+                    }, null)
                 {
                     LayoutKey = BindingHelper.A(camera.Id, camera.Transport, resource),
                     Still = still
                 };
                 TrackEditor(editor);
                 section.AddEditor(editor);
+                if (resource == global::Onvif.MediaClient.ImagingSettingName) preview = BuildPreview(section, editor);
                 // Once read, an editor tells whether the device has its resource, and a storage document shows as its disks.
                 section.Changed += new ResourceToggleHandler { ResourceKey = resource, Item = editor, Context = editorAdapter }.ApplySupport;
                 section.Changed += () => ShowDisks(section, editor);
             }
             yield return section;
         }
+    }
+
+    /// <summary>
+    /// The stills of a picture editor's channel in its section: the picture once the editor read its document (again when the
+    /// channel changes), and before and after each change it saves.
+    /// </summary>
+    private PreviewPanelController BuildPreview(EditorSection section, SettingsPanel editor)
+    {
+        PreviewPanelController preview = new() { Context = this, ImageWidth = 320, Item = editor, Labels = new[] { new TextBlock(), new TextBlock() } };
+        preview.FirstImage = preview.CreateImage();
+        preview.SecondImage = preview.CreateImage();
+        preview.Panel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 0, 0, 8),
+            // Shown as last time until the editor's first read tells.
+            Visibility = BindingHelper.a<bool?>(preview.BuildKey()).GetValueOrDefault() ? Visibility.Visible : Visibility.Collapsed,
+            Children =
+            {
+                new StackPanel { Children = { preview.Labels[0], preview.FirstImage } },
+                new StackPanel { Margin = new Thickness(12, 0, 0, 0), Children = { preview.Labels[1], preview.SecondImage } }
+            }
+        };
+        section.AddPlainElement(preview.Panel);
+        (bool Shown, int Channel)? last = null;
+        section.Changed += () =>
+        {
+            // Edits and the read after a save leave the stills; a new read state or channel takes a new one.
+            (bool Shown, int Channel) state = (editor.LoadedDocument && editor.Supported == true, cameraIndex);
+            if (editor.Busy || last == state) return;
+            last = state;
+            preview.Refresh();
+        };
+        return preview;
     }
 
     /// <summary>
@@ -1087,15 +1141,6 @@ public sealed partial class MainWindow2 : Window
 
     private async Task SelectFirstAsync()
         => await SelectIndexAsync(cameraStatuses.Count > 0 ? cameraStatuses.Min(channel => channel.Number) : Math.Max(1, camera.SdkChannel));
-
-    /// <summary>Writes what the editors hold to the device, one after the other.</summary>
-    private async Task ApplyEditorValuesAsync(IReadOnlyList<SettingsPanel> editors, string title)
-    {
-        bool saved = true;
-        foreach (SettingsPanel editor in editors.Where(editor => editor.Dirty)) saved &= await editor.ValidateAsync();
-        isSaved |= saved;
-        StatusText.SetStatus(statusLabel, title, saved ? StatusTone.Success : StatusTone.Failure);
-    }
 
     /// <summary>Reads the editors again (all, or only the page's rows when reload is false).</summary>
     private async Task ApplyChangesAsync(bool reload = true)

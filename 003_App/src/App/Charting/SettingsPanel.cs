@@ -18,7 +18,7 @@ namespace App.Charting;
 /// The editor of one settings resource of a device. It reads the resource's document through its load callback, shows each
 /// field of 001's <see cref="CameraConfig"/> as a row (label and control), checks the edits with the document's own rules and
 /// hands the document rendered with them to its save callback. A host (section, copy panel, disk panel) takes its rows and
-/// status line; on its own the panel shows them in its frame with a reload and a save button. A field whose value needs
+/// status line; on its own the panel shows them in its frame with a save button. A field whose value needs
 /// more than a text (regions, schedule, motion grid, rules, positions: <see cref="CameraConfig.EditorOf"/>) is a button
 /// that opens its editor over the channel's still picture.
 /// </summary>
@@ -40,7 +40,6 @@ internal sealed class SettingsPanel : Border
     readonly List<FieldRow> rows = new();
     readonly HashSet<FrameworkElement> hooked = new();
     readonly WrapPanel rowsPanel = new() { Margin = RowsMargin };
-    readonly Button reloadButton = new() { Content = StringTable.Gl(), Margin = new Thickness(8, 0, 0, 0) };
     readonly Button saveButton;
     CameraConfig? config;
     CancellationTokenSource cancellation = new();
@@ -64,8 +63,7 @@ internal sealed class SettingsPanel : Border
         ApplyFrameStyle(this);
         saveButton = new Button { Content = StringTable.StringAt328(), Style = (Style)Application.Current.FindResource(StringTable.et()), IsEnabled = false, MinWidth = 96, Margin = new Thickness(8, 0, 0, 0) };
         saveButton.Click += async (_, _) => await ValidateAsync();
-        reloadButton.Click += async (_, _) => await ReloadAsync();
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0), Children = { reloadButton, saveButton } };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0), Children = { saveButton } };
         var header = new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
         Child = new StackPanel { Children = { header, rowsPanel, StatusLine, buttons } };
         // The first read may use a kept document; the reload buttons ask for a fresh one.
@@ -94,6 +92,9 @@ internal sealed class SettingsPanel : Border
     /// <summary>The section or panel that shows the rows; it hears of every read and every change of state.</summary>
     public IScanResultSink? Host { get; set; }
 
+    /// <summary>Every change of the panel's state (read, save, edits), as its host hears of it.</summary>
+    public event Action? Changed;
+
     public IReadOnlyList<FieldRow> Rows => rows;
 
     public TextBlock StatusLine { get; } = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 0) };
@@ -102,6 +103,9 @@ internal sealed class SettingsPanel : Border
     public CameraConfig? Config => config;
 
     public bool LoadedDocument => config != null;
+
+    /// <summary>The document with the edits the panel holds (what a copy to other channels writes); null before the first read.</summary>
+    public ResourceDocument? Edited => config == null ? null : new(config.Resource, config.Render(PendingValues()));
 
     /// <summary>Null until a read tells; false when the device lacks the resource.</summary>
     public bool? Supported { get; private set; }
@@ -421,8 +425,8 @@ internal sealed class SettingsPanel : Border
     void Notify()
     {
         saveButton.IsEnabled = !Busy && config != null && Problem == null && Dirty;
-        reloadButton.IsEnabled = !Busy;
-        reloadButton.Visibility = saveButton.Visibility = Supported == false ? Visibility.Collapsed : Visibility.Visible;
+        saveButton.Visibility = Supported == false ? Visibility.Collapsed : Visibility.Visible;
+        Changed?.Invoke();
         Host?.OnScanStarted(this);
     }
 }
