@@ -63,6 +63,19 @@ namespace CaltaRio.App
             }
         }
 
+        /// <summary>The playback play/resume button: a refused load shows in the status line.</summary>
+        private async void OnExportClickedAsync(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                await LoadDevicesAsync2();
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                ShowError(ex);
+            }
+        }
+
         /// <summary>
         /// The fill toggles three times, so the indicator ends in the opposite state: on for 300
         /// ms, off for 700 ms, then flipped.

@@ -356,7 +356,7 @@ public partial class MainWindow : Window, IMainView
         exportButton.Click += OnPageActionClicked;
         exportGrid = new Grid();
         exportStartButton = new Button();
-        exportStartButton.Click += OnScheduleClicked;
+        exportStartButton.Click += OnExportClickedAsync;
         exportStopButton = new Button();
         exportStopButton.Click += OnPlayClickedAsync;
         exportCancelButton = new Button();

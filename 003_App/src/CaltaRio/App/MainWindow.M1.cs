@@ -1314,7 +1314,14 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     private async void OnPlayClickedAsync(object sender, RoutedEventArgs e)
     {
-        await new PlaybackRefresher { Window = this, Date = lastRefreshTime }.RefreshAsync();
+        try
+        {
+            await new PlaybackRefresher { Window = this, Date = lastRefreshTime }.RefreshAsync();
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            ShowError(ex);
+        }
     }
 
     private async void OnRefreshClickedAsync(object sender, RoutedEventArgs e)

@@ -388,7 +388,12 @@ public partial class MainWindow
         int pages = (items.Length + size - 1) / size;
         page = wrap ? (page % pages + pages) % pages : Math.Clamp(page, 0, pages - 1);
         selectedItemCount = page;
-        await ApplySourcesAsync(items.Skip(page * size).Take(size).ToArray(), true, false);
+        // The page's items open on the drawer's tiles in the range of the whole load; the list stays for paging.
+        var context = new BulkPlaybackContext { Window = this, Items = items.Skip(page * size).Take(size).ToArray(), Sources = drawerState.entries.Take(size).ToArray() };
+        context.Options = new ItemRange(context.Items.Length);
+        await Task.WhenAll(context.Sources.Select(context.SelectPlaybackTask));
+        await Task.WhenAll(context.Items.Select(context.LoadSourceAsync));
+        RefreshPageLabels();
     }
 
     /// <summary>Opens page <paramref name="page"/> of the wall's preset items.</summary>
@@ -493,7 +498,7 @@ public partial class MainWindow
         {
             if (replace)
             {
-                await tile.ConnectAsync2();
+                await tile.DisconnectAsync();
             }
             await tile.StartPlaybackAsync(item.Camera, channel, start, end, null, GetDisplayName(item));
             tileStateByCamera[tile] = new PlaybackItem(item, start, end, start, false);
