@@ -126,6 +126,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         thumbnailTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
         statusPollTimer.Tick += (_, _) => ReleaseIdleCameras();
         clockTimer.Tick += (_, _) => CheckDiskSpace();
+        reconnectTimer.Tick += (_, _) => RecoverStalledPlayback();
         filterTimer.Tick += (_, _) =>
         {
             filterTimer.Stop();

@@ -354,8 +354,8 @@ public partial class MainWindow
 
     private void StartPlaybackTimer()
     {
-        if (!clockTimer.IsEnabled)
-            clockTimer.Start();
+        if (!reconnectTimer.IsEnabled)
+            reconnectTimer.Start();
     }
 
     // ===== devices =====

@@ -548,9 +548,42 @@ public partial class MainWindow
 
     private async Task StopPlaybackAsync(CameraTile tile)
     {
-        tileStateByCamera.Remove(tile);
+        // A seek running on the tile ends first; the tile's saved entry stays for its restart.
+        await WaitForTileLockAsync(tile);
         streamStateByCamera.Remove(tile);
         await tile.DisconnectAsync();
+    }
+
+    /// <summary>The playback timer: drawer tiles whose playback shows no picture are stopped, opened again in
+    /// their saved range and brought back to their saved position, unless a newer sync placed them meanwhile.</summary>
+    private async void RecoverStalledPlayback()
+    {
+        var selector = new SourceSelector { Window = this, Token6 = playbackStartTicks };
+        (CameraTile, PlaybackItem)[] stalled = drawerState.entries
+            .Where(tile => tile.IsDevicePlayback && !tile.HasVideo && tileStateByCamera.ContainsKey(tile))
+            .Select(selector.PairWithOption)
+            .ToArray();
+        if (stalled.Length == 0)
+        {
+            return;
+        }
+        try
+        {
+            selector.Excluded = await Task.WhenAll(stalled.Select(pair => StopPlaybackAndCheckFramesAsync(pair.Item1, selector.Token6)));
+            (CameraTile, PlaybackItem)[] restarted = (await Task.WhenAll(stalled.Where(selector.IsNotExcluded).Select(selector.LoadOptionAsync)))
+                .Where(pair => pair.Item1 != null)
+                .ToArray();
+            // The restart saved its range from the start; the seek goes to the position saved before it.
+            foreach ((CameraTile tile, PlaybackItem item) in restarted)
+            {
+                tileStateByCamera[tile] = item;
+            }
+            await Task.WhenAll(restarted.Select(selector.CheckSourceAsync));
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            ShowError(ex);
+        }
     }
 
     private async Task SendPlaybackCommandAsync(CameraTile tile, string command, double value)
@@ -586,6 +619,11 @@ public partial class MainWindow
         if (ReferenceEquals(tile, PlaybackAnchor) && !pendingSeekRequest.HasValue && !KeepPlayheadVisible(at))
         {
             RefreshPlayhead();
+        }
+        // Motion-only playback: footage without motion is skipped to the next motion segment, once per target.
+        if (ReferenceEquals(tile, PlaybackAnchor) && MotionOnly && FindNextSegmentStart(at) is { } next && next > at && pendingRetryTime != next)
+        {
+            _ = LoadRecordingsAsync(next, tile, false, null, null, null);
         }
     }
 
