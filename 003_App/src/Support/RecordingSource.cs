@@ -163,7 +163,7 @@ internal static class RecordingSource
 		}
 	}
 
-	public static async Task<string> DownloadClip(CameraConfig camera, int channelId, DateTimeOffset start, DateTimeOffset end, CancellationToken token)
+	public static async Task<string> DownloadClip(CameraConfig camera, int channelId, DateTimeOffset start, DateTimeOffset end, CancellationToken token, IProgress<int>? progress = null)
 	{
 		using CancellationTokenSource cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
 		cancellationTokenSource.CancelAfter(Clock.A(end - start) + TimeSpan.FromMinutes(10.0));
@@ -174,7 +174,7 @@ internal static class RecordingSource
 			string path = Path.Combine(CaltaRio.App.App.DataRoot, StringTable.awV());
 			Directory.CreateDirectory(path);
 			string src = Path.Combine(path, StringTable.awv() + Guid.NewGuid().ToString(StringTable.StringAt104()) + StringTable.aDg());
-			await RecordingService.RecordAsync(await VlcInstanceProvider.GetInstanceTask().WaitAsync(cancellationTokenSource.Token), camera, channelId, start, end, src, cancellationTokenSource.Token, null);
+			await RecordingService.RecordAsync(await VlcInstanceProvider.GetInstanceTask().WaitAsync(cancellationTokenSource.Token), camera, channelId, start, end, src, cancellationTokenSource.Token, progress);
 			return src;
 		}
 		using ProbeResult client = new ProbeResult(camera);
@@ -184,7 +184,7 @@ internal static class RecordingSource
 			string localName = StringTable.awv() + Guid.NewGuid().ToString(StringTable.StringAt104()) + StringTable.aDe();
 			try
 			{
-				return ChannelParser.B(CaltaRio.App.App.DataRoot, (await client.A(channelId, start, end, localName, cancellationTokenSource.Token, null)).Item1);
+				return ChannelParser.B(CaltaRio.App.App.DataRoot, (await client.A(channelId, start, end, localName, cancellationTokenSource.Token, progress)).Item1);
 			}
 			catch
 			{

@@ -526,7 +526,7 @@ public partial class MainWindow : Window, IMainView
         {
             return;
         }
-        var dialog = new ChannelPickerDialog(this.GetChannelCount(item.Camera), GetChannelNumber(item)) { Owner = this };
+        var dialog = new ChannelPickerDialog(Math.Max(this.GetChannelCount(item.Camera), GetChannelNumber(item)), GetChannelNumber(item)) { Owner = this };
         if (await DialogHost.ShowOwnedDialogAsync(dialog, this) != true || dialog.Result is not { } picked)
         {
             return;

@@ -555,7 +555,7 @@ public partial class MainWindow
     private async void ReloadAsync()
     {
         DeviceTreeItem? device = GetTargetDevice();
-        if (device == null || device.Camera.Transport == CameraTransport.None)
+        if (device == null || !HasConnectionInfo(device.Camera))
         {
             selectedDates.Clear();
             UpdateCalendarMarks();
@@ -646,7 +646,8 @@ public partial class MainWindow
         try
         {
             DeviceTreeItem source = job.Source;
-            string file = await RecordingSource.DownloadClip(source.Camera, GetChannelNumber(source), job.Start, job.End, cancellation.Token);
+            string file = await RecordingSource.DownloadClip(source.Camera, GetChannelNumber(source), job.Start, job.End, cancellation.Token,
+                new Progress<int>(new ScanProgressReporter { Window = this, ScanTask = job.Task }.ReportProgress));
             File.Move(file, job.Destination, true);
             job.Task.Progress = 100;
             job.Task.Status = StringTable.ClipSavedNotice();

@@ -142,7 +142,7 @@ public partial class MainWindow
     }
 
     private bool NeedsReconnect(DeviceTreeItem item) =>
-        !item.IsPlaceholder && !item.IsConnecting && item.Camera.Transport != CameraTransport.None
+        !item.IsPlaceholder && !item.IsConnecting && HasConnectionInfo(item.Camera)
         && GetDeviceHealth(item.Camera.Id).State is DeviceHealthState.Offline or DeviceHealthState.Unknown;
 
     private DeviceTreeItem GetItemForResult((CameraConfig, DeviceAddOutcome, string) result) => FindTreeItem(result.Item1.Id);
