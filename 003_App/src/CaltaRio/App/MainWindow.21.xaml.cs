@@ -108,6 +108,7 @@ public partial class MainWindow : Window, IMainView
         dragScrollTimer.Stop();
         LicenseGate.StopBackgroundChecks();
         AccessGuard.Changed -= RefreshLayoutAsync;
+        global::App.Cameras.UserSettings.Changed -= ReloadLayoutIfVisible;
         deviceGateway?.Stop();
         HideHoverPreview();
         RefreshPlaybackAsync();

@@ -142,6 +142,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         InitializeComponent();
         // A change of the signed-in user's rights is applied to the window (taken off again at closing).
         AccessGuard.Changed += RefreshLayoutAsync;
+        // A changed largest grid lays the wall out again (taken off again at closing).
+        UserSettings.Changed += ReloadLayoutIfVisible;
         AttachHosts();
         LoadStores();
         Loaded += OnLoadedAsync;
@@ -686,6 +688,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         {
             e.Handled = true;
         }
+        else if (e.Key is Key.Left or Key.Right && _expandedTile is { } expanded && e.OriginalSource is not (TextBoxBase or RangeBase or ItemsControl or ListBoxItem))
+        {
+            // The expanded single tile steps to the next or previous camera, turning pages (ApplyTileAsync).
+            _ = ApplyTileAsync(expanded, e.Key == Key.Right ? 1 : -1);
+            e.Handled = true;
+        }
     }
 
     private void OnWindowStateChanged(object? sender, EventArgs e)
@@ -1120,7 +1128,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     /// <summary>Finds devices again on the cameras' network.</summary>
     private async void HandleScanCommandAsync(object sender, RoutedEventArgs e)
     {
-        await RunGuarded(ScanNetworkAsync, StringTable.ResourceText5892());
+        await RunGuarded(new DiscoveryDialogContext { Owner = this, Sender = sender }.ShowDiscoveryDialogAsync, StringTable.ResourceText5892());
     }
 
     // ===== groups =====
@@ -1291,7 +1299,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     private async void OnScanClickAsync(object sender, RoutedEventArgs e)
     {
-        await RunGuarded(ScanNetworkAsync, StringTable.ResourceText5892());
+        await RunGuarded(new DiscoveryDialogContext { Owner = this, Sender = sender }.ShowDiscoveryDialogAsync, StringTable.ResourceText5892());
     }
 
     private async void OnRefreshClickAsync2(object sender, RoutedEventArgs e)

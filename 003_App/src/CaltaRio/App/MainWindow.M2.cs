@@ -225,7 +225,7 @@ public partial class MainWindow
         data.GetDataPresent(typeof(DeviceTreeItem)) ? DragDropEffects.Copy
             : data.GetDataPresent(typeof(CameraTile)) ? DragDropEffects.Move : DragDropEffects.None;
 
-    /// <summary>A device dropped on a tile plays there; a tile dropped on another swaps places with it.</summary>
+    /// <summary>A device dropped on a tile plays there; a tile dropped on another opens there what it shows (ConnectContext).</summary>
     private async Task HandleDropAsync(IDataObject data, CameraTile tile)
     {
         if (data.GetData(typeof(DeviceTreeItem)) is DeviceTreeItem item)
@@ -238,15 +238,16 @@ public partial class MainWindow
                 await MoveDeviceAsync(item, tile);
             return;
         }
-        if (data.GetData(typeof(CameraTile)) is CameraTile source && !ReferenceEquals(source, tile))
+        if (data.GetData(typeof(CameraTile)) is CameraTile source && !ReferenceEquals(source, tile) && source.Config is { } camera)
         {
-            List<CameraTile> entries = _tiles;
-            int from = entries.IndexOf(source), to = entries.IndexOf(tile);
-            if (from < 0 || to < 0)
-                return;
-            (entries[from], entries[to]) = (entries[to], entries[from]);
-            RebuildVideoGrid();
-            OnTileStateChanged(source);
+            try
+            {
+                await new ConnectContext { Request = source, Target = tile, Camera26 = camera, Window = this }.OpenPlayback();
+            }
+            catch (Exception ex) when (ex is not OutOfMemoryException)
+            {
+                ShowError(ex);
+            }
         }
     }
 

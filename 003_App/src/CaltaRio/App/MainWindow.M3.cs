@@ -346,9 +346,12 @@ public partial class MainWindow
 
     // ===== discovery =====
 
+    /// <summary>Stops the tiles of the view in front and leaves them empty (the stop button, the measuring
+    /// script between runs, leaving the playback timeline).</summary>
     private async Task ScanNetworkAsync()
     {
-        await new DiscoveryDialogContext { Owner = this, Sender = null }.ShowDiscoveryDialogAsync();
+        await ReloadTilesAsync();
+        await Task.WhenAll(_tiles.ToArray().Select(DelegateCache2.Instance.StartStreamTaskAlt));
     }
 
     // ===== paging of the wall and the drawer =====
@@ -374,7 +377,17 @@ public partial class MainWindow
     private Task<(int, int)> LoadPageAsync(IReadOnlyList<DeviceTreeItem> items, bool replace)
     {
         var loader = new DeviceBatchLoader { Owner = this, ChannelGroups = AccessCheck.GetLimits() };
-        return LoadPageAsync(items.Select(loader.BuildModel).ToArray(), replace);
+        // Cameras past the licence's cap are refused, as playback refuses them; more items than tiles are paged.
+        PageItem[] permitted = items.Where(item => loader.ChannelGroups.FindChannel(item.Camera.Id, GetChannelNumber(item))).Select(loader.BuildModel).ToArray();
+        if (permitted.Length < items.Count)
+        {
+            IsLiveSource($"{items.Count - permitted.Length}{StringTable.ResourceText5776()}{loader.ChannelGroups.Limit}{StringTable.LimitSuffixText()}", StatusTone.Failure);
+            if (permitted.Length == 0)
+            {
+                return Task.FromResult((items.Count, 0));
+            }
+        }
+        return permitted.Length > LayoutCount ? ShowScanResults(StringTable.StringAt2(), permitted) : LoadPageAsync(permitted, replace);
     }
 
     /// <summary>Opens page <paramref name="page"/> of the drawer's selected items (playback section).</summary>
@@ -822,6 +835,44 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             App.Audit.Write(StringTable.LocalAppStart(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
+        }
+    }
+
+    /// <summary>The window reopens where it was closed: the saved placement is applied before it shows.</summary>
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        cachedPlacement = ReadWindowPlacement();
+        if (cachedPlacement is { } placement)
+        {
+            SetWindowPlacement(new WindowInteropHelper(this).Handle, ref placement);
+        }
+    }
+
+    private static WindowPlacement? ReadWindowPlacement()
+    {
+        try
+        {
+            if (!File.Exists(WindowPlacementPath))
+            {
+                return null;
+            }
+            SavedWindowPlacement saved = JsonSerializer.Deserialize<SavedWindowPlacement>(File.ReadAllText(WindowPlacementPath));
+            if (saved is not { IsValid: true })
+            {
+                return null;
+            }
+            // showCmd 3 is SW_SHOWMAXIMIZED, 1 SW_SHOWNORMAL; the bounds are the normal ones either way.
+            return new WindowPlacement
+            {
+                Flags = Marshal.SizeOf<WindowPlacement>(),
+                Mode = saved.Maximized ? 3 : 1,
+                Bounds = new NativeRect { Left2 = saved.Left, Top2 = saved.Top, Right2 = saved.Right, Bottom2 = saved.Bottom },
+            };
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
         }
     }
 
