@@ -688,7 +688,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         {
             e.Handled = true;
         }
-        else if (e.Key is Key.Left or Key.Right && _expandedTile is { } expanded && e.OriginalSource is not (TextBoxBase or RangeBase or ItemsControl or ListBoxItem))
+        else if (e.Key is Key.Left or Key.Right && _expandedTile is { IsVisible: true } expanded && e.OriginalSource is not (TextBoxBase or RangeBase or ItemsControl or ListBoxItem))
         {
             // The expanded single tile steps to the next or previous camera, turning pages (ApplyTileAsync).
             _ = ApplyTileAsync(expanded, e.Key == Key.Right ? 1 : -1);
