@@ -122,6 +122,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         thumbnailTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
         statusPollTimer.Tick += (_, _) => ReleaseIdleCameras();
         clockTimer.Tick += (_, _) => CheckDiskSpace();
+        reconnectTimer.Tick += (_, _) => RecoverStalledPlayback();
         filterTimer.Tick += (_, _) =>
         {
             filterTimer.Stop();
@@ -137,6 +138,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         InitializeComponent();
         // A change of the signed-in user's rights is applied to the window (taken off again at closing).
         AccessGuard.Changed += RefreshLayoutAsync;
+        // A changed largest grid lays the wall out again (taken off again at closing).
+        UserSettings.Changed += ReloadLayoutIfVisible;
         AttachHosts();
         LoadStores();
         Loaded += OnLoadedAsync;
@@ -678,6 +681,12 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         {
             e.Handled = true;
         }
+        else if (e.Key is Key.Left or Key.Right && _expandedTile is { IsVisible: true } expanded && e.OriginalSource is not (TextBoxBase or RangeBase or ItemsControl or ListBoxItem))
+        {
+            // The expanded single tile steps to the next or previous camera, turning pages (ApplyTileAsync).
+            _ = ApplyTileAsync(expanded, e.Key == Key.Right ? 1 : -1);
+            e.Handled = true;
+        }
     }
 
     private void OnWindowStateChanged(object? sender, EventArgs e)
@@ -1112,7 +1121,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     /// <summary>Finds devices again on the cameras' network.</summary>
     private async void HandleScanCommandAsync(object sender, RoutedEventArgs e)
     {
-        await RunGuarded(ScanNetworkAsync, StringTable.ResourceText5892());
+        await RunGuarded(new DiscoveryDialogContext { Owner = this, Sender = sender }.ShowDiscoveryDialogAsync, StringTable.ResourceText5892());
     }
 
     // ===== groups =====
@@ -1374,7 +1383,14 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
 
     private async void OnPlayClickedAsync(object sender, RoutedEventArgs e)
     {
-        await new PlaybackRefresher { Window = this, Date = lastRefreshTime }.RefreshAsync();
+        try
+        {
+            await new PlaybackRefresher { Window = this, Date = lastRefreshTime }.RefreshAsync();
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            ShowError(ex);
+        }
     }
 
     private async void OnRefreshClickedAsync(object sender, RoutedEventArgs e)

@@ -142,7 +142,7 @@ public partial class MainWindow
     }
 
     private bool NeedsReconnect(DeviceTreeItem item) =>
-        !item.IsPlaceholder && !item.IsConnecting && item.Camera.Transport != CameraTransport.None
+        !item.IsPlaceholder && !item.IsConnecting && HasConnectionInfo(item.Camera)
         && GetDeviceHealth(item.Camera.Id).State is DeviceHealthState.Offline or DeviceHealthState.Unknown;
 
     private DeviceTreeItem GetItemForResult((CameraConfig, DeviceAddOutcome, string) result) => FindTreeItem(result.Item1.Id);
@@ -346,9 +346,12 @@ public partial class MainWindow
 
     // ===== discovery =====
 
+    /// <summary>Stops the tiles of the view in front and leaves them empty (the stop button, the measuring
+    /// script between runs, leaving the playback timeline).</summary>
     private async Task ScanNetworkAsync()
     {
-        await new DiscoveryDialogContext { Owner = this, Sender = null }.ShowDiscoveryDialogAsync();
+        await ReloadTilesAsync();
+        await Task.WhenAll(_tiles.ToArray().Select(DelegateCache2.Instance.StartStreamTaskAlt));
     }
 
     // ===== paging of the wall and the drawer =====
@@ -374,7 +377,17 @@ public partial class MainWindow
     private Task<(int, int)> LoadPageAsync(IReadOnlyList<DeviceTreeItem> items, bool replace)
     {
         var loader = new DeviceBatchLoader { Owner = this, ChannelGroups = AccessCheck.GetLimits() };
-        return LoadPageAsync(items.Select(loader.BuildModel).ToArray(), replace);
+        // Cameras past the licence's cap are refused, as playback refuses them; more items than tiles are paged.
+        PageItem[] permitted = items.Where(item => loader.ChannelGroups.FindChannel(item.Camera.Id, GetChannelNumber(item))).Select(loader.BuildModel).ToArray();
+        if (permitted.Length < items.Count)
+        {
+            IsLiveSource($"{items.Count - permitted.Length}{StringTable.ResourceText5776()}{loader.ChannelGroups.Limit}{StringTable.LimitSuffixText()}", StatusTone.Failure);
+            if (permitted.Length == 0)
+            {
+                return Task.FromResult((items.Count, 0));
+            }
+        }
+        return permitted.Length > LayoutCount ? ShowScanResults(StringTable.StringAt2(), permitted) : LoadPageAsync(permitted, replace);
     }
 
     /// <summary>Opens page <paramref name="page"/> of the drawer's selected items (playback section).</summary>
@@ -388,7 +401,12 @@ public partial class MainWindow
         int pages = (items.Length + size - 1) / size;
         page = wrap ? (page % pages + pages) % pages : Math.Clamp(page, 0, pages - 1);
         selectedItemCount = page;
-        await ApplySourcesAsync(items.Skip(page * size).Take(size).ToArray(), true, false);
+        // The page's items open on the drawer's tiles in the range of the whole load; the list stays for paging.
+        var context = new BulkPlaybackContext { Window = this, Items = items.Skip(page * size).Take(size).ToArray(), Sources = drawerState.entries.Take(size).ToArray() };
+        context.Options = new ItemRange(context.Items.Length);
+        await Task.WhenAll(context.Sources.Select(context.SelectPlaybackTask));
+        await Task.WhenAll(context.Items.Select(context.LoadSourceAsync));
+        RefreshPageLabels();
     }
 
     /// <summary>Opens page <paramref name="page"/> of the wall's preset items.</summary>
@@ -493,7 +511,7 @@ public partial class MainWindow
         {
             if (replace)
             {
-                await tile.ConnectAsync2();
+                await tile.DisconnectAsync();
             }
             await tile.StartPlaybackAsync(item.Camera, channel, start, end, null, GetDisplayName(item));
             tileStateByCamera[tile] = new PlaybackItem(item, start, end, start, false);
@@ -543,9 +561,42 @@ public partial class MainWindow
 
     private async Task StopPlaybackAsync(CameraTile tile)
     {
-        tileStateByCamera.Remove(tile);
+        // A seek running on the tile ends first; the tile's saved entry stays for its restart.
+        await WaitForTileLockAsync(tile);
         streamStateByCamera.Remove(tile);
         await tile.DisconnectAsync();
+    }
+
+    /// <summary>The playback timer: drawer tiles whose playback shows no picture are stopped, opened again in
+    /// their saved range and brought back to their saved position, unless a newer sync placed them meanwhile.</summary>
+    private async void RecoverStalledPlayback()
+    {
+        var selector = new SourceSelector { Window = this, Token6 = playbackStartTicks };
+        (CameraTile, PlaybackItem)[] stalled = drawerState.entries
+            .Where(tile => tile.IsDevicePlayback && !tile.HasVideo && tileStateByCamera.ContainsKey(tile))
+            .Select(selector.PairWithOption)
+            .ToArray();
+        if (stalled.Length == 0)
+        {
+            return;
+        }
+        try
+        {
+            selector.Excluded = await Task.WhenAll(stalled.Select(pair => StopPlaybackAndCheckFramesAsync(pair.Item1, selector.Token6)));
+            (CameraTile, PlaybackItem)[] restarted = (await Task.WhenAll(stalled.Where(selector.IsNotExcluded).Select(selector.LoadOptionAsync)))
+                .Where(pair => pair.Item1 != null)
+                .ToArray();
+            // The restart saved its range from the start; the seek goes to the position saved before it.
+            foreach ((CameraTile tile, PlaybackItem item) in restarted)
+            {
+                tileStateByCamera[tile] = item;
+            }
+            await Task.WhenAll(restarted.Select(selector.CheckSourceAsync));
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            ShowError(ex);
+        }
     }
 
     private async Task SendPlaybackCommandAsync(CameraTile tile, string command, double value)
@@ -581,6 +632,11 @@ public partial class MainWindow
         if (ReferenceEquals(tile, PlaybackAnchor) && !pendingSeekRequest.HasValue && !KeepPlayheadVisible(at))
         {
             RefreshPlayhead();
+        }
+        // Motion-only playback: footage without motion is skipped to the next motion segment, once per target.
+        if (ReferenceEquals(tile, PlaybackAnchor) && MotionOnly && FindNextSegmentStart(at) is { } next && next > at && pendingRetryTime != next)
+        {
+            _ = LoadRecordingsAsync(next, tile, false, null, null, null);
         }
     }
 
@@ -779,6 +835,44 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             App.Audit.Write(StringTable.LocalAppStart(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
+        }
+    }
+
+    /// <summary>The window reopens where it was closed: the saved placement is applied before it shows.</summary>
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        cachedPlacement = ReadWindowPlacement();
+        if (cachedPlacement is { } placement)
+        {
+            SetWindowPlacement(new WindowInteropHelper(this).Handle, ref placement);
+        }
+    }
+
+    private static WindowPlacement? ReadWindowPlacement()
+    {
+        try
+        {
+            if (!File.Exists(WindowPlacementPath))
+            {
+                return null;
+            }
+            SavedWindowPlacement saved = JsonSerializer.Deserialize<SavedWindowPlacement>(File.ReadAllText(WindowPlacementPath));
+            if (saved is not { IsValid: true })
+            {
+                return null;
+            }
+            // showCmd 3 is SW_SHOWMAXIMIZED, 1 SW_SHOWNORMAL; the bounds are the normal ones either way.
+            return new WindowPlacement
+            {
+                Flags = Marshal.SizeOf<WindowPlacement>(),
+                Mode = saved.Maximized ? 3 : 1,
+                Bounds = new NativeRect { Left2 = saved.Left, Top2 = saved.Top, Right2 = saved.Right, Bottom2 = saved.Bottom },
+            };
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
         }
     }
 
