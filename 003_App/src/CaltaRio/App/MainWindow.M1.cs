@@ -331,6 +331,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             {
                 eventsExpander, cameraComboBox,
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { clearFilterButton, timeComboBox, rewindButton, playButton, forwardButton, pauseButton } },
+                playbackExpander,
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { zoomInButton, zoomOutButton, panLeftButton, panRightButton } },
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { profileImageButton, overlayButton } },
                 new StackPanel { Orientation = Orientation.Horizontal, Children = { refreshTilesButton, sectionRefreshButton, secondTabButton, scanButton } }
@@ -439,12 +440,11 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
                 Children = { dateCalendar, startTimeTextBox, endTimeTextBox, new StackPanel { Orientation = Orientation.Horizontal, Children = { confirmDateButton, cancelDateButton } } }
             }
         };
-        // The list shows the lines of the PTZ tile's event watch (pauseButton).
+        // The list shows the lines of the PTZ tile's event watch (pauseButton), under the PTZ controls.
         clipListBox.ItemsSource = logLines;
-        clipPanel.Children.Add(clipListBox);
+        playbackExpander.Content = clipListBox;
         clipPanel.Children.Add(exportClipButton);
         clipBorder.Child = clipPanel;
-        playbackExpander.Content = clipBorder;
         var legendSection = new Button();
         var legendBack = new Button();
         AttachLegendButtons(legendSection, legendBack);
@@ -497,7 +497,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         timelinePanel.Children.Add(timelineArea);
         timelinePanel.Children.Add(selectionText);
         timelinePanel.Children.Add(exportGrid);
-        timelinePanel.Children.Add(playbackExpander);
+        timelinePanel.Children.Add(clipBorder);
         playbackGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         playbackGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         playbackGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -1302,7 +1302,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         {
             await control.RecallPresetAsync(tile!.ProfileToken, preset.Token, cancellation.Token);
         }
-        catch (InvalidOperationException ex) when (ex is not ObjectDisposedException)
+        catch (InvalidOperationException ex) when (ex is not ObjectDisposedException && !global::App.Devices.AuthRefusalGuard.IsAuthRefusal(ex))
         {
             ptzPresetUnsupported.Add(key.Value);
             SetStatus(tile!.DisplayName + StringTable.StringAt11() + PresetUnsupportedMessage, StatusTone.Unsupported);
@@ -1367,6 +1367,14 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             // A watch stopped by CancelLoadingAsync ends quietly.
             if (!token.IsCancellationRequested)
                 ShowError(ex);
+        }
+        // A watch that ends by itself offers the start again.
+        if (!token.IsCancellationRequested)
+        {
+            loadCancellation?.Dispose();
+            loadCancellation = null;
+            loadTask = null;
+            pauseButton.Content = StringTable.ResourceText5889();
         }
     }
 

@@ -483,6 +483,8 @@ public partial class MainWindow
         var control = tile.Control;
         if (control == null || !ptzPresetRequests.Add(key))
             return;
+        // The update at the end comes after the one that started the check, even when the answer is at hand.
+        await Task.Yield();
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
