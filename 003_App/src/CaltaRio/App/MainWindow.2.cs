@@ -44,6 +44,7 @@ public partial class MainWindow : Window, IMainView
         presetItems = items.Count > PageSize ? items : null;
         lastErrorMessage = key;
         selectedPresetIndex = 0;
+        RefreshPageLabels();
         // Only the first page is loaded here. With PageSize 20 and 45 items, items 0 to 19 are
         // shown now.
         return await LoadPageAsync(items.Take(PageSize).ToArray(), false);

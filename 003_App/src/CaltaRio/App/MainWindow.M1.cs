@@ -122,7 +122,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         thumbnailTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
         statusPollTimer.Tick += (_, _) => ReleaseIdleCameras();
         clockTimer.Tick += (_, _) => CheckDiskSpace();
-        reconnectTimer.Tick += (_, _) => RecoverStalledPlayback();
+        reconnectTimer.Tick += (_, _) => RecoverStalledPlayback(drawerState.entries.Where(tile => !tile.HasVideo));
         filterTimer.Tick += (_, _) =>
         {
             filterTimer.Stop();
@@ -316,7 +316,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         var overlayButton = new Button();
         overlayButton.Click += OnToggleOverlayClicked;
         // The wall's own commands: restart its streams, show the section's default again, go on
-        // to the second section, and find devices on the network.
+        // to the second section, and stop and empty the tiles (devices are found from the device footer's menu).
         var refreshTilesButton = new Button();
         refreshTilesButton.Click += OnRefreshTilesClick;
         var sectionRefreshButton = new Button { Content = StringTable.ResourceText5772() };
@@ -651,7 +651,6 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     {
         bool ticked = GetTickedCameras().Count > 0;
         applyButton.IsEnabled = cancelButton.IsEnabled = resetButton.IsEnabled = clearSelectionButton.IsEnabled = ticked;
-        footerActionButton.IsEnabled = ManagedCamera != null;
         openRecordsButton.IsEnabled = managedNodes.Count > 0;
     }
 

@@ -184,14 +184,8 @@ public partial class MainWindow
     private bool MatchesTileFilter(CameraTile tile, string action) =>
         !tile.IsRecording || ConfirmStopStreams(new SingleItemList<CameraTile>(tile), action);
 
-    private async void ShowTileDetails(CameraTile tile)
-    {
-        DeviceTreeItem? item = FindChannelDevice(tile);
-        if (item != null)
-        {
-            await RunGuarded(() => ShowDeviceDetailsAsync(item), StringTable.StringAt2());
-        }
-    }
+    /// <summary>A tile whose playback picture froze is retried as the playback timer retries a tile with none.</summary>
+    private void ShowTileDetails(CameraTile tile) => RecoverStalledPlayback(new[] { tile });
 
     /// <summary>Sound, pause, live and stop commands for one tile, or every synced playback tile.</summary>
     private Task ShowOverlayAsync(CameraTile? tile, string command, double value) =>

@@ -567,13 +567,13 @@ public partial class MainWindow
         await tile.DisconnectAsync();
     }
 
-    /// <summary>The playback timer: drawer tiles whose playback shows no picture are stopped, opened again in
-    /// their saved range and brought back to their saved position, unless a newer sync placed them meanwhile.</summary>
-    private async void RecoverStalledPlayback()
+    /// <summary>The given playback tiles (the timer's drawer tiles with no picture, or a tile whose picture froze) are
+    /// stopped, opened again in their saved range and brought back to their saved position, unless a newer sync placed them meanwhile.</summary>
+    private async void RecoverStalledPlayback(IEnumerable<CameraTile> candidates)
     {
         var selector = new SourceSelector { Window = this, Token6 = playbackStartTicks };
-        (CameraTile, PlaybackItem)[] stalled = drawerState.entries
-            .Where(tile => tile.IsDevicePlayback && !tile.HasVideo && tileStateByCamera.ContainsKey(tile))
+        (CameraTile, PlaybackItem)[] stalled = candidates
+            .Where(tile => tile.IsDevicePlayback && tileStateByCamera.ContainsKey(tile))
             .Select(selector.PairWithOption)
             .ToArray();
         if (stalled.Length == 0)
