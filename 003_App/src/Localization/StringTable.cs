@@ -1668,6 +1668,7 @@ internal static class StringTable
     internal static string SearchStoppedPrefix() => nameof(SearchStoppedPrefix);
     internal static string SearchStoppedSuffix() => nameof(SearchStoppedSuffix);
     internal static string SecondsSuffix() => nameof(SecondsSuffix);
+    internal static string SectionNotReadText() => nameof(SectionNotReadText);
     internal static string SeekedDetail() => nameof(SeekedDetail);
     internal static string SeekInteractionName() => nameof(SeekInteractionName);
     internal static string SegmentAuditCategory() => nameof(SegmentAuditCategory);

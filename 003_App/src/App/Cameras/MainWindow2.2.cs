@@ -642,6 +642,10 @@ public sealed partial class MainWindow2 : Window
         internal async void OnCheckClick(object sender, RoutedEventArgs e)
         {
             TickableItem[] ticked = Cameras.Where(item => item.Ticked).ToArray();
+            // Nothing is written while an editor has no document, or holds an edit its own save refuses.
+            string? refusal = Source.FirstOrDefault(editor => editor.Edited == null) is { } unread
+                ? (unread.StatusLine.Text.Length > 0 ? unread.StatusLine.Text : StringTable.SectionNotReadText())
+                : Source.Select(editor => editor.Problem).FirstOrDefault(problem => problem != null);
             CheckButton.IsEnabled = false;
             int passed = 0;
             // The editors copied from are busy (read by the copy) until it ends.
@@ -650,6 +654,11 @@ public sealed partial class MainWindow2 : Window
             {
                 foreach (TickableItem item in ticked)
                 {
+                    if (refusal != null)
+                    {
+                        item.SetResultAndTone(StringTable.StringAt278(), refusal);
+                        continue;
+                    }
                     try
                     {
                         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(Owner.cancellation.Token);

@@ -1650,7 +1650,8 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
             SetHealth(DeviceHealthState.Online, null, details.Device, channels);
         }
 
-        internal void OnStatusFailed(Exception error) => SetHealth(DeviceHealthState.Offline, DescribeException(error), null, null);
+        internal void OnStatusFailed(Exception error) => SetHealth(
+            global::App.Devices.AuthRefusalGuard.IsAuthRefusal(error) ? DeviceHealthState.AuthFailed : DeviceHealthState.Offline, DescribeException(error), null, null);
 
         internal void MarkRestarting() => SetHealth(DeviceHealthState.Restarting, null, null, null);
 
