@@ -85,7 +85,8 @@ public class DevicesProtectedTests
             AuthRefusalGuard.Load(dir);
 
             Assert.True(AuthRefusalGuard.IsBlocked(camera));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => AuthRefusalGuard.AcquireGateAsync(camera, CancellationToken.None));
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => AuthRefusalGuard.AcquireGateAsync(camera, CancellationToken.None));
+            Assert.Equal(AuthRefusalGuard.WrongCredentialsMessage, refused.Message);
             // Another password is another login: not blocked.
             Assert.False(AuthRefusalGuard.IsBlocked(camera with { Password = "y" }));
             AuthRefusalGuard.RecordSuccess(camera);

@@ -125,7 +125,7 @@ public static class AuthRefusalGuard
             // waits forever.
             gate.Release();
             throw new InvalidOperationException(until <= 0
-                ? "Tài khoản trên thiết bị đang bị khóa tạm vì đăng nhập sai nhiều lần."
+                ? WrongCredentialsMessage
                 : $"Camera đang bị khóa tạm tới {new DateTime(until, DateTimeKind.Utc).ToLocalTime():HH:mm dd/MM}.");
         }
 
