@@ -91,7 +91,7 @@ public static class AuthRefusalGuard
     public static async Task<IDisposable> AcquireGateAsync(CaltaRio.Core.CameraConfig camera, CancellationToken cancellationToken)
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
-        // MarkDenied sets Blocked only while the camera is not refused. Such a camera skips the
+        // MarkVerified sets Blocked only while the camera is not refused. Such a camera skips the
         // gate entirely.
         if (state.Blocked && !state.Refused)
         {
@@ -102,7 +102,7 @@ public static class AuthRefusalGuard
         await gate.WaitAsync(cancellationToken);
 
         // Re-checked after waiting, because the request that held the gate may have called
-        // MarkDenied meanwhile.
+        // MarkVerified meanwhile.
         if (state.Blocked && !state.Refused)
         {
             gate.Release();
@@ -140,7 +140,7 @@ public static class AuthRefusalGuard
     public static void RecordFailure(CaltaRio.Core.CameraConfig camera, Exception? cause = null)
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
-        // Any refusal drops the MarkDenied shortcut, so later calls go through the gate again.
+        // Any refusal drops the MarkVerified shortcut, so later calls go through the gate again.
         state.Blocked = false;
 
         if (cause is not null && IsLockoutError(cause))
@@ -194,7 +194,7 @@ public static class AuthRefusalGuard
     }
 
     /// <summary>Đánh dấu camera đã được thiết bị chấp nhận, nếu nó không bị từ chối.</summary>
-    public static void MarkDenied(CaltaRio.Core.CameraConfig camera)
+    public static void MarkVerified(CaltaRio.Core.CameraConfig camera)
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
         if (!state.Refused)

@@ -51,7 +51,7 @@ public sealed class AuthRetryHandler : DelegatingHandler
         if (response.IsSuccessStatusCode)
         {
             // A success lets later calls skip the gate until a refusal is recorded.
-            AuthRefusalGuard.MarkDenied(_camera);
+            AuthRefusalGuard.MarkVerified(_camera);
         }
 
         return response;
