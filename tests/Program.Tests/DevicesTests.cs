@@ -70,8 +70,8 @@ public class DevicesTests
         var desired = new HashSet<RecorderSlot> { Slot(1), Slot(2), Slot(3) };
         var running = new Dictionary<RecorderSlot, RecorderSlot> { [Slot(5)] = Slot(2), [Slot(2)] = Slot(1), [Slot(3)] = Slot(3) };
 
-        // Slot 5 leaves the plan, so it moves first; slot 1 is wanted but nothing runs there yet.
-        Assert.Equal([new SlotTransition(Slot(5), Slot(2)), new SlotTransition(Slot(2), Slot(1)), new SlotTransition(Slot(1), null)],
+        // Slot 5 leaves the plan, so it moves first; slot 1 is filled by the move from slot 2.
+        Assert.Equal([new SlotTransition(Slot(5), Slot(2)), new SlotTransition(Slot(2), Slot(1))],
             SlotPlanner.PlanSlotMoves(desired, running));
         desired.Add(Slot(4));
         Assert.Equal(new SlotTransition(Slot(4), null), SlotPlanner.PlanSlotMoves(desired, running)[^1]);

@@ -32,7 +32,7 @@ public static class SlotPlanner
             .Select(entry => new SlotTransition(entry.Key, entry.Value)));
         // Desired slots not yet running get a null second argument.
         transitions.AddRange(desired
-            .Where(target => !running.ContainsKey(target))
+            .Where(target => !running.Values.Contains(target))
             .OrderBy(target => target.Recorder)
             .ThenBy(target => target.Slot)
             .Select(target => new SlotTransition(target, null)));
