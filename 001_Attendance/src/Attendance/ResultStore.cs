@@ -46,7 +46,10 @@ public sealed class ResultStore
 
     public void Set(Guid camera, int channel, AnalyticsConfig config)
     {
-        var entries = Load();
+        // Read failures propagate here so that an unreadable file is never replaced by one entry.
+        Dictionary<string, AnalyticsConfig> entries = !File.Exists(filePath)
+            ? []
+            : JsonSerializer.Deserialize<Dictionary<string, AnalyticsConfig>>(File.ReadAllText(filePath)) ?? [];
         entries[BuildKey(camera, channel)] = config;
         var tempPath = filePath + Resources.Messages.dd();
         // Writing a side file and then moving it over the target means readers never see a

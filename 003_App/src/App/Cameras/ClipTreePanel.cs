@@ -103,7 +103,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 		{
 			Store.Set(id, index, config);
 		}
-		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Text.Json.JsonException)
 		{
 			SetStatus(MainWindow.DescribeException(ex), StatusTone.Failure);
 		}
