@@ -150,7 +150,7 @@ public sealed class CounterStore
         lock (gate)
         {
             Dictionary<SlotKey, CameraHourRecord> store = Load();
-            SlotKey key = (DateOnly.FromDateTime(at), at.Hour, camera, channel, d.Rule, d.ClassId, model);
+            SlotKey key = (DateOnly.FromDateTime(at), at.Hour, camera, channel, d.Rule, d.ClassId, ModelNormalizer.ResolveModelName(model));
             CameraHourRecord v = store.GetValueOrDefault(key)
                 ?? new CameraHourRecord(key.Day, key.Hour, camera, channel, cameraName, d.Rule, d.ClassId, 0, 0, model);
             // Any direction other than IN counts toward Backward. The latest camera name
