@@ -234,7 +234,14 @@ public sealed class BackchannelClient : IAsyncDisposable
                 // Refreshes at half the timeout and never more often than every 5 s: timeout=60
                 // gives 30 s, and timeout=6 gives 5 s.
                 await Task.Delay(TimeSpan.FromSeconds(Math.Max(5, keepalive / 2)), token);
-                await SendAsync("GET_PARAMETER", _requestUri, $"Session: {_session}\r\n", token);
+                try
+                {
+                    await SendAsync("GET_PARAMETER", _requestUri, $"Session: {_session}\r\n", token);
+                }
+                catch (OperationCanceledException) when (!token.IsCancellationRequested)
+                {
+                    // A single unanswered refresh is already logged; the next one is still sent.
+                }
             }
         }
     }
