@@ -63,15 +63,18 @@ public sealed record CameraLayout
         }
 
         var slots = new int?[original.Members.Count];
-        var members = Members.ToList();
+        var members = Members.Select(m => (CameraStream?)m).ToList();
         for (var index = 0; index < original.Members.Count; index++)
         {
             var member = original.Members[index];
             // Matches on camera and channel only, so a member whose Substream changed keeps its
-            // cell; the first match wins.
-            var sp = members.FindIndex(m2 => m2.CameraId == member.CameraId && m2.Channel == member.Channel);
+            // cell; the first match not yet taken wins.
+            var sp = members.FindIndex(m2 => m2 != null && m2.CameraId == member.CameraId && m2.Channel == member.Channel);
             if (sp >= 0)
+            {
                 slots[index] = Places![sp];
+                members[sp] = null;
+            }
         }
 
         // Unused cells in ascending order, e.g. Layout 4 with carried cells [2, null, 0] leaves 1
