@@ -60,7 +60,12 @@ public sealed class EventStore : IDisposable
     /// One store per root directory. Paths are made absolute and compared without case, so
     /// different spellings of the same folder share one instance.
     /// </summary>
-    public static EventStore Open2(string root) => Stores.GetOrAdd(Path.GetFullPath(root), path => new EventStore(path));
+    public static EventStore Open2(string root)
+    {
+        var full = Path.GetFullPath(root);
+        if (Stores.TryGetValue(full, out var existing)) return existing;
+        lock (Stores) return Stores.GetOrAdd(full, path => new EventStore(path));
+    }
 
     public static void FlushAll()
     {

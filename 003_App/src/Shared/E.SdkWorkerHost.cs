@@ -393,7 +393,8 @@ internal sealed class SdkWorkerHost
     private PlaybackStatus Frames(CameraOperation r, IPlaybackSource s)
     {
         string name = r.RecordingName!;
-        Decoder2 decoder = decoders.GetOrAdd(name, file =>
+        Decoder2 decoder;
+        lock (decoders) decoder = decoders.GetOrAdd(name, file =>
             new Decoder2(runtime!, camera!.Transport == CameraTransport.DahuaSdk, FilePath(file), r.Substream, false));
         int before = decoder.Frames;
         List<(DateTime, byte[])> frames = decoder.GrabFrames(TimeSpan.FromSeconds(r.Position), Math.Max(1, r.Preset), Clock.Timeout);
