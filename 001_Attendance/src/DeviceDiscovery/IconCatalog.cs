@@ -142,7 +142,7 @@ public static class IconCatalog {
 		new("red plate", "M 8,6 a 2 2 0 1 1 0 4", 315),
 		new("magenta plate", "M 14 8 L 20 14 L 8 20", 0),
 		new("black plate", "M 14 9 L 20 15 L 14 19", 0),
-		new("circle", "M 14,8 a 6 6 0 1 1 0 12 a 6 6 0 1  -0 -12", 0),
+		new("circle", "M 14,8 a 6 6 0 1 1 0 12 a 6 6 0 1 1 0 -12", 0),
 		new("error start", "M 14,8 a 4 4 0  1 1 0,8 a 4 4 0 1 1 0 -8M 14,8 l 4,4 l -4,4", 0),
 		new("SEF term", "M 14,8 a 4 4 0 1 1 0 8 a 4 4 0 1 1 0 -8 M 14,8 L 18 12 L 14 16", 0),
 		new("SEF operating term", "M 16,8 a 5 5 0 1 1 0 10 a 5 5 0 1 1 0 -10 M 14,8 L 18 12 L 14 16 M 10,6 a 2 2 0 1 1 0 4", 0),
