@@ -33,6 +33,8 @@ public class DevicesProtectedTests
             // An entry outside the listed names, or leaving the folder, is refused.
             Assert.Throws<InvalidDataException>(() => BackupFiles.Restore(restored, back with { Files = new Dictionary<string, string> { ["../x"] = "" } }));
             Assert.Throws<InvalidDataException>(() => BackupFiles.Restore(restored, back with { Files = new Dictionary<string, string> { ["other.txt"] = "" } }));
+            Assert.Throws<InvalidDataException>(() => BackupFiles.Restore(restored, back with { Files = new Dictionary<string, string> { [Path.Combine(names[0], "..", "other.txt")] = "" } }));
+            Assert.False(File.Exists(Path.Combine(restored, "other.txt")));
             Assert.True(Directory.Exists(BackupFiles.BackupToFolder(data, null, new DateTime(2026, 1, 2, 3, 4, 5))));
         }
         finally

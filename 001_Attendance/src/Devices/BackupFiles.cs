@@ -123,15 +123,16 @@ public static class BackupFiles
         foreach (var (relative, base64) in snapshot.Files)
         {
             var target = Path.GetFullPath(Path.Combine(dataDir, relative));
+            var normalized = Path.GetRelativePath(root, target);
             // An entry must resolve inside dataDir and match a listed name or sit under a listed
             // folder. The first bad entry throws, but entries before it have already been written.
             if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase) ||
-                !BackupFileNames.Any(entry => relative.Equals(entry, StringComparison.OrdinalIgnoreCase) || relative.StartsWith(entry + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+                !BackupFileNames.Any(entry => normalized.Equals(entry, StringComparison.OrdinalIgnoreCase) || normalized.StartsWith(entry + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidDataException(Resources.Messages.aME());
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // Managed files come decoded from the export and are written back in their on-disk
             // form. If decoding yields null, the default text is written.
-            if (PayloadFiles.ManagedFileNames.Contains(relative))
+            if (PayloadFiles.ManagedFileNames.Contains(normalized))
                 PayloadFiles.WritePayloadFile(target, PayloadFiles.DecodePayload(Convert.FromBase64String(base64)) ?? Resources.Messages.aW() /* {} */);
             else
             {
