@@ -35,7 +35,11 @@ public static class EnumParser
         // the name path and fails.
         if (char.IsDigit(text[0]) || text[0] == '-') {
             int number;
-            return int.TryParse(text, out number) && Enum.IsDefined(typeof(TEnum), number) && TryFromInt(number, out value);
+            if (!int.TryParse(text, out number) || !TryFromInt(number, out TEnum parsed) || parsed.ToString("D") != number.ToString(CultureInfo.InvariantCulture) || !Enum.IsDefined(parsed)) {
+                return false;
+            }
+            value = parsed;
+            return true;
         }
         // Names match case-insensitively. The first match in Enum.GetValues order wins.
         foreach (TEnum candidate in Enum.GetValues<TEnum>()) {
