@@ -33,5 +33,5 @@ public static class SizeFormatter
     }
 
     public static string FormatMegabytes(double value)
-        => FormatBytes(value / 1024.0 / 1024.0);
+        => FormatBytes(value * 1024.0 * 1024.0);
 }
