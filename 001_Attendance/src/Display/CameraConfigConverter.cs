@@ -49,7 +49,7 @@ public static class CameraConfigConverter
         _ when command == Messages.pZ() => [Messages.aoD()],
         _ when command == Messages.FV() || command == Messages.rP() || command == Messages.rp() => [Messages.aod()],
         _ when command == Messages.pu() => [Messages.pu()],
-        _ when command == Messages.pz() => null,
+        _ when command == Messages.pz() => [Messages.pz()],
         _ when command == Messages.rR() => [Messages.wJ()],
         _ when command == Messages.rq() => [Messages.aoE()],
         _ when command == Messages.pW() => [Messages.aoe()],
