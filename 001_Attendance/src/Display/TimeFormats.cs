@@ -50,7 +50,7 @@ public static class TimeFormats
         text.Trim(),
         [
             BuildDefaultFormat(q, r),
-            BuildDefaultFormat(q, Resources.Messages.Wf()),
+            BuildDefaultFormat(q, r == Resources.Messages.WG() ? Resources.Messages.Wf() : Resources.Messages.WG()),
             Resources.Messages.aiB(),
             Resources.Messages.dp()
         ],
