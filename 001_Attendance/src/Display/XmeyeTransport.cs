@@ -260,7 +260,7 @@ public static class XmeyeTransport
                 };
             }).ToArray());
         }
-        if (method == Resources.Messages.rR() || method == Resources.Messages.rq())
+        if (method == Resources.Messages.rR())
         {
             var stream = AsText(Arg()[Resources.Messages.TJ()]);
             return new JsonObject
