@@ -137,7 +137,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     public void SetSound(bool enabled)
     {
         if (liveHandle == 0) { if (enabled) throw new InvalidOperationException("Playback is not active."); return; }
-        if (Function<ReleaseHandleFn>(enabled ? "NET_DVR_PTZPreset_Other" : "NET_DVR_StopPTZPreset")(liveHandle) == 0 && enabled) throw SdkError("NET_DVR_PTZControl_Other unsupported - directional fallback used");
+        if ((enabled ? Function<ReleaseHandleFn>("NET_DVR_OpenSound")(liveHandle) : Function<InitializeFn>("NET_DVR_CloseSound")()) == 0 && enabled) throw SdkError("NET_DVR_OpenSound");
     }
     public void StartRecording(string path)
     {
@@ -153,7 +153,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     public void StopRecording()
     {
         if (!recording || liveHandle == 0) return;
-        Function<ReleaseHandleFn>("NET_DVR_StopSavePlayBackDataFile")(liveHandle); recording = false;
+        Function<ReleaseHandleFn>("NET_DVR_StopSaveRealData")(liveHandle); recording = false;
     }
     public void StartContinuousMove(int channel, float pan, float tilt, float zoom)
     {
@@ -441,6 +441,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
         // recording.
         downloadHandle = Function<StartDownloadByTimeFn>("NET_DVR_GetFileByTime_V40")(userId, BuildPlaybackCondition(channel, from, to, 0), Encoding.Default.GetBytes(basePath + "\0"), 0);
         if (downloadHandle == 0) throw SdkError("archive export");
+        Function<StartStreamFn>("NET_DVR_PlayBackControl")(downloadHandle, 0);
         nint position = Marshal.AllocHGlobal(8);
         long lastPosition = 0; bool completed = false;
         try
