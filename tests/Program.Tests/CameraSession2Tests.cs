@@ -20,6 +20,22 @@ public class CameraSession2Tests
         }
     }
 
+    // A start that fails (no SDK library in the runtime folder) is not counted, so the next session tries again.
+    [Fact]
+    public void FailedSdkStartIsNotCounted()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "cs2-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Assert.ThrowsAny<Exception>(() => new CameraSession2(root, root, (_, _) => { }));
+            Assert.ThrowsAny<Exception>(() => new CameraSession2(root, root, (_, _) => { }));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
     // The session's working folder is made under the data root; files left there for over a day go.
     [Fact]
     public void DataFolderIsMadeAndStaleFilesPurged()

@@ -195,7 +195,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 try
                 {
                     for (int slot = 0; slot < buffers.Length; slot++)
-                        WriteNativeString(buffers[slot], ByteHelpers.B(wanted[day]?[slot]));
+                        WriteNativeString(buffers[slot], ByteHelpers.B(wanted.ElementAtOrDefault(day)?[slot]));
                     int result = NetFileSetTaskSchedule(nativeHandle, sdkChannel, day, buffers);
                     if (result < 0) throw SdkError(Messages.ni(), result);
                 }
@@ -291,7 +291,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 // sent as well.
                 for (int column = 0; column < 22; column++)
                 {
-                    bool selected = (ByteHelpers.D(wantedRows[row]) >> column & 1) == 1;
+                    bool selected = row < wantedRows.Count && (ByteHelpers.D(wantedRows[row]) >> column & 1) == 1;
                     int result = SetMotionDetetionArea(nativeHandle, sdkChannel, column, row, selected ? 1 : 0);
                     if (result < 0) throw SdkError(Messages.nn(), result);
                     areaChanged = true;
@@ -545,7 +545,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             // Only the first session loads and starts the SDK. Later sessions only increase the
             // counter, under the same lock as the counter change.
-            if (sessionCounter++ > 0) return;
+            if (sessionCounter > 0) { sessionCounter++; return; }
             runtime = Path.GetFullPath(runtime);
             // The DLL search is limited to the default directories plus the runtime folder before
             // the library is loaded, so dependencies resolve from that folder.
@@ -560,6 +560,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             SetNotifyFunctionV4(dataCallback, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             RunSdkTimeoutCheck();
             InitializeSdkSettings();
+            sessionCounter++;
         }
     }
 

@@ -226,7 +226,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         {
             // Only the first live instance loads the native library and initialises the SDK. The
             // counter is decremented in Dispose.
-            if (liveInstances++ == 0)
+            if (liveInstances == 0)
             {
                 // The runtime path must be pure ASCII before it is handed to native code.
                 runtime = ToAsciiPath(Path.GetFullPath(runtime));
@@ -252,6 +252,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
                 callbackSlot = RegisterCallback(callback, IntPtr.Zero);
                 if (callbackSlot <= 0) throw new InvalidOperationException(Resources.Messages.PN());
             }
+            liveInstances++;
         }
         sessionId = RegisterSession();
     }
