@@ -128,12 +128,14 @@ public sealed class Decoder2 : IDisposable
                 break;
             }
             DateTime? timestamp = ReadTimestamp();
-            // A missing or non-increasing timestamp counts as stale. More than 50 stale reads in a
+            // A missing or non-increasing timestamp counts as stale; a repeated second on the
+            // one-second clock is allowed up to 120 times (the highest rate). More than 50 stale reads in a
             // row ends decoding, so a file whose clock never advances cannot loop until the
             // timeout.
             if (timestamp is not { } time || time <= lastTimestamp)
             {
-                if (++staleCount > 50)
+                bool sameSecond = dahua && frameNumberGetter == null && timestamp == lastTimestamp;
+                if (++staleCount > (sameSecond ? 120 : 50))
                 {
                     Ended = true;
                 }
