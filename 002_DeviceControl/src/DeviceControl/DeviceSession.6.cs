@@ -558,6 +558,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (isInitialized)
         {
             try { ReleaseTalk(); } catch (InvalidOperationException) { }
+            try { StopRecording(); } catch (InvalidOperationException) { }
             try { StopMove(); } catch (InvalidOperationException) { }
             Close();
             Stop();
