@@ -39,7 +39,8 @@ internal static class ButtonCancel
     finally
     {
       // Removed before the source is disposed, so TryCancel rarely sees a disposed source.
-      _jobs.Remove(button);
+      if (_jobs.TryGetValue(button, out var current) && ReferenceEquals(current, source))
+        _jobs.Remove(button);
       button.Content = previous;
     }
   }
