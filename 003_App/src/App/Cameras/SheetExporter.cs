@@ -88,13 +88,14 @@ internal static class SheetExporter
                 for (var c = 0; c < row.Length; c++)
                 {
                     var cell = ws.Cell(r, c + 1);
-                    // Only null, double, int and DateTime keep a native cell type here; any other
-                    // value, decimal included, falls to default and is written as its ToString()
+                    // Only null, double, decimal, int and DateTime keep a native cell type here;
+                    // any other value falls to default and is written as its ToString()
                     // text.
                     switch (row[c])
                     {
                         case null: break;
                         case double dd: cell.Value = dd; break;
+                        case decimal mm: cell.Value = mm; break;
                         case int ii: cell.Value = ii; break;
                         case DateTime d:
                             cell.Value = d;
