@@ -145,10 +145,9 @@ namespace App.Charting
 
         private void HookTimeBox(TextBox tb)
         {
-            // Only the return value of BuildFilterText changes and it is discarded here; neither
-            // handler raises Changed.
-            tb.LostFocus += (_,_) => BuildFilterText();
-            tb.KeyDown   += (_, e) => { if (e.Key == Key.Return) BuildFilterText(); };
+            // Leaving the box or pressing Enter raises Changed so the time filter reloads.
+            tb.LostFocus += (_,_) => Changed?.Invoke();
+            tb.KeyDown   += (_, e) => { if (e.Key == Key.Return) Changed?.Invoke(); };
         }
         private void OnCameraChanged(object _, SelectionChangedEventArgs e) => Changed?.Invoke();
         private void OnEmotionChanged(object _, SelectionChangedEventArgs e) => Changed?.Invoke();
