@@ -62,6 +62,7 @@ internal static class ReportExporter
             StatusText.SetStatus(statusText, describeResult(job.Result), StatusTone.Success, true);
 
             // Excel / PDF / Web đều có trình đọc mặc định.
+            if (job.OpenAfterExport)
             try
             {
                 // Shell execute lets the system pick the viewer by file extension; a missing
