@@ -73,7 +73,7 @@ internal sealed class TrendChart : FrameworkElement
             FormattedText tx = Text(s, axisBrush);
             // The label positions assume a ten-second window across the plot width.
             double x = plot.Left + plot.Width * (10 - secondsAgo) / 10;
-            c.DrawText(tx, new Point(Math.Clamp(x - tx.Width / 2, plot.Left, plot.Right - tx.Width), plot.Bottom + 2));
+            c.DrawText(tx, new Point(Math.Clamp(x - tx.Width / 2, plot.Left, Math.Max(plot.Left, plot.Right - tx.Width)), plot.Bottom + 2));
         }
 
         // The message also shows when there are no series, because All is true for an empty array.
