@@ -144,9 +144,9 @@ sealed class EditorSection : Border, IScanResultSink
     /// <summary>Sorts the rows panel so that rows follow the order of their editors and their order within each editor.</summary>
     void ReorderRows()
     {
-        // Only Grid children get sorted. A pinned element that is not a Grid is dropped from this
-        // list and is lost when the panel is rebuilt below.
-        var current = rowsPanel.Children.OfType<Grid>().ToList();
+        // All element children get sorted, so pinned elements of any type are kept when the panel
+        // is rebuilt below.
+        var current = rowsPanel.Children.OfType<FrameworkElement>().ToList();
         var indexByRow = new Dictionary<FrameworkElement, int>();
         for (int editorIndex = 0; editorIndex < editors.Count; editorIndex++)
             if (rowsByEditor.TryGetValue(editors[editorIndex], out var rows))
