@@ -65,7 +65,8 @@ internal static class FocusVisuals
     {
         if (sender is FrameworkElement el)
         {
-            Hidden.Remove(el);
+            if (Hidden.Remove(el, out Style? off))
+                el.FocusVisualStyle = off;
             el.Unloaded -= OnUnloaded;
         }
     }
