@@ -211,7 +211,7 @@ namespace App.Licensing
                     FindTreeViewItem(subItem, item) is { } result)
                     return result;
             }
-            return parent.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem;
+            return parent is TreeView ? parent.ItemContainerGenerator.ContainerFromIndex(0) as TreeViewItem : null;
         }
 
         /// <summary>按视觉树顺序深度优先枚举所有后代。</summary>
