@@ -50,7 +50,7 @@ internal static class SnapshotService
     {
         var vlc = await VlcInstanceProvider.GetInstanceTask().WaitAsync(token);
         var bucket = new VideoFrameBuffer();
-        using var bucketPlayer = new MediaPlayer(vlc);
+        var bucketPlayer = new MediaPlayer(vlc);
         bucketPlayer.Mute = true;
         bucketPlayer.SetVideoFormatCallbacks(bucket.FormatCallback, bucket.CleanupCallback);
         bucketPlayer.SetVideoCallbacks(bucket.LockCallback, null, bucket.DisplayCallback);
@@ -94,14 +94,19 @@ internal static class SnapshotService
             try
             {
                 await stopTask.WaitAsync(TimeSpan.FromSeconds(5));
-                // The buffer is freed only after Stop returns, so the decoder can no longer write
-                // into it.
+                // The player and buffer are freed only after Stop returns, so the decoder can no
+                // longer write into it.
+                bucketPlayer.Dispose();
                 bucket.Dispose();
             }
             catch (TimeoutException)
             {
-                // If Stop hangs, the buffer is freed whenever Stop finishes, never before.
-                _ = stopTask.ContinueWith(_ => bucket.Dispose(), TaskScheduler.Default);
+                // If Stop hangs, the player and buffer are freed whenever Stop finishes, never before.
+                _ = stopTask.ContinueWith(_ =>
+                {
+                    bucketPlayer.Dispose();
+                    bucket.Dispose();
+                }, TaskScheduler.Default);
             }
         }
     }
