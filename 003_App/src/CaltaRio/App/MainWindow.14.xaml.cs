@@ -431,7 +431,7 @@ namespace CaltaRio.App
                     return node.Children.Any(DescendantPredicate ??= MatchesNodeText);
                 }
 
-                return false;
+                return true;
             }
 
             internal bool MatchesNodeText(DeviceTreeItem child)
