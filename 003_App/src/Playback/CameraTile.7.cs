@@ -242,6 +242,10 @@ namespace Playback
             await this.captureLock.WaitAsync();
             try
             {
+                if (this.isShuttingDown)
+                {
+                    return;
+                }
                 await this.RestartAsync2(false);
                 // The flag is set only after RestartAsync2 finishes, so that call still runs as a
                 // normal stop.
