@@ -233,6 +233,7 @@ namespace Support
             // user edit would be ignored.
             void RunSilently(Action action)
             {
+                bool wasUpdating = isUpdating;
                 isUpdating = true;
                 try
                 {
@@ -240,7 +241,7 @@ namespace Support
                 }
                 finally
                 {
-                    isUpdating = false;
+                    isUpdating = wasUpdating;
                 }
             }
 
