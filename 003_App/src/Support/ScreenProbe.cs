@@ -25,8 +25,8 @@ static class ScreenProbe
         var a = new CaptureArea2(x, y, (int)Math.Round(q.X - p.X), (int)Math.Round(q.Y - p.Y));
         return a.Width >= 8 && a.Height >= 8 ? a : null;
     }
-    // One-shot check: two frames taken a quarter second apart differ strongly.
-    public static bool IsAreaStill(CaptureArea2 a) { var f1 = Grab(a, 160, 90); Thread.Sleep(250); var f2 = Grab(a, 160, 90); return f1 is not null && f2 is not null && Diff(f1, f2, 160, 90, new(0, 0, 1, 1)) > 0.3; }
+    // One-shot check: two frames taken a quarter second apart do not differ strongly.
+    public static bool IsAreaStill(CaptureArea2 a) { var f1 = Grab(a, 160, 90); Thread.Sleep(250); var f2 = Grab(a, 160, 90); return f1 is not null && f2 is not null && Diff(f1, f2, 160, 90, new(0, 0, 1, 1)) <= 0.3; }
     // BGRA frame of the area at full size
     internal static byte[]? CaptureArea(CaptureArea2 a) => Grab(a, a.Width, a.Height);
     // Mean luminance difference of two full-size frames of the same area
@@ -51,7 +51,7 @@ static class ScreenProbe
             var bits = new byte[w * h * 4];
             return GetDIBits(dc, bmp, 0, (uint)h, bits, ref info, 0) == 0 ? null : bits;
         }
-        finally { DeleteObject(bmp); DeleteDC(dc); ReleaseDC(0, screen); }
+        finally { SelectObject(dc, old); DeleteObject(bmp); DeleteDC(dc); ReleaseDC(0, screen); }
     }
     /// <summary>
     /// Bytes are in B, G, R order, so the blue byte takes the 0.114 weight. The result ranges from
