@@ -43,10 +43,12 @@ public sealed class CaltaRioWorkerTests : IDisposable
 
     string[] Device(int line) => File.ReadAllLines(Devices)[line].Split(' ');
 
-    [Fact]
-    public void Discovery_WritesEveryReportedDeviceAsJson()
+    [Theory]
+    [InlineData("")]
+    [InlineData("/")]
+    public void Discovery_WritesEveryReportedDeviceAsJson(string runtimeEnd)
     {
-        Assert.Equal(0, Run("", "discovery", Runtime, Result));
+        Assert.Equal(0, Run("", "discovery", Runtime + runtimeEnd, Result));
         var devices = JsonDocument.Parse(File.ReadAllText(Result)).RootElement.EnumerateArray()
             .OrderBy(d => d.GetProperty("IpAddress").GetString()).ToArray();
         Assert.Equal(["192.168.1.64", "192.168.1.65"], devices.Select(d => d.GetProperty("IpAddress").GetString()));

@@ -25,7 +25,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         // Rejects a data root whose combined instance path resolves outside it, for example
         // through ".." segments. The separator is appended so that a sibling such as "C:\\DataX"
         // cannot pass as a child of "C:\\Data".
-        if (!fullInstance.StartsWith(dataRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        if (!fullInstance.StartsWith(Path.EndsInDirectorySeparator(dataRoot) ? dataRoot : dataRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("Vendor runtime instance path escapes the application data directory.");
         PathUtil.a(Path.Combine(workDirectory, PathUtil.A("\u0080ÆÜÆÉÇÉ", "€‘†’‹‰‰Š")));
         _ = Directory.CreateDirectory(workDirectory);
@@ -46,7 +46,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // Each manifest entry must resolve inside the runtime directory and match its SHA-256
             // hex digest, compared case-insensitively. Any mismatch aborts construction before a
             // native library is loaded.
-            if(!path.StartsWith(runtime+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase) ||
+            if(!path.StartsWith(Path.EndsInDirectorySeparator(runtime)?runtime:runtime+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase) ||
                !Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).Equals(entry.GetProperty("sha256").GetString(),StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("A vendor runtime file has an invalid path or hash.");
         }

@@ -50,7 +50,7 @@ namespace CaltaRio.Sdk
                 // Each manifest entry must resolve under the runtime folder. The separator suffix
                 // makes a sibling such as "runtime2" fail the prefix test, and a "../" path cannot
                 // point outside the folder.
-                if (!full.StartsWith(runtime + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
+                if (!full.StartsWith(Path.EndsInDirectorySeparator(runtime) ? runtime : runtime + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(full))
                     throw new InvalidOperationException("SDK_HIKVISION_SADP_MANIFEST_INVALID");
                 // The whole file is hashed and compared case-insensitively with the manifest's hex
                 // digest. A single mismatch stops construction before any library is loaded.
