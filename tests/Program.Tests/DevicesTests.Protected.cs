@@ -33,6 +33,8 @@ public class DevicesProtectedTests
             // An entry outside the listed names, or leaving the folder, is refused.
             Assert.Throws<InvalidDataException>(() => BackupFiles.Restore(restored, back with { Files = new Dictionary<string, string> { ["../x"] = "" } }));
             Assert.Throws<InvalidDataException>(() => BackupFiles.Restore(restored, back with { Files = new Dictionary<string, string> { ["other.txt"] = "" } }));
+            Assert.Throws<InvalidDataException>(() => BackupFiles.Restore(restored, back with { Files = new Dictionary<string, string> { [Path.Combine(names[0], "..", "other.txt")] = "" } }));
+            Assert.False(File.Exists(Path.Combine(restored, "other.txt")));
             Assert.True(Directory.Exists(BackupFiles.BackupToFolder(data, null, new DateTime(2026, 1, 2, 3, 4, 5))));
         }
         finally
@@ -85,7 +87,8 @@ public class DevicesProtectedTests
             AuthRefusalGuard.Load(dir);
 
             Assert.True(AuthRefusalGuard.IsBlocked(camera));
-            await Assert.ThrowsAsync<InvalidOperationException>(() => AuthRefusalGuard.AcquireGateAsync(camera, CancellationToken.None));
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => AuthRefusalGuard.AcquireGateAsync(camera, CancellationToken.None));
+            Assert.Equal(AuthRefusalGuard.WrongCredentialsMessage, refused.Message);
             // Another password is another login: not blocked.
             Assert.False(AuthRefusalGuard.IsBlocked(camera with { Password = "y" }));
             AuthRefusalGuard.RecordSuccess(camera);
