@@ -91,9 +91,9 @@ public static class AuthRefusalGuard
     public static async Task<IDisposable> AcquireGateAsync(CaltaRio.Core.CameraConfig camera, CancellationToken cancellationToken)
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
-        // MarkVerified sets Blocked only while the camera is not refused. Such a camera skips the
+        // MarkVerified sets Verified only while the camera is not refused. Such a camera skips the
         // gate entirely.
-        if (state.Blocked && !state.Refused)
+        if (state.Verified && !state.Refused)
         {
             return EmptyScope.Instance;
         }
@@ -103,7 +103,7 @@ public static class AuthRefusalGuard
 
         // Re-checked after waiting, because the request that held the gate may have called
         // MarkVerified meanwhile.
-        if (state.Blocked && !state.Refused)
+        if (state.Verified && !state.Refused)
         {
             gate.Release();
             return EmptyScope.Instance;
@@ -141,7 +141,7 @@ public static class AuthRefusalGuard
     {
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
         // Any refusal drops the MarkVerified shortcut, so later calls go through the gate again.
-        state.Blocked = false;
+        state.Verified = false;
 
         if (cause is not null && IsLockoutError(cause))
         {
@@ -199,7 +199,7 @@ public static class AuthRefusalGuard
         var state = StateByKey.GetOrAdd(StateKey(camera), static _ => new RefusalState());
         if (!state.Refused)
         {
-            state.Blocked = true;
+            state.Verified = true;
         }
     }
 
@@ -371,7 +371,7 @@ public static class AuthRefusalGuard
     private sealed class RefusalState
     {
         public volatile bool Refused;
-        public volatile bool Blocked;
+        public volatile bool Verified;
         public long LockedUntilTicks;
     }
 
