@@ -149,16 +149,16 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
     /// <summary>
     /// Interrompe qualquer movimento PTZ em andamento.
     /// </summary>
-    /// <param name="presetToken">Token do perfil de mídia usado no comando.</param>
+    /// <param name="profileToken">Token do perfil de mídia usado no comando.</param>
     /// <param name="cancellationToken">Token para cancelar a chamada remota.</param>
     /// <returns>Task concluída quando a instrução for enviada.</returns>
-    public async Task StopAsync(string presetToken, CancellationToken cancellationToken)
+    public async Task StopAsync(string profileToken, CancellationToken cancellationToken)
     {
         await SendRequestAsync(
             PtzEndpoint,
             new XElement(
                 ResultNamespace + Resources.Messages.aby(),
-                new XElement(ResultNamespace + Resources.Messages.aXv(), presetToken),
+                new XElement(ResultNamespace + Resources.Messages.aXv(), profileToken),
                 new XElement(ResultNamespace + Resources.Messages.aYc(), true),
                 new XElement(ResultNamespace + Resources.Messages.aYD(), true)),
             cancellationToken,
