@@ -16,7 +16,7 @@ public sealed partial class MediaClient
         if (!capabilityResult.TryGetValue(RootNamespace.NamespaceName, out var media))
             throw new InvalidOperationException(DefaultValue);
 
-        var profileToken = await GetPresetTokenAsync(streamIndex, cancellationToken);
+        var profileToken = await GetVideoSourceTokenAsync(streamIndex, cancellationToken);
         var profiles = await GetProfileListAsync(cancellationToken);
         var analyticsToken = profiles.FirstOrDefault(profile => profile.Token == profileToken)?.Analytics;
 

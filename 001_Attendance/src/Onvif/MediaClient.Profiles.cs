@@ -23,7 +23,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
             null);
     }
 
-    private async Task<string> GetPresetTokenAsync(int index, CancellationToken cancellationToken)
+    private async Task<string> GetVideoSourceTokenAsync(int index, CancellationToken cancellationToken)
     {
         var profiles = await GetProfileListAsync(cancellationToken);
         // Keys are deduplicated in first-seen order, so the index counts distinct keys, not
@@ -43,7 +43,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
     private async Task<EncoderToken> GetProfileByIndexAsync(int index, CancellationToken cancellationToken)
     {
         var filter = new ConfiguredSourceFilter();
-        filter.SourceId3 = await GetPresetTokenAsync(index, cancellationToken);
+        filter.SourceToken = await GetVideoSourceTokenAsync(index, cancellationToken);
         // The profile list is read again after the token lookup, and the first profile matching
         // the configured source is used.
         var profiles = await GetProfileListAsync(cancellationToken);
@@ -170,7 +170,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
     {
         var filter = new EncodedSourceFilter();
         filter.RequireEncoder = requireEncoder;
-        filter.SourceId2 = await GetPresetTokenAsync(index, cancellationToken);
+        filter.SourceToken = await GetVideoSourceTokenAsync(index, cancellationToken);
         var matches = (await GetProfileListAsync(cancellationToken))
             .Where(filter.MatchesEncodedSource)
             .ToArray();

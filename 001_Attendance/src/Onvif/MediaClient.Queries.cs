@@ -91,7 +91,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
 
     public async Task<(string, XElement, XElement)> GetImagingStateAsync(int index, CancellationToken cancellationToken)
     {
-        string token = await GetPresetTokenAsync(index, cancellationToken);
+        string token = await GetVideoSourceTokenAsync(index, cancellationToken);
         // Both requests are started before either is awaited, so the settings and status calls
         // overlap instead of running one after the other.
         Task<XDocument> settingsTask = SendRequestAsync(Imaging, new XElement(SchemaNamespace + "GetImagingSettings", new XElement(SchemaNamespace + "VideoSourceToken", token)), cancellationToken, null, null);

@@ -203,7 +203,7 @@ public sealed partial class MediaClient : ICameraControl, IDisposable
             }
             await SendRequestAsync(Imaging,
                 new XElement(SchemaNamespace + Resources.Messages.azO(),
-                    new XElement(SchemaNamespace + Resources.Messages.axY(), await GetPresetTokenAsync(profileIndex, ct)),
+                    new XElement(SchemaNamespace + Resources.Messages.axY(), await GetVideoSourceTokenAsync(profileIndex, ct)),
                     settings,
                     new XElement(SchemaNamespace + Resources.Messages.azn(), Resources.Messages.ck())),
                 ct, null, null);

@@ -148,17 +148,17 @@ public sealed partial class MediaClient
 
     private sealed class ConfiguredSourceFilter
     {
-        public string SourceId3 = Messages.aW();
+        public string SourceToken = Messages.aW();
 
-        public bool MatchesConfiguredSource(EncoderToken profile) => profile.Source == SourceId3;
+        public bool MatchesConfiguredSource(EncoderToken profile) => profile.Source == SourceToken;
     }
 
     private sealed class EncodedSourceFilter
     {
         public bool RequireEncoder;
-        public string SourceId2 = Messages.aW();
+        public string SourceToken = Messages.aW();
 
-        public bool MatchesEncodedSource(EncoderToken profile) => profile.Source == SourceId2 && (!RequireEncoder || profile.Encoder.Length > 0);
+        public bool MatchesEncodedSource(EncoderToken profile) => profile.Source == SourceToken && (!RequireEncoder || profile.Encoder.Length > 0);
     }
 
     /// <summary>One recording-list fetch for the shared cache.</summary>
