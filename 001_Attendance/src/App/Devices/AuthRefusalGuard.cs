@@ -350,7 +350,6 @@ public static class AuthRefusalGuard
     /// <summary>Khóa trạng thái: HMAC của host, tài khoản và mật khẩu.</summary>
     private static string MakeKey(CaltaRio.Core.CameraConfig camera, string host)
     {
-        var passwordBytes = protectionKey;
         // The password is part of the input, so editing the credentials yields a new key with no
         // refusal recorded.
         var inputText = string.Join(
@@ -361,7 +360,7 @@ public static class AuthRefusalGuard
 
         // Only these digests are written to disk, and they match only under the same
         // protectionKey.
-        var digest = System.Security.Cryptography.HMACSHA256.HashData(passwordBytes, System.Text.Encoding.UTF8.GetBytes(inputText));
+        var digest = System.Security.Cryptography.HMACSHA256.HashData(protectionKey, System.Text.Encoding.UTF8.GetBytes(inputText));
         return Convert.ToHexString(digest);
     }
 
