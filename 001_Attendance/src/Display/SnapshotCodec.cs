@@ -72,14 +72,14 @@ public static class SnapshotCodec
         var r = VolumeLayout;
         for (var s = 0; s < r.Length; s++)
         {
-            var (num, num2, num3) = r[s];
+            var (offset, count, firstChannel) = r[s];
             // Example: the group (128, 4, 8) gives channels 8 to 11 at offsets 128, 144, 160 and
             // 176. The last group ends at byte 750, so shorter input throws, but only while the
             // sequence is being enumerated.
-            for (var i = 0; i < num2; i++)
+            for (var i = 0; i < count; i++)
             {
-                var num4 = num + i * 16;
-                yield return (num3 + i, new VolumeSpace(BitConverter.ToUInt32(q, num4), BitConverter.ToUInt32(q, num4 + 4), BitConverter.ToUInt16(q, num4 + 8), BitConverter.ToUInt16(q, num4 + 10), BitConverter.ToUInt16(q, num4 + 12)));
+                var recordOffset = offset + i * 16;
+                yield return (firstChannel + i, new VolumeSpace(BitConverter.ToUInt32(q, recordOffset), BitConverter.ToUInt32(q, recordOffset + 4), BitConverter.ToUInt16(q, recordOffset + 8), BitConverter.ToUInt16(q, recordOffset + 10), BitConverter.ToUInt16(q, recordOffset + 12)));
             }
         }
     }
@@ -99,13 +99,12 @@ public static class SnapshotCodec
         var jsonArray = new JsonArray();
         foreach (var item in ReadVolumeRecords(q))
         {
-            var item2 = item.Channel;
             VolumeSpace state = item.State;
             if (state.Total != 0L)
             {
                 jsonArray.Add(new JsonObject
                 {
-                    [Resources.Messages.Qz()] = item2,
+                    [Resources.Messages.Qz()] = item.Channel,
                     [Resources.Messages.To()] = state.Total,
                     [Resources.Messages.TP()] = state.Free,
                     [Resources.Messages.rI()] = state.Status >= 2 ? 1 : 2,
