@@ -48,9 +48,9 @@ public static class DateRangeParser
 			(int, int)[] array = source.Take<(int, int)>((BitConverter.ToInt32(readOnlySpan.Slice(48, 4)) != 0) ? 2 : 1).ToArray();
 			for (int num = 0; num < array.Length; num++)
 			{
-				var (num3, num2) = array[num];
-				DateTime? dateTime = ReadDate(readOnlySpan.Slice(num3, 24));
-				DateTime? dateTime2 = ReadDate(readOnlySpan.Slice(num2, 24));
+				var (startOffset, endOffset) = array[num];
+				DateTime? dateTime = ReadDate(readOnlySpan.Slice(startOffset, 24));
+				DateTime? dateTime2 = ReadDate(readOnlySpan.Slice(endOffset, 24));
 				// The flag turns true as soon as any single date decodes, even when its pair is
 				// rejected below. So it can be true while the returned list is empty.
 				ab = ab || dateTime.HasValue || dateTime2.HasValue;
