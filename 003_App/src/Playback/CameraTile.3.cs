@@ -482,7 +482,7 @@ public sealed partial class CameraTile : Border
 
     private Task ToggleMuteAsync()
     {
-        return SetSoundEnabledAsync(!clockPaused);
+        return SetPausedAsync(!clockPaused);
     }
 
     /// <summary>

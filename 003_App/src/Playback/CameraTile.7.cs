@@ -193,20 +193,20 @@ namespace Playback
             await this.ApplySdkMuteAsync();
         }
 
-        internal async Task SetSoundEnabledAsync(bool C)
+        internal async Task SetPausedAsync(bool paused)
         {
             global::App.Licensing.PlaybackSession session = this.deviceSource;
             // An active device session takes precedence over the SDK source.
             if (this.devicePlaybackActive && session != null)
             {
-                await session.SetPausedAsync(C, this.stopSource.Token);
+                await session.SetPausedAsync(paused, this.stopSource.Token);
                 this.lastSdkData = DateTime.UtcNow;
-                this.clockPaused = C;
-                this.playButton.Content = (C ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
-                this.infoText.Text = (C ? StringTable.PausedStatus() : StringTable.PlayingStatus());
+                this.clockPaused = paused;
+                this.playButton.Content = (paused ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
+                this.infoText.Text = (paused ? StringTable.PausedStatus() : StringTable.PlayingStatus());
                 CaltaRio.App.App.Audit.Log(
                     StringTable.EventTypePlayerControl(),
-                    (C ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
+                    (paused ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
                     Config?.Id);
                 return;
             }
@@ -215,14 +215,14 @@ namespace Playback
             {
                 throw new InvalidOperationException(StringTable.NoActiveSourceError());
             }
-            await this.activeSdk.SetPausedAsync(C, this.stopSource.Token);
+            await this.activeSdk.SetPausedAsync(paused, this.stopSource.Token);
             this.lastSdkData = DateTime.UtcNow;
-            this.clockPaused = C;
-            this.playButton.Content = (C ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
-            this.infoText.Text = (C ? StringTable.PausedStatus() : StringTable.PlayingStatusSdk());
+            this.clockPaused = paused;
+            this.playButton.Content = (paused ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
+            this.infoText.Text = (paused ? StringTable.PausedStatus() : StringTable.PlayingStatusSdk());
             CaltaRio.App.App.Audit.Log(
                 StringTable.EventTypePlayerControl(),
-                (C ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
+                (paused ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
                 Config?.Id);
         }
 

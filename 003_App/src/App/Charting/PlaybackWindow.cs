@@ -245,7 +245,7 @@ internal class PlaybackWindow : Window
 			// The new state is computed from the player, not the button, so the label follows the
 			// player even after a failed toggle.
 			var yes = !Player.IsPlaybackPaused;
-			await Player.SetSoundEnabledAsync(yes);
+			await Player.SetPausedAsync(yes);
 			// Set only after the await succeeds; on failure the label keeps its previous state.
 			playButton.Content = yes ? StringTable.Lr() : StringTable.Qe();
 		}

@@ -105,7 +105,7 @@ public partial class MainWindow : Window, IMainView
                     Owner.lastFrameTickByCamera[activeItem.Item] = Generation;
                     if (activeItem.Item.IsPlaybackPaused != activeItem.Lookup.Item3)
                     {
-                        await activeItem.Item.SetSoundEnabledAsync(activeItem.Lookup.Item3);
+                        await activeItem.Item.SetPausedAsync(activeItem.Lookup.Item3);
                     }
                     if (!IsStillCurrent(ref activeItem))
                         return;
@@ -152,8 +152,8 @@ public partial class MainWindow : Window, IMainView
                 string command = CommandName;
                 if (command == StringTable.ajr())
                 {
-                    // A positive Delay turns sound on; zero or negative turns it off.
-                    await tile.SetSoundEnabledAsync(Delay > 0d);
+                    // A positive Delay pauses playback; zero or negative resumes it.
+                    await tile.SetPausedAsync(Delay > 0d);
                 }
                 else if (command == StringTable.ajw())
                 {

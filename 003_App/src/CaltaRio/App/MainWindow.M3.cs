@@ -554,7 +554,7 @@ public partial class MainWindow
         await tile.SeekToTimeAsync(item.At);
         if (item.Paused)
         {
-            await tile.SetSoundEnabledAsync(true);
+            await tile.SetPausedAsync(true);
         }
         return version == playbackStartTicks;
     }
