@@ -513,7 +513,7 @@ public sealed partial class CameraTile : Border
     private Task RunInteraction(string name, double value, Func<Task> action)
         => PlaybackInteraction is { } interaction ? interaction(this, name, value) : action();
 
-    private Task TogglePlaybackAsync() => RunInteraction(StringTable.ajr(), clockPaused ? 0d : 1d, ToggleMuteAsync);
+    private Task TogglePlaybackAsync() => RunInteraction(StringTable.ajr(), clockPaused ? 0d : 1d, TogglePauseAsync);
 
     private async Task SeekClipAsync(PlaybackSession session, DateTimeOffset time)
     {

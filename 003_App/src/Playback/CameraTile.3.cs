@@ -480,7 +480,7 @@ public sealed partial class CameraTile : Border
         CloseOverlays();
     }
 
-    private Task ToggleMuteAsync()
+    private Task TogglePauseAsync()
     {
         return SetPausedAsync(!clockPaused);
     }
