@@ -460,13 +460,6 @@ public sealed partial class CameraTile : Border
 
     internal Task SyncPlaybackAsync() => DisconnectAsync();
 
-    // The speed steps, under the names the window's playback commands and the clip analyzer use.
-    internal Task PauseAsync() => FasterAsync();
-
-    internal Task StartLiveAsync() => SlowerAsync();
-
-    internal Task StopLiveAsync() => NormalSpeedAsync();
-
     /// <summary>The playback state: the worker's for SDK playback, the tile's own clock for LibVLC playback.</summary>
     internal async Task<PlaybackStatus> GetFrameAsync(CancellationToken token)
     {

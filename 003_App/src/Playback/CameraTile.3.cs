@@ -304,17 +304,17 @@ public sealed partial class CameraTile : Border
 
     private Task ShowTalkMenuAsync()
     {
-        return RunInteraction(StringTable.LiveActionName(), 0.0, StartLiveAsync);
+        return RunInteraction(StringTable.LiveActionName(), 0.0, SlowerAsync);
     }
 
     private Task ShowChannelMenuAsync()
     {
-        return RunInteraction(StringTable.StopActionName(), 0.0, StopLiveAsync);
+        return RunInteraction(StringTable.StopActionName(), 0.0, NormalSpeedAsync);
     }
 
     private Task ShowProfileMenuAsync()
     {
-        return RunInteraction(StringTable.PauseActionName(), 0.0, PauseAsync);
+        return RunInteraction(StringTable.PauseActionName(), 0.0, FasterAsync);
     }
 
     private Task ZoomOutAsync()

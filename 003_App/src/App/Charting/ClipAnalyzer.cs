@@ -614,7 +614,7 @@ internal sealed partial class ClipAnalyzer
 				}
 				try
 				{
-					await OnUiAsync(tile.StartLiveAsync);
+					await OnUiAsync(tile.SlowerAsync);
 					restarts++;
 					queue.Clear();
 				}
@@ -664,12 +664,12 @@ internal sealed partial class ClipAnalyzer
 
 	private static async Task WarmUpAsync(CameraTile tile)
 	{
-		// Up to five pause attempts are made, stopping at the first one that throws.
+		// Up to five speed-up steps are made, stopping at the first one that throws.
 		for (int i = 0; i < 5; i++)
 		{
 			try
 			{
-				await OnUiAsync(tile.PauseAsync);
+				await OnUiAsync(tile.FasterAsync);
 			}
 			catch (Exception ex) when (ex is InvalidOperationException || ex is NotSupportedException)
 			{

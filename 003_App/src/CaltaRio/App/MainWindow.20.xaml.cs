@@ -157,15 +157,15 @@ public partial class MainWindow : Window, IMainView
                 }
                 else if (command == StringTable.ajw())
                 {
-                    await tile.PauseAsync();
+                    await tile.FasterAsync();
                 }
                 else if (command == StringTable.ajv())
                 {
-                    await tile.StartLiveAsync();
+                    await tile.SlowerAsync();
                 }
                 else if (command == StringTable.ajW())
                 {
-                    await tile.StopLiveAsync();
+                    await tile.NormalSpeedAsync();
                 }
             }
             catch (Exception ex)
