@@ -73,7 +73,7 @@ public sealed partial class CameraTile : Border
     private CancellationTokenSource? loadCts, clockCts, pictureCts;
     private DateTime? pictureClockStarted;
     // isRetryPending: SDK live on the native surface; isReconnecting: SDK playback on it.
-    private bool devicePlaybackActive, isRetryPending, isReconnecting, nativeLiveHealthy, devicePlaying, isAttached, isLoading, isStopping;
+    private bool devicePlaybackActive, isRetryPending, isReconnecting, nativeLiveHealthy, devicePlaying, isAttached, hasShownVideo, isStopping;
     private long decodedFrames, deviceFrameIndex, playbackEpochSeconds;
     private DateTimeOffset playbackStartTime, playbackEndTime;
     private double playbackProgress;
@@ -203,7 +203,7 @@ public sealed partial class CameraTile : Border
             DisplayName = displayName ?? FormatCameraName(camera, ProfileToken);
             canShowOverlay = true;
             sdButton.Visibility = contextButton.Visibility = Visibility.Visible;
-            isLoading = false;
+            hasShownVideo = false;
             sessionAttempt = 0;
             ApplyState(TileState.Connecting);
             // Opens on one device share its limiter, which widens after quick opens and narrows

@@ -226,10 +226,10 @@ public sealed partial class CameraTile : Border
                 : tile.IsRecording ? StringTable.ajY() : StringTable.aZJ();
             tile.infoText.SetResourceReference(TextBlock.ForegroundProperty, StringTable.aJx());
             MediaPlayer mediaPlayer = tile.player;
-            // VoutCount is nonzero only once the player has a video output; the OR means isLoading
+            // VoutCount is nonzero only once the player has a video output; the OR means hasShownVideo
             // is set here but never cleared here.
             bool hasOutput = mediaPlayer != null && mediaPlayer.VoutCount != 0u;
-            tile.isLoading = tile.isLoading | hasOutput;
+            tile.hasShownVideo = tile.hasShownVideo | hasOutput;
             tile.ApplyState(CaltaRio.App.TileState.Playing, null);
         }
     }

@@ -23,7 +23,7 @@ public sealed partial class CameraTile : Border
         {
             if (this.HasVideo)
             {
-                this.isLoading = true;
+                this.hasShownVideo = true;
                 return true;
             }
             // Checks every 250 ms; cancelling the token throws out of the delay instead of
