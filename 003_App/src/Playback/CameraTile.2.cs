@@ -142,9 +142,9 @@ public sealed partial class CameraTile : Border
     {
         if (player is null)
         {
-            // Mute is seeded from isInitialized, the same flag that ToggleAudioAsync flips and
+            // Mute is seeded from isMuted, the same flag that ToggleAudioAsync flips and
             // that picks the toolbar button icon.
-            player = new MediaPlayer(GetOrCreateLibVlc()) { Mute = isInitialized };
+            player = new MediaPlayer(GetOrCreateLibVlc()) { Mute = isMuted };
             SubscribePlayerEvents(player);
         }
         // Reassigns the view only when it differs, so an unchanged player is not reattached on
@@ -464,14 +464,14 @@ public sealed partial class CameraTile : Border
         Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(24, 37, 54)),
         Foreground = System.Windows.Media.Brushes.White,
     };
-    private Task ToggleAudioAsync() { AccessGuard.Demand(StringTable.aJP()); return SetAudioAsync(!isInitialized); }
+    private Task ToggleAudioAsync() { AccessGuard.Demand(StringTable.aJP()); return SetAudioAsync(!isMuted); }
     private void UpdateButtonIcons()
     {
         foreach (var button in new [] { expandButton2, expandButton })
         {
             if (button is null) continue;
-            button.Content = isInitialized ? StringTable.aJo() : StringTable.ajF();
-            if (isInitialized)
+            button.Content = isMuted ? StringTable.aJo() : StringTable.ajF();
+            if (isMuted)
                 button.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(24, 37, 54));
             else
                 button.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, StringTable.oc());

@@ -401,17 +401,17 @@ public sealed partial class CameraTile : Border
 			return;
 		try
 		{
-			await sdk.C(!isInitialized, stopSource.Token);
+			await sdk.C(!isMuted, stopSource.Token);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException or TimeoutException)
 		{
 			// Failures are ignored when already muted or when the tile is stopping; otherwise the
 			// tile falls back to a local mute so the UI never shows unmuted audio the device did
 			// not confirm.
-			if (isInitialized || stopSource.IsCancellationRequested)
+			if (isMuted || stopSource.IsCancellationRequested)
 				return;
 			CaltaRio.App.App.Audit.A(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.B(ex), (string?)null, (long?)null);
-			isInitialized = true;
+			isMuted = true;
 			SetMainPlayerMute(true);
 			// Only clears the shared audible-tile reference when it points at this tile, leaving
 			// another tile's audio ownership intact.

@@ -174,10 +174,9 @@ namespace Playback
                     await other.SetAudioAsync(true);
                 }
             }
-            // isInitialized holds the muted state in this method.
-            this.isInitialized = muted;
-            this.SetMainPlayerMute(this.isInitialized);
-            if (!this.isInitialized)
+            this.isMuted = muted;
+            this.SetMainPlayerMute(this.isMuted);
+            if (!this.isMuted)
             {
                 audibleTileRef = this;
             }
@@ -188,7 +187,7 @@ namespace Playback
             this.UpdateButtonIcons();
             CaltaRio.App.App.Audit.Log(
                 StringTable.EventTypeAudio(),
-                (this.isInitialized ? StringTable.AudioMuted() : StringTable.AudioUnmuted()),
+                (this.isMuted ? StringTable.AudioMuted() : StringTable.AudioUnmuted()),
                 Config?.Id);
             await this.ApplySdkMuteAsync();
         }

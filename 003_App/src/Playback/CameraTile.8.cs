@@ -80,8 +80,8 @@ public sealed partial class CameraTile : Border
         ApplyPlaybackOptions(media, sessionAttempt);
         if (!mediaPlayer.Play(media))
             throw new InvalidOperationException(StringTable.PlayFailedMessage());
-        // Mute follows isInitialized and is set after Play succeeds.
-        mediaPlayer.Mute = isInitialized;
+        // Mute follows isMuted and is set after Play succeeds.
+        mediaPlayer.Mute = isMuted;
     }
 
     private async Task StartPlaybackCoreAsync(CameraConfig config, int channel, DateTimeOffset start, DateTimeOffset end, Func<CancellationToken, Task>? postLoad, int revision, string displayName)
@@ -144,7 +144,7 @@ public sealed partial class CameraTile : Border
                 MediaPlayer mediaPlayer = GetOrCreateMainPlayer();
                 await InitializeVideoViewAsync(videoView, stopSource.Token);
                 await session.OpenAndPlayAsync(mediaPlayer, start, 1d, stopSource.Token);
-                SetMainPlayerMute(isInitialized);
+                SetMainPlayerMute(isMuted);
                 // The delay timer ticks every 500 ms; lastSdkData is reset to now first, so the
                 // first tick measures from playback start.
                 delayTimer.Interval = TimeSpan.FromMilliseconds(500);

@@ -42,9 +42,9 @@ public sealed partial class CameraTile : Border
 
         // The first pass through teardown mutes the main player and gives up this tile's place as
         // the audible tile.
-        if (!isInitialized)
+        if (!isMuted)
         {
-            isInitialized = true;
+            isMuted = true;
             SetMainPlayerMute(true);
 
             if (ReferenceEquals(audibleTileRef, this))

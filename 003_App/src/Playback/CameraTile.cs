@@ -303,7 +303,7 @@ namespace Playback
         /// </summary>
         private readonly DispatcherTimer delayTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         private readonly DispatcherTimer animationTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(40) };
-        private bool isInitialized = true;
+        private bool isMuted = true;
         private long unsetTicks = -4611686018427387904L;
         private string statusText = StringTable.StringAt2();
         private double zoomFactor = 1.0;
