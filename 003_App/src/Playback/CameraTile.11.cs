@@ -72,8 +72,8 @@ public sealed partial class CameraTile : Border
     private int sessionAttempt, connectionRevision, deviceFrames;
     private CancellationTokenSource? loadCts, clockCts, pictureCts;
     private DateTime? pictureClockStarted;
-    // isRetryPending: SDK live on the native surface; isReconnecting: SDK playback on it.
-    private bool devicePlaybackActive, isRetryPending, isReconnecting, nativeLiveHealthy, devicePlaying, isAttached, hasShownVideo, isStopping;
+    // sdkLiveActive: SDK live on the native surface; sdkPlaybackActive: SDK playback on it.
+    private bool devicePlaybackActive, sdkLiveActive, sdkPlaybackActive, nativeLiveHealthy, devicePlaying, isAttached, hasShownVideo, isStopping;
     private long decodedFrames, deviceFrameIndex, playbackEpochSeconds;
     private DateTimeOffset playbackStartTime, playbackEndTime;
     private double playbackProgress;
@@ -147,7 +147,7 @@ public sealed partial class CameraTile : Border
     /// <summary>The click-through popup with the AI rule marks over the tile.</summary>
     internal TileHoverPopup AiMarks => activeSessionHandle;
 
-    internal bool HasVideo => isRetryPending ? nativeLiveHealthy
+    internal bool HasVideo => sdkLiveActive ? nativeLiveHealthy
         : devicePlaybackActive && deviceSource == null ? devicePlaying
         : State == TileState.Playing && player is { VoutCount: > 0 };
 
@@ -155,7 +155,7 @@ public sealed partial class CameraTile : Border
     {
         get
         {
-            if (isRetryPending || (devicePlaybackActive && deviceSource == null))
+            if (sdkLiveActive || (devicePlaybackActive && deviceSource == null))
                 return decodedFrames;
             using Media? media = player?.Media;
             return media?.Statistics.DisplayedPictures ?? 0;
@@ -300,7 +300,7 @@ public sealed partial class CameraTile : Border
     {
         var sdk = new ProbeResult(camera);
         activeSdk = sdk;
-        isRetryPending = true;
+        sdkLiveActive = true;
         ShowNativeSurface();
         await WaitForSurfaceAsync(token);
         PlaybackStatus ready = await sdk.ConnectAsync(token);
@@ -347,7 +347,7 @@ public sealed partial class CameraTile : Border
             ProfileToken = StringTable.PlaybackProfileToken();
             canShowOverlay = true;
             sdButton.Visibility = contextButton.Visibility = Visibility.Collapsed;
-            devicePlaybackActive = isReconnecting = true;
+            devicePlaybackActive = sdkPlaybackActive = true;
             clockPaused = devicePlaying = false;
             playButton.Content = StringTable.PlayButtonContent();
             playbackStartTime = start;

@@ -279,7 +279,7 @@ public sealed partial class CameraTile : Border
 
     private void OnPanCompleted(int x, int y)
     {
-        if ((!devicePlaybackActive && !isRetryPending) || isShuttingDown)
+        if ((!devicePlaybackActive && !sdkLiveActive) || isShuttingDown)
         {
             return;
         }

@@ -320,7 +320,7 @@ public sealed partial class CameraTile : Border
 	{
 		if (devicePlaybackActive || !HasVideo)
 			return null;
-		if (isRetryPending)
+		if (sdkLiveActive)
 		{
 			var sdk = activeSdk;
 			return sdk == null ? null : await sdk.e(token);

@@ -227,8 +227,8 @@ public sealed partial class CameraTile : Border
         this.animationTimer.Stop();
         ProbeResult? session = this.activeSdk;
         if (this.isShuttingDown || this.hasStarted || !this.IsVisible
-            || (!this.devicePlaybackActive && !this.isRetryPending)
-            || (this.devicePlaybackActive && !this.isReconnecting)
+            || (!this.devicePlaybackActive && !this.sdkLiveActive)
+            || (this.devicePlaybackActive && !this.sdkPlaybackActive)
             || session == null || this.nativeSurface.SurfaceHandle == IntPtr.Zero)
         {
             return;

@@ -36,7 +36,7 @@ public sealed partial class CameraTile : Border
             CaltaRio.App.App.Audit.Log(StringTable.SnapshotAuditCategory(), StringTable.ClipSavedAudit(), Config.Id);
             noticeHandlers?.Invoke(StringTable.ClipSavedNotice());
         }
-        else if (isRetryPending)
+        else if (sdkLiveActive)
         {
             if (activeSdk == null)
                 throw new InvalidOperationException(StringTable.NoSdkForRetryMessage());

@@ -129,11 +129,11 @@ public sealed partial class CameraTile : Border
         }
 
         devicePlaybackActive = false;
-        isRetryPending = false;
+        sdkLiveActive = false;
         nativeLiveHealthy = false;
         decodedFrames = 0L;
         devicePlaying = false;
-        isReconnecting = false;
+        sdkPlaybackActive = false;
         nativeSurface.ShowChild(false, true);
         ((UIElement)nativeSurface).Visibility = Visibility.Collapsed;
         ((UIElement)bottomPanel).Visibility = Visibility.Collapsed;
@@ -158,7 +158,7 @@ public sealed partial class CameraTile : Border
         // The stop command goes to the SDK only when a file was being recorded and either a retry
         // is pending or the SDK uses the native container; otherwise the preview player is simply
         // stopped below.
-        if (hadRecording && activeSdk != null && (isRetryPending || activeSdk.Container == StringTable.NativeContainer()))
+        if (hadRecording && activeSdk != null && (sdkLiveActive || activeSdk.Container == StringTable.NativeContainer()))
         {
             try
             {
