@@ -302,17 +302,17 @@ public sealed partial class CameraTile : Border
         return Task.CompletedTask;
     }
 
-    private Task ShowTalkMenuAsync()
+    private Task RequestSlowerAsync()
     {
         return RunInteraction(StringTable.LiveActionName(), 0.0, SlowerAsync);
     }
 
-    private Task ShowChannelMenuAsync()
+    private Task RequestNormalSpeedAsync()
     {
         return RunInteraction(StringTable.StopActionName(), 0.0, NormalSpeedAsync);
     }
 
-    private Task ShowProfileMenuAsync()
+    private Task RequestFasterAsync()
     {
         return RunInteraction(StringTable.PauseActionName(), 0.0, FasterAsync);
     }

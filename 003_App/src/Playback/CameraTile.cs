@@ -207,9 +207,9 @@ namespace Playback
             expandButton.ToolTip = StringTable.AudioButtonTooltip();
             AddControlButton(bottomPanel, StringTable.PlaybackButtonText(), RunPlaybackAsync, StringTable.PlaybackButtonAccent(), false);
             playButton = AddControlButton(bottomPanel, StringTable.PlayPauseButtonText(), TogglePlaybackAsync, null, false);
-            AddControlButton(bottomPanel, StringTable.TalkMenuButtonText(), ShowTalkMenuAsync, null, false);
-            AddControlButton(bottomPanel, StringTable.ChannelMenuButtonText(), ShowChannelMenuAsync, null, false);
-            AddControlButton(bottomPanel, StringTable.ProfileMenuButtonText(), ShowProfileMenuAsync, null, false);
+            AddControlButton(bottomPanel, StringTable.TalkMenuButtonText(), RequestSlowerAsync, null, false);
+            AddControlButton(bottomPanel, StringTable.ChannelMenuButtonText(), RequestNormalSpeedAsync, null, false);
+            AddControlButton(bottomPanel, StringTable.ProfileMenuButtonText(), RequestFasterAsync, null, false);
             AddControlButton(bottomPanel, StringTable.ZoomOutButtonText(), ZoomOutAsync, null, false);
             AddControlButton(bottomPanel, StringTable.ZoomInButtonText(), ZoomInAsync, null, false);
             AddControlButton(bottomPanel, StringTable.StopButtonText(), StopAndRaiseAsync, null, true).ToolTip = StringTable.StopButtonTooltip();
