@@ -55,7 +55,7 @@ public sealed partial class CameraTile : Border
         this.closeRequestedHandlers?.Invoke(this);
         try
         {
-            await this.ConnectAsync2();
+            await this.ClearAsync();
         }
         catch (Exception aaa) when (!(aaa is OutOfMemoryException))
         {

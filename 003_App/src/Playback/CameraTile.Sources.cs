@@ -430,7 +430,7 @@ public sealed partial class CameraTile : Border
     }
 
     /// <summary>Stops what the tile shows and forgets the camera: the tile is empty again.</summary>
-    internal async Task ConnectAsync2()
+    internal async Task ClearAsync()
     {
         Interlocked.Increment(ref connectionRevision);
         loadCts?.Cancel();

@@ -301,7 +301,7 @@ public sealed partial class CameraTile : Border
     {
         if (CanEndRecording(StringTable.ConnectAction()))
         {
-            await ConnectAsync2();
+            await ClearAsync();
         }
     }
 

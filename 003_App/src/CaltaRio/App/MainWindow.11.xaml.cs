@@ -91,7 +91,7 @@ public partial class MainWindow
                 return;
 
             foreach (var tile in AllTiles.Where(DelegateCache2.Instance.IsStreamLogging))
-                await tile.ConnectAsync2();
+                await tile.ClearAsync();
 
             ShowStatus(StringTable.LowDiskSpaceStatus(), StatusTone.Failure);
         }

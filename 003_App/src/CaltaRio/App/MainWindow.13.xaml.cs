@@ -352,7 +352,7 @@ public partial class MainWindow : Window, IMainView {
         }
 
         internal Task RunVideoLoad(CameraTile da) {
-            return da.ConnectAsync2();
+            return da.ClearAsync();
         }
 
         /// <summary>
@@ -768,11 +768,11 @@ public partial class MainWindow : Window, IMainView {
         }
 
         internal Task StartStreamTaskAlt(CameraTile da) {
-            return da.ConnectAsync2();
+            return da.ClearAsync();
         }
 
         internal Task StartStreamTaskB(CameraTile da) {
-            return da.ConnectAsync2();
+            return da.ClearAsync();
         }
 
         internal bool IsManagementChecked(DeviceTreeItem da) {

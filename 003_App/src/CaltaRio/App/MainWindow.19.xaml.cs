@@ -340,7 +340,7 @@ public partial class MainWindow : Window, IMainView
                 return tile.RefreshStreamAsync();
             }
 
-            return tile.ConnectAsync2();
+            return tile.ClearAsync();
         }
 
         internal Task<bool> LoadSourceAsync(DeviceTreeItem item, int index)

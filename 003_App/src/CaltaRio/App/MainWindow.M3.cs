@@ -541,7 +541,7 @@ public partial class MainWindow
         await WaitForTileLockAsync(tile);
         if (HasMatchingTimestamp(ref context))
         {
-            await tile.ConnectAsync2();
+            await tile.ClearAsync();
         }
     }
 
