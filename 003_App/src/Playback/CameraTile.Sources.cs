@@ -455,11 +455,6 @@ public sealed partial class CameraTile : Border
         }
     }
 
-    /// <summary>Stops what the tile shows; the camera stays, for a retry.</summary>
-    internal Task ConnectAsync() => DisconnectAsync();
-
-    internal Task SyncPlaybackAsync() => DisconnectAsync();
-
     /// <summary>The playback state: the worker's for SDK playback, the tile's own clock for LibVLC playback.</summary>
     internal async Task<PlaybackStatus> GetFrameAsync(CancellationToken token)
     {

@@ -632,7 +632,7 @@ internal sealed partial class ClipAnalyzer
 			{
 				try
 				{
-					await tile.SyncPlaybackAsync();
+					await tile.DisconnectAsync();
 				}
 				catch (Exception ex) when (!(ex is OutOfMemoryException))
 				{

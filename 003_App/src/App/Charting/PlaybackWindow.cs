@@ -202,7 +202,7 @@ internal class PlaybackWindow : Window
 			{
 				// Errors here are swallowed since the window is already gone and has nowhere to
 				// show them.
-				await Player.SyncPlaybackAsync();
+				await Player.DisconnectAsync();
 			}
 			catch (Exception ex) when (ex is not OutOfMemoryException)
 			{

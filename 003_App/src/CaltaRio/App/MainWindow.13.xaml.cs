@@ -296,7 +296,7 @@ public partial class MainWindow : Window, IMainView {
         }
 
         internal Task IsNotSuffixed(CameraTile da) {
-            return da.SyncPlaybackAsync();
+            return da.DisconnectAsync();
         }
 
         /// <summary>

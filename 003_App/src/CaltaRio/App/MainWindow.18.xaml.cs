@@ -123,7 +123,7 @@ public partial class MainWindow : Window, IMainView
 
         internal async Task StopAsync()
         {
-            await this.Target.ConnectAsync();
+            await this.Target.DisconnectAsync();
         }
 
         internal Task ShowCamera()
