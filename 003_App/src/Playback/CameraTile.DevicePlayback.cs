@@ -99,7 +99,7 @@ public sealed partial class CameraTile : Border
                 if (revision != Volatile.Read(ref connectionRevision))
                     return;
 
-                await RestartAsync2(false);
+                await ResetToOfflineAsync(false);
                 Config = config;
                 canShowOverlay = true;
                 sdButton.Visibility = Visibility.Collapsed;
@@ -268,7 +268,7 @@ public sealed partial class CameraTile : Border
         await captureLock.WaitAsync();
         try
         {
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             CaltaRio.App.App.Audit.Log(StringTable.StopAuditCategory(), StringTable.StoppedAudit(), Config?.Id);
             infoText.Text = StringTable.StoppedText();
             infoText.SetResourceReference(TextBlock.ForegroundProperty, StringTable.NormalTextBrushKey());

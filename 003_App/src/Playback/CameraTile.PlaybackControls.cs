@@ -245,8 +245,8 @@ namespace Playback
                 {
                     return;
                 }
-                await this.RestartAsync2(false);
-                // The flag is set only after RestartAsync2 finishes, so that call still runs as a
+                await this.ResetToOfflineAsync(false);
+                // The flag is set only after ResetToOfflineAsync finishes, so that call still runs as a
                 // normal stop.
                 this.isShuttingDown = true;
                 // The player is detached from the view before the view and the players are

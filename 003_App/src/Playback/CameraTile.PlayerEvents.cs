@@ -449,7 +449,7 @@ public sealed partial class CameraTile : Border
                 }
                 // Restarts before the Failed text and state are written, so the failure shown is
                 // the last word for this attempt.
-                await tile.RestartAsync2(false);
+                await tile.ResetToOfflineAsync(false);
                 tile.infoText.Text = StringTable.StringAt2();
                 tile.ApplyState(CaltaRio.App.TileState.Failed, StringTable.StringAt2());
                 CaltaRio.App.App.Audit.A(StringTable.azd(), StringTable.ResourceText5962(), tile.Config?.Id,

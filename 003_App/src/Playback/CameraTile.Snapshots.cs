@@ -148,7 +148,7 @@ public sealed partial class CameraTile : Border
 					return;
 				// The restart happens before the state change so listeners notified below see the
 				// tile already stopped and marked Failed.
-				await Tile.RestartAsync2(false);
+				await Tile.ResetToOfflineAsync(false);
 				Tile.ApplyState(CaltaRio.App.TileState.Failed, StringTable.gz());
 				Tile.LogEvent(StringTable.ResourceText5964(), ErrorFormatter.A(error));
 				Tile.updatedHandlers?.Invoke(Tile);

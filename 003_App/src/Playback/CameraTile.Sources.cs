@@ -191,7 +191,7 @@ public sealed partial class CameraTile : Border
         {
             if (revision != Volatile.Read(ref connectionRevision))
                 return;
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             if (Control != null && Config?.Id != camera.Id)
             {
                 Control.Dispose();
@@ -341,7 +341,7 @@ public sealed partial class CameraTile : Border
         {
             if (revision != Volatile.Read(ref connectionRevision))
                 return;
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             Config = config;
             DisplayName = displayName;
             ProfileToken = StringTable.PlaybackProfileToken();
@@ -373,7 +373,7 @@ public sealed partial class CameraTile : Border
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             ApplyState(TileState.Failed, StringTable.PlaybackFailedReason());
             updatedHandlers?.Invoke(this);
             throw;
@@ -438,7 +438,7 @@ public sealed partial class CameraTile : Border
         await captureLock.WaitAsync();
         try
         {
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             Control?.Dispose();
             Control = null;
             Session = null;

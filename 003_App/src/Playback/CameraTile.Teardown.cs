@@ -17,7 +17,7 @@ public sealed partial class CameraTile : Border
     /// Brings the tile back to its offline, empty state. Each step that may fail is audited and
     /// does not stop the steps after it.
     /// </summary>
-    private async Task RestartAsync2(bool isDisposing)
+    private async Task ResetToOfflineAsync(bool isDisposing)
     {
         ShowOfflinePlaceholder();
         StopStream(null, false);
