@@ -72,8 +72,8 @@ public sealed partial class CameraTile : Border
     private int sessionAttempt, connectionRevision, deviceFrames;
     private CancellationTokenSource? loadCts, clockCts, pictureCts;
     private DateTime? pictureClockStarted;
-    // isRetryPending: SDK live on the native surface; isReconnecting: SDK playback on it.
-    private bool devicePlaybackActive, isRetryPending, isReconnecting, nativeLiveHealthy, devicePlaying, isAttached, isLoading, isStopping;
+    // sdkLiveActive: SDK live on the native surface; sdkPlaybackActive: SDK playback on it.
+    private bool devicePlaybackActive, sdkLiveActive, sdkPlaybackActive, nativeLiveHealthy, devicePlaying, isAttached, hasShownVideo, isStopping;
     private long decodedFrames, deviceFrameIndex, playbackEpochSeconds;
     private DateTimeOffset playbackStartTime, playbackEndTime;
     private double playbackProgress;
@@ -147,7 +147,7 @@ public sealed partial class CameraTile : Border
     /// <summary>The click-through popup with the AI rule marks over the tile.</summary>
     internal TileHoverPopup AiMarks => activeSessionHandle;
 
-    internal bool HasVideo => isRetryPending ? nativeLiveHealthy
+    internal bool HasVideo => sdkLiveActive ? nativeLiveHealthy
         : devicePlaybackActive && deviceSource == null ? devicePlaying
         : State == TileState.Playing && player is { VoutCount: > 0 };
 
@@ -155,7 +155,7 @@ public sealed partial class CameraTile : Border
     {
         get
         {
-            if (isRetryPending || (devicePlaybackActive && deviceSource == null))
+            if (sdkLiveActive || (devicePlaybackActive && deviceSource == null))
                 return decodedFrames;
             using Media? media = player?.Media;
             return media?.Statistics.DisplayedPictures ?? 0;
@@ -191,7 +191,7 @@ public sealed partial class CameraTile : Border
         {
             if (revision != Volatile.Read(ref connectionRevision))
                 return;
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             if (Control != null && Config?.Id != camera.Id)
             {
                 Control.Dispose();
@@ -203,7 +203,7 @@ public sealed partial class CameraTile : Border
             DisplayName = displayName ?? FormatCameraName(camera, ProfileToken);
             canShowOverlay = true;
             sdButton.Visibility = contextButton.Visibility = Visibility.Visible;
-            isLoading = false;
+            hasShownVideo = false;
             sessionAttempt = 0;
             ApplyState(TileState.Connecting);
             // Opens on one device share its limiter, which widens after quick opens and narrows
@@ -300,7 +300,7 @@ public sealed partial class CameraTile : Border
     {
         var sdk = new ProbeResult(camera);
         activeSdk = sdk;
-        isRetryPending = true;
+        sdkLiveActive = true;
         ShowNativeSurface();
         await WaitForSurfaceAsync(token);
         PlaybackStatus ready = await sdk.ConnectAsync(token);
@@ -341,13 +341,13 @@ public sealed partial class CameraTile : Border
         {
             if (revision != Volatile.Read(ref connectionRevision))
                 return;
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             Config = config;
             DisplayName = displayName;
             ProfileToken = StringTable.PlaybackProfileToken();
             canShowOverlay = true;
             sdButton.Visibility = contextButton.Visibility = Visibility.Collapsed;
-            devicePlaybackActive = isReconnecting = true;
+            devicePlaybackActive = sdkPlaybackActive = true;
             clockPaused = devicePlaying = false;
             playButton.Content = StringTable.PlayButtonContent();
             playbackStartTime = start;
@@ -373,7 +373,7 @@ public sealed partial class CameraTile : Border
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             ApplyState(TileState.Failed, StringTable.PlaybackFailedReason());
             updatedHandlers?.Invoke(this);
             throw;
@@ -430,7 +430,7 @@ public sealed partial class CameraTile : Border
     }
 
     /// <summary>Stops what the tile shows and forgets the camera: the tile is empty again.</summary>
-    internal async Task ConnectAsync2()
+    internal async Task ClearAsync()
     {
         Interlocked.Increment(ref connectionRevision);
         loadCts?.Cancel();
@@ -438,7 +438,7 @@ public sealed partial class CameraTile : Border
         await captureLock.WaitAsync();
         try
         {
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             Control?.Dispose();
             Control = null;
             Session = null;
@@ -454,18 +454,6 @@ public sealed partial class CameraTile : Border
             captureLock.Release();
         }
     }
-
-    /// <summary>Stops what the tile shows; the camera stays, for a retry.</summary>
-    internal Task ConnectAsync() => DisconnectAsync();
-
-    internal Task SyncPlaybackAsync() => DisconnectAsync();
-
-    // The speed steps, under the names the window's playback commands and the clip analyzer use.
-    internal Task PauseAsync() => FasterAsync();
-
-    internal Task StartLiveAsync() => SlowerAsync();
-
-    internal Task StopLiveAsync() => NormalSpeedAsync();
 
     /// <summary>The playback state: the worker's for SDK playback, the tile's own clock for LibVLC playback.</summary>
     internal async Task<PlaybackStatus> GetFrameAsync(CancellationToken token)
@@ -513,7 +501,7 @@ public sealed partial class CameraTile : Border
     private Task RunInteraction(string name, double value, Func<Task> action)
         => PlaybackInteraction is { } interaction ? interaction(this, name, value) : action();
 
-    private Task TogglePlaybackAsync() => RunInteraction(StringTable.ajr(), clockPaused ? 0d : 1d, ToggleMuteAsync);
+    private Task TogglePlaybackAsync() => RunInteraction(StringTable.ajr(), clockPaused ? 0d : 1d, TogglePauseAsync);
 
     private async Task SeekClipAsync(PlaybackSession session, DateTimeOffset time)
     {

@@ -279,7 +279,7 @@ public sealed partial class CameraTile : Border
 
     private void OnPanCompleted(int x, int y)
     {
-        if ((!devicePlaybackActive && !isRetryPending) || isShuttingDown)
+        if ((!devicePlaybackActive && !sdkLiveActive) || isShuttingDown)
         {
             return;
         }
@@ -302,19 +302,19 @@ public sealed partial class CameraTile : Border
         return Task.CompletedTask;
     }
 
-    private Task ShowTalkMenuAsync()
+    private Task RequestSlowerAsync()
     {
-        return RunInteraction(StringTable.LiveActionName(), 0.0, StartLiveAsync);
+        return RunInteraction(StringTable.LiveActionName(), 0.0, SlowerAsync);
     }
 
-    private Task ShowChannelMenuAsync()
+    private Task RequestNormalSpeedAsync()
     {
-        return RunInteraction(StringTable.StopActionName(), 0.0, StopLiveAsync);
+        return RunInteraction(StringTable.StopActionName(), 0.0, NormalSpeedAsync);
     }
 
-    private Task ShowProfileMenuAsync()
+    private Task RequestFasterAsync()
     {
-        return RunInteraction(StringTable.PauseActionName(), 0.0, PauseAsync);
+        return RunInteraction(StringTable.PauseActionName(), 0.0, FasterAsync);
     }
 
     private Task ZoomOutAsync()
@@ -480,9 +480,9 @@ public sealed partial class CameraTile : Border
         CloseOverlays();
     }
 
-    private Task ToggleMuteAsync()
+    private Task TogglePauseAsync()
     {
-        return SetSoundEnabledAsync(!clockPaused);
+        return SetPausedAsync(!clockPaused);
     }
 
     /// <summary>

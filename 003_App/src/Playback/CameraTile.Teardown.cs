@@ -17,7 +17,7 @@ public sealed partial class CameraTile : Border
     /// Brings the tile back to its offline, empty state. Each step that may fail is audited and
     /// does not stop the steps after it.
     /// </summary>
-    private async Task RestartAsync2(bool isDisposing)
+    private async Task ResetToOfflineAsync(bool isDisposing)
     {
         ShowOfflinePlaceholder();
         StopStream(null, false);
@@ -42,9 +42,9 @@ public sealed partial class CameraTile : Border
 
         // The first pass through teardown mutes the main player and gives up this tile's place as
         // the audible tile.
-        if (!isInitialized)
+        if (!isMuted)
         {
-            isInitialized = true;
+            isMuted = true;
             SetMainPlayerMute(true);
 
             if (ReferenceEquals(audibleTileRef, this))
@@ -129,11 +129,11 @@ public sealed partial class CameraTile : Border
         }
 
         devicePlaybackActive = false;
-        isRetryPending = false;
+        sdkLiveActive = false;
         nativeLiveHealthy = false;
         decodedFrames = 0L;
         devicePlaying = false;
-        isReconnecting = false;
+        sdkPlaybackActive = false;
         nativeSurface.ShowChild(false, true);
         ((UIElement)nativeSurface).Visibility = Visibility.Collapsed;
         ((UIElement)bottomPanel).Visibility = Visibility.Collapsed;
@@ -158,7 +158,7 @@ public sealed partial class CameraTile : Border
         // The stop command goes to the SDK only when a file was being recorded and either a retry
         // is pending or the SDK uses the native container; otherwise the preview player is simply
         // stopped below.
-        if (hadRecording && activeSdk != null && (isRetryPending || activeSdk.Container == StringTable.NativeContainer()))
+        if (hadRecording && activeSdk != null && (sdkLiveActive || activeSdk.Container == StringTable.NativeContainer()))
         {
             try
             {
@@ -301,7 +301,7 @@ public sealed partial class CameraTile : Border
     {
         if (CanEndRecording(StringTable.ConnectAction()))
         {
-            await ConnectAsync2();
+            await ClearAsync();
         }
     }
 

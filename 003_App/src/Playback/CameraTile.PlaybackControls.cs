@@ -174,10 +174,9 @@ namespace Playback
                     await other.SetAudioAsync(true);
                 }
             }
-            // isInitialized holds the muted state in this method.
-            this.isInitialized = muted;
-            this.SetMainPlayerMute(this.isInitialized);
-            if (!this.isInitialized)
+            this.isMuted = muted;
+            this.SetMainPlayerMute(this.isMuted);
+            if (!this.isMuted)
             {
                 audibleTileRef = this;
             }
@@ -188,25 +187,25 @@ namespace Playback
             this.UpdateButtonIcons();
             CaltaRio.App.App.Audit.Log(
                 StringTable.EventTypeAudio(),
-                (this.isInitialized ? StringTable.AudioMuted() : StringTable.AudioUnmuted()),
+                (this.isMuted ? StringTable.AudioMuted() : StringTable.AudioUnmuted()),
                 Config?.Id);
             await this.ApplySdkMuteAsync();
         }
 
-        internal async Task SetSoundEnabledAsync(bool C)
+        internal async Task SetPausedAsync(bool paused)
         {
             global::App.Licensing.PlaybackSession session = this.deviceSource;
             // An active device session takes precedence over the SDK source.
             if (this.devicePlaybackActive && session != null)
             {
-                await session.SetPausedAsync(C, this.stopSource.Token);
+                await session.SetPausedAsync(paused, this.stopSource.Token);
                 this.lastSdkData = DateTime.UtcNow;
-                this.clockPaused = C;
-                this.playButton.Content = (C ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
-                this.infoText.Text = (C ? StringTable.PausedStatus() : StringTable.PlayingStatus());
+                this.clockPaused = paused;
+                this.playButton.Content = (paused ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
+                this.infoText.Text = (paused ? StringTable.PausedStatus() : StringTable.PlayingStatus());
                 CaltaRio.App.App.Audit.Log(
                     StringTable.EventTypePlayerControl(),
-                    (C ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
+                    (paused ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
                     Config?.Id);
                 return;
             }
@@ -215,14 +214,14 @@ namespace Playback
             {
                 throw new InvalidOperationException(StringTable.NoActiveSourceError());
             }
-            await this.activeSdk.SetPausedAsync(C, this.stopSource.Token);
+            await this.activeSdk.SetPausedAsync(paused, this.stopSource.Token);
             this.lastSdkData = DateTime.UtcNow;
-            this.clockPaused = C;
-            this.playButton.Content = (C ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
-            this.infoText.Text = (C ? StringTable.PausedStatus() : StringTable.PlayingStatusSdk());
+            this.clockPaused = paused;
+            this.playButton.Content = (paused ? StringTable.PausedButtonText() : StringTable.PlayingButtonText());
+            this.infoText.Text = (paused ? StringTable.PausedStatus() : StringTable.PlayingStatusSdk());
             CaltaRio.App.App.Audit.Log(
                 StringTable.EventTypePlayerControl(),
-                (C ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
+                (paused ? StringTable.PauseRequested() : StringTable.ResumeRequested()),
                 Config?.Id);
         }
 
@@ -246,8 +245,8 @@ namespace Playback
                 {
                     return;
                 }
-                await this.RestartAsync2(false);
-                // The flag is set only after RestartAsync2 finishes, so that call still runs as a
+                await this.ResetToOfflineAsync(false);
+                // The flag is set only after ResetToOfflineAsync finishes, so that call still runs as a
                 // normal stop.
                 this.isShuttingDown = true;
                 // The player is detached from the view before the view and the players are

@@ -36,7 +36,7 @@ public sealed partial class CameraTile : Border
             CaltaRio.App.App.Audit.Log(StringTable.SnapshotAuditCategory(), StringTable.ClipSavedAudit(), Config.Id);
             noticeHandlers?.Invoke(StringTable.ClipSavedNotice());
         }
-        else if (isRetryPending)
+        else if (sdkLiveActive)
         {
             if (activeSdk == null)
                 throw new InvalidOperationException(StringTable.NoSdkForRetryMessage());
@@ -80,8 +80,8 @@ public sealed partial class CameraTile : Border
         ApplyPlaybackOptions(media, sessionAttempt);
         if (!mediaPlayer.Play(media))
             throw new InvalidOperationException(StringTable.PlayFailedMessage());
-        // Mute follows isInitialized and is set after Play succeeds.
-        mediaPlayer.Mute = isInitialized;
+        // Mute follows isMuted and is set after Play succeeds.
+        mediaPlayer.Mute = isMuted;
     }
 
     private async Task StartPlaybackCoreAsync(CameraConfig config, int channel, DateTimeOffset start, DateTimeOffset end, Func<CancellationToken, Task>? postLoad, int revision, string displayName)
@@ -99,7 +99,7 @@ public sealed partial class CameraTile : Border
                 if (revision != Volatile.Read(ref connectionRevision))
                     return;
 
-                await RestartAsync2(false);
+                await ResetToOfflineAsync(false);
                 Config = config;
                 canShowOverlay = true;
                 sdButton.Visibility = Visibility.Collapsed;
@@ -144,7 +144,7 @@ public sealed partial class CameraTile : Border
                 MediaPlayer mediaPlayer = GetOrCreateMainPlayer();
                 await InitializeVideoViewAsync(videoView, stopSource.Token);
                 await session.OpenAndPlayAsync(mediaPlayer, start, 1d, stopSource.Token);
-                SetMainPlayerMute(isInitialized);
+                SetMainPlayerMute(isMuted);
                 // The delay timer ticks every 500 ms; lastSdkData is reset to now first, so the
                 // first tick measures from playback start.
                 delayTimer.Interval = TimeSpan.FromMilliseconds(500);
@@ -268,7 +268,7 @@ public sealed partial class CameraTile : Border
         await captureLock.WaitAsync();
         try
         {
-            await RestartAsync2(false);
+            await ResetToOfflineAsync(false);
             CaltaRio.App.App.Audit.Log(StringTable.StopAuditCategory(), StringTable.StoppedAudit(), Config?.Id);
             infoText.Text = StringTable.StoppedText();
             infoText.SetResourceReference(TextBlock.ForegroundProperty, StringTable.NormalTextBrushKey());

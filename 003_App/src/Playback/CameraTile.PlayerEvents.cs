@@ -55,7 +55,7 @@ public sealed partial class CameraTile : Border
         this.closeRequestedHandlers?.Invoke(this);
         try
         {
-            await this.ConnectAsync2();
+            await this.ClearAsync();
         }
         catch (Exception aaa) when (!(aaa is OutOfMemoryException))
         {
@@ -226,10 +226,10 @@ public sealed partial class CameraTile : Border
                 : tile.IsRecording ? StringTable.ajY() : StringTable.aZJ();
             tile.infoText.SetResourceReference(TextBlock.ForegroundProperty, StringTable.aJx());
             MediaPlayer mediaPlayer = tile.player;
-            // VoutCount is nonzero only once the player has a video output; the OR means isLoading
+            // VoutCount is nonzero only once the player has a video output; the OR means hasShownVideo
             // is set here but never cleared here.
             bool hasOutput = mediaPlayer != null && mediaPlayer.VoutCount != 0u;
-            tile.isLoading = tile.isLoading | hasOutput;
+            tile.hasShownVideo = tile.hasShownVideo | hasOutput;
             tile.ApplyState(CaltaRio.App.TileState.Playing, null);
         }
     }
@@ -449,7 +449,7 @@ public sealed partial class CameraTile : Border
                 }
                 // Restarts before the Failed text and state are written, so the failure shown is
                 // the last word for this attempt.
-                await tile.RestartAsync2(false);
+                await tile.ResetToOfflineAsync(false);
                 tile.infoText.Text = StringTable.StringAt2();
                 tile.ApplyState(CaltaRio.App.TileState.Failed, StringTable.StringAt2());
                 CaltaRio.App.App.Audit.A(StringTable.azd(), StringTable.ResourceText5962(), tile.Config?.Id,

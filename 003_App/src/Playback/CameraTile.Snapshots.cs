@@ -148,7 +148,7 @@ public sealed partial class CameraTile : Border
 					return;
 				// The restart happens before the state change so listeners notified below see the
 				// tile already stopped and marked Failed.
-				await Tile.RestartAsync2(false);
+				await Tile.ResetToOfflineAsync(false);
 				Tile.ApplyState(CaltaRio.App.TileState.Failed, StringTable.gz());
 				Tile.LogEvent(StringTable.ResourceText5964(), ErrorFormatter.A(error));
 				Tile.updatedHandlers?.Invoke(Tile);
@@ -320,7 +320,7 @@ public sealed partial class CameraTile : Border
 	{
 		if (devicePlaybackActive || !HasVideo)
 			return null;
-		if (isRetryPending)
+		if (sdkLiveActive)
 		{
 			var sdk = activeSdk;
 			return sdk == null ? null : await sdk.e(token);
@@ -401,17 +401,17 @@ public sealed partial class CameraTile : Border
 			return;
 		try
 		{
-			await sdk.C(!isInitialized, stopSource.Token);
+			await sdk.C(!isMuted, stopSource.Token);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException or TimeoutException)
 		{
 			// Failures are ignored when already muted or when the tile is stopping; otherwise the
 			// tile falls back to a local mute so the UI never shows unmuted audio the device did
 			// not confirm.
-			if (isInitialized || stopSource.IsCancellationRequested)
+			if (isMuted || stopSource.IsCancellationRequested)
 				return;
 			CaltaRio.App.App.Audit.A(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.B(ex), (string?)null, (long?)null);
-			isInitialized = true;
+			isMuted = true;
 			SetMainPlayerMute(true);
 			// Only clears the shared audible-tile reference when it points at this tile, leaving
 			// another tile's audio ownership intact.
