@@ -336,7 +336,7 @@ public sealed partial class MainWindow2 : Window
                 string detail = await client.A(settings, timeout.Token);
                 // The success audit entry is written only after the recorder accepted the
                 // settings, so a failed attempt never leaves a success record.
-                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.dy(), new Guid?(Owner.camera.Id), (string)null, StringTable.BBf(), default(long?));
+                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.dy(), Owner.camera.Id, null, StringTable.BBf(), null);
                 // Caches the camera address under its slot number for later display; this happens
                 // only on success.
                 Owner.indexLabels[slot] = settings.Address;
@@ -348,7 +348,7 @@ public sealed partial class MainWindow2 : Window
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 ConnectedSlots.Remove(slot);
-                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.StringAt299(), new Guid?(Owner.camera.Id), global::d.ErrorFormatter.B(ex), (string)null, default(long?));
+                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.StringAt299(), Owner.camera.Id, global::d.ErrorFormatter.B(ex), null, null);
                 throw;
             }
         }

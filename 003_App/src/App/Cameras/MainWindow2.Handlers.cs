@@ -405,7 +405,7 @@ public sealed partial class MainWindow2 : Window
         {
         }
 
-        internal bool IsTabMatch(CameraTab tab) => (object)this.Window.FindTabForPanel(tab.Panel) == (object)this.Tab;
+        internal bool IsTabMatch(CameraTab tab) => this.Window.FindTabForPanel(tab.Panel) == this.Tab;
 
         /// <summary>
         /// True when the tab has no editors or when any editor is unsupported.

@@ -198,7 +198,7 @@ public partial class MainWindow : Window, IMainView
             .ToArray();
         if (added.Length != 0)
         {
-            this.LoadPageAsync((IReadOnlyList<DeviceTreeItem>)added, false);
+            this.LoadPageAsync(added, false);
         }
 
         return (

@@ -91,13 +91,13 @@ namespace CaltaRio.App
                 }
                 // Clicking toggles the setting. If this group is already the startup group it is
                 // cleared, otherwise it replaces any previous startup group.
-                bool flag = UserSettings.Current.StartupGroup != cameraGroup.Id;
+                bool makeStartup = UserSettings.Current.StartupGroup != cameraGroup.Id;
                 try
                 {
                     // Settings are cloned, edited and saved as a whole, so other settings keep
                     // their current values.
                     UserSettings.SettingsValues values = UserSettings.Current.Clone();
-                    values.StartupGroup = ((!flag) ? new Guid?() : ((Guid?)cameraGroup.Id));
+                    values.StartupGroup = makeStartup ? cameraGroup.Id : null;
                     UserSettings.Save(values);
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -105,7 +105,7 @@ namespace CaltaRio.App
                     Owner.ShowError(ex);
                     return;
                 }
-                Owner.SetStatus(flag ? StringTable.StartupGroupPrefix() + cameraGroup.Name + StringTable.StartupGroupSetSuffix() : StringTable.StartupGroupPrefix() + cameraGroup.Name + StringTable.StartupGroupClearedSuffix(), StatusTone.Success);
+                Owner.SetStatus(makeStartup ? StringTable.StartupGroupPrefix() + cameraGroup.Name + StringTable.StartupGroupSetSuffix() : StringTable.StartupGroupPrefix() + cameraGroup.Name + StringTable.StartupGroupClearedSuffix(), StatusTone.Success);
             }
         }
 

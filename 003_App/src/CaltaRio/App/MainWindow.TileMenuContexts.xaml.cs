@@ -23,7 +23,7 @@ public partial class MainWindow
         {
             // The user can cancel here; returning skips the reload and leaves the tiles and their
             // streams untouched.
-            if (!Window.ConfirmStopStreams((IEnumerable<CameraTile>)Window.layoutAnimator.entries, Filter))
+            if (!Window.ConfirmStopStreams(Window.layoutAnimator.entries, Filter))
             {
                 return;
             }
@@ -105,7 +105,7 @@ public partial class MainWindow
                 // Interlocked and ConcurrentBag allow several restarts to record failures at the
                 // same time.
                 Interlocked.Increment(ref FailureCount);
-                App.Audit.A(StringTable.ResourceText5984(), StringTable.StringAt299(), default(Guid?), global::d.ErrorFormatter.B(ex), Label, default(long?));
+                App.Audit.A(StringTable.ResourceText5984(), StringTable.StringAt299(), null, global::d.ErrorFormatter.B(ex), Label, null);
                 Failures.Add(MainWindow.DescribeException(ex));
             }
         }
