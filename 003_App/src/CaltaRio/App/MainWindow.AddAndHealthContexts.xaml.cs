@@ -30,7 +30,7 @@ namespace CaltaRio.App
                 // finished export.
                 await Task.Run(Callback ??= BuildReport);
                 App.Audit.Record(StringTable.ResourceText5723(), StringTable.ResourceText4139(), null, null, Cameras.Length.ToString(), null);
-                Window.IsLiveSource($"{StringTable.ResourceText3843()}{Cameras.Length}{StringTable.ResourceText3844()}{Path.GetFileName(SaveDialog.FileName)}{StringTable.StringAt380()}", StatusTone.Success);
+                Window.ShowStatusLine($"{StringTable.ResourceText3843()}{Cameras.Length}{StringTable.ResourceText3844()}{Path.GetFileName(SaveDialog.FileName)}{StringTable.StringAt380()}", StatusTone.Success);
             }
 
             internal void BuildReport()
@@ -60,7 +60,7 @@ namespace CaltaRio.App
                 byte[] bytes = await Task.Run(Loader ??= BuildReportBytes);
                 await File.WriteAllBytesAsync(SaveDialog.FileName, bytes);
                 App.Audit.Record(StringTable.ResourceText5723(), StringTable.StringAt1123(), null, null, Cameras.Length.ToString(), null);
-                Window.IsLiveSource($"{StringTable.ResourceText3843()}{Cameras.Length}{StringTable.ResourceText3844()}{Path.GetFileName(SaveDialog.FileName)}{StringTable.StringAt380()}", StatusTone.Success);
+                Window.ShowStatusLine($"{StringTable.ResourceText3843()}{Cameras.Length}{StringTable.ResourceText3844()}{Path.GetFileName(SaveDialog.FileName)}{StringTable.StringAt380()}", StatusTone.Success);
             }
         }
 
@@ -102,7 +102,7 @@ namespace CaltaRio.App
                 // This assumes the summary is non-empty. Its first letter is lowercased so it
                 // reads as the continuation of the prefix text.
                 char first = char.ToLower(summary[0]);
-                Window.IsLiveSource(string.Concat(StringTable.ResourceText5972(), first.ToString(), summary.Substring(1)), tone);
+                Window.ShowStatusLine(string.Concat(StringTable.ResourceText5972(), first.ToString(), summary.Substring(1)), tone);
                 Window.ShowScanResults(StringTable.ResourceText5973(), results.Select(DelegateCache2.Instance.BuildOutcomeSummary).ToArray());
                 // CreateTreeItem can return null when no tree node exists for the new id. OfType
                 // drops those, so only nodes actually present are reloaded.

@@ -46,7 +46,7 @@ public partial class MainWindow
         var error = await CollectSupportReportAsync(managedNodes.Where(context.IsLoadable), true);
         if (error != null)
         {
-            IsLiveSource(error, StatusTone.Failure);
+            ShowStatusLine(error, StatusTone.Failure);
         }
 
         // The user may have left the playback section or started another load while the report was
@@ -93,7 +93,7 @@ public partial class MainWindow
 
         if (permitted.Length < targets.Length)
         {
-            IsLiveSource(
+            ShowStatusLine(
                 $"{targets.Length - permitted.Length}{StringTable.ResourceText5776()}{context.Limits.Limit}{StringTable.LimitSuffixText()}",
                 StatusTone.Failure);
         }

@@ -26,7 +26,7 @@ public partial class MainWindow : Window, IMainView
     {
         var matcher = new DayButtonMatcher();
         // Each call takes a fresh version number; the check before closing compares against it.
-        var version = ++hoveredTileIndex;
+        var version = ++calendarPulseVersion;
 
         CalendarDayButton? dayButton = null;
         if (ElementMotion.Enabled && datePickerPopup.IsOpen && dateCalendar.SelectedDate is DateTime selected)
@@ -63,9 +63,9 @@ public partial class MainWindow : Window, IMainView
             await Dispatcher.Yield(DispatcherPriority.Input);
         }
 
-        // Closes the popup only if no later call bumped hoveredTileIndex while this one awaited,
+        // Closes the popup only if no later call bumped calendarPulseVersion while this one awaited,
         // so an older pulse cannot close a popup reopened or re-pulsed since.
-        if (version == hoveredTileIndex)
+        if (version == calendarPulseVersion)
         {
             datePickerPopup.IsOpen = false;
         }
@@ -137,7 +137,7 @@ public partial class MainWindow : Window, IMainView
         var failure = await CollectSupportReportAsync(managedNodes.Where(IsLeafSelectable), true);
         if (failure != null)
         {
-            IsLiveSource(failure, StatusTone.Failure);
+            ShowStatusLine(failure, StatusTone.Failure);
         }
 
         // An empty selection shows a different message depending on whether any cameras are

@@ -109,7 +109,7 @@ public partial class MainWindow : Window, IMainView
         LicenseGate.StopBackgroundChecks();
         AccessGuard.Changed -= RefreshLayoutAsync;
         global::App.Cameras.UserSettings.Changed -= ReloadLayoutIfVisible;
-        deviceGateway?.Stop();
+        recordingMonitor?.Stop();
         HideHoverPreview();
         RefreshPlaybackAsync();
         shutdownSource.Cancel();

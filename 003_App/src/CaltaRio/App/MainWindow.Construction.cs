@@ -461,7 +461,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         foreach (UIElement element in new UIElement[] { zoomComboBox, dateRangeButton, dateRangeText, showGridCheckBox, showMotionCheckBox })
             zoomPanel.Children.Add(element);
         exportGrid.ColumnDefinitions.Add(new ColumnDefinition());
-        var exportButtons = new StackPanel { Orientation = Orientation.Horizontal, Children = { exportStartButton, exportStopButton, exportCancelButton, exportBrowseButton, exportOpenButton, includeAudioCheckBox } };
+        var exportButtons = new StackPanel { Orientation = Orientation.Horizontal, Children = { exportStartButton, exportStopButton, exportCancelButton, exportBrowseButton, exportOpenButton, syncPlaybackCheckBox } };
         exportGrid.Children.Add(exportButtons);
         timelineCanvas.Height = 40;
         markerCanvas.IsHitTestVisible = false;
@@ -1408,7 +1408,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     /// <summary>The sync box: switched on, the playback tiles are brought to one time; either way the buttons follow it.</summary>
     private void OnPlaybackToggled(object sender, RoutedEventArgs e)
     {
-        if (includeAudioCheckBox.IsChecked == true)
+        if (syncPlaybackCheckBox.IsChecked == true)
             RequestPlaybackResync();
         UpdateButtonStyles();
     }

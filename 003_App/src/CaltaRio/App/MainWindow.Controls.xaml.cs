@@ -125,7 +125,7 @@ public partial class MainWindow : Window, IMainView
     internal Button exportCancelButton;
     internal Button exportBrowseButton;
     internal Button exportOpenButton;
-    internal CheckBox includeAudioCheckBox;
+    internal CheckBox syncPlaybackCheckBox;
     internal Canvas timelineCanvas;
     internal Canvas markerCanvas;
     internal Slider SeekSlider;
@@ -365,12 +365,12 @@ public partial class MainWindow : Window, IMainView
         exportBrowseButton.Click += OnLoadedAsync;
         exportOpenButton = new Button();
         exportOpenButton.Click += OpenSettingsWindow;
-        includeAudioCheckBox = new CheckBox();
+        syncPlaybackCheckBox = new CheckBox();
         // Checked and Unchecked go to the same handler, so it runs on both transitions and must
         // read IsChecked rather than assume a state. Unchecked alone would miss the switch on, and
         // Checked alone the switch off.
-        includeAudioCheckBox.Checked += OnPlaybackToggled;
-        includeAudioCheckBox.Unchecked += OnPlaybackToggled;
+        syncPlaybackCheckBox.Checked += OnPlaybackToggled;
+        syncPlaybackCheckBox.Unchecked += OnPlaybackToggled;
 
         timelineCanvas = new Canvas();
         // Anything drawn on the timeline is placed from its current width. Resizing must re-run

@@ -94,7 +94,7 @@ public partial class MainWindow
 
         internal void ReportFailure(string message)
         {
-            Window.IsLiveSource(message, StatusTone.Failure);
+            Window.ShowStatusLine(message, StatusTone.Failure);
             Window.ApplyPlaybackStatus(Device, message, true);
         }
 

@@ -237,7 +237,7 @@ public partial class MainWindow
 				// A failed engine load is audited by exception type name only, and the wall
 				// section is then not shown.
 				App.Audit.A(StringTable.ResourceText5726(), StringTable.ct(), null, ex.GetType().Name, null, null);
-				IsLiveSource(StringTable.ResourceText5727(), StatusTone.Failure);
+				ShowStatusLine(StringTable.ResourceText5727(), StatusTone.Failure);
 				return;
 			}
 			// The wall is shown only if the section is still the wall and no drag started while

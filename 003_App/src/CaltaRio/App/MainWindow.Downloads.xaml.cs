@@ -189,7 +189,7 @@ public partial class MainWindow : Window, IMainView
         var (summary, tone) = BuildAddResultSummary(results);
         // The summary's first letter is lowered so it reads as part of the sentence after the
         // prefix. This requires a non-empty summary.
-        this.IsLiveSource(StringTable.AddResultPrefix() + char.ToLower(summary[0]) + summary.Substring(1), tone);
+        this.ShowStatusLine(StringTable.AddResultPrefix() + char.ToLower(summary[0]) + summary.Substring(1), tone);
 
         DeviceTreeItem[] added = results
             .Where(result => result.Item2 == DeviceAddOutcome.Added)

@@ -64,11 +64,11 @@ public partial class MainWindow : Window, IMainView {
         int succeeded = results.Count(r => r.Ok);
         StatusTone tone = succeeded == results.Count ? StatusTone.Success : succeeded == 0 ? StatusTone.Error : StatusTone.Info;
         if (results.Count == 1) {
-            IsLiveSource($"{title}{StringTable.StringAt11()}{results[0].Name}{StringTable.StringAt297()}{results[0].Message}", tone);
+            ShowStatusLine($"{title}{StringTable.StringAt11()}{results[0].Name}{StringTable.StringAt297()}{results[0].Message}", tone);
             RefreshCommandStates();
             return;
         }
-        IsLiveSource($"{title}{StringTable.StringAt297()}{succeeded}{StringTable.StringAt283()}{results.Count}{StringTable.aTy()}", tone);
+        ShowStatusLine($"{title}{StringTable.StringAt297()}{succeeded}{StringTable.StringAt283()}{results.Count}{StringTable.aTy()}", tone);
         detailTitleText.Text = $"{title}{StringTable.StringAt11()}{succeeded}{StringTable.StringAt283()}{results.Count}{StringTable.aTZ()}";
         detailItemsControl.ItemsSource = results
             .Select(r => new TextBlock { Text = $"{r.Name}{StringTable.StringAt297()}{r.Message}", TextWrapping = TextWrapping.Wrap })

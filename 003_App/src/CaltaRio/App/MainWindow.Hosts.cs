@@ -63,7 +63,7 @@ public partial class MainWindow
         };
 
         // The live watch starts with the window's other background work, not in a verification run;
-        // closing the window stops it (deviceGateway.Stop).
+        // closing the window stops it (recordingMonitor.Stop).
         Loaded += (_, _) =>
         {
             if (allowMultiSelect)

@@ -42,7 +42,7 @@ public partial class MainWindow
     private static TimeSpan ReconnectDelay => TimeSpan.FromSeconds(ReconnectDelaySeconds);
 
     /// <summary>Playback commands go to every playback tile while the sync box is ticked.</summary>
-    private bool PlaybackSynchronized => includeAudioCheckBox?.IsChecked == true;
+    private bool PlaybackSynchronized => syncPlaybackCheckBox?.IsChecked == true;
 
     /// <summary>The device rows ticked in the device list.</summary>
     private IReadOnlyList<DeviceTreeItem> TickedManagedNodes =>
@@ -61,7 +61,7 @@ public partial class MainWindow
             StatusToast.Show(this, footerText.Text, tone ?? StatusText.ToneOf(message));
     }
 
-    private void IsLiveSource(string message, StatusTone? tone) => SetStatus(message, tone);
+    private void ShowStatusLine(string message, StatusTone? tone) => SetStatus(message, tone);
 
     private void ShowInfoStatus(string message) => SetStatus(message, StatusTone.Info);
 
@@ -331,18 +331,18 @@ public partial class MainWindow
     // ===== connection watch =====
 
     /// <summary>Each tick polls the devices that are offline (PollOfflineDevicesAsync backs the interval off).</summary>
-    private async void OnShutdownAsync(object? sender, EventArgs e)
+    private async void OnOfflinePollTick(object? sender, EventArgs e)
     {
         await PollOfflineDevicesAsync();
     }
 
-    private void ResetIdleTimer()
+    private void ResetOfflinePoll()
     {
-        idleTicks = 0;
-        if (autoHideTimer == null)
+        offlinePollStep = 0;
+        if (offlinePollTimer == null)
             return;
-        autoHideTimer.Stop();
-        autoHideTimer.Start();
+        offlinePollTimer.Stop();
+        offlinePollTimer.Start();
     }
 
     private void OnRefreshStopped(object? sender, EventArgs e) => StopConnectionWatch();

@@ -141,7 +141,7 @@ public partial class MainWindow : Window, IMainView
         await snapshotLock.WaitAsync();
         try
         {
-            if (isTimelineVisible)
+            if (devicesInitialized)
             {
                 return;
             }
@@ -151,7 +151,7 @@ public partial class MainWindow : Window, IMainView
             await TaskExtensions2.RunAllAsync<DeviceTreeItem>(managedNodes.ToArray(), new DeviceProbe { Owner = this }.ProbeDeviceAsync, UserSettings.StartupParallel);
             // Set only after RunAllAsync completes; if it throws, the flag stays false and a later
             // call tries again.
-            isTimelineVisible = true;
+            devicesInitialized = true;
         }
         finally
         {

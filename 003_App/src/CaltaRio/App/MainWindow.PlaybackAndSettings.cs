@@ -33,7 +33,7 @@ public partial class MainWindow
 {
     /// <summary>Zoom steps of the timeline, longest first: zooming in takes the first one shorter than the
     /// visible span, zooming out the last one longer.</summary>
-    private static readonly TimeSpan[] RetentionOptions =
+    private static readonly TimeSpan[] TimelineZoomSteps =
     {
         TimeSpan.FromHours(12), TimeSpan.FromHours(6), TimeSpan.FromHours(3), TimeSpan.FromHours(1),
         TimeSpan.FromMinutes(30), TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(1),
@@ -41,7 +41,7 @@ public partial class MainWindow
 
     /// <summary>Intervals of the offline-device poll, shortest first; each poll that finds devices to
     /// reconnect steps one further.</summary>
-    private static readonly TimeSpan[] SnapshotIntervals =
+    private static readonly TimeSpan[] OfflinePollIntervals =
     {
         TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(ReconnectDelaySeconds),
         TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(5),
@@ -57,7 +57,7 @@ public partial class MainWindow
     private CameraTile PlaybackAnchor => drawerState.primary is { IsPlayback: true } tile ? tile : null;
 
     /// <summary>The recording monitor behind the availability menu item, created on first use.</summary>
-    private RetentionMonitor Controller => deviceGateway ??= new RetentionMonitor(this);
+    private RetentionMonitor Controller => recordingMonitor ??= new RetentionMonitor(this);
 
     /// <summary>The PTZ control of the tile the PTZ panel drives.</summary>
     private global::Core.ICameraControl presetClient =>
@@ -84,7 +84,7 @@ public partial class MainWindow
         {
             return true;
         }
-        IsLiveSource(StringTable.PermissionDeniedPrefix() + PermissionGate.Current?.Name + StringTable.PermissionDeniedSuffix(), StatusTone.Failure);
+        ShowStatusLine(StringTable.PermissionDeniedPrefix() + PermissionGate.Current?.Name + StringTable.PermissionDeniedSuffix(), StatusTone.Failure);
         return false;
     }
 
@@ -381,7 +381,7 @@ public partial class MainWindow
         PageItem[] permitted = items.Where(item => loader.ChannelGroups.FindChannel(item.Camera.Id, GetChannelNumber(item))).Select(loader.BuildModel).ToArray();
         if (permitted.Length < items.Count)
         {
-            IsLiveSource($"{items.Count - permitted.Length}{StringTable.ResourceText5776()}{loader.ChannelGroups.Limit}{StringTable.LimitSuffixText()}", StatusTone.Failure);
+            ShowStatusLine($"{items.Count - permitted.Length}{StringTable.ResourceText5776()}{loader.ChannelGroups.Limit}{StringTable.LimitSuffixText()}", StatusTone.Failure);
             if (permitted.Length == 0)
             {
                 return Task.FromResult((items.Count, 0));

@@ -92,13 +92,13 @@ namespace CaltaRio.App
         private void StartConnectionWatch()
         {
             // The watch starts only once, and only when some startup connect mode is set.
-            if (autoHideTimer != null || UserSettings.Current.StartupConnect == StartupConnect.None)
+            if (offlinePollTimer != null || UserSettings.Current.StartupConnect == StartupConnect.None)
             {
                 return;
             }
-            autoHideTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = SnapshotIntervals[0] };
-            autoHideTimer.Tick += OnShutdownAsync;
-            autoHideTimer.Start();
+            offlinePollTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = OfflinePollIntervals[0] };
+            offlinePollTimer.Tick += OnOfflinePollTick;
+            offlinePollTimer.Start();
             NetworkChange.NetworkAddressChanged += OnNetworkChanged;
             NetworkChange.NetworkAvailabilityChanged += OnNetworkChanged;
             Closed += OnRefreshStopped;
@@ -108,14 +108,14 @@ namespace CaltaRio.App
         {
             NetworkChange.NetworkAddressChanged -= OnNetworkChanged;
             NetworkChange.NetworkAvailabilityChanged -= OnNetworkChanged;
-            autoHideTimer?.Stop();
+            offlinePollTimer?.Stop();
         }
 
         private void OnNetworkChanged(object sender, EventArgs e)
         {
             // Network events can arrive on a non-UI thread, so the reset is marshalled to the
             // dispatcher.
-            Dispatcher.BeginInvoke(new Action(ResetIdleTimer));
+            Dispatcher.BeginInvoke(new Action(ResetOfflinePoll));
         }
 
         internal bool ClosingForUpdate

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
             timeComboBox.ItemsSource = items;
             timeComboBox.SelectedIndex = items.Count > 0 ? 0 : -1;
             pendingSwapRequest = requestKey;
-            IsLiveSource(
+            ShowStatusLine(
                 state.Profiles.Count <= 0
                     ? string.Concat(tile.DisplayName, StringTable.ResourceText5794())
                     : $"{StringTable.ResourceText5739()}{state.Profiles.Count}{StringTable.ResourceText5795()}{tile.DisplayName}{StringTable.PresetStatusSuffix()}",
@@ -143,14 +143,14 @@ public partial class MainWindow : Window
 
     private async Task PollOfflineDevicesAsync()
     {
-        if (isPopupOpen || autoHideTimer == null || shutdownSource.IsCancellationRequested)
+        if (isPopupOpen || offlinePollTimer == null || shutdownSource.IsCancellationRequested)
         {
             return;
         }
         // This flag blocks a second overlapping poll; it is cleared in finally even if a probe
         // throws.
         isPopupOpen = true;
-        autoHideTimer.Stop();
+        offlinePollTimer.Stop();
         try
         {
             var probe = new DeviceProbe();
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             if (pending.Length == 0)
             {
                 // With nothing to reconnect, the interval jumps to the longest entry.
-                idleTicks = SnapshotIntervals.Length - 1;
+                offlinePollStep = OfflinePollIntervals.Length - 1;
                 return;
             }
             probe.Count3 = 0;
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
             App.Audit.Write(StringTable.AuditCategoryDevices(), StringTable.ResourceText5704(), null, $"{probe.Count3}{StringTable.StringAt283()}{pending.Length}", null, null);
             // Each poll that found devices steps one interval further, capped at the last entry,
             // giving a backoff.
-            idleTicks = Math.Min(idleTicks + 1, SnapshotIntervals.Length - 1);
+            offlinePollStep = Math.Min(offlinePollStep + 1, OfflinePollIntervals.Length - 1);
         }
         finally
         {
@@ -175,8 +175,8 @@ public partial class MainWindow : Window
             // The timer is not restarted once shutdown has been requested.
             if (!shutdownSource.IsCancellationRequested)
             {
-                autoHideTimer.Interval = SnapshotIntervals[idleTicks];
-                autoHideTimer.Start();
+                offlinePollTimer.Interval = OfflinePollIntervals[offlinePollStep];
+                offlinePollTimer.Start();
             }
         }
     }

@@ -595,7 +595,7 @@ public partial class MainWindow : Window, IMainView
             return true;
         }
         // First throws when no registry entry matches the key.
-        IsLiveSource(StringTable.PermissionRequiredPrefix()
+        ShowStatusLine(StringTable.PermissionRequiredPrefix()
             + DeviceRegistry.All.First(DelegateCache2.Instance.IsKeyMatch).Name
             + StringTable.PermissionRequiredSuffix(), StatusTone.Failure);
         return false;
@@ -624,7 +624,7 @@ public partial class MainWindow : Window, IMainView
         }
         alertItems.Remove(group);
         cameraCatalog.Save(alertItems);
-        IsLiveSource(StringTable.GroupDeletedMessage(), StatusTone.Success);
+        ShowStatusLine(StringTable.GroupDeletedMessage(), StatusTone.Success);
     }
 
     /// <summary>

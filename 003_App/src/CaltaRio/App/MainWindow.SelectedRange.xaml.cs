@@ -46,7 +46,7 @@ public partial class MainWindow
             // the user only gets a status message and the inputs stay untouched.
             if (earliest > DateTime.Now)
             {
-                IsLiveSource(StringTable.ResourceText5758() + query.Start3.LocalDateTime.ToString(StringTable.RangeStartFormat()) + StringTable.ResourceText5759() + earliest.ToString(StringTable.RangeFirstFormat()) + StringTable.ResourceText5760(), StatusTone.Neutral);
+                ShowStatusLine(StringTable.ResourceText5758() + query.Start3.LocalDateTime.ToString(StringTable.RangeStartFormat()) + StringTable.ResourceText5759() + earliest.ToString(StringTable.RangeFirstFormat()) + StringTable.ResourceText5760(), StatusTone.Neutral);
                 return null;
             }
 
@@ -64,7 +64,7 @@ public partial class MainWindow
             }
 
             App.Audit.Record(StringTable.ResourceText5761(), StringTable.RangeAuditTarget(), null, null, earliest.ToString(StringTable.RangeAuditFormat(), CultureInfo.InvariantCulture), null);
-            IsLiveSource(StringTable.StringAt269() + query.Start3.LocalDateTime.ToString(StringTable.RangeStartFormat()) + StringTable.ResourceText5762() + earliest.ToString(StringTable.RangeFirstFormat()) + StringTable.RangeStatusSuffix(), StatusTone.Neutral);
+            ShowStatusLine(StringTable.StringAt269() + query.Start3.LocalDateTime.ToString(StringTable.RangeStartFormat()) + StringTable.ResourceText5762() + earliest.ToString(StringTable.RangeFirstFormat()) + StringTable.RangeStatusSuffix(), StatusTone.Neutral);
             return (from, to);
         }
     }

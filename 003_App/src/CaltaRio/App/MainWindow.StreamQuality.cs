@@ -172,7 +172,7 @@ public partial class MainWindow : Window
                     ? StatusTone.Warning
                     : matched == targets.Length ? StatusTone.Success : StatusTone.Info;
 
-                IsLiveSource(message, tone);
+                ShowStatusLine(message, tone);
                 App.Audit.A(StringTable.ResourceText5851(), StringTable.dy(), null, null, recorder.Label, null);
             }
             catch (Exception ex)

@@ -48,7 +48,7 @@ public partial class MainWindow
                 }
                 else if (warning != null)
                 {
-                    Window.IsLiveSource(warning, StatusTone.Failure);
+                    Window.ShowStatusLine(warning, StatusTone.Failure);
                 }
                 else
                 {
@@ -67,7 +67,7 @@ public partial class MainWindow
             (int started, int total) = await Window.ShowScanResults(Filter, allowed.Select(CreateSelection).ToArray());
             // When only some jobs start, the tone is Information without a warning and Success
             // with one.
-            Window.IsLiveSource(
+            Window.ShowStatusLine(
                 $"{StringTable.ResourceText5982()}{started}{StringTable.LJ()}{total}{StringTable.ResourceText5983()}" + limitNote + (warning == null ? StringTable.StringAt2() : StringTable.StringAt132() + warning),
                 total == started ? StatusTone.Success : warning == null ? StatusTone.Information : StatusTone.Success);
         }

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
     private async Task ApplyTileAsync(CameraTile tile, int direction)
     {
         // Ignored while a page change from an earlier call is still in progress.
-        if (isStatusVisible) return;
+        if (pageChangeInProgress) return;
         var filter = new ChannelTileFilter();
         filter.Columns = LayoutCount;
         filter.Slots = _tiles.Take(filter.Columns).ToArray();
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         {
             // Set while the page loads so a repeated call returns early at the top instead of
             // starting a second page change.
-            isStatusVisible = true;
+            pageChangeInProgress = true;
             try
             {
                 if (grouped) await LoadPageAsync(page, false);
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
             }
             finally
             {
-                isStatusVisible = false;
+                pageChangeInProgress = false;
             }
 
             // If the load failed or ended on another page, expansion falls back to the original

@@ -344,12 +344,12 @@ public partial class MainWindow : Window, IMainView
         TimeSpan? zoom;
         if (direction > 0)
         {
-            var smaller = RetentionOptions.FirstOrDefault(option => option < span);
+            var smaller = TimelineZoomSteps.FirstOrDefault(option => option < span);
             zoom = smaller > TimeSpan.Zero ? smaller : span;
         }
         else
         {
-            var larger = RetentionOptions.LastOrDefault(option => option > span);
+            var larger = TimelineZoomSteps.LastOrDefault(option => option > span);
             zoom = larger > TimeSpan.Zero && larger < fullEnd - fullStart ? larger : null;
         }
 

@@ -49,7 +49,7 @@ public partial class MainWindow : Window, IMainView
     private int adornerCount;
     private bool isRefreshPending;
     private bool isInitialized;
-    private RetentionMonitor? deviceGateway;
+    private RetentionMonitor? recordingMonitor;
     private HeaderDensity headerDensity;
     private const double CompactHeaderHeight = 48d;
     private const double ExpandedHeaderHeight = 116d;
@@ -79,7 +79,7 @@ public partial class MainWindow : Window, IMainView
     private DataGrid columnsGrid;
     private readonly Button actionButton;
     private readonly TextBlock statusText;
-    private bool isStatusVisible;
+    private bool pageChangeInProgress;
     private readonly TextBox searchBox;
     private readonly TextBox filterBox;
     private readonly DispatcherTimer filterTimer;
@@ -89,8 +89,8 @@ public partial class MainWindow : Window, IMainView
     private IReadOnlyList<PageItem> presetItems;
     private int selectedPresetIndex;
     private string lastErrorMessage;
-    private DispatcherTimer autoHideTimer;
-    private int idleTicks;
+    private DispatcherTimer offlinePollTimer;
+    private int offlinePollStep;
     private bool isPopupOpen;
     private bool isResizing;
     private bool isDraggingWindow;
@@ -140,7 +140,7 @@ public partial class MainWindow : Window, IMainView
     private readonly bool allowMultiSelect;
     private bool isTimelineDragging;
     private Task playbackTask;
-    private bool isTimelineVisible;
+    private bool devicesInitialized;
     private bool isExportRunning;
     private bool isDialogOpen;
     private readonly Dictionary<Guid, MainWindow2> videoSessionsByDevice;
@@ -160,7 +160,7 @@ public partial class MainWindow : Window, IMainView
     private bool isSnapping;
     private readonly Dictionary<Guid, (int, bool, Task)> reconnectStateByDevice;
     private CameraTile hoveredCameraId;
-    private int hoveredTileIndex;
+    private int calendarPulseVersion;
     private string hoveredCameraName;
     private AcceptancePage recordingSession;
     private string searchText;
