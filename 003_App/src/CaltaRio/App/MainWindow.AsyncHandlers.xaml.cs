@@ -101,7 +101,7 @@ namespace CaltaRio.App
             await InitializeAsync();
         }
 
-        private async void RefreshAsync3(object sender, RoutedEventArgs e)
+        private async void OnConnectAllClick(object sender, RoutedEventArgs e)
         {
             await InitializeDevicesAsync();
         }
@@ -148,7 +148,7 @@ namespace CaltaRio.App
             }
         }
 
-        private async void InitializeAsync2(object sender, RoutedEventArgs e)
+        private async void OnReloadDevicesClick(object sender, RoutedEventArgs e)
         {
             await ReloadDevicesAsync();
         }

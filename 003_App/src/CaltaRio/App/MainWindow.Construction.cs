@@ -377,9 +377,9 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         var refreshStatusButton2 = new Button { Content = StringTable.RefreshStatusOperation() };
         refreshStatusButton2.Click += OnRefreshButtonClick;
         var connectAllButton = new Button();
-        connectAllButton.Click += RefreshAsync3;
+        connectAllButton.Click += OnConnectAllClick;
         var reloadDevicesButton = new Button();
-        reloadDevicesButton.Click += InitializeAsync2;
+        reloadDevicesButton.Click += OnReloadDevicesClick;
         countBadgePanel.Orientation = Orientation.Horizontal;
         countBadgePanel.Children.Add(countText);
         countBadgePanel.Children.Add(clearSelectionButton);
@@ -622,7 +622,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     }
 
     /// <summary>Connects the managed devices once, when the settings ask for a connect at start, and starts watching the connections.</summary>
-    private async Task RunStartupAsync2()
+    private async Task ConnectAtStartupAsync()
     {
         if (UserSettings.Current.StartupConnect != StartupConnect.None)
             await InitializeDevicesAsync();

@@ -428,7 +428,7 @@ public partial class MainWindow : Window, IMainView
     {
         // A hovered drawer tile takes priority; a multi-channel selection is skipped in favour of
         // the drawer's primary camera, falling back to the selection only if that is missing.
-        DeviceTreeItem? hovered = GetTreeItem(hoveredCameraId);
+        DeviceTreeItem? hovered = GetTreeItem(lastDrawerTile);
         if (hovered != null)
         {
             return hovered;
@@ -445,7 +445,7 @@ public partial class MainWindow : Window, IMainView
     {
         if (drawerState.entries.Contains(tile))
         {
-            hoveredCameraId = tile;
+            lastDrawerTile = tile;
         }
     }
 

@@ -160,13 +160,13 @@ public partial class MainWindow : Window, IMainView
                 return;
             titleText.Text = LicenseGate.HeaderCompanyName.ToUpperInvariant();
             await ReloadDevicesAsync2();
-            if (!isPlaybackPaused && AccessGuard.IsAllowed(StringTable.AutoStartFeatureKey()))
+            if (!startupStarted && AccessGuard.IsAllowed(StringTable.AutoStartFeatureKey()))
             {
                 // The flag is set before the await, so a second header refresh does not start the
                 // startup work again.
-                isPlaybackPaused = true;
-                playbackTask = RunStartupAsync2();
-                await playbackTask;
+                startupStarted = true;
+                startupTask = ConnectAtStartupAsync();
+                await startupTask;
             }
         }
         catch (Exception ex)

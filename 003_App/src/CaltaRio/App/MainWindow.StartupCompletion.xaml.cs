@@ -134,13 +134,13 @@ public partial class MainWindow
             RestoreSessionAsync();
         }
 
-        // Guards RunStartupAsync2 so the startup task is created only once.
-        if (isPlaybackPaused)
+        // Guards ConnectAtStartupAsync so the startup task is created only once.
+        if (startupStarted)
             return;
 
-        isPlaybackPaused = true;
-        playbackTask = RunStartupAsync2();
-        await playbackTask;
+        startupStarted = true;
+        startupTask = ConnectAtStartupAsync();
+        await startupTask;
     }
 
     private async Task ReloadAndReconnectAsync()

@@ -136,10 +136,10 @@ public partial class MainWindow : Window, IMainView
     private readonly HashSet<DateTime> selectedDates;
     private readonly Dictionary<(string, DateTime), HashSet<DateTime>> datesByPlaybackKey;
     private int playbackSpeedIndex;
-    private bool isPlaybackPaused;
+    private bool startupStarted;
     private readonly bool allowMultiSelect;
     private bool isTimelineDragging;
-    private Task playbackTask;
+    private Task startupTask;
     private bool devicesInitialized;
     private bool isExportRunning;
     private bool isDialogOpen;
@@ -159,7 +159,7 @@ public partial class MainWindow : Window, IMainView
     private DispatcherTimer layoutTimer;
     private bool isSnapping;
     private readonly Dictionary<Guid, (int, bool, Task)> reconnectStateByDevice;
-    private CameraTile hoveredCameraId;
+    private CameraTile lastDrawerTile;
     private int calendarPulseVersion;
     private string hoveredCameraName;
     private AcceptancePage recordingSession;
