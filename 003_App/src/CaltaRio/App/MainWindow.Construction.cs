@@ -377,9 +377,9 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         var refreshStatusButton2 = new Button { Content = StringTable.RefreshStatusOperation() };
         refreshStatusButton2.Click += OnRefreshButtonClick;
         var connectAllButton = new Button();
-        connectAllButton.Click += RefreshAsync3;
+        connectAllButton.Click += OnConnectAllClick;
         var reloadDevicesButton = new Button();
-        reloadDevicesButton.Click += InitializeAsync2;
+        reloadDevicesButton.Click += OnReloadDevicesClick;
         countBadgePanel.Orientation = Orientation.Horizontal;
         countBadgePanel.Children.Add(countText);
         countBadgePanel.Children.Add(clearSelectionButton);
@@ -461,7 +461,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         foreach (UIElement element in new UIElement[] { zoomComboBox, dateRangeButton, dateRangeText, showGridCheckBox, showMotionCheckBox })
             zoomPanel.Children.Add(element);
         exportGrid.ColumnDefinitions.Add(new ColumnDefinition());
-        var exportButtons = new StackPanel { Orientation = Orientation.Horizontal, Children = { exportStartButton, exportStopButton, exportCancelButton, exportBrowseButton, exportOpenButton, includeAudioCheckBox } };
+        var exportButtons = new StackPanel { Orientation = Orientation.Horizontal, Children = { exportStartButton, exportStopButton, exportCancelButton, exportBrowseButton, exportOpenButton, syncPlaybackCheckBox } };
         exportGrid.Children.Add(exportButtons);
         timelineCanvas.Height = 40;
         markerCanvas.IsHitTestVisible = false;
@@ -622,7 +622,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     }
 
     /// <summary>Connects the managed devices once, when the settings ask for a connect at start, and starts watching the connections.</summary>
-    private async Task RunStartupAsync2()
+    private async Task ConnectAtStartupAsync()
     {
         if (UserSettings.Current.StartupConnect != StartupConnect.None)
             await InitializeDevicesAsync();
@@ -1408,7 +1408,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     /// <summary>The sync box: switched on, the playback tiles are brought to one time; either way the buttons follow it.</summary>
     private void OnPlaybackToggled(object sender, RoutedEventArgs e)
     {
-        if (includeAudioCheckBox.IsChecked == true)
+        if (syncPlaybackCheckBox.IsChecked == true)
             RequestPlaybackResync();
         UpdateButtonStyles();
     }

@@ -101,7 +101,7 @@ namespace CaltaRio.App
             await InitializeAsync();
         }
 
-        private async void RefreshAsync3(object sender, RoutedEventArgs e)
+        private async void OnConnectAllClick(object sender, RoutedEventArgs e)
         {
             await InitializeDevicesAsync();
         }
@@ -148,7 +148,7 @@ namespace CaltaRio.App
             }
         }
 
-        private async void InitializeAsync2(object sender, RoutedEventArgs e)
+        private async void OnReloadDevicesClick(object sender, RoutedEventArgs e)
         {
             await ReloadDevicesAsync();
         }
@@ -176,7 +176,7 @@ namespace CaltaRio.App
                 {
                     // A failed connect is written to the audit log instead of being thrown,
                     // because this runs without an awaiting caller.
-                    App.Audit.A(StringTable.BCF(), StringTable.BCf(), new Guid?(item.Camera.Id), global::d.ErrorFormatter.B(ex), null, null);
+                    App.Audit.A(StringTable.BCF(), StringTable.BCf(), item.Camera.Id, global::d.ErrorFormatter.B(ex), null, null);
                 }
             }
             finally

@@ -23,7 +23,7 @@ public partial class MainWindow
         {
             // The user can cancel here; returning skips the reload and leaves the tiles and their
             // streams untouched.
-            if (!Window.ConfirmStopStreams((IEnumerable<CameraTile>)Window.layoutAnimator.entries, Filter))
+            if (!Window.ConfirmStopStreams(Window.layoutAnimator.entries, Filter))
             {
                 return;
             }
@@ -48,7 +48,7 @@ public partial class MainWindow
                 }
                 else if (warning != null)
                 {
-                    Window.IsLiveSource(warning, StatusTone.Failure);
+                    Window.ShowStatusLine(warning, StatusTone.Failure);
                 }
                 else
                 {
@@ -67,7 +67,7 @@ public partial class MainWindow
             (int started, int total) = await Window.ShowScanResults(Filter, allowed.Select(CreateSelection).ToArray());
             // When only some jobs start, the tone is Information without a warning and Success
             // with one.
-            Window.IsLiveSource(
+            Window.ShowStatusLine(
                 $"{StringTable.ResourceText5982()}{started}{StringTable.LJ()}{total}{StringTable.ResourceText5983()}" + limitNote + (warning == null ? StringTable.StringAt2() : StringTable.StringAt132() + warning),
                 total == started ? StatusTone.Success : warning == null ? StatusTone.Information : StatusTone.Success);
         }
@@ -105,7 +105,7 @@ public partial class MainWindow
                 // Interlocked and ConcurrentBag allow several restarts to record failures at the
                 // same time.
                 Interlocked.Increment(ref FailureCount);
-                App.Audit.A(StringTable.ResourceText5984(), StringTable.StringAt299(), default(Guid?), global::d.ErrorFormatter.B(ex), Label, default(long?));
+                App.Audit.A(StringTable.ResourceText5984(), StringTable.StringAt299(), null, global::d.ErrorFormatter.B(ex), Label, null);
                 Failures.Add(MainWindow.DescribeException(ex));
             }
         }
