@@ -8,6 +8,6 @@ sealed partial class MotionSearchWindow
     /// <summary>
     /// Cancels any search that is running.
     /// </summary>
-    bool CanSearch() => ButtonCancel.TryCancel(StartButton);
+    bool CancelSearch() => ButtonCancel.TryCancel(StartButton);
     void OnClosed(object _, EventArgs __) => ButtonCancel.TryCancel(StartButton);
 }

@@ -284,9 +284,9 @@ sealed partial class MotionSearchWindow : Window
 
         Content = dock;
         StartButton.Click += OnSearchClickAsync;
-        // CanSearch is registered with the window registry; calling it cancels any search that is
+        // CancelSearch is registered with the window registry; calling it cancels any search that is
         // running.
-        WindowRegistry.Register(this, CanSearch, null);
+        WindowRegistry.Register(this, CancelSearch, null);
         Closed += OnClosed;
         Loaded += OnLoadedAsync;
 
