@@ -27,7 +27,7 @@ namespace Playback
                 while (true)
                 {
                     linkedTokenSource.Token.ThrowIfCancellationRequested();
-                    PlaybackStatus result = await client.A(StringTable.ResolveUrl(), linkedTokenSource.Token, null, 1, true, null, null, null, 0L, 0, 0, 0d, 0f, 0f, 0f, null, 0, null, null);
+                    PlaybackStatus result = await client.RequestAsync(StringTable.ResolveUrl(), linkedTokenSource.Token, null, 1, true, null, null, null, 0L, 0, 0, 0d, 0f, 0f, 0f, null, 0, null, null);
                     if (result.LiveDecodedFrames > 0L && result.LiveDecodedFrames != previousFrameCount)
                     {
                         return result;
@@ -85,7 +85,7 @@ namespace Playback
                 linkedTokenSource.CancelAfter(TimeSpan.FromSeconds(10.0));
                 // Queries a window from one minute before to two minutes after the playback clock,
                 // e.g. 12:00 gives 11:59 to 12:02.
-                IReadOnlyList<TimeRange> segments = await client.a(channel, clock.AddMinutes(-1.0), clock.AddMinutes(2.0), linkedTokenSource.Token);
+                IReadOnlyList<TimeRange> segments = await client.FindRecordingsAsync(channel, clock.AddMinutes(-1.0), clock.AddMinutes(2.0), linkedTokenSource.Token);
                 // Any result becomes a message string, the empty-list one only when no segments
                 // were found.
                 return segments.Count == 0 ? StringTable.EmptyMessage() : StringTable.ErrorMessage();

@@ -238,7 +238,7 @@ public sealed partial class CameraTile : Border
 		{
 			try
 			{
-				await Source.c(Force, Token);
+				await Source.ConnectAsync(Force, Token);
 			}
 			catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException)
 			{
@@ -323,7 +323,7 @@ public sealed partial class CameraTile : Border
 		if (isRetryPending)
 		{
 			var sdk = activeSdk;
-			return sdk == null ? null : await sdk.e(token);
+			return sdk == null ? null : await sdk.GetStillAsync(token);
 		}
 		var current = player;
 		if (current == null || current.VoutCount <= 0u)
@@ -381,7 +381,7 @@ public sealed partial class CameraTile : Border
 		bool applied;
 		try
 		{
-			applied = await source.A(opacityLevel, dragStartX, dragStartY, stopSource.Token);
+			applied = await source.ZoomAsync(opacityLevel, dragStartX, dragStartY, stopSource.Token);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException)
 		{
@@ -401,7 +401,7 @@ public sealed partial class CameraTile : Border
 			return;
 		try
 		{
-			await sdk.C(!isInitialized, stopSource.Token);
+			await sdk.SetSoundAsync(!isInitialized, stopSource.Token);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException or TimeoutException)
 		{

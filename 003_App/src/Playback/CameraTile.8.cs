@@ -42,7 +42,7 @@ public sealed partial class CameraTile : Border
                 throw new InvalidOperationException(StringTable.NoSdkForRetryMessage());
 
             string storageKey2 = BuildLogFileName() + StringTable.ClipKeySuffix();
-            await activeSdk.PrefetchHlsAsync(storageKey2, stopSource.Token);
+            await activeSdk.SaveStillAsync(storageKey2, stopSource.Token);
             // The still comes as the worker wrote it; it is stored as a JPEG.
             string fileName2 = await Task.Run(new SnapshotConverter { SourcePath = global::D.ChannelParser.ResolvePath(CaltaRio.App.App.DataRoot, storageKey2) }.ConvertToJpeg);
             new DataFolder(CaltaRio.App.App.DataRoot).Import(fileName2, BuildWindowTitle(Path.GetExtension(fileName2), null));

@@ -46,14 +46,8 @@ internal sealed class ProbeResult : IDisposable
 
     public async Task<PlaybackStatus> ConnectAsync(CancellationToken token) => await ConnectAsync(false, token);
 
-    public Task b(CancellationToken token) => ConnectAsync(false, token);
-
-    public Task a(bool force, CancellationToken token) => ConnectAsync(force, token);
-
-    public Task c(bool force, CancellationToken token) => ConnectAsync(force, token);
-
     /// <summary>Takes this client's use of the camera's worker; a forced connect logs the camera in again.</summary>
-    private async Task<PlaybackStatus> ConnectAsync(bool force, CancellationToken token)
+    public async Task<PlaybackStatus> ConnectAsync(bool force, CancellationToken token)
     {
         if (Onvif is { } onvifDevice) return status = await onvifDevice.ConnectAsync(force, token);
         if (client != null && !force) return status!;
@@ -80,14 +74,12 @@ internal sealed class ProbeResult : IDisposable
 
     public Task LogoutAsync() => DisconnectAsync();
 
-    public Task a() => DisconnectAsync();
-
     /// <summary>Stops what this client shows (live or playback) and disconnects.</summary>
     public async Task StopAsync()
     {
         try
         {
-            if (client != null) await A("stop", CancellationToken.None);
+            if (client != null) await RequestAsync("stop", CancellationToken.None);
         }
         finally
         {
@@ -98,7 +90,7 @@ internal sealed class ProbeResult : IDisposable
     public void Dispose() => _ = DisconnectAsync();
 
     /// <summary>Any worker request, with the arguments of Devices.CameraOperation.</summary>
-    public async Task<PlaybackStatus> A(string operation, CancellationToken token, CameraConfig? target = null, int channel = 1,
+    public async Task<PlaybackStatus> RequestAsync(string operation, CancellationToken token, CameraConfig? target = null, int channel = 1,
         bool substream = true, string? recordingName = null, DateTimeOffset? start = null, DateTimeOffset? end = null,
         long windowHandle = 0L, int width = 0, int height = 0, double position = 0d, float pan = 0f, float tilt = 0f,
         float zoom = 0f, string? text = null, int preset = 0, IProgress<int>? progress = null, TimeSpan? timeout = null)
@@ -110,85 +102,76 @@ internal sealed class ProbeResult : IDisposable
         return status;
     }
 
-    public Task<PlaybackStatus> RequestAsync(string operation, CancellationToken token, CameraConfig? target = null, int channel = 1,
-        bool substream = true, string? recordingName = null, DateTimeOffset? start = null, DateTimeOffset? end = null,
-        long windowHandle = 0L, int width = 0, int height = 0, double position = 0d, float pan = 0f, float tilt = 0f,
-        float zoom = 0f, string? text = null, int preset = 0, IProgress<int>? progress = null, TimeSpan? timeout = null)
-        => A(operation, token, target, channel, substream, recordingName, start, end, windowHandle, width, height, position,
-            pan, tilt, zoom, text, preset, progress, timeout);
-
     public Task<PlaybackStatus> ExecuteAsync(string operation, CancellationToken token, CameraConfig? target = null, int channel = 1,
         bool substream = true, string? recordingName = null, DateTimeOffset? start = null, DateTimeOffset? end = null,
         long windowHandle = 0L, int width = 0, int height = 0, double position = 0d, float pan = 0f, float tilt = 0f,
         float zoom = 0f, string? text = null, int preset = 0, IProgress<int>? progress = null, TimeSpan? timeout = null)
-        => A(operation, token, target, channel, substream, recordingName, start, end, windowHandle, width, height, position,
+        => RequestAsync(operation, token, target, channel, substream, recordingName, start, end, windowHandle, width, height, position,
             pan, tilt, zoom, text, preset, progress, timeout);
 
-    public Task<PlaybackStatus> QueryAsync(string operation, CancellationToken token) => A(operation, token);
+    public Task<PlaybackStatus> QueryAsync(string operation, CancellationToken token) => RequestAsync(operation, token);
 
     /// <summary>Shows the live picture of a channel in a window of the program (the worker draws into a child of it).</summary>
     public Task<PlaybackStatus> StartLiveAsync(int channel, bool substream, long window, int width, int height, CancellationToken token)
-        => A("live", token, channel: channel, substream: substream, windowHandle: window, width: width, height: height);
+        => RequestAsync("live", token, channel: channel, substream: substream, windowHandle: window, width: width, height: height);
 
     /// <summary>Plays a recorded range of a channel in a window of the program.</summary>
     public Task<PlaybackStatus> StartPlaybackAsync(int channel, DateTimeOffset from, DateTimeOffset to, long window, int width, int height, CancellationToken token)
-        => A("playback", token, channel: channel, start: from, end: to, windowHandle: window, width: width, height: height);
+        => RequestAsync("playback", token, channel: channel, start: from, end: to, windowHandle: window, width: width, height: height);
 
     /// <summary>Shows or hides the device's smart overlay (rules, boxes) in the picture.</summary>
-    public Task SetOverlayAsync(bool visible, CancellationToken token) => A("overlay", token, preset: visible ? 1 : 0);
+    public Task SetOverlayAsync(bool visible, CancellationToken token) => RequestAsync("overlay", token, preset: visible ? 1 : 0);
 
     // Playback.
-    public Task<PlaybackStatus> SeekAsync(double fraction, CancellationToken token) => A("seek", token, position: fraction);
+    public Task<PlaybackStatus> SeekAsync(double fraction, CancellationToken token) => RequestAsync("seek", token, position: fraction);
 
-    public Task<PlaybackStatus> SeekAsync(DateTimeOffset time, CancellationToken token) => A("seek", token, start: time);
+    public Task<PlaybackStatus> SeekAsync(DateTimeOffset time, CancellationToken token) => RequestAsync("seek", token, start: time);
 
-    public Task SetPausedAsync(bool paused, CancellationToken token) => A("pause", token, preset: paused ? 1 : 0);
+    public Task SetPausedAsync(bool paused, CancellationToken token) => RequestAsync("pause", token, preset: paused ? 1 : 0);
 
-    public Task SpeedUpAsync(CancellationToken token) => A("faster", token);
+    public Task SpeedUpAsync(CancellationToken token) => RequestAsync("faster", token);
 
-    public Task SlowDownAsync(CancellationToken token) => A("slower", token);
+    public Task SlowDownAsync(CancellationToken token) => RequestAsync("slower", token);
 
-    public Task PlayNormalSpeedAsync(CancellationToken token) => A("normal", token);
+    public Task PlayNormalSpeedAsync(CancellationToken token) => RequestAsync("normal", token);
 
-    public Task ResizeLiveAsync(int width, int height, CancellationToken token) => A("resize", token, width: width, height: height);
+    public Task ResizeLiveAsync(int width, int height, CancellationToken token) => RequestAsync("resize", token, width: width, height: height);
 
-    public Task ResizePlaybackAsync(int width, int height, CancellationToken token) => A("resize", token, width: width, height: height);
+    public Task ResizePlaybackAsync(int width, int height, CancellationToken token) => RequestAsync("resize", token, width: width, height: height);
 
     /// <summary>Turns the device's sound on or off.</summary>
-    public Task C(bool enabled, CancellationToken token) => A("sound", token, preset: enabled ? 1 : 0);
+    public Task SetSoundAsync(bool enabled, CancellationToken token) => RequestAsync("sound", token, preset: enabled ? 1 : 0);
 
     /// <summary>Zooms the device picture (scale, then the pan offsets); false when the device did not apply it.</summary>
-    public async Task<bool> A(double scale, double panX, double panY, CancellationToken token)
-        => (await A("zoom", token, position: scale, pan: (float)panX, tilt: (float)panY)).Answered;
+    public async Task<bool> ZoomAsync(double scale, double panX, double panY, CancellationToken token)
+        => (await RequestAsync("zoom", token, position: scale, pan: (float)panX, tilt: (float)panY)).Answered;
 
     /// <summary>Starts or ends talking to the device on the live channel; true while the device talks.</summary>
     public async Task<bool> StartTalkAsync(bool enable, CancellationToken token)
-        => (await A("talk", token, channel: camera.SdkChannel, preset: enable ? 1 : 0)).Answered;
+        => (await RequestAsync("talk", token, channel: camera.SdkChannel, preset: enable ? 1 : 0)).Answered;
 
     // Pictures and clips, written by the worker under the data root.
     /// <summary>A still of the live picture; without a live stream, of the camera's channel and stream.</summary>
-    public Task<byte[]> e(CancellationToken token) => ReadFileAsync("frame", token, Math.Max(1, camera.SdkChannel), camera.SdkSubstream);
+    public Task<byte[]> GetStillAsync(CancellationToken token) => ReadFileAsync("frame", token, Math.Max(1, camera.SdkChannel), camera.SdkSubstream);
 
     /// <summary>A still of the live picture, written as <paramref name="fileName"/> under the data root.</summary>
-    public Task c(string fileName, CancellationToken token) => A("still", token, recordingName: fileName);
-
-    public Task PrefetchHlsAsync(string fileName, CancellationToken token) => c(fileName, token);
+    public Task SaveStillAsync(string fileName, CancellationToken token) => RequestAsync("still", token, recordingName: fileName);
 
     /// <summary>A still of the playback, written as <paramref name="fileName"/> under the data root.</summary>
-    public Task SaveSnapshotAsync(string fileName, CancellationToken token) => A("clip", token, recordingName: fileName);
+    public Task SaveSnapshotAsync(string fileName, CancellationToken token) => RequestAsync("clip", token, recordingName: fileName);
 
     /// <summary>A still of the recording of a channel at a time.</summary>
     public Task<byte[]> GetSnapshotAsync(int channel, DateTimeOffset time, bool substream, CancellationToken token)
         => ReadFileAsync("picture", token, channel, substream, time);
 
     /// <summary>The clip of the running playback, written under the key (the worker adds the container's extension).</summary>
-    public Task DownloadAsync(string key, CancellationToken token) => A("download-playback", token, recordingName: key);
+    public Task DownloadAsync(string key, CancellationToken token) => RequestAsync("download-playback", token, recordingName: key);
 
     private async Task<byte[]> ReadFileAsync(string operation, CancellationToken token, int channel = 1, bool substream = true,
         DateTimeOffset? time = null)
     {
         string name = Guid.NewGuid().ToString("N") + ".jpg";
-        await A(operation, token, channel: channel, substream: substream, recordingName: name, start: time);
+        await RequestAsync(operation, token, channel: channel, substream: substream, recordingName: name, start: time);
         string path = global::D.ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, name);
         try
         {
@@ -203,13 +186,13 @@ internal sealed class ProbeResult : IDisposable
 
     // The device's channels and settings.
     public async Task<IReadOnlyList<global::D.ChannelInfo>> GetChannelsAsync(CancellationToken token)
-        => ToChannels((await A("channels", token)).ChannelInfo);
+        => ToChannels((await RequestAsync("channels", token)).ChannelInfo);
 
     /// <summary>The device and one profile per channel and stream (main, sub) as the program's channel tokens name them (an ONVIF camera: its own profiles).</summary>
     public async Task<CameraSession> GetDetailsAsync(CancellationToken token)
     {
         if (Onvif is { } onvifDevice) return await onvifDevice.GetDetailsAsync(token);
-        PlaybackStatus details = await A("details", token, channel: Math.Max(1, camera.SdkChannel));
+        PlaybackStatus details = await RequestAsync("details", token, channel: Math.Max(1, camera.SdkChannel));
         var device = details.Device ?? new CamDiscovery.DeviceInfo(string.Empty, string.Empty, null, string.Empty);
         var profiles = new List<MediaProfile>();
         foreach (var channel in ToChannels(details.ChannelInfo))
@@ -225,142 +208,135 @@ internal sealed class ProbeResult : IDisposable
             new CameraCapabilities(null, null, null, null, null), profiles);
     }
 
-    public Task RenameChannelAsync(int channel, string name, CancellationToken token) => A("rename", token, channel: channel, text: name);
-
-    public Task A(int channel, string name, CancellationToken token) => RenameChannelAsync(channel, name, token);
+    public Task RenameChannelAsync(int channel, string name, CancellationToken token) => RequestAsync("rename", token, channel: channel, text: name);
 
     /// <summary>Sets the device clock.</summary>
-    public Task a(DateTimeOffset time, CancellationToken token) => A("time", token, start: time);
+    public Task SetTimeAsync(DateTimeOffset time, CancellationToken token) => RequestAsync("time", token, start: time);
 
     /// <summary>A new password for the device on a recorder slot.</summary>
     public Task ChangePasswordAsync(global::D.PasswordRequest change, CancellationToken token)
-        => A("password", token, channel: change.Slot, text: change.Password);
+        => RequestAsync("password", token, channel: change.Slot, text: change.Password);
 
     /// <summary>Puts a device on a recorder slot; the recorder's answer.</summary>
-    public async Task<string?> A(ConnectionSettings device, CancellationToken token)
-        => (await A("add", token, text: JsonSerializer.Serialize(ToSlot(device)))).Configuration;
+    public async Task<string?> AddDeviceAsync(ConnectionSettings device, CancellationToken token)
+        => (await RequestAsync("add", token, text: JsonSerializer.Serialize(ToSlot(device)))).Configuration;
 
     /// <summary>What the recorder finds at a device's address with its sign-in.</summary>
     public async Task<string?> IdentifyAsync(ConnectionSettings device, CancellationToken token)
-        => (await A("identify", token, text: JsonSerializer.Serialize(ToSlot(device)))).Configuration;
+        => (await RequestAsync("identify", token, text: JsonSerializer.Serialize(ToSlot(device)))).Configuration;
 
     private static global::D.ScheduleMode ToSlot(ConnectionSettings e)
         => new(e.Slot, e.Name, e.Protocol, e.Address, e.Port, e.User, e.Password, e.MainStream, e.SubStream, e.ProtocolId, e.ProtocolName, e.RtspPort, e.RemoteChannel);
 
     /// <summary>The devices on the recorder's slots; refresh drops what the recorder keeps of their states first.</summary>
     public async Task<IReadOnlyList<CameraDevice>> GetLineupAsync(bool refresh, CancellationToken token)
-        => (JsonSerializer.Deserialize<global::D.RecordEntry[]>((await A("lineup", token, preset: refresh ? 1 : 0)).Configuration ?? "[]") ?? [])
+        => (JsonSerializer.Deserialize<global::D.RecordEntry[]>((await RequestAsync("lineup", token, preset: refresh ? 1 : 0)).Configuration ?? "[]") ?? [])
             .Select(e => new CameraDevice(e.Slot, e.Name, e.Protocol, e.Address, e.Port, e.User, null, string.Empty, e.RemoteChannel, string.Empty, string.Empty, 0))
             .ToArray();
 
     /// <summary>The next page of the devices the recorder finds on its network.</summary>
     public async Task<IEnumerable<global::D.SlotListItem>> FetchNextPageAsync(CancellationToken token)
-        => JsonSerializer.Deserialize<global::D.SlotListItem[]>((await A("search", token)).Configuration ?? "[]") ?? [];
+        => JsonSerializer.Deserialize<global::D.SlotListItem[]>((await RequestAsync("search", token)).Configuration ?? "[]") ?? [];
 
     /// <summary>The recorder's own (custom) protocols.</summary>
     public async Task<IReadOnlyList<DeviceText.CustomProtocol>> GetProfilesAsync(CancellationToken token)
-        => JsonSerializer.Deserialize<DeviceText.CustomProtocol[]>((await A("profiles", token)).Configuration ?? "[]") ?? [];
+        => JsonSerializer.Deserialize<DeviceText.CustomProtocol[]>((await RequestAsync("profiles", token)).Configuration ?? "[]") ?? [];
 
     /// <summary>Turns the device of a recorder slot on again (restarts its channel).</summary>
-    public Task RestartAsync(int slot, CancellationToken token) => A("restart-slot", token, channel: slot);
-
-    public Task a(int slot, CancellationToken token) => RestartAsync(slot, token);
+    public Task RestartAsync(int slot, CancellationToken token) => RequestAsync("restart-slot", token, channel: slot);
 
     /// <summary>The recorder's channels, each Configured when the channel is enabled.</summary>
     public async Task<IReadOnlyList<global::D.ChannelInfo>> GetEnabledChannelsAsync(CancellationToken token)
-        => JsonSerializer.Deserialize<global::D.ChannelInfo[]>((await A("enabled-channels", token)).Configuration ?? "[]") ?? [];
+        => JsonSerializer.Deserialize<global::D.ChannelInfo[]>((await RequestAsync("enabled-channels", token)).Configuration ?? "[]") ?? [];
 
     /// <summary>Enables the channels given (number and name) and leaves the others; the recorder applies it when it restarts.</summary>
     public Task ApplyEnabledChannelsAsync(IReadOnlyDictionary<int, string> channels, CancellationToken token)
-        => A("enable-channels", token, text: JsonSerializer.Serialize(channels));
+        => RequestAsync("enable-channels", token, text: JsonSerializer.Serialize(channels));
 
     /// <summary>Restarts the device itself.</summary>
-    public Task RebootAsync(CancellationToken token) => A("reboot", token);
+    public Task RebootAsync(CancellationToken token) => RequestAsync("reboot", token);
 
     /// <summary>Moves devices between slots (each From to its To); the recorder's error text, or null.</summary>
-    public async Task<string?> A(IReadOnlyList<global::D.RecordRange> moves, CancellationToken token)
-        => (await A("move", token, text: JsonSerializer.Serialize(moves))).Configuration;
+    public async Task<string?> MoveDevicesAsync(IReadOnlyList<global::D.RecordRange> moves, CancellationToken token)
+        => (await RequestAsync("move", token, text: JsonSerializer.Serialize(moves))).Configuration;
 
     /// <summary>Formats the device's disk with the id its storage document gives; the device reports its progress.</summary>
-    public Task FormatDiskAsync(string disk, IProgress<int> progress, CancellationToken token) => A("format", token, text: disk, progress: progress);
+    public Task FormatDiskAsync(string disk, IProgress<int> progress, CancellationToken token) => RequestAsync("format", token, text: disk, progress: progress);
 
     /// <summary>A still of a channel's live picture.</summary>
     public Task<byte[]> GetFrameAsync(int channel, bool substream, CancellationToken token) => ReadFileAsync("snapshot", token, channel, substream);
 
     /// <summary>A settings resource of a channel as the device gives it; refresh asks for a fresh read.</summary>
     public async Task<App.Devices.ResourceDocument> ReadResourceAsync(string resource, int channel, bool refresh, CancellationToken token)
-        => new(resource, (await A("config-get", token, channel: channel, text: resource, preset: refresh ? 1 : 0)).Configuration ?? string.Empty);
+        => new(resource, (await RequestAsync("config-get", token, channel: channel, text: resource, preset: refresh ? 1 : 0)).Configuration ?? string.Empty);
 
     /// <summary>Writes a settings resource of a channel.</summary>
     public async Task WriteResourceAsync(App.Devices.ResourceDocument document, int channel, CancellationToken token)
-        => pending |= (await A("config-set", token, channel: channel, text: JsonSerializer.Serialize(document))).Answered;
+        => pending |= (await RequestAsync("config-set", token, channel: channel, text: JsonSerializer.Serialize(document))).Answered;
 
     /// <summary>Whether the device asked for a restart to apply what this client wrote.</summary>
-    public bool A() => pending;
+    public bool RestartPending() => pending;
 
     // The device's accounts.
     public async Task<IReadOnlyList<global::Devices.DeviceUser>> GetUsersAsync(CancellationToken token)
-        => (JsonSerializer.Deserialize<C.UserEntry[]>((await A("users", token)).Configuration ?? "[]") ?? [])
+        => (JsonSerializer.Deserialize<C.UserEntry[]>((await RequestAsync("users", token)).Configuration ?? "[]") ?? [])
             .Select(u => new global::Devices.DeviceUser(u.Id, u.Name, u.Group)).ToArray();
 
     /// <summary>Adds the account (no id) or changes its name, password and role.</summary>
-    public Task SaveUserAsync(C.SensorState user, CancellationToken token) => A("user-save", token, text: JsonSerializer.Serialize(user));
+    public Task SaveUserAsync(C.SensorState user, CancellationToken token) => RequestAsync("user-save", token, text: JsonSerializer.Serialize(user));
 
-    public Task RemoveItemAsync(global::Devices.DeviceUser user, CancellationToken token) => D(user.Id, token);
+    public Task RemoveItemAsync(global::Devices.DeviceUser user, CancellationToken token) => RemoveUserAsync(user.Id, token);
 
     /// <summary>Removes the account with the id.</summary>
-    public Task D(string id, CancellationToken token)
-        => A("user-remove", token, text: JsonSerializer.Serialize(new C.SensorState(id, string.Empty, string.Empty, string.Empty)));
+    public Task RemoveUserAsync(string id, CancellationToken token)
+        => RequestAsync("user-remove", token, text: JsonSerializer.Serialize(new C.SensorState(id, string.Empty, string.Empty, string.Empty)));
 
     /// <summary>The first and last recorded time on the device; null when it holds no recordings.</summary>
-    public async Task<(DateTime From, DateTime To)?> K(CancellationToken token)
-        => (await A("range", token)).RecordingRange is { Count: > 0 } range
+    public async Task<(DateTime From, DateTime To)?> GetRecordingRangeAsync(CancellationToken token)
+        => (await RequestAsync("range", token)).RecordingRange is { Count: > 0 } range
             ? (DateTimeOffset.FromUnixTimeSeconds(range.Min()).LocalDateTime, DateTimeOffset.FromUnixTimeSeconds(range.Max()).LocalDateTime)
             : null;
 
     /// <summary>The device's recording mode settings.</summary>
-    public async Task<global::d.ReportResult> k(CancellationToken token) => new((await A("mode", token)).Configuration ?? string.Empty);
+    public async Task<global::d.ReportResult> GetRecordingModeAsync(CancellationToken token) => new((await RequestAsync("mode", token)).Configuration ?? string.Empty);
 
-    public Task A(global::d.ReportRequest request, CancellationToken token) => A("mode-set", token, text: request.Json);
+    public Task SetRecordingModeAsync(global::d.ReportRequest request, CancellationToken token) => RequestAsync("mode-set", token, text: request.Json);
 
     /// <summary>The device's capabilities; force asks for a fresh read.</summary>
-    public async Task<App.Recovery.KeyedItem> B(bool force, CancellationToken token)
+    public async Task<App.Recovery.KeyedItem> GetCapabilitiesAsync(bool force, CancellationToken token)
     {
-        PlaybackStatus answer = await A("capabilities", token, preset: force ? 1 : 0);
+        PlaybackStatus answer = await RequestAsync("capabilities", token, preset: force ? 1 : 0);
         return new(answer.Capabilities ?? Array.Empty<global::Devices.ItemDescriptor>(), answer.Configuration);
     }
 
     /// <summary>Switches the device's override on or off.</summary>
-    public Task SetOverrideAsync(bool enabled, CancellationToken token) => A("override", token, preset: enabled ? 1 : 0);
+    public Task SetOverrideAsync(bool enabled, CancellationToken token) => RequestAsync("override", token, preset: enabled ? 1 : 0);
 
     // Recordings.
     /// <summary>The days with recordings on a channel.</summary>
     public async Task<IReadOnlyList<DateTime>> GetRecordingDays(int channel, DateTime from, DateTime to, CancellationToken token)
-        => ((await A("days", token, channel: channel, start: from, end: to)).RecordingDays ?? Array.Empty<long>())
+        => ((await RequestAsync("days", token, channel: channel, start: from, end: to)).RecordingDays ?? Array.Empty<long>())
             .Select(day => DateTimeOffset.FromUnixTimeSeconds(day).LocalDateTime.Date).ToArray();
 
     /// <summary>The recorded spans of a channel (start, end, event triples of Unix seconds from the worker).</summary>
     public async Task<IReadOnlyList<TimeRange>> FindRecordingsAsync(int channel, DateTimeOffset from, DateTimeOffset to, CancellationToken token)
     {
-        IReadOnlyList<long> triples = (await A("segments", token, channel: channel, start: from, end: to)).RecordingSegments ?? Array.Empty<long>();
+        IReadOnlyList<long> triples = (await RequestAsync("segments", token, channel: channel, start: from, end: to)).RecordingSegments ?? Array.Empty<long>();
         return Enumerable.Range(0, triples.Count / 3)
             .Select(i => new TimeRange(DateTimeOffset.FromUnixTimeSeconds(triples[3 * i]), DateTimeOffset.FromUnixTimeSeconds(triples[3 * i + 1]), triples[3 * i + 2] != 0))
             .ToArray();
     }
 
-    public Task<IReadOnlyList<TimeRange>> a(int channel, DateTimeOffset from, DateTimeOffset to, CancellationToken token)
-        => FindRecordingsAsync(channel, from, to, token);
-
     /// <summary>Downloads a recorded window under <paramref name="name"/>; the name of the file written and its container.</summary>
-    public async Task<(string? File, string Container)> A(int channel, DateTimeOffset from, DateTimeOffset to, string name,
+    public async Task<(string? File, string Container)> DownloadRecordingAsync(int channel, DateTimeOffset from, DateTimeOffset to, string name,
         CancellationToken token, IProgress<int>? progress)
     {
-        PlaybackStatus done = await A("download", token, channel: channel, start: from, end: to, recordingName: name, progress: progress);
+        PlaybackStatus done = await RequestAsync("download", token, channel: channel, start: from, end: to, recordingName: name, progress: progress);
         return (done.OutputName, done.Container);
     }
 
     /// <summary>Removes what a failed download left under <paramref name="name"/>.</summary>
-    public static void A(string name)
+    public static void RemoveDownload(string name)
     {
         string root = CaltaRio.App.App.DataRoot;
         foreach (string file in Directory.EnumerateFiles(root, Path.GetFileName(name) + "*")) File.Delete(file);
@@ -370,10 +346,10 @@ internal sealed class ProbeResult : IDisposable
     /// The next stills of a downloaded file, at most <paramref name="max"/>, one per interval (every
     /// key frame in real time); whether the file has ended, and whether the decoder moved on.
     /// </summary>
-    public async Task<(IReadOnlyList<(DateTimeOffset, byte[])> Frames, bool Done, bool Progressed)> A(string file, TimeSpan interval,
+    public async Task<(IReadOnlyList<(DateTimeOffset, byte[])> Frames, bool Done, bool Progressed)> ReadFramesAsync(string file, TimeSpan interval,
         bool realtime, int max, CancellationToken token)
     {
-        PlaybackStatus step = await A("frames", token, substream: realtime, recordingName: file, position: interval.TotalSeconds, preset: max);
+        PlaybackStatus step = await RequestAsync("frames", token, substream: realtime, recordingName: file, position: interval.TotalSeconds, preset: max);
         IReadOnlyList<long> times = step.RecordingSegments ?? Array.Empty<long>();
         var frames = new List<(DateTimeOffset, byte[])>(times.Count);
         for (int i = 0; i < times.Count; i++)
@@ -386,7 +362,7 @@ internal sealed class ProbeResult : IDisposable
     }
 
     /// <summary>Lets the worker close a downloaded file it reads stills from.</summary>
-    public Task E(string file, CancellationToken token) => A("close-file", token, recordingName: file);
+    public Task CloseFileAsync(string file, CancellationToken token) => RequestAsync("close-file", token, recordingName: file);
 
     private static IReadOnlyList<global::D.ChannelInfo> ToChannels(IReadOnlyList<Devices.NodeStatus>? channels)
         => (channels ?? Array.Empty<Devices.NodeStatus>())

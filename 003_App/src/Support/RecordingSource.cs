@@ -33,20 +33,20 @@ internal static class RecordingSource
 			// long windows are not cut off early; the caller's token still cancels sooner.
 			cancellationTokenSource.CancelAfter(Clock.A(end - start) + TimeSpan.FromMinutes(30.0));
 			using ProbeResult client = new ProbeResult(camera);
-			await client.b(cancellationTokenSource.Token);
+			await client.ConnectAsync(cancellationTokenSource.Token);
 			string? remotePath = null;
 			string localName = StringTable.awv() + Guid.NewGuid().ToString(StringTable.StringAt104()) + StringTable.aDe();
 			try
 			{
 				try
 				{
-					remotePath = (await client.A(channelId, start, end, localName, cancellationTokenSource.Token, null)).Item1;
+					remotePath = (await client.DownloadRecordingAsync(channelId, start, end, localName, cancellationTokenSource.Token, null)).Item1;
 				}
 				catch
 				{
 					// A failed fetch may leave a partial local file under this name, so it is
 					// cleared before the exception is rethrown.
-					ProbeResult.A(localName);
+					ProbeResult.RemoveDownload(localName);
 					throw;
 				}
 				// In non-realtime mode, rate sets the spacing between frames and is floored at
@@ -60,7 +60,7 @@ internal static class RecordingSource
 				bool done;
 				do
 				{
-					(var frames, done, var progressed) = await client.A(remotePath, interval, realtime, 6, cancellationTokenSource.Token);
+					(var frames, done, var progressed) = await client.ReadFramesAsync(remotePath, interval, realtime, 6, cancellationTokenSource.Token);
 					onProgress?.Invoke(progressed);
 					foreach (var frame in frames)
 					{
@@ -112,7 +112,7 @@ internal static class RecordingSource
 				{
 					try
 					{
-						await client.E(remotePath, CancellationToken.None);
+						await client.CloseFileAsync(remotePath, CancellationToken.None);
 					}
 					catch (Exception ex) when (ex is not OutOfMemoryException)
 					{
@@ -128,7 +128,7 @@ internal static class RecordingSource
 					{
 					}
 				}
-				await client.a();
+				await client.DisconnectAsync();
 			}
 			yield break;
 		}
@@ -178,23 +178,23 @@ internal static class RecordingSource
 			return src;
 		}
 		using ProbeResult client = new ProbeResult(camera);
-		await client.b(cancellationTokenSource.Token);
+		await client.ConnectAsync(cancellationTokenSource.Token);
 		try
 		{
 			string localName = StringTable.awv() + Guid.NewGuid().ToString(StringTable.StringAt104()) + StringTable.aDe();
 			try
 			{
-				return ChannelParser.B(CaltaRio.App.App.DataRoot, (await client.A(channelId, start, end, localName, cancellationTokenSource.Token, progress)).Item1);
+				return ChannelParser.B(CaltaRio.App.App.DataRoot, (await client.DownloadRecordingAsync(channelId, start, end, localName, cancellationTokenSource.Token, progress)).Item1);
 			}
 			catch
 			{
-				ProbeResult.A(localName);
+				ProbeResult.RemoveDownload(localName);
 				throw;
 			}
 		}
 		finally
 		{
-			await client.a();
+			await client.DisconnectAsync();
 		}
 	}
 
@@ -227,7 +227,7 @@ internal static class RecordingSource
 		}
 		List<(DateTimeOffset Start, DateTimeOffset End)> spans = new List<(DateTimeOffset Start, DateTimeOffset End)>();
 		using ProbeResult client = new ProbeResult(camera);
-		await client.b(token);
+		await client.ConnectAsync(token);
 		try
 		{
 			// The recorder is queried one day at a time, and each returned range is clipped to its
@@ -235,7 +235,7 @@ internal static class RecordingSource
 			for (DateTimeOffset dayStart = start; dayStart < end; dayStart = dayStart.AddDays(1.0))
 			{
 				DateTimeOffset dayEnd = ((dayStart.AddDays(1.0) < end) ? dayStart.AddDays(1.0) : end);
-				foreach (TimeRange item in await client.a(channelId, dayStart, dayEnd, token))
+				foreach (TimeRange item in await client.FindRecordingsAsync(channelId, dayStart, dayEnd, token))
 				{
 					DateTimeOffset spanStart = ((item.Start < dayStart) ? dayStart : item.Start);
 					DateTimeOffset spanEnd = ((item.End > dayEnd) ? dayEnd : item.End);
@@ -248,7 +248,7 @@ internal static class RecordingSource
 		}
 		finally
 		{
-			await client.a();
+			await client.DisconnectAsync();
 		}
 		return spans.OrderBy(x => x.Start).ToList();
 	}

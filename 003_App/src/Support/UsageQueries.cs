@@ -33,7 +33,7 @@ internal static partial class UsageQueries
 		}
 		List<DateTime> days = new List<DateTime>();
 		using ProbeResult client = new ProbeResult(cam);
-		await client.b(cancellationToken);
+		await client.ConnectAsync(cancellationToken);
 		try
 		{
 			foreach (int channel in channels)
@@ -43,7 +43,7 @@ internal static partial class UsageQueries
 		}
 		finally
 		{
-			await client.a();
+			await client.DisconnectAsync();
 		}
 		return new DailyUsage(days.Distinct().OrderBy(day => day).ToArray(), false);
 	}
@@ -60,7 +60,7 @@ internal static partial class UsageQueries
 		}
 		List<TimeRange> segments = new List<TimeRange>();
 		using ProbeResult client = new ProbeResult(cam);
-		await client.b(cancellationToken);
+		await client.ConnectAsync(cancellationToken);
 		try
 		{
 			foreach (int channel in channels)
@@ -70,7 +70,7 @@ internal static partial class UsageQueries
 		}
 		finally
 		{
-			await client.a();
+			await client.DisconnectAsync();
 		}
 		return new SegmentUsage(MergeSegments(segments), false);
 	}

@@ -183,7 +183,7 @@ public sealed partial class MainWindow2 : Window
 		internal async Task RunAsync(CancellationToken token)
 		{
 			ProbeResult result = await Window.ConnectAsync(token);
-			await result.a(Force, token);
+			await result.ConnectAsync(Force, token);
 		}
 	}
 
@@ -194,7 +194,7 @@ public sealed partial class MainWindow2 : Window
 		internal async Task RunAsync(CancellationToken token)
 		{
 			ProbeResult result = await Service.ConnectAsync(token);
-			await result.A(evc, token);
+			await result.AddDeviceAsync(evc, token);
 		}
 	}
 

@@ -23,7 +23,7 @@ public sealed partial class MainWindow2 : Window
         internal async Task RunAsync(CancellationToken token)
         {
             ProbeResult client = await Window.ConnectAsync(token);
-            await client.D(CameraService.Id, token);
+            await client.RemoveUserAsync(CameraService.Id, token);
         }
     }
 
@@ -146,7 +146,7 @@ public sealed partial class MainWindow2 : Window
         internal async Task SyncTimeAsync(CancellationToken token)
         {
             ProbeResult client = await Recorder.ConnectAsync(token);
-            await client.a(new DateTimeOffset(LastSyncTime), token);
+            await client.SetTimeAsync(new DateTimeOffset(LastSyncTime), token);
         }
     }
 
@@ -166,7 +166,7 @@ public sealed partial class MainWindow2 : Window
         internal async Task RenameCameraAsync(CancellationToken token)
         {
             ProbeResult client = await Owner.ConnectAsync(token);
-            await client.A(Target.Number, NewName.Value.Trim(), token);
+            await client.RenameChannelAsync(Target.Number, NewName.Value.Trim(), token);
             // The channel is located again after the awaited rename, since the list may have
             // changed meanwhile; the lookup predicate is cached after the first use.
             int index = Owner.cameraStatuses.ToList().FindIndex(FindPredicate ??= new Predicate<ChannelInfo>(MatchesTarget));
@@ -333,7 +333,7 @@ public sealed partial class MainWindow2 : Window
                 // recorder connection and the add request.
                 timeout.CancelAfter(TimeSpan.FromSeconds(40));
                 ProbeResult client = await Owner.ConnectAsync(timeout.Token);
-                string detail = await client.A(settings, timeout.Token);
+                string detail = await client.AddDeviceAsync(settings, timeout.Token);
                 // The success audit entry is written only after the recorder accepted the
                 // settings, so a failed attempt never leaves a success record.
                 CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.dy(), new Guid?(Owner.camera.Id), (string)null, StringTable.BBf(), default(long?));
@@ -389,7 +389,7 @@ public sealed partial class MainWindow2 : Window
         internal async Task ResolveAddressAsync(CancellationToken token)
         {
             ProbeResult client = await Owner.ConnectAsync(token);
-            ResolvedAddress = await client.A(Settings, token);
+            ResolvedAddress = await client.AddDeviceAsync(Settings, token);
         }
 
         internal bool MatchesEndpoint(CameraDevice device)
@@ -417,7 +417,7 @@ public sealed partial class MainWindow2 : Window
         internal async Task ResolveAddressesAsync(CancellationToken token)
         {
             ProbeResult client = await Owner.ConnectAsync(token);
-            ResolvedAddress = await client.A((IReadOnlyList<RecordRange>)Devices, token);
+            ResolvedAddress = await client.MoveDevicesAsync((IReadOnlyList<RecordRange>)Devices, token);
         }
     }
 }

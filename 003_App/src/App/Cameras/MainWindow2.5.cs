@@ -73,7 +73,7 @@ namespace App.Cameras
                 var result = await Owner.ConnectAsync(token);
                 // A fresh connection is requested for each run; the target's slot is passed on
                 // with the same token so cancellation reaches both steps.
-                await result.a(Target.Slot, token);
+                await result.RestartAsync(Target.Slot, token);
             }
 
             internal bool IsOutsideProtocol(global::Devices.CameraChannel device) => !MatchesCamera(device, Target.Address, 0, StringTable.fq());
@@ -171,7 +171,7 @@ namespace App.Cameras
             /// <summary>
             /// With no connection this reports no changes instead of throwing.
             /// </summary>
-            internal bool HasChanges() => Owner.connection?.A() ?? false;
+            internal bool HasChanges() => Owner.connection?.RestartPending() ?? false;
             internal int CurrentIndex() => Owner.cameraIndex;
             internal Task<byte[]> FetchBytesAsync(int index, CancellationToken token) => Owner.ReadBytesAsync(index, token, false);
             /// <summary>
@@ -185,19 +185,19 @@ namespace App.Cameras
             internal async Task<(DateTime From, DateTime To)?> LoadDateRangeAsync(CancellationToken token)
             {
                 var result = await Owner.ConnectAsync(token);
-                return await result.K(token);
+                return await result.GetRecordingRangeAsync(token);
             }
 
             internal async Task<global::d.ReportResult> LoadReportAsync(CancellationToken token)
             {
                 var result = await Owner.ConnectAsync(token);
-                return await result.k(token);
+                return await result.GetRecordingModeAsync(token);
             }
 
             internal async Task ApplyAsync(global::d.ReportRequest request, CancellationToken token)
             {
                 var result = await Owner.ConnectAsync(token);
-                await result.A(request, token);
+                await result.SetRecordingModeAsync(request, token);
             }
 
             /// <summary>
@@ -205,7 +205,7 @@ namespace App.Cameras
             /// </summary>
             internal bool ConfirmDialog(string message, string confirmText, string cancelText) =>
                 MessageDialog.Show(Owner.DialogOwner, message, StringTable.hM(), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No, confirmText, cancelText, null) == MessageBoxResult.Yes;
-            internal bool IsDirty() => Owner.connection?.A() ?? false;
+            internal bool IsDirty() => Owner.connection?.RestartPending() ?? false;
             internal IReadOnlyList<global::D.ChannelInfo> GetEditorList() => Owner.cameraStatuses;
         }
     }

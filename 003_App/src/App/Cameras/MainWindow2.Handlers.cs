@@ -25,7 +25,7 @@ public sealed partial class MainWindow2 : Window
         {
             var probe = await this.Owner.ConnectAsync(token);
 
-            return await probe.B(force, token);
+            return await probe.GetCapabilitiesAsync(force, token);
         }
     }
 

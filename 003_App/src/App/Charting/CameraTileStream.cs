@@ -159,7 +159,7 @@ internal sealed partial class CameraTileStream : IAsyncDisposable
 		if (camera.Transport != CaltaRio.Core.CameraTransport.Direct)
 		{
 			worker ??= new ProbeResult(source);
-			return await worker.e(token);
+			return await worker.GetStillAsync(token);
 		}
 		ResolveMode();
 		string url = global::Display.CameraUrls.WithResolvedUrls(source).RtspUrl;

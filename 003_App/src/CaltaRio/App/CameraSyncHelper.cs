@@ -32,7 +32,7 @@ internal static class CameraSyncHelper
         using var client = new ProbeResult(camera);
         try
         {
-            await client.a(true, token);
+            await client.ConnectAsync(true, token);
         }
         finally
         {

@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         try
         {
             using CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(6));
-            await probe.c(fileName, cancellation.Token);
+            await probe.SaveStillAsync(fileName, cancellation.Token);
             string filePath = global::D.ChannelParser.a(App.DataRoot, fileName);
             try
             {

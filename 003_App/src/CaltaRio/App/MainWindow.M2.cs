@@ -392,7 +392,7 @@ public partial class MainWindow
         using var client = new ProbeResult(camera);
         try
         {
-            await client.a(force, cts.Token);
+            await client.ConnectAsync(force, cts.Token);
             UpdateDeviceInfo(camera, version, await client.GetDetailsAsync(cts.Token));
             UpdateDeviceChannels(camera, version, await client.GetChannelsAsync(cts.Token));
         }
