@@ -150,7 +150,7 @@ public sealed partial class CameraTile : Border
 				// tile already stopped and marked Failed.
 				await Tile.RestartAsync2(false);
 				Tile.ApplyState(CaltaRio.App.TileState.Failed, StringTable.gz());
-				Tile.LogEvent(StringTable.ResourceText5964(), ErrorFormatter.A(error));
+				Tile.LogEvent(StringTable.ResourceText5964(), ErrorFormatter.UserMessage(error));
 				Tile.updatedHandlers?.Invoke(Tile);
 			}
 			finally
@@ -242,7 +242,7 @@ public sealed partial class CameraTile : Border
 			}
 			catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException)
 			{
-				CaltaRio.App.App.Audit.A(StringTable.ResourceText5965(), StringTable.StringAt299(), CorrelationId, ErrorFormatter.B(ex), (string?)null, (long?)null);
+				CaltaRio.App.App.Audit.A(StringTable.ResourceText5965(), StringTable.StringAt299(), CorrelationId, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
 			}
 		}
 	}
@@ -410,7 +410,7 @@ public sealed partial class CameraTile : Border
 			// not confirm.
 			if (isInitialized || stopSource.IsCancellationRequested)
 				return;
-			CaltaRio.App.App.Audit.A(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.B(ex), (string?)null, (long?)null);
+			CaltaRio.App.App.Audit.A(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
 			isInitialized = true;
 			SetMainPlayerMute(true);
 			// Only clears the shared audible-tile reference when it points at this tile, leaving

@@ -10,8 +10,8 @@ internal static class Clock
     public static TimeSpan Timeout => Timeouts.DefaultTimeout;
 
     /// <summary>The short wait for a worker to answer a stop or a probe.</summary>
-    public static TimeSpan a => Timeouts.ShortDelay;
+    public static TimeSpan ShortDelay => Timeouts.ShortDelay;
 
     /// <summary>The time a job over a recorded window of the given length may take.</summary>
-    public static TimeSpan A(TimeSpan duration) => Timeouts.GetExtendedTimeout(duration);
+    public static TimeSpan GetExtendedTimeout(TimeSpan duration) => Timeouts.GetExtendedTimeout(duration);
 }

@@ -9,5 +9,5 @@ internal static class TransportNames
     public static string GetName(CameraTransport transport) => TransportInfo.GetTransportName(transport);
 
     /// <summary>True for a device that takes one login at a time, so a worker must log out before the next logs in.</summary>
-    public static bool b(CameraTransport transport) => TransportInfo.IsXmeyeTransport(transport);
+    public static bool IsXmeyeTransport(CameraTransport transport) => TransportInfo.IsXmeyeTransport(transport);
 }

@@ -10,16 +10,16 @@ namespace d;
 internal static class ErrorFormatter
 {
     /// <summary>The message for the user (ExceptionMessages.GetUserMessage).</summary>
-    internal static string A(Exception exception) => ExceptionMessages.GetUserMessage(exception);
+    internal static string UserMessage(Exception exception) => ExceptionMessages.GetUserMessage(exception);
 
     /// <summary>The message if it is one of the safe shapes, else the type name (CameraHelpers.GetSafeMessage).</summary>
-    internal static string B(Exception exception) => CameraHelpers.GetSafeMessage(exception);
+    internal static string SafeMessage(Exception exception) => CameraHelpers.GetSafeMessage(exception);
 
     /// <summary>The error code: the device's, the one in the message, or the type name (ExceptionMessages.GetErrorCode).</summary>
     internal static string Describe(Exception exception) => ExceptionMessages.GetErrorCode(exception);
 
     /// <summary>The error line "CODE · text": the error code and the message for the user.</summary>
-    internal static string Format(Exception exception) => Describe(exception) + " · " + A(exception);
+    internal static string Format(Exception exception) => Describe(exception) + " · " + UserMessage(exception);
 
     /// <summary>The error line of the exception and of each inner exception, outermost first.</summary>
     internal static string FormatChain(Exception exception)

@@ -31,7 +31,7 @@ internal static class RecordingSource
 			using CancellationTokenSource cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
 			// The deadline scales with the window length plus a fixed thirty-minute allowance, so
 			// long windows are not cut off early; the caller's token still cancels sooner.
-			cancellationTokenSource.CancelAfter(Clock.A(end - start) + TimeSpan.FromMinutes(30.0));
+			cancellationTokenSource.CancelAfter(Clock.GetExtendedTimeout(end - start) + TimeSpan.FromMinutes(30.0));
 			using ProbeResult client = new ProbeResult(camera);
 			await client.ConnectAsync(cancellationTokenSource.Token);
 			string? remotePath = null;
@@ -166,7 +166,7 @@ internal static class RecordingSource
 	public static async Task<string> DownloadClip(CameraConfig camera, int channelId, DateTimeOffset start, DateTimeOffset end, CancellationToken token, IProgress<int>? progress = null)
 	{
 		using CancellationTokenSource cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token);
-		cancellationTokenSource.CancelAfter(Clock.A(end - start) + TimeSpan.FromMinutes(10.0));
+		cancellationTokenSource.CancelAfter(Clock.GetExtendedTimeout(end - start) + TimeSpan.FromMinutes(10.0));
 		// Transport 0 records locally through LibVLC into a new uniquely named file. The caller
 		// owns the returned path and must delete it.
 		if (camera.Transport == 0)

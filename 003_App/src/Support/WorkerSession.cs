@@ -131,7 +131,7 @@ internal sealed partial class WorkerSession {
 
     public async Task ProbeAsync(int attempts) {
         try {
-            using var timeout = new CancellationTokenSource(global::D.Clock.a);
+            using var timeout = new CancellationTokenSource(global::D.Clock.ShortDelay);
             await SendRequestAsync(Localization.StringTable.aYb(), timeout.Token, null, 1, true, null, null, null,
                 0L, 0, 0, 0d, 0f, 0f, 0f, null, 0, null, null, attempts);
         } catch (Exception e) when (e is InvalidOperationException or OperationCanceledException or IOException) {
@@ -311,7 +311,7 @@ internal sealed partial class WorkerSession {
 
         // For these transports a stop request is sent and recorded in PendingStops so a later
         // AcquireAsync for the same key waits on it.
-        if (global::D.TransportNames.b(cameraConfig.Transport)) {
+        if (global::D.TransportNames.IsXmeyeTransport(cameraConfig.Transport)) {
             PendingStops[sessionKey] = StopAsync();
             return;
         }
@@ -322,7 +322,7 @@ internal sealed partial class WorkerSession {
 
     private async Task StopAsync() {
         try {
-            using var timeout = new CancellationTokenSource(global::D.Clock.a);
+            using var timeout = new CancellationTokenSource(global::D.Clock.ShortDelay);
             await SendRequestAsync(Localization.StringTable.aXS(), timeout.Token, null, 1, true, null, null, null,
                 0L, 0, 0, 0d, 0f, 0f, 0f, null, 0, null, null, 0);
             if (process != null) await process.WaitForExitAsync(timeout.Token);

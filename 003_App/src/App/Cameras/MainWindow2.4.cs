@@ -348,7 +348,7 @@ public sealed partial class MainWindow2 : Window
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 ConnectedSlots.Remove(slot);
-                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.StringAt299(), new Guid?(Owner.camera.Id), global::d.ErrorFormatter.B(ex), (string)null, default(long?));
+                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.StringAt299(), new Guid?(Owner.camera.Id), global::d.ErrorFormatter.SafeMessage(ex), (string)null, default(long?));
                 throw;
             }
         }

@@ -114,7 +114,7 @@ namespace App.Cameras
                     {
                         // The failure entry carries the formatted exception, and the rethrow keeps
                         // the original stack so callers still see the failure.
-                        CaltaRio.App.App.Audit.A(StringTable.BBg(), StringTable.StringAt299(), Owner.camera.Id, global::d.ErrorFormatter.B(ex));
+                        CaltaRio.App.App.Audit.A(StringTable.BBg(), StringTable.StringAt299(), Owner.camera.Id, global::d.ErrorFormatter.SafeMessage(ex));
                         throw;
                     }
                 }

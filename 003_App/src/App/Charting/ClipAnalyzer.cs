@@ -764,7 +764,7 @@ internal sealed partial class ClipAnalyzer
 			}
 			catch (Exception ex) when (!(ex is OutOfMemoryException) && !cancellation.IsCancellationRequested)
 			{
-				CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQj(), camera.Id, $"{way}{StringTable.EN()}{(global::d.ErrorFormatter.B(ex))}");
+				CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQj(), camera.Id, $"{way}{StringTable.EN()}{(global::d.ErrorFormatter.SafeMessage(ex))}");
 			}
 		}
 		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQK(), camera.Id, null, string.Join(StringTable.aQk(), results.Select((r) => string.Concat(r.Item1.ToString(), StringTable.EN(), r.Item2.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQg(), r.Item3.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQH()))));

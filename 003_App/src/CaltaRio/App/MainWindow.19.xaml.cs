@@ -256,7 +256,7 @@ public partial class MainWindow : Window, IMainView
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 App.Audit.LogEvent(StringTable.ResourceText5761(), StringTable.StringAt299(), group.Key,
-                    ErrorFormatter.B(ex), null, null);
+                    ErrorFormatter.SafeMessage(ex), null, null);
                 return null;
             }
         }

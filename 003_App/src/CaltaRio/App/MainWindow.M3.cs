@@ -219,7 +219,7 @@ public partial class MainWindow
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
-                App.Audit.Record(operation, StringTable.StringAt299(), camera.Id, global::d.ErrorFormatter.B(ex), null, null);
+                App.Audit.Record(operation, StringTable.StringAt299(), camera.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
                 results[index] = (camera.Name, false, DescribeException(ex));
             }
         }, UserSettings.StartupParallel);
