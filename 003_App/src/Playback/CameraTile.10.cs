@@ -79,7 +79,7 @@ namespace Playback
         {
             try
             {
-                int channel = ChannelParser.A(ProfileToken, 256).Item1;
+                int channel = ChannelParser.ParseChannelToken(ProfileToken, 256).Item1;
                 DateTimeOffset clock = PlaybackClock;
                 using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(stopSource.Token);
                 linkedTokenSource.CancelAfter(TimeSpan.FromSeconds(10.0));

@@ -597,7 +597,7 @@ public sealed partial class CameraTile : Border
         {
             // The token is parsed with an upper bound of 256. Parse failures fall back to
             // SdkChannel, never lower than 1.
-            return global::D.ChannelParser.A(token, 256).Item1;
+            return global::D.ChannelParser.ParseChannelToken(token, 256).Item1;
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {

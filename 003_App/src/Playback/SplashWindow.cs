@@ -110,7 +110,7 @@ internal sealed class SplashWindow : Window
         progress = Math.Clamp(value, 0, 1);
         // Floor keeps the shown percentage from reading 100 before the value reaches 1, e.g. 0.996
         // shows 99.
-        percentText.Text = NumberFormatHolder.a(Math.Floor(progress * 100), StringTable.dT());
+        percentText.Text = NumberFormatHolder.Format(Math.Floor(progress * 100), StringTable.dT());
         UpdateProgressBar();
     }
     private void UpdateProgressBar()

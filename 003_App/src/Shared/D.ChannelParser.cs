@@ -13,7 +13,7 @@ namespace D;
 internal static class ChannelParser
 {
     /// <summary>One JSON line of the reader as <typeparamref name="T"/>; default at the end of the stream.</summary>
-    public static T? A<T>(TextReader reader)
+    public static T? ReadLine<T>(TextReader reader)
     {
         string? line = reader.ReadLine();
         return line == null ? default : JsonSerializer.Deserialize<T>(line);
@@ -23,7 +23,7 @@ internal static class ChannelParser
     /// The channel number of a token (prefix, number, separator, stream label) and whether it names
     /// the sub stream. Throws ArgumentException when the token has no number in 1..max.
     /// </summary>
-    public static (int Channel, bool SubStream) A(string token, int max)
+    public static (int Channel, bool SubStream) ParseChannelToken(string token, int max)
     {
         string digits = new string(token.SkipWhile(c => !char.IsAsciiDigit(c)).TakeWhile(char.IsAsciiDigit).ToArray());
         if (!int.TryParse(digits, out int channel) || channel < 1 || channel > max)
@@ -31,17 +31,11 @@ internal static class ChannelParser
         return (channel, token.EndsWith(StringTable.SubStreamLabel(), StringComparison.Ordinal));
     }
 
-    public static (int Channel, bool SubStream) Parse(string token, int max) => A(token, max);
+    public static (int Channel, bool SubStream) Parse(string token, int max) => ParseChannelToken(token, max);
 
-    public static (int Channel, bool SubStream) ParseChannelToken(string token, int max) => A(token, max);
-
-    public static (int Channel, bool SubStream) ProfileIndex(string token, int max) => A(token, max);
+    public static (int Channel, bool SubStream) ProfileIndex(string token, int max) => ParseChannelToken(token, max);
 
     /// <summary>The path of a file the worker writes under the data root, by its name.</summary>
-    public static string B(string root, string name) => Path.Combine(root, name);
-
-    public static string a(string root, string name) => Path.Combine(root, name);
-
     public static string CombinePath(string root, string name) => Path.Combine(root, name);
 
     /// <summary>

@@ -9,10 +9,6 @@ internal static class NumberFormatHolder
 
     internal static IFormatProvider Provider => NumberFormatInfo;
 
-    internal static IFormatProvider A => NumberFormatInfo;
-
     /// <summary>The value in the given .NET number format.</summary>
     internal static string Format(double value, string format) => value.ToString(format, NumberFormatInfo);
-
-    internal static string a(double value, string format) => Format(value, format);
 }

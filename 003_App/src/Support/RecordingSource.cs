@@ -119,7 +119,7 @@ internal static class RecordingSource
 					}
 					try
 					{
-						File.Delete(ChannelParser.B(CaltaRio.App.App.DataRoot, remotePath));
+						File.Delete(ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, remotePath));
 					}
 					catch (IOException)
 					{
@@ -184,7 +184,7 @@ internal static class RecordingSource
 			string localName = StringTable.awv() + Guid.NewGuid().ToString(StringTable.StringAt104()) + StringTable.aDe();
 			try
 			{
-				return ChannelParser.B(CaltaRio.App.App.DataRoot, (await client.DownloadRecordingAsync(channelId, start, end, localName, cancellationTokenSource.Token, progress)).Item1);
+				return ChannelParser.CombinePath(CaltaRio.App.App.DataRoot, (await client.DownloadRecordingAsync(channelId, start, end, localName, cancellationTokenSource.Token, progress)).Item1);
 			}
 			catch
 			{

@@ -258,7 +258,7 @@ internal sealed partial class WorkerSession {
             while (true) {
                 Process? worker = process;
                 if (worker == null) break;
-                global::D.PlaybackStatus? message = global::D.ChannelParser.A<global::D.PlaybackStatus>(worker.StandardOutput);
+                global::D.PlaybackStatus? message = global::D.ChannelParser.ReadLine<global::D.PlaybackStatus>(worker.StandardOutput);
                 if (message is null) break;
                 // Replies whose Id has no pending entry are dropped.
                 if (pending.TryGetValue(message.Id, out var entry)) {

@@ -391,7 +391,7 @@ internal sealed partial class ClipAnalyzer
 		}
 		hdc.WaitForFlush(default(TimeSpan?));
 		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQo(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Events}");
-		onProgress(string.Concat(StringTable.aQP(), Events.ToString(StringTable.Kl(), global::D.NumberFormatHolder.A), StringTable.PZ(), DescribeWay(Used)), 1.0, null);
+		onProgress(string.Concat(StringTable.aQP(), Events.ToString(StringTable.Kl(), global::D.NumberFormatHolder.Provider), StringTable.PZ(), DescribeWay(Used)), 1.0, null);
 		return true;
 	}
 

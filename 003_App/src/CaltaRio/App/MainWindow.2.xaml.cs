@@ -253,7 +253,7 @@ public partial class MainWindow : Window, IMainView {
         }
         foreach (var (p, (text, card)) in healthProblemIndicators) {
             var n = HealthSummaryCalculator.A(built, p);
-            text.Text = n.ToString(NumberFormatHolder.A);
+            text.Text = n.ToString(NumberFormatHolder.Provider);
             // Zero problems uses the muted colour. Stale and NoUpload get one colour and every
             // other problem type gets another.
             text.SetResourceReference(TextBlock.ForegroundProperty,

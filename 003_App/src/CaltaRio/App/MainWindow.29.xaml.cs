@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         {
             using CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(6));
             await probe.SaveStillAsync(fileName, cancellation.Token);
-            string filePath = global::D.ChannelParser.a(App.DataRoot, fileName);
+            string filePath = global::D.ChannelParser.CombinePath(App.DataRoot, fileName);
             try
             {
                 return await File.ReadAllBytesAsync(filePath);
