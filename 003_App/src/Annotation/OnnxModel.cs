@@ -86,7 +86,7 @@ internal sealed class OnnxModel : IInferenceInfo, IDisposable
     /// </summary>
     private InferenceSession TryCreateGpuSession(int[] sample, float scale)
     {
-        DeviceDiscovery.GpuInfo adapter = TextFormatter.A(HardwareProbe.A());
+        DeviceDiscovery.GpuInfo adapter = TextFormatter.SelectInferenceCard(HardwareProbe.Probe());
         if (adapter == null)
             return null;
 

@@ -512,8 +512,8 @@ public sealed partial class CameraTile : Border
         string label = DisplayName ?? StringTable.StringAt2();
         int separator = label.IndexOf(StringTable.StringAt11(), StringComparison.Ordinal);
         // label[(separator + 3)..] skips a 3-character separator after the found index.
-        string? subtitle = separator >= 0 ? ClipNaming.A(channel, label[(separator + 3)..]) : label.Length > 0 && !string.Equals(label, cameraName, StringComparison.OrdinalIgnoreCase) ? label : null;
-        return ClipNaming.A(cameraName, subtitle, when ?? DateTime.Now, suffix);
+        string? subtitle = separator >= 0 ? ClipNaming.BuildSlotName(channel, label[(separator + 3)..]) : label.Length > 0 && !string.Equals(label, cameraName, StringComparison.OrdinalIgnoreCase) ? label : null;
+        return ClipNaming.BuildRecordingFileName(cameraName, subtitle, when ?? DateTime.Now, suffix);
     }
     /// <summary>Builds a timestamped label from the camera id and channel.</summary>
     private string BuildLogFileName()

@@ -63,7 +63,7 @@ internal sealed class DataFolder
             && string.Equals(Path.GetFileName(file), fileName, StringComparison.OrdinalIgnoreCase))
             return file;
         Directory.CreateDirectory(Folder);
-        string target = ClipNaming.A(Folder, fileName);
+        string target = ClipNaming.GetUniquePath(Folder, fileName);
         File.Move(file, target);
         return target;
     }

@@ -47,22 +47,17 @@ internal static class BindingHelper
     public static void Save<T>(string name, T value) => App.Cameras.JsonFileStore.Save(System.IO.Path.Combine(CaltaRio.App.App.DataRoot, name), value);
 
     /// <summary>The name a value of one camera's page is kept under: the camera, its transport and the value's own name.</summary>
-    public static string A(Guid camera, CaltaRio.Core.CameraTransport transport, string name) => $"{camera:N}-{transport}-{name}.json";
+    public static string PageKey(Guid camera, CaltaRio.Core.CameraTransport transport, string name) => $"{camera:N}-{transport}-{name}.json";
 
-    public static T? a<T>(string name) => Load<T>(name);
-
-    public static void A<T>(string name, T value) => Save(name, value);
-
-    public static double? C(string name) => Load<double?>(name);
 
     /// <summary>Gives the element the height kept under the name as its least height, so a page built again keeps its place while it loads.</summary>
-    public static void A(System.Windows.FrameworkElement element, string name)
+    public static void RestoreHeight(System.Windows.FrameworkElement element, string name)
     {
         if (Load<double?>(name) is { } height) element.MinHeight = height;
     }
 
     /// <summary>Keeps the element's present height under the name.</summary>
-    public static void a(System.Windows.FrameworkElement element, string name) => Save(name, element.ActualHeight);
+    public static void SaveHeight(System.Windows.FrameworkElement element, string name) => Save(name, element.ActualHeight);
 
     /// <summary>Shows the sentence in the panel as a line the screen reader announces; a later sentence replaces it.</summary>
     public static void Announce(System.Windows.Controls.Panel panel, string sentence)

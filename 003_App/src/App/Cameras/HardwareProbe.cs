@@ -15,8 +15,6 @@ internal static class HardwareProbe
 
     public static HardwareSnapshot Detect() => Probe();
 
-    public static HardwareSnapshot A() => Probe();
-
     private static IReadOnlyList<GpuInfo> ReadCards()
     {
         var cards = new List<GpuInfo>();

@@ -156,14 +156,14 @@ public sealed partial class MainWindow2 : Window
         /// The key includes the camera id, transport and camera index, so each camera index keeps
         /// its own ratio.
         /// </summary>
-        internal string BuildSourceKey() => BindingHelper.A(Context.camera.Id, Context.camera.Transport,
+        internal string BuildSourceKey() => BindingHelper.PageKey(Context.camera.Id, Context.camera.Transport,
             $"{StringTable.amR()}{Context.cameraIndex}");
 
         /// <summary>
         /// Uses the stored ratio, or 0.5625 when none is stored. For example, a width of 320 gives
         /// Math.Round(320 * 0.5625) = 180.
         /// </summary>
-        internal double ComputeHeight() => Math.Round(ImageWidth * BindingHelper.C(this.BuildSourceKey()).GetValueOrDefault(0.5625));
+        internal double ComputeHeight() => Math.Round(ImageWidth * BindingHelper.Load<double?>(this.BuildSourceKey()).GetValueOrDefault(0.5625));
 
         internal Image CreateImage() => new()
         {
@@ -172,7 +172,7 @@ public sealed partial class MainWindow2 : Window
             Stretch = Stretch.Uniform
         };
 
-        internal string BuildKey() => BindingHelper.A(Context.camera.Id, Context.camera.Transport,
+        internal string BuildKey() => BindingHelper.PageKey(Context.camera.Id, Context.camera.Transport,
             $"{StringTable.amr()}{Context.cameraIndex}");
 
         internal string BuildCaption()
@@ -209,7 +209,7 @@ public sealed partial class MainWindow2 : Window
             }
 
             // Stores height over width for this camera and index, e.g. 1080 / 1920 = 0.5625.
-            BindingHelper.A(this.BuildSourceKey(), bitmap.PixelHeight / (double)bitmap.PixelWidth);
+            BindingHelper.Save(this.BuildSourceKey(), bitmap.PixelHeight / (double)bitmap.PixelWidth);
             // Both images take the new height so the two previews stay the same size.
             FirstImage.Height = SecondImage.Height = this.ComputeHeight();
         }
@@ -222,7 +222,7 @@ public sealed partial class MainWindow2 : Window
                 && this.Item.LoadedDocument;
 
             Panel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
-            BindingHelper.A(this.BuildKey(), visible);
+            BindingHelper.Save(this.BuildKey(), visible);
 
             // Each load bumps Version, and a result is shown only if no later load started
             // meanwhile. This keeps a slow earlier snapshot from overwriting a newer one.

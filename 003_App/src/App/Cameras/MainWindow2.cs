@@ -162,7 +162,7 @@ public sealed partial class MainWindow2 : Window
                 emptyLabel
             }
         };
-        BindingHelper.A(gridPanel, BuildResourceKey(StringTable.hy()));
+        BindingHelper.RestoreHeight(gridPanel, BuildResourceKey(StringTable.hy()));
         gridHost = gridPanel;
         // Loaded and IsVisibleChanged trigger a refresh, which keeps sizing correct when the page
         // first appears or becomes visible again.
@@ -191,12 +191,12 @@ public sealed partial class MainWindow2 : Window
         page.Children.Add(sectionsPanel);
         // The sections panel becomes visible only when the stored flag is true; a missing value
         // counts as false.
-        if (BindingHelper.a<bool?>(BuildResourceKey(StringTable.hZ())).GetValueOrDefault())
+        if (BindingHelper.Load<bool?>(BuildResourceKey(StringTable.hZ())).GetValueOrDefault())
         {
             sectionsPanel.Visibility = Visibility.Visible;
         }
 
-        DeviceAuth.CameraProfile? profile = BindingHelper.a<DeviceAuth.CameraProfile>(BuildResourceKey(StringTable.GJ()));
+        DeviceAuth.CameraProfile? profile = BindingHelper.Load<DeviceAuth.CameraProfile>(BuildResourceKey(StringTable.GJ()));
         // A stored access profile is applied only when one exists; otherwise currentAccess keeps
         // its current value.
         if (profile != null)
@@ -205,7 +205,7 @@ public sealed partial class MainWindow2 : Window
             ApplyAccessState();
         }
 
-        BindingHelper.A(headerText, BuildResourceKey(StringTable.hz()));
+        BindingHelper.RestoreHeight(headerText, BuildResourceKey(StringTable.hz()));
         // Rows are filled only after all columns, styles and handlers are in place, so the first
         // population already uses them.
         RefreshCameraRows();
@@ -280,7 +280,7 @@ public sealed partial class MainWindow2 : Window
             // a camera list exists and the transport is supported, or when there are no pending
             // changes and the stored flag is set.
             bool show = cameras != null & builder.ShowAll
-                        || !hasChanges && BindingHelper.a<bool?>(BuildResourceKey(StringTable.IA())).GetValueOrDefault();
+                        || !hasChanges && BindingHelper.Load<bool?>(BuildResourceKey(StringTable.IA())).GetValueOrDefault();
             addButton.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             // The button can be clicked and focused only in the first case, so when it is shown
             // through the stored flag alone it is visible but inert.
@@ -315,7 +315,7 @@ public sealed partial class MainWindow2 : Window
         emptyLabel.Visibility = items.Length == 0 && hasChanges ? Visibility.Visible : Visibility.Collapsed;
         if (hasChanges && gridHost != null)
         {
-            BindingHelper.a(gridHost, BuildResourceKey(StringTable.hy()));
+            BindingHelper.SaveHeight(gridHost, BuildResourceKey(StringTable.hy()));
         }
     }
 
@@ -337,7 +337,7 @@ public sealed partial class MainWindow2 : Window
         // for example three ticked rows put 3 between the two string parts.
         clearButton.Content = count <= 0 ? StringTable.StringAt324() : $"{StringTable.Ia()}{count}{StringTable.StringAt301()}";
         bool visible = GetCameraRows().Any(DelegateCache.Instance.CanTickCamera)
-                       || !hasChanges && BindingHelper.a<bool?>(BuildResourceKey(StringTable.IA())).GetValueOrDefault();
+                       || !hasChanges && BindingHelper.Load<bool?>(BuildResourceKey(StringTable.IA())).GetValueOrDefault();
         clearButton.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -370,7 +370,7 @@ public sealed partial class MainWindow2 : Window
         backPanel.Children.Add(backButton);
         activeEditor = new SettingsPanel(StringTable.IC(), StringTable.Ic(), ResolveUrlAsync, SaveCredentialsAsync, null)
         {
-            LayoutKey = BindingHelper.A(camera.Id, camera.Transport, StringTable.Ic()),
+            LayoutKey = BindingHelper.PageKey(camera.Id, camera.Transport, StringTable.Ic()),
             Still = still
         };
         TrackEditor(activeEditor);
@@ -704,7 +704,7 @@ public sealed partial class MainWindow2 : Window
 
     private Window DialogOwner => Window.GetWindow(OverviewSlot) ?? Application.Current.MainWindow ?? this;
 
-    private string BuildResourceKey(string name) => BindingHelper.A(camera.Id, camera.Transport, name);
+    private string BuildResourceKey(string name) => BindingHelper.PageKey(camera.Id, camera.Transport, name);
 
     /// <summary>The camera's worker client, connected; one connect is shared by everything that asks meanwhile.</summary>
     private Task<ProbeResult> ConnectAsync(CancellationToken token)
@@ -872,9 +872,9 @@ public sealed partial class MainWindow2 : Window
             cameras = await client.GetLineupAsync(true, cancellation.Token);
             hasChanges = true;
             RefreshCameraRows();
-            BindingHelper.A(BuildResourceKey(StringTable.IA()), cameras.Count > 0);
+            BindingHelper.Save(BuildResourceKey(StringTable.IA()), cameras.Count > 0);
             currentAccess = new DeviceAuth.CameraProfile(true, deviceList.Count > 0);
-            BindingHelper.A(BuildResourceKey(StringTable.GJ()), currentAccess);
+            BindingHelper.Save(BuildResourceKey(StringTable.GJ()), currentAccess);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -954,7 +954,7 @@ public sealed partial class MainWindow2 : Window
         }
         foreach (Border border in BuildPages()) sectionsPanel.Children.Add(border);
         sectionsPanel.Visibility = HasConfigurationBackend ? Visibility.Visible : Visibility.Collapsed;
-        BindingHelper.A(BuildResourceKey(StringTable.hZ()), HasConfigurationBackend);
+        BindingHelper.Save(BuildResourceKey(StringTable.hZ()), HasConfigurationBackend);
         RefreshVisibility();
     }
 
@@ -1008,7 +1008,7 @@ public sealed partial class MainWindow2 : Window
                         preview?.ReloadPreviews();
                     }, null)
                 {
-                    LayoutKey = BindingHelper.A(camera.Id, camera.Transport, resource),
+                    LayoutKey = BindingHelper.PageKey(camera.Id, camera.Transport, resource),
                     Still = still
                 };
                 TrackEditor(editor);
@@ -1036,7 +1036,7 @@ public sealed partial class MainWindow2 : Window
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(0, 0, 0, 8),
             // Shown as last time until the editor's first read tells.
-            Visibility = BindingHelper.a<bool?>(preview.BuildKey()).GetValueOrDefault() ? Visibility.Visible : Visibility.Collapsed,
+            Visibility = BindingHelper.Load<bool?>(preview.BuildKey()).GetValueOrDefault() ? Visibility.Visible : Visibility.Collapsed,
             Children =
             {
                 new StackPanel { Children = { preview.Labels[0], preview.FirstImage } },

@@ -476,7 +476,7 @@ internal sealed partial class ClipAnalyzer
 	{
 		try
 		{
-			string path = ClipNaming.A(StoragePaths.DayFolder(at), ClipNaming.A(cameraName, label, at, StringTable.MQ()));
+			string path = ClipNaming.GetUniquePath(StoragePaths.DayFolder(at), ClipNaming.BuildRecordingFileName(cameraName, label, at, StringTable.MQ()));
 			// Data that already starts with the JPEG marker 0xFF 0xD8 is written as is. Anything
 			// else is decoded and re-encoded at quality 85.
 			if (jpeg.Length > 2 && jpeg[0] == byte.MaxValue && jpeg[1] == 216)

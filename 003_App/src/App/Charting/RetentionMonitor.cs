@@ -95,7 +95,7 @@ internal sealed partial class RetentionMonitor {
                             // A failing move is logged by exception type name and skipped, so one
                             // locked or denied file does not stop the rest; only successful moves
                             // reach the dictionary and the count.
-                            string target = ClipNaming.A(StoragePaths.DayFolder(modified), fileName);
+                            string target = ClipNaming.GetUniquePath(StoragePaths.DayFolder(modified), fileName);
                             System.IO.File.Move(source, target);
                             dictionary[source] = target;
                         } catch (System.Exception ex2) when (ex2 is System.IO.IOException || ex2 is System.UnauthorizedAccessException) {

@@ -7,14 +7,14 @@ namespace App.Recovery;
 internal static class ClipNaming
 {
     /// <summary>Camera, optional subtitle and start stamp, with the end stamp when given, plus the extension.</summary>
-    public static string A(string camera, string? subtitle, DateTime start, string extension, DateTime? end = null) =>
+    public static string BuildRecordingFileName(string camera, string? subtitle, DateTime start, string extension, DateTime? end = null) =>
         FileNaming.BuildRecordingFileName(camera, subtitle ?? string.Empty, start, extension, end);
 
     /// <summary>A channel's name with its number in front.</summary>
-    public static string A(int channel, string name) => FileNaming.BuildSlotName(channel, name);
+    public static string BuildSlotName(int channel, string name) => FileNaming.BuildSlotName(channel, name);
 
     /// <summary>A free path for the file in the folder.</summary>
-    public static string A(string folder, string fileName) => FileNaming.GetUniquePath(folder, fileName);
+    public static string GetUniquePath(string folder, string fileName) => FileNaming.GetUniquePath(folder, fileName);
 
     public static string Combine(string folder, string fileName) => FileNaming.GetUniquePath(folder, fileName);
 

@@ -14,7 +14,7 @@ internal static class TextFormatter
     public static string Describe(HardwareSnapshot hardware) => HardwareReport.DescribeHardware(hardware);
 
     /// <summary>The preferred card when it is fit for inference; null leaves inference on the CPU.</summary>
-    public static GpuInfo? A(HardwareSnapshot hardware)
+    public static GpuInfo? SelectInferenceCard(HardwareSnapshot hardware)
     {
         GpuInfo? card = HardwareReport.SelectPrimaryCard(hardware);
         return card != null && HardwareReport.IsUsableAdapter(card.Vendor, card.DedicatedBytes) ? card : null;

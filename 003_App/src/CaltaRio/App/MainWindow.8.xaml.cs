@@ -27,9 +27,9 @@ public partial class MainWindow : Window, IMainView
         DateTimeOffset from,
         DateTimeOffset to)
     {
-        return ClipNaming.A(
+        return ClipNaming.BuildRecordingFileName(
             item.Camera.Name,
-            item.IsChannel ? ClipNaming.A(GetChannelNumber(item), item.Name) : null,
+            item.IsChannel ? ClipNaming.BuildSlotName(GetChannelNumber(item), item.Name) : null,
             from.LocalDateTime,
             StringTable.aDe(),
             to.LocalDateTime);
