@@ -12,7 +12,7 @@ namespace Support;
 internal static class DeviceScanner
 {
     /// <summary>Asks on <paramref name="cards"/> (every IPv4 card when null) for <paramref name="wait"/> (4 s when null).</summary>
-    public static async Task<Tuple<IReadOnlyList<DiscoveredDevice>>> A(CancellationToken token, IReadOnlyList<IPAddress>? cards, TimeSpan? wait)
+    public static async Task<Tuple<IReadOnlyList<DiscoveredDevice>>> ScanAsync(CancellationToken token, IReadOnlyList<IPAddress>? cards, TimeSpan? wait)
     {
         cards ??= LocalNetworks.Ipv4().Select(network => IPAddress.Parse(network.Address)).ToArray();
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);

@@ -297,7 +297,7 @@ public sealed partial class OrphanCameraWindow : Window
             try
             {
                 AccessGuard.Demand(StringTable.aTX());
-                var networkScan = scanNetwork ? DeviceScanner.A(sweep.Token, null, null) : null;
+                var networkScan = scanNetwork ? DeviceScanner.ScanAsync(sweep.Token, null, null) : null;
                 var pending = new Dictionary<Guid, (IReadOnlyList<string> Found, IReadOnlyList<Device> Devices, IReadOnlyList<string> Registered)>();
                 var sites = _sites;
 
@@ -311,7 +311,7 @@ public sealed partial class OrphanCameraWindow : Window
                     {
                         return;
                     }
-                    IReadOnlyList<CameraRecord> partial = ScanResult.A(
+                    IReadOnlyList<CameraRecord> partial = ScanResult.FindOrphans(
                         pending.SelectMany(pair => pair.Value.Devices.Select(device => new ScanResult.DeviceRow(device.Address, device.Manufacturer, device.Model, device.Mac, StringTable.FO(), sites.First(site => site.Id == pair.Key).Name, device.Serial, device.Firmware, device.Protocol))).ToArray(),
                         pending.SelectMany(pair => pair.Value.Found).ToArray(),
                         _checks.Select(check => check.Site.Host).Concat(pending.SelectMany(pair => pair.Value.Registered)).Concat(LanAddressStore.LoadAddresses()),
@@ -389,7 +389,7 @@ public sealed partial class OrphanCameraWindow : Window
                 // The hosts of every site, checked or not, count as known addresses, so the hub
                 // devices themselves are never reported as orphans.
                 var known = _checks.Select(check => check.Site.Host).Concat(knownAddresses);
-                IReadOnlyList<CameraRecord> orphans = ScanResult.A(rows, foundAddresses, known, _inventory());
+                IReadOnlyList<CameraRecord> orphans = ScanResult.FindOrphans(rows, foundAddresses, known, _inventory());
                 Record(orphans, true);
 
                 foreach (var (ok, line) in checklist)

@@ -18,7 +18,7 @@ internal static class ScanResult
     /// the known ones; each takes the first non-blank maker, model and MAC of its rows, every
     /// reporter in SeenBy, and in InCamMesh the name of the inventory camera at that address.
     /// </summary>
-    public static IReadOnlyList<CameraRecord> A(IReadOnlyList<DeviceRow> rows, IReadOnlyList<string> found,
+    public static IReadOnlyList<CameraRecord> FindOrphans(IReadOnlyList<DeviceRow> rows, IReadOnlyList<string> found,
         IEnumerable<string> known, IReadOnlyList<CameraConfig> inventory)
     {
         var registered = known.Where(address => !string.IsNullOrWhiteSpace(address)).Select(address => address.Trim())

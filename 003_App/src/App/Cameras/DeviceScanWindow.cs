@@ -153,7 +153,7 @@ internal sealed partial class DeviceScanWindow : Window
 					}
 				});
 				ScanResult result=await scan(progress,CancellationToken.None);
-				IReadOnlyList<DiscoveredDevice> lan=limited ? Array.Empty<DiscoveredDevice>() : (await DeviceScanner.A(CancellationToken.None,new[] { IPAddress.Parse(ownAddress) },null)).Item1;
+				IReadOnlyList<DiscoveredDevice> lan=limited ? Array.Empty<DiscoveredDevice>() : (await DeviceScanner.ScanAsync(CancellationToken.None,new[] { IPAddress.Parse(ownAddress) },null)).Item1;
 				if(generation!=scanGeneration)
 				{
 					return;

@@ -33,7 +33,7 @@ internal sealed class BusyIndicator : Decorator
     }
 
     /// <summary>Shows the indicator until the returned handle is disposed.</summary>
-    public IDisposable A()
+    public IDisposable Begin()
     {
         running++;
         Update();
@@ -41,7 +41,7 @@ internal sealed class BusyIndicator : Decorator
     }
 
     /// <summary>A header row: the header with the indicator after it.</summary>
-    public static FrameworkElement A(UIElement header, BusyIndicator indicator)
+    public static FrameworkElement HeaderRow(UIElement header, BusyIndicator indicator)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(header);

@@ -159,7 +159,7 @@ internal sealed partial class ClipAnalyzer
 	}
 
 	/// <summary>The settings the analysis reads its frame rate from.</summary>
-	private static UserSettings.SettingsValues hdb => UserSettings.Current;
+	private static UserSettings.SettingsValues CurrentSettings => UserSettings.Current;
 
 	/// <summary>
 	/// Analyses the recordings of the range with the chosen AI models (those whose files are
@@ -241,7 +241,7 @@ internal sealed partial class ClipAnalyzer
 			{
 				if (!state.Dry && at >= state.dryAt)
 				{
-					hdc.Enqueue(alert.ToDetection(analytics, camera.Id, cameraName, channel, state.displayName, Detection2.RecordingSourceName) with { Seen = false });
+					DetectionStore.Enqueue(alert.ToDetection(analytics, camera.Id, cameraName, channel, state.displayName, Detection2.RecordingSourceName) with { Seen = false });
 					Interlocked.Increment(ref events);
 				}
 			}
@@ -254,7 +254,7 @@ internal sealed partial class ClipAnalyzer
 	}
 
 	/// <summary>The detection store the events go to; analysis ends by waiting until its queue is written.</summary>
-	private static EventStore hdc => EventStore.Open2(StoragePaths.Data);
+	private static EventStore DetectionStore => EventStore.Open2(StoragePaths.Data);
 
 	/// <summary>
 	/// Ends one open record: it is stored as a recording event and counted, unless the state is a
@@ -267,7 +267,7 @@ internal sealed partial class ClipAnalyzer
 		{
 			return;
 		}
-		hdc.Enqueue(new Detection2(record.start, camera.Id, cameraName, channel, record.tag ?? StringTable.StringAt2(), record.summary ?? StringTable.StringAt2(), record.path ?? StringTable.StringAt2(),
+		DetectionStore.Enqueue(new Detection2(record.start, camera.Id, cameraName, channel, record.tag ?? StringTable.StringAt2(), record.summary ?? StringTable.StringAt2(), record.path ?? StringTable.StringAt2(),
 			ClassId: record.classId, Score: record.score, TrackId: key, Model: state.displayName, Plate: record.looks.PlateText, Attributes: record.looks.Attributes, InView: (record.end - record.start).TotalSeconds, Source: Detection2.RecordingSourceName) { Seen = false });
 		Interlocked.Increment(ref events);
 	}
@@ -389,7 +389,7 @@ internal sealed partial class ClipAnalyzer
 				}
 			}
 		}
-		hdc.WaitForFlush(default(TimeSpan?));
+		DetectionStore.WaitForFlush(default(TimeSpan?));
 		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQo(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Events}");
 		onProgress(string.Concat(StringTable.aQP(), Events.ToString(StringTable.Kl(), global::D.NumberFormatHolder.Provider), StringTable.PZ(), DescribeWay(Used)), 1.0, null);
 		return true;
@@ -404,7 +404,7 @@ internal sealed partial class ClipAnalyzer
 
 	private async Task ScanStreamAsync(DateTimeOffset from, DateTimeOffset to, bool keyFramesOnly, (AiModel, ObjectDetector)[] models, ModelState[] states, Action<DateTimeOffset> onFrame, CancellationToken cancellation)
 	{
-		int rate = UsageMonitor.A(hdb);
+		int rate = UsageMonitor.LooksPerSecond(CurrentSettings);
 		await foreach (var (time, jpeg) in RecordingSource.StreamFrames(camera, channel, from, to, rate, keyFramesOnly, SetCard, cancellation))
 		{
 			await A(jpeg, time, models, states, cancellation);
@@ -744,7 +744,7 @@ internal sealed partial class ClipAnalyzer
 					// Parallel pieces report no per-frame count, so frames are estimated from the
 					// configured rate. Its coverage therefore reflects that rate, not frames
 					// actually decoded.
-					frames = (int)(seconds * UsageMonitor.A(hdb));
+					frames = (int)(seconds * UsageMonitor.LooksPerSecond(CurrentSettings));
 				}
 				else if (way == Way.FastPlay)
 				{

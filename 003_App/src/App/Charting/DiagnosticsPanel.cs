@@ -13,13 +13,13 @@ namespace App.Charting;
 /// <summary>
 /// The AI page: one tab searches recorded footage (<see cref="Scan"/>), one browses the stored
 /// detections, one edits the analytics rules of the camera channels (<see cref="ClipTreePanel"/>);
-/// <see cref="iqo"/> holds the tabs' headers in that order. The recordings kept in the AI folder
+/// <see cref="TabHeaders"/> holds the tabs' headers in that order. The recordings kept in the AI folder
 /// (<see cref="RecordingBrowserPanel"/>), the attendance view, built on the same module, owner and
 /// cameras as the footage search, and the machine's load follow.
 /// </summary>
 internal sealed class DiagnosticsPanel : DockPanel
 {
-    public static readonly string[] iqo = { StringTable.oM(), StringTable.StringAt1652(), StringTable.aYP() };
+    public static readonly string[] TabHeaders = { StringTable.oM(), StringTable.StringAt1652(), StringTable.aYP() };
 
     private readonly TabControl tabs = new TabControl();
     private readonly DetectionPanel detections;
@@ -31,9 +31,9 @@ internal sealed class DiagnosticsPanel : DockPanel
     {
         Scan = new FootageSearchPanel(module, host.Window, host.GetDevices, (camera, channel) => camera.Name);
         detections = new DetectionPanel(module, host.Window);
-        tabs.Items.Add(new TabItem { Header = iqo[0], Content = Scan });
-        tabs.Items.Add(new TabItem { Header = iqo[1], Content = detections });
-        tabs.Items.Add(new TabItem { Header = iqo[2], Content = new ClipTreePanel(module, host, () => module.Watch) });
+        tabs.Items.Add(new TabItem { Header = TabHeaders[0], Content = Scan });
+        tabs.Items.Add(new TabItem { Header = TabHeaders[1], Content = detections });
+        tabs.Items.Add(new TabItem { Header = TabHeaders[2], Content = new ClipTreePanel(module, host, () => module.Watch) });
         // The recordings and snapshots kept in the AI folder, listed again each time the tab shows.
         var recordings = new RecordingBrowserPanel();
         recordings.IsVisibleChanged += (_, e) =>

@@ -9,5 +9,5 @@ internal static class Events
     public static event Action<IReadOnlyDictionary<string, string>>? Moved;
 
     /// <summary>Raises <see cref="Moved"/> with one batch of moves.</summary>
-    public static void A(IReadOnlyDictionary<string, string> moved) => Moved?.Invoke(moved);
+    public static void RaiseMoved(IReadOnlyDictionary<string, string> moved) => Moved?.Invoke(moved);
 }

@@ -104,7 +104,7 @@ internal sealed partial class RetentionMonitor {
                     }
                     // Raised once with the whole batch after the loop, even when the dictionary is
                     // empty.
-                    Events.A(dictionary);
+                    Events.RaiseMoved(dictionary);
                     return dictionary.Count;
                 });
                 CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.PP(), null, null, moved.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -118,7 +118,7 @@ internal sealed partial class RetentionMonitor {
 
     public void Refresh() {
         host.Refresh();
-        Page.SelectTab(DiagnosticsPanel.iqo[1]);
+        Page.SelectTab(DiagnosticsPanel.TabHeaders[1]);
     }
 
     public async Task ProcessEntryAsync(CameraTile tile) {
@@ -170,7 +170,7 @@ internal sealed partial class RetentionMonitor {
     /// </summary>
     private Task A(CameraConfig camera, int channel, CameraTile? tile, bool start) {
         DateTimeOffset now = DateTimeOffset.Now;
-        Page.SelectTab(DiagnosticsPanel.iqo[0]);
+        Page.SelectTab(DiagnosticsPanel.TabHeaders[0]);
         Page.Scan.ApplySelection(camera.Id, channel, now.AddHours(-1), now, ClipAnalyzer.Way.Auto);
         if (start) {
             Page.Scan.TriggerSearch();

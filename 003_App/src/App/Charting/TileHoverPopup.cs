@@ -84,7 +84,7 @@ internal sealed class TileHoverPopup
         _popup.IsOpen = true;
     }
 
-    private void OnOwnerClosed(object? sender, EventArgs e) => A();
+    private void OnOwnerClosed(object? sender, EventArgs e) => Clear();
 
     public void Hide()
     {
@@ -93,7 +93,7 @@ internal sealed class TileHoverPopup
     }
 
     /// <summary>Drops the marks and captions shown and hides the popup.</summary>
-    public void A()
+    public void Clear()
     {
         _visual.Rules = Array.Empty<(bool, IReadOnlyList<NormalizedPoint>)>();
         _visual.Captions = Array.Empty<string>();

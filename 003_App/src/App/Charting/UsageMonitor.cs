@@ -48,7 +48,7 @@ internal sealed class UsageMonitor
     }
 
     /// <summary>How many frames a second the analysis looks at, from the settings (1 to 30).</summary>
-    public static int A(UserSettings.SettingsValues settings) => Math.Clamp(settings.AiLooksPerSecond, 1, 30);
+    public static int LooksPerSecond(UserSettings.SettingsValues settings) => Math.Clamp(settings.AiLooksPerSecond, 1, 30);
 
     public void Stop() => stop.Cancel();
 
@@ -58,7 +58,7 @@ internal sealed class UsageMonitor
         {
             while (!token.IsCancellationRequested)
             {
-                await Task.Delay(TimeSpan.FromSeconds(1.0 / A(UserSettings.Current)), token);
+                await Task.Delay(TimeSpan.FromSeconds(1.0 / LooksPerSecond(UserSettings.Current)), token);
                 ObjectDetector detector = ObjectDetector.Shared;
                 if (detector == null)
                 {

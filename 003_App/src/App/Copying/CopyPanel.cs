@@ -206,7 +206,7 @@ internal sealed class CopyPanel : Grid, IScanResultSink
 			this.Children.Add( frame );
 			BusyIndicator indicator = this.busyIndicators[ panel ];
 			(indicator.Parent as Panel)?.Children.Remove( indicator );
-			var header = BusyIndicator.A(
+			var header = BusyIndicator.HeaderRow(
 				new TextBlock {
 					Text = panel.Title,
 					FontSize = 17,

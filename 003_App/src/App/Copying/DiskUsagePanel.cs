@@ -80,7 +80,7 @@ internal sealed partial class DiskUsagePanel : Border, IScanResultSink
         // The editor itself stays hidden; its rows are shown here as the disk grid.
         var editorHost = new Grid { Visibility = Visibility.Collapsed, Children = { connection } };
         (connection.StatusLine.Parent as Panel)?.Children.Remove(connection.StatusLine);
-        var header = BusyIndicator.A(new TextBlock { Text = connection.Title, FontSize = 17, FontWeight = FontWeights.SemiBold }, read);
+        var header = BusyIndicator.HeaderRow(new TextBlock { Text = connection.Title, FontSize = 17, FontWeight = FontWeights.SemiBold }, read);
         Child = new StackPanel { Children = { header, clockText, grid, connection.StatusLine, status, actions, editorHost } };
         connection.Host = this;
         if (connection.Rows.Count > 0) OnScanCompleted(connection, connection.Rows);

@@ -216,7 +216,7 @@ sealed class EditorSection : Border, IScanResultSink
         }
     }
 
-    public IDisposable BeginBusy() => busyIndicator.A();
+    public IDisposable BeginBusy() => busyIndicator.Begin();
     public async Task<bool> SaveAsync()
     {
         // A second save started while one is running returns false at once and does nothing.

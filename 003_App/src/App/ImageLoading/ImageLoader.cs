@@ -119,7 +119,7 @@ internal sealed partial class ImageLoader : PlaybackWindow
     protected override void OnSeekBegin()
     {
         // With no preview image, a seek does nothing.
-        _previewImage?.A();
+        _previewImage?.Hide();
     }
 
     protected override void KeyNudgeStateMachine()
@@ -127,7 +127,7 @@ internal sealed partial class ImageLoader : PlaybackWindow
         // The load token is cancelled before the marks are reset, so cancellation is signalled
         // before reset runs.
         _loadCancellation.Cancel();
-        Player.AiMarks.A();
+        Player.AiMarks.Clear();
     }
 
     /// <summary>The saved picture above the player; A hides it.</summary>
@@ -140,7 +140,7 @@ internal sealed partial class ImageLoader : PlaybackWindow
             Margin = new Thickness(0, 0, 0, 8);
         }
 
-        public void A() => Visibility = Visibility.Collapsed;
+        public void Hide() => Visibility = Visibility.Collapsed;
     }
 
     private sealed class EncodedImage

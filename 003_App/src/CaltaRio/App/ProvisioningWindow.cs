@@ -115,7 +115,7 @@ internal sealed class ProvisioningWindow : Window
         {
             if (mode is DiscoveryScanMode.Onvif or DiscoveryScanMode.Deep)
             {
-                found.AddRange((await DeviceScanner.A(CancellationToken.None, null, null)).Item1);
+                found.AddRange((await DeviceScanner.ScanAsync(CancellationToken.None, null, null)).Item1);
             }
             if (mode is DiscoveryScanMode.Vendor or DiscoveryScanMode.Deep)
             {
