@@ -301,7 +301,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			parts = parts,
 			owner = this,
 			key = key,
-			gpa = slot
+			slot = slot
 		};
 		buttons = row;
 		parts.Finished += index => SavePart(key, slot, parts.Parts[index]);
@@ -454,7 +454,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			owner = this,
 			key = key,
 			textBlock = secondInfoText,
-			goq = slot
+			slot = slot
 		};
 		body.Children.Add(Row(CreateButton(StringTable.oM(), () => _ = CountAsync(counter)), secondInfoText));
 		body.Children.Add(Row(CreateButton(StringTable.Ji() + RuleEditor.DescribeSlot(config, slot).ToLower(formatCulture), () => DeleteSlot(key, slot))));
@@ -678,7 +678,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			ObjectDetector detector = ObjectDetector.Shared ?? throw new FileNotFoundException(null, ObjectDetector.GetModelPath(AiModelHelper.Default[0]));
 			AnalyticsConfig config = LoadConfig(handler.key);
 			DetectionResult result = await detector.DetectAsync(frame, config.SureScore, CancellationToken.None);
-			handler.ShowCount(result.Detections.Count(detection => config.ContainsRuleClass(handler.goq.Kind, handler.goq.Slot, detection.ClassId)));
+			handler.ShowCount(result.Detections.Count(detection => config.ContainsRuleClass(handler.slot.Kind, handler.slot.Slot, detection.ClassId)));
 		}
 		catch (Exception ex) when (!(ex is OutOfMemoryException))
 		{
@@ -1180,11 +1180,11 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 	private sealed partial class LabelMatcher
 	{
-		public RuleSlot gmn;
+		public RuleSlot slot;
 
 		internal bool MatchesKind((string, string) c)
 		{
-			return c.Item2 == gmn.Kind;
+			return c.Item2 == slot.Kind;
 		}
 	}
 
@@ -1538,11 +1538,11 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 		public TextBlock textBlock;
 
-		public RuleSlot goq;
+		public RuleSlot slot;
 
 		internal void ShowCount(int aa)
 		{
-			owner.A(key, goq, aa);
+			owner.A(key, slot, aa);
 		}
 
 		internal void ShowError(Exception aa)
@@ -1580,7 +1580,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 		public string key;
 
-		public RuleSlot gpa;
+		public RuleSlot slot;
 
 		/// <summary>
 		/// Rebuilds the part buttons from scratch on every change. The active part gets the accent
@@ -1595,7 +1595,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			context.handler = this;
 			wrapPanel.Children.Clear();
 			IReadOnlyList<AnnotationCanvas.AnnotationPart> list = parts.Parts;
-			if (list.Count > 1 || gpa.IsReading || gpa.Kind == StringTable.Ky())
+			if (list.Count > 1 || slot.IsReading || slot.Kind == StringTable.Ky())
 			{
 				for (int index = 0; index < list.Count; index++)
 				{
@@ -1615,11 +1615,11 @@ internal sealed partial class ClipTreePanel : DockPanel
 					button.Click += clickHandler.OnPartButtonClicked;
 					wrapPanel.Children.Add(button);
 				}
-				if (!parts.IsDrawing && gpa.IsReading && list.Count < 4)
+				if (!parts.IsDrawing && slot.IsReading && list.Count < 4)
 				{
 					wrapPanel.Children.Add(owner.CreateButton((list.Count == 0) ? StringTable.aDW() : StringTable.aph(), OnAddPart));
 				}
-				if (!parts.IsDrawing && gpa.Kind == StringTable.Ky())
+				if (!parts.IsDrawing && slot.Kind == StringTable.Ky())
 				{
 					if (list.Count((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal)) < 4 && list.Any((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal) && x.Points.Count > 0))
 					{
@@ -1632,7 +1632,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 				}
 				// While reading with no parts yet, only a hint is shown, and the per-part action
 				// row below is skipped.
-				if (gpa.IsReading && list.Count == 0)
+				if (slot.IsReading && list.Count == 0)
 				{
 					wrapPanel.Children.Add(CreateHint(StringTable.aDw()));
 					return;
@@ -1668,7 +1668,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 				// Outside reading mode, the extra action is offered only for the special kind. It
 				// is never offered for code 0, and for code 10 it is offered unless exactly one
 				// part carries the first prefix.
-				if (gpa.IsReading || (gpa.Kind == StringTable.Ky() && context.current.Code != 0 && (context.current.Code != 10 || list.Count((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal)) != 1)))
+				if (slot.IsReading || (slot.Kind == StringTable.Ky() && context.current.Code != 0 && (context.current.Code != 10 || list.Count((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal)) != 1)))
 				{
 					wrapPanel.Children.Add(owner.CreateButton(StringTable.Ji() + ((context.current.Label.Length > 0) ? context.current.Label.ToLower(formatCulture) : StringTable.apj()), context.A));
 				}
@@ -1677,17 +1677,17 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 		internal void OnAddPart()
 		{
-			owner.A(key, gpa, false, false);
+			owner.A(key, slot, false, false);
 		}
 
 		internal void OnRemovePart()
 		{
-			owner.A(key, gpa, false, true);
+			owner.A(key, slot, false, true);
 		}
 
 		internal void OnRenamePart()
 		{
-			owner.A(key, gpa, true, false);
+			owner.A(key, slot, true, false);
 		}
 
 		internal void OnSelectNext()
@@ -1741,7 +1741,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 		internal void A()
 		{
 			ClipTreePanel owner = handler.owner;
-			owner.Save(handler.key, RuleEditor.ClearRule(LoadConfig(handler.key), handler.gpa.Kind, handler.gpa.Slot, current.Code));
+			owner.Save(handler.key, RuleEditor.ClearRule(LoadConfig(handler.key), handler.slot.Kind, handler.slot.Slot, current.Code));
 			owner.B();
 			owner.B(owner.pendingKey);
 		}
