@@ -159,8 +159,8 @@ namespace Support
         /// Attached to the text line to hold its adorner, so repeated AttachTo calls reuse one
         /// instance.
         /// </summary>
-        private static readonly DependencyProperty PopupChromeProperty = DependencyProperty.RegisterAttached(Localization.StringTable.eJ(), typeof(ButtonAdorner), typeof(ButtonAdorner));
-        private const double PopupMargin = 8;
+        private static readonly DependencyProperty AdornerProperty = DependencyProperty.RegisterAttached(Localization.StringTable.eJ(), typeof(ButtonAdorner), typeof(ButtonAdorner));
+        private const double ButtonMargin = 8;
         private readonly VisualCollection visuals; private readonly Button button; private readonly TextBlock line;
         private readonly Thickness padding; private string lastText = Localization.StringTable.StringAt2(); private bool busy;
 
@@ -174,7 +174,7 @@ namespace Support
         }
         internal static void AttachTo(TextBlock textLine, bool show)
         {
-            var existing = textLine.GetValue(PopupChromeProperty) as ButtonAdorner;
+            var existing = textLine.GetValue(AdornerProperty) as ButtonAdorner;
             // Empty or whitespace text, or show being false, removes any existing button and
             // restores the padding.
             if (!show || string.IsNullOrWhiteSpace(textLine.Text)) { existing?.Detach(); return; }
@@ -184,7 +184,7 @@ namespace Support
             // re-evaluates whether to show when it runs.
             if (layer == null) { FrameworkElement element = textLine; RoutedEventHandler handler = null!; element.Loaded += handler = (s, e) => { element.Loaded -= handler; AttachTo(textLine, StatusText.ShouldReport(textLine)); }; return; }
             var adorner = new ButtonAdorner(textLine);
-            textLine.SetValue(PopupChromeProperty, adorner);
+            textLine.SetValue(AdornerProperty, adorner);
             layer.Add(adorner);
             textLine.IsVisibleChanged += adorner.OnVisibleChanged;
             adorner.Update(textLine.Text);
@@ -197,14 +197,14 @@ namespace Support
             button.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // Widens the right padding by the button width plus margin so the text wraps before
             // the button instead of under it.
-            line.Padding = new Thickness(padding.Left, padding.Top, padding.Right + button.DesiredSize.Width + PopupMargin, padding.Bottom);
+            line.Padding = new Thickness(padding.Left, padding.Top, padding.Right + button.DesiredSize.Width + ButtonMargin, padding.Bottom);
             Visibility = line.IsVisible ? Visibility.Visible : Visibility.Collapsed;
             InvalidateMeasure(); InvalidateArrange();
         }
         private void Detach()
         {
             line.IsVisibleChanged -= OnVisibleChanged;
-            line.ClearValue(PopupChromeProperty);
+            line.ClearValue(AdornerProperty);
             line.Padding = padding;
             AdornerLayer.GetAdornerLayer(line)?.Remove(this);
         }
