@@ -512,8 +512,8 @@ public sealed partial class CameraTile : Border
         string label = DisplayName ?? StringTable.StringAt2();
         int separator = label.IndexOf(StringTable.StringAt11(), StringComparison.Ordinal);
         // label[(separator + 3)..] skips a 3-character separator after the found index.
-        string? subtitle = separator >= 0 ? ClipNaming.A(channel, label[(separator + 3)..]) : label.Length > 0 && !string.Equals(label, cameraName, StringComparison.OrdinalIgnoreCase) ? label : null;
-        return ClipNaming.A(cameraName, subtitle, when ?? DateTime.Now, suffix);
+        string? subtitle = separator >= 0 ? ClipNaming.BuildSlotName(channel, label[(separator + 3)..]) : label.Length > 0 && !string.Equals(label, cameraName, StringComparison.OrdinalIgnoreCase) ? label : null;
+        return ClipNaming.BuildRecordingFileName(cameraName, subtitle, when ?? DateTime.Now, suffix);
     }
     /// <summary>Builds a timestamped label from the camera id and channel.</summary>
     private string BuildLogFileName()
@@ -597,7 +597,7 @@ public sealed partial class CameraTile : Border
         {
             // The token is parsed with an upper bound of 256. Parse failures fall back to
             // SdkChannel, never lower than 1.
-            return global::D.ChannelParser.A(token, 256).Item1;
+            return global::D.ChannelParser.ParseChannelToken(token, 256).Item1;
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
         {

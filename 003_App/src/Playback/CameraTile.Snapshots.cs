@@ -150,7 +150,7 @@ public sealed partial class CameraTile : Border
 				// tile already stopped and marked Failed.
 				await Tile.ResetToOfflineAsync(false);
 				Tile.ApplyState(CaltaRio.App.TileState.Failed, StringTable.gz());
-				Tile.LogEvent(StringTable.ResourceText5964(), ErrorFormatter.A(error));
+				Tile.LogEvent(StringTable.ResourceText5964(), ErrorFormatter.UserMessage(error));
 				Tile.updatedHandlers?.Invoke(Tile);
 			}
 			finally
@@ -238,11 +238,11 @@ public sealed partial class CameraTile : Border
 		{
 			try
 			{
-				await Source.c(Force, Token);
+				await Source.ConnectAsync(Force, Token);
 			}
 			catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException)
 			{
-				CaltaRio.App.App.Audit.A(StringTable.ResourceText5965(), StringTable.StringAt299(), CorrelationId, ErrorFormatter.B(ex), (string?)null, (long?)null);
+				CaltaRio.App.App.Audit.A(StringTable.ResourceText5965(), StringTable.StringAt299(), CorrelationId, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
 			}
 		}
 	}
@@ -323,7 +323,7 @@ public sealed partial class CameraTile : Border
 		if (sdkLiveActive)
 		{
 			var sdk = activeSdk;
-			return sdk == null ? null : await sdk.e(token);
+			return sdk == null ? null : await sdk.GetStillAsync(token);
 		}
 		var current = player;
 		if (current == null || current.VoutCount <= 0u)
@@ -381,7 +381,7 @@ public sealed partial class CameraTile : Border
 		bool applied;
 		try
 		{
-			applied = await source.A(opacityLevel, dragStartX, dragStartY, stopSource.Token);
+			applied = await source.ZoomAsync(opacityLevel, dragStartX, dragStartY, stopSource.Token);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException)
 		{
@@ -401,7 +401,7 @@ public sealed partial class CameraTile : Border
 			return;
 		try
 		{
-			await sdk.C(!isMuted, stopSource.Token);
+			await sdk.SetSoundAsync(!isMuted, stopSource.Token);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException or TimeoutException)
 		{
@@ -410,7 +410,7 @@ public sealed partial class CameraTile : Border
 			// not confirm.
 			if (isMuted || stopSource.IsCancellationRequested)
 				return;
-			CaltaRio.App.App.Audit.A(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.B(ex), (string?)null, (long?)null);
+			CaltaRio.App.App.Audit.A(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
 			isMuted = true;
 			SetMainPlayerMute(true);
 			// Only clears the shared audible-tile reference when it points at this tile, leaving

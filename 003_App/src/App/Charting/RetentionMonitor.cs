@@ -95,7 +95,7 @@ internal sealed partial class RetentionMonitor {
                             // A failing move is logged by exception type name and skipped, so one
                             // locked or denied file does not stop the rest; only successful moves
                             // reach the dictionary and the count.
-                            string target = ClipNaming.A(StoragePaths.DayFolder(modified), fileName);
+                            string target = ClipNaming.GetUniquePath(StoragePaths.DayFolder(modified), fileName);
                             System.IO.File.Move(source, target);
                             dictionary[source] = target;
                         } catch (System.Exception ex2) when (ex2 is System.IO.IOException || ex2 is System.UnauthorizedAccessException) {
@@ -104,7 +104,7 @@ internal sealed partial class RetentionMonitor {
                     }
                     // Raised once with the whole batch after the loop, even when the dictionary is
                     // empty.
-                    Events.A(dictionary);
+                    Events.RaiseMoved(dictionary);
                     return dictionary.Count;
                 });
                 CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.PP(), null, null, moved.ToString(System.Globalization.CultureInfo.InvariantCulture));
@@ -118,7 +118,7 @@ internal sealed partial class RetentionMonitor {
 
     public void Refresh() {
         host.Refresh();
-        Page.SelectTab(DiagnosticsPanel.iqo[1]);
+        Page.SelectTab(DiagnosticsPanel.TabHeaders[1]);
     }
 
     public async Task ProcessEntryAsync(CameraTile tile) {
@@ -170,7 +170,7 @@ internal sealed partial class RetentionMonitor {
     /// </summary>
     private Task A(CameraConfig camera, int channel, CameraTile? tile, bool start) {
         DateTimeOffset now = DateTimeOffset.Now;
-        Page.SelectTab(DiagnosticsPanel.iqo[0]);
+        Page.SelectTab(DiagnosticsPanel.TabHeaders[0]);
         Page.Scan.ApplySelection(camera.Id, channel, now.AddHours(-1), now, ClipAnalyzer.Way.Auto);
         if (start) {
             Page.Scan.TriggerSearch();

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            App.Audit.A(StringTable.ResourceText5895(), StringTable.StringAt299(), tile.Config?.Id, global::d.ErrorFormatter.B(ex), null, null);
+            App.Audit.A(StringTable.ResourceText5895(), StringTable.StringAt299(), tile.Config?.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
         }
     }
 
@@ -76,8 +76,8 @@ public partial class MainWindow : Window
         try
         {
             using CancellationTokenSource cancellation = new(TimeSpan.FromSeconds(6));
-            await probe.c(fileName, cancellation.Token);
-            string filePath = global::D.ChannelParser.a(App.DataRoot, fileName);
+            await probe.SaveStillAsync(fileName, cancellation.Token);
+            string filePath = global::D.ChannelParser.CombinePath(App.DataRoot, fileName);
             try
             {
                 return await File.ReadAllBytesAsync(filePath);
