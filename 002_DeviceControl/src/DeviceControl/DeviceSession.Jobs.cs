@@ -244,7 +244,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private static class UserMapper
     {
         internal static IReadOnlyList<SlotListItem> A(string xml)
-            => B.A(XDocument.Parse(xml).Descendants().Where(element => element.Name.LocalName == Messages.CodecDeviceTag())
+            => FoundDevices.MergeDuplicates(XDocument.Parse(xml).Descendants().Where(element => element.Name.LocalName == Messages.CodecDeviceTag())
                 .Select(element => new SlotListItem(Text(element, Messages.RemoteAddress()), int.TryParse(Text(element, Messages.RemotePort()), out int port) ? port : 0,
                     Text(element, Messages.Fi()), Text(element, Messages.RemoteProtocol()), Text(element, Messages.kB()), Text(element, Messages.qn()),
                     Text(element, Messages.FH()), Text(element, Messages.Do()), Text(element, Messages.Fh())))

@@ -343,7 +343,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         public nint BufferPointer;
 
-        internal b<byte, uint, uint, int, int, byte> ReadRecord(int index)
+        internal NativeLogEntry<byte, uint, uint, int, int, byte> ReadRecord(int index)
         {
             // Each record is 12 bytes after a 4-byte header; index 2 starts at 4 + 2*12 = 28. The
             // caller must keep index within the count the buffer holds, since nothing here checks
@@ -352,7 +352,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // Tuple order does not follow byte order: byte 9 comes first, then the two 32-bit
             // words at offsets 0 and 4, then the low and high nibbles of byte 8, then byte 11.
             // Byte 10 is never read.
-            return new b<byte, uint, uint, int, int, byte>(
+            return new NativeLogEntry<byte, uint, uint, int, int, byte>(
                 Marshal.ReadByte(BufferPointer, offset + 9),
                 (uint)Marshal.ReadInt32(BufferPointer, offset),
                 (uint)Marshal.ReadInt32(BufferPointer, offset + 4),

@@ -4,7 +4,7 @@ using Resources;
 namespace b;
 
 /// <summary>Explains the device result codes the sessions name, from the code at the end of a failure text.</summary>
-public static class x
+public static class ResultCodes
 {
     private static readonly Dictionary<int, Func<string>> Known = new()
     {
@@ -13,7 +13,7 @@ public static class x
         [70607] = Messages.pN,
     };
 
-    public static string? A(string failure)
+    public static string? Explain(string failure)
     {
         int start = failure.Length;
         while (start > 0 && char.IsAsciiDigit(failure[start - 1])) start--;

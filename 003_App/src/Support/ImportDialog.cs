@@ -259,7 +259,7 @@ public sealed class ImportDialog : Window
     private void Populate(IReadOnlyList<Device> cameras, bool refreshFilter)
     {
         IReadOnlySet<string> added = existing();
-        IReadOnlySet<string> marked = global::D.B.a(cameras);
+        IReadOnlySet<string> marked = global::D.FoundDevices.ConflictingAddresses(cameras);
         // Rows are matched to cameras by Address, so a camera reported again updates its existing
         // row instead of adding a duplicate.
         DataGridHelper.A(rows, cameras.Select(c => new CameraRow(c, added.Contains(c.Address))), row => row.Address, !refreshFilter);

@@ -239,7 +239,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
 	public string GetDeviceStatusJson()
 	{
-		return JsonSerializer.Serialize(new global::D.A.ProtocolOptions(RedAlarmConfigurable: false, AlarmToneEnabled: false, Resources.Messages.MG(), BlindEnabled: false));
+		return JsonSerializer.Serialize(new global::D.StatusJson.ProtocolOptions(RedAlarmConfigurable: false, AlarmToneEnabled: false, Resources.Messages.MG(), BlindEnabled: false));
 	}
 
 	public string RunProbeScan(string target, Action<int>? progress)

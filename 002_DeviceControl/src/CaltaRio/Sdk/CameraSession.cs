@@ -528,7 +528,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     }
     public void Reboot() { EnsureConnected(); if (Function<ReleaseHandleFn>("NET_DVR_RebootDVR")(userId) == 0) throw SdkError("Restart"); }
     public void RunFirmwareUpdate(string path, Action<int> progress) => throw Unsupported(); public void WriteUnsupported(string path) => throw Unsupported(); public byte[] ExportVideo(int channel, DateTimeOffset time, bool mainStream) => throw Unsupported();
-    public string GetDeviceStatusJson() => JsonSerializer.Serialize(new global::D.A.ProtocolOptions(false, false, "Hikvision NVR overlay is not supported by this backend.", false));
+    public string GetDeviceStatusJson() => JsonSerializer.Serialize(new global::D.StatusJson.ProtocolOptions(false, false, "Hikvision NVR overlay is not supported by this backend.", false));
     public string RunProbeScan(string target, Action<int> progress) => throw Unsupported(); private static InvalidOperationException Unsupported() => new("NVR data is retrieved only from Hikvision, Synology or recorder systems.");
     public void SetChannelName(int channel, string name) => throw Unsupported(); public string GetChannelsJson2() => throw Unsupported();
     public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests) => new Dictionary<string, string>();

@@ -1034,7 +1034,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     public string GetDeviceStatusJson()
     {
-        return JsonSerializer.Serialize(new global::D.A.ProtocolOptions(false, false, Resources.Messages.MG(), false));
+        return JsonSerializer.Serialize(new global::D.StatusJson.ProtocolOptions(false, false, Resources.Messages.MG(), false));
     }
 
     public string RunProbeScan(string target, Action<int> progress)
@@ -1215,7 +1215,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         catch (InvalidOperationException)
         {
         }
-        return JsonSerializer.Serialize<IReadOnlyList<global::D.SlotListItem>>(global::D.B.A(listed.Concat(extra)));
+        return JsonSerializer.Serialize<IReadOnlyList<global::D.SlotListItem>>(global::D.FoundDevices.MergeDuplicates(listed.Concat(extra)));
     }
 
     public string? ApplyConfig(global::D.ScheduleMode mode)
@@ -1348,7 +1348,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     private static InvalidOperationException Failure(string action, int code)
     {
-        string detail = global::b.x.A($"{Resources.Messages.pn()}{action}{Resources.Messages.an()}{Math.Abs(code)}") ?? Resources.Messages.pO();
+        string detail = global::b.ResultCodes.Explain($"{Resources.Messages.pn()}{action}{Resources.Messages.an()}{Math.Abs(code)}") ?? Resources.Messages.pO();
         return new InvalidOperationException($"{Resources.Messages.pn()}{action}{Resources.Messages.an()}{Math.Abs(code)}{Resources.Messages.cp()}{detail}");
     }
 
