@@ -332,7 +332,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 },
                 [Messages.fh()] = limit,
             }, session => CallMethod(Messages.LogObject() + Messages.LogNext(), new JsonObject { [Messages.fh()] = limit }, 15000, session));
-            return d.p.C(answer?[Messages.Em()] ?? answer).Take(limit).ToList();
+            return d.LanDeviceJson.LogEntries(answer?[Messages.Em()] ?? answer).Take(limit).ToList();
         }
         catch (InvalidOperationException)
         {
@@ -633,21 +633,21 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (!useNewApi) throw new InvalidOperationException(Messages.Cr());
         var directory = new AccessDirectory();
         foreach (JsonObject user in (CallMethod(Messages.UserListMethod(), null, 8000)?[Messages.UserListKey()] as JsonArray ?? []).OfType<JsonObject>())
-            directory.Users.Add(new GroupMember((int)d.p.F(user[Messages.Dn()]), d.p.D(user[Messages.UserName()]), GroupId(user), d.p.D(user[Messages.pM()]), Strings(user[Messages.UserRightsKey()])));
+            directory.Users.Add(new GroupMember((int)d.LanDeviceJson.F(user[Messages.Dn()]), d.LanDeviceJson.AsText(user[Messages.UserName()]), GroupId(user), d.LanDeviceJson.AsText(user[Messages.pM()]), Strings(user[Messages.UserRightsKey()])));
         foreach (JsonObject group in (CallMethod(Messages.GroupListMethod(), null, 8000)?[Messages.GroupListKey()] as JsonArray ?? []).OfType<JsonObject>())
-            directory.Groups.Add(new GroupRecord((int)d.p.F(group[Messages.Dn()]), d.p.D(group[Messages.Do()]), Strings(group[Messages.UserRightsKey()])));
+            directory.Groups.Add(new GroupRecord((int)d.LanDeviceJson.F(group[Messages.Dn()]), d.LanDeviceJson.AsText(group[Messages.Do()]), Strings(group[Messages.UserRightsKey()])));
         foreach (JsonNode right in CallMethod(Messages.RightListMethod(), null, 8000)?[Messages.RightListKey()] as JsonArray ?? [])
-            directory.Rights.Add(new RightEntry(d.p.D(right is JsonObject named ? named[Messages.Do()] : right)));
+            directory.Rights.Add(new RightEntry(d.LanDeviceJson.AsText(right is JsonObject named ? named[Messages.Do()] : right)));
         return directory;
 
         int GroupId(JsonObject user)
         {
-            string group = d.p.D(user[Messages.UserGroup()]);
+            string group = d.LanDeviceJson.AsText(user[Messages.UserGroup()]);
             return int.TryParse(group, NumberStyles.Integer, CultureInfo.InvariantCulture, out int id) ? id : directory.Groups.FirstOrDefault(record => C.NameComparer.A(record.Name, group))?.Id ?? 0;
         }
     }
 
-    private static IReadOnlyList<string> Strings(JsonNode node) => (node as JsonArray ?? []).Select(item => d.p.D(item)).Where(text => text.Length > 0).ToArray();
+    private static IReadOnlyList<string> Strings(JsonNode node) => (node as JsonArray ?? []).Select(item => d.LanDeviceJson.AsText(item)).Where(text => text.Length > 0).ToArray();
 
     public string ListUsers()
     {

@@ -764,7 +764,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     {
         try
         {
-            IReadOnlyList<long>? range = global::d.p.A(GetConfigNode(Resources.Messages.pb(), SystemInfoCommand), TimeZoneInfo.Local);
+            IReadOnlyList<long>? range = global::d.LanDeviceJson.RecordDateRange(GetConfigNode(Resources.Messages.pb(), SystemInfoCommand), TimeZoneInfo.Local);
             if (range != null && range.Count == 2) return range;
         }
         catch (InvalidOperationException)
@@ -973,16 +973,16 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     public string GetChannelsJson2()
     {
         EnsureLoggedIn();
-        IReadOnlyList<global::D.RecordEntry> entries = global::d.p.A(GetConfigNode(Resources.Messages.pd(), ChannelConfigCommand), ReadChannelNames(), GetChannels());
+        IReadOnlyList<global::D.RecordEntry> entries = global::d.LanDeviceJson.Channels(GetConfigNode(Resources.Messages.pd(), ChannelConfigCommand), ReadChannelNames(), GetChannels());
         IReadOnlyList<global::D.SlotListItem> slots = Array.Empty<global::D.SlotListItem>();
         try
         {
-            slots = global::d.p.A(GetConfigNode(Resources.Messages.pE(), ChannelConfigCommand), false);
+            slots = global::d.LanDeviceJson.FoundDevices(GetConfigNode(Resources.Messages.pE(), ChannelConfigCommand), false);
         }
         catch (InvalidOperationException)
         {
         }
-        return JsonSerializer.Serialize<IReadOnlyList<global::b.SlotSummary>>(global::d.p.A(entries, slots));
+        return JsonSerializer.Serialize<IReadOnlyList<global::b.SlotSummary>>(global::d.LanDeviceJson.ChannelsWithFound(entries, slots));
     }
 
     public string GetLineupJson(bool refresh)
@@ -1053,10 +1053,10 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             return new JsonObject { [Resources.Messages.Do()] = channelNames.ElementAtOrDefault(channel - 1) ?? Resources.Messages.U() }.ToJsonString();
         }
         if (key == Resources.Messages.EI())
-            return global::d.p.a(GetConfigNode(Resources.Messages.pb(), SystemInfoCommand)).ToJsonString();
-        string[] names = global::d.p.A(key) ?? throw Unsupported();
+            return global::d.LanDeviceJson.SummaryStorage(GetConfigNode(Resources.Messages.pb(), SystemInfoCommand)).ToJsonString();
+        string[] names = global::d.LanDeviceJson.Parameters(key) ?? throw Unsupported();
         if (names.Any(name => name.Contains(Resources.Messages.qW(), StringComparison.Ordinal))) EnsureChannel(channel);
-        return global::d.p.A(key, (IReadOnlyDictionary<string, JsonNode>)ReadConfigs(names, channel)).ToJsonString();
+        return global::d.LanDeviceJson.Request(key, (IReadOnlyDictionary<string, JsonNode>)ReadConfigs(names, channel)).ToJsonString();
     }
 
     public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests)
@@ -1071,7 +1071,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         if (key == Resources.Messages.EE())
         {
             EnsureChannel(channel);
-            string name = global::d.p.D(value[Resources.Messages.Do()]).Trim();
+            string name = global::d.LanDeviceJson.AsText(value[Resources.Messages.Do()]).Trim();
             // A channel name must be 1 to 63 characters after trimming.
             if (name.Length > 63 || name.Length == 0) throw new ArgumentException(Resources.Messages.pe());
             JsonArray names = new JsonArray(ReadChannelNames().Select(item => (JsonNode)item).ToArray());
@@ -1081,24 +1081,24 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             channelNames = ReadChannelNames();
             return;
         }
-        string[] keys = global::d.p.A(key) ?? throw Unsupported();
+        string[] keys = global::d.LanDeviceJson.Parameters(key) ?? throw Unsupported();
         if (keys.Any(name => name.Contains(Resources.Messages.qW(), StringComparison.Ordinal))) EnsureChannel(channel);
         Dictionary<string, JsonNode> current = new Dictionary<string, JsonNode>(ReadConfigs(keys, channel));
-        IReadOnlyList<string> changed = global::d.p.A(key, value, (IDictionary<string, JsonNode>)current, channel, Channels, protocolVersion);
+        IReadOnlyList<string> changed = global::d.LanDeviceJson.ApplyParameters(key, value, (IDictionary<string, JsonNode>)current, channel, Channels, protocolVersion);
         foreach (string name in changed)
-            SetConfig(global::d.p.A(name, channel), current[name].ToJsonString(), ConfigSetCommand);
+            SetConfig(global::d.LanDeviceJson.WithParameter(name, channel), current[name].ToJsonString(), ConfigSetCommand);
         if (changed.Count == 0) return;
-        string expected = global::d.p.A(key, (IReadOnlyDictionary<string, JsonNode>)current).ToJsonString();
+        string expected = global::d.LanDeviceJson.Request(key, (IReadOnlyDictionary<string, JsonNode>)current).ToJsonString();
         Stopwatch watch = Stopwatch.StartNew();
         // After a write, the setting is re-read once a second for up to 15 seconds until the
         // read-back matches. A value that never matches ends the wait without an error.
-        while (watch.Elapsed < TimeSpan.FromSeconds(15) && global::d.p.A(key, (IReadOnlyDictionary<string, JsonNode>)ReadConfigs(keys, channel)).ToJsonString() != expected)
+        while (watch.Elapsed < TimeSpan.FromSeconds(15) && global::d.LanDeviceJson.Request(key, (IReadOnlyDictionary<string, JsonNode>)ReadConfigs(keys, channel)).ToJsonString() != expected)
             Thread.Sleep(1000);
     }
 
     private Dictionary<string, JsonNode> ReadConfigs(string[] keys, int channel)
     {
-        return keys.ToDictionary(key => key, key => GetConfigNode(global::d.p.A(key, channel), ChannelConfigCommand) ?? throw Unsupported());
+        return keys.ToDictionary(key => key, key => GetConfigNode(global::d.LanDeviceJson.WithParameter(key, channel), ChannelConfigCommand) ?? throw Unsupported());
     }
 
     private JsonNode? GetConfigNode(string name, int command)
@@ -1132,12 +1132,12 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             if (result.Result == UnsupportedResult) throw Unsupported();
             if (result.Result < 0) throw Failure(Resources.Messages.pf(), result.Result);
             JsonArray? list = global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U())?[Resources.Messages.pG()] as JsonArray;
-            IReadOnlyList<global::D.EventRecord> found = global::d.p.C((JsonNode?)list);
+            IReadOnlyList<global::D.EventRecord> found = global::d.LanDeviceJson.LogEntries((JsonNode?)list);
             if (found.Count == 0) break;
             records.AddRange(found);
             // The next log page starts after the highest index seen. A page whose highest index
             // does not advance past the offset ends paging.
-            int last = list!.Select(node => (int?)(int)global::d.p.F(node?[Resources.Messages.qw()])).Max().GetValueOrDefault(offset);
+            int last = list!.Select(node => (int?)(int)global::d.LanDeviceJson.F(node?[Resources.Messages.qw()])).Max().GetValueOrDefault(offset);
             if (last < offset + 1) break;
             offset = last + 1;
         }
@@ -1166,14 +1166,14 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         EnsureLoggedIn();
         JsonArray slots = GetConfigNode(Resources.Messages.pb(), SystemInfoCommand) as JsonArray ?? throw Unsupported();
         int index = slots.Select((node, position) => (node, position))
-            .FirstOrDefault(pair => global::d.p.D(pair.node?[Resources.Messages.ph()]) == name.Trim()).position;
+            .FirstOrDefault(pair => global::d.LanDeviceJson.AsText(pair.node?[Resources.Messages.ph()]) == name.Trim()).position;
         // FirstOrDefault yields position 0 when nothing matches, so the name is checked again at
         // that index.
-        if (index < 0 || index >= slots.Count || global::d.p.D(slots[index]?[Resources.Messages.ph()]) != name.Trim())
+        if (index < 0 || index >= slots.Count || global::d.LanDeviceJson.AsText(slots[index]?[Resources.Messages.ph()]) != name.Trim())
             throw new InvalidOperationException(Resources.Messages.MI());
         JsonArray parts = slots[index]?[Resources.Messages.pI()] as JsonArray ?? new JsonArray();
         int[] pending = parts.Select((node, position) => (node, position))
-            .Where(pair => global::d.p.F(pair.node?[Resources.Messages.qX()]) > 0L)
+            .Where(pair => global::d.LanDeviceJson.F(pair.node?[Resources.Messages.qX()]) > 0L)
             .Select(pair => pair.position)
             .ToArray();
         if (pending.Length == 0) throw new InvalidOperationException(Resources.Messages.pi());
@@ -1195,7 +1195,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     {
         EnsureLoggedIn();
         IReadOnlyList<global::D.ChannelInfo> channels = GetChannels();
-        return JsonSerializer.Serialize<IReadOnlyList<global::D.RecordEntry>>(global::d.p.A(GetConfigNode(Resources.Messages.pd(), ChannelConfigCommand), channelNames, channels));
+        return JsonSerializer.Serialize<IReadOnlyList<global::D.RecordEntry>>(global::d.LanDeviceJson.Channels(GetConfigNode(Resources.Messages.pd(), ChannelConfigCommand), channelNames, channels));
     }
 
     public string GetUsersJson()
@@ -1206,11 +1206,11 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     public string GetChannelListJson()
     {
         EnsureLoggedIn();
-        IReadOnlyList<global::D.SlotListItem> listed = global::d.p.A(SendChannelCommand(Resources.Messages.pK()), false);
+        IReadOnlyList<global::D.SlotListItem> listed = global::d.LanDeviceJson.FoundDevices(SendChannelCommand(Resources.Messages.pK()), false);
         IReadOnlyList<global::D.SlotListItem> extra = Array.Empty<global::D.SlotListItem>();
         try
         {
-            extra = global::d.p.A(SendChannelCommand(JsonSerializer.Serialize(new ProtocolWrapper<string>(Resources.Messages.eL()))), true);
+            extra = global::d.LanDeviceJson.FoundDevices(SendChannelCommand(JsonSerializer.Serialize(new ProtocolWrapper<string>(Resources.Messages.eL()))), true);
         }
         catch (InvalidOperationException)
         {
@@ -1228,7 +1228,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         JsonNode? current = (GetConfigNode(Resources.Messages.pd(), ChannelConfigCommand) as JsonArray)?
             .Select(node => (node?[Resources.Messages.pl()] as JsonArray)?.FirstOrDefault())
             .FirstOrDefault(node => node != null);
-        global::d.p.A(config, current, mode);
+        global::d.LanDeviceJson.WriteEndpoint(config, current, mode);
         SetConfig(name, config.ToJsonString(), ConfigSetCommand);
         Stopwatch watch = Stopwatch.StartNew();
         // The channel list is polled for up to 15 seconds until the slot is online. Renaming goes
@@ -1271,7 +1271,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         EnsureChannel(channel);
         string name = $"{Resources.Messages.pk()}{channel - 1}{Resources.Messages.pL()}";
         JsonNode config = GetConfigNode(name, ChannelConfigCommand) ?? throw Unsupported();
-        global::d.p.B(config);
+        global::d.LanDeviceJson.ClearEndpoint(config);
         SetConfig(name, config.ToJsonString(), ConfigSetCommand);
     }
 
@@ -1308,7 +1308,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     public string ListUsers()
     {
         EnsureLoggedIn();
-        return JsonSerializer.Serialize<IReadOnlyList<global::C.UserEntry>>(global::d.p.b(GetConfigNode(Resources.Messages.pm(), UsersCommand)));
+        return JsonSerializer.Serialize<IReadOnlyList<global::C.UserEntry>>(global::d.LanDeviceJson.Users(GetConfigNode(Resources.Messages.pm(), UsersCommand)));
     }
 
     public string GetUserDetails(global::C.SensorState user)
