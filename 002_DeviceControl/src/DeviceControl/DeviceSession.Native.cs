@@ -11,5 +11,5 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     /// <summary>Sets one init parameter of the legacy SDK from a fixed native buffer.</summary>
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int tp(uint kind, nint buffer);
+    private delegate int NativeSetInitParam(uint kind, nint buffer);
 }
