@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace DeviceControl;
 
-/// <summary>Export shapes the session calls for which Camera.cs / DeviceSession.Queries.cs declare none.</summary>
+/// <summary>Export shapes the session calls for which DeviceSession.Interop.cs / DeviceSession.Queries.cs declare none.</summary>
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
