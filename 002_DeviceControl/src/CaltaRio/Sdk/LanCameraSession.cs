@@ -1056,7 +1056,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             return global::d.LanDeviceJson.SummaryStorage(GetConfigNode(Resources.Messages.pb(), SystemInfoCommand)).ToJsonString();
         string[] names = global::d.LanDeviceJson.Parameters(key) ?? throw Unsupported();
         if (names.Any(name => name.Contains(Resources.Messages.qW(), StringComparison.Ordinal))) EnsureChannel(channel);
-        return global::d.LanDeviceJson.Request(key, (IReadOnlyDictionary<string, JsonNode>)ReadConfigs(names, channel)).ToJsonString();
+        return global::d.LanDeviceJson.Request(key, ReadConfigs(names, channel)).ToJsonString();
     }
 
     public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests)
@@ -1083,16 +1083,16 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         }
         string[] keys = global::d.LanDeviceJson.Parameters(key) ?? throw Unsupported();
         if (keys.Any(name => name.Contains(Resources.Messages.qW(), StringComparison.Ordinal))) EnsureChannel(channel);
-        Dictionary<string, JsonNode> current = new Dictionary<string, JsonNode>(ReadConfigs(keys, channel));
-        IReadOnlyList<string> changed = global::d.LanDeviceJson.ApplyParameters(key, value, (IDictionary<string, JsonNode>)current, channel, Channels, protocolVersion);
+        Dictionary<string, JsonNode> current = ReadConfigs(keys, channel);
+        IReadOnlyList<string> changed = global::d.LanDeviceJson.ApplyParameters(key, value, current, channel, Channels, protocolVersion);
         foreach (string name in changed)
             SetConfig(global::d.LanDeviceJson.WithParameter(name, channel), current[name].ToJsonString(), ConfigSetCommand);
         if (changed.Count == 0) return;
-        string expected = global::d.LanDeviceJson.Request(key, (IReadOnlyDictionary<string, JsonNode>)current).ToJsonString();
+        string expected = global::d.LanDeviceJson.Request(key, current).ToJsonString();
         Stopwatch watch = Stopwatch.StartNew();
         // After a write, the setting is re-read once a second for up to 15 seconds until the
         // read-back matches. A value that never matches ends the wait without an error.
-        while (watch.Elapsed < TimeSpan.FromSeconds(15) && global::d.LanDeviceJson.Request(key, (IReadOnlyDictionary<string, JsonNode>)ReadConfigs(keys, channel)).ToJsonString() != expected)
+        while (watch.Elapsed < TimeSpan.FromSeconds(15) && global::d.LanDeviceJson.Request(key, ReadConfigs(keys, channel)).ToJsonString() != expected)
             Thread.Sleep(1000);
     }
 
@@ -1132,7 +1132,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             if (result.Result == UnsupportedResult) throw Unsupported();
             if (result.Result < 0) throw Failure(Resources.Messages.pf(), result.Result);
             JsonArray? list = global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U())?[Resources.Messages.pG()] as JsonArray;
-            IReadOnlyList<global::D.EventRecord> found = global::d.LanDeviceJson.LogEntries((JsonNode?)list);
+            IReadOnlyList<global::D.EventRecord> found = global::d.LanDeviceJson.LogEntries(list);
             if (found.Count == 0) break;
             records.AddRange(found);
             // The next log page starts after the highest index seen. A page whose highest index
