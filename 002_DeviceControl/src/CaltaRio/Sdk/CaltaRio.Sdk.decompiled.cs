@@ -63,7 +63,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				jsonArray.Add(null);
 			}
 		}
-		return JsonSerializer.Serialize(ChannelMapper.A(jsonArray, Channels), (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(ChannelMapper.A(jsonArray, Channels));
 	}
 
 	private JsonNode? ReadSlotNode(string section, int channel)
@@ -82,13 +82,13 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		var (num, _, _) = DeviceBlockCodec.A(data);
 		// If the slot block cannot be read, a zeroed 44-byte block is used so status can still be
 		// reported.
-		return JsonSerializer.Serialize(DeviceBlockCodec.A(data, ReadSlotBlock(num) ?? new byte[44]), (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(DeviceBlockCodec.A(data, ReadSlotBlock(num) ?? new byte[44]));
 	}
 
 	public void ApplySettings(string json)
 	{
 		EnsureConnected();
-		ModeRequest request = JsonSerializer.Deserialize<ModeRequest>(json, (JsonSerializerOptions)null) ?? throw new ArgumentException(Resources.Messages.Ma());
+		ModeRequest request = JsonSerializer.Deserialize<ModeRequest>(json) ?? throw new ArgumentException(Resources.Messages.Ma());
 		if (request.Enabled.Count > 0)
 		{
 			throw CreateNotSupportedError();
@@ -172,16 +172,16 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			if (enabled.HasValue)
 			{
 				bool value = enabled.GetValueOrDefault();
-				return JsonSerializer.Serialize(BoolParser.A(ReadSerialNumber(), value), (JsonSerializerOptions)null);
+				return JsonSerializer.Serialize(BoolParser.A(ReadSerialNumber(), value));
 			}
 		}
-		return JsonSerializer.Serialize(StatusCodec.A(ReadSerialNumber(), ReadStatusBlock()), (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(StatusCodec.A(ReadSerialNumber(), ReadStatusBlock()));
 	}
 
 	public void ApplyConfig(string json)
 	{
 		EnsureConnected();
-		ConfigRequest request = JsonSerializer.Deserialize<ConfigRequest>(json, (JsonSerializerOptions)null) ?? throw new ArgumentException(Resources.Messages.Me());
+		ConfigRequest request = JsonSerializer.Deserialize<ConfigRequest>(json) ?? throw new ArgumentException(Resources.Messages.Me());
 		// A true result means the request was handled through that path, so the status block path
 		// is skipped.
 		if (WaitForBoolState(Resources.Messages.ME(), request.Enabled, Resources.Messages.MF(), false))
@@ -284,7 +284,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		}
 		// Records are sorted newest first before trimming to limit, so page order does not decide
 		// which records are kept.
-		return JsonSerializer.Serialize(list.OrderByDescending(DelegateCache.Instance.GetTime).Take(limit).ToArray(), (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(list.OrderByDescending(DelegateCache.Instance.GetTime).Take(limit).ToArray());
 	}
 
 	/// <summary>
@@ -402,7 +402,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				list.Add(entry);
 			}
 		}
-		return JsonSerializer.Serialize(list, (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(list);
 	}
 
 	public string GetUsersJson()
@@ -414,7 +414,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string GetChannelListJson()
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(SchedulesCodec.A(RecordStreamFor(TimeSpan.FromSeconds(12.0))), (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(SchedulesCodec.A(RecordStreamFor(TimeSpan.FromSeconds(12.0))));
 	}
 
 	public string ApplyConfig(ScheduleMode config)
@@ -643,7 +643,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			if (enabled.HasValue)
 			{
 				bool value = enabled.GetValueOrDefault();
-				return JsonSerializer.Serialize(new AccessResponse(value, true, Array.Empty<AccessItem>(), false), (JsonSerializerOptions)null);
+				return JsonSerializer.Serialize(new AccessResponse(value, true, Array.Empty<AccessItem>(), false));
 			}
 		}
 		throw CreateNotSupportedError();
@@ -702,7 +702,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				list.Add(new UserEntry(text, text, ChannelMapper.A(rights)));
 			}
 		}
-		return JsonSerializer.Serialize(list, (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(list);
 	}
 
 	public void AddUser(SensorState user)
@@ -746,7 +746,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string ListRoles()
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(ChannelMapper.Roles, (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(ChannelMapper.Roles);
 	}
 
 	public void UpdateUser(SensorState user)
@@ -757,7 +757,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string? GetUserDetails(SensorState user)
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(ChannelMapper.B(ReadUserRecord(ValidateName(user.Name)), Channels), (JsonSerializerOptions)null);
+		return JsonSerializer.Serialize(ChannelMapper.B(ReadUserRecord(ValidateName(user.Name)), Channels));
 	}
 
 	public void SetUserRights(SensorState user)
@@ -837,7 +837,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				throw CreateNotSupportedError();
 			}
 			ValidateChannel(channel);
-			return ByteHelpers.A(ReadEntries(section, channel)).ToJsonString((JsonSerializerOptions)null);
+			return ByteHelpers.A(ReadEntries(section, channel)).ToJsonString();
 		}
 		if (section == Resources.Messages.EE())
 		{
@@ -849,7 +849,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				return new JsonObject
 				{
 					[Resources.Messages.Do()] = cachedName
-				}.ToJsonString((JsonSerializerOptions)null);
+				}.ToJsonString();
 			}
 			byte[] array = new byte[32];
 			int num = GetCustomChannelName(nativeHandle, ToZeroBased(channel), 0, array);
@@ -860,11 +860,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			return new JsonObject
 			{
 				[Resources.Messages.Do()] = CString(array, 0, array.Length)
-			}.ToJsonString((JsonSerializerOptions)null);
+			}.ToJsonString();
 		}
 		if (section == Resources.Messages.EI())
 		{
-			return ChannelMapper.a(ReadChannelTable()).ToJsonString((JsonSerializerOptions)null);
+			return ChannelMapper.a(ReadChannelTable()).ToJsonString();
 		}
 		if (section == Resources.Messages.MW())
 		{
@@ -875,11 +875,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			ValidateChannel(channel);
 			if (TryGetJsonConfig(channel, out var config))
 			{
-				return config.ToJsonString((JsonSerializerOptions)null);
+				return config.ToJsonString();
 			}
 		}
 		Dictionary<string, JsonObject> sections = ReadEntries(section, channel);
-		return ByteHelpers.A(section, sections).ToJsonString((JsonSerializerOptions)null);
+		return ByteHelpers.A(section, sections).ToJsonString();
 	}
 
 	public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests)
