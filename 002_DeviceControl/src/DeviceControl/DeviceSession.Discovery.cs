@@ -70,7 +70,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         public DeviceEnumerator owner;
         public (string, string) adapterTuple;
 
-        internal void Invoke2(nint device, nint user) => owner.Add(ReadDiscovered(device, adapterTuple.Item1));
+        internal void OnDeviceFound(nint device, nint user) => owner.Add(ReadDiscovered(device, adapterTuple.Item1));
     }
 
     private sealed class BagDeviceParser

@@ -256,7 +256,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     adapterCallback.adapterTuple = adapter;
                     // The delegate is stored in adapterHandles so the GC cannot collect it while
                     // native code still holds the callback pointer.
-                    NativeDeviceFound handler = new(adapterCallback.Invoke2);
+                    NativeDeviceFound handler = new(adapterCallback.OnDeviceFound);
                     adapterCallback.owner.adapterHandles.Add(handler);
                     // Addresses are scanned in chunks of at most 256 to fit the fixed search
                     // buffer in RunScan. Cancellation is checked between chunks.
