@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace DeviceControl;
 
-/// <summary>Export shapes the session calls for which Camera.cs / DeviceSession.9.cs declare none.</summary>
+/// <summary>Export shapes the session calls for which DeviceSession.Interop.cs / DeviceSession.Queries.cs declare none.</summary>
 public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 {
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
@@ -11,5 +11,5 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     /// <summary>Sets one init parameter of the legacy SDK from a fixed native buffer.</summary>
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int tp(uint kind, nint buffer);
+    private delegate int NativeSetInitParam(uint kind, nint buffer);
 }
