@@ -21,56 +21,56 @@ namespace App.Devices
             string resource = Resource;
             if (resource == Messages.pT())
             {
-                this.A(Messages.Uf(), Messages.UG(), Messages.T(), null, true, null);
-                this.A(Messages.QL(), Messages.QL(), Messages.T(), null, false, null);
-                this.A(Messages.Ug(), Messages.Ql(), Messages.T(), null, false, null);
-                this.A(Messages.UH(), Messages.bj(), Messages.T(), null, false, null);
+                this.AddField(Messages.Uf(), Messages.UG(), Messages.T(), null, true, null);
+                this.AddField(Messages.QL(), Messages.QL(), Messages.T(), null, false, null);
+                this.AddField(Messages.Ug(), Messages.Ql(), Messages.T(), null, false, null);
+                this.AddField(Messages.UH(), Messages.bj(), Messages.T(), null, false, null);
             }
             else if (resource == Messages.pt())
             {
-                this.A(Messages.Uh(), Messages.QW(), Messages.UI(), new[] { Messages.Ui(), Messages.sm() }, true, null);
+                this.AddField(Messages.Uh(), Messages.QW(), Messages.UI(), new[] { Messages.Ui(), Messages.sm() }, true, null);
                 if (Localizer.IsUtcOffset(ReadValue(Messages.UJ()) ?? Messages.aW()))
                 {
-                    this.A(Messages.UJ(), Messages.Qu(), Messages.QV(), Localizer.GetOffsetAliases(ReadValue(Messages.UJ())), true, null);
+                    this.AddField(Messages.UJ(), Messages.Qu(), Messages.QV(), Localizer.GetOffsetAliases(ReadValue(Messages.UJ())), true, null);
                 } else
                 {
-                    this.A(Messages.UJ(), Messages.Uj(), Messages.T(), null, true, null);
+                    this.AddField(Messages.UJ(), Messages.Uj(), Messages.T(), null, true, null);
                 }
-                this.A(Messages.UK(), Messages.Uk(), Messages.Qn(), null, true, null);
-                this.A(Messages.UL(), Messages.Qt(), Messages.E(), null, false, null);
+                this.AddField(Messages.UK(), Messages.Uk(), Messages.Qn(), null, true, null);
+                this.AddField(Messages.UL(), Messages.Qt(), Messages.E(), null, false, null);
             }
             else if (resource == Messages.pU())
             {
-                this.A(Messages.Pt(), Messages.RT(), Messages.po(), GetSupportedModes(), true, null);
-                this.A(Messages.PU(), Messages.Rt(), Messages.Qn(), null, true, null);
+                this.AddField(Messages.Pt(), Messages.RT(), Messages.po(), GetSupportedModes(), true, null);
+                this.AddField(Messages.PU(), Messages.Rt(), Messages.Qn(), null, true, null);
             }
             else if (resource == Messages.pX())
             {
-                this.A(Messages.Ul(), Messages.UM(), Messages.Qn(), null, true, null);
-                this.A(Messages.rB(), Messages.Qw(), Messages.T(), null, true, null);
+                this.AddField(Messages.Ul(), Messages.UM(), Messages.Qn(), null, true, null);
+                this.AddField(Messages.rB(), Messages.Qw(), Messages.T(), null, true, null);
             }
             else if (resource == Messages.pw())
             {
-                this.A(Messages.UZ(), Messages.QN(), Messages.Qn(), null, true, null);
-                this.A(Messages.Uz(), Messages.Qo(), Messages.Qn(), null, true, null);
-                this.A(Messages.PP(), Messages.QP(), Messages.Qp(), null, true, null);
+                this.AddField(Messages.UZ(), Messages.QN(), Messages.Qn(), null, true, null);
+                this.AddField(Messages.Uz(), Messages.Qo(), Messages.Qn(), null, true, null);
+                this.AddField(Messages.PP(), Messages.QP(), Messages.Qp(), null, true, null);
             }
             else if (resource == Messages.py())
             {
-                this.A(Messages.Um(), Messages.qa(), Messages.qB(), new[] { Messages.cJ(), Messages.ck() }, true, null);
-                this.A(Messages.qC(), Messages.qC(), Messages.qc(), null, true, null);
-                this.A(Messages.UN(), Messages.qd(), Messages.qc(), null, true, null);
-                this.A(Messages.qe(), Messages.qe(), Messages.qc(), null, true, null);
-                this.A(Messages.Un(), Messages.qf(), Messages.qc(), null, true, null);
-                this.A(Messages.UO(), Messages.UO(), Messages.T(), null, false, null);
+                this.AddField(Messages.Um(), Messages.qa(), Messages.qB(), new[] { Messages.cJ(), Messages.ck() }, true, null);
+                this.AddField(Messages.qC(), Messages.qC(), Messages.qc(), null, true, null);
+                this.AddField(Messages.UN(), Messages.qd(), Messages.qc(), null, true, null);
+                this.AddField(Messages.qe(), Messages.qe(), Messages.qc(), null, true, null);
+                this.AddField(Messages.Un(), Messages.qf(), Messages.qc(), null, true, null);
+                this.AddField(Messages.UO(), Messages.UO(), Messages.T(), null, false, null);
             }
             else if (resource == Messages.Px())
             {
-                this.A(Messages.PN(), Messages.Ru(), Messages.uA(), null, true, null);
+                this.AddField(Messages.PN(), Messages.Ru(), Messages.uA(), null, true, null);
             }
             else if (resource == Messages.Ri())
             {
-                this.A(Messages.SD(), Messages.uf(), Messages.qJ(), null, true, null);
+                this.AddField(Messages.SD(), Messages.uf(), Messages.qJ(), null, true, null);
             }
             else if (resource == Messages.pZ())
             {
@@ -80,55 +80,55 @@ namespace App.Devices
                 {
                     if (name != Messages.Uo())
                     {
-                        this.A(name + Messages.UP(), Messages.qn() + name, Messages.Qn(), null, true, null);
+                        this.AddField(name + Messages.UP(), Messages.qn() + name, Messages.Qn(), null, true, null);
                     }
-                    this.A(name + Messages.TV(), name, Messages.Q(), null, true, null);
+                    this.AddField(name + Messages.TV(), name, Messages.Q(), null, true, null);
                 }
             }
             else if (resource == Messages.QA())
             {
-                this.A(Messages.UV(), Messages.qz(), Messages.qJ(), GetRangeFromSettings(Messages.UV(), null, null), true, null);
-                this.A(Messages.Uv(), Messages.Ra(), Messages.qJ(), GetRangeFromSettings(Messages.Uv(), null, null), true, null);
-                this.A(Messages.UW(), Messages.Rb(), Messages.qJ(), GetRangeFromSettings(Messages.UW(), null, null), true, null);
-                this.A(Messages.Uw(), Messages.UX(), Messages.qJ(), GetRangeFromSettings(Messages.Uw(), null, null), true, null);
+                this.AddField(Messages.UV(), Messages.qz(), Messages.qJ(), GetRangeFromSettings(Messages.UV(), null, null), true, null);
+                this.AddField(Messages.Uv(), Messages.Ra(), Messages.qJ(), GetRangeFromSettings(Messages.Uv(), null, null), true, null);
+                this.AddField(Messages.UW(), Messages.Rb(), Messages.qJ(), GetRangeFromSettings(Messages.UW(), null, null), true, null);
+                this.AddField(Messages.Uw(), Messages.UX(), Messages.qJ(), GetRangeFromSettings(Messages.Uw(), null, null), true, null);
             }
             else if (resource == Messages.Qj())
             {
                 // A missing capabilities document or missing element yields an empty split. The
                 // fixed fallback list then applies, so the entry never has zero choices.
                 string[] modes = (capabilitiesXml?.Elements().FirstOrDefault(element => element.Name.LocalName == "T")?.Value ?? Messages.aW()).Split(',', StringSplitOptions.RemoveEmptyEntries);
-                this.A(Messages.Ux(), Messages.Re(), Messages.UY(), modes.Length != 0 ? modes : new[] { Messages.th(), Messages.tH(), Messages.Uy() }, true, null);
+                this.AddField(Messages.Ux(), Messages.Re(), Messages.UY(), modes.Length != 0 ? modes : new[] { Messages.th(), Messages.tH(), Messages.Uy() }, true, null);
             }
             else if (resource == Messages.RS())
             {
-                this.A(Messages.Ts(), Messages.uG(), Messages.pS(), (xmlRoot.Attribute(Messages.uc())?.Value ?? Messages.aW()).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), true, null);
+                this.AddField(Messages.Ts(), Messages.uG(), Messages.pS(), (xmlRoot.Attribute(Messages.uc())?.Value ?? Messages.aW()).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), true, null);
             }
             else if (resource == Messages.pV())
             {
-                this.A(Messages.rs(), Messages.QM(), Messages.T(), null, true, null);
+                this.AddField(Messages.rs(), Messages.QM(), Messages.T(), null, true, null);
             }
             else if (resource == Messages.Rq())
             {
                 // Entries are trimmed and empty ones dropped, so "a, b,," yields "a" and "b".
                 string[] flipModes = (xmlRoot.Attribute(Messages.uc())?.Value ?? Messages.aW()).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-                this.A(Messages.Ts(), Messages.sq(), Messages.pr(), flipModes.Length != 0 ? flipModes : new[] { Messages.Uy(), Messages.uD() }, true, null);
-                this.A(Messages.ud(), Messages.uE(), Messages.qJ(), GetRangeValues(Messages.ud()), true, null);
-                this.A(Messages.ue(), Messages.uF(), Messages.qJ(), GetRangeValues(Messages.ue()), true, null);
+                this.AddField(Messages.Ts(), Messages.sq(), Messages.pr(), flipModes.Length != 0 ? flipModes : new[] { Messages.Uy(), Messages.uD() }, true, null);
+                this.AddField(Messages.ud(), Messages.uE(), Messages.qJ(), GetRangeValues(Messages.ud()), true, null);
+                this.AddField(Messages.ue(), Messages.uF(), Messages.qJ(), GetRangeValues(Messages.ue()), true, null);
             }
             else if (resource == Messages.UF() || resource == Messages.Ph())
             {
-                this.A(Messages.Up(), Messages.BG(), Messages.T(), null, false, null);
+                this.AddField(Messages.Up(), Messages.BG(), Messages.T(), null, false, null);
                 string[] points = (capabilitiesXml?.Elements().FirstOrDefault(element => element.Name.LocalName == "S")?.Value ?? Messages.aW()).Split(',', StringSplitOptions.RemoveEmptyEntries);
-                this.A(Messages.Pp(), Messages.BF(), Messages.po(), points, true, null);
+                this.AddField(Messages.Pp(), Messages.BF(), Messages.po(), points, true, null);
                 // A null range means no choice list is available, so the entry is added without
                 // one rather than with an empty array.
                 string[]? rotationOption = GetRangeFromSettings(Messages.UQ(), null, null);
                 if (rotationOption is not null)
                 {
-                    this.A(Messages.Uq(), Messages.UR(), Messages.po(), rotationOption, true, null);
+                    this.AddField(Messages.Uq(), Messages.UR(), Messages.po(), rotationOption, true, null);
                 } else
                 {
-                    this.A(Messages.Uq(), Messages.UR(), Messages.Qz(), null, true, null);
+                    this.AddField(Messages.Uq(), Messages.UR(), Messages.Qz(), null, true, null);
                 }
                 // The size ladder depends on the resource. The Ph resource uses a smaller ladder
                 // that tops out at 2048.
@@ -144,31 +144,31 @@ namespace App.Devices
                     // already listed, and an empty or missing value is filtered out. Example: low
                     // 1000, high 5000 and stored "8192" give "1024", "2048", "3072", "4096",
                     // "8192".
-                    this.A(Messages.Us(), Messages.cG(), Messages.po(), zoomOptions.Where(value => value >= lowThreshold && value <= highThreshold).Select(value => value.ToString(CultureInfo.InvariantCulture)).Append(ReadValue(Messages.Us()) ?? Messages.aW()).Where(value => !string.IsNullOrEmpty(value)).Distinct().ToArray(), true, null);
+                    this.AddField(Messages.Us(), Messages.cG(), Messages.po(), zoomOptions.Where(value => value >= lowThreshold && value <= highThreshold).Select(value => value.ToString(CultureInfo.InvariantCulture)).Append(ReadValue(Messages.Us()) ?? Messages.aW()).Where(value => !string.IsNullOrEmpty(value)).Distinct().ToArray(), true, null);
                 } else
                 {
-                    this.A(Messages.Us(), Messages.cG(), Messages.Qz(), null, true, null);
+                    this.AddField(Messages.Us(), Messages.cG(), Messages.Qz(), null, true, null);
                 }
                 string[]? lowZoom = GetRangeFromSettings(Messages.UT(), null, null);
                 if (lowZoom is not null)
                 {
-                    this.A(Messages.UT(), Messages.Ut(), Messages.po(), lowZoom, true, null);
+                    this.AddField(Messages.UT(), Messages.Ut(), Messages.po(), lowZoom, true, null);
                 } else
                 {
-                    this.A(Messages.UT(), Messages.Ut(), Messages.Qz(), null, true, null);
+                    this.AddField(Messages.UT(), Messages.Ut(), Messages.Qz(), null, true, null);
                 }
-                this.A(Messages.UU(), Messages.Uu(), Messages.Qz(), null, true, null);
+                this.AddField(Messages.UU(), Messages.Uu(), Messages.Qz(), null, true, null);
             }
             else if (resource == Messages.Rk())
             {
-                this.A(Messages.Pr(), Messages.sn(), Messages.pR(), GetActiveFlags(), true, null);
-                this.A(Messages.ua(), Messages.uB(), Messages.qJ(), GetRangeValues(Messages.ua()), true, null);
-                this.A(Messages.ub(), Messages.uC(), Messages.qJ(), GetRangeValues(Messages.ub()), true, null);
+                this.AddField(Messages.Pr(), Messages.sn(), Messages.pR(), GetActiveFlags(), true, null);
+                this.AddField(Messages.ua(), Messages.uB(), Messages.qJ(), GetRangeValues(Messages.ua()), true, null);
+                this.AddField(Messages.ub(), Messages.uC(), Messages.qJ(), GetRangeValues(Messages.ub()), true, null);
             }
             else if (resource == Messages.pa())
             {
-                this.A(Messages.SJ(), Messages.qi(), Messages.qJ(), null, true, null);
-                this.A(Messages.PR(), Messages.qL(), Messages.ql(), null, true, null);
+                this.AddField(Messages.SJ(), Messages.qi(), Messages.qJ(), null, true, null);
+                this.AddField(Messages.PR(), Messages.qL(), Messages.ql(), null, true, null);
             }
         }
         /// <summary>
@@ -181,52 +181,52 @@ namespace App.Devices
             int[] sizes = isPh ? new[] { 128, 256, 512, 1024 } : new[] { 512, 1024, 2048, 3072, 4096, 6144, 8192 };
             if (IsXml)
             {
-                this.A(Messages.ug(), Messages.BG(), Messages.po(), ReadCapabilityChoices(Messages.ug()), true, null);
+                this.AddField(Messages.ug(), Messages.BG(), Messages.po(), ReadCapabilityChoices(Messages.ug()), true, null);
                 // Zip pairs widths and heights by position and stops at the shorter list. An
                 // unmatched trailing width or height is dropped.
-                this.A(Messages.Pp(), Messages.BF(), Messages.po(), ReadCapabilityChoices(WidthPath).Zip(ReadCapabilityChoices(HeightPath), (width, height) => $"{width}x{height}").ToArray(), true, null);
+                this.AddField(Messages.Pp(), Messages.BF(), Messages.po(), ReadCapabilityChoices(WidthPath).Zip(ReadCapabilityChoices(HeightPath), (width, height) => $"{width}x{height}").ToArray(), true, null);
                 // Null values and "8192" are excluded from the choices.
-                this.A(Messages.uH(), Messages.UR(), Messages.cF(), ReadCapabilityChoices(Messages.uH()).Where(v => v is not null and not "8192").ToArray(), capabilitiesXml is not null);
-                this.A(Messages.uh(), Messages.cf(), Messages.po(), ReadCapabilityChoices(Messages.uh()).Distinct().ToArray(), true, null);
-                this.A(Messages.uI(), Messages.ui(), Messages.po(), ReadCapabilityChoices(Messages.uI()), true, null);
+                this.AddField(Messages.uH(), Messages.UR(), Messages.cF(), ReadCapabilityChoices(Messages.uH()).Where(v => v is not null and not "8192").ToArray(), capabilitiesXml is not null);
+                this.AddField(Messages.uh(), Messages.cf(), Messages.po(), ReadCapabilityChoices(Messages.uh()).Distinct().ToArray(), true, null);
+                this.AddField(Messages.uI(), Messages.ui(), Messages.po(), ReadCapabilityChoices(Messages.uI()), true, null);
                 foreach (string key in new[] { Messages.uJ(), Messages.uj() })
                 {
-                    XElement? element = capabilitiesXml == null ? null : this.A(key, capabilitiesXml);
+                    XElement? element = capabilitiesXml == null ? null : this.FindElement(key, capabilitiesXml);
                     // A missing element or attribute, or a value that does not parse, becomes 0.
                     // With both bounds at 0 no size passes the filter and the choice list is
                     // empty.
                     int lowerBound = int.TryParse(element?.Attribute(Messages.Oa())?.Value, out int lower) ? lower : 0;
                     int upperBound = int.TryParse(element?.Attribute(Messages.OB())?.Value, out int upper) ? upper : 0;
 
-                    this.A(key, key.EndsWith(Messages.uK()) ? Messages.ch() : Messages.cH(), Messages.po(), sizes.Where(value => value >= lowerBound && value <= upperBound).Select(value => value.ToString(CultureInfo.InvariantCulture)).ToArray(), true, null);
+                    this.AddField(key, key.EndsWith(Messages.uK()) ? Messages.ch() : Messages.cH(), Messages.po(), sizes.Where(value => value >= lowerBound && value <= upperBound).Select(value => value.ToString(CultureInfo.InvariantCulture)).ToArray(), true, null);
                 }
                 string[] modes = ReadCapabilityChoices(Messages.uk());
                 // True when the capability lists no modes at all, when it lists Messages.ck(), or
                 // when the stored value already equals Messages.ck().
-                this.A(Messages.uk(), Messages.uL(), Messages.Qn(), null, modes.Length == 0 || modes.Contains(Messages.ck()) || ReadValue(Messages.uk()) == Messages.ck(), null);
-                this.A(Messages.ul(), Messages.uM(), Messages.Qn(), null, ReadCapabilityChoices(Messages.ul()).Contains(Messages.cJ()), null);
+                this.AddField(Messages.uk(), Messages.uL(), Messages.Qn(), null, modes.Length == 0 || modes.Contains(Messages.ck()) || ReadValue(Messages.uk()) == Messages.ck(), null);
+                this.AddField(Messages.ul(), Messages.uM(), Messages.Qn(), null, ReadCapabilityChoices(Messages.ul()).Contains(Messages.cJ()), null);
                 return;
             }
             string logicalCamera = string.Concat(isPh ? Messages.Pi() : Messages.PI(), Messages.um());
             JsonNode? root = json == null ? null : JsonNodeReader.ParseJsonNode(json);
-            this.A(string.Concat(logicalCamera, Messages.uN()), Messages.BG(), Messages.po(), ReadStringArray(Messages.un()), true, null);
+            this.AddField(string.Concat(logicalCamera, Messages.uN()), Messages.BG(), Messages.po(), ReadStringArray(Messages.un()), true, null);
             JsonArray? devices = root?[Messages.uO()] as JsonArray;
             JsonNode?[] nodes = devices?.Where(MatchesPointKey).ToArray() ?? Array.Empty<JsonNode?>();
-            this.A(Messages.Pp(), Messages.BF(), Messages.po(), nodes.Select(v => v?["scanningArea"]?.GetValue<string>()).Distinct().ToArray(), true, null);
+            this.AddField(Messages.Pp(), Messages.BF(), Messages.po(), nodes.Select(v => v?["scanningArea"]?.GetValue<string>()).Distinct().ToArray(), true, null);
             // DefaultIfEmpty(0) keeps Max from throwing when no device matches the stored scanning
             // area. Such a case yields 0 and an empty list below.
             int maxZoom = nodes.Where(MatchesPointText).Select(v => (int?)v?["maxZoom"] ?? 0).DefaultIfEmpty(0).Max();
             // The clamp keeps the count between 0 and 120, so a negative maxZoom cannot make
             // Enumerable.Range throw. Example: maxZoom 3 gives "1*", "2*", "3*", and 500 stops at
             // "120*".
-            this.A(string.Concat(logicalCamera, Messages.uo()), Messages.UR(), Messages.po(), Enumerable.Range(1, Math.Clamp(maxZoom, 0, 120)).Select(value => $"{value}*").ToArray(), true, null);
-            this.A(string.Concat(logicalCamera, Messages.uP()), Messages.cf(), Messages.po(), new[] { Messages.up(), Messages.cg() }, true, null);
-            this.A(string.Concat(logicalCamera, Messages.uQ()), Messages.ui(), Messages.po(), new[] { Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg() }, true, null);
+            this.AddField(string.Concat(logicalCamera, Messages.uo()), Messages.UR(), Messages.po(), Enumerable.Range(1, Math.Clamp(maxZoom, 0, 120)).Select(value => $"{value}*").ToArray(), true, null);
+            this.AddField(string.Concat(logicalCamera, Messages.uP()), Messages.cf(), Messages.po(), new[] { Messages.up(), Messages.cg() }, true, null);
+            this.AddField(string.Concat(logicalCamera, Messages.uQ()), Messages.ui(), Messages.po(), new[] { Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg() }, true, null);
             // Missing bounds become 0. With both at 0 no size is offered.
             int minIndex = ((int?)root?[Messages.uq()]).GetValueOrDefault();
             int maxIndex = ((int?)root?[Messages.uR()]).GetValueOrDefault();
-            this.A(string.Concat(logicalCamera, Messages.ur()), Messages.cG(), Messages.po(), sizes.Where(value => value >= minIndex && value <= maxIndex).Select(value => value.ToString(CultureInfo.InvariantCulture)).ToArray(), true, null);
-            this.A(string.Concat(logicalCamera, Messages.uS()), Messages.uM(), Messages.Qn(), null, root?[Messages.Du()]?.GetValue<bool>() ?? false, null);
+            this.AddField(string.Concat(logicalCamera, Messages.ur()), Messages.cG(), Messages.po(), sizes.Where(value => value >= minIndex && value <= maxIndex).Select(value => value.ToString(CultureInfo.InvariantCulture)).ToArray(), true, null);
+            this.AddField(string.Concat(logicalCamera, Messages.uS()), Messages.uM(), Messages.Qn(), null, root?[Messages.Du()]?.GetValue<bool>() ?? false, null);
 
             string[] ReadStringArray(string key) =>
                 (root?[key] as JsonArray)?.Select(item => item?.ToString() ?? string.Empty).ToArray() ?? Array.Empty<string>();

@@ -8,13 +8,6 @@ namespace App.Devices;
 // The small helpers of the settings document: the bodies of its lambdas and local functions.
 public sealed partial class CameraConfig
 {
-    /// <summary>AddField under its decompiled name.</summary>
-    private void A(string key, string label, string type = "text", string[]? choices = null, bool writable = true, string? group = null) =>
-        AddField(key, label, type, choices, writable, group);
-
-    /// <summary>FindElement under its decompiled name.</summary>
-    private XElement? A(string path, XElement? start) => FindElement(path, start);
-
     private sealed class DelegateCache
     {
         public static readonly DelegateCache Instance = new();

@@ -36,62 +36,62 @@ public sealed partial class CameraConfig
 			switch (Resource)
 			{
 			case var _ when Resource == Messages.pT():
-				A(Messages.QK(), Messages.Qk(), Messages.T(), null, true);
-				A(Messages.e(), Messages.QL(), Messages.T(), null);
-				A(Messages.no(), Messages.Ql(), Messages.T(), null);
-				A(Messages.np(), Messages.bj(), Messages.T(), null);
+				AddField(Messages.QK(), Messages.Qk(), Messages.T(), null, true);
+				AddField(Messages.e(), Messages.QL(), Messages.T(), null);
+				AddField(Messages.no(), Messages.Ql(), Messages.T(), null);
+				AddField(Messages.np(), Messages.bj(), Messages.T(), null);
 				break;
 			case var _ when Resource == Messages.pV():
-				A(Messages.pT(), Messages.QM(), Messages.T(), null, true);
+				AddField(Messages.pT(), Messages.QM(), Messages.T(), null, true);
 				break;
 			case var _ when Resource == Messages.pw():
-				A(Messages.Qm(), Messages.QN(), Messages.Qn(), null, true);
-				A(Messages.QO(), Messages.Qo(), Messages.Qn(), null, true);
-				A(Messages.PP(), Messages.QP(), Messages.Qp(), null, true);
+				AddField(Messages.Qm(), Messages.QN(), Messages.Qn(), null, true);
+				AddField(Messages.QO(), Messages.Qo(), Messages.Qn(), null, true);
+				AddField(Messages.PP(), Messages.QP(), Messages.Qp(), null, true);
 				break;
 			case var _ when Resource == Messages.px():
 			{
 				// The hU() entry is dropped from the device's choices. If nothing remains, the
 				// fixed TimeFormatKinds list is used instead.
 				string[] array = Enumerable.ToArray(Enumerable.Where(ReadCapabilityChoices(Messages.QQ()), (string s) => !Messages.hU().Equals(s)));
-				A(Messages.QQ(), Messages.Qq(), Messages.QR(), (array.Length != 0) ? array : TimeFormats.TimeFormatKinds, true);
-				A(Messages.Qr(), Messages.QS(), Messages.Qs(), ReadChoicesOrDefault(Messages.Qr(), TimeFormats.MeridiemSuffixes), true);
+				AddField(Messages.QQ(), Messages.Qq(), Messages.QR(), (array.Length != 0) ? array : TimeFormats.TimeFormatKinds, true);
+				AddField(Messages.Qr(), Messages.QS(), Messages.Qs(), ReadChoicesOrDefault(Messages.Qr(), TimeFormats.MeridiemSuffixes), true);
 				break;
 			}
 			case var _ when Resource == Messages.pt():
 			{
-				A(Messages.QT(), Messages.Qt(), Messages.E(), null);
+				AddField(Messages.QT(), Messages.Qt(), Messages.E(), null);
 				// A missing value falls back to aW() for the offset test only.
 				string text = ReadValue(Messages.QU()) ?? Messages.aW();
 				// Offset-style values get a choice list of aliases; any other value stays free
 				// text.
 				if (Localizer.IsUtcOffset(text))
 				{
-					A(Messages.QU(), Messages.Qu(), Messages.QV(), Localizer.GetOffsetAliases(ReadValue(Messages.QU())), true);
+					AddField(Messages.QU(), Messages.Qu(), Messages.QV(), Localizer.GetOffsetAliases(ReadValue(Messages.QU())), true);
 				}
 				else
 				{
-					A(Messages.QU(), Messages.Qu(), Messages.T(), null, true);
+					AddField(Messages.QU(), Messages.Qu(), Messages.T(), null, true);
 				}
-				A(Messages.Qv(), Messages.QW(), Messages.po(), ReadCapabilityChoices(Messages.Qv()), true);
+				AddField(Messages.Qv(), Messages.QW(), Messages.po(), ReadCapabilityChoices(Messages.Qv()), true);
 				break;
 			}
 			case var _ when Resource == Messages.pX():
-				A(Messages.ny(), Messages.Qw(), Messages.T(), null, true);
-				A(Messages.nZ(), Messages.QX(), Messages.T(), null, true);
-				A(Messages.Qx(), Messages.QY(), Messages.Q(), null, true);
-				A(Messages.Qy(), Messages.QZ(), Messages.Qz(), null, true);
+				AddField(Messages.ny(), Messages.Qw(), Messages.T(), null, true);
+				AddField(Messages.nZ(), Messages.QX(), Messages.T(), null, true);
+				AddField(Messages.Qx(), Messages.QY(), Messages.Q(), null, true);
+				AddField(Messages.Qy(), Messages.QZ(), Messages.Qz(), null, true);
 				break;
 			case var _ when Resource == Messages.py():
-				A(Messages.qA(), Messages.qa(), Messages.qB(), new string[2]
+				AddField(Messages.qA(), Messages.qa(), Messages.qB(), new string[2]
 				{
 					Messages.qb(), Messages.Pe()
 				}, true);
-				A(Messages.nZ(), Messages.qC(), Messages.qc(), null, true);
-				A(Messages.qD(), Messages.qd(), Messages.qc(), null, true);
-				A(Messages.qE(), Messages.qe(), Messages.qc(), null, true);
-				A(Messages.qF(), Messages.qf(), Messages.qc(), null, true);
-				A(Messages.qG(), Messages.qg(), Messages.qc(), null, true);
+				AddField(Messages.nZ(), Messages.qC(), Messages.qc(), null, true);
+				AddField(Messages.qD(), Messages.qd(), Messages.qc(), null, true);
+				AddField(Messages.qE(), Messages.qe(), Messages.qc(), null, true);
+				AddField(Messages.qF(), Messages.qf(), Messages.qc(), null, true);
+				AddField(Messages.qG(), Messages.qg(), Messages.qc(), null, true);
 				break;
 			case var _ when Resource == Messages.pZ():
 			{
@@ -101,26 +101,26 @@ public sealed partial class CameraConfig
 				{
 					string text6 = Messages.qH() + j + Messages.bo();
 					string arg = (ReadValue(text6 + Messages.qh()) ?? Messages.aW());
-					A(text6 + Messages.Qx(), MapDisplayMode(arg), Messages.Q(), null, true);
+					AddField(text6 + Messages.Qx(), MapDisplayMode(arg), Messages.Q(), null, true);
 				}
 				break;
 			}
 			case var _ when Resource == Messages.pa():
 			{
-				A(Messages.nx(), Messages.bE(), Messages.Qn(), null, true);
-				A(Messages.qI(), Messages.qi(), Messages.qJ(), ReadStepRange(Messages.qI()), true);
+				AddField(Messages.nx(), Messages.bE(), Messages.Qn(), null, true);
+				AddField(Messages.qI(), Messages.qi(), Messages.qJ(), ReadStepRange(Messages.qI()), true);
 				string[] array2 = ReadCapabilityChoices(Messages.qj());
 				// This field is added only if the device reports choices for it.
 				if (array2.Length != 0)
 				{
-					A(Messages.qj(), Messages.qK(), Messages.qk(), array2, true);
+					AddField(Messages.qj(), Messages.qK(), Messages.qk(), array2, true);
 				}
-				A(Messages.PR(), Messages.qL(), Messages.ql(), null, true);
+				AddField(Messages.PR(), Messages.qL(), Messages.ql(), null, true);
 				break;
 			}
 			case var _ when Resource == Messages.Qa():
-				A(Messages.nx(), Messages.qM(), Messages.Qn(), null, true);
-				A(Messages.qm(), Messages.qi(), Messages.qJ(), null, true);
+				AddField(Messages.nx(), Messages.qM(), Messages.Qn(), null, true);
+				AddField(Messages.qm(), Messages.qi(), Messages.qJ(), null, true);
 				break;
 			case var _ when Resource == Messages.pv():
 			case var _ when Resource == Messages.pY():
@@ -139,7 +139,7 @@ public sealed partial class CameraConfig
 			case var _ when Resource == Messages.Qe():
 			{
 				// The whole section is skipped when the device has no PX() element.
-				if (A(Messages.PX(), null) == null)
+				if (FindElement(Messages.PX(), null) == null)
 				{
 					break;
 				}
@@ -147,7 +147,7 @@ public sealed partial class CameraConfig
 				// added if PairLookup knows it and its key is not already in the list. The
 				// resulting order is presets first, then new keys in document order.
 				List<(string, string)> list = Enumerable.ToList(GetPresetPairs(Resource));
-				foreach (string item in Enumerable.Distinct(Enumerable.SelectMany(A(Messages.PX(), null).Elements(), (XElement e2) => e2.Attributes().Select((XAttribute attr) => attr.Value))))
+				foreach (string item in Enumerable.Distinct(Enumerable.SelectMany(FindElement(Messages.PX(), null).Elements(), (XElement e2) => e2.Attributes().Select((XAttribute attr) => attr.Value))))
 				{
 					if (PairLookup.TryGetValue(item, out var value) && Enumerable.All(list, tuple => tuple.Item1 != item))
 					{
@@ -165,94 +165,94 @@ public sealed partial class CameraConfig
 				break;
 			}
 			case var _ when Resource == Messages.Qi():
-				A(Messages.nx(), Messages.qN(), Messages.Qn(), null, true);
+				AddField(Messages.nx(), Messages.qN(), Messages.Qn(), null, true);
 				break;
 			case var _ when Resource == Messages.hX():
 			case var _ when Resource == Messages.hu():
 			case var _ when Resource == Messages.hU():
 			case var _ when Resource == Messages.hw():
 				// The first label ends in the lowercased spec label for this Resource.
-				A(Messages.nx(), Messages.qn() + RuleConverters.FindSpec(Resource).Label.ToLowerInvariant(), Messages.Qn(), null, true);
-				A(Messages.Pm(), Messages.qO(), Messages.qo(), null, true);
-				A(Messages.qP(), Messages.qp(), Messages.Qn(), null, true);
-				A(Messages.qQ(), Messages.qq(), Messages.Qn(), null, true);
+				AddField(Messages.nx(), Messages.qn() + RuleConverters.FindSpec(Resource).Label.ToLowerInvariant(), Messages.Qn(), null, true);
+				AddField(Messages.Pm(), Messages.qO(), Messages.qo(), null, true);
+				AddField(Messages.qP(), Messages.qp(), Messages.Qn(), null, true);
+				AddField(Messages.qQ(), Messages.qq(), Messages.Qn(), null, true);
 				break;
 			case var _ when Resource == Messages.QC():
-				A(Messages.nx(), Messages.qR(), Messages.Qn(), null, true);
-				A(Messages.qr(), Messages.qi(), Messages.qJ(), null, true);
+				AddField(Messages.nx(), Messages.qR(), Messages.Qn(), null, true);
+				AddField(Messages.qr(), Messages.qi(), Messages.qJ(), null, true);
 				break;
 			case var _ when Resource == Messages.DC():
 				// This field is added only when the device has a qS() element.
-				if (A(Messages.qS(), null) == null)
+				if (FindElement(Messages.qS(), null) == null)
 				{
 					break;
 				}
-				A(Messages.qS(), Messages.qs(), Messages.Qn(), null, true);
+				AddField(Messages.qS(), Messages.qs(), Messages.Qn(), null, true);
 				break;
 			case var _ when Resource == Messages.pz():
-				A(Messages.qT(), Messages.qt(), Messages.T(), null, true);
-				A(Messages.qU(), Messages.qu(), Messages.T(), null, true);
-				A(Messages.qV(), Messages.qv(), Messages.Q(), null, true);
-				A(Messages.qW(), Messages.qw(), Messages.Qn(), null, true);
-				A(Messages.qX(), Messages.qx(), Messages.Qn(), null, true);
-				A(Messages.qY(), Messages.qy(), Messages.T(), null, true);
+				AddField(Messages.qT(), Messages.qt(), Messages.T(), null, true);
+				AddField(Messages.qU(), Messages.qu(), Messages.T(), null, true);
+				AddField(Messages.qV(), Messages.qv(), Messages.Q(), null, true);
+				AddField(Messages.qW(), Messages.qw(), Messages.Qn(), null, true);
+				AddField(Messages.qX(), Messages.qx(), Messages.Qn(), null, true);
+				AddField(Messages.qY(), Messages.qy(), Messages.T(), null, true);
 				break;
 			case var _ when Resource == Messages.QA():
-				A(Messages.qZ(), Messages.qz(), Messages.qJ(), null, true);
-				A(Messages.RA(), Messages.Ra(), Messages.qJ(), null, true);
-				A(Messages.RB(), Messages.Rb(), Messages.qJ(), null, true);
-				A(Messages.RC(), Messages.Rc(), Messages.qJ(), null, true);
+				AddField(Messages.qZ(), Messages.qz(), Messages.qJ(), null, true);
+				AddField(Messages.RA(), Messages.Ra(), Messages.qJ(), null, true);
+				AddField(Messages.RB(), Messages.Rb(), Messages.qJ(), null, true);
+				AddField(Messages.RC(), Messages.Rc(), Messages.qJ(), null, true);
 				break;
 			case var _ when Resource == Messages.Qj():
 			{
 				// The key prefix is Rd() when RD() exists, otherwise aW().
-				string text5 = ((A(Messages.RD(), null) == null) ? Messages.aW() : Messages.Rd());
+				string text5 = ((FindElement(Messages.RD(), null) == null) ? Messages.aW() : Messages.Rd());
 				// Blank entries are removed from the choices, whether they came from the device or
 				// from the defaults.
-				A(text5 + Messages.RE(), Messages.Re(), Messages.pp(), Enumerable.ToArray(Enumerable.Where(ReadChoicesOrDefault(text5 + Messages.RE(), new string[3] { Messages.ES(), Messages.RF(), Messages.Rf() }), (string v) => !string.IsNullOrWhiteSpace(v))), true);
+				AddField(text5 + Messages.RE(), Messages.Re(), Messages.pp(), Enumerable.ToArray(Enumerable.Where(ReadChoicesOrDefault(text5 + Messages.RE(), new string[3] { Messages.ES(), Messages.RF(), Messages.Rf() }), (string v) => !string.IsNullOrWhiteSpace(v))), true);
 				// The default choices are "0" through "7".
-				A(text5 + Messages.RG(), Messages.Rg(), Messages.po(), ReadChoicesOrDefault(text5 + Messages.RG(), Enumerable.ToArray(Enumerable.Select(Enumerable.Range(0, 8), (int i) => i.ToString()))), true);
-				A(text5 + Messages.RH(), Messages.Rh(), Messages.Qz(), null, true);
-				A(Messages.RI(), ValueAliases[Messages.Ri()], Messages.pQ(), ReadChoicesOrDefault(Messages.RI(), new string[3] { Messages.RJ(), Messages.Rj(), Messages.RK() }), true);
+				AddField(text5 + Messages.RG(), Messages.Rg(), Messages.po(), ReadChoicesOrDefault(text5 + Messages.RG(), Enumerable.ToArray(Enumerable.Select(Enumerable.Range(0, 8), (int i) => i.ToString()))), true);
+				AddField(text5 + Messages.RH(), Messages.Rh(), Messages.Qz(), null, true);
+				AddField(Messages.RI(), ValueAliases[Messages.Ri()], Messages.pQ(), ReadChoicesOrDefault(Messages.RI(), new string[3] { Messages.RJ(), Messages.Rj(), Messages.RK() }), true);
 				string[] array3 = GetEnabledFlags();
 				// The mode field appears only when more than one flag is enabled. Each dependent
 				// field appears only when its flag is in the list.
 				if (array3 != null && array3.Length > 1)
 				{
-					A(Messages.Pr(), ValueAliases[Messages.Rk()], Messages.RL(), array3, true);
+					AddField(Messages.Pr(), ValueAliases[Messages.Rk()], Messages.RL(), array3, true);
 					if (array3.Contains(Messages.Rl()))
 					{
 						string[] array4 = GetAvailableValues();
 						if (array4 != null && array4.Length > 0)
 						{
-							A(Messages.Pu(), Messages.RM(), Messages.Rm(), array4, true);
+							AddField(Messages.Pu(), Messages.RM(), Messages.Rm(), array4, true);
 						}
 					}
 					if (array3.Contains(Messages.RN()))
 					{
-						A(Messages.Rn(), Messages.RO(), Messages.qJ(), ReadStepRange(Messages.Rn()), true);
+						AddField(Messages.Rn(), Messages.RO(), Messages.qJ(), ReadStepRange(Messages.Rn()), true);
 					}
 					if (array3.Contains(Messages.Ro()))
 					{
-						A(Messages.RP(), Messages.Rp(), Messages.qJ(), ReadStepRange(Messages.RP()), true);
+						AddField(Messages.RP(), Messages.Rp(), Messages.qJ(), ReadStepRange(Messages.RP()), true);
 					}
 				}
 				// The fallback choice list holds just the current value, or RR() when unset, so
 				// the field always has at least one choice.
-				A(Messages.RQ(), ValueAliases[Messages.Rq()], Messages.pP(), ReadChoicesOrDefault(Messages.RQ(), new string[1] { ReadValue(Messages.RQ()) ?? Messages.RR() }), true);
-				A(Messages.Rr(), ValueAliases[Messages.RS()], Messages.pq(), ReadChoicesOrDefault(Messages.Rr(), new string[1] { ReadValue(Messages.Rr()) ?? Messages.Rs() }), true);
+				AddField(Messages.RQ(), ValueAliases[Messages.Rq()], Messages.pP(), ReadChoicesOrDefault(Messages.RQ(), new string[1] { ReadValue(Messages.RQ()) ?? Messages.RR() }), true);
+				AddField(Messages.Rr(), ValueAliases[Messages.RS()], Messages.pq(), ReadChoicesOrDefault(Messages.Rr(), new string[1] { ReadValue(Messages.Rr()) ?? Messages.Rs() }), true);
 				break;
 			}
 			case var _ when Resource == Messages.pU():
-				A(Messages.Pt(), Messages.RT(), Messages.po(), GetSupportedModes(), true);
-				A(Messages.PU(), Messages.Rt(), Messages.Qn(), null, true);
+				AddField(Messages.Pt(), Messages.RT(), Messages.po(), GetSupportedModes(), true);
+				AddField(Messages.PU(), Messages.Rt(), Messages.Qn(), null, true);
 				break;
 			case var _ when Resource == Messages.Px():
-				A(Messages.nx(), Messages.RU(), Messages.Qn(), null, true);
-				A(Messages.PN(), Messages.Ru(), Messages.RV(), null, true);
+				AddField(Messages.nx(), Messages.RU(), Messages.Qn(), null, true);
+				AddField(Messages.PN(), Messages.Ru(), Messages.RV(), null, true);
 				break;
 			case var _ when Resource == Messages.Qc():
-				if (A(Messages.PX(), null) == null)
+				if (FindElement(Messages.PX(), null) == null)
 				{
 					break;
 				}
@@ -264,18 +264,18 @@ public sealed partial class CameraConfig
 				}
 				break;
 			case var _ when Resource == Messages.pu():
-				if (A(Messages.Rv(), null) == null)
+				if (FindElement(Messages.Rv(), null) == null)
 				{
 					break;
 				}
-				A(Messages.RW(), Messages.Rw(), Messages.Qn(), null, true);
-				A(Messages.RX(), Messages.Rx(), Messages.po(), ReadChoicesOrDefault(Messages.RX(), new string[5] { Messages.RY(), Messages.Ry(), Messages.RZ(), Messages.Rz(), Messages.rA() }), true);
-				A(Messages.ra(), Messages.rB(), Messages.T(), null, true);
-				A(Messages.rb(), Messages.rC(), Messages.qc(), null, true);
-				A(Messages.rc(), Messages.rD(), Messages.Q(), null, true);
-				A(Messages.rd(), Messages.rE(), Messages.T(), null, true);
-				A(Messages.re(), Messages.qy(), Messages.T(), null, true);
-				A(Messages.rF(), Messages.rf(), Messages.oZ(), null, true);
+				AddField(Messages.RW(), Messages.Rw(), Messages.Qn(), null, true);
+				AddField(Messages.RX(), Messages.Rx(), Messages.po(), ReadChoicesOrDefault(Messages.RX(), new string[5] { Messages.RY(), Messages.Ry(), Messages.RZ(), Messages.Rz(), Messages.rA() }), true);
+				AddField(Messages.ra(), Messages.rB(), Messages.T(), null, true);
+				AddField(Messages.rb(), Messages.rC(), Messages.qc(), null, true);
+				AddField(Messages.rc(), Messages.rD(), Messages.Q(), null, true);
+				AddField(Messages.rd(), Messages.rE(), Messages.T(), null, true);
+				AddField(Messages.re(), Messages.qy(), Messages.T(), null, true);
+				AddField(Messages.rF(), Messages.rf(), Messages.oZ(), null, true);
 				break;
 			case var _ when Resource == Messages.bn():
 			{
@@ -293,16 +293,16 @@ public sealed partial class CameraConfig
 				break;
 			}
 			case var _ when Resource == Messages.QJ():
-				A(Messages.nx(), Messages.rK(), Messages.Qn(), null, true);
+				AddField(Messages.nx(), Messages.rK(), Messages.Qn(), null, true);
 				break;
 			case var _ when Resource == Messages.pW():
-				A(Messages.rk(), Messages.rL(), Messages.Qn(), null, true);
-				A(Messages.rl(), Messages.rM(), Messages.Qz(), null, true);
+				AddField(Messages.rk(), Messages.rL(), Messages.Qn(), null, true);
+				AddField(Messages.rl(), Messages.rM(), Messages.Qz(), null, true);
 				break;
 			case var _ when Resource == Messages.bb():
-				A(Messages.rm(), Messages.rN(), Messages.Qn(), null, true);
-				A(Messages.PQ(), Messages.rn(), Messages.rO(), null, true);
-				A(Messages.Pq(), Messages.ro(), Messages.Qz(), null, true);
+				AddField(Messages.rm(), Messages.rN(), Messages.Qn(), null, true);
+				AddField(Messages.PQ(), Messages.rn(), Messages.rO(), null, true);
+				AddField(Messages.Pq(), Messages.ro(), Messages.Qz(), null, true);
 				break;
 			}
 			return;
@@ -312,28 +312,28 @@ public sealed partial class CameraConfig
 		switch (Resource)
 		{
 		case var _ when Resource == Messages.pT():
-			A(Messages.rS(), Messages.Qk(), Messages.T(), null, true);
+			AddField(Messages.rS(), Messages.Qk(), Messages.T(), null, true);
 			break;
 		case var _ when Resource == Messages.pV():
-			A(Messages.rs(), Messages.QM(), Messages.T(), null, true);
+			AddField(Messages.rs(), Messages.QM(), Messages.T(), null, true);
 			break;
 		case var _ when Resource == Messages.pw():
-			A(Messages.rT(), Messages.QN(), Messages.Qn(), null, true);
-			A(Messages.rt(), Messages.Qo(), Messages.Qn(), null, true);
-			A(Messages.PP(), Messages.QP(), Messages.Qp(), null, true);
+			AddField(Messages.rT(), Messages.QN(), Messages.Qn(), null, true);
+			AddField(Messages.rt(), Messages.Qo(), Messages.Qn(), null, true);
+			AddField(Messages.PP(), Messages.QP(), Messages.Qp(), null, true);
 			break;
 		case var _ when Resource == Messages.pt():
-			A(Messages.Ps(), Messages.Qq(), Messages.QR(), TimeFormats.TimeFormatKinds, true);
-			A(Messages.PT(), Messages.QS(), Messages.Qs(), TimeFormats.MeridiemSuffixes, true);
+			AddField(Messages.Ps(), Messages.Qq(), Messages.QR(), TimeFormats.TimeFormatKinds, true);
+			AddField(Messages.PT(), Messages.QS(), Messages.Qs(), TimeFormats.MeridiemSuffixes, true);
 			break;
 		case var _ when Resource == Messages.pX():
-			A(Messages.OM(), Messages.rU(), Messages.Qn(), null, true);
-			A(Messages.ru(), Messages.Qw(), Messages.T(), null, true);
-			A(Messages.rV(), Messages.QY(), Messages.Q(), null, true);
-			A(Messages.rv(), Messages.QZ(), Messages.Qz(), null, true);
+			AddField(Messages.OM(), Messages.rU(), Messages.Qn(), null, true);
+			AddField(Messages.ru(), Messages.Qw(), Messages.T(), null, true);
+			AddField(Messages.rV(), Messages.QY(), Messages.Q(), null, true);
+			AddField(Messages.rv(), Messages.QZ(), Messages.Qz(), null, true);
 			// The choices are the indexes of CompassPoints as strings. For example, four entries
 			// give "0","1","2","3".
-			A(Messages.rW(), Messages.Qu(), Messages.rw(), Enumerable.ToArray(Enumerable.Select(Enumerable.Range(0, Localizer.CompassPoints.Length), (int i) => i.ToString())), true);
+			AddField(Messages.rW(), Messages.Qu(), Messages.rw(), Enumerable.ToArray(Enumerable.Select(Enumerable.Range(0, Localizer.CompassPoints.Length), (int i) => i.ToString())), true);
 			break;
 		case var _ when Resource == Messages.py():
 		{
@@ -348,35 +348,35 @@ public sealed partial class CameraConfig
 			{
 				break;
 			}
-			A(text2 + Messages.rY(), Messages.qa(), Messages.qB(), new string[2]
+			AddField(text2 + Messages.rY(), Messages.qa(), Messages.qB(), new string[2]
 			{
 				Messages.cJ(), Messages.ck()
 			}, true);
-			A(text2 + Messages.ry(), Messages.qC(), Messages.qc(), null, true);
-			A(text2 + Messages.rZ(), Messages.qd(), Messages.qc(), null, true);
-			A(text2 + Messages.rz(), Messages.qe(), Messages.qc(), null, true);
-			A(text2 + Messages.SA(), Messages.qf(), Messages.qc(), null, true);
-			A(text2 + Messages.Sa(), Messages.qg(), Messages.qc(), null, true);
+			AddField(text2 + Messages.ry(), Messages.qC(), Messages.qc(), null, true);
+			AddField(text2 + Messages.rZ(), Messages.qd(), Messages.qc(), null, true);
+			AddField(text2 + Messages.rz(), Messages.qe(), Messages.qc(), null, true);
+			AddField(text2 + Messages.SA(), Messages.qf(), Messages.qc(), null, true);
+			AddField(text2 + Messages.Sa(), Messages.qg(), Messages.qc(), null, true);
 			break;
 		}
 		case var _ when Resource == Messages.pZ():
-			A(Messages.SB(), Messages.Sb(), Messages.Q(), null, true);
-			A(Messages.SC(), Messages.Sc(), Messages.Q(), null, true);
+			AddField(Messages.SB(), Messages.Sb(), Messages.Q(), null, true);
+			AddField(Messages.SC(), Messages.Sc(), Messages.Q(), null, true);
 			break;
 		case var _ when Resource == Messages.rP():
 		case var _ when Resource == Messages.rp():
 		case var _ when Resource == Messages.FV():
 			// The label is the Resource name in upper case.
-			A(Messages.rV(), Resource.ToUpperInvariant(), Messages.Q(), null, true);
-			A(Messages.OM(), Messages.qn() + Resource.ToUpperInvariant(), Messages.Qn(), null, true);
+			AddField(Messages.rV(), Resource.ToUpperInvariant(), Messages.Q(), null, true);
+			AddField(Messages.OM(), Messages.qn() + Resource.ToUpperInvariant(), Messages.Qn(), null, true);
 			break;
 		case var _ when Resource == Messages.pa():
-			A(Messages.OM(), Messages.bE(), Messages.Qn(), null, true);
-			A(Messages.SD(), Messages.Sd(), Messages.po(), new string[6] { Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg() }, true);
-			A(Messages.SH(), Messages.Sh(), Messages.qJ(), null, true);
-			A(Messages.SI(), Messages.Si(), Messages.qJ(), null, true);
-			A(Messages.SJ(), Messages.qi(), Messages.Qz(), null, true);
-			A(Messages.PR(), Messages.qL(), Messages.ql(), null, true);
+			AddField(Messages.OM(), Messages.bE(), Messages.Qn(), null, true);
+			AddField(Messages.SD(), Messages.Sd(), Messages.po(), new string[6] { Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg() }, true);
+			AddField(Messages.SH(), Messages.Sh(), Messages.qJ(), null, true);
+			AddField(Messages.SI(), Messages.Si(), Messages.qJ(), null, true);
+			AddField(Messages.SJ(), Messages.qi(), Messages.Qz(), null, true);
+			AddField(Messages.PR(), Messages.qL(), Messages.ql(), null, true);
 			{
 				// This walks pb()+1, pb()+2, … and stops at the first index that is not a
 				// JsonObject, so a gap ends the list. Labels are numbered one above the key index,
@@ -384,11 +384,11 @@ public sealed partial class CameraConfig
 				for (int i = 1; FindJsonNode(Messages.pb() + i) is JsonObject; i++)
 				{
 					string fieldName = Messages.pb() + i + Messages.Sj();
-					A(fieldName, Messages.SK() + (i + 1), Messages.qJ(), null, true);
+					AddField(fieldName, Messages.SK() + (i + 1), Messages.qJ(), null, true);
 					string fieldName2 = Messages.pb() + i + Messages.Sk();
-					A(fieldName2, Messages.SL() + (i + 1), Messages.qJ(), null, true);
+					AddField(fieldName2, Messages.SL() + (i + 1), Messages.qJ(), null, true);
 					string fieldName3 = Messages.pB() + i;
-					A(fieldName3, Messages.Sl() + (i + 1), Messages.ql(), null, true);
+					AddField(fieldName3, Messages.Sl() + (i + 1), Messages.ql(), null, true);
 				}
 				break;
 			}
@@ -398,82 +398,82 @@ public sealed partial class CameraConfig
 			{
 				break;
 			}
-			A(Messages.OM(), Messages.SM(), Messages.Qn(), null, true);
+			AddField(Messages.OM(), Messages.SM(), Messages.Qn(), null, true);
 			{
 			JsonNode jsonNode2 = FindJsonNode(Messages.SJ());
 			if (jsonNode2 != null)
 			{
 				// The device's current value is appended when SupportedKeys lacks it, so the
 				// present setting stays selectable. The check compares the node's ToString() text.
-				A(Messages.SJ(), Messages.Sm(), Messages.SN(), SupportedKeys.Contains(jsonNode2.ToString()) ? SupportedKeys : Enumerable.ToArray(SupportedKeys.Concat(new string[1] { jsonNode2.ToString() })), true);
+				AddField(Messages.SJ(), Messages.Sm(), Messages.SN(), SupportedKeys.Contains(jsonNode2.ToString()) ? SupportedKeys : Enumerable.ToArray(SupportedKeys.Concat(new string[1] { jsonNode2.ToString() })), true);
 			}
 			if (FindJsonNode(Messages.pG()) is JsonObject jsonObject && jsonObject.Count > 0)
 			{
 				// The choices are the property names of the pG() object, offered only when it has
 				// at least one.
-				A(Messages.Po(), Messages.qK(), Messages.qk(), Enumerable.ToArray(Enumerable.Select(jsonObject, (KeyValuePair<string, JsonNode> k) => k.Key)), true);
+				AddField(Messages.Po(), Messages.qK(), Messages.qk(), Enumerable.ToArray(Enumerable.Select(jsonObject, (KeyValuePair<string, JsonNode> k) => k.Key)), true);
 			}
 			if (FindJsonNode(Messages.pg()) is JsonArray)
 			{
-				A(Messages.Pn(), Messages.Sn(), Messages.qo(), null, true);
+				AddField(Messages.Pn(), Messages.Sn(), Messages.qo(), null, true);
 			}
 			break;
 			}
 		case var _ when Resource == Messages.Qa():
-			A(Messages.OM(), Messages.qM(), Messages.Qn(), null, true);
-			A(Messages.SD(), Messages.SO(), Messages.po(), new string[6] { Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg() }, true);
+			AddField(Messages.OM(), Messages.qM(), Messages.Qn(), null, true);
+			AddField(Messages.SD(), Messages.SO(), Messages.po(), new string[6] { Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg() }, true);
 			ApplyDefaults();
 			break;
 		case var _ when Resource == Messages.rQ():
-			A(Messages.OM(), Messages.So(), Messages.Qn(), null, true);
-			A(Messages.SP(), Messages.Sp(), Messages.Qn(), null, true);
-			A(Messages.SQ(), Messages.qi(), Messages.qJ(), null, true);
-			A(Messages.Sq(), Messages.SR(), Messages.Qn(), null, true);
-			A(Messages.Sr(), Messages.SS(), Messages.qJ(), null, true);
+			AddField(Messages.OM(), Messages.So(), Messages.Qn(), null, true);
+			AddField(Messages.SP(), Messages.Sp(), Messages.Qn(), null, true);
+			AddField(Messages.SQ(), Messages.qi(), Messages.qJ(), null, true);
+			AddField(Messages.Sq(), Messages.SR(), Messages.Qn(), null, true);
+			AddField(Messages.Sr(), Messages.SS(), Messages.qJ(), null, true);
 			ApplyDefaults();
 			break;
 		case var _ when Resource == Messages.Qb():
-			A(Messages.OM(), Messages.Ss(), Messages.Qn(), null, true);
-			A(Messages.ST(), Messages.St(), Messages.Qn(), null, true);
-			A(Messages.SU(), Messages.Su(), Messages.Qn(), null, true);
-			A(Messages.SV(), Messages.Sv(), Messages.Qn(), null, true);
+			AddField(Messages.OM(), Messages.Ss(), Messages.Qn(), null, true);
+			AddField(Messages.ST(), Messages.St(), Messages.Qn(), null, true);
+			AddField(Messages.SU(), Messages.Su(), Messages.Qn(), null, true);
+			AddField(Messages.SV(), Messages.Sv(), Messages.Qn(), null, true);
 			break;
 		case var _ when Resource == Messages.pv():
 		case var _ when Resource == Messages.QG():
 		case var _ when Resource == Messages.pY():
 		case var _ when Resource == Messages.Qh():
 		case var _ when Resource == Messages.QI():
-			A(Messages.OM(), Messages.Ss(), Messages.Qn(), null, true);
+			AddField(Messages.OM(), Messages.Ss(), Messages.Qn(), null, true);
 			ApplyDefaults();
 			break;
 		case var _ when Resource == Messages.Qi():
-			A(Messages.OM(), Messages.qN(), Messages.Qn(), null, true);
+			AddField(Messages.OM(), Messages.qN(), Messages.Qn(), null, true);
 			ApplyDefaults();
 			break;
 		case var _ when Resource == Messages.QB():
 			ApplyDefaults();
 			break;
 		case var _ when Resource == Messages.QJ():
-			A(Messages.nx(), Messages.rK(), Messages.Qn(), null, true);
+			AddField(Messages.nx(), Messages.rK(), Messages.Qn(), null, true);
 			break;
 		case var _ when Resource == Messages.Qg():
-			A(Messages.OM(), Messages.Ss(), Messages.Qn(), null, true);
-			A(Messages.SW(), Messages.Sw(), Messages.Qz(), null, true);
+			AddField(Messages.OM(), Messages.Ss(), Messages.Qn(), null, true);
+			AddField(Messages.SW(), Messages.Sw(), Messages.Qz(), null, true);
 			ApplyDefaults();
 			break;
 		case var _ when Resource == Messages.DC():
-			A(Messages.SX(), Messages.qs(), Messages.Qn(), null, true);
+			AddField(Messages.SX(), Messages.qs(), Messages.Qn(), null, true);
 			break;
 		case var _ when Resource == Messages.Qc():
-			A(Messages.Sx(), Messages.bg(), Messages.Qn(), null, true);
-			A(Messages.SY(), Messages.Sy(), Messages.Qz(), null, true);
-			A(Messages.SZ(), Messages.Sz(), Messages.Qn(), null, true);
-			A(Messages.sA(), Messages.sa(), Messages.Qn(), null, true);
-			A(Messages.SU(), Messages.Su(), Messages.Qn(), null, true);
-			A(Messages.SV(), Messages.Sv(), Messages.Qn(), null, true);
-			A(Messages.ST(), Messages.St(), Messages.Qn(), null, true);
-			A(Messages.sB(), Messages.sb(), Messages.Qn(), null, true);
-			A(Messages.sC(), Messages.sc(), Messages.Qz(), null, true);
+			AddField(Messages.Sx(), Messages.bg(), Messages.Qn(), null, true);
+			AddField(Messages.SY(), Messages.Sy(), Messages.Qz(), null, true);
+			AddField(Messages.SZ(), Messages.Sz(), Messages.Qn(), null, true);
+			AddField(Messages.sA(), Messages.sa(), Messages.Qn(), null, true);
+			AddField(Messages.SU(), Messages.Su(), Messages.Qn(), null, true);
+			AddField(Messages.SV(), Messages.Sv(), Messages.Qn(), null, true);
+			AddField(Messages.ST(), Messages.St(), Messages.Qn(), null, true);
+			AddField(Messages.sB(), Messages.sb(), Messages.Qn(), null, true);
+			AddField(Messages.sC(), Messages.sc(), Messages.Qz(), null, true);
 			break;
 		case var _ when Resource == Messages.QA():
 		{
@@ -487,42 +487,42 @@ public sealed partial class CameraConfig
 				// Every key below is prefixed with the chosen index, so these fields edit only
 				// that one table entry.
 				string fieldName16 = num + Messages.sF();
-				A(fieldName16, Messages.qz(), Messages.qJ(), null, true);
+				AddField(fieldName16, Messages.qz(), Messages.qJ(), null, true);
 				string fieldName17 = num + Messages.sf();
-				A(fieldName17, Messages.Ra(), Messages.qJ(), null, true);
+				AddField(fieldName17, Messages.Ra(), Messages.qJ(), null, true);
 				string fieldName18 = num + Messages.sG();
-				A(fieldName18, Messages.Rb(), Messages.qJ(), null, true);
+				AddField(fieldName18, Messages.Rb(), Messages.qJ(), null, true);
 				string fieldName19 = num + Messages.sg();
-				A(fieldName19, Messages.Rc(), Messages.qJ(), null, true);
+				AddField(fieldName19, Messages.Rc(), Messages.qJ(), null, true);
 				string fieldName20 = num + Messages.sH();
-				A(fieldName20, Messages.sh(), Messages.qJ(), null, true);
+				AddField(fieldName20, Messages.sh(), Messages.qJ(), null, true);
 			}
 			break;
 		}
 		case var _ when Resource == Messages.Qj():
-			A(Messages.sI(), Messages.Re(), Messages.si(), new string[3] { Messages.C(), Messages.SE(), Messages.Se() }, true);
-			A(Messages.sJ(), Messages.Rg(), Messages.po(), new string[3] { Messages.SE(), Messages.Se(), Messages.SF() }, true);
-			A(Messages.sj(), Messages.Rh(), Messages.Qz(), null, true);
+			AddField(Messages.sI(), Messages.Re(), Messages.si(), new string[3] { Messages.C(), Messages.SE(), Messages.Se() }, true);
+			AddField(Messages.sJ(), Messages.Rg(), Messages.po(), new string[3] { Messages.SE(), Messages.Se(), Messages.SF() }, true);
+			AddField(Messages.sj(), Messages.Rh(), Messages.Qz(), null, true);
 			break;
 		case var _ when Resource == Messages.pU():
-			A(Messages.Pt(), Messages.RT(), Messages.po(), GetSupportedModes(), true);
-			A(Messages.PU(), Messages.Rt(), Messages.Qn(), null, true);
+			AddField(Messages.Pt(), Messages.RT(), Messages.po(), GetSupportedModes(), true);
+			AddField(Messages.PU(), Messages.Rt(), Messages.Qn(), null, true);
 			break;
 		case var _ when Resource == Messages.Ri():
-			A(Messages.sK(), Messages.sk(), Messages.sL(), new string[3] { Messages.sl(), Messages.sM(), Messages.sm() }, true);
+			AddField(Messages.sK(), Messages.sk(), Messages.sL(), new string[3] { Messages.sl(), Messages.sM(), Messages.sm() }, true);
 			break;
 		case var _ when Resource == Messages.Rk():
-			A(Messages.sN(), Messages.sn(), Messages.sO(), GetExtraOptions(), true);
+			AddField(Messages.sN(), Messages.sn(), Messages.sO(), GetExtraOptions(), true);
 			// The full option list is offered only when the device has an so() node.
 			if (FindJsonNode(Messages.so()) != null)
 			{
-				A(Messages.Pu(), Messages.RM(), Messages.sP(), GetAllOptions(), true);
+				AddField(Messages.Pu(), Messages.RM(), Messages.sP(), GetAllOptions(), true);
 			}
-			A(Messages.sp(), Messages.RO(), Messages.qJ(), null, true);
-			A(Messages.sQ(), Messages.Rp(), Messages.qJ(), null, true);
+			AddField(Messages.sp(), Messages.RO(), Messages.qJ(), null, true);
+			AddField(Messages.sQ(), Messages.Rp(), Messages.qJ(), null, true);
 			break;
 		case var _ when Resource == Messages.Rq():
-			A(Messages.sN(), Messages.sq(), Messages.sR(), new string[7] { Messages.sM(), Messages.sr(), Messages.sS(), Messages.ss(), Messages.sm(), Messages.sT(), Messages.st() }, true);
+			AddField(Messages.sN(), Messages.sq(), Messages.sR(), new string[7] { Messages.sM(), Messages.sr(), Messages.sS(), Messages.ss(), Messages.sm(), Messages.sT(), Messages.st() }, true);
 			break;
 		case var _ when Resource == Messages.RS():
 		{
@@ -530,7 +530,7 @@ public sealed partial class CameraConfig
 			// When the current value is sU() or su(), it is kept as a fourth choice so it is not
 			// lost from the list.
 			bool flag = current == Messages.sU() || current == Messages.su();
-			A(Messages.sN(), Messages.sV(), Messages.sv(), flag ? new string[4]
+			AddField(Messages.sN(), Messages.sV(), Messages.sv(), flag ? new string[4]
 			{
 				Messages.sM(),
 				Messages.sm(),
@@ -545,20 +545,20 @@ public sealed partial class CameraConfig
 			break;
 		}
 		case var _ when Resource == Messages.Px():
-			A(Messages.PN(), Messages.Ru(), Messages.sW(), null, true);
+			AddField(Messages.PN(), Messages.Ru(), Messages.sW(), null, true);
 			break;
 		case var _ when Resource == Messages.hu():
 		case var _ when Resource == Messages.hU():
-			A(Messages.Pm(), Messages.qO(), Messages.qo(), null, true);
+			AddField(Messages.Pm(), Messages.qO(), Messages.qo(), null, true);
 			// Only hu() gets the two extra fields, and both share the label sX().
 			if (Resource == Messages.hu())
 			{
-				A(Messages.sw(), Messages.sX(), Messages.Qn(), null, true);
-				A(Messages.sx(), Messages.sX(), Messages.Qn(), null, true);
+				AddField(Messages.sw(), Messages.sX(), Messages.Qn(), null, true);
+				AddField(Messages.sx(), Messages.sX(), Messages.Qn(), null, true);
 			}
 			break;
 		case var _ when Resource == Messages.QC():
-			A(Messages.sY(), Messages.qR(), Messages.Qn(), null, true);
+			AddField(Messages.sY(), Messages.qR(), Messages.Qn(), null, true);
 			break;
 		case var _ when Resource == Messages.Qd():
 		case var _ when Resource == Messages.QE():
@@ -572,7 +572,7 @@ public sealed partial class CameraConfig
 			{
 				// Field keys are built as pl() + type + fK() + the first tuple item. The tuple
 				// also supplies the label and the field type.
-				A(Messages.pl() + text + Messages.fK() + entry.Item1, entry.Item2, entry.Item3, null, true);
+				AddField(Messages.pl() + text + Messages.fK() + entry.Item1, entry.Item2, entry.Item3, null, true);
 			}
 			break;
 		}
@@ -595,41 +595,41 @@ public sealed partial class CameraConfig
 					string fieldName22 = i + Messages.TA();
 					// The last argument ties each per-index field to its entry's display name from
 					// array7, so the two arrays must stay the same length and order.
-					A(fieldName22, Messages.Rw(), Messages.Qn(), null, true, array7[i]);
+					AddField(fieldName22, Messages.Rw(), Messages.Qn(), null, true, array7[i]);
 					string fieldName23 = i + Messages.Ta();
-					A(fieldName23, Messages.rB(), Messages.T(), null, true, array7[i]);
+					AddField(fieldName23, Messages.rB(), Messages.T(), null, true, array7[i]);
 					string fieldName24 = i + Messages.TB();
-					A(fieldName24, Messages.rE(), Messages.T(), null, true, array7[i]);
+					AddField(fieldName24, Messages.rE(), Messages.T(), null, true, array7[i]);
 					string fieldName25 = i + Messages.Tb();
-					A(fieldName25, Messages.rE(), Messages.T(), null, true, array7[i]);
+					AddField(fieldName25, Messages.rE(), Messages.T(), null, true, array7[i]);
 					string fieldName26 = i + Messages.TC();
-					A(fieldName26, Messages.qy(), Messages.T(), null, true, array7[i]);
+					AddField(fieldName26, Messages.qy(), Messages.T(), null, true, array7[i]);
 					string fieldName27 = i + Messages.Tc();
-					A(fieldName27, Messages.rf(), Messages.oZ(), null, true, array7[i]);
+					AddField(fieldName27, Messages.rf(), Messages.oZ(), null, true, array7[i]);
 				}
 			}
 			break;
 		}
 		case var _ when Resource == Messages.pz():
-			A(Messages.OM(), Messages.Sv(), Messages.Qn(), null, true);
-			A(Messages.ru(), Messages.qu(), Messages.T(), null, true);
-			A(Messages.rV(), Messages.qv(), Messages.Q(), null, true);
-			A(Messages.PV(), Messages.TD(), Messages.Td(), new string[3] { Messages.pj(), Messages.pJ(), Messages.pK() }, true);
-			A(Messages.TE(), Messages.qy(), Messages.T(), null, true);
-			A(Messages.Te(), Messages.rf(), Messages.oZ(), null, true);
-			A(Messages.TF(), Messages.qt(), Messages.T(), null, true);
-			A(Messages.PS(), Messages.Tf(), Messages.T(), null, true);
-			A(Messages.TG(), Messages.Tg(), Messages.T(), null, true);
-			A(Messages.TH(), Messages.Th(), Messages.Qn(), null, true);
+			AddField(Messages.OM(), Messages.Sv(), Messages.Qn(), null, true);
+			AddField(Messages.ru(), Messages.qu(), Messages.T(), null, true);
+			AddField(Messages.rV(), Messages.qv(), Messages.Q(), null, true);
+			AddField(Messages.PV(), Messages.TD(), Messages.Td(), new string[3] { Messages.pj(), Messages.pJ(), Messages.pK() }, true);
+			AddField(Messages.TE(), Messages.qy(), Messages.T(), null, true);
+			AddField(Messages.Te(), Messages.rf(), Messages.oZ(), null, true);
+			AddField(Messages.TF(), Messages.qt(), Messages.T(), null, true);
+			AddField(Messages.PS(), Messages.Tf(), Messages.T(), null, true);
+			AddField(Messages.TG(), Messages.Tg(), Messages.T(), null, true);
+			AddField(Messages.TH(), Messages.Th(), Messages.Qn(), null, true);
 			break;
 		case var _ when Resource == Messages.rR():
-			A(Messages.TI(), Messages.Ti(), Messages.Qn(), null, true);
-			A(Messages.TJ(), Messages.Qt(), Messages.Tj(), new string[9] { Messages.TK(), Messages.C(), Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg(), Messages.Tk() }, true);
-			A(Messages.Pv(), Messages.TL(), Messages.Tl(), null, true);
+			AddField(Messages.TI(), Messages.Ti(), Messages.Qn(), null, true);
+			AddField(Messages.TJ(), Messages.Qt(), Messages.Tj(), new string[9] { Messages.TK(), Messages.C(), Messages.SE(), Messages.Se(), Messages.SF(), Messages.Sf(), Messages.SG(), Messages.Sg(), Messages.Tk() }, true);
+			AddField(Messages.Pv(), Messages.TL(), Messages.Tl(), null, true);
 			break;
 		case var _ when Resource == Messages.bb():
-			A(Messages.PQ(), Messages.rn(), Messages.TM(), null, true);
-			A(Messages.Tm(), Messages.TN(), Messages.Qz(), null, true);
+			AddField(Messages.PQ(), Messages.rn(), Messages.TM(), null, true);
+			AddField(Messages.Tm(), Messages.TN(), Messages.Qz(), null, true);
 			break;
 		case var _ when Resource == Messages.bn():
 		{
@@ -696,14 +696,14 @@ public sealed partial class CameraConfig
 			break;
 		}
 		case var _ when Resource == Messages.pW():
-			A(Messages.TR(), Messages.rL(), Messages.Qn(), null, true);
-			A(Messages.Tr(), Messages.rM(), Messages.Qz(), null, true);
+			AddField(Messages.TR(), Messages.rL(), Messages.Qn(), null, true);
+			AddField(Messages.Tr(), Messages.rM(), Messages.Qz(), null, true);
 			break;
 		case var _ when Resource == Messages.rq():
-			A(Messages.TS(), Messages.ro(), Messages.Qz(), null, true);
+			AddField(Messages.TS(), Messages.ro(), Messages.Qz(), null, true);
 			break;
 		case var _ when Resource == Messages.rr():
-			A(Messages.Ts(), Messages.TT(), Messages.rr(), new string[3] { Messages.C(), Messages.SE(), Messages.Se() }, true);
+			AddField(Messages.Ts(), Messages.TT(), Messages.rr(), new string[3] { Messages.C(), Messages.SE(), Messages.Se() }, true);
 			break;
 		case var _ when Resource == Messages.rG():
 		{
@@ -719,17 +719,17 @@ public sealed partial class CameraConfig
 				for (int i = 0; i < jsonArray4.Count; i++)
 				{
 					string fieldName28 = i + Messages.TA();
-					A(fieldName28, Messages.Tu(), Messages.Qn(), null, true, array11[i]);
+					AddField(fieldName28, Messages.Tu(), Messages.Qn(), null, true, array11[i]);
 					string fieldName29 = i + Messages.Ta();
-					A(fieldName29, Messages.bh(), Messages.T(), null, true, array11[i]);
+					AddField(fieldName29, Messages.bh(), Messages.T(), null, true, array11[i]);
 					string fieldName30 = i + Messages.TV();
-					A(fieldName30, Messages.Tv(), Messages.Q(), null, true, array11[i]);
+					AddField(fieldName30, Messages.Tv(), Messages.Q(), null, true, array11[i]);
 					string fieldName31 = i + Messages.TC();
-					A(fieldName31, Messages.qy(), Messages.T(), null, true, array11[i]);
+					AddField(fieldName31, Messages.qy(), Messages.T(), null, true, array11[i]);
 					string fieldName32 = i + Messages.Tc();
-					A(fieldName32, Messages.rf(), Messages.oZ(), null, true, array11[i]);
+					AddField(fieldName32, Messages.rf(), Messages.oZ(), null, true, array11[i]);
 					string fieldName33 = i + Messages.TW();
-					A(fieldName33, Messages.Tw(), Messages.T(), null, true, array11[i]);
+					AddField(fieldName33, Messages.Tw(), Messages.T(), null, true, array11[i]);
 				}
 			}
 			break;
