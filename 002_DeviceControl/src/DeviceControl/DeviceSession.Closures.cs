@@ -429,7 +429,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal bool HasLength(string text) => text.Length > 0;
 
-        internal bool IsOtherProtocol(global::D.RecordEntry entry) => global::D.ChannelCodec.c(entry.Protocol) > 0;
+        internal bool IsOtherProtocol(global::D.RecordEntry entry) => Devices.ChannelConfigs.ParseChannelId(entry.Protocol) > 0;
 
         internal string FormatIntText(int value) => value.ToString(CultureInfo.InvariantCulture);
 

@@ -216,11 +216,11 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     /// <summary>The devices of the legacy device page by slot (custom protocols as the page stores them).</summary>
     private Dictionary<int, RecordEntry> QueryChannelMap(IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> protocols)
-        => ChannelCodec.A(SendCommandText(Messages.Di(), Messages.dp(), null, 15000, false), null, null)
+        => ChannelCodec.ParseChannels(SendCommandText(Messages.Di(), Messages.dp(), null, 15000, false), null, null)
             .GroupBy(entry => entry.Slot).ToDictionary(group => group.Key, group => group.First());
 
     /// <summary>The page of one slot of the legacy device page.</summary>
-    private string ResolveChannelName(int slot, int timeout) => SendCommandText(Messages.Di(), ChannelCodec.A(slot), null, timeout, false);
+    private string ResolveChannelName(int slot, int timeout) => SendCommandText(Messages.Di(), Devices.ChannelConfigs.FormatSlotKey(slot), null, timeout, false);
 
     /// <summary>The name the recorder shows for a slot now.</summary>
     private string ReadChannelLabel(int slot) => GetChannelNames(new SingleItemList<int>(slot)).GetValueOrDefault(slot)?.Trim();
@@ -382,7 +382,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         string page = ResolveChannelName(channel, 15000);
         XDocument document = XDocument.Parse(page);
         document.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.RemoteEnable())?.SetValue(1);
-        SendCommandText(Messages.@do(), ChannelCodec.A(entry.Slot), document.ToString(SaveOptions.DisableFormatting), 15000, false);
+        SendCommandText(Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(entry.Slot), document.ToString(SaveOptions.DisableFormatting), 15000, false);
     }
 
     public void SetStreaming(bool enabled)
@@ -512,7 +512,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
             XDocument page = XDocument.Parse(ResolveChannelName(slot, 15000));
             page.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.RemoteEnable())?.SetValue(0);
-            SendCommandText(Messages.@do(), ChannelCodec.A(slot), page.ToString(SaveOptions.DisableFormatting), 15000, false);
+            SendCommandText(Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(slot), page.ToString(SaveOptions.DisableFormatting), 15000, false);
         }
     }
 

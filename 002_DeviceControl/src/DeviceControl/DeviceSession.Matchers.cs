@@ -458,7 +458,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             try
             {
                 // Devices stays null when the command fails or its reply is not valid XML.
-                Devices = global::D.ChannelCodec.A(Factory.Source.SendCommandText(Messages.Di(), Messages.dp(), null, 4000, false), null, null);
+                Devices = global::D.ChannelCodec.ParseChannels(Factory.Source.SendCommandText(Messages.Di(), Messages.dp(), null, 4000, false), null, null);
             }
             catch (Exception error) when (error is InvalidOperationException or XmlException)
             {

@@ -524,7 +524,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		}
 		// The third list is fetched only when an entry needs it. It and the second list are
 		// optional, so their failures leave them null.
-		if (ChannelCodec.A(s, null, null).Any(DelegateCache.Instance.IsOtherProtocol))
+		if (ChannelCodec.ParseChannels(s, null, null).Any(DelegateCache.Instance.IsOtherProtocol))
 		{
 			try
 			{
@@ -534,7 +534,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			{
 			}
 		}
-		return JsonSerializer.Serialize(ChannelCodec.A(s, text, text2));
+		return JsonSerializer.Serialize(ChannelCodec.ParseChannels(s, text, text2));
 	}
 
 	/// <summary>Returns the device's slot list as JSON.</summary>
@@ -571,7 +571,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			}
 			return null;
 		}
-		ChannelCodec.A(updater.Device2);
+		ChannelCodec.ApplySdkConfig(updater.Device2);
 		string? s = null;
 		if (updater.Device2.Protocol == Resources.Messages.hq())
 		{
@@ -579,9 +579,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			updater.Device2 = resolved;
 			s = protocolText;
 		}
-		else if (ChannelCodec.c(updater.Device2.Protocol) > 0)
+		else if (Devices.ChannelConfigs.ParseChannelId(updater.Device2.Protocol) > 0)
 		{
-			s = ChannelCodec.a(updater.Device2.Protocol, GetUserList());
+			s = Devices.ChannelConfigs.ResolveCustomName(updater.Device2.Protocol, GetUserList());
 		}
 		// Slots within the analog range are rejected for this device type.
 		if (analogChannelCount > 0 && apiLevel > 0 && updater.Device2.Slot <= analogChannelCount)
@@ -592,8 +592,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		int num = updater.Device2.Slot;
 		if (updater.Devices.ContainsKey(num))
 		{
-			bool fSupported = ChannelCodec.b(ResolveChannelName(num, 15000));
-			this.SendCommandText(Resources.Messages.@do(), ChannelCodec.A(num), ChannelCodec.A(updater.Device2, s, fSupported), 15000, false);
+			bool fSupported = Devices.ChannelConfigs.HasChannels(ResolveChannelName(num, 15000));
+			this.SendCommandText(Resources.Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(num), ChannelCodec.BuildChannelXml(updater.Device2, s, fSupported), 15000, false);
 			// The stored address is read back after the write, and a mismatch is raised as an
 			// error naming both addresses.
 			if (QueryChannelMap(NoProtocols).TryGetValue(num, out var entry) && !entry.Address.Equals(updater.Device2.Address.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -603,7 +603,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		}
 		else
 		{
-			this.SendCommandText(Resources.Messages.fW(), Resources.Messages.dp(), ChannelCodec.A(updater.Device2, s, false), 15000, false);
+			this.SendCommandText(Resources.Messages.fW(), Resources.Messages.dp(), ChannelCodec.BuildChannelXml(updater.Device2, s, false), 15000, false);
 			// The new slot is the lowest key matching the new address, falling back to the
 			// requested slot when none matches.
 			num = QueryChannelMap(NoProtocols).Where(updater.IsNewAddress).Select(DelegateCache.Instance.FormatKeyLabel).DefaultIfEmpty(num)
@@ -634,35 +634,35 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			return;
 		}
 		string originalIsDHCPEnable = ResolveChannelName(updater.Update.Slot, 15000);
-		this.SendCommandText(Resources.Messages.@do(), ChannelCodec.A(updater.Update.Slot), ChannelCodec.A(originalIsDHCPEnable, updater.Update.Password), 15000, false);
+		this.SendCommandText(Resources.Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(updater.Update.Slot), Devices.ChannelConfigs.SetPassword(originalIsDHCPEnable, updater.Update.Password), 15000, false);
 	}
 
 	private (ScheduleMode Config, string? Protocol) ResolveProtocol(ScheduleMode config)
 	{
-		(Devices.ChannelConfigs.StreamEndpoint first, Devices.ChannelConfigs.StreamEndpoint second) = ChannelCodec.B(config);
+		(Devices.ChannelConfigs.StreamEndpoint first, Devices.ChannelConfigs.StreamEndpoint second) = ChannelCodec.GetStreamPair(config);
 		IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> readOnlyList = GetUserList();
 		if (readOnlyList.Count == 0)
 		{
 			throw new InvalidOperationException(Resources.Messages.hU());
 		}
-		(int, bool)? tuple = ChannelCodec.A(readOnlyList, QueryChannelMap(readOnlyList).Values, config.Slot, first, second, config.Custom);
+		(int, bool)? tuple = ChannelCodec.FindBestProtocolMatch(readOnlyList, QueryChannelMap(readOnlyList).Values, config.Slot, first, second, config.Custom);
 		if (!tuple.HasValue)
 		{
 			throw new InvalidOperationException(Resources.Messages.hu() + readOnlyList.Count + Resources.Messages.hV());
 		}
 		var (num, flag) = tuple.GetValueOrDefault();
-		string text = ChannelCodec.a(ChannelCodec.B(num), readOnlyList);
-		string text2 = ChannelCodec.d(config.ProtocolName);
+		string text = Devices.ChannelConfigs.ResolveCustomName(Devices.ChannelConfigs.FormatChannelId(num), readOnlyList);
+		string text2 = Devices.ChannelConfigs.SanitizeName(config.ProtocolName);
 		// The protocol entry is rewritten only when the lookup asks for it or when a given
 		// protocol name differs from the one already stored.
 		if (flag || (text2.Length > 0 && !text2.Equals(text, StringComparison.Ordinal)))
 		{
-			string key = ChannelCodec.a(num);
-			text = ChannelCodec.A(ChannelCodec.b(config), num, readOnlyList);
-			this.SendCommandText(Resources.Messages.@do(), key, ChannelCodec.A(this.SendCommandText(Resources.Messages.Di(), key, null, 15000, false), text, first, second), 15000, false);
+			string key = Devices.ChannelConfigs.FormatChannelLabel(num);
+			text = Devices.ChannelConfigs.MakeUniqueName(ChannelCodec.BuildProtocolName(config), num, readOnlyList);
+			this.SendCommandText(Resources.Messages.@do(), key, Devices.ChannelConfigs.ApplyStreamUrls(this.SendCommandText(Resources.Messages.Di(), key, null, 15000, false), text, first, second), 15000, false);
 		}
 		ScheduleMode result = config.A();
-		result.Protocol = ChannelCodec.B(num);
+		result.Protocol = Devices.ChannelConfigs.FormatChannelId(num);
 		return (result, text);
 	}
 
@@ -678,7 +678,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	{
 		try
 		{
-			return ChannelCodec.D(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.hQ(), null, 15000, false));
+			return Devices.ChannelConfigs.ParseCustomProtocols(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.hQ(), null, 15000, false));
 		}
 		catch (InvalidOperationException ex) when (ExceptionFilter.A(ex))
 		{
