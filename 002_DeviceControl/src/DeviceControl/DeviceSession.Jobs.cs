@@ -302,7 +302,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>Log entries from the legacy log page.</summary>
     private List<EventRecord> QueryXmlRecords(DateTimeOffset from, DateTimeOffset to, int limit)
     {
-        string xml = SendCommandText(Messages.fW(), Messages.LogSearchPath(), TimeRangeSearch.A(Guid.NewGuid().ToString(Messages.fP()), [], from.LocalDateTime, to.LocalDateTime, 0, limit), 15000, false);
+        string xml = SendCommandText(Messages.fW(), Messages.LogSearchPath(), Devices.DateRangeParser.BuildSearchDescriptionForIds(Guid.NewGuid().ToString(Messages.fP()), [], from.LocalDateTime, to.LocalDateTime, 0, limit), 15000, false);
         return XDocument.Parse(xml).Descendants()
             .Select(element => (Time: DateTime.TryParseExact(element.Elements().FirstOrDefault(child => child.Name.LocalName == Messages.LogTime())?.Value.Trim(), Messages.fD(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime time) ? time : (DateTime?)null, Element: element))
             .Where(item => item.Time.HasValue)

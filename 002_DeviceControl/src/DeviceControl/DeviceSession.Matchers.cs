@@ -610,7 +610,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 {
                     return false;
                 }
-                Range = global::D.TimeRangeSearch.A(Source.QueryRecordRangesRaw(out Flag));
+                Range = global::Devices.DateRangeParser.GetCoveringRange(Source.QueryRecordRangesRaw(out Flag));
                 return Range.HasValue;
             }
             if (kind == Messages.hH())
@@ -629,13 +629,13 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     try
                     {
                         var request = new JsonObject { [Messages.DM()] = name };
-                        ranges.AddRange(global::D.TimeRangeSearch.A(Source.CallWithSession(Messages.Qw(), request, Factory ??= CreateJson)?[Messages.Em()]));
+                        ranges.AddRange(global::Devices.DateRangeParser.ParseJsonRanges(Source.CallWithSession(Messages.Qw(), request, Factory ??= CreateJson)?[Messages.Em()]));
                     }
                     catch (InvalidOperationException)
                     {
                     }
                 }
-                Range = global::D.TimeRangeSearch.A(ranges);
+                Range = global::Devices.DateRangeParser.GetCoveringRange(ranges);
                 return Range.HasValue;
             }
             if (kind == Messages.hF())
@@ -644,7 +644,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 {
                     return false;
                 }
-                Range = global::D.TimeRangeSearch.A(Source.GetActiveRecordRanges());
+                Range = global::Devices.DateRangeParser.GetCoveringRange(Source.GetActiveRecordRanges());
                 return Range.HasValue;
             }
             if (kind == Messages.hf())
@@ -654,7 +654,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             }
             // The fallback scans per channel, starting now with a limit of 8, and always reports
             // success even if no range is found.
-            Range = global::D.TimeRangeSearch.A(Source.Channels, Source.GetAvailableDays, Source.GetRecordingSegments, DateTime.Now, 8);
+            Range = global::Devices.DateRangeParser.FindMonthlyCoverage(Source.Channels, Source.GetAvailableDays, Source.GetRecordingSegments, DateTime.Now, 8);
             return true;
         }
 
@@ -689,7 +689,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // is converted to the 1-based channel passed to ToNativeChannel.
             if (Reader((int)Owner.deviceHandle2, (uint)Owner.ToNativeChannel(index + 1), request, response) != 0)
             {
-                Results[index] = global::D.TimeRangeSearch.a(response);
+                Results[index] = global::Devices.DateRangeParser.TryParseSingleRange(response);
             }
         }
     }

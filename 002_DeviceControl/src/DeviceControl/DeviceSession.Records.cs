@@ -160,9 +160,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			if (useNewApi)
 			{
-				return TimeRangeSearch.A(GetRanges, FindFirstRecordTime, TimeRangeSearch.B, GetDateOrNow, 4);
+				return Devices.DateRangeParser.FindLatestAvailableRange(GetRanges, FindFirstRecordTime, TimeRangeSearch.MaxDate, GetDateOrNow, 4);
 			}
-			return TimeRangeSearch.A(QueryAllChannelRanges, GetFirstDate, TimeRangeSearch.B, GetDateOrNow, 4);
+			return Devices.DateRangeParser.FindLatestAvailableRange(QueryAllChannelRanges, GetFirstDate, TimeRangeSearch.MaxDate, GetDateOrNow, 4);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or XmlException)
 		{
@@ -173,12 +173,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	private DateTime? FindFirstRecordTime()
 	{
 		bool flag;
-		DateTime? result = TimeRangeSearch.A(GetRangesUtc, TimeRangeSearch.MinDate, TimeRangeSearch.B, 100, 6, out flag);
+		DateTime? result = Devices.DateRangeParser.FindEarliestStart(GetRangesUtc, TimeRangeSearch.MinDate, TimeRangeSearch.MaxDate, 100, 6, out flag);
 		// When the first search does not complete, the earliest time is taken from a per-channel
 		// search instead.
 		if (!flag)
 		{
-			return TimeRangeSearch.A(Channels, GetDateAtOffset, 4);
+			return Devices.DateRangeParser.FindEarliestSampled(Channels, GetDateAtOffset, 4);
 		}
 		return result;
 	}
@@ -202,13 +202,13 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		(DateTime Start, DateTime End)? tuple;
 		if (!useNewApi)
 		{
-			tuple = TimeRangeSearch.A(loader.LoadChannelRanges, dateTime, TimeRangeSearch.B, TimeRangeSearch.a(dateTime));
+			tuple = TimeRangeSearch.FindFirst(loader.LoadChannelRanges, dateTime, TimeRangeSearch.MaxDate, Devices.DateRangeParser.GetForwardProbePoints(dateTime));
 		}
 		else
 		{
 			// The start is raised to the search's lower bound, and the 1-based channel is turned
 			// into a 0-based one.
-			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.MinDate) ? TimeRangeSearch.MinDate : dateTime, TimeRangeSearch.B, 1);
+			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.MinDate) ? TimeRangeSearch.MinDate : dateTime, TimeRangeSearch.MaxDate, 1);
 			tuple = (ranges != null && ranges.Count >= 1) ? ranges[0] : null;
 		}
 		if (!tuple.HasValue)
@@ -230,7 +230,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			try
 			{
-				if ((this.CallMethod(Resources.Messages.hi(), new JsonObject { [Resources.Messages.fG()] = TimeRangeSearch.A(channel, start, end) }, 15000, num, null) as JsonValue)?.TryGetValue<bool>(out var found) == true && !found)
+				if ((this.CallMethod(Resources.Messages.hi(), new JsonObject { [Resources.Messages.fG()] = Devices.DateRangeParser.BuildRangeJson(channel, start, end) }, 15000, num, null) as JsonValue)?.TryGetValue<bool>(out var found) == true && !found)
 				{
 					return Array.Empty<(DateTime, DateTime)>();
 				}
@@ -248,7 +248,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 				IReadOnlyList<(DateTime Start, DateTime End)> readOnlyList;
 				try
 				{
-					readOnlyList = TimeRangeSearch.a(this.CallMethod(Resources.Messages.hJ(), new JsonObject { [Resources.Messages.fh()] = num2 }, 15000, num, null));
+					readOnlyList = Devices.DateRangeParser.ParseJsonRangeList(this.CallMethod(Resources.Messages.hJ(), new JsonObject { [Resources.Messages.fh()] = num2 }, 15000, num, null));
 				}
 				catch (InvalidOperationException ex2) when (ex2.Message == ClientIdPrefix)
 				{
@@ -298,7 +298,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			// Pages hold at most 50 ranges, and the count already collected is passed as the
 			// offset of the next page.
 			int num = Math.Min(50, limit - list.Count);
-			IReadOnlyList<(DateTime, DateTime)> readOnlyList = TimeRangeSearch.A(this.SendCommandText(Resources.Messages.fW(), Resources.Messages.Hn(), TimeRangeSearch.A(text, array, start, end, list.Count, num), 15000, false));
+			IReadOnlyList<(DateTime, DateTime)> readOnlyList = Devices.DateRangeParser.ParseXmlRanges(this.SendCommandText(Resources.Messages.fW(), Resources.Messages.Hn(), Devices.DateRangeParser.BuildSearchDescriptionForIds(text, array, start, end, list.Count, num), 15000, false));
 			list.AddRange(readOnlyList);
 			if (readOnlyList.Count < num)
 			{
@@ -347,7 +347,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			// The copy is clamped to the buffer size in case the reported length exceeds it.
 			byte[] array = new byte[Math.Min(pBytesReturned, 10496)];
 			Marshal.Copy(buffer, array, 0, array.Length);
-			return TimeRangeSearch.A(array, ref complete);
+			return Devices.DateRangeParser.ParseSectionRangesWithFlag(array, out complete);
 		}
 		finally
 		{

@@ -298,13 +298,13 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     public IReadOnlyList<long> GetRecordRangeUnix(int channel, DateTimeOffset time)
     {
         DateTime day = time.LocalDateTime;
-        var range = TimeRangeSearch.A((start, end, count) =>
+        var range = TimeRangeSearch.FindFirst((start, end, count) =>
             FindRecords(channel, new DateTimeOffset(start), new DateTimeOffset(end), count)
                 .OrderBy(file => file.Start)
                 .Select(file => (DateTimeOffset.FromUnixTimeSeconds(file.Start).LocalDateTime,
                                  DateTimeOffset.FromUnixTimeSeconds(file.End).LocalDateTime))
                 .Take(count).ToArray(),
-            day, TimeRangeSearch.B, TimeRangeSearch.a(day));
+            day, TimeRangeSearch.MaxDate, Devices.DateRangeParser.GetForwardProbePoints(day));
         if (!range.HasValue) return [];
         var (first, last) = range.Value;
         return new ReadOnlyArrayList<long>(new long[] { new DateTimeOffset(first).ToUnixTimeSeconds(), new DateTimeOffset(last).ToUnixTimeSeconds() });
@@ -315,7 +315,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     public string GetDeviceInfoJson() => throw Unsupported(); public void ApplyConfig(string json) => throw Unsupported();
     public IReadOnlyList<long> GetRecordedUnixRanges()
     {
-        var window = TimeRangeSearch.A(Channels, GetAvailableDays, GetRecordingSegments, DateTime.Now, 8);
+        var window = Devices.DateRangeParser.FindMonthlyCoverage(Channels, GetAvailableDays, GetRecordingSegments, DateTime.Now, 8);
         if (!window.HasValue) return [];
         var (start, end) = window.Value;
         return new ReadOnlyArrayList<long>(new long[] { new DateTimeOffset(start).ToUnixTimeSeconds(), new DateTimeOffset(end).ToUnixTimeSeconds() });

@@ -775,7 +775,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     private IReadOnlyList<long> FindLatestRange()
     {
-        (DateTime, DateTime)? found = global::D.TimeRangeSearch.A(Channels, new Func<int, DateTimeOffset, DateTimeOffset, IReadOnlyList<long>>(GetAvailableDays), new Func<int, DateTimeOffset, DateTimeOffset, IReadOnlyList<long>>(GetRecordingSegments), DateTime.Now, 8);
+        (DateTime, DateTime)? found = global::Devices.DateRangeParser.FindMonthlyCoverage(Channels, new Func<int, DateTimeOffset, DateTimeOffset, IReadOnlyList<long>>(GetAvailableDays), new Func<int, DateTimeOffset, DateTimeOffset, IReadOnlyList<long>>(GetRecordingSegments), DateTime.Now, 8);
         if (found is not { } range) return Array.Empty<long>();
         return new ReadOnlyArrayList<long>(new long[] { new DateTimeOffset(range.Item1).ToUnixTimeSeconds(), new DateTimeOffset(range.Item2).ToUnixTimeSeconds() });
     }
@@ -783,12 +783,12 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     public IReadOnlyList<long> GetRecordRangeUnix(int channel, DateTimeOffset at)
     {
         DateTime local = at.LocalDateTime;
-        (DateTime, DateTime)? found = global::D.TimeRangeSearch.A(
+        (DateTime, DateTime)? found = global::D.TimeRangeSearch.FindFirst(
             (DateTime from, DateTime to, int limit) => FindRecordFiles(channel, new DateTimeOffset(from), new DateTimeOffset(to), limit)
                 .Take(limit)
                 .Select(file => (DateTimeOffset.FromUnixTimeSeconds(file.Start).LocalDateTime, DateTimeOffset.FromUnixTimeSeconds(file.End).LocalDateTime))
                 .ToArray(),
-            local, global::D.TimeRangeSearch.B, global::D.TimeRangeSearch.a(local));
+            local, global::D.TimeRangeSearch.MaxDate, global::Devices.DateRangeParser.GetForwardProbePoints(local));
         if (found is not { } range) return Array.Empty<long>();
         return new ReadOnlyArrayList<long>(new long[] { new DateTimeOffset(range.Item1).ToUnixTimeSeconds(), new DateTimeOffset(range.Item2).ToUnixTimeSeconds() });
     }
