@@ -34,7 +34,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// 1.
 		for (int i = 0; i < Channels; i++)
 		{
-			global::Display.DiskRecord summary = ChannelMapper.A(i, Read(240, i, 200));
+			global::Display.DiskRecord summary = global::Display.SnapshotCodec.ReadDiskEntry(i, Read(240, i, 200));
 			if (summary != null)
 			{
 				list.Add(summary);
@@ -63,7 +63,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				jsonArray.Add(null);
 			}
 		}
-		return JsonSerializer.Serialize(ChannelMapper.A(jsonArray, Channels));
+		return JsonSerializer.Serialize(global::Display.SnapshotCodec.BuildDiscoveryNode(jsonArray, Channels));
 	}
 
 	private JsonNode? ReadSlotNode(string section, int channel)
@@ -255,7 +255,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// index. The loop stops early once limit records have been collected.
 		for (int i = 0; i < 10 && list.Count < limit; i++)
 		{
-			int num = NetLogQuery(nativeHandle, ChannelMapper.A(start.LocalDateTime, end.LocalDateTime, i, 20));
+			int num = NetLogQuery(nativeHandle, global::Display.SnapshotCodec.EncodeStamp(start.LocalDateTime, end.LocalDateTime, i, 20));
 			if (num < 0)
 			{
 				throw SdkError(Resources.Messages.Mg(), num);
@@ -269,7 +269,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				{
 					throw SdkError(Resources.Messages.fN(), num3);
 				}
-				global::Devices.AuditEntry record = ChannelMapper.B(array);
+				global::Devices.AuditEntry record = global::Display.SnapshotCodec.ReadSnapshotStamp(array);
 				if (record != null)
 				{
 					list.Add(record);
@@ -357,7 +357,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			throw new ArgumentException(Resources.Messages.Mh());
 		}
-		_ = ChannelMapper.A(ReadChannelTable(), result) ?? throw new InvalidOperationException(Resources.Messages.MI());
+		_ = global::Display.SnapshotCodec.FindVolume(ReadChannelTable(), result) ?? throw new InvalidOperationException(Resources.Messages.MI());
 		progress(0);
 		int num = DiskFormat(nativeHandle, result, 0);
 		if (num < 0)
@@ -367,7 +367,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		while (stopwatch.Elapsed < TimeSpan.FromMinutes(10.0))
 		{
-			var state = ChannelMapper.A(ReadChannelTable(), result);
+			var state = global::Display.SnapshotCodec.FindVolume(ReadChannelTable(), result);
 			if (state.HasValue && state.GetValueOrDefault().Status >= 2)
 			{
 				progress(100);
@@ -699,7 +699,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			// Entries with an empty name are skipped, not reported.
 			if (text.Length > 0)
 			{
-				list.Add(new UserEntry(text, text, ChannelMapper.A(rights)));
+				list.Add(new UserEntry(text, text, global::Display.SnapshotCodec.DescribeCode(rights)));
 			}
 		}
 		return JsonSerializer.Serialize(list);
@@ -709,7 +709,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	{
 		EnsureConnected();
 		UserValidator.A(user.Name, user.Password);
-		int num = AddUser(nativeHandle, user.Name.Trim(), user.Password, ChannelMapper.A(user.Role));
+		int num = AddUser(nativeHandle, user.Name.Trim(), user.Password, global::Display.SnapshotCodec.ParseLevel(user.Role));
 		if (num < 0)
 		{
 			throw SdkError(Resources.Messages.Mq(), num);
@@ -757,7 +757,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string? GetUserDetails(SensorState user)
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(ChannelMapper.B(ReadUserRecord(ValidateName(user.Name)), Channels));
+		return JsonSerializer.Serialize(ChannelMapper.GrantedChannels(ReadUserRecord(ValidateName(user.Name)), Channels));
 	}
 
 	public void SetUserRights(SensorState user)
@@ -771,9 +771,9 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			throw new InvalidOperationException(Resources.Messages.MT());
 		}
 		// Rights are sent in batches of 10 channel entries per call.
-		foreach ((int, uint[])[] chunk in ChannelMapper.A(ReadUserRecord(text), rights, Channels).Chunk(10))
+		foreach ((int, uint[])[] chunk in ChannelMapper.ComputeGrantUpdates(ReadUserRecord(text), rights, Channels).Chunk(10))
 		{
-			byte[] array4 = ChannelMapper.A(chunk);
+			byte[] array4 = global::Display.SnapshotCodec.EncodeEntries(chunk);
 			int num = ModifyUserAuthority(nativeHandle, text, array4, array4.Length);
 			if (num < 0)
 			{
@@ -782,7 +782,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		}
 		// Verification compares only channels that have rights, with enabled permissions sorted by
 		// name, so the order the device lists them in does not matter.
-		if (!WaitUntil(() => ChannelMapper.B(ReadUserRecord(text), Channels).Select(channel => new
+		if (!WaitUntil(() => ChannelMapper.GrantedChannels(ReadUserRecord(text), Channels).Select(channel => new
 		{
 			a = channel.a,
 			Enabled = channel.Enabled,
@@ -864,7 +864,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		}
 		if (section == Resources.Messages.EI())
 		{
-			return ChannelMapper.a(ReadChannelTable()).ToJsonString();
+			return global::Display.SnapshotCodec.BuildVolumeJson(ReadChannelTable()).ToJsonString();
 		}
 		if (section == Resources.Messages.MW())
 		{

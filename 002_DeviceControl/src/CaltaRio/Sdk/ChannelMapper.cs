@@ -19,36 +19,13 @@ internal static class ChannelMapper
     /// <summary>The rights a user has on one channel, enabled permissions only.</summary>
     public sealed record UserChannel(int a, bool Enabled, IReadOnlyList<PermissionFlag> b);
 
-    /// <summary>Null when no device is set on the slot (channel from 0).</summary>
-    public static DiskRecord? A(int channel, byte[] block) => SnapshotCodec.ReadDiskEntry(channel, block);
-
-    public static DiscoveryNode A(JsonArray lineup, int channels) => SnapshotCodec.BuildDiscoveryNode(lineup, channels);
-
-    /// <summary>Log query for one page.</summary>
-    public static byte[] A(DateTime from, DateTime to, int page, int pageSize) => SnapshotCodec.EncodeStamp(from, to, page, pageSize);
-
-    /// <summary>Log entry (164 bytes); null when the time is not valid.</summary>
-    public static AuditEntry? B(byte[] entry) => SnapshotCodec.ReadSnapshotStamp(entry);
-
-    public static SnapshotCodec.VolumeSpace? A(byte[] table, int disk) => SnapshotCodec.FindVolume(table, disk);
-
-    public static JsonNode a(byte[] table) => SnapshotCodec.BuildVolumeJson(table);
-
-    /// <summary>The level name of an authority code.</summary>
-    public static string A(int authority) => SnapshotCodec.DescribeCode(authority);
-
-    public static int A(string role) => SnapshotCodec.ParseLevel(role);
-
     /// <summary>The channels on which the user record grants a kind, with the kinds granted.</summary>
-    public static IEnumerable<UserChannel> B(byte[] record, int channels)
+    public static IEnumerable<UserChannel> GrantedChannels(byte[] record, int channels)
         => SnapshotCodec.BuildGrantList(record, channels).Where(grant => grant.Channel >= 1 && grant.Granted).GroupBy(grant => grant.Channel)
             .Select(channel => new UserChannel(channel.Key, channel.Key <= channels, channel.Select(grant => new PermissionFlag(grant.Kind, true)).ToArray()));
 
     /// <summary>The level masks to write; each permission named is a per-channel grant of that kind.</summary>
-    public static IReadOnlyList<(int Level, uint[] Bits)> A(byte[] record, IReadOnlyList<ChannelRights> rights, int channels)
+    public static IReadOnlyList<(int Level, uint[] Bits)> ComputeGrantUpdates(byte[] record, IReadOnlyList<ChannelRights> rights, int channels)
         => SnapshotCodec.ComputeGrantUpdates(record, rights.SelectMany(right => right.b.Select(flag => StreamTypeMapper.BuildAccessEntry(
             SnapshotCodec.PolicyCatalog.FirstOrDefault(entry => entry.Kind == flag.Permission).Key ?? flag.Permission, flag.Permission, right.Channel, flag.Enabled))).ToArray(), channels);
-
-    /// <summary>The block ModifyUserAuthority takes.</summary>
-    public static byte[] A((int, uint[])[] chunk) => SnapshotCodec.EncodeEntries(chunk);
 }
