@@ -20,15 +20,15 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         int sdkChannel = ToZeroBased(channel);
         if (key == Messages.Hf())
         {
-            WriteChecked(int.MaxValue, 238, PortFinder.A(ByteHelpers.B(desired[Messages.mJ()])), Messages.nd());
+            WriteChecked(int.MaxValue, 238, PortFinder.A(global::Display.CameraConfigConverter.NodeToString(desired[Messages.mJ()])), Messages.nd());
             return;
         }
         if (key == Messages.Mz())
         {
             byte[] block = Read(7, int.MaxValue, 40);
             var (firstValue, flag, thirdValue) = PortFinder.ParseIdentity(block);
-            int first = HasChanged(current, desired, Messages.mj()) ? ByteHelpers.D(desired[Messages.mj()]) : firstValue;
-            int third = HasChanged(current, desired, Messages.mk()) ? ByteHelpers.D(desired[Messages.mk()]) : thirdValue;
+            int first = HasChanged(current, desired, Messages.mj()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mj()]) : firstValue;
+            int third = HasChanged(current, desired, Messages.mk()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mk()]) : thirdValue;
             PortFinder.A(block, first, flag, third);
             Write(7, int.MaxValue, block);
             return;
@@ -36,21 +36,21 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         if (key == Messages.ma())
         {
             byte[] config = Read(100, int.MaxValue, 116);
-            string name = ByteHelpers.B(desired[Messages.mL()]).Trim();
+            string name = global::Display.CameraConfigConverter.NodeToString(desired[Messages.mL()]).Trim();
             if (HasChanged(current, desired, Messages.mL()))
             {
-                bool isPlain = ByteHelpers.B(name);
-                // A name goes into only one of the two text areas, chosen by the ByteHelpers.B
+                bool isPlain = global::Display.CameraConfigConverter.IsIPv4Address(name);
+                // A name goes into only one of the two text areas, chosen by the CameraConfigConverter.IsIPv4Address
                 // test. The other area is set to Messages.U(), so a value left from an earlier
                 // name in the other area does not remain.
                 CopyStringToBuffer(config, 4, 32, isPlain ? name : Messages.U());
                 CopyStringToBuffer(config, 48, 64, isPlain ? Messages.U() : name);
             }
             if (HasChanged(current, desired, Messages.ml()))
-                BitConverter.GetBytes(ByteHelpers.D(desired[Messages.ml()])).CopyTo(config, 36);
+                BitConverter.GetBytes(global::Display.CameraConfigConverter.ParseInt(desired[Messages.ml()])).CopyTo(config, 36);
             if (HasChanged(current, desired, Messages.mM()))
             {
-                int interval = ByteHelpers.D(desired[Messages.mM()]);
+                int interval = global::Display.CameraConfigConverter.ParseInt(desired[Messages.mM()]);
                 // The device keeps this setting as two fields: offset 44 gets the interval times
                 // PollSeconds, and offset 40 gets interval divided by PollSeconds with a floor of
                 // 1. If PollSeconds were 30, an interval of 10 would store 300 and 1, and an
@@ -67,11 +67,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             byte[] check = Read(100, int.MaxValue, 116);
             // The interval is rebuilt from the two stored fields at offsets 44 and 40 so it can be
             // compared with the requested value.
-            int readBack = ByteHelpers.A(BitConverter.ToInt32(check, 44), BitConverter.ToInt32(check, 40));
+            int readBack = global::Display.CameraConfigConverter.ConvertDuration(BitConverter.ToInt32(check, 44), BitConverter.ToInt32(check, 40));
             // && binds tighter than ||, so each side is a separate changed-and-differs test.
             // Either mismatch fails the whole key, even though the write has already been sent.
-            if (HasChanged(current, desired, Messages.ml()) && BitConverter.ToInt32(check, 36) != ByteHelpers.D(desired[Messages.ml()])
-                || HasChanged(current, desired, Messages.mM()) && readBack != ByteHelpers.D(desired[Messages.mM()]))
+            if (HasChanged(current, desired, Messages.ml()) && BitConverter.ToInt32(check, 36) != global::Display.CameraConfigConverter.ParseInt(desired[Messages.ml()])
+                || HasChanged(current, desired, Messages.mM()) && readBack != global::Display.CameraConfigConverter.ParseInt(desired[Messages.mM()]))
                 throw new InvalidOperationException(Messages.nE());
             return;
         }
@@ -88,14 +88,14 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 if (result < 0) throw SdkError(Messages.mm(), result);
                 // All five strings are written back whenever any one of them changed, so each of
                 // the five must be present in desired.
-                CopyStringToBuffer(lan, 12, 16, ByteHelpers.B(desired[Messages.mn()]));
+                CopyStringToBuffer(lan, 12, 16, global::Display.CameraConfigConverter.NodeToString(desired[Messages.mn()]));
                 // ExceptionTimeoutSeconds and PollSeconds serve here as byte offsets into the LAN
                 // block as well as time values. Changing either constant moves where these strings
                 // are written.
-                CopyStringToBuffer(lan, ExceptionTimeoutSeconds, 16, ByteHelpers.B(desired[Messages.En()]));
-                CopyStringToBuffer(lan, 44, 16, ByteHelpers.B(desired[Messages.mO()]));
-                CopyStringToBuffer(lan, PollSeconds, 16, ByteHelpers.B(desired[Messages.mo()]));
-                CopyStringToBuffer(lan, 76, 16, ByteHelpers.B(desired[Messages.mP()]));
+                CopyStringToBuffer(lan, ExceptionTimeoutSeconds, 16, global::Display.CameraConfigConverter.NodeToString(desired[Messages.En()]));
+                CopyStringToBuffer(lan, 44, 16, global::Display.CameraConfigConverter.NodeToString(desired[Messages.mO()]));
+                CopyStringToBuffer(lan, PollSeconds, 16, global::Display.CameraConfigConverter.NodeToString(desired[Messages.mo()]));
+                CopyStringToBuffer(lan, 76, 16, global::Display.CameraConfigConverter.NodeToString(desired[Messages.mP()]));
                 result = SetLanParam(nativeHandle, 0, lan);
                 if (result < 0) throw SdkError(Messages.ne(), result);
             }
@@ -107,7 +107,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 if (result < 0) throw SdkError(Messages.mN(), result);
                 // This option is sent as a 4-byte 0/1 at offset 8 of the 12-byte block; the size
                 // field at offset 0 is set before the read.
-                BitConverter.GetBytes(ByteHelpers.b(desired[Messages.mp()]) ? 1 : 0).CopyTo(option, 8);
+                BitConverter.GetBytes(global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.mp()]) ? 1 : 0).CopyTo(option, 8);
                 result = SetLanParam(nativeHandle, 4, option);
                 if (result < 0) throw SdkError(Messages.nF(), result);
             }
@@ -118,15 +118,15 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             byte[] settings = Read(12, int.MaxValue, 32);
             var values = PortFinder.ParseQuad(settings);
             PortFinder.A(settings,
-                HasChanged(current, desired, Messages.mQ()) ? ByteHelpers.D(desired[Messages.mQ()]) : values.Item1,
-                HasChanged(current, desired, Messages.KP()) ? ByteHelpers.D(desired[Messages.KP()]) : values.Item2,
-                HasChanged(current, desired, Messages.mq()) ? ByteHelpers.D(desired[Messages.mq()]) : values.Item3);
+                HasChanged(current, desired, Messages.mQ()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mQ()]) : values.Item1,
+                HasChanged(current, desired, Messages.KP()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.KP()]) : values.Item2,
+                HasChanged(current, desired, Messages.mq()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mq()]) : values.Item3);
             Write(12, int.MaxValue, settings);
             return;
         }
         if (key == Messages.EF())
         {
-            int result = SetDDNSPara(nativeHandle, ByteHelpers.B(desired[Messages.mr()]), ByteHelpers.B(desired[Messages.gF()]), ByteHelpers.B(desired[Messages.mJ()]), ByteHelpers.B(desired[Messages.mS()]), ByteHelpers.D(desired[Messages.ml()]), ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0);
+            int result = SetDDNSPara(nativeHandle, global::Display.CameraConfigConverter.NodeToString(desired[Messages.mr()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.gF()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.mJ()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.mS()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.ml()]), global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0);
             if (result < 0) throw SdkError(Messages.nf(), result);
             return;
         }
@@ -138,12 +138,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             int result = GetEmailAlarmEx(nativeHandle, email, email.Length);
             if (result < 0) throw SdkError(Messages.mT(), result);
             PortFinder.A(email,
-                HasChanged(current, desired, Messages.mL()) ? ByteHelpers.B(desired[Messages.mL()]) : null,
-                HasChanged(current, desired, Messages.ml()) ? ByteHelpers.D(desired[Messages.ml()]) : (int?)null,
-                HasChanged(current, desired, Messages.mr()) ? ByteHelpers.B(desired[Messages.mr()]) : null,
-                HasChanged(current, desired, Messages.gF()) ? ByteHelpers.B(desired[Messages.gF()]) : null,
-                HasChanged(current, desired, Messages.mt()) ? ByteHelpers.B(desired[Messages.mt()]) : null,
-                HasChanged(current, desired, Messages.mU()) ? ByteHelpers.B(desired[Messages.mU()]) : null);
+                HasChanged(current, desired, Messages.mL()) ? global::Display.CameraConfigConverter.NodeToString(desired[Messages.mL()]) : null,
+                HasChanged(current, desired, Messages.ml()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.ml()]) : (int?)null,
+                HasChanged(current, desired, Messages.mr()) ? global::Display.CameraConfigConverter.NodeToString(desired[Messages.mr()]) : null,
+                HasChanged(current, desired, Messages.gF()) ? global::Display.CameraConfigConverter.NodeToString(desired[Messages.gF()]) : null,
+                HasChanged(current, desired, Messages.mt()) ? global::Display.CameraConfigConverter.NodeToString(desired[Messages.mt()]) : null,
+                HasChanged(current, desired, Messages.mU()) ? global::Display.CameraConfigConverter.NodeToString(desired[Messages.mU()]) : null);
             result = SetEmailAlarmEx(nativeHandle, email, email.Length);
             if (result < 0) throw SdkError(Messages.nG(), result);
             return;
@@ -156,27 +156,27 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             // Each reboot setting that did not change is sent back with the value just read,
             // because the setter always takes all three.
             result = SetDeviceTimerReboot(nativeHandle,
-                HasChanged(current, desired, Messages.ms()) ? (ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0) : enabled[0],
-                HasChanged(current, desired, Messages.mV()) ? ByteHelpers.D(desired[Messages.mV()]) : day[0],
-                HasChanged(current, desired, Messages.mv()) ? ByteHelpers.D(desired[Messages.mv()]) : hour[0]);
+                HasChanged(current, desired, Messages.ms()) ? (global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0) : enabled[0],
+                HasChanged(current, desired, Messages.mV()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mV()]) : day[0],
+                HasChanged(current, desired, Messages.mv()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mv()]) : hour[0]);
             if (result < 0) throw SdkError(Messages.ng(), result);
             return;
         }
         if (key == Messages.hL())
         {
-            int result = NetFileSetChannelParam(nativeHandle, sdkChannel, 0, PortFinder.BuildParamBuffer(1, ByteHelpers.D(desired[Messages.mw()])));
+            int result = NetFileSetChannelParam(nativeHandle, sdkChannel, 0, PortFinder.BuildParamBuffer(1, global::Display.CameraConfigConverter.ParseInt(desired[Messages.mw()])));
             if (result < 0) throw SdkError(Messages.nH(), result);
             return;
         }
         if (key == Messages.mF())
         {
-            int result = NetFileSetRecordRule(nativeHandle, ByteHelpers.D(desired[Messages.mx()]), ByteHelpers.D(desired[Messages.mY()]), ByteHelpers.D(desired[Messages.my()]), ByteHelpers.D(desired[Messages.mZ()]));
+            int result = NetFileSetRecordRule(nativeHandle, global::Display.CameraConfigConverter.ParseInt(desired[Messages.mx()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.mY()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.my()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.mZ()]));
             if (result < 0) throw SdkError(Messages.nh(), result);
             return;
         }
         if (key == Messages.mH())
         {
-            int result = NetFileManualRecord(nativeHandle, sdkChannel, ByteHelpers.D(desired[Messages.NA()]));
+            int result = NetFileManualRecord(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.ParseInt(desired[Messages.NA()]));
             if (result < 0) throw SdkError(Messages.nI(), result);
             return;
         }
@@ -195,7 +195,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 try
                 {
                     for (int slot = 0; slot < buffers.Length; slot++)
-                        WriteNativeString(buffers[slot], ByteHelpers.B(wanted.ElementAtOrDefault(day)?[slot]));
+                        WriteNativeString(buffers[slot], global::Display.CameraConfigConverter.NodeToString(wanted.ElementAtOrDefault(day)?[slot]));
                     int result = NetFileSetTaskSchedule(nativeHandle, sdkChannel, day, buffers);
                     if (result < 0) throw SdkError(Messages.ni(), result);
                 }
@@ -211,7 +211,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             // One SDK call serves both on-screen text kinds; only the type code (1 or 2) tells
             // them apart.
             int osdType = key == Messages.mh() ? 1 : 2;
-            int result = SetOsdType(nativeHandle, sdkChannel, ByteHelpers.D(desired[Messages.NC()]), ByteHelpers.D(desired[Messages.Nc()]), osdType, ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0);
+            int result = SetOsdType(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.ParseInt(desired[Messages.NC()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nc()]), osdType, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0);
             if (result < 0) throw SdkError(Messages.nJ(), result);
             return;
         }
@@ -221,12 +221,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             {
                 // All four coordinates are sent together whenever any one changes, because the
                 // cover area is set as a single rectangle.
-                int result = SetVideoCovArea(nativeHandle, sdkChannel, PortFinder.A(ByteHelpers.D(desired[Messages.NE()]), ByteHelpers.D(desired[Messages.Ne()]), ByteHelpers.D(desired[Messages.NF()]), ByteHelpers.D(desired[Messages.Nf()])), 0);
+                int result = SetVideoCovArea(nativeHandle, sdkChannel, PortFinder.A(global::Display.CameraConfigConverter.ParseInt(desired[Messages.NE()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Ne()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.NF()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nf()])), 0);
                 if (result < 0) throw SdkError(Messages.nj(), result);
             }
             if (HasChanged(current, desired, Messages.ms()))
             {
-                int result = SetPrivacyProtect(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0);
+                int result = SetPrivacyProtect(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0);
                 if (result < 0) throw SdkError(Messages.nK(), result);
             }
             return;
@@ -238,17 +238,17 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             if (result < 0) throw SdkError(Messages.NG(), result);
             var (first, second, third, fourth) = PortFinder.ParseVideoParams(video);
             PortFinder.A(video,
-                HasChanged(current, desired, Messages.Ng()) ? ByteHelpers.D(desired[Messages.Ng()]) : first,
-                HasChanged(current, desired, Messages.NH()) ? ByteHelpers.D(desired[Messages.NH()]) : second,
-                HasChanged(current, desired, Messages.Nh()) ? ByteHelpers.D(desired[Messages.Nh()]) : third,
-                HasChanged(current, desired, Messages.NI()) ? ByteHelpers.D(desired[Messages.NI()]) : fourth);
+                HasChanged(current, desired, Messages.Ng()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.Ng()]) : first,
+                HasChanged(current, desired, Messages.NH()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.NH()]) : second,
+                HasChanged(current, desired, Messages.Nh()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nh()]) : third,
+                HasChanged(current, desired, Messages.NI()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.NI()]) : fourth);
             result = SetVideoPara(nativeHandle, sdkChannel, video);
             if (result < 0) throw SdkError(Messages.nk(), result);
             return;
         }
         if (key == Messages.me())
         {
-            int result = SetColorParam(nativeHandle, sdkChannel, ByteHelpers.D(desired[Messages.fJ()]), ByteHelpers.D(desired[Messages.NJ()]), ByteHelpers.D(desired[Messages.Nj()]));
+            int result = SetColorParam(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.ParseInt(desired[Messages.fJ()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.NJ()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nj()]));
             if (result < 0) throw SdkError(Messages.nL(), result);
             return;
         }
@@ -256,19 +256,19 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             if (HasChanged(current, desired, Messages.NL()))
             {
-                int result = SetSensorFlip(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.NL()]) ? 1 : 0);
+                int result = SetSensorFlip(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.NL()]) ? 1 : 0);
                 if (result < 0) throw SdkError(Messages.nl(), result);
             }
             if (HasChanged(current, desired, Messages.Nl()))
             {
-                int result = SetSensorMirror(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.Nl()]) ? 1 : 0);
+                int result = SetSensorMirror(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.Nl()]) ? 1 : 0);
                 if (result < 0) throw SdkError(Messages.nM(), result);
             }
             return;
         }
         if (key == Messages.mA())
         {
-            int result = SetReducenoiseState(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0);
+            int result = SetReducenoiseState(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0);
             if (result < 0) throw SdkError(Messages.nm(), result);
             return;
         }
@@ -276,7 +276,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             if (HasChanged(current, desired, Messages.ms()))
             {
-                int result = SetMotionDetection(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0);
+                int result = SetMotionDetection(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0);
                 if (result < 0) throw SdkError(Messages.nN(), result);
             }
             JsonArray existingRows = current[Messages.Nn()] as JsonArray ?? new JsonArray();
@@ -291,7 +291,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 // sent as well.
                 for (int column = 0; column < 22; column++)
                 {
-                    bool selected = row < wantedRows.Count && (ByteHelpers.D(wantedRows[row]) >> column & 1) == 1;
+                    bool selected = row < wantedRows.Count && (global::Display.CameraConfigConverter.ParseInt(wantedRows[row]) >> column & 1) == 1;
                     int result = SetMotionDetetionArea(nativeHandle, sdkChannel, column, row, selected ? 1 : 0);
                     if (result < 0) throw SdkError(Messages.nn(), result);
                     areaChanged = true;
@@ -308,7 +308,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         }
         if (key == Messages.mG())
         {
-            int result = SetMotionDecLinkRec(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.No()]) ? 1 : 0);
+            int result = SetMotionDecLinkRec(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.No()]) ? 1 : 0);
             if (result < 0) throw SdkError(Messages.no(), result);
             return;
         }
@@ -316,12 +316,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             if (HasChanged(current, desired, Messages.ms()))
             {
-                int result = SetAlarmVideoLost(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0);
+                int result = SetAlarmVideoLost(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0);
                 if (result < 0) throw SdkError(Messages.nP(), result);
             }
             if (HasChanged(current, desired, Messages.No()))
             {
-                int result = SetVideoLostLinkRec(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.No()]) ? 1 : 0);
+                int result = SetVideoLostLinkRec(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.No()]) ? 1 : 0);
                 if (result < 0) throw SdkError(Messages.np(), result);
             }
             return;
@@ -337,32 +337,32 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
                 // int.
                 BitConverter.GetBytes(12).CopyTo(payload, 0);
                 BitConverter.GetBytes(stream).CopyTo(payload, 4);
-                BitConverter.GetBytes(ByteHelpers.D(desired[Messages.Nt()])).CopyTo(payload, 8);
+                BitConverter.GetBytes(global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nt()])).CopyTo(payload, 8);
                 Write(106, sdkChannel, payload);
             }
             if (HasChanged(current, desired, Messages.NU()))
             {
-                int result = SetVideoSize(nativeHandle, sdkChannel, ByteHelpers.D(desired[Messages.NU()]), stream);
+                int result = SetVideoSize(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.ParseInt(desired[Messages.NU()]), stream);
                 if (result < 0) throw SdkError(Messages.nQ(), result);
             }
             if (HasChanged(current, desired, Messages.NV()))
             {
-                int result = SetFrameRate(nativeHandle, sdkChannel, ByteHelpers.D(desired[Messages.NV()]), stream);
+                int result = SetFrameRate(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.ParseInt(desired[Messages.NV()]), stream);
                 if (result < 0) throw SdkError(Messages.nq(), result);
             }
             if (HasChanged(current, desired, Messages.NW()))
             {
-                int result = SetMaxKByteRate(nativeHandle, sdkChannel, ByteHelpers.D(desired[Messages.NW()]), stream);
+                int result = SetMaxKByteRate(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.ParseInt(desired[Messages.NW()]), stream);
                 if (result < 0) throw SdkError(Messages.nR(), result);
             }
             if (HasChanged(current, desired, Messages.Nw()))
             {
-                int result = SetEncodeMode(nativeHandle, sdkChannel, stream, ByteHelpers.D(desired[Messages.Nw()]));
+                int result = SetEncodeMode(nativeHandle, sdkChannel, stream, global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nw()]));
                 if (result < 0) throw SdkError(Messages.nr(), result);
             }
             if (HasChanged(current, desired, Messages.NX()))
             {
-                int result = SetStreamType(nativeHandle, sdkChannel, ByteHelpers.D(desired[Messages.NX()]), stream);
+                int result = SetStreamType(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.ParseInt(desired[Messages.NX()]), stream);
                 if (result < 0) throw SdkError(Messages.nS(), result);
             }
             return;
@@ -371,7 +371,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             if (HasChanged(current, desired, Messages.ms()))
             {
-                int result = SetAlmVideoCov(nativeHandle, sdkChannel, ByteHelpers.b(desired[Messages.ms()]) ? 1 : 0);
+                int result = SetAlmVideoCov(nativeHandle, sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.ms()]) ? 1 : 0);
                 if (result < 0) throw SdkError(Messages.ns(), result);
             }
             return;
@@ -387,16 +387,16 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             // The stored record is passed to PortFinder.A together with the channel and the new
             // flag, and the result is written back. This way the link-record state for other
             // channels is not lost.
-            result = SetVideoCoverLinkRecord(nativeHandle, sdkChannel, PortFinder.A(linkRecord[0], sdkChannel, ByteHelpers.b(desired[Messages.No()])));
+            result = SetVideoCoverLinkRecord(nativeHandle, sdkChannel, PortFinder.A(linkRecord[0], sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.No()])));
             if (result < 0) throw SdkError(Messages.nT(), result);
             return;
         }
         if (key == Messages.Mw())
         {
-            // One SDK call is made for each command/value pair that ByteHelpers.A returns from
+            // One SDK call is made for each command/value pair that CameraConfigConverter.DiffChangedFields returns from
             // current and desired. Processing stops at the first failure, so pairs already sent
             // stay applied.
-            foreach (var (command, value) in ByteHelpers.A(current, desired))
+            foreach (var (command, value) in global::Display.CameraConfigConverter.DiffChangedFields(current, desired))
             {
                 // A standalone single-channel camera of the kind Messages.eh() takes the extended
                 // call on channel 0 with a 4-byte value. Every other device takes the per-channel
@@ -412,7 +412,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             if (HasChanged(current, desired, Messages.Nw()))
             {
-                byte[] mode = BitConverter.GetBytes(ByteHelpers.D(desired[Messages.Nw()]));
+                byte[] mode = BitConverter.GetBytes(global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nw()]));
                 int result = SetDigitalChannelConfig(nativeHandle, sdkChannel, 2, mode, mode.Length);
                 if (result < 0) throw SdkError(Messages.nU(), result);
             }
@@ -422,18 +422,18 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             if (!HasChanged(current, desired, Messages.na()) && !HasChanged(current, desired, Messages.nB()) && !HasChanged(current, desired, Messages.nb()) && !HasChanged(current, desired, Messages.nC()) && !HasChanged(current, desired, Messages.gF()))
                 return;
-            string address = ByteHelpers.B(desired[Messages.nB()]).Trim();
+            string address = global::Display.CameraConfigConverter.NodeToString(desired[Messages.nB()]).Trim();
             // An empty address is rejected before any device call, so a half-filled storage
             // mapping is never sent.
             if (address.Length == 0) throw new ArgumentException(Messages.nu());
-            byte[] storage = PortFinder.A(address, ByteHelpers.B(desired[Messages.nb()]), ByteHelpers.B(desired[Messages.nC()]), ByteHelpers.B(desired[Messages.gF()]));
+            byte[] storage = PortFinder.A(address, global::Display.CameraConfigConverter.NodeToString(desired[Messages.nb()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.nC()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.gF()]));
             int result = NetFileMapStoreDevice(nativeHandle, storage);
             if (result < 0) throw SdkError(Messages.nV(), result);
             return;
         }
         if (key == Messages.mI())
         {
-            int result = SetExceptionHandleParam(nativeHandle, ByteHelpers.ParseIndex(scope), ByteHelpers.D(desired[Messages.nD()]));
+            int result = SetExceptionHandleParam(nativeHandle, ByteHelpers.ParseIndex(scope), global::Display.CameraConfigConverter.ParseInt(desired[Messages.nD()]));
             if (result < 0) throw SdkError(Messages.nv(), result);
             return;
         }

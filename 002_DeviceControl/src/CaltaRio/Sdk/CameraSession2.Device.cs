@@ -68,7 +68,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 
 	private JsonNode? ReadSlotNode(string section, int channel)
 	{
-		return ByteHelpers.A(section, ReadEntries(section, channel))[ByteHelpers.C(section)]?.DeepClone();
+		return global::Display.CameraConfigConverter.BuildPayload(section, ReadEntries(section, channel))[global::Display.CameraConfigConverter.GetSuffixKey(section)]?.DeepClone();
 	}
 
 	public bool TakePendingFlag()
@@ -837,7 +837,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				throw CreateNotSupportedError();
 			}
 			ValidateChannel(channel);
-			return ByteHelpers.A(ReadEntries(section, channel)).ToJsonString();
+			return global::Display.CameraConfigConverter.BuildStreamInfo(ReadEntries(section, channel)).ToJsonString();
 		}
 		if (section == Resources.Messages.EE())
 		{
@@ -879,7 +879,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			}
 		}
 		Dictionary<string, JsonObject> sections = ReadEntries(section, channel);
-		return ByteHelpers.A(section, sections).ToJsonString();
+		return global::Display.CameraConfigConverter.BuildPayload(section, sections).ToJsonString();
 	}
 
 	public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests)
@@ -909,7 +909,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		if (section == Resources.Messages.EE())
 		{
 			ValidateChannel(channel);
-			string text = ByteHelpers.B(jsonNode[Resources.Messages.Do()]).Trim();
+			string text = global::Display.CameraConfigConverter.NodeToString(jsonNode[Resources.Messages.Do()]).Trim();
 			// Channel names must be 1 to 31 characters after trimming.
 			if (text.Length > 31 || text.Length == 0)
 			{
@@ -922,7 +922,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// Deep copies of the sections are taken before edits are merged in, so ApplyConfiguration
 		// receives both the before and the after state for each changed section.
 		Dictionary<string, JsonObject> originalSections = editableSectionMap.ToDictionary(DelegateCache.Instance.GetKey, DelegateCache.Instance.CloneJson);
-		foreach (string text2 in ByteHelpers.A(section, jsonNode, editableSectionMap))
+		foreach (string text2 in global::Display.CameraConfigConverter.ApplyChanges(section, jsonNode, editableSectionMap))
 		{
 			ApplyConfiguration(section, text2, channel, originalSections[text2], editableSectionMap[text2]);
 		}

@@ -70,7 +70,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			{
 				[Messages.mL()] = ByteHelpers.Combine(CString(info, 48, 64), CString(info, 4, 32)),
 				[Messages.ml()] = BitConverter.ToInt32(info, 36),
-				[Messages.mM()] = ByteHelpers.A(BitConverter.ToInt32(info, 44), BitConverter.ToInt32(info, 40))
+				[Messages.mM()] = global::Display.CameraConfigConverter.ConvertDuration(BitConverter.ToInt32(info, 44), BitConverter.ToInt32(info, 40))
 			};
 		}
 
