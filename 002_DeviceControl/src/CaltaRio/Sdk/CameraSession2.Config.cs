@@ -20,7 +20,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         int sdkChannel = ToZeroBased(channel);
         if (key == Messages.Hf())
         {
-            WriteChecked(int.MaxValue, 238, PortFinder.A(global::Display.CameraConfigConverter.NodeToString(desired[Messages.mJ()])), Messages.nd());
+            WriteChecked(int.MaxValue, 238, global::Display.ByteLayout.BuildHeader(global::Display.CameraConfigConverter.NodeToString(desired[Messages.mJ()])), Messages.nd());
             return;
         }
         if (key == Messages.Mz())
@@ -29,7 +29,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             var (firstValue, flag, thirdValue) = PortFinder.ParseIdentity(block);
             int first = HasChanged(current, desired, Messages.mj()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mj()]) : firstValue;
             int third = HasChanged(current, desired, Messages.mk()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mk()]) : thirdValue;
-            PortFinder.A(block, first, flag, third);
+            global::Display.ByteLayout.WriteIntByteInt(block, first, flag, third);
             Write(7, int.MaxValue, block);
             return;
         }
@@ -117,7 +117,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
         {
             byte[] settings = Read(12, int.MaxValue, 32);
             var values = PortFinder.ParseQuad(settings);
-            PortFinder.A(settings,
+            global::Display.ByteLayout.WriteTripleInts(settings,
                 HasChanged(current, desired, Messages.mQ()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mQ()]) : values.Item1,
                 HasChanged(current, desired, Messages.KP()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.KP()]) : values.Item2,
                 HasChanged(current, desired, Messages.mq()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.mq()]) : values.Item3);
@@ -137,7 +137,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             byte[] email = new byte[168];
             int result = GetEmailAlarmEx(nativeHandle, email, email.Length);
             if (result < 0) throw SdkError(Messages.mT(), result);
-            PortFinder.A(email,
+            PortFinder.WriteEmailSettings(email,
                 HasChanged(current, desired, Messages.mL()) ? global::Display.CameraConfigConverter.NodeToString(desired[Messages.mL()]) : null,
                 HasChanged(current, desired, Messages.ml()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.ml()]) : (int?)null,
                 HasChanged(current, desired, Messages.mr()) ? global::Display.CameraConfigConverter.NodeToString(desired[Messages.mr()]) : null,
@@ -221,7 +221,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             {
                 // All four coordinates are sent together whenever any one changes, because the
                 // cover area is set as a single rectangle.
-                int result = SetVideoCovArea(nativeHandle, sdkChannel, PortFinder.A(global::Display.CameraConfigConverter.ParseInt(desired[Messages.NE()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Ne()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.NF()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nf()])), 0);
+                int result = SetVideoCovArea(nativeHandle, sdkChannel, global::Display.ByteLayout.BuildQuadRecord(global::Display.CameraConfigConverter.ParseInt(desired[Messages.NE()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Ne()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.NF()]), global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nf()])), 0);
                 if (result < 0) throw SdkError(Messages.nj(), result);
             }
             if (HasChanged(current, desired, Messages.ms()))
@@ -237,7 +237,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             int result = GetVideoPara(nativeHandle, sdkChannel, video);
             if (result < 0) throw SdkError(Messages.NG(), result);
             var (first, second, third, fourth) = PortFinder.ParseVideoParams(video);
-            PortFinder.A(video,
+            global::Display.ByteLayout.WriteUShortQuad(video,
                 HasChanged(current, desired, Messages.Ng()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.Ng()]) : first,
                 HasChanged(current, desired, Messages.NH()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.NH()]) : second,
                 HasChanged(current, desired, Messages.Nh()) ? global::Display.CameraConfigConverter.ParseInt(desired[Messages.Nh()]) : third,
@@ -384,10 +384,10 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             int[] linkRecord = new int[1];
             int result = GetVideoCoverLinkRecord(nativeHandle, sdkChannel, linkRecord);
             if (result < 0) throw SdkError(Messages.NY(), result);
-            // The stored record is passed to PortFinder.A together with the channel and the new
+            // The stored record is passed to ByteLayout.SetBit together with the channel and the new
             // flag, and the result is written back. This way the link-record state for other
             // channels is not lost.
-            result = SetVideoCoverLinkRecord(nativeHandle, sdkChannel, PortFinder.A(linkRecord[0], sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.No()])));
+            result = SetVideoCoverLinkRecord(nativeHandle, sdkChannel, global::Display.ByteLayout.SetBit(linkRecord[0], sdkChannel, global::Display.CameraConfigConverter.IsTruthyValue(desired[Messages.No()])));
             if (result < 0) throw SdkError(Messages.nT(), result);
             return;
         }
@@ -426,7 +426,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
             // An empty address is rejected before any device call, so a half-filled storage
             // mapping is never sent.
             if (address.Length == 0) throw new ArgumentException(Messages.nu());
-            byte[] storage = PortFinder.A(address, global::Display.CameraConfigConverter.NodeToString(desired[Messages.nb()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.nC()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.gF()]));
+            byte[] storage = global::Display.ByteLayout.BuildLongTextRecord(address, global::Display.CameraConfigConverter.NodeToString(desired[Messages.nb()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.nC()]), global::Display.CameraConfigConverter.NodeToString(desired[Messages.gF()]));
             int result = NetFileMapStoreDevice(nativeHandle, storage);
             if (result < 0) throw SdkError(Messages.nV(), result);
             return;
@@ -503,7 +503,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
     private static void WriteNativeString(nint buffer, string text)
     {
         byte[] data = new byte[10];
-        PortFinder.A(data, 0, text);
+        global::Display.ByteLayout.WriteTimeWindow(data, 0, text);
         Marshal.Copy(data, 0, buffer, data.Length);
     }
 
