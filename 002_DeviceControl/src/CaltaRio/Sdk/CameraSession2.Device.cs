@@ -79,10 +79,10 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string GetStatus()
 	{
 		byte[] data = ReadDeviceBlock();
-		var (num, _, _) = DeviceBlockCodec.A(data);
+		var (num, _, _) = DeviceBlockCodec.ParseDeviceList(data);
 		// If the slot block cannot be read, a zeroed 44-byte block is used so status can still be
 		// reported.
-		return JsonSerializer.Serialize(DeviceBlockCodec.A(data, ReadSlotBlock(num) ?? new byte[44]));
+		return JsonSerializer.Serialize(DeviceBlockCodec.ParseDevice(data, ReadSlotBlock(num) ?? new byte[44]));
 	}
 
 	public void ApplySettings(string json)
@@ -93,7 +93,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			throw CreateNotSupportedError();
 		}
-		var settings = DeviceBlockCodec.A(ReadDeviceBlock());
+		var settings = DeviceBlockCodec.ParseDeviceList(ReadDeviceBlock());
 		// The only mode key accepted is the device's current value written as an invariant-culture
 		// number. Any other key is an error rather than being ignored.
 		string expectedKey = settings.Item1.ToString(CultureInfo.InvariantCulture);
@@ -107,18 +107,18 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		}
 		byte[] data = ReadSlotBlock(settings.Item1) ?? throw new InvalidOperationException(Resources.Messages.Mb());
 		// Nothing is written when the device already reports the requested value.
-		if (DeviceBlockCodec.a(data) == value)
+		if (DeviceBlockCodec.ParseModeFromBytes(data) == value)
 		{
 			return;
 		}
-		string mode = DeviceBlockCodec.A(settings.Item3, value) ?? throw new ArgumentException(Resources.Messages.MC());
-		byte[] obj = DeviceBlockCodec.A(settings.Item1, DeviceBlockCodec.B(data), mode);
+		string mode = DeviceBlockCodec.FindMatchingEntry(settings.Item3, value) ?? throw new ArgumentException(Resources.Messages.MC());
+		byte[] obj = DeviceBlockCodec.BuildRecord(settings.Item1, DeviceBlockCodec.ReadSequence(data), mode);
 		int num = SetDevConfig(nativeHandle, 183, int.MaxValue, obj, obj.Length);
 		if (num < 0)
 		{
 			throw SdkError(Resources.Messages.Mc(), num);
 		}
-		if (!WaitUntil(() => DeviceBlockCodec.a(ReadSlotBlock(settings.Item1) ?? throw new InvalidOperationException(Resources.Messages.Mb())) == value))
+		if (!WaitUntil(() => DeviceBlockCodec.ParseModeFromBytes(ReadSlotBlock(settings.Item1) ?? throw new InvalidOperationException(Resources.Messages.Mb())) == value))
 		{
 			throw new InvalidOperationException(Resources.Messages.MD());
 		}
@@ -425,11 +425,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// Read-modify-write of the whole 872-byte slot buffer, so fields this call does not touch
 		// keep their device values.
 		byte[] array = ReadSlotData(ToZeroBased(config.Slot));
-		RecordStore.A(array, config);
+		RecordStore.WriteCamera(array, config);
 		WriteSlotData(ToZeroBased(config.Slot), array);
 		// The write is confirmed by reading the slot back, because a non-negative return alone is
 		// not relied on.
-		if (!WaitUntil(() => RecordStore.A(ReadSlotData(ToZeroBased(config.Slot))) == config.IsEnabled))
+		if (!WaitUntil(() => global::Display.CameraConfigCodec.IsEnabled(ReadSlotData(ToZeroBased(config.Slot))) == config.IsEnabled))
 		{
 			throw new InvalidOperationException(Resources.Messages.MK());
 		}
@@ -457,11 +457,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		ValidateChannel(request.Slot);
 		byte[] array = ReadSlotData(ToZeroBased(request.Slot));
-		if (!RecordStore.A(array))
+		if (!global::Display.CameraConfigCodec.IsEnabled(array))
 		{
 			throw new InvalidOperationException(Resources.Messages.ML());
 		}
-		RecordStore.A(array, request.Password);
+		global::Display.CameraConfigCodec.WriteSerial(array, request.Password);
 		WriteSlotData(ToZeroBased(request.Slot), array);
 		if (!WaitUntil(() => ReadSlotInfo(request.Slot)?.Password == request.Password))
 		{
@@ -474,9 +474,9 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		ValidateChannel(slot);
 		byte[] array = ReadSlotData(ToZeroBased(slot));
-		RecordStore.a(array);
+		global::Display.CameraConfigCodec.ResetCredentials(array);
 		WriteSlotData(ToZeroBased(slot), array);
-		if (!WaitUntil(() => !RecordStore.A(ReadSlotData(ToZeroBased(slot)))))
+		if (!WaitUntil(() => !global::Display.CameraConfigCodec.IsEnabled(ReadSlotData(ToZeroBased(slot)))))
 		{
 			throw new InvalidOperationException(Resources.Messages.MM());
 		}
@@ -503,11 +503,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		foreach (RecordRange item2 in ranges)
 		{
 			byte[] array = ReadSlotData(ToZeroBased(item2.From));
-			if (!RecordStore.A(array))
+			if (!global::Display.CameraConfigCodec.IsEnabled(array))
 			{
 				throw new InvalidOperationException(Resources.Messages.ML());
 			}
-			list.Add((item2, RecordStore.A(array, ToZeroBased(item2.To), item2.Password), GetChannelName(item2.From)));
+			list.Add((item2, global::Display.CameraConfigCodec.WithChannel(array, ToZeroBased(item2.To), item2.Password), GetChannelName(item2.From)));
 		}
 		// Source slots that no range writes into are cleared afterwards. They are collected from
 		// the pre-write state.
@@ -515,7 +515,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		(int, byte[])[] array3 = array2.Select((int slot) =>
 		{
 			byte[] data = ReadSlotData(ToZeroBased(slot));
-			RecordStore.a(data);
+			global::Display.CameraConfigCodec.ResetCredentials(data);
 			return (slot, data);
 		}).ToArray();
 		// The expected contents of each target are captured now, so the checks after the writes
@@ -578,13 +578,13 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	private RecordEntry? ReadSlotInfo(int slot)
 	{
 		byte[] array = ReadSlotData(ToZeroBased(slot));
-		if (!RecordStore.A(array))
+		if (!global::Display.CameraConfigCodec.IsEnabled(array))
 		{
 			return null;
 		}
 		int? num = GetChannelHandle(ToZeroBased(slot));
 		bool? enabled = num.HasValue ? num.GetValueOrDefault() == 1 : null;
-		return RecordStore.A(slot, array, GetChannelName(slot), enabled);
+		return RecordStore.ReadCamera(slot, array, GetChannelName(slot), enabled);
 	}
 
 	private byte[] ReadSlotData(int index)

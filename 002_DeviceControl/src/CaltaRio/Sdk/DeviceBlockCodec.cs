@@ -8,15 +8,15 @@ namespace CaltaRio.Sdk;
 /// </summary>
 internal static class DeviceBlockCodec
 {
-    public static (int Id, string Name, IReadOnlyList<string> Modes) A(byte[] table) => ResponseParser.ParseDeviceList(table);
+    public static (int Id, string Name, IReadOnlyList<string> Modes) ParseDeviceList(byte[] table) => ResponseParser.ParseDeviceList(table);
 
-    public static PortLayout A(byte[] table, byte[] slot) => ResponseParser.ParseDevice(table, slot);
+    public static PortLayout ParseDevice(byte[] table, byte[] slot) => ResponseParser.ParseDevice(table, slot);
 
-    public static DisplayMode? a(byte[] slot) => ResponseParser.ParseModeFromBytes(slot);
+    public static DisplayMode? ParseModeFromBytes(byte[] slot) => ResponseParser.ParseModeFromBytes(slot);
 
-    public static int B(byte[] slot) => ResponseParser.ReadSequence(slot);
+    public static int ReadSequence(byte[] slot) => ResponseParser.ReadSequence(slot);
 
-    public static string? A(IReadOnlyList<string> options, DisplayMode value) => ResponseParser.FindMatchingEntry(options, value);
+    public static string? FindMatchingEntry(IReadOnlyList<string> options, DisplayMode value) => ResponseParser.FindMatchingEntry(options, value);
 
-    public static byte[] A(int slot, int sequence, string mode) => ResponseParser.BuildRecord(slot, sequence, mode);
+    public static byte[] BuildRecord(int slot, int sequence, string mode) => ResponseParser.BuildRecord(slot, sequence, mode);
 }

@@ -12,19 +12,10 @@ internal static class RecordStore
     /// <summary>CameraConfigCodec's password field, which RecordEntry reports.</summary>
     private const int PasswordOffset = 148, PasswordLength = 17;
 
-    /// <summary>True when a remote device is set on the slot.</summary>
-    public static bool A(byte[] block) => CameraConfigCodec.IsEnabled(block);
-
-    public static void a(byte[] block) => CameraConfigCodec.ResetCredentials(block);
-
-    public static void A(byte[] block, ScheduleMode mode) => CameraConfigCodec.WriteCamera(block, mode.Endpoint);
-
-    public static void A(byte[] block, string password) => CameraConfigCodec.WriteSerial(block, password);
-
-    public static byte[] A(byte[] block, int index, string password) => CameraConfigCodec.WithChannel(block, index, password);
+    public static void WriteCamera(byte[] block, ScheduleMode mode) => CameraConfigCodec.WriteCamera(block, mode.Endpoint);
 
     /// <summary>The slot's device as CameraConfigCodec reads it; null when the slot shows none.</summary>
-    public static RecordEntry? A(int slot, byte[] block, string channelName, bool? enabled)
+    public static RecordEntry? ReadCamera(int slot, byte[] block, string channelName, bool? enabled)
         => CameraConfigCodec.ReadCamera(slot, block, channelName, enabled) is { } camera
             ? new RecordEntry(camera.Slot, camera.Name, camera.Address, ByteLayout.ReadText(block, PasswordOffset, PasswordLength), camera.Online ?? true)
                 { Protocol = camera.Protocol, Port = camera.Port, User = camera.User, RemoteChannel = camera.RemoteChannel }
