@@ -149,7 +149,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     }
                 }
                 // The 32-bit value at offset 4 is passed as a flag, true only when it equals 1.
-                LastResult = global::D.RecordPlan.A(Marshal.ReadInt32(buffer, 4) == 1, slots);
+                LastResult = global::D.RecordPlan.ToJson(Marshal.ReadInt32(buffer, 4) == 1, slots);
                 return true;
             }
             finally
@@ -727,7 +727,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
             var channels = Owner.QueryChannelArray(session);
             var current = channels.OfType<JsonObject>().FirstOrDefault(Predicate ??= MatchesSlot);
-            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::D.JsonFallback.a(current, Device2)));
+            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::D.JsonFallback.UpsertDevice(current, Device2)));
             return 0;
         }
 
@@ -754,7 +754,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // If no stored entry has this slot, an exception is thrown and nothing is pushed.
             var current = channels.OfType<JsonObject>().FirstOrDefault(Predicate ??= MatchesPasswordSlot)
                 ?? throw new InvalidOperationException(Messages.QY());
-            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::D.JsonFallback.a(current, Update.Password)));
+            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::Devices.CameraJsonConfig.WithPassword(current, Update.Password)));
             return 0;
         }
 
@@ -770,11 +770,11 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal int UpdateSlotIndex(long session)
         {
-            var current = global::D.JsonFallback.A(Owner.QueryChannelArray(session)).FirstOrDefault(Predicate ??= MatchesSlotIndex)
+            var current = global::Devices.CameraJsonConfig.EnabledChannels(Owner.QueryChannelArray(session)).FirstOrDefault(Predicate ??= MatchesSlotIndex)
                 ?? throw new InvalidOperationException(Messages.Qy());
             // The channel array is queried a second time here rather than reusing the first
             // result.
-            Owner.PushChannelUpdates(session, Owner.QueryChannelArray(session), new SingleItemList<JsonObject>(global::D.JsonFallback.a(current)));
+            Owner.PushChannelUpdates(session, Owner.QueryChannelArray(session), new SingleItemList<JsonObject>(global::Devices.CameraJsonConfig.DisableDevice(current)));
             return 0;
         }
 

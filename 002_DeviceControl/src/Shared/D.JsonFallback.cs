@@ -9,11 +9,5 @@ namespace D;
 /// </summary>
 public static class JsonFallback
 {
-    public static IEnumerable<JsonObject> A(JsonArray channels) => CameraJsonConfig.EnabledChannels(channels);
-
-    public static JsonObject a(JsonObject? current, ScheduleMode mode) => CameraJsonConfig.UpsertDevice(current, mode.Endpoint);
-
-    public static JsonObject a(JsonObject current, string password) => CameraJsonConfig.WithPassword(current, password);
-
-    public static JsonObject a(JsonObject current) => CameraJsonConfig.DisableDevice(current);
+    public static JsonObject UpsertDevice(JsonObject? current, ScheduleMode mode) => CameraJsonConfig.UpsertDevice(current, mode.Endpoint);
 }

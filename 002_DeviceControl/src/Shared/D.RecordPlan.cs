@@ -14,10 +14,10 @@ public static class RecordPlan
     private sealed record Plan(bool Enabled, IReadOnlyList<RecordPlanSlot> Slots);
 
     /// <summary>A minute of the day as "HH:mm"; 1440 is "24:00".</summary>
-    public static string A(int minute) => $"{minute / 60:00}:{minute % 60:00}";
+    public static string FormatMinute(int minute) => $"{minute / 60:00}:{minute % 60:00}";
 
     /// <summary>"HH:mm" or "HH:mm:ss" as minutes of the day (seconds dropped); null when it is no time of day.</summary>
-    public static int? a(string text)
+    public static int? ParseMinute(string text)
     {
         string[] parts = text.Trim().Split(':');
         if (parts.Length is < 2 or > 3 || !parts.All(part => int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out _))) return null;
@@ -27,10 +27,10 @@ public static class RecordPlan
         return hour * 60 + minute;
     }
 
-    public static string A(bool enabled, IEnumerable<RecordPlanSlot> slots) => JsonSerializer.Serialize(new Plan(enabled, slots.ToArray()));
+    public static string ToJson(bool enabled, IEnumerable<RecordPlanSlot> slots) => JsonSerializer.Serialize(new Plan(enabled, slots.ToArray()));
 
-    /// <summary>True when the text is a schedule (what A(bool, slots) writes).</summary>
-    public static bool A(string json)
+    /// <summary>True when the text is a schedule (what ToJson writes).</summary>
+    public static bool IsSchedule(string json)
     {
         try
         {
@@ -43,7 +43,7 @@ public static class RecordPlan
     }
 
     /// <summary>Reads a schedule; each range must lie inside one day and a day holds at most <paramref name="perDay"/> ranges.</summary>
-    public static (bool Enabled, IReadOnlyList<RecordPlanSlot> Ranges) A(string json, int perDay)
+    public static (bool Enabled, IReadOnlyList<RecordPlanSlot> Ranges) Parse(string json, int perDay)
     {
         Plan plan = JsonSerializer.Deserialize<Plan>(json) ?? throw new ArgumentException(null, nameof(json));
         IReadOnlyList<RecordPlanSlot> slots = plan.Slots ?? [];

@@ -554,23 +554,23 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
                 for (int index = 0; index < rangeCount; index++)
                 {
                     nint rangeBlock = dayBlock + 8 + index * RangeBlockSize;
-                    var start = RecordPlan.a(Marshal.PtrToStringAnsi(rangeBlock, 64).Split('\0')[0]);
+                    var start = RecordPlan.ParseMinute(Marshal.PtrToStringAnsi(rangeBlock, 64).Split('\0')[0]);
                     if (start is not { } startMinute) continue;
-                    var end = RecordPlan.a(Marshal.PtrToStringAnsi(rangeBlock + 64, 64).Split('\0')[0]);
+                    var end = RecordPlan.ParseMinute(Marshal.PtrToStringAnsi(rangeBlock + 64, 64).Split('\0')[0]);
                     if (end is not { } endMinute) continue;
                     // Week days 1 to 7 map to 0 to 6, and a type value of 0 at offset 128 marks a
                     // continuous range.
                     ranges.Add(new(weekDay - 1, startMinute, endMinute, Marshal.ReadInt32(rangeBlock, 128) == 0));
                 }
             }
-            return RecordPlan.A(Marshal.ReadInt32(block) != 0, ranges);
+            return RecordPlan.ToJson(Marshal.ReadInt32(block) != 0, ranges);
         }
         finally { Marshal.FreeHGlobal(block); }
     }
     public void SetDeviceConfig(string key, int channel, string value)
     {
-        if (key != "record" || !RecordPlan.A(value)) throw Unsupported(); EnsureConnected();
-        var (enabled, ranges) = RecordPlan.A(value, 8);
+        if (key != "record" || !RecordPlan.IsSchedule(value)) throw Unsupported(); EnsureConnected();
+        var (enabled, ranges) = RecordPlan.Parse(value, 8);
         nint block = ReadRecordPlan(channel);
         try
         {
@@ -592,8 +592,8 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
                     Marshal.Copy(new byte[RangeBlockSize], 0, rangeBlock, RangeBlockSize);
                     if (j < daily.Length)
                     {
-                        byte[] startText = Encoding.ASCII.GetBytes(RecordPlan.A(daily[j].StartMinute));
-                        byte[] endText = Encoding.ASCII.GetBytes(RecordPlan.A(daily[j].EndMinute));
+                        byte[] startText = Encoding.ASCII.GetBytes(RecordPlan.FormatMinute(daily[j].StartMinute));
+                        byte[] endText = Encoding.ASCII.GetBytes(RecordPlan.FormatMinute(daily[j].EndMinute));
                         Marshal.Copy(startText, 0, rangeBlock, startText.Length);
                         Marshal.Copy(endText, 0, rangeBlock + 64, endText.Length);
                         Marshal.WriteInt32(rangeBlock, 128, daily[j].Continuous ? 0 : 1);

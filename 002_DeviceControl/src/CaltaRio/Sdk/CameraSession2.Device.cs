@@ -421,7 +421,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	{
 		EnsureConnected();
 		ValidateChannel(config.Slot);
-		SlotWriter.A(CameraTransport.GeoVision, config);
+		SlotWriter.ValidateEndpoint(CameraTransport.GeoVision, config);
 		// Read-modify-write of the whole 872-byte slot buffer, so fields this call does not touch
 		// keep their device values.
 		byte[] array = ReadSlotData(ToZeroBased(config.Slot));

@@ -1222,7 +1222,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     {
         EnsureLoggedIn();
         EnsureChannel(mode.Slot);
-        global::D.SlotWriter.A(CaltaRio.Core.CameraTransport.XCloud, mode);
+        global::D.SlotWriter.ValidateEndpoint(CaltaRio.Core.CameraTransport.XCloud, mode);
         string name = $"{Resources.Messages.pk()}{mode.Slot - 1}{Resources.Messages.pL()}";
         JsonNode config = GetConfigNode(name, ChannelConfigCommand) ?? throw Unsupported();
         JsonNode? current = (GetConfigNode(Resources.Messages.pd(), ChannelConfigCommand) as JsonArray)?
