@@ -12,7 +12,7 @@ internal static class AddressChunker
     private const int WidestPrefix = 22;
 
     /// <summary>The prefix length of a dotted mask (255.255.255.0 gives 24); 32 for a mask that is no address.</summary>
-    internal static int A(string mask)
+    internal static int PrefixLength(string mask)
     {
         if (!IPAddress.TryParse(mask, out IPAddress parsed)) return 32;
         uint bits = ToUInt(parsed);
@@ -22,7 +22,7 @@ internal static class AddressChunker
     }
 
     /// <summary>Every host of the network but the network, broadcast and own address, <paramref name="size"/> at a time.</summary>
-    internal static IEnumerable<IReadOnlyList<string>> A(string address, int prefix, int size)
+    internal static IEnumerable<IReadOnlyList<string>> HostChunks(string address, int prefix, int size)
     {
         if (!IPAddress.TryParse(address, out IPAddress own) || prefix >= 31) return [];
         prefix = Math.Max(prefix, WidestPrefix);

@@ -332,14 +332,6 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             => error.Message.StartsWith(Messages.qK(), StringComparison.Ordinal) || error.Message.StartsWith(Messages.Qv(), StringComparison.Ordinal);
     }
 
-    /// <summary>The maker of a device found on a recorder slot, from its model: App.Devices.ProtocolCatalog (001).</summary>
-    private static class ManufacturerLookup
-    {
-        internal static string A(string model) => global::App.Devices.ProtocolCatalog.A(model);
-
-        internal static string a(string model) => global::App.Devices.ProtocolCatalog.a(model);
-    }
-
     private static class SerializerDefaults
     {
         internal static readonly System.Text.Json.JsonSerializerOptions Options = global::App.Devices.CameraConfig.JsonOptions;

@@ -260,7 +260,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     adapterCallback.owner.adapterHandles.Add(handler);
                     // Addresses are scanned in chunks of at most 256 to fit the fixed search
                     // buffer in RunScan. Cancellation is checked between chunks.
-                    foreach (var chunk in AddressChunker.A(adapter.Item1, AddressChunker.A(adapter.Item2), 256)) { cancellation.ThrowIfCancellationRequested(); RunScan(chunk, adapter.Item1, handler, 250); }
+                    foreach (var chunk in AddressChunker.HostChunks(adapter.Item1, AddressChunker.PrefixLength(adapter.Item2), 256)) { cancellation.ThrowIfCancellationRequested(); RunScan(chunk, adapter.Item1, handler, 250); }
                 }
                 if (br)
                 {

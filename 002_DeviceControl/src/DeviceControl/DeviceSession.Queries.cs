@@ -38,8 +38,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             result.Manufacturer = item.Model.Length > 0
                 ? item.Manufacturer
                 : item.Protocol == Messages.Bk()
-                    ? ManufacturerLookup.a(model)
-                    : ManufacturerLookup.A(model);
+                    ? global::App.Devices.ProtocolCatalog.MakerOrRecorderMaker(model)
+                    : global::App.Devices.ProtocolCatalog.MakerOf(model);
             return result;
         }
     }

@@ -236,7 +236,7 @@ namespace App.Devices
             var protocol = CameraJsonConfig.NormalizeVendorProtocol(!string.IsNullOrEmpty(rawProtocol) ? rawProtocol : Scalar(device[Messages.YQ()]));
             var model = Scalar(device[Messages.Yq()]);
             return new ChannelInfo(entry.Key, Scalar(device[Messages.ru()]), CameraJsonConfig.ReadPort(device, protocol), protocol,
-                protocol == Messages.Eu() ? ProtocolCatalog.a(model) : ProtocolCatalog.A(model), model,
+                protocol == Messages.Eu() ? ProtocolCatalog.MakerOrRecorderMaker(model) : ProtocolCatalog.MakerOf(model), model,
                 Scalar(device[Messages.YV()]), Scalar(device[Messages.YR()]), Messages.aW(), null)
             {
                 RemoteChannel = RemoteChannelOf(document.Channels, entry.Key)
