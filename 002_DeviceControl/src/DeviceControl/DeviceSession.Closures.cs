@@ -328,7 +328,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>Errors that mean the device has no such page or list (the "not found" family), as opposed to a failure.</summary>
     private static class ExceptionFilter
     {
-        internal static bool A(InvalidOperationException error)
+        internal static bool IsNotFound(InvalidOperationException error)
             => error.Message.StartsWith(Messages.qK(), StringComparison.Ordinal) || error.Message.StartsWith(Messages.Qv(), StringComparison.Ordinal);
     }
 

@@ -261,7 +261,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         var enabledSlots = states.Where(predicate: DelegateCache.Instance.FormatKeyLabel)
             .Select(selector: DelegateCache.Instance.FormatKeyValueLine)
             .ToHashSet();
-        return JsonSerializer.Serialize(value: ChannelListBuilder.A(snapshot,
+        return JsonSerializer.Serialize(value: ChannelListBuilder.BuildDeviceEntries(snapshot,
             channels.ToDictionary(DelegateCache.Instance.GetNumber, DelegateCache.Instance.GetName),
             channels.Where(predicate: DelegateCache.Instance.IsStateKnown)
                 .ToDictionary(DelegateCache.Instance.GetNumberAlt, DelegateCache.Instance.IsOnline),
@@ -275,7 +275,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         var snapshot = LoadConfigSnapshot(true);
         var pairs = new List<(int Slot, Func<DeviceState, bool> Check)>();
 
-        var existing = ChannelListBuilder.A(snapshot, null, null, null).FirstOrDefault(predicate: filter.MatchesSlot);
+        var existing = ChannelListBuilder.BuildDeviceEntries(snapshot, null, null, null).FirstOrDefault(predicate: filter.MatchesSlot);
         // The running camera is checked only when the slot already points at a different address;
         // the check is meant to confirm it has stopped once replaced.
         if (existing != null && !existing.Address.Equals(filter.Slot.Address.Trim(),
@@ -288,7 +288,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 pairs.Add(item: (filter.Slot.Slot, filter.IsNotRunning));
         }
 
-        WaitForChanges(snapshot, ChannelListBuilder.A(snapshot, filter.Slot),
+        WaitForChanges(snapshot, ChannelListBuilder.ApplyDeviceConfig(snapshot, filter.Slot),
             new SingleItemList<int>(filter.Slot.Slot), pairs);
         return TryGetAddressConflict(filter.Slot.Slot, filter.Slot.Name);
     }
@@ -302,7 +302,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         filter.RunningName = GetCameraInfos(new SingleItemList<int>(slot)).GetValueOrDefault(slot).Running;
         if (filter.RunningName != null)
             pairs.Add(item: (slot, filter.IsNotRunningNamed));
-        WaitForChanges(snapshot, ChannelListBuilder.a(snapshot, slot), new SingleItemList<int>(slot), pairs);
+        WaitForChanges(snapshot, global::App.Devices.DeviceConfigMapper.RemoveChannel(snapshot, slot), new SingleItemList<int>(slot), pairs);
     }
 
     private string? ApplyRoutes(IReadOnlyList<RecordRange> swaps)
@@ -328,7 +328,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 pairs.Add(item: (swap.To, matcher.IsRunning));
         }
 
-        WaitForChanges(snapshot, ChannelListBuilder.A(snapshot, swaps), newSlots, pairs);
+        WaitForChanges(snapshot, ChannelListBuilder.ApplyChannelMappings(snapshot, swaps), newSlots, pairs);
         return SetSlotNames(swaps.Where(predicate: lookup.HasNameFor)
             .ToDictionary(DelegateCache.Instance.GetTo, lookup.GetNameFor));
     }

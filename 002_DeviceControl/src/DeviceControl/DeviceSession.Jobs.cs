@@ -138,9 +138,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>Description pages built from the native info block when the web page is missing.</summary>
     private static class ConfigSerializer
     {
-        internal static string A() => new XElement(Messages.es(), new XElement(Messages.Dn(), 0)).ToString(SaveOptions.DisableFormatting);
+        internal static string EmptyDescription() => new XElement(Messages.es(), new XElement(Messages.Dn(), 0)).ToString(SaveOptions.DisableFormatting);
 
-        internal static string A(byte[] block, int index)
+        internal static string DescriptionFromBlock(byte[] block, int index)
             => new XElement(Messages.es(),
                 new XElement(Messages.Dn(), index),
                 new XElement(Messages.Do(), TextDecoder.Decode(block.AsSpan(0, Math.Min(block.Length, MaxNameBytes)).ToArray())),
@@ -243,7 +243,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>The devices of the legacy search page.</summary>
     private static class UserMapper
     {
-        internal static IReadOnlyList<SlotListItem> A(string xml)
+        internal static IReadOnlyList<SlotListItem> ParseDevices(string xml)
             => FoundDevices.MergeDuplicates(XDocument.Parse(xml).Descendants().Where(element => element.Name.LocalName == Messages.CodecDeviceTag())
                 .Select(element => new SlotListItem(Text(element, Messages.RemoteAddress()), int.TryParse(Text(element, Messages.RemotePort()), out int port) ? port : 0,
                     Text(element, Messages.Fi()), Text(element, Messages.RemoteProtocol()), Text(element, Messages.kB()), Text(element, Messages.qn()),

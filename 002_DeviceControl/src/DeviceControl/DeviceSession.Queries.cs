@@ -576,7 +576,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 // A null info block gives a null result. With the suffix, the serializer ignores
                 // the block contents.
                 result = block != null
-                    ? Owner.TransformXmlForChannel(UseSuffix ? ConfigSerializer.A() : ConfigSerializer.A(block, Index), Index, UseSuffix)
+                    ? Owner.TransformXmlForChannel(UseSuffix ? ConfigSerializer.EmptyDescription() : ConfigSerializer.DescriptionFromBlock(block, Index), Index, UseSuffix)
                     : null;
             }
             else

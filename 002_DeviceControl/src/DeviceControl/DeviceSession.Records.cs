@@ -546,7 +546,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			return GetDeviceSnapshotJson(8, (int[])null);
 		}
 		EnsureInitialized();
-		return JsonSerializer.Serialize(UserMapper.A(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.dg(), null, 30000, false)));
+		return JsonSerializer.Serialize(UserMapper.ParseDevices(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.dg(), null, 30000, false)));
 	}
 
 	/// <summary>Applies a slot's settings and returns an error text, or null on success.</summary>
@@ -680,7 +680,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			return Devices.ChannelConfigs.ParseCustomProtocols(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.hQ(), null, 15000, false));
 		}
-		catch (InvalidOperationException ex) when (ExceptionFilter.A(ex))
+		catch (InvalidOperationException ex) when (ExceptionFilter.IsNotFound(ex))
 		{
 			return Array.Empty<Devices.ChannelConfigs.CustomProtocol>();
 		}

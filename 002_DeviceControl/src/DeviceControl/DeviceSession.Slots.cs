@@ -25,14 +25,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private static partial class ChannelListBuilder
     {
         /// <summary>The device of every slot, named from <paramref name="names"/>; the running-camera names have no place in BuildDeviceEntries (its last set marks slots by number).</summary>
-        internal static IReadOnlyList<RecordEntry> A(ConfigDocument snapshot, Dictionary<int, string> names, Dictionary<int, bool> online, HashSet<string> running)
+        internal static IReadOnlyList<RecordEntry> BuildDeviceEntries(ConfigDocument snapshot, Dictionary<int, string> names, Dictionary<int, bool> online, HashSet<string> running)
             => DeviceConfigMapper.BuildDeviceEntries(snapshot, names, online).Select(RecordEntry.From).ToArray();
 
-        internal static ConfigDocument A(ConfigDocument snapshot, ScheduleMode mode) => DeviceConfigMapper.ApplyDeviceConfig(snapshot, mode.Endpoint);
+        internal static ConfigDocument ApplyDeviceConfig(ConfigDocument snapshot, ScheduleMode mode) => DeviceConfigMapper.ApplyDeviceConfig(snapshot, mode.Endpoint);
 
-        internal static ConfigDocument a(ConfigDocument snapshot, int slot) => DeviceConfigMapper.RemoveChannel(snapshot, slot);
-
-        internal static ConfigDocument A(ConfigDocument snapshot, IReadOnlyList<RecordRange> swaps)
+        internal static ConfigDocument ApplyChannelMappings(ConfigDocument snapshot, IReadOnlyList<RecordRange> swaps)
             => DeviceConfigMapper.ApplyChannelMappings(snapshot, swaps.Select(swap => new SlotMapping(swap.From, swap.To)).ToArray());
 
         internal static bool IsApplied(ConfigDocument target, ConfigDocument current, IReadOnlyList<int> slots) => DeviceConfigMapper.SlotsMatch(current, target, slots);
