@@ -7,7 +7,7 @@ namespace CaltaRio.Sdk;
 internal static class BoolParser
 {
     /// <summary>Null when the page has no element of that key.</summary>
-    public static bool? A(XElement page, string name) => XmlJsonMapper.ReadBoolElement(page, name);
+    public static bool? ReadBoolElement(XElement page, string name) => XmlJsonMapper.ReadBoolElement(page, name);
 
-    public static App.Devices.DeviceConfig A(string serial, bool enabled) => XmlJsonMapper.CreateProfile(serial, enabled);
+    public static App.Devices.DeviceConfig CreateProfile(string serial, bool enabled) => XmlJsonMapper.CreateProfile(serial, enabled);
 }

@@ -168,11 +168,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		if (TryRequest<XElement>(DelegateCache.Instance.ToXmlElement, out var element, false))
 		{
-			bool? enabled = BoolParser.A(element, Resources.Messages.ME());
+			bool? enabled = BoolParser.ReadBoolElement(element, Resources.Messages.ME());
 			if (enabled.HasValue)
 			{
 				bool value = enabled.GetValueOrDefault();
-				return JsonSerializer.Serialize(BoolParser.A(ReadSerialNumber(), value));
+				return JsonSerializer.Serialize(BoolParser.CreateProfile(ReadSerialNumber(), value));
 			}
 		}
 		return JsonSerializer.Serialize(StatusCodec.A(ReadSerialNumber(), ReadStatusBlock()));
@@ -189,18 +189,18 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			return;
 		}
 		byte[] bytes = ReadStatusBlock() ?? throw CreateNotSupportedError();
-		global::Display.P2pChannels.ChannelInfo state = RunStateCodec.A(bytes, Resources.Messages.ME()) ?? throw CreateNotSupportedError();
+		global::Display.P2pChannels.ChannelInfo state = RunStateCodec.FindChannelByName(bytes, Resources.Messages.ME()) ?? throw CreateNotSupportedError();
 		// The app state is written only when it differs, and then polled until the device reports
 		// the new state.
 		if (state.Running != request.Enabled)
 		{
-			byte[] obj = RunStateCodec.A(bytes, state.Index, request.Enabled);
+			byte[] obj = RunStateCodec.SetChannelRunning(bytes, state.Index, request.Enabled);
 			int num = SetPlatformApp(nativeHandle, 0, obj, obj.Length);
 			if (num < 0)
 			{
 				throw SdkError(Resources.Messages.Mf(), num);
 			}
-			if (!WaitUntil(() => ReadStatusBlock() is { } block && RunStateCodec.A(block, Resources.Messages.ME()) is { } current && current.Running == request.Enabled))
+			if (!WaitUntil(() => ReadStatusBlock() is { } block && RunStateCodec.FindChannelByName(block, Resources.Messages.ME()) is { } current && current.Running == request.Enabled))
 			{
 				throw new InvalidOperationException(Resources.Messages.MF());
 			}
@@ -639,7 +639,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		if (TryRequest<XElement>(DelegateCache.Instance.ToXmlNode, out var xElement, true))
 		{
-			bool? enabled = BoolParser.A(xElement, Resources.Messages.Mo());
+			bool? enabled = BoolParser.ReadBoolElement(xElement, Resources.Messages.Mo());
 			if (enabled.HasValue)
 			{
 				bool value = enabled.GetValueOrDefault();

@@ -5,7 +5,7 @@ namespace CaltaRio.Sdk;
 /// <summary>CameraSession2's names for the platform application table; the layout is Display.P2pChannels'.</summary>
 internal static class RunStateCodec
 {
-    public static P2pChannels.ChannelInfo? A(byte[] block, string name) => P2pChannels.FindChannelByName(block, name);
+    public static P2pChannels.ChannelInfo? FindChannelByName(byte[] block, string name) => P2pChannels.FindChannelByName(block, name);
 
-    public static byte[] A(byte[] block, int index, bool running) => P2pChannels.SetChannelRunning(block, index, running);
+    public static byte[] SetChannelRunning(byte[] block, int index, bool running) => P2pChannels.SetChannelRunning(block, index, running);
 }
