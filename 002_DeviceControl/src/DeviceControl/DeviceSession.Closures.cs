@@ -328,16 +328,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>Errors that mean the device has no such page or list (the "not found" family), as opposed to a failure.</summary>
     private static class ExceptionFilter
     {
-        internal static bool A(InvalidOperationException error)
+        internal static bool IsNotFound(InvalidOperationException error)
             => error.Message.StartsWith(Messages.qK(), StringComparison.Ordinal) || error.Message.StartsWith(Messages.Qv(), StringComparison.Ordinal);
-    }
-
-    /// <summary>The maker of a device found on a recorder slot, from its model: App.Devices.ProtocolCatalog (001).</summary>
-    private static class ManufacturerLookup
-    {
-        internal static string A(string model) => global::App.Devices.ProtocolCatalog.A(model);
-
-        internal static string a(string model) => global::App.Devices.ProtocolCatalog.a(model);
     }
 
     private static class SerializerDefaults
@@ -429,7 +421,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal bool HasLength(string text) => text.Length > 0;
 
-        internal bool IsOtherProtocol(global::D.RecordEntry entry) => global::D.ChannelCodec.c(entry.Protocol) > 0;
+        internal bool IsOtherProtocol(global::D.RecordEntry entry) => Devices.ChannelConfigs.ParseChannelId(entry.Protocol) > 0;
 
         internal string FormatIntText(int value) => value.ToString(CultureInfo.InvariantCulture);
 

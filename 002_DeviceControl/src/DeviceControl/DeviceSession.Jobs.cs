@@ -138,9 +138,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>Description pages built from the native info block when the web page is missing.</summary>
     private static class ConfigSerializer
     {
-        internal static string A() => new XElement(Messages.es(), new XElement(Messages.Dn(), 0)).ToString(SaveOptions.DisableFormatting);
+        internal static string EmptyDescription() => new XElement(Messages.es(), new XElement(Messages.Dn(), 0)).ToString(SaveOptions.DisableFormatting);
 
-        internal static string A(byte[] block, int index)
+        internal static string DescriptionFromBlock(byte[] block, int index)
             => new XElement(Messages.es(),
                 new XElement(Messages.Dn(), index),
                 new XElement(Messages.Do(), TextDecoder.Decode(block.AsSpan(0, Math.Min(block.Length, MaxNameBytes)).ToArray())),
@@ -216,11 +216,11 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
     /// <summary>The devices of the legacy device page by slot (custom protocols as the page stores them).</summary>
     private Dictionary<int, RecordEntry> QueryChannelMap(IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> protocols)
-        => ChannelCodec.A(SendCommandText(Messages.Di(), Messages.dp(), null, 15000, false), null, null)
+        => ChannelCodec.ParseChannels(SendCommandText(Messages.Di(), Messages.dp(), null, 15000, false), null, null)
             .GroupBy(entry => entry.Slot).ToDictionary(group => group.Key, group => group.First());
 
     /// <summary>The page of one slot of the legacy device page.</summary>
-    private string ResolveChannelName(int slot, int timeout) => SendCommandText(Messages.Di(), ChannelCodec.A(slot), null, timeout, false);
+    private string ResolveChannelName(int slot, int timeout) => SendCommandText(Messages.Di(), Devices.ChannelConfigs.FormatSlotKey(slot), null, timeout, false);
 
     /// <summary>The name the recorder shows for a slot now.</summary>
     private string ReadChannelLabel(int slot) => GetChannelNames(new SingleItemList<int>(slot)).GetValueOrDefault(slot)?.Trim();
@@ -243,7 +243,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>The devices of the legacy search page.</summary>
     private static class UserMapper
     {
-        internal static IReadOnlyList<SlotListItem> A(string xml)
+        internal static IReadOnlyList<SlotListItem> ParseDevices(string xml)
             => FoundDevices.MergeDuplicates(XDocument.Parse(xml).Descendants().Where(element => element.Name.LocalName == Messages.CodecDeviceTag())
                 .Select(element => new SlotListItem(Text(element, Messages.RemoteAddress()), int.TryParse(Text(element, Messages.RemotePort()), out int port) ? port : 0,
                     Text(element, Messages.Fi()), Text(element, Messages.RemoteProtocol()), Text(element, Messages.kB()), Text(element, Messages.qn()),
@@ -302,7 +302,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     /// <summary>Log entries from the legacy log page.</summary>
     private List<EventRecord> QueryXmlRecords(DateTimeOffset from, DateTimeOffset to, int limit)
     {
-        string xml = SendCommandText(Messages.fW(), Messages.LogSearchPath(), TimeRangeSearch.A(Guid.NewGuid().ToString(Messages.fP()), [], from.LocalDateTime, to.LocalDateTime, 0, limit), 15000, false);
+        string xml = SendCommandText(Messages.fW(), Messages.LogSearchPath(), Devices.DateRangeParser.BuildSearchDescriptionForIds(Guid.NewGuid().ToString(Messages.fP()), [], from.LocalDateTime, to.LocalDateTime, 0, limit), 15000, false);
         return XDocument.Parse(xml).Descendants()
             .Select(element => (Time: DateTime.TryParseExact(element.Elements().FirstOrDefault(child => child.Name.LocalName == Messages.LogTime())?.Value.Trim(), Messages.fD(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime time) ? time : (DateTime?)null, Element: element))
             .Where(item => item.Time.HasValue)
@@ -382,7 +382,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         string page = ResolveChannelName(channel, 15000);
         XDocument document = XDocument.Parse(page);
         document.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.RemoteEnable())?.SetValue(1);
-        SendCommandText(Messages.@do(), ChannelCodec.A(entry.Slot), document.ToString(SaveOptions.DisableFormatting), 15000, false);
+        SendCommandText(Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(entry.Slot), document.ToString(SaveOptions.DisableFormatting), 15000, false);
     }
 
     public void SetStreaming(bool enabled)
@@ -512,7 +512,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
             XDocument page = XDocument.Parse(ResolveChannelName(slot, 15000));
             page.Descendants().FirstOrDefault(element => element.Name.LocalName == Messages.RemoteEnable())?.SetValue(0);
-            SendCommandText(Messages.@do(), ChannelCodec.A(slot), page.ToString(SaveOptions.DisableFormatting), 15000, false);
+            SendCommandText(Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(slot), page.ToString(SaveOptions.DisableFormatting), 15000, false);
         }
     }
 

@@ -149,7 +149,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     }
                 }
                 // The 32-bit value at offset 4 is passed as a flag, true only when it equals 1.
-                LastResult = global::D.RecordPlan.A(Marshal.ReadInt32(buffer, 4) == 1, slots);
+                LastResult = global::D.RecordPlan.ToJson(Marshal.ReadInt32(buffer, 4) == 1, slots);
                 return true;
             }
             finally
@@ -458,7 +458,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             try
             {
                 // Devices stays null when the command fails or its reply is not valid XML.
-                Devices = global::D.ChannelCodec.A(Factory.Source.SendCommandText(Messages.Di(), Messages.dp(), null, 4000, false), null, null);
+                Devices = global::D.ChannelCodec.ParseChannels(Factory.Source.SendCommandText(Messages.Di(), Messages.dp(), null, 4000, false), null, null);
             }
             catch (Exception error) when (error is InvalidOperationException or XmlException)
             {
@@ -610,7 +610,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 {
                     return false;
                 }
-                Range = global::D.TimeRangeSearch.A(Source.QueryRecordRangesRaw(out Flag));
+                Range = global::Devices.DateRangeParser.GetCoveringRange(Source.QueryRecordRangesRaw(out Flag));
                 return Range.HasValue;
             }
             if (kind == Messages.hH())
@@ -629,13 +629,13 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                     try
                     {
                         var request = new JsonObject { [Messages.DM()] = name };
-                        ranges.AddRange(global::D.TimeRangeSearch.A(Source.CallWithSession(Messages.Qw(), request, Factory ??= CreateJson)?[Messages.Em()]));
+                        ranges.AddRange(global::Devices.DateRangeParser.ParseJsonRanges(Source.CallWithSession(Messages.Qw(), request, Factory ??= CreateJson)?[Messages.Em()]));
                     }
                     catch (InvalidOperationException)
                     {
                     }
                 }
-                Range = global::D.TimeRangeSearch.A(ranges);
+                Range = global::Devices.DateRangeParser.GetCoveringRange(ranges);
                 return Range.HasValue;
             }
             if (kind == Messages.hF())
@@ -644,7 +644,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
                 {
                     return false;
                 }
-                Range = global::D.TimeRangeSearch.A(Source.GetActiveRecordRanges());
+                Range = global::Devices.DateRangeParser.GetCoveringRange(Source.GetActiveRecordRanges());
                 return Range.HasValue;
             }
             if (kind == Messages.hf())
@@ -654,7 +654,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             }
             // The fallback scans per channel, starting now with a limit of 8, and always reports
             // success even if no range is found.
-            Range = global::D.TimeRangeSearch.A(Source.Channels, Source.GetAvailableDays, Source.GetRecordingSegments, DateTime.Now, 8);
+            Range = global::Devices.DateRangeParser.FindMonthlyCoverage(Source.Channels, Source.GetAvailableDays, Source.GetRecordingSegments, DateTime.Now, 8);
             return true;
         }
 
@@ -689,7 +689,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // is converted to the 1-based channel passed to ToNativeChannel.
             if (Reader((int)Owner.deviceHandle2, (uint)Owner.ToNativeChannel(index + 1), request, response) != 0)
             {
-                Results[index] = global::D.TimeRangeSearch.a(response);
+                Results[index] = global::Devices.DateRangeParser.TryParseSingleRange(response);
             }
         }
     }
@@ -727,7 +727,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         {
             var channels = Owner.QueryChannelArray(session);
             var current = channels.OfType<JsonObject>().FirstOrDefault(Predicate ??= MatchesSlot);
-            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::D.JsonFallback.a(current, Device2)));
+            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::D.JsonFallback.UpsertDevice(current, Device2)));
             return 0;
         }
 
@@ -754,7 +754,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // If no stored entry has this slot, an exception is thrown and nothing is pushed.
             var current = channels.OfType<JsonObject>().FirstOrDefault(Predicate ??= MatchesPasswordSlot)
                 ?? throw new InvalidOperationException(Messages.QY());
-            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::D.JsonFallback.a(current, Update.Password)));
+            Owner.PushChannelUpdates(session, channels, new SingleItemList<JsonObject>(global::Devices.CameraJsonConfig.WithPassword(current, Update.Password)));
             return 0;
         }
 
@@ -770,11 +770,11 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal int UpdateSlotIndex(long session)
         {
-            var current = global::D.JsonFallback.A(Owner.QueryChannelArray(session)).FirstOrDefault(Predicate ??= MatchesSlotIndex)
+            var current = global::Devices.CameraJsonConfig.EnabledChannels(Owner.QueryChannelArray(session)).FirstOrDefault(Predicate ??= MatchesSlotIndex)
                 ?? throw new InvalidOperationException(Messages.Qy());
             // The channel array is queried a second time here rather than reusing the first
             // result.
-            Owner.PushChannelUpdates(session, Owner.QueryChannelArray(session), new SingleItemList<JsonObject>(global::D.JsonFallback.a(current)));
+            Owner.PushChannelUpdates(session, Owner.QueryChannelArray(session), new SingleItemList<JsonObject>(global::Devices.CameraJsonConfig.DisableDevice(current)));
             return 0;
         }
 

@@ -160,9 +160,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			if (useNewApi)
 			{
-				return TimeRangeSearch.A(GetRanges, FindFirstRecordTime, TimeRangeSearch.B, GetDateOrNow, 4);
+				return Devices.DateRangeParser.FindLatestAvailableRange(GetRanges, FindFirstRecordTime, TimeRangeSearch.MaxDate, GetDateOrNow, 4);
 			}
-			return TimeRangeSearch.A(QueryAllChannelRanges, GetFirstDate, TimeRangeSearch.B, GetDateOrNow, 4);
+			return Devices.DateRangeParser.FindLatestAvailableRange(QueryAllChannelRanges, GetFirstDate, TimeRangeSearch.MaxDate, GetDateOrNow, 4);
 		}
 		catch (Exception ex) when (ex is InvalidOperationException or XmlException)
 		{
@@ -173,12 +173,12 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	private DateTime? FindFirstRecordTime()
 	{
 		bool flag;
-		DateTime? result = TimeRangeSearch.A(GetRangesUtc, TimeRangeSearch.MinDate, TimeRangeSearch.B, 100, 6, out flag);
+		DateTime? result = Devices.DateRangeParser.FindEarliestStart(GetRangesUtc, TimeRangeSearch.MinDate, TimeRangeSearch.MaxDate, 100, 6, out flag);
 		// When the first search does not complete, the earliest time is taken from a per-channel
 		// search instead.
 		if (!flag)
 		{
-			return TimeRangeSearch.A(Channels, GetDateAtOffset, 4);
+			return Devices.DateRangeParser.FindEarliestSampled(Channels, GetDateAtOffset, 4);
 		}
 		return result;
 	}
@@ -202,13 +202,13 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		(DateTime Start, DateTime End)? tuple;
 		if (!useNewApi)
 		{
-			tuple = TimeRangeSearch.A(loader.LoadChannelRanges, dateTime, TimeRangeSearch.B, TimeRangeSearch.a(dateTime));
+			tuple = TimeRangeSearch.FindFirst(loader.LoadChannelRanges, dateTime, TimeRangeSearch.MaxDate, Devices.DateRangeParser.GetForwardProbePoints(dateTime));
 		}
 		else
 		{
 			// The start is raised to the search's lower bound, and the 1-based channel is turned
 			// into a 0-based one.
-			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.MinDate) ? TimeRangeSearch.MinDate : dateTime, TimeRangeSearch.B, 1);
+			IReadOnlyList<(DateTime Start, DateTime End)> ranges = this.QueryRecordRanges(channel - 1, (dateTime < TimeRangeSearch.MinDate) ? TimeRangeSearch.MinDate : dateTime, TimeRangeSearch.MaxDate, 1);
 			tuple = (ranges != null && ranges.Count >= 1) ? ranges[0] : null;
 		}
 		if (!tuple.HasValue)
@@ -230,7 +230,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		{
 			try
 			{
-				if ((this.CallMethod(Resources.Messages.hi(), new JsonObject { [Resources.Messages.fG()] = TimeRangeSearch.A(channel, start, end) }, 15000, num, null) as JsonValue)?.TryGetValue<bool>(out var found) == true && !found)
+				if ((this.CallMethod(Resources.Messages.hi(), new JsonObject { [Resources.Messages.fG()] = Devices.DateRangeParser.BuildRangeJson(channel, start, end) }, 15000, num, null) as JsonValue)?.TryGetValue<bool>(out var found) == true && !found)
 				{
 					return Array.Empty<(DateTime, DateTime)>();
 				}
@@ -248,7 +248,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 				IReadOnlyList<(DateTime Start, DateTime End)> readOnlyList;
 				try
 				{
-					readOnlyList = TimeRangeSearch.a(this.CallMethod(Resources.Messages.hJ(), new JsonObject { [Resources.Messages.fh()] = num2 }, 15000, num, null));
+					readOnlyList = Devices.DateRangeParser.ParseJsonRangeList(this.CallMethod(Resources.Messages.hJ(), new JsonObject { [Resources.Messages.fh()] = num2 }, 15000, num, null));
 				}
 				catch (InvalidOperationException ex2) when (ex2.Message == ClientIdPrefix)
 				{
@@ -298,7 +298,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			// Pages hold at most 50 ranges, and the count already collected is passed as the
 			// offset of the next page.
 			int num = Math.Min(50, limit - list.Count);
-			IReadOnlyList<(DateTime, DateTime)> readOnlyList = TimeRangeSearch.A(this.SendCommandText(Resources.Messages.fW(), Resources.Messages.Hn(), TimeRangeSearch.A(text, array, start, end, list.Count, num), 15000, false));
+			IReadOnlyList<(DateTime, DateTime)> readOnlyList = Devices.DateRangeParser.ParseXmlRanges(this.SendCommandText(Resources.Messages.fW(), Resources.Messages.Hn(), Devices.DateRangeParser.BuildSearchDescriptionForIds(text, array, start, end, list.Count, num), 15000, false));
 			list.AddRange(readOnlyList);
 			if (readOnlyList.Count < num)
 			{
@@ -347,7 +347,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			// The copy is clamped to the buffer size in case the reported length exceeds it.
 			byte[] array = new byte[Math.Min(pBytesReturned, 10496)];
 			Marshal.Copy(buffer, array, 0, array.Length);
-			return TimeRangeSearch.A(array, ref complete);
+			return Devices.DateRangeParser.ParseSectionRangesWithFlag(array, out complete);
 		}
 		finally
 		{
@@ -524,7 +524,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		}
 		// The third list is fetched only when an entry needs it. It and the second list are
 		// optional, so their failures leave them null.
-		if (ChannelCodec.A(s, null, null).Any(DelegateCache.Instance.IsOtherProtocol))
+		if (ChannelCodec.ParseChannels(s, null, null).Any(DelegateCache.Instance.IsOtherProtocol))
 		{
 			try
 			{
@@ -534,7 +534,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			{
 			}
 		}
-		return JsonSerializer.Serialize(ChannelCodec.A(s, text, text2));
+		return JsonSerializer.Serialize(ChannelCodec.ParseChannels(s, text, text2));
 	}
 
 	/// <summary>Returns the device's slot list as JSON.</summary>
@@ -546,7 +546,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			return GetDeviceSnapshotJson(8, (int[])null);
 		}
 		EnsureInitialized();
-		return JsonSerializer.Serialize(UserMapper.A(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.dg(), null, 30000, false)));
+		return JsonSerializer.Serialize(UserMapper.ParseDevices(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.dg(), null, 30000, false)));
 	}
 
 	/// <summary>Applies a slot's settings and returns an error text, or null on success.</summary>
@@ -571,7 +571,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			}
 			return null;
 		}
-		ChannelCodec.A(updater.Device2);
+		ChannelCodec.ApplySdkConfig(updater.Device2);
 		string? s = null;
 		if (updater.Device2.Protocol == Resources.Messages.hq())
 		{
@@ -579,9 +579,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			updater.Device2 = resolved;
 			s = protocolText;
 		}
-		else if (ChannelCodec.c(updater.Device2.Protocol) > 0)
+		else if (Devices.ChannelConfigs.ParseChannelId(updater.Device2.Protocol) > 0)
 		{
-			s = ChannelCodec.a(updater.Device2.Protocol, GetUserList());
+			s = Devices.ChannelConfigs.ResolveCustomName(updater.Device2.Protocol, GetUserList());
 		}
 		// Slots within the analog range are rejected for this device type.
 		if (analogChannelCount > 0 && apiLevel > 0 && updater.Device2.Slot <= analogChannelCount)
@@ -592,8 +592,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		int num = updater.Device2.Slot;
 		if (updater.Devices.ContainsKey(num))
 		{
-			bool fSupported = ChannelCodec.b(ResolveChannelName(num, 15000));
-			this.SendCommandText(Resources.Messages.@do(), ChannelCodec.A(num), ChannelCodec.A(updater.Device2, s, fSupported), 15000, false);
+			bool fSupported = Devices.ChannelConfigs.HasChannels(ResolveChannelName(num, 15000));
+			this.SendCommandText(Resources.Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(num), ChannelCodec.BuildChannelXml(updater.Device2, s, fSupported), 15000, false);
 			// The stored address is read back after the write, and a mismatch is raised as an
 			// error naming both addresses.
 			if (QueryChannelMap(NoProtocols).TryGetValue(num, out var entry) && !entry.Address.Equals(updater.Device2.Address.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -603,7 +603,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 		}
 		else
 		{
-			this.SendCommandText(Resources.Messages.fW(), Resources.Messages.dp(), ChannelCodec.A(updater.Device2, s, false), 15000, false);
+			this.SendCommandText(Resources.Messages.fW(), Resources.Messages.dp(), ChannelCodec.BuildChannelXml(updater.Device2, s, false), 15000, false);
 			// The new slot is the lowest key matching the new address, falling back to the
 			// requested slot when none matches.
 			num = QueryChannelMap(NoProtocols).Where(updater.IsNewAddress).Select(DelegateCache.Instance.FormatKeyLabel).DefaultIfEmpty(num)
@@ -634,35 +634,35 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 			return;
 		}
 		string originalIsDHCPEnable = ResolveChannelName(updater.Update.Slot, 15000);
-		this.SendCommandText(Resources.Messages.@do(), ChannelCodec.A(updater.Update.Slot), ChannelCodec.A(originalIsDHCPEnable, updater.Update.Password), 15000, false);
+		this.SendCommandText(Resources.Messages.@do(), Devices.ChannelConfigs.FormatSlotKey(updater.Update.Slot), Devices.ChannelConfigs.SetPassword(originalIsDHCPEnable, updater.Update.Password), 15000, false);
 	}
 
 	private (ScheduleMode Config, string? Protocol) ResolveProtocol(ScheduleMode config)
 	{
-		(Devices.ChannelConfigs.StreamEndpoint first, Devices.ChannelConfigs.StreamEndpoint second) = ChannelCodec.B(config);
+		(Devices.ChannelConfigs.StreamEndpoint first, Devices.ChannelConfigs.StreamEndpoint second) = ChannelCodec.GetStreamPair(config);
 		IReadOnlyList<Devices.ChannelConfigs.CustomProtocol> readOnlyList = GetUserList();
 		if (readOnlyList.Count == 0)
 		{
 			throw new InvalidOperationException(Resources.Messages.hU());
 		}
-		(int, bool)? tuple = ChannelCodec.A(readOnlyList, QueryChannelMap(readOnlyList).Values, config.Slot, first, second, config.Custom);
+		(int, bool)? tuple = ChannelCodec.FindBestProtocolMatch(readOnlyList, QueryChannelMap(readOnlyList).Values, config.Slot, first, second, config.Custom);
 		if (!tuple.HasValue)
 		{
 			throw new InvalidOperationException(Resources.Messages.hu() + readOnlyList.Count + Resources.Messages.hV());
 		}
 		var (num, flag) = tuple.GetValueOrDefault();
-		string text = ChannelCodec.a(ChannelCodec.B(num), readOnlyList);
-		string text2 = ChannelCodec.d(config.ProtocolName);
+		string text = Devices.ChannelConfigs.ResolveCustomName(Devices.ChannelConfigs.FormatChannelId(num), readOnlyList);
+		string text2 = Devices.ChannelConfigs.SanitizeName(config.ProtocolName);
 		// The protocol entry is rewritten only when the lookup asks for it or when a given
 		// protocol name differs from the one already stored.
 		if (flag || (text2.Length > 0 && !text2.Equals(text, StringComparison.Ordinal)))
 		{
-			string key = ChannelCodec.a(num);
-			text = ChannelCodec.A(ChannelCodec.b(config), num, readOnlyList);
-			this.SendCommandText(Resources.Messages.@do(), key, ChannelCodec.A(this.SendCommandText(Resources.Messages.Di(), key, null, 15000, false), text, first, second), 15000, false);
+			string key = Devices.ChannelConfigs.FormatChannelLabel(num);
+			text = Devices.ChannelConfigs.MakeUniqueName(ChannelCodec.BuildProtocolName(config), num, readOnlyList);
+			this.SendCommandText(Resources.Messages.@do(), key, Devices.ChannelConfigs.ApplyStreamUrls(this.SendCommandText(Resources.Messages.Di(), key, null, 15000, false), text, first, second), 15000, false);
 		}
 		ScheduleMode result = config.A();
-		result.Protocol = ChannelCodec.B(num);
+		result.Protocol = Devices.ChannelConfigs.FormatChannelId(num);
 		return (result, text);
 	}
 
@@ -678,9 +678,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 	{
 		try
 		{
-			return ChannelCodec.D(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.hQ(), null, 15000, false));
+			return Devices.ChannelConfigs.ParseCustomProtocols(this.SendCommandText(Resources.Messages.Di(), Resources.Messages.hQ(), null, 15000, false));
 		}
-		catch (InvalidOperationException ex) when (ExceptionFilter.A(ex))
+		catch (InvalidOperationException ex) when (ExceptionFilter.IsNotFound(ex))
 		{
 			return Array.Empty<Devices.ChannelConfigs.CustomProtocol>();
 		}

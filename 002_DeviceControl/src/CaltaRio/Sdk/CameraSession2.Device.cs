@@ -34,7 +34,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// 1.
 		for (int i = 0; i < Channels; i++)
 		{
-			global::Display.DiskRecord summary = ChannelMapper.A(i, Read(240, i, 200));
+			global::Display.DiskRecord summary = global::Display.SnapshotCodec.ReadDiskEntry(i, Read(240, i, 200));
 			if (summary != null)
 			{
 				list.Add(summary);
@@ -63,12 +63,12 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				jsonArray.Add(null);
 			}
 		}
-		return JsonSerializer.Serialize(ChannelMapper.A(jsonArray, Channels));
+		return JsonSerializer.Serialize(global::Display.SnapshotCodec.BuildDiscoveryNode(jsonArray, Channels));
 	}
 
 	private JsonNode? ReadSlotNode(string section, int channel)
 	{
-		return ByteHelpers.A(section, ReadEntries(section, channel))[ByteHelpers.C(section)]?.DeepClone();
+		return global::Display.CameraConfigConverter.BuildPayload(section, ReadEntries(section, channel))[global::Display.CameraConfigConverter.GetSuffixKey(section)]?.DeepClone();
 	}
 
 	public bool TakePendingFlag()
@@ -79,10 +79,10 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string GetStatus()
 	{
 		byte[] data = ReadDeviceBlock();
-		var (num, _, _) = DeviceBlockCodec.A(data);
+		var (num, _, _) = DeviceBlockCodec.ParseDeviceList(data);
 		// If the slot block cannot be read, a zeroed 44-byte block is used so status can still be
 		// reported.
-		return JsonSerializer.Serialize(DeviceBlockCodec.A(data, ReadSlotBlock(num) ?? new byte[44]));
+		return JsonSerializer.Serialize(DeviceBlockCodec.ParseDevice(data, ReadSlotBlock(num) ?? new byte[44]));
 	}
 
 	public void ApplySettings(string json)
@@ -93,7 +93,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			throw CreateNotSupportedError();
 		}
-		var settings = DeviceBlockCodec.A(ReadDeviceBlock());
+		var settings = DeviceBlockCodec.ParseDeviceList(ReadDeviceBlock());
 		// The only mode key accepted is the device's current value written as an invariant-culture
 		// number. Any other key is an error rather than being ignored.
 		string expectedKey = settings.Item1.ToString(CultureInfo.InvariantCulture);
@@ -107,18 +107,18 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		}
 		byte[] data = ReadSlotBlock(settings.Item1) ?? throw new InvalidOperationException(Resources.Messages.Mb());
 		// Nothing is written when the device already reports the requested value.
-		if (DeviceBlockCodec.a(data) == value)
+		if (DeviceBlockCodec.ParseModeFromBytes(data) == value)
 		{
 			return;
 		}
-		string mode = DeviceBlockCodec.A(settings.Item3, value) ?? throw new ArgumentException(Resources.Messages.MC());
-		byte[] obj = DeviceBlockCodec.A(settings.Item1, DeviceBlockCodec.B(data), mode);
+		string mode = DeviceBlockCodec.FindMatchingEntry(settings.Item3, value) ?? throw new ArgumentException(Resources.Messages.MC());
+		byte[] obj = DeviceBlockCodec.BuildRecord(settings.Item1, DeviceBlockCodec.ReadSequence(data), mode);
 		int num = SetDevConfig(nativeHandle, 183, int.MaxValue, obj, obj.Length);
 		if (num < 0)
 		{
 			throw SdkError(Resources.Messages.Mc(), num);
 		}
-		if (!WaitUntil(() => DeviceBlockCodec.a(ReadSlotBlock(settings.Item1) ?? throw new InvalidOperationException(Resources.Messages.Mb())) == value))
+		if (!WaitUntil(() => DeviceBlockCodec.ParseModeFromBytes(ReadSlotBlock(settings.Item1) ?? throw new InvalidOperationException(Resources.Messages.Mb())) == value))
 		{
 			throw new InvalidOperationException(Resources.Messages.MD());
 		}
@@ -168,11 +168,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		if (TryRequest<XElement>(DelegateCache.Instance.ToXmlElement, out var element, false))
 		{
-			bool? enabled = BoolParser.A(element, Resources.Messages.ME());
+			bool? enabled = BoolParser.ReadBoolElement(element, Resources.Messages.ME());
 			if (enabled.HasValue)
 			{
 				bool value = enabled.GetValueOrDefault();
-				return JsonSerializer.Serialize(BoolParser.A(ReadSerialNumber(), value));
+				return JsonSerializer.Serialize(BoolParser.CreateProfile(ReadSerialNumber(), value));
 			}
 		}
 		return JsonSerializer.Serialize(StatusCodec.A(ReadSerialNumber(), ReadStatusBlock()));
@@ -189,18 +189,18 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			return;
 		}
 		byte[] bytes = ReadStatusBlock() ?? throw CreateNotSupportedError();
-		global::Display.P2pChannels.ChannelInfo state = RunStateCodec.A(bytes, Resources.Messages.ME()) ?? throw CreateNotSupportedError();
+		global::Display.P2pChannels.ChannelInfo state = RunStateCodec.FindChannelByName(bytes, Resources.Messages.ME()) ?? throw CreateNotSupportedError();
 		// The app state is written only when it differs, and then polled until the device reports
 		// the new state.
 		if (state.Running != request.Enabled)
 		{
-			byte[] obj = RunStateCodec.A(bytes, state.Index, request.Enabled);
+			byte[] obj = RunStateCodec.SetChannelRunning(bytes, state.Index, request.Enabled);
 			int num = SetPlatformApp(nativeHandle, 0, obj, obj.Length);
 			if (num < 0)
 			{
 				throw SdkError(Resources.Messages.Mf(), num);
 			}
-			if (!WaitUntil(() => ReadStatusBlock() is { } block && RunStateCodec.A(block, Resources.Messages.ME()) is { } current && current.Running == request.Enabled))
+			if (!WaitUntil(() => ReadStatusBlock() is { } block && RunStateCodec.FindChannelByName(block, Resources.Messages.ME()) is { } current && current.Running == request.Enabled))
 			{
 				throw new InvalidOperationException(Resources.Messages.MF());
 			}
@@ -255,7 +255,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// index. The loop stops early once limit records have been collected.
 		for (int i = 0; i < 10 && list.Count < limit; i++)
 		{
-			int num = NetLogQuery(nativeHandle, ChannelMapper.A(start.LocalDateTime, end.LocalDateTime, i, 20));
+			int num = NetLogQuery(nativeHandle, global::Display.SnapshotCodec.EncodeStamp(start.LocalDateTime, end.LocalDateTime, i, 20));
 			if (num < 0)
 			{
 				throw SdkError(Resources.Messages.Mg(), num);
@@ -269,7 +269,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				{
 					throw SdkError(Resources.Messages.fN(), num3);
 				}
-				global::Devices.AuditEntry record = ChannelMapper.B(array);
+				global::Devices.AuditEntry record = global::Display.SnapshotCodec.ReadSnapshotStamp(array);
 				if (record != null)
 				{
 					list.Add(record);
@@ -357,7 +357,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		{
 			throw new ArgumentException(Resources.Messages.Mh());
 		}
-		_ = ChannelMapper.A(ReadChannelTable(), result) ?? throw new InvalidOperationException(Resources.Messages.MI());
+		_ = global::Display.SnapshotCodec.FindVolume(ReadChannelTable(), result) ?? throw new InvalidOperationException(Resources.Messages.MI());
 		progress(0);
 		int num = DiskFormat(nativeHandle, result, 0);
 		if (num < 0)
@@ -367,7 +367,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		while (stopwatch.Elapsed < TimeSpan.FromMinutes(10.0))
 		{
-			var state = ChannelMapper.A(ReadChannelTable(), result);
+			var state = global::Display.SnapshotCodec.FindVolume(ReadChannelTable(), result);
 			if (state.HasValue && state.GetValueOrDefault().Status >= 2)
 			{
 				progress(100);
@@ -421,15 +421,15 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	{
 		EnsureConnected();
 		ValidateChannel(config.Slot);
-		SlotWriter.A(CameraTransport.GeoVision, config);
+		SlotWriter.ValidateEndpoint(CameraTransport.GeoVision, config);
 		// Read-modify-write of the whole 872-byte slot buffer, so fields this call does not touch
 		// keep their device values.
 		byte[] array = ReadSlotData(ToZeroBased(config.Slot));
-		RecordStore.A(array, config);
+		RecordStore.WriteCamera(array, config);
 		WriteSlotData(ToZeroBased(config.Slot), array);
 		// The write is confirmed by reading the slot back, because a non-negative return alone is
 		// not relied on.
-		if (!WaitUntil(() => RecordStore.A(ReadSlotData(ToZeroBased(config.Slot))) == config.IsEnabled))
+		if (!WaitUntil(() => global::Display.CameraConfigCodec.IsEnabled(ReadSlotData(ToZeroBased(config.Slot))) == config.IsEnabled))
 		{
 			throw new InvalidOperationException(Resources.Messages.MK());
 		}
@@ -457,11 +457,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		ValidateChannel(request.Slot);
 		byte[] array = ReadSlotData(ToZeroBased(request.Slot));
-		if (!RecordStore.A(array))
+		if (!global::Display.CameraConfigCodec.IsEnabled(array))
 		{
 			throw new InvalidOperationException(Resources.Messages.ML());
 		}
-		RecordStore.A(array, request.Password);
+		global::Display.CameraConfigCodec.WriteSerial(array, request.Password);
 		WriteSlotData(ToZeroBased(request.Slot), array);
 		if (!WaitUntil(() => ReadSlotInfo(request.Slot)?.Password == request.Password))
 		{
@@ -474,9 +474,9 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		ValidateChannel(slot);
 		byte[] array = ReadSlotData(ToZeroBased(slot));
-		RecordStore.a(array);
+		global::Display.CameraConfigCodec.ResetCredentials(array);
 		WriteSlotData(ToZeroBased(slot), array);
-		if (!WaitUntil(() => !RecordStore.A(ReadSlotData(ToZeroBased(slot)))))
+		if (!WaitUntil(() => !global::Display.CameraConfigCodec.IsEnabled(ReadSlotData(ToZeroBased(slot)))))
 		{
 			throw new InvalidOperationException(Resources.Messages.MM());
 		}
@@ -503,11 +503,11 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		foreach (RecordRange item2 in ranges)
 		{
 			byte[] array = ReadSlotData(ToZeroBased(item2.From));
-			if (!RecordStore.A(array))
+			if (!global::Display.CameraConfigCodec.IsEnabled(array))
 			{
 				throw new InvalidOperationException(Resources.Messages.ML());
 			}
-			list.Add((item2, RecordStore.A(array, ToZeroBased(item2.To), item2.Password), GetChannelName(item2.From)));
+			list.Add((item2, global::Display.CameraConfigCodec.WithChannel(array, ToZeroBased(item2.To), item2.Password), GetChannelName(item2.From)));
 		}
 		// Source slots that no range writes into are cleared afterwards. They are collected from
 		// the pre-write state.
@@ -515,7 +515,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		(int, byte[])[] array3 = array2.Select((int slot) =>
 		{
 			byte[] data = ReadSlotData(ToZeroBased(slot));
-			RecordStore.a(data);
+			global::Display.CameraConfigCodec.ResetCredentials(data);
 			return (slot, data);
 		}).ToArray();
 		// The expected contents of each target are captured now, so the checks after the writes
@@ -578,13 +578,13 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	private RecordEntry? ReadSlotInfo(int slot)
 	{
 		byte[] array = ReadSlotData(ToZeroBased(slot));
-		if (!RecordStore.A(array))
+		if (!global::Display.CameraConfigCodec.IsEnabled(array))
 		{
 			return null;
 		}
 		int? num = GetChannelHandle(ToZeroBased(slot));
 		bool? enabled = num.HasValue ? num.GetValueOrDefault() == 1 : null;
-		return RecordStore.A(slot, array, GetChannelName(slot), enabled);
+		return RecordStore.ReadCamera(slot, array, GetChannelName(slot), enabled);
 	}
 
 	private byte[] ReadSlotData(int index)
@@ -639,7 +639,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		EnsureConnected();
 		if (TryRequest<XElement>(DelegateCache.Instance.ToXmlNode, out var xElement, true))
 		{
-			bool? enabled = BoolParser.A(xElement, Resources.Messages.Mo());
+			bool? enabled = BoolParser.ReadBoolElement(xElement, Resources.Messages.Mo());
 			if (enabled.HasValue)
 			{
 				bool value = enabled.GetValueOrDefault();
@@ -699,7 +699,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			// Entries with an empty name are skipped, not reported.
 			if (text.Length > 0)
 			{
-				list.Add(new UserEntry(text, text, ChannelMapper.A(rights)));
+				list.Add(new UserEntry(text, text, global::Display.SnapshotCodec.DescribeCode(rights)));
 			}
 		}
 		return JsonSerializer.Serialize(list);
@@ -709,7 +709,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	{
 		EnsureConnected();
 		UserValidator.A(user.Name, user.Password);
-		int num = AddUser(nativeHandle, user.Name.Trim(), user.Password, ChannelMapper.A(user.Role));
+		int num = AddUser(nativeHandle, user.Name.Trim(), user.Password, global::Display.SnapshotCodec.ParseLevel(user.Role));
 		if (num < 0)
 		{
 			throw SdkError(Resources.Messages.Mq(), num);
@@ -757,7 +757,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string? GetUserDetails(SensorState user)
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(ChannelMapper.B(ReadUserRecord(ValidateName(user.Name)), Channels));
+		return JsonSerializer.Serialize(ChannelMapper.GrantedChannels(ReadUserRecord(ValidateName(user.Name)), Channels));
 	}
 
 	public void SetUserRights(SensorState user)
@@ -771,9 +771,9 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			throw new InvalidOperationException(Resources.Messages.MT());
 		}
 		// Rights are sent in batches of 10 channel entries per call.
-		foreach ((int, uint[])[] chunk in ChannelMapper.A(ReadUserRecord(text), rights, Channels).Chunk(10))
+		foreach ((int, uint[])[] chunk in ChannelMapper.ComputeGrantUpdates(ReadUserRecord(text), rights, Channels).Chunk(10))
 		{
-			byte[] array4 = ChannelMapper.A(chunk);
+			byte[] array4 = global::Display.SnapshotCodec.EncodeEntries(chunk);
 			int num = ModifyUserAuthority(nativeHandle, text, array4, array4.Length);
 			if (num < 0)
 			{
@@ -782,7 +782,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		}
 		// Verification compares only channels that have rights, with enabled permissions sorted by
 		// name, so the order the device lists them in does not matter.
-		if (!WaitUntil(() => ChannelMapper.B(ReadUserRecord(text), Channels).Select(channel => new
+		if (!WaitUntil(() => ChannelMapper.GrantedChannels(ReadUserRecord(text), Channels).Select(channel => new
 		{
 			a = channel.a,
 			Enabled = channel.Enabled,
@@ -837,7 +837,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				throw CreateNotSupportedError();
 			}
 			ValidateChannel(channel);
-			return ByteHelpers.A(ReadEntries(section, channel)).ToJsonString();
+			return global::Display.CameraConfigConverter.BuildStreamInfo(ReadEntries(section, channel)).ToJsonString();
 		}
 		if (section == Resources.Messages.EE())
 		{
@@ -864,7 +864,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		}
 		if (section == Resources.Messages.EI())
 		{
-			return ChannelMapper.a(ReadChannelTable()).ToJsonString();
+			return global::Display.SnapshotCodec.BuildVolumeJson(ReadChannelTable()).ToJsonString();
 		}
 		if (section == Resources.Messages.MW())
 		{
@@ -879,7 +879,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 			}
 		}
 		Dictionary<string, JsonObject> sections = ReadEntries(section, channel);
-		return ByteHelpers.A(section, sections).ToJsonString();
+		return global::Display.CameraConfigConverter.BuildPayload(section, sections).ToJsonString();
 	}
 
 	public IReadOnlyDictionary<string, string> GetLabels(IReadOnlyList<LabelRequest> requests)
@@ -909,7 +909,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		if (section == Resources.Messages.EE())
 		{
 			ValidateChannel(channel);
-			string text = ByteHelpers.B(jsonNode[Resources.Messages.Do()]).Trim();
+			string text = global::Display.CameraConfigConverter.NodeToString(jsonNode[Resources.Messages.Do()]).Trim();
 			// Channel names must be 1 to 31 characters after trimming.
 			if (text.Length > 31 || text.Length == 0)
 			{
@@ -922,7 +922,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 		// Deep copies of the sections are taken before edits are merged in, so ApplyConfiguration
 		// receives both the before and the after state for each changed section.
 		Dictionary<string, JsonObject> originalSections = editableSectionMap.ToDictionary(DelegateCache.Instance.GetKey, DelegateCache.Instance.CloneJson);
-		foreach (string text2 in ByteHelpers.A(section, jsonNode, editableSectionMap))
+		foreach (string text2 in global::Display.CameraConfigConverter.ApplyChanges(section, jsonNode, editableSectionMap))
 		{
 			ApplyConfiguration(section, text2, channel, originalSections[text2], editableSectionMap[text2]);
 		}
