@@ -84,7 +84,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 		});
 		tree.SelectedItemChanged += OnTreeSelectionChanged;
 		IsVisibleChanged += OnVisibilityChanged;
-		B();
+		RebuildTree();
 		ShowEmptyDetail();
 	}
 
@@ -114,7 +114,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 	/// with stored rules), under it the categories of its listed rules (and of the rule being
 	/// added) and the add row.
 	/// </summary>
-	private void B()
+	private void RebuildTree()
 	{
 		isUpdating = true;
 		try
@@ -188,16 +188,16 @@ internal sealed partial class ClipTreePanel : DockPanel
 	/// <summary>
 	/// Shows the selected camera channel or rule; the tree is brought up to date first.
 	/// </summary>
-	private void b()
+	private void ShowSelected()
 	{
 		if (isUpdating)
 		{
 			return;
 		}
-		B();
+		RebuildTree();
 		if (tree.SelectedItem is TreeViewItem { Tag: CameraJobKey { Group: false, Add: false } key })
 		{
-			B(key);
+			ShowDetail(key);
 			return;
 		}
 		ShowEmptyDetail();
@@ -207,7 +207,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 	/// Shows the channel's picture: for a camera row with every drawn rule over it, for a rule row
 	/// with the rule's parts to draw, its buttons and options.
 	/// </summary>
-	private void B(CameraJobKey? key)
+	private void ShowDetail(CameraJobKey? key)
 	{
 		(Guid id, int channel) = key == null ? (Guid.Empty, 0) : ParseKey(key.Camera);
 		CameraConfig? camera = mainView.GetDevices().FirstOrDefault(new CaptureIdFilter { captureId = id }.MatchesCaptureId);
@@ -560,7 +560,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 	/// kind takes its first free slot and stays listed as pending until its area is drawn. A kind
 	/// without a free slot selects its rule already listed.
 	/// </summary>
-	private void a(string key, string kind)
+	private void AddRule(string key, string kind)
 	{
 		AnalyticsConfig config = LoadConfig(key);
 		int free = RuleEditor.FindFreeSlot(config, kind);
@@ -579,14 +579,14 @@ internal sealed partial class ClipTreePanel : DockPanel
 			pendingFrame = (key, kind, free);
 			job = AnalyticsConfig.MakeKey(kind, free);
 		}
-		B();
+		RebuildTree();
 		SelectItem(key, job);
 	}
 
 	/// <summary>
 	/// Gives the add row's button its popup: the rule kinds under their categories.
 	/// </summary>
-	private void A(Button button, string key)
+	private void AttachKindPopup(Button button, string key)
 	{
 		PopupCapture capture = new PopupCapture
 		{
@@ -633,7 +633,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 	/// zone of a recognition kind, or for the two-set kind a further line of its own set
 	/// (<paramref name="first"/>) or of the set sub-slot 10 resolves to (<paramref name="second"/>).
 	/// </summary>
-	private void A(string key, RuleSlot slot, bool first, bool second)
+	private void AddPart(string key, RuleSlot slot, bool first, bool second)
 	{
 		if (canvas == null || buttons == null)
 		{
@@ -658,7 +658,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 	/// Shows how many objects of a rule's classes the detector saw, unless another rule is shown by
 	/// now.
 	/// </summary>
-	private void A(string key, RuleSlot slot, int count)
+	private void ShowDetectedCount(string key, RuleSlot slot, int count)
 	{
 		if (secondInfoText != null && pendingKey != null && pendingKey.Camera == key && pendingKey.Job == slot.Key)
 		{
@@ -696,14 +696,14 @@ internal sealed partial class ClipTreePanel : DockPanel
 		{
 			pendingFrame = null;
 		}
-		B();
+		RebuildTree();
 	}
 
 	private void DeleteSlot(string key, RuleSlot slot)
 	{
 		Save(key, RuleEditor.ClearSlot(LoadConfig(key), slot));
 		pendingFrame = null;
-		B();
+		RebuildTree();
 		SelectItem(key, null);
 	}
 
@@ -831,7 +831,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			Padding = new Thickness(10.0, 2.0, 10.0, 2.0),
 			HorizontalAlignment = HorizontalAlignment.Left
 		};
-		A(button, aa);
+		AttachKindPopup(button, aa);
 		TreeViewItem treeViewItem = new TreeViewItem();
 		treeViewItem.Tag = new CameraJobKey(aa, null, false, true);
 		treeViewItem.Header = button;
@@ -947,7 +947,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			pendingKey = null;
 			if (IsVisible)
 			{
-				B(key);
+				ShowDetail(key);
 			}
 		}
 	}
@@ -1068,7 +1068,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 	private void OnTreeSelectionChanged(object aa, RoutedPropertyChangedEventArgs<object> ab)
 	{
-		b();
+		ShowSelected();
 	}
 
 	private void OnVisibilityChanged(object aa, DependencyPropertyChangedEventArgs ab)
@@ -1080,7 +1080,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 		}
 		if (pendingKey == null)
 		{
-			b();
+			ShowSelected();
 		}
 	}
 
@@ -1289,7 +1289,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			{
 				filter.popupCapture.popup.IsOpen = false;
 			}
-			filter.popupCapture.owner.a(filter.popupCapture.key, label);
+			filter.popupCapture.owner.AddRule(filter.popupCapture.key, label);
 		}
 	}
 
@@ -1357,13 +1357,13 @@ internal sealed partial class ClipTreePanel : DockPanel
 		/// Stores the rule's switch and the channel's detection score. Switching on a rule that is
 		/// not drawn yet leaves it off.
 		/// </summary>
-		internal void a()
+		internal void Apply()
 		{
 			debounceTimer.Stop();
 			AnalyticsConfig config = LoadConfig(key);
 			RuleSlot current = RuleEditor.ListActiveSlots(config).FirstOrDefault(listed => listed.Key == slot.Key) ?? slot;
 			owner.Save(key, RuleEditor.SetSlotDrawn(config, current, toggleBox.IsChecked.GetValueOrDefault()) with { SureScore = slider.Value / 100.0 });
-			owner.B();
+			owner.RebuildTree();
 		}
 
 		/// <summary>
@@ -1388,13 +1388,13 @@ internal sealed partial class ClipTreePanel : DockPanel
 				toggleBox.IsChecked = true;
 				return;
 			}
-			a();
+			Apply();
 		}
 
 		internal void OnToggleAll(bool aa)
 		{
 			ResetStatics();
-			a();
+			Apply();
 		}
 
 		internal void OnEnabledChanged(bool aa)
@@ -1464,14 +1464,14 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 		internal void OnFocusLostCommit(object aa, KeyboardFocusChangedEventArgs ab)
 		{
-			A();
+			CommitThreshold();
 		}
 
 		/// <summary>
 		/// Stores a changed threshold, kept within the kind's range; text that is no number is
 		/// selected for correction.
 		/// </summary>
-		internal void A()
+		internal void CommitThreshold()
 		{
 			if (!capture.hasValue || textBox.Text == capture.text)
 			{
@@ -1491,7 +1491,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 		{
 			if (ab.Key == Key.Return)
 			{
-				A();
+				CommitThreshold();
 			}
 		}
 	}
@@ -1504,13 +1504,13 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 		internal void OnSecondFocusLost(object aa, KeyboardFocusChangedEventArgs ab)
 		{
-			A();
+			CommitName();
 		}
 
 		/// <summary>
 		/// Stores a changed name of the rule and shows it in the tree.
 		/// </summary>
-		internal void A()
+		internal void CommitName()
 		{
 			AnalyticsConfig config = LoadConfig(capture.key);
 			if (textBox.Text.Trim() == RuleEditor.DescribeSlot(config, capture.slot))
@@ -1518,14 +1518,14 @@ internal sealed partial class ClipTreePanel : DockPanel
 				return;
 			}
 			capture.owner.Save(capture.key, RuleEditor.SetLineName(config, capture.slot.Kind, capture.slot.Slot, textBox.Text));
-			capture.owner.B();
+			capture.owner.RebuildTree();
 		}
 
 		internal void OnSecondEnterCommit(object aa, KeyEventArgs ab)
 		{
 			if (ab.Key == Key.Return)
 			{
-				A();
+				CommitName();
 			}
 		}
 	}
@@ -1542,7 +1542,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 
 		internal void ShowCount(int aa)
 		{
-			owner.A(key, slot, aa);
+			owner.ShowDetectedCount(key, slot, aa);
 		}
 
 		internal void ShowError(Exception aa)
@@ -1670,24 +1670,24 @@ internal sealed partial class ClipTreePanel : DockPanel
 				// part carries the first prefix.
 				if (slot.IsReading || (slot.Kind == StringTable.Ky() && context.current.Code != 0 && (context.current.Code != 10 || list.Count((AnnotationCanvas.AnnotationPart x) => x.Label.StartsWith(StringTable.apC(), StringComparison.Ordinal)) != 1)))
 				{
-					wrapPanel.Children.Add(owner.CreateButton(StringTable.Ji() + ((context.current.Label.Length > 0) ? context.current.Label.ToLower(formatCulture) : StringTable.apj()), context.A));
+					wrapPanel.Children.Add(owner.CreateButton(StringTable.Ji() + ((context.current.Label.Length > 0) ? context.current.Label.ToLower(formatCulture) : StringTable.apj()), context.ClearPart));
 				}
 			}
 		}
 
 		internal void OnAddPart()
 		{
-			owner.A(key, slot, false, false);
+			owner.AddPart(key, slot, false, false);
 		}
 
 		internal void OnRemovePart()
 		{
-			owner.A(key, slot, false, true);
+			owner.AddPart(key, slot, false, true);
 		}
 
 		internal void OnRenamePart()
 		{
-			owner.A(key, slot, true, false);
+			owner.AddPart(key, slot, true, false);
 		}
 
 		internal void OnSelectNext()
@@ -1704,11 +1704,11 @@ internal sealed partial class ClipTreePanel : DockPanel
 			if (owner.pendingFrame.HasValue)
 			{
 				owner.pendingFrame = null;
-				owner.B();
+				owner.RebuildTree();
 				owner.SelectItem(key, null);
 				return;
 			}
-			owner.B(owner.pendingKey);
+			owner.ShowDetail(owner.pendingKey);
 		}
 
 		internal void OnDeleteCurrent()
@@ -1738,12 +1738,12 @@ internal sealed partial class ClipTreePanel : DockPanel
 		/// <summary>
 		/// Removes the current part's points from the rule and shows the rule again.
 		/// </summary>
-		internal void A()
+		internal void ClearPart()
 		{
 			ClipTreePanel owner = handler.owner;
 			owner.Save(handler.key, RuleEditor.ClearRule(LoadConfig(handler.key), handler.slot.Kind, handler.slot.Slot, current.Code));
-			owner.B();
-			owner.B(owner.pendingKey);
+			owner.RebuildTree();
+			owner.ShowDetail(owner.pendingKey);
 		}
 	}
 
@@ -1825,7 +1825,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 		/// <summary>
 		/// Stores the checked classes as the rule's classes.
 		/// </summary>
-		internal void A()
+		internal void SaveClasses()
 		{
 			int[] chosen = checkBoxes.Where(box => box.IsChecked.GetValueOrDefault()).Select(box => (int)box.Tag).Distinct().ToArray();
 			owner.Save(key, RuleEditor.SetRuleClasses(LoadConfig(key), slot.Kind, slot.Slot, chosen));
@@ -1863,7 +1863,7 @@ internal sealed partial class ClipTreePanel : DockPanel
 			{
 				item.IsChecked = allBox.IsChecked;
 			}
-			filter.A();
+			filter.SaveClasses();
 		}
 
 		internal bool HasOtherTag(CheckBox aa)
