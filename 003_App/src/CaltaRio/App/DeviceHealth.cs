@@ -74,7 +74,7 @@ namespace CaltaRio.App
         internal static readonly TimeSpan StaleAfter = TimeSpan.FromHours(24);
 
         /// <summary>The caption of a problem's card.</summary>
-        public static string A(HealthProblem problem) => problem switch
+        public static string GetCaption(HealthProblem problem) => problem switch
         {
             HealthProblem.Offline => StringTable.aGS(),
             HealthProblem.AuthFailed => StringTable.dx().TrimEnd('.'),
@@ -87,7 +87,7 @@ namespace CaltaRio.App
         /// has no upload, one whose last answer is older than
         /// <see cref="StaleAfter"/> is stale.
         /// </summary>
-        public static IReadOnlyList<ProblemDetail> A(IEnumerable<DeviceHealthDetail> rows, IReadOnlyDictionary<Guid, DeviceStatus> statuses)
+        public static IReadOnlyList<ProblemDetail> FindProblems(IEnumerable<DeviceHealthDetail> rows, IReadOnlyDictionary<Guid, DeviceStatus> statuses)
         {
             var problems = new List<ProblemDetail>();
             foreach (var row in rows)
@@ -105,7 +105,7 @@ namespace CaltaRio.App
         }
 
         /// <summary>How many rows are filed under the problem.</summary>
-        public static int A(IEnumerable<ProblemDetail> rows, HealthProblem problem) => rows.Count(row => row.PrimaryProblem == problem);
+        public static int CountProblem(IEnumerable<ProblemDetail> rows, HealthProblem problem) => rows.Count(row => row.PrimaryProblem == problem);
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ namespace CaltaRio.App
         }
 
         /// <summary>The stored checks by device; none when the file does not exist yet.</summary>
-        public Dictionary<Guid, DeviceStatus> A()
+        public Dictionary<Guid, DeviceStatus> Load()
         {
             if (!File.Exists(path))
                 return new Dictionary<Guid, DeviceStatus>();
@@ -132,7 +132,7 @@ namespace CaltaRio.App
 
         public void Update(IEnumerable<DeviceStatus?> results)
         {
-            var all = A();
+            var all = Load();
             foreach (var status in results.OfType<DeviceStatus>())
             {
                 all[status.DeviceId] = status.LastUtc is null && all.TryGetValue(status.DeviceId, out var before)
@@ -168,8 +168,6 @@ namespace CaltaRio.App
             File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(list));
             File.Move(temp, path, true);
         }
-
-        public void A(IEnumerable<CameraGroup> groups) => Save(groups);
     }
 
     /// <summary>Host names and addresses in one comparable form (001's address key).</summary>

@@ -597,7 +597,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
     {
         try
         {
-            deviceStatusById = await Task.Run(healthMonitor.A);
+            deviceStatusById = await Task.Run(healthMonitor.Load);
             RefreshSummary();
             UpdateSelectAllState();
             UpdateSelectAllTickState();

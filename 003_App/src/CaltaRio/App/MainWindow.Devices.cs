@@ -62,7 +62,7 @@ public partial class MainWindow
 			// through cameraCatalog.
 			int index = alertItems.IndexOf(group);
 			alertItems[index] = updated;
-			cameraCatalog.A(alertItems);
+			cameraCatalog.Save(alertItems);
 			DeviceGrid.SelectedItem = updated;
 			ShowInfoStatus(StringTable.ResourceText5714() + updated.Name + StringTable.fV());
 		}

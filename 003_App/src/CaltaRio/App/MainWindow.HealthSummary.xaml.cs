@@ -176,7 +176,7 @@ public partial class MainWindow : Window, IMainView {
         highlightedIndicator = CreateHealthCard(byScope, StringTable.aGr(), null);
         // One card is made per HealthProblem value, each filtering on its own type. The first
         // card, with a null problem, clears the filter.
-        foreach (HealthProblem p in Enum.GetValues<HealthProblem>()) healthProblemIndicators[p] = CreateHealthCard(byScope, HealthSummaryCalculator.A(p), p);
+        foreach (HealthProblem p in Enum.GetValues<HealthProblem>()) healthProblemIndicators[p] = CreateHealthCard(byScope, HealthSummaryCalculator.GetCaption(p), p);
         columnsGrid = new DataGrid {
             AutoGenerateColumns = false, IsReadOnly = true,
             HeadersVisibility = DataGridHeadersVisibility.Column, CanUserAddRows = false,
@@ -233,10 +233,10 @@ public partial class MainWindow : Window, IMainView {
         // Device statuses are loaded once and cached. Later refreshes reuse the cached dictionary
         // until it is cleared elsewhere. With no health monitor, an empty dictionary is used, so
         // every device counts as unregistered.
-        deviceStatusById ??= healthMonitor?.A() ?? new Dictionary<Guid, DeviceStatus>();
+        deviceStatusById ??= healthMonitor?.Load() ?? new Dictionary<Guid, DeviceStatus>();
         var rows = managedNodes.Select(node => node.Camera)
             .Select(new DeviceHealthMapper { Window = this }.CreateHealthRow).ToArray();
-        var built = HealthSummaryCalculator.A(rows, deviceStatusById);
+        var built = HealthSummaryCalculator.FindProblems(rows, deviceStatusById);
         // Rows are merged into recordingItems by DeviceId rather than replacing the collection.
         // This keeps the grid's default view, and the filter set on it, attached.
         DataGridHelper.A<ProblemDetail>(recordingItems, built, detail => detail.DeviceId, false);
@@ -252,7 +252,7 @@ public partial class MainWindow : Window, IMainView {
             SetBorderEmphasis(overallCard, selectedHealthProblem is null);
         }
         foreach (var (p, (text, card)) in healthProblemIndicators) {
-            var n = HealthSummaryCalculator.A(built, p);
+            var n = HealthSummaryCalculator.CountProblem(built, p);
             text.Text = n.ToString(NumberFormatHolder.Provider);
             // Zero problems uses the muted colour. Stale and NoUpload get one colour and every
             // other problem type gets another.
