@@ -70,7 +70,7 @@ public sealed partial class MainWindow2 : Window
 			string remoteChannel = ((device.RemoteChannel > 0) ? device.RemoteChannel.ToString(CultureInfo.InvariantCulture) : StringTable.StringAt2());
 			// The raw device is attached to the row only when ShowAll is set; otherwise the row
 			// carries null.
-			return new CameraRow2(slot, label, name, device.Address, ProtocolMapper.NormalizeProtocol(device.Protocol), port, remoteChannel, status, online, a(device.Slot), ShowAll ? device : null);
+			return new CameraRow2(slot, label, name, device.Address, ProtocolMapper.NormalizeProtocol(device.Protocol), port, remoteChannel, status, online, GetSlotLabel(device.Slot), ShowAll ? device : null);
 		}
 
 		internal bool IsListed(CameraRow2 row)
@@ -80,7 +80,7 @@ public sealed partial class MainWindow2 : Window
 
 		internal void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			Window.R();
+			Window.UpdateClearButton();
 		}
 	}
 
@@ -126,12 +126,12 @@ public sealed partial class MainWindow2 : Window
 
 		internal void OnSyncClick(object sender, RoutedEventArgs e)
 		{
-			Owner.S();
+			Owner.SyncClock();
 		}
 
 		internal async void OnRefreshClick(object sender, RoutedEventArgs e)
 		{
-			await Owner.s();
+			await Owner.RetryAsync();
 		}
 
 		internal async void OnRestartClick(object sender, RoutedEventArgs e)
@@ -144,7 +144,7 @@ public sealed partial class MainWindow2 : Window
 			MainWindow2 owner = Owner;
 			RadioButton radioButton = Owner.disableRadio;
 			// A missing radio button counts as unchecked, so the call passes true.
-			await owner.B(radioButton == null || !radioButton.IsChecked.GetValueOrDefault());
+			await owner.SwitchOverrideAsync(radioButton == null || !radioButton.IsChecked.GetValueOrDefault());
 		}
 	}
 
@@ -201,14 +201,14 @@ public sealed partial class MainWindow2 : Window
 	private sealed partial class CameraItemBuilder
 	{
 		/// <summary>A row of a recorder channel when the recorder lists no devices on its slots.</summary>
-		internal CameraRow2 A(ChannelInfo channel)
+		internal CameraRow2 BuildChannelItem(ChannelInfo channel)
 		{
 			string status = !channel.StateKnown ? StringTable.StringAt2() : channel.Online ? StringTable.amL() : StringTable.aml();
-			return new CameraRow2(channel.Number, StringTable.StringAt58() + channel.Number, channel.Name, StringTable.StringAt2(), StringTable.StringAt2(), StringTable.StringAt2(), StringTable.StringAt2(), status, channel.Online, a(channel.Number), null);
+			return new CameraRow2(channel.Number, StringTable.StringAt58() + channel.Number, channel.Name, StringTable.StringAt2(), StringTable.StringAt2(), StringTable.StringAt2(), StringTable.StringAt2(), status, channel.Online, GetSlotLabel(channel.Number), null);
 		}
 
 		/// <summary>What the page keeps to show of a slot (the address it put a camera on it with).</summary>
-		internal string a(int slot)
+		internal string GetSlotLabel(int slot)
 		{
 			return Window.indexLabels.GetValueOrDefault(slot) ?? StringTable.StringAt2();
 		}

@@ -83,7 +83,7 @@ public sealed partial class MainWindow2 : Window
         {
         }
 
-        internal int GetIndex() => Context.Owner.a(ResourceKey);
+        internal int GetIndex() => Context.Owner.FindEditorIndex(ResourceKey);
 
         internal void ApplySupport()
         {

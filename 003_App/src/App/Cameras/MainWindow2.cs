@@ -292,7 +292,7 @@ public sealed partial class MainWindow2 : Window
         // statuses that pass the configured filter.
         CameraRow2[] items = list != null
             ? list.Select(builder.BuildItem).ToArray()
-            : cameraStatuses.Where(DelegateCache.Instance.IsChannelConfigured).Select(builder.A).ToArray();
+            : cameraStatuses.Where(DelegateCache.Instance.IsChannelConfigured).Select(builder.BuildChannelItem).ToArray();
         // The existing rows are recorded before merging, so the PropertyChanged subscription below
         // can be limited to rows the builder treats as listed.
         builder.ExcludedItems = rows.ToHashSet();
@@ -1086,7 +1086,7 @@ public sealed partial class MainWindow2 : Window
     private bool IsEditorSupported(SettingsPanel editor) => editor.Supported != false;
 
     /// <summary>The position of the resource's editor among the page's editors; -1 when it has none.</summary>
-    private int a(string resource) => sections.FindIndex(editor => editor.Resource == resource);
+    private int FindEditorIndex(string resource) => sections.FindIndex(editor => editor.Resource == resource);
 
     /// <summary>Hides the editors (and sections) of what the device lacks.</summary>
     private void RefreshVisibility()
@@ -1214,20 +1214,20 @@ public sealed partial class MainWindow2 : Window
         => await (await ConnectAsync(token)).WriteResourceAsync(document, cameraIndex, token);
 
     /// <summary>Sets the device clock to this computer's.</summary>
-    private async void S()
+    private async void SyncClock()
     {
         await RunGuardedAsync(StringTable.IE(), new DateValidationContext { Recorder = this, LastSyncTime = DateTime.Now }.SyncTimeAsync, TimeSpan.FromSeconds(30));
     }
 
     /// <summary>After a failed run: reads the device again.</summary>
-    private async Task s()
+    private async Task RetryAsync()
     {
         lastError2 = null;
         await ReloadViewAsync();
     }
 
     /// <summary>Switches the device's override on or off as the finish page chose.</summary>
-    private async Task B(bool enable)
+    private async Task SwitchOverrideAsync(bool enable)
     {
         if (await RunGuardedAsync(StringTable.Ig(), async token => await (await ConnectAsync(token)).SetOverrideAsync(enable, token), TimeSpan.FromSeconds(30)))
             await RefreshAsync();
@@ -1342,8 +1342,6 @@ public sealed partial class MainWindow2 : Window
         if (addButton != null && !hasChanges) addButton.Visibility = currentAccess.Lineup ? Visibility.Visible : Visibility.Collapsed;
         if (leftBorder != null && !hasChanges) leftBorder.Visibility = currentAccess.Accounts ? Visibility.Visible : Visibility.Collapsed;
     }
-
-    private void R() => UpdateClearButton();
 
     private void OnProgressSizeChanged(object sender, SizeChangedEventArgs e) => FitGridHeight();
 
