@@ -246,7 +246,7 @@ public sealed partial class CameraTile : Border
             {
                 return;
             }
-            new DataFolder(CaltaRio.App.App.DataRoot).A(snapshotArgs.Filename, null);
+            new DataFolder(CaltaRio.App.App.DataRoot).MoveIntoFolder(snapshotArgs.Filename, null);
             CaltaRio.App.App.Audit.A(StringTable.aZK(), StringTable.kp(), tile.Config?.Id, null, null, null);
             tile.noticeHandlers?.Invoke(StringTable.aZk());
         }

@@ -166,7 +166,7 @@ public sealed partial class CameraTile : Border
 		public string Suffix;
 		public CameraTile Owner;
 
-		internal string ResolvePath() => new DataFolder(CaltaRio.App.App.DataRoot).A(FilePath, Suffix);
+		internal string ResolvePath() => new DataFolder(CaltaRio.App.App.DataRoot).MoveIntoFolder(FilePath, Suffix);
 	}
 
 	private sealed class SnapshotCompletion

@@ -29,7 +29,7 @@ internal sealed class DataFolder
     public string Folder { get; private set; }
 
     /// <summary>Makes <paramref name="folder"/> the folder from now on.</summary>
-    public void A(string folder)
+    public void SetFolder(string folder)
     {
         Directory.CreateDirectory(folder);
         Directory.CreateDirectory(dataRoot);
@@ -41,7 +41,7 @@ internal sealed class DataFolder
     /// The videos and pictures under the folder, newest first; files still being written (in
     /// <paramref name="activeFiles"/>) are left out.
     /// </summary>
-    public IEnumerable<RecordingItem> A(HashSet<string> activeFiles)
+    public IEnumerable<RecordingItem> ListRecordings(HashSet<string> activeFiles)
     {
         if (!Directory.Exists(Folder))
             return Array.Empty<RecordingItem>();
@@ -56,7 +56,7 @@ internal sealed class DataFolder
     /// Moves a file written elsewhere into the folder, named <paramref name="name"/> (its own name
     /// when null) on a free path; a file already there keeps its place. Returns where it is now.
     /// </summary>
-    public string A(string file, string? name)
+    public string MoveIntoFolder(string file, string? name)
     {
         string fileName = name ?? Path.GetFileName(file);
         if (string.Equals(Path.GetDirectoryName(Path.GetFullPath(file)), Path.GetFullPath(Folder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)
@@ -69,5 +69,5 @@ internal sealed class DataFolder
     }
 
     /// <summary>Moves a file the SDK worker wrote into the folder under <paramref name="name"/>.</summary>
-    public string Import(string file, string name) => A(file, name);
+    public string Import(string file, string name) => MoveIntoFolder(file, name);
 }

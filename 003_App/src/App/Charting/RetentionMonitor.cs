@@ -68,7 +68,7 @@ internal sealed partial class RetentionMonitor {
             // Runs the folder walk and name filtering off the UI thread. Only files whose names
             // parse with a non-empty fourth part and whose full path lies under the data root or
             // the data folder are kept.
-            string[] files = await Task.Run(() => folder.A(new HashSet<string>())
+            string[] files = await Task.Run(() => folder.ListRecordings(new HashSet<string>())
                 .Select(entry => entry.Path)
                 .Where(delegate (string path) {
                     var parsed = ClipNaming.a(Path.GetFileName(path));

@@ -304,7 +304,7 @@ public sealed partial class RecordingsWindow : Window
         // The set is read into a local before the background scan so the task keeps the set chosen
         // for this call even if a later refresh replaces the field meanwhile.
         var files = this.activeFiles;
-        List<RecordingItem> rows = await Task.Run(() => dataFolder.A(files).ToList());
+        List<RecordingItem> rows = await Task.Run(() => dataFolder.ListRecordings(files).ToList());
         // Checked after the await because the scan runs off the UI thread; a stale result must not
         // overwrite a newer one, and a window that is closing must not be updated.
         if (generation != refreshGeneration || isClosing)
@@ -505,7 +505,7 @@ public sealed partial class RecordingsWindow : Window
             };
             if (dialog.ShowDialog(Owner) == true)
             {
-                dataFolder.A(dialog.FolderName);
+                dataFolder.SetFolder(dialog.FolderName);
                 folderBox.Text = dataFolder.Folder;
                 folderBox.ToolTip = dataFolder.Folder;
                 RefreshListAsync();
