@@ -282,7 +282,7 @@ internal sealed partial class RecordingBrowserPanel : DockPanel
         {
             get
             {
-                if (ClipNaming.a(Name) is (var when, _, _, var lens))
+                if (ClipNaming.ParseRecordingName(Name) is (var when, _, _, var lens))
                     return (when, lens, StringTable.StringAt3());
 
                 var legacy = Regex.Match(Name, StringTable.LegacyNamePattern());

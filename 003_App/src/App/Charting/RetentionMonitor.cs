@@ -71,7 +71,7 @@ internal sealed partial class RetentionMonitor {
             string[] files = await Task.Run(() => folder.ListRecordings(new HashSet<string>())
                 .Select(entry => entry.Path)
                 .Where(delegate (string path) {
-                    var parsed = ClipNaming.a(Path.GetFileName(path));
+                    var parsed = ClipNaming.ParseRecordingName(Path.GetFileName(path));
                     if (parsed.HasValue && !string.IsNullOrEmpty(parsed.Value.Item4)) {
                         // Prefix match is case-insensitive, matching how Windows treats paths; a
                         // sibling folder whose name merely starts with a root's name would also
@@ -126,7 +126,7 @@ internal sealed partial class RetentionMonitor {
         // Tiles with no matching camera are ignored.
         if (match.HasValue) {
             (CameraConfig camera, int channel) = match.Value;
-            await A(camera, channel, tile, false);
+            await ShowFootageSearchAsync(camera, channel, tile, false);
         }
     }
 
@@ -153,7 +153,7 @@ internal sealed partial class RetentionMonitor {
     public async Task PickAsync() {
         var window = new ChooseCameraWindow(host, new HashSet<string>());
         if (await DialogHost.ShowOwnedDialogAsync(window, host.Window) == true && window.Chosen is { } chosen) {
-            await A(chosen.Camera, chosen.Channel, null, false);
+            await ShowFootageSearchAsync(chosen.Camera, chosen.Channel, null, false);
         }
     }
 
@@ -168,7 +168,7 @@ internal sealed partial class RetentionMonitor {
     /// Shows the footage search for the camera and channel over the last hour (a playing tile's
     /// range is not known here), and starts it when <paramref name="start"/> is set.
     /// </summary>
-    private Task A(CameraConfig camera, int channel, CameraTile? tile, bool start) {
+    private Task ShowFootageSearchAsync(CameraConfig camera, int channel, CameraTile? tile, bool start) {
         DateTimeOffset now = DateTimeOffset.Now;
         Page.SelectTab(DiagnosticsPanel.TabHeaders[0]);
         Page.Scan.ApplySelection(camera.Id, channel, now.AddHours(-1), now, ClipAnalyzer.Way.Auto);

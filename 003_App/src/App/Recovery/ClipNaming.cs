@@ -29,6 +29,6 @@ internal static class ClipNaming
     public static readonly IReadOnlyList<string> ImageExtensions = [".jpg", ".jpeg", ".png", ".bmp"];
 
     /// <summary>The stamp, session, key-frame count and trigger of a recording file name; null when it is none.</summary>
-    public static (DateTime Timestamp, Guid Session, int KeyFrames, string? Trigger)? a(string fileName) =>
+    public static (DateTime Timestamp, Guid Session, int KeyFrames, string? Trigger)? ParseRecordingName(string fileName) =>
         FileNaming.ParseRecordingName(fileName);
 }
