@@ -192,7 +192,7 @@ internal sealed partial class ClipAnalyzer
 	/// and colours, the frame becomes its picture when the quality scorer rates it best, and what
 	/// the channel's rules raise is stored with its rule and counted.
 	/// </summary>
-	private async Task A(byte[] jpeg, DateTimeOffset time, (AiModel, ObjectDetector)[] models, ModelState[] states, CancellationToken cancellation)
+	private async Task AnalyzeFrameAsync(byte[] jpeg, DateTimeOffset time, (AiModel, ObjectDetector)[] models, ModelState[] states, CancellationToken cancellation)
 	{
 		BitmapSource image = ImageOps.DecodeImage(jpeg);
 		DateTime at = time.LocalDateTime;
@@ -248,7 +248,7 @@ internal sealed partial class ClipAnalyzer
 			HashSet<int> tracked = state.detector.Tracks.Select(track => track.Id).ToHashSet();
 			foreach (var (key, record) in state.frameRecords.Where(pair => !tracked.Contains(pair.Key)).ToArray())
 			{
-				A(state, key, record);
+				CloseRecord(state, key, record);
 			}
 		}
 	}
@@ -260,7 +260,7 @@ internal sealed partial class ClipAnalyzer
 	/// Ends one open record: it is stored as a recording event and counted, unless the state is a
 	/// trial (Dry) or the record began before the piece's own start (pre-roll).
 	/// </summary>
-	private void A(ModelState state, int key, ModelState.FrameRecord record)
+	private void CloseRecord(ModelState state, int key, ModelState.FrameRecord record)
 	{
 		state.frameRecords.Remove(key);
 		if (state.Dry || record.start < state.dryAt)
@@ -385,7 +385,7 @@ internal sealed partial class ClipAnalyzer
 			{
 				foreach (var (key, record) in state.frameRecords.ToArray())
 				{
-					A(state, key, record);
+					CloseRecord(state, key, record);
 				}
 			}
 		}
@@ -407,7 +407,7 @@ internal sealed partial class ClipAnalyzer
 		int rate = UsageMonitor.LooksPerSecond(CurrentSettings);
 		await foreach (var (time, jpeg) in RecordingSource.StreamFrames(camera, channel, from, to, rate, keyFramesOnly, SetCard, cancellation))
 		{
-			await A(jpeg, time, models, states, cancellation);
+			await AnalyzeFrameAsync(jpeg, time, models, states, cancellation);
 			onFrame(time);
 		}
 	}
@@ -552,7 +552,7 @@ internal sealed partial class ClipAnalyzer
 			{
 				foreach (var (key, record) in state.frameRecords.ToArray())
 				{
-					A(state, key, record);
+					CloseRecord(state, key, record);
 				}
 			}
 			// Whatever stretch of the piece produced no frame is credited at the end, so the
@@ -593,7 +593,7 @@ internal sealed partial class ClipAnalyzer
 				}
 				last = time;
 				lastFrameAt = DateTime.UtcNow;
-				await A(bytes, time, models, states, cancellation);
+				await AnalyzeFrameAsync(bytes, time, models, states, cancellation);
 				onFrame(time);
 				queue.Enqueue(time);
 				if (queue.Count > 8)
