@@ -571,7 +571,7 @@ internal sealed partial class ClipAnalyzer
 			DateTimeOffset last = DateTimeOffset.MinValue;
 			DateTime lastFrameAt = DateTime.UtcNow;
 			Queue<DateTimeOffset> queue = new Queue<DateTimeOffset>();
-			int restarts = 0;
+			int slowdowns = 0;
 			while (!cancellation.IsCancellationRequested)
 			{
 				byte[] bytes = await OnUiAsync<byte[]>(() => tile.CapturePreviewAsync(cancellation));
@@ -601,9 +601,9 @@ internal sealed partial class ClipAnalyzer
 					queue.Dequeue();
 				}
 				// The last 8 frame times span 7 intervals. If they average over 1.1 s, playback is
-				// restarted. The restarts are capped at 6, and the cap is also set after a restart
-				// fails.
-				if (queue.Count != 8 || restarts >= 6)
+				// slowed down a step. The slow-down steps are capped at 6, and the cap is also set
+				// after a step fails.
+				if (queue.Count != 8 || slowdowns >= 6)
 				{
 					continue;
 				}
@@ -615,12 +615,12 @@ internal sealed partial class ClipAnalyzer
 				try
 				{
 					await OnUiAsync(tile.SlowerAsync);
-					restarts++;
+					slowdowns++;
 					queue.Clear();
 				}
 				catch (Exception ex) when (ex is InvalidOperationException || ex is NotSupportedException)
 				{
-					restarts = 6;
+					slowdowns = 6;
 				}
 			}
 		}
