@@ -1090,9 +1090,7 @@ public partial class MainWindow
             }
         }
 
-        internal Func<Task> A() => ArriveAsync;
-
-        private async Task ArriveAsync()
+        internal async Task ArriveAsync()
         {
             if (Interlocked.Decrement(ref remaining) <= 0)
             {
@@ -1118,7 +1116,7 @@ public partial class MainWindow
     {
         /// <summary>Every field that fails is flagged: no day, a time that does not parse, or an end not after
         /// the start. An end later than <paramref name="now"/> is cut to it.</summary>
-        internal static PlaybackRange A(DateTime? day, string startText, string endText, DateTimeOffset now)
+        internal static PlaybackRange Parse(DateTime? day, string startText, string endText, DateTimeOffset now)
         {
             PlaybackRangeError errors = PlaybackRangeError.None;
             if (day is not { } date)

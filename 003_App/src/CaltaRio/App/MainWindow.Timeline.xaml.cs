@@ -183,7 +183,7 @@ public partial class MainWindow : Window, IMainView
 
     private bool TryParseRange(out DateTimeOffset start, out DateTimeOffset end)
     {
-        PlaybackRange range = PlaybackRangeParser.A(
+        PlaybackRange range = PlaybackRangeParser.Parse(
             dateCalendar.SelectedDate, startTimeTextBox.Text, endTimeTextBox.Text, DateTimeOffset.Now);
         start = range.Start;
         end = range.End;

@@ -318,7 +318,7 @@ public partial class MainWindow : Window, IMainView
 
         internal Task<bool> LoadItemAsync(DeviceTreeItem item, int index)
         {
-            return Window.TryStartPlaybackAsync(item, Window.drawerState.entries[index], Start7, End5, Options.A(),
+            return Window.TryStartPlaybackAsync(item, Window.drawerState.entries[index], Start7, End5, Options.ArriveAsync,
                 Replace);
         }
     }
@@ -346,7 +346,7 @@ public partial class MainWindow : Window, IMainView
         internal Task<bool> LoadSourceAsync(DeviceTreeItem item, int index)
         {
             return Window.TryStartPlaybackAsync(item, Sources[index], Window.lastRefreshTime, Window.lastSnapshotTime,
-                Options.A(), false);
+                Options.ArriveAsync, false);
         }
 
         internal bool IsSkipped(CameraTile tile, int index)
