@@ -340,7 +340,7 @@ public sealed partial class MainWindow2 : Window
                 // Caches the camera address under its slot number for later display; this happens
                 // only on success.
                 Owner.indexLabels[slot] = settings.Address;
-                ConnectionGate.A(settings.Address, settings.User, settings.Password);
+                ConnectionGate.Remember(settings.Address, settings.User, settings.Password);
                 // The message always starts with the slot number; the detail from the recorder is
                 // appended only when one was returned.
                 return string.Concat($"{StringTable.BBG()}{slot}", detail == null ? StringTable.StringAt2() : string.Concat(StringTable.StringAt11(), detail));

@@ -22,8 +22,6 @@ internal static class ConnectionGate
     /// <summary>A device took the sign-in: it is kept as one that works.</summary>
     public static void Allow(string address, string user, string password) => Remember(address, user, password);
 
-    public static void A(string address, string user, string password) => Remember(address, user, password);
-
     /// <summary>The password kept for the address and user; for the address alone when none is kept for the user; null when none.</summary>
     public static string? RecallPassword(string address, string user)
     {
