@@ -175,7 +175,7 @@ internal sealed partial class RuleEditorPanel : StackPanel {
   /// way its forward arrow points (001's IN, AlertEngine.IsCrossing), then the way back (Mn). A
   /// counting line takes both, worded by its direction (LabelFormatter.LocalizePair); another line
   /// takes the one way its direction names (RuleConverters.LineDirections: both, IN, Mn), or both.</summary>
-  private (string, string, bool, bool) B(string direction) {
+  private (string, string, bool, bool) GetCrossingWays(string direction) {
     if (Ways) {
       var (inbound, outbound) = global::Attendance.LabelFormatter.LocalizePair(direction);
       return (inbound, outbound, true, true);
@@ -424,7 +424,7 @@ internal sealed partial class RuleEditorPanel : StackPanel {
     /// on either side of its midpoint and point opposite ways, each with its
     /// label. A short line moves them closer to the midpoint.</summary>
     private void DrawDirections(DrawingContext dc, RuleState rule) {
-      var (forwardLabel, backwardLabel, forwardActive, backwardActive) = owner.B(rule.direction);
+      var (forwardLabel, backwardLabel, forwardActive, backwardActive) = owner.GetCrossingWays(rule.direction);
       var start = rule.points[0];
       var end = rule.points[1];
       var along = end - start;

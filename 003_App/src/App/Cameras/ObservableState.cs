@@ -36,12 +36,12 @@ namespace App.Cameras
                 {
                     // Taken under the lock so the check doesn't interleave with other locked
                     // access to the cached value.
-                    return (A() is not null);
+                    return (GetCachedValue() is not null);
                 }
             }
         }
 
         /// <summary>The value last cached; null while none is.</summary>
-        private static string? A() => cachedValue;
+        private static string? GetCachedValue() => cachedValue;
     }
 }
