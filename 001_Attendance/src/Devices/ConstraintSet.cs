@@ -14,9 +14,9 @@ public sealed record ConstraintSet(
     bool HasSensitivity,
     IReadOnlyList<DetectionZone> Rules)
 {
-    /// <summary>The rules; settable on a copy (A) whose rules are replaced.</summary>
+    /// <summary>The rules; settable on a copy (Copy) whose rules are replaced.</summary>
     public IReadOnlyList<DetectionZone> Rules { get; set; } = Rules;
 
     /// <summary>A copy to change before writing.</summary>
-    public ConstraintSet A() => this with { };
+    public ConstraintSet Copy() => this with { };
 }

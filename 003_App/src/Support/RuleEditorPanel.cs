@@ -123,7 +123,7 @@ internal sealed partial class RuleEditorPanel : StackPanel {
     get {
       // The template is copied before its rules are replaced, so reading Value leaves Templates
       // unchanged.
-      var template = Templates.A();
+      var template = Templates.Copy();
       template.Rules = rules.Select(ToRule).ToArray();
       return global::Devices.RuleConverters.SerializeRules(template);
     }
