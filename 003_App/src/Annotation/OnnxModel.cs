@@ -112,7 +112,7 @@ internal sealed class OnnxModel : IInferenceInfo, IDisposable
 
             if (!OutputsMatch(gpuSession, cpuSession, sample, scale, Name))
             {
-                CaltaRio.App.App.Audit.A(StringTable.aqk(), StringTable.aqL(), null, Name, null, null);
+                CaltaRio.App.App.Audit.Record(StringTable.aqk(), StringTable.aqL(), null, Name, null, null);
                 Device = StringTable.aql();
                 gpuSession.Dispose();
                 return null;
@@ -120,7 +120,7 @@ internal sealed class OnnxModel : IInferenceInfo, IDisposable
 
             OnGpu = true;
             Device = StringTable.aqM() + adapter.Name;
-            CaltaRio.App.App.Audit.A(StringTable.aqk(), StringTable.StringAt357(), null, Name, null, null);
+            CaltaRio.App.App.Audit.Record(StringTable.aqk(), StringTable.StringAt357(), null, Name, null, null);
             return gpuSession;
         }
         catch (Exception ex)
@@ -132,7 +132,7 @@ internal sealed class OnnxModel : IInferenceInfo, IDisposable
         {
             // Disposes a half-built GPU session so a failed probe keeps no device resources.
             gpuSession?.Dispose();
-            CaltaRio.App.App.Audit.A(StringTable.aqk(), StringTable.aqm(), null, ex.GetType().Name, null, null);
+            CaltaRio.App.App.Audit.Record(StringTable.aqk(), StringTable.aqm(), null, ex.GetType().Name, null, null);
             Device = StringTable.aqN();
             return null;
         }
@@ -211,7 +211,7 @@ internal sealed class OnnxModel : IInferenceInfo, IDisposable
         catch (OnnxRuntimeException)
         when (OnGpu)
         {
-            CaltaRio.App.App.Audit.A(StringTable.aqk(), StringTable.aqn(), null, Name, null, null);
+            CaltaRio.App.App.Audit.Record(StringTable.aqk(), StringTable.aqn(), null, Name, null, null);
             // The failed session is replaced and the run retried once on the CPU; a second failure
             // propagates.
             session.Dispose();

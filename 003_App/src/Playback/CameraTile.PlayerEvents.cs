@@ -71,7 +71,7 @@ public sealed partial class CameraTile : Border
         }
         catch (Exception aaa) when (!(aaa is OutOfMemoryException))
         {
-            CaltaRio.App.App.Audit.A(StringTable.aZH(), StringTable.StringAt299(), this.Config?.Id,
+            CaltaRio.App.App.Audit.Record(StringTable.aZH(), StringTable.StringAt299(), this.Config?.Id,
                 aaa.GetType().Name, null, null);
         }
     }
@@ -84,7 +84,7 @@ public sealed partial class CameraTile : Border
         }
         catch (Exception aaa) when (!(aaa is OutOfMemoryException))
         {
-            CaltaRio.App.App.Audit.A(StringTable.aZh(), StringTable.StringAt299(), this.Config?.Id,
+            CaltaRio.App.App.Audit.Record(StringTable.aZh(), StringTable.StringAt299(), this.Config?.Id,
                 aaa.GetType().Name, null, null);
         }
     }
@@ -220,7 +220,7 @@ public sealed partial class CameraTile : Border
             {
                 return;
             }
-            CaltaRio.App.App.Audit.A(StringTable.aZI(), StringTable.aZi(), tile.Config?.Id, null, null, null);
+            CaltaRio.App.App.Audit.Record(StringTable.aZI(), StringTable.aZi(), tile.Config?.Id, null, null, null);
             tile.infoText.Text = tile.devicePlaybackActive
                 ? StringTable.aZj()
                 : tile.IsRecording ? StringTable.ajY() : StringTable.aZJ();
@@ -247,7 +247,7 @@ public sealed partial class CameraTile : Border
                 return;
             }
             new DataFolder(CaltaRio.App.App.DataRoot).MoveIntoFolder(snapshotArgs.Filename, null);
-            CaltaRio.App.App.Audit.A(StringTable.aZK(), StringTable.kp(), tile.Config?.Id, null, null, null);
+            CaltaRio.App.App.Audit.Record(StringTable.aZK(), StringTable.kp(), tile.Config?.Id, null, null, null);
             tile.noticeHandlers?.Invoke(StringTable.aZk());
         }
     }
@@ -263,7 +263,7 @@ public sealed partial class CameraTile : Border
             {
                 return;
             }
-            CaltaRio.App.App.Audit.A(StringTable.aZI(), StringTable.StringAt299(), tile.Config?.Id,
+            CaltaRio.App.App.Audit.Record(StringTable.aZI(), StringTable.StringAt299(), tile.Config?.Id,
                 StringTable.aZL(), null, null);
             // A stream source gets a retry instead of a failure; the retry only proceeds while
             // streamAddress is still the same Uri instance, so changing the source cancels it.
@@ -291,7 +291,7 @@ public sealed partial class CameraTile : Border
             {
                 return;
             }
-            CaltaRio.App.App.Audit.A(StringTable.aZI(), StringTable.aZm(), tile.Config?.Id, null, null, null);
+            CaltaRio.App.App.Audit.Record(StringTable.aZI(), StringTable.aZm(), tile.Config?.Id, null, null, null);
             // Same rule as for failure: an ended stream is retried rather than shown as Ended,
             // unless playback comes from the device or there is no stream address.
             if (!tile.devicePlaybackActive && tile.streamAddress is not null)
@@ -452,7 +452,7 @@ public sealed partial class CameraTile : Border
                 await tile.ResetToOfflineAsync(false);
                 tile.infoText.Text = StringTable.StringAt2();
                 tile.ApplyState(CaltaRio.App.TileState.Failed, StringTable.StringAt2());
-                CaltaRio.App.App.Audit.A(StringTable.azd(), StringTable.ResourceText5962(), tile.Config?.Id,
+                CaltaRio.App.App.Audit.Record(StringTable.azd(), StringTable.ResourceText5962(), tile.Config?.Id,
                     StringTable.ResourceText5963(), null, null);
                 tile.updatedHandlers?.Invoke(tile);
             }

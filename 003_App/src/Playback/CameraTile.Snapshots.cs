@@ -96,7 +96,7 @@ public sealed partial class CameraTile : Border
 			}
 			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or FileFormatException)
 			{
-				CaltaRio.App.App.Audit.A(StringTable.aZo(), StringTable.aZP(), (Guid?)null, ex.GetType().Name, (string?)null, (long?)null);
+				CaltaRio.App.App.Audit.Record(StringTable.aZo(), StringTable.aZP(), (Guid?)null, ex.GetType().Name, (string?)null, (long?)null);
 				return SourcePath;
 			}
 		}
@@ -188,7 +188,7 @@ public sealed partial class CameraTile : Border
 
 		internal void LogFailure()
 		{
-			CaltaRio.App.App.Audit.A(StringTable.aZp(), StringTable.StringAt299(), Completion.CorrelationId, Task.Exception.GetBaseException().GetType().Name, (string?)null, (long?)null);
+			CaltaRio.App.App.Audit.Record(StringTable.aZp(), StringTable.StringAt299(), Completion.CorrelationId, Task.Exception.GetBaseException().GetType().Name, (string?)null, (long?)null);
 			Completion.Resolver.Owner.LogEvent(StringTable.aZQ(), StringTable.aZq());
 		}
 	}
@@ -242,7 +242,7 @@ public sealed partial class CameraTile : Border
 			}
 			catch (Exception ex) when (ex is InvalidOperationException or IOException or OperationCanceledException)
 			{
-				CaltaRio.App.App.Audit.A(StringTable.ResourceText5965(), StringTable.StringAt299(), CorrelationId, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
+				CaltaRio.App.App.Audit.Record(StringTable.ResourceText5965(), StringTable.StringAt299(), CorrelationId, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
 			}
 		}
 	}
@@ -410,7 +410,7 @@ public sealed partial class CameraTile : Border
 			// not confirm.
 			if (isMuted || stopSource.IsCancellationRequested)
 				return;
-			CaltaRio.App.App.Audit.A(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
+			CaltaRio.App.App.Audit.Record(StringTable.aZr(), StringTable.StringAt299(), Config?.Id, ErrorFormatter.SafeMessage(ex), (string?)null, (long?)null);
 			isMuted = true;
 			SetMainPlayerMute(true);
 			// Only clears the shared audible-tile reference when it points at this tile, leaving

@@ -408,7 +408,7 @@ public sealed partial class OrphanCameraWindow : Window
                     ? $"{orphans.Count}{StringTable.ayK()}{(_sites.Count != 1 ? $"{_sites.Count}{StringTable.ayk()}" : StringTable.ayL())}{StringTable.dI()}"
                     : $"{StringTable.ayl()}{_sites.Count}{StringTable.avo()}";
                 StatusText.SetStatus(_summary, summary, orphans.Count != 0 ? StatusTone.Warning : StatusTone.Success, true);
-                CaltaRio.App.App.Audit.A(StringTable.ayM(), StringTable.dy(), null, null, $"{_sites.Count}{StringTable.EN()}{orphans.Count}", null);
+                CaltaRio.App.App.Audit.Record(StringTable.ayM(), StringTable.dy(), null, null, $"{_sites.Count}{StringTable.EN()}{orphans.Count}", null);
             }
             catch (OperationCanceledException) when (!ReferenceEquals(sweep, _cts)) { }
             catch (Exception ex) when (ex is not OutOfMemoryException)

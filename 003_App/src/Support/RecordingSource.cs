@@ -100,7 +100,7 @@ internal static class RecordingSource
 						+ StringTable.EN() + outOfOrder.ToString(CultureInfo.InvariantCulture)
 						+ StringTable.EN() + maxBacktrack.TotalSeconds.ToString(StringTable.StringAt159(), CultureInfo.InvariantCulture)
 						+ StringTable.aww() + beforeStart.ToString(CultureInfo.InvariantCulture);
-					CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.awW(), camera.Id, null, details, null);
+					CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.awW(), camera.Id, null, details, null);
 				}
 			}
 			finally

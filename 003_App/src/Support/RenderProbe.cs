@@ -78,7 +78,7 @@ namespace Support
                 if (rendered.Value) return;
                 // Process-wide and never reset here, so every later check returns at once.
                 RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
-                CaltaRio.App.App.Audit.A(Localization.StringTable.aXj(), Localization.StringTable.aXK(), null, null, null, null);
+                CaltaRio.App.App.Audit.Record(Localization.StringTable.aXj(), Localization.StringTable.aXK(), null, null, null, null);
                 report(Localization.StringTable.aXk());
                 return;
             }

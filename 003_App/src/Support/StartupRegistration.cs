@@ -77,7 +77,7 @@ internal static class StartupRegistration
             key.DeleteValue(ValueName, throwOnMissingValue: false);
         }
 
-        CaltaRio.App.App.Audit.A(StringTable.aGp(), enabled ? StringTable.aGQ() : StringTable.Qx());
+        CaltaRio.App.App.Audit.Record(StringTable.aGp(), enabled ? StringTable.aGQ() : StringTable.Qx());
     }
 
     /// <summary>

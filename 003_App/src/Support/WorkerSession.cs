@@ -275,7 +275,7 @@ internal sealed partial class WorkerSession {
         }
         // Whenever the read loop ends, from end of stream, a parse failure or a missing process,
         // the event is audited and the session closed.
-        CaltaRio.App.App.Audit.A(Localization.StringTable.aFY(), Localization.StringTable.aFy(), cameraConfig.Id,
+        CaltaRio.App.App.Audit.Record(Localization.StringTable.aFY(), Localization.StringTable.aFy(), cameraConfig.Id,
             null, Localization.StringTable.aFZ(), null);
         Close();
         Closed.TrySetResult(new InvalidOperationException(Localization.StringTable.afA()));
@@ -306,7 +306,7 @@ internal sealed partial class WorkerSession {
         if (detached || closed) return;
         detached = true;
         Sessions.TryRemove(new KeyValuePair<string, WorkerSession>(sessionKey, this));
-        CaltaRio.App.App.Audit.A(Localization.StringTable.aFY(), Localization.StringTable.aFz(), cameraConfig.Id,
+        CaltaRio.App.App.Audit.Record(Localization.StringTable.aFY(), Localization.StringTable.aFz(), cameraConfig.Id,
             null, Localization.StringTable.aFZ(), null);
 
         // For these transports a stop request is sent and recorded in PendingStops so a later

@@ -336,7 +336,7 @@ public sealed partial class MainWindow2 : Window
                 string detail = await client.AddDeviceAsync(settings, timeout.Token);
                 // The success audit entry is written only after the recorder accepted the
                 // settings, so a failed attempt never leaves a success record.
-                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.dy(), Owner.camera.Id, null, StringTable.BBf(), null);
+                CaltaRio.App.App.Audit.Record(StringTable.anc(), StringTable.dy(), Owner.camera.Id, null, StringTable.BBf(), null);
                 // Caches the camera address under its slot number for later display; this happens
                 // only on success.
                 Owner.indexLabels[slot] = settings.Address;
@@ -348,7 +348,7 @@ public sealed partial class MainWindow2 : Window
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 ConnectedSlots.Remove(slot);
-                CaltaRio.App.App.Audit.A(StringTable.anc(), StringTable.StringAt299(), Owner.camera.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
+                CaltaRio.App.App.Audit.Record(StringTable.anc(), StringTable.StringAt299(), Owner.camera.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
                 throw;
             }
         }

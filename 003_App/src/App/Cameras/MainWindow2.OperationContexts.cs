@@ -104,17 +104,17 @@ namespace App.Cameras
                 {
                     // A start entry is written before the apply so that every attempt leaves a
                     // record, even one that later fails or is cancelled.
-                    CaltaRio.App.App.Audit.A(StringTable.BBg(), StringTable.aLt(), Owner.camera.Id);
+                    CaltaRio.App.App.Audit.Record(StringTable.BBg(), StringTable.aLt(), Owner.camera.Id);
                     try
                     {
                         await Owner.ApplyDeviceAsync(Item, Account2, linkedSource.Token);
-                        CaltaRio.App.App.Audit.A(StringTable.BBg(), StringTable.dy(), Owner.camera.Id);
+                        CaltaRio.App.App.Audit.Record(StringTable.BBg(), StringTable.dy(), Owner.camera.Id);
                     }
                     catch (Exception ex) when (ex is not OutOfMemoryException)
                     {
                         // The failure entry carries the formatted exception, and the rethrow keeps
                         // the original stack so callers still see the failure.
-                        CaltaRio.App.App.Audit.A(StringTable.BBg(), StringTable.StringAt299(), Owner.camera.Id, global::d.ErrorFormatter.SafeMessage(ex));
+                        CaltaRio.App.App.Audit.Record(StringTable.BBg(), StringTable.StringAt299(), Owner.camera.Id, global::d.ErrorFormatter.SafeMessage(ex));
                         throw;
                     }
                 }

@@ -344,7 +344,7 @@ internal sealed partial class ClipAnalyzer
 			chosen = await TrialWaysAsync(spans, models, cancellation, onProgress);
 		}
 		Used = chosen;
-		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.StringAt355(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Used}");
+		CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.StringAt355(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Used}");
 		if (Used == Way.Parallel)
 		{
 			object gate = new object();
@@ -390,7 +390,7 @@ internal sealed partial class ClipAnalyzer
 			}
 		}
 		DetectionStore.WaitForFlush(default(TimeSpan?));
-		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQo(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Events}");
+		CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.aQo(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Events}");
 		onProgress(string.Concat(StringTable.aQP(), Events.ToString(StringTable.Kl(), global::D.NumberFormatHolder.Provider), StringTable.PZ(), DescribeWay(Used)), 1.0, null);
 		return true;
 	}
@@ -497,7 +497,7 @@ internal sealed partial class ClipAnalyzer
 		}
 		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is InvalidOperationException || ex is ArgumentException)
 		{
-			CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.MR(), camera.Id, ex.GetType().Name);
+			CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.MR(), camera.Id, ex.GetType().Name);
 			return StringTable.StringAt2();
 		}
 	}
@@ -764,10 +764,10 @@ internal sealed partial class ClipAnalyzer
 			}
 			catch (Exception ex) when (!(ex is OutOfMemoryException) && !cancellation.IsCancellationRequested)
 			{
-				CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQj(), camera.Id, $"{way}{StringTable.EN()}{(global::d.ErrorFormatter.SafeMessage(ex))}");
+				CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.aQj(), camera.Id, $"{way}{StringTable.EN()}{(global::d.ErrorFormatter.SafeMessage(ex))}");
 			}
 		}
-		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQK(), camera.Id, null, string.Join(StringTable.aQk(), results.Select((r) => string.Concat(r.Item1.ToString(), StringTable.EN(), r.Item2.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQg(), r.Item3.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQH()))));
+		CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.aQK(), camera.Id, null, string.Join(StringTable.aQk(), results.Select((r) => string.Concat(r.Item1.ToString(), StringTable.EN(), r.Item2.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQg(), r.Item3.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQH()))));
 		Trials = results;
 		// Each trial yields (way, speed, coverage): speed is footage seconds per wall second, and
 		// coverage is frames per footage second. Only ways reaching a coverage of at least 0.9

@@ -38,7 +38,7 @@ namespace App.Charting
                 // audited, and the flag is cleared in every case.
                 try { DeleteExpiredFolders(root, days, DateTime.Today); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.aQC(), null, null, ex.GetType().Name); }
+                { CaltaRio.App.App.Audit.Record(StringTable.le(), StringTable.aQC(), null, null, ex.GetType().Name); }
                 finally { Interlocked.Exchange(ref running, 0); }
             });
         }
@@ -61,12 +61,12 @@ namespace App.Charting
                 // the remaining folders.
                 try { Directory.Delete(dir, true); deleted++; }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.lF(), null, null, Path.GetFileName(dir)); }
+                { CaltaRio.App.App.Audit.Record(StringTable.le(), StringTable.lF(), null, null, Path.GetFileName(dir)); }
             }
 
             if (deleted > 0)
             {
-                CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.lf(), null, null, deleted + StringTable.lG());
+                CaltaRio.App.App.Audit.Record(StringTable.le(), StringTable.lf(), null, null, deleted + StringTable.lG());
             }
             return deleted;
         }

@@ -82,7 +82,7 @@ internal static class ReportExporter
         {
             // File-access failures are written to the audit log with only the exception type name,
             // not its message.
-            global::CaltaRio.App.App.Audit.A(StringTable.aQp(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
+            global::CaltaRio.App.App.Audit.Record(StringTable.aQp(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
             StatusText.SetStatus(statusText, StringTable.StringAt42(), StatusTone.Failure, true);
         }
         catch (System.Exception ex) when (ex is not System.OutOfMemoryException)

@@ -99,7 +99,7 @@ internal sealed partial class RetentionMonitor {
                             System.IO.File.Move(source, target);
                             dictionary[source] = target;
                         } catch (System.Exception ex2) when (ex2 is System.IO.IOException || ex2 is System.UnauthorizedAccessException) {
-                            CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.aRS(), null, ex2.GetType().Name);
+                            CaltaRio.App.App.Audit.Record(StringTable.le(), StringTable.aRS(), null, ex2.GetType().Name);
                         }
                     }
                     // Raised once with the whole batch after the loop, even when the dictionary is
@@ -107,12 +107,12 @@ internal sealed partial class RetentionMonitor {
                     Events.RaiseMoved(dictionary);
                     return dictionary.Count;
                 });
-                CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.PP(), null, null, moved.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                CaltaRio.App.App.Audit.Record(StringTable.le(), StringTable.PP(), null, null, moved.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // Only refreshes a panel that already exists; the move does not create one.
                 page?.Refresh();
             }
         } catch (System.Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException) {
-            CaltaRio.App.App.Audit.A(StringTable.le(), StringTable.aRS(), null, ex.GetType().Name);
+            CaltaRio.App.App.Audit.Record(StringTable.le(), StringTable.aRS(), null, ex.GetType().Name);
         }
     }
 

@@ -86,7 +86,7 @@ namespace App.Charting
                     // next name; other exceptions propagate.
                     try { if (File.Exists(old) && !File.Exists(neu)) { File.Move(old, neu); } }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                    { CaltaRio.App.App.Audit.A(StringTable.lA(), StringTable.la(), null, ex.GetType().Name); }
+                    { CaltaRio.App.App.Audit.Record(StringTable.lA(), StringTable.la(), null, ex.GetType().Name); }
                 }
             }
             return path;

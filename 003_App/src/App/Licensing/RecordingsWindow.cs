@@ -513,7 +513,7 @@ public sealed partial class RecordingsWindow : Window
         }
         catch (Exception exc)
         {
-            CaltaRio.App.App.Audit.A(StringTable.aCw(), StringTable.StringAt299(), null, exc.GetType().Name, null, null);
+            CaltaRio.App.App.Audit.Record(StringTable.aCw(), StringTable.StringAt299(), null, exc.GetType().Name, null, null);
             MessageDialog.Show(Owner ?? this, MainWindow.DescribeException(exc), StringTable.aCX(),
                 MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, null, null, null);
         }
@@ -783,7 +783,7 @@ public sealed partial class RecordingsWindow : Window
             }
             catch (Exception exc)
             {
-                CaltaRio.App.App.Audit.A(StringTable.ResourceText5930(), StringTable.StringAt299(), null, exc.GetType().Name, null, null);
+                CaltaRio.App.App.Audit.Record(StringTable.ResourceText5930(), StringTable.StringAt299(), null, exc.GetType().Name, null, null);
                 StatusText.SetStatus(info, MainWindow.DescribeException(exc), StatusTone.Failure, true);
             }
             finally

@@ -45,7 +45,7 @@ internal static class RowLabelStore
             try { global::CamDiscovery.PayloadFiles.WritePayloadFile(FilePath, System.Text.Json.JsonSerializer.Serialize(all)); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
             {
-                CaltaRio.App.App.Audit.A(Localization.StringTable.aCp(), Localization.StringTable.StringAt103(), id, ex.GetType().Name);
+                CaltaRio.App.App.Audit.Record(Localization.StringTable.aCp(), Localization.StringTable.StringAt103(), id, ex.GetType().Name);
             }
         }
     }

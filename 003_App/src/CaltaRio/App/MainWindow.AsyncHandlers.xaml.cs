@@ -176,7 +176,7 @@ namespace CaltaRio.App
                 {
                     // A failed connect is written to the audit log instead of being thrown,
                     // because this runs without an awaiting caller.
-                    App.Audit.A(StringTable.BCF(), StringTable.BCf(), item.Camera.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
+                    App.Audit.Record(StringTable.BCF(), StringTable.BCf(), item.Camera.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
                 }
             }
             finally

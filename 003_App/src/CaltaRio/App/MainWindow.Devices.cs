@@ -236,7 +236,7 @@ public partial class MainWindow
 			{
 				// A failed engine load is audited by exception type name only, and the wall
 				// section is then not shown.
-				App.Audit.A(StringTable.ResourceText5726(), StringTable.ct(), null, ex.GetType().Name, null, null);
+				App.Audit.Record(StringTable.ResourceText5726(), StringTable.ct(), null, ex.GetType().Name, null, null);
 				ShowStatusLine(StringTable.ResourceText5727(), StatusTone.Failure);
 				return;
 			}

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            App.Audit.A(StringTable.ResourceText5895(), StringTable.StringAt299(), tile.Config?.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
+            App.Audit.Record(StringTable.ResourceText5895(), StringTable.StringAt299(), tile.Config?.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
         }
     }
 

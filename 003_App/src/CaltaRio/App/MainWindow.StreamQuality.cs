@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                 // One label ties together the start, superseded and finished audit entries of a
                 // single run.
                 recorder.Label = Guid.NewGuid().ToString(StringTable.StringAt104());
-                App.Audit.A(StringTable.ResourceText5851(), StringTable.aLt(), null, null, recorder.Label, null);
+                App.Audit.Record(StringTable.ResourceText5851(), StringTable.aLt(), null, null, recorder.Label, null);
 
                 var targets = layoutAnimator.entries.Where(DelegateCache2.Instance.IsActivePlaying).ToArray();
                 recorder.FailureCount = 0;
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
                 // no summary.
                 if (sequence != Volatile.Read(ref lastFrameTicks))
                 {
-                    App.Audit.A(StringTable.ResourceText5851(), StringTable.azH(), null, null, recorder.Label, null);
+                    App.Audit.Record(StringTable.ResourceText5851(), StringTable.azH(), null, null, recorder.Label, null);
                     return;
                 }
 
@@ -173,11 +173,11 @@ public partial class MainWindow : Window
                     : matched == targets.Length ? StatusTone.Success : StatusTone.Info;
 
                 ShowStatusLine(message, tone);
-                App.Audit.A(StringTable.ResourceText5851(), StringTable.dy(), null, null, recorder.Label, null);
+                App.Audit.Record(StringTable.ResourceText5851(), StringTable.dy(), null, null, recorder.Label, null);
             }
             catch (Exception ex)
             {
-                App.Audit.A(StringTable.ResourceText5851(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
+                App.Audit.Record(StringTable.ResourceText5851(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
                 ShowError(ex);
             }
         }

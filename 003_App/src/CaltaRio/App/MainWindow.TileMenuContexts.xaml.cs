@@ -105,7 +105,7 @@ public partial class MainWindow
                 // Interlocked and ConcurrentBag allow several restarts to record failures at the
                 // same time.
                 Interlocked.Increment(ref FailureCount);
-                App.Audit.A(StringTable.ResourceText5984(), StringTable.StringAt299(), null, global::d.ErrorFormatter.SafeMessage(ex), Label, null);
+                App.Audit.Record(StringTable.ResourceText5984(), StringTable.StringAt299(), null, global::d.ErrorFormatter.SafeMessage(ex), Label, null);
                 Failures.Add(MainWindow.DescribeException(ex));
             }
         }

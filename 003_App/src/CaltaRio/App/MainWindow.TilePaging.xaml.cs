@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             StartDownloadJobs(jobs, folder);
         }
 
-        App.Audit.A(StringTable.auj(), StringTable.ResourceText5879(), null,
+        App.Audit.Record(StringTable.auj(), StringTable.ResourceText5879(), null,
             $"{range.Item1.Length}{StringTable.age()}{jobs.Count}{(options.MotionOnly ? StringTable.ResourceText5880() : StringTable.StringAt2())}",
             null, null);
         return message;
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
             OnTileStateChanged(expanded);
         }
 
-        App.Audit.A(StringTable.aub(), StringTable.ResourceText5883(), expanded.Config?.Id, null, null, null);
+        App.Audit.Record(StringTable.aub(), StringTable.ResourceText5883(), expanded.Config?.Id, null, null, null);
     }
 
     private async void OnBulkExportMotionZipClicked(object sender, RoutedEventArgs e)
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            App.Audit.A(StringTable.ResourceText5885(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
+            App.Audit.Record(StringTable.ResourceText5885(), StringTable.StringAt299(), null, ex.GetType().Name, null, null);
             ShowError(ex);
         }
     }
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
         ShowInfoStatus(StringTable.StringAt2());
         await ReloadTilesAsync();
         await Task.WhenAll(tiles.Select(tile => DelegateCache2.Instance.RunVideoAsync(tile)));
-        App.Audit.A(section + StringTable.ResourceText5886(), StringTable.aWt(), null, null, tiles.Length.ToString(CultureInfo.InvariantCulture), null);
+        App.Audit.Record(section + StringTable.ResourceText5886(), StringTable.aWt(), null, null, tiles.Length.ToString(CultureInfo.InvariantCulture), null);
         ShowInfoStatus(section == StringTable.ro() ? StringTable.ResourceText5888() : StringTable.ResourceText5887());
     }
 
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
         if (lastErrorMessage == StringTable.BCp() + group.Name + StringTable.lm()) ClearPages();
 
         await Task.WhenAll(tiles.Select(tile => DelegateCache2.Instance.RunVideoLoad(tile)));
-        App.Audit.A(StringTable.ResourceText5891(), StringTable.dy(), null, null,
+        App.Audit.Record(StringTable.ResourceText5891(), StringTable.dy(), null, null,
             $"{group.Id.ToString(StringTable.StringAt104())}{StringTable.EN()}{tiles.Length}", null);
     }
 
