@@ -51,7 +51,7 @@ namespace CaltaRio.App
         private async Task LoadDevicesAsync2()
         {
             // Any playback device in the drawer stops the load. An overlay is shown instead.
-            if (drawerState.A.Any(IsPlaybackDevice))
+            if (drawerState.Tiles.Any(IsPlaybackDevice))
             {
                 await ShowOverlayAsync(null, StringTable.ajr(), 0.0);
                 return;

@@ -61,7 +61,6 @@ namespace CaltaRio.App
             /// </summary>
             internal int columns = 4;
             /// <summary>The same tiles as entries, under the names the wall's callers use.</summary>
-            internal List<CameraTile> A => entries;
             internal List<CameraTile> Tiles => entries;
         }
 

@@ -46,7 +46,7 @@ public partial class MainWindow
             await ExpandDeviceAsync(target, 0);
 
             summary[StringTable.Pb()] = await MeasureTilesAsync(
-                layoutAnimator.A.Take(4).Where(t => t.Config != null).ToArray(),
+                layoutAnimator.Tiles.Take(4).Where(t => t.Config != null).ToArray(),
                 sw, target.Camera.Transport.ToString());
 
             await ScanNetworkAsync();
@@ -83,7 +83,7 @@ public partial class MainWindow
             var bulk = ApplySourcesAsync(sources, false, true);
 
             summary[StringTable.ro()] = await MeasureTilesAsync(
-                drawerState.A.Take(sources.Length).ToArray(),
+                drawerState.Tiles.Take(sources.Length).ToArray(),
                 sw, target.Camera.Transport.ToString());
 
             await bulk;

@@ -225,7 +225,7 @@ public partial class MainWindow : Window
         if (group == null) return;
 
         filter.ConfigIds = group.Members.Select(member => DelegateCache2.Instance.GetCameraIdOf(member)).ToHashSet();
-        var tiles = layoutAnimator.A.Where(tile => filter.IsLiveConfigured(tile)).ToArray();
+        var tiles = layoutAnimator.Tiles.Where(tile => filter.IsLiveConfigured(tile)).ToArray();
         if (!ConfirmStopStreams(tiles, StringTable.ResourceText5890() + group.Name + StringTable.lm())) return;
         if (lastErrorMessage == StringTable.BCp() + group.Name + StringTable.lm()) ClearPages();
 
