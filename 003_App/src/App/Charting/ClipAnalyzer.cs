@@ -192,7 +192,7 @@ internal sealed partial class ClipAnalyzer
 	/// and colours, the frame becomes its picture when the quality scorer rates it best, and what
 	/// the channel's rules raise is stored with its rule and counted.
 	/// </summary>
-	private async Task A(byte[] jpeg, DateTimeOffset time, (AiModel, ObjectDetector)[] models, ModelState[] states, CancellationToken cancellation)
+	private async Task AnalyzeFrameAsync(byte[] jpeg, DateTimeOffset time, (AiModel, ObjectDetector)[] models, ModelState[] states, CancellationToken cancellation)
 	{
 		BitmapSource image = ImageOps.DecodeImage(jpeg);
 		DateTime at = time.LocalDateTime;
@@ -248,7 +248,7 @@ internal sealed partial class ClipAnalyzer
 			HashSet<int> tracked = state.detector.Tracks.Select(track => track.Id).ToHashSet();
 			foreach (var (key, record) in state.frameRecords.Where(pair => !tracked.Contains(pair.Key)).ToArray())
 			{
-				A(state, key, record);
+				CloseRecord(state, key, record);
 			}
 		}
 	}
@@ -260,7 +260,7 @@ internal sealed partial class ClipAnalyzer
 	/// Ends one open record: it is stored as a recording event and counted, unless the state is a
 	/// trial (Dry) or the record began before the piece's own start (pre-roll).
 	/// </summary>
-	private void A(ModelState state, int key, ModelState.FrameRecord record)
+	private void CloseRecord(ModelState state, int key, ModelState.FrameRecord record)
 	{
 		state.frameRecords.Remove(key);
 		if (state.Dry || record.start < state.dryAt)
@@ -344,7 +344,7 @@ internal sealed partial class ClipAnalyzer
 			chosen = await TrialWaysAsync(spans, models, cancellation, onProgress);
 		}
 		Used = chosen;
-		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.StringAt355(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Used}");
+		CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.StringAt355(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Used}");
 		if (Used == Way.Parallel)
 		{
 			object gate = new object();
@@ -385,12 +385,12 @@ internal sealed partial class ClipAnalyzer
 			{
 				foreach (var (key, record) in state.frameRecords.ToArray())
 				{
-					A(state, key, record);
+					CloseRecord(state, key, record);
 				}
 			}
 		}
 		DetectionStore.WaitForFlush(default(TimeSpan?));
-		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQo(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Events}");
+		CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.aQo(), camera.Id, null, $"{StringTable.StringAt58()}{channel}{StringTable.EN()}{Events}");
 		onProgress(string.Concat(StringTable.aQP(), Events.ToString(StringTable.Kl(), global::D.NumberFormatHolder.Provider), StringTable.PZ(), DescribeWay(Used)), 1.0, null);
 		return true;
 	}
@@ -407,7 +407,7 @@ internal sealed partial class ClipAnalyzer
 		int rate = UsageMonitor.LooksPerSecond(CurrentSettings);
 		await foreach (var (time, jpeg) in RecordingSource.StreamFrames(camera, channel, from, to, rate, keyFramesOnly, SetCard, cancellation))
 		{
-			await A(jpeg, time, models, states, cancellation);
+			await AnalyzeFrameAsync(jpeg, time, models, states, cancellation);
 			onFrame(time);
 		}
 	}
@@ -497,7 +497,7 @@ internal sealed partial class ClipAnalyzer
 		}
 		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is InvalidOperationException || ex is ArgumentException)
 		{
-			CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.MR(), camera.Id, ex.GetType().Name);
+			CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.MR(), camera.Id, ex.GetType().Name);
 			return StringTable.StringAt2();
 		}
 	}
@@ -552,7 +552,7 @@ internal sealed partial class ClipAnalyzer
 			{
 				foreach (var (key, record) in state.frameRecords.ToArray())
 				{
-					A(state, key, record);
+					CloseRecord(state, key, record);
 				}
 			}
 			// Whatever stretch of the piece produced no frame is credited at the end, so the
@@ -571,7 +571,7 @@ internal sealed partial class ClipAnalyzer
 			DateTimeOffset last = DateTimeOffset.MinValue;
 			DateTime lastFrameAt = DateTime.UtcNow;
 			Queue<DateTimeOffset> queue = new Queue<DateTimeOffset>();
-			int restarts = 0;
+			int slowdowns = 0;
 			while (!cancellation.IsCancellationRequested)
 			{
 				byte[] bytes = await OnUiAsync<byte[]>(() => tile.CapturePreviewAsync(cancellation));
@@ -593,7 +593,7 @@ internal sealed partial class ClipAnalyzer
 				}
 				last = time;
 				lastFrameAt = DateTime.UtcNow;
-				await A(bytes, time, models, states, cancellation);
+				await AnalyzeFrameAsync(bytes, time, models, states, cancellation);
 				onFrame(time);
 				queue.Enqueue(time);
 				if (queue.Count > 8)
@@ -601,9 +601,9 @@ internal sealed partial class ClipAnalyzer
 					queue.Dequeue();
 				}
 				// The last 8 frame times span 7 intervals. If they average over 1.1 s, playback is
-				// restarted. The restarts are capped at 6, and the cap is also set after a restart
-				// fails.
-				if (queue.Count != 8 || restarts >= 6)
+				// slowed down a step. The slow-down steps are capped at 6, and the cap is also set
+				// after a step fails.
+				if (queue.Count != 8 || slowdowns >= 6)
 				{
 					continue;
 				}
@@ -615,12 +615,12 @@ internal sealed partial class ClipAnalyzer
 				try
 				{
 					await OnUiAsync(tile.SlowerAsync);
-					restarts++;
+					slowdowns++;
 					queue.Clear();
 				}
 				catch (Exception ex) when (ex is InvalidOperationException || ex is NotSupportedException)
 				{
-					restarts = 6;
+					slowdowns = 6;
 				}
 			}
 		}
@@ -764,10 +764,10 @@ internal sealed partial class ClipAnalyzer
 			}
 			catch (Exception ex) when (!(ex is OutOfMemoryException) && !cancellation.IsCancellationRequested)
 			{
-				CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQj(), camera.Id, $"{way}{StringTable.EN()}{(global::d.ErrorFormatter.SafeMessage(ex))}");
+				CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.aQj(), camera.Id, $"{way}{StringTable.EN()}{(global::d.ErrorFormatter.SafeMessage(ex))}");
 			}
 		}
-		CaltaRio.App.App.Audit.A(StringTable.Mq(), StringTable.aQK(), camera.Id, null, string.Join(StringTable.aQk(), results.Select((r) => string.Concat(r.Item1.ToString(), StringTable.EN(), r.Item2.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQg(), r.Item3.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQH()))));
+		CaltaRio.App.App.Audit.Record(StringTable.Mq(), StringTable.aQK(), camera.Id, null, string.Join(StringTable.aQk(), results.Select((r) => string.Concat(r.Item1.ToString(), StringTable.EN(), r.Item2.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQg(), r.Item3.ToString(StringTable.Lj(), CultureInfo.InvariantCulture), StringTable.aQH()))));
 		Trials = results;
 		// Each trial yields (way, speed, coverage): speed is footage seconds per wall second, and
 		// coverage is frames per footage second. Only ways reaching a coverage of at least 0.9

@@ -51,7 +51,7 @@ namespace CaltaRio.App
         private async Task LoadDevicesAsync2()
         {
             // Any playback device in the drawer stops the load. An overlay is shown instead.
-            if (drawerState.A.Any(IsPlaybackDevice))
+            if (drawerState.Tiles.Any(IsPlaybackDevice))
             {
                 await ShowOverlayAsync(null, StringTable.ajr(), 0.0);
                 return;
@@ -176,7 +176,7 @@ namespace CaltaRio.App
                 {
                     // A failed connect is written to the audit log instead of being thrown,
                     // because this runs without an awaiting caller.
-                    App.Audit.A(StringTable.BCF(), StringTable.BCf(), item.Camera.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
+                    App.Audit.Record(StringTable.BCF(), StringTable.BCf(), item.Camera.Id, global::d.ErrorFormatter.SafeMessage(ex), null, null);
                 }
             }
             finally
