@@ -769,12 +769,7 @@ internal static class DataGridHelper
 		AttachRowActions(grid, label, action, otherLabel, otherApplies, other, open);
 	}
 
-	public static void A<T>(DataGrid grid, string label, Func<T, Task> action, string otherLabel, Func<T, bool> otherApplies, Func<T, Task> other, Func<T, Task> open) where T : class
-	{
-		AttachRowActions(grid, label, action, otherLabel, otherApplies, other, open);
-	}
-
-	public static void A<T>(DataGrid grid, string label, Func<T, Task> action, Func<T, string> otherLabel, Func<T, bool> otherApplies, Func<T, Task> other) where T : class
+	public static void AttachRowMenu<T>(DataGrid grid, string label, Func<T, Task> action, Func<T, string> otherLabel, Func<T, bool> otherApplies, Func<T, Task> other) where T : class
 	{
 		AttachRowMenu(grid, label, action, otherLabel, otherApplies, other, null);
 	}
@@ -832,11 +827,6 @@ internal static class DataGridHelper
 	}
 
 	public static void UpdateCollection<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
-	{
-		SyncCollection(target, items, key, replace);
-	}
-
-	public static void A<T>(ObservableCollection<T> target, IEnumerable<T> items, Func<T, object> key, bool replace)
 	{
 		SyncCollection(target, items, key, replace);
 	}

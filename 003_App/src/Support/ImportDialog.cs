@@ -262,7 +262,7 @@ public sealed class ImportDialog : Window
         IReadOnlySet<string> marked = global::D.FoundDevices.ConflictingAddresses(cameras);
         // Rows are matched to cameras by Address, so a camera reported again updates its existing
         // row instead of adding a duplicate.
-        DataGridHelper.A(rows, cameras.Select(c => new CameraRow(c, added.Contains(c.Address))), row => row.Address, !refreshFilter);
+        DataGridHelper.SyncCollection(rows, cameras.Select(c => new CameraRow(c, added.Contains(c.Address))), row => row.Address, !refreshFilter);
         foreach (CameraRow row in rows)
         {
             string outcome = row.Added ? StringTable.aEx() : StringTable.StringAt2();

@@ -68,7 +68,7 @@ public sealed partial class OrphanCameraWindow : Window
     {
         // Rows are keyed by Address, so an existing row is updated in place through CopyFrom
         // rather than replaced.
-        DataGridHelper.A(_rows, discovered.Select(camera => new CameraItem(camera)), item => item.Address, !preserveSelection);
+        DataGridHelper.SyncCollection(_rows, discovered.Select(camera => new CameraItem(camera)), item => item.Address, !preserveSelection);
     }
 
     /// <summary>The sites whose Id is in <paramref name="selected"/> start checked; with none selected, all do.</summary>

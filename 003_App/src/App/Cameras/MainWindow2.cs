@@ -148,9 +148,9 @@ public sealed partial class MainWindow2 : Window
         channelGrid.ColumnHeaderStyle = headerStyle;
         // Adds row action columns that call back through the actions object. The delegates decide
         // per row whether a camera is present and which action applies.
-        DataGridHelper.A<CameraRow2>(channelGrid, StringTable.hX(), actions.ConnectCamera, StringTable.hx(),
+        DataGridHelper.AttachRowActions<CameraRow2>(channelGrid, StringTable.hX(), actions.ConnectCamera, StringTable.hx(),
             DelegateCache.Instance.HasCamera, actions.DisconnectCamera, null);
-        DataGridHelper.A<CameraRow2>(channelGrid, StringTable.hY(), actions.RefreshCamera,
+        DataGridHelper.AttachRowMenu<CameraRow2>(channelGrid, StringTable.hY(), actions.RefreshCamera,
             DelegateCache.Instance.GetCameraLabel, DelegateCache.Instance.HasCameraAlt, actions.ReconnectCamera);
         DataGridHelper.AttachRowActions<CameraRow2>(channelGrid, StringTable.RenameChannelTitle(), RenameChannelAsync, null, null, null, null);
         emptyLabel.SetResourceReference(TextBlock.ForegroundProperty, StringTable.StringAt17());
@@ -298,7 +298,7 @@ public sealed partial class MainWindow2 : Window
         builder.ExcludedItems = rows.ToHashSet();
         // Merges the new items into the bound collection in place, matched by camera slot, rather
         // than replacing ItemsSource, so the grid binding stays the same.
-        DataGridHelper.A<CameraRow2>(rows, items, DelegateCache.Instance.GetCameraSlot, false);
+        DataGridHelper.SyncCollection<CameraRow2>(rows, items, DelegateCache.Instance.GetCameraSlot, false);
         foreach (CameraRow2 row in rows.Where(builder.IsListed))
         {
             row.PropertyChanged += builder.OnPropertyChanged;

@@ -190,7 +190,7 @@ public partial class MainWindow : Window, IMainView {
         var solvedStyle = new Style(typeof(TextBlock), (Style)FindResource(typeof(TextBlock)));
         solvedStyle.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
         ((DataGridBoundColumn)columnsGrid.Columns[^1]).ElementStyle = solvedStyle;
-        DataGridHelper.A<ProblemDetail>(columnsGrid, StringTable.atE(), FocusProblemDeviceAsync, null, null, null, null);
+        DataGridHelper.AttachRowActions<ProblemDetail>(columnsGrid, StringTable.atE(), FocusProblemDeviceAsync, null, null, null, null);
         // Each problem row carries its fixes: restart the device, check it again.
         columnsGrid.Columns.Add(new DataGridTemplateColumn { CellTemplate = CreateRowTemplate(4, 2) });
         var solvedButtons = DataGridHelper.CreateEmptyStateGrid(columnsGrid, StringTable.ate());
@@ -239,7 +239,7 @@ public partial class MainWindow : Window, IMainView {
         var built = HealthSummaryCalculator.FindProblems(rows, deviceStatusById);
         // Rows are merged into recordingItems by DeviceId rather than replacing the collection.
         // This keeps the grid's default view, and the filter set on it, attached.
-        DataGridHelper.A<ProblemDetail>(recordingItems, built, detail => detail.DeviceId, false);
+        DataGridHelper.SyncCollection<ProblemDetail>(recordingItems, built, detail => detail.DeviceId, false);
 
         int total = managedNodes.Count;
         int registered = managedNodes.Count(node => deviceStatusById.ContainsKey(node.Camera.Id));

@@ -1182,7 +1182,7 @@ public partial class MainWindow
         {
             try
             {
-                DataGridHelper.A(marks, ReadMarks().OrderByDescending(mark => mark.At).Select(mark => new MarkItem(mark)), static item => item.Mark.Id, true);
+                DataGridHelper.SyncCollection(marks, ReadMarks().OrderByDescending(mark => mark.At).Select(mark => new MarkItem(mark)), static item => item.Mark.Id, true);
                 StatusText.SetStatus(statusText, StringTable.StringAt2(), StatusTone.Neutral, true);
             }
             catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)

@@ -204,7 +204,7 @@ public partial class MainWindow : Window, IMainView
             AddTextColumn(StringTable.FO(), StringTable.FO(), 220);
             AddTextColumn(StringTable.StringAt293(), StringTable.js(), new DataGridLength(1, DataGridLengthUnitType.Star));
             AddTextColumn(StringTable.Bbd(), StringTable.jW(), 140);
-            DataGridHelper.A<MarkItem>(table, StringTable.BbE(), ConfirmMarkActionAsync, StringTable.Bbe(), null, ActivateMarkAsync, null);
+            DataGridHelper.AttachRowActions<MarkItem>(table, StringTable.BbE(), ConfirmMarkActionAsync, StringTable.Bbe(), null, ActivateMarkAsync, null);
             // Rows are keyed by the marker Id, and text filtering searches the same four display
             // strings that the grid shows.
             markFilter = new(marks, static item => item.Mark.Id, static item => new[] { item.When, item.Camera, item.Note, item.By }, true, true);
