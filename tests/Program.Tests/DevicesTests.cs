@@ -124,12 +124,12 @@ public class DevicesTests
             [new DetectionZone(true, [new Point2D(0.1, 0.2), new Point2D(0.5, 0.2), new Point2D(0.3, 0.8)], "", 50)]);
 
         RuleConverters.WriteXmlRules(spec, doc, zone);
-        var read = RuleConverters.A(spec, doc, null);
+        var read = RuleConverters.ReadXmlRules(spec, doc, null);
 
         Assert.NotNull(read);
         Assert.True(RuleConverters.AreEquivalentRules(RuleConverters.SerializeRules(zone), RuleConverters.SerializeRules(read!)));
         Assert.Equal(4, read!.Slots);
-        Assert.Null(RuleConverters.A(spec, new XElement("Root"), null));
+        Assert.Null(RuleConverters.ReadXmlRules(spec, new XElement("Root"), null));
     }
 
     [Fact]

@@ -29,8 +29,6 @@ public static class GeometryHelper
         return (new NormalizedPoint(values[0], values[1]), new NormalizedPoint(values[2], values[3]));
     }
 
-    public static (NormalizedPoint, NormalizedPoint)? A(string? text) => ParseSegment(text);
-
     /// <summary>A pixel position on a width x height picture, clamped into the picture.</summary>
     public static NormalizedPoint Normalize(double x, double y, double width, double height) =>
         new(Clamp(x / width), Clamp(y / height));

@@ -169,7 +169,7 @@ public static class RuleConverters
     /// missing. An item without an enable element counts as on when it has points. The slot count
     /// is the list size the capabilities give, the item count, or 4, whichever is largest.
     /// </summary>
-    public static ConstraintSet? A(ResourceSpec spec, XElement doc, XElement? capabilities)
+    public static ConstraintSet? ReadXmlRules(ResourceSpec spec, XElement doc, XElement? capabilities)
     {
         if (Child(doc, spec.HikList) is not { } list) return null;
         var (wide, tall) = Geometry(doc);

@@ -247,8 +247,8 @@ public sealed partial class CameraConfig
             return SplitToSet(list).SetEquals(SplitToSet(value));
         }
         if (key == Resources.Messages.PP() &&
-            GeometryHelper.A(ReadValue(key)) is { } current &&
-            GeometryHelper.A(value) is { } wanted)
+            GeometryHelper.ParseSegment(ReadValue(key)) is { } current &&
+            GeometryHelper.ParseSegment(value) is { } wanted)
         {
             // Both points must lie within 0.04 on each axis. For example, 0.50 against 0.53
             // matches, but 0.50 against 0.54 does not.
@@ -459,7 +459,7 @@ public sealed partial class CameraConfig
             if (RuleConverters.FindSpec(Resource) is { } spec)
             {
                 var rules = IsXml
-                    ? RuleConverters.A(spec, xmlRoot!, capabilitiesXml)
+                    ? RuleConverters.ReadXmlRules(spec, xmlRoot!, capabilitiesXml)
                     : RuleConverters.BuildRuleSet(spec, DahuaTable, RuleConverters.ExtractTypeNames(capabilitiesText));
                 return rules != null ? RuleConverters.SerializeRules(rules) : null;
             }
