@@ -43,7 +43,7 @@ namespace ErrorKinds
             // folder rather than being cached.
             if (i?[Messages.awE()] is JsonArray j && j.Count > 0)
             {
-                var m = JsonFieldReader.A(j[0]!, Messages.G());
+                var m = JsonFieldReader.ReadField(j[0]!, Messages.G());
                 if (!string.IsNullOrEmpty(m)) return rootFolderId = m;
             }
             // This is reached when the lookup returned no array, an empty array, or a first item
@@ -53,7 +53,7 @@ namespace ErrorKinds
                 Content = new StringContent(Messages.awF(), Encoding.UTF8, Messages.aTQ())
             }, e).ConfigureAwait(false);
             // The id from the create response is cached so later calls skip both requests.
-            return rootFolderId = JsonFieldReader.A(q!, Messages.G())!;
+            return rootFolderId = JsonFieldReader.ReadField(q!, Messages.G())!;
         }
 
         /// <summary>Загружает файл в корневую папку одним multipart-запросом.</summary>
@@ -87,7 +87,7 @@ namespace ErrorKinds
                 Messages.awD() + fi + Messages.awG()), e).ConfigureAwait(false);
             // A response without the array gives an empty list rather than null.
             return (fj?[Messages.awE()] as JsonArray ?? new JsonArray())
-                .Select(static m => new RemoteItem(JsonFieldReader.A(m!, Messages.G())!, JsonFieldReader.A(m!, Messages.pT())!))
+                .Select(static m => new RemoteItem(JsonFieldReader.ReadField(m!, Messages.G())!, JsonFieldReader.ReadField(m!, Messages.pT())!))
                 .ToArray();
         }
 

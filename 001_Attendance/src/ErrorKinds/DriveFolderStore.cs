@@ -71,8 +71,8 @@ namespace ErrorKinds
                 // Only items whose type field equals the given value are kept. A page without the
                 // array adds nothing.
                 g.AddRange((k?[Messages.awk()] as JsonArray ?? new JsonArray())
-                    .Where(static m => JsonFieldReader.A(m!, Messages.awi()) == Messages.awJ())
-                    .Select(static m => new RemoteItem(JsonFieldReader.A(m!, Messages.awj())!, JsonFieldReader.A(m!, Messages.pT())!)));
+                    .Where(static m => JsonFieldReader.ReadField(m!, Messages.awi()) == Messages.awJ())
+                    .Select(static m => new RemoteItem(JsonFieldReader.ReadField(m!, Messages.awj())!, JsonFieldReader.ReadField(m!, Messages.pT())!)));
                 // The loop ends unless the flag is literally true, so a null response or a missing
                 // flag stops paging.
                 if (k?[Messages.awL()]?.GetValue<bool>() != true) break;
@@ -80,7 +80,7 @@ namespace ErrorKinds
                 // sent twice.
                 j = new HttpRequestMessage(HttpMethod.Post, Messages.awl())
                 {
-                    Content = ToJsonContent(new JsonObject { [Messages.awM()] = JsonFieldReader.A(k!, Messages.awM()) })
+                    Content = ToJsonContent(new JsonObject { [Messages.awM()] = JsonFieldReader.ReadField(k!, Messages.awM()) })
                 };
                 k = await SendAsync(j, e).ConfigureAwait(false);
             }

@@ -6,7 +6,7 @@ namespace ErrorKinds;
 public static class JsonFieldReader
 {
     /// <summary>The field's text (a number as written), or null when the node is no object or has no such value.</summary>
-    public static string? A(JsonNode node, string name)
+    public static string? ReadField(JsonNode node, string name)
         => node is JsonObject item && item[name] is JsonValue value
             ? value.TryGetValue(out string? text) ? text : value.ToJsonString()
             : null;
