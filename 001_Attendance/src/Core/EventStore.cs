@@ -450,7 +450,7 @@ public sealed class EventStore : IDisposable
             // Minutes since midnight. When from is greater than to, the window wraps past midnight
             // and a different clause is used, for example 22:00–06:00 gives 1320 and 360.
             if (byTime) { clauses.Add(from <= to ? Messages.Hi() : Messages.HI()); values.Add((Messages.HJ(), from)); values.Add((Messages.gW(), to)); }
-            else clauses.Add(Messages.Hj() + string.Join(Messages.GE(), Enumerable.Range(0, 24).Where(query.Window.A).DefaultIfEmpty(-1)) + Messages.ci());
+            else clauses.Add(Messages.Hj() + string.Join(Messages.GE(), Enumerable.Range(0, 24).Where(query.Window.CoversHour).DefaultIfEmpty(-1)) + Messages.ci());
         }
         if (query.Camera is { } camera) { clauses.Add(Messages.HK()); values.Add((Messages.gB(), camera)); }
         if (query.AlarmsOnly) clauses.Add(Messages.Hk());

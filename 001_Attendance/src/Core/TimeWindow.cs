@@ -17,7 +17,7 @@ public sealed record TimeWindow(TimeOnly From, TimeOnly To)
     public bool IsWholeDay => From == TimeOnly.MinValue && To >= new TimeOnly(23, 59);
 
     /// <summary>True when some minute of <paramref name="hour"/> lies in the window.</summary>
-    public bool A(int hour) => From <= To ? hour >= From.Hour && hour <= To.Hour : hour >= From.Hour || hour <= To.Hour;
+    public bool CoversHour(int hour) => From <= To ? hour >= From.Hour && hour <= To.Hour : hour >= From.Hour || hour <= To.Hour;
 
     public override string ToString() => $"{From:HH:mm}-{To:HH:mm}";
 }
