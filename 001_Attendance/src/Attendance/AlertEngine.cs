@@ -289,7 +289,7 @@ public static class AlertEngine
             for (int i = 0; i < cells.Length; i++)
             {
                 if (!cells[i]) continue;
-                var pos = grid.A(i);
+                var pos = grid.CellCentre(i);
                 // 人员框覆盖此格则视为遮挡
                 if (pos.X >= box.X && pos.X <= box.Right && pos.Y >= box.Y && pos.Y <= box.Bottom) cells[i] = false;
             }
@@ -351,7 +351,7 @@ public static class AlertEngine
         for (int cell = 0; cell < cells.Length; cell++)
         {
             if (!cells[cell]) continue;
-            var center = grid.A(cell);
+            var center = grid.CellCentre(cell);
             double halfWidth = grid.Area.Width / grid.Columns / 2, halfHeight = grid.Area.Height / grid.Rows / 2;
             minX = Math.Min(minX, center.X - halfWidth);
             minY = Math.Min(minY, center.Y - halfHeight);
@@ -373,7 +373,7 @@ public static class AlertEngine
         for (int af = 0; af < ab.Length; af++)
         {
             if (!ab[af]) continue;
-            var ag = aa.A(af);
+            var ag = aa.CellCentre(af);
             ac += ag.X; ad += ag.Y; ae++;
         }
         // Returns the origin when no cell is lit; callers pass only lit samples.

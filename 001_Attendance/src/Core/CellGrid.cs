@@ -16,7 +16,7 @@ public sealed class CellGrid(BoundingBox area, int columns, int rows, bool colou
     public bool[] Cells { get; } = new bool[columns * rows];
 
     /// <summary>Centre of cell <paramref name="index"/>.</summary>
-    public Point2D A(int index)
+    public Point2D CellCentre(int index)
         => new(Area.X + (index % Columns + 0.5) * Area.Width / Columns, Area.Y + (index / Columns + 0.5) * Area.Height / Rows);
 }
 
