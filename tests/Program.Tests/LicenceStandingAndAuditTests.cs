@@ -39,7 +39,7 @@ public sealed class LicenceStandingAndAuditTests : IDisposable
     {
         var store = new AuditLogStore(_folder);
         store.Record("camera.add", "ok", Guid.NewGuid(), null, "c-1", 12);
-        ((IAuditLog)store).A("onvif GetProfiles", "failed", Guid.NewGuid(), "http 401", "c/2", 340);
+        ((IAuditLog)store).Record("onvif GetProfiles", "failed", Guid.NewGuid(), "http 401", "c/2", 340);
         var background = new AuditLogStore(_folder, background: true);
         for (var i = 0; i < 3; i++) background.Record("login", "ok");
         background.WaitForDrain();

@@ -2,7 +2,7 @@ namespace AuditLog;
 
 public sealed class ErrorReporter : Core.ViewModelBase, IAuditLog
 {
-    void IAuditLog.A(string action, string outcome, System.Nullable<System.Guid> cameraId, string errorCode, string correlationId, System.Nullable<long> elapsedMs)
+    void IAuditLog.Record(string action, string outcome, System.Nullable<System.Guid> cameraId, string errorCode, string correlationId, System.Nullable<long> elapsedMs)
         => Report(action, outcome, cameraId, errorCode, correlationId, elapsedMs);
 
     /// <summary>

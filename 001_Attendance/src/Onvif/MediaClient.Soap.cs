@@ -120,19 +120,19 @@ request.Content.Headers.ContentType.Parameters.Add(new NameValueHeaderValue(Reso
 // This id ties together the start and end log entries of one call.
 var requestId=Guid.NewGuid().ToString(Resources.Messages.df());
 var stopwatch=System.Diagnostics.Stopwatch.StartNew();
-auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aZh(),config.Id,null,requestId,null);
+auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aZh(),config.Id,null,requestId,null);
 HttpResponseMessage response;
 try{response=await httpClient.SendAsync(request,cancellationToken);}
 catch(Exception sendError) when(sendError is HttpRequestException or OperationCanceledException)
-{auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,sendError is OperationCanceledException?Resources.Messages.aZi():Resources.Messages.aZI(),requestId,stopwatch.ElapsedMilliseconds);throw;}
+{auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,sendError is OperationCanceledException?Resources.Messages.aZi():Resources.Messages.aZI(),requestId,stopwatch.ElapsedMilliseconds);throw;}
 
 using(response)
 {if(response.StatusCode==HttpStatusCode.Unauthorized||response.StatusCode==HttpStatusCode.Forbidden)
-{auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,Resources.Messages.Yz(),requestId,stopwatch.ElapsedMilliseconds);AuthRefusalGuard.RecordFailure(config,null);throw new InvalidOperationException(Resources.Messages.aZJ());}
+{auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,Resources.Messages.Yz(),requestId,stopwatch.ElapsedMilliseconds);AuthRefusalGuard.RecordFailure(config,null);throw new InvalidOperationException(Resources.Messages.aZJ());}
 var text=await response.Content.ReadAsStringAsync(cancellationToken);
 XDocument reply;
 try{reply=ParseXml(text);}
-catch(XmlException){auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,Resources.Messages.aZj(),requestId,stopwatch.ElapsedMilliseconds);throw new InvalidOperationException(Resources.Messages.aZK());}
+catch(XmlException){auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,Resources.Messages.aZj(),requestId,stopwatch.ElapsedMilliseconds);throw new InvalidOperationException(Resources.Messages.aZK());}
 // Faults are checked before the status code because a fault usually arrives with a 500 status.
 // This way the caller gets the fault's reason instead of a bare status error.
 var fault=reply.Descendants(CoreNamespace+Resources.Messages.atE()).FirstOrDefault();
@@ -143,18 +143,18 @@ if(fault!=null)
     var code=fault.Descendants(CoreNamespace+Resources.Messages.awz()).LastOrDefault()?.Value.Split(':').Last()??Resources.Messages.aZk();
     // Only word characters are kept, capped at 60, so the log entry and message stay short.
     var reason=new string(code.Where(Predicates.Instance.IsWordChar).Take(60).ToArray());
-    auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,reason,requestId,stopwatch.ElapsedMilliseconds);
+    auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,reason,requestId,stopwatch.ElapsedMilliseconds);
 
     var hint=reason.Contains(Resources.Messages.aZL(),StringComparison.OrdinalIgnoreCase)?Resources.Messages.aZm():reason.Contains(Resources.Messages.aVa(),StringComparison.OrdinalIgnoreCase)?Resources.Messages.aZM():Resources.Messages.aZl();
     var faultError=new InvalidOperationException(Resources.Messages.aZN()+reason.ToUpperInvariant()+Resources.Messages.bI()+hint);
     if(AuthRefusalGuard.IsAuthRefusal(faultError))AuthRefusalGuard.RecordFailure(config,faultError);throw faultError;}
 if(!response.IsSuccessStatusCode)
-{var status=Resources.Messages.aZn()+(int)response.StatusCode;auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,status,requestId,stopwatch.ElapsedMilliseconds);
+{var status=Resources.Messages.aZn()+(int)response.StatusCode;auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,status,requestId,stopwatch.ElapsedMilliseconds);
 throw new InvalidOperationException(status+Resources.Messages.aZO());}
 
 // A reply counts as valid only if its body holds the request's name plus the response suffix, in
 // the request's namespace.
 if(reply.Root?.Name!=CoreNamespace+Resources.Messages.aSK()||reply.Root.Element(CoreNamespace+Resources.Messages.auI())?.Element(requestElement.Name.Namespace+(requestElement.Name.LocalName+Resources.Messages.aZo()))==null)
-{auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,Resources.Messages.aZP(),requestId,stopwatch.ElapsedMilliseconds);throw new InvalidOperationException(Resources.Messages.aZp());}
-auditLog.A(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aZQ(),config.Id,null,requestId,stopwatch.ElapsedMilliseconds);return reply;}}
+{auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aIc(),config.Id,Resources.Messages.aZP(),requestId,stopwatch.ElapsedMilliseconds);throw new InvalidOperationException(Resources.Messages.aZp());}
+auditLog.Record(Resources.Messages.aZH()+requestElement.Name.LocalName,Resources.Messages.aZQ(),config.Id,null,requestId,stopwatch.ElapsedMilliseconds);return reply;}}
 }

@@ -26,8 +26,8 @@ internal static class ToolLocator
                 // Younger runs are left alone and may still be in progress.
                 if (DateTime.Now - process.StartTime < staleAfter) { continue; }
                 process.Kill(entireProcessTree: true);
-                CaltaRio.App.App.Audit?.A(Localization.StringTable.aCD(), Localization.StringTable.aCd(),
-                    entityId: null, error: null, details: process.Id.ToString());
+                CaltaRio.App.App.Audit?.Record(Localization.StringTable.aCD(), Localization.StringTable.aCd(),
+                    cameraId: null, errorCode: null, correlationId: process.Id.ToString());
             }
             // Access denied, no exit event, or already gone.
             catch (Exception exception) when (exception is InvalidOperationException
