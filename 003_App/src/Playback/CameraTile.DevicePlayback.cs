@@ -55,7 +55,7 @@ public sealed partial class CameraTile : Border
             if (mediaPlayer == null || mediaPlayer.VoutCount <= 0)
                 throw new InvalidOperationException(StringTable.NoVideoMessage());
 
-            string text2 = ClipNaming.Combine(text, BuildWindowTitle(StringTable.SnapshotExtension(), null));
+            string text2 = ClipNaming.GetUniquePath(text, BuildWindowTitle(StringTable.SnapshotExtension(), null));
             // TakeSnapshot with width and height 0 keeps the source size of video output 0; a
             // false return means no file was written.
             if (!mediaPlayer.TakeSnapshot(0u, text2, 0u, 0u))

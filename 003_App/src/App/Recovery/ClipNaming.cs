@@ -16,8 +16,6 @@ internal static class ClipNaming
     /// <summary>A free path for the file in the folder.</summary>
     public static string GetUniquePath(string folder, string fileName) => FileNaming.GetUniquePath(folder, fileName);
 
-    public static string Combine(string folder, string fileName) => FileNaming.GetUniquePath(folder, fileName);
-
     /// <summary>A free path that no earlier call has reserved in <paramref name="reserved"/> either.</summary>
     public static string MakeUniquePath(string folder, string fileName, ISet<string> reserved) =>
         FileNaming.ReserveUniquePath(folder, fileName, reserved);
