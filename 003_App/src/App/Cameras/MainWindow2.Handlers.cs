@@ -370,7 +370,7 @@ public sealed partial class MainWindow2 : Window
         /// object.Equals compares boxed values, so an int index matches an int Tag of the same
         /// value.
         /// </summary>
-        internal bool MatchesIndex(K item) => object.Equals(item.Index, Button.Tag);
+        internal bool MatchesIndex(PortItem item) => object.Equals(item.Index, Button.Tag);
     }
 
     private sealed class PredicateHolder

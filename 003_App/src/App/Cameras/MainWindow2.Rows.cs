@@ -491,7 +491,7 @@ public sealed partial class MainWindow2 : Window
     private abstract record ColumnSpec;
 
     /// <summary>A numbered button of a choice.</summary>
-    private sealed record K(int Index, string Label);
+    private sealed record PortItem(int Index, string Label);
 
     /// <summary>The slots a check found holding the expected device (Confirmed), those of them online (Connected), and why the check itself failed.</summary>
     private sealed record CheckResult(IReadOnlyList<int> Confirmed, IReadOnlyList<int> Connected, Exception? Failure, bool All);

@@ -562,7 +562,7 @@ public sealed partial class MainWindow2 : Window
     /// <summary>The stills of the channel edited, paused while an editor saves.</summary>
     private readonly SnapshotCache still;
     private readonly List<ComboBox> comboBoxes = new();
-    private readonly List<K> portItems = new();
+    private readonly List<PortItem> portItems = new();
     private readonly List<Button> portButtons = new();
     private readonly Dictionary<string, bool> resourceSupport = new();
     private readonly Dictionary<int, string> indexLabels = new();
@@ -978,7 +978,7 @@ public sealed partial class MainWindow2 : Window
             portButtons.Clear();
             foreach (ChannelInfo channel in cameraStatuses)
             {
-                K port = new(channel.Number, (string)ChannelStatusConverter.Instance.Convert(channel, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
+                PortItem port = new(channel.Number, (string)ChannelStatusConverter.Instance.Convert(channel, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
                 Button button = new() { Content = port.Label, Tag = port.Index, Margin = new Thickness(0, 0, 6, 6) };
                 button.Click += new PortButtonBuilder { Index = port.Index, Owner = this }.OnClick;
                 portItems.Add(port);
