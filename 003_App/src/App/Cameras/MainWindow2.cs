@@ -148,9 +148,9 @@ public sealed partial class MainWindow2 : Window
         channelGrid.ColumnHeaderStyle = headerStyle;
         // Adds row action columns that call back through the actions object. The delegates decide
         // per row whether a camera is present and which action applies.
-        DataGridHelper.A<CameraRow2>(channelGrid, StringTable.hX(), actions.ConnectCamera, StringTable.hx(),
+        DataGridHelper.AttachRowActions<CameraRow2>(channelGrid, StringTable.hX(), actions.ConnectCamera, StringTable.hx(),
             DelegateCache.Instance.HasCamera, actions.DisconnectCamera, null);
-        DataGridHelper.A<CameraRow2>(channelGrid, StringTable.hY(), actions.RefreshCamera,
+        DataGridHelper.AttachRowMenu<CameraRow2>(channelGrid, StringTable.hY(), actions.RefreshCamera,
             DelegateCache.Instance.GetCameraLabel, DelegateCache.Instance.HasCameraAlt, actions.ReconnectCamera);
         DataGridHelper.AttachRowActions<CameraRow2>(channelGrid, StringTable.RenameChannelTitle(), RenameChannelAsync, null, null, null, null);
         emptyLabel.SetResourceReference(TextBlock.ForegroundProperty, StringTable.StringAt17());
@@ -298,7 +298,7 @@ public sealed partial class MainWindow2 : Window
         builder.ExcludedItems = rows.ToHashSet();
         // Merges the new items into the bound collection in place, matched by camera slot, rather
         // than replacing ItemsSource, so the grid binding stays the same.
-        DataGridHelper.A<CameraRow2>(rows, items, DelegateCache.Instance.GetCameraSlot, false);
+        DataGridHelper.SyncCollection<CameraRow2>(rows, items, DelegateCache.Instance.GetCameraSlot, false);
         foreach (CameraRow2 row in rows.Where(builder.IsListed))
         {
             row.PropertyChanged += builder.OnPropertyChanged;
@@ -562,7 +562,7 @@ public sealed partial class MainWindow2 : Window
     /// <summary>The stills of the channel edited, paused while an editor saves.</summary>
     private readonly SnapshotCache still;
     private readonly List<ComboBox> comboBoxes = new();
-    private readonly List<K> portItems = new();
+    private readonly List<PortItem> portItems = new();
     private readonly List<Button> portButtons = new();
     private readonly Dictionary<string, bool> resourceSupport = new();
     private readonly Dictionary<int, string> indexLabels = new();
@@ -978,7 +978,7 @@ public sealed partial class MainWindow2 : Window
             portButtons.Clear();
             foreach (ChannelInfo channel in cameraStatuses)
             {
-                K port = new(channel.Number, (string)ChannelStatusConverter.Instance.Convert(channel, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
+                PortItem port = new(channel.Number, (string)ChannelStatusConverter.Instance.Convert(channel, typeof(string), null, System.Globalization.CultureInfo.CurrentCulture));
                 Button button = new() { Content = port.Label, Tag = port.Index, Margin = new Thickness(0, 0, 6, 6) };
                 button.Click += new PortButtonBuilder { Index = port.Index, Owner = this }.OnClick;
                 portItems.Add(port);
