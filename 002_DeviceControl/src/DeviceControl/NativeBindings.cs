@@ -20,8 +20,6 @@ internal static class NativeBindings
         }
     }
 
-    public static void A(nint library, string directory) => ConfigureLibraries(library, directory);
-
     public static void ConfigureDecoder(nint library)
     {
         InvokeExport<IntAction>(library, Messages.CU(), action => action(1));

@@ -40,7 +40,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
         // Init and the connect timeout (5000 ms, one attempt) run only for the first live session;
         // the shared counter under SdkLock pairs with Dispose so Cleanup runs only when the last
         // owning session goes away.
-        lock (SdkLock) { if (sdkUsers == 0) { NativeBindings.A(library, runtime); if (Function<InitializeFn>("NET_DVR_Init")() == 0) throw SdkError("NET_DVR_Init"); Function<SetTimeoutFn>("NET_DVR_SetConnectTime")(5000, 1); } sdkUsers++; }
+        lock (SdkLock) { if (sdkUsers == 0) { NativeBindings.ConfigureLibraries(library, runtime); if (Function<InitializeFn>("NET_DVR_Init")() == 0) throw SdkError("NET_DVR_Init"); Function<SetTimeoutFn>("NET_DVR_SetConnectTime")(5000, 1); } sdkUsers++; }
         // The callback delegate is held in a field so the garbage collector cannot collect it
         // while native code still holds its function pointer.
         frameCallback = new(OnLiveFrame);
