@@ -116,7 +116,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     public void Login(ConnectionSettings settings)
     {
         RecordingPolicy.a(settings);
-        settings.A();
+        settings.Validate();
         adapterGuid = settings.Password; hardwareId = settings.Username; deviceId = settings.SdkHost; failureCount = settings.SdkPort; httpPort = settings.HttpPort;
         NativePointerWrapper device;
         // 4096 bytes is the scratch area for the native device-info reply. It is zeroed so that
