@@ -115,7 +115,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     private void SetConfigString(uint kind, string path, int size){ var data=Encoding.UTF8.GetBytes(path+"\0"); if(data.Length>size) throw new InvalidOperationException("Vendor SDK configuration path exceeds native limit."); var buffer=Marshal.AllocHGlobal(size); try{ Marshal.Copy(new byte[size],0,buffer,size); Marshal.Copy(data,0,buffer,data.Length); if(GetMainExport<NativeSetInitParam>("SmartSsSetInitParam").Invoke(kind,buffer)==0) throw BuildSdkError("SmartSsSetInitParam"); } finally{ Marshal.FreeHGlobal(buffer); } }
     public void Login(ConnectionSettings settings)
     {
-        RecordingPolicy.a(settings);
+        RecordingPolicy.Apply(settings);
         settings.Validate();
         adapterGuid = settings.Password; hardwareId = settings.Username; deviceId = settings.SdkHost; failureCount = settings.SdkPort; httpPort = settings.HttpPort;
         NativePointerWrapper device;

@@ -59,7 +59,7 @@ public sealed class CameraSession : IPlaybackSource, IDisposable
     public bool PlaybackActive => playbackHandle != 0;
     public void Login(ConnectionSettings settings)
     {
-        RecordingPolicy.a(settings); settings.Validate();
+        RecordingPolicy.Apply(settings); settings.Validate();
         if (settings.Transport != CaltaRio.Core.CameraTransport.DirectSdk) throw new InvalidOperationException("Hikvision requires a direct SDK transport.");
         var login = new byte[LoginInfoSize];
         try

@@ -306,7 +306,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     public void Login(ConnectionSettings settings)
     {
-        global::d.RecordingPolicy.a(settings);
+        global::d.RecordingPolicy.Apply(settings);
         settings.Validate();
         if (settings.Transport != CaltaRio.Core.CameraTransport.XCloud) throw new InvalidOperationException(Resources.Messages.OA());
         endpoint = $"{ResolveHost(settings.SdkHost)}{Resources.Messages.P()}{settings.SdkPort}";
