@@ -890,7 +890,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public void SetDeviceConfig(string section, int channel, string json)
 	{
 		EnsureConnected();
-		JsonNode jsonNode = JsonNodeParser.A(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
+		JsonNode jsonNode = JsonNodeParser.Parse(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
 		if (section == Resources.Messages.Mx())
 		{
 			throw CreateNotSupportedError();

@@ -1067,7 +1067,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     public void SetDeviceConfig(string key, int channel, string json)
     {
         EnsureLoggedIn();
-        JsonNode value = global::d.JsonNodeParser.A(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
+        JsonNode value = global::d.JsonNodeParser.Parse(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
         if (key == Resources.Messages.EE())
         {
             EnsureChannel(channel);
@@ -1110,7 +1110,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         if (result.Result < 0) throw Failure(Resources.Messages.Es(), result.Result);
         // The reply is unwrapped to the member named by the request, and a missing member gives
         // null.
-        return global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U())?[name];
+        return global::d.JsonNodeParser.Parse(result.Data ?? Resources.Messages.U())?[name];
     }
 
     private void SetConfig(string name, string json, int command)
@@ -1131,7 +1131,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             SdkResult result = Call(request => SendCmd(callbackSlot, endpoint, -1, Resources.Messages.pG(), query, Encoding.UTF8.GetByteCount(query), LogQueryCommand, 8000, request), TimeSpan.FromSeconds(12), Resources.Messages.pf());
             if (result.Result == UnsupportedResult) throw Unsupported();
             if (result.Result < 0) throw Failure(Resources.Messages.pf(), result.Result);
-            JsonArray? list = global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U())?[Resources.Messages.pG()] as JsonArray;
+            JsonArray? list = global::d.JsonNodeParser.Parse(result.Data ?? Resources.Messages.U())?[Resources.Messages.pG()] as JsonArray;
             IReadOnlyList<global::D.EventRecord> found = global::d.LanDeviceJson.LogEntries(list);
             if (found.Count == 0) break;
             records.AddRange(found);
@@ -1471,7 +1471,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         if (string.IsNullOrWhiteSpace(json)) return null;
         try
         {
-            return global::d.JsonNodeParser.A(json.TrimEnd('\0')) as JsonObject;
+            return global::d.JsonNodeParser.Parse(json.TrimEnd('\0')) as JsonObject;
         }
         catch (JsonException)
         {
@@ -1567,6 +1567,6 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         SdkResult result = Call(request => SendCmd(callbackSlot, endpoint, -1, Resources.Messages.ChannelListRequest(), data, Encoding.UTF8.GetByteCount(data), ChannelListCommand, 8000, request), TimeSpan.FromSeconds(12), Resources.Messages.ChannelListRequest());
         if (result.Result == UnsupportedResult) throw Unsupported();
         if (result.Result < 0) throw Failure(Resources.Messages.ChannelListRequest(), result.Result);
-        return global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U());
+        return global::d.JsonNodeParser.Parse(result.Data ?? Resources.Messages.U());
     }
 }
