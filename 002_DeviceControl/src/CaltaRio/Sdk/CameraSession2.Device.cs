@@ -175,7 +175,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				return JsonSerializer.Serialize(BoolParser.CreateProfile(ReadSerialNumber(), value));
 			}
 		}
-		return JsonSerializer.Serialize(StatusCodec.A(ReadSerialNumber(), ReadStatusBlock()));
+		return JsonSerializer.Serialize(StatusCodec.CreateDeviceStatus(ReadSerialNumber(), ReadStatusBlock()));
 	}
 
 	public void ApplyConfig(string json)
