@@ -708,7 +708,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public void AddUser(SensorState user)
 	{
 		EnsureConnected();
-		UserValidator.A(user.Name, user.Password);
+		UserValidator.Validate(user.Name, user.Password);
 		int num = AddUser(nativeHandle, user.Name.Trim(), user.Password, global::Display.SnapshotCodec.ParseLevel(user.Role));
 		if (num < 0)
 		{
@@ -735,7 +735,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public void ChangePassword(SensorState user)
 	{
 		EnsureConnected();
-		UserValidator.A(user.Name, user.Password);
+		UserValidator.Validate(user.Name, user.Password);
 		int num = ModifyPwd(nativeHandle, user.Name.Trim(), user.Password);
 		if (num < 0)
 		{

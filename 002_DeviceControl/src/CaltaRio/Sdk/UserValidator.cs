@@ -3,7 +3,7 @@ namespace CaltaRio.Sdk;
 /// <summary>Checks a user before NVSSDK.dll gets it: the logon block keeps 16 bytes for the password.</summary>
 internal static class UserValidator
 {
-    public static void A(string name, string password)
+    public static void Validate(string name, string password)
     {
         string trimmed = name.Trim();
         if (trimmed.Length is < 1 or > 32 || trimmed.Any(char.IsWhiteSpace))
