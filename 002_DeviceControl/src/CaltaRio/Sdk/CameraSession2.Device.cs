@@ -414,7 +414,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string GetChannelListJson()
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(SchedulesCodec.A(RecordStreamFor(TimeSpan.FromSeconds(12.0))));
+		return JsonSerializer.Serialize(SchedulesCodec.ToChannelSchedules(RecordStreamFor(TimeSpan.FromSeconds(12.0))));
 	}
 
 	public string ApplyConfig(ScheduleMode config)

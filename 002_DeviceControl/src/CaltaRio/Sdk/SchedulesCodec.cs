@@ -5,6 +5,6 @@ internal static class SchedulesCodec
 {
     internal sealed record ChannelSchedule(int Channel, IReadOnlyList<IReadOnlyList<string>> Days);
 
-    public static IReadOnlyList<ChannelSchedule> A(IReadOnlyList<(int, string[][])> schedules)
+    public static IReadOnlyList<ChannelSchedule> ToChannelSchedules(IReadOnlyList<(int, string[][])> schedules)
         => schedules.Select(entry => new ChannelSchedule(entry.Item1, entry.Item2)).ToArray();
 }
