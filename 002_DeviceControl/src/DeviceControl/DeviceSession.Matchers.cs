@@ -380,7 +380,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         public global::C.ChannelInfo Rule;
 
         internal bool SameKeyOrKind(global::C.ChannelInfo other)
-            => other.Key == Rule.Key || global::C.KeyClassifier.B(Rule.Key) == other.Kind;
+            => other.Key == Rule.Key || global::C.KeyClassifier.Kind(Rule.Key) == other.Kind;
     }
 
     private sealed class RuleEqualityMatcher

@@ -8,6 +8,6 @@ public static class AccessFactory
     public static ChannelInfo A(string name, bool granted)
     {
         int channel = KeyClassifier.Channel(name);
-        return new ChannelInfo(name, channel > 0 ? Messages.DN() : Messages.U(), granted, channel, KeyClassifier.B(name));
+        return new ChannelInfo(name, channel > 0 ? Messages.DN() : Messages.U(), granted, channel, KeyClassifier.Kind(name));
     }
 }

@@ -5,7 +5,7 @@ namespace C;
 public static class KeyClassifier
 {
     /// <summary>The kind of a right name: the part before a trailing "_N" channel number, else the whole name.</summary>
-    public static string B(string key)
+    public static string Kind(string key)
     {
         int cut = key.LastIndexOf('_');
         return Channel(key) > 0 ? key[..cut] : key;
