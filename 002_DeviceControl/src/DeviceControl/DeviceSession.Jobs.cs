@@ -711,8 +711,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         AccessDirectory directory = LoadUsers();
         GroupMember user = FindUser(directory, request);
-        var wanted = (RightNames(request) ?? []).Select(name => C.AccessFactory.A(name, true)).ToArray();
-        var checker = new AccessRuleChecker { Rules = wanted, ReadOnlyRules = user.Rights.Select(name => C.AccessFactory.A(name, true)).ToArray() };
+        var wanted = (RightNames(request) ?? []).Select(name => C.AccessFactory.FromRightName(name, true)).ToArray();
+        var checker = new AccessRuleChecker { Rules = wanted, ReadOnlyRules = user.Rights.Select(name => C.AccessFactory.FromRightName(name, true)).ToArray() };
         if (wanted.Length == checker.ReadOnlyRules.Count && !wanted.Any(checker.HasDifferentGrant) && wanted.All(rule => user.Rights.Contains(rule.Key))) return;
         CallMethod(Messages.UserModifyMethod(), new JsonObject
         {

@@ -321,7 +321,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         public HashSet<string> Scopes;
 
         internal global::C.ChannelInfo ConvertScope(RightEntry entry)
-            => global::C.AccessFactory.A(entry.Name, Scopes.Contains(entry.Name));
+            => global::C.AccessFactory.FromRightName(entry.Name, Scopes.Contains(entry.Name));
     }
 
     private sealed class NameResolverFilter
