@@ -643,7 +643,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         int GroupId(JsonObject user)
         {
             string group = d.LanDeviceJson.AsText(user[Messages.UserGroup()]);
-            return int.TryParse(group, NumberStyles.Integer, CultureInfo.InvariantCulture, out int id) ? id : directory.Groups.FirstOrDefault(record => C.NameComparer.A(record.Name, group))?.Id ?? 0;
+            return int.TryParse(group, NumberStyles.Integer, CultureInfo.InvariantCulture, out int id) ? id : directory.Groups.FirstOrDefault(record => C.NameComparer.Matches(record.Name, group))?.Id ?? 0;
         }
     }
 
@@ -682,7 +682,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     public void AddUser(C.SensorState request)
     {
         AccessDirectory directory = LoadUsers();
-        if (directory.Users.Any(user => C.NameComparer.A(user.Name, request.Name))) throw new InvalidOperationException(Messages.FW());
+        if (directory.Users.Any(user => C.NameComparer.Matches(user.Name, request.Name))) throw new InvalidOperationException(Messages.FW());
         CallMethod(Messages.UserAddMethod(), new JsonObject { [Messages.UserListKey()] = UserNode(directory, request, directory.Users.Select(user => user.Id).DefaultIfEmpty(0).Max() + 1, RightNames(request) ?? []) }, 8000);
     }
 
@@ -730,7 +730,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         [Messages.Dn()] = id,
         [Messages.UserName()] = request.Name.Trim(),
         [Messages.pM()] = request.Password,
-        [Messages.UserGroup()] = directory.Groups.FirstOrDefault(group => C.NameComparer.A(group.Name, request.Role))?.Name ?? request.Role,
+        [Messages.UserGroup()] = directory.Groups.FirstOrDefault(group => C.NameComparer.Matches(group.Name, request.Role))?.Name ?? request.Role,
         [Messages.UserRightsKey()] = new JsonArray(rights.Select(right => (JsonNode)JsonValue.Create(right)).ToArray()),
     };
 }

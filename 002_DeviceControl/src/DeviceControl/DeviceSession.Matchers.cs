@@ -179,7 +179,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         public string Target;
 
-        internal bool MatchesItemName(global::c.AccessItem item) => global::C.NameComparer.A(item.Name, Target);
+        internal bool MatchesItemName(global::c.AccessItem item) => global::C.NameComparer.Matches(item.Name, Target);
     }
 
     private sealed class CacheCounter
@@ -400,7 +400,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
             // When the target has no id, the match is by name; otherwise only the id is compared.
             if (Target.Id.Length <= 0)
             {
-                return global::C.NameComparer.A(user.Name, Target.Name);
+                return global::C.NameComparer.Matches(user.Name, Target.Name);
             }
             return user.Id == Target.Id;
         }
@@ -582,7 +582,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
 
         internal bool DiffersById(global::c.AccessItem item) => item.Id != Reference.Id;
 
-        internal bool SameName(global::c.AccessItem item) => global::C.NameComparer.A(item.Name, Reference.Name);
+        internal bool SameName(global::c.AccessItem item) => global::C.NameComparer.Matches(item.Name, Reference.Name);
     }
 
     private sealed class ChannelTupleMatcher

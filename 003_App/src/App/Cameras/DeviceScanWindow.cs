@@ -161,7 +161,7 @@ internal sealed partial class DeviceScanWindow : Window
 
 				// The recorder's own answer gives the mask and gateway its cameras are to have; without
 				// it this computer's card stands in.
-				DiscoveredDevice recorder=lan.FirstOrDefault(device => AccountNames.A(device.IpAddress,result.Found));
+				DiscoveredDevice recorder=lan.FirstOrDefault(device => AccountNames.Matches(device.IpAddress,result.Found));
 				result=result with { Mask=recorder?.SubnetMask ?? ownMask,Gateway=recorder?.Gateway ?? ownGateway,Devices=lan.Count,Searched=!limited };
 				lanDevices=lan;
 				ShowRows(result,lan);
@@ -195,11 +195,11 @@ internal sealed partial class DeviceScanWindow : Window
 			List<DeviceRow> items=new List<DeviceRow>();
 			foreach(CameraDevice channel in knownDevices.Where(channel => channel.Address.Length>0))
 			{
-				items.Add(BuildRow(channel.Slot,channel.Address,lan.FirstOrDefault(device => AccountNames.A(device.IpAddress,channel.Address)),channel.Name,result));
+				items.Add(BuildRow(channel.Slot,channel.Address,lan.FirstOrDefault(device => AccountNames.Matches(device.IpAddress,channel.Address)),channel.Name,result));
 			}
 
 			// The other devices found beside the recorder (the recorder itself left out).
-			foreach(DiscoveredDevice device in lan.Where(device => !AccountNames.A(device.IpAddress,result.Found)&&!knownDevices.Any(channel => AccountNames.A(channel.Address,device.IpAddress))))
+			foreach(DiscoveredDevice device in lan.Where(device => !AccountNames.Matches(device.IpAddress,result.Found)&&!knownDevices.Any(channel => AccountNames.Matches(channel.Address,device.IpAddress))))
 			{
 				items.Add(BuildRow(0,device.IpAddress,device,StringTable.StringAt2(),result));
 			}

@@ -43,7 +43,7 @@ public sealed partial class MainWindow2 : Window
         {
             // A credential counts as valid only when the username matches and the password is
             // non-empty; a null Password would throw here.
-            return config != null && AccountNames.A(config.Username, Username) && config.Password.Length > 0;
+            return config != null && AccountNames.Matches(config.Username, Username) && config.Password.Length > 0;
         }
     }
 
@@ -54,7 +54,7 @@ public sealed partial class MainWindow2 : Window
         internal bool MatchesAddress(string value)
         {
             // A null value never matches, whatever ExpectedAddress holds.
-            return value != null && AccountNames.A(value, ExpectedAddress);
+            return value != null && AccountNames.Matches(value, ExpectedAddress);
         }
     }
 
@@ -255,7 +255,7 @@ public sealed partial class MainWindow2 : Window
 
         /// <summary>A camera of the program at the same address whose sign-in is known.</summary>
         internal bool MatchesKnownCamera(global::CaltaRio.Core.CameraConfig config)
-            => config.Password.Length > 0 && AccountNames.A(config.Host, Camera4.Address);
+            => config.Password.Length > 0 && AccountNames.Matches(config.Host, Camera4.Address);
     }
 
     private sealed class ChannelMatchFilter

@@ -85,8 +85,8 @@ namespace App.Cameras
             public UserEditWindow Account4;
             public Func<Camera, bool> Filter;
             internal bool MatchesOwnerName(Camera camera) => Owner.HasUsername(camera.Name);
-            internal bool MatchesUserName(Camera camera) => AccountNames.A(camera.Name, Account4.UserName);
-            internal bool MatchesUser(Camera camera) => AccountNames.A(camera.Name, Account4.UserName);
+            internal bool MatchesUserName(Camera camera) => AccountNames.Matches(camera.Name, Account4.UserName);
+            internal bool MatchesUser(Camera camera) => AccountNames.Matches(camera.Name, Account4.UserName);
         }
 
         private sealed class AuditedOperation

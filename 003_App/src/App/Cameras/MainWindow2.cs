@@ -838,7 +838,7 @@ public sealed partial class MainWindow2 : Window
     private static bool MatchesCamera(CameraDevice device, string address, int port, string protocol)
     {
         // Port 0 leaves port and protocol out, so only the address decides.
-        return device.Address.Length > 0 && AccountNames.A(device.Address, address)
+        return device.Address.Length > 0 && AccountNames.Matches(device.Address, address)
             && (port <= 0 || device.Port == port && ProtocolMapper.NormalizeProtocol(device.Protocol) == ProtocolMapper.NormalizeProtocol(protocol));
     }
 
@@ -1234,7 +1234,7 @@ public sealed partial class MainWindow2 : Window
     }
 
     // The device's accounts.
-    private bool HasUsername(string name) => AccountNames.A(name, camera.Username);
+    private bool HasUsername(string name) => AccountNames.Matches(name, camera.Username);
 
     private async Task<ProbeResult> FetchAccountsAsync(CancellationToken token)
     {

@@ -1614,7 +1614,7 @@ public partial class MainWindow : Window, IMainView, IComponentConnector, IStyle
         internal void ConnectCamera(string address, string user, string password)
         {
             foreach (CameraConfig camera in GetOtherCameras()
-                         .Where(camera => DeviceMatchesHost(camera, address) && AccountNames.A(camera.Username, user) && camera.Password != password)
+                         .Where(camera => DeviceMatchesHost(camera, address) && AccountNames.Matches(camera.Username, user) && camera.Password != password)
                          .ToArray())
             {
                 Window.OnCameraChanged(camera with { Password = password });

@@ -152,7 +152,7 @@ public partial class MainWindow
         {
             // A device must match one of the expected hosts and the expected username; only then
             // does the optional filter decide, and a missing filter accepts it.
-            if (ExpectedUsernames.Any(host => DeviceMatchesHost(device, host)) && AccountNames.A(device.Username, ExpectedUsername))
+            if (ExpectedUsernames.Any(host => DeviceMatchesHost(device, host)) && AccountNames.Matches(device.Username, ExpectedUsername))
             {
                 return FilterPredicate?.Invoke(device) ?? true;
             }

@@ -364,7 +364,7 @@ namespace CaltaRio.App
             {
                 CameraNameFilter nameFilter = new CameraNameFilter();
                 nameFilter.Camera20 = camera;
-                return Exclusions.Any(nameFilter.MatchesName) && AccountNames.A(nameFilter.Camera20.Username, Username) && (MainWindow.UsesStreaming(nameFilter.Camera20) || (AllowLegacy && MainWindow.HasLocalDevice(nameFilter.Camera20)));
+                return Exclusions.Any(nameFilter.MatchesName) && AccountNames.Matches(nameFilter.Camera20.Username, Username) && (MainWindow.UsesStreaming(nameFilter.Camera20) || (AllowLegacy && MainWindow.HasLocalDevice(nameFilter.Camera20)));
             }
 
             /// <summary>
@@ -393,7 +393,7 @@ namespace CaltaRio.App
             {
                 DeviceAddressFilter addressFilter = new DeviceAddressFilter();
                 addressFilter.Device = device;
-                return Exclusions.Any(addressFilter.MatchesAddress) && AccountNames.A(addressFilter.Device.User, Username) && !ProtocolMapper.IsKnownProtocol(addressFilter.Device.Protocol) && ((addressFilter.Device.Protocol != StringTable.StringAt3()) | AllowLegacy);
+                return Exclusions.Any(addressFilter.MatchesAddress) && AccountNames.Matches(addressFilter.Device.User, Username) && !ProtocolMapper.IsKnownProtocol(addressFilter.Device.Protocol) && ((addressFilter.Device.Protocol != StringTable.StringAt3()) | AllowLegacy);
             }
 
             /// <summary>
