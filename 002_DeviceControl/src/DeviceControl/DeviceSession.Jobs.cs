@@ -633,9 +633,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (!useNewApi) throw new InvalidOperationException(Messages.Cr());
         var directory = new AccessDirectory();
         foreach (JsonObject user in (CallMethod(Messages.UserListMethod(), null, 8000)?[Messages.UserListKey()] as JsonArray ?? []).OfType<JsonObject>())
-            directory.Users.Add(new GroupMember((int)d.LanDeviceJson.F(user[Messages.Dn()]), d.LanDeviceJson.AsText(user[Messages.UserName()]), GroupId(user), d.LanDeviceJson.AsText(user[Messages.pM()]), Strings(user[Messages.UserRightsKey()])));
+            directory.Users.Add(new GroupMember((int)d.LanDeviceJson.AsNumber(user[Messages.Dn()]), d.LanDeviceJson.AsText(user[Messages.UserName()]), GroupId(user), d.LanDeviceJson.AsText(user[Messages.pM()]), Strings(user[Messages.UserRightsKey()])));
         foreach (JsonObject group in (CallMethod(Messages.GroupListMethod(), null, 8000)?[Messages.GroupListKey()] as JsonArray ?? []).OfType<JsonObject>())
-            directory.Groups.Add(new GroupRecord((int)d.LanDeviceJson.F(group[Messages.Dn()]), d.LanDeviceJson.AsText(group[Messages.Do()]), Strings(group[Messages.UserRightsKey()])));
+            directory.Groups.Add(new GroupRecord((int)d.LanDeviceJson.AsNumber(group[Messages.Dn()]), d.LanDeviceJson.AsText(group[Messages.Do()]), Strings(group[Messages.UserRightsKey()])));
         foreach (JsonNode right in CallMethod(Messages.RightListMethod(), null, 8000)?[Messages.RightListKey()] as JsonArray ?? [])
             directory.Rights.Add(new RightEntry(d.LanDeviceJson.AsText(right is JsonObject named ? named[Messages.Do()] : right)));
         return directory;

@@ -62,7 +62,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         internal sealed record PageReport(string Document, IReadOnlyDictionary<string, string> Sections);
 
         internal static ModeReport Create(JsonArray modes, List<(JsonNode, JsonNode)> details)
-            => new(modes.Select((item, index) => (Key: index.ToString(CultureInfo.InvariantCulture), Value: (int)d.LanDeviceJson.F(item?[Messages.ModeValueKey()])))
+            => new(modes.Select((item, index) => (Key: index.ToString(CultureInfo.InvariantCulture), Value: (int)d.LanDeviceJson.AsNumber(item?[Messages.ModeValueKey()])))
                     .ToDictionary(pair => pair.Key, pair => pair.Value),
                 details.Select(detail => (JsonNode)new JsonObject { [Messages.df()] = detail.Item1?.DeepClone(), [Messages.KG()] = detail.Item2?.DeepClone() }).ToArray());
 

@@ -13,7 +13,7 @@ public static class LanDeviceJson
 {
     public static string AsText(JsonNode? node) => XmeyeTransport.AsText(node);
 
-    public static long F(JsonNode? node) => XmeyeTransport.ColorValue(node);
+    public static long AsNumber(JsonNode? node) => XmeyeTransport.ColorValue(node);
 
     public static IReadOnlyList<long>? RecordDateRange(JsonNode? storage, TimeZoneInfo zone) => XmeyeTransport.RecordDateRange(storage, zone);
 

@@ -1137,7 +1137,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             records.AddRange(found);
             // The next log page starts after the highest index seen. A page whose highest index
             // does not advance past the offset ends paging.
-            int last = list!.Select(node => (int?)(int)global::d.LanDeviceJson.F(node?[Resources.Messages.qw()])).Max().GetValueOrDefault(offset);
+            int last = list!.Select(node => (int?)(int)global::d.LanDeviceJson.AsNumber(node?[Resources.Messages.qw()])).Max().GetValueOrDefault(offset);
             if (last < offset + 1) break;
             offset = last + 1;
         }
@@ -1173,7 +1173,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             throw new InvalidOperationException(Resources.Messages.MI());
         JsonArray parts = slots[index]?[Resources.Messages.pI()] as JsonArray ?? new JsonArray();
         int[] pending = parts.Select((node, position) => (node, position))
-            .Where(pair => global::d.LanDeviceJson.F(pair.node?[Resources.Messages.qX()]) > 0L)
+            .Where(pair => global::d.LanDeviceJson.AsNumber(pair.node?[Resources.Messages.qX()]) > 0L)
             .Select(pair => pair.position)
             .ToArray();
         if (pending.Length == 0) throw new InvalidOperationException(Resources.Messages.pi());
