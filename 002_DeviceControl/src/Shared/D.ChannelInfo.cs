@@ -6,5 +6,5 @@ public sealed record ChannelInfo(int Number, string Name, bool Configured, bool 
     public string Name { get; set; } = Name;
 
     /// <summary>A copy to change before writing it back.</summary>
-    public ChannelInfo A() => this with { };
+    public ChannelInfo Copy() => this with { };
 }

@@ -176,7 +176,7 @@ public sealed partial class MainWindow2 : Window
             {
                 // A copy is updated and written back into the list rather than changing the stored
                 // item in place, so anything observing the collection sees a replaced entry.
-                ChannelInfo updated = Owner.cameraStatuses[index].A();
+                ChannelInfo updated = Owner.cameraStatuses[index].Copy();
                 updated.Name = NewName.Value.Trim();
                 Owner.cameraStatuses[index] = updated;
             }
