@@ -633,9 +633,9 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         if (!useNewApi) throw new InvalidOperationException(Messages.Cr());
         var directory = new AccessDirectory();
         foreach (JsonObject user in (CallMethod(Messages.UserListMethod(), null, 8000)?[Messages.UserListKey()] as JsonArray ?? []).OfType<JsonObject>())
-            directory.Users.Add(new GroupMember((int)d.LanDeviceJson.F(user[Messages.Dn()]), d.LanDeviceJson.AsText(user[Messages.UserName()]), GroupId(user), d.LanDeviceJson.AsText(user[Messages.pM()]), Strings(user[Messages.UserRightsKey()])));
+            directory.Users.Add(new GroupMember((int)d.LanDeviceJson.AsNumber(user[Messages.Dn()]), d.LanDeviceJson.AsText(user[Messages.UserName()]), GroupId(user), d.LanDeviceJson.AsText(user[Messages.pM()]), Strings(user[Messages.UserRightsKey()])));
         foreach (JsonObject group in (CallMethod(Messages.GroupListMethod(), null, 8000)?[Messages.GroupListKey()] as JsonArray ?? []).OfType<JsonObject>())
-            directory.Groups.Add(new GroupRecord((int)d.LanDeviceJson.F(group[Messages.Dn()]), d.LanDeviceJson.AsText(group[Messages.Do()]), Strings(group[Messages.UserRightsKey()])));
+            directory.Groups.Add(new GroupRecord((int)d.LanDeviceJson.AsNumber(group[Messages.Dn()]), d.LanDeviceJson.AsText(group[Messages.Do()]), Strings(group[Messages.UserRightsKey()])));
         foreach (JsonNode right in CallMethod(Messages.RightListMethod(), null, 8000)?[Messages.RightListKey()] as JsonArray ?? [])
             directory.Rights.Add(new RightEntry(d.LanDeviceJson.AsText(right is JsonObject named ? named[Messages.Do()] : right)));
         return directory;
@@ -643,7 +643,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         int GroupId(JsonObject user)
         {
             string group = d.LanDeviceJson.AsText(user[Messages.UserGroup()]);
-            return int.TryParse(group, NumberStyles.Integer, CultureInfo.InvariantCulture, out int id) ? id : directory.Groups.FirstOrDefault(record => C.NameComparer.A(record.Name, group))?.Id ?? 0;
+            return int.TryParse(group, NumberStyles.Integer, CultureInfo.InvariantCulture, out int id) ? id : directory.Groups.FirstOrDefault(record => C.NameComparer.Matches(record.Name, group))?.Id ?? 0;
         }
     }
 
@@ -682,7 +682,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     public void AddUser(C.SensorState request)
     {
         AccessDirectory directory = LoadUsers();
-        if (directory.Users.Any(user => C.NameComparer.A(user.Name, request.Name))) throw new InvalidOperationException(Messages.FW());
+        if (directory.Users.Any(user => C.NameComparer.Matches(user.Name, request.Name))) throw new InvalidOperationException(Messages.FW());
         CallMethod(Messages.UserAddMethod(), new JsonObject { [Messages.UserListKey()] = UserNode(directory, request, directory.Users.Select(user => user.Id).DefaultIfEmpty(0).Max() + 1, RightNames(request) ?? []) }, 8000);
     }
 
@@ -711,8 +711,8 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
     {
         AccessDirectory directory = LoadUsers();
         GroupMember user = FindUser(directory, request);
-        var wanted = (RightNames(request) ?? []).Select(name => C.AccessFactory.A(name, true)).ToArray();
-        var checker = new AccessRuleChecker { Rules = wanted, ReadOnlyRules = user.Rights.Select(name => C.AccessFactory.A(name, true)).ToArray() };
+        var wanted = (RightNames(request) ?? []).Select(name => C.AccessFactory.FromRightName(name, true)).ToArray();
+        var checker = new AccessRuleChecker { Rules = wanted, ReadOnlyRules = user.Rights.Select(name => C.AccessFactory.FromRightName(name, true)).ToArray() };
         if (wanted.Length == checker.ReadOnlyRules.Count && !wanted.Any(checker.HasDifferentGrant) && wanted.All(rule => user.Rights.Contains(rule.Key))) return;
         CallMethod(Messages.UserModifyMethod(), new JsonObject
         {
@@ -730,7 +730,7 @@ public sealed partial class DeviceSession : IPlaybackSource, IDisposable
         [Messages.Dn()] = id,
         [Messages.UserName()] = request.Name.Trim(),
         [Messages.pM()] = request.Password,
-        [Messages.UserGroup()] = directory.Groups.FirstOrDefault(group => C.NameComparer.A(group.Name, request.Role))?.Name ?? request.Role,
+        [Messages.UserGroup()] = directory.Groups.FirstOrDefault(group => C.NameComparer.Matches(group.Name, request.Role))?.Name ?? request.Role,
         [Messages.UserRightsKey()] = new JsonArray(rights.Select(right => (JsonNode)JsonValue.Create(right)).ToArray()),
     };
 }

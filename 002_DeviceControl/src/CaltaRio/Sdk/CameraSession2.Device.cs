@@ -175,7 +175,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 				return JsonSerializer.Serialize(BoolParser.CreateProfile(ReadSerialNumber(), value));
 			}
 		}
-		return JsonSerializer.Serialize(StatusCodec.A(ReadSerialNumber(), ReadStatusBlock()));
+		return JsonSerializer.Serialize(StatusCodec.CreateDeviceStatus(ReadSerialNumber(), ReadStatusBlock()));
 	}
 
 	public void ApplyConfig(string json)
@@ -414,7 +414,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public string GetChannelListJson()
 	{
 		EnsureConnected();
-		return JsonSerializer.Serialize(SchedulesCodec.A(RecordStreamFor(TimeSpan.FromSeconds(12.0))));
+		return JsonSerializer.Serialize(SchedulesCodec.ToChannelSchedules(RecordStreamFor(TimeSpan.FromSeconds(12.0))));
 	}
 
 	public string ApplyConfig(ScheduleMode config)
@@ -708,7 +708,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public void AddUser(SensorState user)
 	{
 		EnsureConnected();
-		UserValidator.A(user.Name, user.Password);
+		UserValidator.Validate(user.Name, user.Password);
 		int num = AddUser(nativeHandle, user.Name.Trim(), user.Password, global::Display.SnapshotCodec.ParseLevel(user.Role));
 		if (num < 0)
 		{
@@ -735,7 +735,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public void ChangePassword(SensorState user)
 	{
 		EnsureConnected();
-		UserValidator.A(user.Name, user.Password);
+		UserValidator.Validate(user.Name, user.Password);
 		int num = ModifyPwd(nativeHandle, user.Name.Trim(), user.Password);
 		if (num < 0)
 		{
@@ -890,7 +890,7 @@ public sealed partial class CameraSession2 : IPlaybackSource, IDisposable
 	public void SetDeviceConfig(string section, int channel, string json)
 	{
 		EnsureConnected();
-		JsonNode jsonNode = JsonNodeParser.A(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
+		JsonNode jsonNode = JsonNodeParser.Parse(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
 		if (section == Resources.Messages.Mx())
 		{
 			throw CreateNotSupportedError();

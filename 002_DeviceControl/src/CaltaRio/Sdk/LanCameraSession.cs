@@ -306,8 +306,8 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
 
     public void Login(ConnectionSettings settings)
     {
-        global::d.RecordingPolicy.a(settings);
-        settings.A();
+        global::d.RecordingPolicy.Apply(settings);
+        settings.Validate();
         if (settings.Transport != CaltaRio.Core.CameraTransport.XCloud) throw new InvalidOperationException(Resources.Messages.OA());
         endpoint = $"{ResolveHost(settings.SdkHost)}{Resources.Messages.P()}{settings.SdkPort}";
         SetLocalUserNameAndPwd(endpoint, settings.Username, settings.Password);
@@ -1067,7 +1067,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
     public void SetDeviceConfig(string key, int channel, string json)
     {
         EnsureLoggedIn();
-        JsonNode value = global::d.JsonNodeParser.A(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
+        JsonNode value = global::d.JsonNodeParser.Parse(json) ?? throw new InvalidOperationException(Resources.Messages.MX());
         if (key == Resources.Messages.EE())
         {
             EnsureChannel(channel);
@@ -1110,7 +1110,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         if (result.Result < 0) throw Failure(Resources.Messages.Es(), result.Result);
         // The reply is unwrapped to the member named by the request, and a missing member gives
         // null.
-        return global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U())?[name];
+        return global::d.JsonNodeParser.Parse(result.Data ?? Resources.Messages.U())?[name];
     }
 
     private void SetConfig(string name, string json, int command)
@@ -1131,13 +1131,13 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             SdkResult result = Call(request => SendCmd(callbackSlot, endpoint, -1, Resources.Messages.pG(), query, Encoding.UTF8.GetByteCount(query), LogQueryCommand, 8000, request), TimeSpan.FromSeconds(12), Resources.Messages.pf());
             if (result.Result == UnsupportedResult) throw Unsupported();
             if (result.Result < 0) throw Failure(Resources.Messages.pf(), result.Result);
-            JsonArray? list = global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U())?[Resources.Messages.pG()] as JsonArray;
+            JsonArray? list = global::d.JsonNodeParser.Parse(result.Data ?? Resources.Messages.U())?[Resources.Messages.pG()] as JsonArray;
             IReadOnlyList<global::D.EventRecord> found = global::d.LanDeviceJson.LogEntries(list);
             if (found.Count == 0) break;
             records.AddRange(found);
             // The next log page starts after the highest index seen. A page whose highest index
             // does not advance past the offset ends paging.
-            int last = list!.Select(node => (int?)(int)global::d.LanDeviceJson.F(node?[Resources.Messages.qw()])).Max().GetValueOrDefault(offset);
+            int last = list!.Select(node => (int?)(int)global::d.LanDeviceJson.AsNumber(node?[Resources.Messages.qw()])).Max().GetValueOrDefault(offset);
             if (last < offset + 1) break;
             offset = last + 1;
         }
@@ -1173,7 +1173,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
             throw new InvalidOperationException(Resources.Messages.MI());
         JsonArray parts = slots[index]?[Resources.Messages.pI()] as JsonArray ?? new JsonArray();
         int[] pending = parts.Select((node, position) => (node, position))
-            .Where(pair => global::d.LanDeviceJson.F(pair.node?[Resources.Messages.qX()]) > 0L)
+            .Where(pair => global::d.LanDeviceJson.AsNumber(pair.node?[Resources.Messages.qX()]) > 0L)
             .Select(pair => pair.position)
             .ToArray();
         if (pending.Length == 0) throw new InvalidOperationException(Resources.Messages.pi());
@@ -1471,7 +1471,7 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         if (string.IsNullOrWhiteSpace(json)) return null;
         try
         {
-            return global::d.JsonNodeParser.A(json.TrimEnd('\0')) as JsonObject;
+            return global::d.JsonNodeParser.Parse(json.TrimEnd('\0')) as JsonObject;
         }
         catch (JsonException)
         {
@@ -1567,6 +1567,6 @@ public sealed class LanCameraSession : IPlaybackSource, IDisposable
         SdkResult result = Call(request => SendCmd(callbackSlot, endpoint, -1, Resources.Messages.ChannelListRequest(), data, Encoding.UTF8.GetByteCount(data), ChannelListCommand, 8000, request), TimeSpan.FromSeconds(12), Resources.Messages.ChannelListRequest());
         if (result.Result == UnsupportedResult) throw Unsupported();
         if (result.Result < 0) throw Failure(Resources.Messages.ChannelListRequest(), result.Result);
-        return global::d.JsonNodeParser.A(result.Data ?? Resources.Messages.U());
+        return global::d.JsonNodeParser.Parse(result.Data ?? Resources.Messages.U());
     }
 }
