@@ -31,9 +31,7 @@ public sealed class ResultStore
         {
             // A missing, unreadable or malformed file, or one holding JSON null, yields an empty
             // map instead of an exception.
-            return !File.Exists(filePath)
-                ? []
-                : JsonSerializer.Deserialize<Dictionary<string, AnalyticsConfig>>(File.ReadAllText(filePath)) ?? [];
+            return Read();
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
@@ -41,15 +39,18 @@ public sealed class ResultStore
         }
     }
 
+    private Dictionary<string, AnalyticsConfig> Read()
+        => !File.Exists(filePath)
+            ? []
+            : JsonSerializer.Deserialize<Dictionary<string, AnalyticsConfig>>(File.ReadAllText(filePath)) ?? [];
+
     public AnalyticsConfig Get(Guid camera, int channel)
         => Load().GetValueOrDefault(BuildKey(camera, channel)) ?? new();
 
     public void Set(Guid camera, int channel, AnalyticsConfig config)
     {
         // Read failures propagate here so that an unreadable file is never replaced by one entry.
-        Dictionary<string, AnalyticsConfig> entries = !File.Exists(filePath)
-            ? []
-            : JsonSerializer.Deserialize<Dictionary<string, AnalyticsConfig>>(File.ReadAllText(filePath)) ?? [];
+        var entries = Read();
         entries[BuildKey(camera, channel)] = config;
         var tempPath = filePath + Resources.Messages.dd();
         // Writing a side file and then moving it over the target means readers never see a
