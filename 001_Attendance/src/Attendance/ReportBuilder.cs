@@ -65,7 +65,7 @@ public static class ReportBuilder
             aj.Count == 0 ? Messages.Blank() : LabelFormatter.FormatDuration(TimeSpan.FromSeconds(aj.Average())),
             RankPlates(ak.Select(ce => ce[0] == Messages.FirstMake() || ce[0] == Messages.SecondMake() ? ce[0] : Messages.Blank())),
             RankPlates(ak.Select(cf =>
-                cf.FirstOrDefault(ch => ch.Contains('|')) is { } cg ? cg[..cg.IndexOf('|')] : Messages.Blank())),
+                cf.FirstOrDefault(ch => ch.Contains(Messages.gT(), StringComparison.Ordinal)) is { } cg ? cg[..cg.IndexOf(Messages.gT(), StringComparison.Ordinal)] : Messages.Blank())),
             BuildDaySummary(ae, ac.AddDays(1), DateOnly.FromDateTime(af)));
 
         cm.Window = ag ?? TimeWindow.Default;

@@ -231,7 +231,6 @@ internal static class DataGridHelper
 			style3.Resources.Add(type, style4);
 		}
 		style3.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, new DynamicResourceExtension(SystemParameters.FocusVisualStyleKey)));
-		grid.CellStyle = style3;
 		AttachRowNumbering(grid);
 		AttachMaxHeightTracking(grid);
 		if (!highlightSelection)
@@ -247,6 +246,8 @@ internal static class DataGridHelper
 			trigger4.Setters.Add(new Setter(CaltaRio.App.TextOnRed.IsOnProperty, false));
 			style3.Triggers.Add(trigger4);
 		}
+		// Set after the last trigger: cells already shown seal the style once it is applied.
+		grid.CellStyle = style3;
 
 		void FitColumnsToWidth()
 		{

@@ -128,7 +128,7 @@ namespace App.Cameras
                     string name = row.Name.Trim().Length > 0 ? row.Name.Trim() : StringTable.aEU() + channel.ToString(StringTable.Mz());
                     // ONVIF-URL camera: the port comes from the main URL.
                     // Otherwise the port column wins, else the protocol default.
-                    int port = onvif is { } varO93 ? varO93.onvifPort : (protocol == row.Protocol && row.Port > 0 ? row.Port : ProtocolMapper.GetDefaultPort(this.camera.Transport, protocol));
+                    int port = onvif is { } varO93 ? varO93.onvifPort : (ProtocolMapper.ResolveProtocol(this.camera.Transport, row.Protocol) == row.Protocol && row.Port > 0 ? row.Port : ProtocolMapper.GetDefaultPort(this.camera.Transport, protocol));
                     string user = row.User.Length > 0 ? row.User : StringTable.rP(), password = row.Password;
                     if (password.Length == 0)
                     {

@@ -72,7 +72,8 @@ public partial class MainWindow : Window, IMainView
 
     private void OnTimelineMouseUp(object sender, MouseButtonEventArgs e)
     {
-        BeginSliderDrag();
+        // The release ends the slider's drag state; a thumb drag still seeks once it completes.
+        isExporting = false;
     }
 
     private void OnSeekDragStarted(object sender, DragStartedEventArgs e)
